@@ -1,0 +1,11 @@
+namespace PRIROLOR.Platform.Presentation.WPFStyles
+{
+    public enum BKDataGridUpdateSourceTrigger
+    {
+        /// <summary>
+        /// CellLostFocus is zero and so the default trigger.
+        /// </summary>
+        CellLostFocus,
+        RowLostFocus
+    }
+}

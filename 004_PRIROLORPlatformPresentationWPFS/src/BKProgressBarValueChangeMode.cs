@@ -1,0 +1,11 @@
+namespace PRIROLOR.Platform.Presentation.WPFStyles
+{
+    public enum BKProgressBarValueChangeMode
+    {
+        /// <summary>
+        /// Jump is zero and so the default change mode.
+        /// </summary>
+        Jump,
+        Smooth
+    }
+}

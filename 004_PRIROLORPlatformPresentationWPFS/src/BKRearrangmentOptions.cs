@@ -1,0 +1,12 @@
+namespace PRIROLOR.Platform.Presentation.WPFStyles
+{
+    public enum BKRearrangmentOptions
+    {
+        /// <summary>
+        /// None is the zero value and so the default of an unset field.
+        /// </summary>
+        None,
+        SwapOnly,
+        All
+    }
+}

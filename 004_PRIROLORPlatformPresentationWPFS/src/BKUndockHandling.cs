@@ -1,0 +1,12 @@
+namespace PRIROLOR.Platform.Presentation.WPFStyles
+{
+    public enum BKUndockHandling
+    {
+        /// <summary>
+        /// Manual is zero and so the default undock handling.
+        /// </summary>
+        Manual,
+        RedistributeChildren,
+        CollapseEmptyRowsAndColumns
+    }
+}

@@ -1,0 +1,12 @@
+namespace DORRIBEX.Shared.Core.BA.Enums
+{
+    /// <summary>
+    /// Says which earlier measurements are reused: none, all, or only B2T2.
+    /// </summary>
+    public enum MeasurementsReuse
+    {
+        None,
+        All,
+        B2T2Only
+    }
+}

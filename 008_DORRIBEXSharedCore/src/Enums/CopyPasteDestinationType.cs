@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Enums
+{
+	/// <summary>
+	/// Values are implicit, so Measurement is the zero default destination.
+	/// </summary>
+	public enum CopyPasteDestinationType
+	{
+        Measurement,
+		Unattached
+	}
+}

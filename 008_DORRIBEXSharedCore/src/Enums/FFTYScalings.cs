@@ -1,0 +1,13 @@
+namespace DORRIBEX.Shared.Core.Enums
+{
+	/// <summary>
+	/// RMS is value zero and is the default Y scaling.
+	/// </summary>
+	public enum FFTYScalings
+	{
+        RMS,
+		PWR,
+		ESD,
+		PSD
+	}
+}

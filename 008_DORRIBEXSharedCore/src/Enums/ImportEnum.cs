@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Enums
+{
+	/// <summary>
+	/// Project is zero, so an unset import kind means a project import.
+	/// </summary>
+	public enum ImportEnum
+	{
+		Project,
+		Measurements
+	}
+}

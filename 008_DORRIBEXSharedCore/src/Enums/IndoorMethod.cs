@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Enums
+{
+    /// <summary>
+    /// Indoor position method: discrete points or a scanning sweep.
+    /// </summary>
+    public enum IndoorMethod
+    {
+        DiscretePoints,
+        Scanning
+    }
+}

@@ -1,0 +1,21 @@
+namespace DORRIBEX.Shared.Core.Enums;
+
+/// <summary>
+/// None is zero; the remaining members are physical unit choices.
+/// </summary>
+public enum ParameterUnit
+{
+    None,
+    K,
+    C,
+    F,
+    Pa,
+    Psi,
+    m,
+    In,
+    MetersPerSecond,
+    Mph,
+    dB,
+    Percentage,
+    deg
+}

@@ -1,0 +1,13 @@
+namespace DORRIBEX.Shared.Core.Enums
+{
+    /// <summary>
+    /// Unknown comes first so a default value means no verdict yet.
+    /// </summary>
+    public enum PassFailEnums
+    {
+        Unknown,
+        Ok,
+        Fail,
+        Uncertain
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Enums
+{
+    /// <summary>
+    /// Noise spectrum the controlled source plays.
+    /// </summary>
+    public enum SourceControlNoiseType
+    {
+        Pink,
+        White
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Enums;
+
+/// <summary>
+/// Unknown is zero and is the default spectrum type.
+/// </summary>
+public enum SpectrumType
+{
+    Unknown,
+    Column,
+    Peak
+}

@@ -1,0 +1,6 @@
+namespace DORRIBEX.Shared.Core.Helpers
+{
+    public partial class GenerateDownSampledRecordings
+    {
+    }
+}

@@ -1,0 +1,16 @@
+namespace DORRIBEX.Shared.Core.Messages
+{
+    /// <summary>
+    /// Lifecycle and setup notices sent as app messages.
+    /// </summary>
+    public enum AppMessageTypes 
+    {
+        WillEnterForeground,
+        DidEnterBackground,
+        WillTerminate,
+        ReceiveMemoryWarning,
+        UserChangedNetworkSetup,
+        UserChangedHotspotPassword,
+        InstrumentsConnected,
+    }
+}

@@ -1,0 +1,25 @@
+namespace DORRIBEX.Shared.Core.Models
+{
+    /// <summary>
+    /// Undefined is pinned at 0 and the rest count up from 1; All is a member, not a flag
+    /// combination.
+    /// </summary>
+    public enum AnnotationType
+    {
+        Undefined = 0,
+        Image,
+        Text,
+        Gps,
+        Video,
+        Voice,
+        All,
+        Markers,
+        Project,
+        ProjectList,
+        Checklist,
+        TemplateList,
+        NoMeasurements,
+        ProjectImage,
+        ProjectGroupList
+    }
+}

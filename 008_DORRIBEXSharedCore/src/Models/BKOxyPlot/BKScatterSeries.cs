@@ -1,0 +1,21 @@
+namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
+{
+    using OxyPlot;
+    using OxyPlot.Axes;
+    using OxyPlot.Series;
+
+    /// <summary>
+    /// Provides a series for plotting a set of scattered points.
+    /// </summary>
+    public class BKScatterSeries : ScatterSeries
+    {
+        /// <summary>
+        /// Exposes the protected EnsureAxes so callers can resolve the axes before the series is
+        /// rendered.
+        /// </summary>
+        public void SetAxes()
+        {
+            this.EnsureAxes();
+        }
+    }
+}

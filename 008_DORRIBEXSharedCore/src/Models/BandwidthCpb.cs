@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Models
+{
+	/// <summary>
+	/// ThirdOctaves is zero; a same-named enum exists in PostProcessing.
+	/// </summary>
+	public enum BandwidthCpb
+	{
+        ThirdOctaves,
+		Octaves
+	}
+}

@@ -1,0 +1,28 @@
+using OxyPlot;
+using OxyPlot.Axes;
+using OxyPlot.Series;
+namespace DORRIBEX.Shared.Core.Models.OxyPlot
+{
+    public class BKColumnSeries : ColumnSeries
+    {
+        public bool InflateRectangle
+        {
+            private get;set;
+        }
+
+        /// <summary>
+        /// When enabled, each column is widened by one data unit on each side, for example to close
+        /// gaps between neighboring bars.
+        /// </summary>
+        protected override OxyRect GetRectangle(double baseValue, double topValue, double beginValue, double endValue)
+        {
+            if (InflateRectangle == false)
+                return base.GetRectangle(baseValue, topValue, beginValue, endValue);
+
+            beginValue -= 1;
+            endValue += 1;
+            return new OxyRect(Transform(beginValue, baseValue), Transform(endValue, topValue));
+        }
+
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
+{
+    /// <summary>
+    /// Decay range used for reverberation time calculation.
+    /// </summary>
+    public enum CalculateUsing
+    {
+        T20,
+        T30
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
+{
+    /// <summary>
+    /// How the room is excited for decay measurements.
+    /// </summary>
+    public enum Excitation
+    {
+        Impulsive,
+        InterruptedNoise
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
+{
+    /// <summary>
+    /// Whether L1 and L2 are recorded together or in turns.
+    /// </summary>
+    public enum MeasureL1L2
+    {
+        Simultaneously,
+        Separately
+    }
+}

@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
+{
+    /// <summary>
+    /// Which position advances first between measurements.
+    /// </summary>
+    public enum MeasurementIncrement
+    {
+        MicPositionFirst,
+        SourcePositionFirst
+    }
+}

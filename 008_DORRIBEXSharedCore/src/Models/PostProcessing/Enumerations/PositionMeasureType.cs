@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
+{
+    /// <summary>
+    /// Whether positions are measured with one instrument or two.
+    /// </summary>
+    public enum PositionMeasureType
+    {
+        OneInstrument,
+        TwoInstruments
+    }
+}

@@ -1,0 +1,15 @@
+namespace DORRIBEX.Shared.Core.Models
+{
+	/// <summary>
+	/// Moving is zero and is the default type.
+	/// </summary>
+	public enum PostProcessingTypes
+	{
+		Moving,
+		Difference,
+		ReportPeriod,
+		Percentile,
+		Lden,
+		Ldn
+	}
+}

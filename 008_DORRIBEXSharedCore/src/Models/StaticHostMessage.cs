@@ -1,0 +1,20 @@
+using System;
+using MvvmCross.Plugin.Messenger;
+
+namespace DORRIBEX.Shared.Core.Models;
+
+/// <summary>
+/// Used when static host are enabled/changed
+/// </summary>
+public class StaticHostMessage : MvxMessage
+{
+    /// <summary>
+    /// The host address carried by the message; the constructor does not set it.
+    /// </summary>
+    public Uri IpHostName { get; set; }
+
+    public StaticHostMessage(object sender)
+        : base(sender)
+    {
+    }
+}

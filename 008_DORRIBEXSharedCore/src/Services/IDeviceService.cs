@@ -1,0 +1,10 @@
+namespace DORRIBEX.Shared.Core.Services
+{
+    public interface IDeviceService
+    {
+        /// <summary>
+        /// An integer ratio.
+        /// </summary>
+        int PixelToPointRatio { get; }
+    }
+}

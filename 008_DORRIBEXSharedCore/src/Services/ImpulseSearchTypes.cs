@@ -1,0 +1,11 @@
+namespace DORRIBEX.Shared.Core.Services
+{
+    /// <summary>
+    /// Fast corresponds to IsImpulseSearchFastBased being true.
+    /// </summary>
+    public enum ImpulseSearchTypes
+    {
+        Simple,
+        Fast
+    }
+}

@@ -1,0 +1,13 @@
+namespace DORRIBEX.Shared.Core.Services.WebXi
+{
+    public enum ConnectionStatus
+    {      
+        /// <summary>
+        /// Values are explicit, since callers may compare or store the number.
+        /// </summary>
+        Connected = 0,
+        NotConnected = 1,
+        Unauthorized = 2,
+        UnknownDevice = 3
+    }
+}

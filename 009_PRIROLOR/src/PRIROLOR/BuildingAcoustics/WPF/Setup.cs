@@ -1,0 +1,149 @@
+namespace PRIROLOR.BuildingAcoustics.WPF;
+
+using MvvmCross;
+using MvvmCross.IoC;
+using MvvmCross.Platforms.Wpf.Presenters;
+using MvvmCross.Platforms.Wpf.Core;
+using MvvmCross.Plugin;
+using MvvmCross.ViewModels;
+using Newtonsoft.Json;
+using Serilog;
+using DORRIBEX.LanguageResources;
+using DORRIBEX.Shared.Core;
+using System.Windows.Controls;
+using System.Windows.Threading;
+
+/// <summary>
+/// MvvmCross setup for the WPF app: wires logging, plugins and the service registrations the views
+/// and view models resolve.
+/// </summary>
+public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication : class, IMvxApplication, new()
+{
+    /// <summary>
+    /// The type argument is not used here; the app is always created with MainWindowViewModel as
+    /// its start view model.
+    /// </summary>
+    protected override IMvxApplication CreateApp(IMvxIoCProvider iocProvider)
+    {
+        var app = new App<ViewModels.MainWindowViewModel>();
+        return app;
+    }
+
+    protected override IMvxWpfViewPresenter CreateViewPresenter(ContentControl root)
+    {
+        return base.CreateViewPresenter(root);
+    }
+
+    public override void LoadPlugins(IMvxPluginManager pluginManager)
+    {
+        pluginManager.EnsurePluginLoaded<MvvmCross.Plugin.Messenger.Plugin>();
+        pluginManager.EnsurePluginLoaded<MvvmCross.Plugin.Json.Plugin>();
+        // Messenger and Json are ensured before the base plugin load so they are present whatever
+        // the base class loads.
+        base.LoadPlugins(pluginManager);
+    }
+
+    protected override Microsoft.Extensions.Logging.ILoggerProvider CreateLogProvider()
+    {
+        return new Serilog.Extensions.Logging.SerilogLoggerProvider();
+    }
+
+    protected override Microsoft.Extensions.Logging.ILoggerFactory CreateLogFactory()
+    {
+        // Debug is the minimum level and no sink is configured here, so events are only written if
+        // sinks are added elsewhere.
+        var _loggerConfiguration = new Serilog.LoggerConfiguration()
+                 .MinimumLevel.Debug();
+
+        // Serilog.Log.Logger is assigned before the factory is created, because
+        // SerilogLoggerFactory with no logger argument uses the static logger.
+        Serilog.Log.Logger = _loggerConfiguration.CreateLogger();
+        return new Serilog.Extensions.Logging.SerilogLoggerFactory();
+    }
+
+    protected override void InitializePrimary()
+    {
+        // The category name is the literal text inside the quotes, not the result of calling
+        // ToString.
+        Mvx.IoCProvider.RegisterSingleton<Microsoft.Extensions.Logging.ILogger>(() => Mvx.IoCProvider.Resolve<Microsoft.Extensions.Logging.ILoggerProvider>().CreateLogger("BkApplication.BuildingAcoustics.ToString()"));
+
+        // Serial numbers in the blacklist are filtered out during discovery, and instruments below
+        // software version 1.3 are held to the minimum version.
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IAppDetails>(
+                    () => new DORRIBEX.Shared.Core.Services.AppDetails(
+                        "BuildingAcousticsPartner",
+                        DORRIBEX.Shared.Core.Services.BkApplication.Partner,
+                        DORRIBEX.Shared.Core.Services.BkEnvironment.DIRECT,
+                        ["BZ-7350"],
+                        serialNumberFilterBlacklist: ["PRODUCTION", "FW-2255-000", "FW-2255-001", "FW-2255-002"],
+                        minSoftwareVersion: new Version("1.3"),
+                        apiVersion: new Version("1.1"),
+                        enableExtendedLogging: false
+));
+        Mvx.IoCProvider.RegisterSingleton<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>(() => new DORRIBEX.Shared.WPF.Services.DeviceInfo());
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPlatformHelperService>(
+            () => new DORRIBEX.Shared.WPF.Services.PlatformHelperService());
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Factories.IHttpClientHandlerFactory>(() => new DORRIBEX.Shared.WPF.Factories.HttpClientHandlerFactory());
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.WebXi.IMultiWebXiService>(()
+            => Mvx.IoCProvider.IoCConstruct<DORRIBEX.Shared.Core.Services.WebXi.MultiWebXiService>());
+
+        // IWebXiService is the Master of the multi service rather than a separate instance, so
+        // both registrations share one connection object.
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.WebXi.IWebXiService>(
+            () => Mvx.IoCProvider.Resolve<DORRIBEX.Shared.Core.Services.WebXi.IMultiWebXiService>().Master);
+
+        // Resolved lazily inside the factory so the measurement service gets the same
+        // IMultiWebXiService singleton.
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementService>(
+            () => new DORRIBEX.Shared.Core.Services.Measuring.WebXiMeasurementService(
+                Mvx.IoCProvider.Resolve<DORRIBEX.Shared.Core.Services.WebXi.IMultiWebXiService>()));
+
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementStorageService>(
+        () =>
+        {
+            return new DORRIBEX.Shared.Core.Services.Measuring.PELTAVELStorageService();
+        });
+
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPlotService>(
+            () => new DORRIBEX.Shared.Core.Services.PlotService(
+                Mvx.IoCProvider.Resolve<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementStorageService>()));
+
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IDiscoveryService>(
+            () => new DORRIBEX.Shared.WPF.Services.DiscoveryService());
+    }
+
+    /// <summary>
+    /// These registrations run last and use instances created up front, so several interfaces share
+    /// one object.
+    /// </summary>
+    protected override void InitializeLastChance()
+    {
+        var _resxTextProvider = new ResxTextProvider();
+        Mvx.IoCProvider.RegisterSingleton<MvvmCross.Localization.IMvxTextProvider>(() => _resxTextProvider);
+        var analyticsService = new DORRIBEX.Shared.WPF.Services.AnalyticsService();
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IAnalyticsService>(() => analyticsService);
+
+        // The same text provider is registered under its concrete type too, for callers that need
+        // ResxTextProvider directly.
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.LanguageResources.ResxTextProvider>(() => _resxTextProvider);
+        var _saveAndLoad = new DORRIBEX.Shared.WPF.Services.SaveAndLoadSLM();
+
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.ISaveAndLoad>(() => _saveAndLoad);
+
+        // Program settings persist through the same SaveAndLoadSLM instance registered as
+        // ISaveAndLoad.
+        var _programSettings = new DORRIBEX.Shared.WPF.Services.ProgramSettings(new DORRIBEX.Shared.WPF.DORRIBEXSharedSettings(), _saveAndLoad);
+
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IProgramSettings>(() => _programSettings);
+
+        var openSourceJson = DORRIBEX.BuildingAcoustics.Shared.Resources.OpenSourceLicences.OpenSourceLicences.OpenSourceLicencesJson;
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IOpenSourceRepository>(() => new DORRIBEX.Shared.WPF.Services.OpenSourceRepository(openSourceJson));
+
+        // One project service backs both IBaProjectService and IProjectService, so project state
+        // is shared between the two.
+        var projService = new DORRIBEX.Shared.Core.Ba.Services.BaProjectService(_saveAndLoad);
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Ba.Services.IBaProjectService>(() => projService);
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProjectService>(() => projService);
+    }
+
+}

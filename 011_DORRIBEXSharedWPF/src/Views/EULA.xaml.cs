@@ -1,0 +1,40 @@
+using DORRIBEX.Shared.WPF.Helpers;
+using DORRIBEX.Shared.WPF.ViewModels;
+using System.ComponentModel;
+using System.Windows;
+using System.Windows.Controls;
+using PRIROLOR.Platform.Presentation.WPFStyles;
+using DORRIBEX.Shared.Core.ViewModels;
+using MvvmCross.ViewModels;
+
+namespace DORRIBEX.Shared.WPF.Views
+{
+    /// <summary>
+    /// Interaction logic for EULA.xaml
+    /// </summary>
+    public partial class EULA : BKDialog
+	{
+		public EULA(EULAViewModel vm)
+		{
+			DataContext = vm;
+			InitializeComponent();
+
+			// Unsubscribing first keeps the handler from being attached twice.
+			Closing -= EULA_Closing;
+			Closing += EULA_Closing;
+
+			Icon = ImageHelper.InvertImage(BKIcons.EULA);
+		}
+
+		private void EULA_Closing(object sender, CancelEventArgs e)
+		{
+			// Only a BaseViewModel receives the disappear notification; other data contexts are
+			// ignored.
+			var viewModel = DataContext as BaseViewModel;
+			if (viewModel != null)
+			{
+				viewModel.ViewDisappeared();
+			}
+		}
+	}
+}

@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using DORRIBEX.Shared.WPF.Converter;
+
+namespace DORRIBEX.Shared.WPF.Views;
+
+public partial class SPCSingleParametersView : UserControl
+{
+	public SPCSingleParametersView()
+	{
+		// Builds the visual tree declared in the matching XAML; event handlers named there must
+		// exist on this class.
+		InitializeComponent();
+	}
+}

@@ -1,0 +1,20 @@
+using System.Windows.Controls;
+using MvvmCross;
+using DORRIBEX.Shared.WPF.ViewModels;
+
+namespace DORRIBEX.Shared.WPF.Views.Spectrums
+{
+    /// <summary>
+    /// Interaction logic for BckSpectrumView.xaml
+    /// </summary>
+    public partial class BckSpectrumView : UserControl
+    {
+        public BckSpectrumView()
+        {
+            // The view builds its own view model through the IoC container, so any data context
+            // passed in by a parent is replaced.
+            DataContext = Mvx.IoCProvider.IoCConstruct<BckSpectrumViewModel>();
+            InitializeComponent();
+        }
+    }
+}

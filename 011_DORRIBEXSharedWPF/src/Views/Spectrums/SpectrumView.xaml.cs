@@ -1,0 +1,31 @@
+using System.Windows;
+using System.Windows.Controls;
+using MvvmCross;
+using DORRIBEX.Shared.WPF.ViewModels;
+using DORRIBEX.Shared.WPF.Services;
+using DORRIBEX.Shared.WPF.Views.Spectrums;
+using System.Windows.Controls.Primitives;
+using PRIROLOR.Platform.Core.Helpers;
+using PRIROLOR.Platform.Presentation.WPFStyles;
+using PRIROLOR.Platform.Presentation.WPFStyles.Controls;
+using DORRIBEX.LanguageResources.Resources.Labels;
+using DORRIBEX.Shared.Core;
+using DORRIBEX.Shared.Core.Utilities;
+using DORRIBEX.Shared.WPF.Utilities;
+
+namespace DORRIBEX.Shared.WPF.Views.Spectrums
+{
+    /// <summary>
+    /// Interaction logic for SpectrumView.xaml
+    /// </summary>
+    public partial class SpectrumView : UserControl
+    {
+        public SpectrumView()
+        {
+            // The view model is set before InitializeComponent so bindings in the markup resolve
+            // against it at once.
+            DataContext = Mvx.IoCProvider.IoCConstruct<SpectrumViewModel>();
+            InitializeComponent();
+        }
+    }
+}

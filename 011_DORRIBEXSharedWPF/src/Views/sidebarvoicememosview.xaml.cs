@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace DORRIBEX.Shared.WPF.Views
+{
+    /// <summary>
+    /// Interaction logic for SidebarVoiceMemosView.xaml
+    /// </summary>
+    public partial class SidebarVoiceMemosView : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML, whose content is an empty grid, with no wiring in code.
+        /// </summary>
+        public SidebarVoiceMemosView()
+        {
+            InitializeComponent();
+        }
+    }
+}

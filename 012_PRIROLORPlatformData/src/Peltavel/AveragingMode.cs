@@ -1,0 +1,27 @@
+namespace PRIROLOR.Platform.Data.Peltavel
+{
+	/// <summary>
+	/// How successive measurements are averaged; members marked with Version are recognised only
+	/// from that version of the data format.
+	/// </summary>
+	public enum AveragingMode
+	{
+		None,
+		Linear,
+		Exponential,
+		Peak,
+		Fast,
+		Slow,
+		Impulse,
+		Confidence,
+		Unknown,
+		[Version(20190101)]
+		Ten,
+		[Version(20190101)]
+		avS3,
+		[Version(20190101)]
+		avS4,
+		[Version(20190101)]
+		avS5
+	}
+}

@@ -1,0 +1,14 @@
+namespace PRIROLOR.Platform.Data.Peltavel
+{
+	/// <summary>
+	/// How an index is mapped to axis values.
+	/// </summary>
+	public enum IndexMappingType
+	{
+		None,
+		Explicit,
+		Linear,
+		Logarithmic,
+		Constant
+	}
+}

@@ -1,0 +1,10 @@
+namespace PRIROLOR.Platform.Data.Peltavel
+{
+	/// <summary>
+	/// Kinds of relation between data sets.
+	/// </summary>
+	public enum RelationType
+	{
+		CanToAuxSequence
+	}
+}
