@@ -7,5 +7,13 @@ namespace PRIROLOR.Platform.Communication.WebXi {
             : base(client, streamingEvents) {
 
         }
+
+        /// <summary>
+        /// The client raises no event for package messages; the content is already read, so it is
+        /// dropped here.
+        /// </summary>
+        public override void Process(ulong time, BufferReader reader, int contentLength) {
+            m_time = time;
+        }
     }
 }

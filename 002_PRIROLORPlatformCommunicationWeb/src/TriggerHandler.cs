@@ -6,5 +6,13 @@ namespace PRIROLOR.Platform.Communication.WebXi {
         public TriggerHandler(WebXiClient client, StreamingEvents streamingEvents)
             : base(client, streamingEvents) {
         }
+
+        /// <summary>
+        /// The client raises no event for trigger messages; the content is already read, so it is
+        /// dropped here.
+        /// </summary>
+        public override void Process(ulong time, BufferReader reader, int contentLength) {
+            m_time = time;
+        }
     }
 }

@@ -66,12 +66,14 @@ namespace PRIROLOR.Platform.Communication.WebXi
             byte[] resultingArray;
             using(Stream resourceStream = assembly.GetManifestResourceStream($"PRIROLOR.Platform.Communication.WebXi.webxi_root.pem"))
             {
-                resultingArray = new byte[resourceStream.Length];
-                var numberOrBits = resourceStream.Read(resultingArray, 0, (int)resourceStream.Length);
+                resultingArray = new byte[resourceStream?.Length ?? 0];
+                var numberOrBits = resourceStream?.Read(resultingArray, 0, resultingArray.Length);
             }
-            m_webXiRootCert = new X509Certificate2(resultingArray);
+            // The pinned root (webxi_root.pem) is not in the first commit; without it only
+            // certificates that the system trusts pass.
+            m_webXiRootCert = resultingArray.Length > 0 ? new X509Certificate2(resultingArray) : null;
             m_bkChain = new X509Chain();
-            m_bkChain.ChainPolicy.ExtraStore.Add(m_webXiRootCert);
+            if (m_webXiRootCert != null) m_bkChain.ChainPolicy.ExtraStore.Add(m_webXiRootCert);
             m_bkChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             m_bkChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
 
@@ -711,6 +713,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             }
             else
             {
+                if (m_webXiRootCert == null) return false;
                 bool success = false;
 
                 // do the actual check

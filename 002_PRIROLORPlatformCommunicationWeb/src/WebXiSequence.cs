@@ -28,10 +28,10 @@ namespace PRIROLOR.Platform.Communication.WebXi
             if (children == null) return null;
 
             bool isOk;
-            // FunctionType.Function is used whenever the FunctionType child is absent or names no
+            // FunctionType.None is used whenever the FunctionType child is absent or names no
             // known enum value.
             var functionType = GetNodeValue<FunctionType>(children["FunctionType"], out isOk);
-            if (!isOk) functionType = FunctionType.Function;
+            if (!isOk) functionType = FunctionType.None;
 
             var dataType = GetNodeValue<Type>(children["DataType"]);
             if (dataType == null)
@@ -174,9 +174,9 @@ namespace PRIROLOR.Platform.Communication.WebXi
             // own data type.
             var indexMappingLinearDelta = GetNodeValue(children["IndexMappingLinearDelta"], dataType);
 
-            // When no delta is given for a LinearPeriodTime mapping, PeriodTime is used; it may
+            // When no delta is given for a Linear mapping, PeriodTime is used; it may
             // itself be null, and then no delta is set.
-            if (indexMappingLinearDelta == null && indexMappingType == IndexMappingType.LinearPeriodTime)
+            if (indexMappingLinearDelta == null && indexMappingType == IndexMappingType.Linear)
             {
                 indexMappingLinearDelta = sequence.PeriodTime;
             }

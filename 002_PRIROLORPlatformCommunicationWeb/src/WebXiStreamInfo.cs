@@ -6,7 +6,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
 {
     internal class WebXiStreamInfo : IWebXiStreamInfo
     {
-        private readonly Timer m_throughputTimer;
+        private readonly System.Timers.Timer m_throughputTimer;
         private readonly Stopwatch m_stopwatch;
         private long m_oldTotalBytes;
 
@@ -19,7 +19,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
         internal WebXiStreamInfo()
         {
             // Initialize members for measuring throughput
-            m_throughputTimer = new Timer();               
+            m_throughputTimer = new System.Timers.Timer();               
             m_throughputTimer.Interval = 1000; // Update every second
             m_throughputTimer.Elapsed += OnElapsedEvent;
             m_stopwatch = new Stopwatch();

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Collections;
 namespace PRIROLOR.Platform.Data
 {
 	/// <summary>

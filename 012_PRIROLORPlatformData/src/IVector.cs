@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 
-using PRIROLOR.Platform.Collections;
 
 namespace PRIROLOR.Platform.Data
 {

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Collections;
 namespace PRIROLOR.Platform.Data
 {
 	/// <summary>
@@ -23,21 +22,21 @@ namespace PRIROLOR.Platform.Data
 		/// per inner vector.
 		/// </summary>
 		IVector<T> DeepCopy(int dataIndex);
-		IVector<T> DeepCopy(PRIROLOR.Platform.Collections.Slice indexSlice, int dataIndex);
+		IVector<T> DeepCopy(Slice indexSlice, int dataIndex);
 		/// <summary>
 		/// The inverse of DeepCopy(dataIndex): writes one value from source into the dataIndex
 		/// position of each inner vector.
 		/// </summary>
 		IVectorOfVectors<T> SetSegment(IVector<T> source, int dataIndex);
-		IVectorOfVectors<T> SetSegment(IVector<T> source, PRIROLOR.Platform.Collections.Slice indexSlice, int dataIndex);
-		IVectorOfVectors<T> DeepCopy(PRIROLOR.Platform.Collections.Slice indexSlice, PRIROLOR.Platform.Collections.Slice dataSlice);
-		IVectorOfVectors<T> DeepCopy(PRIROLOR.Platform.Collections.Slice dataSlice);
+		IVectorOfVectors<T> SetSegment(IVector<T> source, Slice indexSlice, int dataIndex);
+		IVectorOfVectors<T> DeepCopy(Slice indexSlice, Slice dataSlice);
+		IVectorOfVectors<T> DeepCopy(Slice dataSlice);
 		/// <summary>
 		/// Slices the data of each inner vector while keeping the outer structure, rather than
 		/// copying the samples.
 		/// </summary>
-		IVectorOfVectors<T> AlmostShallowCopy(PRIROLOR.Platform.Collections.Slice dataSlice);
-		IVectorOfVectors<T> AlmostShallowCopy(PRIROLOR.Platform.Collections.Slice indexSlice, PRIROLOR.Platform.Collections.Slice dataSlice);
+		IVectorOfVectors<T> AlmostShallowCopy(Slice dataSlice);
+		IVectorOfVectors<T> AlmostShallowCopy(Slice indexSlice, Slice dataSlice);
 		/// <summary>
 		/// Functions take whole inner vectors plus a length; the caller supplies the result
 		/// container.

@@ -43,7 +43,7 @@ namespace PRIROLOR.Platform.Data
 		/// <param name="columnCount">Number of columns in the matrix</param>
 		/// <param name="layout">Layout of the matrix (row or column major)</param>
 		public MatrixOfVectors(IVectorOfVectors<T> vectors, int rowCount, int columnCount, MatrixLayout layout)
-			: base(vectors, rowCount, columnCount, layout)
+			: base((IVector<IVector<T>>)vectors, rowCount, columnCount, layout)
 		{ }
 
 		/// <summary>

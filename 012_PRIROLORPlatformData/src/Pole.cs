@@ -41,7 +41,7 @@ namespace PRIROLOR.Platform.Data
             double omegaD = OmegaN * dampingPercent / -100;
             switch (createOption)
             {
-                case PoleCreationOption.ImaginarySignFromFrequency:
+                case PoleCreationOption.DampingPercentAndUndampedNaturalFrequency:
                     //(-omegaN * zeta) +/- i * omegaN * sqrt (zeta*zeta-1)
                     if (dampingPercent < 100)
                     {

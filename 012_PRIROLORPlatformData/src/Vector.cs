@@ -375,7 +375,7 @@ namespace PRIROLOR.Platform.Data
 
             TOut dst = default(TOut);
 
-            scalarFunction(src, Count, out dst);
+            scalarFunction(src, Count, ref dst);
 
             return dst;
         }

@@ -9,7 +9,7 @@ namespace PRIROLOR.Platform.Data
     /// Non-generic base. It routes the public IVector members to protected abstract hooks so
     /// Vector&lt;T&gt; can expose typed versions with new.
     /// </summary>
-    public abstract class VectorBase : IVector, IVectorSupport
+    public abstract class VectorBase : IVector, IVectorSupport, IList
     {
         private object m_syncRoot;
 

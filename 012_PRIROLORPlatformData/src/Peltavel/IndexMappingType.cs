@@ -9,6 +9,8 @@ namespace PRIROLOR.Platform.Data.Peltavel
 		Explicit,
 		Linear,
 		Logarithmic,
-		Constant
+		Constant,
+		/// <summary>Background sequence of scattered deviations, not generated per index.</summary>
+		Background
 	}
 }
