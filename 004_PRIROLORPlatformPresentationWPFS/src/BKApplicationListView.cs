@@ -6,7 +6,6 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
     using System.Linq;
     using System.Windows;
     using System.Windows.Controls;
-    using PRIROLOR.Platform.Presentation.WPFStyles.Extensions;
 
     /// <summary>
     /// Represents a list view for application tiles that can be shown in two modes, "list" and "tile".  The default is tile.

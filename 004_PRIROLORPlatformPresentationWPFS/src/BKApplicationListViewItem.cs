@@ -6,7 +6,6 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
     using System.Windows.Controls;
     using System.Windows.Input;
     using System.Windows.Media;
-    using PRIROLOR.Platform.Presentation.WPFStyles.Extensions;
     using PRIROLOR.Platform.Presentation.WPFStyles.PixelShaders;
     using PRIROLOR.Platform.Presentation.WPFStyles.Utilities;
 

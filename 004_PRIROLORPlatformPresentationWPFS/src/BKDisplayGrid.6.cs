@@ -278,7 +278,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// minimum and the other takes the rest: for example left 100, right 200, min 50, deltaX
         /// -80 gives left 50 and right 250.
         /// </summary>
-        private void AdjustColumnWidth(double deltaX, bool showsPreview)
+        private void AdjustColumnWidth(double deltaX, bool updateColumnWidths)
         {
             if (changingColumnRight == null || changingColumnLeft == null)
                 return; //can happen in the sample application that there are no columns
@@ -322,7 +322,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         SetPixelWidth(changingColumnLeft, leftWidth);
                 }
                 //Do not change DefaultMinWidth, because otherwise resizing beyond InitialMinWidth would not be possible
-                if (showsPreview)
+                if (updateColumnWidths)
                     actualWidthLeft = leftWidth;
             }
             if (leftWidth >= 0 && rightWidth >= 0 &&
@@ -345,7 +345,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         SetPixelWidth(changingColumnRight, rightWidth);
                 }
                 //Do not change DefaultMinWidth, because otherwise resizing beyond InitialMinWidth would not be possible
-                if (showsPreview)
+                if (updateColumnWidths)
                     actualWidthRight = rightWidth;
             }
         }
@@ -354,7 +354,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// The row version of AdjustColumnWidth: it keeps the sum of the two row heights and clamps
         /// each row at its MinHeight.
         /// </summary>
-        private void AdjustRowHeight(double deltaY, bool showsPreview)
+        private void AdjustRowHeight(double deltaY, bool updateRowHeights)
         {
             if (changingRowAbove == null || changingRowBelow == null)
                 return; //can happen in the sample application that there are no rows
@@ -395,7 +395,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         SetPixelHeight(changingRowAbove, aboveHeight);
                 }
                 //Do not change DefaultMinHeight, because otherwise resizing beyond InitialMinHeight would not be possible
-                if (showsPreview)
+                if (updateRowHeights)
                     actualHeightAbove = aboveHeight;
             }
             if (aboveHeight >= 0 && belowHeight >= 0 &&
@@ -418,7 +418,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         SetPixelHeight(changingRowBelow, belowHeight);
                 }
                 //Do not change DefaultMinHeight, because otherwise resizing beyond InitialMinHeight would not be possible
-                if (showsPreview)
+                if (updateRowHeights)
                     actualHeightBelow = belowHeight;
             }
         }

@@ -12,11 +12,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         {
             get
             {
-                // Normal and any undefined enum value both give 2.
+                // Regular and any other value give 2.
                 switch (BKApp.SplitterSize)
                 {
                     case BKSplitterSize.Thin: return 1;
-                    case BKSplitterSize.Normal:
+                    case BKSplitterSize.Regular:
                     default: return 2;
                 }
             }

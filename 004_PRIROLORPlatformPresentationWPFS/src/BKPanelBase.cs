@@ -646,7 +646,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
                 // allows rearrangement and has no pending gaps, and the press landed on the header
                 // or title.
                 isPotentialDragDrop = Parent is BKDisplayGrid grid
-                    && grid.RearrangmentOptions != BKRearrangementOptions.None
+                    && grid.RearrangmentOptions != BKRearrangmentOptions.None
                     && grid.GapsToFill.Count == 0
                     && (isMouseInHeader || isMouseInTitle);
             } else {

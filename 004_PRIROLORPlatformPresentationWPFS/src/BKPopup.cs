@@ -61,7 +61,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// twice and against detaching what was never attached.
         /// </summary>
         private bool subscribedToOwnerMove = false;
-        private Windows.Point bufferedTargetPosition = new Windows.Point(0, 0);
+        private Point bufferedTargetPosition = new Point(0, 0);
         private readonly DispatcherTimer CloseTimer = new DispatcherTimer();
         private readonly DispatcherTimer OpenTimer = new DispatcherTimer();
 
@@ -306,8 +306,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             if (FrameworkElement == null)
                 return;
 
-            Windows.Point targetPoint = FrameworkElement.PointToScreen(new Windows.Point(0, 0));
-            Windows.Point popupPoint = this.PointToScreen(new Windows.Point(0, 0));
+            Point targetPoint = FrameworkElement.PointToScreen(new Point(0, 0));
+            Point popupPoint = this.PointToScreen(new Point(0, 0));
             // Screen.FromPoint needs integer pixels, so the fractional part is dropped.
             System.Drawing.Point tempP = new System.Drawing.Point((int)targetPoint.X, (int)targetPoint.Y); // outscope point to determine current screen for multiscreen setup
             double TargetW = FrameworkElement.Width;
@@ -441,7 +441,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             DependencyObject tempParent = VisualTreeHelper.GetParent(this.PlacementTarget);
             // Walks the visual tree up to the first Window; null when the target is not in a
             // window yet.
-            while (!(tempParent is Windows.Window) && tempParent != null)
+            while (!(tempParent is Window) && tempParent != null)
                 tempParent = VisualTreeHelper.GetParent(tempParent);
 
             // The target moved to a different window: move the handlers from the old owner to the
@@ -496,7 +496,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     FrameworkElement = this.PlacementTarget as FrameworkElement;
                     if (FrameworkElement == null)
                         return;
-                    Windows.Point ManipulationPoint = FrameworkElement.PointToScreen(new Windows.Point(0, 0));
+                    Point ManipulationPoint = FrameworkElement.PointToScreen(new Point(0, 0));
 
                     if (ManipulationPoint != this.bufferedTargetPosition)
                     {
@@ -535,7 +535,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         {
             // While the owner is minimized the target has no real screen position, so following is
             // skipped.
-            if (Owner.WindowState != Windows.WindowState.Minimized)
+            if (Owner.WindowState != WindowState.Minimized)
                 this.MovePopupWithTarget();
         }
 
@@ -550,7 +550,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             {
 
             }
-            Visibility = Windows.Visibility.Hidden;
+            Visibility = Visibility.Hidden;
         }
 
         /// <summary>

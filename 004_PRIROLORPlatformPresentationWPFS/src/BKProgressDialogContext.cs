@@ -47,4 +47,30 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 this.Result = e.Result;
         }
     }
+
+    /// <summary>
+    /// The worker and its event args of the operation that a progress dialog runs, reached by the
+    /// operation through BKProgressDialog.Current.
+    /// </summary>
+    public class BKProgressDialogContext
+    {
+        readonly BackgroundWorker worker;
+        readonly DoWorkEventArgs args;
+
+        public BKProgressDialogContext(BackgroundWorker worker, DoWorkEventArgs args)
+        {
+            this.worker = worker;
+            this.args = args;
+        }
+
+        /// <summary>
+        /// True when the user asked to cancel; the run is then marked cancelled.
+        /// </summary>
+        public bool CheckCancellationPending()
+        {
+            if (worker != null && worker.CancellationPending)
+                args.Cancel = true;
+            return args.Cancel;
+        }
+    }
 }

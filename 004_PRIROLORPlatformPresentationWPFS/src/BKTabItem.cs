@@ -15,7 +15,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// </summary>
         public static readonly DependencyProperty BackgroundHoverProperty = DependencyProperty.Register("BackgroundHover", typeof(Brush), typeof(BKTabItem), new PropertyMetadata(null));
         public static readonly DependencyProperty IconProperty = DependencyProperty.Register("Icon", typeof(ImageSource), typeof(BKTabItem), new PropertyMetadata(null));
-        public static readonly DependencyProperty IconColorProperty = DependencyProperty.Register("IconColor", typeof(Color), typeof(BKTabItem), new PropertyMetadata(null));
+        public static readonly DependencyProperty IconColorProperty = DependencyProperty.Register("IconColor", typeof(Color), typeof(BKTabItem), new PropertyMetadata(default(Color)));
         /// <summary>
         /// TabStyle defaults to Default and is not set by the item itself.
         /// </summary>

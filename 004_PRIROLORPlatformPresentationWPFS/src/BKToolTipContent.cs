@@ -64,7 +64,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
 
     public static readonly DependencyProperty IndicateProblemProperty =
       DependencyProperty.Register("IndicateProblem", typeof(bool), typeof(BKToolTipContent),
-                                  new PropertyMetadata(null));
+                                  new PropertyMetadata(false));
 
     /// <summary>
     /// Set only by the two callbacks above; the setter is internal so XAML and external callers
@@ -81,7 +81,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
 
     public static readonly DependencyProperty IndicateErrorProperty =
       DependencyProperty.Register("IndicateError", typeof(bool), typeof(BKToolTipContent),
-                                  new PropertyMetadata(null));
+                                  new PropertyMetadata(false));
 
     public bool IndicateError {
       get { return (bool)GetValue(IndicateErrorProperty); }

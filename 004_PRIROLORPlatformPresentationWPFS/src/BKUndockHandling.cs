@@ -7,6 +7,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// </summary>
         Manual,
         RedistributeChildren,
-        CollapseEmptyRowsAndColumns
+        CollapseEmptyRowsAndColumns,
+        UserControlled
     }
 }

@@ -86,8 +86,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         public void Show()
         {
             // Only the taskbar on the primary screen is found by this class name.
-            var findWindow = User32.FindWindow(ClassName, String.Empty);
-            User32.ShowWindow(findWindow, SW_SHOW);
+            var findWindow = FindWindow(ClassName, String.Empty);
+            ShowWindow(findWindow, SW_SHOW);
         }
 
         /// <summary>
@@ -99,7 +99,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         {
             // The null window text matches any title. The handle is filled into APPBARDATA, but
             // the query is about the taskbar itself.
-            var windowHandle = User32.FindWindow(ClassName, null);
+            var windowHandle = FindWindow(ClassName, null);
             APPBARDATA abd;
 
             abd = new APPBARDATA();

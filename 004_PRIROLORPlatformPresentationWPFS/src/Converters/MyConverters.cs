@@ -1,6 +1,5 @@
 namespace PRIROLOR.Platform.Presentation.WPFStyles.Converters {
     using PRIROLOR.Platform.Presentation.WPFStyles;
-    using PRIROLOR.Platform.Presentation.WPFStyles.Title.Controls.DataGrid;
     using System;
     using System.Globalization;
     using System.Windows;

@@ -25,7 +25,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.PixelShaders
             PixelShader pixelShader = new PixelShader();
             // The pack URI names the assembly, so the .ps file must be built into it as a Resource
             // at this path.
-            pixelShader.UriSource = new Uri("pack://application:,,,/PRIROLOR.Platform.Presentation.WPFStyles;component/PixelShaders/DimEffect.ps", UriKind.Absolute);
+            pixelShader.UriSource = new Uri("pack://application:,,,/BK.Platform.Presentation.WPFStyles;component/PixelShaders/DimEffect.ps", UriKind.Absolute);
             this.PixelShader = pixelShader;
             // Pushes the initial values once, because constant callbacks fire only on changes, not
             // for defaults.

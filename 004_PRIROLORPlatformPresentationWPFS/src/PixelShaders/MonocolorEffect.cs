@@ -26,7 +26,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.PixelShaders
         public MonocolorEffect()
         {
             PixelShader pixelShader = new PixelShader();
-            pixelShader.UriSource = new Uri("pack://application:,,,/PRIROLOR.Platform.Presentation.WPFStyles;component/PixelShaders/MonocolorEffect.ps", UriKind.Absolute);
+            pixelShader.UriSource = new Uri("pack://application:,,,/BK.Platform.Presentation.WPFStyles;component/PixelShaders/MonocolorEffect.ps", UriKind.Absolute);
             this.PixelShader = pixelShader;
             // Pushes all defaults once. The constant callbacks fire only on later changes, so
             // skipping this would leave the shader registers unset.

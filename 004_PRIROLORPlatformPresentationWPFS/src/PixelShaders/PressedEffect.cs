@@ -34,7 +34,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.PixelShaders
         public PressedEffect()
         {
             PixelShader pixelShader = new PixelShader();
-            pixelShader.UriSource = new Uri("pack://application:,,,/PRIROLOR.Platform.Presentation.WPFStyles;component/PixelShaders/PressedEffect.ps", UriKind.Absolute);
+            pixelShader.UriSource = new Uri("pack://application:,,,/BK.Platform.Presentation.WPFStyles;component/PixelShaders/PressedEffect.ps", UriKind.Absolute);
             this.PixelShader = pixelShader;
             this.UpdateShaderValue(InputProperty);
             // Pushes each default once, since the callbacks run only when a value changes.

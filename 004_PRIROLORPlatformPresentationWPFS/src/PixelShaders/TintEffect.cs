@@ -20,7 +20,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.PixelShaders
         public TintEffect()
         {
             PixelShader pixelShader = new PixelShader();
-            pixelShader.UriSource = new Uri("pack://application:,,,/PRIROLOR.Platform.Presentation.WPFStyles;component/PixelShaders/TintEffect.ps", UriKind.Absolute);
+            pixelShader.UriSource = new Uri("pack://application:,,,/BK.Platform.Presentation.WPFStyles;component/PixelShaders/TintEffect.ps", UriKind.Absolute);
             this.PixelShader = pixelShader;
             // Pushes the defaults once. The constant callback covers only later changes.
             this.UpdateShaderValue(InputProperty);

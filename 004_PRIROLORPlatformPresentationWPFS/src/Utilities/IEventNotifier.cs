@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Presentation.WPFStyles.Title.Dialogs.MessageDialog;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -67,11 +67,11 @@ namespace PRIROLOR.Platform.Data.Peltavel
 						if(source.TimeFamily == null)
 							source.TimeFamily = TimeFamily.Create(element);
 						else
-							source.AddParsingInformation(element, element.Name.LocalName, "A ClockSource XML element cannot have more than one Family element", ParsingProblem.ExtraData);
+							source.AddParsingInformation(element, element.Name.LocalName, "A ClockSource XML element cannot have more than one Family element", ParsingProblem.OnlyOneAllowed);
 					}
 					catch (Exception e)
 					{
-						source.AddParsingInformation(element, element.Name.LocalName, "Could not load Family element, exception thrown: " + e.GetType().Name + " with message: " + e.Message, ParsingProblem.SerializationFailure);
+						source.AddParsingInformation(element, element.Name.LocalName, "Could not load Family element, exception thrown: " + e.GetType().Name + " with message: " + e.Message, ParsingProblem.ParsingError);
 					}
 				}
 				else if (element.Name == XName.Get("StartTime"))
@@ -80,7 +80,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
 					if (source.StartTimeForBackwardsCompatibility == null)
 						source.StartTimeForBackwardsCompatibility = StartTime.CreateStartTime(element, source.TimeFamily);
 					else
-						source.AddParsingInformation(element, element.Name.LocalName, "A ClockSource XML element cannot have more than one StartTime element", ParsingProblem.ExtraData);
+						source.AddParsingInformation(element, element.Name.LocalName, "A ClockSource XML element cannot have more than one StartTime element", ParsingProblem.OnlyOneAllowed);
 				}
 				else if (element.Name == XName.Get("Table"))
 				{
@@ -100,11 +100,11 @@ namespace PRIROLOR.Platform.Data.Peltavel
 					}
 					catch (Exception e)
 					{
-						source.AddParsingInformation(element, element.Name.LocalName, "Could not load Table element, exception thrown: " + e.GetType().Name + " with message: " + e.Message, ParsingProblem.SerializationFailure);
+						source.AddParsingInformation(element, element.Name.LocalName, "Could not load Table element, exception thrown: " + e.GetType().Name + " with message: " + e.Message, ParsingProblem.ParsingError);
 					}
 				}
 				else
-					source.AddParsingInformation(element, element.Name.LocalName, string.Format("Unknown ClockSource XML element with name: {0} was found", element.Name), ParsingProblem.UnknownData);
+					source.AddParsingInformation(element, element.Name.LocalName, string.Format("Unknown ClockSource XML element with name: {0} was found", element.Name), ParsingProblem.UnknownElement);
 			}
 			return source;	
 		}

@@ -250,7 +250,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
         if(index < 0)
           index = Index;
         //Special case for implicit sequences
-        var implicitsequences = m_sequences.Where(s => s.DataFile == null && s.IndexMapping.Type != IndexMappingType.Background); //do not process the background sequence, since we're dealing with scattered deviations.
+        var implicitsequences = m_sequences.Where(s => s.DataFile == null);
         foreach(var s in implicitsequences)
         {
           // Lists are cleared on every Read, so each call holds only the deviations of the

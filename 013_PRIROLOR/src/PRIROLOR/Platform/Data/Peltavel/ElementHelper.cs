@@ -19,7 +19,7 @@ namespace PRIROLOR.Platform.Data.Peltavel {
         /// <param name="number">The number parsed from the value of the element</param>
         /// <param name="unit">The unit that could be retrieved from the Unit attribute of the element</param>
         /// <returns>True if the element exists and has a non-empty value, false otherwise</returns>
-        public static bool ElementWithUnit(XElement xml, string parameter, out double number, out string unit) {
+        public static bool ElementWithUnit(this XElement xml, string parameter, out double number, out string unit) {
             // When the text does not parse the method still returns true with number 1 and a null
             // unit; callers cannot tell that case from a real value of 1.
             number = 1;
@@ -43,7 +43,7 @@ namespace PRIROLOR.Platform.Data.Peltavel {
         /// All numeric readers use the invariant culture, so "1.5" is read the same on any machine;
         /// AllowThousands also accepts "1,000" as 1000.
         /// </summary>
-        public static bool DoubleElement(XElement xml, string parameter, out double number) {
+        public static bool DoubleElement(this XElement xml, string parameter, out double number) {
             number = 0;
             string valueString = xml.Element(parameter)?.Value;
             if (string.IsNullOrWhiteSpace(valueString)) return false;
@@ -52,21 +52,21 @@ namespace PRIROLOR.Platform.Data.Peltavel {
             return double.TryParse(valueString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number);
         }
 
-        public static bool IntElement(XElement xml, string parameter, out int number) {
+        public static bool IntElement(this XElement xml, string parameter, out int number) {
             number = 0;
             string valueString = xml.Element(parameter)?.Value;
             if (string.IsNullOrWhiteSpace(valueString)) return false;
             return int.TryParse(valueString, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number);
         }
 
-        public static bool IntAttribute(XElement xml, string parameter, out int number) {
+        public static bool IntAttribute(this XElement xml, string parameter, out int number) {
             number = 0;
             string valueString = xml.Attribute(parameter)?.Value;
             if (string.IsNullOrWhiteSpace(valueString)) return false;
             return int.TryParse(valueString, NumberStyles.Integer | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number);
         }
 
-        public static bool BoolElement(XElement xml, string parameter, out bool boolean) {
+        public static bool BoolElement(this XElement xml, string parameter, out bool boolean) {
             boolean = false;
             string valueString = xml.Element(parameter)?.Value;
             if (string.IsNullOrWhiteSpace(valueString)) return false;
@@ -74,7 +74,7 @@ namespace PRIROLOR.Platform.Data.Peltavel {
             return bool.TryParse(valueString, out boolean);
         }
 
-        public static bool DateTimeElement(XElement xml, string parameter, out DateTime dateTime) {
+        public static bool DateTimeElement(this XElement xml, string parameter, out DateTime dateTime) {
             dateTime = DateTime.MinValue;
             string valueString = xml.Element(parameter)?.Value;
             if (string.IsNullOrWhiteSpace(valueString)) return false;
@@ -85,7 +85,7 @@ namespace PRIROLOR.Platform.Data.Peltavel {
         /// Parsing is case sensitive and also accepts numeric text such as "7", even when no member
         /// has that value.
         /// </summary>
-        public static bool EnumElement<T>(XElement xml, string parameter, out T enumValue) where T : struct {
+        public static bool EnumElement<T>(this XElement xml, string parameter, out T enumValue) where T : struct {
             enumValue = default(T);
             string valueString = xml.Element(parameter)?.Value;
             if (string.IsNullOrWhiteSpace(valueString)) return false;

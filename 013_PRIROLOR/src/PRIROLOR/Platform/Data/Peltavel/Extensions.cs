@@ -159,4 +159,21 @@ namespace PRIROLOR.Platform.Data.Peltavel
             else throw new ArgumentException($"Type: {metadataType.Name} is not a valid metadata type", "metadataType");
         }
     }
+
+    /// <summary>
+    /// The texts of a Dof direction and sense in the Signal XML, read back by Signal's parser
+    /// (e.g. "RX" and "+").
+    /// </summary>
+    public static class DofExtensions
+    {
+        public static string ToText(this DofDirection direction)
+        {
+            return direction >= DofDirection.Scalar && direction < DofDirection.Last ? direction.ToString() : string.Empty;
+        }
+
+        public static string ToText(this DofSense sense)
+        {
+            return sense == DofSense.Plus ? "+" : sense == DofSense.Minus ? "-" : string.Empty;
+        }
+    }
 }

@@ -1,5 +1,4 @@
 using PRIROLOR.Platform.Data;
-using PRIROLOR.Platform.Math;
 using FlacBox;
 using System;
 using System.Collections.Generic;
@@ -148,14 +147,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 if (!m_flacReader.Read()) return 0;
                 var values2 = m_flacReader.ReadSubframeValues();
 
-                if (m_flacReader.ChannelAssignmentType == SoundChannelAssignmentType.LeftSide)
+                if (m_flacReader.ChannelAssignmentType == SoundChannelAssignmentType.RightSide)
                 {
-                    // Left-side coding: the second subframe holds left minus right, so adding it
-                    // to left gives right, stored back into values1.
+                    // Right-side coding: the first subframe holds left minus right, so adding
+                    // right to it gives left, stored back into values1.
                     for (int i = 0; i < values2.Length; i++)
                         values1[i] = values2[i] + values1[i];
                 }
-                else if (m_flacReader.ChannelAssignmentType == SoundChannelAssignmentType.RightSide)
+                else if (m_flacReader.ChannelAssignmentType == SoundChannelAssignmentType.LeftSide)
                 {
                     for (int i = 0; i < values2.Length; i++)
                         values2[i] = values1[i] - values2[i];

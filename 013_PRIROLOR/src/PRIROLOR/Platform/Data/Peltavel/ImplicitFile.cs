@@ -35,7 +35,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 m_valueSize = sequence.DataSize;
                 m_records[sequence.Id] = new DeviationList();
                 MonotonicType type = MonotonicType.Unknown;
-                if (sequence.FunctionType == FunctionType.Temporal && sequence.IndexMapping.Type == IndexMappingType.Linear)
+                if (sequence.FunctionType == FunctionType.StreamedTime && sequence.IndexMapping.Type == IndexMappingType.Linear)
                     type = MonotonicType.Increasing;
                 var ssh = new ImplicitFileSequenceHeader(sequence.Id, type);
                 m_sequenceHeaders.Add(ssh);

@@ -99,7 +99,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 return;
 
             XElement metadata;
-            if (collection == MetadataCollectionType.Metadata || collection == MetadataCollectionType.Sequence)
+            if (collection == MetadataCollectionType.Storage || collection == MetadataCollectionType.Sequence)
                 metadata = xml;
             else
             {
@@ -115,14 +115,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     xmlRes = new XElement("Metadata");
                 else
                 {
-                    if ((collection == MetadataCollectionType.Metadata || collection == MetadataCollectionType.Sequence) && key.Category == MetadataCategory.Domaindata)
+                    if ((collection == MetadataCollectionType.Storage || collection == MetadataCollectionType.Sequence) && key.Category == MetadataCategory.Domaindata)
                         xmlRes = new XElement("Domaindata");
                     else
                         xmlRes = new XElement("Metadata", new XAttribute("Category", key.Category.ToString()));
                     // When two entries share a name across categories, a suffix is appended to the
                     // written name so the names in the XML differ. Domaindata under Metadata or
                     // Sequence is exempt because its own element name already tells it apart.
-                    if ((collection != MetadataCollectionType.Metadata && collection != MetadataCollectionType.Sequence || key.Category != MetadataCategory.Domaindata) &&
+                    if ((collection != MetadataCollectionType.Storage && collection != MetadataCollectionType.Sequence || key.Category != MetadataCategory.Domaindata) &&
                         items.Where(kLmm => kLmm.Key.Name == item.Name).Count() > 1)
                     {
                         // The suffixed copy is written out, and the stored item keeps its plain
@@ -156,7 +156,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     var key = new MetadataKey(collection, category, metadata.Name);
                     // A duplicate leaves the first entry in place and reports a Type2 problem.
                     if (dictionary.ContainsKey(key))
-                        return new ParsingInformation(parsingObject, subElement, metadata.Name, "Only one item with the name " + metadata.Name + " can be defined", ParsingProblem.Type2);
+                        return new ParsingInformation(parsingObject, subElement, metadata.Name, "Only one item with the name " + metadata.Name + " can be defined", ParsingProblem.OnlyOneAllowed);
                     dictionary[key] = metadata;
                 }
                 else
@@ -164,14 +164,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     if (subElement.Element("Type")?.Value != "RpmProfileType")
                     {
                         var elementName = subElement.Element("Name")?.Value;
-                        return new ParsingInformation(parsingObject, subElement, elementName != null ? elementName : subElement.Name.LocalName, string.Format("Could not load element {0}", (object)subElement.Name), ParsingProblem.UnknownElment);
+                        return new ParsingInformation(parsingObject, subElement, elementName != null ? elementName : subElement.Name.LocalName, string.Format("Could not load element {0}", (object)subElement.Name), ParsingProblem.UnknownElement);
                     }
                 }
             }
             catch (System.Exception ex)
             {
                 var elementName = subElement.Element("Name")?.Value;
-                return new ParsingInformation(parsingObject, subElement, elementName != null ? elementName : subElement.Name.LocalName, string.Format("Exception: {0} when loading XML element {1} with message: {2}", (object)ex.GetType().Name, (object)subElement.Name, (object)ex.Message), ParsingProblem.UnknownElment);
+                return new ParsingInformation(parsingObject, subElement, elementName != null ? elementName : subElement.Name.LocalName, string.Format("Exception: {0} when loading XML element {1} with message: {2}", (object)ex.GetType().Name, (object)subElement.Name, (object)ex.Message), ParsingProblem.UnknownElement);
             }
             return null;
         }

@@ -90,7 +90,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     // A duplicate File element is only reported. The assignment below still runs,
                     // so the last File element wins.
                     if (sequence.File != null)
-                        sequence.AddParsingInformation(child, child.Name.LocalName, "A sequence can only have one file element", ParsingProblem.DuplicateDescriptor);
+                        sequence.AddParsingInformation(child, child.Name.LocalName, "A sequence can only have one file element", ParsingProblem.OnlyOneAllowed);
                     // eg.	.Part4.flac
                     if (string.IsNullOrWhiteSpace(child.Value) || !child.Value.StartsWith(".Part", StringComparison.OrdinalIgnoreCase))
                         throw new PeltavelFormatException("Value of sequence file element: '" + child.Value + "' must start with '.Part'");
@@ -103,7 +103,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     string content = child.Value;
                     RelationType relationType;
                     if (string.IsNullOrEmpty(typeString) || !Enum.TryParse<RelationType>(typeString, out relationType))
-                        sequence.AddParsingInformation(child,child.Name.LocalName, typeString + " is not a valid RelationType", ParsingProblem.InvalidValue);
+                        sequence.AddParsingInformation(child,child.Name.LocalName, typeString + " is not a valid RelationType", ParsingProblem.IllegalValue);
                     else
                     {
                         if (sequence.m_relationIds == null)
@@ -117,12 +117,12 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 {
                     // Store the id of the super sequence and then connect the sequence when the super sequence is available
                     if (sequence.m_superSequenceId != -1)
-                        sequence.AddParsingInformation(child, child.Name.LocalName, "A sequence can only have one SuperSequence", ParsingProblem.DuplicateDescriptor);
+                        sequence.AddParsingInformation(child, child.Name.LocalName, "A sequence can only have one SuperSequence", ParsingProblem.OnlyOneAllowed);
                     else
                     {
                         idString = child.Value;
                         if (string.IsNullOrWhiteSpace(idString) || !int.TryParse(idString, NumberStyles.Integer, CultureInfo.InvariantCulture, out parsedId))
-                            sequence.AddParsingInformation(child, child.Name.LocalName, "SuperSequence Id '" + idString + "' was not valid - must be a non-negative integer", ParsingProblem.InvalidValue);
+                            sequence.AddParsingInformation(child, child.Name.LocalName, "SuperSequence Id '" + idString + "' was not valid - must be a non-negative integer", ParsingProblem.IllegalValue);
                         else 
                             sequence.m_superSequenceId = parsedId;
                     }
@@ -144,7 +144,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     // Any element that is not one of the known names is treated as a descriptor
                     // group named by its element name. Each name is accepted once per sequence.
                     if (addedDescriptorNames.ContainsKey(child.Name.LocalName))
-                        sequence.AddParsingInformation(child, child.Name.LocalName, "A sequence can only have one DescriptorGroup element with the name: " + child.Name.LocalName, ParsingProblem.DuplicateDescriptor);
+                        sequence.AddParsingInformation(child, child.Name.LocalName, "A sequence can only have one DescriptorGroup element with the name: " + child.Name.LocalName, ParsingProblem.OnlyOneAllowed);
                     else
                     {
                         string dataTypeStr = child.Attribute("DataType")?.Value;
@@ -154,7 +154,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                             actualType = dataTypeStr.ToDataType();
                             if (actualType == null || !Enum.TryParse<ContentDatatype>(dataTypeStr, out _))
                             {
-                                sequence.AddParsingInformation(child, child.Name.LocalName, "DescriptorGroup attribute DataType: " + dataTypeStr + " is not valid", ParsingProblem.InvalidValue);
+                                sequence.AddParsingInformation(child, child.Name.LocalName, "DescriptorGroup attribute DataType: " + dataTypeStr + " is not valid", ParsingProblem.IllegalValue);
                                 // An invalid DataType skips the group without recording its name.
                                 // A later element with the same name can still be added.
                                 continue;
@@ -175,7 +175,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                             }
                             catch (Exception exp) 
                             {
-                                sequence.AddParsingInformation(child, child.Name.LocalName, "Exception: " + exp.GetType().Name + " when loading descriptor group element: " + child.Name.LocalName, ParsingProblem.Exception);
+                                sequence.AddParsingInformation(child, child.Name.LocalName, "Exception: " + exp.GetType().Name + " when loading descriptor group element: " + child.Name.LocalName, ParsingProblem.ParsingError);
                             }
                         }
                         else

@@ -165,24 +165,24 @@ namespace PRIROLOR.Platform.Data.Peltavel
             if (dofDirection != string.Empty && dofNode != string.Empty)
             {
                 DofDirection direction = (DofDirection)(-1);
-                DofSense sense = DofSense.Unspecified;
+                DofSense sense = DofSense.None;
                 if (dofDirection != null)
                 {
                     // Upper-casing makes matching case-insensitive, so "x+" and "X+" read the
                     // same.
                     dofDirection = dofDirection.ToUpper();
                     if (dofDirection.IndexOf('+') != -1)
-                        sense = DofSense.Positive;
+                        sense = DofSense.Plus;
                     else if (dofDirection.IndexOf('-') != -1)
-                        sense = DofSense.Negative;
+                        sense = DofSense.Minus;
                     // Rotations are tested before single letters, because "RX" also contains "X"
                     // and would otherwise be read as a translation.
                     if (dofDirection.IndexOf("RX") != -1)
-                        direction = DofDirection.Rx;
+                        direction = DofDirection.RX;
                     else if (dofDirection.IndexOf("RY") != -1)
-                        direction = DofDirection.Ry;
+                        direction = DofDirection.RY;
                     else if (dofDirection.IndexOf("RZ") != -1)
-                        direction = DofDirection.Rz;
+                        direction = DofDirection.RZ;
                     else if (dofDirection.IndexOf('X') != -1)
                         direction = DofDirection.X;
                     else if (dofDirection.IndexOf('Y') != -1)

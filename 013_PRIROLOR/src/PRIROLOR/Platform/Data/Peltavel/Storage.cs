@@ -498,48 +498,48 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     if (element.Name == "Name")
                     {
                         if (string.IsNullOrEmpty(Name)) Name = element.Value;
-                        else AddParsingInformation(element, element.Name.LocalName, "Name can only be defined once", ParsingProblem.LimitationsProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "Name can only be defined once", ParsingProblem.OnlyOneAllowed);
                     }
                     else if (element.Name == "Description")
                     {
                         if (string.IsNullOrEmpty(Description)) Description = element.Value;
-                        else AddParsingInformation(element, element.Name.LocalName, "Description can only be defined once", ParsingProblem.LimitationsProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "Description can only be defined once", ParsingProblem.OnlyOneAllowed);
                     }
                     else if (element.Name == "MeasurementNumber")
                     {
                         // A second MeasurementNumber is reported, but it still overwrites the
                         // first one if it parses. This differs from the string fields, where the
                         // first value wins.
-                        if (MeasurementNumber != null) AddParsingInformation(element, element.Name.LocalName, "MeasurementNumber can only be defined once", ParsingProblem.LimitationsProblems);
+                        if (MeasurementNumber != null) AddParsingInformation(element, element.Name.LocalName, "MeasurementNumber can only be defined once", ParsingProblem.OnlyOneAllowed);
                         int measurementNumber;
                         // This parses with the current culture, while the getter writes with
                         // InvariantCulture.
                         if (int.TryParse(element.Value, out measurementNumber)) MeasurementNumber = measurementNumber;
-                        else AddParsingInformation(element, element.Name.LocalName, "MeasurementNumber does not contain a valid integer number", ParsingProblem.MinorProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "MeasurementNumber does not contain a valid integer number", ParsingProblem.IllegalValue);
                     }
                     else if (element.Name == "RunNumber")
                     {
                         // A duplicate RunNumber is reported, and a valid duplicate still replaces
                         // the earlier value.
-                        if (RunNumber != null) AddParsingInformation(element, element.Name.LocalName, "RunNumber can only be defined once", ParsingProblem.LimitationsProblems);
+                        if (RunNumber != null) AddParsingInformation(element, element.Name.LocalName, "RunNumber can only be defined once", ParsingProblem.OnlyOneAllowed);
                         int runNumber;
                         if (int.TryParse(element.Value, out runNumber)) RunNumber = runNumber;
-                        else AddParsingInformation(element, element.Name.LocalName, "RunNumber does not contain a valid integer number", ParsingProblem.MinorProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "RunNumber does not contain a valid integer number", ParsingProblem.IllegalValue);
                     }
                     else if (element.Name == "SetupName")
                     {
                         if (string.IsNullOrEmpty(SetupName)) SetupName = element.Value;
-                        else AddParsingInformation(element, element.Name.LocalName, "SetupName can only be defined once", ParsingProblem.LimitationsProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "SetupName can only be defined once", ParsingProblem.OnlyOneAllowed);
                     }
                     else if (element.Name == "ApplicationName")
                     {
                         if (string.IsNullOrEmpty(ApplicationName)) ApplicationName = element.Value;
-                        else AddParsingInformation(element, element.Name.LocalName, "ApplicationName can only be defined once", ParsingProblem.LimitationsProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "ApplicationName can only be defined once", ParsingProblem.OnlyOneAllowed);
                     }
                     else if (element.Name == "TestName")
                     {
                         if (string.IsNullOrEmpty(TestName)) TestName = element.Value;
-                        else AddParsingInformation(element, element.Name.LocalName, "TestName can only be defined once", ParsingProblem.LimitationsProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "TestName can only be defined once", ParsingProblem.OnlyOneAllowed);
                     }
                     else if (element.Name == "Domaindata")
                     {
@@ -615,7 +615,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                         catch (Exception e)
                         {
                             AddParsingInformation(element, element.Name.LocalName,
-                                "Couldn't create ClockSource, exception thrown: " + e.GetType().Name + ", message: " + e.Message, ParsingProblem.MajorProblems);
+                                "Couldn't create ClockSource, exception thrown: " + e.GetType().Name + ", message: " + e.Message, ParsingProblem.ParsingError);
                         }
                     }
                     else if (element.Name == "MeasurementChain") m_measurementChainElement = element;
@@ -632,9 +632,9 @@ namespace PRIROLOR.Platform.Data.Peltavel
                         // Only the first Signature is used. Any later Signature is reported and
                         // ignored.
                         if (m_signature == null) m_signature = Signature.Create(this, element);
-                        else AddParsingInformation(element, element.Name.LocalName, "Only one Signature element is allowed in the Storage XML", ParsingProblem.LimitationsProblems);
+                        else AddParsingInformation(element, element.Name.LocalName, "Only one Signature element is allowed in the Storage XML", ParsingProblem.OnlyOneAllowed);
                     }
-                    else AddParsingInformation(element, "Storage", string.Format("Unknown XML element found with name: {0}", element.Name), ParsingProblem.CriticalProblems);
+                    else AddParsingInformation(element, "Storage", string.Format("Unknown XML element found with name: {0}", element.Name), ParsingProblem.UnknownElement);
                 }
 
                 // Set relations between sequences

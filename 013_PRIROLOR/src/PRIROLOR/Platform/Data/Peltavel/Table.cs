@@ -62,7 +62,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
         var xml = new XElement("Table");
         // start time
         if (StartTime == null)
-          StartTime = new StartTime(DateTimeOffset.Now);
+          StartTime = new StartTime(DateTimeOffset.Now, new BKTimeSpan());
         var startTime = StartTime.GetXml(ClockSource.TimeFamily);
         xml.Add(startTime);
         // primary sequence
@@ -95,22 +95,22 @@ namespace PRIROLOR.Platform.Data.Peltavel
         if (el.Name == "StartTime")
         {
           if (table.StartTime != null)
-            table.AddParsingInformation(el, "StartTime", "A table con only have one StartTime element", ParsingProblem.Error);
+            table.AddParsingInformation(el, "StartTime", "A table con only have one StartTime element", ParsingProblem.OnlyOneAllowed);
           table.StartTime = StartTime.CreateStartTime(startTimeElement, clockSource.TimeFamily);
           if (table.StartTime == null)
-            table.AddParsingInformation(el, "StartTime", "No valid StartTime element was found in the Table XML", ParsingProblem.Recoverded);
+            table.AddParsingInformation(el, "StartTime", "No valid StartTime element was found in the Table XML", ParsingProblem.MissingElement);
         }
         else if (el.Name == "PrimarySequenceId")
         {
           if (primarySequenceId != -1)
-            table.AddParsingInformation(el, "PrimarySequenceId", "A table can only have one PrimarySequencyId element", ParsingProblem.Error);
+            table.AddParsingInformation(el, "PrimarySequenceId", "A table can only have one PrimarySequencyId element", ParsingProblem.OnlyOneAllowed);
           else
           {
             var v = el.Value;
             // Parsed with the invariant culture so the result does not depend on the machine
             // locale. Empty, non-numeric and negative values are all rejected as Fatal.
             if (string.IsNullOrEmpty(v) || !int.TryParse(v, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out primarySequenceId) || primarySequenceId < 0)
-              table.AddParsingInformation(el, "PrimarySequenceId", "PrimarySequencyId did not have a valid id. Was: " + v, ParsingProblem.Fatal);
+              table.AddParsingInformation(el, "PrimarySequenceId", "PrimarySequencyId did not have a valid id. Was: " + v, ParsingProblem.IllegalValue);
           }
         }
         else if (el.Name == "Sequence")
@@ -131,21 +131,21 @@ namespace PRIROLOR.Platform.Data.Peltavel
           {
             // A failing Sequence element is recorded and skipped, so the remaining sequences still
             // load.
-            table.AddParsingInformation(el, el.Name.LocalName, "Could not load Sequence element, received exception: " + ex.GetType().Name + " with message: " + ex.Message, ParsingProblem.Recoverded);
+            table.AddParsingInformation(el, el.Name.LocalName, "Could not load Sequence element, received exception: " + ex.GetType().Name + " with message: " + ex.Message, ParsingProblem.ParsingError);
           }
         }
         else
-          table.AddParsingInformation(el, "Table", $"Unknown Table XML element with name: {el.Name} was found", ParsingProblem.Warning);
+          table.AddParsingInformation(el, "Table", $"Unknown Table XML element with name: {el.Name} was found", ParsingProblem.UnknownElement);
       }
       if (table.StartTime == null)
-        table.AddParsingInformation(value, "Table", "No StartTime was defined for Table", ParsingProblem.Error);
+        table.AddParsingInformation(value, "Table", "No StartTime was defined for Table", ParsingProblem.MissingElement);
       // The primary sequence is looked up only after every element is read, so PrimarySequenceId
       // may come before or after its Sequence in the XML.
       if (primarySequenceId >= 0)
       {
         var seq = table.GetSequence(primarySequenceId);
         if (seq == null)
-          table.AddParsingInformation(value, "Table", $"Could not find primary sequence with Id '{primarySequenceId}' in this table", ParsingProblem.Fatal);
+          table.AddParsingInformation(value, "Table", $"Could not find primary sequence with Id '{primarySequenceId}' in this table", ParsingProblem.IllegalValue);
         else
           table.PrimarySequence = seq;
       }
@@ -237,7 +237,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
     /// <param name="indexMappingType">The Index Mapping Type of the resulting sequence</param>
     /// <param name="isPrimarySequence">Set whether the resulting sequence is the primary sequence or not</param>
     /// <param name="id">Specify an id to use for the sequence, Id's must be unique within the Table and can not by 0, -1 or -2. Use -1 to auto-assign id when it is first saved</param>
-    public Sequence<T> AddSequence<T>(FunctionType functionType, string name, IndexMappingType indexMappingType = IndexMappingType.IndexedValue, bool isPrimarySequence = false, int id = -1)
+    public Sequence<T> AddSequence<T>(FunctionType functionType, string name, IndexMappingType indexMappingType = IndexMappingType.Explicit, bool isPrimarySequence = false, int id = -1)
     where T : struct, IComparable
     {
       var sequence = new Sequence<T>(this, functionType, name, id);
@@ -258,7 +258,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
     /// <param name="indexMappingType">The Index Mapping Type of the resulting sequence</param>
     /// <param name="isPrimarySequence">Set whether the resulting sequence is the primary sequence or not</param>
     /// <param name="id">Specify an id to use for the sequence, Id's must be unique within the Table and can not by 0, -1 or -2. Use -1 to auto-assign id when it is first saved</param>
-    public Sequence AddSequence(FunctionType functionType, string name, Type datatype, IndexMappingType indexMappingType = IndexMappingType.IndexedValue, bool isPrimarySequence = false, int id = -1)
+    public Sequence AddSequence(FunctionType functionType, string name, Type datatype, IndexMappingType indexMappingType = IndexMappingType.Explicit, bool isPrimarySequence = false, int id = -1)
     {
       return base.AddSequence(functionType, name, datatype, indexMappingType, isPrimarySequence, id) as Sequence;
     }
@@ -310,7 +310,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
     /// </summary>
     public Sequence<T> AddFlacSequence<T>(string name, int id = -1) where T : struct, IComparable
     {
-      var seq = AddSequence<T>(FunctionType.Arbitrary, name, IndexMappingType.IndexedValue, false, id);
+      var seq = AddSequence<T>(FunctionType.None, name, IndexMappingType.Explicit, false, id);
       seq.Interpretation.DataFormat = DataFormat.Flac;
       return seq;
     }
@@ -320,7 +320,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
     /// </summary>
     public Sequence<byte> AddMp3Sequence(string name, int id = -1)
     {
-      var seq = AddSequence<byte>(FunctionType.Arbitrary, name, IndexMappingType.IndexedValue, false, id);
+      var seq = AddSequence<byte>(FunctionType.None, name, IndexMappingType.Explicit, false, id);
       seq.Interpretation.DataFormat = DataFormat.Mp3;
       return seq;
     }

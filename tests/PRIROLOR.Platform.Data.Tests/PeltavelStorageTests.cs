@@ -1,0 +1,93 @@
+using NUnit.Framework;
+using PRIROLOR.Platform.Data;
+using PRIROLOR.Platform.Data.Peltavel;
+
+namespace PRIROLOR.Platform.Data.Tests;
+
+public class PeltavelStorageTests
+{
+    private string m_dir;
+
+    [SetUp]
+    public void SetUp() => Directory.CreateDirectory(m_dir = Path.Combine(Path.GetTempPath(), "pltv-" + Guid.NewGuid().ToString("N")));
+
+    [TearDown]
+    public void TearDown() => Directory.Delete(m_dir, true);
+
+    private static readonly DateTimeOffset Start = new DateTimeOffset(2024, 5, 1, 10, 0, 0, TimeSpan.Zero);
+
+    private string WriteTwoChannelStorage()
+    {
+        string path = Path.Combine(m_dir, "m.pltv");
+        using (var storage = Storage.Create(path, StreamMode.SequentialWrite))
+        {
+            storage.TestName = "Room 12";
+            storage.Domaindata.Set(new MetadataItem<string>("Operator", "Ann"));
+            var table = storage.AddClockSource().AddTable();
+            table.StartTime = new StartTime(Start, new BKTimeSpan());
+            var time = table.AddSequence<BKTimeSpan>(FunctionType.StreamedTime, "Time", IndexMappingType.Linear, true);
+            time.IndexMapping.LinearDelta = BKTimeSpan.FromSeconds(0.5);
+            table.AddSequence<float>(FunctionType.ScalarValue, "Left");
+            table.AddSequence<short>(FunctionType.ScalarValue, "Right");
+            storage.Save(false);
+            table.CreateDataBuffers(3, true);
+            for (int i = 0; i < 3; i++)
+            {
+                table.Sequences[1].Data[i, 0] = 1.5f * i;
+                table.Sequences[2].Data[i, 0] = (short)(-i);
+            }
+            table.Write(0, 3, 0);
+        }
+        return path;
+    }
+
+    [Test]
+    public void StorageWithTwoChannelsAndMetadataIsReadBack()
+    {
+        using var read = Storage.Open(WriteTwoChannelStorage(), StreamMode.RandomRead, true);
+        Assert.That(read.TestName, Is.EqualTo("Room 12"));
+        Assert.That(read.Domaindata.First(m => m.Name == "Operator").Value, Is.EqualTo("Ann"));
+        var t = read.FirstClockSource.Tables.First() as Table;
+        Assert.That(t.Length, Is.EqualTo(3));
+        Assert.That(t.StartTime.DateTime, Is.EqualTo(Start));
+        var left = (Sequence<float>)t.Sequences.First(s => s.Name == "Left");
+        var right = (Sequence<short>)t.Sequences.First(s => s.Name == "Right");
+        Assert.That(left.Data.GetColumn(0).ToArray(), Is.EqualTo(new[] { 0f, 1.5f, 3f }));
+        Assert.That(right.Data.GetColumn(0).ToArray(), Is.EqualTo(new short[] { 0, -1, -2 }));
+        Assert.That(((Sequence<BKTimeSpan>)t.PrimarySequence).IndexMapping.LinearDelta, Is.EqualTo(BKTimeSpan.FromSeconds(0.5)));
+    }
+
+    [TestCase("<Storage Version=", "<Storage Versiom=")]
+    [TestCase("<Storage Version=\"", "<Storage Version=\"9")]
+    [TestCase("<Storage ", "<Storagf ")]
+    public void StorageWithBrokenDescriptionIsRefused(string text, string broken)
+    {
+        string path = WriteTwoChannelStorage();
+        File.WriteAllText(path, File.ReadAllText(path).Replace(text, broken));
+        Assert.Throws<PeltavelFormatException>(() => Storage.Open(path, StreamMode.RandomRead, true));
+    }
+
+    [Test]
+    public void ImplicitSequenceStoresWrittenValuesAsDeviations()
+    {
+        string path = Path.Combine(m_dir, "i.pltv");
+        using (var storage = Storage.Create(path, StreamMode.SequentialWrite))
+        {
+            var table = storage.AddClockSource().AddTable();
+            var state = table.AddSequence<int>(FunctionType.ScalarValue, "State", IndexMappingType.Constant, true);
+            storage.Save(false);
+            state.Index = 2;
+            state.WriteValue(7);
+            state.Index = 5;
+            state.WriteValue(9);
+        }
+        using var read = Storage.Open(path, StreamMode.RandomRead, false);
+        var s = (Sequence<int>)read.Sequences.Single();
+        Assert.That((s.ReadValue(1), s.ReadValue(4), s.ReadValue(5)), Is.EqualTo((0, 7, 9)));
+        s.Index = 0;
+        var indices = new List<long>();
+        for (var d = s.ReadDeviation(); d != null; d = s.ReadDeviation())
+            indices.Add(d.Index);
+        Assert.That(indices, Is.EqualTo(new[] { 0L, 2L, 5L })); // a version 1 file starts with a default record
+    }
+}
