@@ -2,7 +2,6 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using DocumentFormat.OpenXml.Wordprocessing;
-using OpenXmlPowerTools;
 using OxyPlot;
 using OxyPlot.Axes;
 using OxyPlot.Series;

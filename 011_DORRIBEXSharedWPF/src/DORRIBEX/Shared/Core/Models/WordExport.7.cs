@@ -4,7 +4,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Validation;
 using DocumentFormat.OpenXml.Wordprocessing;
 using MvvmCross.Localization;
-using OpenXmlPowerTools;
 using Svg;
 using System.Collections;
 using System.Drawing.Imaging;
