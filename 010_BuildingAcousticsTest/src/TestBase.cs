@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 
 namespace BuildingAcoustics_Test
 {
-    [TestFixture]
+    [TestFixture, Category("UI")]
     public class TestBase
     {
         protected CancellationTokenSource _cancellationTokenSource;
@@ -36,7 +36,7 @@ namespace BuildingAcoustics_Test
             MakeEmergencyCancellationToken();
 
             Trace("Open application and setting language to en-US");
-            await api.LaunchAppAsync(ScriptingApps.BuildingAcoustics, _cancellationTokenSource.Token);
+            await api.LaunchAppAsync(ScriptingApps.BuildingAcousticsPartner, _cancellationTokenSource.Token);
             await api.SetLanguageAsync("en-US", _cancellationTokenSource.Token);
         }
 
@@ -106,7 +106,7 @@ namespace BuildingAcoustics_Test
                 _cancellationTokenSource = new CancellationTokenSource(_timeOutInms);
                 MakeEmergencyCancellationToken();
                 Trace("Restart application and setting language to en-US");
-                await api.LaunchAppAsync(ScriptingApps.BuildingAcoustics, _cancellationTokenSource.Token);
+                await api.LaunchAppAsync(ScriptingApps.BuildingAcousticsPartner, _cancellationTokenSource.Token);
                 await api.SetLanguageAsync("en-US", _cancellationTokenSource.Token);
                 _isCancelled = false;
             }

@@ -23,8 +23,8 @@ namespace BuildingAcoustics_Test
                 }
                 else
                 {
-                    baseLocation = baseLocation.Replace("bin\\x64\\Release\\net10.0-windows7.0\\BuildingAcoustics-Test.dll", "TestData");
-                    baseLocation = baseLocation.Replace("bin\\Debug\\net10.0-windows7.0\\BuildingAcoustics-Test.dll", "TestData");
+                    baseLocation = baseLocation.Replace("bin\\x64\\Release\\net10.0\\BuildingAcoustics-Test.dll", "TestData");
+                    baseLocation = baseLocation.Replace("bin\\Debug\\net10.0\\BuildingAcoustics-Test.dll", "TestData");
                 }
                 // Recursive search, so .ba files in every subfolder are listed, in no order this
                 // code controls.
@@ -47,8 +47,8 @@ namespace BuildingAcoustics_Test
                 }
                 else
                 {
-                    baseLocation = baseLocation.Replace("bin\\x64\\Release\\net10.0-windows7.0\\BuildingAcoustics-Test.dll", "TestData");
-                    baseLocation = baseLocation.Replace("bin\\Debug\\net10.0-windows7.0\\BuildingAcoustics-Test.dll", "TestData");
+                    baseLocation = baseLocation.Replace("bin\\x64\\Release\\net10.0\\BuildingAcoustics-Test.dll", "TestData");
+                    baseLocation = baseLocation.Replace("bin\\Debug\\net10.0\\BuildingAcoustics-Test.dll", "TestData");
                 }
                 var dir = Directory.GetDirectories(baseLocation);
                 var list = new Hashtable();

@@ -67,13 +67,18 @@ namespace MvvmCross.Plugin
     }
 }
 
-namespace MvvmCross.Plugin.Json
+namespace MvvmCross.Base
 {
     public interface IMvxJsonConverter
     {
         T DeserializeObject<T>(string inputText);
         string SerializeObject(object toSerialise);
     }
+}
+
+namespace MvvmCross.Plugin.Json
+{
+    using MvvmCross.Base;
 
     /// <summary>Json.NET with enums written as names and ISO dates.</summary>
     public class MvxJsonConverter : IMvxJsonConverter

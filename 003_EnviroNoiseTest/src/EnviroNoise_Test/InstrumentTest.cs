@@ -1,6 +1,4 @@
 using System.Text.RegularExpressions;
-using MeasurementConnector.Devices;
-using MeasurementConnector.Models;
 using DORRIBEX.Shared.Core.ViewModels;
 
 namespace EnviroNoise_Test

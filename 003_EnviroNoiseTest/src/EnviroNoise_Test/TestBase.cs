@@ -2,7 +2,7 @@ using ScriptingAPI;
 
 namespace EnviroNoise_Test
 {
-    [TestFixture]
+    [TestFixture, Category("UI")]
     public class TestBase
     {
         /// <summary>

@@ -18,9 +18,9 @@ namespace EnviroNoise_Test
                         "EnviroNoise-Test\\TestData");
                 else
                 {
-                    folder = folder.Replace("bin\\x64\\Release\\net10.0-windows7.0\\EnviroNoise-Test.dll",
+                    folder = folder.Replace("bin\\x64\\Release\\net10.0\\EnviroNoise-Test.dll",
                         "TestData");
-                    folder = folder.Replace("bin\\Debug\\net10.0-windows7.0\\EnviroNoise-Test.dll",
+                    folder = folder.Replace("bin\\Debug\\net10.0\\EnviroNoise-Test.dll",
                         "TestData");
                 }
 
@@ -60,9 +60,9 @@ namespace EnviroNoise_Test
                         "EnviroNoise-Test\\NAS disc");
                 else
                 {
-                    folder = folder.Replace("bin\\x64\\Release\\net10.0-windows7.0\\EnviroNoise-Test.dll",
+                    folder = folder.Replace("bin\\x64\\Release\\net10.0\\EnviroNoise-Test.dll",
                         "TestData");
-                    folder = folder.Replace("bin\\Debug\\net10.0-windows7.0\\EnviroNoise-Test.dll",
+                    folder = folder.Replace("bin\\Debug\\net10.0\\EnviroNoise-Test.dll",
                         "TestData");
                 }
 

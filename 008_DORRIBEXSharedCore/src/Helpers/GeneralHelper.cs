@@ -12,7 +12,6 @@ using System.Reflection;
 using System.Xml.Serialization;
 using PRIROLOR.Platform.Communication.WebXi;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel;
 using FunctionType = PRIROLOR.Platform.Data.Peltavel.FunctionType;
 using DORRIBEX.Shared.Core.Enums;
 

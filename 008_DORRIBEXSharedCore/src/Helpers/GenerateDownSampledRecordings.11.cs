@@ -1,12 +1,8 @@
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Logging;
 using MvvmCross;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PELTAVEL;
-using DORRIBEX.Shared.Core.Models.Measurement;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Core.Logging;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
 using MvvmCross;
@@ -6,7 +5,6 @@ using Newtonsoft.Json;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.LCompile;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using System;
 using System.Collections.Generic;
@@ -16,7 +14,6 @@ using System.Linq;
 using System.Reflection.Emit;
 using System.Threading;
 using SystemMath = System.Math;
-using static DORRIBEX.Shared.Core.Services.ExportService;
 
 namespace DORRIBEX.Shared.Core.Helpers;
 

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel;
-using PRIROLOR.Platform.Files;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services.Measuring;
 

@@ -7,11 +7,9 @@ using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
 using MvvmCross;
 using MvvmCross.Localization;
-using DORRIBEX.Iec60651_60804.Iec_61672.Shared.Models;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Resources;
 using DORRIBEX.Shared.Core.Services;
 using Sequence = PRIROLOR.Platform.Data.Peltavel.Sequence;
 

@@ -6,12 +6,10 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
-using DORRIBEX.Shared.Core.Resources;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Utilities;
 using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Helpers

@@ -4,9 +4,7 @@ using System.Linq;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Resources;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Utilities;
 using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Helpers

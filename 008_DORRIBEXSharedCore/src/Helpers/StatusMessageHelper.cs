@@ -3,7 +3,7 @@ using System.Linq;
 using MvvmCross;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 
 namespace DORRIBEX.Shared.Core.Helpers;

@@ -1,7 +1,7 @@
 using System.Linq;
 
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 
 namespace DORRIBEX.Shared.Core.Models

@@ -1,4 +1,4 @@
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 using OxyPlot;
 

@@ -3,14 +3,11 @@ using System.Linq;
 using System.Text;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat.XmlParameters;
-using PRIROLOR.Platform.Data.FileFormat.XmlParameters.Detector;
 using Color = System.Drawing.Color;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Converters;
 using MvvmCross;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.Implementation;
 using MvvmCross.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Models

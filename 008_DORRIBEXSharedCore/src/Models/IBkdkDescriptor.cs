@@ -1,4 +1,3 @@
-using DORRIBEX.Shared.Core.Services.WebXi.Ba7781;
 using System;
 using System.Collections.Generic;
 using DORRIBEX.Shared.Core.Services.WebXi;

@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models.Settings;
 using MvvmCross.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -10,11 +11,8 @@ using DORRIBEX.Shared.Core.EnviroNoise.Models;
 using Newtonsoft.Json;
 using PRIROLOR.Platform.Communication.WebXi;
 using DORRIBEX.Shared.Core.EnviroNoise.ViewModels;
-using PRIROLOR.Platform.Interface;
-using PRIROLOR.Platform.Enum;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using MvvmCross;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;

@@ -2,24 +2,15 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Threading;
 using System.Xml.Linq;
-using PRIROLOR.Platform.Core.Logger;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
 using DORRIBEX.Shared.Core.EqualityComparer;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.Exports;
-using DORRIBEX.Shared.Core.Models.PostProcessing.MeasurementSetups;
-using DORRIBEX.Shared.Core.Models.PostProcessing.MeasurementSetups.AudioSpeed;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
-using DORRIBEX.Shared.Core.Services.Media;
 using DORRIBEX.Shared.Core.Services.WebXi;
-using DORRIBEX.Shared.Core.Services.WebXi.Files;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.ViewModels.BasicMode;
-using DORRIBEX.Shared.Core.Resources;
-using DORRIBEX.Shared.Core.ViewModels.Settings.DeviceSetup;
 
 using MvvmCross;
 using MvvmCross.Plugin.Messenger;
@@ -27,7 +18,6 @@ using MvvmCross.ViewModels;
 using System.Xml;
 using Microsoft.Extensions.Logging;
 using System.Xml.Serialization;
-using PRIROLOR.Platform.Communication.WebXi.Files;
 using ElementTypes = PRIROLOR.Platform.Data.Peltavel.ElementTypes;
 
 namespace DORRIBEX.Shared.Core.Models

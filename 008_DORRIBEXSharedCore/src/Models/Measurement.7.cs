@@ -15,7 +15,6 @@ using Newtonsoft.Json;
 using DORRIBEX.Shared.Core.EnviroNoise.Models;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.Attachments;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;

@@ -1,4 +1,3 @@
-using BK.PlatformComponents.WebXi.MeasurementModule.Tcp.Messages;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui;
 using MvvmCross.ViewModels;
@@ -7,11 +6,9 @@ using OxyPlot.Series;
 using OxyPlot.Axes;
 using DORRIBEX.Shared.Core.EnviroNoise.Models;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Resources.Localization;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
-using DORRIBEX.Shared.Core.Services.WebXi.Logging;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using System;
 using System.Collections.Generic;

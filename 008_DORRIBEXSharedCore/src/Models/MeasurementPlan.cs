@@ -1,6 +1,6 @@
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,7 @@ using MvvmCross;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using Newtonsoft.Json;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.Core.Models;
 

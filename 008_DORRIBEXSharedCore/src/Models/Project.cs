@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models.Settings;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

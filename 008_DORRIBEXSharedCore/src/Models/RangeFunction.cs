@@ -537,7 +537,7 @@ namespace DORRIBEX.Shared.Core.Models
         /// <summary>
         /// Uses each spectrum as its own lower and upper bound.
         /// </summary>
-        public void Add(CPBSpectrum dB, double elapsed, DateTime time)
+        public virtual void Add(CPBSpectrum dB, double elapsed, DateTime time)
         {
             Add(dB, elapsed, time, dB, dB);
         }

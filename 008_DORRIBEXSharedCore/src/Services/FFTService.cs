@@ -20,6 +20,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.WebXi;
+using PRIROLOR.Platform.Communication.WebXi;
 
 namespace DORRIBEX.Shared.Core.Services
 {

@@ -2,8 +2,6 @@ using System;
 using System.Data;
 using System.Linq;
 using DevExpress.Mvvm.Native;
-using DORRIBEX.BKDevice.Enums;
-using DORRIBEX.BKDevice.Models;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;

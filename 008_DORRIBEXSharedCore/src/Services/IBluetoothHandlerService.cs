@@ -2,10 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Communication.WebXi.BluetoothSetup;
-using PRIROLOR.Platform.Communication.WebXi.BluetoothSetup.Models;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Interfaces.Bluetooth;
 using DORRIBEX.Shared.Core.Models;
 using Plugin.BLE.Abstractions.EventArgs;
 

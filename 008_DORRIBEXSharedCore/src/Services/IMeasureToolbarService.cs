@@ -19,5 +19,6 @@ namespace DORRIBEX.Shared.Core.Services
 
         void CreateNewMeasurement();
         void Dispose();
+        void InitializeIxvolioIfUsed();
     }
 }

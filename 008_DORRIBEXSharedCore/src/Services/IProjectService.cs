@@ -5,6 +5,8 @@ using System.Threading.Tasks;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using System.Collections.Generic;
 
 namespace DORRIBEX.Shared.Core.Services
@@ -35,6 +37,16 @@ namespace DORRIBEX.Shared.Core.Services
         /// An empty setupModePath is passed by default when no setup mode file applies.
         /// </summary>
         void UpdateCurrentProjectMeasurementMetadata(int measNumber, DateTime creationTime, string setupModePath = "");
+        /// <summary>
+        /// Building-acoustics form: also stores the function, rooms, task and excitation the measurement was made with.
+        /// </summary>
+        void UpdateCurrentProjectMeasurementMetadata(int measNumber, DateTime creationTime, BACalculation.SuppFunc function, int sourceRoomID,
+            int receiverRoomID, BACalculation.SuppTask testType, bool excluded, int sourceNumber, int position, List<int> reUsedInPartitionIDs, string originalProject,
+            Excitation excitation, float TriggerLevel, float TriggerLevelInterrupted, MeasurementMode measurementMode, int decayNumber, int serialBand, string powerAmpID, string serialNo);
+        /// <summary>
+        /// Sends the current project's metadata to the instrument where the application keeps it there.
+        /// </summary>
+        void UploadCurrentProjectMetadata();
 
         void RemoveProjectList();
 

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using MvvmCross;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using System;

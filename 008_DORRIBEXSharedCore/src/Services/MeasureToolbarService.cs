@@ -14,7 +14,6 @@ using System.Reactive.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
-using DORRIBEX.Shared.Core.Interfaces.Measurements;
 using Microsoft.Extensions.Logging;
 
 namespace DORRIBEX.Shared.Core.Services
@@ -72,7 +71,7 @@ namespace DORRIBEX.Shared.Core.Services
                 return _recordMeasurementCommand;
             }
         }
-        private void RecordMeasurement()
+        protected virtual void RecordMeasurement()
         {
             AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "StartingMeasurementFromToolbar", new SimpleData<string>(MeasService.MeasurementState.ToString())));
             MeasService.StartMeasurement();
@@ -148,7 +147,7 @@ namespace DORRIBEX.Shared.Core.Services
                 return _pauseMeasurementCommand;
             }
         }
-        private void PauseMeasurement()
+        protected virtual void PauseMeasurement()
         {
             AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "PausingMeasurementFromToolbar", new SimpleData<string>(MeasService.MeasurementState.ToString())));
             MeasService.PauseMeasurement();
@@ -228,7 +227,7 @@ namespace DORRIBEX.Shared.Core.Services
 
         }
 
-        private void StopMeasurement()
+        protected virtual void StopMeasurement()
         {
             AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "StoppingMeasurementFromToolbar", new SimpleData<string>(MeasService.MeasurementState.ToString())));
             MeasService.StopMeasurement();
@@ -324,7 +323,7 @@ namespace DORRIBEX.Shared.Core.Services
                 return _resetMeasurementCommand;
             }
         }
-        private void ResetMeasurement()
+        protected virtual void ResetMeasurement()
         {
             // If we prompted the user to reset unsaved data prior to deleting a measurement, we don't want to reset a second time
             if (_waitingForLongpressMessage)
@@ -333,11 +332,18 @@ namespace DORRIBEX.Shared.Core.Services
         }
         #endregion
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             OnMeasurementValueSubscription?.Dispose();
             _onMeasuremntStateSubscription?.Dispose();
             _measurementResetSubscription?.Dispose();
+        }
+
+        /// <summary>
+        /// Only the building-acoustics toolbar drives a sound source, so there is nothing to set up here.
+        /// </summary>
+        public virtual void InitializeIxvolioIfUsed()
+        {
         }
     }
 }

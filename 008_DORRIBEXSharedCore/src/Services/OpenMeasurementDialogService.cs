@@ -1,7 +1,6 @@
 using Acr.UserDialogs;
 using MvvmCross;
 using MvvmCross.Localization;
-using DORRIBEX.Shared.Core.Logging;
 
 namespace DORRIBEX.Shared.Core.Services
 {

@@ -1,6 +1,4 @@
-using PRIROLOR.Platform.Core.Exceptions;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Logging;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 

@@ -16,6 +16,7 @@ using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.Core.Services.Measuring;
 
 namespace DORRIBEX.Shared.Core.Services
@@ -91,6 +92,16 @@ namespace DORRIBEX.Shared.Core.Services
         public virtual void UpdateCurrentProjectMeasurementMetadata(int measNumber, DateTime creationTime, string setupModePath = "")
         {
             
+        }
+
+        public virtual void UpdateCurrentProjectMeasurementMetadata(int measNumber, DateTime creationTime, BACalculation.SuppFunc function, int sourceRoomID,
+            int receiverRoomID, BACalculation.SuppTask testType, bool excluded, int sourceNumber, int position, List<int> reUsedInPartitionIDs, string originalProject,
+            Excitation excitation, float TriggerLevel, float TriggerLevelInterrupted, MeasurementMode measurementMode, int decayNumber, int serialBand, string powerAmpID, string serialNo)
+        {
+        }
+
+        public virtual void UploadCurrentProjectMetadata()
+        {
         }
 
         public void RemoveProjectList()

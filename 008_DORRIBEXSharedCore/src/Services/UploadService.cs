@@ -20,6 +20,7 @@ using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.SharedEventArgs;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
+using PRIROLOR.Platform.Communication.WebXi;
 namespace DORRIBEX.Shared.Core.Services
 {
     /// <summary>

@@ -1,6 +1,5 @@
 using System.ComponentModel;
 using System.Linq;
-using PRIROLOR.Platform.Communication.WebXi.Http;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;

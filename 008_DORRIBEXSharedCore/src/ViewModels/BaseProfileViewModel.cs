@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Communication.WebXi.Models;
 using PRIROLOR.Platform.Data;
 using MvvmCross;
 using MvvmCross.Commands;
@@ -23,9 +22,7 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using System.Drawing;
-using OxyPlot.Legends;
 using OxyPlot.Series;
-using PRIROLOR.Platform.Core;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Helpers;

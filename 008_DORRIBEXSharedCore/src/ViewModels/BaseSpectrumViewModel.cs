@@ -216,8 +216,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             if (touchEventArgs is OxyTouchEventArgs eventArgs)
             {
-                HandleScreenPosition(eventArgs.Position);
+                TouchPlotHandler(PlotModel, eventArgs);
             }
+        }
+
+        protected virtual void TouchPlotHandler(PlotModel model, OxyTouchEventArgs args)
+        {
+            HandleScreenPosition(args.Position);
         }
 
         protected virtual void DoubleTap(object eventArgs)

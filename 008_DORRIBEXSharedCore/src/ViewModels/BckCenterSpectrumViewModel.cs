@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Linq;
 using MvvmCross.Localization;
-using PRIROLOR.Platform.Core;
 using OxyPlot;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
@@ -179,7 +178,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
         }
 
-        protected override void FillLabels(CPBSpectrum[] spectrums)
+        protected void FillLabels(CPBSpectrum[] spectrums)
         {
             var (spectrum, isDifferentAxisDescriptors) = SelectSpectrum(spectrums);
             if (spectrum == null || spectrum.AxisDescriptor == null)

@@ -3,14 +3,12 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using PRIROLOR.Platform.Core.PlotModels;
 using PRIROLOR.Platform.Data;
 using Cheesebaron.MvxPlugins.Settings;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
-using DORRIBEX.Shared.Core.EState.Services.Data;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
@@ -21,19 +19,14 @@ using DateTime = System.DateTime;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using MvvmCross.ViewModels;
-using DORRIBEX.Shared.Core.Helpers.EnvelopeSmoothers;
 using System.Reactive.Linq;
-using PRIROLOR.Platform.Data.FileFormat;
-using PRIROLOR.Platform.Data.FileFormat.Measurement.Implementation.EState;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Models.EState;
-using DORRIBEX.Shared.Core.ViewModels.Navigation;
-using DORRIBEX.Shared.Resources.Resources.Languages;
 using DevExpress.Mvvm.Native;
 using System.Windows.Input;
 using System.Reactive.Disposables;
 using String = System.String;
+using PRIROLOR.Platform.Communication.WebXi;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

@@ -12,7 +12,6 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Mobile.Project;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using static DORRIBEX.Shared.Core.Models.CPBSpectrum;
@@ -59,7 +58,7 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
     }
 
 
-    private void MeasurementServiceOnOnMeasurementState(object? o, MeasurementStateEventArgs e)
+    protected virtual void MeasurementServiceOnOnMeasurementState(object? o, MeasurementStateEventArgs e)
     {
         lock (this)
         {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Drawing;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.WebXi.FlatTypes;
 using DORRIBEX.Shared.Core.Services.WebXi;
 
 namespace DORRIBEX.Shared.Core.ViewModels

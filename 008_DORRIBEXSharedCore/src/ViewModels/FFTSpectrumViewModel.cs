@@ -10,7 +10,6 @@ using OxyPlot;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Gui;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;

@@ -7,7 +7,7 @@ using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using System.Collections.Generic;

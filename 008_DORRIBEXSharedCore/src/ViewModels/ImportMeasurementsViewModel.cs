@@ -12,6 +12,7 @@ using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
+using PRIROLOR.Platform.Communication.WebXi;
 
 namespace DORRIBEX.Shared.Core.ViewModels;
 

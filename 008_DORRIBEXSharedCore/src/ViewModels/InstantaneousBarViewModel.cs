@@ -15,17 +15,13 @@ using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
-using DORRIBEX.Shared.Core.Models.Update;
-using DORRIBEX.Shared.Core.OxyPlotExtensions;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.SharedEventArgs;
-using DORRIBEX.Shared.WPF.Comparers;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

@@ -8,7 +8,6 @@ using System.Windows.Input;
 using Acr.UserDialogs;
 
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Core;
 
 using MvvmCross;
 using MvvmCross.Commands;
@@ -19,24 +18,16 @@ using MvvmCross.ViewModels;
 
 using Microsoft.Extensions.Logging;
 
-using DORRIBEX.Shared.Core.Base;
-using DORRIBEX.Shared.Core.Components;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.EnviroNoise.Models;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
-using DORRIBEX.Shared.Core.Messages.Interfaces;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Interfaces;
-using DORRIBEX.Shared.Core.Models.WebXi;
-using DORRIBEX.Shared.Core.NoiseMonitor.Services;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
-using DORRIBEX.Shared.Core.Services.WebXi.Reader;
-using DORRIBEX.Shared.Core.Services.WebXi.Reader.Interfaces;
 using DORRIBEX.Shared.Core.SharedEventArgs;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.Core.ViewModels.Configuration;

@@ -13,9 +13,8 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
-using DORRIBEX.Shared.Core.Resources;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using Newtonsoft.Json;
@@ -29,7 +28,6 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
-using PRIROLOR.Platform.Core.Threading;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

@@ -11,7 +11,6 @@ using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Services.WebXi.Measurements.Data;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

@@ -7,7 +7,7 @@ using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services;

@@ -8,21 +8,17 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using MvvmCross.Navigation;
 using System;
-using PRIROLOR.Platform.Communication.Engines;
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Data.FileFormat.FileMetadata;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Ba.ViewModels;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Validation;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

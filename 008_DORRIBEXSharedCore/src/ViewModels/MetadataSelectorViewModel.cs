@@ -1,5 +1,3 @@
-using BK.Shared.Core.Converters;
-using BK.Shared.Core.Helpers;
 
 using MvvmCross.Commands;
 using MvvmCross.Localization;

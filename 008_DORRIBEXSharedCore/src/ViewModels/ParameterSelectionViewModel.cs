@@ -11,7 +11,6 @@ using PRIROLOR.Platform.Data.Peltavel;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
-using DORRIBEX.Shared.WPF.Comparers;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,3 @@
-using BK.Shared.Core.Converters;
 
 using MvvmCross.Commands;
 using MvvmCross.Localization;

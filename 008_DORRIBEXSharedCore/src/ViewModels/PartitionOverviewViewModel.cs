@@ -2,18 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
-using PRIROLOR.Platform.Core;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Core.Extensions;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 
 namespace DORRIBEX.Shared.Core.ViewModels

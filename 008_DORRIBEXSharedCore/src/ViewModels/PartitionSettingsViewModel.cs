@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Core;
 using Cheesebaron.MvxPlugins.Settings;
 using System;
 using System.Collections.Generic;
@@ -15,7 +14,7 @@ using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using Acr.UserDialogs;

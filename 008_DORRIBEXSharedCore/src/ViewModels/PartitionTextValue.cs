@@ -1,5 +1,5 @@
 using System.Runtime.CompilerServices;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

@@ -7,8 +7,6 @@ using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using PRIROLOR.Platform.Data;
-using DORRIBEX.Shared.Core.Attributes;
-using DORRIBEX.Shared.Core.Communication.Messages;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Helpers;

@@ -1,7 +1,6 @@
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Spectra;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

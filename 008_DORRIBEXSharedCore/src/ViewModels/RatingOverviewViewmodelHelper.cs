@@ -9,7 +9,7 @@ using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

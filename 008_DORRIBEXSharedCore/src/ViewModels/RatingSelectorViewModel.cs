@@ -7,13 +7,8 @@ using System.Timers;
 using Timer = System.Timers.Timer;
 using DORRIBEX.Shared.Core.Messages;
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Core.Enums;
 using DORRIBEX.Shared.Core.Models.Settings;
 using MvvmCross.ViewModels;
-using DORRIBEX.Shared.Core.Models.Daily;
-using PRIROLOR.Platform.Core.i18n;
-using PRIROLOR.Platform.Core.Workbook;
-using DORRIBEX.Shared.Core.Services.Reports;
 using System.Linq.Expressions;
 
 

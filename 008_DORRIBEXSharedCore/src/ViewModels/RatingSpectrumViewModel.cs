@@ -14,7 +14,6 @@ using MvvmCross.ViewModels;
 
 using OxyPlot;
 
-using PRIROLOR.Platform.Communication.WebXi.Communication;
 
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Enums;
@@ -22,7 +21,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.Measurement;
+using static DORRIBEX.Shared.Core.Models.Measurement;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;

@@ -10,14 +10,13 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Ba.Services;
 using System.Linq;
-using DORRIBEX.Shared.Core.Constants;
 using System.Collections.Generic;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

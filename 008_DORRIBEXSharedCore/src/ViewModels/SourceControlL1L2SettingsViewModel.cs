@@ -9,7 +9,7 @@ using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 
 namespace DORRIBEX.Shared.Core.ViewModels

@@ -1,6 +1,4 @@
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Core.Logging;
-using PRIROLOR.Platform.Core.Math;
 using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross;
 using MvvmCross.Commands;
@@ -9,7 +7,6 @@ using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
@@ -21,10 +18,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using PRIROLOR.Platform.Communication.WebXi.Requests.Post;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel;
-using DORRIBEX.Shared.Core.Enums.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 namespace DORRIBEX.Shared.Core.ViewModels
 {
     public class SourceControlT2SettingsViewModel : BaseViewModel

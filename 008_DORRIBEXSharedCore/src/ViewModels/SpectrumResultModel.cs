@@ -2,20 +2,12 @@ using System;
 using MvvmCross.ViewModels;
 using MvvmCross.Commands;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Spectra;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Messages;
 using Acr.UserDialogs;
 using DORRIBEX.Shared.Core.Helpers;
-using MvvmCross.Binding.Bindings.Target.Construction;
 using DORRIBEX.Shared.Core.Models.Settings;
-using PRIROLOR.Platform.Core.Enums;
-using PRIROLOR.Platform.Communication.Services;
-using DORRIBEX.Shared.Core.Services.Reports;
-using PRIROLOR.Platform.Core.i18n;
-using PRIROLOR.Platform.Core.Workbook;
-using DORRIBEX.Shared.Core.Models.Generator;
 
 namespace DORRIBEX.Shared.Core.ViewModels
 {

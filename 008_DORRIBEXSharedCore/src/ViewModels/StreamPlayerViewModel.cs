@@ -35,7 +35,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // Applies the current state once at construction, because the event only fires on
             // later changes.
-            if (_webXiService.Master.Connected) onMeasurementStateChanged(this, new DORRIBEX.Shared.Core.Models.WebXiStateChangedEventArgs { State = _webXiService.Master.State });
+            if (_webXiService.Master.Connected) onMeasurementStateChanged(this, new PRIROLOR.Platform.Communication.WebXi.WebXiStateChangedEventArgs { State = _webXiService.Master.State });
         }
 
 
@@ -124,7 +124,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             return true;
         }
 
-        private void onMeasurementStateChanged(object sender, DORRIBEX.Shared.Core.Models.WebXiStateChangedEventArgs args)
+        private void onMeasurementStateChanged(object sender, PRIROLOR.Platform.Communication.WebXi.WebXiStateChangedEventArgs args)
         {
             var listenQuality = _webXiService.Master.DORRIBEXConfiguration.FindItemFromName("AudioRecordingListenQuality")?.Value;
             // For Noise the button is always hidden and takes no width, whatever the settings.

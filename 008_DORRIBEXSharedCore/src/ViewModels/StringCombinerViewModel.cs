@@ -3,7 +3,6 @@ using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Language;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

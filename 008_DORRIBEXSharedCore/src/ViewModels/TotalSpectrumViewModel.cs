@@ -1,5 +1,4 @@
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Core;
 using PRIROLOR.Platform.Data.Peltavel;
 using DevExpress.Mvvm.Native;
 using MvvmCross.Commands;

@@ -4,7 +4,6 @@ using System.Windows.Data;
 using MvvmCross;
 using MvvmCross.Localization;
 
-using DORRIBEX.Shared.Core.Core;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Helpers;

@@ -6,7 +6,6 @@ using OxyPlot.Series;
 using OxyPlot.Axes;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Specifications;
 using DORRIBEX.Shared.Core.Services;
 
 namespace DORRIBEX.Shared.WPF.Models

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.WPF.Models

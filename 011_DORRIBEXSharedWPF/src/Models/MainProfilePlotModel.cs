@@ -1,6 +1,5 @@
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.Extensions.Enum;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;

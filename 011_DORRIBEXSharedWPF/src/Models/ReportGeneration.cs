@@ -8,7 +8,6 @@ using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using DORRIBEX.Shared.WPF.Controls.WPF;
 
 namespace DORRIBEX.Shared.WPF.Models;
 

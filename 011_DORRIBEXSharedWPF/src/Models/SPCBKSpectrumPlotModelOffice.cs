@@ -1,8 +1,7 @@
 using System;
 
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
-using DORRIBEX.Shared.Core.MvvmCross;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 
 namespace DORRIBEX.Shared.WPF.Models

@@ -1,5 +1,4 @@
 using System;
-using PRIROLOR.Platform.Core.Helpers;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 

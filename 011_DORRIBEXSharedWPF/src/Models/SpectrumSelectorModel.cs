@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Core.Helpers;
 using MvvmCross;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;

@@ -7,10 +7,8 @@ using System.Linq;
 using System.Windows;
 
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.EntityFramework;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.WPF.Enums;
-using DORRIBEX.Shared.WPF.Exports;
 
 namespace DORRIBEX.Shared.WPF.Models
 {

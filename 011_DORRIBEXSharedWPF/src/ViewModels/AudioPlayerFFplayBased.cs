@@ -15,7 +15,6 @@ using System.Threading;
 using System.Windows;
 using MvvmCross;
 using MvvmCross.Plugin.Messenger;
-using DORRIBEX.Shared.Core.Logger;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Helpers;

@@ -7,7 +7,6 @@ using MvvmCross.Localization;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;

@@ -14,14 +14,11 @@ using System.ComponentModel;
 using System.Linq;
 using System.Windows.Input;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.Core.Ba.Helpers;
 using DORRIBEX.Shared.Core.Ba.Models;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
-using DORRIBEX.Shared.DataAccess.LanguageResources;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using SuppTask = DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppTask;
-using DORRIBEX.Shared.WPF.Models.Commands;
 
 namespace DORRIBEX.Shared.WPF.ViewModels;
 

@@ -15,12 +15,11 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using System.Text.RegularExpressions;
 using DORRIBEX.Shared.Core.Models;
 using System.Threading.Tasks;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
-using PRIROLOR.Platform.Presentation.MvvmCross.WPF.Styles.Models.ResourceApi;
 using System.Threading;
 
 namespace DORRIBEX.Shared.WPF.ViewModels

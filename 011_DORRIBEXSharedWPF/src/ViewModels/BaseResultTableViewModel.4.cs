@@ -7,7 +7,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels;
 
 using Core.Converters;
 using Core.Models.PostProcessing;
-using Core.Models.PostProcessing.BACalculation;
+using static Core.Models.PostProcessing.BACalculation;
 using Core.ViewModels;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;

@@ -22,7 +22,7 @@ using Svg;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Helpers;

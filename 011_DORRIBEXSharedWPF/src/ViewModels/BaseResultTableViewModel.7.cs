@@ -5,16 +5,12 @@ using System.Windows;
 using System.Windows.Controls;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
-using DORRIBEX.LanguageResources.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Services;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.Core.ViewModels.Result;
-using DORRIBEX.Shared.WPF.Extensions;
 using DORRIBEX.Shared.WPF.Models;
 
 namespace DORRIBEX.Shared.WPF.ViewModels;

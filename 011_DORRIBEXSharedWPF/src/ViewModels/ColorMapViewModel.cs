@@ -12,7 +12,6 @@ using DORRIBEX.Shared.WPF.Models;
 using System.Collections.Generic;
 using System;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using PRIROLOR.Platform.Presentation.WPFStyles.Resources;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;

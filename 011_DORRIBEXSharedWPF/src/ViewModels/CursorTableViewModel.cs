@@ -10,7 +10,6 @@ using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.EnviroNoise.Enums;
 using DORRIBEX.Shared.Core.EnviroNoise.Models;
-using DORRIBEX.Shared.Core.EnviroNoise.Models.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Services;

@@ -1,13 +1,8 @@
-using PRIROLOR.Platform.Core.Enums;
-using PRIROLOR.Platform.Presentation.ViewModels;
-using PRIROLOR.Platform.Presentation.WPFStyles.Controls.FlatButton;
-using BK.Shared.WPF.ViewModels;
 using MvvmCross;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.WPF.Controls;
 using DORRIBEX.Shared.WPF.Models;
 using System;
 using System.Globalization;
@@ -25,9 +20,9 @@ using static System.Windows.Forms.VisualStyles.VisualStyleElement;
 using OxyPlot.Series;
 using MvvmCross.Base;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.PostProcessing.EvolutionProgram;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

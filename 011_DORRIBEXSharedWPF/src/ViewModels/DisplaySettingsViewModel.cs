@@ -14,7 +14,6 @@ using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using OxyPlot;
-using DORRIBEX.LanguageResources.WPF.Resources;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.OxyPlot;

@@ -6,7 +6,6 @@ using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.Core.Commands;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;

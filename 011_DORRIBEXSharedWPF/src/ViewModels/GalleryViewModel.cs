@@ -554,7 +554,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             CurrentVideo = path;
             CurrentPath = path;
-            VideoPlayerMode = BKMediaElementMode.Play;
+            VideoPlayerMode = BKMediaElementMode.Video;
             CurrentMediaType = MediaType.Video;
             IReadOnlyList<MetadataExtractor.Directory> directories = ImageMetadataReader.ReadMetadata(path);
             var rotationTag = directories.SelectMany(c => c.Tags).Where(a => a.Name == "Rotation");

@@ -10,7 +10,7 @@ using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.BA.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Helpers;

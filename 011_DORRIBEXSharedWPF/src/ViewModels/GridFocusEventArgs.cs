@@ -1,6 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using DORRIBEX.Shared.WPF.GridModel;
-using DORRIBEX.Shared.WPF.GridModel.Model;
 using DORRIBEX.Shared.WPF.Models;
 
 namespace DORRIBEX.Shared.WPF.ViewModels

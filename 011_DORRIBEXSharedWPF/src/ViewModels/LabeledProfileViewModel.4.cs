@@ -5,7 +5,6 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.Audio;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -25,7 +24,6 @@ using Newtonsoft.Json;
 using System.IO;
 using Color = System.Windows.Media.Color;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using DORRIBEX.Shared.Core.Models.PostProcessing.Legacy;
 using DORRIBEX.Shared.WPF.Helpers;
 
 namespace DORRIBEX.Shared.WPF.ViewModels

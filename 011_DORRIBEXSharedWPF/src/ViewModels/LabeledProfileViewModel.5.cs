@@ -1,9 +1,6 @@
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Interfaces;
-using DORRIBEX.Shared.Core.Interfaces.Measuring;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Analysis;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.ViewModels;

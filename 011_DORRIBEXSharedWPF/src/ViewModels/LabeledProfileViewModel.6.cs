@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using PRIROLOR.Platform.Communication.WebXi.Request;
 using PRIROLOR.Platform.Data;
-using PRIROLOR.Platform.Domain;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models;
 using System.Linq;
@@ -16,16 +14,12 @@ using OxyPlot.Axes;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using PRIROLOR.Platform.Data.FileFormat;
-using DORRIBEX.Shared.Core.ManualWeather;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Models.UI;
 using OxyPlot.Tools;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Models;
 using System.Windows;
-using DORRIBEX.Shared.Core.Interface;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

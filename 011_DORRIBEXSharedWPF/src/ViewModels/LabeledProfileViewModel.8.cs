@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat;
 using MvvmCross;
 using DORRIBEX.Shared.Core;
 using DORRIBEX.Shared.Core.Models;

@@ -16,40 +16,24 @@ using MvvmCross.Localization;
 using DORRIBEX.LanguageResources;
 using DORRIBEX.Shared.Core;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Files;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Messages.Event;
-using DORRIBEX.Shared.Core.Messages.Request;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.ArtemisData;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.Report;
-using DORRIBEX.Shared.Core.Plot.Models;
-using DORRIBEX.Shared.Core.Projects;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
-using DORRIBEX.Shared.Core.Services.Model;
 using DORRIBEX.Shared.WPF.Comparers;
 using DORRIBEX.Shared.WPF.Helpers;
-using DORRIBEX.Shared.WPF.Helpers.Logging;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
-using DORRIBEX.Shared.WPF.ViewModels.Measuring;
-using DORRIBEX.Shared.WPF.ViewModels.Profiles.EnviroI.Report;
-using DORRIBEX.Shared.WPF.ViewModels.Sessions;
 using DORRIBEX.Shared.WPF.Views;
 using File = System.IO.File;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
-    public class MainProfileViewModel : LabeledProfileViewModel
+    public partial class MainProfileViewModel : LabeledProfileViewModel
     {
-        private readonly IGraphColorSettings _graphColorSettings;
-        public ObservableCollection<RightClickItemViewModel> RightClickItems { get; }
 
-        public bool IsEnviro { get; set; }
 
-        public DisplaySettingsViewModel DisplaySettingsViewModel { get; set; }
         private void CreateMeasurementClicked()
         {
             Mvx.IoCProvider.TryResolve(out IProgressService progressReporter);

@@ -25,7 +25,6 @@ using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Comparers;
-using DORRIBEX.Shared.WPF.Controls;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DateTimeAxis = DORRIBEX.Shared.WPF.Models.DateTimeAxis;

@@ -7,7 +7,6 @@ using DORRIBEX.Shared.Core;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.DriveByNoise;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
@@ -15,7 +14,6 @@ using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
-using DORRIBEX.Shared.WPF.UserControls;
 using DORRIBEX.Shared.WPF.Views;
 
 using System;
@@ -28,46 +26,9 @@ using System.Windows.Input;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
-    public class MainProfileViewModel : LabeledProfileViewModel
+    public partial class MainProfileViewModel : LabeledProfileViewModel
     {
-        #region fields
-
-        private bool _isAboveDBAxis;
-        private readonly ISaveAndLoad _saveAndLoadService;
-        private readonly IProgramSettings _programSettings;
-        private IDisposable _projectPropertyChangedDisposable;
-        private ProfileAudioPlayer _profileAudioPlayer;
-        private Timer _triggerTimer;
-        private DateTime _mouseDownDateTime;
-        private DateTime _previousAudioSample;
-        private double _pixelsPerDataPoint;
-        private DateTime _saveRangeStart;
-        private DateTime _saveRangeEnd;
-        private MvvmCross.Commands.MvxCommand _sizeChangedCommand;
-
-        #endregion
-
-        #region properties
-
-        public ObservableCollection<RightClickItemViewModel> RightClickItems { get; }
-        public double DBMaxYTransform { get; set; }
-        public double DBMaxXTransform { get; set; }
-        public bool IsDBMaxLabelVisible { get; set; }
-        public bool IsDBMinLabelVisible { get; set; }
-        public string DBMin { get; set; }
-        public string DBMax { get; set; }
-        public bool IsDBMaxFocused { get; set; }
-        public bool IsDBMinFocused { get; set; }
-        public bool IsEnviro { get; set; }
-        public virtual bool ShowCompressedArea { get; set; }
-        public override bool ShowMarkerEvolutions { get; set; }
-        public bool ShowTotalMinusExcludeEvolutions { get; set; }
-        public bool AnyAudio => List.TypedSegments(ProjectService.SelectedMeasurements, MeasurementType.Audio).Any();
-        public ProfileAudioPlayer ProfileAudioPlayer { get; set; }
-        public bool IsPlaying { get; set; }
-        public MainProfilePlotModel MainProfilePlotModel => PlotModel as MainProfilePlotModel;
-
-        #endregion
+        // Fields and properties of this class are declared in MainProfileViewModel.cs, .5.cs and .6.cs.
 
         #region public methods
 

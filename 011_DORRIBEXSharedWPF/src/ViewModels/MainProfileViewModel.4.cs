@@ -1,7 +1,6 @@
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.WPF.ViewModels.UI;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;

@@ -12,11 +12,9 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Helper;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.ViewModels.Base;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Views;
 

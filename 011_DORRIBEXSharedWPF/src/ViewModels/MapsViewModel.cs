@@ -6,7 +6,6 @@ using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Events;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;

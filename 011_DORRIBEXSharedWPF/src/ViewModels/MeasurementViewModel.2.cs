@@ -1,6 +1,5 @@
 using System;
 
-using PRIROLOR.Platform.Data.FileFormat.Peltavel;
 
 using DevExpress.Mvvm.Native;
 
@@ -25,28 +24,15 @@ using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Comparison;
-using DORRIBEX.Shared.Core.Models.ModularPrecision;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Plots.Factories;
-using DORRIBEX.Shared.Core.Parameters.Constants;
-using DORRIBEX.Shared.Core.Parameters.Models;
-using DORRIBEX.Shared.Core.Parameters.Services;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Types;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.Core.XMLParser;
-using DORRIBEX.Shared.WPF.Commands;
-using DORRIBEX.Shared.WPF.Dialogs.TextDialog;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Models;
-using DORRIBEX.Shared.WPF.Models.ContextSensitive;
-using DORRIBEX.Shared.WPF.Models.FFT;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Views;
 using DORRIBEX.Shared.WPF.Converters;
-using DORRIBEX.Shared.WPF.Models.SoundMeterSettings;
 
 using DataGridColumn = System.Windows.Controls.DataGridColumn;
 using DataGridTextColumn = System.Windows.Controls.DataGridTextColumn;
@@ -65,7 +51,6 @@ using System.Windows.Documents;
 using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Threading;
-using ZeroconfService.Models;
 using ContextMenu = System.Windows.Controls.ContextMenu;
 using Cursors = System.Windows.Input.Cursors;
 using DataFormats = System.Windows.Forms.DataFormats;
@@ -73,7 +58,6 @@ using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using OpenFileDialog = Microsoft.Win32.OpenFileDialog;
 
 using static OxyPlot.Axes.Axis;
-using DORRIBEX.Shared.Core.Plots;
 
 #nullable disable
 #pragma warning disable CA1416
@@ -250,7 +234,6 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             set => SpectrumType = SpectrumTypes.FFT;
         }
         
-        private bool _isVibration;
 
         public bool IsVibration
         {
@@ -262,7 +245,6 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         } 
 
-        private bool _useEngineeringUnit;
 
         public bool UseEngineeringUnit
         {
@@ -322,21 +304,18 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         public IVisibleParametersService VisibleParametersService { get; }
 
-        private bool _anyAudio;
         public bool AnyAudio
         {
             get => _anyAudio;
             set => SetProperty(ref _anyAudio, value);
         }
 
-        private bool _isEnviro;
         public bool IsEnviro
         {
             get => _isEnviro;
             set => SetProperty(ref _isEnviro, value);
         }
 
-        private bool _anySpectra;
 
         /// <summary>
         /// Setting AnySpectra always overwrites ShowSpectra, so a user choice to hide spectra is
@@ -351,7 +330,6 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 ShowSpectra = _anySpectra;
             }
         }
-        private bool _showSpectra;
 
         public bool ShowSpectra
         {
@@ -367,7 +345,6 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         }
 
-        private bool _anyFlac;
         /// <summary>
         /// Reads false outside enviro mode even when flac audio was found; the stored flag is kept
         /// for when IsEnviro changes.
@@ -394,7 +371,6 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         }
 
-        private bool _showFFTSpectra;
         public bool ShowFFTSpectra
         {
             // Gated on the panel toggle as well, while ShowAnySpectras uses the raw fields and

@@ -1,6 +1,5 @@
 using System;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.RightClickMenu;
 using PRIROLOR.Platform.Data.Peltavel;
 
 namespace DORRIBEX.Shared.WPF.ViewModels

@@ -2,7 +2,7 @@ using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.WPF.Models;

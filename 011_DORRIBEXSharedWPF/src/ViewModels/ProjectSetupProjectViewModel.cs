@@ -7,7 +7,7 @@ using PRIROLOR.Platform.Presentation.WPFStyles;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.ViewModels;
 using System.Windows;
 using System.Windows.Media;

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
-using PRIROLOR.Platform.Data.FileFormat;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using MvvmCross.Localization;
-using DORRIBEX.Shared.Ba.Models;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;

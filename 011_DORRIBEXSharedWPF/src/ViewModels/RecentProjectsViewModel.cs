@@ -7,7 +7,6 @@ using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.EasyNet.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -3,7 +3,6 @@ using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Helpers;
-using DORRIBEX.Shared.WPF.Models.Menu;
 using DORRIBEX.Shared.WPF.Services;
 using Microsoft.Web.WebView2.Wpf;
 using System;

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using DORRIBEX.Resources;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.RightClickMenu;
 using System.Collections.ObjectModel;
 using System.Windows.Media;
 

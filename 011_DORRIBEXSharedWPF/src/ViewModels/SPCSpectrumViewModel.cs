@@ -2,7 +2,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -23,13 +23,7 @@ using System.Windows;
 using System.Windows.Input;
 using OxyPlot;
 using DORRIBEX.Shared.Core.Ba.Services;
-using DORRIBEX.Shared.Core.Models.PostProcessing.CalculationBase;
-using DORRIBEX.Shared.Core.Models.WebXi;
-using DORRIBEX.Shared.Core.Models.WebXi.Sound;
-using DORRIBEX.Shared.Core.Resources;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Services.WebXi.Measurements.Extensions;
-using DORRIBEX.Shared.WPF.Models.ExportModels;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

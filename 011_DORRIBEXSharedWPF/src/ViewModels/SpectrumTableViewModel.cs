@@ -7,7 +7,6 @@ using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Helpers;
-using DORRIBEX.Shared.WPF.Messaging;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System;

@@ -1,7 +1,5 @@
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel.Bkph;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using PRIROLOR.Platform.Utilities;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Plugin.Messenger;
@@ -26,6 +24,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Axis = OxyPlot.Axes.Axis;

@@ -7,6 +7,7 @@ using MvvmCross;
 using MvvmCross.Localization;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Key = System.Windows.Input.Key;
 using DORRIBEX.Shared.WPF.ViewModels;
-using DORRIBEX.Shared.WPF.Views.DataGridCells;
 
 namespace DORRIBEX.Shared.WPF.Views
 {

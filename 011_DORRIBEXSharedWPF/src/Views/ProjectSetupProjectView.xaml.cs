@@ -5,11 +5,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.WPF.Dialogs;
 using DORRIBEX.Shared.WPF.Helpers;
-using DORRIBEX.Shared.WPF.Resources;
 using DORRIBEX.Shared.WPF.ViewModels;
-using DORRIBEX.Shared.Core.Core;
 
 #endregion
 

@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Globalization;
 using System.Text.RegularExpressions;
-using DORRIBEX.Shared.Core.Core;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.ViewModels;
 using PRIROLOR.Platform.Presentation.WPFStyles;

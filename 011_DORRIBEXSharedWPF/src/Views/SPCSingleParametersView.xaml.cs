@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using DORRIBEX.Shared.WPF.Converter;
 
 namespace DORRIBEX.Shared.WPF.Views;
 

@@ -3,10 +3,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-using PRIROLOR.Platform.Logging;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.ViewModels;
 

@@ -4,15 +4,10 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Threading;
 
-using PRIROLOR.Platform.Logging;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.Core.Views;
-using DORRIBEX.Shared.Core.Views.PlotCommands;
-using DORRIBEX.Shared.WPF.Controls;
 using DORRIBEX.Shared.WPF.ViewModels;
 
 using Binding = System.Windows.Data.Binding;

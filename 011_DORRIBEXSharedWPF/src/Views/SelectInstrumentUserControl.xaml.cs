@@ -1,5 +1,4 @@
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using DORRIBEX.Shared.Core.Collectors;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Converters;

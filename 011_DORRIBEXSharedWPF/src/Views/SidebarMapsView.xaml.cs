@@ -78,7 +78,7 @@ namespace DORRIBEX.Shared.WPF.Views
             var value = _programSettings.CurrentThemeMode;
             switch (value)
             {
-                case BKThemeMode.System:
+                case BKThemeMode.Auto:
                     // CoreWebView2 is null until initialization finishes. Theme changes that
                     // arrive earlier are dropped here and picked up by the cast in InitializeMap.
                     MapsWebView.CoreWebView2?.Profile.PreferredColorScheme = CoreWebView2PreferredColorScheme.Auto;
@@ -197,7 +197,7 @@ namespace DORRIBEX.Shared.WPF.Views
 
                 MapsWebView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = false;
                 MapsWebView.CoreWebView2.WebMessageReceived += CoreWebView2_WebMessageReceived;
-                // A numeric cast: it relies on BKThemeMode System/Light/Dark sharing values with
+                // A numeric cast: it relies on BKThemeMode Auto/Light/Dark sharing values with
                 // Auto/Light/Dark, unlike the explicit switch in ProgramSettings_ThemeModeChanged.
                 MapsWebView.CoreWebView2.Profile.PreferredColorScheme = (CoreWebView2PreferredColorScheme)_programSettings.CurrentThemeMode;
                 MapsWebView.CoreWebView2.NewWindowRequested += CoreWebView2_NewWindowRequested;

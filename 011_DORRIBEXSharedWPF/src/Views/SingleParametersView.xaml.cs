@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using DORRIBEX.Shared.WPF.Converter;
 
 namespace DORRIBEX.Shared.WPF.Views;
 

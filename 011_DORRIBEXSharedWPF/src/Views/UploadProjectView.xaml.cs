@@ -7,7 +7,6 @@ using MvvmCross;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Enums;
-using DORRIBEX.Shared.WPF.Extensions;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;

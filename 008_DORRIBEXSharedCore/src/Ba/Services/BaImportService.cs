@@ -1,5 +1,13 @@
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
+using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
+using DORRIBEX.Shared.Core.Services.WebXi.Projects;
+using Cheesebaron.MvxPlugins.DeviceInfo;
+using MvvmCross.Localization;
+using MvvmCross.Plugin.Messenger;
+using DORRIBEX.Shared.Core.Services.Measuring;
+using DORRIBEX.Shared.Core.Helpers;
 
 namespace DORRIBEX.Shared.Core.Ba.Services;
 
@@ -9,18 +17,22 @@ public class BaImportService : ImportService, IBaImportService
 
     public event EventHandler<Measurement>? UpdateMarkserOnSlm;
 
-    public BaImportService(IWebXiService webXiService,
+    public BaImportService(IMultiWebXiService webXiService,
         IProjectService projectService,
         IDeviceInfo? deviceInfo,
         INASService nasService,
         ISaveAndLoad saveAndLoadService,
-        IMvxTextProvider textProvider) :
+        IMvxTextProvider textProvider,
+        IOpenMeasurementDialogService openMeasurementDialogService,
+        IMvxMessenger messenger) :
             base(webXiService,
                 projectService,
                 deviceInfo,
                 nasService,
                 saveAndLoadService,
-                textProvider)
+                textProvider,
+                openMeasurementDialogService,
+                messenger)
     {
         _saveAndLoadService = saveAndLoadService;
     }
@@ -29,11 +41,11 @@ public class BaImportService : ImportService, IBaImportService
     /// On desktop the project matching is skipped. Otherwise the measurement must match one in the
     /// open project, or be imported right now.
     /// </summary>
-    protected override Measurement? LoadMeasurement(MeasurementMetadata measurementMetadata, bool forceLoad = false)
+    protected override Measurement? LoadMeasurement(IWebxiServiceClient client, MeasurementMetadata measurementMetadata, bool forceLoad = false, bool useCurrent = true)
     {
         if (DeviceInfo.DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Desktop)
         {
-            return base.LoadMeasurement(measurementMetadata, forceLoad);
+            return base.LoadMeasurement(client, measurementMetadata, forceLoad);
         }
         else if (ProjectService?.CurrentProject is null)
         {
@@ -83,10 +95,10 @@ public class BaImportService : ImportService, IBaImportService
         Measurement? fixedMeasurement = ProjectService.CurrentProject?.CurrentMeasurement;
         if (fixedMeasurement is null)
         {
-            ProjectService.CurrentProject.CurrentMeasurement = base.LoadMeasurement(measurementMetadata, forceLoad);
+            ProjectService.CurrentProject.CurrentMeasurement = base.LoadMeasurement(client, measurementMetadata, forceLoad);
             return ProjectService.CurrentProject.CurrentMeasurement;
         }
-        fixedMeasurement.Initialize(measurementMetadata, CancellationTokenSource.Token, forceLoad);
+        fixedMeasurement.Initialize(client, measurementMetadata, CancellationTokenSource.Token, forceLoad);
 
         // Annotations are loaded only when the import was not cancelled during initialization.
         if (!CancellationTokenSource.Token.IsCancellationRequested)
@@ -141,9 +153,9 @@ public class BaImportService : ImportService, IBaImportService
         string localPath = Path.Combine(_saveAndLoadService.AppDataBaseFolder, "ProjectIndexMapping.xml");
         // The device folder name is DateTime.MaxValue formatted the same way as the other
         // timestamp folders.
-        string projectListPath = Path.Combine(WebXiService.GetAppDataPath(), "Ba", DateTime.MaxValue.ToString("yyyy_MM_dd_HH_mm_ss"), "ProjectIndexMapping.xml");
+        string projectListPath = Path.Combine(WebXiService.Master.GetAppDataPath(), "Ba", DateTime.MaxValue.ToString("yyyy_MM_dd_HH_mm_ss"), "ProjectIndexMapping.xml");
 
-        using (Stream? stream = await WebXiService.GetFileStreamAsync(projectListPath).ConfigureAwait(false))
+        using (Stream? stream = await WebXiService.Master.GetFileStreamAsync(projectListPath).ConfigureAwait(false))
         {
             // When the device returns no stream, the earlier local copy is kept. Otherwise
             // FileMode.Create truncates it before the copy.
@@ -171,9 +183,9 @@ public class BaImportService : ImportService, IBaImportService
 
         // The device path must use forward slashes, so the backslashes that Path.Combine may
         // insert are replaced.
-        string slmPath = Path.Combine(WebXiService.GetAppDataPath(), Project.GetSlmPath(projectMetadata.CreationTime), "baproject.dat").Replace('\\', '/');
+        string slmPath = Path.Combine(WebXiService.Master.GetAppDataPath(), Project.GetSlmPath(projectMetadata.CreationTime), "baproject.dat").Replace('\\', '/');
 
-        using (Stream? stream = await WebXiService.GetFileStreamAsync(slmPath).ConfigureAwait(false))
+        using (Stream? stream = await WebXiService.Master.GetFileStreamAsync(slmPath).ConfigureAwait(false))
         {
             // False means no project file was delivered. In that case the local file is not
             // created or touched.
@@ -260,7 +272,7 @@ public class BaImportService : ImportService, IBaImportService
                 {
                     foreach (Annotation ann in markerAnnots)
                     {
-                        WebXiService.DeleteAnnotationOnSLM(ann);
+                        WebXiService.Master.DeleteAnnotationOnSLM(ann);
                     }
 
                     UpdateMarkserOnSlm?.Invoke(this, meas);
@@ -273,7 +285,7 @@ public class BaImportService : ImportService, IBaImportService
     /// Success requires a marker annotation on the meter whose setup has exactly four markers.
     /// Every other outcome returns (false, null).
     /// </summary>
-    public async Task<(bool Success, List<Marker>? MarkerSetup)> DownloadMarkerSetupAsync(Measurement? meas)
+    public async Task<(bool success, List<Marker>? markers)> DownloadMarkerSetupAsync(Measurement? meas)
     {
         if (meas is null)
         {
@@ -291,7 +303,7 @@ public class BaImportService : ImportService, IBaImportService
         // characters name the parent folder and the part before '$' names the measurement folder.
         int indexOfDollar = measPath!.IndexOf('$');
         string measNodePath = Path.Combine("Attached", measPath.Substring(0, 10), measPath.Substring(0, indexOfDollar));
-        List<string?>? annotsNodes = await WebXiService.GetAppdataNodesAsync(measNodePath).ConfigureAwait(false);
+        List<string?>? annotsNodes = await WebXiService.Master.GetAppdataNodesAsync(measNodePath).ConfigureAwait(false);
 
         if (annotsNodes is null || annotsNodes.Count == 0)
         {
@@ -299,7 +311,7 @@ public class BaImportService : ImportService, IBaImportService
         }
 
         Annotation? annotation = null;
-        string appDataPath = WebXiService.GetAppDataPath();
+        string appDataPath = WebXiService.Master.GetAppDataPath();
 
         // Only metadata nodes are inspected. The first one whose leading entry is of type Markers
         // is downloaded, and the search stops there.
@@ -308,14 +320,14 @@ public class BaImportService : ImportService, IBaImportService
             string metadataFilePath = Path.Combine(appDataPath, measNodePath, annotNode);
             List<AnnotationMetadata>? annotationMetadata;
 
-            using (Stream? metadataStream = await WebXiService.GetFileStreamAsync(metadataFilePath).ConfigureAwait(false))
+            using (Stream? metadataStream = await WebXiService.Master.GetFileStreamAsync(metadataFilePath).ConfigureAwait(false))
             {
                 annotationMetadata = GeneralHelper.DeserializeXmlStream<List<AnnotationMetadata>>(metadataStream);
             }
 
             if (annotationMetadata is not null && annotationMetadata.Count > 0 && annotationMetadata[0] != null && annotationMetadata[0].Type == AnnotationType.Markers)
             {
-                annotation = await WebXiService.GetAnnotationFromDevice(true, metadataFilePath, meas.MeasurementFolder).ConfigureAwait(false);
+                annotation = await WebXiService.Master.GetAnnotationFromDevice(true, metadataFilePath, meas.MeasurementFolder, null, CancellationTokenSource.Token).ConfigureAwait(false);
                 break;
             }
         }
@@ -411,9 +423,9 @@ public class BaImportService : ImportService, IBaImportService
     {
         // This follows the same download rules as the project list, using the group mapping file.
         string localPath = Path.Combine(_saveAndLoadService.AppDataBaseFolder, "ProjectGroupMapping.xml");
-        string projectGroupListPath = Path.Combine(WebXiService.GetAppDataPath(), "Ba", DateTime.MaxValue.ToString("yyyy_MM_dd_HH_mm_ss"), "ProjectGroupMapping.xml");
+        string projectGroupListPath = Path.Combine(WebXiService.Master.GetAppDataPath(), "Ba", DateTime.MaxValue.ToString("yyyy_MM_dd_HH_mm_ss"), "ProjectGroupMapping.xml");
 
-        using (Stream? stream = await WebXiService.GetFileStreamAsync(projectGroupListPath).ConfigureAwait(false))
+        using (Stream? stream = await WebXiService.Master.GetFileStreamAsync(projectGroupListPath).ConfigureAwait(false))
         {
             if (stream is not null)
             {

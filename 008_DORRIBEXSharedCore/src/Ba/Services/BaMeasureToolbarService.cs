@@ -1,7 +1,7 @@
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
@@ -28,22 +28,23 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
         public BaMeasureToolbarService(IMeasurementService measService, 
                                         IProjectService projectService, 
-                                        IWebXiService webXiService, 
+                                        IMultiWebXiService webXiService, 
                                         IUploadService uploadService, 
                                         MvvmCross.Localization.IMvxTextProvider textProvider,
                                         MvvmCross.Plugin.Messenger.IMvxMessenger messenger,
                                         IIxvolioService ixvolio,
-                                        IAudioStreamingService audioStreamingService
-                                    ) : base(measService, projectService, webXiService, uploadService, audioStreamingService)
+                                        IAudioStreamingService audioStreamingService,
+                                        IBKUserDialogs userDialogs
+                                    ) : base(measService, projectService, webXiService, uploadService, audioStreamingService, userDialogs, textProvider)
         {
             UploadService = uploadService;
             MeasService = measService;
             ProjectService = projectService;
             WebXiService = webXiService;
-            _audioStreamingService = audioStreamingService;
+            AudioStreamingService = audioStreamingService;
             _textProvider = textProvider;
             UpdateMeasureStateSubscription();
-            _sourceStateMachine = new SourceStateMachine(textProvider, messenger, webXiService, measService, projectService, ixvolio, audioStreamingService);
+            _sourceStateMachine = new SourceStateMachine(textProvider, messenger, webXiService.Master, measService, projectService, ixvolio, audioStreamingService);
             MvvmCross.Mvx.IoCProvider.TryResolve<IBKUserDialogs>(out _userDialogs);
         }
 
@@ -73,7 +74,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
         protected override async void MeasurementStateChanged(bool needsNewMeasurement = false)
         {
-            if (WebXiService.PartialMeasurement)
+            if (WebXiService.Master.PartialMeasurement)
                 return; // Ignore. MeasurementStateChanged will be called again when MSC sends the full measurement.
 
             if (needsNewMeasurement)
@@ -93,7 +94,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                     var meas = ProjectService.CurrentProject.CurrentMeasurement;
                     // The node number is looked up only once per measurement, by its start date
                     // and measurement number.
-                    meas.NodeOnSlm = await WebXiService.FindMeasurementNodeAsync(meas.StartDateTimeOffset.Date, meas.MeasurementNumber).ConfigureAwait(false);
+                    meas.NodeOnSlm = await WebXiService.Master.FindMeasurementNodeAsync(meas.StartDateTimeOffset.Date, meas.MeasurementNumber).ConfigureAwait(false);
                 }
 
                 ///We may need to display Assist messages throughout measurement.
@@ -103,7 +104,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 // project is unlocked, and also whenever auto-accept will accept the result.
                 if (assistant.ShouldShowAssist && (ProjectService.CurrentProject.CurrentTestType != SuppTask.RoomBckMeasurement || ProjectService.CurrentProject.IsLocked) &&
                     !AutoAcceptMeasurements.IsAutoAcceptEnabledForCurrentMeasurement(ProjectService.CurrentProject))
-                    await WebXiService.WebXiPopUpMessage(_textProvider.GetText("", "", "Assist"), assistant.DORRIBEXPopUpText, assistant.ButtonOne, assistant.ButtonTwo).ConfigureAwait(false);
+                    await WebXiService.Master.WebXiPopUpMessage(_textProvider.GetText("", "", "Assist"), assistant.DORRIBEXPopUpText, assistant.ButtonOne, assistant.ButtonTwo).ConfigureAwait(false);
 
                 CheckAutoAcceptMeasurements();
             }
@@ -148,8 +149,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                     // Waiting on the semaphore and releasing it at once acts as a barrier. The
                     // auto-accept cycle goes on only after whoever holds ResultMeasuredSemaphore
                     // lets go, and it never keeps the semaphore for itself.
-                    await WebXiService.ResultMeasuredSemaphore.WaitAsync();
-                    WebXiService.ResultMeasuredSemaphore.Release();
+                    await WebXiService.Master.ResultMeasuredSemaphore.WaitAsync();
+                    WebXiService.Master.ResultMeasuredSemaphore.Release();
 
                     try
                     {
@@ -159,7 +160,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         if (project != null && project.ShouldMeasureMultiPositionOrFunction().multiwebxi)
                         {
                             IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
-                            WebXiService.StopMeasurement();
+                            WebXiService.Master.StopMeasurement();
                             slaveWebXi.StopMeasurement();
                         }
                         else
@@ -245,7 +246,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             if (project != null && project.ShouldMeasureMultiPositionOrFunction(true).multiwebxi)
             {
                 IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
-                WebXiService.PauseMeasurement();
+                WebXiService.Master.PauseMeasurement();
                 slaveWebXi.PauseMeasurement();
             }
             else
@@ -261,21 +262,21 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             var project = ProjectService?.CurrentProject;
             var multiwebxi = MvvmCross.Mvx.IoCProvider.Resolve<IMultiWebXiService>();
             // On an armed meter that is not running, stop acts as a start with the argument false.
-            if (WebXiService.Armed && WebXiService.State != MeasurementState.Running)
+            if (WebXiService.Master.Armed && WebXiService.Master.State != MeasurementState.Running)
             {
                 if (project != null && project.ShouldMeasureMultiPositionOrFunction(true).multiwebxi)
                 {
                     IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
-                    WebXiService.StartMeasurementAsync(false);
+                    WebXiService.Master.StartMeasurementAsync(false);
                     slaveWebXi.StartMeasurementAsync(false);
                 }
                 else
-                    WebXiService.StartMeasurementAsync(false);
+                    WebXiService.Master.StartMeasurementAsync(false);
             }
             else
             {
                 // Disable measurement loop only when measurement is running
-                if (WebXiService.State != MeasurementState.ResultMeasured)
+                if (WebXiService.Master.State != MeasurementState.ResultMeasured)
                     AutoAcceptMeasurements.ManualStopActivated = true;
 
                 // The two-meter check here passes false, while pause and the armed branch above
@@ -283,7 +284,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 if (project != null && project.ShouldMeasureMultiPositionOrFunction(false).multiwebxi)
                 {
                     IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
-                    WebXiService.StopMeasurement();
+                    WebXiService.Master.StopMeasurement();
                     slaveWebXi.StopMeasurement();
                 }
                 else
@@ -301,23 +302,23 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             // A reset on armed meters starts the next position. Otherwise the meters are reset and
             // stay at the same position.
             if ((multiMeasure && multiwebxi.All(c => c.Armed)) || 
-                (!multiMeasure && WebXiService.Armed) ) //Reset to new Position
+                (!multiMeasure && WebXiService.Master.Armed) ) //Reset to new Position
             {
                 if (project != null && multiMeasure)  //Both slave and master are running modes
                 {
                     IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
-                    WebXiService.StartMeasurementAsync(false);
+                    WebXiService.Master.StartMeasurementAsync(false);
                     slaveWebXi.StartMeasurementAsync(false);
                 }
                 else
-                    WebXiService.StartMeasurementAsync(false);
+                    WebXiService.Master.StartMeasurementAsync(false);
             }
             else //Reset to same Position 
             {
                 if (project != null && multiMeasure)
                 {
                     IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
-                    WebXiService.ResetMeasurement();
+                    WebXiService.Master.ResetMeasurement();
                     slaveWebXi.ResetMeasurement();
                 }
                 else
@@ -355,10 +356,10 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 try
                 {
                     //Start the position back with one click
-                    WebXiService.RecordMeasurementAlreadyStarted = true;                    // Avoid double Click an restarting the Measurement of the device
+                    WebXiService.Master.RecordMeasurementAlreadyStarted = true;                    // Avoid double Click an restarting the Measurement of the device
                     // The master is awaited before the slave, so both are ready before anything
                     // else runs.
-                    await WebXiService.WaitForInstrumentReadyAsync(false).ConfigureAwait(false);
+                    await WebXiService.Master.WaitForInstrumentReadyAsync(false).ConfigureAwait(false);
                     await slaveWebXi.WaitForInstrumentReadyAsync(false).ConfigureAwait(false);
                     var tasks = new System.Collections.Generic.List<Task>();
                     // While the next button is shown, record only switches to the next function
@@ -377,8 +378,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                     {
                         if (MeasureState == MeasurementState.ResultMeasured)
                         {
-                            await WebXiService.ResultMeasuredSemaphore.WaitAsync();
-                            WebXiService.ResultMeasuredSemaphore.Release();
+                            await WebXiService.Master.ResultMeasuredSemaphore.WaitAsync();
+                            WebXiService.Master.ResultMeasuredSemaphore.Release();
 
                             //Redo/Repeated Measurement 
                             if (ProjectService?.CurrentProject?.MeasurementBeingRedone != null)
@@ -402,7 +403,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                         ProjectService.CurrentProject.MeasurementsMetadata.Remove(metaData);
                                     ProjectService.UploadCurrentProjectMetadata();
                                     // The resets are started here and are not awaited.
-                                    Task[] task = { WebXiService.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
+                                    Task[] task = { WebXiService.Master.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
                                     Task.Run(() => Task.WhenAll(task));
                                 }));
                                 positionOptions.Add(new Acr.UserDialogs.ActionSheetOption(_textProvider.GetText("", "", "No"), () =>
@@ -419,7 +420,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
                                     ProjectService.UploadCurrentProjectMetadata();
 
-                                    Task[] task = { WebXiService.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
+                                    Task[] task = { WebXiService.Master.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
                                     Task.Run(() => Task.WhenAll(task));
                                 }));
                                 // "SaveToEmpty" is offered for planned or SPC measurements only
@@ -441,7 +442,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                             //It's filling an existing position
                                             metaData.Position = project.NextPosition;
                                             ProjectService.UploadCurrentProjectMetadata();
-                                            Task[] task = { WebXiService.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
+                                            Task[] task = { WebXiService.Master.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
                                             Task.Run(() => Task.WhenAll(task));
                                         }
                                         else  //It's a completely new position
@@ -473,7 +474,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                                 metaData.SerialBand = newStep.SerialBand;
 
                                                 ProjectService.UploadCurrentProjectMetadata();
-                                                Task[] task = { WebXiService.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync()};
+                                                Task[] task = { WebXiService.Master.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync()};
                                                 Task.Run(() => Task.WhenAll(task));
                                             }
                                             else
@@ -483,7 +484,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                                 // kept at any position.
                                                 project.MeasurementsMetadata.Remove(metaData);
                                                 ProjectService.UploadCurrentProjectMetadata();
-                                                Task[] task = { WebXiService.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
+                                                Task[] task = { WebXiService.Master.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
                                                 Task.Run(() => Task.WhenAll(task));
                                             }
                                         }
@@ -538,7 +539,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                         }
                                         metaData.Position = nextPosition;
                                         ProjectService.UploadCurrentProjectMetadata();
-                                        Task[] task = { WebXiService.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
+                                        Task[] task = { WebXiService.Master.ResetMeasurementAsync(), slaveWebXi.ResetMeasurementAsync() };
                                         Task.Run(() => Task.WhenAll(task));
                                     }));
                                 }
@@ -561,7 +562,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                 // With no redo pending, both meters are reset so they are ready
                                 // for the next position.
                                 tasks = new System.Collections.Generic.List<Task>();
-                                tasks.Add(WebXiService.ResetMeasurementAsync());
+                                tasks.Add(WebXiService.Master.ResetMeasurementAsync());
                                 tasks.Add(slaveWebXi.ResetMeasurementAsync());
                                 Task.Run(() => Task.WhenAll(tasks));
                             }
@@ -569,7 +570,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         else if (_sourceStateMachine.SourceState == SourceStateMachine.SourceStates.Disabled)
                         {
                             // With no source control, record simply starts both meters together.
-                            System.Threading.Tasks.Task[] startTasks = { WebXiService.StartMeasurementAsync(), slaveWebXi.StartMeasurementAsync() };
+                            System.Threading.Tasks.Task[] startTasks = { WebXiService.Master.StartMeasurementAsync(), slaveWebXi.StartMeasurementAsync() };
                             Task.Run(() => System.Threading.Tasks.Task.WhenAll(startTasks));
                         }
                         else
@@ -587,7 +588,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                             else if (_sourceStateMachine.SourceState == SourceStateMachine.SourceStates.Done)
                             {
                                 tasks = new System.Collections.Generic.List<Task>();
-                                tasks.Add(Task.Run(async () => await WebXiService.ResetMeasurementAsync()));
+                                tasks.Add(Task.Run(async () => await WebXiService.Master.ResetMeasurementAsync()));
                                 tasks.Add(Task.Run(async () => await slaveWebXi.ResetMeasurementAsync()));
                                 // Both resets must finish before the source state moves on, so the
                                 // next source cycle never begins on a meter that is still holding
@@ -600,7 +601,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                             }
                             else if (_sourceStateMachine.SourceState == SourceStateMachine.SourceStates.Measuring)
                             {
-                                System.Threading.Tasks.Task[] startTasks = { WebXiService.StartMeasurementAsync(), slaveWebXi.StartMeasurementAsync() };
+                                System.Threading.Tasks.Task[] startTasks = { WebXiService.Master.StartMeasurementAsync(), slaveWebXi.StartMeasurementAsync() };
                                 Task.Run(() => System.Threading.Tasks.Task.WhenAll(startTasks));
                             }
                         }
@@ -608,7 +609,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 }
                 finally
                 {
-                    WebXiService.RecordMeasurementAlreadyStarted = false;
+                    WebXiService.Master.RecordMeasurementAlreadyStarted = false;
                 }
             }
             else
@@ -616,8 +617,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 try
                 {
                     //Start the position back with one click
-                    WebXiService.RecordMeasurementAlreadyStarted = true; // Avoid double Click an restarting the Measurement of the device
-                    await WebXiService.WaitForInstrumentReadyAsync(false).ConfigureAwait(false);
+                    WebXiService.Master.RecordMeasurementAlreadyStarted = true; // Avoid double Click an restarting the Measurement of the device
+                    await WebXiService.Master.WaitForInstrumentReadyAsync(false).ConfigureAwait(false);
                     if (project != null && project.ShowNextButton)
                     {
                         project.CurrentFunction = project.NextFunction;
@@ -630,8 +631,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                     {
                         if (MeasureState == MeasurementState.ResultMeasured)
                         {
-                            await WebXiService.ResultMeasuredSemaphore.WaitAsync();
-                            WebXiService.ResultMeasuredSemaphore.Release();
+                            await WebXiService.Master.ResultMeasuredSemaphore.WaitAsync();
+                            WebXiService.Master.ResultMeasuredSemaphore.Release();
 
                             //Redo/Repeated Measurement 
                             if (project.MeasurementBeingRedone != null)
@@ -643,7 +644,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                     // entry itself rather than searching by creation time.
                                     project.MeasurementsMetadata.Remove(project.MeasurementBeingRedone);
                                     ProjectService.UploadCurrentProjectMetadata();
-                                    Task[] task = { WebXiService.ResetMeasurementAsync() };
+                                    Task[] task = { WebXiService.Master.ResetMeasurementAsync() };
                                     Task.Run(() => Task.WhenAll(task));
                                 }));
                                 positionOptions.Add(new Acr.UserDialogs.ActionSheetOption(_textProvider.GetText("", "", "No"), () =>
@@ -657,7 +658,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                         project.MeasurementsMetadata.Remove(metaData);
                                     ProjectService.UploadCurrentProjectMetadata();
 
-                                    Task[] task = { WebXiService.ResetMeasurementAsync() };
+                                    Task[] task = { WebXiService.Master.ResetMeasurementAsync() };
                                     Task.Run(() => Task.WhenAll(task));
                                 }));
 
@@ -679,7 +680,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                             //It's filling an existing position
                                             metaData.Position = project.NextPosition;
                                             ProjectService.UploadCurrentProjectMetadata();
-                                            WebXiService.ResetMeasurementAsync();
+                                            WebXiService.Master.ResetMeasurementAsync();
                                         }
                                         else  //It's a completely new position
                                         {
@@ -707,13 +708,13 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                                 metaData.SerialBand = newStep.SerialBand;
 
                                                 ProjectService.UploadCurrentProjectMetadata();
-                                                WebXiService.ResetMeasurementAsync();
+                                                WebXiService.Master.ResetMeasurementAsync();
                                             }
                                             else
                                             {
                                                 project.MeasurementsMetadata.Remove(metaData);
                                                 ProjectService.UploadCurrentProjectMetadata();
-                                                WebXiService.ResetMeasurementAsync();
+                                                WebXiService.Master.ResetMeasurementAsync();
                                             }
                                         }
                                     }));
@@ -754,7 +755,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                         }
                                         metaData.Position = nextPosition;
                                         ProjectService.UploadCurrentProjectMetadata();
-                                        WebXiService.ResetMeasurementAsync();
+                                        WebXiService.Master.ResetMeasurementAsync();
                                     }));
                                 }
 
@@ -769,7 +770,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                     _userDialogs.ActionSheet(positionOptionsActionSheet);
                             }
                             else
-                                WebXiService.ResetMeasurementAsync();
+                                WebXiService.Master.ResetMeasurementAsync();
                         }
                         else if (_sourceStateMachine.SourceState == SourceStateMachine.SourceStates.Disabled)
                         {
@@ -788,7 +789,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                             {
                                 // The reset is awaited synchronously here, so the state change
                                 // below happens only after the meter is reset.
-                                Task.Run(async () => await WebXiService.ResetMeasurementAsync()).Wait();
+                                Task.Run(async () => await WebXiService.Master.ResetMeasurementAsync()).Wait();
                                 if (UseEscapeTime())
                                     _sourceStateMachine.SourceState = SourceStateMachine.SourceStates.EscapeTime;
                                 else
@@ -803,7 +804,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 }
                 finally
                 {
-                    WebXiService.RecordMeasurementAlreadyStarted = false;
+                    WebXiService.Master.RecordMeasurementAlreadyStarted = false;
                 }
             }
         }
@@ -847,7 +848,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             if (assistant.ShouldShowAssist && MeasureState != MeasurementState.Running && !AutoAcceptMeasurements.IsAutoAcceptEnabledForCurrentMeasurement(ProjectService.CurrentProject))
                 System.Threading.Tasks.Task.Run(async () =>
                 {
-                    await WebXiService.WebXiPopUpMessage(_textProvider.GetText("", "", "Assist"), assistant.DORRIBEXPopUpText, assistant.ButtonOne, assistant.ButtonTwo).ConfigureAwait(false);
+                    await WebXiService.Master.WebXiPopUpMessage(_textProvider.GetText("", "", "Assist"), assistant.DORRIBEXPopUpText, assistant.ButtonOne, assistant.ButtonTwo).ConfigureAwait(false);
 
                     // Show the propmt callback
                     if (!ProjectService.CurrentProject.IsLocked)
@@ -857,7 +858,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         // the instrument.
                         var result = await WaitForUserResponseAsync(assistant.AssistantText, _textProvider.GetText("", "", "Assist"), false).ConfigureAwait(false);
                         if (result)
-                            await WebXiService.WebXiPopUpMessage("", "", assistant.ButtonOne, assistant.ButtonTwo).ConfigureAwait(false);
+                            await WebXiService.Master.WebXiPopUpMessage("", "", assistant.ButtonOne, assistant.ButtonTwo).ConfigureAwait(false);
                     }
                 });
         }

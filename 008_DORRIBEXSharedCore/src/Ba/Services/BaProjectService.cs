@@ -6,7 +6,7 @@ using DORRIBEX.Shared.Core.Ba.Enums;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;

@@ -14,6 +14,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
@@ -59,7 +60,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			_projectUploadSemaphore.Wait();
 			// The folder name is built from the creation time in the same format the instrument
 			// uses for project folders.
-			var projectFolder = Path.Combine("UnAttached", e.ToString(WebXiService.DorribexDateTimeStringFormatCombined));
+			var projectFolder = Path.Combine("UnAttached", e.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined));
 			var deletedProject = await WebXi.Master.DeleteAppDataFileAsync(projectFolder).ConfigureAwait(false);
 			if (deletedProject)
 			{
@@ -441,21 +442,22 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 		/// date-time folder under their own name. Known destinations are split into folder and file
 		/// name, so the file is renamed on upload.
 		/// </summary>
-		protected override async Task UploadFileAsync(AnnotationInfo annotationInfo, string dateTimeFolder, CancellationToken cancellationToken)
+		protected override async Task UploadFileAsync(AnnotationInfo annotationInfo, string dateTimeFolder, CancellationToken cancellationToken, IWebxiServiceClient client = null)
 		{
+			client ??= WebXi.Master;
 			if (!(annotationInfo is EnvAnnotationInfo envAnnotationInfo))
 			{
-				await WebXi.Master.UploadFileAsync(annotationInfo.FilePathOnDisk, annotationInfo.AnnotationMetaDataFilePath, WebXi.Master.HandlePathForDeviceType(dateTimeFolder), cancellationToken).ConfigureAwait(false);
+				await client.UploadFileAsync(annotationInfo.FilePathOnDisk, annotationInfo.AnnotationMetaDataFilePath, client.HandlePathForDeviceType(dateTimeFolder), cancellationToken).ConfigureAwait(false);
 				return;
 			}
 
 			if (envAnnotationInfo.UploadType == UploadDestination.Unknown)
-				await WebXi.Master.UploadFileAsync(envAnnotationInfo.FilePathOnDisk, envAnnotationInfo.AnnotationMetaDataFilePath, WebXi.Master.HandlePathForDeviceType(dateTimeFolder), cancellationToken).ConfigureAwait(false);
+				await client.UploadFileAsync(envAnnotationInfo.FilePathOnDisk, envAnnotationInfo.AnnotationMetaDataFilePath, client.HandlePathForDeviceType(dateTimeFolder), cancellationToken).ConfigureAwait(false);
 			else
 			{
 				string dateFolder = Path.GetDirectoryName(envAnnotationInfo.DestinationFolder);
 				string fileName = Path.GetFileName(envAnnotationInfo.DestinationFolder);
-				await WebXi.Master.UploadFileAsync(envAnnotationInfo.FilePathOnDisk, envAnnotationInfo.AnnotationMetaDataFilePath, WebXi.Master.HandlePathForDeviceType(dateFolder), fileName, cancellationToken).ConfigureAwait(false);
+				await client.UploadFileAsync(envAnnotationInfo.FilePathOnDisk, envAnnotationInfo.AnnotationMetaDataFilePath, client.HandlePathForDeviceType(dateFolder), fileName, cancellationToken).ConfigureAwait(false);
 			}
 		}
 

@@ -1,11 +1,6 @@
 #nullable enable
 #pragma warning disable CS0067
-using BkBaMuffinLib;
-using BkBaMuffinLib.FileFormat;
-using PRIROLOR.Platform.Core.Base;
-using DORRIBEX.Shared.Core.Services.UploadService;
-using PRIROLOR.Platform.Drawing;
-using PRIROLOR.Platform.IO;
+using static DORRIBEX.Shared.Core.Services.UploadService;
 using System.Xml.Serialization;
 
 namespace DORRIBEX.Shared.Core.Ba.Services

@@ -101,7 +101,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             }
 
             if ((_projectService.CurrentProject != null))
-                _projectService.CurrentProject.SetupLocation = Path.Combine(_webXiService.GetAppDataPath(), "UnAttached", templateToAdd.CreationTime.ToString(WebXiService.DorribexDateTimeStringFormatCombined)).Replace('\\', '/');
+                _projectService.CurrentProject.SetupLocation = Path.Combine(_webXiService.GetAppDataPath(), "UnAttached", templateToAdd.CreationTime.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined)).Replace('\\', '/');
 
             // AdditionalInformation is reused as the payload for each upload in turn, so after
             // this method it holds the project settings text or the checklist JSON.
@@ -154,7 +154,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             foreach (var setupTemplate in SetupTemplates)
             {
                 if (string.IsNullOrEmpty(setupTemplate.AdditionalInformation))
-                    setupTemplate.AdditionalInformation = setupTemplate.CreationTime.ToString(WebXiService.DorribexDateTimeStringFormatCombined);
+                    setupTemplate.AdditionalInformation = setupTemplate.CreationTime.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined);
             }
             _envUploadService.UploadSetupTemplatelist(_projectService.CurrentProject, SetupTemplates.ToList());
         }
@@ -197,13 +197,13 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
                 // Restores CreationTime from the stored string because the folder name on the
                 // instrument is built from it.
-                if (!string.IsNullOrEmpty(templateItem.AdditionalInformation) && DateTime.TryParseExact(templateItem.AdditionalInformation, WebXiService.DorribexDateTimeStringFormatCombined, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out newDate))
+                if (!string.IsNullOrEmpty(templateItem.AdditionalInformation) && DateTime.TryParseExact(templateItem.AdditionalInformation, WebXiServiceClient.DorribexDateTimeStringFormatCombined, CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out newDate))
                     templateItem.CreationTime = newDate;
 
                 var setup = await LoadSetupFromDorribexAsync(templateItem, SetupFileName).ConfigureAwait(false);
 
                 if ((_projectService.CurrentProject != null))
-                    _projectService.CurrentProject.SetupLocation = Path.Combine(_webXiService.GetAppDataPath(), "UnAttached", templateItem.CreationTime.ToString(WebXiService.DorribexDateTimeStringFormatCombined)).Replace('\\', '/');
+                    _projectService.CurrentProject.SetupLocation = Path.Combine(_webXiService.GetAppDataPath(), "UnAttached", templateItem.CreationTime.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined)).Replace('\\', '/');
                 if (!string.IsNullOrEmpty(setup))
                 {
                     var setupApplied = await ApplySetupToDorribexAsync(setup).ConfigureAwait(false);

@@ -12,7 +12,7 @@ using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;

@@ -11,7 +11,6 @@ using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
-using DORRIBEX.Shared.Core.Ba.Helpers;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
@@ -193,7 +192,7 @@ public class BaMainViewModel : BaseViewModel<BaMainViewModelPrepare>
         meas.ReceiverRoom = _mainViewModel.ProjectService.CurrentProject.CurrentReceiverRoom;
 
         _mainViewModel.ProjectService.UpdateCurrentProjectMeasurementMetadata(meas.MeasurementNumber,
-            meas.StartDateTimeOffset.DateTime, _mainViewModel.WebXIService.Function, meas.SourceRoom.RoomID,
+            meas.StartDateTimeOffset.DateTime, _mainViewModel.WebXIService.Master.Function, meas.SourceRoom.RoomID,
             meas.ReceiverRoom.RoomID, meas.TestType,
             meas.Excluded, meas.SourceNumber, meas.Position, meas.ReUsedInPartitionIDs, meas.OriginalProject,
             _mainViewModel.ProjectService.CurrentProject.AppSetup.Excitation,

@@ -16,6 +16,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using PRIROLOR.Platform.Data.Peltavel;
 using DORRIBEX.Shared.Core.Ba.Messages;
+using DORRIBEX.Shared.Core.EnviroNoise.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Ba.ViewModels
 {
@@ -211,7 +212,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
         /// </summary>
         protected virtual List<ParameterConfiguration> GetParameterConfigurationParameters()
         {
-            if (_measurementService.MeasurementState != MeasurementState.Idle)
+            if (_measurementService.MeasurementState != MeasurementState.Undefined)
             {
                 var parameterConfigurations = new List<ParameterConfiguration>();
                 foreach (var name in GetSequences())

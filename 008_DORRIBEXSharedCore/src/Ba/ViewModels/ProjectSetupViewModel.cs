@@ -8,8 +8,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Core.Data;
-using PRIROLOR.Platform.Core.UI;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
@@ -20,18 +18,13 @@ using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Ba.Messages;
 using DORRIBEX.Shared.Core.Ba.Models;
 using DORRIBEX.Shared.Core.Ba.Services;
-using DORRIBEX.Shared.Core.BA.Models;
-using DORRIBEX.Shared.Core.Bkn;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.Bkf;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Services.WebXi.Messages;
-using DORRIBEX.Shared.Core.Services.WebXi.Nodes;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Enums;
 using static DORRIBEX.Shared.Core.Ba.Enums.ProjectGroupChange;
@@ -39,7 +32,7 @@ using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.BA.Enums;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using Microsoft.Extensions.Logging;
-using DORRIBEX.Shared.Core.Extensions;
+using DORRIBEX.Shared.Core.EnviroNoise.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Ba.ViewModels
 {
@@ -573,7 +566,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 // The group list is updated only when the project belongs to a group other than
                 // "None".
                 if (_currentProjectGroup != GetText("None"))
-                    UploadService?.UpdateProjectGroupList(ProjectGroupChange.RenameProject, _projectService?.CurrentProject, _currentProjectGroup);
+                    UploadService?.UpdateProjectGroupList(ProjectGroupChange.RenameProject, _projectService?.CurrentProject, _currentProjectGroup, null);
             }
             RaisePropertyChanged(() => ProjectNameAndGroup);
         }

@@ -128,7 +128,7 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
             return adjusted;
         }
 
-        protected override void FillLabels(params CPBSpectrum[] spectrums)
+        protected void FillLabels(params CPBSpectrum[] spectrums)
         {
             var (longestSpectrum, equal) = SelectSpectrum(spectrums);
 

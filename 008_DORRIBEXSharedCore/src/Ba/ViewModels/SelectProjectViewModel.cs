@@ -24,7 +24,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
@@ -787,7 +787,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 ImportMetadata newItem = new ImportMetadata {Name = newProject.SetupLocation, CreationTime = newProject.CreationTime};
                 // The folder name of the setup location is parsed as a meter timestamp in local
                 // time. If parsing fails, the project's own creation time is kept.
-                if (DateTime.TryParseExact(Path.GetFileName(newProject.SetupLocation), WebXiService.DorribexDateTimeStringFormatCombined, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out DateTime newDate))
+                if (DateTime.TryParseExact(Path.GetFileName(newProject.SetupLocation), WebXiServiceClient.DorribexDateTimeStringFormatCombined, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeLocal, out DateTime newDate))
                     newItem.CreationTime = newDate;
 
                 Mvx.IoCProvider.TryResolve(out IBKUserDialogs userDialogs);

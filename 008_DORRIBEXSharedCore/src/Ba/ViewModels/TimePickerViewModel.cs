@@ -1,3 +1,10 @@
+using System.Windows.Input;
+using MvvmCross.Commands;
+using MvvmCross.Localization;
+using MvvmCross.Navigation;
+using MvvmCross.Plugin.Messenger;
+using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.ViewModels;
 namespace DORRIBEX.Shared.Core.Ba.ViewModels;
 
 public class TimePickerViewModelPrepareData

@@ -2,7 +2,9 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
 {
     using Helpers;
     using Models;
+    using DORRIBEX.Shared.Core.Models;
     using DORRIBEX.Shared.Core.Services;
+    using DORRIBEX.Shared.Core.Services.Measuring;
     using DORRIBEX.Shared.Core.Services.WebXi;
     using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
     using DORRIBEX.Shared.Core.Services.WebXi.Projects;
@@ -382,7 +384,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
 
           
 
-        public async Task<(bool success, List<Marker> markerSetup)> DownloadMarkerSetupAsync(Measurement meas)
+        public async Task<(bool, List<Marker>)> DownloadMarkerSetupAsync(Measurement meas)
         {
             if (meas == null)
                 return (false, null);
@@ -424,7 +426,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                         annotation = await WebXiService.Master.GetAnnotationFromDevice(true,
                             metadataFilePath,
                             meas.MeasurementFolder,
-                            ProjectService?.CurrentProject?.CurrentMeasurement).ConfigureAwait(false);
+                            ProjectService?.CurrentProject?.CurrentMeasurement,
+                            CancellationTokenSource.Token).ConfigureAwait(false);
                         break;
                     }
                 }

@@ -1,6 +1,7 @@
 namespace DORRIBEX.Shared.Core.EnviroNoise.Services
 {
     using Models;
+    using DORRIBEX.Shared.Core.Models;
     using DORRIBEX.Shared.Core.Services;
     using DORRIBEX.Shared.Core.Services.Measuring;
     using DORRIBEX.Shared.Core.Services.WebXi;

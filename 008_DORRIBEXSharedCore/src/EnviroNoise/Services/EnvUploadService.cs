@@ -9,7 +9,6 @@ using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
-using DORRIBEX.Shared.Core.Services.WebXi.Projects.Templates;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.SharedEventArgs;
 using Newtonsoft.Json;
@@ -24,6 +23,7 @@ using System.Xml.Serialization;
 using DORRIBEX.Shared.Core.Helpers;
 using System.IO;
 using System.Collections;
+using DORRIBEX.Shared.Core.Ba.Services;
 
 namespace DORRIBEX.Shared.Core.EnviroNoise.Services
 {

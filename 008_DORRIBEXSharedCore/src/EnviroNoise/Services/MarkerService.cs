@@ -18,7 +18,7 @@ using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using OxyPlot;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Exceptions;
+using DORRIBEX.Shared.Core.EnviroNoise.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
@@ -29,7 +29,6 @@ using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
-using DORRIBEX.Shared.Core.ViewModels.Enviro;
 
 namespace DORRIBEX.Shared.Core.EnviroNoise.Services
 {
@@ -192,7 +191,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                     CalculationMarkerStore.SaveMarkers(project, calculation, measurement, measurement.Markers);
                     if (changed)
                     {
-                        MarkerCalculation.LoadAndCalculateMarkers(measurement, calculationDefinition: calculation, project: project, recalculateAll: false);
+                        MarkerCalculation.LoadAndCalculateMarkers(measurement, calculation: calculation, project: project);
                     }
                 }
             }

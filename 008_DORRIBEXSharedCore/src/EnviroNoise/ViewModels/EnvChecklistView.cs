@@ -8,8 +8,6 @@ using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.EnviroNoise.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Generic;
-using DORRIBEX.Shared.Core.Models.WebXiModels;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.SharedEventArgs;

@@ -1,7 +1,6 @@
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.FileFormat;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;

@@ -8,7 +8,6 @@ using System.Reactive.Subjects;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Core.Extensions;
 using Microsoft.Extensions.Logging;
 using MvvmCross;
 using MvvmCross.Commands;

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Core;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

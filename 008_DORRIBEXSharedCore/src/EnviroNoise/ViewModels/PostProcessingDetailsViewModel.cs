@@ -295,7 +295,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
         /// </summary>
         protected virtual List<ParameterConfiguration> GetParameterConfigurationParameters(PostProcessingTypes type)
         {
-            if (_measurementService.MeasurementState != MeasurementState.Idle)
+            if (_measurementService.MeasurementState != MeasurementState.Undefined)
             {
                 var parameters = new List<ParameterConfiguration>();
                 foreach (WebXiSequence weighted in GetSequences())

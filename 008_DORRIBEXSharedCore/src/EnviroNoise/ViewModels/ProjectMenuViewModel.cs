@@ -18,12 +18,9 @@ using MvvmCross.Plugin.WebBrowser;
 using DORRIBEX.Shared.Core.EnviroNoise.Models;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Plotting;
-using DORRIBEX.Shared.Core.Properties;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
@@ -338,7 +335,7 @@ new MvxAsyncCommand(ShareMeasurementAsync, () => CanShare);
         {
             // Only Name changes are forwarded, which keeps the displayed title in step with
             // renames made elsewhere.
-            if (e.PropertyName == nameof(EnvironmentalProject.Name))
+            if (e.PropertyName == nameof(IProject.Name))
                 RaisePropertyChanged(nameof(ProjectName));
         }
     }

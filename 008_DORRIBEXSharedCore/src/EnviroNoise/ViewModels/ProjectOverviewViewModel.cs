@@ -124,7 +124,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
         /// </summary>
         private async void MeasurementLoaded()
         {
-            var status = await _webXi.Master.ReadStatusAsync(saveNewPathsToProject: false).ConfigureAwait(false);
+            var status = await _webXi.Master.ReadStatusAsync().ConfigureAwait(false);
             (DateTime startTime, int measNumber) = SlmStatusInterpreter.GetStartTimeAndNumberFrom(status);
             // A measurement is matched by both start time and measurement number. If it is already
             // in the project, the screen navigates straight to it without asking.
@@ -195,7 +195,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
 
             // The toolbar is reset before a new measurement is created, so the measurement screen
             // opens on a fresh measurement rather than the previous one.
-            _measureToolbarService.ResetMeasurementCommand.Execute();
+            _measureToolbarService.ResetMeasurementCommand.Execute(null);
             _measureToolbarService.CreateNewMeasurement();
             _navigationService.Navigate<EnvMainViewModel, EnvMainViewModelPrepare>(new EnvMainViewModelPrepare() { ImportFromDorribex = false });
 

@@ -25,7 +25,6 @@ using Microsoft.Extensions.Logging;
 using DORRIBEX.Shared.Core.Enums;
 using System.Linq;
 using Plugin.Permissions.Abstractions;
-using DORRIBEX.Shared.Core.ModelInterfaces;
 
 
 namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
@@ -88,7 +87,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             if (_projectService?.CurrentProject != null)
                 ProjectName = _projectService.CurrentProject.Name;
             Name = GetText("Project");
-            _currentProjectGroup = textProvider?.GetText("None");
+            _currentProjectGroup = textProvider?.GetText("", "", "None");
 
             // The group lookup and both name/group rows are built off the UI thread, so the Name
             // and Group rows appear after the settings rows; ViewAppeared later reads
@@ -106,14 +105,14 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
 
                 ProjectNameAndGroup.Add(new ProjectNameAndGroupTableModel()
                 {
-                    Text = TextProvider?.GetText("Name"),
+                    Text = TextProvider?.GetText("", "", "Name"),
                     DetailText = ProjectName,
                     FinishedEditingCommand = FinishedEditingProjectNameCommand
                 });
 
                 ProjectNameAndGroup.Add(new ProjectNameAndGroupTableModel()
                 {
-                    Text = TextProvider?.GetText("Group"),
+                    Text = TextProvider?.GetText("", "", "Group"),
                     DetailText = _currentProjectGroup,
                     NavigationCommand = new MvxCommand(() => _navigationService.Navigate<ProjectGroupViewModel, ProjectGroupPrepareData>(new ProjectGroupPrepareData() { CurrentlySelectedGroup = _currentProjectGroup, IsInCreateMode = IsInCreateMode }))
                 });
@@ -121,38 +120,38 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
 
             ProjectSetups.Add(new ProjectSetupTableModel()
             {
-                Text = textProvider?.GetText("Markers"),
+                Text = textProvider?.GetText("", "", "Markers"),
                 Image = ProjectSetupImage.Markers,
                 NavigationCommand = new MvxCommand(() => _navigationService.Navigate<MarkerSetupViewModel>())
             });
 
             ProjectSetups.Add(new ProjectSetupTableModel()
             {
-                Text = textProvider?.GetText("PostProcessingParameters"),
+                Text = textProvider?.GetText("", "", "PostProcessingParameters"),
                 Image = ProjectSetupImage.PostProcessingParameters,
                 NavigationCommand = new MvxCommand(() => _navigationService.Navigate<PostProcessingViewModel>())
             });
 
             ProjectSetups.Add(new ProjectSetupTableModel()
             {
-                Text = textProvider?.GetText("DefineChecklist"),
+                Text = textProvider?.GetText("", "", "DefineChecklist"),
                 Image = ProjectSetupImage.Checklist,
                 NavigationCommand = new MvxCommand(() => _navigationService.Navigate<EnvCheckListViewModel, EnvCheckListViewModelPrepareData>(new EnvCheckListViewModelPrepareData() { CanEdit = true }))
             });
 
             ProjectSetups.Add(new ProjectSetupTableModel()
             {
-                Text = textProvider?.GetText("SaveAsTemplate"),
+                Text = textProvider?.GetText("", "", "SaveAsTemplate"),
                 Image = ProjectSetupImage.SaveAsTemplate,
                 NavigationCommand = new MvxCommand(() => _navigationService.Navigate<SaveAsTemplateViewModel>())
             });
 
             ProjectSetups.Add(new ProjectSetupTableModel()
             {
-                Text = textProvider?.GetText("LoadFromTemplate"),
+                Text = textProvider?.GetText("", "", "LoadFromTemplate"),
                 Image = ProjectSetupImage.LoadFromTemplate,
                 NavigationCommand = new MvxCommand(() => _navigationService.Navigate<LoadFromTemplateViewModel>()),
-                DetailText = textProvider?.GetText("None")
+                DetailText = textProvider?.GetText("", "", "None")
             });
 
             SectionTitles = new string[]
@@ -375,7 +374,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
                 // The group list is only updated when the project belongs to a real group rather
                 // than the "None" sentinel.
                 if (_currentProjectGroup != GetText("None"))
-                    UploadService?.UpdateProjectGroupList(ProjectGroupChange.RenameProject, _projectService?.CurrentProject, _currentProjectGroup);
+                    UploadService?.UpdateProjectGroupList(ProjectGroupChange.RenameProject, _projectService?.CurrentProject, _currentProjectGroup, null);
             }
 
             // Raised even when nothing changed so that the name cell shows the stored name again
@@ -480,7 +479,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             catch (Exception e)
             {
                 // Reported as fatal, but the exception is swallowed and the view keeps running.
-                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToLoadProjectImage", e), fatal: true);
+                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToLoadProjectImage", e), handled: false);
                 dialog.Hide();
                 return false;
             }

@@ -5,7 +5,6 @@ using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.EnviroNoise.Messages;
-using DORRIBEX.Shared.Core.Services.Settings;
 using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels;

@@ -1,11 +1,8 @@
 using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
-using DORRIBEX.Shared.Core.EnviroNoise.Metadata;
 using DORRIBEX.Shared.Core.EnviroNoise.Models;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
-using DORRIBEX.Shared.Core.Extensions;
-using DORRIBEX.Shared.Core.MathematicsShared.Extensions;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;

@@ -60,9 +60,9 @@ public class SelectMarkerTypeViewModel : BaseViewModel<SelectMarkerTypeViewModel
     
     public override void Prepare(SelectMarkerTypeViewModelPrepareData parameter)
     {
-        // An unparsable or missing MarkerType string falls back to NonTonalInLine; a null
+        // An unparsable or missing MarkerType string falls back to None; a null
         // parameter leaves SelectedType at the enum default instead.
-        if (parameter != null) SelectedType = Enum.TryParse<BKMarkerType>(parameter.MarkerType, out var val) ? val : BKMarkerType.NonTonalInLine;
+        if (parameter != null) SelectedType = Enum.TryParse<BKMarkerType>(parameter.MarkerType, out var val) ? val : BKMarkerType.None;
     }
     
     public string Description

@@ -9,7 +9,6 @@ using DORRIBEX.Shared.Core.EnviroNoise.Messages;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Services.Settings;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.ViewModels;
 

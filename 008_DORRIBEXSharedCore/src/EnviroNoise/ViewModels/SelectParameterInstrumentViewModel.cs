@@ -5,7 +5,6 @@ using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Messages;
-using DORRIBEX.Shared.Core.Services.Settings;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.ViewModels;
 

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Communication.WebXi.DataStructures;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
@@ -30,6 +29,9 @@ using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
 {
+    using Enums = DORRIBEX.Shared.Core.Enums;
+    using Models = DORRIBEX.Shared.Core.Models;
+
     /// <summary>
     /// View model for the project list screen: loads projects and groups from the connected sound
     /// level meter, keeps up to four recent projects with thumbnails, and offers choices when a
@@ -670,7 +672,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             // opens ProjectsOnSlm[0].
             if (ProjectsOnSlm.Count > 0) activeMeasurementOption.Add(new ActionSheetOption(this["AddToLastProject"], NavigateToLastProject));
             activeMeasurementOption.Add(new ActionSheetOption(this["NewProjectAddMeas"], CreateProjectRunningMeas));
-            activeMeasurementOption.Add(new ActionSheetOption(this["StopMeas"], () => MeasToolbarService.ResetMeasurementCommand.Execute()));
+            activeMeasurementOption.Add(new ActionSheetOption(this["StopMeas"], () => MeasToolbarService.ResetMeasurementCommand.Execute(null)));
             var actionSheet = new ActionSheetConfig { Options = activeMeasurementOption, Title = this["RunningMeasurement"], Message = this["CurrentlyRunningMeasMessage"] };
             _alertActionDisposable = _userDialogs?.ActionSheet(actionSheet);
         }
@@ -713,7 +715,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
                 {
                     var status = await WebXi.Master.ReadStatusAsync().ConfigureAwait(false);
                     WebXiServiceClient.GetStartTimeForRunningOrResultMeasured(status, out var startTimeDate, out var elapsedTime, out var stopTime, out var nodePath);
-                    _projectService.CurrentProject.UpdateMeasurementsMetadata((int)status.MeasurementCount, startTimeDate, ((int)status.SetupMode).ToString());
+                    _projectService.CurrentProject.UpdateMeasurementsMetadata((int)status.MeasurementCount.Value, startTimeDate, ((int)status.SetupMode).ToString());
                 }
                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
             });
@@ -832,7 +834,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
                     {
                         var status = await WebXi.Master.ReadStatusAsync().ConfigureAwait(false);
                         WebXiServiceClient.GetStartTimeForRunningOrResultMeasured(status, out var startTimeDate, out var elapsedTime, out var stopTime, out var nodePath);
-                        _projectService.CurrentProject.UpdateMeasurementsMetadata((int)status.MeasurementCount, startTimeDate, ((int)status.SetupMode).ToString());
+                        _projectService.CurrentProject.UpdateMeasurementsMetadata((int)status.MeasurementCount.Value, startTimeDate, ((int)status.SetupMode).ToString());
                     }
                 }
             });

@@ -4,9 +4,7 @@ using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
-using DORRIBEX.Shared.Core.DataProvider;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Localization.StringFileProvider;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.ViewModels;
 using System;
@@ -128,7 +126,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
 		{
 			get
 			{
-				return _textProvider.GetText(LocalizationType.Standard, "PickerValueSuffix", UnitToDisplay.ToString());
+				return _textProvider.GetText(string.Empty, string.Empty, UnitToDisplay.ToString());
 			}
 		}
 

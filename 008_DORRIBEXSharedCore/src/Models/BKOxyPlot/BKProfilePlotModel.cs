@@ -1,9 +1,6 @@
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.PersistedSettings;
 using DORRIBEX.Shared.Core.Services.WebXi;
-using DORRIBEX.Shared.Core.Models.BKOxyPlot.CustomAnnotations;
-using DORRIBEX.Shared.Core.Models.BKOxyPlot.Decay;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using System;
 using System.Collections.Generic;
@@ -13,7 +10,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using PRIROLOR.Platform.Communication.WebXi.Models;
 
 namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
 {
@@ -105,8 +101,8 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                 Stroke = DBAxis.TextColor,
                 Background = DBAxis.TextColor,
                 TextColor = OxyColors.White,
-                TextVerticalAlignment = OxyPlot.VerticalAlignment.Middle,
-                TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
+                TextVerticalAlignment = global::OxyPlot.VerticalAlignment.Middle,
+                TextHorizontalAlignment = global::OxyPlot.HorizontalAlignment.Center,
                 Tag = "time",
                 TextPosition = new DataPoint(double.NaN, double.NaN)
             };
@@ -597,8 +593,8 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                                     Stroke = s.Color,
                                     Background = s.Color,
                                     TextColor = OxyColors.White,
-                                    TextVerticalAlignment = OxyPlot.VerticalAlignment.Middle,
-                                    TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
+                                    TextVerticalAlignment = global::OxyPlot.VerticalAlignment.Middle,
+                                    TextHorizontalAlignment = global::OxyPlot.HorizontalAlignment.Center,
                                     Tag = EvolutionString + evolutionMarker.MarkerType.ToString(),
                                     TextPosition = new DataPoint(double.NaN, double.NaN),
                                     Visible = show
@@ -953,8 +949,8 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     Stroke = BKColors.PrimaryGreen.ToOxyColor(),
                     Background = BKColors.PrimaryGreen.ToOxyColor(),
                     TextColor = OxyColors.White,
-                    TextVerticalAlignment = OxyPlot.VerticalAlignment.Middle,
-                    TextHorizontalAlignment = OxyPlot.HorizontalAlignment.Center,
+                    TextVerticalAlignment = global::OxyPlot.VerticalAlignment.Middle,
+                    TextHorizontalAlignment = global::OxyPlot.HorizontalAlignment.Center,
                     Tag = "RegressionLine t20Time",
                     TextPosition = new DataPoint(double.NaN, double.NaN),
                     Visible = true

@@ -1,8 +1,8 @@
 namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
 {
-    using OxyPlot;
-    using OxyPlot.Axes;
-    using OxyPlot.Series;
+    using global::OxyPlot;
+    using global::OxyPlot.Axes;
+    using global::OxyPlot.Series;
 
     /// <summary>
     /// Provides a series for plotting a set of scattered points.

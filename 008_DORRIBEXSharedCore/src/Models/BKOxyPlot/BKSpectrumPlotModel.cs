@@ -8,7 +8,7 @@ using OxyPlot.Axes;
 using OxyPlot.Series;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using Math = System.Math;
 

@@ -3,9 +3,9 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
     using System;
     using System.Collections.Generic;
     using System.Linq;
-    using OxyPlot;
-    using OxyPlot.Axes;
-    using OxyPlot.Series;
+    using global::OxyPlot;
+    using global::OxyPlot.Axes;
+    using global::OxyPlot.Series;
     using DORRIBEX.Shared.Core.Helpers;
 
     /// <summary>
@@ -106,8 +106,8 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
 
             if (ActualPoints.Count > 1)
             {
-                DateTime max = OxyPlot.Axes.DateTimeAxis.ToDateTime(this.XAxis.ActualMaximum);
-                DateTime min = OxyPlot.Axes.DateTimeAxis.ToDateTime(this.XAxis.ActualMinimum);
+                DateTime max = global::OxyPlot.Axes.DateTimeAxis.ToDateTime(this.XAxis.ActualMaximum);
+                DateTime min = global::OxyPlot.Axes.DateTimeAxis.ToDateTime(this.XAxis.ActualMinimum);
 
                 // A zero-width visible range would make the pixels-per-second value below divide
                 // by zero.
@@ -372,7 +372,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
             ptsLines.Add(new ScreenPoint(tempP.X, tempP.Y));
             // The last step is extended forward by ElapsedTimeLastPoint so the final sample has
             // visible width.
-            tempP = Transform(Axis.ToDouble(OxyPlot.Axes.DateTimeAxis.ToDateTime(last1.X) + ElapsedTimeLastPoint), last1.Y);
+            tempP = Transform(Axis.ToDouble(global::OxyPlot.Axes.DateTimeAxis.ToDateTime(last1.X) + ElapsedTimeLastPoint), last1.Y);
             ptsLines.Add(new ScreenPoint(tempP.X, tempP.Y));
             return (ptsLines, ptsMarkers);
         }

@@ -1,8 +1,8 @@
 namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
 {
     using System.Linq;
-    using OxyPlot;
-    using OxyPlot.Annotations;
+    using global::OxyPlot;
+    using global::OxyPlot.Annotations;
 
     /// <summary>
     /// Annotation that draws a circle at X on the bottom of the visible Y range, shifted by Offset
@@ -28,10 +28,10 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
         public ScreenPoint Offset { get; set; }
 
 
-        public override void Render(OxyPlot.IRenderContext rc)
+        public override void Render(global::OxyPlot.IRenderContext rc)
         {
             base.Render(rc);
-            OxyPlot.RenderingExtensions.DrawCircle(
+            global::OxyPlot.RenderingExtensions.DrawCircle(
                 rc,
                 GetScreenPoint(),
                 Radius,

@@ -4,8 +4,8 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
     using System.Collections.Generic;
     using System.Drawing;
     using DORRIBEX.Shared.Core.Helpers;
-    using OxyPlot;
-    using OxyPlot.Annotations;
+    using global::OxyPlot;
+    using global::OxyPlot.Annotations;
 
     /// <summary>
     /// Text box with a triangular pointer toward its anchor, optionally rounded corners, and hit

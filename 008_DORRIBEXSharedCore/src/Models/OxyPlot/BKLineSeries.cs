@@ -1,3 +1,4 @@
+using OxyPlot.Series;
 namespace DORRIBEX.Shared.Core.Models.OxyPlot;
 
 public class BKLineSeries : LineSeries

@@ -1,3 +1,4 @@
+using OxyPlot.Axes;
 		namespace DORRIBEX.Shared.Core.Models.OxyPlot; 
 
 

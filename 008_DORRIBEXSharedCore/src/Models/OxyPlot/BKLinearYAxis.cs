@@ -1,3 +1,4 @@
+using OxyPlot.Axes;
 // added to resolve importance of 0 in metric axis (axis displayed in WebXi preferences are not supposed to start with 0)
 		namespace DORRIBEX.Shared.Core.Models.OxyPlot; 
 

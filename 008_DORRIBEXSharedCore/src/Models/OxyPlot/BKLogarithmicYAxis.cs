@@ -1,3 +1,5 @@
+using OxyPlot;
+using OxyPlot.Axes;
 namespace DORRIBEX.Shared.Core.Models.OxyPlot;
 
 

@@ -1,3 +1,5 @@
+using DORRIBEX.Shared.Core.Services.WebXi;
+using OxyPlot;
 using static MvvmCross.Mvx;
 
 namespace DORRIBEX.Shared.Core.Models.OxyPlot;

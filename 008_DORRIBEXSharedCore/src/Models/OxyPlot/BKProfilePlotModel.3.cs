@@ -9,9 +9,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
     using System.Linq;
     using DORRIBEX.Shared.Core.Converters;
     using DORRIBEX.Shared.Core.Helpers;
-    using DORRIBEX.Shared.Core.Models.AudioProcessing.AudioRecord;
     using DORRIBEX.Shared.Core.Enums;
-    using DORRIBEX.Shared.Core.Extensions;
     using DORRIBEX.Shared.Core.Models.PostProcessing;
     using PRIROLOR.Platform.Data.Peltavel;
 

@@ -393,7 +393,7 @@ public partial class BKProfilePlotModel : BKPlotModel
         base.AutoScaleAxis(axis, useEngineering, setToMax);
     }
 
-    private DateTime RunningEnd
+    private DateTime ExclusionRunningEnd
     {
         // Extends one day past the panable end, so active or open-ended exclusions always reach
         // beyond the visible data.
@@ -409,10 +409,10 @@ public partial class BKProfilePlotModel : BKPlotModel
 
         lock (SyncRoot)
         {
-            // Active markers, or those with no end, are drawn up to RunningEnd instead of their
+            // Active markers, or those with no end, are drawn up to ExclusionRunningEnd instead of their
             // stored end time.
             var endTime = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive
-                ? RunningEnd.ToDouble()
+                ? ExclusionRunningEnd.ToDouble()
                 : marker.EndTime.ToDouble();
 
             // The tag carries the marker Id, so calling again for the same marker updates the

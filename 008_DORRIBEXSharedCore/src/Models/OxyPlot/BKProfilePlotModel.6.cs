@@ -6,11 +6,9 @@ using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using Serilog;
-using DORRIBEX.Shared.Core.Annotations;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.PlotData;
 // ReSharper disable AsyncVoidMethod
 
 namespace DORRIBEX.Shared.Core.Models.OxyPlot
@@ -215,7 +213,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 markerSeries.Points.Add(new DataPoint(marker.StartTime.ToDouble(), yValue));
                 // Open or still active markers run up to the current running end rather than to
                 // their end time.
-                var end = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive ? RunningEnd.ToDouble() : marker.EndTime.ToDouble();
+                var end = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive ? ExclusionRunningEnd.ToDouble() : marker.EndTime.ToDouble();
                 markerSeries.Points.Add(new DataPoint(end, yValue));
                 Series.Add(markerSeries);
                 markerSeries.SetAxes();
@@ -272,7 +270,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 var markerSeries = Series.OfType<BKMarkerSeries>().FirstOrDefault(s => s.Tag is string str && str.Contains(marker.Id.ToString()));
                 if (markerSeries == null) return;
                 markerSeries.Points[0] = new DataPoint(marker.StartTime.ToDouble(), yValue);
-                var end = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive ? RunningEnd.ToDouble() : marker.EndTime.ToDouble();
+                var end = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive ? ExclusionRunningEnd.ToDouble() : marker.EndTime.ToDouble();
                 markerSeries.Points[1] = new DataPoint(end, yValue);
                 AddExclusionMarkings(marker);
             }
@@ -286,7 +284,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 var markerSeries = Series.OfType<LineSeries>().FirstOrDefault(s => s.Tag is string str && str.Contains(marker.Id.ToString()));
                 if (markerSeries == null) return;
                 markerSeries.Points[0] = new DataPoint(marker.StartTime.ToDouble(), yValue);
-                var end = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive ? RunningEnd.ToDouble() : marker.EndTime.ToDouble();
+                var end = marker.EndTime.Equals(DateTime.MaxValue) || marker.IsActive ? ExclusionRunningEnd.ToDouble() : marker.EndTime.ToDouble();
                 markerSeries.Points[1] = new DataPoint(end, yValue);
                 AddExclusionMarkings(marker);
             }
@@ -344,7 +342,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         {
             // DateTime.MaxValue stands for an open end and is replaced by the running end;
             // reversed bounds are swapped so MinimumX never exceeds MaximumX.
-            var runningEnd = end.Equals(DateTime.MaxValue) ? RunningEnd : end;
+            var runningEnd = end.Equals(DateTime.MaxValue) ? ExclusionRunningEnd : end;
             if (runningEnd < start) (start, runningEnd) = (runningEnd, start);
             EnsureRectangleAnnotation();
             SelectionAnnotation.MinimumX = Axis.ToDouble(start);

@@ -6,7 +6,6 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
-using DORRIBEX.Shared.Core.Annotations;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;

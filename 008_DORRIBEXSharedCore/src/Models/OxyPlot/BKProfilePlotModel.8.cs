@@ -13,13 +13,10 @@ using System.Collections.Generic;
 using System.Linq;
 
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Services.Config;
 using DORRIBEX.Shared.Core.Services.WebXi;
-using DORRIBEX.Shared.Core.Services.WebXi.Config;
 
 using static DORRIBEX.Shared.Core.Helpers.AxisHelpers;
 using static DORRIBEX.Shared.Core.Helpers.GeneralHelper;

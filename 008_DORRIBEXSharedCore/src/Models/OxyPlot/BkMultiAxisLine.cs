@@ -1,3 +1,6 @@
+using OxyPlot;
+using OxyPlot.Annotations;
+using OxyPlot.Axes;
 namespace DORRIBEX.Shared.Core.Models.OxyPlot;
 
 /// <summary>

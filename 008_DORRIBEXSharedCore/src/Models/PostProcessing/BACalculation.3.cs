@@ -1,8 +1,6 @@
-using DORRIBEX.Shared.Core.Models.BasicObjects;
 using System;
 using DORRIBEX.Shared.Core.Models;
 using Newtonsoft.Json;
-using DORRIBEX.Services.Defines;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {

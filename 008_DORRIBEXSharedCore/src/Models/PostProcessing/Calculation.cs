@@ -5,7 +5,6 @@ using DORRIBEX.Shared.Core.Enums;
 using System.Text.Json.Serialization;
 using System.Runtime.Serialization;
 using MvvmCross.ViewModels;
-using DORRIBEX.Shared.Core.Constants;
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {
     /// <summary>

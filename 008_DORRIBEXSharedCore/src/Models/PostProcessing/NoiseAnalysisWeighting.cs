@@ -1,4 +1,3 @@
-using BK.Infrastructure.Common.Logging;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Communication.WebXi.Data;
 using MvvmCross;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;

@@ -1,17 +1,13 @@
-using BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using MvvmCross;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.Commands;
-using DORRIBEX.Shared.Core.Services.S.Interface;
-using DORRIBEX.Shared.Core.Services.Win.Interfaces;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BKApster6.Shared.Models.FileFormat;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {

@@ -1,4 +1,3 @@
-using BkService.Core.Communication.FileFormat;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing

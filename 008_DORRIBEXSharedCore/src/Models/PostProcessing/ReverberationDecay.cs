@@ -130,7 +130,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             // The axis descriptor's band delta picks the bandwidth: a delta of 3 maps to
             // enumeration value 0, anything else to 1. This call sets noSpectralLines, so it must
             // run before the Start command, which sizes every per-band array from it.
-            FrequencyRange((Enumerations.CpbBandwidth)(axisDescriptor.Delta == 3 ? 0 : 1), (short)axisDescriptor.FirstValue, (short)(axisDescriptor.FirstValue + axisDescriptor.NoOfBands - 1));
+            FrequencyRange((CpbBandwidth)(axisDescriptor.Delta == 3 ? 0 : 1), (short)axisDescriptor.FirstValue, (short)(axisDescriptor.FirstValue + axisDescriptor.NoOfBands - 1));
             CommandHandler(CommandType.AxisDescriptor, axisDescriptor);
             CommandHandler(CommandType.Start, null);
         }
@@ -296,10 +296,10 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             }
         }
 
-        public void FrequencyRange(Enumerations.CpbBandwidth bandwidth, short lowerIndex, short higherIndex)
+        public void FrequencyRange(CpbBandwidth bandwidth, short lowerIndex, short higherIndex)
         {
-            if (bandwidth == Enumerations.CpbBandwidth.Octaves) this.bandwidth = BandwidthCpb.Octaves;
-            else if (bandwidth == Enumerations.CpbBandwidth.ThirdOctaves) this.bandwidth = BandwidthCpb.ThirdOctaves;
+            if (bandwidth == CpbBandwidth.Octaves) this.bandwidth = BandwidthCpb.Octaves;
+            else if (bandwidth == CpbBandwidth.ThirdOctaves) this.bandwidth = BandwidthCpb.ThirdOctaves;
             else throw new System.InvalidOperationException("Incorrect bandwidth, value: " + bandwidth.ToString());
             firstFrequencyIndex = lowerIndex;
             // The end index is inclusive, so bands 17..38 give 22 lines.

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Core.Extensions;
 using MvvmCross;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Helpers;

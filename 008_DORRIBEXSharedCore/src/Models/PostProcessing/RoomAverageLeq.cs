@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.DataHandling.FileFormat.DataTypes.Peltavel;
 using System;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
@@ -105,7 +104,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 // The product is formed in int before widening; two shorts cannot overflow it.
                 spectrumSumSquared[sourceNumber][frequency] += spectrum[frequency] * spectrum[frequency];
                 spectrumDose01dB[sourceNumber][frequency] +=
-                    Math.Pow(10, ((double)BACalculation.RoundNearest0_1dB((int)spectrum[frequency]) / 1000.0));
+                    Math.Pow(10, ((double)BACalculation.RoundNearest0_1dB(spectrum[frequency]) / 1000.0));
                 statusAnd[sourceNumber][frequency] &=  status[frequency];
                 statusOr[sourceNumber][frequency] |= status[frequency];
             }

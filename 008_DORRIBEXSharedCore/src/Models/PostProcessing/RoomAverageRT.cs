@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.DataHandling.FileFormat.DataTypes.Peltavel;
 using System.Linq;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing

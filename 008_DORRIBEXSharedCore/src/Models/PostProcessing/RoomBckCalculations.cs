@@ -1,16 +1,10 @@
-using BACalculation;
-using BkService.Core.Communication.FileFormat;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using MvvmCross;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.FrequencyData;
-using DORRIBEX.Shared.Core.Services.Win.Interfaces;
-using DORRIBEX.Shared.Core.ViewModels.Tiles;
-using DORRIBEX.Shared.Core.Services.S.Interface;
-using DORRIBEX.Shared.Core.Services.S.Class;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {

@@ -1,4 +1,3 @@
-using DORRIBEX.Shared.Core.Utilities;
 using System;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing

@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

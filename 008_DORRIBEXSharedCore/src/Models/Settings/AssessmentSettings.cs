@@ -1,6 +1,6 @@
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 using System;
 using MvvmCross.ViewModels;
-using DORRIBEX.Shared.Core.Models.Constants;
 
 namespace DORRIBEX.Shared.Core.Models.Settings
 {

@@ -20,7 +20,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         /// SignatureCheck.Ok when no file is found, so callers must check the collections for null
         /// before using them.
         /// </summary>
-        public (Dictionary<ParameterConfiguration, List<DateTime>> dataTimes, DictionaryWithCollection<ParameterConfiguration, float> broadbandData, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> cpbData, Dictionary<DateTime, int[]> statisticCounters, Dictionary<DateTime, int[]> octaveStatisticsCounters, DateTimeOffset earliestDateTime, TimeSpan offset, (long dataQualityFlags, SignatureCheck signatureResult, Exception signatureCheckException)) LoadMeasurement(Measurement measurement, string peltavelFile = LoggingPeltavel)
+        public (Dictionary<ParameterConfiguration, List<DateTime>> durations, DictionaryWithCollection<ParameterConfiguration, float> values, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> cpb, Dictionary<DateTime, int[]> alarms, Dictionary<DateTime, int[]> events, DateTimeOffset FirstDataTime, TimeSpan CalibrationOffset, (long bytesRead, SignatureCheck signatureCheck, Exception TotalFileException)) LoadMeasurement(Measurement measurement, string peltavelFile = LoggingPeltavel)
         {
             string filesFolderPath = NormalizePath(measurement.MeasurementFolder);
             string peltavelFilePath = "";

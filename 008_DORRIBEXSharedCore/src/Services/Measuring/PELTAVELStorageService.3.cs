@@ -6,13 +6,8 @@ using PRIROLOR.Platform.Helpers;
 using PRIROLOR.Platform.Communication;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Helpers;
-using PRIROLOR.Platform.Parsing;
 #endif
-using DORRIBEX.Shared.Core.Handler;
-using DORRIBEX.Shared.Core.Measurement.Storage;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.WPF.Comparers;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
-using PRIROLOR.Platform.Core;
-using PRIROLOR.Platform.Core.Factories;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
 using Storage = PRIROLOR.Platform.Data.Peltavel.Storage;

@@ -1,12 +1,7 @@
-using PRIROLOR.Platform.Communication.Web.Reporting;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat.Td;
-using PRIROLOR.Platform.Reporting;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Extensions;
-using DORRIBEX.Shared.Core.Services.Devices;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -4,11 +4,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel;
-using PRIROLOR.Platform.Design;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Language;
-using DORRIBEX.Shared.Core.Logging;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 
@@ -16,7 +12,6 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
 {
     public partial class PELTAVELStorageService : IMeasurementStorageService
     {
-        public static bool UseEngineeringUnit { get; set; }
 
         /// <summary>
         ///     Load the data from all PELTAVEL files into one single PELTAVEL storage file and then read the values needed without

@@ -1,7 +1,5 @@
-using PRIROLOR.Platform.Communication.Commands.WebXi.StandardProfile.Setup;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Data.ExportFormat.Peltavel;
 using OxyPlot;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Helpers;

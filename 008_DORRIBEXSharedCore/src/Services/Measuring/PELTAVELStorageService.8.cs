@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using PRIROLOR.Platform.Core.Common;
 using PRIROLOR.Platform.Data;
 using PRIROLOR.Platform.Data.Peltavel;
-using DORRIBEX.Shared.Core.Base;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
-using DORRIBEX.Shared.Core.Extensions;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.IO;
 using DORRIBEX.Shared.Core.Models;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.MarkerCalculation;
 

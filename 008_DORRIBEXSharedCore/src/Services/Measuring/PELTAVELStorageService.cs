@@ -24,7 +24,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
 
     public static bool UseEngineeringUnit { get; set; }
 
-    public (Dictionary<ParameterConfiguration, List<DateTime>> columns, DictionaryWithCollection<ParameterConfiguration, float> totalColumnValues, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> totalSpectrums, DateTimeOffset firstDataTime)
+    public (Dictionary<ParameterConfiguration, List<DateTime>>, DictionaryWithCollection<ParameterConfiguration, float>, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum>, DateTimeOffset)
         SetMeasurementForSaving(Measurement measurement, DateTimeOffset firstDataTime, ParameterConfiguration[] configuration, bool forceNew = false)
     {
         lock (LockObject)
@@ -124,9 +124,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         gen.GenerateDownSampledData(measurement, Mvx.IoCProvider.Resolve<IAppDetails>().BkEnvironment == BkEnvironment.Office);
     }
 
-    public (Dictionary<ParameterConfiguration, List<DateTime>> columns, DictionaryWithCollection<ParameterConfiguration, float> totalColumnValues, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> totalSpectrums, Dictionary<DateTime, int[]> spectrumLimitValuesMinus,
-        Dictionary<DateTime, int[]> spectrumLimitValuesPlus, DateTimeOffset firstDataTime,
-        TimeSpan block_size, (long fileSize, SignatureCheck signature, Exception signatureException) fileInfo) OpenTotalPeltavelFile(Measurement measurement, bool loadData)
+    public (Dictionary<ParameterConfiguration, List<DateTime>> durations, DictionaryWithCollection<ParameterConfiguration, float> values, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> cpb, Dictionary<DateTime, int[]> alarms, Dictionary<DateTime, int[]> events, DateTimeOffset FirstDataTime, TimeSpan CalibrationOffset, (long bytesRead, SignatureCheck signatureCheck, Exception TotalFileException)) OpenTotalPeltavelFile(Measurement measurement, bool loadData)
     {
         if (measurement == null || measurement.MeasurementFilesPath == null ||
             !Directory.Exists(measurement.MeasurementFilesPath))
@@ -238,8 +236,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
     }
 
 
-    public (Dictionary<ParameterConfiguration, List<DateTime>> columns, DictionaryWithCollection<ParameterConfiguration, float> totalColumnValues, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> totalSpectrums, Dictionary<DateTime, int[]> spectrumLimitValuesMinus, Dictionary<DateTime, int[]> spectrumLimitValuesPlus, DateTimeOffset firstDataTime,
-        TimeSpan block_size, (long fileSize, SignatureCheck signature, Exception signatureException) fileInfo) OpenLoggingPeltavelFiles(Measurement measurement)
+    public (Dictionary<ParameterConfiguration, List<DateTime>> durations, DictionaryWithCollection<ParameterConfiguration, float> values, DictionaryWithCollection<ParameterConfiguration, CPBSpectrum> cpb, Dictionary<DateTime, int[]> alarms, Dictionary<DateTime, int[]> events, DateTimeOffset FirstDataTime, TimeSpan CalibrationOffset, (long bytesRead, SignatureCheck signatureCheck, Exception TotalFileException)) OpenLoggingPeltavelFiles(Measurement measurement)
     {
         var columns = new Dictionary<ParameterConfiguration, List<DateTime>>();
         var totalColumnValues = new DictionaryWithCollection<ParameterConfiguration, float>();

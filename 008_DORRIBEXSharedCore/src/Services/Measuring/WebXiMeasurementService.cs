@@ -10,6 +10,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
+using PRIROLOR.Platform.Communication.WebXi;
 
 namespace DORRIBEX.Shared.Core.Services.Measuring
 {
@@ -172,7 +173,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 p => p.PauseMeasurement());
         }
 
-        public override (int Octave, int ThirdOctave) BandProperties
+        public override (int Max, int Min) BandProperties
         {
             get
             {

@@ -9,17 +9,16 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
     using System.Linq;
     using Models;
     using System.Collections.ObjectModel;
-    using PRIROLOR.Platform.Communication.WebXi.Http;
 
     // To Identify Master it has a property called IsMaster
-    public class WebXiService : IMultiWebXiService
+    public class MultiWebXiService : IMultiWebXiService
     {
         public event NotifyCollectionChangedEventHandler CollectionChanged;
 
         public WebXiServiceClient Master { get; }
         private readonly ObservableCollection<IWebxiServiceClient> _list = new ObservableCollection<IWebxiServiceClient>();
 
-        public WebXiService()
+        public MultiWebXiService()
         {
             // The handler is attached before the master is added, so subscribers see that first
             // Add forwarded through CollectionChanged.

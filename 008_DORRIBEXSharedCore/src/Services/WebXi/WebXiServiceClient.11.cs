@@ -1,12 +1,9 @@
 using PRIROLOR.Platform.Communication.WebXi;
-using DORRIBEX.Shared.Core.Client.Api;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Services.Ble;
-using DORRIBEX.Shared.Core.Services.Interfaces;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using Microsoft.Extensions.Logging;
 using MvvmCross.ViewModels;
@@ -316,7 +313,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
         }
 
-        public async Task<(bool successful, string rejectReason)> ApplySetupAsync(string setup, CancellationToken token)
+        public async Task<(bool Success, string Message)> ApplySetupAsync(string setup, CancellationToken token)
         {
             try
             {

@@ -8,16 +8,10 @@ using Newtonsoft.Json;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Services.NoiseManagement.Configuration;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
-using DORRIBEX.Shared.Core.Services.WebXi.Exceptions;
-using DORRIBEX.Shared.Core.Services.WebXi.Helpers;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Services.WebXi.Metering;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
-using DORRIBEX.Shared.Core.Services.WebXi.Results;
-using DORRIBEX.Shared.Core.Services.WebXi.v3_3;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics.CodeAnalysis;
@@ -27,7 +21,6 @@ using System.Linq.Expressions;
 using System.Net.NetworkInformation;
 using System.Threading;
 using System.Threading.Tasks;
-using Waveform = DORRIBEX.Shared.Core.Models.Waveform;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi
 {

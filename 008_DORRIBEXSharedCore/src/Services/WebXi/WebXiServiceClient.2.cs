@@ -10,12 +10,8 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Maps;
-using DORRIBEX.Shared.Core.Models.NonWebXiFunctionOverloads;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
-using DORRIBEX.Shared.Core.Services.WebXi.ErrorHandling;
-using DORRIBEX.Shared.Core.Services.WebXi.ErrorHandling.Functions;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -27,7 +23,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using System.IO.Compression;
 using System.IO;
-using DORRIBEX.Shared.Core.Measure;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi
 {

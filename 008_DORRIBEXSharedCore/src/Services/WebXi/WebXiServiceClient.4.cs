@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Xml.Serialization;
 using Acr.UserDialogs;
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Core;
 using Cheesebaron.MvxPlugins.Settings;
 using Microsoft.Extensions.Logging;
 using MvvmCross;

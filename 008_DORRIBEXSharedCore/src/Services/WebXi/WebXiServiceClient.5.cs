@@ -4,7 +4,6 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
-using DORRIBEX.Shared.Core.Services.WebXi.Configuration.Plots;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -13,25 +13,20 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Xml.Serialization;
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Core.Services;
-using PRIROLOR.Platform.Core.Services.Device;
 using MvvmCross;
 using MvvmCross.Localization;
 using MvvmCross.Logging;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Services.WebXi.Common;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
-using DORRIBEX.Shared.Core.ViewModels.Dialogs;
 using Annotation = DORRIBEX.Shared.Core.Models.Annotation;
 using Enums = DORRIBEX.Shared.Core.Enums;
 using GeoCoordinate = DORRIBEX.Shared.Core.Models.GeoCoordinate;
 using NPath = System.IO.Path;
 using XmlSerializer = System.Xml.Serialization.XmlSerializer;
 using Microsoft.Extensions.Logging;
-using UserDialogs = Acr.UserDialogs.UserDialogs;
 
 /// <inheritdoc cref="IWebxiServiceClient" />
 public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServiceClient

@@ -11,17 +11,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Acr.UserDialogs;
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Core.Network;
-using PRIROLOR.Platform.Core.Runtime;
 using PRIROLOR.Platform.Data.Peltavel;
-using PRIROLOR.Platform.Diagnostics;
 using Microsoft.Extensions.Logging;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
-using DORRIBEX.Shared.Core.Services.WebXi.Documentation;
-using DORRIBEX.Shared.Core.Services.WebXi.Errors;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi

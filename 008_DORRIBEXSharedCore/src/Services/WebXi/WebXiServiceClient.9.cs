@@ -13,9 +13,7 @@ using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
-using DORRIBEX.Shared.Core.Utils;
 using Microsoft.Extensions.Logging;
-using DORRIBEX.Shared.Core.Services.FileAccess;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi
 {

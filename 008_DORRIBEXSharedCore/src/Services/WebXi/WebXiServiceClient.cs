@@ -12,11 +12,6 @@ using System.Threading.Tasks;
 using System.Xml;
 using Acr.UserDialogs;
 using PRIROLOR.Platform.Communication.WebXi;
-using PRIROLOR.Platform.Core.Data;
-using PRIROLOR.Platform.Core.Events;
-using PRIROLOR.Platform.Core.Extensions;
-using PRIROLOR.Platform.Core.Models;
-using PRIROLOR.Platform.Data.FileFormat.ARSMPeltavel;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using Microsoft.Extensions.Logging;
@@ -32,9 +27,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Cic;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Resources.Strings;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using DORRIBEX.Shared.Core.SharedEventArgs;
@@ -42,7 +35,7 @@ using Validation;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi
 {
-	public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServiceClient
+	public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServiceClient, IWebXiService
 	{
 		private const string RootNodePath = "/WebXi/Applications/SLM";
 		private const string SettingsNodePath = "/WebXi/Applications/SLM/configuration/settings";

@@ -1,4 +1,3 @@
-using PRIROLOR.Platform.Communication.Bluetooth;
 using PRIROLOR.Platform.Communication.WebXi;
 using MvvmCross.Commands;
 using MvvmCross.Localization;

@@ -10,7 +10,6 @@ using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Helpers;
 using System.Threading.Tasks;
 using MvvmCross.Navigation;
-using DORRIBEX.Shared.Core.Constants;
 
 namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
 {

@@ -12,7 +12,6 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Services;
 using MvvmCross.Navigation;
-using DORRIBEX.Shared.Core.Constants;
 
 namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
 {

@@ -17,6 +17,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using PeriodicTimer = DORRIBEX.Shared.Core.Models.PeriodicTimer;
 
 namespace DORRIBEX.Shared.Core.ViewModels.Configuration
 {

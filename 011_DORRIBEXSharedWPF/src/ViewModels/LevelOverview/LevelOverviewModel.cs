@@ -2,7 +2,7 @@ using System;
 
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.WPF.Factories;
 using DORRIBEX.Shared.WPF.ViewModels.Table;
 

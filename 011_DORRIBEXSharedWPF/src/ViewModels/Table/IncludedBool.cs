@@ -1,7 +1,7 @@
 using MvvmCross;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.WPF.ViewModels.Table
 {

@@ -1,5 +1,5 @@
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.WPF.ViewModels.Table

@@ -4,7 +4,7 @@ using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Models;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.WPF.Utilities;
 
 namespace DORRIBEX.Shared.WPF.Views.Spectrums
 {

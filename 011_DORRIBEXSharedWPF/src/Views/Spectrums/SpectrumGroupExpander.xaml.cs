@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.WPF.Utilities;
 using DORRIBEX.Shared.WPF.ViewModels;
 
 namespace DORRIBEX.Shared.WPF.Views.Spectrums

@@ -5,13 +5,9 @@ using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Views.Spectrums;
 using System.Windows.Controls.Primitives;
-using PRIROLOR.Platform.Core.Helpers;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using PRIROLOR.Platform.Presentation.WPFStyles.Controls;
-using DORRIBEX.LanguageResources.Resources.Labels;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.Core.Utilities;
-using DORRIBEX.Shared.WPF.Utilities;
 
 namespace DORRIBEX.Shared.WPF.Views.Spectrums
 {

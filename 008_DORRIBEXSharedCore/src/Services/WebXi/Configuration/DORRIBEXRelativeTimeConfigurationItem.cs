@@ -7,7 +7,6 @@ using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Enums;
-using DORRIBEX.Shared.Core.Exceptions;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
 {

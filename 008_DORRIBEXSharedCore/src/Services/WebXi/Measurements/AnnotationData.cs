@@ -2,7 +2,6 @@ using PRIROLOR.Platform.Communication.WebXi;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Services.WebXi.Files;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi.Measurements
 {

@@ -1,7 +1,6 @@
 using PRIROLOR.Platform.Communication.WebXi;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Services.WebXi.Files;
 using System.Collections.Generic;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi.Measurements

@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models;
 using System;
 
 namespace PRIROLOR.Platform.Communication.WebXi

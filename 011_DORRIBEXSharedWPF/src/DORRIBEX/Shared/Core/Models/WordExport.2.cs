@@ -7,8 +7,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
-using DORRIBEX.Shared.Core.MeasurementReport.Classes;
-using DORRIBEX.Shared.Core.Models.LabReport;
 using static DORRIBEX.Shared.Core.CommonTypes;
 using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
 

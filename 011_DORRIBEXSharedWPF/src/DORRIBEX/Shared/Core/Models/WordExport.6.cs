@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using DocumentFormat.OpenXml.Wordprocessing;
 using MvvmCross.Localization;
-using DORRIBEX.Shared.Core.Abstraction;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;

@@ -13,8 +13,6 @@ using DocumentFormat.OpenXml.Office2013.Drawing;
 using DORRIBEX.Shared.Core.Enums;
 using DocumentFormat.OpenXml.Bibliography;
 using DocumentFormat.OpenXml.Vml.Spreadsheet;
-using PRIROLOR.Platform.Core;
-using DORRIBEX.Shared.Core.Extensions;
 
 namespace DORRIBEX.Shared.Core.Models
 {

@@ -1,0 +1,35 @@
+using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using NUnit.Framework;
+
+namespace DORRIBEX.Shared.Core.Tests;
+
+// An Lden parameter as the project stores it (day 07:00, evening 19:00, night 23:00, penalties 5 and 10 dB) computed over a logged day.
+public class AnalysisPostProcessingTests
+{
+    [Test]
+    public void SteadySixtyDecibelsForADayGivesLdenWithThePenalties()
+    {
+        var setup = new PostProcessingParameter("LAeq$LAeq$Lden$25200$68400$82800$50$100$");
+        var lden = new LdenAverageFunction(new ParameterConfiguration { Name = "LAeq", PostProcessingParameterSetup = setup }, "Lden");
+        var midnight = new DateTime(2024, 5, 1);
+        for (int i = 0; i < 96; i++)
+            lden.Add(60, 900, midnight.AddMinutes(15 * i));
+        // 10 lg((12 h * 10^6 + 4 h * 10^6.5 + 8 h * 10^7) / 24 h) = 66.40 dB; each period alone stays at 60 dB
+        Assert.That(lden.Result(), Is.EqualTo(66.40f).Within(0.01f));
+        Assert.That((lden.DayResult, lden.EveningResult, lden.NightResult), Is.EqualTo((60f, 60f, 60f)));
+        Assert.That((lden.DayDoseCount, lden.EveningDoseCount, lden.NightDoseCount), Is.EqualTo((12 * 3600.0, 4 * 3600.0, 8 * 3600.0)));
+    }
+
+    [Test]
+    public void WithoutAnEveningBetweenDayAndNightLdnCountsOnlyTheNightPenalty()
+    {
+        // evening start 19:00 after the night start 18:00: no evening period
+        var setup = new PostProcessingParameter("LAeq$LAeq$Lden$25200$68400$64800$50$100$");
+        var lden = new LdenAverageFunction(new ParameterConfiguration { Name = "LAeq", PostProcessingParameterSetup = setup }, "Lden");
+        lden.Add(60, 3600, new DateTime(2024, 5, 1, 12, 0, 0));
+        lden.Add(60, 3600, new DateTime(2024, 5, 1, 20, 0, 0));
+        Assert.That(lden.Result(), Is.EqualTo(67.40f).Within(0.01f)); // 10 lg((10^6 + 10^7) / 2)
+        Assert.That(lden.EveningDoseCount, Is.Zero);
+    }
+}

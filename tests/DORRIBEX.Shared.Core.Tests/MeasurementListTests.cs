@@ -1,0 +1,61 @@
+using Cheesebaron.MvxPlugins.DeviceInfo;
+using Cheesebaron.MvxPlugins.Settings;
+using DORRIBEX.Shared.Core.Ba.Services;
+using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
+using MvvmCross;
+using MvvmCross.Localization;
+using NUnit.Framework;
+
+namespace DORRIBEX.Shared.Core.Tests;
+
+public class MeasurementListTests
+{
+    private BaProjectService _service;
+    private Project _project;
+
+    [SetUp]
+    public void SetUp()
+    {
+        var ioc = Core.Wire();
+        _service = new BaProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        _project = (Project)_service.CurrentProject;
+    }
+
+    [TearDown] public void TearDown() => Core.Unwire();
+
+    private Project Reopen()
+    {
+        var project = new Project(Core.Files, _project.SettingsFile) { Active = true };
+        project.Load();
+        return project;
+    }
+
+    [Test]
+    public void MeasurementList_SelectRenameAndDeleteWithItsFiles()
+    {
+        var measurement = Core.AddMeasurement(_project);
+        var selectionChanges = 0;
+        _service.SelectedMeasurementsChanged += (_, _) => selectionChanges++;
+        _service.SelectedMeasurements.Add(measurement);
+        Assert.That(selectionChanges, Is.EqualTo(1));
+
+        measurement.MeasurementName = "Facade";
+        _project.SaveMetaData();
+        Assert.That(Reopen().Measurements.Single().MeasurementName, Is.EqualTo("Facade"));
+
+        _project.MeasurementsMetadata.Add(new MeasurementMetadata { CreationTime = measurement.StartDateTimeOffset.DateTime, SerialNo = measurement.SerialNumber, TopNodePath = "" });
+        _service.RemoveMeasurementFromProjectAndDeleteFiles(_project.MeasurementsMetadata.Last(), _project);
+        Assert.That((Directory.Exists(measurement.MeasurementFolder), _project.Measurements.Count, _service.SelectedMeasurements.Count), Is.EqualTo((false, 0, 0)));
+    }
+
+    [Test]
+    public void MeasurementWhoseFolderIsGone_IsNotListedWhenTheProjectOpens()
+    {
+        var measurement = Core.AddMeasurement(_project);
+        _project.SaveMetaData();
+        Directory.Delete(measurement.MeasurementFolder, true);
+
+        Assert.That(Reopen().Measurements, Is.Empty);
+    }
+}

@@ -1,0 +1,76 @@
+using Cheesebaron.MvxPlugins.DeviceInfo;
+using Cheesebaron.MvxPlugins.Settings;
+using DORRIBEX.Shared.Core.Ba.Services;
+using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.Core.Services.WebXi.Projects;
+using System.Globalization;
+using DORRIBEX.LanguageResources;
+using MvvmCross;
+using MvvmCross.Localization;
+using NUnit.Framework;
+
+namespace DORRIBEX.Shared.Core.Tests;
+
+public class ProjectTests
+{
+    [SetUp] public void SetUp() => Core.Wire();
+    [TearDown] public void TearDown() => Core.Unwire();
+
+    // As 009's Setup registers it: one BaProjectService on the core's file service.
+    private static ProjectService NewService() => new BaProjectService(Core.Files, Mvx.IoCProvider.Resolve<IMvxTextProvider>(),
+        Mvx.IoCProvider.Resolve<ISettings>(), Mvx.IoCProvider.Resolve<IDeviceInfo>());
+
+    [Test]
+    public void NewProject_SavedAndOpenedAgain_KeepsSettingsMeasurementListAndPostProcessing()
+    {
+        var project = (Project)NewService().CurrentProject;
+        project.Name = "Hall";
+        project.ShowCompressedArea = false;
+        project.CalculateBackgroundSound = true;
+        project.UpdateMeasurementsMetadata(3, new DateTime(2024, 5, 1, 10, 0, 0));
+        project.AddPostProcessingParametersSettings([new PostProcessingParameter("LAeq$LAeq$Moving$10$")]);
+        project.Save();
+
+        var opened = new Project(Core.Files, project.SettingsFile);
+
+        Assert.That((opened.Name, opened.Id, opened.ShowCompressedArea, opened.CalculateBackgroundSound), Is.EqualTo(("Hall", project.Id, false, true)));
+        Assert.That(opened.MeasurementsMetadata.Select(m => (m.MeasurementNumber, m.CreationTime)), Is.EqualTo(new[] { (3, new DateTime(2024, 5, 1, 10, 0, 0)) }));
+        Assert.That(opened.PostProcessingParametersSettings.Select(s => s.Value), Is.EqualTo(project.PostProcessingParametersSettings.Select(s => s.Value)).And.Not.Empty);
+    }
+
+    [Test]
+    public void ProjectFileOfANewerVersion_IsRefused()
+    {
+        var project = (Project)NewService().CurrentProject;
+        project.Name = "Newer";
+        File.WriteAllText(project.SettingsFile, File.ReadAllText(project.SettingsFile).Replace($"<Value>{project.Version}</Value>", $"<Value>{project.Version + 1}</Value>"));
+
+        var opened = new Project(Core.Files, project.SettingsFile);
+
+        Assert.That((opened.ProjectVersionIsUnknown, opened.Load()), Is.EqualTo((true, (List<SettingsParameter>)null)));
+    }
+
+    [Test]
+    public void RecentProjects_AddedListedAfterRestartAndCleared()
+    {
+        var service = NewService();
+        service.AddToRecentList("a.ba");
+        service.AddToRecentList("b.ba");
+        service.AddToRecentList("a.ba");
+        Assert.That(NewService().RecentProjects, Is.EqualTo(new[] { "b.ba", "a.ba" }));
+
+        service.ClearRecentList();
+        Assert.That(service.RecentProjects, Is.Empty);
+    }
+
+    [Test]
+    public void NewProjectIsNamedByTheRegisteredTextProvider_BeforeAndAfterALanguageSwitch()
+    {
+        Assert.That(NewService().CurrentProject.Name, Is.EqualTo("Untitled"));
+        // As ProgramSettings.CurrentLanguage switches it. The first commit has only the neutral texts, which stand in for every language.
+        Mvx.IoCProvider.Resolve<ResxTextProvider>().CurrentLanguage = CultureInfo.GetCultureInfo("de-DE");
+        Assert.That(NewService().CurrentProject.Name, Is.EqualTo("Untitled"));
+    }
+}
