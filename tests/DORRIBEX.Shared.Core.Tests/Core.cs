@@ -38,7 +38,7 @@ public static class Core
         ioc.RegisterSingleton<IMvxMessenger>(new MvxMessengerHub());
         ioc.RegisterSingleton<IMvxJsonConverter>(new MvxJsonConverter());
         ioc.RegisterSingleton<ILogger>(NullLogger.Instance);
-        ioc.RegisterSingleton<IAppDetails>(new AppDetails("Test", app, BkEnvironment.Office, ["BZ-7300"], ["BZ7300"], new Version("4.7"), new Version("4.7")));
+        ioc.RegisterSingleton<IAppDetails>(new AppDetails("Test", app, BkEnvironment.Office, ["BZ-7300"], ["BZ7300"], new System.Version("4.7"), new System.Version("4.7")));
         ioc.RegisterSingleton<IDeviceInfo>(new Desktop());
         ioc.RegisterSingleton<ISettings>(new MemorySettings());
         var text = new ResxTextProvider();

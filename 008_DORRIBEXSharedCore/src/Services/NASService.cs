@@ -401,7 +401,7 @@ namespace DORRIBEX.Shared.Core.Services
              if (NasPath == null || !NasPath.IsFile || !Directory.Exists(NasPath.LocalPath))
                  return new Tuple<bool, MvxObservableCollection<ImportMetadata>>(false, new MvxObservableCollection<ImportMetadata>());
 
-             var path = Path.Combine(NasPath.LocalPath, "appdata\\UnAttached");
+             var path = Path.Combine(NasPath.LocalPath, "appdata", "UnAttached");
              if (!Directory.Exists(path))
                  return new Tuple<bool, MvxObservableCollection<ImportMetadata>>(false, new MvxObservableCollection<ImportMetadata>());
 

@@ -5,6 +5,7 @@ using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
+using DORRIBEX.Shared.Core.EnviroNoise.ViewModels;
 using System.Collections.Generic;
 using System.Linq;
 

@@ -182,7 +182,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
 		private void NavigateToActiveMeasurement()
 		{
 			_openMeasurementDialogService?.ShowDialog(new List<CancellationTokenSource> { _loadingMeasurementCancellationSource }, null, "");
-			_measureToolbarService.ResetMeasurementCommand.Execute();
+			_measureToolbarService.ResetMeasurementCommand.Execute(null);
 
 			_measureToolbarService.CreateNewMeasurement();
 			_navigationService.Navigate<BaMainViewModel, BaMainViewModelPrepare>(new BaMainViewModelPrepare { ImportFromDorribex = false });

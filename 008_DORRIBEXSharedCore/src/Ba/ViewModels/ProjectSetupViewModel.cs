@@ -236,7 +236,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
             // This short delay gives the progress dialog a chance to appear before the upload
             // runs.
             await Task.Delay(10).ConfigureAwait(false);
-            await UploadService.UploadProject(_projectService.CurrentProject, promptResult.Text, reuseB2T2 ? MeasurementsReuse.ReuseB2T2 : MeasurementsReuse.DoNotReUse).ConfigureAwait(false);
+            await UploadService.UploadProject(_projectService.CurrentProject, promptResult.Text, reuseB2T2 ? MeasurementsReuse.B2T2Only : MeasurementsReuse.None).ConfigureAwait(false);
             progress.Hide();
             // The setup view is closed once the copy has finished.
             CloseCommand.Execute(null);

@@ -5,6 +5,7 @@ using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.ViewModels;
+using DORRIBEX.Shared.Core.Messages;
 namespace DORRIBEX.Shared.Core.Ba.ViewModels;
 
 public class TimePickerViewModelPrepareData
