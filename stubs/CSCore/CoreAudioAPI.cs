@@ -89,6 +89,3 @@ namespace CSCore.CoreAudioAPI
         public override void Dispose() { }
     }
 }
-
-// 011's WordExport imports CSCore.DSP and uses nothing from it: an internal marker keeps the import resolvable.
-namespace CSCore.DSP { internal static class NamespaceMarker { } }

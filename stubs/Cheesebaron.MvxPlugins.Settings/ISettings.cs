@@ -14,10 +14,3 @@ namespace Cheesebaron.MvxPlugins.Settings
         bool Contains(string key, bool roaming = false);
     }
 }
-
-// Several files import this namespace (the package's older home of the contract) and use nothing from it.
-// It holds no public type; it exists so that those using directives resolve.
-namespace Cheesebaron.MvxPlugins.Settings.Interfaces
-{
-    internal static class NamespaceHome { }
-}

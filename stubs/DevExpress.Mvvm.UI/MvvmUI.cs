@@ -1,7 +1,5 @@
 // Stand-in for the UI part of the DevExpress.Mvvm package, written from this repository's callers:
-// the event-args converter base that 011's DropEventArgsConverter derives from. The other
-// namespaces below are imported by 011/009 files that use nothing from them; each holds only an
-// internal marker so the imports resolve.
+// the event-args converter base that 011's DropEventArgsConverter derives from.
 namespace DevExpress.Mvvm.UI
 {
     /// <summary>Turns an event's sender and arguments into a command parameter.</summary>
@@ -18,13 +16,3 @@ namespace DevExpress.Mvvm.UI
         protected abstract object Convert(object sender, TArgs args);
     }
 }
-
-namespace DevExpress.Mvvm.UI.Interactivity { internal static class NamespaceMarker { } }
-
-namespace DevExpress.Mvvm.DataAnnotations { internal static class NamespaceMarker { } }
-
-namespace DevExpress.Mvvm.POCO { internal static class NamespaceMarker { } }
-
-namespace DevExpress.Mvvm.CodeGenerators { internal static class NamespaceMarker { } }
-
-namespace DevExpress.Utils.Filtering.Internal { internal static class NamespaceMarker { } }

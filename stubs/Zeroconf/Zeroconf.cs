@@ -56,6 +56,3 @@ namespace Zeroconf
         }
     }
 }
-
-// 011's MeasurementViewModel.2.cs imports ZeroconfService.Models and uses nothing from it: an internal marker keeps the import resolvable.
-namespace ZeroconfService.Models { internal static class NamespaceMarker { } }

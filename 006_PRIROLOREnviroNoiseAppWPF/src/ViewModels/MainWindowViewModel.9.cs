@@ -28,7 +28,6 @@ using PRIROLOR.Platform.Data.FileFormat.BriefAcousticReport;
 using PRIROLOR.Platform.Data.FileFormat.BriefAcousticReport.XsdClasses.Tcpdf;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using Cheesebaron.MvxPlugins.DeviceInfo;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using Newtonsoft.Json;

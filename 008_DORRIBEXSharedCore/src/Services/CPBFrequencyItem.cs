@@ -25,7 +25,7 @@ namespace DORRIBEX.Shared.Core.Services
             Parameter = parameter;
             Bandwidth = bandwidth;
             // A negative index selects the 1 kHz band for this bandwidth.
-            Index = index < 0 ? _frequencyIndexConverter.GetIndexFromFrequency("1kHz", Bandwidth) - _firstIndex : index;
+            Index = index < 0 ? _frequencyIndexConverter.GetIndexFromFrequency("1kHz", Bandwidth, false, 0) - _firstIndex : index;
         }
 
         public int Bandwidth { get; set; }

@@ -73,7 +73,7 @@ namespace DORRIBEX.Shared.Core.Services
         /// reconnect and removed once their upload succeeds.
         /// </summary>
         private readonly List<Annotation> _unAttachedAnnotsDorribexDisconnected = new List<Annotation>();
-        private readonly IDeviceInfo _deviceInfo;
+        protected readonly IDeviceInfo _deviceInfo;
         /// <summary>
         /// One consumer keeps uploads in order and leaves only one request in flight to the meter
         /// at a time.
@@ -1117,7 +1117,7 @@ namespace DORRIBEX.Shared.Core.Services
         /// Uploads one queued item and then updates the annotation's status. A failure is logged
         /// and marked as UploadedFailed instead of being thrown, so the consumer loop keeps going.
         /// </summary>
-        private async Task ConsumeItemAsync(AnnotationInfo annotationInfo, CancellationToken cancellationToken)
+        protected async Task ConsumeItemAsync(AnnotationInfo annotationInfo, CancellationToken cancellationToken)
         {
             string dayDateTimeFolder = null;
             if (cancellationToken.IsCancellationRequested)

@@ -3,7 +3,6 @@ using PRIROLOR.Platform.Data.Peltavel;
 #nullable enable
 using DORRIBEX.Shared.Core.Ba.Services;
 using Acr.UserDialogs;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross.Base;
 using MvvmCross.ViewModels;
 using System.Windows.Input;

@@ -1,5 +1,4 @@
 using Acr.UserDialogs;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
@@ -541,7 +540,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         private async Task ApplyMultipleInstrumentBASetupAsync()
         {
-            IEnumerable<IWebXiService> multiwebxi = Mvx.IoCProvider.Resolve<IMultiWebXiService>();
+            IEnumerable<IWebXiService> multiwebxi = Mvx.IoCProvider.Resolve<IMultiWebXiService>().Cast<IWebXiService>();
             IProject project = _projectService.CurrentProject;
             // Only the first non-master instrument is used. Any further instruments in the
             // collection are not sent the setup.

@@ -1,5 +1,4 @@
 using Acr.UserDialogs;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
@@ -412,7 +411,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // The multi-instrument service is resolved on each call rather than injected.
             IMultiWebXiService multiwebxi = Mvx.IoCProvider.Resolve<IMultiWebXiService>();
             IProject project = _projectService.CurrentProject;
-            IWebXiService slaveWebXi = multiwebxi.FirstOrDefault(w => !w.IsMaster);
+            IWebXiService slaveWebXi = (IWebXiService)multiwebxi.FirstOrDefault(w => !w.IsMaster);
             if (project != null && slaveWebXi != null)
             {
                 Task[] tasks = new[]

@@ -1,4 +1,3 @@
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.Commands;

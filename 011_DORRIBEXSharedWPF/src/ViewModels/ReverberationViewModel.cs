@@ -1,5 +1,4 @@
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using DevExpress.Mvvm.CodeGenerators;
 using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Localization;

@@ -1,4 +1,3 @@
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross.ViewModels;
 using System.ComponentModel;
 

@@ -1,6 +1,5 @@
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using Microsoft.Extensions.Logging;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;

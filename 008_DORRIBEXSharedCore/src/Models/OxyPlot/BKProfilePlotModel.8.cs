@@ -1,6 +1,5 @@
 using Acr.UserDialogs;
 using Cheesebaron.MvxPlugins.DeviceInfo;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross;
 using MvvmCross.Logging;
 using MvvmCross.Plugin.Messenger;

@@ -48,7 +48,6 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 		event EventHandler CouldNotConnect;
 		event EventHandler NoValidLicense;
 		event EventHandler OnSetupModeDisconnect;
-		event EventHandler DisposeAllDialogs;
 
 
 
@@ -87,7 +86,6 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 		/// </summary>
 		Task UploadFileAsync(string filePath, string annotationMetaDataFilePath, string dateStr, CancellationToken cancellationToken = default);
 		Task MoveFileAsync(string filePathFrom, string filePathTo, CancellationToken cancellationToken = default);
-		Task ImportMeasurementsAsync(List<MeasurementMetadata> measurements, bool autoImport = false);
 
 		Task RebootAsync();
 
@@ -230,22 +228,15 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 		List<ParameterConfiguration> GetLoggedSpectrumSequences(IProject? project);
 
 		void SignalNewSequences();
-		Task SetupMockupSequenceNameAsync(PostProcessing.BACalculation.SuppFunc function, bool applySetup = true);
-		/// <summary>
-		/// Queued variant; force applies the setup even if the function already matches.
-		/// </summary>
-		Task SetupMockupSequenceNameQueuedAsync(PostProcessing.BACalculation.SuppFunc function, bool applySetup = true, bool showDialog = true, bool force = false);
 
 
 		Task WaitForInstrumentReadyAsync(bool showDialog = true);
 
 		PostProcessing.BACalculation.SuppFunc Function { get; }
 
-		List<CPBSpectrum>? RawProfileData { get; }
 
 		Task ApplyBASetupAsync(CancellationToken token = default, bool doAsRequest = true);
 
-		Task<IEnumerable<Annotation>> GetMeasNodeAnnotationsList(string measurementPath, CancellationToken token);
 
 		Task WaitForMeasurementStopAsync();
 
@@ -259,7 +250,6 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
         Task CheckServiceSetupLock(bool IsFromConnect = false);
 
-		bool ConnectedCheck(string? connectedDeviceId);
 
 		Task<bool> ProjectExist(string slmPath);
 
@@ -269,7 +259,6 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 		/// </summary>
 		SemaphoreSlim ResultMeasuredSemaphore { get; }
 
-		bool IsOpeningMeasurement { get; }
 
 		bool RecordMeasurementAlreadyStarted { get; set; }
 
@@ -277,15 +266,6 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
 		Task<WebXiState> GetCurrentWebXiState();
 
-		/// <summary>
-		/// Returns the three nodes together so generator period and decay settings are read
-		/// consistently.
-		/// </summary>
-		Task<(IWebXiClientNode injectionGeneratorPeriod, IWebXiClientNode t2EnabledStat, IWebXiClientNode t2Source)> GetT2GeneratorAndDecaySettings();
 
-		/// <summary>
-		/// Synchronous download; returns false on failure or cancellation rather than throwing.
-		/// </summary>
-		bool DownloadFileFromWebXi(string webxiFilePath, string destination, CancellationToken token);
     }
 }

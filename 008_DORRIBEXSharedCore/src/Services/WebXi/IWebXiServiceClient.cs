@@ -71,6 +71,14 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         Task DisconnectAsync();
 
         bool Connected { get; }
+        /// <summary>
+        /// Distinguishes the primary instrument when two instruments measure together.
+        /// </summary>
+        bool IsMaster { get; set; }
+        /// <summary>
+        /// Set by the measure toolbar while the instrument waits for its trigger.
+        /// </summary>
+        bool Armed { get; set; }
 
         /// <summary>
         /// Suspends the link without a full disconnect so that ResumeConnection can restore it.
@@ -99,7 +107,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
         Task MoveFileAsync(string filePathFrom, string filePathTo, CancellationToken cancellationToken = default(CancellationToken));
         Task RebootAsync();
-        Task StartMeasurementAsync();
+        Task StartMeasurementAsync(bool showDialog = true);
         Task<DORRIBEXGroupedConfiguration> ReadConfigurationAsync();
         Task<Stream> GetFileStreamAsync(string path);
         Task<Stream> GetFileStreamAsync(string path,CancellationToken cancellationtoken);
@@ -129,7 +137,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         /// </summary>
         IEnumerable<WebXiSequence> SpectrumSequencesWithInstantaneous { get; }
         IEnumerable<WebXiSequence> InstantaneousBBSequences { get; }
-        Task StopMeasurementAsync();
+        Task StopMeasurementAsync(bool showDialog = true);
         Task<bool> ResetMeasurementAsync(bool showDialog = true);
         Task<List<Annotation>> GetAnnotationList(string measurementPath, Measurement measurement, bool download = false);
         /// <summary>

@@ -3,6 +3,9 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using System;
 using System.Collections.Generic;
+using System.IO;
+using Acr.UserDialogs;
+using DORRIBEX.Shared.Core.Helpers;
 using System.Threading;
 using System.Threading.Tasks;
 
@@ -14,12 +17,6 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
     /// </summary>
     public partial class WebXiServiceClient
     {
-        Task IWebXiService.StartMeasurementAsync(bool showDialog) => StartMeasurementAsync();
-
-        Task IWebXiService.StopMeasurementAsync(bool showDialog) => StopMeasurementAsync();
-
-        Task IWebXiService.PauseMeasurementAsync(bool showDialog) => PauseMeasurementAsync();
-
         Task IWebXiService.ResumeConnectionAsync() => ResumeConnectionAsync();
 
         string IWebXiService.StoredConnectedInstrumentID => StoredConnectedInstrumentID();
@@ -59,5 +56,73 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         public bool ShouldSetSuspendTime { get; set; }
 
         public DateTime LastSuspendTime { get; set; }
+
+        /// <summary>
+        /// Raised when a key is pressed on the instrument (Start, Continue, User2 status events).
+        /// </summary>
+        public event EventHandler<StatusEventArgs> OnDORRIBEXDialogKeyEvent;
+
+        /// <summary>
+        /// Gate for callers that must wait until a measured result has been handled: wait, then release.
+        /// </summary>
+        public SemaphoreSlim ResultMeasuredSemaphore { get; } = new SemaphoreSlim(1, 1);
+
+        public bool AwaitTrigger => CurrentWebXiState == WebXiState.WaitingForTrigger;
+
+        /// <summary>
+        /// Returns once the instrument no longer runs or pauses a measurement (or the link is gone).
+        /// </summary>
+        public async Task WaitForMeasurementStopAsync()
+        {
+            while (Connected && (State == MeasurementState.Running || State == MeasurementState.Paused))
+                await Task.Delay(500).ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// Returns once the instrument has left its transitional states (starting, stopping, busy ...).
+        /// </summary>
+        public async Task WaitForInstrumentReadyAsync(bool showDialog = true)
+        {
+            IProgressDialog progress = null;
+            try
+            {
+                while (Connected && CurrentWebXiState is WebXiState.Activating or WebXiState.Starting or WebXiState.Stopping
+                           or WebXiState.RampingDown or WebXiState.Busy)
+                {
+                    if (showDialog && progress == null)
+                        progress = ShowProgress(false);
+                    await Task.Delay(200).ConfigureAwait(false);
+                }
+            }
+            finally
+            {
+                progress?.Hide();
+            }
+        }
+
+        /// <summary>
+        /// Downloads the project image next to the local settings file. Returns the local path, or null
+        /// when offline, when there is no stream, or on error.
+        /// </summary>
+        public async Task<string> LoadImageAsync(string File, string settingsfile, DateTime creationTime)
+        {
+            if (ConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost || ConnectionQuality == ConnectionQuality.Unconnected) return null;
+            try
+            {
+                var localPath = Path.Combine(Path.GetDirectoryName(settingsfile), File);
+                var slmPath = Path.Combine(GetAppDataPath(), Project.GetSlmPath(creationTime), File).Replace('\\', '/');
+                using var stream = await GetFileStreamAsync(slmPath).ConfigureAwait(false);
+                if (stream == null)
+                    return null;
+                using (var fileStream = new FileStream(localPath, FileMode.Create, FileAccess.Write))
+                    await stream.CopyToAsync(fileStream).ConfigureAwait(false);
+                return localPath;
+            }
+            catch (Exception e)
+            {
+                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToLoadProjectImage", e));
+                return null;
+            }
+        }
     }
 }

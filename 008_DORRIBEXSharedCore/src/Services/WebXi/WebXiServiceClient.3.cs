@@ -384,7 +384,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
             }
         }
 
-        public async Task StartMeasurementAsync()
+        public async Task StartMeasurementAsync(bool showDialog = true)
         {
             try
             {
@@ -401,7 +401,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     };
                     _requestQueue.Add(requestStart);
 
-                    var progress = ShowProgress(false);
+                    var progress = showDialog ? ShowProgress(false) : null;
 
                     await requestStart.Semaphore.WaitAsync().ConfigureAwait(false);
                     progress?.Hide();

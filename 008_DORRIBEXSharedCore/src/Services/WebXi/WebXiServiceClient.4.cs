@@ -290,6 +290,11 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 				case WebXiSLMStatusType.SLMOpenProject:
 					OnProjectChanged?.Invoke(this, e);
 					break;
+				case WebXiSLMStatusType.Start:
+				case WebXiSLMStatusType.Continue:
+				case WebXiSLMStatusType.User2:
+					OnDORRIBEXDialogKeyEvent?.Invoke(this, e);
+					break;
 				case WebXiSLMStatusType.SLMTriggeredAudioRecordingStart:
 					// The triggered-audio state is only tracked for the Halo app build with a type
 					// "2255" instrument.
@@ -417,7 +422,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 			Task.Run(async () => { await PauseMeasurementAsync().ConfigureAwait(false); });
 		}
 
-		private async Task PauseMeasurementAsync() {
+		public async Task PauseMeasurementAsync(bool showDialog = true) {
 			try {
 				var request = new Request {
 					Type = Request.RequestType.Action,
@@ -428,7 +433,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 				// Requests go through the shared queue and are sent one at a time. The consumer
 				// releases the semaphore when the request is done and sets Exception if it failed.
 				_requestQueue.Add(request);
-				IProgressDialog progress = ShowProgress(false);
+				IProgressDialog progress = showDialog ? ShowProgress(false) : null;
 				await request.Semaphore.WaitAsync().ConfigureAwait(false);
 				progress?.Hide();
 				if (request.Exception != null) throw request.Exception;
@@ -473,7 +478,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 			Task.Run(async () => { await StopMeasurementAsync().ConfigureAwait(false); });
 		}
 
-		public async Task StopMeasurementAsync() {
+		public async Task StopMeasurementAsync(bool showDialog = true) {
 			// A non-master client with a temporarily lost connection skips the stop without an
 			// error.
 			if (!IsMaster && ConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost) return;
@@ -485,7 +490,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 					Semaphore = new SemaphoreSlim(0)
 				};
 				_requestQueue.Add(request);
-				IProgressDialog progress = ShowProgress(false);
+				IProgressDialog progress = showDialog ? ShowProgress(false) : null;
 				await request.Semaphore.WaitAsync().ConfigureAwait(false);
 				progress?.Hide();
 				if (request.Exception != null) throw request.Exception;

@@ -22,7 +22,6 @@ using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using Microsoft.Extensions.Logging;
 using MvvmCross.Commands;
 using MvvmCross.Localization;

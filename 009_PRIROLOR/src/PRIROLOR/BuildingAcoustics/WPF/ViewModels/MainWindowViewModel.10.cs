@@ -13,7 +13,6 @@ using PRIROLOR.Platform.Presentation.WPFStyles;
 using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 using PRIROLOR.BuildingAcoustics.WPF.Resources;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using MvvmCross.Commands;

@@ -4,7 +4,6 @@ using PRIROLOR.Platform.Data.FileFormat.Models.AirborneSoundInsulation;
 using PRIROLOR.Platform.Data.FileFormat.Models.AirborneSoundInsulation.Mvx.DataModels;
 using PRIROLOR.Platform.Data.FileFormat.Models.Annotation;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using DevExpress.Mvvm.POCO;
 using MvvmCross.Base;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
@@ -65,7 +64,6 @@ using static DORRIBEX.Shared.Core.Services.ILoggingService;
 using static DORRIBEX.Shared.WPF.Models.Presentation.PreviewElementType;
 using System.Text.Json;
 using System.Xml.Serialization;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using InvalidOperationException = System.InvalidOperationException;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels

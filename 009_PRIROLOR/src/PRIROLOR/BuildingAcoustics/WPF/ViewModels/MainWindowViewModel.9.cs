@@ -65,7 +65,6 @@ using PRIROLOR.BuildingAcoustics.WPF.Types;
 using PRIROLOR.BuildingAcoustics.WPF.Types.Custom;
 using PRIROLOR.Platform.Core.Files;
 using System.Xml.Serialization;
-using DevExpress.Utils.Filtering.Internal;
 using DORRIBEX.Shared.WPF.Helpers.UI;
 using PRIROLOR.BuildingAcoustics.WPF.Dialogs.Export;
 using DORRIBEX.Shared.Core.Models.Phases.BackgroundNoise;

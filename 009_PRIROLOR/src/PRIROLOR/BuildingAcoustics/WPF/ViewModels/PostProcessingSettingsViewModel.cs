@@ -1,4 +1,3 @@
-using DevExpress.Mvvm.POCO;
 using System;
 using System.Data;
 using PRIROLOR.Platform.Presentation.WPFStyles;

@@ -15,7 +15,6 @@ using System.Xml.XPath;
 using MvvmCross.Localization;
 using System.Runtime.Versioning;
 using System.Linq.Expressions;
-using CSCore.DSP;
 using System.Security.AccessControl;
 
 namespace DORRIBEX.Shared.Core.Models
