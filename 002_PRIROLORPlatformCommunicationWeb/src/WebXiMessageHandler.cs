@@ -190,13 +190,16 @@ namespace PRIROLOR.Platform.Communication.WebXi
 
         private void ProcessContent(byte[] content)
         {
-            if (m_disposed)
+            // Dispose may run on another thread while a message is read: work on what stood when it began.
+            var header = m_header;
+            var dataHandlers = m_dataHandlers;
+            if (m_disposed || header == null || dataHandlers == null)
                 return;
 
             try
             {
                 var reader = new BufferReader(content);
-                m_dataHandlers[m_header.MessageType].Process(m_header.Time, reader, m_header.ContentLength);
+                dataHandlers[header.MessageType].Process(header.Time, reader, header.ContentLength);
             }
             catch (DataFormatException e)
             {
