@@ -27,6 +27,8 @@ using DORRIBEX.Shared.WPF.Factories;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Factories;
 using DORRIBEX.Shared.Core.Decorators;
+using DORRIBEX.Shared.Core.ViewModels;
+using MvvmCross.Navigation;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF
 {
@@ -68,6 +70,49 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             // The factory is created without a logger argument and therefore uses the global
             // Log.Logger set above, which is why that assignment comes first.
             return new Serilog.Extensions.Logging.SerilogLoggerFactory();
+        }
+
+        protected override IMvxNavigationService CreateNavigationService(IMvxIoCProvider iocProvider)
+        {
+            return new BKNavigationService(iocProvider.Resolve<IMvxViewPresenter>());
+        }
+
+        /// <summary>
+        /// The platform services the view models resolve (the core's own ones are registered by App&lt;T&gt;.Initialize).
+        /// </summary>
+        protected override void InitializePrimary()
+        {
+            Mvx.IoCProvider.RegisterSingleton<Microsoft.Extensions.Logging.ILogger>(() => Mvx.IoCProvider.Resolve<ILoggerProvider>().CreateLogger("EnviroNoisePartner"));
+            Mvx.IoCProvider.RegisterSingleton<IDeviceInfo>(() => new DeviceInfo());
+            Mvx.IoCProvider.RegisterSingleton<IPlatformHelperService>(() => new PlatformHelperService());
+            Mvx.IoCProvider.RegisterSingleton<IHttpClientHandlerFactory>(() => new HttpClientHandlerFactory());
+            Mvx.IoCProvider.RegisterSingleton<IMultiWebXiService>(() => Mvx.IoCProvider.IoCConstruct<MultiWebXiService>());
+            Mvx.IoCProvider.RegisterSingleton<IMeasurementService>(() => new WebXiMeasurementService(Mvx.IoCProvider.Resolve<IMultiWebXiService>()));
+            Mvx.IoCProvider.RegisterSingleton<IMeasurementStorageService>(() => new PELTAVELStorageService());
+            Mvx.IoCProvider.RegisterSingleton<IPlotService>(() => new PlotService(Mvx.IoCProvider.Resolve<IMeasurementStorageService>()));
+            Mvx.IoCProvider.RegisterSingleton<IDiscoveryService>(() => new DiscoveryService());
+            Mvx.IoCProvider.RegisterSingleton<IBKUserDialogs>(() => new BKUserDialogs());
+        }
+
+        /// <summary>
+        /// Registered last, when the plugins (ISettings) are loaded: one instance each, shared by its interfaces.
+        /// </summary>
+        protected override void InitializeLastChance()
+        {
+            var textProvider = new DORRIBEX.LanguageResources.ResxTextProvider();
+            Mvx.IoCProvider.RegisterSingleton<MvvmCross.Localization.IMvxTextProvider>(textProvider);
+            Mvx.IoCProvider.RegisterSingleton(textProvider);
+            var programSettings = new EnviroNoiseProgramSettings(textProvider);
+            Mvx.IoCProvider.RegisterSingleton<IProgramSettings>(programSettings);
+            var saveAndLoad = new SaveAndLoadSLM(programSettings, "Enviro Noise Partner");
+            Mvx.IoCProvider.RegisterSingleton<ISaveAndLoad>(saveAndLoad);
+            var projectService = new DORRIBEX.Shared.Core.EnviroNoise.Services.EnvProjectService(saveAndLoad, textProvider, Mvx.IoCProvider.Resolve<ISettings>(), Mvx.IoCProvider.Resolve<IDeviceInfo>());
+            Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.EnviroNoise.Services.IEnvProjectService>(projectService);
+            Mvx.IoCProvider.RegisterSingleton<IProjectService>(projectService);
+            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<ICopyPasteService, CopyPasteService>();
+            Mvx.IoCProvider.RegisterSingleton<IGraphColorSettings>(() => new GraphColorSettings(textProvider, projectService, "Enviro Noise Partner"));
+            Mvx.IoCProvider.RegisterSingleton<IHelpService>(() => new HelpService(programSettings));
+            Mvx.IoCProvider.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
         }
     }
 }

@@ -7,4 +7,6 @@ public enum ValueOutsideLUTForParameter
     NR = 2,
     NCB = 4,
     RC = 8,
+    None = 0,
+    NoError = None
 }

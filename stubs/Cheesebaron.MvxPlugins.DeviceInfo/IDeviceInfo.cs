@@ -14,7 +14,8 @@ namespace Cheesebaron.MvxPlugins.DeviceInfo
     public enum DeviceType
     {
         Phone, Tablet, Handheld, Mobile, Android, Ios,
-        Desktop, Computer, Windows, Device, Web, UnknownSimulator
+        Desktop, Computer, Windows, Device, Web, UnknownSimulator,
+        EnviroNoise, Slm // the app running on the instrument itself
     }
 
     /// <summary>The type of the host implementation's Orientation property.</summary>

@@ -16,6 +16,16 @@ namespace DORRIBEX.Shared.Core.Enums
         SLMLocally,
         IsAttaching,
         IsDeleting,
-        Deleted
+        Deleted,
+        // Added at the end so stored values keep their meaning: no status yet, and waiting for a
+        // connection to upload.
+        None,
+        Queued,
+        // Names some callers use for the members above.
+        LocallyAvailable = Locally,
+        Uploaded = Locally,
+        Pending = CanAttachLocally,
+        UploadedLink = CanAttachSLM,
+        UploadedUnlink = SLM
     }
 }

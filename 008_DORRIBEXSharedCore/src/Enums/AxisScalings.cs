@@ -6,6 +6,7 @@ namespace DORRIBEX.Shared.Core.Enums
 	public enum AxisScalings
 	{
 		Linear,
-		Logarithmic
+		Logarithmic,
+		linear = Linear
 	}
 }

@@ -8,6 +8,7 @@ namespace DORRIBEX.Shared.Core.Enums
         Normal,
         Underrange,
         Overload,
-        LatchedOverload
+        LatchedOverload,
+        Terminated
     }
 }

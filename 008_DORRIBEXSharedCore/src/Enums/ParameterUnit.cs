@@ -17,5 +17,11 @@ public enum ParameterUnit
     Mph,
     dB,
     Percentage,
-    deg
+    deg,
+    mm,
+    Ibar,
+    DegreesCelcius = C,
+    DegreesFahrenheit = F,
+    MilesPerHour = Mph,
+    inch = In
 }

@@ -6,6 +6,11 @@ namespace DORRIBEX.Shared.Core.Enums
     public enum SourceControlEnumeration
     {
         Manual,
-        Ixvolio
+        Ixvolio,
+        HardwareConnection,
+        LTP,
+        // Names some callers use: None is no remote control, Automatic the Ixvolio link.
+        None = Manual,
+        Automatic = Ixvolio
     }
 }

@@ -6,6 +6,7 @@ namespace DORRIBEX.Shared.Core.Enums
     public enum SourceControlNoiseType
     {
         Pink,
-        White
+        White,
+        InBandFilteredPinkNoise
     }
 }

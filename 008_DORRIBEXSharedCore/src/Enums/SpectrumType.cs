@@ -7,5 +7,8 @@ public enum SpectrumType
 {
     Unknown,
     Column,
-    Peak
+    Peak,
+    Linear,
+    Area,
+    Dashed
 }

@@ -153,6 +153,23 @@ namespace DORRIBEX.Shared.Core.Helpers
         }
 
         /// <summary>
+        /// Hundredths of a dB to dB; short.MinValue is not treated as missing (callers check it).
+        /// </summary>
+        public static float FromdB100(this short self) => self / dB100Divisor;
+
+        /// <summary>
+        /// dB to hundredths of a dB, rounded and clamped to short; NaN becomes short.MinValue,
+        /// the marker of a missing value.
+        /// </summary>
+        public static short TodB100(this float self) =>
+            float.IsNaN(self) ? short.MinValue : (short)Math.Round(Math.Clamp(self * 100.0, short.MinValue, short.MaxValue));
+
+        /// <summary>
+        /// Hundredths of a second to seconds, as reverberation times are stored.
+        /// </summary>
+        public static float FromSecond100(this short self) => self / 100f;
+
+        /// <summary>
         /// short.MinValue marks a missing value and becomes NaN. Every other value is read as
         /// hundredths of a dB.
         /// </summary>

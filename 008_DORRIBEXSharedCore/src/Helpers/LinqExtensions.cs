@@ -24,5 +24,21 @@ namespace DORRIBEX.Shared.Core.Helpers
 
             return result;
         }
+
+        /// <summary>
+        /// Index of the first element that matches, or -1.
+        /// </summary>
+        public static int IndexOf<TSource>(this IEnumerable<TSource> source, System.Func<TSource, bool> predicate)
+        {
+            var index = 0;
+            foreach (var item in source)
+            {
+                if (predicate(item))
+                    return index;
+                index++;
+            }
+
+            return -1;
+        }
     }
 }

@@ -506,7 +506,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             AutoScale(self, max, min, prettyMaxMin);
         }
 
-        public static double GetGridlineSpacing(double span)
+        public static double GetGridlineSpacing(this double span)
         {
             var gridlineSpacingAdvice = new[] { 20.0, 10.0, 5.0, 2.0, 1.0 };
             // The largest spacing giving at least four gridlines over the span is chosen, with 0.5
@@ -514,7 +514,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             return gridlineSpacingAdvice.FirstOrDefault(spacing => span / 4 >= spacing, 0.5);
         }
 
-        public static double GetGridlineSpacingVibration(double span)
+        public static double GetGridlineSpacingVibration(this double span)
         {
             var gridlineSpacingAdvicePeakWithTreshold = new[]
             {

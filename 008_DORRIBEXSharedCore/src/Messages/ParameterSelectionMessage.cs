@@ -9,7 +9,7 @@ public class ParameterSelectionMessage : MvxMessage
     /// Value stays fixed after construction, while Marker and Instrument can still be reassigned by
     /// subscribers.
     /// </summary>
-    public ParameterSelectionMessage(object sender, string value, Marker marker, string instrument) :
+    public ParameterSelectionMessage(object sender, string value, Marker marker = null, string instrument = null) :
         base(sender)
     {
         Value = value;

@@ -20,6 +20,8 @@ namespace DORRIBEX.Shared.Core.Models
         TemplateList,
         NoMeasurements,
         ProjectImage,
-        ProjectGroupList
+        ProjectGroupList,
+        Calculations,
+        ProjectGroup = ProjectGroupList
     }
 }

@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Enums;
 using System.Linq;
 
 using DORRIBEX.Shared.Core.Models.PostProcessing;
@@ -52,7 +53,7 @@ namespace DORRIBEX.Shared.Core.Models
             bool isSerialMeasurement = CheckSerialMeasurement(project);
 
             if (project.CurrentTestType == SuppTask.Airborne && project.AppSetup.AutoAcceptMeasurement
-                && (project.AppSetup.SourceControlL1L2Airborne == SourceControlType.IxvolioRemote || project.IxvolioUnreachable))
+                && (project.AppSetup.SourceControlL1L2Airborne == SourceControlEnumeration.Ixvolio || project.IxvolioUnreachable))
             {
                 bool shouldAutoAccept = isSerialMeasurement || project.CurrentSourceNumber < noSourcesAirBornForAutoAccepment
                     && project.AppSetup.L1L2Increment == MeasurementIncrement.SourcePositionFirst;
@@ -63,7 +64,7 @@ namespace DORRIBEX.Shared.Core.Models
             }
 
             if (project.CurrentTestType == SuppTask.Facade && project.AppSetup.AutoAcceptMeasurement
-                && (project.AppSetup.SourceControlL1L2Facade == SourceControlType.IxvolioRemote || project.IxvolioUnreachable))
+                && (project.AppSetup.SourceControlL1L2Facade == SourceControlEnumeration.Ixvolio || project.IxvolioUnreachable))
             {
                 bool shouldAutoAccept = isSerialMeasurement || project.CurrentSourceNumber < noSourcesFacadeForAutoAccepment
                     && project.AppSetup.L1L2Increment == MeasurementIncrement.SourcePositionFirst;
@@ -84,7 +85,7 @@ namespace DORRIBEX.Shared.Core.Models
             // Once reached, T2 decides the result itself; it accepts while decays remain below
             // NoOfDecays.
             if (project.CurrentFunction == SuppFunc.T2 && project.AppSetup.AutoAcceptMeasurementT2
-                && (project.AppSetup.SourceControlT2 == SourceControlType.IxvolioRemote || project.IxvolioUnreachable))
+                && (project.AppSetup.SourceControlT2 == SourceControlEnumeration.Ixvolio || project.IxvolioUnreachable))
             {
                 bool isWithinLastDecays = project.CurrentDecayNumber < project.AppSetup.NoOfDecays;
                 bool hasSourcesLeft = project.CurrentSourceNumber < noSourcesT2ForAutoAccepment

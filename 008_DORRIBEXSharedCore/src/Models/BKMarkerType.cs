@@ -13,6 +13,7 @@ namespace DORRIBEX.Shared.Core.Models
         Total = 5,
         None = 6
         ,
-        Selection = 7
+        Selection = 7,
+        Misc = 8
     }
 }

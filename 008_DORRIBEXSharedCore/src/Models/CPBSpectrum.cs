@@ -27,6 +27,26 @@ namespace DORRIBEX.Shared.Core.Models
         public List<BroadbandValue> BBParameters { get; set; }
         public string Instrument { get; set; }
 
+        // Building acoustics: per-band status bits (CalculationSupport), the unrounded and the
+        // unedited band values, standard deviations in hundredths of a dB, and where the spectrum
+        // was measured (source, position, decay, serial band; 0 when not used).
+        public long[] Status { get; set; }
+        public long BroadbandStatus { get; set; }
+        public double[] ValuesExact { get; set; }
+        public float[] OriginalValues { get; set; }
+        public short[] StdDeviations { get; set; }
+        public int SourceNumber { get; set; }
+        public int PositionNumber { get; set; }
+        public int DecayNumber { get; set; }
+        public int SerialBand { get; set; }
+        // Reverberation spectra: the decay buffer and regression lines they were computed from
+        // (see Reverberation), whether low-frequency bands were used and whether the
+        // low-frequency correction was applied.
+        public short[] DecayOutput { get; set; }
+        public short[] Regression { get; set; }
+        public bool LFBands { get; set; }
+        public bool LFCorrected { get; set; }
+
         public bool IsVibration => ParameterName != null && ParameterName.Contains("Vibration");
 
         public CPBSpectrum() { }

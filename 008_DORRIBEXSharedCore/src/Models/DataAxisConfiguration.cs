@@ -27,6 +27,16 @@ namespace DORRIBEX.Shared.Core.Models
             AxisDescriptor = new AxisDescriptor(AxisType.CPB10, FirstValue, NoOfFractions, Length, false);
         }
 
+        /// <summary>
+        /// A CPB axis taken over from an existing descriptor (first band, fractions per octave,
+        /// number of bands).
+        /// </summary>
+        public DataAxisConfiguration(AxisDescriptor axisDescriptor)
+            : this((int)axisDescriptor.FirstValue, (int)axisDescriptor.Delta, (int)axisDescriptor.NoOfBands)
+        {
+            AxisDescriptor = axisDescriptor;
+        }
+
         public DataAxisConfiguration(WebXiSequence sequence)
         {
             // A CPB axis cannot be built without a first band and a fraction count, so the

@@ -19,6 +19,7 @@ using DORRIBEX.Shared.Core.Services.WebXi.Projects;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using System.Text.Json;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using System.Text.Json.Serialization;
 using static DORRIBEX.Shared.Core.Models.Measurement;
 
@@ -142,5 +143,87 @@ namespace DORRIBEX.Shared.Core.Models
         /// Holds a calculation while it is still being created.
         /// </summary>
         Calculation CalculationBeingCreated { get; set; }
+
+        // Building acoustics: setup, rooms and partitions, the current measuring step and results
+        // (Project.Ba.cs).
+        ProjectAppSetup AppSetup { get; set; }
+        void UpdateAppSetup(string propertyName, object value);
+        MvxObservableCollection<Room> Rooms { get; }
+        MvxObservableCollection<Partition> Partitions { get; }
+        Partition CurrentPartition { get; set; }
+        Room CurrentSourceRoom { get; set; }
+        Room CurrentReceiverRoom { get; set; }
+        BACalculation.SuppTask CurrentTestType { get; set; }
+        BACalculation.SuppFunc CurrentFunction { get; set; }
+        int CurrentSourceNumber { get; set; }
+        int CurrentPosition { get; set; }
+        int CurrentDecayNumber { get; set; }
+        int CurrentSerialBand { get; set; }
+        string CurrentPowerAmpID { get; set; }
+        bool IsLocked { get; set; }
+        bool MeasurementPlanChanged { get; set; }
+        MeasurementMetadata MeasurementBeingRedone { get; set; }
+        MeasurementMetadata MeasurementBeingRedone2 { get; set; }
+        Measurement MeasurementTobeMoved { get; set; }
+        bool CalculationCompleted { get; }
+        bool MeasurementDetached { get; }
+        bool MeasurementMoved { get; }
+        bool MeasurementsImported { get; }
+        bool IxvolioUnreachable { get; set; }
+        bool IsShowingWaitForSource { get; set; }
+        bool IsShowingIxvolioMessage { get; set; }
+        bool IsShowingLevelAboveB2Warning { get; set; }
+        bool PreventDisplayAssistant { get; set; }
+        bool IsUsingNormalTriggerLevel { get; set; }
+        bool IsManualSwitchingSource { get; }
+        bool ResultsPerSource { get; }
+        bool IsTraffic { get; }
+        bool IsTrafficFormula { get; }
+        bool ShowNextButton { get; }
+        Dictionary<ParameterConfiguration, CPBSpectrum> Averages { get; }
+        Dictionary<ParameterConfiguration, CPBSpectrum> Results { get; }
+        Dictionary<ParameterConfiguration, float> SingleValues { get; }
+        Dictionary<ParameterConfiguration, List<CPBSpectrum>> SPCAverages { get; }
+        Dictionary<ParameterConfiguration, List<SPCResultValue>> SPCResults { get; }
+        Dictionary<string, RoomAverageRT> T2EnsembleAverages { get; }
+        Dictionary<MeasurementMetadata, (float[], long[])> LF_l2Corrected { get; }
+        List<CPBSpectrum> L1Spectra { get; set; }
+        List<CPBSpectrum> L2Spectra { get; set; }
+        CPBSpectrum Dtr { get; set; }
+        string CalculationsFile { get; }
+        string CalculationsFileOld { get; }
+        HashSet<string> PartitionCalculationsFiles { get; }
+        bool UsesOldCalculationFile { get; }
+        void CreatePartitionCalculationsFile(Partition partition);
+        void ProjectCalFileToPartitionCalFile();
+        void UpdatePartitionIDs();
+        void SetRoomsAndTestType(Room sourceRoom, Room receiverRoom, BACalculation.SuppTask testType, bool updateFunction = false);
+        IEnumerable<Partition> PartitionsWithSameSourceRoom(Partition partition);
+        List<Partition> GetNonCompatiblePartitions(Partition partition);
+        (string, List<string>) CreateFrequencyList(string serialBands);
+        AxisDescriptor GetDisplayAxisDescriptor(FrequencyRangeSetting frequencyRange);
+        CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum);
+        List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded, BACalculation.SuppFunc function);
+        List<MeasurementMetadata> GetLinkedFunctionMeasurementsMetadata(BACalculation.SuppFunc function);
+        List<MeasurementMetadata> GetCurrentPartitionMeasurementsMetadata();
+        void UpdateMeasurementsMetadata(int measNumber, DateTime creationTime, BACalculation.SuppFunc function, int sourceRoomID, int receiverRoomID,
+            BACalculation.SuppTask testType, bool excluded, int sourceNumber, int position, List<int> reUsedInPartitionIDs, string originalProject,
+            Excitation excitation, float triggerLevel, float triggerLevelInterrupted, Enums.MeasurementMode measurementMode, int decayNumber, int serialBand,
+            string powerAmpID, string serialNo);
+        void DetachMeasurementFromProject(Measurement measurement, bool removeSerialBands);
+        void PasteMeasurementToNewPosition(Measurement measurement);
+        MeasurementPlanStep NextStep { get; }
+        int NextPosition { get; }
+        BACalculation.SuppFunc NextFunction { get; }
+        void InitializeFunction();
+        void IncrementPosition(bool incrementSource, bool incrementDecay, bool incrementSerialBand);
+        bool EverythingMeasured(BACalculation.SuppFunc function);
+        bool EverythingInCurrentPositionMeasured();
+        (bool multiwebxi, BACalculation.SuppFunc function) ShouldMeasureMultiPositionOrFunction(bool includeSlave = false);
+        bool IsCurrentTestTypeTriggerSetup(Enums.TriggerType triggerType);
+        float SelectedTriggerTypeLevel(Enums.TriggerType triggerType, BACalculation.SuppFunc function);
+        AssistantMessage GetAssistantText(Enums.MeasurementAssistantTypes type, bool showAlways = false);
+        void OnCalculationCompleted();
+        void OnSPCCalculationCompleted();
     }
 }

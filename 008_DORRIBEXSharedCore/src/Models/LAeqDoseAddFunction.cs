@@ -15,8 +15,8 @@ namespace DORRIBEX.Shared.Core.Models
         public override void Add(CPBSpectrum dB, double elapsed, DateTime time)
         {
             //The input spectrum dB has to be corrected with the A filter
-            var listW = PostWeight.Calculate(
-                    BandwidthCpb.Octaves,
+            var listW = PostProcessing.PostWeight.Calculate(
+                    PostProcessing.BandwidthCpb.Octaves,
                     4,
                     10,
                     FreqWeight.Z,

@@ -13,6 +13,11 @@ namespace DORRIBEX.Shared.Core.Models
         StatisticalBB,
         StatisticalCPB,
         Fast,
-        FastCPB2nd
+        FastCPB2nd,
+        Full,
+        FastOnly,
+        LoggedOnly,
+        DirectStatistics,
+        DirectFastCpbStatistics
     }
 }

@@ -18,7 +18,6 @@ using MvvmCross.ViewModels;
 using System.Xml;
 using Microsoft.Extensions.Logging;
 using System.Xml.Serialization;
-using ElementTypes = PRIROLOR.Platform.Data.Peltavel.ElementTypes;
 
 namespace DORRIBEX.Shared.Core.Models
 {

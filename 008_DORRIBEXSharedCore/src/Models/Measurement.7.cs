@@ -527,7 +527,7 @@ namespace DORRIBEX.Shared.Core.Models
             if (detailedInstrumentInfo != null)
             {
                 // This throws if the firmware string does not parse as a version.
-                var firmwareVersion = new Version(detailedInstrumentInfo.Version.Firmware);
+                var firmwareVersion = new System.Version(detailedInstrumentInfo.Version.Firmware);
                 // On 2255 instruments with firmware minor above 0, a non-empty setupModePath wins
                 // over the device setup mode, and the device mode is appended only when it is not
                 // NoMode.

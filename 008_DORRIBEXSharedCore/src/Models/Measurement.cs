@@ -174,7 +174,7 @@ namespace DORRIBEX.Shared.Core.Models
                 var info = _webXi.Master?.DORRIBEXDeviceInformation;
                 // new Version throws if the firmware string is not a parseable version, so a
                 // malformed string makes this getter throw.
-                var version = info != null ? new Version(info.Version.Firmware) : null;
+                var version = info != null ? new System.Version(info.Version.Firmware) : null;
                 // Only a 2255 with a firmware minor version above 0 reports its own setup mode.
                 // Example: firmware "1.2" qualifies, "1.0" does not. Reading this property also
                 // sets IsFrom2255 as a side effect.

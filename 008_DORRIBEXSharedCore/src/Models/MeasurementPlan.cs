@@ -72,7 +72,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                                 if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                                 {
-                                    (int, List<string>) noSerialBands = project.CreateFrequencyList(setup.SerialBands);
+                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(setup.SerialBands);
                                     foreach (string frequency in noSerialBands.Item2)
                                         Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                                 }
@@ -90,7 +90,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                                 if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                                 {
-                                    (int, List<string>) noSerialBands = project.CreateFrequencyList(setup.SerialBands);
+                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(setup.SerialBands);
                                     foreach (string frequency in noSerialBands.Item2)
                                         Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                                 }
@@ -112,7 +112,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 Steps[SuppFunc.L1].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                                 if (setup.MeasurementMode == MeasurementMode.Serial)
                                 {
-                                    (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
+                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                     foreach (string frequency in noSerialBands.Item2)
                                         Steps[SuppFunc.L1].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                                 }
@@ -128,7 +128,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 Steps[SuppFunc.L1].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                                 if (setup.MeasurementMode == MeasurementMode.Serial)
                                 {
-                                    (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
+                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                     foreach (string frequency in noSerialBands.Item2)
                                         Steps[SuppFunc.L1].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                                 }
@@ -150,7 +150,7 @@ namespace DORRIBEX.Shared.Core.Models
                             Steps[SuppFunc.LF_l1].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = cornerNo });
                             if (setup.MeasurementMode == MeasurementMode.Serial)
                             {
-                                (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
+                                (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                 // Only the 50, 63 and 80 bands from the list become corner steps.
                                 // Any other band in the serial list is dropped here.
                                 foreach (string frequency in noSerialBands.Item2.Where(f => f == "50" || f == "63" || f == "80")) // only low frequency
@@ -178,7 +178,7 @@ namespace DORRIBEX.Shared.Core.Models
                             // mode.
                             if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                             {
-                                (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
+                                (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                 foreach (string frequency in noSerialBands.Item2)
                                     Steps[SuppFunc.L2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                             }
@@ -194,7 +194,7 @@ namespace DORRIBEX.Shared.Core.Models
                             Steps[SuppFunc.L2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                             if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                             {
-                                (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
+                                (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                 foreach (string frequency in noSerialBands.Item2)
                                     Steps[SuppFunc.L2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                             }
@@ -218,7 +218,7 @@ namespace DORRIBEX.Shared.Core.Models
                         Steps[SuppFunc.LF_l2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = cornerNo });
                         if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                         {
-                            (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
+                            (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                             foreach (string frequency in noSerialBands.Item2.Where(f => f == "50" || f == "63" || f == "80")) // only low frequency
                                 Steps[SuppFunc.LF_l2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = cornerNo, SerialBand = setup.GetSerialBand(frequency) });
                         }
@@ -258,7 +258,7 @@ namespace DORRIBEX.Shared.Core.Models
                             // even when L1 and L2 are parallel, or the reverse.
                             if (setup.MeasurementModeT2 == MeasurementMode.Serial)
                             {
-                                (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBandsT2);
+                                (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBandsT2);
                                 foreach (string frequency in noSerialBands.Item2)
                                     Steps[SuppFunc.T2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, DecayNumber = decayNo, SerialBand = setup.GetSerialBand(frequency) });
                             }
@@ -277,7 +277,7 @@ namespace DORRIBEX.Shared.Core.Models
                             Steps[SuppFunc.T2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, DecayNumber = decayNo });
                             if (setup.MeasurementModeT2 == MeasurementMode.Serial)
                             {
-                                (int, List<string>) noSerialBands = project.CreateFrequencyList(serialBandsT2);
+                                (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBandsT2);
                                 foreach (string frequency in noSerialBands.Item2)
                                     Steps[SuppFunc.T2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, DecayNumber = decayNo, SerialBand = setup.GetSerialBand(frequency) });
                             }

@@ -22,6 +22,12 @@ namespace DORRIBEX.Shared.Core.Models
         public bool IsVibration => !string.IsNullOrEmpty(Name) && Name.Contains("Vibration");
         public bool HasProfile { get; set; } = true;
         public PostProcessingParameter PostProcessingParameterSetup { get; set; } = null;
+        // The measurement code names the parameter by these too: the instrument's parameter name,
+        // the name it is stored under (a post-processed parameter's own persisted name) and its
+        // post-processing type (None for a measured parameter).
+        public string ParameterName => Name;
+        public string PersistedName => PostProcessingParameterSetup?.PersistedName ?? Name;
+        public PostProcessingTypes PostProcessingParameterType => PostProcessingParameterSetup?.PostProcessingParameterType ?? PostProcessingTypes.None;
         private string _localName;
 
         public ParameterConfiguration(string instrument, string name, AcousticalWeightingType weightingType, FunctionType functionType, AveragingMode averagingMode, DataAxisConfiguration axisConfiguration = null)

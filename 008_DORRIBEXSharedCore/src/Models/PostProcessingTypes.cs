@@ -10,6 +10,8 @@ namespace DORRIBEX.Shared.Core.Models
 		ReportPeriod,
 		Percentile,
 		Lden,
-		Ldn
+		Ldn,
+		None,
+		Profile
 	}
 }

@@ -23,7 +23,7 @@ using DORRIBEX.Shared.Core.Services.WebXi.Projects;
 
 namespace DORRIBEX.Shared.Core.Models
 {
-    public class Project : MvxNotifyPropertyChanged, IProject, IHasAnnotations
+    public partial class Project : MvxNotifyPropertyChanged, IProject, IHasAnnotations
     {
         protected readonly ISaveAndLoad SaveAndLoad;
         protected readonly IAnnotationService AnnotationService;

@@ -14,6 +14,7 @@ namespace DORRIBEX.Shared.Core.Models
         SLMCIC,
         Vibration,
         FFT,
-        NoMode
+        NoMode,
+        Debug
 	}
 }

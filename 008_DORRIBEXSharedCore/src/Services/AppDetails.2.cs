@@ -12,6 +12,10 @@ namespace DORRIBEX.Shared.Core.Services
         Enviro,
         Noise,
         Test,
+        BuildingAcoustic,
+        Halo,
+        SmartSolo,
+        DORRIBEX,
     }
 
     public enum BkEnvironment

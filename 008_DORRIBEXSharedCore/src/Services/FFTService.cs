@@ -124,7 +124,7 @@ namespace DORRIBEX.Shared.Core.Services
 
         private void WebxiOnStateChanged(object sender, WebXiStateChangedEventArgs e)
         {
-            if (e.State != MeasurementState.Running && e.State != MeasurementState.Stopped && e.State != MeasurementState.Paused && e.State != MeasurementState.Reset)
+            if (e.State != MeasurementState.Running && e.State != MeasurementState.ResultMeasured && e.State != MeasurementState.Paused && e.State != MeasurementState.Reset)
                 return;
 
             // The live sample buffer is reset on every run, stop, pause or reset, so blocks never

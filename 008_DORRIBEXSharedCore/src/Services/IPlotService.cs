@@ -196,6 +196,11 @@ namespace DORRIBEX.Shared.Core.Services
                                                     List<int> selectedSpectrumParameter);
 
         List<int> SelectedSpectrumParameters { get; set; }
+        /// <summary>
+        /// Band selected in the spectrum views, shared so that the views follow each other.
+        /// </summary>
+        int SelectedBandIndex { get; set; }
+        CPBFrequencyItem SelectedFrequencyItem { get; set; }
         List<string> SelectedSpectrumFrequencies { get; set; }
 
         void RestoreOverviewRange();

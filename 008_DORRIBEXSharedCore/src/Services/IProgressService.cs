@@ -11,7 +11,7 @@ namespace DORRIBEX.Shared.Core.Services
 
         object MainWindow { get; set; }
 
-        void ShowProgressDialog(ProgressDialogType type, string taskText);
+        void ShowProgressDialog(ProgressDialogType type, string taskText = "");
 
         void Close();
 

@@ -47,6 +47,14 @@ namespace DORRIBEX.Shared.Core.Services
         /// Sends the current project's metadata to the instrument where the application keeps it there.
         /// </summary>
         void UploadCurrentProjectMetadata();
+        /// <summary>
+        /// Building acoustics: the setup new projects start from, whether a measurement is being
+        /// imported (no upload to the instrument meanwhile), and setting one value of the current
+        /// project's setup by name.
+        /// </summary>
+        ProjectAppSetup DefaultProjectAppSetup { get; set; }
+        bool MeasurementBeingImported { get; set; }
+        void UpdateAppSetup(string propertyName, object value);
 
         void RemoveProjectList();
 

@@ -73,7 +73,7 @@ namespace DORRIBEX.Shared.Core.Services
         }
         protected virtual void RecordMeasurement()
         {
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "StartingMeasurementFromToolbar", new SimpleData<string>(MeasService.MeasurementState.ToString())));
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "StartingMeasurementFromToolbar", new AnalyticsData<string>(MeasService.MeasurementState.ToString())));
             MeasService.StartMeasurement();
 
         }
@@ -89,7 +89,7 @@ namespace DORRIBEX.Shared.Core.Services
                 // The old value subscription is dropped before the replacement is created, so
                 // incoming data can no longer reach the previous measurement.
                 OnMeasurementValueSubscription?.Dispose();
-                project.CurrentMeasurement = new Models.Measurement(project, null);
+                project.CurrentMeasurement = new Models.Measurement(project);
                 if (project.CurrentMeasurement != null)
                 {
                     project.Measurements.Add(project.CurrentMeasurement);
@@ -149,7 +149,7 @@ namespace DORRIBEX.Shared.Core.Services
         }
         protected virtual void PauseMeasurement()
         {
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "PausingMeasurementFromToolbar", new SimpleData<string>(MeasService.MeasurementState.ToString())));
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "PausingMeasurementFromToolbar", new AnalyticsData<string>(MeasService.MeasurementState.ToString())));
             MeasService.PauseMeasurement();
         }
 
@@ -229,7 +229,7 @@ namespace DORRIBEX.Shared.Core.Services
 
         protected virtual void StopMeasurement()
         {
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "StoppingMeasurementFromToolbar", new SimpleData<string>(MeasService.MeasurementState.ToString())));
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "StoppingMeasurementFromToolbar", new AnalyticsData<string>(MeasService.MeasurementState.ToString())));
             MeasService.StopMeasurement();
 
         }

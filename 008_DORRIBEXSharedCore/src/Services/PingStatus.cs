@@ -6,6 +6,10 @@ namespace DORRIBEX.Shared.Core.Services
         /// Spelling is kept, since member names may be used as strings.
         /// </summary>
         Successfull,
-        Unsuccessfull
+        Unsuccessfull,
+        /// <summary>
+        /// No ping was sent because a transfer is running, and that transfer has stalled.
+        /// </summary>
+        Problem
     }
 }

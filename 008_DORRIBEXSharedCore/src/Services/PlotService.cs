@@ -615,6 +615,8 @@ namespace DORRIBEX.Shared.Core.Services
         }
 
         public List<int> SelectedSpectrumParameters { get; set; }
+        public int SelectedBandIndex { get; set; }
+        public CPBFrequencyItem SelectedFrequencyItem { get; set; }
         public List<string> SelectedSpectrumFrequencies { get; set; }
 
         public void InvokeSelectedSpectrumParametersChanged(List<string> selectedSpectrumFrequencies, List<int> selectedSpectrumParameters)

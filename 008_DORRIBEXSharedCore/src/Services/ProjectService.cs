@@ -21,7 +21,7 @@ using DORRIBEX.Shared.Core.Services.Measuring;
 
 namespace DORRIBEX.Shared.Core.Services
 {
-    public class ProjectService : MvxNotifyPropertyChanged, IProjectService
+    public partial class ProjectService : MvxNotifyPropertyChanged, IProjectService
     {
         protected string ProjectListPath;
         protected ISaveAndLoad SaveAndLoad;
@@ -68,7 +68,7 @@ namespace DORRIBEX.Shared.Core.Services
                     // new selection.
                     foreach (var j in _selectedMeasurements.Where(m => !m.Initialized))
                     {
-                        j.Initialize(null, default(CancellationToken), false, null, singleMeasurement: true, false);
+                        j.Initialize(null, default(CancellationToken), false, null, downSample: true, false);
                         j.LoadMarkersAndProfile("");
                     }
                     _selectedMeasurements.CollectionChanged += _selectedMeasurements_CollectionChanged;
@@ -416,7 +416,7 @@ namespace DORRIBEX.Shared.Core.Services
                             GenerateDownSampledRecordings generateDownSampledRecordings = new GenerateDownSampledRecordings();
                             // Down-sampled data is produced differently when the environment is
                             // Office.
-                            generateDownSampledRecordings.GenerateDownSampledData(msm, isOffice : Mvx.IoCProvider.Resolve<IAppDetails>().BkEnvironment == BkEnvironment.Office);
+                            generateDownSampledRecordings.GenerateDownSampledData(msm, generateFast: Mvx.IoCProvider.Resolve<IAppDetails>().BkEnvironment == BkEnvironment.Office);
                             msm.AddPostProcessingTotals();
                             MarkerCalculation.LoadAndCalculateMarkers(msm);
                             // Counts one finished measurement toward the NoOfTasks total set

@@ -50,21 +50,21 @@ namespace DORRIBEX.Shared.Core.Services
         {
             switch (e.PropertyName)
             {
-                case nameof(_projectService.IsDirty):
+                case "IsDirty":
                     // On a phone the result views follow the selected measurements, so a dirty
                     // project triggers a refresh there. Other devices ignore IsDirty.
                     if (_deviceType != DeviceType.Phone)
                         return;
                     break;
 
-                case nameof(_projectService.CurrentMeasurement):
+                case "CurrentMeasurement":
                     // Other devices follow the current measurement and the connected instrument,
                     // so phones ignore this change.
                     if (_deviceType == DeviceType.Phone)
                         return;
                     break;
 
-                case nameof(_projectService.MeasurementsCollectionChanged):
+                case "MeasurementsCollectionChanged":
                     break;
 
                 default:

@@ -357,7 +357,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 OnMedia = (media) =>
                 {
                     // The annotation is dropped when there is no current project.
-                    _projectServiceSLM.CurrentProject?.AddAnnotation(media.Media, media.Type, media.VideoDuration);
+                    _projectServiceSLM.CurrentProject?.AddAnnotation(media.localFile, media.type, media.Duration);
                 },
                 OnCancelled = () => { },
                 RequestedType = type,

@@ -206,7 +206,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (!IsVisible)
                 return;
 
-            if (e.PropertyName == nameof(IProjectService.CurrentMeasurement))
+            if (e.PropertyName == nameof(IProject.CurrentMeasurement))
             {
                 UpdateLegends();
                 this.UpdateSpectrum(this.GetSpectrum(this.Parameters.Last()));

@@ -425,10 +425,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // refresh. Only the listed properties trigger a recalculation.
             if (projectService == null || !IsVisible || _isCalculating)
                 return;
-            if (e.PropertyName != nameof(ProjectService.MeasurementDetached) &&
-                e.PropertyName != nameof(ProjectService.CurrentReceiverRoom) &&
-                e.PropertyName != nameof(ProjectService.CurrentTestType) &&
-                e.PropertyName != nameof(ProjectService.CalculationCompleted))
+            if (e.PropertyName != nameof(IProject.MeasurementDetached) &&
+                e.PropertyName != nameof(IProject.CurrentReceiverRoom) &&
+                e.PropertyName != nameof(IProject.CurrentTestType) &&
+                e.PropertyName != nameof(IProject.CalculationCompleted))
                 return;
             // The flag is not reset if RefreshData throws. RefreshData catches its own exceptions,
             // so in practice it is reset.

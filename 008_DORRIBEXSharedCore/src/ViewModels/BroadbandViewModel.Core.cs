@@ -485,7 +485,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
       {
          // Falls back to locking on this when there is no current measurement, so the lock target
          // is never null.
-         lock (_projectService?.CurrentProject?.CurrentMeasurement ?? this)
+         lock ((object)_projectService?.CurrentProject?.CurrentMeasurement ?? this)
          {
             IEnumerable<ParameterConfiguration> bbseq = null;
             // While CIC is running or a CIC result is loaded, only CIC parameters are offered;
@@ -583,7 +583,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
          // buffer are used instead.
          if (totalWeatherSeq.Count == 0)
          {
-            lock (_projectService?.CurrentProject?.CurrentMeasurement ?? this)
+            lock ((object)_projectService?.CurrentProject?.CurrentMeasurement ?? this)
             {
                totalWeatherSeq = _projectService?.CurrentProject?.CurrentMeasurement?.BroadbandBufferTotal?.Keys?.Where(bb => bb.IsWeatherParameter())?.ToList() ?? new List<ParameterConfiguration>();
             }

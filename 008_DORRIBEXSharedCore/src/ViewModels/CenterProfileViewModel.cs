@@ -111,7 +111,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         {
                             if (currentMeasurement.SpectrumBuffer.Count > 0)
                             {
-                                var spectra = currentMeasurement.IsLoadedFromFile ? _loadedCPBSpectra.ToList() : currentMeasurement.GetCPBSpectra(BroadbandCollection[ParameterIndex].Instrument, BroadbandCollection[ParameterIndex].ParameterName);                                
+                                var spectra = currentMeasurement.IsLoadedFromFile ? (IList<CPBSpectrum>)_loadedCPBSpectra.ToList() : currentMeasurement.GetCPBSpectra(BroadbandCollection[ParameterIndex].Instrument, BroadbandCollection[ParameterIndex].ParameterName);                                
                                 if (spectra.Any())
                                 {
                                     var spectrum = spectra.First();
@@ -146,7 +146,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         private void UpdateSeries(string name, Measurement currentMeasurement, TimeSpan elapsedTime, bool autoscale = true)
         {
             if (currentMeasurement.SpectrumBuffer.Count == 0) return;
-            var spectra = currentMeasurement.IsLoadedFromFile ? _loadedCPBSpectra.ToList() : currentMeasurement.GetCPBSpectra(BroadbandCollection[ParameterIndex].Instrument, BroadbandCollection[ParameterIndex].ParameterName);
+            var spectra = currentMeasurement.IsLoadedFromFile ? (IList<CPBSpectrum>)_loadedCPBSpectra.ToList() : currentMeasurement.GetCPBSpectra(BroadbandCollection[ParameterIndex].Instrument, BroadbandCollection[ParameterIndex].ParameterName);
             if (!spectra.Any()) return;
 
             // An out-of-range band index falls back to the middle band, e.g. 36 bands gives index

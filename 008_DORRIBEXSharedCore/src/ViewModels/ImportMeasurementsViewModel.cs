@@ -563,7 +563,7 @@ public class ImportMeasurementsViewModel : BaseViewModel, IDisposable
                     // Continues after the last visible day that has a real date. Days with the
                     // default date are left out so they cannot serve as the cursor.
                     var measurementsAndState = await WebXiService.Master.ReadMeasurementsDatesAsync(_measurementCollectionFull,
-                        after: MeasurementCollection.Where(p => p.Date != default(DateTime)).Last().Date,
+                        startDate: MeasurementCollection.Where(p => p.Date != default(DateTime)).Last().Date,
                         count: NumberOfMeasurementsToLoad).ConfigureAwait(false);
                     CanLoadMoreMeasurements = measurementsAndState.Item1;
                     measurementCollection = measurementsAndState.Item2;

@@ -406,7 +406,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             // The cache is bypassed so that the start time and number match the measurement that
             // has just finished.
-            DorribexStatus status = await WebXIService.Master.ReadStatusAsync(token: null, useCache: false).ConfigureAwait(false);
+            DorribexStatus status = await WebXIService.Master.ReadStatusAsync(null, forceRefresh: true).ConfigureAwait(false);
             (DateTime starttime, int measnumber) statusitems = SlmStatusInterpreter.GetStartTimeAndNumberFrom(status);
             string measNodePath = await WebXIService.Master.FindMeasurementNodeAsync(statusitems.starttime, statusitems.measnumber, token).ConfigureAwait(false);
             // No matching node on the instrument means there is nothing to open, and the current

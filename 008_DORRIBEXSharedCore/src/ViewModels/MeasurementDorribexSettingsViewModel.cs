@@ -70,7 +70,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // upload, even when the item name matches neither quality setting.
             if (node.Path.Contains("AudioRecording"))
             {
-                DORRIBEXConfigurationItem item = _webXiService.DORRIBEXConfiguration.FindItem(node.Path);
+                DORRIBEXConfigurationItem item = _webXiService.DORRIBEXConfiguration.FindItems(node.Path).FirstOrDefault();
                 if (item.Name.Contains("AudioRecordingListenQuality"))
                     _projectService.UpdateAppSetup("ListenQuality", Convert.ToBoolean(item.Value));
                 else if (item.Name.Contains("AudioRecordingAnalysisQuality"))

@@ -174,9 +174,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
             bool vibChanged = CurrenVibrationUnit != UnitHelper.VibrationUnit;
             // A stored true for the logarithmic Y axis maps to scaling 1, false maps to 0. The
             // comparison depends on that enum layout.
-            bool scaleChanged = (int)PlotModel.YAxisScaling != (Settings.GetValue<bool>(nameof(UseLogarithmicYaxis)) ? 1 : 0);
+            bool scaleChanged = (int)PlotModel.YAxisScaling != (Settings.GetValue<bool>("UseLogarithmicYaxis") ? 1 : 0);
             if (scaleChanged)
-                PlotModel.YAxisScaling = (Enums.AxisScalings)(Settings.GetValue<bool>(nameof(UseLogarithmicYaxis)) ? 1 : 0);
+                PlotModel.YAxisScaling = (Enums.AxisScalings)(Settings.GetValue<bool>("UseLogarithmicYaxis") ? 1 : 0);
             // The axis and unit rebuild runs only when a unit, the selected measurement, the crest
             // factor switch or the Y scaling has changed.
             if ((EngineeringUnitAxisChanged || vibChanged || SelectedMeasurementChanged) || SwitchedToFromCrestfactor || scaleChanged)

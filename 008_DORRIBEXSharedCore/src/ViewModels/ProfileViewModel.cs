@@ -211,9 +211,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             bool vibChanged = CurrenVibrationUnit != UnitHelper.VibrationUnit;
             // A stored true for the logarithmic Y axis maps to scaling 1, false maps to 0.
-            bool scaleChanged = (int)PlotModel.YAxisScaling != (Settings.GetValue<bool>(nameof(UseLogarithmicYaxis)) ? 1 : 0);
+            bool scaleChanged = (int)PlotModel.YAxisScaling != (Settings.GetValue<bool>("UseLogarithmicYaxis") ? 1 : 0);
             if (scaleChanged)
-                PlotModel.YAxisScaling = (Enums.AxisScalings)(Settings.GetValue<bool>(nameof(UseLogarithmicYaxis)) ? 1 : 0);
+                PlotModel.YAxisScaling = (Enums.AxisScalings)(Settings.GetValue<bool>("UseLogarithmicYaxis") ? 1 : 0);
             if ((EngineeringUnitAxisChanged || vibChanged || SelectedMeasurementChanged) || SwitchedToFromCrestfactor || scaleChanged)
             {
                 base.UpdateEngineeringUnit();

@@ -460,12 +460,12 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
         
         switch (e.PropertyName)
         {
-            case nameof(projectService.CurrentTestType):
+            case nameof(IProject.CurrentTestType):
                 ResultParameter.ParameterName = projectService.CurrentProject.CurrentTestType == SuppTask.Impact ? ResultCalculation.ImpactFormula.ToString(): projectService.CurrentProject.CurrentTestType == SuppTask.Facade ?  ResultCalculation.FacadeFormula.ToString() : ResultCalculation.Formula.ToString();
                 ResultParameter.DisplayName = GetText(ResultParameter.ParameterName);
                 RaisePropertyChanged(nameof(ResultParameter));
                 break;
-            case nameof(IProjectService.CalculationCompleted):
+            case nameof(IProject.CalculationCompleted):
                 {
                     var resultSpectrum = projectService.CurrentProject.Results.Values.FirstOrDefault(v => v.ParameterName == ResultParameter.ParameterName);
                     var currentAxisDescriptor = GetAxisDescriptor(resultSpectrum, OverviewCollection);

@@ -92,7 +92,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// </summary>
         private void ProjectService_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(ProjectService.CalculationCompleted) && IsVisible)
+            if (e.PropertyName == nameof(IProject.CalculationCompleted) && IsVisible)
                 InitializeParameters();
         }
 

@@ -284,12 +284,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (!IsVisible)
                 return;
 
-            if (e.PropertyName == nameof(_projService.CurrentMeasurement))
+            if (e.PropertyName == nameof(IProject.CurrentMeasurement))
             {
                 UpdateLegends();
                 UpdateSpectrum(GetSpectrum(Parameters.Last()));
             }
-            else if (e.PropertyName == nameof(_projService.CalculationCompleted))
+            else if (e.PropertyName == nameof(IProject.CalculationCompleted))
             {
                 // An upload happens only when there is a current measurement to attach the
                 // calculations to.

@@ -1365,7 +1365,7 @@ public class MainProfilePlotModel : LabeledProfilePlotModel
     }
 
     /*This expands the minimum and maximum time of the plot relative to the currently split up and broken segments.*/
-    public override (DateTime min, DateTime max) GetExpandedMinMax(DateTime min, DateTime max, double expandedPercentage)
+    public override (DateTime, DateTime) GetExpandedMinMax(DateTime min, DateTime max, double expandedPercentage)
     {
         if (TimeAxis is not BKDateTimeAxisWpf point)
             return base.GetExpandedMinMax(min, max, expandedPercentage);

@@ -47,7 +47,7 @@ namespace DORRIBEX.Shared.WPF.Services
         /// <summary>
         /// Carries the annotation type together with a string identifying what was removed.
         /// </summary>
-        event EventHandler<(AnnotationType, string)> AnnotationRemoved;
+        event EventHandler<(AnnotationType Type, string filePath)> AnnotationRemoved;
         event EventHandler<object> AnnotationsCutted;
         event EventHandler ReloadAnnotations;
 

@@ -10,6 +10,7 @@ using System.Linq;
 using System.Windows.Input;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

@@ -13,6 +13,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

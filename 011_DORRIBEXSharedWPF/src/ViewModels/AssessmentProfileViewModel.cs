@@ -22,6 +22,8 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Views;
+using DORRIBEX.Shared.Core.Models.Settings;
+using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

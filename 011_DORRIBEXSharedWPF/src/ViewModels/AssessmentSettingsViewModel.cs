@@ -7,6 +7,7 @@ using System.Linq;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

@@ -129,7 +129,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         protected virtual void ReloadAnnotations(object sender, EventArgs e){ }
         protected virtual void VisualizeAnnotationCutted(object sender, object e) { }
         protected virtual void AddedAnnotations(object sender, AnnotationType e) { }
-        protected virtual void RemovedAnnotations(object sender, (AnnotationType, string) e) { }
+        protected virtual void RemovedAnnotations(object sender, (AnnotationType type, string file) e) { }
 
         public ICopyPasteService CPService => CopyPasteService;
 

@@ -6,6 +6,7 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.Core.Models;
+using MeasurementListItem = DORRIBEX.Shared.WPF.Models.MeasurementListItem;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.Core.Services;
 using System;

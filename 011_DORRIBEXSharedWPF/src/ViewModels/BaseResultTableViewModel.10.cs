@@ -41,7 +41,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var item = RowObjects[row];
             // Value columns start at FirstValueColumn, so SelectedIndex is a zero-based band
             // index.
-            var valueDouble = ((ValueDouble) row.ItemArray[SelectedIndex + FirstValueColumn]);
+            var valueDouble = ((Models.ValueDouble) row.ItemArray[SelectedIndex + FirstValueColumn]);
 
             if (!ShowEditContextMenus)
             {
@@ -171,7 +171,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 if (DataGrid.CurrentCell.Item is DataRowView currentRowView)
                 {
-                    if (currentRowView.Row.ItemArray[SelectedIndex + FirstValueColumn] is ValueDouble valueDouble)
+                    if (currentRowView.Row.ItemArray[SelectedIndex + FirstValueColumn] is Models.ValueDouble valueDouble)
                     {
                         valueDouble.InEditMode = true;
                     }
@@ -186,7 +186,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 if (DataGrid.CurrentCell.Item is DataRowView currentRowView)
                 {
-                    if (currentRowView.Row.ItemArray[SelectedIndex + FirstValueColumn] is ValueDouble valueDouble)
+                    if (currentRowView.Row.ItemArray[SelectedIndex + FirstValueColumn] is Models.ValueDouble valueDouble)
                     {
                         valueDouble.InEditMode = false;
                     }
@@ -211,7 +211,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     return;
                 }
-                var valueDouble = currentRowView.Row.ItemArray[SelectedIndex + FirstValueColumn] as ValueDouble;
+                var valueDouble = currentRowView.Row.ItemArray[SelectedIndex + FirstValueColumn] as Models.ValueDouble;
                 var item = RowObjects[currentRowView.Row];
                 if (valueDouble == null || double.IsNaN(valueDouble.Value) || item == null)
                 {

@@ -383,7 +383,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
         {
             for (int i = FirstValueColumn; i < dataRow.ItemArray.Length; i++)
             {
-                if (dataRow.ItemArray[i] is ValueDouble value)
+                if (dataRow.ItemArray[i] is Models.ValueDouble value)
                     value.Value = double.NaN;
             }
 
@@ -426,7 +426,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             if (spectrum.Values.Length != (SummaryColumn - FirstValueColumn)) return;
             for (int i = 0; i < spectrum.Values.Length; i++)
             {
-                if (dataRow.ItemArray[i + FirstValueColumn] is ValueDouble value)
+                if (dataRow.ItemArray[i + FirstValueColumn] is Models.ValueDouble value)
                 {
                     value.Value = spectrum.Values[i];
                     // Parameters starting with T always show 2 decimals; others follow the program
@@ -472,7 +472,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
 
     public void UpdateStdDevInTable(int index, CPBSpectrum spectrum, SuppFunc function)
     {
-        ValueDouble value;
+        Models.ValueDouble value;
 
         var row = DataTable.Rows[index];
         // The row is skipped only if its group differs from the function and its text is not the
@@ -485,7 +485,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             {
                 // With no standard deviations each band shows 0.
                 var db100 = spectrum.StdDeviations == null ? 0 : GeneralHelper.TodB100Float(spectrum.StdDeviations[i]);
-                var valueDouble = new ValueDouble(db100)
+                var valueDouble = new Models.ValueDouble(db100)
                 {
                     NumberOfDecimals = function is SuppFunc.ReverberationTime or SuppFunc.TestSXbox
                         ? 2
@@ -503,7 +503,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
         {
             for (var i = 0; i < row.ItemArray.Length; i++)
             {
-                if (i >= FirstValueColumn && (value = row[i] as ValueDouble) != null)
+                if (i >= FirstValueColumn && (value = row[i] as Models.ValueDouble) != null)
                 {
                     value.Value = double.NaN;
                 }
@@ -528,7 +528,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             // cells start one column earlier.
             case SuppFunc.Epsilon:
                 rowData[index++] = new TypeText(suppFunc.ToString(), SelectedParameter);
-                rowData[index++] = new ValueDouble(double.NaN);
+                rowData[index++] = new Models.ValueDouble(double.NaN);
                 rowData[index++] = new QualityImage(default(Status), string.Empty);
                 rowData[index++] = new IncludedBool(false, false, suppFunc, string.Empty);
                 break;
@@ -542,7 +542,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
 
         for (var i = index; i < _columnsData.Count - 2; i++)
         {
-            rowData[index++] = new ValueDouble(double.NaN);
+            rowData[index++] = new Models.ValueDouble(double.NaN);
         }
 
         rowData[index++] = new TypeText(string.Empty, string.Empty);

@@ -340,11 +340,11 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                     var selectionMode = TableColorEnums.Unselected;
                     if (dictRow.Key == rows[row])
                         selectionMode = TableColorEnums.Horisontal;
-                    else if (dictRow.Key != rows[row] && i - FirstValueColumn == col && item is ValueDouble)
+                    else if (dictRow.Key != rows[row] && i - FirstValueColumn == col && item is Models.ValueDouble)
                         selectionMode = TableColorEnums.Vertical;
                     // This uses SelectedRowIndex rather than row, so the Selected cell can sit on
                     // a different row from the Horisontal one when the two differ.
-                    if (i - FirstValueColumn == SelectedIndex && item is ValueDouble && dictRow.Key == rows[SelectedRowIndex])
+                    if (i - FirstValueColumn == SelectedIndex && item is Models.ValueDouble && dictRow.Key == rows[SelectedRowIndex])
                         selectionMode = TableColorEnums.Selected; //SelectedRowIndex to solve countings issues
 
                     if (item is BaseCell)

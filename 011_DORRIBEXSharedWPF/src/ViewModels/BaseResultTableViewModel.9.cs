@@ -106,7 +106,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (lastChecked != null && SelectedIndex + FirstValueColumn < lastChecked.ItemArray.Count(x => true))
                 {
                     var cellValue = lastChecked.ItemArray[SelectedIndex + FirstValueColumn];
-                    if (cellValue is ValueDouble sourceDataRowViewObject)
+                    if (cellValue is Models.ValueDouble sourceDataRowViewObject)
                     {
                         sourceDataRowViewObject.InEditMode = false;
                     }

@@ -147,7 +147,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             values[c++] = false;
             values[c++] = new TypeText(SuppFunc.RoomBackground.ToString(), GetText(nameof(LanguageResource.NoMeasurementsFound)));
-            values[c++] = new ValueDouble(double.NaN);
+            values[c++] = new Models.ValueDouble(double.NaN);
             values[c++] = new QualityImage(Status.Ok, string.Empty);
             values[c++] = new IncludedBool(false, false, SuppFunc.Position, string.Empty, null);
             values[c++] = new TypeText(string.Empty, string.Empty);
@@ -282,7 +282,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         UpdateSpectrumInTable(averageRow, paramCalc.spectra);
                         // Column 2 holds the single value shown per row: the broadband LAeq in
                         // this mode, the decisive band value otherwise.
-                        var decisiveBandValueToUpdate = averageRow.ItemArray[2] as ValueDouble;
+                        var decisiveBandValueToUpdate = averageRow.ItemArray[2] as Models.ValueDouble;
                         if (decisiveBandValueToUpdate != null)
                         {
                             decisiveBandValueToUpdate.NumberOfDecimals = 2;
@@ -301,7 +301,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     else
                     {
                         base.UpdateSpectrumInTable(averageRow, paramCalc.spectra);
-                        var decisiveBandValueToUpdate = averageRow.ItemArray[2] as ValueDouble;
+                        var decisiveBandValueToUpdate = averageRow.ItemArray[2] as Models.ValueDouble;
                         if (decisiveBandValueToUpdate != null)
                         {
                             decisiveBandValueToUpdate.NumberOfDecimals = 2;
@@ -357,7 +357,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     base.UpdateSpectrumInTable(averageRow, spectrumToPlot);
                     positionSpectrum = spectrumToPlot;
 
-                    var valueToUpdate = averageRow.ItemArray[2] as ValueDouble;
+                    var valueToUpdate = averageRow.ItemArray[2] as Models.ValueDouble;
                     if (valueToUpdate != null)
                     {
                         valueToUpdate.NumberOfDecimals = 2;
@@ -385,7 +385,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         var brodbandLAeq = paramLAeq.LAeqSpectrum;
                         float brodbandlaeqTotal = paramLAeq.LAeqLevel;
                         bool exclusionWarning = paramLAeq.ExclusionWarning;
-                        var decisiveBandValueToUpdate = kvp.Key.ItemArray[2] as ValueDouble;
+                        var decisiveBandValueToUpdate = kvp.Key.ItemArray[2] as Models.ValueDouble;
                         if (decisiveBandValueToUpdate != null)
                         {
                             decisiveBandValueToUpdate.NumberOfDecimals = 2;
@@ -406,7 +406,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         // average.
                         var rowCalc = RoomBckCalculations.CalculateRoomNoise(parameter, med.Spectrum);
 
-                        var valueToUpdate = kvp.Key.ItemArray[2] as ValueDouble;
+                        var valueToUpdate = kvp.Key.ItemArray[2] as Models.ValueDouble;
                         if (valueToUpdate != null)
                         {
                             valueToUpdate.NumberOfDecimals = 2;
@@ -468,7 +468,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return;
             for (int i = 0; i < spectrum.Values.Length; i++)
             {
-                ValueDouble valueDoubleToUpdate = dataRow.ItemArray[i + FirstValueColumn] as ValueDouble;//values start from column FirstValueColumn
+                Models.ValueDouble valueDoubleToUpdate = dataRow.ItemArray[i + FirstValueColumn] as Models.ValueDouble;//values start from column FirstValueColumn
                 if (valueDoubleToUpdate != null)
                 {
                     valueDoubleToUpdate.Value = spectrum.Values[i];

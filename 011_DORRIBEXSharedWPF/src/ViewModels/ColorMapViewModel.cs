@@ -21,6 +21,7 @@ using MvvmCross.Localization;
 using OxyPlot.Wpf;
 using System.Windows.Media;
 using OxyPlot.Annotations;
+using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

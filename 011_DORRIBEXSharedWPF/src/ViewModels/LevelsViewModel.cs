@@ -394,7 +394,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     for (int i = FirstValueColumn; i < data.ItemArray.Length; i++)
                     {
-                        var vald = data.ItemArray[i] as ValueDouble;
+                        var vald = data.ItemArray[i] as Models.ValueDouble;
                         if (vald != null)
                             vald.Value = double.NaN;
                     }
@@ -405,7 +405,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     for (int i = 0; i < lmvm.Average.Spectrum.Values.Length; i++)
                     {
-                        var vald = new ValueDouble(lmvm.Average.Spectrum.Values[i]);
+                        var vald = new Models.ValueDouble(lmvm.Average.Spectrum.Values[i]);
                         vald.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                         vald.Group = e.Function.ToString();
                         if (lmvm.Average.Spectrum.OriginalValues != null)

@@ -19,6 +19,7 @@ using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Helpers;
 using System.Xml.Linq;
 using System.Windows.Media.Imaging;
+using ColorHelper = DORRIBEX.Shared.Core.Helpers.ColorHelper;
 
 
 

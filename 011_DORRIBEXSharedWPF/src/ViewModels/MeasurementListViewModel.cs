@@ -17,6 +17,7 @@ using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
+using MeasurementListItem = DORRIBEX.Shared.WPF.Models.MeasurementListItem;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;

@@ -33,6 +33,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Input;
 using WinForms = System.Windows.Forms;
+using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

@@ -39,10 +39,7 @@ using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Views;
 using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Messages;
-using static DORRIBEX.Shared.Core.Constants.MessageBoxMessages;
-using static DORRIBEX.Shared.Core.Constants.UserSettings.EnviroNoise.StatusColors;
 using static DORRIBEX.Shared.WPF.Services.ProgramSettings;
-using static DORRIBEX.Shared.WPF.Utilities.WpfFluidDialogs;
 using ColorConverter = System.Windows.Media.ColorConverter;
 using Conversion = DORRIBEX.Shared.Core.Helpers.Conversion;
 using DataGrid = System.Windows.Controls.DataGrid;
@@ -61,6 +58,7 @@ using Cursors = System.Windows.Input.Cursors;
 using Path = System.IO.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using DORRIBEX.Shared.Core.Services.Measuring;
+using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
 
 #endregion
 

@@ -36,14 +36,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public int ID { get; set; }
         public string SourceRoom { get; set; }
         public string ReceivingRoom { get; set; }
-        public ValueDouble PartitionArea { get; set; }
+        public Models.ValueDouble PartitionArea { get; set; }
         /// <summary>
         /// Square metres to square feet, e.g. 10 m² shows as 107.6.
         /// </summary>
-        public ValueDouble PartitionAreaImperialUnit => new(value: PartitionArea.Value * 10.76391042);
+        public Models.ValueDouble PartitionAreaImperialUnit => new(value: PartitionArea.Value * 10.76391042);
         public SuppTask TestType { get; set; }
         public ComboboxCell TargetParameter { get; set; }
-        public ValueDouble TargetLevel { get; set; }
+        public Models.ValueDouble TargetLevel { get; set; }
 
         public double MeasuredLevelValue { get; set; }
         /// <summary>
@@ -366,10 +366,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             SourceRoom = partition.SourceRoom?.Name ?? string.Empty;
             // ReceiverRoom is dereferenced without a null check, unlike SourceRoom.
             ReceivingRoom = partition.ReceiverRoom.Name;
-            PartitionArea = new ValueDouble(partition.Area);
+            PartitionArea = new Models.ValueDouble(partition.Area);
             TestType = partition.TestType;
             TargetParameter = new ComboboxCell();
-            TargetLevel = new ValueDouble(partition.Target);
+            TargetLevel = new Models.ValueDouble(partition.Target);
             // Starts as NaN until a measurement is assigned, so Difference reports Unspecified.
             MeasuredLevelValue = double.NaN;
             Notes = new StringCell(partition.Note);

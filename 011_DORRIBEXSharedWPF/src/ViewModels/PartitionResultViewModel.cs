@@ -292,11 +292,11 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
         _dataTable.Columns.Add("ID", typeof(int));
         _dataTable.Columns.Add("SourceRoom", typeof(string));
         _dataTable.Columns.Add("ReceivingRoom", typeof(string));
-        _dataTable.Columns.Add("PartitionArea", typeof(ValueDouble));
+        _dataTable.Columns.Add("PartitionArea", typeof(Models.ValueDouble));
         _dataTable.Columns.Add("TestType", typeof(string));
         _dataTable.Columns.Add("Standard", typeof(string));
         _dataTable.Columns.Add("TargetParameter", typeof(ComboboxCell));
-        _dataTable.Columns.Add("TargetLevel", typeof(ValueDouble));
+        _dataTable.Columns.Add("TargetLevel", typeof(Models.ValueDouble));
         _dataTable.Columns.Add("MeasuredLevel", typeof(string));
         _dataTable.Columns.Add("Difference", typeof(string));
         _dataTable.Columns.Add("PassFail", typeof(int));
@@ -368,12 +368,12 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
                             // The project stores area in square metres. For example, 107.64 ft² /
                             // 10.76391042 ≈ 10 m².
                             float areaToSI = (float)(partitionArea / 10.76391042);
-                            partitionResultItem.PartitionArea = new ValueDouble(areaToSI);
+                            partitionResultItem.PartitionArea = new Models.ValueDouble(areaToSI);
                             projectPartition.Area = areaToSI;
                         }
                         else
                         {
-                            partitionResultItem.PartitionArea = new ValueDouble(partitionArea);
+                            partitionResultItem.PartitionArea = new Models.ValueDouble(partitionArea);
                             projectPartition.Area = partitionArea;
                         }
                         // An area change sets this flag, so the whole view is recalculated rather
@@ -404,7 +404,7 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
                     // keeps the old value, which the refresh below restores in the cell.
                     if(string.IsNullOrEmpty(newParameter.ToString()) || float.TryParse(newParameter.ToString(), out targetValue))
                     {
-                        partitionResultItem.TargetLevel = new ValueDouble(targetValue);
+                        partitionResultItem.TargetLevel = new Models.ValueDouble(targetValue);
                         projectPartition.Target = targetValue;
                         // The target level is saved to project metadata immediately.
                         _projectService.CurrentProject.SaveMetaData(MeasurementsReuse.PartialDueToAppSetup);

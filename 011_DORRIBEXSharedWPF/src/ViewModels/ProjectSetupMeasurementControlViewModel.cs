@@ -14,6 +14,7 @@ using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Models;
+using MeasurementMode = DORRIBEX.Shared.Core.Enums.MeasurementMode;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
@@ -320,7 +321,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         public IList<string> LevelMeasurementModeValues =>
             new List<string>
-                { this[nameof(MeasurementMode.Single)],this[nameof(MeasurementMode.Serial)]};
+                { this[nameof(MeasurementMode.Parallel)],this[nameof(MeasurementMode.Serial)]};
 
         /// <summary>
         /// Selected LevelMeasurementMode
@@ -328,16 +329,16 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public int SelectedLevelMeasurementModeIndex
         {
             get =>
-                _project.AppSetup.MeasurementMode == MeasurementMode.Single ? 0 : 1;
+                _project.AppSetup.MeasurementMode == MeasurementMode.Parallel ? 0 : 1;
             set
             {
                 if (value == this.SelectedLevelMeasurementModeIndex)
                     return;
 
                 _projectService.UpdateAppSetup(nameof(_project.AppSetup.MeasurementMode),
-                    value == 0 ? MeasurementMode.Single :  MeasurementMode.Serial);
+                    value == 0 ? MeasurementMode.Parallel :  MeasurementMode.Serial);
                 // Switching to Single clears the serial band list so stale bands are not kept.
-                if (_project.AppSetup.MeasurementMode == MeasurementMode.Single)
+                if (_project.AppSetup.MeasurementMode == MeasurementMode.Parallel)
                 {
                     _projectService.UpdateAppSetup(nameof(_project.AppSetup.SerialBands),
                         "");
@@ -930,7 +931,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     // This assignment goes straight to the model rather than through
                     // UpdateAppSetup, and T2SerialBands is not cleared here.
-                    _project.AppSetup.MeasurementModeT2 = MeasurementMode.Single;
+                    _project.AppSetup.MeasurementModeT2 = MeasurementMode.Parallel;
                     RaisePropertyChanged(nameof(SelectedT2MeasurementModeIndex));
                 }
             }
@@ -1002,13 +1003,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public int SelectedT2MeasurementModeIndex
         {
             get =>
-                _project.AppSetup.MeasurementModeT2 == MeasurementMode.Single ? 0 : 1;
+                _project.AppSetup.MeasurementModeT2 == MeasurementMode.Parallel ? 0 : 1;
             set
             {
                 if (value == this.SelectedT2MeasurementModeIndex)
                     return;
 
-                _projectService.UpdateAppSetup(nameof(_project.AppSetup.MeasurementModeT2), value == 0? MeasurementMode.Single: MeasurementMode.Serial);
+                _projectService.UpdateAppSetup(nameof(_project.AppSetup.MeasurementModeT2), value == 0? MeasurementMode.Parallel: MeasurementMode.Serial);
                 // Serial mode requires interrupted excitation, so excitation is switched to
                 // Interrupted.
                 if (_project.AppSetup.MeasurementModeT2 == MeasurementMode.Serial)
@@ -1016,7 +1017,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     _projectService.UpdateAppSetup(nameof(_project.AppSetup.Excitation), Excitation.Interrupted);
                 }
                 // Single mode clears the T2 serial band list.
-                if (_project.AppSetup.MeasurementModeT2 == MeasurementMode.Single)
+                if (_project.AppSetup.MeasurementModeT2 == MeasurementMode.Parallel)
                 {
                     _projectService.UpdateAppSetup(nameof(_project.AppSetup.T2SerialBands),
                         "");

@@ -299,13 +299,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             imagex.Status = Status.Red;
                             imagex.Tooltip += (string.IsNullOrEmpty(imagex.Tooltip) ? "" : Environment.NewLine) + GetText(ResultCalculation.CalculationStatus.ToString());
 
-                            if (parameterRow.ItemArray[FirstValueColumn] is ValueDouble)
+                            if (parameterRow.ItemArray[FirstValueColumn] is Models.ValueDouble)
                             {
                                 // The value cells from FirstValueColumn up to, but not including,
                                 // the last two columns are marked red.
                                 for (int i = FirstValueColumn; i < parameterRow.ItemArray.Count() - 2; i++)
                                 {
-                                    ValueDouble dataObject = (ValueDouble)parameterRow.ItemArray[i];
+                                    Models.ValueDouble dataObject = (Models.ValueDouble)parameterRow.ItemArray[i];
                                     dataObject.Status = Status.Red;
                                 }
                             }

@@ -26,6 +26,7 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
+using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
 
 namespace DORRIBEX.Shared.WPF.ViewModels;
 

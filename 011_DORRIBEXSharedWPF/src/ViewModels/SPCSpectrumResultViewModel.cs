@@ -68,7 +68,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 ProjectService.CurrentProject.IsDirty = false;
             }
 
-            SelectedSPCView = SPCSingleValue.LS;
+            SelectedSPCView = SPCSingleValue.Ls;
 
             programSettings.LanguageChanged += ProgramSettings_LanguageChanged;
             programSettings.ThemeModeChanged += ProgramSettings_ThemeModeChanged;
@@ -77,14 +77,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public SPCResultOverviewViewModel SPCResultOverviewViewmodel
             => SPCViewsCollection[SelectedSPCView].SPCResultOverviewViewModel;
 
-        public SPCResultOverviewViewModel LsViewModel => SPCSingleValueViewsCollection[SPCSingleValue.LS]
+        public SPCResultOverviewViewModel LsViewModel => SPCSingleValueViewsCollection[SPCSingleValue.Ls]
             .SPCResultOverviewViewModel;
 
 
-        public SPCResultOverviewViewModel LrViewModel => SPCSingleValueViewsCollection[SPCSingleValue.LR]
+        public SPCResultOverviewViewModel LrViewModel => SPCSingleValueViewsCollection[SPCSingleValue.Lr]
                 .SPCResultOverviewViewModel;
 
-        public SPCResultOverviewViewModel LbViewModel => SPCSingleValueViewsCollection[SPCSingleValue.LB]
+        public SPCResultOverviewViewModel LbViewModel => SPCSingleValueViewsCollection[SPCSingleValue.Lb]
             .SPCResultOverviewViewModel;
         public SPCResultOverviewViewModel LDViewModel => SPCSingleValueViewsCollection[SPCSingleValue.LD]
             .SPCResultOverviewViewModel;
@@ -152,27 +152,27 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SPCResultViewModel_ReCalculateNeeded;
 
             var lrViewModel = Mvx.IoCProvider!.IoCConstruct<SPCResultOverviewViewModel>();
-            lrViewModel.SpectrumPlotModel.SPCSingleValue = SPCSingleValue.LS;
+            lrViewModel.SpectrumPlotModel.SPCSingleValue = SPCSingleValue.Ls;
             lrViewModel.SpectrumPlotModel.SelectedSPCViewEvent += SpectrumPlotModelSelectedSPCEvent;
             lrViewModel.SpectrumPlotModel.SPCCursorAction += SpectrumPlotModelSPCCursorAction;
             lrViewModel.SpectrumPlotModel.DbAxisChanged += SpectrumPlotModelDbAxisChanged;
             lrViewModel.SpectrumPlotModel.IsSPC = true;
 
-            SPCSingleValueViewsCollection.Add(SPCSingleValue.LS,
-                new LevelOverviewModel(SPCSingleValue.LS, lrViewModel, GetText("Ls")));
-            SPCSingleValueViewsCollection[SPCSingleValue.LS].SPCReCalculateNeeded +=
+            SPCSingleValueViewsCollection.Add(SPCSingleValue.Ls,
+                new LevelOverviewModel(SPCSingleValue.Ls, lrViewModel, GetText("Ls")));
+            SPCSingleValueViewsCollection[SPCSingleValue.Ls].SPCReCalculateNeeded +=
                 SPCResultViewModel_ReCalculateNeeded;
 
             var lbViewModel = Mvx.IoCProvider!.IoCConstruct<SPCResultOverviewViewModel>();
-            lbViewModel.SpectrumPlotModel.SPCSingleValue = SPCSingleValue.LR;
+            lbViewModel.SpectrumPlotModel.SPCSingleValue = SPCSingleValue.Lr;
             lbViewModel.SpectrumPlotModel.SelectedSPCViewEvent += SpectrumPlotModelSelectedSPCEvent;
             lbViewModel.SpectrumPlotModel.SPCCursorAction += SpectrumPlotModelSPCCursorAction;
             lbViewModel.SpectrumPlotModel.DbAxisChanged += SpectrumPlotModelDbAxisChanged;
             lbViewModel.SpectrumPlotModel.IsSPC = true;
 
-            SPCSingleValueViewsCollection.Add(SPCSingleValue.LR,
-                new LevelOverviewModel(SPCSingleValue.LR, lbViewModel, GetText("Lr")));
-            SPCSingleValueViewsCollection[SPCSingleValue.LR].SPCReCalculateNeeded +=
+            SPCSingleValueViewsCollection.Add(SPCSingleValue.Lr,
+                new LevelOverviewModel(SPCSingleValue.Lr, lbViewModel, GetText("Lr")));
+            SPCSingleValueViewsCollection[SPCSingleValue.Lr].SPCReCalculateNeeded +=
                 SPCResultViewModel_ReCalculateNeeded;
 
             var ldViewModel = Mvx.IoCProvider!.IoCConstruct<SPCResultOverviewViewModel>();
@@ -189,15 +189,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SPCResultViewModel_ReCalculateNeeded;
 
             var lslViewModel = Mvx.IoCProvider!.IoCConstruct<SPCResultOverviewViewModel>();
-            lslViewModel.SpectrumPlotModel.SPCSingleValue = SPCSingleValue.LB;
+            lslViewModel.SpectrumPlotModel.SPCSingleValue = SPCSingleValue.Lb;
             lslViewModel.SpectrumPlotModel.SelectedSPCViewEvent += SpectrumPlotModelSelectedSPCEvent;
             lslViewModel.SpectrumPlotModel.SPCCursorAction += SpectrumPlotModelSPCCursorAction;
             lslViewModel.SpectrumPlotModel.DbAxisChanged += SpectrumPlotModelDbAxisChanged;
             lslViewModel.SpectrumPlotModel.IsSPC = true;
 
-            SPCSingleValueViewsCollection.Add(SPCSingleValue.LB,
-                new LevelOverviewModel(SPCSingleValue.LB, lslViewModel, GetText("Lb")));
-            SPCSingleValueViewsCollection[SPCSingleValue.LB].SPCReCalculateNeeded +=
+            SPCSingleValueViewsCollection.Add(SPCSingleValue.Lb,
+                new LevelOverviewModel(SPCSingleValue.Lb, lslViewModel, GetText("Lb")));
+            SPCSingleValueViewsCollection[SPCSingleValue.Lb].SPCReCalculateNeeded +=
                 SPCResultViewModel_ReCalculateNeeded;
         }
 
@@ -370,7 +370,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             foreach (var value in new[]
                      {
-                         SPCSingleValue.SPC, SPCSingleValue.LD, SPCSingleValue.LS, SPCSingleValue.LR, SPCSingleValue.LB
+                         SPCSingleValue.SPC, SPCSingleValue.LD, SPCSingleValue.Ls, SPCSingleValue.Lr, SPCSingleValue.Lb
                      })
             {
                 Parameters.Add(value.ToString());
@@ -497,7 +497,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 .CurrentPartition.FrequencyRange);
             for (var i = 0; i < freqResolution.NoOfBands; i++)
                 AddColumn(FrequencyConverter.GetFrequency(i, freqResolution.FirstValue, freqResolution.Delta),
-                    ref currIndex, false, typeof(ValueDouble));
+                    ref currIndex, false, typeof(Models.ValueDouble));
             SummaryColumn = currIndex;
             AddColumn(GetText("Summary"), ref currIndex, false, typeof(TypeText));
             AddColumn("GroupMarker", ref currIndex, false, typeof(string));
@@ -550,7 +550,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var rowItems = new object[_columnsData.Count];
             var j = 0;
             rowItems[j++] = false;
-            rowItems[j++] = new TypeText(SPCSingleValue.LS.ToString(), GetText("NoMeasurementsFound"));
+            rowItems[j++] = new TypeText(SPCSingleValue.Ls.ToString(), GetText("NoMeasurementsFound"));
             rowItems[j++] = new QualityImage(Status.NoComparison, string.Empty);
             rowItems[j++] = new LinkIcon();
             rowItems[j++] = new TypeText(string.Empty, string.Empty);
@@ -656,7 +656,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 var SPCGroupRow = DataTable.Rows[0];
                 // Row 0 is the LS row and gets the LS average.
-                UpdateSpectrumInTable(SPCGroupRow, project.SPCAverages.Values.FirstOrDefault(v => v.FirstOrDefault().ParameterName == SPCSingleValue.LS.ToString()).FirstOrDefault());
+                UpdateSpectrumInTable(SPCGroupRow, project.SPCAverages.Values.FirstOrDefault(v => v.FirstOrDefault().ParameterName == SPCSingleValue.Ls.ToString()).FirstOrDefault());
 
             }
 
@@ -683,7 +683,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     var oldValue = dataRow.ItemArray[SelectedIndex + FirstValueColumn];
                     // The cell that loses the cursor leaves edit mode before the new cell is
                     // selected.
-                    if(oldValue is ValueDouble oldVal) oldVal.InEditMode = false;
+                    if(oldValue is Models.ValueDouble oldVal) oldVal.InEditMode = false;
                 }
             }
             
@@ -762,7 +762,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     project.SPCAverages.FirstOrDefault(a => a.Key.LocalName == function.ToString());
                 // LS has a single spectrum and no children. The other level types get one child
                 // per receiving point, numbered from 1.
-                if (function == SPCSingleValue.LS)
+                if (function == SPCSingleValue.Ls)
                 {
                     var average = new SPCOverviewAverageModel
                     {
@@ -859,7 +859,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 if (average != null)
                 {
-                    if (spcSingleValue == SPCSingleValue.LS)
+                    if (spcSingleValue == SPCSingleValue.Ls)
                     {
                         rowItems[i++] = false;
                         rowItems[i++] = new TypeText(spcSingleValue.ToString(), spcSingleValue.ToString());
@@ -871,7 +871,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             for (var j = 0; j < spectrum.Values.Count(); j++)
                             {
                                 var val = spectrum.Values[j];
-                                var valueDouble = new ValueDouble(val);
+                                var valueDouble = new Models.ValueDouble(val);
                                 valueDouble.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                                 valueDouble.Group = spcSingleValue.ToString();
                                 rowItems[FirstValueColumn + j] = valueDouble;
@@ -884,7 +884,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             for (var j = FirstValueColumn; j < _columnsData.Count - 2; j++)
                             {
                                 var val = double.NaN;
-                                var valueDouble = new ValueDouble(val);
+                                var valueDouble = new Models.ValueDouble(val);
                                 valueDouble.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                                 valueDouble.Group = spcSingleValue.ToString();
                                 rowItems[j] = valueDouble;
@@ -910,12 +910,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         rowItems[i++] = new TypeText(spcSingleValue.ToString(), spcSingleValue.ToString());
                         rowItems[i++] = new QualityImage(Status.NoComparison, string.Empty);
                         rowItems[i++] = new LinkIcon();
-                        rowItems[i++] = new ValueDouble(double.NaN);
+                        rowItems[i++] = new Models.ValueDouble(double.NaN);
 
                         for (var j = FirstValueColumn; j < _columnsData.Count - 2; j++)
                         {
                             var val = double.NaN;
-                            var valueDouble = new ValueDouble(val);
+                            var valueDouble = new Models.ValueDouble(val);
                             valueDouble.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                             valueDouble.Group = spcSingleValue.ToString();
                             rowItems[j] = valueDouble;
@@ -938,7 +938,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     return;
                 }
 
-                if (spcSingleValue == SPCSingleValue.LS)
+                if (spcSingleValue == SPCSingleValue.Ls)
                 {
                     rowItems[i++] = false;
                     rowItems[i++] = new TypeText(spcSingleValue.ToString(), spcSingleValue.ToString());
@@ -1001,7 +1001,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     var val = overviewPosition.Spectrum.Values[j];
                     // Values below -20 are shown as NaN instead of a number.
-                    var valueDouble = val < -20 ? new ValueDouble(double.NaN) : new ValueDouble(val);
+                    var valueDouble = val < -20 ? new Models.ValueDouble(double.NaN) : new Models.ValueDouble(val);
                     valueDouble.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                     valueDouble.Group = spcSingleValue.ToString();
                     // The handler is removed before it is added so that it is never attached
@@ -1086,7 +1086,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             var index = DataTable.Rows.IndexOf(group);
             var averageModel = RowObjects[DataTable.Rows[index]] as SPCOverviewAverageModel;
-            if (averageModel is not null and not { Type: SPCSingleValue.LS })
+            if (averageModel is not null and not { Type: SPCSingleValue.Ls })
             {
                 // The offset starts at 1 so that receiving points follow directly under the group
                 // row in their own order. For example, a group at row 3 gets its children at rows

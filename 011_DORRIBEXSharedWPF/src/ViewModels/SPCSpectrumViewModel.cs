@@ -396,7 +396,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // no values while its layout stays the same.
                     for (int nr = FirstValueColumn; nr < row.ItemArray.Length; nr++)
                     {
-                        if (row.ItemArray[nr] is ValueDouble value) value.Value = double.NaN;
+                        if (row.ItemArray[nr] is Models.ValueDouble value) value.Value = double.NaN;
                     }
 
                     row[StatusColumn] = new QualityImage(Core.Models.PostProcessing.Status.Unknown, string.Empty);
@@ -407,7 +407,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // First pass: populate data cells with flags
                     for (int nr = 0; nr < viewModel.Average.Spectrum.Values.Length; nr++)
                     {
-                        var item = new ValueDouble(viewModel.Average.Spectrum.Values[nr]);
+                        var item = new Models.ValueDouble(viewModel.Average.Spectrum.Values[nr]);
                         item.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                         item.Group = e.Function.ToString();
                         if (viewModel.Average.Spectrum.OriginalValues is not null)
@@ -692,7 +692,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         for (int nr = FirstValueColumn; nr < _columnsData.Count - 2; nr++)
                         {
                             float newValue = average.Spectrum.Values[nr - FirstValueColumn];
-                            var item1 = new ValueDouble(newValue);
+                            var item1 = new Models.ValueDouble(newValue);
                             item1.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                             item1.Group = suppFunc.ToString();
                             item1.CellEditedSaveNeeded -= ValueDouble_CellEditedSaveNeeded;
@@ -705,7 +705,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         for (int nr = FirstValueColumn; nr < _columnsData.Count - 2; nr++)
                         {
                             double newValue = double.NaN;
-                            var item1 = new ValueDouble(newValue);
+                            var item1 = new Models.ValueDouble(newValue);
                             item1.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
                             item1.Group = suppFunc.ToString();
                             item1.CellEditedSaveNeeded -= ValueDouble_CellEditedSaveNeeded;

@@ -25,6 +25,7 @@ using System.Threading.Tasks;
 using System.Windows.Media;
 using PRIROLOR.Platform.Data.Peltavel;
 using DevExpress.Mvvm.Native;
+using MeasurementMode = DORRIBEX.Shared.WPF.Models.MeasurementMode;
 using Color = System.Drawing.Color;
 
 namespace DORRIBEX.Shared.WPF.ViewModels

@@ -140,7 +140,7 @@ public class BaImportService : ImportService, IBaImportService
                 await DownloadProjectListAsync().ConfigureAwait(false);
             }
             string localPath = Path.Combine(_saveAndLoadService.AppDataBaseFolder, "ProjectIndexMapping.xml");
-            projectList = _saveAndLoadService.LoadXML<List<SettingsParameter>?>(localPath);
+            projectList = DORRIBEX.Shared.Core.Services.SaveAndLoad.LoadXML<List<SettingsParameter>?>(localPath);
         }
         catch
         { }
@@ -388,7 +388,7 @@ public class BaImportService : ImportService, IBaImportService
                 await DownloadProjectGroupListAsync().ConfigureAwait(false);
             }
             string localPath = Path.Combine(_saveAndLoadService.AppDataBaseFolder, "ProjectGroupMapping.xml");
-            projectList = _saveAndLoadService.LoadXML<List<GroupSettingsParameter>?>(localPath);
+            projectList = DORRIBEX.Shared.Core.Services.SaveAndLoad.LoadXML<List<GroupSettingsParameter>?>(localPath);
         }
         catch
         { }

@@ -159,7 +159,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         var multiwebxi = MvvmCross.Mvx.IoCProvider.Resolve<IMultiWebXiService>();
                         if (project != null && project.ShouldMeasureMultiPositionOrFunction().multiwebxi)
                         {
-                            IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                            IWebXiService slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                             WebXiService.Master.StopMeasurement();
                             slaveWebXi.StopMeasurement();
                         }
@@ -245,7 +245,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             var multiwebxi = MvvmCross.Mvx.IoCProvider.Resolve<IMultiWebXiService>();
             if (project != null && project.ShouldMeasureMultiPositionOrFunction(true).multiwebxi)
             {
-                IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                IWebXiService slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                 WebXiService.Master.PauseMeasurement();
                 slaveWebXi.PauseMeasurement();
             }
@@ -266,7 +266,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             {
                 if (project != null && project.ShouldMeasureMultiPositionOrFunction(true).multiwebxi)
                 {
-                    IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                    IWebXiService slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                     WebXiService.Master.StartMeasurementAsync(false);
                     slaveWebXi.StartMeasurementAsync(false);
                 }
@@ -283,7 +283,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 // pass true.
                 if (project != null && project.ShouldMeasureMultiPositionOrFunction(false).multiwebxi)
                 {
-                    IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                    IWebXiService slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                     WebXiService.Master.StopMeasurement();
                     slaveWebXi.StopMeasurement();
                 }
@@ -306,7 +306,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             {
                 if (project != null && multiMeasure)  //Both slave and master are running modes
                 {
-                    IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                    IWebXiService slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                     WebXiService.Master.StartMeasurementAsync(false);
                     slaveWebXi.StartMeasurementAsync(false);
                 }
@@ -317,7 +317,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             {
                 if (project != null && multiMeasure)
                 {
-                    IWebXiService slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                    IWebXiService slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                     WebXiService.Master.ResetMeasurement();
                     slaveWebXi.ResetMeasurement();
                 }
@@ -352,7 +352,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             (bool multiwebxi, SuppFunc func) multiMeasure = project.ShouldMeasureMultiPositionOrFunction();
             if (project != null && multiMeasure.multiwebxi)   //Both slave and master are running modes, Require for Facade and SPC
             {
-                var slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                var slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                 try
                 {
                     //Start the position back with one click

@@ -3,6 +3,7 @@ using Cheesebaron.MvxPlugins.Settings;
 using MvvmCross;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Ba.Enums;
+using ProjectChange = DORRIBEX.Shared.Core.EnviroNoise.Enums.ProjectChange;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
@@ -198,7 +199,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 {
                     // The measurement folder is deleted before the record is dropped, because the
                     // record is the only place the folder path comes from.
-                    SaveAndLoad.DeleteDirectory(measurement.MeasurementFolder);
+                    DORRIBEX.Shared.Core.Services.SaveAndLoad.DeleteDirectory(measurement.MeasurementFolder);
                     project.Measurements.Remove(measurement);
                     // The measurement is also removed from the selection, so that no deleted
                     // measurement stays selected.
@@ -289,12 +290,12 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 if (_webXiService.Function == SuppFunc.T2)
                 {
                     var multiMeasure = project!.ShouldMeasureMultiPositionOrFunction(false);
-                    if (multiMeasure.shouldMeasure)
+                    if (multiMeasure.multiwebxi)
                     {
                         var multiwebxi = Mvx.IoCProvider.Resolve<IMultiWebXiService>();
                         // First throws if no non-master device is registered. The master is
                         // configured before the slave.
-                        var slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                        var slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                         await _webXiService.ApplyBASetupAsync(functionSwitched: true).ConfigureAwait(false);
                         await slaveWebXi.ApplyBASetupAsync(functionSwitched: true).ConfigureAwait(false);
                     }
@@ -353,8 +354,10 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 // MeasurementsToLoad keeps its previous contents.
                 if (nasService.NasPath is not null)
                 {
-                    (Collection<MeasurementMetadata> availableMeasurements, Collection<MeasurementMetadata> notAvailableMeasurementsList) = await nasService.GetProjectMeasurementsAsync(proj);
-                    MeasurementsToLoad = notAvailableMeasurementsList;
+                    // The NAS reports the measurements it misses as (number, start time).
+                    var (availableMeasurements, notFound) = await nasService.GetProjectMeasurementsAsync((Project)proj);
+                    MeasurementsToLoad = new Collection<MeasurementMetadata>(proj.MeasurementsMetadata
+                        .Where(m => notFound.Any(t => t.Item1 == m.MeasurementNumber.ToString() && t.Item2 == m.CreationTime)).ToList());
 
                     return availableMeasurements;
                 }

@@ -8,6 +8,7 @@ using Cheesebaron.MvxPlugins.DeviceInfo;
 using MvvmCross.Base;
 using Newtonsoft.Json;
 using DORRIBEX.Shared.Core.Ba.Enums;
+using ProjectChange = DORRIBEX.Shared.Core.EnviroNoise.Enums.ProjectChange;
 using DORRIBEX.Shared.Core.Ba.ViewModels;
 using DORRIBEX.Shared.Core.BA.Enums;
 using DORRIBEX.Shared.Core.Enums;
@@ -427,7 +428,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			try
 			{
 				if (SaveAndLoad.FileExists(_localProjectListPath))
-					projectList = SaveAndLoad.LoadXML<List<SettingsParameter>>(_localProjectListPath);
+					projectList = DORRIBEX.Shared.Core.Services.SaveAndLoad.LoadXML<List<SettingsParameter>>(_localProjectListPath);
 			}
 			catch
 			{
@@ -1214,7 +1215,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			try
 			{
 				if (SaveAndLoad.FileExists(_localGroupListPath))
-					projectList = SaveAndLoad.LoadXML<List<GroupSettingsParameter>>(_localGroupListPath);
+					projectList = DORRIBEX.Shared.Core.Services.SaveAndLoad.LoadXML<List<GroupSettingsParameter>>(_localGroupListPath);
 			}
 			catch
 			{

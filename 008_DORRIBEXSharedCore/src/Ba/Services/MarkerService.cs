@@ -207,7 +207,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             foreach (var meas in measurements)
             {
                 if (!meas.Initialized)
-                    meas.InitializeData(false);
+                    meas.Initialize(forceLoad: false);
                 PELTAVELStorageService.SaveMarkers(meas, Markers);
                 MarkerCalculation.LoadAndCalculateMarkers(meas);
             }
@@ -229,7 +229,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                     string type = _settings.GetValue<string>(MarkerSetupTypeKey + i, null);
                     string color = _settings.GetValue<string>(MarkerSetupColorKey + i, null);
 
-                    Markers.Add(new Marker(name, type, color));
+                    Markers.Add(new Marker(null, name, type, color));
 
                     i++;
                 }

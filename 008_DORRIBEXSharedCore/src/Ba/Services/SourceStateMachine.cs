@@ -591,7 +591,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                 if (multiMeasure.Item1)
                                 {
                                     var multiwebxi = Mvx.IoCProvider.Resolve<IMultiWebXiService>();
-                                    var slaveWebXi = multiwebxi.First(w => !w.IsMaster);
+                                    var slaveWebXi = (IWebXiService)multiwebxi.First(w => !w.IsMaster);
                                     Task[] tasks = new Task[] { _webXi.SignalGeneratorStateAsync(true), slaveWebXi.SignalGeneratorStateAsync(true) };
                                     Task.WhenAll(tasks).ConfigureAwait(false);
                                     // The signal generator is switched on, and 2 seconds later
@@ -767,9 +767,9 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 // Any change to the project, function, excitation or serial band re-applies
                 // Function, which resets the state to Activated or Disabled.
                 if (e.PropertyName == nameof(_projectService.CurrentProject) 
-                    || e.PropertyName == nameof(_projectService.CurrentFunction)
-                    || e.PropertyName == nameof(_projectService.Excitation)
-                    || e.PropertyName == nameof(_projectService.CurrentSerialBand))
+                    || e.PropertyName == nameof(IProject.CurrentFunction)
+                    || e.PropertyName == nameof(ProjectAppSetup.Excitation)
+                    || e.PropertyName == nameof(IProject.CurrentSerialBand))
                     Function =  _projectService.CurrentProject.CurrentFunction;
             }
         }

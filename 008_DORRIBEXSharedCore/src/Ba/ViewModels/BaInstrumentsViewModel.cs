@@ -25,10 +25,9 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
         Microsoft.Extensions.Logging.ILogger log,
         IMvxNavigationService navigationService,
         IDiscoveryService discoveryService,
-        IIxvolioService ixvolio,
         IProjectService projectService)
-        : SelectInstrumentViewModel(textProvider, webXiService, messenger, settings, deviceInfo, appDetails, nasService,
-            pingService, bluetoothHandlerService, log, navigationService, discoveryService, ixvolio, projectService)
+        : SelectInstrumentViewModel(textProvider, webXiService, messenger, settings, projectService, deviceInfo, appDetails, nasService,
+            pingService, bluetoothHandlerService, log, navigationService, discoveryService)
     {
         public override void ViewAppeared()
         {

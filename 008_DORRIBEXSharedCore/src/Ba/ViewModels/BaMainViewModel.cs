@@ -48,11 +48,11 @@ public class BaMainViewModel : BaseViewModel<BaMainViewModelPrepare>
     public string BackbuttonText => _mainViewModel.ProjectService.CurrentProject.Name;
 
     public BaMainViewModel(IMvxTextProvider textProvider, IMeasureToolbarService measToolbarService,
-        IWebXiService webXiService,
+        IMultiWebXiService webXiService,
         IBaProjectService projectService, IImportService importService, IVisibleParametersService visibleParameterService,
         IMarkerService markerService, IOpenMeasurementDialogService openMeasurementDialogService,
         IUploadService uploadService, IPlotService plotService, IMvxMessenger messenger,
-        ILogger log, IMvxNavigationService navigationService, IIxvolioService ixvolioService) : base(textProvider)
+        ILogger log, IMvxNavigationService navigationService, IAppDetails appDetails) : base(textProvider)
     {
         Mvx.IoCProvider.TryResolve(out _dialogService);
         MarkerService = markerService;
@@ -62,7 +62,7 @@ public class BaMainViewModel : BaseViewModel<BaMainViewModelPrepare>
         {
             _mainViewModel = new MainViewModel(textProvider, measToolbarService, webXiService, projectService,
                 importService, visibleParameterService, openMeasurementDialogService, uploadService, plotService,
-                messenger, log, navigationService, ixvolioService)
+                messenger, log, navigationService, appDetails)
             {
                 NavigateToDeviceConfigurationPageCommand = new MvxCommand(DoNavigateToDeviceConfigurationPage,
                     () => !_mainViewModel.IsBusy)

@@ -383,7 +383,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                                                      new List<Action> { () => { cancellationTokenSource.Cancel(); } },
                                                      GetText("PreparingProjectForSharing"));
 
-            var measurementfiles = new List<string>();
+            var measurementfiles = new List<ImportMetadata>();
             ObservableCollection<MeasurementMetadata> measurements = _projectService.CurrentProject.MeasurementsMetadata;
 
             foreach (var meas in measurements)
@@ -391,14 +391,16 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 string measNodePath = await WebXi.FindMeasurementNodeAsync(meas.CreationTime, meas.MeasurementNumber, cancellationTokenSource.Token).ConfigureAwait(false);
                 // Measurements with no matching node on the instrument are skipped without notice.
                 if (!string.IsNullOrEmpty(measNodePath))
-                    measurementfiles.Add(measNodePath);
+                    measurementfiles.Add(new ImportMetadata { CreationTime = meas.CreationTime, Name = meas.MeasurementNumber.ToString(),
+                        AdditionalInformation = meas.ElapsedTime.TotalSeconds.ToString(System.Globalization.CultureInfo.InvariantCulture), MeasurementName = meas.MeasurementName });
             }
 
             // An error is due when no node paths were found.
             var proceed = measurementfiles.Count() > 0;
 
             if (proceed)
-                proceed = !await ImportService.SendMeasurementsAsync(projectName, password, measurementfiles, cancellationTokenSource).ConfigureAwait(false);
+                proceed = !await ImportService.SendMeasurementsAsync(projectName, password,
+                    new Dictionary<string, List<ImportMetadata>> { [WebXi.DORRIBEXDeviceInformation.SerialNumber] = measurementfiles }, cancellationTokenSource).ConfigureAwait(false);
 
             // A cancelled share never shows the error alert.
             if (proceed && !cancellationTokenSource.IsCancellationRequested)

@@ -1,6 +1,7 @@
 namespace DORRIBEX.Shared.Core.BA.ViewModels
 {
     using MvvmCross.Localization;
+    using MvvmCross.Plugin.Messenger;
 
     using OxyPlot;
 
@@ -36,8 +37,8 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
             }
         }
 
-        public SPCCenterSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider)
-            : base(measurementService, projectService, plotService, textProvider)
+        public SPCCenterSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider, IMvxMessenger messenger)
+            : base(measurementService, projectService, plotService, textProvider, messenger)
         {
             SpectrumPlotmodel = new BKSpectrumPlotModel();
         }
@@ -78,7 +79,7 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
                                 type,
                                 adjustedSpectrum.Values.Select<float, double>(x => _serialSelectionMode && x == -327.68f ? 0.0 : (double)x)
                                     .ToArray(),
-                                adjustedSpectrum.BBParameters.Select(bb => (bb.Value, bb.Weighting.ToString())).ToArray(), true, Color.Empty, adjustedSpectrum.Status);
+                                adjustedSpectrum.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString())).ToArray(), true, Color.Empty, adjustedSpectrum.Status);
                         }
                     }
                     catch (Exception ex)
@@ -93,7 +94,7 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
                     {
                         FillLabels(adjustedSpectrum);
                         var values = adjustedSpectrum.Values.Select<float, double>(f => f).ToArray();
-                        var bbValues = adjustedSpectrum.BBParameters.Select(bb => (bb.Value, bb.Weighting.ToString())).ToArray();
+                        var bbValues = adjustedSpectrum.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString())).ToArray();
                         SpectrumPlotmodel.AddSpectrumValues(identifier, type, values, bbValues, true, Color.Empty);
                         // The unadjusted spectrum is stored because ViewAppeared runs it through
                         // the adjustment again.

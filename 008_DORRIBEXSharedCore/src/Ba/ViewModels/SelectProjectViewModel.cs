@@ -421,7 +421,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                         string localProjectPath = _saveAndLoad.GetUniqueProjectFileName();
                         if (await StreamProjectFileFromSlmAsync(localProjectPath, metadata, _cancellationSource.Token).ConfigureAwait(false)) //To be able to load the image and name from the project file, we need to download to point and give this to the webxi service
                         {
-                            List<SettingsParameter>? settings = _saveAndLoad.LoadXML<List<SettingsParameter>>(localProjectPath);
+                            List<SettingsParameter>? settings = DORRIBEX.Shared.Core.Services.SaveAndLoad.LoadXML<List<SettingsParameter>>(localProjectPath);
                             // A file that fails to parse or has no settings contributes nothing to
                             // the updated list.
                             if (settings != null && settings.Count > 0)

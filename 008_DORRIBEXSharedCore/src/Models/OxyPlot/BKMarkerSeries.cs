@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using OxyPlot;
 using static MvvmCross.Mvx;

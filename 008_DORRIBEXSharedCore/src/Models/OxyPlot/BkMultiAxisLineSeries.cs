@@ -72,7 +72,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
             rc.ResetClip();
             if (LineLegendPosition != LineLegendPosition.None && !string.IsNullOrEmpty(Title))
-                RenderLegendOnLine(rc);
+                RenderLegendOnLine(rc, clippingRect);
         }
 
         /// <summary>

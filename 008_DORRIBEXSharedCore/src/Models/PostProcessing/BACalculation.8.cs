@@ -170,7 +170,13 @@ public partial class BACalculation {
 		/// <summary>
 		/// NoOfTasks is a count sentinel, not a task. The same holds for the other NoOf members.
 		/// </summary>
-		NoOfTasks
+		NoOfTasks,
+		/// <summary>
+		/// Speech privacy class and room background measurements: partitions with no insulation
+		/// result. Placed after NoOfTasks so the three insulation tasks keep their values.
+		/// </summary>
+		SPC,
+		RoomBckMeasurement
 	};
 
 	public enum SuppStd {
@@ -192,7 +198,10 @@ public partial class BACalculation {
 		CTE,
 		ISO16283,
 		ISO16283LF,
-		NoOfStds
+		NoOfStds,
+		CTEISO16283,
+		NEN2019,
+		ISO10140
 	};
 
 	public enum SuppFunc {
@@ -201,7 +210,32 @@ public partial class BACalculation {
 		B2,
 		T2,
 		L1andL2,
-		NoOfFuncs
+		NoOfFuncs,
+		/// <summary>
+		/// Values 0-15 are the functions a measurement can be assigned in the metadata editor,
+		/// then RoomBackground, then 20-22 the result functions that also take measurements.
+		/// </summary>
+		Ls,
+		Lr,
+		Lb,
+		LF_l1,
+		LF_l2,
+		LF_b2,
+		LF_t2,
+		L1orL2,
+		LEV_DynRange,
+		B1,
+		RoomBackground,
+		Result,
+		OverView,
+		Decay,
+		SPCResult,
+		RoomBackgroundResult,
+		SingleValueBck,
+		SingleValue1,
+		SingleValue2,
+		SingleValue3,
+		SingleValue4
 	};
 
 	public enum TrafficType {

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {
@@ -109,6 +110,35 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 lowerFrequencyStr = converter.Get(bw == BandwidthCpb.Octaves ? 3 : 1, (int)lowerFrequency);
                 higherFrequencyStr = converter.Get(bw == BandwidthCpb.Octaves ? 3 : 1, (int)higherFrequency);
             }
+        }
+
+        /// <summary>
+        /// As below, with the facade list narrowed to the formulas of the chosen facade method
+        /// (ISO 16283-3): with a loudspeaker the element method gives R'45° and the global method
+        /// the D ls,2m levels, with road traffic the element method gives R'tr,s and the global
+        /// method the D tr,2m levels. defaultFormular keeps pointing at the same formula when it is
+        /// still in the list, else at the first.
+        /// </summary>
+        public void GetReductionFormulars(SuppStd standard, SuppTask task, OutDoorMethod outDoorMethod, bool trafficMeasured,
+            out object[] formulars, out short defaultFormular)
+        {
+            GetReductionFormulars(standard, task, out formulars, out defaultFormular);
+            if (task != SuppTask.Facade || formulars == null)
+                return;
+            Facade_Formula[] method = trafficMeasured
+                ? (outDoorMethod == OutDoorMethod.ElementLoudspeaker
+                    ? new[] { Facade_Formula.R_trs }
+                    : new[] { Facade_Formula.Dtr2mnT, Facade_Formula.Dtr2mn, Facade_Formula.Dtr2m })
+                : (outDoorMethod == OutDoorMethod.ElementLoudspeaker
+                    ? new[] { Facade_Formula.R_45 }
+                    : new[] { Facade_Formula.Dls2mnT, Facade_Formula.Dls2mn, Facade_Formula.Dls2m });
+            object defaultItem = defaultFormular >= 0 && defaultFormular < formulars.Length ? formulars[defaultFormular] : null;
+            object[] narrowed = formulars.Where(f => f is Facade_Formula ff && method.Contains(ff)).ToArray();
+            if (narrowed.Length == 0)
+                return;
+            formulars = narrowed;
+            int index = Array.IndexOf(formulars, defaultItem);
+            defaultFormular = (short)(index < 0 ? 0 : index);
         }
 
         /// <summary>

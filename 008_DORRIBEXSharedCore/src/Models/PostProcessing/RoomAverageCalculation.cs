@@ -35,7 +35,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 // With planned L1/L2 measurements the number of sources comes from the setup for
                 // the test type. Background measurements (B2, LF_b2) always average as one source.
                 numberOfDecays = project.CurrentTestType == BACalculation.SuppTask.Impact ? project.AppSetup.L2NoOfSourcesImpact :
-                    project.CurrentTestType == BACalculation.SuppTask.SoundReductionIndex ? project.AppSetup.L1L2NoOfSourcesAirborne : project.AppSetup.L1L2NoOfSourcesFacade;
+                    project.CurrentTestType == BACalculation.SuppTask.Airborne ? project.AppSetup.L1L2NoOfSourcesAirborne : project.AppSetup.L1L2NoOfSourcesFacade;
             }
 
             // The highest source number present decides the number of averages per source.

@@ -42,7 +42,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 case BACalculation.RoomBackgroundResultParameter.NC:
                     short[] nc = NoiseCriterion.Instance().Calculate(inBoundary, LowFrequency.Normal, CpbBandwidth.Octaves, FreqWeight.Z,
                         inBoundary.Length, "2255", ref broadband, ref broadbandValueDouble, ref valueOutside);
-                    criterions = nc.Select(x => GeneralHelper.FromdB100(x)).ToArray();
+                    criterions = nc.Select(x => (double)GeneralHelper.FromdB100(x)).ToArray();
                     retVal = GeneralHelper.FromdB100(broadband);
                     // double.MinValue means the calculator produced no broadband value; it is
                     // passed on as float.MinValue.
@@ -52,7 +52,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 case BACalculation.RoomBackgroundResultParameter.NR:
                     short[] nr = NoiseRating.Instance().Calculate(inBoundary, LowFrequency.Normal, CpbBandwidth.Octaves, FreqWeight.Z,
                         inBoundary.Length, "2255", ref broadband, ref broadbandValueDouble, ref valueOutside);
-                    criterions = nr.Select(x => GeneralHelper.FromdB100(x)).ToArray();
+                    criterions = nr.Select(x => (double)GeneralHelper.FromdB100(x)).ToArray();
                     retVal = GeneralHelper.FromdB100(broadband);
                     broadbandValue = broadbandValueDouble == double.MinValue ? float.MinValue : (float)broadbandValueDouble;
                     break;
@@ -65,7 +65,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     short[] sp = null;
                     RoomCriterion.Instance().Calculate(inBoundary, LowFrequency.Normal, CpbBandwidth.Octaves, FreqWeight.Z,
                         inBoundary.Length, "2255", ref broadband, ref rcnBroadbandValue, ref rcnSecondaryValue, ref rc, ref si, ref sp, ref valueOutside);
-                    criterions = rc.Select(x => GeneralHelper.FromdB100(x)).ToArray();
+                    criterions = rc.Select(x => (double)GeneralHelper.FromdB100(x)).ToArray();
                     retVal = GeneralHelper.FromdB100(broadband);
                     broadbandValue = CriterionResult(rcnBroadbandValue);
                     break;
@@ -79,7 +79,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     short[] ncbAux = null;
                     BalancedNoiseCriterion.Instance().Calculate(inBoundary, LowFrequency.Normal, CpbBandwidth.Octaves, FreqWeight.Z,
                         inBoundary.Length, "2255", ref broadband, ref ncbBroadbandValue, ref ncb, ref nclf, ref nchf, ref nccb, ref ncbAux, ref valueOutside);
-                    criterions = ncb.Select(x => GeneralHelper.FromdB100(x)).ToArray();
+                    criterions = ncb.Select(x => (double)GeneralHelper.FromdB100(x)).ToArray();
                     retVal = GeneralHelper.FromdB100(broadband);
                     broadbandValue = CriterionResult(ncbBroadbandValue);
                     break;

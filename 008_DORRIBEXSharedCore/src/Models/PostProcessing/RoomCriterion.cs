@@ -15,6 +15,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
 		
 		#region Constructor/ dtor
+		private static RoomCriterion _instance;
+
+		/// <summary>The shared calculator (it keeps no state between calls).</summary>
+		public static RoomCriterion Instance() => _instance ??= new RoomCriterion();
+
 		public RoomCriterion()
 		{
 			
@@ -289,7 +294,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 		/// Places one contour value per octave into the output array. For third octaves the values
 		/// go to every third slot, starting at the centre band of each octave.
 		/// </summary>
-		private void formatOutputCurve(LowFrequency extendedLowFreqquency,
+		internal static void formatOutputCurve(LowFrequency extendedLowFreqquency,
 		CpbBandwidth bandwidth,
 		Int16[] workCurve,
 		ref Int16[] outputCurve)

@@ -64,7 +64,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             // in the empty result.
             if (System.IO.File.Exists(peltavelFilePath))
             {
-                using var store = PRIROLOR.Platform.Data.Peltavel.Storage.Open(peltavelFilePath, StreamMode.Read, true, PRIROLOR.Platform.Data.Peltavel.Storage.DefaultCreator);
+                using var store = PRIROLOR.Platform.Data.Peltavel.Storage.Open(peltavelFilePath, StreamMode.RandomRead, true, PRIROLOR.Platform.Data.Peltavel.Storage.DefaultCreator);
                 loadData = ReadPeltavelFile(store, measurement, true);
             }
             else
@@ -84,7 +84,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             // In the 2270 case we will be signing the wrong file, because PrepareFilesAfterStop is executed AFTER prepare_report, which usually creates a merged file -> .total.peltavel
             // This file we cannot sign here, because it does not exist yet. We are deleting the log file in PrepareFilesAfterStore. This is done to limit the amount of data in the device, which improves speed of the service on the device!
             // Therefore we must sign the merged file AFTER it is created. 
-            using var store = PRIROLOR.Platform.Data.Peltavel.Storage.Open(storagePath, streamMode: StreamMode.Read, closeAfterOperation: false);
+            using var store = PRIROLOR.Platform.Data.Peltavel.Storage.Open(storagePath, StreamMode.RandomRead, false);
             try
             {
                 // Any exception from reading the signature, certificate or licence entries becomes
@@ -155,11 +155,11 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 object? softwareVersion = measurement.GetMeasurementChainParameter(measurement.Measurementchain, "Configuration/Frame/Module", "SoftwareVersion");
                 // Any software type containing "2245" uses the 2245 limit. Every other device uses
                 // the 2255 limit.
-                Version minValue = softwareType.Contains("2245") ? appDetails.SupportedDORRIBEXSoftwareVersion2245 : appDetails.SupportedDORRIBEXSoftwareVersion2255;
+                System.Version minValue = softwareType.Contains("2245") ? appDetails.SupportedDORRIBEXSoftwareVersion2245 : appDetails.SupportedDORRIBEXSoftwareVersion2255;
                 // A missing version parses as 99999.9. A version string that is not in dotted
                 // numeric form makes the Version constructor throw, which ends as
                 // UnexpectedException.
-                Version version = new(softwareVersion?.ToString() ?? "99999.9");
+                System.Version version = new(softwareVersion?.ToString() ?? "99999.9");
                 // Only major and minor are compared, and versionOk becomes false when the device
                 // version is above the limit. For example, with a limit of 4.7, device 4.8 or 5.0
                 // fails, while 4.7.x or 4.6 passes.

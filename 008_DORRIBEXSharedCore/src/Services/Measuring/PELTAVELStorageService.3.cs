@@ -229,7 +229,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
       {
         if (s.Deviations == null)
           continue;
-        foreach (Deviation<DataQuality> d in s.Deviations.ToList())
+        foreach (Deviation<DataQuality> d in s.Deviations.ToList<Deviation<DataQuality>>())
         {
           bitmask |= (int)d.Value.Validity;
         }
@@ -283,7 +283,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
       string generatedMeasurementFile1 = files.FirstOrDefault(f => f.EndsWith(".total.peltavel") && !f.EndsWith(".base.total.peltavel"));
       if (string.IsNullOrEmpty(generatedMeasurementFile1))
         return; // The measurement file does not exist, since the file generation is ongoing.
-      using (var storage = Storage.Open(generatedMeasurementFile1, StreamMode.ReadWhenNotInUse))
+      using (var storage = Storage.Open(generatedMeasurementFile1, StreamMode.RandomRead, false))
       {
         ReadGPSData(storage.Tables.First().Sequences.OfType<Sequence<double>>(), measurement);
       }
@@ -365,7 +365,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         return GetIndexMaps()[storagePath];
       else
       {
-        using (Storage storage = Storage.Open(storagePath, StreamMode.ReadOnly, storagePath.EndsWith(".total.peltavel"), null))
+        using (Storage storage = Storage.Open(storagePath, StreamMode.RandomRead, storagePath.EndsWith(".total.peltavel"), null))
         {
           return GetIndexMap(storage);
         }

@@ -258,7 +258,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             if (dataAxis != null && (!dataAxis.CpbFirstBand.HasValue || !dataAxis.CpbNumberFractions.HasValue))
                 throw new ArgumentException("This sequence is corrupt - dataaxis misses values");
 
-            var descriptor = dataAxis == null ? null : new AxisDescriptor(dataAxis.CpbBaseSystem.GetValueOrDefault() == 10 ? AxisType.TenthOctave : AxisType.ThirdOctave, dataAxis.CpbFirstBand.Value, dataAxis.CpbNumberFractions.Value, dataAxis.Length, dataAxis.CpbBaseSystem.GetValueOrDefault() == 2);
+            var descriptor = dataAxis == null ? null : new AxisDescriptor(dataAxis.CpbBaseSystem.GetValueOrDefault() == 10 ? AxisType.CPB10 : AxisType.CPB2, dataAxis.CpbFirstBand.Value, dataAxis.CpbNumberFractions.Value, dataAxis.Length, dataAxis.CpbBaseSystem.GetValueOrDefault() == 2);
 
             var cpbData = new List<short[]>();
             foreach (var seq in bbSeq)
@@ -369,10 +369,10 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
 
             var hasAxis = sequence.Name.Contains("CPB") || sequence.Name.Contains("OctaveStatisticsCounters");
 
-            var localName = sequence.FunctionType == FunctionType.Psd ||
-                            sequence.FunctionType == FunctionType.Cps ||
+            var localName = sequence.FunctionType == FunctionType.SpectrumAuto ||
+                            sequence.FunctionType == FunctionType.SpectrumCross ||
                             sequence.FunctionType == FunctionType.StatisticCounters ||
-                            sequence.FunctionType == FunctionType.OctaveStatistics
+                            sequence.FunctionType == FunctionType.OctaveStatisticsCounters
                 ? sequence.General.Description.Replace(".", localSeparator).Replace(",", localSeparator)
                 : sequence.General.Description;
 

@@ -59,7 +59,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 // taken from the buffers already in lastDataRequest.
                 if (lastDataRequest.ParameterNames is not null)
                 {
-                    using Storage storage = Storage.Open(filePath, StreamMode.Read);
+                    using Storage storage = Storage.Open(filePath, StreamMode.RandomRead, false);
                     storage.FirstTable.CreateDataBuffers(1, true, 10485760);
                     // An index outside the table, or a cursor before the table start, drops the
                     // entry just added. This keeps Data free of empty results.
@@ -98,7 +98,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                         // stops longer names that only partly match.
                         var spectrumList = storage.FirstTable.Sequences
                             .OfType<Sequence<short>>()
-                            .Where(s => Regex.IsMatch(s.Name, sequenceType) && s.Name.Length == sequenceType.Length && s.FunctionCategory == FunctionCategory.Unknown)
+                            .Where(s => Regex.IsMatch(s.Name, sequenceType) && s.Name.Length == sequenceType.Length && s.FunctionCategory == FunctionCategory.None)
                             .ToList();
 
                         ReadSpectralSequence(
@@ -276,7 +276,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 DataRequestData lastData = request.Data.Last();
                 for (int index = 0; index < sequence.Deviations.Count; ++index)
                 {
-                    if (sequence.Deviations[index].Value.Validity == DataValidity.Overload)
+                    if (sequence.Deviations[index].Value.Validity == DataValidity.Clipped)
                         lastData.Overloads.Add(GetTimeFromIndex(sequence.Deviations[index].Index, storage.Path, storage));
                 }
             }

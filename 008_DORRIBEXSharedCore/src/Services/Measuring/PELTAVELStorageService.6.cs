@@ -51,12 +51,12 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 }
                 // A sequence is treated as a spectrum when its name contains "cpb" in any case or
                 // its category is 1/3 octave CPB; everything else goes through the broadband path.
-                if (sequence.Name.ToLowerInvariant().Contains("cpb") || sequence.FunctionCategory == FunctionCategory.CPB1_3rd)
+                if (sequence.Name.ToLowerInvariant().Contains("cpb") || sequence.FunctionCategory == FunctionCategory.Octave)
                 {
                     var sequenceType = GeneralHelper.GetRegexSpectrumSearchType(sequence.Name);
                     // Broadband short sequences whose names match the spectrum search pattern with
                     // the same length are passed along as reference spectra.
-                    var refSpectra = storage.FirstTable.Sequences.OfType<Sequence<short>>().Where(s => System.Text.RegularExpressions.Regex.IsMatch(s.Name, sequenceType) && s.Name.Length == sequenceType.Length && s.FunctionCategory == FunctionCategory.BB).ToList();
+                    var refSpectra = storage.FirstTable.Sequences.OfType<Sequence<short>>().Where(s => System.Text.RegularExpressions.Regex.IsMatch(s.Name, sequenceType) && s.Name.Length == sequenceType.Length && s.FunctionCategory == FunctionCategory.Broadband).ToList();
                     ReadSpectralSequence((Sequence<short>)sequence, data.TimeAxisBuffer, data.SpectrumBuffer, startIndex, storage, refSpectra, (int)dataRead, data.Measurement?.InstrumentName?.SerialNumber);
                 }
                 else
@@ -77,7 +77,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 // type is read.
                 if (request.ParameterNames == null || request.ParameterNames.Contains(sequence.Name))
                 {
-                    if (sequence.FunctionType == FunctionType.StatisticCounterBBFunction || sequence.FunctionType == FunctionType.StatisticCounter3rdOctCPBFunction)
+                    if (sequence.FunctionType == FunctionType.StatisticCounters || sequence.FunctionType == FunctionType.OctaveStatisticsCounters)
                         ReadStatisticCountersSequence(sequence, data.TimeAxisBuffer, data.StatisticsCounters, startIndex, storage, (int)dataRead);
                 }
             }
@@ -136,7 +136,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
 
                 // The broadband percentile uses the first broadband statistics counter and needs
                 // LN1 to be present, since its description and local name are taken from LN1.
-                var counterParameter = data.StatisticsCounters.Keys.FirstOrDefault(s => s.FunctionType == FunctionType.StatisticCounterBBFunction);
+                var counterParameter = data.StatisticsCounters.Keys.FirstOrDefault(s => s.FunctionType == FunctionType.StatisticCounters);
                 var LNParameter = data.BroadbandBuffer.Keys.FirstOrDefault(d => d.Name == "LN1");
                 if (counterParameter != null && LNParameter != null)
                 {
@@ -175,7 +175,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 }
                 // The spectral percentile repeats the same steps with the 1/3 octave counters and
                 // the CPBLN1 spectrum, independently of whether the broadband part ran.
-                counterParameter = data.StatisticsCounters.Keys.FirstOrDefault(s => s.FunctionType == FunctionType.StatisticCounter3rdOctCPBFunction);
+                counterParameter = data.StatisticsCounters.Keys.FirstOrDefault(s => s.FunctionType == FunctionType.OctaveStatisticsCounters);
                 LNParameter = data.SpectrumBuffer.Keys.FirstOrDefault(d => d.Name == "CPBLN1");
                 if (counterParameter != null && LNParameter != null)
                 {

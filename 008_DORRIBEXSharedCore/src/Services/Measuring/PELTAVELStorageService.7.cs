@@ -39,12 +39,12 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
             }
 
             var tableName = GetTableName(period);
-            Sequence<BKTimeSpan> indexSequence = table.AddSequence<BKTimeSpan>(FunctionType.LinearIndex, tableName, IndexMappingType.LinearInt64Index, true);
+            Sequence<BKTimeSpan> indexSequence = table.AddSequence<BKTimeSpan>(FunctionType.LinearIndex, tableName, IndexMappingType.Linear, true);
             indexSequence.IndexMapping.LinearDelta = period;
 
             foreach (ParameterConfiguration ofd in group)
             {
-                var sequence = table.AddSequence<short>(ofd.FunctionType, ofd.Name, IndexMappingType.TimeBased, false);
+                var sequence = table.AddSequence<short>(ofd.FunctionType, ofd.Name, IndexMappingType.Explicit, false);
                 sequence.AcousticalWeighting = new AcousticalWeightingDescriptorGroup(sequence) { AcousticalWeighting = ofd.Weighting };
                 if (ofd.AxisConfiguration == null)
                 {
@@ -101,7 +101,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
             var storage = _measurementStorage;
             // Values are written only while the storage is open for read-write or live access;
             // otherwise they are dropped.
-            if (storage != null && (storage.AccessMode == StreamMode.ReadWrite || storage.AccessMode == StreamMode.Live))
+            if (storage != null && (storage.AccessMode == StreamMode.RandomWrite || storage.AccessMode == StreamMode.RandomModify))
             {
                 if (values.Broadband != null)
                 {
@@ -141,7 +141,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         if (!force && measurement.Project != null && measurement.Project.ShowFastData && marker.MarkerType != BKMarkerType.Total && marker.MarkerType != BKMarkerType.TotalMinusExclude) return;
         string loggingFile = GetLoggingFile(measurement);
         if (loggingFile == null) return;
-        long start = GetIndexFromTime(marker.StartTime, loggingFile);
+        long start = GetIndexFromTime(marker.StartTime, loggingFile, false);
         DateTime time = GetTimeFromIndex(start, loggingFile);
         // The snapped start is never earlier than the measurement start, and the snapped end below
         // is never later than the measurement end.
@@ -149,7 +149,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         // One millisecond is taken off the end so an end lying exactly on an interval boundary
         // maps to the interval before it; that interval's elapsed time is then added back to reach
         // its end.
-        long end = GetIndexFromTime(marker.EndTime - System.TimeSpan.FromMilliseconds(1), loggingFile);
+        long end = GetIndexFromTime(marker.EndTime - System.TimeSpan.FromMilliseconds(1), loggingFile, false);
         DateTime endTime = GetTimeFromIndex(end, loggingFile) + GetElapsedAtIndex(end, loggingFile).TimeSpan;
         marker.EndDateTimeOffset = new DateTimeOffset(endTime < measurement.EndDateTimeOffset.DateTime ? endTime : measurement.EndDateTimeOffset.DateTime, measurement.TimeOffset);
         // While loading, the high-resolution times keep their stored values; otherwise they are
@@ -193,7 +193,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
                     File.Delete(file);
             }
         }
-        using Storage storage = new Storage(text, StreamMode.ReadWrite);
+        using Storage storage = new Storage(text, StreamMode.RandomWrite);
         MetadataItem<int> item = new MetadataItem<int>("FileVersion", MarkerFileVersion);
         storage.Domaindata.Set(item);
         storage.ApplicationName = MvvmCross.Mvx.IoCProvider.Resolve<IAppDetails>().AppName;
@@ -201,7 +201,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         ClockSource clockSource = storage.AddClockSource();
         Table table = clockSource.AddTable();
         table.StartTime = new StartTime(new DateTimeOffset(measurement.StartDateTimeOffset.DateTime, measurement.TimeOffset), new BKTimeSpan());
-        Sequence<BKTimeSpan> indexSequence = table.AddSequence<BKTimeSpan>(FunctionType.LinearIndex, "MarkerTime", IndexMappingType.LinearInt64Index, true);
+        Sequence<BKTimeSpan> indexSequence = table.AddSequence<BKTimeSpan>(FunctionType.LinearIndex, "MarkerTime", IndexMappingType.Linear, true);
         // One index step is one millisecond, so record indexes below are milliseconds since the
         // measurement start.
         indexSequence.IndexMapping.LinearDelta = new BKTimeSpan(System.TimeSpan.FromMilliseconds(1));
@@ -211,7 +211,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         foreach (var markerList in markerListsByName)
         {
             var firstMarker = markerList.First();
-            Sequence<MarkerValueRecordBoolean> sequence = table.AddSequence<MarkerValueRecordBoolean>(FunctionType.GenericAnnotationIndexed, markerList.First().Name, IndexMappingType.TimeAndValueBased, false);
+            Sequence<MarkerValueRecordBoolean> sequence = table.AddSequence<MarkerValueRecordBoolean>(FunctionType.GenericAnnotationIndexed, markerList.First().Name, IndexMappingType.Explicit, false);
             var metaMarkerType = new MetadataItem<short>("MarkerType", (short)firstMarker.MarkerType);
             sequence.Domaindata.Set(metaMarkerType);
             var color = GeneralHelper.ToRgbString(firstMarker.MarkerBrush);

@@ -28,7 +28,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             string markerFileName = Path.Combine(folder, MarkerFileName);
             if (File.Exists(markerFileName))
             {
-                using (Storage? markerStorage = Storage.Open(markerFileName, PRIROLOR.Platform.Data.Peltavel.StreamMode.ReadExclusive, true))
+                using (Storage? markerStorage = Storage.Open(markerFileName, PRIROLOR.Platform.Data.Peltavel.StreamMode.RandomRead, true))
                 {
                     // Files without a "FileVersion" entry are read as version -1, which takes the
                     // millisecond branch when offsets are converted below.
@@ -279,7 +279,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         #region ReadMeasurementMetaData
         public static DictionaryWithCollection<ParameterConfiguration, float> ReadMeasurementMetaData(string file, Measurement meas)
         {
-            using (Storage metaDataStorage = Storage.Open(file, PRIROLOR.Platform.Data.Peltavel.StreamMode.ReadExclusive, true))
+            using (Storage metaDataStorage = Storage.Open(file, PRIROLOR.Platform.Data.Peltavel.StreamMode.RandomRead, true))
             {
                 var (_, allResults, _, _, _, _, _, _) = ReadPeltavelFile(metaDataStorage, meas, false);
                 return allResults;
@@ -292,7 +292,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
 
             //older versions may not have marker setups
             List<Marker> setup = new List<Marker>();
-            using (Storage markerStorage = Storage.Open(file, PRIROLOR.Platform.Data.Peltavel.StreamMode.ReadExclusive, false))
+            using (Storage markerStorage = Storage.Open(file, PRIROLOR.Platform.Data.Peltavel.StreamMode.RandomRead, false))
             {
                 int fileVersion = markerStorage.Domaindata.Contains("FileVersion") ? (int)markerStorage.Domaindata.First(d => d.Name == "FileVersion").Value : -1;
 
@@ -359,7 +359,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             }
             else
             {
-                storage = Storage.Open(storagePath, PRIROLOR.Platform.Data.Peltavel.StreamMode.Read, false, null, null);
+                storage = Storage.Open(storagePath, PRIROLOR.Platform.Data.Peltavel.StreamMode.RandomRead, false, null, null);
                 // Storages opened while caching is off are not cached, and the caller must release
                 // them through CloseStorage.
                 if (StorageCachingInProgress) StorageCache.Add(storagePath, storage);

@@ -79,7 +79,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
 
         // The file is opened for both reading and writing because CreatePELTAVELFile writes the header
         // and the initial structure into it.
-        storage = new Storage(logPeltavelFile, StreamMode.Read | StreamMode.Write);
+        storage = new Storage(logPeltavelFile, StreamMode.RandomWrite);
         (columns, totalColumnValues, totalSpectrums, returnFirstDatTime) = CreatePELTAVELFile(storage, parameters, firstDataTime);
 
         // The storage is kept open for later writes and is released by Close.
@@ -113,7 +113,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
                 if (string.IsNullOrEmpty(totalFile))
                     return;
 
-                using var storage = Storage.Open(totalFile, StreamMode.Read);
+                using var storage = Storage.Open(totalFile, StreamMode.RandomRead, false);
                 ReadPeltavelFile(storage, measurement, false);
 
             }
@@ -158,7 +158,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
                 return (null, null, null, null, null, DateTime.MinValue, TimeSpan.Zero,
                     (0, SignatureCheck.Ok, null));
 
-            using (var storage = Storage.Open(totalFile, StreamMode.Read))
+            using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, false))
             {
                 (columns, totalColumnValues, totalSpectrums, spectrumLimitValuesMinus,
                         spectrumLimitValuesPlus, firstDataTime, blockSize, var fileInfo) =
@@ -200,7 +200,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
 
         // The chain is read inside the using block so that the storage can be disposed right
         // after.
-        using (var storage = new Storage(totalFile, StreamMode.Read))
+        using (var storage = new Storage(totalFile, StreamMode.RandomRead))
         {
             measurementChain = storage.MeasurementChain;
         }
@@ -221,7 +221,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         if (string.IsNullOrEmpty(totalFile))
             return null;
 
-        using (var storage = Storage.Open(totalFile, StreamMode.Read))
+        using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, false))
         {
             // Only the first table's sequences are returned. With no tables the result is null,
             // not an empty list.
@@ -279,7 +279,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         // are returned.
         if (File.Exists(actualFile))
         {
-            using (var storage = Storage.Open(actualFile, StreamMode.Read))
+            using (var storage = Storage.Open(actualFile, StreamMode.RandomRead, false))
             {
                 (columns, totalColumnValues, totalSpectrums, spectrumLimitValuesMinus,
                         spectrumLimitValuesPlus, firstDataTime, blockSize, var fileinfo) =

@@ -476,7 +476,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     if (GeneralHelper.IsCICStatusSequence(sequence))
                     {
                         value = (short)GetVectorsFirstElement(data);
-                        weighting = AcousticalWeightingType.Undefined;
+                        weighting = AcousticalWeightingType.None;
                     }
 
                     broadband = new BroadbandValue

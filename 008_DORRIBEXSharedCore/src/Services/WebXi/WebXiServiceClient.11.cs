@@ -73,7 +73,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         {
             try
             {
-                IWebXiClientNode appNode = await _webXiClient.GetNodeAsync(Path.Combine(AppDataPath, nodePath).Replace("\\", "/"), WebXiRefreshMode.ForceFullUpdate, ct: cancellationToken).ConfigureAwait(false);
+                IWebXiClientNode appNode = await _webXiClient.GetNodeAsync(Path.Combine(AppDataPath, nodePath).Replace("\\", "/"), WebXiRefreshMode.ForceFullUpdate, cancellationToken: cancellationToken).ConfigureAwait(false);
                 // Errors and a missing node both yield an empty list, never null, unlike
                 // GetProjectNodesAsync, which returns null when the node is missing.
                 if (appNode == null)
@@ -104,7 +104,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
             try
             {
-                var node = await _webXiClient.GetNodeAsync(Path.Replace("\\", "/"), WebXiRefreshMode.ForceFullUpdate, ct: token).ConfigureAwait(false);
+                var node = await _webXiClient.GetNodeAsync(Path.Replace("\\", "/"), WebXiRefreshMode.ForceFullUpdate, cancellationToken: token).ConfigureAwait(false);
                 var children = node?.Children;
                 return children?.Select(p => p?.Name).ToList();
             }
@@ -159,7 +159,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 // Measurements are grouped under a per-day node, so only the day node for the
                 // start date is searched. A missing client, a missing day node, no match and any
                 // exception all give an empty string, never null.
-                IWebXiClientNode dateNode = await _webXiClient.GetNodeAsync(Path.Combine(DataNodePath, startTime.ToString(DorribexDateTimeStringFormatDay)).Replace("\\", "/"), WebXiRefreshMode.ForceFullUpdate, ct: token).ConfigureAwait(false);
+                IWebXiClientNode dateNode = await _webXiClient.GetNodeAsync(Path.Combine(DataNodePath, startTime.ToString(DorribexDateTimeStringFormatDay)).Replace("\\", "/"), WebXiRefreshMode.ForceFullUpdate, cancellationToken: token).ConfigureAwait(false);
                 if (dateNode == null)
                     return string.Empty;
 
@@ -318,7 +318,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
             try
             {
                 using (var writer = GeneralHelper.GenerateStreamFromString(setup))
-                    await _webXiClient.UploadFileAsync(writer, writer.Length, SettingsNodePath, fileName: "DownloadedSetup.xml", overrideAllowed: false, ct: token).ConfigureAwait(false);
+                    await _webXiClient.UploadFileAsync(writer, writer.Length, SettingsNodePath, destinationFileName: "DownloadedSetup.xml", cancellationToken: token).ConfigureAwait(false);
 
                 string result = await _webXiClient.ExecuteActionAsync(RootNodePath, "LoadSetup").ConfigureAwait(false);
                 // LoadSetup reports success as an empty result string. Any other text means
@@ -400,7 +400,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
                 using (var writer = GeneralHelper.GenerateStreamFromString(file))
                     await _webXiClient.UploadFileAsync(writer, writer.Length, pathOnSlm,
-                        fileName: fileName, overrideAllowed: false, ct: token).ConfigureAwait(false);
+                        destinationFileName: fileName, cancellationToken: token).ConfigureAwait(false);
 
                 return pathOnSlm;
             }

@@ -101,6 +101,19 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         }
 
         /// <summary>
+        /// The network password was changed on the instrument: the client's credentials and the stored
+        /// copy take the new value, so the following requests stay authenticated.
+        /// </summary>
+        private async Task UpdatePSK()
+        {
+            var password = _webXiClient?.TopNode.FindNode(SetupNodePath + "/NetworkPassword")?.Value?.ToString();
+            if (string.IsNullOrEmpty(password))
+                return;
+            await _webXiClient.SetPasswordAsync(password).ConfigureAwait(false);
+            await StoreInstrumentPasswordAsync(DORRIBEXDeviceInformation.Address, password).ConfigureAwait(false);
+        }
+
+        /// <summary>
         /// Downloads the project image next to the local settings file. Returns the local path, or null
         /// when offline, when there is no stream, or on error.
         /// </summary>

@@ -52,13 +52,13 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 // per-install guid; the whole name is lower case.
                 var clientName = $"{(_appDetails.BkEnvironment == BkEnvironment.Test ? "testID" : UniqueGuid.ToString())}|{_appDetails.BkEnvironment}|{_appDetails.BkApplication}".ToLowerInvariant();
 
-                _webXiClient = new WebXiClient(url, clientName, _httpClient, scheme: WebXiWebSocketScheme.WsInsecure, port: 80)
+                _webXiClient = new WebXiClient(url, clientName, _httpClient, WebXiWebSocketScheme.Ws, 80)
                 { ClientKey = "Not implemented yet!" };
 
                 if (_appDetails.WebSocketsSupported)
                     await _webXiClient.ConnectAsync(string.Empty, password, token, WebXiStreamConnectionType.WebSocket, true).ConfigureAwait(false);
                 else
-                    await _webXiClient.ConnectAsync(string.Empty, password, token, WebXiStreamConnectionType.SignalR, true).ConfigureAwait(false);
+                    await _webXiClient.ConnectAsync(string.Empty, password, token, WebXiStreamConnectionType.Socket, true).ConfigureAwait(false);
 
 
                 // Until the state node exists and has left the initial state, the instrument is
@@ -125,7 +125,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     var dorribexVersionSupported = DORRIBEXDeviceInformation.Type.Contains("2245") ? _appDetails.SupportedDORRIBEXSoftwareVersion2245 : _appDetails.SupportedDORRIBEXSoftwareVersion2255;
                     // Version.Parse throws on a malformed firmware string; that ends in the
                     // general catch below.
-                    var dorribexVersion = Version.Parse(DORRIBEXDeviceInformation.Version.Firmware);
+                    var dorribexVersion = System.Version.Parse(DORRIBEXDeviceInformation.Version.Firmware);
 
                     /// We don't accept if installed firmware is newer than the supported one
                     if (dorribexVersionSupported.Major < dorribexVersion.Major ||
@@ -172,7 +172,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     if (status?.MeasurementCount != null)
                         DorribexStatusMessage.PublishDORRIBEXStatus(this, (long)status.MeasurementCount.Value, -1, status.ElapsedTime?.Value ?? -1, status.StartTime?.Value ?? -1, status.LatchedOverload?.Value ?? -1);
 
-                    await SetPhoneOffsetAsync(token).ConfigureAwait(false);
+                    await IntializeDeviceTimeAsync(token).ConfigureAwait(false);
 
                     // Let's inform DORRIBEX about from who is comming the commands.
                     // Only in the case of FA App we want to maintain already connected not to be miss when PA app runs simultaneously
@@ -283,7 +283,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 ShutdownRequestQueue();
 
                 await DisconnectAsyncInternal().ConfigureAwait(false);
-                Connected = false;
+                _connected = false;
                 _projectService.RemoveProjectList();
             }
         }
@@ -351,7 +351,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         /// The CIC status sequence is included by the last test even though the first test excludes
         /// its function type.
         /// </summary>
-        public IEnumerable<WebXiSequence> BroadbandSequences => _interestingSequences?.Where(s => (s.FunctionType.ToString().Contains("Broadband") || s.Name.Contains("StdDev") || s.Name.Contains("Crest")) && s.FunctionType != FunctionType.CicStatus
+        public IEnumerable<WebXiSequence> BroadbandSequences => _interestingSequences?.Where(s => (s.FunctionType.ToString().Contains("Broadband") || s.Name.Contains("StdDev") || s.Name.Contains("Crest")) && !s.IsCICStatusSequence()
                                                                                                   || s.IsCICStatusSequence());
 
         public IEnumerable<WebXiSequence> WeatherSequences => _interestingSequences?.Where(s => s.IsWeatherSequence());
@@ -359,7 +359,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         /// <summary>
         /// Instantaneous octave sequences are left out here; the next property includes them.
         /// </summary>
-        public IEnumerable<WebXiSequence> SpectrumSequences => _interestingSequences?.Where(s => s.FunctionType.ToString().Contains("Octave") && s.FunctionType != FunctionType.OctaveInstantaneous);
+        public IEnumerable<WebXiSequence> SpectrumSequences => _interestingSequences?.Where(s => s.FunctionType.ToString().Contains("Octave") && s.FunctionType != FunctionType.OctaveL);
 
         public IEnumerable<WebXiSequence> SpectrumSequencesWithInstantaneous => _interestingSequences?.Where(s => s.FunctionType.ToString().Contains("Octave"));
 
@@ -381,9 +381,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     {
                         Instrument = DORRIBEXDeviceInformation.SerialNumberWithType,
                         Name = sequence.Name,
-                        Weighting = AcousticalWeightingType.NetWeighting,
+                        Weighting = AcousticalWeightingType.None,
                         LocalName = sequence.General.Description,
-                        AveragingMode = AveragingMode.Energy,
+                        AveragingMode = AveragingMode.Linear,
                         FunctionType = sequence.FunctionType,
                         Unit = sequence.GetUnit()
                     });
@@ -394,9 +394,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     {
                         Instrument = DORRIBEXDeviceInformation.SerialNumberWithType,
                         Name = sequence.Name,
-                        Weighting = sequence.AcousticalWeighting?.AcousticalWeighting ?? AcousticalWeightingType.NetWeighting,
+                        Weighting = sequence.AcousticalWeighting?.AcousticalWeighting ?? AcousticalWeightingType.None,
                         LocalName = sequence.General.Description,
-                        AveragingMode = sequence.Averaging?.AveragingMode ?? AveragingMode.Energy,
+                        AveragingMode = sequence.Averaging?.AveragingMode ?? AveragingMode.Linear,
                         FunctionType = sequence.FunctionType,
                         Unit = sequence.GetUnit()
                     });
@@ -463,9 +463,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 {
                     Instrument = DORRIBEXDeviceInformation.SerialNumberWithType,
                     Name = sequence.Name,
-                    Weighting = sequence.AcousticalWeighting?.AcousticalWeighting ?? AcousticalWeightingType.NetWeighting,
+                    Weighting = sequence.AcousticalWeighting?.AcousticalWeighting ?? AcousticalWeightingType.None,
                     LocalName = sequence.General.Description,
-                    AveragingMode = sequence?.Averaging?.AveragingMode ?? AveragingMode.Energy,
+                    AveragingMode = sequence?.Averaging?.AveragingMode ?? AveragingMode.Linear,
                     FunctionType = sequence.FunctionType,
                     Unit = sequence.GetUnit()
                 });

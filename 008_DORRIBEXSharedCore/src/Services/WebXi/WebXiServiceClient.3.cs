@@ -428,7 +428,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
         public async Task SubscribeToSequenceStreamAsync()
         {
-            await ReadStatusAsync(statusOnly: false).ConfigureAwait(false);
+            await ReadStatusAsync().ConfigureAwait(false);
 
             // Don't want synced records or sequences used for calculation / sync'ed stuff which is neither displayed nor logged.
             var sequences = _webXiClient.SequenceTables.Sequences
@@ -461,7 +461,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 _dataStream = null;
             }
 
-            _dataStream = await _webXiClient.CreateStreamAsync("sequencestream", new[] { WebXiMessageType.Data, WebXiMessageType.DataQuality }, interestingSequenceIds).ConfigureAwait(false);
+            _dataStream = await _webXiClient.CreateStreamAsync("sequencestream", new[] { WebXiMessageType.SequenceData, WebXiMessageType.DataQuality }, interestingSequenceIds).ConfigureAwait(false);
 
             _dataEventSubscription?.Dispose();
             _dataQualitySubscription?.Dispose();
@@ -520,7 +520,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 {
                     // Reactions to a change run only for Added events and, for most items, only
                     // when the value differs from the stored one, which is set further down.
-                    if (item.Name.Equals(nameof(DORRIBEXConfig.SetupMode)) &&
+                    if (item.Name.Equals("SetupMode") &&
                         changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         HandleSetupModeChange(changedNode.Value);
@@ -532,25 +532,25 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     // This check does not compare values; it is skipped only while
                     // _networkPasswordChangedFromConfig is set, so a change made from here does
                     // not loop back.
-                    if (item.Name.Equals(nameof(DORRIBEXConfig.NetworkPassword)) && !_networkPasswordChangedFromConfig && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("NetworkPassword") && !_networkPasswordChangedFromConfig && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         _ = Task.Run(async () => await UpdatePSK().ConfigureAwait(false));
                     }
 
-                    if (item.Name.Equals(nameof(DORRIBEXConfig.RegionalLanguage)) && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("RegionalLanguage") && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         // Sequences are reloaded in the background since their descriptions depend
                         // on language, then listeners are signalled.
-                        Task.Run(() => LoadSequences()).ContinueWith(_ => SignalNewSequences());
+                        Task.Run(() => SubscribeToSequenceStreamAsync()).ContinueWith(_ => SignalNewSequences());
                     }
 
-                    if (item.Name.Equals(nameof(DORRIBEXConfig.EngineeringUnits)) && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("EngineeringUnits") && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         _settings.AddOrUpdateValue("UseEngineeringUnit", Convert.ToBoolean(changedNode.Value), false);
                         _messenger.Publish(new EngineeringUnitMessage(this));
                     }
 
-                    if (item.Name.Equals(nameof(DORRIBEXConfig.RegionalVibrationUnit)) && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("RegionalVibrationUnit") && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         _settings.AddOrUpdateValue("VibrationUnit", Convert.ToBoolean(changedNode.Value), false);
                         UnitHelper.UpdateVibrationUnit();

@@ -49,7 +49,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 			}
 			// Nothing is shown when there are no active buttons and the information text is blank,
 			// so an empty device dialog closes nothing locally.
-			if (dialoginformation == null || (activeButtonsInit.Count == 0 && string.IsNullOrWhiteSpace(dialoginformation.Value))) return;
+			if (dialoginformation == null || (activeButtonsInit.Count == 0 && string.IsNullOrWhiteSpace(dialoginformation.Value?.ToString()))) return;
 			_dialogMessageService.HideDialog();
 			// Drops the refresh timer of the previous dialog before the new one is built, so it
 			// cannot overwrite the new title and message.
@@ -60,7 +60,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 			// are read.
 			await Task.Delay(500);
 			var buttons = await _webXiClient.GetNodeAsync("/WebXi/Applications/SLM/UI/DialogButtons", WebXiRefreshMode.Full).ConfigureAwait(false);
-			var dialogsButtons = GeneralHelper.GetActiveButtonsFromString(buttons.Value);
+			var dialogsButtons = GeneralHelper.GetActiveButtonsFromString(buttons.Value?.ToString());
 			InvokeOnMainThread(async () => {
 				// Released by every exit path, including the button callback, so the await below
 				// ends once the user answers or the dialog is abandoned.
@@ -69,7 +69,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 					// One button means an acknowledge-only dialog; any other count is treated as a
 					// two-button choice and reads index 1.
 					if (dialogsButtons.Count() == 1) {
-						if (string.IsNullOrWhiteSpace(dialoginformation.Value)) {
+						if (string.IsNullOrWhiteSpace(dialoginformation.Value?.ToString())) {
 							// timing issue sometime where the buttonsbut no yet the information (title - message are empty
 							await Task.Delay(2000);
 						}
@@ -192,7 +192,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 					var buttons = await _webXiClient
 							.GetNodeAsync("/WebXi/Applications/SLM/UI/DialogButtons", WebXiRefreshMode.Full)
 							.ConfigureAwait(false);
-					var dialogsButtons = GeneralHelper.GetActiveButtonsFromString(buttons.Value);
+					var dialogsButtons = GeneralHelper.GetActiveButtonsFromString(buttons.Value?.ToString());
 					var dialogInfo = dialoginformation.Value.ToString().Split('\n', 2);
 					var title = dialogInfo.FirstOrDefault();
 					var message = dialogInfo.LastOrDefault();

@@ -67,7 +67,7 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
         // This reads from _webXiClient, not the client parameter, so both must refer to the same
         // connection for nickname and setup mode to match the device.
         var setupNode = _webXiClient.TopNode.FindNode(SetupNodePath);
-        device.NickName = setupNode?.Children.FirstOrDefault(p => p.Name == "NetworkNickname")?.Value ?? string.Empty;
+        device.NickName = setupNode?.Children.FirstOrDefault(p => p.Name == "NetworkNickname")?.Value?.ToString() ?? string.Empty;
         // A missing SetupMode node converts null to 0, so SetupMode falls back to the enum value
         // 0.
         device.SetupMode = (SetupMode)Convert.ToInt32(setupNode?.Children.FirstOrDefault(p => p.Name == "SetupMode")?.Value);
@@ -234,11 +234,11 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
                 {
                     var pdc = new ProgressDialogConfig
                     {
-                        Title = _textProvider?.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs),
-                            nameof(AppStrings.btBluetoothSearch)),
+                        Title = _textProvider?.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX,
+                            "btBluetoothSearch"),
                         IsDeterministic = false,
-                        CancelText = _textProvider?.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs),
-                            nameof(AppStrings.Cancel)),
+                        CancelText = _textProvider?.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX,
+                            "Cancel"),
                         OnCancel = CancelProgress,
                     };
                     _userDialogs.Progress(pdc);
@@ -325,18 +325,18 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
         if (!IsMaster)
         {
             string message = string.Empty;
-            string title = _textProvider.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs), nameof(AppStrings.Warning));
+            string title = _textProvider.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX, "Warning");
             if (ConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost)
             {
-                message = string.Format(_textProvider.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs),
-                    nameof(AppStrings.ConnectionToSlaveLost)), DORRIBEXDeviceInformation.SerialNumber);
+                message = string.Format(_textProvider.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX,
+                    "ConnectionToSlaveLost"), DORRIBEXDeviceInformation.SerialNumber);
                 _warnedAboutConnectionLoss = true;
             }
             else if (ConnectionQuality == ConnectionQuality.Stable && _warnedAboutConnectionLoss)
             {
-                message = string.Format(_textProvider.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs),
-                    nameof(AppStrings.ConnectionToSlaveResumed)), DORRIBEXDeviceInformation.SerialNumber);
-                title = _textProvider.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs), nameof(AppStrings.Info));
+                message = string.Format(_textProvider.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX,
+                    "ConnectionToSlaveResumed"), DORRIBEXDeviceInformation.SerialNumber);
+                title = _textProvider.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX, "Info");
                 _warnedAboutConnectionLoss = false;
             }
 
@@ -352,7 +352,7 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
                 {
                     Title = title,
                     Message = message,
-                    OkText = _textProvider.GetText(nameof(MvxResourceName.Localization), nameof(MvxResourceType.Refs), nameof(AppStrings.OK)),
+                    OkText = _textProvider.GetText(Constants.TextProviderKeys.MvxLang, Constants.TextProviderKeys.DORRIBEX, "OK"),
                     OnAction = () =>
                     {   
                         waitOk.Release();
@@ -374,7 +374,7 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
             {
                 // The instrument is told the app has gone, but only in the DORRIBEX app and only when
                 // it offers that action. Failures are ignored so the disconnect still happens.
-                if (_appDetails.BkApplication == ApplicationType.DORRIBEX && _appDetails.BkEnvironment == BkEnvironment.App)
+                if (_appDetails.BkApplication == BkApplication.DORRIBEX && _appDetails.BkEnvironment == BkEnvironment.App)
                 {
                     IWebXiClientNode node = _webXiClient.TopNode.FindNode(RootNodePath);
                     if (node.Metadata.Actions.Any(a => a.Name == AppConnectedCommand))
@@ -405,7 +405,7 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
         try
         {
             _bluetoothHandlerService?.RemoveUserDialog();
-            if (_appDetails.BkApplication == ApplicationType.DORRIBEX && _appDetails.BkEnvironment == BkEnvironment.App)
+            if (_appDetails.BkApplication == BkApplication.DORRIBEX && _appDetails.BkEnvironment == BkEnvironment.App)
             {
                 IWebXiClientNode node = _webXiClient.TopNode.FindNode(RootNodePath);
                 if (node.Metadata.Actions.Any(a => a.Name == AppConnectedCommand))
@@ -607,7 +607,7 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
         // The flag is set while the change is in progress, so other code can tell this password
         // change came from the configuration.
         _networkPasswordChangedFromConfig = true;
-        var node = _webXiClient.TopNode.FindNode(SetupNodePath + "/" + nameof(IERDTPNode.NetworkPassword));
+        var node = _webXiClient.TopNode.FindNode(SetupNodePath + "/" + "NetworkPassword");
         // The instrument's password is changed first, then the client's credentials, then the
         // stored copy. This keeps the following requests authenticated.
         await node.SetValueAsync(password,false,cancellationToken).ConfigureAwait(false);

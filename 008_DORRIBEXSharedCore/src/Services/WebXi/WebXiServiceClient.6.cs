@@ -449,7 +449,7 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
 
     public async Task<Annotation> GetAnnotationFromDevice(bool download, string annotSlmPath, string annotationsPath, Measurement? measurement, CancellationToken cancellationToken)
     {
-        var annotNode = await this._webXiClient.GetNodeAsync(annotSlmPath, cancellationToken: cancellationToken, metaDataType: WebXiMetadataType.NameValueMinMaxValuesUnitsAndDataType).ConfigureAwait(false);
+        var annotNode = await this._webXiClient.GetNodeAsync(annotSlmPath, cancellationToken: cancellationToken, metadataTypes: WebXiMetadataType.NameValueMinMaxValuesUnitsAndDataType).ConfigureAwait(false);
         return await GetAnnotationFromDevice(download, annotNode, annotationsPath, measurement, cancellationToken).ConfigureAwait(false);
     }
 

@@ -130,7 +130,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                         // measurement has no final stop yet.
                         if (State == MeasurementState.ResultMeasured || State == MeasurementState.Running || State == MeasurementState.ResultLoaded)
                         {
-                            var status = await ReadStatusAsync(checkEnabled: false).ConfigureAwait(false);
+                            var status = await ReadStatusAsync().ConfigureAwait(false);
 
                             // The method above returns false on every path, so this early return
                             // is not taken and the code below always runs with whatever it

@@ -638,7 +638,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
                         // The band count comes from the length of the received array, not from the
                         // sequence table.
-                        var axisDescriptor = new AxisDescriptor(bandbase == 10 ? AxisType.CpbBase10 : AxisType.CpbBase2, firstBand, numberFractions, cpbValues.Length, bandbase == 2);
+                        var axisDescriptor = new AxisDescriptor(bandbase == 10 ? AxisType.CPB10 : AxisType.CPB2, firstBand, numberFractions, cpbValues.Length, bandbase == 2);
 
                         var sequenceType = GeneralHelper.GetRegexSpectrumSearchType(parameterName);
 

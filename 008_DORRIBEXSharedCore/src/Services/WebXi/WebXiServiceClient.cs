@@ -519,7 +519,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 					if (IsMaster && (State == MeasurementState.Running || State == MeasurementState.Paused))
 						_projectService?.CurrentProject?.CurrentMeasurement?.DownloadMeasurementStart();
 
-					if (_appDetails.BkApplication == EnumBKApplication.SmartSolo 
+					if (_appDetails.BkApplication == BkApplication.SmartSolo 
                         && DORRIBEXDeviceInformation?.Type == "2255")
 					{
 
@@ -584,7 +584,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 					if (IsMaster && (State == MeasurementState.Running || State == MeasurementState.Paused))
 						_projectService?.CurrentProject?.CurrentMeasurement?.DownloadMeasurementStart();
 
-					if (_appDetails.BkApplication == EnumBKApplication.SmartSolo 
+					if (_appDetails.BkApplication == BkApplication.SmartSolo 
                         && DORRIBEXDeviceInformation?.Type == "2255")
 					{
 						if (IsMaster && State == MeasurementState.Running)
@@ -665,16 +665,15 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 			// address.
 			_webXiClient =
 				new WebXiClient(address, clientName, _httpClient,
-					WebXiWebSocketScheme.Insecure, 80) {ClientKey = "Not implemented yet!"};
+					WebXiWebSocketScheme.Ws, 80) {ClientKey = "Not implemented yet!"};
 
 
-			// WebSocket and plain stream transports are chosen by app capability. rebootReconnect
-			// is passed so the client treats this connect as recovery from a reboot.
+			// WebSocket and plain socket transports are chosen by app capability.
 			if (_appDetails.WebSocketsSupported)
-				await _webXiClient.ConnectAsync(string.Empty, password: password, token: token, connectionType: WebXiStreamConnectionType.WebSocket,rebootReconnect:true)
+				await _webXiClient.ConnectAsync(string.Empty, password, token, WebXiStreamConnectionType.WebSocket)
                     .ConfigureAwait(false);
             else
-				await _webXiClient.ConnectAsync(string.Empty, password: password, token: token, connectionType: WebXiStreamConnectionType.Stream,rebootReconnect:true)
+				await _webXiClient.ConnectAsync(string.Empty, password, token, WebXiStreamConnectionType.Socket)
                     .ConfigureAwait(false);
 		}
 	}

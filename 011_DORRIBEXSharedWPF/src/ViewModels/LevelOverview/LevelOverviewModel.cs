@@ -4,9 +4,9 @@ using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.WPF.Factories;
-using DORRIBEX.Shared.WPF.ViewModels.Table;
+using DORRIBEX.Shared.WPF.Models;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.LevelOverview
+namespace DORRIBEX.Shared.WPF.ViewModels
 {
     /// <summary>
     /// Wraps one plot view model for a function or SPC single value. Each constructor sets at most

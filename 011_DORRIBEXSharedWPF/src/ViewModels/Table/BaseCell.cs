@@ -1,7 +1,7 @@
 using DORRIBEX.Shared.WPF.Enums;
 using MvvmCross.ViewModels;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     /// <summary>
     /// Base for all table cells: selection colour, display precision and drop permission, all

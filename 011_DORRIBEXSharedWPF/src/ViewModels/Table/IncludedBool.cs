@@ -3,7 +3,7 @@ using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Models;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     /// <summary>
     /// Cell marking whether a position is included in a function's average; the properties raise no

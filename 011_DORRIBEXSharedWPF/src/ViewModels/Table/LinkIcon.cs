@@ -2,7 +2,7 @@ using System.Windows.Media;
 
 using DORRIBEX.Shared.Core.Models;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     /// <summary>
     /// The tooltip doubles as text output, but only when an image is present.

@@ -3,7 +3,7 @@ using System.Windows.Media;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.WPF.Helpers;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     /// <summary>
     /// Table cell showing a quality icon for a Status value.

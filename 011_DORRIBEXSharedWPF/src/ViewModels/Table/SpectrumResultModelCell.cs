@@ -2,7 +2,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.ViewModels;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     /// <summary>
     /// Adds display formatting to a spectrum result: values are shown with a dB suffix and NaN

@@ -1,4 +1,4 @@
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     /// <summary>
     /// Plain text cell; Group is not observable and raises no change notification.

@@ -5,7 +5,7 @@ using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Helpers;
 using System.Globalization;
 
-namespace DORRIBEX.Shared.WPF.ViewModels.Table
+namespace DORRIBEX.Shared.WPF.Models
 {
     public class CellEditedEventArgs : EventArgs
     {

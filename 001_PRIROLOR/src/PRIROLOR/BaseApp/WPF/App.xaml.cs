@@ -378,7 +378,7 @@ namespace PRIROLOR.BaseApp.WPF
 			var image = new System.Windows.Media.Imaging.BitmapImage(uri);
             BKSplashScreen.Show(image, true, "NOISE PARTNER", Assembly.GetExecutingAssembly().GetName().Version.ToString(), _resxTextProvider.GetText("","", "Loading"), true, null, System.Windows.Media.Color.FromRgb(32, 46, 45));
 			BKSplashScreen.Progress = 100;
-			BKApp.Logo = BKLogoBrand.BK;       
+			BKApp.Logo = BKLogoBrand.BELROFEN;       
         }
     }
 }

@@ -67,5 +67,49 @@ namespace PRIROLOR.BaseApp.WPF
             : base()
         {
         }
+
+        protected override MvvmCross.Navigation.IMvxNavigationService CreateNavigationService(IMvxIoCProvider iocProvider)
+        {
+            return new DORRIBEX.Shared.Core.ViewModels.BKNavigationService(iocProvider.Resolve<MvvmCross.Views.IMvxViewPresenter>());
+        }
+
+        /// <summary>
+        /// The platform services the view models resolve (the core's own ones are registered by App&lt;T&gt;.Initialize).
+        /// </summary>
+        protected override void InitializePrimary()
+        {
+            var ioc = MvvmCross.Mvx.IoCProvider;
+            ioc.RegisterSingleton<ILogger>(() => ioc.Resolve<ILoggerProvider>().CreateLogger("NoisePartner"));
+            ioc.RegisterSingleton<IDeviceInfo>(() => new DeviceInfo());
+            ioc.RegisterSingleton<IPlatformHelperService>(() => new PlatformHelperService());
+            ioc.RegisterSingleton<DORRIBEX.Shared.Core.Factories.IHttpClientHandlerFactory>(() => new DORRIBEX.Shared.WPF.Factories.HttpClientHandlerFactory());
+            ioc.RegisterSingleton<DORRIBEX.Shared.Core.Services.WebXi.IMultiWebXiService>(() => ioc.IoCConstruct<DORRIBEX.Shared.Core.Services.WebXi.MultiWebXiService>());
+            ioc.RegisterSingleton<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementService>(() => new DORRIBEX.Shared.Core.Services.Measuring.WebXiMeasurementService(ioc.Resolve<DORRIBEX.Shared.Core.Services.WebXi.IMultiWebXiService>()));
+            ioc.RegisterSingleton<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementStorageService>(() => new DORRIBEX.Shared.Core.Services.Measuring.PELTAVELStorageService());
+            ioc.RegisterSingleton<IPlotService>(() => new PlotService(ioc.Resolve<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementStorageService>()));
+            ioc.RegisterSingleton<IDiscoveryService>(() => new DiscoveryService());
+            ioc.RegisterSingleton<IBKUserDialogs>(() => new BKUserDialogs());
+        }
+
+        /// <summary>
+        /// Registered last, when the plugins (ISettings) are loaded: one instance each, shared by its interfaces.
+        /// </summary>
+        protected override void InitializeLastChance()
+        {
+            var ioc = MvvmCross.Mvx.IoCProvider;
+            var textProvider = new ResxTextProvider();
+            ioc.RegisterSingleton<IMvxTextProvider>(textProvider);
+            ioc.RegisterSingleton(textProvider);
+            var programSettings = new ProgramSettings(textProvider, "Noise Partner");
+            ioc.RegisterSingleton<IProgramSettings>(programSettings);
+            var saveAndLoad = new SaveAndLoadSLM(programSettings, "Noise Partner");
+            ioc.RegisterSingleton<ISaveAndLoad>(saveAndLoad);
+            var projectService = new ProjectService(saveAndLoad, textProvider, ioc.Resolve<ISettings>());
+            ioc.RegisterSingleton<IProjectService>(projectService);
+            ioc.LazyConstructAndRegisterSingleton<ICopyPasteService, CopyPasteService>();
+            ioc.RegisterSingleton<IGraphColorSettings>(() => new GraphColorSettings(textProvider, projectService, "Noise Partner"));
+            ioc.RegisterSingleton<IHelpService>(() => new HelpService(programSettings));
+            ioc.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
+        }
     }
 }

@@ -6,6 +6,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
     public enum MeasureL1L2
     {
         Simultaneously,
-        Separately
+        Separately,
+        // L1 and L2 measured at once, by two instruments.
+        MultiInstr = Simultaneously
     }
 }

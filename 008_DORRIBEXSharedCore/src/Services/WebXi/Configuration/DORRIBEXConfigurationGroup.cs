@@ -212,14 +212,14 @@ public class DORRIBEXConfigurationGroup : BaseViewModel<DORRIBEXConfigurationGro
                 Path = item.Path
             }).ConfigureAwait(false);
         }
-        else if (item.ValueUnit == ValueUnit.None)
+        else if (item.ValueUnit == ValueUnit.Unknown)
         {
             await _navigationService.Navigate<DORRIBEXConfigurationItem, DORRIBEXConfigurationItemPrepareData>(new DORRIBEXConfigurationItemPrepareData
             {
                 Path = item.Path
             }).ConfigureAwait(false);
         }
-        else if (item.ValueUnit is ValueUnit.Time or ValueUnit.Hour)
+        else if (item.ValueUnit is ValueUnit.Time or ValueUnit.Days)
         {
             await _navigationService.Navigate<DORRIBEXRelativeTimeConfigurationItem, DORRIBEXConfigurationItemPrepareData>(new DORRIBEXConfigurationItemPrepareData
             {

@@ -8,7 +8,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 /// Import metadata for one measurement; setting the elapsed time or number also rewrites the
 /// inherited display fields.
 /// </summary>
-public class MeasurementMetadata : ImportMetadata
+public partial class MeasurementMetadata : ImportMetadata
 {
     private TimeSpan _elapsedTime;
     private int _measurementNumber;

@@ -418,20 +418,20 @@ namespace PRIROLOR.BuildingAcoustics.WPF
                 UriKind.Absolute));
 
             BKSplashScreen.Show(
-                imageSource: splashImage,
-                autoClose: true,
-                title: "BUILDING ACOUSTICS PARTNER",
-                version: Assembly.GetExecutingAssembly().GetName().Version!.ToString(),
-                status: _resxTextProvider.GetText("", "", "Loading"),
-                showProgressBar: true,
-                parentWindow: null,
-                accentColor: System.Windows.Media.Color.FromRgb(28, 80, 115));
+                splashImage,
+                true,
+                "BUILDING ACOUSTICS PARTNER",
+                Assembly.GetExecutingAssembly().GetName().Version!.ToString(),
+                _resxTextProvider.GetText("", "", "Loading"),
+                true,
+                null,
+                System.Windows.Media.Color.FromRgb(28, 80, 115));
 
           
                 // The progress bar is set straight to full; no loading steps report to it.
                 BKSplashScreen.Progress = 100;
 
-                BKApp.Logo = BKLogoBrand.LanveZa;
+                BKApp.Logo = BKLogoBrand.CyriRia;
         }
         #endregion
 

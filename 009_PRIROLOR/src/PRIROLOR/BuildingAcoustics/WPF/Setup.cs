@@ -61,8 +61,14 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         return new Serilog.Extensions.Logging.SerilogLoggerFactory();
     }
 
+    protected override MvvmCross.Navigation.IMvxNavigationService CreateNavigationService(IMvxIoCProvider iocProvider)
+    {
+        return new DORRIBEX.Shared.Core.ViewModels.BKNavigationService(iocProvider.Resolve<MvvmCross.Views.IMvxViewPresenter>());
+    }
+
     protected override void InitializePrimary()
     {
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IBKUserDialogs>(() => new DORRIBEX.Shared.WPF.Services.BKUserDialogs());
         // The category name is the literal text inside the quotes, not the result of calling
         // ToString.
         Mvx.IoCProvider.RegisterSingleton<Microsoft.Extensions.Logging.ILogger>(() => Mvx.IoCProvider.Resolve<Microsoft.Extensions.Logging.ILoggerProvider>().CreateLogger("BkApplication.BuildingAcoustics.ToString()"));
@@ -144,6 +150,9 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         var projService = new DORRIBEX.Shared.Core.Ba.Services.BaProjectService(_saveAndLoad);
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Ba.Services.IBaProjectService>(() => projService);
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProjectService>(() => projService);
+        Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.WPF.Services.ICopyPasteService, DORRIBEX.Shared.WPF.Services.CopyPasteService>();
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IHelpService>(() => new DORRIBEX.Shared.WPF.Services.HelpService(_programSettings));
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProgressService>(() => new DORRIBEX.Shared.WPF.Services.ProgressService(_resxTextProvider));
     }
 
 }

@@ -164,10 +164,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 // MainWindowViewModel_PropertyChanged.
                                 _waitingFor = "OpenCompleted&&EverythingLoaded";
                                 _waitForDone.Wait();
-                                // On "OpenError" the exception message is written here, and the
-                                // measurement check below still writes a second reply. The client
-                                // can therefore receive two strings for one OpenProject command.
+                                // On "OpenError" the exception message is the only reply.
                                 if (_waitingFor == "OpenError") ss.WriteString($"Unexpected exception during project open: {MainWindow.TheMainWindow.MainWindowViewModel.OpenException}: {MainWindow.TheMainWindow.MainWindowViewModel.OpenException?.Message ?? "Unknown error opening project"}");
+                                if (_waitingFor == "OpenError") continue;
                                 // Even when the project opened, a single measurement that failed
                                 // to load changes the reply to that measurement's exception
                                 // message.
@@ -327,10 +326,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 }
                                 else
                                 {
-                                    // No match leaves subtask at -1. Execution still continues to
-                                    // the dispatch and "OK" below, so this command sends two
-                                    // replies.
+                                    // No match: the error is the only reply.
                                     ss.WriteString($"Error: The sub task '{arguments[1]}' does not exist.");
+                                    continue;
                                 }
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                                 {
@@ -429,8 +427,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                         {
                             var tableValues = "";
                             // Only sub tasks 0, 1 and 2 have a table. For any other index the
-                            // default branch writes its message, and "Failed" is sent after it as
-                            // well.
+                            // default branch writes its message as the only reply.
                             switch (MainWindow.TheMainWindow.MainWindowViewModel.SelectedSubtaskIndex)
                             {
                                 case 0:
@@ -446,7 +443,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                     break;
                                 default:
                                     ss.WriteString($"Failed: View does not contain a table that allow export.");
-                                    break;
+                                    continue;
                             }
 
                             if (!string.IsNullOrEmpty(tableValues))

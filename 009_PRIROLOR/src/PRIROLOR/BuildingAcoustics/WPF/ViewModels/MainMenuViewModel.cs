@@ -12,7 +12,6 @@ using DORRIBEX.Shared.WPF;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Services;
-using DORRIBEX.Shared.WPF.Themes;
 using DORRIBEX.Shared.WPF.ViewModels;
 using System;
 using System.Diagnostics;

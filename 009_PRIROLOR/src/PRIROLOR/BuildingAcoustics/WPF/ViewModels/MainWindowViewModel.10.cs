@@ -8,10 +8,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
-using PRIROLOR.Platform.Core;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using PRIROLOR.BuildingAcoustics.WPF.Helpers;
-using PRIROLOR.BuildingAcoustics.WPF.Resources;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
@@ -21,13 +18,9 @@ using MvvmCross;
 using MvvmCross.Plugin.Messenger;
 using DORRIBEX.LanguageResources;
 using DORRIBEX.Shared.WPF.Models;
-using DORRIBEX.Shared.WPF.Services.AudioPlayer;
 using DORRIBEX.Shared.WPF.ViewModels;
-using DORRIBEX.Shared.WPF.ViewModels.Messages;
 using DORRIBEX.Shared.WPF.Views;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Helpers.Converters;
-using DORRIBEX.Shared.Core.Measuring;
 using DORRIBEX.Shared.Core;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
@@ -132,8 +125,8 @@ internal partial class MainWindowViewModel : MvxViewModel
                 // No is the default button, so dismissing it never deletes anything.
                 MessageBoxResult result = EnvMessageBox.Show(
                     MainWindow.TheMainWindow,
-                    _textProvider.GetText(TextId.DeleteProjectMeasurements),
-                    _textProvider.GetText(TextId.Warning),
+                    _textProvider.GetText("", "", "DeleteProjectMeasurements"),
+                    _textProvider.GetText("", "", "Warning"),
                     MessageBoxButton.YesNo,
                     BKMessageBoxIcons.Warning,
                     MessageBoxResult.No);
@@ -247,16 +240,16 @@ internal partial class MainWindowViewModel : MvxViewModel
                     // of failure. Any mix, such as 2 NoLicense and 1 Exception, falls through to
                     // the combined license-or-signature text.
                     if (otherErrors == badMeasurements.Count)
-                        message = string.Format(_textProvider.GetText(TextId.SignatureError), badMeasurementsNames);
+                        message = string.Format(_textProvider.GetText("", "", "SignatureError"), badMeasurementsNames);
                     else if (noLicense == badMeasurements.Count)
-                        message = string.Format(_textProvider.GetText(TextId.LicenseMissing), badMeasurementsNames);
+                        message = string.Format(_textProvider.GetText("", "", "LicenseMissing"), badMeasurementsNames);
                     else if (wrongFileVersion == badMeasurements.Count)
-                        message = string.Format(_textProvider.GetText(TextId.WrongVersion),
+                        message = string.Format(_textProvider.GetText("", "", "WrongVersion"),
                             badMeasurementsNames, _textProvider.GetText(Mvx.IoCProvider!
                                 .Resolve<IAppDetails>().AppNameTag));
                     else if (exceptions == badMeasurements.Count)
                     {
-                        message = string.Format(_textProvider.GetText(TextId.UnexpectedException),
+                        message = string.Format(_textProvider.GetText("", "", "UnexpectedException"),
                             badMeasurementsNames);
                         foreach (var measurement in newMeasurements.Where(m =>
                                      m.Signature == SignatureCheck.Exception))
@@ -268,13 +261,13 @@ internal partial class MainWindowViewModel : MvxViewModel
                         }
                     }
                     else
-                        message = string.Format(_textProvider.GetText(TextId.LicenseMissingOrSignatureCorrupt),
+                        message = string.Format(_textProvider.GetText("", "", "LicenseMissingOrSignatureCorrupt"),
                             badMeasurementsNames);
 
                     // Ask with a CheckBox whether to remove all these measurements
-                    EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText(TextId.Warning),
+                    EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText("", "", "Warning"),
                         MessageBoxButton.OK, BKMessageBoxIcons.Warning,
-                        MessageBoxResult.No, true, _textProvider.GetText(TextId.DeleteBadMeasurements));
+                        MessageBoxResult.No, true, _textProvider.GetText("", "", "DeleteBadMeasurements"));
                     // CheckBoxValue holds the state of the dialog's checkbox after it closes.
                     // Checked means the bad measurements and their folders are deleted.
                     if (EnvMessageBox.CheckBoxValue)
@@ -359,7 +352,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             {
                 // The dialog switches to its in-progress view before the download starts. The
                 // critical flag is cleared so that view is shown instead.
-                UpdateViewModel.UpdateText = string.Format(UpdateViewModel.GetText(TextId.UpdateToVersion),
+                UpdateViewModel.UpdateText = string.Format(UpdateViewModel.GetText("UpdateToVersion"),
                     UpdateViewModel.UpdateInfo.TargetFullRelease.Version);
                 UpdateViewModel.UpdateInProgressVisibility = true;
                 UpdateViewModel.UpdateInfoVisibility = false;

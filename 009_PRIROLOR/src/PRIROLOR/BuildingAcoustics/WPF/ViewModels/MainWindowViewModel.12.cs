@@ -10,7 +10,7 @@ using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;

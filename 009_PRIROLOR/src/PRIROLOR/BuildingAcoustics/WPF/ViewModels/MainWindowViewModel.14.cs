@@ -7,13 +7,8 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using System.Windows;
-using PRIROLOR.BuildingAcoustics.WPF.Helpers;
-using PRIROLOR.BuildingAcoustics.WPF.Models;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
 using PRIROLOR.BuildingAcoustics.WPF.Views;
-using PRIROLOR.BuildingAcoustics.WPF.Views.MultiInstrument;
-using PRIROLOR.Platform.Core.Security;
-using PRIROLOR.Platform.Data.FileFormat;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DevExpress.Mvvm;
 using MvvmCross;
@@ -33,15 +28,12 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
-using DORRIBEX.Shared.Core.UnattachedAnnotation;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.Core.ViewModels.Wizard;
-using DORRIBEX.Shared.Programs.Ba.Factories;
 using DORRIBEX.Shared.WPF;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
@@ -204,8 +196,8 @@ internal partial class MainWindowViewModel : MvxViewModel
             // warned and the project is cleared.
             if (_projectService.CurrentProject.ProjectVersionIsUnknown)
             {
-                var message = string.Format(_textProvider.GetText(Texts.ID_Text, Texts.MessageBox, "UnknownProject"), _textProvider.GetText(Texts.ID_Text, "", Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
-                EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText(Texts.ID_Text, Texts.Miscellaneous, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                var message = string.Format(_textProvider.GetText("", "", "UnknownProject"), _textProvider.GetText("", "", Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
+                EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                 ClearProject();
             }
         };
@@ -247,8 +239,8 @@ internal partial class MainWindowViewModel : MvxViewModel
         _selectInstrumentWindow.Close();
         if (_projectService.CurrentProject.ProjectVersionIsUnknown)
         {
-            var message = string.Format(_textProvider.GetText(Texts.ID_Text, Texts.MessageBox, "UnknownProject"), _textProvider.GetText(Texts.ID_Text, "", Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
-            EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText(Texts.ID_Text, Texts.Miscellaneous, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+            var message = string.Format(_textProvider.GetText("", "", "UnknownProject"), _textProvider.GetText("", "", Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
+            EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
             ClearProject();
         }
     }

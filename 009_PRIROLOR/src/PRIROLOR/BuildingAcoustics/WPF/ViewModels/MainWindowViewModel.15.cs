@@ -5,7 +5,7 @@ using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Models;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;

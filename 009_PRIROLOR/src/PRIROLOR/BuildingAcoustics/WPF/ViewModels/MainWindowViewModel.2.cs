@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Data;
 using DevExpress.Mvvm.Native;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.WPF.Models;
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels

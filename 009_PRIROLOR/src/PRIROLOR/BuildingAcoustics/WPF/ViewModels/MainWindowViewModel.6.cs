@@ -9,30 +9,20 @@ using System.Windows.Forms.Design;
 using System.Windows;
 using System.Linq;
 using DORRIBEX.Shared.WPF.Helpers;
-using BuildingAcoustics.Core.LicenseComponents;
 using MvvmCross.Base;
 using System.Xml.Serialization;
 using System.Collections.Generic;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
-using DORRIBEX.Shared.WPF.Helpers.WebXi;
 using PRIROLOR.BuildingAcoustics.WPF.Views;
 using System.Reactive.Linq;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using Microsoft.Win32;
 using System.Windows.Interop;
 using Velopack;
-using PRIROLOR.BuildingAcoustics.WPF.Views.UpdatePages;
 using DORRIBEX.Shared.Core.Ba.Services;
-using DORRIBEX.Shared.Core.Controllers;
 using DORRIBEX.Shared.Core.Services.WebXi;
-using DORRIBEX.Shared.WPF.Events;
-using DORRIBEX.Shared.Core.Services.WebXi.WebXiModels;
-using PRIROLOR.BuildingAcoustics.WPF.ViewModels.NewUi;
-using DORRIBEX.Shared.WPF.Behaviors.Converters;
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using DORRIBEX.Shared.WPF.Helpers.MyDocuments;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.WPF.Helpers.Dialogs;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 {

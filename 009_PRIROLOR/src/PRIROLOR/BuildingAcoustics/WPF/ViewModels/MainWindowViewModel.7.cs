@@ -1,25 +1,18 @@
 using PRIROLOR.Platform.Presentation.WPFStyles;
-using PRIROLOR.BuildingAcoustics.WPF.Tasks;
-using PRIROLOR.BuildingAcoustics.WPF.View;
 using MvvmCross.IoC;
 using MvvmCross.Platforms.Wpf.Views;
 using MvvmCross.ViewModels;
-using DORRIBEX.LanguageResources.Services;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.Core.Enums.PlotElements;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Assessment;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.DataExport;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
-using DORRIBEX.Shared.WPF.Services.DataExport;
 using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Views;
 using System;
@@ -29,7 +22,6 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using DORRIBEX.Shared.WPF.Enums;
-using DORRIBEX.Shared.Core.Models.Spc;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 {

@@ -1,10 +1,4 @@
-using PRIROLOR.BuildingAcoustics.WPF.Helpers;
-using PRIROLOR.BuildingAcoustics.WPF.Models;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
-using PRIROLOR.Platform.Core;
-using PRIROLOR.Platform.Core.Logging;
-using PRIROLOR.Platform.DataFileFormat.Services.Interfaces;
-using PRIROLOR.Platform.DataFileFormat.Utils;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DevExpress.Mvvm.Native;
 using MvvmCross.Localization;
@@ -17,14 +11,9 @@ using OxyPlot;
 using OxyPlot.Series;
 using Serilog;
 using DORRIBEX.Shared.Core.Ba.Services;
-using DORRIBEX.Shared.Core.Execution;
-using DORRIBEX.Shared.Core.GlobalOperations.Common;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.Localization;
-using DORRIBEX.Shared.Core.Models.Phases;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalc;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.WordExport.ASTM;
 using DORRIBEX.Shared.Core.Models.WordExport.DIN_10_A;
 using DORRIBEX.Shared.Core.Models.WordExport.DIN_10_C;
@@ -36,12 +25,8 @@ using DORRIBEX.Shared.WPF.Converters;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
-using DORRIBEX.Shared.WPF.Resources;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
-using DORRIBEX.Shared.WPF.ViewModels.Phases;
-using DORRIBEX.Shared.WPF.ViewModels.Phases.BackgroundNoise;
-using DORRIBEX.Shared.WPF.ViewModels.Phases.Measurements;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -60,20 +45,10 @@ using SaveFileDialog = System.Windows.Forms.SaveFileDialog;
 using System.IO.Pipes;
 using Serilog.Core;
 using PRIROLOR.BuildingAcoustics.WPF.Properties;
-using DORRIBEX.Shared.Core.Utils;
-using PRIROLOR.BuildingAcoustics.WPF.Types;
-using PRIROLOR.BuildingAcoustics.WPF.Types.Custom;
-using PRIROLOR.Platform.Core.Files;
 using System.Xml.Serialization;
-using DORRIBEX.Shared.WPF.Helpers.UI;
-using PRIROLOR.BuildingAcoustics.WPF.Dialogs.Export;
-using DORRIBEX.Shared.Core.Models.Phases.BackgroundNoise;
 using System.Windows.Controls;
 using System.Text.Json;
 using System.Numerics;
-using PRIROLOR.BuildingAcoustics.WPF.Dialogs.Import;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel.Utils;
-using DORRIBEX.Shared.WPF.Reporting.Services;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 {
@@ -113,7 +88,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         InitialDirectory = Directory.Exists(folder) ? folder : null,
                         DefaultExt = "*.docx",
                         FileName = fileName,
-                        Filter = _textProvider.GetText(TextCategory.WpfViewModelsLocalization, nameof(Resources.WordDocumentFilter))
+                        Filter = _textProvider.GetText("", "", "WordDocumentFilter")
                     };
                     // The main window is disabled while the WinForms dialog is open, so the WPF
                     // window cannot take input behind the modal dialog.
@@ -244,7 +219,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         _ = EnvMessageBox.Show(
                         MainWindow.TheMainWindow,
                         ex.Message,
-                        _textProvider.GetText(TextCategory.WpfViewModelsLocalization, nameof(Resources.Error)),
+                        _textProvider.GetText("", "", "Error"),
                         MessageBoxButton.OK,
                         BKMessageBoxIcons.Warning
                     );
@@ -292,8 +267,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             {
                 _ = EnvMessageBox.Show(
                     MainWindow.TheMainWindow,
-                    _textProvider.GetText(TextCategory.WpfViewModelsLocalization, nameof(Resources.NoPartitionSelected)),
-                    _textProvider.GetText(TextCategory.WpfViewModelsLocalization, nameof(Resources.Error)),
+                    _textProvider.GetText("", "", "NoPartitionSelected"),
+                    _textProvider.GetText("", "", "Error"),
                     MessageBoxButton.OK,
                     BKMessageBoxIcons.Warning
                     );

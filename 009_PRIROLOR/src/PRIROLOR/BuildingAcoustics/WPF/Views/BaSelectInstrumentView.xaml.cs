@@ -1,16 +1,13 @@
 namespace PRIROLOR.BuildingAcoustics.WPF.Views;
 
 using PRIROLOR.BuildingAcoustics.WPF.ViewModels;
-using PRIROLOR.Platform.Data.FileFormat_Peltavel;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using ExCSS;
 using MvvmCross;
 using MvvmCross.Base;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Ba.Enums;
-using DORRIBEX.Shared.Core.Ba.Settings;
 using DORRIBEX.Shared.Core.Services;
-using DORRIBEX.Shared.Core.Services.Discovery;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.ViewModels;

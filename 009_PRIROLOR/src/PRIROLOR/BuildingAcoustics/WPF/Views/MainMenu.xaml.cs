@@ -8,12 +8,9 @@ using MvvmCross.Plugin.Messenger;
 using PRIROLOR.BuildingAcoustics.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Views;
-using PRIROLOR.Platform.Data.FileFormat_Peltavel;
-using DORRIBEX.Shared.Core.Resources;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
-using PRIROLOR.BuildingAcoustics.WPF.ViewModels.Interfaces;
 
 public partial class MainMenu : UserControl
 {

@@ -6,8 +6,7 @@ using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using MvvmCross.Localization;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
-using static DORRIBEX.Shared.Core.CommonTypes;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
 
 namespace DORRIBEX.Shared.Core.Models

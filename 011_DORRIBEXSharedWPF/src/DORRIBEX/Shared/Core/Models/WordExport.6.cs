@@ -6,7 +6,7 @@ using DocumentFormat.OpenXml.Wordprocessing;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using Table = DocumentFormat.OpenXml.Wordprocessing.Table;
 

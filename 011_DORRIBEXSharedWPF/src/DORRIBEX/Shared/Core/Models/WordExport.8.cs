@@ -6,7 +6,7 @@ using DocumentFormat.OpenXml.Packaging;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
-using DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 
 namespace DORRIBEX.Shared.Core.Models

@@ -1,0 +1,58 @@
+using System;
+using System.Collections.Generic;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+
+namespace DORRIBEX.Shared.Core.Models
+{
+    /// <summary>
+    /// Building-acoustics part of a measurement: what it was taken for (as in its
+    /// MeasurementMetadata) and, for two-instrument measurements, the second instrument's serial
+    /// number and start time.
+    /// </summary>
+    public partial class Measurement
+    {
+        private BACalculation.SuppFunc _function;
+        public BACalculation.SuppFunc Function
+        {
+            get => _function;
+            set
+            {
+                SetProperty(ref _function, value);
+                FunctionWasDefined = true;
+            }
+        }
+
+        private BACalculation.SuppTask _testType;
+        public BACalculation.SuppTask TestType { get => _testType; set => SetProperty(ref _testType, value); }
+        private Room _sourceRoom;
+        public Room SourceRoom { get => _sourceRoom; set => SetProperty(ref _sourceRoom, value); }
+        private Room _receiverRoom;
+        public Room ReceiverRoom { get => _receiverRoom; set => SetProperty(ref _receiverRoom, value); }
+        public Partition Partition { get; set; }
+        public int SourceNumber { get; set; } = 1;
+        public int Position { get; set; } = 1;
+        public int DecayNumber { get; set; } = 1;
+        public int SerialBand { get; set; }
+        public bool Excluded { get; set; }
+        public string OriginalProject { get; set; }
+        public List<int> ReUsedInPartitionIDs { get; set; } = new();
+        public string PowerAmpID { get; set; }
+        public string SerialNumberCh2 { get; set; }
+        public DateTimeOffset StartDateTimeOffsetCh2 { get; set; }
+
+        /// <summary>
+        /// Recorded in reverberation-time mode (decays) rather than as a level.
+        /// </summary>
+        public bool ReverberationTimeMode { get; set; }
+
+        /// <summary>
+        /// Set when function, rooms and test type came with the measurement's metadata.
+        /// </summary>
+        public bool AreMetadataWellDefined { get; set; }
+
+        /// <summary>
+        /// Set once a function was assigned, so the metadata editor does not guess it again.
+        /// </summary>
+        public bool FunctionWasDefined { get; set; }
+    }
+}
