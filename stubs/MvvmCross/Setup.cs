@@ -91,8 +91,17 @@ namespace MvvmCross.Core
 
         protected virtual IMvxPluginConfiguration GetPluginConfiguration(Type plugin) => null;
 
+        /// <summary>The loaded assemblies, after loading those the app and this setup reference.</summary>
         protected virtual IEnumerable<Assembly> GetPluginAssemblies()
-            => AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic);
+        {
+            foreach (var name in new[] { Assembly.GetEntryAssembly(), GetType().Assembly }
+                         .Where(a => a != null).SelectMany(a => a.GetReferencedAssemblies()))
+            {
+                try { Assembly.Load(name); }
+                catch (Exception) { }
+            }
+            return AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic);
+        }
 
         /// <summary>Loads every class marked [MvxPlugin] in the plugin assemblies.</summary>
         public virtual void LoadPlugins(IMvxPluginManager pluginManager)

@@ -26,7 +26,8 @@ namespace WebXiInstrumentStandIn
         private readonly ConcurrentDictionary<int, Stream> m_streams = new ConcurrentDictionary<int, Stream>();
         private int m_lastStreamId;
 
-        /// <summary>Node tree under /WebXi: a JSON object whose objects are branches and other values leaves.</summary>
+        /// <summary>Node tree under /WebXi: a JSON object whose objects are branches and other values leaves. Paths are
+        /// matched without regard to case, as the instrument does (its clients write /webxi/device/... and /WebXi/Device/...).</summary>
         public WebXiInstrument(string treeJson = "{}")
         {
             m_tree = JObject.Parse(treeJson);
@@ -34,13 +35,15 @@ namespace WebXiInstrumentStandIn
         }
 
         public int Port { get; private set; }
-        public Uri Uri => new Uri($"http://127.0.0.1:{Port}/");
+        /// <summary>The loopback address listened on (127.0.0.1 unless Start is given another, e.g. for a second instrument on the same port).</summary>
+        public string Host { get; private set; } = "127.0.0.1";
+        public Uri Uri => new Uri($"http://{Host}:{Port}/");
         /// <summary>When set, every request needs basic authentication with this password (401 otherwise).</summary>
         public string Password { get; set; }
         /// <summary>Metadata object of a node by path (keys as in WebXiMetadata: DataType, Flags, Actions, Domain ...).</summary>
-        public Dictionary<string, JObject> Metadata { get; } = new Dictionary<string, JObject>();
+        public Dictionary<string, JObject> Metadata { get; } = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
         /// <summary>File contents by node path, served with "download" and filled by "upload".</summary>
-        public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>();
+        public ConcurrentDictionary<string, byte[]> Files { get; } = new ConcurrentDictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
         /// <summary>Raw little-endian sample bytes by sequence id, sent once to each stream that asks for the sequence.</summary>
         public Dictionary<int, byte[]> SequenceData { get; } = new Dictionary<int, byte[]>();
         /// <summary>Actions run, as "path:action(argument)".</summary>
@@ -48,8 +51,9 @@ namespace WebXiInstrumentStandIn
         /// <summary>Optional answer to an action (path, action, argument); the default answers "".</summary>
         public Func<string, string, string, string> OnAction { get; set; }
 
-        public WebXiInstrument Start(int port = 0)
+        public WebXiInstrument Start(int port = 0, string host = "127.0.0.1")
         {
+            Host = host;
             if (port == 0)
             {
                 var probe = new TcpListener(IPAddress.Loopback, 0);
@@ -58,7 +62,7 @@ namespace WebXiInstrumentStandIn
                 probe.Stop();
             }
             Port = port;
-            m_listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            m_listener.Prefixes.Add($"http://{host}:{port}/");
             m_listener.Start();
             Task.Run(ListenAsync);
             return this;
@@ -70,14 +74,15 @@ namespace WebXiInstrumentStandIn
             var parts = Split(path);
             JObject parent = m_tree;
             foreach (var part in parts.Take(parts.Length - 1))
-                parent = (JObject)(parent[part] as JObject ?? (parent[part] = new JObject()));
-            lock (m_tree) parent[parts.Last()] = value as JToken ?? JToken.FromObject(value);
+                parent = (JObject)(parent.GetValue(part, StringComparison.OrdinalIgnoreCase) as JObject ?? (parent[part] = new JObject()));
+            var name = parent.Properties().FirstOrDefault(p => string.Equals(p.Name, parts.Last(), StringComparison.OrdinalIgnoreCase))?.Name ?? parts.Last();
+            lock (m_tree) parent[name] = value as JToken ?? JToken.FromObject(value);
         }
 
         public JToken Get(string path)
         {
             JToken node = m_tree;
-            foreach (var part in Split(path)) node = (node as JObject)?[part];
+            foreach (var part in Split(path)) node = (node as JObject)?.GetValue(part, StringComparison.OrdinalIgnoreCase);
             return node;
         }
 
@@ -143,7 +148,7 @@ namespace WebXiInstrumentStandIn
                 else if (request.HttpMethod == "GET")
                 {
                     var metadata = int.TryParse(query["metadata"], out var m) && (m & ~(int)WebXiMetadataType.Value) != 0;
-                    await AnswerAsync(context, HttpStatusCode.OK, ToJson(path, node, flags.Contains("recursive"), metadata, 0).ToString());
+                    await AnswerAsync(context, HttpStatusCode.OK, ToJson(path, node, flags.Contains("recursive"), metadata, 0).ToString(Newtonsoft.Json.Formatting.None));
                 }
                 else if (request.HttpMethod == "PUT" && query["action"] != null)
                 {
@@ -235,7 +240,7 @@ namespace WebXiInstrumentStandIn
                                                     description["Sequences"].Select(t => (int)t).ToList());
             if (string.Equals((string)description["ConnectionType"], "Socket", StringComparison.OrdinalIgnoreCase))
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
+                var listener = new TcpListener(IPAddress.Parse(Host), 0);
                 listener.Start();
                 Set(path + "/Port", ((IPEndPoint)listener.LocalEndpoint).Port);
                 Task.Run(async () =>
@@ -334,7 +339,7 @@ namespace WebXiInstrumentStandIn
 
         private void SendNodeEvent(WebXiNodeEventFlags flags, string path)
         {
-            var json = flags == WebXiNodeEventFlags.Deleted ? "null" : ToJson(path, Get(path), true, false, 0).ToString();
+            var json = flags == WebXiNodeEventFlags.Deleted ? "null" : ToJson(path, Get(path), true, false, 0).ToString(Newtonsoft.Json.Formatting.None);
             var pathBytes = Encoding.UTF8.GetBytes(path);
             var content = new MemoryStream();
             var writer = new BinaryWriter(content);

@@ -72,4 +72,12 @@ public class DescriptorTests
         Assert.That(p.Imag, Is.EqualTo(2 * Math.PI * Math.Sqrt(1 - 0.0025)).Within(1e-9));
         Assert.That(new Pole(50, 0, PoleCreationOption.DampingPercentAndUndampedNaturalFrequency).Complex.Real, Is.EqualTo(-0.5));
     }
+
+    [TestCase(FunctionType.Leq, true)]
+    [TestCase(FunctionType.Custom, false)]
+    public void SoundLevelMeterFunctionKindsCarryAveragingAndWeighting(FunctionType type, bool groups)
+    {
+        var s = new SequenceDescription(type, "x", typeof(short));
+        Assert.That((s.Averaging != null, s.AcousticalWeighting != null, s.VectorLength), Is.EqualTo((groups, groups, 1)));
+    }
 }

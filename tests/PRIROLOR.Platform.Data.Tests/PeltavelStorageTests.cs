@@ -81,7 +81,7 @@ public class PeltavelStorageTests
             state.Index = 5;
             state.WriteValue(9);
         }
-        using var read = Storage.Open(path, StreamMode.RandomRead, false);
+        using var read = Storage.Open(path);
         var s = (Sequence<int>)read.Sequences.Single();
         Assert.That((s.ReadValue(1), s.ReadValue(4), s.ReadValue(5)), Is.EqualTo((0, 7, 9)));
         s.Index = 0;
@@ -89,5 +89,6 @@ public class PeltavelStorageTests
         for (var d = s.ReadDeviation(); d != null; d = s.ReadDeviation())
             indices.Add(d.Index);
         Assert.That(indices, Is.EqualTo(new[] { 0L, 2L, 5L })); // a version 1 file starts with a default record
+        Assert.That(s.ReadDeviation(3)?.Index, Is.EqualTo(5L));
     }
 }

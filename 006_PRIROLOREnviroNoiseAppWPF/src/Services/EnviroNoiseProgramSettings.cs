@@ -1,10 +1,8 @@
 using System;
 using MvvmCross.Localization;
-using DORRIBEX.Shared.Core.Settings.Models;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Services;
 using System.IO;
-using DORRIBEX.Shared.Core.Settings;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF.Services
 {

@@ -25,7 +25,6 @@ using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 
 
-using DORRIBEX.Shared.Core.Multiservices;
 
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;

@@ -1,6 +1,3 @@
-using PRIROLOR.EnviroNoiseApp.WPF.Windows;
-using PRIROLOR.Platform.Core;
-using PRIROLOR.Platform.Data.FileFormat.Peltavel;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using DevExpress.Mvvm;
@@ -12,23 +9,16 @@ using MvvmCross.ViewModels;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OxyPlot;
+using FontWeights = System.Windows.FontWeights;
 using DORRIBEX.LanguageResources;
 using DORRIBEX.Shared.Core;
-using DORRIBEX.Shared.Core.Acoustic;
-using DORRIBEX.Shared.Core.Extensions;
-using DORRIBEX.Shared.Core.Interfaces;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.FileImport;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.Core.ViewModels.Dialogs;
-using DORRIBEX.Shared.WPF.Commands;
-using DORRIBEX.Shared.WPF.Extensions;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
-using DORRIBEX.Shared.WPF.Services.Dialog;
 using DORRIBEX.Shared.WPF.ViewModels;
 using System;
 using System.Collections.Generic;
@@ -70,7 +60,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 if (_projectService.CurrentProject.Assessments.Any(a => a.CalculationParts.Contains(targetCalculation.ID)) &&
                     _projectService.CurrentProject.Measurements.Any(m => sourceCalculation.MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder)) && !m.AllowAssessments))
                 {
-                    EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "AssessmentLicenseRequired"), _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                    EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "AssessmentLicenseRequired"), _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                 }
                 else
                 {
@@ -222,7 +212,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                                                                                                                        // Calculations header
                                                                                                                        var calculationsHeaderMenuItem = new MenuItem
                                                                                                                                                         {
-                                                                                                                                                            Header     = _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Calculations"),
+                                                                                                                                                            Header     = _textProvider.GetText("", "", "Calculations"),
                                                                                                                                                             Tag        = "CreateNewCalculation",
                                                                                                                                                             IsCheckable = false,
                                                                                                                                                             FontWeight = FontWeights.Bold,
@@ -261,7 +251,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                                                                                                                        // Assessments header
                                                                                                                        var assessmentsHeaderMenuItem = new MenuItem
                                                                                                                                                        {
-                                                                                                                                                           Header     = _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Assessments"),
+                                                                                                                                                           Header     = _textProvider.GetText("", "", "Assessments"),
                                                                                                                                                            Tag        = "CreateNewAssessment",
                                                                                                                                                            IsCheckable = false,
                                                                                                                                                            FontWeight = FontWeights.Bold,
@@ -314,7 +304,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 if (_projectService.CurrentProject.Assessments.Any(a => a.CalculationParts.Contains(targetCalculation.ID)) &&
                     _projectService.CurrentProject.Measurements.Any(m => sourceCalculation.MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder)) && !m.AllowAssessments))
                 {
-                    EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "AssessmentLicenseRequired"), _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                    EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "AssessmentLicenseRequired"), _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                 }
                 else
                 {
@@ -392,12 +382,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // project measurements.
                     if (_projectService.SelectedMeasurements.Any(m => sourceCalculation.MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder))  && !m.AllowAssessments))
                     {
-                        EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "AssessmentLicenseRequired"), _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                        EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "AssessmentLicenseRequired"), _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                     }
                     else if (sourceCalculation.CalculationParts.Any(part => _projectService.CurrentProject.Calculations.FirstOrDefault(c => c.ID == part) != null &&
                         _projectService.CurrentProject.Measurements.Any(m => _projectService.CurrentProject.Calculations.First(c => c.ID == part).MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder)) && !m.AllowAssessments)))
                     {
-                        EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "AssessmentLicenseRequired"), _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                        EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "AssessmentLicenseRequired"), _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                     }
                     else
                     {
@@ -433,7 +423,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                         // target.
                         if (_projectService.CurrentProject.Measurements.Any(m => sourceCalculation.MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder)) && !m.AllowAssessments))
                         {
-                            EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "AssessmentLicenseRequired"), _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                            EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "AssessmentLicenseRequired"), _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                             // Both checks return early, so an unlicensed source or part never
                             // reaches Add.
                             return;
@@ -443,7 +433,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                         if (sourceCalculation.CalculationParts.Any(part => _projectService.CurrentProject.Calculations.FirstOrDefault(c => c.ID == part) != null &&
                             _projectService.CurrentProject.Measurements.Any(m => _projectService.CurrentProject.Calculations.First(c => c.ID == part).MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder)) && !m.AllowAssessments)))
                         {
-                            EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "AssessmentLicenseRequired"), _textProvider.GetText(Languages.L_Multiple, LanguageResources.SubSystem_ViewModel, "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                            EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "AssessmentLicenseRequired"), _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                             return;
                         }
 
@@ -509,7 +499,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 ShowAssessmentSettings = value != null;
                 // A null value switches the main view back to measurement mode, and a non-null
                 // value switches it to assessment mode.
-                InitializeTabTask(value != null ? MainViewModes.Assessments : MainViewModes.Measurement, false, !IsEmpty);
+                InitializeTabTask(value != null ? MainViewModes.Assessments : MainViewModes.Measurements, false, !IsEmpty);
             }
         }
 
@@ -519,7 +509,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         public void ReselectAssessment()
         {
             MeasurementViewModel.SelectionChanged();
-            InitializeTabTask(SelectedAssessment != null ? MainViewModes.Assessments : MainViewModes.Measurement, false, !IsEmpty);
+            InitializeTabTask(SelectedAssessment != null ? MainViewModes.Assessments : MainViewModes.Measurements, false, !IsEmpty);
         }
     }
 }

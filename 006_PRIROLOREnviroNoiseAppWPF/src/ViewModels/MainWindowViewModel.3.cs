@@ -1,4 +1,3 @@
-using PRIROLOR.EnviroNoiseApp.WPF.Windows;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using MvvmCross.Commands;
 using MvvmCross.Localization;

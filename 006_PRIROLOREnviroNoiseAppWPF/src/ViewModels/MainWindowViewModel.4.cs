@@ -8,7 +8,6 @@ using MvvmCross.Navigation;
 using MvvmCross.Platforms.Wpf.Views;
 using MvvmCross.ViewModels;
 using PRIROLOR.EnviroNoiseApp.WPF.Services;
-using PRIROLOR.EnviroNoiseApp.WPF.ViewModels.Settings;
 using Newtonsoft.Json;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
@@ -24,31 +23,24 @@ using DORRIBEX.Shared.WPF.Messages;
 using OxyPlot.Axes;
 using DORRIBEX.Shared.WPF.Services;
 using System.Data;
-using PRIROLOR.Platform.Data.FileFormat.Models;
 using Velopack;
 using Velopack.Sources;
 using PRIROLOR.EnviroNoiseApp.WPF.Views;
 using DORRIBEX.Shared.WPF.Enums;
 using Microsoft.Extensions.Logging;
-using OxyPlot.Legends;
 using DORRIBEX.Shared.WPF.Models;
 using System.IO;
 using System.Diagnostics;
 using System.Windows;
 using Acr.UserDialogs;
-using PRIROLOR.Platform.Presentation.WpfStyles.Views;
 using Microsoft.Web.WebView2.Wpf;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.WPF;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Views;
-using DORRIBEX.Shared.WPF.ViewModels.Settings;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
-using PRIROLOR.EnviroNoiseApp.Converters;
-using PRIROLOR.EnviroNoiseApp.WPF.Converters;
 using DORRIBEX.Shared.WPF.Converters;
-using PRIROLOR.Platform.Data.FileFormat;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 {
@@ -138,9 +130,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             // Update TabTasks when language changes
             if (TabTasks.Any() && TabTasks != null)
                 InitializeTabTask(
-                    SelectedCalculation != null ? MainViewModes.Calculation :
-                    SelectedAssessment != null ? MainViewModes.Assessment :
-                    MainViewModes.Measurement,
+                    SelectedCalculation != null ? MainViewModes.Calculations :
+                    SelectedAssessment != null ? MainViewModes.Assessments :
+                    MainViewModes.Measurements,
                     updateSetting: true);
 
             _settingSelectedCalculation = false;

@@ -8,8 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using PRIROLOR.EnviroNoiseApp.WPF.Helpers;
-using PRIROLOR.EnviroNoiseApp.WPF.ViewModels.Factories;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DevExpress.Mvvm;
 using MvvmCross.ViewModels;
@@ -19,7 +17,6 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.Measuring;
-using DORRIBEX.Shared.WPF.Audio;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
@@ -42,7 +39,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             if (_projectService.SelectedMeasurements.Count() == 0)
             {
                 (ClickExportCommand as CommandHandler)?.SetCanExecute(true);
-                EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText(nameof(EnviroNoiseOffice), "", "NoSelectedMeasurements"), _textProvider.GetText(nameof(EnviroNoiseOffice), "", "Warning"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                EnvMessageBox.Show(MainWindow.TheMainWindow, _textProvider.GetText("", "", "NoSelectedMeasurements"), _textProvider.GetText("", "", "Warning"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                 return;
             }
             // The table's sort text is split on spaces and brackets. For example, "Duration DESC"
@@ -72,7 +69,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 newExport.ExportFastLoggingData = true;
                 newExport.ExportImpulseAnalysis = true;
                 newExport.ExportAnnotationsAndSignalRecordings = false;
-                newExport.SelectedExcelFormat = _textProvider.GetText(nameof(EnviroNoiseOffice), "", "ExcelFormatOpenXMLWriter");
+                newExport.SelectedExcelFormat = _textProvider.GetText("", "", "ExcelFormatOpenXMLWriter");
             }
             // With no output path, the user picks the settings in a dialog. With a path, the
             // export runs without any dialog and the file type is taken from the extension.
@@ -303,7 +300,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             // the command call.
             MainWindow.TheMainWindow!.Dispatcher.BeginInvoke(() =>
             {
-                var message = _textProvider.GetText(nameof(EnviroNoiseOffice), "", "DeleteProjectMeasurements");
+                var message = _textProvider.GetText("", "", "DeleteProjectMeasurements");
                 // A calculation is affected when any selected measurement's folder name appears in
                 // its measurement GUIDs.
                 var calculationsAffected = Calculations.Where(c => _projectService.SelectedMeasurements.Any(m => c.MeasurementGuids.Contains(Path.GetFileName(m.MeasurementFolder)))).ToList();
@@ -319,7 +316,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                         // 'B'.
                         textblock += (string.IsNullOrEmpty(textblock) ? "" : ", ") + "'" + ca.ID + "'";
                     }
-                    message += " \n" + string.Format(_textProvider.GetText(nameof(EnviroNoiseOffice), "", "DeleteAffectedCalculations"), textblock);
+                    message += " \n" + string.Format(_textProvider.GetText("", "", "DeleteAffectedCalculations"), textblock);
                 }
                 if (assessmentsAffected.Count() > 0)
                 {
@@ -328,10 +325,10 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     {
                         textblock += (string.IsNullOrEmpty(textblock) ? "" : ", ") + "'" + a.ID + "'";
                     }
-                    message += " \n" + string.Format(_textProvider.GetText(nameof(EnviroNoiseOffice), "", "DeleteAffectedAssessments"), textblock);
+                    message += " \n" + string.Format(_textProvider.GetText("", "", "DeleteAffectedAssessments"), textblock);
                 }
                 // No is the default answer, so pressing Enter does not delete anything.
-                var answer = EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText(nameof(EnviroNoiseOffice), "", "Warning"), MessageBoxButton.YesNo, BKMessageBoxIcons.Warning, MessageBoxResult.No);
+                var answer = EnvMessageBox.Show(MainWindow.TheMainWindow, message, _textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, BKMessageBoxIcons.Warning, MessageBoxResult.No);
                 if (answer == MessageBoxResult.No) return;
                 // Measurements are deleted first. Then the affected calculations are removed along
                 // with their folders, and finally the assessments that depended on them.

@@ -16,7 +16,6 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 	using System.Windows.Input;
 	using System.Windows.Threading;
 	using Acr.UserDialogs;
-	using PRIROLOR.Platform.Core;
 	using PRIROLOR.Platform.Presentation.WPFStyles;
 	using DevExpress.Mvvm;
 	using Microsoft.Extensions.Logging;
@@ -175,15 +174,15 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 						string message;
 
 						if (noOfCompromised == badFiles.Count)
-							message = String.Format(_textProvider.GetText("", MainVMText, "SignatureError"), badFileNames);
+							message = String.Format(_textProvider.GetText("", "", "SignatureError"), badFileNames);
 						else if (noOfMissingLisenses == badFiles.Count)
-							message = String.Format(_textProvider.GetText("", MainVMText, "LicenseMissing"), badFileNames);
+							message = String.Format(_textProvider.GetText("", "", "LicenseMissing"), badFileNames);
 						else if (noOfWrongVersion == badFiles.Count)
-							message = String.Format(_textProvider.GetText("", MainVMText, "WrongVersion"), badFileNames,
-								_textProvider.GetText("", MainVMText, Mvx.IoCProvider!.Resolve<IAppDetails>().AppNameTag));
+							message = String.Format(_textProvider.GetText("", "", "WrongVersion"), badFileNames,
+								_textProvider.GetText("", "", Mvx.IoCProvider!.Resolve<IAppDetails>().AppNameTag));
 						else if (noOfCorruptSignatures == badFiles.Count)
 						{
-							message = String.Format(_textProvider.GetText("", MainVMText, "UnexpectedException"), badFileNames);
+							message = String.Format(_textProvider.GetText("", "", "UnexpectedException"), badFileNames);
 
 							foreach (var m in measurementList.Where(m => m.Signature == SignatureCheck.UnexpectedException))
 							{
@@ -194,7 +193,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 						}
 						else
 						{
-							message = String.Format(_textProvider.GetText("", MainVMText, "LicenseMissingOrSignatureCorrupt"), badFileNames);
+							message = String.Format(_textProvider.GetText("", "", "LicenseMissingOrSignatureCorrupt"), badFileNames);
 						}
 
 						// The message box pumps messages while it is open, so selection events can
@@ -207,12 +206,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 							MessageBox.Show(
 								MainWindow.TheMainWindow,
 								message,
-								_textProvider.GetText("", MainVMText, "Warning"),
+								_textProvider.GetText("", "", "Warning"),
 								MessageBoxButton.OK,
 								BKMessageBoxIcons.Warning,
 								MessageBoxResult.No,
 								true,
-								_textProvider.GetText("", MainVMText, "DeleteBadMeasurements")); // Adding a check box
+								_textProvider.GetText("", "", "DeleteBadMeasurements")); // Adding a check box
 
 							_alreadyShowingMessageBox = false;
 

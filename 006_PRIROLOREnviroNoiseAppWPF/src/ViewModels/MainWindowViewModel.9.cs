@@ -1,5 +1,4 @@
 using System.IO;
-using static PRIROLOR.EnviroNoiseApp.Core.EnviroHelpers.IsEnvProLicenseValid;
 using System.Collections;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
@@ -12,20 +11,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using System.Xml.Linq;
-using PRIROLOR.EnviroNoiseApp.Core;
-using PRIROLOR.EnviroNoiseApp.Core.Enums;
-using PRIROLOR.EnviroNoiseApp.Core.Helpers;
-using PRIROLOR.EnviroNoiseApp.Core.Models;
-using PRIROLOR.EnviroNoiseApp.Core.Models.XsdClasses;
-using PRIROLOR.EnviroNoiseApp.Core.ViewModels;
-using PRIROLOR.EnviroNoiseApp.Core.Views;
 using PRIROLOR.EnviroNoiseApp.WPF.Views;
-using PRIROLOR.Platform.Core.Helpers;
-using PRIROLOR.Platform.Core.Logger;
-using PRIROLOR.Platform.Data.AudacityWrapper;
-using PRIROLOR.Platform.Data.Evaluations;
-using PRIROLOR.Platform.Data.FileFormat.BriefAcousticReport;
-using PRIROLOR.Platform.Data.FileFormat.BriefAcousticReport.XsdClasses.Tcpdf;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using MvvmCross.Commands;
@@ -37,23 +23,15 @@ using OxyPlot.Series;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
-using DORRIBEX.Shared.Core.Models.XsdClasses;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
-using DORRIBEX.Shared.Core.Views;
 using DORRIBEX.Shared.WPF;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
-using DORRIBEX.Shared.WPF.Serialization;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Views;
-using DORRIBEX.Shared.WPF.Views.Settings;
 using Velopack;
-using static PRIROLOR.EnviroNoiseApp.Core.EnviroHelpers.ApplicationVariables;
-using static PRIROLOR.EnviroNoiseApp.Core.EnviroHelpers.EnviroNoiseViewModelBase.MeasurementMenuButtons;
-using static PRIROLOR.EnviroNoiseApp.WPF.ViewModels.EnviroNoiseProCreateReport;
-using static PRIROLOR.EnviroNoiseApp.WPF.ViewModels.EnviroNoiseProCreateReport.ReportStep;
 using static DORRIBEX.Shared.Core.Models.IProject;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
@@ -454,7 +432,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     continue;
                 }
 
-                CPService.PasteTryCutAnnotToMeasurement(path, to, CopyPasteDestinationType.PasteDestinationListView);
+                CPService.PasteTryCutAnnotToMeasurement(path, to, CopyPasteDestinationType.Measurement);
             }
         }
 

@@ -315,7 +315,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         // always clears the assessment, even when the calculation was already selected.
         if (value != null)
           SelectedAssessment = null;
-        this.InitializeTabTask(value != null ? MainViewModes.Calculations : MainViewModes.NONE, false, !this.IsEmpty);
+        this.InitializeTabTask(value != null ? MainViewModes.Calculations : MainViewModes.None, false, !this.IsEmpty);
       }
     }
 
@@ -324,7 +324,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
       // Only a colour change on the calculation that is still selected rebuilds the tabs. Stale
       // senders are ignored.
       if (e.PropertyName == nameof (Calculation.Color) && sender is Calculation calculation && calculation == _projectService.CurrentProject.SelectedCalculation)
-        this.InitializeTabTask(this.SelectedCalculation != null ? MainViewModes.Calculations : MainViewModes.NONE, false, !this.IsEmpty);
+        this.InitializeTabTask(this.SelectedCalculation != null ? MainViewModes.Calculations : MainViewModes.None, false, !this.IsEmpty);
     }
 
     private void PlotService_ProfileSearchChanged(object sender, System.EventArgs e)
@@ -339,7 +339,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
     public void ReselectCalculation()
     {
       this.MeasurementViewModel.SelectionChanged();
-      this.InitializeTabTask(this.SelectedCalculation != null ? MainViewModes.Calculations : MainViewModes.NONE, false, !this.IsEmpty);
+      this.InitializeTabTask(this.SelectedCalculation != null ? MainViewModes.Calculations : MainViewModes.None, false, !this.IsEmpty);
     }
 
     public ICommand DeleteCalculationCommand

@@ -1,7 +1,5 @@
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
-using PRIROLOR.EnviroNoiseApp.WPF.Bindings;
-using PRIROLOR.EnviroNoiseApp.WPF.DataModel;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
@@ -16,9 +14,7 @@ using System.Linq;
 using DORRIBEX.Shared.WPF.Models;
 using PRIROLOR.Platform.Data.Peltavel;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.Files;
 using System.Windows.Input;
-using DORRIBEX.Shared.Core.Services.Sequences;
 using System.Windows.Controls;
 using System.IO;
 using DORRIBEX.Shared.WPF.Services;
@@ -45,15 +41,15 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             _projectService = projectService;
             _programSettings = programSettings;
 
-            PostProcessingParameterDetailsTitle = this[nameof(PRIROLOR.EnviroNoiseApp.WPF.Localization.Strings.PostProcessingParameterDetails)];
+            PostProcessingParameterDetailsTitle = this["PostProcessingParameterDetails"];
             PostProcessingParameterTypes = new ObservableCollection<string>
             {
-                this[nameof(Localization.Strings.PostProcessingParameterTypesMoving)],
-                this[nameof(Localization.Strings.PostProcessingParameterTypesDifference)],
-                this[nameof(Localization.Strings.PostProcessingParameterTypesReportPeriod)],
-                this[nameof(Localization.Strings.PostProcessingParameterPercentile)],
-                this[nameof(Localization.Strings.PostProcessingParameterLden)],
-                this[nameof(Localization.Strings.PostProcessingParameterLdn)]
+                this["PostProcessingParameterTypesMoving"],
+                this["PostProcessingParameterTypesDifference"],
+                this["PostProcessingParameterTypesReportPeriod"],
+                this["PostProcessingParameterPercentile"],
+                this["PostProcessingParameterLden"],
+                this["PostProcessingParameterLdn"]
             };
             // Placeholder sources until a type is selected, after which SetDefaultParameters
             // replaces them.
@@ -198,7 +194,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             if (SelectedParameterType == 2)
             {
                 // A pseudo-entry at the top lets a report period cover all parameters.
-                TotalBroadBandSequences.Insert(0, new ParameterConfiguration { Name = @"AllParameters", LocalName = TextProvider.GetText(string.Empty, string.Empty, nameof(PRIROLOR.EnviroNoiseApp.WPF.Localization.Strings.AllParameters)) });
+                TotalBroadBandSequences.Insert(0, new ParameterConfiguration { Name = @"AllParameters", LocalName = TextProvider.GetText(string.Empty, string.Empty, "AllParameters") });
 
                 foreach (var postProcessingParameter in _projectService.CurrentProject.ReadPostProcessingParametersSettings().Where(p => p.PostProcessingParameterType == PostProcessingTypes.Difference))
                     TotalBroadBandSequences.Add(new ParameterConfiguration { Name = postProcessingParameter.ParameterInternalName + @"-" + postProcessingParameter.DifferenceParameterInternalName, LocalName = postProcessingParameter.Name });

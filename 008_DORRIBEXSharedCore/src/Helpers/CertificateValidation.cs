@@ -7,14 +7,15 @@ namespace DORRIBEX.Shared.Core.Helpers
     public static class CertificateValidation
     {
         /// <summary>
-        /// Loads the bundled root from the embedded resource and builds a chain object that accepts
+        /// Loads the bundled root from the embedded resource (the instrument's by default; the amplifier's
+        /// pings name theirs) and builds a chain object that accepts
         /// it as an extra store, skipping revocation and allowing an unknown authority.
         /// </summary>
-        public static (X509Certificate2, X509Chain) GetWebXiCertificateChain()
+        public static (X509Certificate2, X509Chain) GetWebXiCertificateChain(string resourceName = "DORRIBEX.Shared.Core.webxi_root.pem")
         {
             var currentAssembly = typeof(CertificateValidation).Assembly;
             byte[] certificate;
-            using (var certStream = currentAssembly.GetManifestResourceStream("DORRIBEX.Shared.Core.webxi_root.pem"))
+            using (var certStream = currentAssembly.GetManifestResourceStream(resourceName))
             {
                 certificate = new byte[certStream.Length];
                 int _ = certStream.Read(certificate, 0, (int)certStream.Length);

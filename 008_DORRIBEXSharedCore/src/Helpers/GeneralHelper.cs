@@ -804,6 +804,32 @@ namespace DORRIBEX.Shared.Core.Helpers
             return nDecimals;
         }
 
+        /// <summary>
+        /// Breaks text into lines of at most width characters at spaces (for the instrument display);
+        /// a word longer than width stands on its own line. Existing line breaks are kept.
+        /// </summary>
+        public static string WordWrap(string text, int width)
+        {
+            if (string.IsNullOrEmpty(text) || width <= 0)
+                return text;
+            var lines = new List<string>();
+            foreach (var paragraph in text.Replace("\r\n", "\n").Split('\n'))
+            {
+                var line = string.Empty;
+                foreach (var word in paragraph.Split(' ', StringSplitOptions.RemoveEmptyEntries))
+                {
+                    if (line.Length > 0 && line.Length + 1 + word.Length > width)
+                    {
+                        lines.Add(line);
+                        line = string.Empty;
+                    }
+                    line = line.Length == 0 ? word : line + " " + word;
+                }
+                lines.Add(line);
+            }
+            return string.Join("\n", lines);
+        }
+
         public static List<SLMButtonTypes> GetActiveButtonsFromString(string valueToSplit)
         {
             var retVal = new List<SLMButtonTypes>();

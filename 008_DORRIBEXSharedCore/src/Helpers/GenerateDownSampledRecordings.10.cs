@@ -241,5 +241,14 @@ namespace DORRIBEX.Shared.Core.Helpers
 	            targetTable.Write(0, indexInDstData, -1);
 	            indexInDstData = 0;
 	        }
-	    }}
+	    }
+        // Values stored as Int16 are hundredths of a dB (short.MinValue = no value). The lower
+        // percentile bound is rounded down and the upper one up, so the stored band still
+        // contains the calculated one.
+        private static short ToShortLevel(float value) => value.TodB100();
+        private static short ToShortLowerPercentile(float value) =>
+            float.IsNaN(value) ? short.MinValue : (short)Math.Floor(Math.Clamp(value * 100.0, short.MinValue, short.MaxValue));
+        private static short ToShortUpperPercentile(float value) =>
+            float.IsNaN(value) ? short.MinValue : (short)Math.Ceiling(Math.Clamp(value * 100.0, short.MinValue, short.MaxValue));
+    }
 }

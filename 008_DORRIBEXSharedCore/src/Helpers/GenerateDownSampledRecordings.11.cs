@@ -177,7 +177,7 @@ public partial class GenerateDownSampledRecordings
                 {
                     // The averaging mode picks between the version 4 and version 5 LAVS classes.
                     // Any other mode adds no function for this sequence.
-                    if (sequence.Averaging.AveragingMode == AveragingMode.Version4)
+                    if (sequence.Averaging.AveragingMode == AveragingMode.avS4)
                     {
                         if (p.PostProcessingParameterSetup != null &&
                             p.PostProcessingParameterSetup.PostProcessingParameterType ==
@@ -191,7 +191,7 @@ public partial class GenerateDownSampledRecordings
                         }
                     }
                     else if (sequence.Averaging.AveragingMode ==
-                             AveragingMode.Version5)
+                             AveragingMode.avS5)
                     {
                         if (p.PostProcessingParameterSetup != null &&
                             p.PostProcessingParameterSetup.PostProcessingParameterType ==
@@ -574,7 +574,7 @@ public partial class GenerateDownSampledRecordings
             dataAxis.CpbNumberFractions.Value,
             dataAxis.CpbFirstBand.Value, false);
         if (srcSequence.Data is Matrix<short> data)
-            spectrum.Values = data.GetRow(bufferCount).Apply(m => (float)m / 100f).ToArray();
+            spectrum.Values = data.GetRow(bufferCount).Apply(m => (float)m / 100f, null).ToArray();
         else
         {
             // In this path each band is read one at a time, so the short.MinValue sentinel can map

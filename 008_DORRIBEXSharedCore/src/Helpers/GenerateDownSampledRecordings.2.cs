@@ -48,7 +48,7 @@ public partial class GenerateDownSampledRecordings
 		// This is long integer division, so the ratio is truncated. With 36000 total points and a
 		// 9000-point span it is 4.
 		var progress = totalpoints / (dataIndexTo - dataIndexFrom);
-		using var dstStorage = new Storage(dstFilePath, StreamMode.Create);
+		using var dstStorage = new Storage(dstFilePath, StreamMode.SequentialWrite);
 		{
 			totalSequenceLength = srcStorage.FirstTable.Length;
 			int buffersize = 10000;
@@ -166,11 +166,11 @@ public partial class GenerateDownSampledRecordings
 			_storage.Add(srcFastCPBStorage2nd);
 		}
 		List<Storage> _dstStorage = new List<Storage>();
-		var dstStorage = new Storage(dstFastCPBLoggingPath, StreamMode.Create);
+		var dstStorage = new Storage(dstFastCPBLoggingPath, StreamMode.SequentialWrite);
 		// Both destination files are always created, even when the second source is null. Index mL
 		// selects the matching source and destination, so the two lists must stay in the same
 		// order.
-		var dstStorage2nd = new Storage(dstFastCPBLoggingPath2nd, StreamMode.Create);
+		var dstStorage2nd = new Storage(dstFastCPBLoggingPath2nd, StreamMode.SequentialWrite);
 		_dstStorage.Add(dstStorage);
 		_dstStorage.Add(dstStorage2nd);
 		long dataIndexFrom = srcFastCPBStorage != null ? PELTAVELStorageService.GetIndexFromTime(startTime, srcFastCPBStorage.Path, true, srcFastCPBStorage) : PELTAVELStorageService.GetIndexFromTime(startTime, srcFastCPBStorage2nd.Path, true, srcFastCPBStorage2nd);

@@ -80,7 +80,7 @@ public partial class GenerateDownSampledRecordings
                         {
                             newFilePath = srcStorage.Path.Replace("logging.peltavel", "loggingx1.peltavel");
                         }
-                        using (Storage storage = new Storage(newFilePath, StreamMode.WriteRandom))
+                        using (Storage storage = new Storage(newFilePath, StreamMode.RandomWrite))
                         {
                             MetadataItem<int> item = new MetadataItem<int>("FileVersion", FileVersion, null);
                             storage.Domaindata.Set(item);
@@ -116,24 +116,24 @@ public partial class GenerateDownSampledRecordings
                                     table.SetIndex(length);
                                     if (fastLoggingFilePath != null)
                                     {
-                                        long indexFromTime = PELTAVELStorageService.GetIndexFromTime(startTime, fastLoggingStorage.Path, hasMoreRows: false, fastLoggingStorage);
+                                        long indexFromTime = PELTAVELStorageService.GetIndexFromTime(startTime, fastLoggingStorage.Path, roundUp: false, fastLoggingStorage);
                                         fastLoggingStorage.FirstTable.SetIndex(indexFromTime);
                                     }
                                     if (fastLoggingCPBFilePath != null)
                                     {
-                                        long cpbIndexFromTime = PELTAVELStorageService.GetIndexFromTime(startTime, cpbFastLoggingStorage.Path, hasMoreRows: false, cpbFastLoggingStorage);
+                                        long cpbIndexFromTime = PELTAVELStorageService.GetIndexFromTime(startTime, cpbFastLoggingStorage.Path, roundUp: false, cpbFastLoggingStorage);
                                         cpbFastLoggingStorage.FirstTable.SetIndex(cpbIndexFromTime);
                                     }
                                 }
                             }
                             MakeSequences(srcStorage, fastLoggingStorage, cpbFastLoggingStorage, newTable, totalFilePath, postProcessingParameters, 1, generatedMeasurement);
-                            storage.Save(copy: false);
+                            storage.Save(inArchive: false);
                             newTable.CreateDataBuffers(_bufferSize);
                             // Index is 0 unless the Moving live case set it. The shared
                             // alreadyCompleted count is increased by up to maxPercentage.
                             Generate(srcStorage, fastLoggingStorage, cpbFastLoggingStorage, newTable, 1, maxPercentage, ref alreadyCompleted, postProcessingParameters, index, false, -1L, -1L, generatedMeasurement);
                             SetPostProcessingInfo(storage, postProcessingParameters, measurement);
-                            storage.Save(copy: false);
+                            storage.Save(inArchive: false);
                         }
                         filePath = newFilePath;
                     }
@@ -194,14 +194,14 @@ public partial class GenerateDownSampledRecordings
                     // Output name example: loggingx1.peltavel with a 60 s period becomes
                     // loggingReport60.peltavel.
                     newFilePath = filePath.Replace("logging" + (filePath.Contains("x1") ? "x1" : "") + ".peltavel", $"loggingReport{period.TotalSeconds}.peltavel");
-                    using Storage reportStorage = new Storage(newFilePath, StreamMode.WriteRandom);
+                    using Storage reportStorage = new Storage(newFilePath, StreamMode.RandomWrite);
                     MetadataItem<int> reportFileVersionItem = new MetadataItem<int>("FileVersion", FileVersion, null);
                     reportStorage.Domaindata.Set(reportFileVersionItem);
                     reportStorage.ApplicationName = Mvx.IoCProvider.Resolve<IAppDetails>().AppName;
                     Table reportTable = reportStorage.AddClockSource().AddTable();
                     reportTable.StartTime = reportSrcTable.StartTime;
                     MakeSequences(reportSrcStorage, fastLoggingStorage, cpbFastLoggingStorage, reportTable, totalFilePath, new List<PostProcessingParameter>(), reportRatio, generatedMeasurement);
-                    reportStorage.Save(copy: false);
+                    reportStorage.Save(inArchive: false);
                     reportTable.CreateDataBuffers(_bufferSize);
                     Generate(reportSrcStorage, fastLoggingStorage, cpbFastLoggingStorage, reportTable, reportRatio, maxPercentage, ref alreadyCompleted, null, 0L, synchronizeWithMidnight, -1L, -1L, generatedMeasurement);
                 }
@@ -238,7 +238,7 @@ public partial class GenerateDownSampledRecordings
                         // becomes "loggingx16.peltavel" and the next pass "loggingx64.peltavel".
                         newFilePath = downSampleSrcStorage.Path.Replace(".old", "").Replace($"loggingx{currentRatio}.peltavel", $"loggingx{_downSampleRatio * currentRatio}.peltavel");
                     }
-                    using (Storage downSampledStorage = new Storage(newFilePath, StreamMode.WriteRandom))
+                    using (Storage downSampledStorage = new Storage(newFilePath, StreamMode.RandomWrite))
                     {
                         MetadataItem<int> downSampledFileVersionItem = new MetadataItem<int>("FileVersion", FileVersion, null);
                         downSampledStorage.Domaindata.Set(downSampledFileVersionItem);
@@ -247,7 +247,7 @@ public partial class GenerateDownSampledRecordings
                         Table downSampledTable = downSampledStorage.AddClockSource().AddTable();
                         downSampledTable.StartTime = srcTable.StartTime;
                         MakeSequences(downSampleSrcStorage, fastLoggingStorage, cpbFastLoggingStorage, downSampledTable, totalFilePath, postProcessingParameters, _downSampleRatio, generatedMeasurement);
-                        downSampledStorage.Save(copy: false);
+                        downSampledStorage.Save(inArchive: false);
                         downSampledTable.CreateDataBuffers(_bufferSize);
                         // The last step takes all progress still remaining, and never less than 0.
                         maxPercentage = Math.Max(0, 100 - alreadyCompleted);
@@ -356,7 +356,7 @@ public partial class GenerateDownSampledRecordings
                         int currentRatio = int.Parse(srcStorage.Path.Substring(ratioStart, srcStorage.Path.IndexOf("logging", StringComparison.Ordinal) - ratioStart).Replace(".old", ""));
                         newFilePath = srcStorage.Path.Replace(".old", "").Replace($"fastx{currentRatio}logging", $"fastx{_downSampleRatio * currentRatio}logging");
                     }
-                    using (Storage storage = new Storage(newFilePath, StreamMode.WriteRandom))
+                    using (Storage storage = new Storage(newFilePath, StreamMode.RandomWrite))
                     {
                         MetadataItem<int> item = new MetadataItem<int>("FileVersion", FileVersion, null);
                         storage.Domaindata.Set(item);
@@ -364,7 +364,7 @@ public partial class GenerateDownSampledRecordings
                         Table newTable = storage.AddClockSource().AddTable();
                         newTable.StartTime = table.StartTime;
                         MakeFastSequences(srcStorage, newTable, _downSampleRatio);
-                        storage.Save(copy: false);
+                        storage.Save(inArchive: false);
                         newTable.CreateDataBuffers(_bufferSize);
                         GenerateFast(srcStorage, newTable, _downSampleRatio, maxPercentageOfTask, ref alreadyCompleted, 0L, -1L, -1L, cancellationToken);
                     }

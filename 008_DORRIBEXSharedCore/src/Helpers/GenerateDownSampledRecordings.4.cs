@@ -26,15 +26,15 @@ namespace DORRIBEX.Shared.Core.Helpers
                 var type = srcSequence.DataType;
                 if (type == typeof(int))
                 {
-                    newSequence = targetTable.AddSequence<int>(srcSequence.FunctionType, srcSequence.Name, IndexMappingType.Generated);
+                    newSequence = targetTable.AddSequence<int>(srcSequence.FunctionType, srcSequence.Name, IndexMappingType.Explicit);
                 }
                 else if (type == typeof(short))
                 {
-                    newSequence = targetTable.AddSequence<short>(srcSequence.FunctionType, srcSequence.Name, IndexMappingType.Generated);
+                    newSequence = targetTable.AddSequence<short>(srcSequence.FunctionType, srcSequence.Name, IndexMappingType.Explicit);
                 }
                 else if (type == typeof(double))
                 {
-                    newSequence = targetTable.AddSequence<double>(srcSequence.FunctionType, srcSequence.Name, IndexMappingType.Generated);
+                    newSequence = targetTable.AddSequence<double>(srcSequence.FunctionType, srcSequence.Name, IndexMappingType.Explicit);
                 }
                 else if (type == typeof(BKTimeSpan))
                 {
@@ -88,23 +88,23 @@ namespace DORRIBEX.Shared.Core.Helpers
                     {
                         if (type == typeof(short))
                         {
-                            newSequence = targetTable.AddSequence<short>(srcSequence.FunctionType, srcSequence.Name + "_lower", IndexMappingType.Generated);
+                            newSequence = targetTable.AddSequence<short>(srcSequence.FunctionType, srcSequence.Name + "_lower", IndexMappingType.Explicit);
                             SetDescriptors(srcSequence, newSequence);
-                            newSequence = targetTable.AddSequence<short>(srcSequence.FunctionType, srcSequence.Name + "_upper", IndexMappingType.Generated);
+                            newSequence = targetTable.AddSequence<short>(srcSequence.FunctionType, srcSequence.Name + "_upper", IndexMappingType.Explicit);
                             SetDescriptors(srcSequence, newSequence);
                         }
                         else if (type == typeof(int))
                         {
-                            newSequence = targetTable.AddSequence<int>(srcSequence.FunctionType, srcSequence.Name + "_lower", IndexMappingType.Generated);
+                            newSequence = targetTable.AddSequence<int>(srcSequence.FunctionType, srcSequence.Name + "_lower", IndexMappingType.Explicit);
                             SetDescriptors(srcSequence, newSequence);
-                            newSequence = targetTable.AddSequence<int>(srcSequence.FunctionType, srcSequence.Name + "_upper", IndexMappingType.Generated);
+                            newSequence = targetTable.AddSequence<int>(srcSequence.FunctionType, srcSequence.Name + "_upper", IndexMappingType.Explicit);
                             SetDescriptors(srcSequence, newSequence);
                         }
                         else if (type == typeof(double))
                         {
-                            newSequence = targetTable.AddSequence<double>(srcSequence.FunctionType, srcSequence.Name + "_lower", IndexMappingType.Generated);
+                            newSequence = targetTable.AddSequence<double>(srcSequence.FunctionType, srcSequence.Name + "_lower", IndexMappingType.Explicit);
                             SetDescriptors(srcSequence, newSequence);
-                            newSequence = targetTable.AddSequence<double>(srcSequence.FunctionType, srcSequence.Name + "_upper", IndexMappingType.Generated);
+                            newSequence = targetTable.AddSequence<double>(srcSequence.FunctionType, srcSequence.Name + "_upper", IndexMappingType.Explicit);
                             SetDescriptors(srcSequence, newSequence);
                         }
                     }
@@ -160,9 +160,9 @@ namespace DORRIBEX.Shared.Core.Helpers
                         functions.Add(new SoundExposureFunction(fd, sequence.Name, false));
                         break;
                     case FunctionType.SoundExposureLevelStandard:
-                        if (sequence.Averaging.AveragingMode == AveragingMode.Lavs4)
+                        if (sequence.Averaging.AveragingMode == AveragingMode.avS4)
                             functions.Add(new Lavs4DoseAddFunction(fd, sequence.Name));
-                        else if (sequence.Averaging.AveragingMode == AveragingMode.Lavs5)
+                        else if (sequence.Averaging.AveragingMode == AveragingMode.avS5)
                             functions.Add(new Lavs5DoseAddFunction(fd, sequence.Name));
                         break;
                     case FunctionType.WeightySpectrum:

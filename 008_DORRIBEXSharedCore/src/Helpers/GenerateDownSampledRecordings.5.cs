@@ -252,7 +252,7 @@ public partial class GenerateDownSampledRecordings
                         else if (dstSequence.Description.Name.EndsWith("_upper"))
                             spectrum = curFunction.UpperSpectrum;
                         if (dstSequence.Data is Matrix<short> matrix)
-                            matrix.SetRow(indexInDstData, new Vector<float>(spectrum).Apply(bgn));
+                            matrix.SetRow(indexInDstData, new Vector<float>(spectrum).Apply(ToShortLevel, null));
                         else
                         {
                             var dataCount = dstSequence.Description.DataAxis.Length;

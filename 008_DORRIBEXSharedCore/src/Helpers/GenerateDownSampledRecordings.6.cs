@@ -88,7 +88,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                         }
                     }
                 }
-                else if (srcSequence.FunctionType == FunctionType.StatisticsCounters)
+                else if (srcSequence.FunctionType == FunctionType.StatisticCounters)
                 {
                     // Any name containing "LN" counts as existing LN channels, including CPBLN
                     // names, so their presence also stops this block from running.
@@ -224,7 +224,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 
                 using (Storage sg = new Storage(
                         totalFilePath,
-                        StreamMode.ReadWrite))
+                        StreamMode.RandomModify))
                 {
                     sg.OpenWithData();
 
@@ -258,7 +258,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                 // copies the LN1 descriptors onto it before the bins axis is set up.
                 Sequence statSequlede = targetTable.Sequences.FirstOrDefault(x => x.Name == "StatisticCounters");
                 if (targetTable.Sequences.FirstOrDefault(x => x.Name == "StatisticCounters") == null)
-                    statSequlede = targetTable.AddSequence<int>(FunctionType.StatisticsCounters, "StatisticCounters");
+                    statSequlede = targetTable.AddSequence<int>(FunctionType.StatisticCounters, "StatisticCounters");
                 SetDescriptors(targetTable.Sequences.FirstOrDefault(s => s.Name == "LN1"), statSequlede);
 
                 var statistics = new Statistics(_fractiles, _sensitivity);
@@ -280,7 +280,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                 DataAxisDescriptorGroup dataAxis = null;
                 using (Storage sg = new Storage(
                         totalFilePath,
-                        StreamMode.ReadWrite))
+                        StreamMode.RandomModify))
                 {
                     sg.OpenWithData();
                     for (int i = 0; i < 5; i++)
@@ -316,7 +316,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             {
                 using (Storage sg = new Storage(
                     totalFilePath,
-                    StreamMode.ReadWrite))
+                    StreamMode.RandomModify))
                 {
                     sg.OpenWithData();
                     // Only Moving parameters are handled; others in the list are ignored.

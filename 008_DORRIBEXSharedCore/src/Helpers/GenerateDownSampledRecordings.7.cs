@@ -12,8 +12,8 @@ namespace DORRIBEX.Shared.Core.Helpers {
             if (srcSequence.Interpretation != null) sequence.Interpretation.Unit = srcSequence.Interpretation.Unit;
             // Averaging and weighting objects are assigned by reference, not copied field by
             // field.
-            if (srcSequence.Averaging != null && srcSequence.Averaging.AveragingMode != SequenceAveragingMode.AM_None) sequence.Averaging = srcSequence.Averaging;
-            if (srcSequence.AcousticalWeighting != null && srcSequence.AcousticalWeighting.AcousticalWeighting != AcousticalWeightingCurve.None) sequence.AcousticalWeighting = srcSequence.AcousticalWeighting;
+            if (srcSequence.Averaging != null && srcSequence.Averaging.AveragingMode != AveragingMode.None) sequence.Averaging = srcSequence.Averaging;
+            if (srcSequence.AcousticalWeighting != null && srcSequence.AcousticalWeighting.AcousticalWeighting != AcousticalWeightingType.None) sequence.AcousticalWeighting = srcSequence.AcousticalWeighting;
             // A band axis is copied only when the source has more than one entry, so a
             // single-value axis keeps the target's own axis.
             if (srcSequence.DataAxis != null && srcSequence.DataAxis.Length > 1) {

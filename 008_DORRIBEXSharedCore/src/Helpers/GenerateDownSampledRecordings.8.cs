@@ -75,7 +75,7 @@ public partial class GenerateDownSampledRecordings
         
         // Sequences flagged as app-settings sequences. While logging, their functions are fed
         // alongside the normal ones so the settings values are kept.
-        var settingsSequences = targetTable.Sequences.Where(x => x.MetaData.GetValueByKey<bool>(Definitions.MetaDataKeys.IsAppSettingsSequence)).ToList();
+        var settingsSequences = targetTable.Sequences.Where(x => x.Metadata.GetValueByKey<bool>(Definitions.MetaDataKeys.IsAppSettingsSequence)).ToList();
 
         // Only a target stored as loggingx1.peltavel counts as logging. That switches on the Leq3M
         // gating, the LAFTeq feed and the settings and post-processing feeds.
@@ -84,7 +84,7 @@ public partial class GenerateDownSampledRecordings
         // A generated x1 target takes only the export-temporary sequences and those matching a
         // settings sequence. Every other case uses all source sequences.
         var sequences = generatedMeasurement && targetTable.Storage.Path.EndsWith("x1.peltavel")
-                    ? srcStorage.FirstTable.Sequences.Where(x => x.Description.MetaData.GetValueByKey<bool>(Definitions.MetaDataKeys.ExportTemporySequence) || settingsSequences.Any(s => Equals(s.Id, x.Id)))
+                    ? srcStorage.FirstTable.Sequences.Where(x => x.Metadata.GetValueByKey<bool>(Definitions.MetaDataKeys.ExportTemporySequence) || settingsSequences.Any(s => Equals(s.Id, x.Id)))
                     : srcStorage.FirstTable.Sequences;
         for (; ; )
         {

@@ -94,7 +94,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                     loggingFilePath = totalFilePath.Replace(".total.", ".Generated.logging.");
 
                     using var outputStorage = Storage.Create(loggingFilePath);
-                    using var inputStorage = Storage.Open(totalFilePath, StreamMode.Read, true);
+                    using var inputStorage = Storage.Open(totalFilePath, StreamMode.RandomRead, true);
                     var elapsedTime = measurement.GetElapsedTimeFromSetupXml();
 
                     var clockSource = outputStorage.AddClockSource();
@@ -105,16 +105,16 @@ namespace DORRIBEX.Shared.Core.Helpers
                     fastStartTime.IndexMapping.LinearDelta =
                         new BKTimeSpan(TimeSpan.FromSeconds(elapsedTime));
                     var fastPeriodTime = table.AddSequence<BKTimeSpan>(FunctionType.Instantaneous, "LoggingPeriodTime",
-                        IndexMappingType.Periodical, false);
+                        IndexMappingType.Constant, false);
                     fastPeriodTime.IndexMapping.InitialValue = new BKTimeSpan(TimeSpan.FromSeconds(elapsedTime));
                     var loggingFastDataQuality = table.AddSequence<DataQuality>(FunctionType.Custom, "DataQuality",
-                        IndexMappingType.Periodical, false);
+                        IndexMappingType.Constant, false);
 
                     // One buffer slot per elapsed second, taken from the measurement's own
                     // ElapsedTime.
                     table.CreateDataBuffers((int)measurement.ElapsedTime);
                     loggingFastDataQuality.Deviations.Add(new Deviation<DataQuality>(0,
-                        new DataQuality(DataValidity.Unchecked)));
+                        new DataQuality(DataValidity.Unknown)));
 
                     using var inputStorageBaseLogging = Storage.Open(baseLoggingPrefFile);
                     var inputLoggingStartTime =
@@ -437,7 +437,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                     if (totalFromOverLogging < cp * 100 && !(cp == 1))
                         break;
                     using var storage2 =
-                        new Storage(newLoggingFilePath, StreamMode.Write);
+                        new Storage(newLoggingFilePath, StreamMode.SequentialWrite);
                     // The version is written so the validity check in GenerateDownSampledData
                     // accepts this file.
                     var fileVersionMetadataItem = new MetadataItem<int>("FileVersion", FileVersion, null);
@@ -529,7 +529,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                     storage.FirstTable.Read(0, Math.Min(_bufferSize, (int)(endIndex - volume_last)));
                 // When a read goes past endIndex, the extra rows are not counted.
                 if (storage.FirstTable.Index > endIndex + 1)
-                    nRead -= storage.FirstTable.Index - (endIndex + 1);
+                    nRead -= (int)(storage.FirstTable.Index - (endIndex + 1));
 
                 if (nRead <= 0)
                     return;

@@ -126,7 +126,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 	                if (project.AppSetup.MeasurementPlan.Steps[suppFunc].Any(p => !metaData.Any(m =>
 		                    m.ReceiverRoomID == (project.CurrentReceiverRoom?.RoomID ?? -1) && (alltestTypes || m.TestType == project.CurrentTestType) && m.Function ==
 		                    (suppFunc == SuppFunc.L1andL2
-		                        ? (project.AppSetup.MeasureL1L2L1Instrument == TransducerSetup.B_K_4189 ? SuppFunc.L1 : SuppFunc.L2)
+		                        ? (project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.Primary ? SuppFunc.L1 : SuppFunc.L2)
 		                        : suppFunc) && m.SourceNumber == p.SourceNumber && m.Position == p.PositionNumber && m.DecayNumber == p.DecayNumber &&
 		                    m.SerialBand == p.SerialBand)))
 		                return true;
@@ -139,7 +139,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 			                    (m?.ReceiverRoomID ?? -1) == (project?.CurrentReceiverRoom?.RoomID ?? -1) && (alltestTypes || m.TestType == project.CurrentTestType) &&
 			                    m.Function ==
 			                    (suppFunc == SuppFunc.L1andL2
-				                    ? (project.AppSetup.MeasureL1L2L1Instrument == TransducerSetup.B_K_4189
+				                    ? (project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.Primary
 					                    ? SuppFunc.L1
 					                    : SuppFunc.L2)
 				                    : suppFunc) && m.SourceNumber == p.SourceNumber &&
@@ -192,7 +192,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                                                 (m?.ReceiverRoomID ?? -1) == (project.CurrentReceiverRoom?.RoomID ?? -1) &&
                                                 m.TestType == project.CurrentTestType &&
                         m.Function == (suppFunc == SuppFunc.L1andL2
-                            ? (project.AppSetup.MeasureL1L2L1Instrument == TransducerSetup.B_K_4189
+                            ? (project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.Primary
                                 ? SuppFunc.L1
                                 : SuppFunc.L2)
                             : suppFunc) && m.SourceNumber == sourceNumber &&
@@ -216,8 +216,8 @@ namespace DORRIBEX.Shared.Core.Helpers
             int decayNumber = 1, bool addAsterix = false, bool addSerialBand = false)
         {
             var posText = HasSources(suppFunc)
-                ? $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.SourceNumberPrefix))}{sourceNumber}:{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.ReceiverPrefix))}{position}"
-                : $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.PositionPrefix))}{position}";
+                ? $"{TextProvider.GetText("", "", "SourceNumberPrefix")}{sourceNumber}:{TextProvider.GetText("", "", "ReceiverPrefix")}{position}"
+                : $"{TextProvider.GetText("", "", "PositionPrefix")}{position}";
             switch (suppFunc)
             {
                 case SuppFunc.L1andL2:
@@ -228,7 +228,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                 case SuppFunc.LF_l2:
                 case SuppFunc.LF_b2:
                 case SuppFunc.LF_t2:
-                    posText = $"{posText} {TextProvider.GetText(Strings.ResourceManager, nameof(Strings.LF))}";
+                    posText = $"{posText} {TextProvider.GetText("", "", "LF")}";
                     break;
                 case SuppFunc.T2:
                     if (project.AppSetup.Excitation == Excitation.InterruptedNoise &&
@@ -239,8 +239,8 @@ namespace DORRIBEX.Shared.Core.Helpers
                 case SuppFunc.Lb:
                     // Lr and Lb swap the receiver prefix for the receiving-point prefix.
                     posText = HasSources(suppFunc)
-                        ? $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.SourceNumberPrefix))}{sourceNumber}:{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.ReceivingPointPrefix))}{position}"
-                        : $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.ReceivingPointPrefix))}{position}";
+                        ? $"{TextProvider.GetText("", "", "SourceNumberPrefix")}{sourceNumber}:{TextProvider.GetText("", "", "ReceivingPointPrefix")}{position}"
+                        : $"{TextProvider.GetText("", "", "ReceivingPointPrefix")}{position}";
                     break;
             }
 
@@ -258,13 +258,13 @@ namespace DORRIBEX.Shared.Core.Helpers
         /// Like PositionText, but without the source part and without the LF suffix.
         /// </summary>
         public static string ReceiverText(IProject project, SuppFunc suppFunc, int sourceNumber, int position,
-            int decayNumber, bool addAsterix = false)
+            int decayNumber = -1, bool addAsterix = false)
         {
             var recText = HasSources(suppFunc)
                 ? (IsSPCRP(suppFunc)
-                    ? $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.ReceivingPointPrefix))}{position}"
-                    : $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.ReceiverPrefix))}{position}")
-                : $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.PositionPrefix))}{position}";
+                    ? $"{TextProvider.GetText("", "", "ReceivingPointPrefix")}{position}"
+                    : $"{TextProvider.GetText("", "", "ReceiverPrefix")}{position}")
+                : $"{TextProvider.GetText("", "", "PositionPrefix")}{position}";
             switch (suppFunc)
             {
                 case SuppFunc.L1andL2:
@@ -290,15 +290,15 @@ namespace DORRIBEX.Shared.Core.Helpers
         public static string SourceText(int sourceNumber)
         {
             return sourceNumber == 0
-                ? TextProvider.GetText(Strings.ResourceManager, nameof(Strings.Total))
-                : $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.SourceNumberPrefix))}{sourceNumber}";
+                ? TextProvider.GetText("", "", "Total")
+                : $"{TextProvider.GetText("", "", "SourceNumberPrefix")}{sourceNumber}";
         }
 
         public static string SourceTextShort(int sourceNumber)
         {
             return sourceNumber == 0
-                ? TextProvider.GetText(Strings.ResourceManager, nameof(Strings.TotalShort))
-                : $"{TextProvider.GetText(Strings.ResourceManager, nameof(Strings.SourceNumberPrefix))}{sourceNumber}";
+                ? TextProvider.GetText("", "", "TotalShort")
+                : $"{TextProvider.GetText("", "", "SourceNumberPrefix")}{sourceNumber}";
         }
 
         public static bool IsSPCRP(SuppFunc suppFunc)

@@ -24,7 +24,7 @@ namespace DORRIBEX.Shared.Core.Messages
         public static void PublishAddDifferenceParameterMessage(object sender)
         {
             // false is passed as the second argument to Publish.
-            MvxMessenger.Publish(new AddDifferenceParameterMessage(sender), false);
+            MvxMessenger.Publish(new AddDifferenceParameterMessage(sender));
         }
     }
 }

@@ -29,17 +29,17 @@ namespace DORRIBEX.Shared.Core.Messages
 
         public static void PublishClickAnalyzeMessage(object sender)
         {
-            MvxMessenger.Publish(new ClickAnalyzeMessage(sender, false, false), false);
+            MvxMessenger.Publish(new ClickAnalyzeMessage(sender, false, false));
         }
 
         public static void PublishClickCancelAnalyzeMessage(object sender)
         {
-            MvxMessenger.Publish(new ClickAnalyzeMessage(sender, true, false), false);
+            MvxMessenger.Publish(new ClickAnalyzeMessage(sender, true, false));
         }
 
         public static void PublishClickAnalyzeDoneMessage(object sender)
         {
-            MvxMessenger.Publish(new ClickAnalyzeMessage(sender, false, true), false);
+            MvxMessenger.Publish(new ClickAnalyzeMessage(sender, false, true));
         }
 
         public bool Cancel { get; set; }

@@ -46,6 +46,22 @@ namespace DORRIBEX.Shared.Core.Models
         }
 	    public Marker() { }
 
+        private Measurement _measurement;
+
+        /// <summary>
+        /// The measurement the marker was added to (set by Measurement.AddMarker/AddMarkerRange), or null.
+        /// </summary>
+        public Measurement GetMeasurement() => _measurement;
+
+        internal void SetMeasurement(Measurement measurement) => _measurement = measurement;
+
+        /// <summary>
+        /// Seconds from the start of its measurement to the marker's start: 0 for a marker at the
+        /// measurement's start, NaN while the marker belongs to no measurement.
+        /// </summary>
+        [JsonIgnore]
+        public double StartOffset => _measurement == null ? double.NaN : (StartDateTimeOffset - _measurement.StartDateTimeOffset).TotalSeconds;
+
         [JsonIgnore]
         public DateTimeOffset StartDateTimeOffset
         {

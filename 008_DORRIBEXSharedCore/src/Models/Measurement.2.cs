@@ -142,8 +142,8 @@ public partial class Measurement : MvxNotifyPropertyChanged, IHasAnnotations
 
                 try
                 {
-                    (dateTimes, broadbandBuffer, spectrumBuffer, _, _, duration, timeOffset, dataValidity,
-                            var signatureCheck, var signatureException) =
+                    (dateTimes, broadbandBuffer, spectrumBuffer, _, _, duration, timeOffset, (dataValidity,
+                            var signatureCheck, var signatureException)) =
                         StorageService.OpenTotalPeltavelFile(this, !LiveMeasurementData);
 
                     // The signature starts as Ok, and each storage read can only replace it
@@ -176,8 +176,8 @@ public partial class Measurement : MvxNotifyPropertyChanged, IHasAnnotations
 
                 try
                 {
-                    (TimeAxisBuffer, broadbandBuffer, spectrumBuffer, _, _, _, _, dataValidity,
-                        var signatureCheck, var signatureException) =
+                    (TimeAxisBuffer, broadbandBuffer, spectrumBuffer, _, _, _, _, (dataValidity,
+                        var signatureCheck, var signatureException)) =
                         StorageService.OpenLoggingPeltavelFiles(this);
                     // Logged validity flags are ORed into the total ones rather than replacing
                     // them.

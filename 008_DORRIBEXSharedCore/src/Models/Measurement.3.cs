@@ -69,11 +69,11 @@ namespace DORRIBEX.Shared.Core.Models
                     {
                         if (loggingFilename.EndsWith("loggingx1.peltavel"))
                         {
-                            using (var storage = Storage.Open(loggingFilename, StreamMode.Load, false))
+                            using (var storage = Storage.Open(loggingFilename, StreamMode.RandomRead, false))
                             {
                                 // Retrieve data
                                 var name = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}")
-                                    ? (string)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}").Value
+                                    ? (string)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}").Value
                                     : string.Empty;
                                 // A stored name that differs from the setting means the file holds
                                 // another parameter at this index. The setting is then skipped
@@ -86,11 +86,11 @@ namespace DORRIBEX.Shared.Core.Models
                                     // becomes 65.23. A missing key gives short.MinValue, which
                                     // becomes -327.68.
                                     var vValueInt = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}Value")
-                                    ? (short)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}Value").Value
+                                    ? (short)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}Value").Value
                                     : short.MinValue;
                                     vValue = vValueInt / 100f;
                                     var hValueInt = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}Value2")
-                                        ? (short)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}Value2")
+                                        ? (short)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}Value2")
                                         .Value
                                         : short.MinValue;
                                     hValue = hValueInt / 100f;
@@ -122,7 +122,7 @@ namespace DORRIBEX.Shared.Core.Models
                 else if (postProcessingParametersSettings[ppIndex].PostProcessingParameterType == PostProcessingTypes.Difference)
                 {
                     var bbParameterConfiguration1 = BroadbandBufferTotal.Keys.FirstOrDefault(k => k.PersistedName == postProcessingParametersSettings[ppIndex].ParameterName);
-                    var bbParameterConfiguration2 = BroadbandBufferTotal.Keys.FirstOrDefault(k => k.PersistedName == postProcessingParametersSettings[ppIndex].ParameterName3);
+                    var bbParameterConfiguration2 = BroadbandBufferTotal.Keys.FirstOrDefault(k => k.PersistedName == postProcessingParametersSettings[ppIndex].DifferenceParameterName);
                     // Both operands must be present in the totals. The null-coalescing fallback on
                     // the next line can then never pick the first key.
                     if (bbParameterConfiguration1 != null && bbParameterConfiguration2 != null)
@@ -141,7 +141,7 @@ namespace DORRIBEX.Shared.Core.Models
                     var bbParameterConfiguration = BroadbandBufferTotal.Keys.FirstOrDefault(k => k.PersistedName == AppSettings.Vehicle.Percentileparameters.LAeqF);
                     if (bbParameterConfiguration != null)
                     {
-                        var percentileInt = Markers?.FirstOrDefault(m => m.StartOffset == 0)?.RangeFunctions?.FirstOrDefault(rf => rf.PostProcessingParameterSetup == postProcessingParametersSettings[ppIndex])?.Result();
+                        var percentileInt = Markers?.FirstOrDefault(m => m.StartOffset == 0)?.RangeFunctions?.FirstOrDefault(rf => rf.Description?.PostProcessingParameterSetup == postProcessingParametersSettings[ppIndex])?.Result();
                         // Without such a marker or range function result, the value is the
                         // helper's conversion of short.MinValue.
                         var percentile = percentileInt.HasValue ? percentileInt.GetValueOrDefault() : Helpers.GeneralHelper.TodB100Float(short.MinValue);
@@ -176,7 +176,7 @@ namespace DORRIBEX.Shared.Core.Models
                         // that the source spectrum's levels never show through as percentile
                         // values.
                         vb.Values = new float[vb.Values.Length];
-                        var result = Markers?.FirstOrDefault(m => m.StartOffset == 0)?.RangeFunctions?.FirstOrDefault(rf => rf.PostProcessingParameterSetup == postProcessingParametersSettings[ppIndex])?.ResultCPBSpectrum()?.Values;
+                        var result = Markers?.FirstOrDefault(m => m.StartOffset == 0)?.RangeFunctions?.FirstOrDefault(rf => rf.Description?.PostProcessingParameterSetup == postProcessingParametersSettings[ppIndex])?.ResultCPBSpectrum()?.Values;
                         if (result != null)
                         {
                             vb.Values = result;
@@ -225,11 +225,11 @@ namespace DORRIBEX.Shared.Core.Models
                             int eDoseCount = 0;
                             int nDoseCount = 0;
 
-                            using (var storage = Storage.Open(loggingFilename, StreamMode.Load, false))
+                            using (var storage = Storage.Open(loggingFilename, StreamMode.RandomRead, false))
                             {
                                 // Retrieve data
                                 var name = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}")
-                                    ? (string)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}").Value
+                                    ? (string)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}").Value
                                     : string.Empty;
                                 if (name == postProcessingParametersSettings[ppIndex].PersistedName)
                                 {
@@ -237,28 +237,28 @@ namespace DORRIBEX.Shared.Core.Models
                                     // hundredths like the moving values. Missing dose counts read
                                     // as 0.
                                     var lValueInt = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}Value")
-                                    ? (short)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}Value").Value
+                                    ? (short)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}Value").Value
                                     : short.MinValue;
                                     lValue = lValueInt / 100f;
-                                    doseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}DoseCount") ? (int)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}DoseCount").Value : 0;
+                                    doseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}DoseCount") ? (int)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}DoseCount").Value : 0;
 
                                     var ldValueInt = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}DayValue")
-                                    ? (short)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}DayValue").Value
+                                    ? (short)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}DayValue").Value
                                     : short.MinValue;
                                     ldValue = ldValueInt / 100f;
-                                    dDoseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}DayDoseCount") ? (int)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}DayDoseCount").Value : 0;
+                                    dDoseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}DayDoseCount") ? (int)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}DayDoseCount").Value : 0;
 
                                     var leValueInt = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}EveningValue")
-                                    ? (short)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}EveningValue").Value
+                                    ? (short)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}EveningValue").Value
                                     : short.MinValue;
                                     leValue = leValueInt / 100f;
-                                    eDoseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}EveningDoseCount") ? (int)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}EveningDoseCount").Value : 0;
+                                    eDoseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}EveningDoseCount") ? (int)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}EveningDoseCount").Value : 0;
 
                                     var lnValueInt = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}NightValue")
-                                    ? (short)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}NightValue").Value
+                                    ? (short)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}NightValue").Value
                                     : short.MinValue;
                                     lnValue = lnValueInt / 100f;
-                                    nDoseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}NightDoseCount") ? (int)storage.Domaindata.First(md => md.Key == $"PostProcessingParameter{ppIndex}NightDoseCount").Value : 0;
+                                    nDoseCount = storage.Domaindata.Contains($"PostProcessingParameter{ppIndex}NightDoseCount") ? (int)storage.Domaindata.First(md => md.Name == $"PostProcessingParameter{ppIndex}NightDoseCount").Value : 0;
                                 }
                                 else
                                 {
@@ -334,7 +334,7 @@ namespace DORRIBEX.Shared.Core.Models
                 // "TimeSf" is left out. Periods without a report file on disk are skipped.
                 foreach (var period in postProcessingParametersSettings
                     .Where(x => x.PostProcessingParameterType == PostProcessingTypes.Percentile && x.PersistedName != "TimeSf")
-                    .Select(x => x.Period).Distinct())
+                    .Select(x => x.Time).Distinct())
                 {
                     // The report file name carries the period in seconds. With a 15-minute period,
                     // "loggingx1.peltavel" maps to "loggingReport900.peltavel".
@@ -358,7 +358,7 @@ namespace DORRIBEX.Shared.Core.Models
                         data.BroadbandBuffer,
                         data.SpectrumBuffer,
                         Dictionary<DateTime, int[]> rLeqCounters,
-                        Dictionary<DateTime, int[]> cpbCounters, _, _, _, _, _) = StorageService.LoadMeasurement(this, loggingPath);
+                        Dictionary<DateTime, int[]> cpbCounters, _, _, _) = StorageService.LoadMeasurement(this, loggingPath);
 
                     // Difference series are built before percentiles, so that any later lookup
                     // over this buffer already sees them.
@@ -367,7 +367,7 @@ namespace DORRIBEX.Shared.Core.Models
                         if (postProcessingParametersSettings[parIndex].PostProcessingParameterType == PostProcessingTypes.Difference)
                         {
                             var parameterConfigurationSource = data.BroadbandBuffer.Keys.FirstOrDefault(bb => bb.PersistedName == postProcessingParametersSettings[parIndex].ParameterName);
-                            var parameterConfigurationTarget = data.BroadbandBuffer.Keys.FirstOrDefault(bb => bb.PersistedName == postProcessingParametersSettings[parIndex].ParameterName3);
+                            var parameterConfigurationTarget = data.BroadbandBuffer.Keys.FirstOrDefault(bb => bb.PersistedName == postProcessingParametersSettings[parIndex].DifferenceParameterName);
                             if (parameterConfigurationSource != null && parameterConfigurationTarget != null)
                             {
                                 var diffCollection = new ObservableCollection<float>();

@@ -103,7 +103,7 @@ namespace DORRIBEX.Shared.Core.Models
                 // underscore. Replace acts on every occurrence of the type in the full path.
                 if (!isNas && fileName != null && fileName.Contains("." + type + ".peltavel"))
                 {
-                    Storage.Copy(filePathCombined, filePathCombined.Replace(type, "_" + type));
+                    Storage.Copy(filePathCombined, filePathCombined.Replace(type, "_" + type), false);
 
                     File.Delete(filePathCombined);
                     string[] flacFiles = Directory.GetFiles(measurementFilesPath, "*_" + type + "*");
@@ -579,7 +579,7 @@ namespace DORRIBEX.Shared.Core.Models
         {
             // Markers apply only to Enviro measurements that aren't single measurements. An
             // existing marker file is replaced.
-            if (_appDetails.BkApplication != BkApp.Enviro || IsSingle)
+            if (_appDetails.BkApplication != BkApplication.Enviro || IsSingle)
                 return;
 
             if (markerAnnotation != null && File.Exists(markerAnnotation.File))

@@ -433,6 +433,26 @@ namespace DORRIBEX.Shared.Core.Models
         }
 
         /// <summary>
+        /// The buffer of the parameter with this name, of this instrument (any instrument when none is given).
+        /// </summary>
+        private static (bool, ParameterConfiguration, T) GetBuffer<T>(string instrument, string parameterName,
+            IDictionary<ParameterConfiguration, T> buffers) =>
+            GetBuffer(buffers, k => k.Name == parameterName && (string.IsNullOrEmpty(instrument) || k.Instrument == instrument));
+
+        /// <summary>
+        /// The buffer kept for this period time, of this instrument (any instrument when none is given).
+        /// </summary>
+        private static (bool, ParameterConfiguration, T) GetBuffer<T>(string instrument, BKTimeSpan periodTime,
+            IDictionary<ParameterConfiguration, T> buffers) =>
+            GetBuffer(buffers, k => Equals(k.PeriodTime, periodTime) && (string.IsNullOrEmpty(instrument) || k.Instrument == instrument));
+
+        private static (bool, ParameterConfiguration, T) GetBuffer<T>(IDictionary<ParameterConfiguration, T> buffers, Func<ParameterConfiguration, bool> match)
+        {
+            var key = buffers?.Keys.FirstOrDefault(match);
+            return key == null ? (false, null, default) : (true, key, buffers[key]);
+        }
+
+        /// <summary>
         /// Gets the calibration sensitivity of the measurement chain
         /// </summary>
         /// If no sensitivity is found the default value of 0.05 is returned

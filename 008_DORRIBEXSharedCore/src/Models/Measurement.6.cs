@@ -63,9 +63,9 @@ namespace DORRIBEX.Shared.Core.Models
                                 parameter.MeasurementRangeFunction = new MovingSoundExposureFunction(result, result.Name, false);
                                 break;
                             case FunctionType.Lavs:
-                                if (result.AveragingMode == AveragingMode.Lavs4)
+                                if (result.AveragingMode == AveragingMode.avS4)
                                     parameter.MeasurementRangeFunction = new MovingLavs4DoseAddFunction(result, result.Name, false);
-                                else if (result.AveragingMode == AveragingMode.Lavs5)
+                                else if (result.AveragingMode == AveragingMode.avS5)
                                     parameter.MeasurementRangeFunction = new MovingLavs5DoseAddFunction(result, result.Name, false);
                                 break;
                             case FunctionType.Statistics:

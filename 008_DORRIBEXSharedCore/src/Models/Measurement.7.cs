@@ -84,7 +84,7 @@ namespace DORRIBEX.Shared.Core.Models
                 // the 1 s one.
                 if (lAFTeqFunctions.Any(c => c.Description.Instrument == value.Instrument
                  && c.Description.PeriodTime.TotalSeconds == 1))
-                    lAFTeqFunctions.FirstOrDefault(c => c.Description.Instrument == value.Instrument).Add(value.Value);
+                    lAFTeqFunctions.FirstOrDefault(c => c.Description.Instrument == value.Instrument).Add(value.Value, 1);
             }
             else if (value.ParameterName == "LAFTeq")
             {
@@ -579,6 +579,7 @@ namespace DORRIBEX.Shared.Core.Models
             lock (Markers)
             {
                 Markers.Add(marker);
+                marker.SetMeasurement(this);
                 if (notify)
                     MarkerStateChanged?.Invoke(this, new MarkerStateChangedEventArgs
                     {
@@ -596,6 +597,7 @@ namespace DORRIBEX.Shared.Core.Models
             {
                 // Range add and remove raise no MarkerStateChanged event.
                 Markers.AddRange(markers);
+                foreach (var marker in markers) marker.SetMeasurement(this);
             }
         }
 

@@ -21,6 +21,7 @@ using System.Threading.Tasks;
 using System.Xml;
 using System.Xml.Serialization;
 using DORRIBEX.Shared.Core.SharedEventArgs;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 
 namespace DORRIBEX.Shared.Core.Models
 {
@@ -223,14 +224,14 @@ namespace DORRIBEX.Shared.Core.Models
                     bool leqsDone = false;
                     bool cpbDone = false;
 
-                    foreach (ParameterConfiguration paramConfig in TimeAxisBuffer.Keys.Where(x => _broadbandParameters.Keys.Contains(x)))
+                    foreach (ParameterConfiguration paramConfig in TimeAxisBuffer.Keys.Where(x => TimeAxisBuffer.Keys.Contains(x)))
                     {
                         if (_downloadCancellationTokenSource.IsCancellationRequested)
                         {
                             return;
                         }
 
-                        int periodTime = paramConfig.PeriodTime;
+                        var periodTime = paramConfig.PeriodTime;
                         int currentAmountOfDataPoints = TimeAxisBuffer[paramConfig].Count;
                         ParameterConfiguration loadedParamType = timeAxisBuffer.Keys.FirstOrDefault(x => x.PeriodTime == periodTime);
                         // Default when no loaded series matches this period: keep everything but
@@ -464,12 +465,12 @@ namespace DORRIBEX.Shared.Core.Models
                         }
                     }
 
-                    foreach (ParameterConfiguration paramConfig in BroadbandBuffer.Keys.Where(x => !_broadbandParameters.Keys.Contains(x)).ToList())
+                    foreach (ParameterConfiguration paramConfig in BroadbandBuffer.Keys.Where(x => !TimeAxisBuffer.Keys.Contains(x)).ToList())
                     {
                         BroadbandBufferChanged?.Invoke(this, new DictionaryCollectionChangedEventArgs<ParameterConfiguration>(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, BroadbandBuffer[paramConfig], 0), paramConfig));
                     }
 
-                    foreach (ParameterConfiguration paramConfig in SpectrumBuffer.Keys.Where(x => !_broadbandParameters.Keys.Contains(x)).ToList())
+                    foreach (ParameterConfiguration paramConfig in SpectrumBuffer.Keys.Where(x => !TimeAxisBuffer.Keys.Contains(x)).ToList())
                     {
                         SpectrumBufferChanged?.Invoke(this, new DictionaryCollectionChangedEventArgs<ParameterConfiguration>(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, SpectrumBuffer[paramConfig], 0), paramConfig));
                     }

@@ -86,9 +86,9 @@ namespace DORRIBEX.Shared.Core.Models
                 case FunctionType.SoundExposure:
                     return new SoundExposureFunction(description, name);
                 case FunctionType.LavsDoseAdd:
-                    if (description.AveragingMode == AveragingMode.Lavs4)
+                    if (description.AveragingMode == AveragingMode.avS4)
                         return new Lavs4DoseAddFunction(description, name);
-                    if (description.AveragingMode == AveragingMode.Lavs5)
+                    if (description.AveragingMode == AveragingMode.avS5)
                         return new Lavs5DoseAddFunction(description, name);
                     break;
                 case FunctionType.TimeIntegrated:

@@ -49,6 +49,7 @@ namespace DORRIBEX.Shared.Core.Services
         /// begin is still open.
         /// </summary>
         event EventHandler MainProfileInteractionEnded;
+        event EventHandler AutoScaleRequested;
 
         // Search triggers
         event EventHandler TriggerLevelChanged;

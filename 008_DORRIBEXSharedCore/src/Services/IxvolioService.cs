@@ -157,7 +157,7 @@ namespace DORRIBEX.Shared.Core.Services
         // Each switch to Connected asks the project service for a temporary manual source setting.
         // The call is not awaited.
         if (value == IxvolioConnectionStates.Connected)
-          _projectService.SetSourceToManualTemporaryAsync().DoNotAwait();
+          _ = _projectService.SetSourceToManualTemporaryAsync(false);
       }
     }
 

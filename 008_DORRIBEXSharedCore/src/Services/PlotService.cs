@@ -39,6 +39,7 @@ namespace DORRIBEX.Shared.Core.Services
         public event EventHandler<AnnotationMovedEventArgs> AnnotationMoveCompleted;
         public event EventHandler<AnnotationAddedToMeasuremnetEventArgs> AnnotationAddedToMeasurement;
         public event EventHandler MainProfileInteractionEnded;
+        public event EventHandler AutoScaleRequested;
 
         DateTime _overviewRangeStart = DateTime.MinValue;
         DateTime _overviewRangeEnd = DateTime.MaxValue;

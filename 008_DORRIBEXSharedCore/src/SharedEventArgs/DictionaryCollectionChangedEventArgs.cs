@@ -10,7 +10,7 @@ namespace DORRIBEX.Shared.Core.SharedEventArgs
         public NotifyCollectionChangedEventArgs CollectionChanged;
         public T AdditionalParameters;
 
-        public DictionaryCollectionChangedEventArgs(NotifyCollectionChangedEventArgs e, T additionalParameter)
+        public DictionaryCollectionChangedEventArgs(NotifyCollectionChangedEventArgs e, T additionalParameter = default)
         {
             CollectionChanged = e;
             AdditionalParameters = additionalParameter;

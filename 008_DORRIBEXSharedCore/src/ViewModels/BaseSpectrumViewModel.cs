@@ -411,6 +411,33 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         public event EventHandler PlotModelCursorAction;
 
+        /// <summary>
+        /// Raises PlotModelCursorAction; null args tell the listeners that only the cursor readout
+        /// changed (no legend update).
+        /// </summary>
+        protected void OnCursorAction(EventArgs e) => PlotModelCursorAction?.Invoke(this, e);
+
+        /// <summary>
+        /// When set, "no level" band values (-327.68) are drawn as 0 in the live spectrum.
+        /// </summary>
+        protected bool _serialSelectionMode;
+
+        /// <summary>
+        /// Picks the spectrum whose axis gives the labels (the one with most bands) and tells whether
+        /// the spectra carry different axis descriptors (band spacing, first band or band count).
+        /// </summary>
+        protected (CPBSpectrum spectrum, bool isDifferentAxisDescriptors) SelectSpectrum(CPBSpectrum[] spectrums)
+        {
+            var withAxis = spectrums?.Where(s => s?.AxisDescriptor != null).ToList();
+            if (withAxis == null || withAxis.Count == 0)
+                return (spectrums?.FirstOrDefault(s => s != null), false);
+            var longest = withAxis.OrderByDescending(s => s.AxisDescriptor.NoOfBands).First();
+            var different = withAxis.Any(s => s.AxisDescriptor.Delta != longest.AxisDescriptor.Delta
+                                              || s.AxisDescriptor.FirstValue != longest.AxisDescriptor.FirstValue
+                                              || s.AxisDescriptor.NoOfBands != longest.AxisDescriptor.NoOfBands);
+            return (longest, different);
+        }
+
         private BKSpectrumPlotModel _plotModel;
 
         public BKSpectrumPlotModel PlotModel

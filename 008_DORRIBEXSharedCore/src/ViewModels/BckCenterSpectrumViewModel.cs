@@ -2,6 +2,7 @@ using System;
 using System.Drawing;
 using System.Linq;
 using MvvmCross.Localization;
+using MvvmCross.Plugin.Messenger;
 using OxyPlot;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
@@ -28,7 +29,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             set { PlotModel = value; }
         }
         public CPBSpectrum LastSpectrum { get; set; } = null;
-        public BckCenterSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider) : base(measurementService, projectService, plotService, textProvider)
+        public BckCenterSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider, IMvxMessenger messenger) : base(measurementService, projectService, plotService, textProvider, messenger)
         {
             SpectrumPlotmodel = new BckBKSpectrumPlotModel();
 

@@ -131,7 +131,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
         _stopWatch.Start();
         _elapsedTime = TimeSpan.Zero;
 
-        _ = new PeriodicTimer(UpdateTimeAxis, 0, 100);
+        _ = new Models.PeriodicTimer(UpdateTimeAxis, 0, 100);
 
         // Outside Running and Paused, and always on Reset, the cursor follows live updates with
         // the time text hidden. Otherwise it is centred and the time text shown.
@@ -2208,7 +2208,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
             UpdatePlotWithMissingMarkers(ProjectService?.CurrentProject?.CurrentMeasurement?.Markers);
         }
         if (this is CenterProfileViewModel)
-            RaisePropertyChanged(nameof(ShowFastDataCenterProfileViewModel));
+            RaisePropertyChanged("ShowFastDataCenterProfileViewModel");
         else
         {
             var bufferDictionary = GetParameterConfigurationParameters(false).Where(c => !c.IsCICParameter()).ToList();

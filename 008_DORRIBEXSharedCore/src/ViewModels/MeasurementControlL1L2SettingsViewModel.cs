@@ -696,7 +696,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                                 // The message tells other parts of the app whether the L1
                                 // reference now uses two instruments.
-                                _messenger.Publish(new ReferenceShouldChangeParameterMessage(this, BACalculation.SuppFunc.L1, newValue == PositionMeasureType.TwoInstruments), false);
+                                _messenger.Publish(new ReferenceShouldChangeParameterMessage(this, BACalculation.SuppFunc.L1, newValue == PositionMeasureType.TwoInstruments));
 
                                 // Apply BA setup
                                 if (_projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L2 || _projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L1 || _projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L1andL2)
@@ -1093,7 +1093,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                                 // The message tells other parts of the app whether the L2
                                 // reference now uses two instruments.
-                                _messenger.Publish(new ReferenceShouldChangeParameterMessage(this, BACalculation.SuppFunc.L2, newValue == PositionMeasureType.TwoInstruments), false);
+                                _messenger.Publish(new ReferenceShouldChangeParameterMessage(this, BACalculation.SuppFunc.L2, newValue == PositionMeasureType.TwoInstruments));
 
                                 // Apply BA setup
                                 if (_projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L2 || _projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L1 || _projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L1andL2)

@@ -86,16 +86,16 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
             else
             {
-                // Only none, m and km units lead anywhere; any other unit makes the selection do
+                // Only no unit, time and day units lead anywhere; any other unit makes the selection do
                 // nothing.
                 switch (ConfItem.Value.ValueUnit)
                 {
-                    case ValueUnit.none:
+                    case ValueUnit.Unknown:
                         await _navigationService.Navigate<DORRIBEXConfigurationItem, DORRIBEXConfigurationItemPrepareData>(
                             new DORRIBEXConfigurationItemPrepareData() { Path = ConfItem.Value.Path, HideDone = true }).ConfigureAwait(false);
                         break;
-                    case ValueUnit.m:
-                    case ValueUnit.km:
+                    case ValueUnit.Time:
+                    case ValueUnit.Days:
                         await _navigationService.Navigate<DORRIBEXRelativeTimeConfigurationItem, DORRIBEXConfigurationItemPrepareData>(
                             new DORRIBEXConfigurationItemPrepareData() { Path = ConfItem.Value.Path }).ConfigureAwait(false);
                         break;

@@ -174,7 +174,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// </summary>
         private void AddItemToWeighting(ParameterConfiguration item)
         {
-            if (!Weightings.Any(w => item.Weighting.ToString() == w.Value) && item.Weighting != Weighting.NoWeighting)
+            if (!Weightings.Any(w => item.Weighting.ToString() == w.Value) && item.Weighting != AcousticalWeightingType.None)
                 Weightings.Add(new WeightingValue { Value = item.Weighting.ToString(), Selected = false });
 
             if (item.FunctionType == FunctionType.WeatherConditions && Weightings.All(w => w.Value != GetText("Weather")))
@@ -213,7 +213,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 {
                     // Skips parameters whose weighting is not offered as a choice; NoWeighting
                     // items still pass here.
-                    if (!Weightings.Any(w => item.Weighting.ToString() == w.Value) && item.Weighting != Weighting.NoWeighting)
+                    if (!Weightings.Any(w => item.Weighting.ToString() == w.Value) && item.Weighting != AcousticalWeightingType.None)
                     {
                         continue;
                     }

@@ -157,7 +157,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         private void AutoSelectInstrument(DorribexInstrumentInformation instrument)
         {
             if(instrument == null) return;
-            if (ThreadHelper.IsOnMainThread)
+            if (Helpers.ThreadHelper.IsOnMainThread)
             {
                 Task.Run(() =>
                 {
@@ -478,7 +478,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             _newStaticDeviceSubscription = Messenger?.Subscribe<StaticHostMessage>(OnNewStaticDevice);
 
             AllowMultiConnect = appDetails.BkEnvironment == BkEnvironment.App && appDetails.BkApplication == BkApplication.Enviro;
-            UnitHelper.VibrationUnit = settings.GetValue("VibrationUnit", false) ? VibrationUnitType.Ips : VibrationUnitType.Mmps;
+            UnitHelper.VibrationUnit = settings.GetValue("VibrationUnit", false) ? VibrationUnitType.Imperial : VibrationUnitType.Metric;
         }
 
         private void ProjectServicePropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)

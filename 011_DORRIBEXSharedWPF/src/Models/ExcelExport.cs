@@ -881,7 +881,7 @@ namespace DORRIBEX.Shared.WPF.Models
 			// This decides whether the data continues after the current chunk.
 			if (impulseAnalysis && !InitialRun && fileEnumerable != null && fileEnumerable.Count() > 0)
 			{
-				using (var rightStorage = Storage.Open(fileEnumerable.FirstOrDefault(), StreamMode.Read))
+				using (var rightStorage = Storage.Open(fileEnumerable.FirstOrDefault(), StreamMode.RandomRead))
 				{
 					Sequence<BKTimeSpan> elapsedSequence = (Sequence<BKTimeSpan>)rightStorage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime"));
 					if (!elapsedSequence.IndexMapping.InitialValue.HasValue)
@@ -905,7 +905,7 @@ namespace DORRIBEX.Shared.WPF.Models
 			BKTimeSpan elapsedTime = new BKTimeSpan();
 			DateTime startTime = new DateTime();
 			long lenghtOfStorage = 0L;
-			using (var rightStorage = Storage.Open(fileEnumerable.FirstOrDefault(), StreamMode.Read))
+			using (var rightStorage = Storage.Open(fileEnumerable.FirstOrDefault(), StreamMode.RandomRead))
 			{
 				Sequence<BKTimeSpan> elapsedSequence = (Sequence<BKTimeSpan>)rightStorage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime"));
 				if (!elapsedSequence.IndexMapping.InitialValue.HasValue)

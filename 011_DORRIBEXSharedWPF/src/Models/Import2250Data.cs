@@ -354,7 +354,7 @@ namespace DORRIBEX.Shared.WPF.Models
         /// </summary>
         private void SaveTotalRecording(ImportedMeasurementData importedMeasurementData, DateTime lastStopTime, DateTime firstStartTime, string totalRecordingPath, Measurement baseMeasurement = null, bool generatedMeasurement = false)
         {
-            using (var storage = new Storage(totalRecordingPath, StreamMode.Write))
+            using (var storage = new Storage(totalRecordingPath, StreamMode.SequentialWrite))
             {
                 #region metadata
 
@@ -446,7 +446,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 if (importedMeasurementData.Overload)
                 {
                     var overloadSequence = dataTable.Sequences.OfType<PRIROLOR.Platform.Data.Peltavel.Sequence<DataQuality>>().First();
-                    overloadSequence.Deviations.Add(new PRIROLOR.Platform.Data.Peltavel.Deviation<DataQuality>(0, new DataQuality(DataValidity.SequenceHasOverload)));
+                    overloadSequence.Deviations.Add(new PRIROLOR.Platform.Data.Peltavel.Deviation<DataQuality>(0, new DataQuality(DataValidity.Clipped)));
                 }
 
                 WriteData(importedMeasurementData.BroadBandParameters, importedMeasurementData.SpectrumParameters, importedMeasurementData.LANData, importedMeasurementData.LANCPBData, dataTable, ref index, 1, statistics, statisticsCPB, importedMeasurementData.LocalNames);
@@ -511,7 +511,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 var timeDesc = loggingRate == LoggingRate.SuperFast ? "_10ms_" : loggingRate == LoggingRate.Fast ? "100ms" : "!!!";
                 var path = Path.Combine(measFilesFolder, $"{importedMeasurementData.MeasurementName}.{(loggingRate == LoggingRate.Normal ? "logging" : (loggingRate == LoggingRate.FastCPB ? "fastloggingcpb" : "fastloggingbb"))}.peltavel");
 
-                using (var storage = new Storage(path, StreamMode.Write))
+                using (var storage = new Storage(path, StreamMode.SequentialWrite))
                 {
                     const int bufferSize = 100;
                     bool firstRecord = true;
@@ -753,7 +753,7 @@ namespace DORRIBEX.Shared.WPF.Models
                                             dataTable.StartTime = new StartTime(new DateTimeOffset(importedMeasurementData.StartTime.Ticks, importedMeasurementData.Offset), 0);
                                             startTime = importedMeasurementData.StartTime;
                                             var startTimeSequence = dataTable.AddSequence<BKTimeSpan>(FunctionType.Time, "StartTime",
-                                                IndexMappingType.InitialDelta, true);
+                                                IndexMappingType.Linear, true);
                                             // The start time of each row is its index times the
                                             // logging period. Irregular rows are stored as
                                             // deviations below.
@@ -793,7 +793,7 @@ namespace DORRIBEX.Shared.WPF.Models
                                         if (importedMeasurementData.Overload != overload)
                                         {
                                             var overloadSequence = dataTable.Sequences.OfType<PRIROLOR.Platform.Data.Peltavel.Sequence<DataQuality>>().First();
-                                            overloadSequence.Deviations.Add(new PRIROLOR.Platform.Data.Peltavel.Deviation<DataQuality>(indexLoggingPeriod, new DataQuality(importedMeasurementData.Overload ? DataValidity.SequenceHasOverload : DataValidity.SequenceHasNoOverload)));
+                                            overloadSequence.Deviations.Add(new PRIROLOR.Platform.Data.Peltavel.Deviation<DataQuality>(indexLoggingPeriod, new DataQuality(importedMeasurementData.Overload ? DataValidity.Clipped : DataValidity.Valid)));
                                         }
                                         overload = importedMeasurementData.Overload;
 
@@ -1638,19 +1638,19 @@ namespace DORRIBEX.Shared.WPF.Models
                 switch (parameter.Key.Replace("CPB", "").Substring(1, 1))
                 {
                     case "A":
-                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.AWeighted;
+                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.A;
                         break;
                     case "B":
-                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.BWeighted;
+                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.B;
                         break;
                     case "C":
-                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.CWeighted;
+                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.C;
                         break;
                     case "Z":
                         sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.Linear;
                         break;
                     case "G":
-                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.GWeighted;
+                        sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.G;
                         break;
                     default:
                         if (sequence.AcousticalWeighting != null)
@@ -1766,12 +1766,12 @@ namespace DORRIBEX.Shared.WPF.Models
 
                 case "LavS4":
                     sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Linear);
-                    sequence.Averaging.AveragingMode = AveragingMode.Vav4;
+                    sequence.Averaging.AveragingMode = AveragingMode.avS4;
                     break;
 
                 case "LavS5":
                     sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Linear);
-                    sequence.Averaging.AveragingMode = AveragingMode.Vav5;
+                    sequence.Averaging.AveragingMode = AveragingMode.avS5;
                     break;
                 case "LAeqMov":
                 case "LAeqMov2nd":
@@ -1804,19 +1804,19 @@ namespace DORRIBEX.Shared.WPF.Models
             switch (parameter.Key.Substring(1, 1))
             {
                 case "A":
-                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.AWeighted;
+                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.A;
                     break;
                 case "B":
-                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.BWeighted;
+                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.B;
                     break;
                 case "C":
-                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.CWeighted;
+                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.C;
                     break;
                 case "Z":
                     sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.Linear;
                     break;
                 case "G":
-                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.GWeighted;
+                    sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.G;
                     break;
                 default:
                     if (sequence.AcousticalWeighting != null)
@@ -1894,7 +1894,7 @@ namespace DORRIBEX.Shared.WPF.Models
                         IndexMappingType.Linear);
                     sequenceAux.General.Description = descriptions[i];
                     sequenceAux.AcousticalWeighting.AcousticalWeighting =
-                        sequenceAux.General.Description[1] == 'A' ? AcousticalWeightingType.AWeighted : AcousticalWeightingType.BWeighted;
+                        sequenceAux.General.Description[1] == 'A' ? AcousticalWeightingType.A : AcousticalWeightingType.B;
                     sequenceAux.Averaging.AveragingMode =
                         sequenceAux.General.Description[2] == 'F' ? AveragingMode.SlowRootMeanSquared : sequenceAux.General.Description[2] == 'S' ? AveragingMode.RootMeanSquared : AveragingMode.Linear;
 
@@ -1960,7 +1960,7 @@ namespace DORRIBEX.Shared.WPF.Models
                     var ldTspectralName = $"CPBLN{i + 1}";
                     var ln1Sequence = table.AddSequence<short>(FunctionType.PeakSpectrum, ldTspectralName, IndexMappingType.Linear);
                     ln1Sequence.General.Description = descriptions[i];
-                    ln1Sequence.AcousticalWeighting.AcousticalWeighting = ln1Sequence.General.Description[1] == 'A' ? AcousticalWeightingType.AWeighted : AcousticalWeightingType.BWeighted;
+                    ln1Sequence.AcousticalWeighting.AcousticalWeighting = ln1Sequence.General.Description[1] == 'A' ? AcousticalWeightingType.A : AcousticalWeightingType.B;
                     ln1Sequence.Averaging.AveragingMode = ln1Sequence.General.Description[2] == 'F' ? AveragingMode.SlowRootMeanSquared : ln1Sequence.General.Description[2] == 'S' ? AveragingMode.RootMeanSquared : AveragingMode.Linear;
 
                     ln1Sequence.Interpretation.Unit = new Unit(new UnitPart("dB", "", 1.0));

@@ -146,6 +146,15 @@ namespace DORRIBEX.Shared.WPF.Services
         bool ConnectionOptionsHttp { get; set; }
         bool AllowDataSharing { get; set; }
         bool UseEngineeringUnit { get; set; }
+        // Building acoustics: units, spread and uncertainty (situation and coverage indexes) of the results.
+        event EventHandler UseImperialUnitsChanged;
+        event EventHandler ShowStandardDeviationChanged;
+        event EventHandler UncertaintyChanged;
+        bool UseImperialUnits { get; set; }
+        bool ShowStandardDeviation { get; set; }
+        int Situation { get; set; }
+        int Coverage { get; set; }
+        bool ReportSettingsIncludePartitionGeometries { get; set; }
         VibrationUnitType VibrationUnit { get; set; }
         /// <summary>
         /// A change raises ReportFormatChanged.

@@ -856,6 +856,76 @@ namespace DORRIBEX.Shared.WPF.Services
             }
         }
 
+        public event EventHandler UseImperialUnitsChanged;
+
+        private bool _useImperialUnits;
+        public bool UseImperialUnits
+        {
+            get => _useImperialUnits;
+            set
+            {
+                if (SetProperty(ref _useImperialUnits, value))
+                {
+                    UseImperialUnitsChanged?.Invoke(this, EventArgs.Empty);
+                    Save();
+                }
+            }
+        }
+
+        public event EventHandler ShowStandardDeviationChanged;
+
+        private bool _showStandardDeviation;
+        public bool ShowStandardDeviation
+        {
+            get => _showStandardDeviation;
+            set
+            {
+                if (SetProperty(ref _showStandardDeviation, value))
+                {
+                    ShowStandardDeviationChanged?.Invoke(this, EventArgs.Empty);
+                    Save();
+                }
+            }
+        }
+
+        /// <summary>Raised when Situation or Coverage (the uncertainty shown with the results) changes.</summary>
+        public event EventHandler UncertaintyChanged;
+
+        private int _situation;
+        public int Situation
+        {
+            get => _situation;
+            set
+            {
+                if (SetProperty(ref _situation, value))
+                {
+                    UncertaintyChanged?.Invoke(this, EventArgs.Empty);
+                    Save();
+                }
+            }
+        }
+
+        private int _coverage;
+        public int Coverage
+        {
+            get => _coverage;
+            set
+            {
+                if (SetProperty(ref _coverage, value))
+                {
+                    UncertaintyChanged?.Invoke(this, EventArgs.Empty);
+                    Save();
+                }
+            }
+        }
+
+        private bool _reportSettingsIncludePartitionGeometries;
+        public bool ReportSettingsIncludePartitionGeometries
+        {
+            get => _reportSettingsIncludePartitionGeometries;
+            set => SetProperty(ref _reportSettingsIncludePartitionGeometries, value);
+        }
+
         public event EventHandler VibrationUnitChanged;
 
         private VibrationUnitType _vibrationUnit;
@@ -1199,6 +1269,11 @@ namespace DORRIBEX.Shared.WPF.Services
                 // ItPolicies.DataSharingUserEnabled.
                 AllowDataSharing = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(AllowDataSharing))?.Value ?? bool.TrueString);
                 UseEngineeringUnit = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(UseEngineeringUnit))?.Value ?? bool.FalseString);
+                UseImperialUnits = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(UseImperialUnits))?.Value ?? bool.FalseString);
+                ShowStandardDeviation = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ShowStandardDeviation))?.Value ?? bool.FalseString);
+                Situation = int.TryParse(settings?.FirstOrDefault(s => s.Name == nameof(Situation))?.Value, out var situation) ? situation : 0;
+                Coverage = int.TryParse(settings?.FirstOrDefault(s => s.Name == nameof(Coverage))?.Value, out var coverage) ? coverage : 0;
+                ReportSettingsIncludePartitionGeometries = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsIncludePartitionGeometries))?.Value ?? bool.FalseString);
                 // Falls back to Rms for a missing or unknown name.
                 VibrationUnit = Enum.TryParse(settings?.FirstOrDefault(s => s.Name == nameof(VibrationUnit))?.Value, out VibrationUnitType vibrationUnit) ? vibrationUnit : VibrationUnitType.Rms;
                 ReportSettingsHideCursorValues = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsHideCursorValues))?.Value ?? bool.TrueString);
@@ -1344,6 +1419,11 @@ namespace DORRIBEX.Shared.WPF.Services
                 new() { Name = nameof(ConnectionOptionsHttp), Value = ConnectionOptionsHttp.ToString() },
                 new() { Name = nameof(AllowDataSharing), Value = _allowDataSharing.ToString() },
                 new() { Name = nameof(UseEngineeringUnit), Value = UseEngineeringUnit.ToString() },
+                new() { Name = nameof(UseImperialUnits), Value = UseImperialUnits.ToString() },
+                new() { Name = nameof(ShowStandardDeviation), Value = ShowStandardDeviation.ToString() },
+                new() { Name = nameof(Situation), Value = Situation.ToString(CultureInfo.InvariantCulture) },
+                new() { Name = nameof(Coverage), Value = Coverage.ToString(CultureInfo.InvariantCulture) },
+                new() { Name = nameof(ReportSettingsIncludePartitionGeometries), Value = ReportSettingsIncludePartitionGeometries.ToString() },
                 new() { Name = nameof(VibrationUnit), Value = VibrationUnit.ToString() },
                 new() { Name = nameof(ReportFormat), Value = ReportFormat.ToString() },
                 new() { Name = nameof(FFTLines), Value = FFTLines.ToString() },

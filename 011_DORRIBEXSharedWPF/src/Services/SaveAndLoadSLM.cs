@@ -291,7 +291,7 @@ namespace DORRIBEX.Shared.WPF.Services
             }
             Saving = true;
             // Other view models are told a save has started before compression begins.
-            Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new SaveMessage(this), false);
+            Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new SaveMessage(this));
             SavingAnalytics(project);
             DoCompress(project, showProgress);
         }
@@ -375,7 +375,7 @@ namespace DORRIBEX.Shared.WPF.Services
             if (showDialog)
             {
                 Saving = true;
-                Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new SaveMessage(this), false);
+                Mvx.IoCProvider.Resolve<IMvxMessenger>().Publish(new SaveMessage(this));
                 SavingAnalytics(project);
 
                 // The chosen folder becomes the starting folder for the next Save As dialog.

@@ -63,7 +63,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         BKTimeSpan basePeriod = new BKTimeSpan();
                         DateTime endTime = new DateTime();
                         long length = 0;
-                        using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.Read))
+                        using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.RandomRead))
                         {
                             // The base period is the initial value of the default timebase index
                             // mapping; without it the chunk sizes below cannot be computed.
@@ -237,7 +237,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     DateTime endTime = default(DateTime);
                     long length = 0;
                     //Get BasePeriod from Storage
-                    using (var storage = Storage.Open(peltavelString, StreamMode.Read))
+                    using (var storage = Storage.Open(peltavelString, StreamMode.RandomRead))
                     {
                         var seq = storage.FirstTable.Sequences.First(s => s.Name == Channels.DefaultTimebase) as Sequence<BKTimeSpan>;
                         if (!seq.IndexMapping.InitialValue.HasValue)
@@ -251,7 +251,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultExtension));
                     if (peltavelFiles == null || peltavelFiles.Count() == 0) continue;
 
-                    using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.Read))
+                    using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.RandomRead))
                     {
                         var seq2 = storage.FirstTable.Sequences.First(s => s.Name == Channels.DefaultTimebase) as Sequence<BKTimeSpan>;
                         if (!seq2.IndexMapping.InitialValue.HasValue)

@@ -341,7 +341,7 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
                 RaisePropertyChanged(nameof(XCursor));
                 // The cursor measurement message is published only without a selected marker, so
                 // that a marker selection keeps control of the cursor.
-                if (_plotService.SelectedMarker == null) _messenger.Publish(new CursorMeasurementMessage(FFTMeasurement, _projectService.SelectedMeasurements.FirstOrDefault(m => m.Id == _fFTMeasurement.MeasGuid)), false);
+                if (_plotService.SelectedMarker == null) _messenger.Publish(new CursorMeasurementMessage(FFTMeasurement, _projectService.SelectedMeasurements.FirstOrDefault(m => m.Id == _fFTMeasurement.MeasGuid)));
             }
         }
     }
@@ -474,7 +474,7 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
 
                     Measurement meas = MarkerCalculation.GetMeasurement(_plotService.SelectedMarker);
                     AudioCanBePlayed = meas != null && meas.AnyAudio && !MarkerCalculation.IsSumMarker(_plotService.SelectedMarker);
-                    if (item is Measurement mFull) _messenger.Publish(new CursorMeasurementMessage(this, mFull), false);
+                    if (item is Measurement mFull) _messenger.Publish(new CursorMeasurementMessage(this, mFull));
                 }
                 // Cell highlighting and scrolling also run for residual calculations, even though
                 // marker selection is skipped there.

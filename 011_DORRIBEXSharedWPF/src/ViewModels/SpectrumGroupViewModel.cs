@@ -875,7 +875,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             Weighting = statisticsCPBFunction.Description.Weighting,
                             LocalName = statisticsCPBFunction.Description.LocalName.Split('|')[i],
                             AveragingMode = statisticsCPBFunction.Description.AveragingMode,
-                            FunctionType = FunctionType.LN,
+                            FunctionType = FunctionType.Ln,
                             AxisConfiguration = statisticsCPBFunction.Description.AxisConfiguration
                         };
 

@@ -163,6 +163,19 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             set { SetProperty(ref _localizableString, value); }
         }
 
+        /// <summary>The office spectrum plot this view model draws (its PlotModel).</summary>
+        public BKSpectrumPlotModelOffice SpectrumPlotModel
+        {
+            get => (BKSpectrumPlotModelOffice)PlotModel;
+            set => PlotModel = value;
+        }
+
+        /// <summary>Plot of the low-frequency companion spectrum; when set, overviews draw into it instead of PlotModel.</summary>
+        public BKSpectrumPlotModel SpectrumPlotModelLF { get; set; }
+
+        /// <summary>dB range (max, min) the overview last scaled to, automatically or by hand.</summary>
+        public (double, double) AutoOrManuelScaleMaxMin { get; set; }
+
         public SpectrumViewModel(
             IMeasurementService measurementService,
             IProjectService projectService,

@@ -68,7 +68,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SetProperty(ref _active, value);
                 // Published on every assignment, even when the value is unchanged, so listeners
                 // always re-evaluate tone display.
-                _messenger.Publish(new CommandMessage(this, null, "ShowTones", null), false);
+                _messenger.Publish(new CommandMessage(this, null, "ShowTones", null));
             }
         }
 

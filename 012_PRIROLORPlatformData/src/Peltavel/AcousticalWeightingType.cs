@@ -13,6 +13,18 @@ namespace PRIROLOR.Platform.Data.Peltavel
 		D,
 		G,
 		Linear,
-		Z
+		Z,
+		// Weightings of the sound level meters and of the building acoustics spectrum terms, appended so that the values above stay as they are.
+		AF,
+		CF,
+		AFCF,
+		AS,
+		Single,
+		NA,
+		Ct,
+		Ctat,
+		Ci,
+		NoLf,
+		NoHf
 	}
 }

@@ -22,6 +22,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
 		[Version(20190101)]
 		avS4,
 		[Version(20190101)]
-		avS5
+		avS5,
+		// Averaging modes of the sound level meters, appended so that the values above stay as they are.
+		ImpulseRootMeanSquared,
+		LevelSlowMax,
+		LinearMath,
+		RootMeanSquared,
+		SlowNegative,
+		SlowNegativeFast,
+		SlowRootMeanSquared
 	}
 }

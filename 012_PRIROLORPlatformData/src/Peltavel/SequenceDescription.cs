@@ -492,9 +492,17 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     break;
 
                 // Any function type not listed falls through to category None, which adds no
-                // groups.
+                // groups. The sound level meters' own function kinds (appended after
+                // TimeBlockImpulseResponseH3) carry averaging, weighting and a data axis (length 1
+                // for a broadband value, the bands for a spectrum).
                 default:
                     SetFunctionCategory(FunctionCategory.None);
+                    if (functionType > FunctionType.TimeBlockImpulseResponseH3)
+                    {
+                        AddDescriptorGroup("Averaging");
+                        AddDescriptorGroup("AcousticalWeighting");
+                        AddDescriptorGroup("DataAxis", typeof(double));
+                    }
                     break;
             }
 

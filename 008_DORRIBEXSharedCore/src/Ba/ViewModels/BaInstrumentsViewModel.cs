@@ -31,7 +31,6 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
     {
         public override void ViewAppeared()
         {
-            InstrumentDeviceType = InstrumentDeviceType.Dorribex;
             base.ViewAppeared();
             // Removed before adding so that repeated appearances do not subscribe twice.
             WebXiService.Master.OnConnected -= WebXiService_OnConnected;

@@ -538,7 +538,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
         private void DoNavigateToExternalDevices()
         {
             IxvolioService.StopReconnect();
-            _navigationService.Navigate<SelectInstrumentViewModel, InstrumentDeviceType>(InstrumentDeviceType.Ixvolio);
+            _navigationService.Navigate<SelectInstrumentViewModel>();
 
         }
 
@@ -675,7 +675,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 return;
 
             }
-            _navigationService.Navigate<SelectInstrumentViewModel, InstrumentDeviceType>(InstrumentDeviceType.Ixvolio);
+            _navigationService.Navigate<SelectInstrumentViewModel>();
         }
 
         public IMvxInteraction ReloadTableInteraction => _reloadTableInteraction;

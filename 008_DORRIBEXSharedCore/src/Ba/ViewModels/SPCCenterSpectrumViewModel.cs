@@ -148,7 +148,7 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
                 for (int i = 0; i < bands.Length; i++)
                 {
                     var index = longestSpectrum.AxisDescriptor.FirstValue + i;
-                    var isDisplayIndex = FrequencyIndexConverter.IsDisplayFrequencyIndex(delta, index);
+                    var isDisplayIndex = converter.IsDisplayFrequencyIndex(delta, index);
                     if (isDisplayIndex || i == 0 || i == bands.Length - 1)
                     {
                         // Skips a label next to the previous one and the second-last slot, so the
@@ -169,7 +169,7 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
                 for (int i = 0; i < bands.Length / 3; i++)
                 {
                     var index = longestSpectrum.AxisDescriptor.FirstValue + i;
-                    var isDisplayIndex = FrequencyIndexConverter.IsDisplayFrequencyIndex(delta, index);
+                    var isDisplayIndex = converter.IsDisplayFrequencyIndex(delta, index);
                     if (isDisplayIndex || i == 0 || i == bands.Length - 1)
                     {
                         if (i <= lastPlottedIndex + 1 || i == bands.Length - 2)

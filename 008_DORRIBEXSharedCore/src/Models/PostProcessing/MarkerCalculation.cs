@@ -176,7 +176,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 LoadAndCalculateMarkers(measurement, newMarker, marker);
             }
 
-            Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject), false);
+            Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject));
             projectService.CurrentProject.IsDirty = true;
         }
 
@@ -256,7 +256,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
                 }
 
-                Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject), false);
+                Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject));
                 projectService.CurrentProject.IsDirty = true;
             }
             else
@@ -274,7 +274,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         // still found and recalculated without it.
                         LoadAndCalculateMarkers(measurement, markerAtArea);
 
-                        Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject), false);
+                        Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject));
                         projectService.CurrentProject.IsDirty = true;
                     }
                 }
@@ -346,7 +346,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 LoadAndCalculateMarkers(measurement);
             }
 
-            Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject), false);
+            Mvx.IoCProvider.Resolve<IMvxMessenger>()?.Publish(new MarkersReloadedMessage(projectService.CurrentProject));
             projectService.CurrentProject.IsDirty = true;
         }
 

@@ -155,6 +155,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             }
         }
 
+        public DestinationTable DestinationTable =>
+            PostProcessingParameterType == PostProcessingTypes.Lden || PostProcessingParameterType == PostProcessingTypes.Ldn
+                ? DestinationTable.LoggingX1
+                : DestinationTable.Msp1x;
+
         /// <summary>
         /// Display name of this post processed parameter.
         /// </summary>

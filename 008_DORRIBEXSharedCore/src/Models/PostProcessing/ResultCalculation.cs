@@ -656,7 +656,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = parameterLocalName,
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting,
+                                Weighting = AcousticalWeightingType.None,
                                 AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                             };
 
@@ -705,7 +705,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(configuration, GeneralHelper.FromdB100(rwpl1));
                             // This is the same array as RefCurveValues, so the later single-value
@@ -720,7 +720,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     Name = parameterName,
                                     LocalName = iTextProvider.GetText("", "", parameterName),
                                     AveragingMode = AveragingMode.LinearMath,
-                                    Weighting = AcousticalWeightingType.NoWeighting,
+                                    Weighting = AcousticalWeightingType.None,
                                     AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                 };
 
@@ -752,7 +752,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     Name = parameterName,
                                     LocalName = iTextProvider.GetText("", "", parameterName),
                                     AveragingMode = AveragingMode.LinearMath,
-                                    Weighting = AcousticalWeightingType.NoWeighting,
+                                    Weighting = AcousticalWeightingType.None,
                                     AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                 };
 
@@ -778,7 +778,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     Name = parameterName,
                                     LocalName = iTextProvider.GetText("", "", parameterName),
                                     AveragingMode = AveragingMode.LinearMath,
-                                    Weighting = AcousticalWeightingType.NoWeighting,
+                                    Weighting = AcousticalWeightingType.None,
                                     AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                 };
 
@@ -808,7 +808,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(configuration, GeneralHelper.FromdB100(rwpl2));
 
@@ -820,7 +820,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(configuration, GeneralHelper.FromdB100(rwpl3));
                         }
@@ -842,7 +842,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting,
+                                Weighting = AcousticalWeightingType.None,
                                 AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                             };
 
@@ -883,7 +883,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(parameterConfiguration, GeneralHelper.FromdB100(rwpl1));
 
@@ -903,7 +903,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                         Name = parameterName,
                                         LocalName = iTextProvider.GetText("", "", parameterName),
                                         AveragingMode = AveragingMode.LinearMath,
-                                        Weighting = AcousticalWeightingType.NoWeighting,
+                                        Weighting = AcousticalWeightingType.None,
                                         AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                     };
 
@@ -932,7 +932,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                         Name = parameterName,
                                         LocalName = iTextProvider.GetText("", "", parameterName),
                                         AveragingMode = AveragingMode.LinearMath,
-                                        Weighting = AcousticalWeightingType.NoWeighting,
+                                        Weighting = AcousticalWeightingType.None,
                                         AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                     };
 
@@ -956,7 +956,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                         Name = parameterName,
                                         LocalName = iTextProvider.GetText("", "", parameterName),
                                         AveragingMode = AveragingMode.LinearMath,
-                                        Weighting = AcousticalWeightingType.NoWeighting,
+                                        Weighting = AcousticalWeightingType.None,
                                         AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                     };
 
@@ -984,7 +984,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(parameterConfiguration, GeneralHelper.FromdB100(rwpl2));
 
@@ -996,7 +996,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(parameterConfiguration, GeneralHelper.FromdB100(rwpl3));
                         }
@@ -1020,7 +1020,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting,
+                                Weighting = AcousticalWeightingType.None,
                                 AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                             };
 
@@ -1061,7 +1061,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(parameterConfiguration, GeneralHelper.FromdB100(rwpl1));
                             BuildingShiftedStandardLb = RefCurveValues;
@@ -1072,7 +1072,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     Name = parameterName,
                                     LocalName = iTextProvider.GetText("", "", parameterName),
                                     AveragingMode = AveragingMode.LinearMath,
-                                    Weighting = AcousticalWeightingType.NoWeighting,
+                                    Weighting = AcousticalWeightingType.None,
                                     AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                 };
 
@@ -1099,7 +1099,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     Name = parameterName,
                                     LocalName = iTextProvider.GetText("", "", parameterName),
                                     AveragingMode = AveragingMode.LinearMath,
-                                    Weighting = AcousticalWeightingType.NoWeighting,
+                                    Weighting = AcousticalWeightingType.None,
                                     AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                 };
 
@@ -1123,7 +1123,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     Name = parameterName,
                                     LocalName = iTextProvider.GetText("", "", parameterName),
                                     AveragingMode = AveragingMode.LinearMath,
-                                    Weighting = AcousticalWeightingType.NoWeighting,
+                                    Weighting = AcousticalWeightingType.None,
                                     AxisConfiguration = new DataAxisConfiguration(axisDescriptor)
                                 };
 
@@ -1150,7 +1150,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(parameterConfiguration, GeneralHelper.FromdB100(rwpl2));
 
@@ -1162,7 +1162,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                 Name = parameterName,
                                 LocalName = iTextProvider.GetText("", "", parameterName),
                                 AveragingMode = AveragingMode.LinearMath,
-                                Weighting = AcousticalWeightingType.NoWeighting
+                                Weighting = AcousticalWeightingType.None
                             };
                             project.SingleValues.Add(parameterConfiguration, GeneralHelper.FromdB100(rwpl3));
                         }

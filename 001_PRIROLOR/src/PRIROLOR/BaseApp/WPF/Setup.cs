@@ -1,5 +1,3 @@
-using PRIROLOR.BaseApp.Resources;
-using PRIROLOR.BaseApp.Shared;
 using PRIROLOR.BaseApp.WPF.ViewModels;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;

@@ -97,7 +97,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF
             catch (Exception) { }
 
             // Records the UI thread id before any other start-up code runs.
-            ThreadHelper.Initialize(Environment.CurrentManagedThreadId);
+            DORRIBEX.Shared.Core.Models.OxyPlot.ThreadHelper.Initialize(Environment.CurrentManagedThreadId);
             this.Application_Startup(this, null);
 
             Storage.DefaultCreator = StorageCreator.FileStreamCreate;

@@ -132,22 +132,21 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         // The same text provider is registered under its concrete type too, for callers that need
         // ResxTextProvider directly.
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.LanguageResources.ResxTextProvider>(() => _resxTextProvider);
-        var _saveAndLoad = new DORRIBEX.Shared.WPF.Services.SaveAndLoadSLM();
-
-        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.ISaveAndLoad>(() => _saveAndLoad);
-
-        // Program settings persist through the same SaveAndLoadSLM instance registered as
-        // ISaveAndLoad.
-        var _programSettings = new DORRIBEX.Shared.WPF.Services.ProgramSettings(new DORRIBEX.Shared.WPF.DORRIBEXSharedSettings(), _saveAndLoad);
+        // SaveAndLoadSLM keeps its paths in the program settings, so the settings come first.
+        var _programSettings = new PRIROLOR.BuildingAcoustics.WPF.Services.BaProgramSettings(_resxTextProvider);
 
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IProgramSettings>(() => _programSettings);
+
+        var _saveAndLoad = new DORRIBEX.Shared.WPF.Services.SaveAndLoadSLM(_programSettings, "Building Acoustics Partner");
+
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.ISaveAndLoad>(() => _saveAndLoad);
 
         var openSourceJson = DORRIBEX.BuildingAcoustics.Shared.Resources.OpenSourceLicences.OpenSourceLicences.OpenSourceLicencesJson;
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IOpenSourceRepository>(() => new DORRIBEX.Shared.WPF.Services.OpenSourceRepository(openSourceJson));
 
         // One project service backs both IBaProjectService and IProjectService, so project state
         // is shared between the two.
-        var projService = new DORRIBEX.Shared.Core.Ba.Services.BaProjectService(_saveAndLoad);
+        var projService = new DORRIBEX.Shared.Core.Ba.Services.BaProjectService(_saveAndLoad, _resxTextProvider, Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.Settings.ISettings>(), Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>());
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Ba.Services.IBaProjectService>(() => projService);
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProjectService>(() => projService);
         Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.WPF.Services.ICopyPasteService, DORRIBEX.Shared.WPF.Services.CopyPasteService>();

@@ -30,7 +30,6 @@ using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using MvvmCross.WeakSubscription;
 using OxyPlot;
-using DORRIBEX.LanguageResources.Strings;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
@@ -44,8 +43,6 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
-using DORRIBEX.Shared.WPF.Services.FileSearches;
-using DORRIBEX.Shared.WPF.Services.WebXi;
 using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Views;
 using Velopack;
@@ -807,7 +804,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             (_saveAndLoad as SaveAndLoadSLM)?.RemoveAppDataBaseFolderAsync();
         }
 
-        public string TransferTooltipText => ItPolicies.IsDataSharingAllowed ? GetText(nameof(SXTextLocalizer.TooltipTextTransfer)) : GetText(nameof(SXTextLocalizer.TooltipTextTransfer)) + Environment.NewLine + GetText(nameof(SXTextLocalizer.FeatureDisabled));
+        public string TransferTooltipText => ItPolicies.IsDataSharingAllowed ? GetText("TooltipTextTransfer") : GetText("TooltipTextTransfer") + Environment.NewLine + GetText("FeatureDisabled");
 
         private void OnDataSharingChanged(object sender, EventArgs e)
         {
@@ -1296,7 +1293,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                     if (MeasurementViewModel.MainTableToggleButton)
                     {
                         measurement.Item3 = MeasurementViewModel.GetTable();
-                        measurement.Item1 = GetText(nameof(SXTextLocalizer.MeasurementFull));
+                        measurement.Item1 = GetText("MeasurementFull");
                     }
                         
                     if (MeasurementViewModel.MainProfileToggleButton)
@@ -1304,7 +1301,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                         // Plots are exported at 574 × 405. A null SVG is written as an empty file.
                         var svg = (MeasurementViewModel.MainProfileViewModel as LabeledProfileViewModel)?.ExportSvgPlotModel(574, 405);
                         var VectorPath = SaveTemporarySvgImage(svg);
-                        measurement.Item1 = GetText(nameof(SXTextLocalizer.MeasurementFull));
+                        measurement.Item1 = GetText("MeasurementFull");
                         measurement.Item2 = VectorPath;
                     }
 
@@ -1316,7 +1313,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
                         var svg = SpectrumGroupViewModel.SpectrumGraphViewModel.ExportSvgPlotModel(574, 405);
                         var VectorPath = SaveTemporarySvgImage(svg);
-                        spectrum = (GetText(nameof(SXTextLocalizer.Spectrum)), VectorPath, table);
+                        spectrum = (GetText("Spectrum"), VectorPath, table);
                     }
 
                     
@@ -1373,7 +1370,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                     if (MeasurementViewModel.MainTableToggleButton)
                     {
                         measurement.Item3 = MeasurementViewModel.GetTable();
-                        measurement.Item1 = GetText(nameof(SXTextLocalizer.MeasurementFull));
+                        measurement.Item1 = GetText("MeasurementFull");
                     }
                         
                     if (MeasurementViewModel.MainProfileToggleButton)
@@ -1390,7 +1387,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                             var img = ((LabeledProfileViewModel)MeasurementViewModel.MainProfileViewModel).ExportPlotModel(574, 405);
                             imagePath = SaveTemporaryPngImage(img);
                         }
-                        measurement.Item1 = GetText(nameof(SXTextLocalizer.MeasurementFull));
+                        measurement.Item1 = GetText("MeasurementFull");
                         measurement.Item2 = imagePath;
                     }
                         
@@ -1414,7 +1411,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                             var img = SpectrumGroupViewModel.SpectrumGraphViewModel.ExportPlotModel(574, 405);
                             imagePath = SaveTemporaryPngImage(img);
                         }
-                        spectrum = (GetText(nameof(SXTextLocalizer.Spectrum)), imagePath, table); 
+                        spectrum = (GetText("Spectrum"), imagePath, table); 
                     }
                        
                     dataSource = new List<(string header, string img, string table)>
@@ -2525,15 +2522,15 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             RaisePropertyChanged(() => MeasurementData);
             currIndex = 0;
             HiddenTableItems.Clear();
-            AddHeader("IsSelected", GetText(nameof(SXTextLocalizer.Select)), ref currIndex, sort, "");
+            AddHeader("IsSelected", GetText("Select"), ref currIndex, sort, "");
             AddHeader("SetupMode", "", ref currIndex, sort);
-            AddHeader("ID", GetText(nameof(SXTextLocalizer.ID)), ref currIndex, sort);
-            AddHeader("Name", GetText(nameof(SXTextLocalizer.Name)), ref currIndex, sort);
-            AddHeader("Nickname", GetText(nameof(SXTextLocalizer.Nickname)), ref currIndex, sort);
-            AddHeader("StartTime", GetText(nameof(SXTextLocalizer.StartTimeHeader)), ref currIndex, sort);
-            AddHeader("EndTime", GetText(nameof(SXTextLocalizer.EndTimeHeader)), ref currIndex, sort);
-            AddHeader("Elapsed", GetText(nameof(SXTextLocalizer.ElapsedHeader)), ref currIndex, sort);
-            AddHeader("SerialNumber", GetText(nameof(SXTextLocalizer.SerialNumber)), ref currIndex, sort);
+            AddHeader("ID", GetText("ID"), ref currIndex, sort);
+            AddHeader("Name", GetText("Name"), ref currIndex, sort);
+            AddHeader("Nickname", GetText("Nickname"), ref currIndex, sort);
+            AddHeader("StartTime", GetText("StartTimeHeader"), ref currIndex, sort);
+            AddHeader("EndTime", GetText("EndTimeHeader"), ref currIndex, sort);
+            AddHeader("Elapsed", GetText("ElapsedHeader"), ref currIndex, sort);
+            AddHeader("SerialNumber", GetText("SerialNumber"), ref currIndex, sort);
         }
 
         private void AddHeader(string name, string localName, ref int currIndex, string sortField,
@@ -2894,7 +2891,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                 if (Keyboard.Modifiers != ModifierKeys.Control &&
                     CopyPasteService.ContainsAnnotation(measurement, allAnnotationsPath))
                     continue;
-                CPService.PasteTryCutAnnotToMeasurement(allAnnotationsPath, measurement);
+                CPService.PasteTryCutAnnotToMeasurement(allAnnotationsPath, measurement, CopyPasteDestinationType.Measurement);
             }
         }
 
@@ -2995,23 +2992,23 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             var projectFileName = Guid.NewGuid().ToString() + ".np";
             var fileName = Path.Combine(Path.GetTempPath(), projectFileName);
 
-            var task = new OfficeTask {Progress = 0, Name = GetText(nameof(SXTextLocalizer.PreparingProjectForSharing))};
+            var task = new OfficeTask {Progress = 0, Name = GetText("PreparingProjectForSharing")};
             AddTask(task);
 
             task.Status = OfficeTask.StatusTypes.Pending;
             // With ConfigureAwait(false), the code after this line can run off the UI thread.
             var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
             
-            task.Name = GetText(nameof(SXTextLocalizer.ProjectShareDone));
+            task.Name = GetText("ProjectShareDone");
             // An empty path means packing failed. The task is then shown as failed, and no mail is
             // sent.
             task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failed : OfficeTask.StatusTypes.Completed;
             task.Progress = 100;
 
             if(string.IsNullOrEmpty(pathToProject))
-                EnvMessageBox.Show(GetText(nameof(SXTextLocalizer.UnexpectedExceptionDuringPrepare)), GetText(nameof(SXTextLocalizer.Error)), MessageBoxButton.OK, BKMessageBoxIcons.Error);
+                EnvMessageBox.Show(GetText("UnexpectedExceptionDuringPrepare"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Error);
             else
-                await SendFileTo.SendMailAsync(GetText(nameof(SXTextLocalizer.AppNameNoisePartner)), projectName, pathToProject).ConfigureAwait(false);
+                await SendFileTo.SendMailAsync(GetText("AppNameNoisePartner"), projectName, pathToProject).ConfigureAwait(false);
 
             File.Delete(fileName);
             Directory.SetCurrentDirectory(savecurrentDirectory);

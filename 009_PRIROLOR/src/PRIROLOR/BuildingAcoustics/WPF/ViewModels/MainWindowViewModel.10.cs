@@ -27,7 +27,6 @@ using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Services;
-using ConverterDorribex = DORRIBEX.Shared.Core.Helpers.Converters.Converter;
 using Velopack;
 using Image = System.Windows.Controls.Image;
 

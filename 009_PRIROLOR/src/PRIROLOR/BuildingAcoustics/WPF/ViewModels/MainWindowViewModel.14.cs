@@ -17,6 +17,7 @@ using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
+using MvvmCross.WeakSubscription;
 using DORRIBEX.LanguageResources;
 using DORRIBEX.Shared.Core;
 using DORRIBEX.Shared.Core.BA.Enums;
@@ -42,7 +43,6 @@ using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.ViewModels.Wizard;
 using DORRIBEX.Shared.WPF.Views;
 using DORRIBEX.Shared.WPF.Views.Wizard;
-using Isolation = DORRIBEX.Shared.Core.Helpers.Isolation;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels;
 

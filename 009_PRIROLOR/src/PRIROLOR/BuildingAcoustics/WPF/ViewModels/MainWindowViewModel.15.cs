@@ -14,6 +14,7 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System.Windows;
+using System.IO;
 using Task = System.Threading.Tasks.Task;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels;

@@ -43,8 +43,6 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
-using static DORRIBEX.Shared.Core.Services.ILoggingService;
-using static DORRIBEX.Shared.WPF.Models.Presentation.PreviewElementType;
 using System.Text.Json;
 using System.Xml.Serialization;
 using InvalidOperationException = System.InvalidOperationException;

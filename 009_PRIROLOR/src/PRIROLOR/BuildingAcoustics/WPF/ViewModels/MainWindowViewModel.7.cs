@@ -7,6 +7,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using PRIROLOR.Platform.Data.Peltavel;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;

@@ -164,6 +164,20 @@ namespace PRIROLOR.Platform.Data.Peltavel
     /// The texts of a Dof direction and sense in the Signal XML, read back by Signal's parser
     /// (e.g. "RX" and "+").
     /// </summary>
+    /// <summary>
+    /// Provides typed look-up of metadata values
+    /// </summary>
+    public static class MetadataCollectionExtensions
+    {
+        /// <summary>
+        /// Gets the value of the item with the given name, or the default of T when there is no such item or its value is not a T.
+        /// </summary>
+        public static T GetValueByKey<T>(this IMetadataCollection metadata, string key)
+        {
+            return metadata.Contains(key) && metadata[key].Value is T value ? value : default;
+        }
+    }
+
     public static class DofExtensions
     {
         public static string ToText(this DofDirection direction)

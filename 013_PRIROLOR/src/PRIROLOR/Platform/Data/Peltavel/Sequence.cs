@@ -20,6 +20,11 @@ namespace PRIROLOR.Platform.Data.Peltavel
         public new Table Table { get { return base.Table as Table; } }
 
         /// <summary>
+        /// Gets the description of this sequence (name, id, function type, data type and descriptor groups)
+        /// </summary>
+        public SequenceDescription Description => this;
+
+        /// <summary>
         /// Gets the XML element describing this sequence, its relations, metadata and descriptor groups
         /// </summary>
         public XElement Xml

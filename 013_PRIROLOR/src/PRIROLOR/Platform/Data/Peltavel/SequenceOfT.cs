@@ -33,12 +33,12 @@ namespace PRIROLOR.Platform.Data.Peltavel
             WriteDirect(new Matrix<T>(values, values.Length / VectorLength, VectorLength), offset, count, index);
 
         /// <summary>
-        /// Returns the next deviation at or after Index and moves Index past it, or null when there
-        /// is none up to the end of the table.
+        /// Returns the next deviation at or after index (-1: the current Index) and moves Index past it,
+        /// or null when there is none up to the end of the table.
         /// </summary>
-        public Deviation<T> ReadDeviation()
+        public Deviation<T> ReadDeviation(long index = -1)
         {
-            long start = Index;
+            long start = index < 0 ? Index : index;
             if (Table.Length <= start) return null;
             var deviations = new DeviationList<T>();
             ReadDirect(deviations, (int)Math.Min(Table.Length - start, int.MaxValue), start);

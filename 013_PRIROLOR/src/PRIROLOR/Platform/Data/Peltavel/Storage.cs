@@ -168,7 +168,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
             return Open(path, accessMode, loadAllData, null, fileSystem);
         }
 
-        public static Storage Open(string path, StreamMode accessMode, bool loadAllData, StreamCreator streamCreator = null, IFileSystem fileSystem = null)
+        public static Storage Open(string path, StreamMode accessMode = StreamMode.RandomRead, bool loadAllData = false, StreamCreator streamCreator = null, IFileSystem fileSystem = null)
         {
             // Open only accepts a read-type mode. Create only accepts the two write modes. Other
             // modes are rejected before any stream is made.
@@ -303,7 +303,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
         /// Save the object as a stream-based container on disk.
         /// </summary>
         /// <param name="inArchive">Whether or not to save the data in archive format</param>
-        public void Save(bool inArchive)
+        public void Save(bool inArchive = false)
         {            
             if (!(AccessMode.ForWriting())) throw new PeltavelStructureException(string.Format("{0} cannot be called with AccessMode = {1} - requires a write type accessmode", nameof(Save), AccessMode));
             Save(inArchive, false);

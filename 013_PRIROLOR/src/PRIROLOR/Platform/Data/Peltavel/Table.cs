@@ -26,6 +26,11 @@ namespace PRIROLOR.Platform.Data.Peltavel
     public Storage Storage => ClockSource?.Storage;
 
     /// <summary>
+    /// Get the description of this table (start time, time family and sequence descriptions)
+    /// </summary>
+    public TableDescription Description => this;
+
+    /// <summary>
     /// The time family used by this table
     /// </summary>
     public override TimeFamily TimeFamily

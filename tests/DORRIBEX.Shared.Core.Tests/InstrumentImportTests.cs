@@ -1,0 +1,128 @@
+using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.Core.Services.WebXi;
+using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
+using DORRIBEX.Shared.Core.ViewModels;
+using Cheesebaron.MvxPlugins.DeviceInfo;
+using MvvmCross;
+using MvvmCross.IoC;
+using MvvmCross.Localization;
+using MvvmCross.Navigation;
+using NUnit.Framework;
+using WebXiInstrumentStandIn;
+
+namespace DORRIBEX.Shared.Core.Tests;
+
+/// <summary>Listing, importing and deleting what the instrument holds (Data/day/measurement, AppData/UnAttached/project).</summary>
+public class InstrumentImportTests
+{
+    private const string Day = Instrument.Data + "/2024_05_01", Meas = Day + "/2024_05_01_10_00_00$00_10_30$03", Total = Meas + "/m.total.peltavel";
+    private const string Project = Instrument.AppData + "/UnAttached/2024_05_01_09_00_00";
+    private WebXiInstrument _instrument;
+    private static T Get<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
+    private static IProject Current => Get<IProjectService>().CurrentProject;
+
+    private async Task Connect(DeviceType device = DeviceType.Desktop)
+    {
+        var ioc = Instrument.Wire();
+        ioc.RegisterSingleton<IDeviceInfo>(new Device(device));
+        ioc.RegisterSingleton(Answering.Create<IUploadService>());
+        ioc.LazyConstructAndRegisterSingleton<IImportService, ImportService>();
+        _instrument = Instrument.Start();
+        for (var day = 2; day <= 26; day++) // 25 older days: one more than the first page holds
+            _instrument.Set($"{Instrument.Data}/2024_04_{day:00}/2024_04_{day:00}_09_00_00$00_01_00$01/m.total.peltavel", "File: 1");
+        _instrument.Files[Total] = File.ReadAllBytes(Core.WriteTotalFile(Path.Combine(Core.Root, "slm")));
+        _instrument.Set(Total, "File: " + _instrument.Files[Total].Length);
+        Instrument.AddFile(_instrument, Project + "/project.dat", "<ArrayOfSettingsParameter><SettingsParameter><Name>Name</Name><Value>Site A</Value></SettingsParameter>" +
+            "<SettingsParameter><Name>CreationTime</Name><Value>2024-05-01T09:00:00</Value></SettingsParameter></ArrayOfSettingsParameter>");
+        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+    }
+
+    [TearDown]
+    public async Task TearDown()
+    {
+        await Get<IMultiWebXiService>().Master.DisconnectAsync();
+        _instrument.Dispose();
+        Core.Unwire();
+    }
+
+    private static async Task Until(Func<bool> done)
+    {
+        for (var i = 0; i < 200 && !done(); i++) await Task.Delay(50);
+        Assert.That(done());
+    }
+
+    [Test]
+    public async Task Measurements_AreListedLoadedMoreAndImported_WithProgress()
+    {
+        await Connect();
+        var list = new ImportMeasurementsViewModel(Get<IMvxTextProvider>(), Get<IMultiWebXiService>(), Get<IImportService>(),
+            Answering.Create<IUiAccessibilityService>(), Get<IProjectService>(), Get<IMvxNavigationService>(), Get<IOpenMeasurementDialogService>());
+        await Until(() => list.MeasurementCollection?.Count == 25);
+        var newest = list.MeasurementCollection.First();
+        Assert.That((newest.Date, newest.Entries.Single().MeasurementNumber, list.CanLoadMoreMeasurements), Is.EqualTo((new DateTime(2024, 5, 1), 3, true)));
+
+        list.NumberOfMeasurementsToLoad = 10;
+        list.LoadMoreMeasurementsCommand.Execute(null);
+        await Until(() => list.MeasurementCollection.Count == 26);
+        Assert.That((list.MeasurementCollection.Last().Date, list.CanLoadMoreMeasurements), Is.EqualTo((new DateTime(2024, 4, 2), false)));
+
+        var projects = await Get<IMultiWebXiService>().Master.GetListOfProjectsAsync();
+        Assert.That(projects.Item2.Single().Name, Is.EqualTo("Site A"));
+
+        var progress = new List<int>();
+        EventHandler<ProgressEventArgs> onProgress = (_, e) => progress.Add(e.Progress);
+        Measurement.ProgressImporting += onProgress;
+        try { await Get<IImportService>().ReadMeasurementDataAsync(newest.Entries.Single()); }
+        finally { Measurement.ProgressImporting -= onProgress; }
+
+        var imported = Current.Measurements.Single();
+        Assert.That(File.ReadAllBytes(Path.Combine(imported.MeasurementFilesPath, "m.total.peltavel")), Is.EqualTo(_instrument.Files[Total]));
+        Assert.That((progress.Count > 0, progress.Last()), Is.EqualTo((true, 50)));
+        Assert.That(_instrument.ActionLog, Has.Some.StartsWith(Meas + ":MarkArchived"));
+    }
+
+    [Test]
+    public async Task CancelledImport_AddsNothing()
+    {
+        await Connect();
+        var import = Get<IImportService>();
+        import.IsCancelled = true;
+        await import.ReadMeasurementDataAsync(Meas, false);
+        Assert.That(Current.Measurements, Is.Empty);
+    }
+
+    [Test]
+    public async Task DeletingMeasurementOrProject_AsksTheInstrument()
+    {
+        await Connect();
+        var master = Get<IMultiWebXiService>().Master;
+        var measurement = await master.ParseMeasurementMetadataAsync(Meas);
+
+        Assert.That(await master.DeleteMeasurement(measurement), Is.True);
+        Assert.That(await master.DeleteAppDataFileAsync("UnAttached/2024_05_01_09_00_00"), Is.True);
+        Assert.That(await master.DeleteMeasurement(new MeasurementMetadata { TopNodePath = Day + "/gone" }), Is.False);
+        Assert.That(_instrument.ActionLog, Is.EqualTo(new[] { Meas + ":Delete()", Project + ":Delete()" }));
+    }
+
+    [Test]
+    public async Task InstrumentGoneMidImport_ConnectionIsLost_NoDataIsImported()
+    {
+        await Connect(DeviceType.Mobile); // the heartbeat that watches the link runs off the desktop
+        var master = Get<IMultiWebXiService>().Master;
+        var measurement = await master.ParseMeasurementMetadataAsync(Meas);
+        _instrument.Dispose();
+
+        await Until(() => master.ConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost);
+        await Get<IImportService>().ReadMeasurementDataAsync(measurement);
+        Assert.That(Current.Measurements.Where(m => File.Exists(Path.Combine(m.MeasurementFilesPath, "m.total.peltavel"))), Is.Empty);
+    }
+
+    private sealed class Device(DeviceType type) : IDeviceInfo
+    {
+        public string DeviceId => "test";
+        public string Name => "test";
+        public DeviceType DeviceType => type;
+    }
+}
