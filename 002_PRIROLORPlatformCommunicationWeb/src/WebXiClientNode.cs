@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
 namespace PRIROLOR.Platform.Communication.WebXi
@@ -50,7 +51,9 @@ namespace PRIROLOR.Platform.Communication.WebXi
 
         internal void Update(string json)
         {
-            Update(JToken.Parse(json));
+            // Values are the instrument's text as sent: a date-like string stays a string.
+            using var reader = new JsonTextReader(new StringReader(json)) { DateParseHandling = DateParseHandling.None };
+            Update(JToken.ReadFrom(reader));
         }
 
         internal void Update(JToken token)

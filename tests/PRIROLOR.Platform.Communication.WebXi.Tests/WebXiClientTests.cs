@@ -13,7 +13,7 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
     public class WebXiClientTests
     {
         private const string Tree = @"{
-            'Device': { 'SerialNumber': '100123', 'Time': 1700000000 },
+            'Device': { 'SerialNumber': '100123', 'Time': 1700000000, 'Calibrated': '2024-05-01T10:00:00Z' },
             'Applications': { 'SLM': { 'State': 'Activated', 'Gain': 3 } },
             'Sequences': { 'SLM': { '7': { 'Name': 'LAeq', 'DataType': 'float32', 'TableId': 1 } } },
             'Files': { 'Log.txt': 5 } }";
@@ -46,6 +46,7 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
 
             Assert.That(m_client.Connected, Is.True);
             Assert.That(m_client.FindNode("/WebXi/Device/SerialNumber").Value, Is.EqualTo("100123"));
+            Assert.That(m_client.FindNode("/WebXi/Device/Calibrated").Value, Is.EqualTo("2024-05-01T10:00:00Z"));
             var gain = m_client.FindNode("/WebXi/Applications/SLM/Gain");
             Assert.That(gain.Value, Is.EqualTo(3L));
             Assert.That(gain.IsReadOnly, Is.True);
