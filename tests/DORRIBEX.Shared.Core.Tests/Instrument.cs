@@ -61,17 +61,15 @@ public static class Instrument
         => (client ?? Mvx.IoCProvider.Resolve<IMultiWebXiService>().Master).ConnectAsync(new Uri($"http://{host}/"), password: password);
 }
 
-/// <summary>A platform service that the core only calls: dialogs are acknowledged (OK) at once and their messages kept.</summary>
+/// <summary>A platform service that the core only calls: dialogs are acknowledged (OK) at once, other calls answer defaults.</summary>
 public class Answering : DispatchProxy
 {
-    public static readonly List<string> Messages = new();
-
     public static T Create<T>() => DispatchProxy.Create<T, Answering>();
 
     protected override object Invoke(MethodInfo method, object[] args)
     {
-        if (args?.FirstOrDefault() is AlertConfig alert) { Messages.Add(alert.Message); alert.OnAction?.Invoke(); }
-        if (args?.FirstOrDefault() is ConfirmConfig confirm) { Messages.Add(confirm.Message); confirm.OnAction?.Invoke(true); }
+        (args?.FirstOrDefault() as AlertConfig)?.OnAction?.Invoke();
+        (args?.FirstOrDefault() as ConfirmConfig)?.OnAction?.Invoke(true);
         var type = method.ReturnType;
         if (type == typeof(Task)) return Task.CompletedTask;
         if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))

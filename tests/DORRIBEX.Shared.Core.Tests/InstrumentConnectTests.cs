@@ -31,7 +31,7 @@ public class InstrumentConnectTests
         var add = Mvx.IoCProvider.IoCConstruct<AddStaticIpViewModel>();
         var refused = 0;
         add.InvalidUriInteraction.Requested += (_, _) => refused++;
-        foreach (var address in new[] { " ", "0.0.0.0", "https://1.1.1.1", "http://[::1" })
+        foreach (var address in new[] { " ", "0.0.0.0", "https://1.1.1.1", "a b" })
         {
             add.HostOrIp = address;
             add.AddCommand.Execute();

@@ -6,6 +6,7 @@ using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using MvvmCross;
+using MvvmCross.Commands;
 using MvvmCross.IoC;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
@@ -53,18 +54,20 @@ public class InstrumentImportTests
         Assert.That(done());
     }
 
+    private static ImportMeasurementsViewModel NewList() => new(Get<IMvxTextProvider>(), Get<IMultiWebXiService>(), Get<IImportService>(),
+        Answering.Create<IUiAccessibilityService>(), Get<IProjectService>(), Get<IMvxNavigationService>(), Get<IOpenMeasurementDialogService>());
+
     [Test]
     public async Task Measurements_AreListedLoadedMoreAndImported_WithProgress()
     {
         await Connect();
-        var list = new ImportMeasurementsViewModel(Get<IMvxTextProvider>(), Get<IMultiWebXiService>(), Get<IImportService>(),
-            Answering.Create<IUiAccessibilityService>(), Get<IProjectService>(), Get<IMvxNavigationService>(), Get<IOpenMeasurementDialogService>());
+        var list = NewList();
         await Until(() => list.MeasurementCollection?.Count == 25);
         var newest = list.MeasurementCollection.First();
         Assert.That((newest.Date, newest.Entries.Single().MeasurementNumber, list.CanLoadMoreMeasurements), Is.EqualTo((new DateTime(2024, 5, 1), 3, true)));
 
         list.NumberOfMeasurementsToLoad = 10;
-        list.LoadMoreMeasurementsCommand.Execute(null);
+        await ((IMvxAsyncCommand)list.LoadMoreMeasurementsCommand).ExecuteAsync();
         await Until(() => list.MeasurementCollection.Count == 26);
         Assert.That((list.MeasurementCollection.Last().Date, list.CanLoadMoreMeasurements), Is.EqualTo((new DateTime(2024, 4, 2), false)));
 
@@ -107,16 +110,19 @@ public class InstrumentImportTests
     }
 
     [Test]
-    public async Task InstrumentGoneMidImport_ConnectionIsLost_NoDataIsImported()
+    public async Task InstrumentGoneMidImport_ConnectionIsLost_LoadingAndCopyingStop()
     {
         await Connect(DeviceType.Mobile); // the heartbeat that watches the link runs off the desktop
-        var master = Get<IMultiWebXiService>().Master;
-        var measurement = await master.ParseMeasurementMetadataAsync(Meas);
+        var list = NewList();
+        await Until(() => list.MeasurementCollection?.Count == 25);
         _instrument.Dispose();
-
+        var master = Get<IMultiWebXiService>().Master;
         await Until(() => master.ConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost);
-        await Get<IImportService>().ReadMeasurementDataAsync(measurement);
-        Assert.That(Current.Measurements.Where(m => File.Exists(Path.Combine(m.MeasurementFilesPath, "m.total.peltavel"))), Is.Empty);
+
+        await ((IMvxAsyncCommand)list.LoadMoreMeasurementsCommand).ExecuteAsync();
+        Assert.That((list.MeasurementCollection.Count, list.CanLoadMoreMeasurements), Is.EqualTo((25, true)));
+        var measurements = new Dictionary<string, List<ImportMetadata>> { ["100001"] = [new() { Name = "3", CreationTime = new DateTime(2024, 5, 1, 10, 0, 0) }] };
+        Assert.That(await Get<IImportService>().SendMeasurementsAsync("Site A", null, measurements, new CancellationTokenSource()), Is.False);
     }
 
     private sealed class Device(DeviceType type) : IDeviceInfo

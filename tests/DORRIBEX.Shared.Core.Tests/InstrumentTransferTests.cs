@@ -1,6 +1,7 @@
 using DORRIBEX.Shared.Core.BA.Enums;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
+using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi;
@@ -51,7 +52,8 @@ public class InstrumentTransferTests
         ioc.LazyConstructAndRegisterSingleton<IBaUploadService, BaUploadService>();
         var instrument = await Connect();
 
-        var project = projects.CurrentProject;
+        // as the building-acoustics app creates a project (SelectProjectViewModel.CreateProjectAsync)
+        var project = projects.CurrentProject = new Project(Core.Files) { Name = "New", AppSetup = new ProjectAppSetup(null, projects.DefaultProjectAppSetup) };
         await ioc.Resolve<IBaUploadService>().UploadProject(project, "Hall", MeasurementsReuse.All);
 
         var uploaded = instrument.Files.Where(f => f.Key.StartsWith(Instrument.AppData + "/UnAttached/", StringComparison.OrdinalIgnoreCase)).Select(f => f.Value);
@@ -83,7 +85,7 @@ public class InstrumentTransferTests
     }
 
     [Test]
-    public async Task SecondInstrument_IsIdentifiedStartedWithTheMasterAndImportedFrom()
+    public async Task SecondInstrument_IsIdentifiedStartedWithTheMaster_ItsMeasurementAndMarkersCopied()
     {
         var ioc = Instrument.Wire();
         var first = await Connect();
@@ -93,6 +95,9 @@ public class InstrumentTransferTests
         const string meas = Instrument.Data + "/2024_05_01/2024_05_01_10_00_00$00_10_30$03";
         secondInstrument.Files[meas + "/m.total.peltavel"] = File.ReadAllBytes(Core.WriteTotalFile(Path.Combine(Core.Root, "slm2")));
         secondInstrument.Set(meas + "/m.total.peltavel", "File: " + secondInstrument.Files[meas + "/m.total.peltavel"].Length);
+        var markers = $"{Instrument.AppData}/Attached/2024_05_01/2024_05_01_10_00_00/{Guid.NewGuid()}"; // the measurement's marker annotation
+        Instrument.AddFile(secondInstrument, markers + ".dat", $"<ArrayOfAnnotationMetadata><AnnotationMetadata><Type>Markers</Type><File>{Path.GetFileName(markers)}.peltavel</File></AnnotationMetadata></ArrayOfAnnotationMetadata>");
+        Instrument.AddFile(secondInstrument, markers + ".peltavel", "marker setup");
 
         Assert.That((Multi.Count, Multi.InstrumentIdentification("100002")?.SerialNumber, second.IsMaster), Is.EqualTo((2, "100002", false)));
 
@@ -104,6 +109,7 @@ public class InstrumentTransferTests
         Assert.That(await Mvx.IoCProvider.IoCConstruct<Import>().CopyFrom(second, folder, meas), Is.True);
         Assert.That(Directory.GetFiles(folder, "m.total.peltavel", SearchOption.AllDirectories).Select(File.ReadAllBytes),
             Has.Some.EqualTo(secondInstrument.Files[meas + "/m.total.peltavel"]));
+        Assert.That(Directory.GetFiles(folder, PELTAVELStorageService.MarkerFileName, SearchOption.AllDirectories).Select(File.ReadAllText), Is.EqualTo(new[] { "marker setup" }));
     }
 
     /// <summary>The per-instrument copy that sending a multi-instrument project does for each connected instrument.</summary>

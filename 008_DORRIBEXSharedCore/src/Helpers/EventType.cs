@@ -16,6 +16,12 @@ namespace DORRIBEX.Shared.Core.Helpers
     {
         PageView,
         Action,
-        Exception
+        Exception,
+        Information,
+        Error,
+        Event,
+        Click,
+        UiEvent,
+        UserBehaviour
     }
 }

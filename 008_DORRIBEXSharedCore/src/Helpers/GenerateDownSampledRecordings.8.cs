@@ -362,7 +362,7 @@ public partial class GenerateDownSampledRecordings
                             func.Add(ScaleValue(srcSequence, currentValuePtr), lastElapsedAsTimeSpan.TotalSeconds, srcTimestamp);
                         }
                         
-                        foreach (var postProcessingParameter in postProcessingParameters != null ? postProcessingParameters.Where(pp => pp.PersistedName == srcSequence.ParameterName) : Enumerable.Empty<PostProcessingParameter>())
+                        foreach (var postProcessingParameter in postProcessingParameters != null ? postProcessingParameters.Where(pp => pp.PersistedName == srcSequence.Name) : Enumerable.Empty<PostProcessingParameter>())
                         {
                             var func = functions.FirstOrDefault(rf => rf.Name == postProcessingParameter.PersistedName);
                             
@@ -371,7 +371,7 @@ public partial class GenerateDownSampledRecordings
                                 // A missing Lden function is created once from the source
                                 // sequence's description and appended to the list. Later rows and
                                 // the final result pass then find it by name.
-                                var sourceSeq = sequences.FirstOrDefault(s => s.ParameterName.Equals(postProcessingParameter.ParameterName));
+                                var sourceSeq = sequences.FirstOrDefault(s => s.Name.Equals(postProcessingParameter.ParameterName));
                                 if (sourceSeq != null)
                                 {
                                     ParameterConfiguration pConf = PELTAVELStorageService.CreateDescription(srcStorage, sourceSeq);

@@ -131,7 +131,12 @@ namespace DORRIBEX.Shared.Core.Helpers
             self.Reset();
         }
         
-        public static void AutoScaleSpectrum(this Axis self, bool useEngineering)
+        /// <summary>
+        /// Shows the axis from min to max (as a zoom, so a reset returns to the full range).
+        /// </summary>
+        public static void SetScale(this Axis self, double min, double max) => self.Zoom(min, max);
+
+        public static void AutoScaleSpectrum(this Axis self, bool useEngineering = false)
         {
             var series = self.PlotModel.Series.OfType<ColumnSeries>()
                 .Where(x => x.YAxisKey == self.Key);

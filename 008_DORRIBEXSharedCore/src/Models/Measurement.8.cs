@@ -409,7 +409,7 @@ namespace DORRIBEX.Shared.Core.Models
 
                         foreach (PostProcessingParameter param in LivePostProcessingParameters)
                         {
-                            ParameterConfiguration paramKey = BroadbandBuffer.Keys.FirstOrDefault(x => x.ParameterName == param.DisplayName);
+                            ParameterConfiguration paramKey = BroadbandBuffer.Keys.FirstOrDefault(x => x.ParameterName == param.Name);
                             int currentAmountOfParameters = paramKey == null ? 0 : BroadbandBuffer[paramKey].Count;
 
                             // Only indices past what the parameter already holds are calculated,

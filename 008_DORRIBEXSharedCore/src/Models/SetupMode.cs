@@ -15,6 +15,9 @@ namespace DORRIBEX.Shared.Core.Models
         Vibration,
         FFT,
         NoMode,
-        Debug
+        Debug,
+        LimitViolationThresholds,
+        PlanCalibration,
+        SelfTest
 	}
 }

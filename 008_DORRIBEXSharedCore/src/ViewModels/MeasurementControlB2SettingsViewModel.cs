@@ -376,7 +376,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // The first non-master instrument is taken as the second device, so at most two
             // instruments are configured here.
-            var slaveWebXi = multiwebxi.FirstOrDefault(w => !w.IsMaster);
+            var slaveWebXi = (IWebXiService)multiwebxi.FirstOrDefault(w => !w.IsMaster);
 
             if (project != null && slaveWebXi != null)
             {

@@ -84,7 +84,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             var project = _projectService.CurrentProject;
             // The first instrument that is not the master is used. Any further non-master
             // instruments are not updated here.
-            var slaveWebXi = multiwebxi.FirstOrDefault(w => !w.IsMaster);
+            var slaveWebXi = (IWebXiService)multiwebxi.FirstOrDefault(w => !w.IsMaster);
             if (project != null && slaveWebXi != null)
             {
                 await Task.WhenAll(

@@ -552,8 +552,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
             {
                 Task[] tasks =
                 {
-                    _webXi.ApplyBASetupAsync(ForceSet: true),
-                    slaveWebXi.ApplyBASetupAsync(ForceSet: true)
+                    _webXi.ApplyBASetupAsync(force: true),
+                    slaveWebXi.ApplyBASetupAsync(force: true)
                 };
 
                 // This call is neither awaited nor kept, so the method returns before either
@@ -562,7 +562,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
 
             else
-                _ = await _webXi.ApplyBASetupAsync(ForceSet: true).ConfigureAwait(false);
+                _ = await _webXi.ApplyBASetupAsync(force: true).ConfigureAwait(false);
         }
 
         public override void ViewDisappearing()

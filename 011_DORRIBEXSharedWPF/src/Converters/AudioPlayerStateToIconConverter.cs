@@ -24,7 +24,7 @@ namespace DORRIBEX.Shared.WPF.Converters
 
             // Shows the action the button will perform: Pause while playing, Run in every other
             // state.
-            return state == AudioPlayerState.PLAYING ? BKIcons.Pause : BKIcons.Run;
+            return state == AudioPlayerState.Playing ? BKIcons.Pause : BKIcons.Run;
         }
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)

@@ -50,8 +50,8 @@ public class ExportTypeToEnabledConverter : IValueConverter
         // Throws if the target pushes back anything other than a bool.
         bool isChecked = (bool)value;
         // Only the Text button being checked yields Text; unchecking it, or any state of another
-        // button, yields Html.
+        // button, yields Excel.
         ExportType exportType = parameter is string param && !string.IsNullOrEmpty(param) ? (ExportType)Enum.Parse(typeof(ExportType), param) : ExportType.Text;
-        return exportType == ExportType.Text && isChecked ? ExportType.Text : ExportType.Html;
+        return exportType == ExportType.Text && isChecked ? ExportType.Text : ExportType.Excel;
     }
 }

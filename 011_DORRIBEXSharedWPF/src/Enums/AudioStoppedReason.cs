@@ -7,5 +7,7 @@ public enum AudioStoppedReason
 {
     None,
     Pause,
-    EndOfAudioFile
+    EndOfAudioFile,
+    Loop,
+    EndOfSelection
 }

@@ -21,6 +21,7 @@ using System.Text.RegularExpressions;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Marker = DORRIBEX.Shared.Core.Models.Marker;
+using BKColors = DORRIBEX.Shared.Core.Helpers.BKColors;
 
 namespace DORRIBEX.Shared.WPF.Models;
 

@@ -124,7 +124,8 @@ namespace DORRIBEX.Shared.WPF.Models
             Running,
             Success,
             Failure,
-            NoIcon
+            NoIcon,
+            Cancelled
         }
     }
 }

@@ -46,7 +46,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // the wrapped player's own reports rather than the calls made here.
                     AudioPlayerState = _audioPlayerFFplayBased.IsPlaying
                         ? AudioPlayerState.Playing
-                        : AudioPlayerState.Idle;
+                        : AudioPlayerState.Stopped;
                     break;
                 case "PlayTime":
                     // Position updates that arrive while the player is not playing, such as the
@@ -78,7 +78,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             _audioPlayerFFplayBased.Dispose();
 
-            AudioPlayerState = AudioPlayerState.Idle;
+            AudioPlayerState = AudioPlayerState.Stopped;
         }
 
         protected virtual void PlayNextClip()
@@ -234,7 +234,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         protected virtual void PlaybackStopped()
         {
-            // Stopping always disposes the wrapped player and sets the state to Idle;
+            // Stopping always disposes the wrapped player and sets the state to Stopped;
             // PlayBackStopped is not raised while a selected area is playing.
             DisposePlayer();
             if (!PlayingSelectedArea)
@@ -266,11 +266,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             set => SetProperty(ref _containsAudio, value);
         }
 
-        private AudioPlayerState? _audioPlayerState = AudioPlayerState.Idle;
+        private AudioPlayerState? _audioPlayerState = AudioPlayerState.Stopped;
 
         public AudioPlayerState AudioPlayerState
         {
-            // The field starts as Idle and the setter only accepts non-null values, so the forced
+            // The field starts as Stopped and the setter only accepts non-null values, so the forced
             // read always finds a value.
             get => _audioPlayerState!.Value;
             set
@@ -293,7 +293,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         }
 
-        public bool IsPlaying => AudioPlayerState != AudioPlayerState.Idle;
+        public bool IsPlaying => AudioPlayerState != AudioPlayerState.Stopped;
 
         public bool ShowOverlay => IsPlaying || TrackMouse;
     }

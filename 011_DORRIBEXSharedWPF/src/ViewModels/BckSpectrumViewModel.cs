@@ -13,6 +13,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
+using UIElement = System.Windows.UIElement;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

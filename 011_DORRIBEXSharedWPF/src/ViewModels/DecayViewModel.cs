@@ -22,6 +22,7 @@ using MvvmCross.Base;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using UIElement = System.Windows.UIElement;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.WPF.ViewModels

@@ -496,7 +496,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 this.SetProperty(ref this._selectedExportFormat, value);
                 // Any text other than the localized Excel label, including null, selects the
                 // tab-separated export.
-                this.ExportType = value == this.TextProvider.GetText(string.Empty, string.Empty, "ExportFormatExcel") ? ExportType.Excel : ExportType.TDV;
+                this.ExportType = value == this.TextProvider.GetText(string.Empty, string.Empty, "ExportFormatExcel") ? ExportType.Excel : ExportType.Text;
                 this.PerformPostActionText = this.ExportType == ExportType.Excel ? this._launchExcelText : this._launchExplorerText;
                 // ExportType must already be updated by the line above. The PerformPostAction
                 // setter stores its value into _launchExcel or _launchExplorer according to

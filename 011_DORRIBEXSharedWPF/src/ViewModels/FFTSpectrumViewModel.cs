@@ -42,6 +42,7 @@ using OxyColor = OxyPlot.OxyColor;
 using Clipboard = System.Windows.Clipboard;
 using HorizontalAlignment = OxyPlot.HorizontalAlignment;
 using VerticalAlignment = OxyPlot.VerticalAlignment;
+using UIElement = System.Windows.UIElement;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

@@ -35,6 +35,7 @@ using Cursors = System.Windows.Input.Cursors;
 using Microsoft.Extensions.Logging;
 using DORRIBEX.Shared.Core.Messages;
 using System;
+using UIElement = System.Windows.UIElement;
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
     public partial class MainProfileViewModel : LabeledProfileViewModel

@@ -17,6 +17,7 @@ using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Views;
+using UIElement = System.Windows.UIElement;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

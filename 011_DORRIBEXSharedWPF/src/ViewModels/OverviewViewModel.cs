@@ -35,6 +35,7 @@ using DORRIBEX.Shared.WPF.Views;
 
 using BKTimeSpan = PRIROLOR.Platform.Data.BKTimeSpan;
 using DateTimeAxis = OxyPlot.Axes.DateTimeAxis;
+using UIElement = System.Windows.UIElement;
 
 #endregion
 

@@ -7,6 +7,7 @@ using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
+using BaPostProcessingVM = DORRIBEX.Shared.Core.Ba.ViewModels.PostProcessingViewModel;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

@@ -22,6 +22,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Threading;
+using UIElement = System.Windows.UIElement;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

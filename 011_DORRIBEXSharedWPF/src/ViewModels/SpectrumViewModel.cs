@@ -29,6 +29,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using Axis = OxyPlot.Axes.Axis;
 using Point = System.Windows.Point;
+using BKColors = PRIROLOR.Platform.Presentation.WPFStyles.BKColors;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {

@@ -7,6 +7,12 @@ namespace DORRIBEX.Shared.Core.BA.Enums
     {
         None,
         All,
-        B2T2Only
+        B2T2Only,
+        // Names the callers pass (009 upload, 011 geometry/result/room edits), appended so the values above keep theirs.
+        Auto,
+        Reuse,
+        PerResult,
+        PartialDueToAppSetup,
+        Rename
     }
 }

@@ -401,7 +401,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     if (BandsAxis.BkLabelFormatter != null)
                         BandsAxis.LabelFormatter = (d) => BandsAxis.BkLabelFormatter(d, false, true);
                     BandsAxis.Labels.Clear();
-                    BandsAxis.MajorGridlineStyle = LineStyle.Hidden;
+                    BandsAxis.MajorGridlineStyle = LineStyle.None;
                     // Reference lines added by the report layouts are removed by their tag prefix.
                     var lines = Annotations
                         .Where(a => a.Tag?.ToString().StartsWith("ReferenceLine") == true).ToList();
@@ -1240,7 +1240,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
             if ((int)height % 2 == 1)
                 oxyPixels[0, (int)height - 1] = oxyPixels[0, (int)height - 2] == BKColors.BrandGreen.ToOxyColor() ? BKColors.White.ToOxyColor() : BKColors.BrandGreen.ToOxyColor();
 
-            _bbPinsbackground = OxyImage.Create(oxyPixels);
+            _bbPinsbackground = OxyImage.Create(oxyPixels, ImageFormat.Bmp);
         }
 
         private void RemoveBBPinsBackgroundAnnotations()

@@ -71,7 +71,7 @@ public class BckBKSpectrumPlotModel : BKSpectrumPlotModel
                 YAxisKey = "dBAxis",
                 StrokeThickness = PlotArea.Width < 165 ? 1 : 2,
                 Color = BKColors.SecondaryRed.ToOxyColor(),
-                Smooth = true
+                InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline
             };
 
             for (int j = 0; j < bandValues.Count; j++)

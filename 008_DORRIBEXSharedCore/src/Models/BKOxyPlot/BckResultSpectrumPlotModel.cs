@@ -61,7 +61,7 @@ public class BckResultSpectrumPlotModel : ResultSpectrumPlotModel
                 XAxisKey = "BandsAxis",
                 StrokeThickness = PlotArea.Width < 165 ? 1 : 2,
                 Color = BKColors.SecondaryRed.ToOxyColor(),
-                Smooth = true
+                InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline
             };
 
             for (int j = 0; j < bandValues.Count; j++)

@@ -29,12 +29,12 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     {
                         if (_isLightMode)
                             Series.Add(OverviewSpectrumPlotModelHelper.ToAreaSeries(
-                                areaValues.Select(s => s.Value.EnergyValues),
+                                areaValues.Select(s => s.Value.columnSeries),
                                 GraphColors.First().Value.AreaLight
                             ));
                         else
                             Series.Add(OverviewSpectrumPlotModelHelper.ToAreaSeries(
-                               areaValues.Select(s => s.Value.EnergyValues),
+                               areaValues.Select(s => s.Value.columnSeries),
                                GraphColors.First().Value.AreaDark
                            ));
                     }
@@ -42,25 +42,25 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     var dottedSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(DashedLineSeries));
                     // FirstOrDefault on a dictionary yields a default pair when nothing matches,
                     // so a null EnergyValues means no series of that type was registered.
-                    if (dottedSeries.Value.EnergyValues != null)
-                        Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(dottedSeries.Value.EnergyValues,
+                    if (dottedSeries.Value.columnSeries != null)
+                        Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(dottedSeries.Value.columnSeries,
                             BKColors.PrimaryGreen.ToOxyColor(),
                             IsReference));
 
                     var lineSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(LineSeries));
-                    if (lineSeries.Value.EnergyValues != null)
-                        Series.Add(OverviewSpectrumPlotModelHelper.ToLineSeries(lineSeries.Value.EnergyValues,
+                    if (lineSeries.Value.columnSeries != null)
+                        Series.Add(OverviewSpectrumPlotModelHelper.ToLineSeries(lineSeries.Value.columnSeries,
                             Color.FromArgb(0, 55, 90).ToOxyColor()));
                     
                     var columnSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries));
-                    if (columnSeries.Value.EnergyValues != null)
-                        Series.Add(OverviewSpectrumPlotModelHelper.ToColumnSeries(columnSeries.Value.EnergyValues,
+                    if (columnSeries.Value.columnSeries != null)
+                        Series.Add(OverviewSpectrumPlotModelHelper.ToColumnSeries(columnSeries.Value.columnSeries,
                             Color.FromArgb(0, 55, 90).ToOxyColor()));
 
                     // The cursor is centred once, preferring the line series; for example 31 line
                     // values give index 15. An index already chosen is kept.
-                    if (SelectedIndex == -1 && (lineSeries.Value.EnergyValues != null || dottedSeries.Value.EnergyValues != null))
-                        SelectedIndex = lineSeries.Value.EnergyValues != null ? lineSeries.Value.EnergyValues.Count /2 : dottedSeries.Value.EnergyValues.Count / 2;
+                    if (SelectedIndex == -1 && (lineSeries.Value.columnSeries != null || dottedSeries.Value.columnSeries != null))
+                        SelectedIndex = lineSeries.Value.columnSeries != null ? lineSeries.Value.columnSeries.Count /2 : dottedSeries.Value.columnSeries.Count / 2;
                 }
                 // All three cursor parts share one X so they move as one; this runs even with no
                 // series, leaving them at the current index.

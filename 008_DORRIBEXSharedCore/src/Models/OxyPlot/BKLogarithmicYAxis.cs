@@ -1,5 +1,7 @@
 using OxyPlot;
 using OxyPlot.Axes;
+using OxyPlot.Annotations;
+using DORRIBEX.Shared.Core.Helpers;
 namespace DORRIBEX.Shared.Core.Models.OxyPlot;
 
 

@@ -524,7 +524,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 foreach (var s in toBeRemoved)
                     Series.Remove(s);
 
-                List<Annotation> toBeRemovedA = Annotations.Where(s => (s.Tag as string)?.Contains("Impulse") == true).ToList();
+                var toBeRemovedA = Annotations.Where(s => (s.Tag as string)?.Contains("Impulse") == true).ToList();
                 foreach (var s in toBeRemovedA)
                     Annotations.Remove(s);
             }

@@ -141,8 +141,8 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                     double x2 = tendens.Points[1].X;
                     // Engineering values are converted back to dB so the 10-dB extensions below
                     // are computed on a linear dB scale.
-                    double y1 = !useEngineering ? tendens.Points[0].Y : FromEngineeringUnit(tendens.Points[0].Y);
-                    double y2 = !useEngineering ? tendens.Points[1].Y : FromEngineeringUnit(tendens.Points[1].Y);
+                    double y1 = !useEngineering ? tendens.Points[0].Y : GeneralHelper.FromEngineeringUnit(tendens.Points[0].Y);
+                    double y2 = !useEngineering ? tendens.Points[1].Y : GeneralHelper.FromEngineeringUnit(tendens.Points[1].Y);
                     // Slope k and intercept m of the line y = k·x + m through the two endpoints,
                     // always in dB even when engineering units are shown. If both points share an
                     // X the divisor is zero and k becomes infinite or NaN.
@@ -227,9 +227,9 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                             : "KI = " + prominent.KI.ToString("f" + 1) + " dB"
                         : _deviceInfo.DeviceType != DeviceType.Tablet
                             ? $"KI = {prominent.KI.ToEngineeringUnitString("f" + 1)} {UnitVibration}\n" +
-                              $"{prominenceName} = {ConvertToString(prominent.PredictedProminence.ToEngineeringUnit(), "f" + 1, true, true, true)} {UnitVibration}\n" +
-                              $"OR = {ConvertToString(prominent.Slope.ToEngineeringUnit(), "f" + 1, true, true, true)} {UnitVibration}/s\n" +
-                              $"LD = {ConvertToString(prominent.LevelDiff.ToEngineeringUnit(), "f" + 1, true, true, true)} {UnitVibration}"
+                              $"{prominenceName} = {Conversion.ConvertToString(prominent.PredictedProminence.ToEngineeringUnit(), "f" + 1, true, true, true)} {UnitVibration}\n" +
+                              $"OR = {Conversion.ConvertToString(prominent.Slope.ToEngineeringUnit(), "f" + 1, true, true, true)} {UnitVibration}/s\n" +
+                              $"LD = {Conversion.ConvertToString(prominent.LevelDiff.ToEngineeringUnit(), "f" + 1, true, true, true)} {UnitVibration}"
                             : "KI = " + prominent.KI.ToEngineeringUnitString("f" + 1) + " " + UnitVibration;
 
                     // Points[3] is the high extension added above, so the label sits at the far

@@ -130,7 +130,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 MajorGridlineStyle = LineStyle.Solid,
                 MajorGridlineThickness = 1.0,
                 MajorGridlineColor = BKColors.PlotGridLines.ToOxyColor(),
-                MinorGridlineStyle = LineStyle.Hidden,
+                MinorGridlineStyle = LineStyle.None,
                 MinorGridlineThickness = 0,
                 TextColor = BKColors.AxisTextColor.ToOxyColor(),
                 TitleColor = BKColors.AxisTextColor.ToOxyColor(),
@@ -320,7 +320,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 // delta 3, or when a category is chosen.
                 NeedCheckForScatterSeries = (hasSameDataLength && !threeOctaveBb) || Category >= 0;
 
-                var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(columnSerie.Value.bbValues, scatterSerie.Value.bbValues);
+                var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(new[] { columnSerie.Value.bbValues, scatterSerie.Value.bbValues });
 
                 // Inflated bands are used when the deltas differ but the column is not delta 3.
                 TryAddColumnSeries(columnSerie.Value.bandValues, columnSerie.Value.bbValues, weightings, !threeOctaveBb && hasSameDataLength, columnSerie.Value.useEU?.Delta == 1);

@@ -255,11 +255,11 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 MajorGridlineThickness = 1.0,
                 MajorGridlineColor = BKColors.PlotGridLines.ToOxyColor(),
                 CropGridlines = true,
-                MinorGridlineStyle = LineStyle.Hidden,
+                MinorGridlineStyle = LineStyle.None,
                 MinorGridlineThickness = 0,
                 TextColor = BKColors.AxisTextColor.ToOxyColor(),
                 TitleColor = BKColors.AxisTextColor.ToOxyColor(),
-                FontWeight = BKFontWeights.Regular,
+                FontWeight = FontWeights.Normal,
                 TitlePosition = 0.5,
                 TicklineColor = BKColors.PlotGridLines.ToOxyColor(),
                 IsAxisVisible = false,
@@ -289,7 +289,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 TitleColor = BKColors.AxisTextColor.ToOxyColor(),
                 AxislineStyle = LineStyle.Solid,
                 AxislineColor = BKColors.PlotGridLines.ToOxyColor(),
-                MinorGridlineStyle = LineStyle.Hidden,
+                MinorGridlineStyle = LineStyle.None,
                 MinorTickSize = 0,
                 LabelFormatter = GeneralHelper.LabelFormatter,
 
@@ -318,7 +318,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 TitleColor = BKColors.AxisTextColor.ToOxyColor(),
                 AxislineStyle = LineStyle.Solid,
                 AxislineColor = BKColors.PlotGridLines.ToOxyColor(),
-                MinorGridlineStyle = LineStyle.Hidden,
+                MinorGridlineStyle = LineStyle.None,
                 MinorTickSize = 0,
                 LabelFormatter = GeneralHelper.LabelFormatter,
 
@@ -712,8 +712,8 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         {
             lock (SyncRoot)
             {
-                List<Annotation> annotationsToRemove = Annotations.Where(a => a != null && a.Tag != null && a.Tag is "Tone").ToList();
-                foreach (Annotation annotation in annotationsToRemove)
+                var annotationsToRemove = Annotations.Where(a => a != null && a.Tag != null && a.Tag is "Tone").ToList();
+                foreach (var annotation in annotationsToRemove)
                     Annotations.Remove(annotation);
             }
             InvalidatePlot(false);
@@ -773,7 +773,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                         TextVerticalAlignment = VerticalAlignment.Bottom,
                         Background = OxyColor.FromAColor(225, BKColors.LightGrey.ToOxyColor()),
                         StrokeThickness = 0,
-                        FontWeight = BKFontWeights.Bold,
+                        FontWeight = FontWeights.Bold,
                         Tag = "Tone",
                         ToolTip = currentTone.AudibilityTooltip
                     };
@@ -796,7 +796,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                             TextVerticalAlignment = VerticalAlignment.Bottom,
                             Background = OxyColor.FromAColor(225, BKColors.LightGrey.ToOxyColor()),
                             StrokeThickness = 0,
-                            FontWeight = BKFontWeights.Bold,
+                            FontWeight = FontWeights.Bold,
                             Tag = "Tone",
                             ToolTip = currentTone.AudibilityTooltip
                         };
@@ -1407,7 +1407,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 RemoveAllSeries();
 
                 // Just add image and don't change axes via caller in ViewModel
-                var firstIndex = spectrum.GetFirstWithValue();
+                var firstIndex = FFTSpectrumCalc.GetFirstWithValue(spectrum);
 
                 if (spectrum?.Magnitude != null)
                 {

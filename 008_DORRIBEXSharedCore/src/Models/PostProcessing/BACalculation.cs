@@ -14,7 +14,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
         /// overwrite the caller's choice, and the caller sees the change. Any standard or task not
         /// matched here leaves all three as they were.
         /// </summary>
-        public void GetMinimumFrequencyRange(SuppStd standard, SuppTask task, SuppFunc function, ref BandwidthCpb bw, ref short lowerFrequency, ref short higherFrequency, ref string lowerFrequencyStr, ref string higherFrequencyStr)
+        public static void GetMinimumFrequencyRange(SuppStd standard, SuppTask task, SuppFunc function, ref BandwidthCpb bw, ref short lowerFrequency, ref short higherFrequency, ref string lowerFrequencyStr, ref string higherFrequencyStr)
         {
             switch (standard)
             {

@@ -174,7 +174,7 @@ public class CPBCalculation {
 	/// <returns></returns>
 	public static float[] Average(float[][] operand, out short[] stdDev)
 	{
-		PRIROLOR.Platform.Data.ADR.Measure.RoomAverageLeq avg = new PRIROLOR.Platform.Data.ADR.Measure.RoomAverageLeq();
+		RoomAverageLeq avg = new RoomAverageLeq();
 		// All rows are assumed to have the band count of row 0.
 		avg.InitAverageLeq(1, (short)operand[0].GetLength(0));
 

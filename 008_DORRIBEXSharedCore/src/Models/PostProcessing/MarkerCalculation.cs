@@ -918,7 +918,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
                 if (function is StatisticsFunction sf)
                 {
-                    sf.Add((mark as StatisticsFunction)?.Counters, marker.ElapsedTime.TotalSeconds);
+                    sf.Add((mark as StatisticsFunction)?.Counters, marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                     sf.CombinePercentileSets(mark as StatisticsFunction);
                 }
                 else if (function.Name.Contains("CPB"))
@@ -927,15 +927,15 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     {
                         case FunctionType.CPBDoseAdd:
                             var doseAddCPBFunction = function as SpectrumDoseAddFunction;
-                            doseAddCPBFunction?.Add(mark.ResultCPBSpectrum(), marker.ElapsedTime.TotalSeconds);
+                            doseAddCPBFunction?.Add(mark.ResultCPBSpectrum(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.CPBMax:
                             var maxCPBFunction = function as SpectrumMaxFunction;
-                            maxCPBFunction?.Add(mark.ResultCPBSpectrum());
+                            maxCPBFunction?.Add(mark.ResultCPBSpectrum(), mark.PeakTime);
                             break;
                         case FunctionType.CPBMin:
                             var minCPBFunction = function as SpectrumMinFunction;
-                            minCPBFunction?.Add(mark.ResultCPBSpectrum());
+                            minCPBFunction?.Add(mark.ResultCPBSpectrum(), mark.PeakTime);
                             break;
                     }
                 }
@@ -946,31 +946,31 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         case FunctionType.DoseAdd:
                         case FunctionType.DoseAddV:
                             var doseAddFunction = function as DoseAddFunction;
-                            doseAddFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            doseAddFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Max:
                         case FunctionType.MaxV:
                             var maxFunction = function as MaxFunction;
-                            maxFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            maxFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Min:
                             var minFunction = function as MinFunction;
-                            minFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            minFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.TaktMax:
                             var taktMaxFunction = function as TaktMaxFunction;
-                            taktMaxFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            taktMaxFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.SoundExposure:
                             var soundExposureFunction = function as SoundExposureFunction;
-                            soundExposureFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            soundExposureFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Lavs4Dose:
                             var lavsFunction = function as Lavs4DoseAddFunction;
-                            lavsFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            lavsFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Custom:
-                            function.Add(mark.Result(), marker.ElapsedTime.TotalSeconds);
+                            function.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Crest:
                             break;

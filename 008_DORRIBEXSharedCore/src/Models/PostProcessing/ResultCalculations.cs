@@ -136,11 +136,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     continue;
                 
                 var partitionFrequencyRange = partition.FrequencyRange;
-                // The partition's own range overrides the project setup. Only third-octave (Lev3)
-                // is kept; every other bandwidth starts from the enum default.
-                BandwidthCpb minBc = ((partitionFrequencyRange?.BandwidthDelta ?? project.AppSetup.BandwidthDelta) == (int)BandwidthCpb.Lev3)
-                    ? BandwidthCpb.Lev3
-                    : default;
+                // The partition's own range overrides the project setup. Bandwidth delta 3 is
+                // third-octave, any other (1) octave.
+                BandwidthCpb minBc = ((partitionFrequencyRange?.BandwidthDelta ?? project.AppSetup.BandwidthDelta) == 3)
+                    ? BandwidthCpb.ThirdOctaves
+                    : BandwidthCpb.Octaves;
                 BandwidthCpb actBc = minBc;
                 
                 short range = 0;

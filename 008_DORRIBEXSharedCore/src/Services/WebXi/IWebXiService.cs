@@ -235,7 +235,8 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 		PostProcessing.BACalculation.SuppFunc Function { get; }
 
 
-		Task ApplyBASetupAsync(CancellationToken token = default, bool doAsRequest = true);
+		Task<bool> ApplyBASetupAsync(CancellationToken token = default, bool doAsRequest = true, bool force = false,
+			bool functionSwitched = false, bool firstApply = false, bool applyWarmup = false);
 
 
 		Task WaitForMeasurementStopAsync();

@@ -8,6 +8,8 @@ using Acr.UserDialogs;
 using DORRIBEX.Shared.Core.Helpers;
 using System.Threading;
 using System.Threading.Tasks;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using Microsoft.Extensions.Logging;
 
 namespace DORRIBEX.Shared.Core.Services.WebXi
 {
@@ -135,6 +137,127 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
             {
                 AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToLoadProjectImage", e));
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// The building-acoustics function this instrument was last set up for by ApplyBASetupAsync.
+        /// </summary>
+        public BACalculation.SuppFunc Function { get; private set; }
+
+        /// <summary>
+        /// Applies the current project's building-acoustics setup for its current function to the
+        /// instrument's Setup nodes. ReverberationTimeMode and the Control* nodes are the instrument's
+        /// own setup names (setup.xml); the BA values without such a node are written to the Setup node
+        /// of the ProjectAppSetup property's name. Nodes the instrument lacks are skipped. Unchanged
+        /// values are not sent again unless force is set; doAsRequest false (or force) writes straight to
+        /// the node instead of through the request queue. A first apply, a warm-up, a switched
+        /// function or force also send the T2 generator's build-up (warm-up) and escape times.
+        /// </summary>
+        public async Task<bool> ApplyBASetupAsync(CancellationToken token = default, bool doAsRequest = true, bool force = false,
+            bool functionSwitched = false, bool firstApply = false, bool applyWarmup = false)
+        {
+            var project = _projectService?.CurrentProject;
+            var setup = project?.AppSetup;
+            if (setup == null || !Connected)
+                return false;
+            var function = project.CurrentFunction;
+            bool t2 = function is BACalculation.SuppFunc.T2 or BACalculation.SuppFunc.LF_t2;
+            bool b2 = function is BACalculation.SuppFunc.B2 or BACalculation.SuppFunc.LF_b2;
+            var nodes = new List<(string Name, object Value)>
+            {
+                ("ReverberationTimeMode", t2 ? 1 : 0),
+                ("BandwidthDelta", setup.BandwidthDelta),
+                ("BottomFrequency", setup.BottomFrequency),
+                ("TopFrequency", setup.TopFrequency),
+            };
+            if (t2)
+            {
+                nodes.Add(("NoOfDecays", setup.NoOfDecays));
+                nodes.Add(("ControlImpulseTriggerRepeat", setup.TriggerRepeat ? 1 : 0));
+                nodes.Add(("SourceControlT2NoiseType", (int)setup.SourceControlT2NoiseType));
+                nodes.Add(("SourceControlT2OutputGain", setup.SourceControlT2OutputGain));
+                nodes.Add(("GeneratorOnSamples", setup.GeneratorOnSamples));
+                if (firstApply || applyWarmup || functionSwitched || force)
+                {
+                    nodes.Add(("BuildUpTimeT2", setup.BuildUpTimeT2));
+                    nodes.Add(("EscapeTimeT2", setup.EscapeTimeT2));
+                }
+            }
+            else
+            {
+                var time = b2 ? setup.B2MeasurementTime : setup.L1L2MeasurementTime;
+                var preset = b2 ? setup.B2PresetTime : setup.L1L2PresetTime;
+                nodes.Add(("ControlMeasurementTimeControl", (int)time));
+                nodes.Add(("ControlPresetTime", (long)preset.TotalSeconds));
+                if (!b2)
+                    nodes.Add(("ControlImpulseTriggerLevel", setup.TriggerLevelCurrent));
+            }
+
+            bool direct = force || !doAsRequest;
+            try
+            {
+                foreach (var (name, value) in nodes)
+                {
+                    token.ThrowIfCancellationRequested();
+                    string path = SetupNodePath + name;
+                    if (!direct)
+                    {
+                        await CheckIfNodeExistAndSetNodeValue(path, value, token).ConfigureAwait(false);
+                        continue;
+                    }
+                    var node = _webXiClient.TopNode.FindNode(path);
+                    if (node == null || node.IsReadOnly)
+                        continue;
+                    object newValue = value is int i ? Convert.ToInt64(i) : value;
+                    if (node.Metadata?.DataType == typeof(bool) && newValue is long l)
+                        newValue = l != 0;
+                    await node.SetValueAsync(newValue, true, token).ConfigureAwait(false);
+                }
+                Function = function;
+                RaisePropertyChanged(nameof(Function));
+                return true;
+            }
+            catch (OperationCanceledException)
+            {
+                return false;
+            }
+            catch (Exception ex)
+            {
+                _log.LogError("webXiService: ApplyBASetupAsync Failed with message: {0}", ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// Switches the instrument's signal generator output on or off (Outputs/Generator node).
+        /// </summary>
+        public async Task SignalGeneratorStateAsync(bool on)
+        {
+            if (!Connected)
+                return;
+            if (!await CheckIfNodeExistAndSetNodeValue(OutputsNodePath + "/Generator", on ? 1 : 0).ConfigureAwait(false))
+                _log.LogError("webXiService: SignalGeneratorStateAsync: no generator output on {0}", DORRIBEXDeviceInformation?.Id);
+        }
+
+        /// <summary>
+        /// Shows a dialog on the instrument: the UI nodes take "title\nmessage" and the buttons in the
+        /// "ButtonN=value" form the dialog mirror reads back. Empty title and message with None buttons
+        /// close it. The mirror skips the change notification of this dialog once, as the app shows it itself.
+        /// </summary>
+        public async Task WebXiPopUpMessage(string? title, string message, SLMButtonTypes buttonOne, SLMButtonTypes buttonTwo)
+        {
+            if (!Connected)
+                return;
+            try
+            {
+                _formerDialogInfoTitle = string.IsNullOrEmpty(title) ? null : title;
+                await CheckIfNodeExistAndSetNodeValue(UINodePath + "DialogInformation", $"{title}\n{message}").ConfigureAwait(false);
+                await CheckIfNodeExistAndSetNodeValue(UINodePath + "DialogButtons", $"Button1={(int)buttonOne},Button2={(int)buttonTwo}").ConfigureAwait(false);
+            }
+            catch (Exception ex)
+            {
+                _log.LogError("webXiService: WebXiPopUpMessage Failed with message: {0}", ex.Message);
             }
         }
     }

@@ -11,6 +11,7 @@ using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Helpers;
 using MvvmCross.Localization;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.Models.PostProcessing;

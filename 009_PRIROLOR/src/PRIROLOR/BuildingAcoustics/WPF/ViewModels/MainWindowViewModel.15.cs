@@ -167,7 +167,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     ClearProject();
                     EnvMessageBox.Show(MainWindow.TheMainWindow, error, _textProvider.GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                     _projectService.IsBusy = false;
-                    RaisePropertyChanged(nameof(OpenError));
+                    RaisePropertyChanged("OpenError");
                 }
                 else
                 {
@@ -218,7 +218,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     // Open Measurements branch
                     SelectedSubtaskIndex = 1;
                     PopulateTree(true);
-                    RaisePropertyChanged(nameof(OpenCompleted));
+                    RaisePropertyChanged("OpenCompleted");
                     if (demoData)
                     {
                         // The demo file is a temporary copy, so it is deleted only after a
