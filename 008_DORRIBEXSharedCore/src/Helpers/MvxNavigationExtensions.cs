@@ -4,6 +4,7 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using DORRIBEX.Shared.Core.Helpers;
+using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Helpers
 {

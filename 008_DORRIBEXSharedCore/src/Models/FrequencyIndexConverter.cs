@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 
 #endregion
 

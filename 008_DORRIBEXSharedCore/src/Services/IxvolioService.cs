@@ -595,7 +595,7 @@ namespace DORRIBEX.Shared.Core.Services
       if (reconnectResult == BluetoothStates.WrongPassword)
       {
         StopReconnect();
-        var prepareData = new BluetoothHandlerViewModelPrepareData(InstrumentDeviceType.Ixvolio)
+        var prepareData = new BluetoothHandlerViewModelPrepareData()
         {
           InstrumentId = Id,
           NetworkToConnectTo = await _bluetoothHandlerService.GetCurrentWiFiAsync().ConfigureAwait(false) //currently connected network
@@ -619,7 +619,8 @@ namespace DORRIBEX.Shared.Core.Services
 
         if (deviceSeen && !cancellationTokenSource.IsCancellationRequested)
         {
-          reconnectResult = await _bluetoothHandlerService.ReconnectInstrumentToAsync(Id, await _bluetoothHandlerService.GetCurrentWiFiAsync(), 100, _projectService.CurrentProject?.IsLocked ?? false, cancellationTokenSource.Token);
+          await _bluetoothHandlerService.ReconnectInstrumentAsync(Id, 100, cancellationTokenSource.Token);
+          reconnectResult = _bluetoothHandlerService.CurrentBluetoothState;
           // After Bluetooth reports a Wi-Fi connection, the IP address reported over Bluetooth
           // becomes the new address if the host changed. That rebuilds the URLs and closes the old
           // socket. On the same host, a closed socket is reconnected directly.
@@ -921,8 +922,7 @@ namespace DORRIBEX.Shared.Core.Services
         {
           TypeAndSerialNumber = "BELROFEN 2755",
           ChangeOnInstrument = false,
-          InstrumentDeviceType = InstrumentDeviceType.Ixvolio,
-          PasswordType = PasswordType.Ixvolio,
+          PasswordType = PasswordType.Dorribex,
         }).ConfigureAwait(false);
         await _password.WaitAsync();
         return false;

@@ -84,7 +84,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.RefCurveIncrement), newValue);
                               // The upload is fire-and-forget. Any failure is not seen here, and
                               // recalculation does not wait for it.
-                              _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                              _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                               PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                           }
                       }
@@ -108,7 +108,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           if (newValue != _projectService.CurrentProject.AppSetup.EnsembleAveraging)
                           {
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.EnsembleAveraging), newValue);
-                              _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                              _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                               PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                           }
                       }
@@ -128,7 +128,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                       if (float.TryParse(value?.ToString(), out var newValue) && newValue >= 0.1 && newValue <= 10)
                       {
                           _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.T0), newValue);
-                          _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                          _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                           PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                       }
                   },
@@ -169,7 +169,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           if (newValue != _projectService.CurrentProject.AppSetup.CalculateUsing)
                           {
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.CalculateUsing), newValue);
-                              _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                              _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                               PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                           }
                       }
@@ -191,7 +191,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           if (newValue != _projectService.CurrentProject.AppSetup.CorrectForBackgroundNoise)
                           {
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.CorrectForBackgroundNoise), newValue);
-                              _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                              _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                               PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                           }
                       }
@@ -217,7 +217,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           if (newValue != _projectService.CurrentProject.AppSetup.L1Check6dBRule)
                           {
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.L1Check6dBRule), newValue);
-                              _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                              _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                               PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                           }
                       }
@@ -239,7 +239,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           if (newValue != _projectService.CurrentProject.AppSetup.L1L2CheckStdDeviation)
                           {
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.L1L2CheckStdDeviation), newValue);
-                              _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                              _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                               PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                           }
                       }
@@ -268,7 +268,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             if (newValue != _projectService.CurrentProject.AppSetup.RubberHammer)
                             {
                                 _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.RubberHammer), newValue);
-                                _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                                _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                             }
                         }
@@ -310,7 +310,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 else
                                 {
                                     _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.FloorType), newValue);
-                                    _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                                    _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                                 }
                             }
@@ -336,7 +336,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         if (float.TryParse(string_value, out var newValue) && newValue >= -10 && newValue <= 10)
                         {
                             _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.Cr), newValue);
-                            _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                            _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                         }
                     },
@@ -375,7 +375,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         if (float.TryParse(string_value, out var newValue) && newValue >= -3 && newValue <= 20)
                         {
                             _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.CL), newValue);
-                            _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                            _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                         }
                     },
@@ -416,7 +416,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             if (newValue != _projectService.CurrentProject.AppSetup.TrafficType)
                             {
                                 _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.TrafficType), newValue);
-                                _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                                _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                             }
                         }
@@ -442,7 +442,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         if (float.TryParse(string_value, out var newValue) && newValue >= -10 && newValue <= 10)
                         {
                             _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.COILR_Correction), newValue);
-                            _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                            _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                         }
                     },
@@ -475,7 +475,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         if (float.TryParse(string_value, out var newValue) && newValue >= -10 && newValue <= 10)
                         {
                             _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.OITL_Correction), newValue);
-                            _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                            _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                         }
                     },
@@ -512,7 +512,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         if (int.TryParse(string_value, out var newValue) && newValue >= 1 && newValue <= 100)
                         {
                             _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.NumberOfElements), newValue);
-                            _ = _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                            _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
                         }
                     }, GetValue = async (value) =>

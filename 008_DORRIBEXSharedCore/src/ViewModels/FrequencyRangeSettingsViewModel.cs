@@ -526,13 +526,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                                 partition.FrequencyRange.BandwidthDelta = newBandwidth;
 
-                                _projectService.UpdateAppSetup(nameof(FrequencyRange.BandwidthDelta), newBandwidth);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.BandwidthDelta), newBandwidth);
                                 // Required settings are enforced after the bandwidth is written,
                                 // so the bands are corrected against the new value.
                                 _projectService.EnforceRequiredSettings(_projectService.CurrentProject.AppSetup.Standard, partition);
 
                                 partition.FrequencyRange.ExtendFrequencyRange = false;
-                                _projectService.UpdateAppSetup(nameof(FrequencyRange.ExtendFrequencyRange), false);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.ExtendFrequencyRange), false);
                             }
                             
                             // When no partition qualified, AppSetup is still switched, so
@@ -542,9 +542,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 _projectService.UpdateAppSetup("SerialBands", "");
                                 _projectService.UpdateAppSetup("T2SerialBands", "");
 
-                                _projectService.UpdateAppSetup(nameof(FrequencyRange.BandwidthDelta), newBandwidth);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.BandwidthDelta), newBandwidth);
                                 _projectService.EnforceRequiredAppSetupFrequencySettings(_projectService.CurrentProject.AppSetup.Standard, _projectService.CurrentProject.AppSetup);
-                                _projectService.UpdateAppSetup(nameof(FrequencyRange.ExtendFrequencyRange), false);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.ExtendFrequencyRange), false);
                             }
 
                             // The project is uploaded to the meter before the setup is applied
@@ -581,7 +581,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             var newFrequencyIndex = PartitionTextValues.First(t => t.Name == this["FrequencyRangeBottomFrequency"]).Values.IndexOf(selectedString);
                             // Only the AppSetup bandwidth is read here, because partition is null.
                             var newBottomFrequencyIndex = NewBottomFrequencyIndex(newFrequencyIndex, _projectService.CurrentProject);
-                            _projectService.UpdateAppSetup(nameof(FrequencyRange.BottomFrequencyDisplay), newBottomFrequencyIndex);
+                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.BottomFrequencyDisplay), newBottomFrequencyIndex);
 
                             // append to all partitions what is needed
                             foreach (var partition in _projectService.CurrentProject.Partitions.Where(p => p.TestType != SuppTask.RoomBckMeasurement && p.TestType != SuppTask.SPC))
@@ -633,14 +633,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                     // Without display frequencies, the measured bottom band
                                     // follows the display band.
                                     partition.FrequencyRange.BottomFrequency = partition.FrequencyRange.BottomFrequencyDisplay;
-                                    _projectService.UpdateAppSetup(nameof(FrequencyRange.BottomFrequency), partition.FrequencyRange.BottomFrequencyDisplay);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.BottomFrequency), partition.FrequencyRange.BottomFrequencyDisplay);
                                 }
                             }
 
                             // Keeps the AppSetup extension flag consistent with the per-partition
                             // rule above.
                             if (newBottomFrequencyIndex != 6 && _projectService.CurrentProject.AppSetup.ExtendFrequencyRange)
-                                _projectService.UpdateAppSetup(nameof(FrequencyRange.ExtendFrequencyRange), false);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.ExtendFrequencyRange), false);
 
                             ClearSerialBands(null);
                             _projectService.UploadProjectToSlm(_projectService.CurrentProject);
@@ -678,7 +678,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             // one-to-one to a display index.
                             var newTopFrequencyIndex = NewTopFrequencyIndex(newFrequencyIndex, _projectService.CurrentProject, force: true);
 
-                            _projectService.UpdateAppSetup(nameof(FrequencyRange.TopFrequencyDisplay), newTopFrequencyIndex);
+                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.TopFrequencyDisplay), newTopFrequencyIndex);
 
                             foreach (var partition in _projectService.CurrentProject.Partitions.Where(p => p.TestType != SuppTask.RoomBckMeasurement))
                             {
@@ -718,7 +718,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                     // Without display frequencies, the measured top band follows
                                     // the display band.
                                     partition.FrequencyRange.TopFrequency = newTopFrequencyIndex;
-                                    _projectService.UpdateAppSetup(nameof(FrequencyRange.TopFrequency), newTopFrequencyIndex);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.TopFrequency), newTopFrequencyIndex);
                                 }
                             }
                             ClearSerialBands(null);
@@ -793,7 +793,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                         partition.FrequencyRange.ExtendFrequencyRange = newValue;
                                 }
 
-                                _projectService.UpdateAppSetup(nameof(FrequencyRange.ExtendFrequencyRange), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.ExtendFrequencyRange), newValue);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 await _webXi.ApplyBASetupAsync();
                             }

@@ -164,7 +164,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                          var result = await _navigationService
                              .Navigate<RelativeTimePickerEditorViewModel, RelativeTimePickerEditorViewModelParameter, string>(
                                  new RelativeTimePickerEditorViewModelParameter((int)new TimeSpan(1, 0, 0).TotalSeconds,
-                                     1, ValueUnit.Sec,
+                                     1, ValueUnit.Time,
                                      _projectService?.CurrentProject?.AppSetup?.B2PresetTime ?? TimeSpan.FromSeconds(15),
                                      value.ValueType, value.Name, value.Description, input =>
                          {
@@ -294,11 +294,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                  },
                 new TextValue
                 {
-                    Name = this[nameof(LocaleKeys.MeasurementControlB2PositionMeasureType)] ?? "",
+                    Name = this["MeasurementControlB2PositionMeasureType"] ?? "",
                     Values = new System.Collections.Generic.List<string> { this["OneInstrument"], this["TwoInstruments"] },
                     Value = (int)_projectService.CurrentProject.AppSetup.B2PositionMeasureType == 0 ? this["OneInstrument"]
                         : this["TwoInstruments"],
-                    Description = string.Format(this[nameof(LocaleKeys.MeasurementControlPositionMeasureTypeDescription)], SuppFunc.B2),
+                    Description = string.Format(this["MeasurementControlPositionMeasureTypeDescription"], SuppFunc.B2),
                     SetValue = (value) =>
                     {
                         if (value is string SelectedString)
@@ -306,7 +306,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             // The index is cast to PositionMeasureType, so OneInstrument must stay
                             // first (0) and TwoInstruments second, matching the enum values.
                             var NewValue = (PositionMeasureType)TextValues
-                                .First(t => t.Name == this[nameof(LocaleKeys.MeasurementControlB2PositionMeasureType)]).Values.IndexOf(SelectedString);
+                                .First(t => t.Name == this["MeasurementControlB2PositionMeasureType"]).Values.IndexOf(SelectedString);
 
                             if (NewValue != _projectService.CurrentProject.AppSetup.B2PositionMeasureType)
                             {
@@ -318,9 +318,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     var config = new AlertConfig
                                     {
-                                        Title = this[nameof(LocaleKeys.Warning)],
-                                        Message = this[nameof(LocaleKeys.SettingWarningOnlyMultiInstrumentPositions)],
-                                        OkText = this[nameof(LocaleKeys.OK)]
+                                        Title = this["Warning"],
+                                        Message = this["SettingWarningOnlyMultiInstrumentPositions"],
+                                        OkText = this["OK"]
                                     };
                                     _userDialogs?.Alert(config);
                                 }

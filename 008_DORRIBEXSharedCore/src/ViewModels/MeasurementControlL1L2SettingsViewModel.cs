@@ -133,7 +133,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             var newValue = (MeasurementTime)(index==0?0:1);
                             if (newValue != _projectService.CurrentProject.AppSetup.L1L2MeasurementTime)
                             {
-                                _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2MeasurementTime), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2MeasurementTime), newValue);
                                 // Every setter follows the same order: write to AppSetup, upload
                                 // the project to the meter, then reapply the BA setup where
                                 // needed. The meter then receives the value that was just stored.
@@ -170,7 +170,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             // as an int, nothing is stored and no alert is shown.
                             if (_projectService?.CurrentProject?.AppSetup != null && (int.TryParse(value?.ToString(), out var newPresetTimeInSeconds)))
                             {
-                                _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2PresetTime), TimeSpan.FromSeconds(newPresetTimeInSeconds));
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2PresetTime), TimeSpan.FromSeconds(newPresetTimeInSeconds));
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 // Apply BA setup
                                 if (_projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L2 || _projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L1 || _projectService.CurrentProject.CurrentFunction == BACalculation.SuppFunc.L1andL2)
@@ -186,7 +186,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     {
                         // The picker range runs up to one hour, given as 3600 seconds, in steps of
                         // 1 second. The initial value defaults to 15 seconds, as in the row.
-                        return await _navigationService.Navigate<RelativeTimePickerEditorViewModel, RelativeTimePickerEditorViewModelParameter , string>(new RelativeTimePickerEditorViewModelParameter((long)new TimeSpan(1, 0, 0).TotalSeconds, 1,ValueUnit.Seconds,_projectService?.CurrentProject?.AppSetup?.L1L2PresetTime ?? TimeSpan.FromSeconds(15), value.ValueType, value.Name, value.Description,(input)=>
+                        return await _navigationService.Navigate<RelativeTimePickerEditorViewModel, RelativeTimePickerEditorViewModelParameter , string>(new RelativeTimePickerEditorViewModelParameter((long)new TimeSpan(1, 0, 0).TotalSeconds, 1,ValueUnit.Time,_projectService?.CurrentProject?.AppSetup?.L1L2PresetTime ?? TimeSpan.FromSeconds(15), value.ValueType, value.Name, value.Description,(input)=>
                         {
                             // Non-numeric input passes this validator because null means valid.
                             // Zero and negative values are rejected.
@@ -240,14 +240,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                                 // under parallel mode.
                                                 _projectService.CurrentProject.DetachMeasurementFromProject(dt, false);
                                             }
-                                            _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.MeasurementMode), newValue);
+                                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasurementMode), newValue);
                                             if (newValue == MeasurementMode.Parallel)
                                             {
                                                 // Parallel mode has no serial bands. The band list
                                                 // is cleared both in AppSetup and on the current
                                                 // partition, and the current band is reset to 0 so
                                                 // they stay in step.
-                                                _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.SerialBands), "");
+                                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SerialBands), "");
                                                 _projectService.CurrentProject.CurrentPartition.SerialBands = "";
                                                 _projectService.CurrentProject.CurrentSerialBand = 0;
                                             }
@@ -262,10 +262,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 }
                                 else
                                 {
-                                    _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.MeasurementMode), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasurementMode), newValue);
                                     if (newValue == MeasurementMode.Parallel)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.SerialBands), "");
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SerialBands), "");
                                         _projectService.CurrentProject.CurrentPartition.SerialBands = "";
                                         _projectService.CurrentProject.CurrentSerialBand = 0;
                                     }
@@ -339,7 +339,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                                 {
                                                     _projectService.CurrentProject.DetachMeasurementFromProject(dt, false);
                                                 }
-                                                _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.SerialBands), newValue);
+                                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SerialBands), newValue);
                                                 _projectService.CurrentProject.CurrentPartition.SerialBands = newValue;
                                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                             })
@@ -348,7 +348,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                     }
                                     else
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.SerialBands), newValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SerialBands), newValue);
                                         _projectService.CurrentProject.CurrentPartition.SerialBands = newValue;
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
@@ -361,13 +361,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         return await _navigationService.Navigate<SerialBandsSelectorViewModel, SerialBandsSelectorViewModelPrepare, string>(new SerialBandsSelectorViewModelPrepare() { Strings = value.Values, SelectedString = value.Value, Title = value.Name,Description = value.Description, SerialBandsMode = SerialBandsModes.Setup }).ConfigureAwait(false);
                     }
                 },
-                new PartitionTextValue() { Name = this["MeasurementControlL1L2TriggerType"] , Value=(int)_projectService.CurrentProject.AppSetup.L1L2TriggerType==0?this["TriggerLevel"]:this["TriggerLevelAboveB2"], Disabled=_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled, Values= new List<string> { this["TriggerLevel"] ,this["TriggerLevelAboveB2"] }, ValueType = typeof(string), Description=this["MeasurementControlL1L2TriggerTypeDescription"],
+                new PartitionTextValue() { Name = this["MeasurementControlL1L2TriggerType"] , Value=(int)_projectService.CurrentProject.AppSetup.L1L2TriggerType==0?this["TriggerLevel"]:this["TriggerLevelAboveB2"], Disabled=_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None, Values= new List<string> { this["TriggerLevel"] ,this["TriggerLevelAboveB2"] }, ValueType = typeof(string), Description=this["MeasurementControlL1L2TriggerTypeDescription"],
                     MultiTestTypes = (SuppTask.Airborne, SuppTask.Facade),
                     SetValue = async (value) =>
                     {
                         if (value is string SelectedString)
                         {
-                            if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled)
+                            if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None)
                             {
                                 var config = new AlertConfig
                                 {
@@ -409,11 +409,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                             _userDialogs?.Alert(config);
                                             // Rejecting the change writes the old value back but
                                             // does not upload to the meter.
-                                            _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2TriggerType), oldValue);
+                                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2TriggerType), oldValue);
                                         }
                                         else
                                         {
-                                            _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2TriggerType), newValue);
+                                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2TriggerType), newValue);
                                             _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                         }
                                     }
@@ -424,7 +424,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                         // list is rebuilt from whatever was stored.
                                         try
                                         {
-                                            _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2TriggerType), newValue);
+                                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2TriggerType), newValue);
                                             _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                         }
                                         catch(Exception)
@@ -442,11 +442,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                 },
 
-                new PartitionTextValue() { Name = $"L1 {this["MeasurementControlL1L2TriggerLevel"]}" , Value=_projectService.CurrentProject.AppSetup.L1TriggerLevel.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType!=TriggerType.Level ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled, Description=this["MeasurementControlL1L2TriggerLevelDescription"],
+                new PartitionTextValue() { Name = $"L1 {this["MeasurementControlL1L2TriggerLevel"]}" , Value=_projectService.CurrentProject.AppSetup.L1TriggerLevel.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType!=TriggerType.Level ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None, Description=this["MeasurementControlL1L2TriggerLevelDescription"],
                     MultiTestTypes = (SuppTask.Airborne, SuppTask.Facade),
                     SetValue = (value) =>
                     {
-                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled)
+                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None)
                         {
                             var config = new AlertConfig
                             {
@@ -477,7 +477,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     if(_projectService.CurrentProject.AppSetup.L1TriggerLevel!=parsedValue)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1TriggerLevel), parsedValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1TriggerLevel), parsedValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -496,14 +496,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                 },
 
-                new PartitionTextValue() { Name = $"L1 {this["MeasurementControlL1L2TriggerLevelAboveB2"]}" , Value=_projectService.CurrentProject.AppSetup.L1TriggerLevelAboveB2.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.LevelAboveB2 ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled, Description=this["MeasurementControlL1L2TriggerLevelAboveB2Description"],
+                new PartitionTextValue() { Name = $"L1 {this["MeasurementControlL1L2TriggerLevelAboveB2"]}" , Value=_projectService.CurrentProject.AppSetup.L1TriggerLevelAboveB2.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.LevelAboveB2 ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None, Description=this["MeasurementControlL1L2TriggerLevelAboveB2Description"],
                     MultiTestTypes = (SuppTask.Airborne, SuppTask.Facade),
                     SetValue = (value) =>
                     {
                         // Unlike the level rows, the source-control lock here only fires together
                         // with a wrong trigger type. When the trigger type is LevelAboveB2, the
                         // value is accepted even if source control is enabled.
-                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled && _projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled && _projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.LevelAboveB2)
+                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None && _projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None && _projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.LevelAboveB2)
                         {
                             var config = new AlertConfig
                             {
@@ -534,7 +534,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     if(_projectService.CurrentProject.AppSetup.L1TriggerLevelAboveB2!=parsedValue)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1TriggerLevelAboveB2), parsedValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1TriggerLevelAboveB2), parsedValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -553,11 +553,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                 },
 
-                new PartitionTextValue() { Name = $"L2 {this["MeasurementControlL1L2TriggerLevel"]}" , Value=_projectService.CurrentProject.AppSetup.L2TriggerLevel.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType!=TriggerType.Level ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled, Description=this["MeasurementControlL1L2TriggerLevelDescription"],
+                new PartitionTextValue() { Name = $"L2 {this["MeasurementControlL1L2TriggerLevel"]}" , Value=_projectService.CurrentProject.AppSetup.L2TriggerLevel.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType!=TriggerType.Level ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None, Description=this["MeasurementControlL1L2TriggerLevelDescription"],
                     MultiTestTypes = (SuppTask.Airborne, SuppTask.Facade),
                     SetValue = (value) =>
                     {
-                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled && _projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.Level)
+                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None && _projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.Level)
                         {
                             var config = new AlertConfig
                             {
@@ -585,7 +585,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     if(_projectService.CurrentProject.AppSetup.L2TriggerLevel!=parsedValue)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2TriggerLevel), parsedValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2TriggerLevel), parsedValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -605,11 +605,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                 },
 
-                new PartitionTextValue() { Name = $"L2 {this["MeasurementControlL1L2TriggerLevelAboveB2"]}" , Value=_projectService.CurrentProject.AppSetup.L2TriggerLevelAboveB2.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType!=TriggerType.LevelAboveB2 ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled, Description=this["MeasurementControlL1L2TriggerLevelAboveB2Description"],
+                new PartitionTextValue() { Name = $"L2 {this["MeasurementControlL1L2TriggerLevelAboveB2"]}" , Value=_projectService.CurrentProject.AppSetup.L2TriggerLevelAboveB2.ToString()+ " dB", ValueType = typeof(System.Single) ,Disabled=_projectService.CurrentProject.AppSetup.L1L2TriggerType!=TriggerType.LevelAboveB2 ||_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None&&_projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None, Description=this["MeasurementControlL1L2TriggerLevelAboveB2Description"],
                     MultiTestTypes = (SuppTask.Airborne, SuppTask.Facade),
                     SetValue = (value) =>
                     {
-                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlTypeAirborne.Disabled && _projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlTypeFacade.Disabled && _projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.LevelAboveB2)
+                        if(_projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne != SourceControlEnumeration.None && _projectService.CurrentProject.AppSetup.SourceControlL1L2Facade != SourceControlEnumeration.None && _projectService.CurrentProject.AppSetup.L1L2TriggerType != TriggerType.LevelAboveB2)
                         {
                             var config = new AlertConfig
                             {
@@ -637,7 +637,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     if(_projectService.CurrentProject.AppSetup.L2TriggerLevelAboveB2!=parsedValue)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2TriggerLevelAboveB2), parsedValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2TriggerLevelAboveB2), parsedValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -690,7 +690,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                     _userDialogs?.Alert(config);
                                 }
 
-                                _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1PositionMeasureType), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1PositionMeasureType), newValue);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
 
 
@@ -756,17 +756,17 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                         };
                                         _userDialogs?.Alert(config);
                                     }
-                                    _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.MeasureL1L2), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasureL1L2), newValue);
                                     // Simultaneous measurement uses one instrument per position
                                     // and the same microphone count for L1 and L2. The L2 counts
                                     // are copied from L1 and both positions are reset to one
                                     // instrument.
                                     if(newValue==MeasureL1L2.Simultaneously)
                                     {
-                                        if(_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne!=_projectService.CurrentProject.AppSetup.L1L2L2NoOfMicAirborne)_projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2L2NoOfMicAirborne), _projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne);
-                                        if(_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade!=_projectService.CurrentProject.AppSetup.L1L2L2NoOfMicFacade)_projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2L2NoOfMicFacade), _projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade);
-                                        if(_projectService.CurrentProject.AppSetup.L1PositionMeasureType!=PositionMeasureType.OneInstrument) _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1PositionMeasureType), PositionMeasureType.OneInstrument);
-                                        if(_projectService.CurrentProject.AppSetup.L2PositionMeasureType!=PositionMeasureType.OneInstrument) _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2PositionMeasureType), PositionMeasureType.OneInstrument);
+                                        if(_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne!=_projectService.CurrentProject.AppSetup.L1L2L2NoOfMicAirborne)_projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2L2NoOfMicAirborne), _projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne);
+                                        if(_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade!=_projectService.CurrentProject.AppSetup.L1L2L2NoOfMicFacade)_projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2L2NoOfMicFacade), _projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade);
+                                        if(_projectService.CurrentProject.AppSetup.L1PositionMeasureType!=PositionMeasureType.OneInstrument) _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1PositionMeasureType), PositionMeasureType.OneInstrument);
+                                        if(_projectService.CurrentProject.AppSetup.L2PositionMeasureType!=PositionMeasureType.OneInstrument) _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2PositionMeasureType), PositionMeasureType.OneInstrument);
 
                                     }
 
@@ -821,7 +821,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 }
                                 else
                                 {
-                                    _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.MeasureL1L2L1Instrument), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasureL1L2L1Instrument), newValue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 }
                             }
@@ -855,7 +855,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 }
                                 else
                                 {
-                                    _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.ReUseL1), rvalue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.ReUseL1), rvalue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     // The averages depend on whether L1 is reused, so they are
                                     // recalculated.
@@ -878,7 +878,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         bool boolean = value.ToString() == this["On"];
                         if (boolean != _projectService.CurrentProject.AppSetup.AutoAcceptMeasurement)
                         {
-                            _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.AutoAcceptMeasurement), boolean);
+                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.AutoAcceptMeasurement), boolean);
                             _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                         }
                     },
@@ -913,11 +913,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                             OkText=this["OK"]
                                         };
                                         _userDialogs?.Alert(config);
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2ImpactTriggerType), oldValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2ImpactTriggerType), oldValue);
                                     }
                                     else
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2ImpactTriggerType), newValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2ImpactTriggerType), newValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -925,7 +925,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     try
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L1L2ImpactTriggerType), newValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L1L2ImpactTriggerType), newValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                     catch(Exception)
@@ -963,7 +963,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     if(_projectService.CurrentProject.AppSetup.L2ImpactTriggerLevel!=parsedValue)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2ImpactTriggerLevel), parsedValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2ImpactTriggerLevel), parsedValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -1004,7 +1004,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 {
                                     if(_projectService.CurrentProject.AppSetup.L2ImpactTriggerLevelAboveB2!=parsedValue)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2ImpactTriggerLevelAboveB2), parsedValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2ImpactTriggerLevelAboveB2), parsedValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -1046,7 +1046,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 }
                                 else
                                 {
-                                    _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2AudioStream), rvalue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2AudioStream), rvalue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 }
 
@@ -1088,7 +1088,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                     };
                                     _userDialogs?.Alert(config);
                                 }
-                                _projectService.UpdateAppSetup(nameof(PELTAVEL.Base.Data.FileFormat.DataModel.Acoustics.Measuring.IAppSetup.L2PositionMeasureType), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.L2PositionMeasureType), newValue);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
 
                                 // The message tells other parts of the app whether the L2

@@ -61,7 +61,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             InitializeList();
             // IsEditing is set straight away, so the screen opens in edit mode.
             IsEditing = true;
-            Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementPlanMeasurementControlLevels];
+            Name = this["MeasurementPlanMeasurementControlLevels"];
         }
 
         private void InitializeList()
@@ -70,7 +70,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2NoOfSources],
+                Name = this["MeasurementControlL1L2NoOfSources"],
                 Disabled = !_projectService.CurrentProject.AppSetup.L1L2PlannedMeasurement || ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283
                                                                                                      || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140
                                                                                                      || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283
@@ -80,12 +80,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 Value = _projectService.CurrentProject.AppSetup.L1L2NoOfSourcesAirborne.ToString(),
                 ValueType = typeof(int),
                 TestType = BACalculation.SuppTask.Airborne,
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2NoOfSourcesDescription],
+                Description = this["MeasurementControlL1L2NoOfSourcesDescription"],
                 SetValue = async (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.L1L2PlannedMeasurement)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         // Alerts are skipped if no dialog service is present. The return still
                         // happens, so nothing is saved.
                         _userDialogs?.Alert(config);
@@ -102,7 +102,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // is refused but 3 or more is allowed.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => (m.Function == BACalculation.SuppFunc.L1 || m.Function == BACalculation.SuppFunc.L2) && m.SourceNumber > number && m.TestType == BACalculation.SuppTask.Airborne))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatSource], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatSource"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -111,7 +111,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // requires exactly one source position. Any value other than 1 is refused.
                         if ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 ) && _projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne == Enums.SourceControlEnumeration.Ixvolio && _projectService.CurrentProject.AppSetup.SourceControlL1L2OutputModeAirborne == Enums.SourceControlOutputMode.DualChannel && number != 1)
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedDualRequiresOneSourcePosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedDualRequiresOneSourcePosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -121,7 +121,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // allows a different set of counts.
                         if ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 ) && _projectService.CurrentProject.AppSetup.SourceControlL1L2Airborne == Enums.SourceControlEnumeration.Ixvolio && _projectService.CurrentProject.AppSetup.SourceControlL1L2OutputModeAirborne != Enums.SourceControlOutputMode.DualChannel && number < 2)
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedSingleRequiresAtLeastTwoSources], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedSingleRequiresAtLeastTwoSources"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -148,24 +148,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // The editor's validator returns an empty string when the input is valid,
                         // or the error text to show. The 1 to 10 range here must stay the same as
                         // the range checked in SetValue.
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2NoOfSources],
+                Name = this["MeasurementControlL1L2NoOfSources"],
                 Disabled = !_projectService.CurrentProject.AppSetup.L1L2PlannedMeasurement,
                 Value = _projectService.CurrentProject.AppSetup.L2NoOfSourcesImpact.ToString(),
                 ValueType = typeof(int),
                 TestType = BACalculation.SuppTask.Impact,
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2NoOfSourcesDescription],
+                Description = this["MeasurementControlL1L2NoOfSourcesDescription"],
                 SetValue = async (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.L1L2PlannedMeasurement)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -176,7 +176,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // with a higher source number block lowering the count.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L2 && m.SourceNumber > number && m.TestType == BACalculation.SuppTask.Impact))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatSource], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatSource"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -185,7 +185,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // still accepts 1 to 3, and this check refuses them here with an alert.
                         if ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 ) && number < 4)
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedImpactRequiresAtLeastFourSources], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedImpactRequiresAtLeastFourSources"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -204,14 +204,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2NoOfSources],
+                Name = this["MeasurementControlL1L2NoOfSources"],
                 Disabled = !_projectService.CurrentProject.AppSetup.L1L2PlannedMeasurement || ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283
                                                                                                 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140
                                                                                                 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283
@@ -221,12 +221,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 Value = _projectService.CurrentProject.AppSetup.L1L2NoOfSourcesFacade.ToString(),
                 ValueType = typeof(int),
                 TestType = BACalculation.SuppTask.Facade,
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2NoOfSourcesDescription],
+                Description = this["MeasurementControlL1L2NoOfSourcesDescription"],
                 SetValue = async (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.L1L2PlannedMeasurement)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -237,21 +237,21 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // lowering the facade source count.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => (m.Function == BACalculation.SuppFunc.L1 || m.Function == BACalculation.SuppFunc.L2) && m.SourceNumber > number && m.TestType == BACalculation.SuppTask.Facade))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatSource], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatSource"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
 
                         if ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 ) && _projectService.CurrentProject.AppSetup.SourceControlL1L2Facade == Enums.SourceControlEnumeration.Ixvolio && _projectService.CurrentProject.AppSetup.SourceControlL1L2OutputModeFacade == Enums.SourceControlOutputMode.DualChannel && number != 1)
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedDualRequiresOneSourcePosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedDualRequiresOneSourcePosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
 
                         if ((_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 ) && _projectService.CurrentProject.AppSetup.SourceControlL1L2Facade == Enums.SourceControlEnumeration.Ixvolio && _projectService.CurrentProject.AppSetup.SourceControlL1L2OutputModeFacade != Enums.SourceControlOutputMode.DualChannel && number < 2)
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedSingleRequiresAtLeastTwoSources], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedSingleRequiresAtLeastTwoSources"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -270,24 +270,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L1NoOfMicPosPerSource],
+                Name = this["MeasurementControlL1L2L1NoOfMicPosPerSource"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 Value = _projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne.ToString(),
                 TestType = BACalculation.SuppTask.Airborne,
                 ValueType = typeof(int),
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L1NoOfMicPosPerSourceDescription],
+                Description = this["MeasurementControlL1L2L1NoOfMicPosPerSourceDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -299,7 +299,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // accepted.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L1 && m.Position > number && m.TestType == BACalculation.SuppTask.Airborne))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatPosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -326,24 +326,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L2NoOfMicPosPerSource],
+                Name = this["MeasurementControlL1L2L2NoOfMicPosPerSource"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 Value = _projectService.CurrentProject.AppSetup.L1L2L2NoOfMicAirborne.ToString(),
                 ValueType = typeof(int),
                 TestType = BACalculation.SuppTask.Airborne,
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L2NoOfMicPosPerSourceDescription],
+                Description = this["MeasurementControlL1L2L2NoOfMicPosPerSourceDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -352,7 +352,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     {
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L2 && m.Position > number && m.TestType == BACalculation.SuppTask.Airborne))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatPosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -379,24 +379,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L2NoOfMicPosPerSource],
+                Name = this["MeasurementControlL1L2L2NoOfMicPosPerSource"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 Value = _projectService.CurrentProject.AppSetup.L2L2NoOfMicImpact.ToString(),
                 ValueType = typeof(int),
                 TestType = BACalculation.SuppTask.Impact,
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L2NoOfMicPosPerSourceDescription],
+                Description = this["MeasurementControlL1L2L2NoOfMicPosPerSourceDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -407,7 +407,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // position blocks the change.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L2 && m.Position > number))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatPosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -426,24 +426,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L1NoOfMicPosPerSource],
+                Name = this["MeasurementControlL1L2L1NoOfMicPosPerSource"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 Value = _projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade.ToString(),
                 TestType = BACalculation.SuppTask.Facade,
                 ValueType = typeof(int),
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L1NoOfMicPosPerSourceDescription],
+                Description = this["MeasurementControlL1L2L1NoOfMicPosPerSourceDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -454,7 +454,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // measurements only.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L1 && m.Position > number && m.TestType == BACalculation.SuppTask.Facade))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatPosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -479,24 +479,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L2NoOfMicPosPerSource],
+                Name = this["MeasurementControlL1L2L2NoOfMicPosPerSource"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 Value = _projectService.CurrentProject.AppSetup.L1L2L2NoOfMicFacade.ToString(),
                 ValueType = typeof(int),
                 TestType = BACalculation.SuppTask.Facade,
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2L2NoOfMicPosPerSourceDescription],
+                Description = this["MeasurementControlL1L2L2NoOfMicPosPerSourceDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -505,7 +505,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     {
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L2 && m.Position > number && m.TestType == BACalculation.SuppTask.Facade))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatPosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -530,23 +530,23 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlB2NoOfMicPositions],
+                Name = this["MeasurementControlB2NoOfMicPositions"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 Value = _projectService.CurrentProject.AppSetup.B2NoOfMic.ToString(),
                 ValueType = typeof(int),
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlB2NoOfMicPositionsDescription],
+                Description = this["MeasurementControlB2NoOfMicPositionsDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -557,7 +557,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // carries no TestType.
                         if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.B2 && m.Position > number))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedAlreadyMeasurementsOfThatPosition], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                            var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
                             return;
                         }
@@ -575,24 +575,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, (input) =>
                     {
                         var isInt = int.TryParse(input, out int result);
-                        return !isInt ? this[DORRIBEX.Shared.Core.Resx.AppResources.NotAValidNumber] : result < 1 || result > 10 ? string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.NumberShouldBeInRange], 1, 10) : "";
+                        return !isInt ? this["NotAValidNumber"] : result < 1 || result > 10 ? string.Format(this["NumberShouldBeInRange"], 1, 10) : "";
                     })).ConfigureAwait(false);
                 }
             });
 
             partitions.Add(new PartitionTextValue
             {
-                Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2Increment],
+                Name = this["MeasurementControlL1L2Increment"],
                 Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,
                 ValueType = typeof(string),
                 Values = new System.Collections.Generic.List<string>() { this[MeasurementIncrement.MicPositionFirst.ToString()], this[MeasurementIncrement.SourcePositionFirst.ToString()] },
                 Value = this[_projectService.CurrentProject.AppSetup.L1L2Increment.ToString()],
-                Description = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2IncrementDescription],
+                Description = this["MeasurementControlL1L2IncrementDescription"],
                 SetValue = (value) =>
                 {
                     if (!_projectService.CurrentProject.AppSetup.PlannedMeasurements)
                     {
-                        var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Error], Message = this[DORRIBEX.Shared.Core.Resx.AppResources.SettingLockedNotPlanned], OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK] };
+                        var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedNotPlanned"], OkText = this["OK"] };
                         _userDialogs?.Alert(config);
                         return;
                     }
@@ -606,7 +606,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // as the MeasurementIncrement members: MicPositionFirst at index 0 and
                         // SourcePositionFirst at index 1. Reordering either one changes which
                         // setting gets stored.
-                        var val = (MeasurementIncrement)PartitionTextValues.First(t => t.Name == this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementControlL1L2Increment]).Values.IndexOf(valueString);
+                        var val = (MeasurementIncrement)PartitionTextValues.First(t => t.Name == this["MeasurementControlL1L2Increment"]).Values.IndexOf(valueString);
                         // Picking the current order again does nothing, so nothing is saved or
                         // uploaded.
                         if (val == _projectService.CurrentProject.AppSetup.L1L2Increment)
@@ -617,12 +617,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // saved after it is shown.
                         if (val == MeasurementIncrement.SourcePositionFirst && (_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO10140 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 ))
                         {
-                            var config = new AlertConfig { Title = this[DORRIBEX.Shared.Core.Resx.AppResources.Warning] };
+                            var config = new AlertConfig { Title = this["Warning"] };
                             // The standard name is looked up as a localized text keyed by the enum
                             // name. If no text provider is available, an empty string is used in
                             // its place.
-                            config.Message = string.Format(this[DORRIBEX.Shared.Core.Resx.AppResources.MicFirstRecommended], TextProvider?.GetText(DORRIBEX.Shared.Core.Resx.AppResources.ResourceManager.BaseName, "", _projectService?.CurrentProject?.AppSetup?.Standard.ToString()) ?? "");
-                            config.OkText = this[DORRIBEX.Shared.Core.Resx.AppResources.OK];
+                            config.Message = string.Format(this["MicFirstRecommended"], TextProvider?.GetText("", "", _projectService?.CurrentProject?.AppSetup?.Standard.ToString()) ?? "");
+                            config.OkText = this["OK"];
                             _userDialogs?.Alert(config);
                         }
 
@@ -646,7 +646,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (_projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == BACalculation.SuppStd.NEN2019 )
                 partitions.Add(new PartitionTextValue
                 {
-                    Name = this[DORRIBEX.Shared.Core.Resx.AppResources.MeasurementPlanMeasurementControlLFSettings],
+                    Name = this["MeasurementPlanMeasurementControlLFSettings"],
                     Value = "",
                     ValueType = typeof(string),
                     Disabled = !_projectService.CurrentProject.AppSetup.PlannedMeasurements,

@@ -148,7 +148,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                             // The setting is stored before reuse is updated and the project
                             // uploaded, so both read the new PlannedMeasurements value.
-                            _projectService.UpdateAppSetup(nameof(AppSetup.PlannedMeasurements), newState);
+                            _projectService.UpdateAppSetup(nameof(ProjectAppSetup.PlannedMeasurements), newState);
                             _projectService.UpdateReuse(newState, _projectService.CurrentProject.AppSetup);
 
                             _projectService.UploadProjectToSlm(_projectService.CurrentProject);
@@ -250,7 +250,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                         _userDialogs?.Alert(config);
                                     }
 
-                                    _projectService.UpdateAppSetup(isLF ? nameof(AppSetup.MeasurementOrderLF) : nameof(AppSetup.MeasurementOrder), result);
+                                    _projectService.UpdateAppSetup(isLF ? nameof(ProjectAppSetup.MeasurementOrderLF) : nameof(ProjectAppSetup.MeasurementOrder), result);
                                 }
                             }
                         }
@@ -309,7 +309,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 }
                                 else
                                 {
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.PartitionOrder), pOrder.TrimEnd(','));
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.PartitionOrder), pOrder.TrimEnd(','));
 
                                     // After saving, the first partition in the new order that
                                     // still exists in the project sets the current rooms and test
@@ -373,7 +373,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                             if(val2 != _projectService.CurrentProject.AppSetup.MeasurementAssistant)
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.MeasurementAssistant), val2);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasurementAssistant), val2);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         }

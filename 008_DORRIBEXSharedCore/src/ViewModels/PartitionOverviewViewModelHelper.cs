@@ -456,7 +456,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
 
 
-        public static IEnumerable<KeyValuePair<ParameterConfiguration, CPBSpectrum>> GetAverages(this IProject project, SuppFunc function, bool forceLoad, bool loadAndCalculate = true)
+        public static IEnumerable<KeyValuePair<ParameterConfiguration, CPBSpectrum>> GetAverages(this IProject project, SuppFunc function, bool forceLoad = false, bool loadAndCalculate = true)
         {
             // A forced load happens up front. Otherwise loading happens only when no average for
             // the function exists yet. With loadAndCalculate off, the stored averages are returned

@@ -161,7 +161,7 @@ public static class RatingOverviewViewmodelHelper
     /// With forceLoad the averages are always reloaded; otherwise they are loaded only when the
     /// project has an empty, non-null average list.
     /// </summary>
-    public static IEnumerable<KeyValuePair<ParameterConfiguration, CPBSpectrum>> GetAverages(this IProject project, bool forceLoad)
+    public static IEnumerable<KeyValuePair<ParameterConfiguration, CPBSpectrum>> GetAverages(this IProject project, bool forceLoad = false)
     {
         if (forceLoad)
             PELTAVELStorageService.LoadCalculatedAverages(project);

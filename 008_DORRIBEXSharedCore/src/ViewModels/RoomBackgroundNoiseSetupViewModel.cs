@@ -323,7 +323,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             new RelativeTimePickerEditorViewModelParameter(
                                  (int)TimeSpan.FromHours(1).TotalSeconds,
                                  1,
-                                 ValueUnit.Seconds,
+                                 ValueUnit.Time,
                                  _projectService?.CurrentProject?.AppSetup?.RoomBckB2PresetTime ?? TimeSpan.FromSeconds(30),
                                  value.ValueType,
                                  value.Name,

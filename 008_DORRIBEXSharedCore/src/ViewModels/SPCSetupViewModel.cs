@@ -14,6 +14,7 @@ using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.Services.WebXi.Configuration;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 
+using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 
@@ -53,7 +54,7 @@ public class SPCSetupViewModel : BaseViewModel
         // again after every successful edit.
         InitializeList();
 
-        Name = this[nameof(Resources.SPCSetup)];
+        Name = this["SPCSetup"];
     }
 
     /// <summary>
@@ -96,9 +97,9 @@ public class SPCSetupViewModel : BaseViewModel
         // SPC TAB 
         TextValue[] spcTextValues =
         [
-                new TextValue { Name = this[nameof(Resources.IndoorMethod)], ValueType = typeof(string),
-                     Values = new List<string>{ this[nameof(Resources.DiscretePoints )] , this[nameof(Resources.Scanning )]},
-                     Value = _projectService.CurrentProject.AppSetup.SpcIndoorMethod == IndoorMethod.DiscretePoints ? this[nameof(Resources.DiscretePoints )] : this[nameof(Resources.Scanning )], Description = this[nameof(Resources.IndoorMethodDescription)],
+                new TextValue { Name = this["IndoorMethod"], ValueType = typeof(string),
+                     Values = new List<string>{ this["DiscretePoints"] , this["Scanning"]},
+                     Value = _projectService.CurrentProject.AppSetup.SpcIndoorMethod == IndoorMethod.DiscretePoints ? this["DiscretePoints"] : this["Scanning"], Description = this["IndoorMethodDescription"],
                     SetValue = value =>
                     {
                         if (value is string lstring)
@@ -106,7 +107,7 @@ public class SPCSetupViewModel : BaseViewModel
                             // Any string other than the localized DiscretePoints text maps to
                             // Scanning. The comparison depends on the same localized text being
                             // used in Values.
-                            IndoorMethod lNewMethod = (lstring==this[nameof(Resources.DiscretePoints)]) ? IndoorMethod.DiscretePoints : IndoorMethod.Scanning;
+                            IndoorMethod lNewMethod = (lstring==this["DiscretePoints"]) ? IndoorMethod.DiscretePoints : IndoorMethod.Scanning;
                             if (lNewMethod != _projectService.CurrentProject.AppSetup.SpcIndoorMethod)
                             {
                                 // The method is locked as soon as any Ls, Lr or Lb measurement
@@ -114,7 +115,7 @@ public class SPCSetupViewModel : BaseViewModel
                                 // the counts and times that existing data was taken with.
                                 if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == SuppFunc.Ls || m.Function == SuppFunc.Lr || m.Function == SuppFunc.Lb))
                                 {
-                                    var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedAlreadyMeasurements)], OkText = this[nameof(Resources.OK)] };
+                                    var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurements"], OkText = this["OK"] };
                                     _userDialogs!.Alert(lConfig);
                                     return;
                                 }
@@ -123,7 +124,7 @@ public class SPCSetupViewModel : BaseViewModel
                                 // UpdateAppSetupSPCIndoorMethod then overwrites the source count,
                                 // microphone counts and timing with that method's defaults in the
                                 // project.
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SpcIndoorMethod), lNewMethod);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SpcIndoorMethod), lNewMethod);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 UpdateAppSetupSPCIndoorMethod(lNewMethod, _projectService);
                             }
@@ -135,9 +136,9 @@ public class SPCSetupViewModel : BaseViewModel
                             .ConfigureAwait(false);
                     },},
 
-                  new TextValue { Name = this[nameof(Resources.MeasurementControlL1L2Increment)], ValueType = typeof(string),
+                  new TextValue { Name = this["MeasurementControlL1L2Increment"], ValueType = typeof(string),
                      Values = new List<string>{ this[MeasurementIncrement.MicPositionFirst.ToString()] , this[MeasurementIncrement.SourcePositionFirst.ToString()]},
-                     Value = this[_projectService.CurrentProject.AppSetup.SPCIncrement.ToString()], Description = this[nameof(Resources.SPCIncrementDescription)],
+                     Value = this[_projectService.CurrentProject.AppSetup.SPCIncrement.ToString()], Description = this["SPCIncrementDescription"],
 
                     SetValue = value =>
                     {
@@ -146,12 +147,12 @@ public class SPCSetupViewModel : BaseViewModel
                             // The position in Values is cast straight to MeasurementIncrement.
                             // Index 0 becomes MicPositionFirst and index 1 becomes
                             // SourcePositionFirst, so Values must be kept in the enum's order.
-                            var newValueIndex = TextValues.First(t => t.Name == this[nameof(Resources.MeasurementControlL1L2Increment)]).Values.IndexOf(lValue);
+                            var newValueIndex = TextValues.First(t => t.Name == this["MeasurementControlL1L2Increment"]).Values.IndexOf(lValue);
                             MeasurementIncrement newValueMeasurementIncrement = (MeasurementIncrement)newValueIndex;
 
                             if (newValueMeasurementIncrement != _projectService.CurrentProject.AppSetup.SPCIncrement)
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SPCIncrement), newValueMeasurementIncrement);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCIncrement), newValueMeasurementIncrement);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         }
@@ -162,7 +163,7 @@ public class SPCSetupViewModel : BaseViewModel
                             .ConfigureAwait(false);
                     },},
 
-                   new TextValue { Name = this[nameof(Resources.MeasurementControlL1L2NoOfSources)], Value = _projectService.CurrentProject.AppSetup.SPCNoOfSources.ToString(), ValueType=typeof(int), Description = this[nameof(Resources.SPCNoOfSourcesDescription)],
+                   new TextValue { Name = this["MeasurementControlL1L2NoOfSources"], Value = _projectService.CurrentProject.AppSetup.SPCNoOfSources.ToString(), ValueType=typeof(int), Description = this["SPCNoOfSourcesDescription"],
                     SetValue = value =>
                     {
                         // Text that does not parse, or a null value, is ignored without an alert.
@@ -179,12 +180,12 @@ public class SPCSetupViewModel : BaseViewModel
                                     // or more is accepted. Raising the count is never blocked.
                                     if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => (m.Function == SuppFunc.Ls || m.Function == SuppFunc.Lr || m.Function == SuppFunc.Lb) && m.SourceNumber > newValue && m.TestType == SuppTask.SPC))
                                     {
-                                        var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedAlreadyMeasurementsOfThatSource)], OkText = this[nameof(Resources.OK)] };
+                                        var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatSource"], OkText = this["OK"] };
                                         _userDialogs?.Alert(lConfig);
                                         return;
                                     }
 
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SPCNoOfSources), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfSources), newValue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 }
                             }
@@ -199,17 +200,17 @@ public class SPCSetupViewModel : BaseViewModel
                         return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, input=> {
                             if (!int.TryParse(input, out int lValue))
                             {
-                                return this[nameof(Resources.NotAValidNumber)];
+                                return this["NotAValidNumber"];
                             }
                             else if (lValue < 2 || lValue > 10)
                             {
-                                return string.Format(this[nameof(Resources.NumberShouldBeInRange)], 2, 10);
+                                return string.Format(this["NumberShouldBeInRange"], 2, 10);
                             }
                             return "";
                         }))
                             .ConfigureAwait(false);
                     },},
-                    new TextValue { Name = this[nameof(Resources.SPCNoOfSRMicPerSource)], Value = _projectService.CurrentProject.AppSetup.SPCNoOfSRMic.ToString(), ValueType=typeof(int), Description = this[nameof(Resources.SPCNoOfSRMicPerSourceDescription)],
+                    new TextValue { Name = this["SPCNoOfSRMicPerSource"], Value = _projectService.CurrentProject.AppSetup.SPCNoOfSRMic.ToString(), ValueType=typeof(int), Description = this["SPCNoOfSRMicPerSourceDescription"],
                     SetValue = value =>
                     {
                         // In Scanning mode the source-room microphone count is fixed, and any
@@ -217,7 +218,7 @@ public class SPCSetupViewModel : BaseViewModel
                         // to 1 for that mode.
                         if (_projectService.CurrentProject.AppSetup.SpcIndoorMethod == IndoorMethod.Scanning)
                         {
-                                var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedSPCScanning)], OkText = this[nameof(Resources.OK)] };
+                                var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedSPCScanning"], OkText = this["OK"] };
                                 _userDialogs?.Alert(lConfig);
                                 return;
                         }
@@ -234,12 +235,12 @@ public class SPCSetupViewModel : BaseViewModel
                                     // position 6 or higher.
                                     if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == SuppFunc.Ls && m.Position > newValue && m.TestType == SuppTask.SPC))
                                     {
-                                        var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedAlreadyMeasurementsOfThatPosition)], OkText = this[nameof(Resources.OK)] };
+                                        var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                                         _userDialogs?.Alert(lConfig);
                                         return;
                                     }
 
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SPCNoOfSRMic), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfSRMic), newValue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 }
                             }
@@ -253,18 +254,18 @@ public class SPCSetupViewModel : BaseViewModel
                           return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, input=> {
                               if (!int.TryParse(input, out int lValue))
                               {
-                                  return this[nameof(Resources.NotAValidNumber)];
+                                  return this["NotAValidNumber"];
                               }
                               else if (_projectService.CurrentProject.AppSetup.SpcIndoorMethod == IndoorMethod.DiscretePoints && lValue < 5 || lValue > 10)
                               {
-                                  return string.Format(this[nameof(Resources.NumberShouldBeInRange)], 5, 10);
+                                  return string.Format(this["NumberShouldBeInRange"], 5, 10);
                               }
                               return "";
                           }))
                               .ConfigureAwait(false);
                     },},
 
-                    new TextValue { Name = this[nameof(Resources.SPCNoOfRPMicPerSource)], Value = _projectService.CurrentProject.AppSetup.SPCNoOfRPMic.ToString(), ValueType=typeof(int), Description = this[nameof(Resources.SPCNoOfRPMicPerSourceDescription)],
+                    new TextValue { Name = this["SPCNoOfRPMicPerSource"], Value = _projectService.CurrentProject.AppSetup.SPCNoOfRPMic.ToString(), ValueType=typeof(int), Description = this["SPCNoOfRPMicPerSourceDescription"],
                     SetValue = value =>
                     {
                         if (int.TryParse(value?.ToString(), out var newValue))
@@ -280,12 +281,12 @@ public class SPCSetupViewModel : BaseViewModel
                                     // already measured.
                                     if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => (m.Function == SuppFunc.Lr || m.Function == SuppFunc.Lb) && m.Position > newValue && m.TestType == SuppTask.SPC))
                                     {
-                                        var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedAlreadyMeasurementsOfThatPosition)], OkText = this[nameof(Resources.OK)] };
+                                        var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                                         _userDialogs?.Alert(lConfig);
                                         return;
                                     }
 
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SPCNoOfRPMic), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfRPMic), newValue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 }
                             }
@@ -298,19 +299,19 @@ public class SPCSetupViewModel : BaseViewModel
                           return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, input=> {
                               if (!int.TryParse(input, out int lValue))
                               {
-                                  return this[nameof(Resources.NotAValidNumber)];
+                                  return this["NotAValidNumber"];
                               }
                               else if (lValue < 1 || lValue > 10)
                               {
-                                  return string.Format(this[nameof(Resources.NumberShouldBeInRange)], 1, 10);
+                                  return string.Format(this["NumberShouldBeInRange"], 1, 10);
                               }
                               return "";
                           }))
                               .ConfigureAwait(false);
                     },},
-                   new TextValue { Name = this[nameof(Resources.SPCSRMeasurementTime)], Value = _projectService.CurrentProject.AppSetup.SPCSRMeasurementTime == MeasurementTime.Preset ? this[nameof(Resources.Preset)] : this[nameof(Resources.Free)],
-                     Values = new List<string>{ this[nameof(Resources.Preset )] , this[nameof(Resources.Free )]}, ValueType = typeof(string),
-                     Description = this[nameof(Resources.MeasurementControlMeasurementTimeDescription)],
+                   new TextValue { Name = this["SPCSRMeasurementTime"], Value = _projectService.CurrentProject.AppSetup.SPCSRMeasurementTime == MeasurementTime.Preset ? this["Preset"] : this["Free"],
+                     Values = new List<string>{ this["Preset"] , this["Free"]}, ValueType = typeof(string),
+                     Description = this["MeasurementControlMeasurementTimeDescription"],
                     SetValue = async (value) =>
                     {
                         if (value is string lstring)
@@ -318,12 +319,12 @@ public class SPCSetupViewModel : BaseViewModel
                             // The row is looked up by its localized name to get its Values. Index
                             // 0 means Preset, and any other index, including a string not in the
                             // list, means Free.
-                            var index = TextValues.First(t => t.Name == this[nameof(Resources.SPCSRMeasurementTime)]).Values.IndexOf(lstring);
+                            var index = TextValues.First(t => t.Name == this["SPCSRMeasurementTime"]).Values.IndexOf(lstring);
                             var newValue = (index == 0) ? MeasurementTime.Preset : MeasurementTime.Free;
 
                             if (newValue != _projectService.CurrentProject.AppSetup.SPCSRMeasurementTime)
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SPCSRMeasurementTime), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCSRMeasurementTime), newValue);
 
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 // Forcing the setup onto the instrument makes the new timing mode
@@ -338,19 +339,19 @@ public class SPCSetupViewModel : BaseViewModel
                             .ConfigureAwait(false);
                     },},
 
-                   new TextValue { Name = this[nameof(Resources.SPCRPMeasurementTime)], Value = _projectService.CurrentProject.AppSetup.SPCRPMeasurementTime == MeasurementTime.Preset ? this[nameof(Resources.Preset)] : this[nameof(Resources.Free)],
-                     Values = new List<string>{ this[nameof(Resources.Preset )] , this[nameof(Resources.Free )]}, ValueType = typeof(string),
-                     Description = this[nameof(Resources.MeasurementControlMeasurementTimeDescription)],
+                   new TextValue { Name = this["SPCRPMeasurementTime"], Value = _projectService.CurrentProject.AppSetup.SPCRPMeasurementTime == MeasurementTime.Preset ? this["Preset"] : this["Free"],
+                     Values = new List<string>{ this["Preset"] , this["Free"]}, ValueType = typeof(string),
+                     Description = this["MeasurementControlMeasurementTimeDescription"],
                     SetValue = async (value) =>
                     {
                         if (value is string lstring)
                         {
-                            var index = TextValues.First(t => t.Name == this[nameof(Resources.SPCRPMeasurementTime)]).Values.IndexOf(lstring);
+                            var index = TextValues.First(t => t.Name == this["SPCRPMeasurementTime"]).Values.IndexOf(lstring);
                             var newValue = (index == 0) ? MeasurementTime.Preset : MeasurementTime.Free;
 
                             if (newValue != _projectService.CurrentProject.AppSetup.SPCRPMeasurementTime)
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SPCRPMeasurementTime), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCRPMeasurementTime), newValue);
 
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 await _webXiService.ApplyBASetupAsync(force:true).ConfigureAwait(false);
@@ -364,16 +365,16 @@ public class SPCSetupViewModel : BaseViewModel
                     },},
 
 
-                    new TextValue { Name = this[nameof(Resources.SPCSRPresetTime)], Disabled = _projectService.CurrentProject.AppSetup.SPCSRMeasurementTime == MeasurementTime.Free, Value = _projectService.CurrentProject.AppSetup.SPCSRPresetTime.ToString(), ValueType=typeof(string), Description = this[nameof(Resources.SPCSRPresetTimeDescription)],
+                    new TextValue { Name = this["SPCSRPresetTime"], Disabled = _projectService.CurrentProject.AppSetup.SPCSRMeasurementTime == MeasurementTime.Free, Value = _projectService.CurrentProject.AppSetup.SPCSRPresetTime.ToString(), ValueType=typeof(string), Description = this["SPCSRPresetTimeDescription"],
                         SetValue = async (value) =>
                         {
                             if (_projectService.CurrentProject.AppSetup.SPCSRMeasurementTime == MeasurementTime.Free)
                             {
                                 var config = new AlertConfig
                                 {
-                                    Title = this[nameof(Resources.Error)],
-                                    Message = this[nameof(Resources.SettingLockedPresetTimeNotPermitted)],
-                                    OkText = this[nameof(Resources.OK)]
+                                    Title = this["Error"],
+                                    Message = this["SettingLockedPresetTimeNotPermitted"],
+                                    OkText = this["OK"]
                                 };
                                 _userDialogs?.Alert(config);
                                 return;
@@ -388,7 +389,7 @@ public class SPCSetupViewModel : BaseViewModel
 
                                 if (newTimeSpan != _projectService.CurrentProject.AppSetup.SPCSRPresetTime)
                                 {
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SPCSRPresetTime), newTimeSpan);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCSRPresetTime), newTimeSpan);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
 
                                     // The time is pushed to the instrument only while Ls is the
@@ -407,12 +408,12 @@ public class SPCSetupViewModel : BaseViewModel
                             // lower bound is 1 second. When no value is stored, it opens at 15
                             // seconds, the same default that UpdateAppSetupSPCIndoorMethod sets.
                             return await _navigationService.Navigate<RelativeTimePickerEditorViewModel, RelativeTimePickerEditorViewModelParameter, string>
-                                (new RelativeTimePickerEditorViewModelParameter((int)new TimeSpan(1,0,0).TotalSeconds, 1, ValueUnit.Seconds, _projectService?.CurrentProject?.AppSetup?.SPCSRPresetTime ?? TimeSpan.FromSeconds(15), value.ValueType , value.Name, value.Description, input =>
+                                (new RelativeTimePickerEditorViewModelParameter((int)new TimeSpan(1,0,0).TotalSeconds, 1, ValueUnit.Time, _projectService?.CurrentProject?.AppSetup?.SPCSRPresetTime ?? TimeSpan.FromSeconds(15), value.ValueType , value.Name, value.Description, input =>
                                 {
                                     if (int.TryParse(input, out var time))
                                     {
                                         if (TimeSpan.FromSeconds(time).TotalSeconds <= 0)
-                                            return this[nameof(Resources.ValueHasToBeGreaterThanZero)];
+                                            return this["ValueHasToBeGreaterThanZero"];
                                     }
                                     // A null return means the input is accepted, including text
                                     // that does not parse. SetValue then ignores that text.
@@ -421,16 +422,16 @@ public class SPCSetupViewModel : BaseViewModel
                         },},
 
 
-                    new TextValue { Name = this[nameof(Resources.SPCRPPresetTime)], Disabled = _projectService.CurrentProject.AppSetup.SPCRPMeasurementTime == MeasurementTime.Free, Value = _projectService.CurrentProject.AppSetup.SPCRPPresetTime.ToString(), ValueType=typeof(string), Description = this[nameof(Resources.SPCRPPresetTimeDescription)],
+                    new TextValue { Name = this["SPCRPPresetTime"], Disabled = _projectService.CurrentProject.AppSetup.SPCRPMeasurementTime == MeasurementTime.Free, Value = _projectService.CurrentProject.AppSetup.SPCRPPresetTime.ToString(), ValueType=typeof(string), Description = this["SPCRPPresetTimeDescription"],
                         SetValue = async (value) =>
                         {
                             if (_projectService.CurrentProject.AppSetup.SPCRPMeasurementTime == MeasurementTime.Free)
                             {
                                 var config = new AlertConfig
                                 {
-                                    Title = this[nameof(Resources.Error)],
-                                    Message = this[nameof(Resources.SettingLockedPresetTimeNotPermitted)],
-                                    OkText = this[nameof(Resources.OK)]
+                                    Title = this["Error"],
+                                    Message = this["SettingLockedPresetTimeNotPermitted"],
+                                    OkText = this["OK"]
                                 };
                                 _userDialogs?.Alert(config);
                                 return;
@@ -450,7 +451,7 @@ public class SPCSetupViewModel : BaseViewModel
 
                                 if (newTimeSpan != _projectService.CurrentProject.AppSetup.SPCRPPresetTime)
                                 {
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SPCRPPresetTime), newTimeSpan);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCRPPresetTime), newTimeSpan);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
 
                                     // Lr and Lb are the receiving-room functions, so only those
@@ -464,19 +465,19 @@ public class SPCSetupViewModel : BaseViewModel
                         GetValue = async value =>
                         {
                             return await _navigationService.Navigate<RelativeTimePickerEditorViewModel, RelativeTimePickerEditorViewModelParameter, string>
-                                (new RelativeTimePickerEditorViewModelParameter((int)new TimeSpan(1, 0, 0).TotalSeconds, 1, ValueUnit.Seconds, _projectService?.CurrentProject?.AppSetup?.SPCRPPresetTime ?? TimeSpan.FromSeconds(15), value.ValueType, value.Name, value.Description, input =>
+                                (new RelativeTimePickerEditorViewModelParameter((int)new TimeSpan(1, 0, 0).TotalSeconds, 1, ValueUnit.Time, _projectService?.CurrentProject?.AppSetup?.SPCRPPresetTime ?? TimeSpan.FromSeconds(15), value.ValueType, value.Name, value.Description, input =>
                                 {
                                     if (int.TryParse(input, out var time))
                                     {
                                         if (TimeSpan.FromSeconds(time).TotalSeconds <= 0)
-                                            return this[nameof(Resources.ValueHasToBeGreaterThanZero)];
+                                            return this["ValueHasToBeGreaterThanZero"];
                                     }
                                     return null;
                                 })).ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SPCTriggerLevel)] ?? "", Value = _projectService.CurrentProject.AppSetup.TriggerLevelSPC.ToString() + " dB", ValueType = typeof(float),
-                        Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC != SourceControlEnumeration.Manual, Description = this[nameof(Resources.MeasurementControlL1L2TriggerLevelDescription)],
+                    new TextValue { Name = this["SPCTriggerLevel"] ?? "", Value = _projectService.CurrentProject.AppSetup.TriggerLevelSPC.ToString() + " dB", ValueType = typeof(float),
+                        Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC != SourceControlEnumeration.Manual, Description = this["MeasurementControlL1L2TriggerLevelDescription"],
                         SetValue = value =>
                         {
                             // The trigger level is only editable under manual source control.
@@ -484,7 +485,7 @@ public class SPCSetupViewModel : BaseViewModel
                             // locked.
                             if (_projectService.CurrentProject.AppSetup.SourceControlSPC != SourceControlEnumeration.Manual)
                             {
-                                var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedIxvolio)], OkText = this[nameof(Resources.OK)] };
+                                var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedIxvolio"], OkText = this["OK"] };
                                 _userDialogs?.Alert(lConfig);
                                 return;
                             }
@@ -497,7 +498,7 @@ public class SPCSetupViewModel : BaseViewModel
                                 {
                                     if (newValue != _projectService.CurrentProject.AppSetup.TriggerLevelSPC)
                                     {
-                                        _projectService.UpdateAppSetup(nameof(AppSetup.TriggerLevelSPC), newValue);
+                                        _projectService.UpdateAppSetup(nameof(ProjectAppSetup.TriggerLevelSPC), newValue);
                                         _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                     }
                                 }
@@ -512,19 +513,19 @@ public class SPCSetupViewModel : BaseViewModel
                             return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(originalValue, value.ValueType, value.Name, value.Description, input => {
                                 if (!float.TryParse(input, out float lValue))
                                 {
-                                    return this[nameof(Resources.NotAValidNumber)];
+                                    return this["NotAValidNumber"];
                                 }
                                 else if (lValue < 0 || lValue > 120)
                                 {
-                                    return string.Format(this[nameof(Resources.NumberShouldBeInRange)], 0, 120);
+                                    return string.Format(this["NumberShouldBeInRange"], 0, 120);
                                 }
                                 return "";
                             }))
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlL1L2SourceType)], Description = this[nameof(Resources.SourceControlSourceTypeDescription)],
-                        Values = new List<string>{ this[nameof(Resources.Manual)], this[nameof(Resources.Ixvolio)] },
+                    new TextValue { Name = this["SourceControlL1L2SourceType"], Description = this["SourceControlSourceTypeDescription"],
+                        Values = new List<string>{ this["Manual"], this["Ixvolio"] },
                         Value = SourceControlEnumerationhelper.ToString(_projectService.CurrentProject.AppSetup.SourceControlSPC, TextProvider), ValueType = typeof(string),
                         SetValue = value =>
                         {
@@ -535,11 +536,11 @@ public class SPCSetupViewModel : BaseViewModel
                             // index 0 and the second entry is index 1, so this list order must
                             // match the enum. The rebuild after saving enables or disables the
                             // dependent source rows.
-                            var newSourceControl = (SourceControlEnumeration)TextValues.First(t => t.Name == this[nameof(Resources.SourceControlL1L2SourceType)]).Values.IndexOf(lstring);
+                            var newSourceControl = (SourceControlEnumeration)TextValues.First(t => t.Name == this["SourceControlL1L2SourceType"]).Values.IndexOf(lstring);
 
                             if (newSourceControl != _projectService.CurrentProject.AppSetup.SourceControlSPC)
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SourceControlSPC), newSourceControl);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SourceControlSPC), newSourceControl);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         },
@@ -549,7 +550,7 @@ public class SPCSetupViewModel : BaseViewModel
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlL1L2NoiseType)], Description = this[nameof(Resources.SourceControlT2NoiseTypeDescription)],
+                    new TextValue { Name = this["SourceControlL1L2NoiseType"], Description = this["SourceControlT2NoiseTypeDescription"],
                         Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC == SourceControlEnumeration.Manual,
                         Values = new List<string>{ SourceControlNoiseTypeHelper.ToString(SourceControlNoiseType.Pink, TextProvider), SourceControlNoiseTypeHelper.ToString(SourceControlNoiseType.White, TextProvider) },
                         Value = SourceControlNoiseTypeHelper.ToString(_projectService.CurrentProject.AppSetup.SourceControlSPCNoiseType, TextProvider), ValueType = typeof(string),
@@ -567,11 +568,11 @@ public class SPCSetupViewModel : BaseViewModel
 
                             // The order Pink then White in Values is cast to
                             // SourceControlNoiseType by index.
-                            var newNoiseType = (SourceControlNoiseType)TextValues.First(t => t.Name == this[nameof(Resources.SourceControlL1L2NoiseType)]).Values.IndexOf(lstring);
+                            var newNoiseType = (SourceControlNoiseType)TextValues.First(t => t.Name == this["SourceControlL1L2NoiseType"]).Values.IndexOf(lstring);
 
                             if (newNoiseType != _projectService.CurrentProject.AppSetup.SourceControlSPCNoiseType)
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SourceControlSPCNoiseType), newNoiseType);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SourceControlSPCNoiseType), newNoiseType);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         },
@@ -581,9 +582,9 @@ public class SPCSetupViewModel : BaseViewModel
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlL1L2EscapeTime)],
+                    new TextValue { Name = this["SourceControlL1L2EscapeTime"],
                         Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC == SourceControlEnumeration.Manual,
-                        Description = this[nameof(Resources.SourceControlL1L2EscapeTimeDescription)],
+                        Description = this["SourceControlL1L2EscapeTimeDescription"],
                         Value = (_projectService?.CurrentProject?.AppSetup?.EscapeTimeSPC ?? 1).ToString() + "s", ValueType = typeof(int),
                         SetValue = value =>
                         {
@@ -594,7 +595,7 @@ public class SPCSetupViewModel : BaseViewModel
                             // editor limits entries to 0 to 60 seconds.
                             if (_projectService?.CurrentProject?.AppSetup != null && int.TryParse(value?.ToString(), out var newValue))
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.EscapeTimeSPC), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.EscapeTimeSPC), newValue);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         },
@@ -605,18 +606,18 @@ public class SPCSetupViewModel : BaseViewModel
                             return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(_projectService?.CurrentProject?.AppSetup?.EscapeTimeSPC ?? 1, value.ValueType, value.Name, value.Description, input => {
                                 if (!int.TryParse(input, out int lValue))
                                 {
-                                    return this[nameof(Resources.NotAValidNumber)];
+                                    return this["NotAValidNumber"];
                                 }
                                 else if (lValue < 0 || lValue > 60)
                                 {
-                                    return this[nameof(Resources.EscapeTimeTimeRange)];
+                                    return this["EscapeTimeTimeRange"];
                                 }
                                 return "";
                             }))
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlL1L2BuildUpTime)], Description = this[nameof(Resources.SourceControlL1L2BuildUpTimeDescription)],
+                    new TextValue { Name = this["SourceControlL1L2BuildUpTime"], Description = this["SourceControlL1L2BuildUpTimeDescription"],
                         Value = (_projectService?.CurrentProject?.AppSetup?.BuildUpTimeSPC ?? 1).ToString() + "s", ValueType = typeof(int),
                         SetValue = value =>
                         {
@@ -625,7 +626,7 @@ public class SPCSetupViewModel : BaseViewModel
                             // only checks that the text parses.
                             if (_projectService?.CurrentProject?.AppSetup != null && int.TryParse(value?.ToString(), out var newValue))
                             {
-                                _projectService.UpdateAppSetup(nameof(AppSetup.BuildUpTimeSPC), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.BuildUpTimeSPC), newValue);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         },
@@ -634,18 +635,18 @@ public class SPCSetupViewModel : BaseViewModel
                             return await _navigationService.Navigate<TextEditorViewModel, TextEditorViewModelParameter, string>(new TextEditorViewModelParameter(_projectService?.CurrentProject?.AppSetup?.BuildUpTimeSPC ?? 1, value.ValueType, value.Name, value.Description, input => {
                                 if (!int.TryParse(input, out int lValue))
                                 {
-                                    return this[nameof(Resources.NotAValidNumber)];
+                                    return this["NotAValidNumber"];
                                 }
                                 else if (lValue <= 0 || lValue > 10)
                                 {
-                                    return this[nameof(Resources.BuildUpTimeRange)];
+                                    return this["BuildUpTimeRange"];
                                 }
                                 return "";
                             }))
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlL1L2OutputLevel)], Description = this[nameof(Resources.SourceControlT2OutputLevelDescription)],
+                    new TextValue { Name = this["SourceControlL1L2OutputLevel"], Description = this["SourceControlT2OutputLevelDescription"],
                         Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC == SourceControlEnumeration.Manual,
                         Value = (_projectService?.CurrentProject?.AppSetup?.SourceControlSPCOutputGain ?? 1).ToString() + " dB", ValueType = typeof(string),
                         SetValue = value =>
@@ -660,7 +661,7 @@ public class SPCSetupViewModel : BaseViewModel
                                 if (newValue > 0)
                                     newValue = -newValue;
 
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SourceControlSPCOutputGain), newValue);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SourceControlSPCOutputGain), newValue);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         },
@@ -676,18 +677,18 @@ public class SPCSetupViewModel : BaseViewModel
 
                                 if (!lParsed)
                                 {
-                                    return this[nameof(Resources.NotAValidNumber)];
+                                    return this["NotAValidNumber"];
                                 }
                                 else if (lValue < -90)
                                 {
-                                    return this[nameof(Resources.OutputGainRange)];
+                                    return this["OutputGainRange"];
                                 }
                                 return "";
                             }, true))
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlL1L2OutputMode)], Description = this[nameof(Resources.SourceControlOutputModeDescription)],
+                    new TextValue { Name = this["SourceControlL1L2OutputMode"], Description = this["SourceControlOutputModeDescription"],
                         Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC == SourceControlEnumeration.Manual,
                         Values = new List<string>{ SourceControlOutputModeTypeHelper.ToString(SourceControlOutputMode.Bridge, TextProvider), SourceControlOutputModeTypeHelper.ToString(SourceControlOutputMode.DualChannel, TextProvider) },
                         Value = SourceControlOutputModeTypeHelper.ToString(_projectService.CurrentProject.AppSetup.SourceControlSPCOutputMode, TextProvider), ValueType = typeof(string),
@@ -699,7 +700,7 @@ public class SPCSetupViewModel : BaseViewModel
                             if (_projectService?.CurrentProject?.AppSetup == null || value is not string lstring)
                                 return;
 
-                            var newOutputMode = (SourceControlOutputMode)TextValues.First(t => t.Name == this[nameof(Resources.SourceControlL1L2OutputMode)]).Values.IndexOf(lstring);
+                            var newOutputMode = (SourceControlOutputMode)TextValues.First(t => t.Name == this["SourceControlL1L2OutputMode"]).Values.IndexOf(lstring);
 
                             if (newOutputMode != _projectService.CurrentProject.AppSetup.SourceControlSPCOutputMode)
                             {
@@ -708,10 +709,10 @@ public class SPCSetupViewModel : BaseViewModel
                                 // written before the mode itself.
                                 if (newOutputMode == SourceControlOutputMode.DualChannel)
                                 {
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SPCNoOfSources), 1);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfSources), 1);
                                 }
 
-                                _projectService.UpdateAppSetup(nameof(AppSetup.SourceControlSPCOutputMode), newOutputMode);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SourceControlSPCOutputMode), newOutputMode);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         },
@@ -721,9 +722,9 @@ public class SPCSetupViewModel : BaseViewModel
                                 .ConfigureAwait(false);
                         },},
 
-                    new TextValue { Name = this[nameof(Resources.SourceControlPowerCompensation)], Description = this[nameof(Resources.SourceControlPowerCompressionDescription)], ValueType = typeof(string),
-                        Values = new List<string>{ this[nameof(Resources.On)], this[nameof(Resources.Off)] },
-                        Value = _projectService.CurrentProject.AppSetup.SourceControlSPCPowerCompensation ? this[nameof(Resources.On)] : this[nameof(Resources.Off)],
+                    new TextValue { Name = this["SourceControlPowerCompensation"], Description = this["SourceControlPowerCompressionDescription"], ValueType = typeof(string),
+                        Values = new List<string>{ this["On"], this["Off"] },
+                        Value = _projectService.CurrentProject.AppSetup.SourceControlSPCPowerCompensation ? this["On"] : this["Off"],
                         Disabled = _projectService.CurrentProject.AppSetup.SourceControlSPC == SourceControlEnumeration.Manual,
                         SetValue = value =>
                         {
@@ -734,11 +735,11 @@ public class SPCSetupViewModel : BaseViewModel
                             {
                                 // On is index 0 in Values and maps to true. Any other entry maps
                                 // to false.
-                                bool newValue = TextValues.First(t => t.Name == this[nameof(Resources.SourceControlPowerCompensation)]).Values.IndexOf(lstring) == 0;
+                                bool newValue = TextValues.First(t => t.Name == this["SourceControlPowerCompensation"]).Values.IndexOf(lstring) == 0;
 
                                 if (newValue != _projectService.CurrentProject.AppSetup.SourceControlSPCPowerCompensation)
                                 {
-                                    _projectService.UpdateAppSetup(nameof(AppSetup.SourceControlSPCPowerCompensation), newValue);
+                                    _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SourceControlSPCPowerCompensation), newValue);
                                     _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 }
                             }
@@ -768,7 +769,7 @@ public class SPCSetupViewModel : BaseViewModel
         {
             if (_projectService.CurrentProject.AppSetup.SourceControlSPC==SourceControlEnumeration.Manual)
             {
-                var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedManual)], OkText = this[nameof(Resources.OK)] };
+                var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedManual"], OkText = this["OK"] };
                 _userDialogs?.Alert(lConfig);
                 return true;
             }
@@ -784,22 +785,22 @@ public class SPCSetupViewModel : BaseViewModel
     /// </summary>
     public static void UpdateAppSetupSPCIndoorMethod(IndoorMethod indoorMethod, IProjectService project)
     {
-        project.UpdateAppSetup(nameof(AppSetup.SPCNoOfSources), 2);
+        project.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfSources), 2);
         if (indoorMethod == IndoorMethod.DiscretePoints)
         {
-            project.UpdateAppSetup(nameof(AppSetup.SPCNoOfSRMic), 5);
-            project.UpdateAppSetup(nameof(AppSetup.SPCNoOfRPMic), 5);
-            project.UpdateAppSetup(nameof(AppSetup.SPCRPMeasurementTime), MeasurementTime.Preset);
-            project.UpdateAppSetup(nameof(AppSetup.SPCSRMeasurementTime), MeasurementTime.Preset);
-            project.UpdateAppSetup(nameof(AppSetup.SPCSRPresetTime), TimeSpan.FromSeconds(15));
-            project.UpdateAppSetup(nameof(AppSetup.SPCRPPresetTime), TimeSpan.FromSeconds(15));
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfSRMic), 5);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfRPMic), 5);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCRPMeasurementTime), MeasurementTime.Preset);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCSRMeasurementTime), MeasurementTime.Preset);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCSRPresetTime), TimeSpan.FromSeconds(15));
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCRPPresetTime), TimeSpan.FromSeconds(15));
         }
         else if (indoorMethod == IndoorMethod.Scanning)
         {
-            project.UpdateAppSetup(nameof(AppSetup.SPCNoOfSRMic), 1);
-            project.UpdateAppSetup(nameof(AppSetup.SPCNoOfRPMic), 5);
-            project.UpdateAppSetup(nameof(AppSetup.SPCRPMeasurementTime), MeasurementTime.Free);
-            project.UpdateAppSetup(nameof(AppSetup.SPCSRMeasurementTime), MeasurementTime.Free);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfSRMic), 1);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCNoOfRPMic), 5);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCRPMeasurementTime), MeasurementTime.Free);
+            project.UpdateAppSetup(nameof(ProjectAppSetup.SPCSRMeasurementTime), MeasurementTime.Free);
         }
     }
 
@@ -818,7 +819,7 @@ public class SPCSetupViewModel : BaseViewModel
 
         if (lMeasurementsExisting)
         {
-            var lConfig = new AlertConfig { Title = this[nameof(Resources.Error)], Message = this[nameof(Resources.SettingLockedAlreadyL1L2)], OkText = this[nameof(Resources.OK)] };
+            var lConfig = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyL1L2"], OkText = this["OK"] };
             _userDialogs?.Alert(lConfig);
             return true;
         }

@@ -11,6 +11,12 @@ namespace DORRIBEX.Shared.WPF.Helpers
     /// </summary>
     public static class Icons
     {
+        /// <summary>Icon of the date labels of the time axis (DateLineAnnotation picks the theme's variant when drawing).</summary>
+        public static IconsTypes ImageType { get; set; } = IconsTypes.WarningEvents;
+
+        /// <summary>Resource name of ImageType.</summary>
+        public static string ImageName => ImageType.ToString();
+
         /// <summary>The icon image, or null when the application holds no resource of that name.</summary>
         public static ImageSource GetImageSourceFromNodeTypeName(IconsTypes type) =>
             type == IconsTypes.None || type == IconsTypes.Empty ? null : Application.Current?.TryFindResource(type.ToString()) as ImageSource;

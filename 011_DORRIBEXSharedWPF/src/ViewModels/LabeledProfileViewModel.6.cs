@@ -16,7 +16,6 @@ using System.ComponentModel;
 using System.Xml.Serialization;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Services;
-using OxyPlot.Tools;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Models;
 using System.Windows;

@@ -17,7 +17,6 @@ using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Views;
 using OxyPlot.Axes;
-using CacheService = DORRIBEX.Shared.WPF.Services.CacheService;
 using Path = System.IO.Path;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;

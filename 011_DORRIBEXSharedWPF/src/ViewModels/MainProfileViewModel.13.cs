@@ -27,7 +27,7 @@ using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Comparers;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
-using DateTimeAxis = DORRIBEX.Shared.WPF.Models.DateTimeAxis;
+using DateTimeAxis = OxyPlot.Axes.DateTimeAxis;
 using Timer = System.Timers.Timer;
 
 namespace DORRIBEX.Shared.WPF.ViewModels;

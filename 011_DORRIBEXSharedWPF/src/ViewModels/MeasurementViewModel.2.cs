@@ -69,7 +69,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         
         public ImageSource FFTImage => Icons.GetImageSourceFromNodeTypeName(IconsTypes.FFT);
 
-        private readonly DateToFormattedDateTimeConverter _dateTimeConverter = new DateToFormattedDateTimeConverter();
+        private readonly DateToFormattedDateConverter _dateTimeConverter = new DateToFormattedDateConverter();
 
         private List<ParameterColumnData> _columnsData = new List<ParameterColumnData>();
 

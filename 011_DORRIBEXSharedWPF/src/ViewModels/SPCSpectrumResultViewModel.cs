@@ -29,7 +29,6 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
-using static DORRIBEX.Shared.Core.Helpers.GuidNames;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using CalculationSupport = DORRIBEX.Shared.Core.Models.PostProcessing.CalculationSupport;
 using Status = DORRIBEX.Shared.Core.Models.PostProcessing.Status;

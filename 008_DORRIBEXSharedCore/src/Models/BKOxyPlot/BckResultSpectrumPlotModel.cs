@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using OxyPlot;
 using OxyPlot.Series;
 using System.Collections.Generic;

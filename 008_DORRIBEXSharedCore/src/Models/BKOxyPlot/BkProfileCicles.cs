@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using MvvmCross;
 using OxyPlot;
 using DORRIBEX.Shared.Core.Services;

@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Helpers;
 using OxyPlot.Series;
 using System.Collections.Generic;

@@ -256,6 +256,72 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         }
 
         /// <summary>
+        /// True only in the strip between the plot area and the outer axis area on the left, where
+        /// the decibel axis sits.
+        /// </summary>
+        public bool IsDBAxisHit(ScreenPoint point) => point.X < PlotArea.Left && point.X > PlotAndAxisArea.Left;
+
+        public void SetDBRange(double minimum, double maximum)
+        {
+            lock (SyncRoot)
+            {
+                // Zoom is enabled only for this call so user gestures still cannot zoom the axis.
+                DBAxis.IsZoomEnabled = true;
+                DBAxis.Zoom(minimum, maximum);
+                DBAxis.IsZoomEnabled = false;
+            }
+
+            _ = InvalidatePlot();
+        }
+
+        public double GetDBMin() => GetDBMin(DBAxis);
+
+        public double GetDBMax() => GetDBMax(DBAxis);
+
+        /// <summary>
+        /// Raises the event with the axis as sender; the actual rescaling is left to subscribers,
+        /// then a redraw follows.
+        /// </summary>
+        public virtual void AutoScaleDBAxis()
+        {
+            AutoScaledDBAxis?.Invoke(DBAxis, EventArgs.Empty);
+            _ = InvalidatePlot();
+        }
+
+        protected void InvokeAutoScaleDBAxis()
+        {
+            AutoScaledDBAxis?.Invoke(DBAxis, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Touch counterpart of the decibel-axis enter/leave tracking in HandleMouseMove.
+        /// </summary>
+        public override void HandleTouchDelta(object sender, OxyTouchEventArgs e)
+        {
+            if (e.Handled)
+                return;
+
+            bool isDBHit = IsDBAxisHit(e.Position);
+            var args = new OxyMouseEventArgs { Position = e.Position };
+            if (isDBHit && _yAxisEntered != DBAxis.Key)
+            {
+                DBAxisEntered?.Invoke(DBAxis, args);
+                _yAxisEntered = DBAxis.Key;
+            }
+            else if (!isDBHit && !string.IsNullOrEmpty(_yAxisEntered))
+            {
+                DBAxisLeave?.Invoke(DBAxis, args);
+                _yAxisEntered = string.Empty;
+            }
+
+            base.HandleTouchDelta(sender, e);
+        }
+
+        public void ShowDBMinMax() => ShowDBMinMax(DBAxis);
+
+        public void UpdateDBMinMax() => UpdateDBMinMax(DBAxis);
+
+        /// <summary>
         /// A variant of axis lookup that restricts the test to each axis's own screen band
         /// (AxisScreenAreaX) when the point falls outside the plot area.
         /// </summary>

@@ -23,6 +23,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
         private int[][] rtSpectrumSumCount;
 
+        private long[][] rtSpectrumSumSquares;
+
         private Reverberation reverberation;
 
         private short decayLengthA;
@@ -87,12 +89,14 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             rtSpectrumSum = new int[noParamNames][];
             rtSpectrumStatus = new long[noParamNames][];
             rtSpectrumSumCount = new int[noParamNames][];
+            rtSpectrumSumSquares = new long[noParamNames][];
 
             for (int paramNumber = 0; paramNumber < noParamNames; paramNumber++)
             {
                 rtSpectrumSum[paramNumber] = new int[noSpectralLines];
                 rtSpectrumStatus[paramNumber] = new long[noSpectralLines];
                 rtSpectrumSumCount[paramNumber] = new int[noSpectralLines];
+                rtSpectrumSumSquares[paramNumber] = new long[noSpectralLines];
             }
 
             roomAverageRTOld = new short[noParamNames][];
@@ -108,6 +112,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 {
                     rtSpectrumSum[paramNumber][j] += rtSpectrum[j];
                     rtSpectrumSumCount[paramNumber][j]++;
+                    rtSpectrumSumSquares[paramNumber][j] += (long)rtSpectrum[j] * rtSpectrum[j];
                 }
 
                 // Status is OR-ed even for missing values, so their flags still reach the average.
@@ -398,29 +403,29 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             {
                 reverberation.Calc_YAvg(dataIndex, decayB, decayB[7], out short levelTmp);
                 reverberation.CalculateRTX(500, 2500,
-                    BACalculation.SuppStd.ISO, bandwidth,
+                    ensembleStandard, bandwidth,
                     firstFrequencyIndextmp, dataIndex, decayLengthB, decayB, decayB[7],
                     samplingInterval, levelTmp, decayB[2],
                     out roomAverage[0][i], regressionIndex, roomAverageRegression[0],
-                    ref roomAverageStatus[0][i]);
+                    ref roomAverageStatus[0][i], ensembleLFBands);
                 // T30 is computed after T20 because CompareT30T20 below needs both results and may
                 // adjust the T30 value and status.
                 reverberation.CalculateRTX(500, 3500,
-                    BACalculation.SuppStd.ISO, bandwidth,
+                    ensembleStandard, bandwidth,
                     firstFrequencyIndextmp, dataIndex, decayLengthB, decayB, decayB[7],
                     samplingInterval, levelTmp, decayB[2],
                     out roomAverage[1][i], regressionIndex, roomAverageRegression[1],
-                    ref roomAverageStatus[1][i]);
+                    ref roomAverageStatus[1][i], ensembleLFBands);
                 reverberation.CompareT30T20(roomAverage[0][i], regressionIndex, roomAverageRegression[0], roomAverageStatus[0][i],
                     ref roomAverage[1][i], roomAverageRegression[1], ref roomAverageStatus[1][i]);
                 // EDT uses the 0 to 1000 range, i.e. the first 10 dB of decay in hundredths of a
                 // dB.
                 reverberation.CalculateRTX(0, 1000, // edt
-                    BACalculation.SuppStd.ISO, bandwidth,
+                    ensembleStandard, bandwidth,
                     firstFrequencyIndextmp, dataIndex, decayLengthB, decayB, decayB[7],
                     samplingInterval, levelTmp, decayB[2],
                     out roomAverage[2][i], regressionIndex, roomAverageRegression[2],
-                    ref roomAverageStatus[2][i]);//edt
+                    ref roomAverageStatus[2][i], ensembleLFBands);//edt
                 roomAverageExact[0][i] = roomAverage[0][i];
                 roomAverageExact[1][i] = roomAverage[1][i];
                 roomAverageExact[2][i] = roomAverage[2][i];
@@ -453,6 +458,95 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     roomAverageStatus[paramNumber][i] |= statusB[i];
                 }
             }
+        }
+    
+        // The calls below carry the standard, the low-frequency (ISO 16283-3) flag and the
+        // measurement's own T values besides the decays: the ensemble's T20/T30/EDT are evaluated
+        // for that standard and band set, and the spread of the measurements' own values gives the
+        // standard deviation, as the arithmetic average gives it from the averaged values.
+        private BACalculation.SuppStd ensembleStandard = BACalculation.SuppStd.ISO;
+        private bool ensembleLFBands;
+        private long[] ensembleSum;
+        private long[] ensembleSumSquares;
+        private int[] ensembleCount;
+
+        /// <summary>
+        /// Name of the average these results are stored under.
+        /// </summary>
+        public string Relation { get; set; }
+
+        public void GetAverageRT(out short[][] average, out double[][] averageExact, out long[][] status, out short[][] standardDeviation)
+        {
+            GetAverageRT(out average, out averageExact, out status);
+            standardDeviation = average == null ? null : rtSpectrumSum.Select((sum, p) =>
+                sum.Select((_, j) => StandardDeviation(rtSpectrumSum[p][j], rtSpectrumSumSquares[p][j], rtSpectrumSumCount[p][j])).ToArray()).ToArray();
+        }
+
+        public void InitAverageRTEnsemble(short[] regression, short[] decay, long[] t20Status, double samplingInterval,
+            BACalculation.SuppStd standard, short[] rtSpectrum, bool lfBands, Partition partition)
+        {
+            ensembleStandard = standard;
+            ensembleLFBands = lfBands;
+            ensembleSum = new long[rtSpectrum.Length];
+            ensembleSumSquares = new long[rtSpectrum.Length];
+            ensembleCount = new int[rtSpectrum.Length];
+            AddToEnsembleSpread(rtSpectrum);
+            // The sampling interval is read from the decay header (decay[3]), as in the other form.
+            InitAverageRTEnsemble(regression, decay, t20Status, lfBands);
+        }
+
+        public void AverageRTEnsemble(short[] regression, short[] decay, long[] t20Status,
+            BACalculation.SuppStd standard, short[] rtSpectrum, bool lfBands, Partition partition)
+        {
+            ensembleStandard = standard;
+            ensembleLFBands = lfBands;
+            AddToEnsembleSpread(rtSpectrum);
+            AverageRTEnsemble(regression, decay, t20Status);
+        }
+
+        public void GetAverageRTEnsemble(out short[][] roomAverage, out double[][] roomAverageExact, out long[][] roomAverageStatus,
+            out short[][] roomAverageRegression, out short[] decayRoomAverage, out short[][] standardDeviation,
+            BACalculation.SuppStd standard, bool lfBands, Partition partition)
+        {
+            ensembleStandard = standard;
+            ensembleLFBands = lfBands;
+            GetAverageRTEnsemble(out roomAverage, out roomAverageExact, out roomAverageStatus, out roomAverageRegression, out decayRoomAverage);
+            if (roomAverage == null)
+            {
+                standardDeviation = null;
+                return;
+            }
+
+            // One spread per band, from the measurements' own values, for each of T20, T30 and EDT.
+            short[] spread = new short[noSpectralLines];
+            for (int j = 0; j < noSpectralLines && ensembleCount != null && j < ensembleCount.Length; j++)
+                spread[j] = StandardDeviation(ensembleSum[j], ensembleSumSquares[j], ensembleCount[j]);
+            standardDeviation = Enumerable.Range(0, noParamNames).Select(_ => (short[])spread.Clone()).ToArray();
+        }
+
+        private void AddToEnsembleSpread(short[] rtSpectrum)
+        {
+            if (rtSpectrum == null || ensembleCount == null)
+                return;
+            for (int j = 0; j < rtSpectrum.Length && j < ensembleCount.Length; j++)
+            {
+                if (rtSpectrum[j] == short.MinValue)
+                    continue;
+                ensembleSum[j] += rtSpectrum[j];
+                ensembleSumSquares[j] += (long)rtSpectrum[j] * rtSpectrum[j];
+                ensembleCount[j]++;
+            }
+        }
+
+        /// <summary>
+        /// Sample standard deviation in the values' own unit (hundredths); 0 for fewer than two values.
+        /// </summary>
+        private static short StandardDeviation(long sum, long sumSquares, int count)
+        {
+            if (count < 2)
+                return 0;
+            double variance = (sumSquares - (double)sum * sum / count) / (count - 1);
+            return BACalculation.RoundTodB100(Math.Sqrt(Math.Max(0, variance)));
         }
     }
 }

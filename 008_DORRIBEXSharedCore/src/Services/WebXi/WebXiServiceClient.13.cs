@@ -141,6 +141,13 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         }
 
         /// <summary>
+        /// Offset from UTC now to the instrument's local clock: its phone offset removed and its time zone
+        /// added, as the plots' "now" is built (UtcNow - PhoneOffset + PhoneTimeZoneOffset).
+        /// </summary>
+        public TimeSpan DORRIBEXTime => DORRIBEXDeviceInformation == null ? TimeSpan.Zero
+            : DORRIBEXDeviceInformation.PhoneTimeZoneOffset - DORRIBEXDeviceInformation.PhoneOffset;
+
+        /// <summary>
         /// The building-acoustics function this instrument was last set up for by ApplyBASetupAsync.
         /// </summary>
         public BACalculation.SuppFunc Function { get; private set; }
