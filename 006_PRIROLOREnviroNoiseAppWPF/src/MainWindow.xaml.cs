@@ -17,6 +17,7 @@ using DORRIBEX.Shared.WPF;
 using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.Views;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF
 {

@@ -88,6 +88,9 @@ namespace Acr.UserDialogs
         public ActionSheetOption Cancel { get; set; }
         public ActionSheetOption Destructive { get; set; }
         public IList<ActionSheetOption> Options { get; set; } = new List<ActionSheetOption>();
+        public ActionSheetConfig SetTitle(string title) { Title = title; return this; }
+        public ActionSheetConfig SetCancel(string text = null, Action action = null, string icon = null) { Cancel = new ActionSheetOption(text ?? "Cancel", action, icon); return this; }
+        public ActionSheetConfig SetDestructive(string text = null, Action action = null, string icon = null) { Destructive = new ActionSheetOption(text ?? "Remove", action, icon); return this; }
     }
 
     public class ProgressDialogConfig

@@ -28,6 +28,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Path = System.IO.Path;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 {

@@ -31,6 +31,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Threading;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 {

@@ -19,6 +19,7 @@ using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.WPF.Services;
 using PRIROLOR.EnviroNoiseApp.WPF.Views;
+using DORRIBEX.Shared.Core.Models.Settings;
 
 #nullable disable
 namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels

@@ -79,6 +79,7 @@ namespace DORRIBEX.Shared.Core.Models
         /// </summary>
         void UpdateMeasurementsMetadata(int measNumber, DateTime creationTime, string setupModePath = "");
         void SaveMetaData();
+        void SaveMetaData(DORRIBEX.Shared.Core.BA.Enums.MeasurementsReuse measurementsReuse);
         void SaveMultiProjectData(ProjectMetadata multiProject);
         DateTime CreationTime { get; set; }
 

@@ -147,6 +147,21 @@ namespace DORRIBEX.Shared.Core.Models
         }
 
         /// <summary>
+        /// Saves the metadata. measurementsReuse says which reuse links of measurements into other
+        /// partitions are kept: None drops them all, B2T2Only keeps only those of the receiving-room
+        /// functions B2, LF_b2, T2 and LF_t2 (the others are then gone from the calculation files, see
+        /// BaUploadService); every other value keeps the links as they are.
+        /// </summary>
+        public void SaveMetaData(DORRIBEX.Shared.Core.BA.Enums.MeasurementsReuse measurementsReuse)
+        {
+            if (measurementsReuse == DORRIBEX.Shared.Core.BA.Enums.MeasurementsReuse.None || measurementsReuse == DORRIBEX.Shared.Core.BA.Enums.MeasurementsReuse.B2T2Only)
+                foreach (var m in MeasurementsMetadata.Where(m => m.ReUsedInPartitionIDs != null &&
+                             !(measurementsReuse == DORRIBEX.Shared.Core.BA.Enums.MeasurementsReuse.B2T2Only && (m.Function == SuppFunc.B2 || m.Function == SuppFunc.LF_b2 || m.Function == SuppFunc.T2 || m.Function == SuppFunc.LF_t2))))
+                    m.ReUsedInPartitionIDs.Clear();
+            SaveMetaData();
+        }
+
+        /// <summary>
         /// Gives every partition its own copy of the old project-wide calculations file.
         /// </summary>
         public void ProjectCalFileToPartitionCalFile()

@@ -330,7 +330,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 var lAeqValues = new List<float>();
 
 
-                var measAvgs = PELTAVELStorageService.LoadMeasurementsAverages(project.CalculationsFile,
+                IEnumerable<(CPBSpectrum meas, MeasurementMetadata meta)> measAvgs = PELTAVELStorageService.LoadMeasurementsAverages(project.CalculationsFile,
                     project.GetFunctionMeasurementsMetadata(false, SuppFunc.RoomBackground),
                     project, SuppFunc.RoomBackground, false, true);
 

@@ -1522,7 +1522,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     selectorText);
 
                 var tonesPresent = !string.IsNullOrEmpty(status) && status != "@@@@@";
-                SmileyType = string.IsNullOrEmpty(status) ? SmileyType.None : tonesPresent ? SmileyType.Sad : SmileyType.Happy;
+                SmileyType = string.IsNullOrEmpty(status) ? SmileyType.None : tonesPresent ? SmileyType.Red : SmileyType.Yellow;
             }
 
             // The in-progress alert opened by StatusClicked is closed here once analysis is no

@@ -15,6 +15,7 @@ using DORRIBEX.Shared.Core.Ba.ViewModels;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using Enumerations = DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;

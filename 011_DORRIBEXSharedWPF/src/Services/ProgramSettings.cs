@@ -27,7 +27,6 @@ using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Enums;
 using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Views;
-using static DORRIBEX.Shared.Core.Enums.ReportTemplate;
 using ExcelFormat = DORRIBEX.Shared.WPF.Enums.ExcelFormat;
 using ExportType = DORRIBEX.Shared.WPF.Enums.ExportType;
 

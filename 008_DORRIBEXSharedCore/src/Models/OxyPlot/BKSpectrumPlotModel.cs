@@ -142,7 +142,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 IsAxisVisible = false
             };
 
-            BandsAxis = new BKCategoryAxis
+            BandsAxis = new BKOxyPlot.BkCategoryAxis
             {
                 Position = AxisPosition.Bottom,
 

@@ -274,17 +274,6 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                  new HitTestResult(this, args.Point) : null;
         }
 
-        /// <summary>
-        /// Sets the major step from the visible span rather than the step the base class works out.
-        /// </summary>
-        public override void Zoom(double x0, double x1) // OP wrongly calculates major step, reimaplement this to resolve that
-        {
-            base.Zoom(x0, x1);
-            var max = Math.Max(x0, x1);
-            var min = Math.Min(x0, x1);
-            MajorStep = OxyPlotExtensions.GetGridlineSpacing(max - min);
-        }
-
         protected override void CoerceActualMaxMin()
         {
             // An InvalidOperationException from the base coercion is swallowed, so the range stays

@@ -366,7 +366,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             #region Public calculation functions
 
             // Airborne Sound Insulation
-            public void Calculate_Airborne_Sound_Insulation(SuppStd Standard, Airb_Formula Formula, double VolumeIn, double AreaIn, double T0In, double AirTemperatureIn, double[][] L1_Avg, long[][] L1_Status, long[] L1_PosStatus, double[][] L2_Avg, long[][] L2_Status, long[] L2_PosStatus, double[] T2_Avg, long[] T2_Status, long T2_PosStatus, short[] R_Result, long[] R_Status, out long R_PosStatus)
+            public void Calculate_Airborne_Sound_Insulation(SuppStd Standard, Airb_Formula Formula, double VolumeIn, double AreaIn, double T0In, double AirTemperatureIn, double[][] L1_Avg, long[][] L1_Status, long[] L1_PosStatus, double[][] L2_Avg, long[][] L2_Status, long[] L2_PosStatus, double[] T2_Avg, long[] T2_Status, long T2_PosStatus, short[] R_Result, long[] R_Status, out long R_PosStatus, int noOfElements = 1)
             {
                 // Physical inputs are scaled to hundredths, for example 50.5 m³ becomes 5050. This
                 // matches the units the calculation expects.
@@ -378,6 +378,15 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 // The OILR/OITL and Cr/Cl corrections are zero.
                 Calculate_Sound_Insulation(Standard, Formula, Facade_Formula.NoOfFacade_Formulas, Volume, Area, T0, AirTemperature, 0_0, 0_0, 0, 0, L1_Avg, L1_Status, L1_PosStatus, L2_Avg, L2_Status, L2_PosStatus,
                                      T2_Avg, T2_Status, T2_PosStatus, R_Result, R_Status, out R_PosStatus);
+                // Several identical elements measured together (small technical elements,
+                // AppSetup.NumberOfElements): the result of one element is 10·lg(n) dB higher.
+                if (noOfElements > 1)
+                {
+                    short elementCorrection = RoundNearest0_1dB(RoundTodB100(1000 * Math.Log10(noOfElements)));
+                    for (int i = 0; i < R_Result.Length; i++)
+                        if (CalculationSupport.Get(R_Status[i], CalculationSupport.DATAPRESENT) != 0 && (R_Status[i] & CalculationSupport.MANUAL) == 0)
+                            R_Result[i] += elementCorrection;
+                }
             }
 
             // Facade Sound Insulation

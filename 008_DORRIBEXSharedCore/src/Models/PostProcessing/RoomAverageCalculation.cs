@@ -8,6 +8,29 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 {
     public static class RoomAverageCalculation
     {
+        /// <summary>
+        /// Puts the band values the user edited for this average (keyed by its parameter name, in
+        /// dB; NaN = band not edited) over the values just calculated, and marks those bands MANUAL.
+        /// </summary>
+        public static void ApplyEditedAverage(this Dictionary<string, float[]> editedAverageValues, IProject project, string parameterName)
+        {
+            if (editedAverageValues == null || parameterName == null || !editedAverageValues.TryGetValue(parameterName, out var edited) || edited == null)
+                return;
+            var average = project.Averages.FirstOrDefault(a => a.Value.ParameterName == parameterName).Value;
+            if (average?.Values == null)
+                return;
+            for (int i = 0; i < edited.Length && i < average.Values.Length; i++)
+            {
+                if (float.IsNaN(edited[i]))
+                    continue;
+                average.Values[i] = edited[i];
+                if (average.ValuesExact != null && i < average.ValuesExact.Length)
+                    average.ValuesExact[i] = edited[i] * 100;
+                if (average.Status != null && i < average.Status.Length)
+                    average.Status[i] |= CalculationSupport.MANUAL;
+            }
+        }
+
         public static void CalculateRoomAverage(IProject project, BACalculation.SuppFunc function, ParameterConfiguration spectrumConfig, List<CPBSpectrum> spectra, Dictionary<string, float[]>
             editedAverageValues)
         {

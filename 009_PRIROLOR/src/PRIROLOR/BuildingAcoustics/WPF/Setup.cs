@@ -73,18 +73,15 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         // ToString.
         Mvx.IoCProvider.RegisterSingleton<Microsoft.Extensions.Logging.ILogger>(() => Mvx.IoCProvider.Resolve<Microsoft.Extensions.Logging.ILoggerProvider>().CreateLogger("BkApplication.BuildingAcoustics.ToString()"));
 
-        // Serial numbers in the blacklist are filtered out during discovery, and instruments below
-        // software version 1.3 are held to the minimum version.
+        // No known firmware list is given here, so instruments and files report an unknown firmware.
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IAppDetails>(
                     () => new DORRIBEX.Shared.Core.Services.AppDetails(
                         "BuildingAcousticsPartner",
-                        DORRIBEX.Shared.Core.Services.BkApplication.Partner,
-                        DORRIBEX.Shared.Core.Services.BkEnvironment.DIRECT,
+                        DORRIBEX.Shared.Core.Services.BkApplication.BuildingAcoustic,
+                        DORRIBEX.Shared.Core.Services.BkEnvironment.Office,
                         ["BZ-7350"],
-                        serialNumberFilterBlacklist: ["PRODUCTION", "FW-2255-000", "FW-2255-001", "FW-2255-002"],
-                        minSoftwareVersion: new Version("1.3"),
-                        apiVersion: new Version("1.1"),
-                        enableExtendedLogging: false
+                        [],
+                        new Version("1.3"), new Version("1.3")
 ));
         Mvx.IoCProvider.RegisterSingleton<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>(() => new DORRIBEX.Shared.WPF.Services.DeviceInfo());
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPlatformHelperService>(

@@ -115,7 +115,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                         return false;
                     case NodeType.Setup:
                         return false;
-                    case NodeType.Parition:
+                    case NodeType.Partition:
                         return true;
                     case NodeType.SourceRoom:
                         return false;
@@ -149,7 +149,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                         return false;
                     case NodeType.Setup:
                         return false;
-                    case NodeType.Parition:
+                    case NodeType.Partition:
                         return true;
                     case NodeType.SourceRoom:
                         return false;
@@ -182,7 +182,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     case NodeType.Sessions:
                         return false;
                     case NodeType.Setup:
-                    case NodeType.Parition:
+                    case NodeType.Partition:
                         // Any index in {0, 1, 3, 4, 5} is moved to 2, the result subtask. Only 2
                         // and indexes of 6 or more are kept; for example, 4 becomes 2 and 6 stays
                         // 6.
@@ -236,7 +236,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     SelectedSubtaskIndex = 6;
                     return true;
                 case NodeType.Setup:
-                case NodeType.Parition:
+                case NodeType.Partition:
                 case NodeType.SourceRoom:
                 case NodeType.ReceiverRoom:
                 case NodeType.Points:
@@ -328,7 +328,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 else
                     SelectedTabTask = GetText("SetupTask");
                 break;
-            case NodeType.Parition:
+            case NodeType.Partition:
                 TabTasks.Add(GetText("MeasurementsTask"));
                 if (!ShowEmptyDataView)
                 {

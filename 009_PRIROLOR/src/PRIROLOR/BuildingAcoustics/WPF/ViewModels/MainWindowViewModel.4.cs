@@ -412,7 +412,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
         private void _projectService_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(_projectService.MeasurementsCollectionChanged))
+            if (e.PropertyName == "MeasurementsCollectionChanged")
             {
                 IsEmpty = !_projectService.CurrentProject.Measurements.Any();
             }
