@@ -9,6 +9,9 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 
+// The XML namespace the views use for this control (ColorMapView.xaml).
+[assembly: System.Windows.Markup.XmlnsDefinition("http://oxyplot.org/wpf", "OxyPlot.Wpf")]
+
 namespace OxyPlot.Wpf
 {
     public class PlotView : Control, IPlotView

@@ -430,7 +430,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     }
 
                 var measurements = await GetProjectMeasurementsAsync(project).ConfigureAwait(false);
-                SetupImportOfMeasurements(measurements);
+                SetupImportOfMeasurements(measurements, ImportEnum.Project);
             }
         }
 
@@ -509,7 +509,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
                 var measurementMetadatas = await GetProjectMeasurementsAsync(project, measurementsMetadata)
                     .ConfigureAwait(false);
-                SetupImportOfMeasurements(measurementMetadatas);
+                SetupImportOfMeasurements(measurementMetadatas, ImportEnum.Measurements);
             }
         }
 

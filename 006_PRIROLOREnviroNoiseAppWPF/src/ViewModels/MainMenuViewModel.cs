@@ -124,7 +124,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                         response.EnsureSuccessStatusCode();
 
                         var totalBytes = response.Content.Headers.ContentLength;
-                        var type = ProgressDialogType.DemoDataDownload;
+                        var type = ProgressDialogType.InstallDemodata;
                         // With no Content-Length header, the dialog shows indeterminate progress
                         // and no percentages are reported.
                         progressService.SetIsIndetermined(!totalBytes.HasValue, type);
@@ -172,7 +172,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
             // Must come after the task is started: the dialog stays open until the task calls
             // Close, and the result checks below depend on the task having finished.
-            progressService.ShowProgressDialog(ProgressDialogType.DemoDataDownload, fileName);
+            progressService.ShowProgressDialog(ProgressDialogType.InstallDemodata, fileName);
 
             // A cancelled download has already had its partial file deleted, so neither an error
             // nor an open request follows.

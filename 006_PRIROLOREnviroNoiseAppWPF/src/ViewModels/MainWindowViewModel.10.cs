@@ -112,10 +112,10 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 // Registers the task for progress display each time an import starts; for a
                 // multi-project run this happens once per instrument.
                 AddTask(task, false, false);
-                // An independent import replaces the current project. A multi-project only clears
+                // A project import replaces the current project. A multi-project only clears
                 // the grid collection, while a single project is cleared fully. The computed lists
                 // are raised afterwards so the grid drops stale rows.
-                if (args is ImportEventArgs { ImportType: ImportEnum.Independent })
+                if (args is ImportEventArgs { ImportType: ImportEnum.Project })
                 {
                     if (IsMultiProject)
                     {
@@ -131,9 +131,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 }
 
                 // For a multi-project the dialog stays open during the master import so the next
-                // instrument can be chosen; it is closed for single projects or once a slave
+                // instrument can be chosen; it is closed for single projects or once the measurements of a further
                 // measurement is importing.
-                if (!IsMultiProject || args is ImportEventArgs { ImportType: ImportEnum.SlaveMeasurement })
+                if (!IsMultiProject || args is ImportEventArgs { ImportType: ImportEnum.Measurements })
                 {
                     _selectInstrumentWindow.Close();
                 }
@@ -144,7 +144,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 _importing = false;
                 _projectService.IsBusy = false;
                 PopulateMeasurements();
-                if (args is ImportEventArgs { ImportType: ImportEnum.Independent })
+                if (args is ImportEventArgs { ImportType: ImportEnum.Project })
                 {
                     ProjectName = ProjectService.CurrentProject.Name;
                 }

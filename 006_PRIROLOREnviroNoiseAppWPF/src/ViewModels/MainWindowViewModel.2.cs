@@ -471,7 +471,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 // reassigning the same value.
                 if (value != _projectService.CurrentProject.SelectedAssessment)
                 {
-                    _plotService.ProfileSearchType = SearchTypes.NoSearch;
+                    _plotService.ProfileSearchType = SearchTypes.None;
                     MeasurementViewModel.MainProfileViewModel.EscapeClickedCommand.Execute(null);
                     _projectService.CurrentProject.SelectedAssessment = value;
                     RaisePropertyChanged(nameof(SelectedAssessment));

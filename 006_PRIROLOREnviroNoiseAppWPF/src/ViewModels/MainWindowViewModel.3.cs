@@ -384,20 +384,20 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             // Calculations mode. The assignment inside the condition captures that calculation.
             if (mode == MainViewModes.Calculations && (calculation = SelectedVisibleCalculation) != null)
             {
-                if (calculation.CalculationType == CalculationType.TonePerFrequency
-                    || calculation.CalculationType == CalculationType.ToneToneROEN
-                    || calculation.CalculationType == CalculationType.ToneToneDIN
-                    || calculation.CalculationType == CalculationType.ToneROENCorrection)
+                if (calculation.CalculationType == CalculationType.TonalityFFT
+                    || calculation.CalculationType == CalculationType.TonalityCPB
+                    || calculation.CalculationType == CalculationType.ProfileSearchTonalityFFT
+                    || calculation.CalculationType == CalculationType.ProfileSearchTonalityCPB)
                 {
                     SubTaskName = _textProvider.GetText("", "", "Tonality").ToUpper();
                 }
-                else if (calculation.CalculationType == CalculationType.ImpulsePerFrequency
-                         || calculation.CalculationType == CalculationType.IsolatedPerFrequency
-                         || calculation.CalculationType == CalculationType.ImpulseToneResidual)
+                else if (calculation.CalculationType == CalculationType.Impulsivity
+                         || calculation.CalculationType == CalculationType.ProfileSearchImpulsivitySimple
+                         || calculation.CalculationType == CalculationType.ProfileSearchImpulsivityFast)
                 {
                     SubTaskName = _textProvider.GetText("", "", "Impulsivity").ToUpper();
                 }
-                else if (calculation.CalculationType == CalculationType.Residual)
+                else if (calculation.CalculationType == CalculationType.ResidualCorrection)
                 {
                     SubTaskName = _textProvider.GetText("", "", "Residual").ToUpper();
                 }
@@ -424,17 +424,17 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // and keep their previous values.
                     if (calculation2 != null)
                     {
-                        if (calculation2.CalculationType == CalculationType.Residual)
+                        if (calculation2.CalculationType == CalculationType.ResidualCorrection)
                         {
                             SubTaskName2 = _textProvider.GetText("", "", "Residual").ToUpper();
                         }
-                        else if (calculation2.CalculationType == CalculationType.ImpulsePerFrequency
-                                 || calculation2.CalculationType == CalculationType.IsolatedPerFrequency
-                                 || calculation2.CalculationType == CalculationType.ImpulseToneResidual)
+                        else if (calculation2.CalculationType == CalculationType.Impulsivity
+                                 || calculation2.CalculationType == CalculationType.ProfileSearchImpulsivitySimple
+                                 || calculation2.CalculationType == CalculationType.ProfileSearchImpulsivityFast)
                         {
                             SubTaskName2 = _textProvider.GetText("", "", "Impulsivity").ToUpper();
                         }
-                        else if (calculation2.CalculationType == CalculationType.Background)
+                        else if (calculation2.CalculationType == CalculationType.BackgroundSound)
                         {
                             SubTaskName2 = _textProvider.GetText("", "", "Background").ToUpper();
                         }
@@ -456,17 +456,17 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                             c.ID == calculation.CalculationParts[1]);
                     if (calculation3 != null)
                     {
-                        if (calculation3.CalculationType == CalculationType.Residual)
+                        if (calculation3.CalculationType == CalculationType.ResidualCorrection)
                         {
                             SubTaskName3 = _textProvider.GetText("", "", "Residual").ToUpper();
                         }
-                        else if (calculation3.CalculationType == CalculationType.ImpulsePerFrequency
-                                 || calculation3.CalculationType == CalculationType.IsolatedPerFrequency
-                                 || calculation3.CalculationType == CalculationType.ImpulseToneResidual)
+                        else if (calculation3.CalculationType == CalculationType.Impulsivity
+                                 || calculation3.CalculationType == CalculationType.ProfileSearchImpulsivitySimple
+                                 || calculation3.CalculationType == CalculationType.ProfileSearchImpulsivityFast)
                         {
                             SubTaskName3 = _textProvider.GetText("", "", "Impulsivity").ToUpper();
                         }
-                        else if (calculation3.CalculationType == CalculationType.Background)
+                        else if (calculation3.CalculationType == CalculationType.BackgroundSound)
                         {
                             SubTaskName3 = _textProvider.GetText("", "", "Background").ToUpper();
                         }
@@ -488,17 +488,17 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                             c.ID == calculation.CalculationParts[2]);
                     if (calculation4 != null)
                     {
-                        if (calculation4.CalculationType == CalculationType.Residual)
+                        if (calculation4.CalculationType == CalculationType.ResidualCorrection)
                         {
                             SubTaskName4 = _textProvider.GetText("", "", "Residual").ToUpper();
                         }
-                        else if (calculation4.CalculationType == CalculationType.ImpulsePerFrequency
-                                 || calculation4.CalculationType == CalculationType.IsolatedPerFrequency
-                                 || calculation4.CalculationType == CalculationType.ImpulseToneResidual)
+                        else if (calculation4.CalculationType == CalculationType.Impulsivity
+                                 || calculation4.CalculationType == CalculationType.ProfileSearchImpulsivitySimple
+                                 || calculation4.CalculationType == CalculationType.ProfileSearchImpulsivityFast)
                         {
                             SubTaskName4 = _textProvider.GetText("", "", "Impulsivity").ToUpper();
                         }
-                        else if (calculation4.CalculationType == CalculationType.Background)
+                        else if (calculation4.CalculationType == CalculationType.BackgroundSound)
                         {
                             SubTaskName4 = _textProvider.GetText("", "", "Background").ToUpper();
                         }

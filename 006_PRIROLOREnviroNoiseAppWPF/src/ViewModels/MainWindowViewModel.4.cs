@@ -15,7 +15,6 @@ using DORRIBEX.Shared.WPF.ViewModels;
 using Color = System.Drawing.Color;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using ScaleType = DORRIBEX.Shared.Core.Models.ScaleType;
 using System.ComponentModel;
 using DevExpress.Mvvm;
 using System.Resources;
@@ -53,7 +52,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         /// </summary>
         private void _programSettings_ReportFormatChanged(object sender, EventArgs e)
         {
-            if (_programSettings.ReportFormat == ReportViewModel.Format.WordOpenXML)
+            if (_programSettings.ReportFormat == ReportViewModel.Format.PDF)
             {
                 var proc = PreviewDocumentHelper.StartWord();
                 if (!string.IsNullOrEmpty(proc))
@@ -133,7 +132,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     SelectedCalculation != null ? MainViewModes.Calculations :
                     SelectedAssessment != null ? MainViewModes.Assessments :
                     MainViewModes.Measurements,
-                    updateSetting: true);
+                    switchLanguage: true);
 
             _settingSelectedCalculation = false;
         }
@@ -190,7 +189,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
         private void TheMainWindow_StateChanged(object sender, EventArgs e)
         {
-            WindowStateChangedTypes newState = WindowStateChangedTypes.Normal;
+            WindowStateChangedTypes newState = WindowStateChangedTypes.Restored;
             if (MainWindow.TheMainWindow.WindowState == WindowState.Maximized)
                 newState = WindowStateChangedTypes.Maximized;
             else if (MainWindow.TheMainWindow.WindowState == WindowState.Minimized)
@@ -263,7 +262,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                             // For Help, both parameters must be bools, or the casts throw. The
                             // first selects the main window help, and otherwise the second selects
                             // reporting help.
-                            _helpService.ShowHelp((bool)commandMessage.Parameter ? HelpIdEnums.MainWindow : (bool)commandMessage.Parameter2 ? HelpIdEnums.Reporting : HelpIdEnums.DocumentIntroduction);
+                            if ((bool)commandMessage.Parameter) _helpService.ShowHelp(HelpIdEnums.ENP_project_browser); else if ((bool)commandMessage.Parameter2) _helpService.ShowHelp(HelpIdEnums.ENP_report_preview); else _helpService.ShowHelp();
                             break;
                         case "New":
                             ClickCreateNewCommand.Execute(null);

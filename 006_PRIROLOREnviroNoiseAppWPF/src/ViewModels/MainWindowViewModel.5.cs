@@ -57,6 +57,7 @@ using Velopack;
 using Velopack.Sources;
 using Newtonsoft.Json;
 using DORRIBEX.Shared.WPF.ViewModels;
+using DORRIBEX.Shared.Core.Services;
 
 namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels;
 
@@ -677,7 +678,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     // the error message.
                     System.IO.File.Copy(templatesDirectory, outputPath, true);
 
-                    WordExport.CreateReport(reportSections, outputPath, _projectService.CurrentProject, _textProvider);
+                    DORRIBEX.Shared.WPF.Models.WordExport.CreateReport(reportSections, outputPath, _projectService.CurrentProject, _textProvider);
 
                     // Explorer opens with the new file selected, but only when no script is
                     // running.
@@ -825,10 +826,10 @@ internal partial class MainWindowViewModel : MvxViewModel
 
             // Report generations still running are cancelled first, so only the newest preview
             // fills the view.
-            _tasks.Where(x => x.OfficeTask is ReportGeneration && x.Status == OfficeTask.StatusTypes.Busy).ToList().ForEach(y => y.OfficeTask.Cancel());
+            _tasks.Where(x => x.OfficeTask is ReportGeneration && x.Status == OfficeTask.StatusTypes.Running).ToList().ForEach(y => y.OfficeTask.Cancel());
             var generateReport = new ReportGeneration(reportSections, _textProvider, ReportViewModel, _projectService.CurrentProject, projectName);
-            AddTask(generateReport, visible: true, automaticRemove: true);
-            generateReport.ExecuteAsync();
+            AddTask(generateReport);
+            generateReport.ExecuteAsync(null);
         }
         else
         {

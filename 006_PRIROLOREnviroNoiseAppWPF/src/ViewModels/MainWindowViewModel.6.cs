@@ -67,11 +67,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             }
 
             TheMainWindow_Activated(this, EventArgs.Empty);
-        }));
+        }, true));
 
         private void SourceFileDialogHelpRequest(object sender, EventArgs e)
         {
-            _helpService.ShowHelp(HelpIdEnums.NonRoadMobileSourceFile);
+            _helpService.ShowHelp();
         }
 
         public ICommand ClickSaveCommand => _clickSaveCommand ?? (_clickSaveCommand = new CommandHandler(() =>
@@ -81,7 +81,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             // current settings.
             _projectService.CurrentProject.Save();
             ((SaveAndLoadSLM)_saveAndLoad).Save(_projectService.CurrentProject, _textProvider.GetText("", "", "EnviroNoiseOfficeFilter"), "*.enp", false, _projectService, true, MainWindow.TheMainWindow);
-        }));
+        }, true));
 
         private Collection<string> CheckMultiInstrumentProject(bool doMessage = true, List<string> alreadyConnectedList = null)
         {
@@ -352,13 +352,13 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
                 ClearProject();
                 TheMainWindow_Activated(this, EventArgs.Empty);
-            }));
+            }, true));
 
         public ICommand ClickSaveAsCommand => _clickSaveAsCommand ?? (_clickSaveAsCommand = new CommandHandler(() =>
         {
             if (IsBusy) return;
             SaveAs();
-        }));
+        }, true));
 
         internal void SaveAs(string path = null)
         {
@@ -373,7 +373,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             importViewModel.NumberOfProjectsToLoad = 100;
             var task = new MeasurementImportTask(importViewModel);
             AddTask(task, true);
-        }));
+        }, true));
 
         private void MultiProjectReact(EventPattern<MvxValueEventArgs<EnvImportViewModel.MultiProjectsInfo>> eventPattern)
         {

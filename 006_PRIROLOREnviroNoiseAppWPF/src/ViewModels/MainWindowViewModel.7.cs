@@ -29,7 +29,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 {
     internal partial class MainWindowViewModel : MvxViewModel
     {
-        public ICommand ClickTransferCommand => _clickTransferCommand ??= new CommandHandler(ShareDataButtonClicked, ItPolicies.IsDataSharingAllowed);
+        public ICommand ClickTransferCommand => _clickTransferCommand ??= new CommandHandler(ClickTransfer, ItPolicies.IsDataSharingAllowed);
         internal void Export(string outputPath = null, int decimationFactor = -1)
         {
             (ClickExportCommand as CommandHandler)?.SetCanExecute(false);
@@ -115,13 +115,13 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             }
             (ClickExportCommand as CommandHandler)?.SetCanExecute(true);
         }
-        public ICommand ImportHelpCommand => _importHelpCommand ??= new CommandHandler(() => { _helpService.ShowHelp(HelpIdEnums.importValidateDatafileSelection); });
+        public ICommand ImportHelpCommand => _importHelpCommand ??= new CommandHandler(() => { _helpService.ShowHelp(HelpIdEnums.ENP_import_dialog); }, true);
 
         // ReSharper disable once UnusedMember.Global
         public ICommand ClickHelpCommand => _clickHelpCommand ??= new CommandHandler(() =>
         {
 
-            var helpId = HelpIdEnums.topicOfficeDefaultTab;
+            var helpId = HelpIdEnums.ENP_measurement_tab;
             // A project with no measurements always gets the default help topic, whichever tab is
             // selected.
             if (_projectService.CurrentProject.Measurements.Any())
@@ -131,29 +131,29 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     case 0:
                         // On the first tab, an open calculation takes precedence over an
                         // assessment, and the parameters topic is used when neither is selected.
-                        helpId = (SelectedCalculation is not null) ? HelpIdEnums.topicOfficeCalculationTabCalculation :
-                                                    (SelectedAssessment is not null) ? HelpIdEnums.topicOfficeCalculationTabAssessment : HelpIdEnums.topicOfficeCalculationTabParameters;
+                        helpId = (SelectedCalculation is not null) ? HelpIdEnums.ENP_calculations_tab :
+                                                    (SelectedAssessment is not null) ? HelpIdEnums.ENP_assessments_tab : HelpIdEnums.ENP_measurement_tab;
                         break;
                     case 1:
-                        helpId = HelpIdEnums.topicOfficeCalculationTabReport;
+                        helpId = HelpIdEnums.ENP_report_preview;
                         break;
                     case 2:
-                        helpId = HelpIdEnums.topicOfficeCalculationTabPostProcessing;
+                        helpId = HelpIdEnums.ENP_postprocessingpara_window;
                         break;
                     case 3:
-                        helpId = HelpIdEnums.topicOfficeCalculationTabProject;
+                        helpId = HelpIdEnums.ENP_project_browser;
                         break;
                 }
             }
             _helpService.ShowHelp(helpId);
-        });
+        }, true);
         public ICommand ClickSpaceCommand => _clickSpaceCommand ??= new CommandHandler(() =>
         {
             // The space key does nothing while an assessment is selected. Otherwise it toggles
             // playback on the main profile.
             if (ProjectService.CurrentProject.SelectedAssessment != null) return;
             MeasurementViewModel.MainProfileViewModel.ProfileAudioPlayer.PlayStopSoundCommand.Execute(MeasurementViewModel.MainProfileViewModel!.MainProfilePlotModel.PlotView!);
-        });
+        }, true);
 
         public bool BarMode
         {
@@ -190,9 +190,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         public ICommand CurrentTaskIconClicked => _currentTaskIconClicked ??= new CommandHandler(() =>
         {
             // Only the front task can be cancelled from the icon, and only while it is running.
-            if (_tasks.Count > 0 && _tasks[0].Status == OfficeTask.StatusTypes.BusyRunning)
+            if (_tasks.Count > 0 && _tasks[0].Status == OfficeTask.StatusTypes.Running)
                 _tasks[0].OfficeTask.Cancel(); 
-        });
+        }, true);
 
         private void AddTask(OfficeTask task, bool indeterminate = false, bool hideIcon = false)
         {
@@ -223,7 +223,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // status bar when they come from the front task.
                     if (taskEntry == _tasks[0])
                     {
-                        CurrentTaskTitle = (taskEntry.Status == OfficeTask.StatusTypes.BusyRunning) ? taskEntry.Name : string.Empty;
+                        CurrentTaskTitle = (taskEntry.Status == OfficeTask.StatusTypes.Running) ? taskEntry.Name : string.Empty;
                         await Task.Delay(1).ConfigureAwait(true);
                     }
                     break;
@@ -233,7 +233,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                         // Progress of 100 or more resets the bar to 0, so a finished task leaves
                         // no full bar behind.
                         OverallProgress = (taskEntry.Progress < 100) ? taskEntry.Progress : 0;
-                        CurrentTaskTitle = (taskEntry.Status == OfficeTask.StatusTypes.BusyRunning) ? taskEntry.Name : string.Empty;
+                        CurrentTaskTitle = (taskEntry.Status == OfficeTask.StatusTypes.Running) ? taskEntry.Name : string.Empty;
                         await Task.Delay(1).ConfigureAwait(true);
                     }
                     break;
@@ -245,29 +245,29 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                             // Only cancelled and valid finishes are handled here. A finished entry
                             // is unsubscribed and removed from the list, and then the next running
                             // task, if there is one, takes over the status bar.
-                            case OfficeTask.StatusTypes.FinishedCancelled:
-                            case OfficeTask.StatusTypes.FinishedValid:
+                            case OfficeTask.StatusTypes.Cancelled:
+                            case OfficeTask.StatusTypes.Success:
                                 if (taskEntry == _tasks[0])
                                 {
                                     OverallProgress = 0;
                                     CurrentTaskTitle = string.Empty;
                                     await Task.Delay(1).ConfigureAwait(true);
-                                    BarMode = taskEntry.Status == OfficeTask.StatusTypes.FinishedFailure;
+                                    BarMode = taskEntry.Status == OfficeTask.StatusTypes.Failure;
                                 }
                                 // Unsubscribing before removal stops later events from a dropped
                                 // entry from reaching this handler.
                                 taskEntry.PropertyChanged -= TaskEntry_PropertyChanged;
 
-                                await RaisePropertyChanged(taskEntry.Status == OfficeTask.StatusTypes.FinishedValid ? "TaskOK" : "TaskFailed").ConfigureAwait(true);
+                                await RaisePropertyChanged(taskEntry.Status == OfficeTask.StatusTypes.Success ? "TaskOK" : "TaskFailed").ConfigureAwait(true);
                                 _tasks.Remove(taskEntry);
                                 if (_tasks.Count > 0)
                                 {
-                                    if (_tasks[0].Status == OfficeTask.StatusTypes.BusyRunning)
+                                    if (_tasks[0].Status == OfficeTask.StatusTypes.Running)
                                     {
                                         OverallProgress = _tasks[0].Progress;
                                         CurrentTaskTitle = _tasks[0].Name;
                                         CurrentTaskStatusImage = _tasks[0].StatusImage;
-                                        BarMode = _tasks[0].Status == OfficeTask.StatusTypes.FinishedFailure;
+                                        BarMode = _tasks[0].Status == OfficeTask.StatusTypes.Failure;
                                     }
                                 }
                             break;
@@ -277,10 +277,10 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 case "StatusImage":
                     switch (taskEntry.Status)
                     {
-                        case OfficeTask.StatusTypes.FinishedValid:
+                        case OfficeTask.StatusTypes.Success:
                             CurrentTaskStatusImage = null;
                             break;
-                        case OfficeTask.StatusTypes.FinishedCancelled:
+                        case OfficeTask.StatusTypes.Cancelled:
                             // A cancellation made by the user clears the icon. Any other cancelled
                             // finish keeps the entry's own icon visible.
                             CurrentTaskStatusImage = taskEntry.OfficeTask.IsCanceled ? null : taskEntry.StatusImage;
@@ -344,7 +344,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         }, ButtonsEnabled);
         private void DeleteMeasurements(List<Measurement> measurementsToDelete)
         {
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.EventAction, "DeleteMeasurements", new MeasurementAnalyticsModel<object>(AnalyticsHelper.MeasurementMetaData(measurementsToDelete))));
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "DeleteMeasurements", AnalyticsHelper.MeasurementMetaData(measurementsToDelete)));
             // Loading stays true for the whole deletion and is reset in finally, even if a folder
             // delete throws.
             _projectService.CurrentProject.Loading = true;

@@ -25,7 +25,6 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 	using Newtonsoft.Json;
 	using DORRIBEX.Shared.WPF.ViewModels;
 	using CommandHandler = DORRIBEX.Shared.WPF.Models.CommandHandler;
-	using IMessenger = DORRIBEX.Shared.Core.Services.IMessenger;
 	using Measurement = DORRIBEX.Shared.Core.Models.Measurement;
 	using SetupMode = DORRIBEX.Shared.Core.Models.SetupMode;
 	using MeasurementListEntry = DORRIBEX.Shared.WPF.Models.MeasurementListEntry;
@@ -95,13 +94,13 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 							// With noOfTasks = 4, this call reports 0, 25, 50 and 75 across the
 							// loop. The report after loading uses the same value before
 							// incrementing.
-							progressService.Report(100 * task / noOfTasks, ProgressDialogType.Global);
+							progressService.Report(100 * task / noOfTasks, ProgressDialogType.Load);
 
-							m.Initialize(showMessages: false);
+							m.Initialize();
 							m.LoadMarkersAndProfile();
 
 							// Report progress
-							progressService.Report(100 * task++ / noOfTasks, ProgressDialogType.Global);
+							progressService.Report(100 * task++ / noOfTasks, ProgressDialogType.Load);
 
 							// Cancelling stops the loop between measurements. Those already loaded
 							// stay initialized and the rest stay uninitialized, and the dialog is
@@ -111,13 +110,13 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 						}
 
 						Mvx.IoCProvider.Resolve<IProgressService>().SetDetailText(String.Empty);
-						progressService.SetIsIndetermined(true, ProgressDialogType.Global);
+						progressService.SetIsIndetermined(true, ProgressDialogType.Load);
 						progressService.Close();
 					});
 
 					// The dialog is shown after the task has started, so the task's Close can be
 					// the call that ends it.
-					progressService.ShowProgressDialog(ProgressDialogType.Global, "");
+					progressService.ShowProgressDialog(ProgressDialogType.Load, "");
 
 					// On cancellation the selection is cleared in a later dispatcher pass, and
 					// that pass re-enters this method through UpdateSelectedItems.
@@ -147,7 +146,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 					
 					_projectService.SelectedMeasurements = measurementList;
 
-					if (TaskbarSelectedIndex == (int) TaskBarItems.Reports)
+					if (TaskbarSelectedIndex == 3)
 						UpdatePreview();
 
 					// Any signature other than Ok counts as bad, so one file can land in at most
@@ -163,7 +162,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 							badFileNames += (String.IsNullOrEmpty(badFileNames) ? "" : ", ") + m.Name;
 						}
 
-						var noOfMissingLisenses = measurementList.Where(m => m.Signature == SignatureCheck.MissingLicense).ToList().Count;
+						var noOfMissingLisenses = measurementList.Where(m => m.Signature == SignatureCheck.LicenseMissing).ToList().Count;
 						var noOfWrongVersion = measurementList.Where(m => m.Signature == SignatureCheck.WrongVersion).ToList().Count;
 						var noOfCorruptSignatures = measurementList.Where(m => m.Signature == SignatureCheck.UnexpectedException).ToList().Count;
 						// Compromised is whatever is left after the three named causes. Example: 5

@@ -536,12 +536,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             };
 
             AddTask(task, false, false);
-            task.Status = OfficeTask.StatusTypes.InProgress;
+            task.Status = OfficeTask.StatusTypes.Running;
 
             var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
 
             task.Name = GetText("ProjectShareDone");
-            task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Error : OfficeTask.StatusTypes.Done;
+            task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failure : OfficeTask.StatusTypes.Success;
             task.Progress = 100;
 
             if (string.IsNullOrEmpty(pathToProject))

@@ -256,7 +256,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             _projectService.CurrentProject.SelectedCalculation.IsResidualMarkerOverriden = false;
           }
           // Cancel an in-progress profile search
-          this._plotService.ProfileSearchType = SearchTypes.NONE;
+          this._plotService.ProfileSearchType = SearchTypes.None;
           // Also leaves any pending profile interaction, so it isn't applied against the new
           // calculation.
           this.MeasurementViewModel.MainProfileViewModel.EscapeClickedCommand.Execute((object) null);
@@ -332,7 +332,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
     {
       // Runs only once a profile search has ended (type NONE), and restores the calculation's
       // view.
-      if (this._plotService.ProfileSearchType != SearchTypes.NONE)
+      if (this._plotService.ProfileSearchType != SearchTypes.None)
         return;
       this.ReselectCalculation();
     }

@@ -382,7 +382,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         }
 
         private ICommand clickHelpCommand;
-        public ICommand ClickHelpCommand => clickHelpCommand ?? (clickHelpCommand = new MvxCommand(() => _helpService.ShowHelp(HelpIdEnums.MarkerSettings)));
+        public ICommand ClickHelpCommand => clickHelpCommand ?? (clickHelpCommand = new MvxCommand(() => _helpService.ShowHelp(HelpIdEnums.ENP_markersettings_window)));
 
         bool _dontLooseFocusInGrid = false;
     }

@@ -65,7 +65,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         void SetupLdenLdn()
         {
             // Only the LDEN type loads these defaults, and LDN leaves the fields as they are.
-            if (SelectedParameterType == (int)PostProcessingTypes.LDEN)
+            if (SelectedParameterType == (int)PostProcessingTypes.Lden)
             {
                 LdenEveningPenalty = _programSettings.LdenEveningPenalty.ToString("f1");
                 LdenNightPenalty = _programSettings.LdenNightPenalty.ToString("f1");
@@ -357,7 +357,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         {
             get
             {
-                return _clickHelpCommand ??= new CommandHandler(() => _helpService.ShowHelp(HelpIdEnums.PostProcessingParametersDetails), true);
+                return _clickHelpCommand ??= new CommandHandler(() => _helpService.ShowHelp(HelpIdEnums.ENP_postprocessingpara_window), true);
             }
         }
         #endregion

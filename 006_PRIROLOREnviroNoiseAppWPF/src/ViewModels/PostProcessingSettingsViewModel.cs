@@ -212,7 +212,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             if (addNew)
             {
                 if (initialPostProcessingTypeIsDIfference)
-                    parameter.PostProcessingParameterType = PostProcessingTypes.DifferenceParameter;
+                    parameter.PostProcessingParameterType = PostProcessingTypes.Difference;
                 else
                     parameter.PostProcessingParameterType = PostProcessingTypes.BroadBandParameter;
 
@@ -247,9 +247,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 if (parameter.PostProcessingParameterType == PostProcessingTypes.TimeSerie)
                     parameter.SynchronizeWithMidnight = ppdv.ViewModel.SynchronizeWithMidnight;
 
-                if (parameter.PostProcessingParameterType == PostProcessingTypes.PercentileParameter)
+                if (parameter.PostProcessingParameterType == PostProcessingTypes.Percentile)
                     parameter.Percentile = ppdv.ViewModel.PercentileValue;
-                else if (parameter.PostProcessingParameterType == PostProcessingTypes.LdenParameter)
+                else if (parameter.PostProcessingParameterType == PostProcessingTypes.Lden)
                 {
                     // The Lden boundaries are stored as seconds since midnight, so 19:00:00
                     // becomes 68400. They are also saved as program defaults for the next
@@ -344,7 +344,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
         public ICommand ClickHelpCommand => _clickHelpCommand ??= new MvxCommand(() =>
         {
-            _helpService.ShowHelp(HelpIdEnums.Postprocessing);
+            _helpService.ShowHelp(HelpIdEnums.ENP_postprocessingpara_window);
         });
 
         private void HandlePreviewKeyDown(object e)

@@ -22,7 +22,7 @@ namespace DORRIBEX.Shared.Core.Helpers
     /// numbers or as integers holding hundredths of a dB, and several methods map those integers'
     /// minimum value to NaN.
     /// </summary>
-    public static class GeneralHelper
+    public static partial class GeneralHelper
     {
         /// <summary>
         /// Integer levels hold hundredths of a dB, so 6543 becomes 65.43 dB.

@@ -88,7 +88,7 @@ public partial class GenerateDownSampledRecordings
                     : srcStorage.FirstTable.Sequences;
         for (; ; )
         {
-            var currentFullDose = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(x => x.Description.Id == Definitions.ParameterIdentifiers.FullDose);
+            var currentFullDose = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(x => x.Description.Name == Definitions.ParameterIdentifiers.FullDose);
             // The full-dose deviation list is emptied on each pass. Only what the next Read
             // supplies is then matched against the row indexes of the new block.
             currentFullDose.Deviations.Clear();
@@ -311,8 +311,8 @@ public partial class GenerateDownSampledRecordings
                             // While logging with a 1 s base period, Leq3M is not fed at all.
                             if(lastElapsed.TotalSeconds > 1 || !logging)
                             {
-                                var zVal = sequences.FirstOrDefault(s => s.Description.Id == "cumulatedSoundExposureLevelZ");
-                                var fullVal = sequences.FirstOrDefault(s => s.Description.Id == "cumulatedSoundExposureLevel8k");
+                                var zVal = sequences.FirstOrDefault(s => s.Description.Name == "cumulatedSoundExposureLevelZ");
+                                var fullVal = sequences.FirstOrDefault(s => s.Description.Name == "cumulatedSoundExposureLevel8k");
                                 if(zVal != null && fullVal != null)
                                     rangeFunction.Add(ScaleValue(srcSequence, currentValuePtr), lastElapsedAsTimeSpan.TotalSeconds, srcTimestamp, ScaleValue(zVal, currentValuePtr), ScaleValue(fullVal, currentValuePtr));
                                 else
@@ -327,7 +327,7 @@ public partial class GenerateDownSampledRecordings
                             // for 1 s logging on WebXi when a peak safety amplification function
                             // is present.
                             if(lastElapsed.TotalSeconds == 1 && logging && rangeFunction.Name == "LAFmax"
-                               && functions.Any(x => x.Name == Definitions.ParameterNames.PeakSafetyAmplification) && _appDetails.BkApplication == ApplicationType.Webxi)
+                               && functions.Any(x => x.Name == Definitions.ParameterNames.PeakSafetyAmplification) && _appDetails.BkApplication == BkApplication.Enviro)
                                 lafeqMp?.Add(ScaleValue(srcSequence, currentValuePtr),1);
                             
                             var srcSequenceL = sequences.FirstOrDefault(s => s.Description.Name == $"{srcSequence.Description.Name}_lower");

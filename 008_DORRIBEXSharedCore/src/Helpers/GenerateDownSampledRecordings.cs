@@ -93,7 +93,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                 {
                     loggingFilePath = totalFilePath.Replace(".total.", ".Generated.logging.");
 
-                    using var outputStorage = Storage.Create(loggingFilePath);
+                    using var outputStorage = Storage.Create(loggingFilePath, StreamMode.SequentialWrite);
                     using var inputStorage = Storage.Open(totalFilePath, StreamMode.RandomRead, true);
                     var elapsedTime = measurement.GetElapsedTimeFromSetupXml();
 
@@ -273,7 +273,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 
                 // The message text depends on the application variant, and the original message is
                 // appended.
-                var message = _appDetails.BkApplication == BkApplication.ENP
+                var message = _appDetails.BkApplication == BkApplication.Enviro
                     ? Mvx.IoCProvider.Resolve<IMvxTextProvider>().GetText("", "", "DownsampleErrorENP")
                     : Mvx.IoCProvider.Resolve<IMvxTextProvider>().GetText("", "", "DownsampleErrorNP");
 

@@ -55,6 +55,8 @@ namespace DORRIBEX.Shared.Core.Services
         ProjectAppSetup DefaultProjectAppSetup { get; set; }
         bool MeasurementBeingImported { get; set; }
         void UpdateAppSetup(string propertyName, object value);
+        void EnforceRequiredSettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard, Partition partition = null, bool includeAppSetup = false);
+        void EnforceRequiredAppSetupFrequencySettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard, ProjectAppSetup setup);
 
         void RemoveProjectList();
 

@@ -1,4 +1,8 @@
+using System.Collections.Generic;
+using System.Linq;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.ViewModels;
 
 namespace DORRIBEX.Shared.Core.Services
 {
@@ -21,5 +25,58 @@ namespace DORRIBEX.Shared.Core.Services
         public bool MeasurementBeingImported { get; set; }
 
         public void UpdateAppSetup(string propertyName, object value) => CurrentProject?.UpdateAppSetup(propertyName, value);
+
+        /// <summary>
+        /// Brings the frequency settings of a partition (every partition when none is given) in
+        /// line with the standard: the bandwidth the standard requires (BACalculation.
+        /// GetMinimumFrequencyRange forces it for the standards that fix it) and third-octave bands
+        /// within the range the standard allows. With includeAppSetup the project setup follows too.
+        /// </summary>
+        public void EnforceRequiredSettings(BACalculation.SuppStd standard, Partition partition = null, bool includeAppSetup = false)
+        {
+            var project = CurrentProject;
+            if (project == null)
+                return;
+            foreach (var p in partition != null ? new List<Partition> { partition } : project.Partitions.ToList())
+            {
+                if (p.FrequencyRange == null || p.TestType == BACalculation.SuppTask.SPC || p.TestType == BACalculation.SuppTask.RoomBckMeasurement)
+                    continue;
+                p.FrequencyRange.BandwidthDelta = RequiredBandwidthDelta(standard, p.TestType, p.FrequencyRange.BandwidthDelta);
+                FrequencyRangeSettingsViewModel.CorrectThirdOctaveFrequencyToBeValid(project, p);
+            }
+            if (includeAppSetup)
+                EnforceRequiredAppSetupFrequencySettings(standard, project.AppSetup);
+        }
+
+        /// <summary>
+        /// The same for a project setup: required bandwidth, and in third octaves the bottom band
+        /// no higher and the top band no lower than the standard allows for the current test type.
+        /// </summary>
+        public void EnforceRequiredAppSetupFrequencySettings(BACalculation.SuppStd standard, ProjectAppSetup setup)
+        {
+            if (setup == null)
+                return;
+            var testType = CurrentProject?.CurrentTestType ?? BACalculation.SuppTask.Airborne;
+            int delta = RequiredBandwidthDelta(standard, testType, setup.BandwidthDelta);
+            if (delta != setup.BandwidthDelta)
+                setup.SetSetup(nameof(ProjectAppSetup.BandwidthDelta), delta);
+            if (delta != 3)
+                return;
+            int bottomEnd = FrequencyRangeSettingsViewModel.BottomEndFrequencyIndexThirdOctaves(standard, testType);
+            if (setup.BottomFrequencyDisplay > bottomEnd)
+                setup.SetSetup(nameof(ProjectAppSetup.BottomFrequencyDisplay), bottomEnd);
+            int topStart = FrequencyRangeSettingsViewModel.TopStartFrequencyIndexThirdOctaves(standard, testType);
+            if (setup.TopFrequencyDisplay < topStart)
+                setup.SetSetup(nameof(ProjectAppSetup.TopFrequencyDisplay), topStart);
+        }
+
+        private int RequiredBandwidthDelta(BACalculation.SuppStd standard, BACalculation.SuppTask testType, int bandwidthDelta)
+        {
+            var bw = bandwidthDelta == 1 ? BandwidthCpb.Octaves : BandwidthCpb.ThirdOctaves;
+            short lower = 0, higher = 0;
+            string lowerStr = null, higherStr = null;
+            BACalculation.GetMinimumFrequencyRange(standard, testType, CurrentProject?.CurrentFunction ?? default, ref bw, ref lower, ref higher, ref lowerStr, ref higherStr);
+            return bw == BandwidthCpb.Octaves ? 1 : 3;
+        }
     }
 }

@@ -330,7 +330,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 var lAeqValues = new List<float>();
 
 
-                IEnumerable<(CPBSpectrum meas, MeasurementMetadata meta)> measAvgs = PELTAVELStorageService.LoadMeasurementsAverages(project.CalculationsFile,
+                IEnumerable<(CPBSpectrum meas, DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata meta)> measAvgs = PELTAVELStorageService.LoadMeasurementsAverages(project.CalculationsFile,
                     project.GetFunctionMeasurementsMetadata(false, SuppFunc.RoomBackground),
                     project, SuppFunc.RoomBackground, false, true);
 

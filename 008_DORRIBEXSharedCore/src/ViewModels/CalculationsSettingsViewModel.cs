@@ -213,7 +213,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           // The lookup rebuilds the row name with the same 8/6 choice used when
                           // the row was created. Both expressions must change together, or First
                           // throws because no row matches.
-                          var newValue =  newPartitionTextValues.First(t => t.Name == string.Format(this["CalculationsL1Check6dBRule"], _projectService.CurrentProject.AppSetup.Standard == SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == SuppStd.NEN2019 ? 8 : 6)).Values.IndexOf(l1Check6dBRuleString) == 0;
+                          var newValue =  PartitionTextValues.First(t => t.Name == string.Format(this["CalculationsL1Check6dBRule"], _projectService.CurrentProject.AppSetup.Standard == SuppStd.ISO16283 || _projectService.CurrentProject.AppSetup.Standard == SuppStd.CTEISO16283 || _projectService.CurrentProject.AppSetup.Standard == SuppStd.NEN2019 ? 8 : 6)).Values.IndexOf(l1Check6dBRuleString) == 0;
                           if (newValue != _projectService.CurrentProject.AppSetup.L1Check6dBRule)
                           {
                               _projectService.UpdateAppSetup(nameof(_projectService.CurrentProject.AppSetup.L1Check6dBRule), newValue);

@@ -80,7 +80,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                  new TextValue
                  {
                      Name = this["MeasurementControlB2MeasurementTime"],
-                     Value = (int)_projectService.CurrentProject.AppSetup.B2MeasurementTime == (int)MeasurementTime.PresetTime ? this["Preset"] : this["Free"],
+                     Value = (int)_projectService.CurrentProject.AppSetup.B2MeasurementTime == (int)MeasurementTime.Preset ? this["Preset"] : this["Free"],
                      Values = new System.Collections.Generic.List<string> { this["Preset"], this["Free"] },
                      ValueType = typeof(string),
                      Description = this["MeasurementControlMeasurementTimeDescription"],
@@ -93,7 +93,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                              // time, anything else is free.
                              var Index = TextValues.First(t => t.Name == this["MeasurementControlB2MeasurementTime"])
                                  .Values.IndexOf(SelectedString);
-                             var NewValue = Index == 0 ? MeasurementTime.PresetTime : MeasurementTime.Free;
+                             var NewValue = Index == 0 ? MeasurementTime.Preset : MeasurementTime.Free;
                              if (NewValue != _projectService.CurrentProject.AppSetup.B2MeasurementTime)
                              {
                                  // Order matters: the project is updated first, then uploaded to
@@ -188,7 +188,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                      Name = this["MeasurementControlB2Reuse"],
                      ValueType = typeof(string),
                      Values = new System.Collections.Generic.List<string> { this["Automatic"], this["On"], this["Off"] },
-                     Value = (int)_projectService.CurrentProject.AppSetup.ReUseB2 == (int)ReUseMode.Auto ? this["Automatic"]
+                     Value = (int)_projectService.CurrentProject.AppSetup.ReUseB2 == (int)ReUseMode.Automatic ? this["Automatic"]
                         : _projectService.CurrentProject.AppSetup.ReUseB2 == ReUseMode.On ? this["On"] : this["Off"],
                      Description = this["B2ReuseDescription"],
                      SetValue = (value) =>

@@ -147,7 +147,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                 var index = descriptor.FirstValue + rounded;
                 var freqConverter = new FrequencyIndexConverter("", "k", System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
-                var isFrequency = FrequencyIndexConverter.IsDisplayFrequencyIndex(descriptor.Delta, index);
+                var isFrequency = freqConverter.IsDisplayFrequencyIndex(descriptor.Delta, index);
 
                 // A label is shown at display frequencies and at the first and last band. Band 1
                 // and the second-to-last band are then suppressed, so they do not crowd the edge

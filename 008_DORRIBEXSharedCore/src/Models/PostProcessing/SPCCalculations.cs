@@ -306,7 +306,7 @@ public static class SPCCalculations
                     LocalName = functionName,
                     AveragingMode = sequence.Averaging.AveragingMode,
                     Weighting = sequence.AcousticalWeighting.AcousticalWeighting,
-                    AxisConfiguration = new DataAxisConfiguration(sequence, true, null)
+                    AxisConfiguration = new DataAxisConfiguration(sequence)
                 };
 
                 var meas = GetMetadata(sequence, project);

@@ -165,7 +165,8 @@ public partial class PELTAVELStorageService
     /// <summary>
     /// Removes the stored sequences of a measurement from the current partition's calculation file
     /// or, with allPartitions (the measurement leaves the project), from every partition's file.
-    /// 013 cannot drop a sequence, so a file is written anew with the other sequences.
+    /// 013 cannot drop a sequence, so a file is written anew with copies of the other sequences
+    /// (one row of band levels each); its data parts ({file}.Part*) are written beside it.
     /// </summary>
     public static void RemoveMeasurementFromCalculationFile(IProject project, MeasurementMetadata measurementMetadata, bool allPartitions = false)
     {
@@ -173,25 +174,47 @@ public partial class PELTAVELStorageService
             return;
         var files = allPartitions ? project.PartitionCalculationsFiles.Append(project.CalculationsFile).Distinct().ToList() : new List<string> { project.CalculationsFile };
         string prefix = $"{measurementMetadata.CreationTime:o}{measurementMetadata.Function}";
+        bool IsOfMeasurement(Sequence s) => s.Name.StartsWith(prefix) && IsOfSerial(s, measurementMetadata.SerialNo);
         foreach (string file in files.Where(f => !string.IsNullOrEmpty(f) && File.Exists(f) && new FileInfo(f).Length > 0))
         {
             lock (_calculationSequences)
             {
-                string temp = file + ".tmp";
+                string tempDir = Directory.CreateTempSubdirectory().FullName;
                 using (var source = Storage.Open(file, StreamMode.RandomRead, true))
                 {
-                    if (!source.Sequences.Any(s => s.Name.StartsWith(prefix) && IsOfSerial(s, measurementMetadata.SerialNo)))
-                        continue;
-                    using var target = Storage.Create(temp, StreamMode.RandomWrite);
-                    foreach (Table table in source.Tables.ToList())
+                    if (!source.Sequences.Any(IsOfMeasurement))
                     {
-                        Table newTable = target.AddTable(table.ClockId);
-                        foreach (Sequence sequence in table.Sequences.Where(s => !(s.Name.StartsWith(prefix) && IsOfSerial(s, measurementMetadata.SerialNo))).ToList())
-                            newTable.AddSequence(sequence);
+                        Directory.Delete(tempDir);
+                        continue;
                     }
-                    target.SaveWithData(false);
+                    var kept = source.Sequences.Where(s => !IsOfMeasurement(s)).ToList();
+                    using var target = Storage.Create(Path.Combine(tempDir, Path.GetFileName(file)), StreamMode.SequentialWrite);
+                    Table table = target.AddClockSource().AddTable();
+                    var copies = new List<Sequence>();
+                    foreach (Sequence sequence in kept)
+                    {
+                        Sequence copy = table.AddSequence(sequence.FunctionType, sequence.Name, sequence.DataType);
+                        copy.DataAxis = sequence.DataAxis;
+                        copy.Averaging = sequence.Averaging;
+                        copy.AcousticalWeighting = sequence.AcousticalWeighting;
+                        foreach (var item in sequence.Domaindata.ToList())
+                            copy.Domaindata.Set(new MetadataItem<string>(item.Name, item.ValueString));
+                        copies.Add(copy);
+                    }
+                    target.Save(false);
+                    if (kept.Count > 0)
+                    {
+                        table.CreateDataBuffers(1, true);
+                        for (int k = 0; k < kept.Count; k++)
+                            for (int i = 0; i < kept[k].VectorLength; i++)
+                                copies[k].Data[0, i] = kept[k].Data[0, i];
+                        table.Write(0, 1, 0);
+                    }
                 }
-                File.Move(temp, file, true);
+                Storage.Delete(file);
+                foreach (string part in Directory.GetFiles(tempDir))
+                    File.Move(part, Path.Combine(Path.GetDirectoryName(file)!, Path.GetFileName(part)), true);
+                Directory.Delete(tempDir);
                 _calculationSequences.Remove(file);
             }
         }

@@ -123,7 +123,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
     {
         var _resxTextProvider = new ResxTextProvider();
         Mvx.IoCProvider.RegisterSingleton<MvvmCross.Localization.IMvxTextProvider>(() => _resxTextProvider);
-        var analyticsService = new DORRIBEX.Shared.WPF.Services.AnalyticsService();
+        var analyticsService = new DORRIBEX.Shared.WPF.Services.AnalyticsService(string.Empty, Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.Settings.ISettings>(), Mvx.IoCProvider.Resolve<DORRIBEX.Shared.Core.Services.IAppDetails>());
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IAnalyticsService>(() => analyticsService);
 
         // The same text provider is registered under its concrete type too, for callers that need
@@ -149,6 +149,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.WPF.Services.ICopyPasteService, DORRIBEX.Shared.WPF.Services.CopyPasteService>();
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IHelpService>(() => new DORRIBEX.Shared.WPF.Services.HelpService(_programSettings));
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProgressService>(() => new DORRIBEX.Shared.WPF.Services.ProgressService(_resxTextProvider));
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPermissionService>(() => new DORRIBEX.Shared.WPF.Services.PermissionService());
     }
 
 }

@@ -188,7 +188,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
                         long? totalBytes = response.Content.Headers.ContentLength;
 
-                        progressService.SetIsIndetermined(totalBytes == null, ProgressDialogType.DownloadDemodata);
+                        progressService.SetIsIndetermined(totalBytes == null, ProgressDialogType.InstallDemodata);
 
                         using (Stream contentStream = await response.Content.ReadAsStreamAsync())
                         using (FileStream fileStream = new FileStream(destinationPath, FileMode.Create, FileAccess.Write, FileShare.None))
@@ -208,7 +208,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                 // and skips reporting, which also avoids dividing by zero.
                                 // Example: 40,960 of 163,840 bytes reports 25.
                                 if (totalBytes > 0)
-                                    progressService.Report((int)((totalRead * 100) / totalBytes), ProgressDialogType.DownloadDemodata);
+                                    progressService.Report((int)((totalRead * 100) / totalBytes), ProgressDialogType.InstallDemodata);
                             }
                         }
                     }
@@ -233,7 +233,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
             // Blocks until the worker calls Close; the checks that follow depend on the download
             // having ended by then.
-            progressService.ShowProgressDialog(ProgressDialogType.DownloadDemodata, fileName);
+            progressService.ShowProgressDialog(ProgressDialogType.InstallDemodata, fileName);
 
             // A cancelled download has already deleted its partial file, so neither an error
             // message nor an open request is sent.

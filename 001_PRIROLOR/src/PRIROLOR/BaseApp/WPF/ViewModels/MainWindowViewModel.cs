@@ -300,9 +300,9 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
         }
         private void _programSettings_ReportFormatChanged(object sender, EventArgs e)
         {
-            // The Word format starts a Word process. Its id is stored under this app's process id
+            // The PDF format (made through Word) starts a Word process. Its id is stored under this app's process id
             // so that it can be matched to this instance later.
-            if (_programSettings.ReportFormat == ReportViewModel.Format.Word)
+            if (_programSettings.ReportFormat == ReportViewModel.Format.PDF)
             {
                 var winWordProcessID = PreviewDocumentHelper.StartWord();
                 if (!string.IsNullOrEmpty(winWordProcessID))
@@ -320,7 +320,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
                 UpdatePreview();
             }
-            else if (_programSettings.ReportFormat == ReportViewModel.Format.Pdf)
+            else if (_programSettings.ReportFormat == ReportViewModel.Format.HTML)
             {
                 UpdatePreview();
             }
@@ -427,13 +427,13 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
         private void TheMainWindow_StateChanged(object sender, EventArgs e)
         {
-            // Minimized is reported as Normal. Any other state that is not maximized is reported
-            // as NormalStartPositionSet.
-            var windowState = WindowStateChangedTypes.NormalStartPositionSet;
+            // Minimized and maximized are reported as such. Any other state is reported
+            // as Restored.
+            var windowState = WindowStateChangedTypes.Restored;
             if (MainWindow.TheMainWindow.WindowState == WindowState.Maximized)
                 windowState = WindowStateChangedTypes.Maximized;
             else if (MainWindow.TheMainWindow.WindowState == WindowState.Minimized)
-                windowState = WindowStateChangedTypes.Normal;
+                windowState = WindowStateChangedTypes.Minimized;
             _messenger?.Publish(new WindowStateChangedMessage(this, windowState));
         }
 
@@ -465,7 +465,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
         private void ShowAnnotationChanged(ShowAnnotationMessage message)
         {
             var type = message.Annotation.Item1;
-            if (type != AnnotationType.Note && type != AnnotationType.SpeechMemo)
+            if (type != AnnotationType.Text && type != AnnotationType.Voice)
                 return;
 
             if (!message.Doubleclicked)
@@ -488,7 +488,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             {
                 case "Help":
                     // Parameter must be a bool. True opens the root help page.
-                    _helpService.ShowHelp((bool)commandMessage.Parameter ? HelpIdEnums.Root : HelpIdEnums.MainWindow);
+                    if ((bool)commandMessage.Parameter) _helpService.ShowHelp(); else _helpService.ShowHelp(HelpIdEnums.NP_project_browser);
                     break;
                 case "New":
                     ClickCreateNewCommand.Execute(null);
@@ -969,7 +969,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                 IsBusy = projectArchiver.ExtractWithPassword(_textProvider, Path.GetDirectoryName(_projectService.CurrentProject.SettingsFile), Path.GetFileName(folder));
                                 _progressService.Close();
                             });
-                            _progressService.ShowProgressDialog(ProgressDialogType.Busy,
+                            _progressService.ShowProgressDialog(ProgressDialogType.Load,
                                 BrowserHelper.IsSharedProject(folder) || demoData ? "" : Path.GetFileName(folder) ?? "");
                         }
 
@@ -1331,7 +1331,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                     // copy.
                     File.Copy(sourceReportTemplateFilePath, dlg.FileName, true);
 
-                    WordExport.CreateReport(dataSource, dlg.FileName, _projectService.CurrentProject, _textProvider);
+                    DORRIBEX.Shared.WPF.Models.WordExport.CreateReport(dataSource, dlg.FileName, _projectService.CurrentProject, _textProvider);
 
                     Process.Start("explorer.exe", " /select," + "\"" + dlg.FileName + "\"");
 
@@ -1530,7 +1530,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
         private void SourceFileDialogHelpRequest(object sender, EventArgs e)
         {
-            _helpService.ShowHelp(HelpIdEnums.ConfigurationTabSourceFileDialog);
+            _helpService.ShowHelp();
         }
         /// <summary>
         /// Gets the command to save the current project. 
@@ -1895,7 +1895,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
         {
             get => _importHelpCommand ?? (_importHelpCommand = new CommandHandler(() =>
                    {
-                       _helpService.ShowHelp(HelpIdEnums.MeasurementImport);
+                       _helpService.ShowHelp(HelpIdEnums.NP_import_dialog);
                    }, true));
         }
 
@@ -1910,13 +1910,13 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                 var id = _projectService.CurrentProject.Measurements.Any()
                               ? TaskbarSelectedIndex switch
                               {
-                                  0 => HelpIdEnums.SpectraTab,
-                                  1 => HelpIdEnums.MapsTab,
-                                  2 => HelpIdEnums.GalleryTab,
-                                  3 => HelpIdEnums.ReportTab,
-                                  _ => HelpIdEnums.MainWindow,
+                                  0 => HelpIdEnums.NP_measurement_tab,
+                                  1 => HelpIdEnums.NP_map_tab,
+                                  2 => HelpIdEnums.NP_gallery_tab,
+                                  3 => HelpIdEnums.NP_report_preview,
+                                  _ => HelpIdEnums.NP_project_browser,
                               }
-                              : HelpIdEnums.MainWindow;
+                              : HelpIdEnums.NP_project_browser;
                 _helpService.ShowHelp(id);
             }, true));
         }
@@ -2027,7 +2027,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                     break;
                 case "Status":
                     {
-                        if (taskEntry.Status is OfficeTask.StatusTypes.Completed or OfficeTask.StatusTypes.Failed)
+                        if (taskEntry.Status is OfficeTask.StatusTypes.Success or OfficeTask.StatusTypes.Failure)
                         {
                             if (taskEntry == _tasks[0])
                             {
@@ -2037,13 +2037,13 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                 await Task.Delay(1).ConfigureAwait(true);
                                 // Status is Completed or Failed here, so this always turns bar
                                 // mode off.
-                                BarMode = taskEntry.Status == OfficeTask.StatusTypes.Pending;
+                                BarMode = taskEntry.Status == OfficeTask.StatusTypes.NoIcon;
                             }
 
                             // The handler is removed before the entry leaves the list, so a
                             // finished task raises nothing more here.
                             taskEntry.PropertyChanged -= TaskEntry_PropertyChanged;
-                            await RaisePropertyChanged(taskEntry.Status == OfficeTask.StatusTypes.Completed ? "TaskOK" : "TaskFailed").ConfigureAwait(true);
+                            await RaisePropertyChanged(taskEntry.Status == OfficeTask.StatusTypes.Success ? "TaskOK" : "TaskFailed").ConfigureAwait(true);
                             _tasks.Remove(taskEntry);
 
                             // After removal, the next task takes over the status bar, but only if
@@ -2053,7 +2053,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                 OverallProgress = _tasks[0].Progress;
                                 CurrentTaskTitle = _tasks[0].Name;
                                 CurrentTaskStatusImage = _tasks[0].StatusImage;
-                                BarMode = _tasks[0].Status == OfficeTask.StatusTypes.Pending;
+                                BarMode = _tasks[0].Status == OfficeTask.StatusTypes.NoIcon;
                             }
                         }
                     }
@@ -2061,10 +2061,10 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                 case "StatusImage":
                     switch (taskEntry.Status)
                     {
-                        case OfficeTask.StatusTypes.Completed:
+                        case OfficeTask.StatusTypes.Success:
                             CurrentTaskStatusImage = null;
                             break;
-                        case OfficeTask.StatusTypes.Failed:
+                        case OfficeTask.StatusTypes.Failure:
                             // A cancelled task counts as failed but shows no error icon.
                             CurrentTaskStatusImage = taskEntry.OfficeTask.IsCanceled ? null : taskEntry.StatusImage;
                             break;
@@ -2161,8 +2161,8 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                     if (TaskbarSelectedIndex == 3)
                         UpdatePreview();
 
-                    // Every signature state other than NotChecked counts as bad here.
-                    var listWithBadSignature = _projectService.SelectedMeasurements.Where(m => m.Signature != SignatureCheck.NotChecked).ToList();
+                    // Every signature state other than Ok counts as bad here.
+                    var listWithBadSignature = _projectService.SelectedMeasurements.Where(m => m.Signature != SignatureCheck.Ok).ToList();
                     if (listWithBadSignature.Count > 0)
                     {
                         var badNames = "";
@@ -2172,9 +2172,9 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                        meas.Name;
                         }
 
-                        var noLicenseCount = _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.NoLicense).ToList().Count;
+                        var noLicenseCount = _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.LicenseMissing).ToList().Count;
                         var wrongVersionCount = _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.WrongVersion).ToList().Count;
-                        var exceptionCount = _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.Exception).ToList().Count;
+                        var exceptionCount = _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.UnexpectedException).ToList().Count;
                         // These are the bad measurements that fall into none of the three named
                         // categories. One message is used only when all bad measurements share a
                         // category. A mix falls back to the combined license-or-signature message.
@@ -2189,7 +2189,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                         else if (exceptionCount == listWithBadSignature.Count)
                         {
                             missingError = string.Format(_textProvider.GetText(string.Empty, string.Empty, "UnexpectedException"), badNames);
-                            foreach (var bm in _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.Exception))
+                            foreach (var bm in _projectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.UnexpectedException))
                             {
                                 missingError += "\n\n " + bm.Name + ": "+bm.UnexpectedException.Message;
                             }
@@ -2754,7 +2754,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             {
                 // Every dropped file must map to a known annotation type. The first file that does
                 // not rejects the whole drop and returns true.
-                if (Path.GetExtension(s).GetAnnotationTypeFromExtensionCore() != AnnotationType.None)
+                if (Path.GetExtension(s).GetAnnotationTypeFromExtensionCore() != AnnotationType.Undefined)
                 {
                     e.Effects = DragDropEffects.Copy;
                 }
@@ -2995,14 +2995,14 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             var task = new OfficeTask {Progress = 0, Name = GetText("PreparingProjectForSharing")};
             AddTask(task);
 
-            task.Status = OfficeTask.StatusTypes.Pending;
+            task.Status = OfficeTask.StatusTypes.NoIcon;
             // With ConfigureAwait(false), the code after this line can run off the UI thread.
             var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
             
             task.Name = GetText("ProjectShareDone");
             // An empty path means packing failed. The task is then shown as failed, and no mail is
             // sent.
-            task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failed : OfficeTask.StatusTypes.Completed;
+            task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failure : OfficeTask.StatusTypes.Success;
             task.Progress = 100;
 
             if(string.IsNullOrEmpty(pathToProject))

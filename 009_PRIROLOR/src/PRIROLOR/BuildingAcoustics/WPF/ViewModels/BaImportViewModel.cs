@@ -70,7 +70,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
     {
         var dialogResult = EnvMessageBox.Show((Window) MyView, TextProvider.GetText("", "", "DeleteProjectsMessage"), TextProvider.GetText("", "", "DeleteProjectsTitle"), MessageBoxButton.YesNo);
         if (dialogResult != MessageBoxResult.Yes) return;
-        if (WebXiService.Connected)
+        if (WebXiService.Master.Connected)
         {
             // The selection is copied to a list before the loop, because removing items from
             // Projects can change the bound selection while it is being enumerated.
@@ -145,11 +145,11 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
     }
     private ImportMetadata _selectedProject;
 
-    public BaImportViewModel(IMvxTextProvider textProvider, IWebXiService webXiService, IBaImportService importService,
+    public BaImportViewModel(IMvxTextProvider textProvider, IMultiWebXiService webXiService, IBaImportService importService,
         IUiAccessibilityService uiAccessibilityService,
         ISaveAndLoad saveAndLoad, IBaProjectService projectService, INASService nasService,
-        IUnattachedAnnotationService unattachedAnnotationService, IMvxNavigationService navigationService, ILogger log) 
-        : base(textProvider, webXiService, importService, uiAccessibilityService, nasService, unattachedAnnotationService, projectService, navigationService, log)
+        IUnattachedAnnotationService unattachedAnnotationService, IMvxNavigationService navigationService, IOpenMeasurementDialogService openMeasurementDialogService, ILogger log) 
+        : base(textProvider, webXiService, importService, uiAccessibilityService, nasService, unattachedAnnotationService, projectService, navigationService, openMeasurementDialogService, log)
     {
         _projectService = projectService;
         _saveAndLoadService = saveAndLoad;
@@ -160,7 +160,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
 
     private async Task<Tuple<bool, MvxObservableCollection<ImportMetadata>>> GetSortedProjectsAsync(bool localOnly = false, DateTime startDate = default, int count = 10)
     {
-        if (WebXiService.Connected)
+        if (WebXiService.Master.Connected)
         {
             // On a meter connection every fetched project is returned and paging is reported as
             // possible. The start date and count apply only to network storage.
@@ -217,7 +217,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
 
                 //handle importing new project
                 var foundProjectFile = false;
-                if (WebXiService.Connected)
+                if (WebXiService.Master.Connected)
                 {
                     foundProjectFile = await _envImportService.StreamProjectFileFromSlmAsync(projectFileName,SelectedProject).ConfigureAwait(true);
                 }
@@ -228,12 +228,12 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
 
                 if (foundProjectFile)
                 {
-                    if (WebXiService.Connected)
+                    if (WebXiService.Master.Connected)
                     {
                         // Marking the node archived on the meter happens only after the project
                         // file has been copied. It applies only to a meter source, not to network
                         // storage.
-                        await WebXiService.MarkNodeArchivedAsync(Path.Combine(WebXiService.GetAppDataPath(), Project.GetSlmPath(SelectedProject.CreationTime)).Replace('\\', '/')).ConfigureAwait(true);
+                        await WebXiService.Master.MarkNodeArchivedAsync(Path.Combine(WebXiService.Master.GetAppDataPath(), Project.GetSlmPath(SelectedProject.CreationTime)).Replace('\\', '/')).ConfigureAwait(true);
                     }
                     UnattachedAnnotationService.Clear();                    
                     var project = new Project(_saveAndLoadService, projectFileName) {IsDirty = true};
@@ -261,8 +261,8 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                     // The master serial number comes from the meter when one is connected,
                     // otherwise from the network storage. When loaded from storage, measurements
                     // under the old scheme that have no serial number inherit it.
-                    project.MasterSerialNumber = WebXiService.Connected ? WebXiService.DORRIBEXDeviceInformation.SerialNumber : NasService.NasSerialNumber;
-                    if (project.UsesOldSerialNumberScheme && !WebXiService.Connected)
+                    project.MasterSerialNumber = WebXiService.Master.Connected ? WebXiService.Master.DORRIBEXDeviceInformation.SerialNumber : NasService.NasSerialNumber;
+                    if (project.UsesOldSerialNumberScheme && !WebXiService.Master.Connected)
                     {
                         foreach (var meas in project.MeasurementsMetadata.Where(m => string.IsNullOrEmpty(m.SerialNo)))
                         {
@@ -301,7 +301,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
             LinkState = Annotation.AnnotationState.OutOfDate,
             Time = project.CreationTime,
             // Enough for the CopyAnnotationFileFromNAS and DownloadAnnotationFromSlm to work
-            ValueOnDORRIBEX = Path.Combine(WebXiService.GetAppDataPath(),
+            ValueOnDORRIBEX = Path.Combine(WebXiService.Master.GetAppDataPath(),
                 Project
                     .GetSlmPath(project.CreationTime), ImageName)
                 .Replace('\\', '/'),
@@ -331,11 +331,11 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                     Path.Combine(Path.GetDirectoryName(project.SettingsFile), ImageName),
                     true);
         }
-        else if (WebXiService.Connected)
+        else if (WebXiService.Master.Connected)
         {
             try
             {
-                await WebXiService.DownloadAnnotationFromSlm(annot, new CancellationTokenSource())
+                await WebXiService.Master.DownloadAnnotationFromSlm(annot, new CancellationTokenSource())
                     .ConfigureAwait(true);
             }
             catch (Exception)
@@ -350,7 +350,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
     public override void ViewAppeared()
     {
         base.ViewAppeared();
-        if (!WebXiService.Connected && NasService.NasPath == null) return;
+        if (!WebXiService.Master.Connected && NasService.NasPath == null) return;
         // Projects load in the background so the view can appear at once. A failure is only
         // logged.
         Task.Run(async () =>
@@ -491,7 +491,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
         await RaisePropertyChanged(nameof(IsBusy)).ConfigureAwait(false);
         try
         {
-            if (WebXiService.Connected)
+            if (WebXiService.Master.Connected)
             {
                 // With a meter connected, the flag for loading more comes from rebuilding the
                 // project list, so the flag from the sorted fetch is used only when no meter is
@@ -499,12 +499,12 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                 CanLoadMoreProjects = await ProjectService.RebuildProjectListAsync(default, NumberOfProjectsToLoad).ConfigureAwait(true);
             }
             var (canLoadMore, projects) = await GetSortedProjectsAsync(true, count: NumberOfProjectsToLoad).ConfigureAwait(true);
-            if (!WebXiService.Connected)
+            if (!WebXiService.Master.Connected)
                 CanLoadMoreProjects = canLoadMore;
             _scrollToTop.Raise();
             Projects = projects;
 
-            string serialNumber = WebXiService.Connected ? WebXiService.DORRIBEXDeviceInformation.SerialNumber : NasService.NasSerialNumber;
+            string serialNumber = WebXiService.Master.Connected ? WebXiService.Master.DORRIBEXDeviceInformation.SerialNumber : NasService.NasSerialNumber;
 
             //Load a SLM project into a BA project.
             if (!String.IsNullOrEmpty(serialNumber) && InstrumentToConnectTo == serialNumber
@@ -519,7 +519,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                 foreach (var measMetaData in _projectService.MeasurementsToLoad)
                 {
                     var topNodePath =
-                        await WebXiService.FindMeasurementNodeAsync(measMetaData.CreationTime,
+                        await WebXiService.Master.FindMeasurementNodeAsync(measMetaData.CreationTime,
                             measMetaData.MeasurementNumber).ConfigureAwait(false);
                     // A measurement whose node cannot be found on the meter is skipped, so the
                     // queued import can hold fewer measurements than MeasurementsToLoad.
@@ -551,7 +551,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                         TopNodePath = topNodePath,
                         ValidData = true
                     };
-                    var mData = await WebXiService.ParseMeasurementMetadataAsync(measurementMetadata.TopNodePath)
+                    var mData = await WebXiService.Master.ParseMeasurementMetadataAsync(measurementMetadata.TopNodePath)
                         .ConfigureAwait(false);
                     measurementMetadata.ElapsedTime = mData.ElapsedTime;
                     measurementMetadata.FilePaths = mData.FilePaths;
@@ -610,14 +610,14 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
     {
         // Paging is offered over a non-USB meter connection or over network storage. Over a USB
         // connection the command returns without loading anything.
-        if ((WebXiService.Connected && WebXiService.ConnectionQuality != ConnectionQuality.UsbAttached) || NasService.NasPath != null)
+        if ((WebXiService.Master.Connected && WebXiService.Master.ConnectionQuality != ConnectionQuality.UsbAttached) || NasService.NasPath != null)
         {
             IsBusy = true;
             await RaisePropertyChanged(nameof(IsBusy)).ConfigureAwait(false);
             try
             {
                 var projects = new List<ImportMetadata>();
-                if (WebXiService.Connected)
+                if (WebXiService.Master.Connected)
                 {
                     // Paging uses the creation time of the last project that has a real creation
                     // time as the lower bound. Last() throws when no such project exists, and the

@@ -69,7 +69,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // Only the two final states are handled here. Other status changes fall through
             // without touching the list.
             case nameof(taskEntry.Status)
-                when taskEntry.Status is OfficeTask.StatusTypes.Success or OfficeTask.StatusTypes.Failed:
+                when taskEntry.Status is OfficeTask.StatusTypes.Success or OfficeTask.StatusTypes.Failure:
             {
                 if (taskEntry == Tasks[0])
                 {
@@ -77,7 +77,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     OverallProgress = 0;
                     CurrentTaskTitle = string.Empty;
                     await Task.Delay(1).ConfigureAwait(true);
-                    BarMode = taskEntry.Status == OfficeTask.StatusTypes.Canceled;
+                    BarMode = taskEntry.Status == OfficeTask.StatusTypes.Cancelled;
                 }
 
                 // Unsubscribe before removing the entry, so a late change on a finished task can't
@@ -97,14 +97,14 @@ internal partial class MainWindowViewModel : MvxViewModel
                 OverallProgress = Tasks[0].Progress;
                 CurrentTaskTitle = Tasks[0].Name;
                 CurrentTaskStatusImage = Tasks[0].StatusImage;
-                BarMode = Tasks[0].Status == OfficeTask.StatusTypes.Canceled;
+                BarMode = Tasks[0].Status == OfficeTask.StatusTypes.Cancelled;
                 break;
             }
             case nameof(taskEntry.StatusImage) when taskEntry.Status == OfficeTask.StatusTypes.Success:
                 CurrentTaskStatusImage = null;
                 break;
             // A failed task that was canceled before it started shows no image.
-            case nameof(taskEntry.StatusImage) when taskEntry.Status == OfficeTask.StatusTypes.Failed:
+            case nameof(taskEntry.StatusImage) when taskEntry.Status == OfficeTask.StatusTypes.Failure:
                 // Only display failure image if process was actually started
                 CurrentTaskStatusImage = taskEntry.OfficeTask.IsCanceled ? null : taskEntry.StatusImage;
                 break;
@@ -211,7 +211,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 // be shorter than SelectedMeasurements.
                 _projectService.SelectedMeasurements = newMeasurements;
                 var badMeasurements = newMeasurements.Where(m =>
-                    m.Signature != SignatureCheck.OK).ToList();
+                    m.Signature != SignatureCheck.Ok).ToList();
                 if (badMeasurements.Count > 0)
                 {
                     // Measurements can be outdated or corrupt, if signature is NoLicense, WrongVersion or Error
@@ -225,11 +225,11 @@ internal partial class MainWindowViewModel : MvxViewModel
                     }
 
                     int noLicense = newMeasurements.Where(m =>
-                        m.Signature == SignatureCheck.NoLicense).ToList().Count;
+                        m.Signature == SignatureCheck.LicenseMissing).ToList().Count;
                     int wrongFileVersion = newMeasurements.Where(m =>
-                        m.Signature == SignatureCheck.WrongFileVersion).ToList().Count;
+                        m.Signature == SignatureCheck.WrongVersion).ToList().Count;
                     int exceptions = newMeasurements.Where(m =>
-                        m.Signature == SignatureCheck.Exception).ToList().Count;
+                        m.Signature == SignatureCheck.UnexpectedException).ToList().Count;
                     // Counts bad signatures outside the three named kinds. For example, 4 bad
                     // measurements made up of 2 NoLicense, 1 WrongFileVersion and 0 Exception give
                     // 1 other error.
@@ -244,14 +244,14 @@ internal partial class MainWindowViewModel : MvxViewModel
                         message = string.Format(_textProvider.GetText("", "", "LicenseMissing"), badMeasurementsNames);
                     else if (wrongFileVersion == badMeasurements.Count)
                         message = string.Format(_textProvider.GetText("", "", "WrongVersion"),
-                            badMeasurementsNames, _textProvider.GetText(Mvx.IoCProvider!
+                            badMeasurementsNames, GetText(Mvx.IoCProvider!
                                 .Resolve<IAppDetails>().AppNameTag));
                     else if (exceptions == badMeasurements.Count)
                     {
                         message = string.Format(_textProvider.GetText("", "", "UnexpectedException"),
                             badMeasurementsNames);
                         foreach (var measurement in newMeasurements.Where(m =>
-                                     m.Signature == SignatureCheck.Exception))
+                                     m.Signature == SignatureCheck.UnexpectedException))
                         {
                             // Each exception's message is added below the summary, one paragraph
                             // per measurement.

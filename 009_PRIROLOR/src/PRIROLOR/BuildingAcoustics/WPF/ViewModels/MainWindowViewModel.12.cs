@@ -187,7 +187,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 		private void NewPartition(SuppTask defaultTask)
 		{
 			// Facade setups are refused when the standard is ISO 10140.
-			if (defaultTask == SuppTask.Facade && ProjectService.CurrentProject.AppSetup.Standard == SuppStd.Iso10140)
+			if (defaultTask == SuppTask.Facade && ProjectService.CurrentProject.AppSetup.Standard == SuppStd.ISO10140)
 			{
 				EnvMessageBox.Show(GetText("NotPossibleISO10140"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
 			}

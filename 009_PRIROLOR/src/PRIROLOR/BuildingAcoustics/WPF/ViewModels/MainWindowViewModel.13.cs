@@ -16,6 +16,7 @@ using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using MvvmCross.ViewModels;
+using WordExport = DORRIBEX.Shared.Core.Models.WordExport;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels;
 
@@ -81,8 +82,8 @@ internal partial class MainWindowViewModel : MvxViewModel
         task.Status = OfficeTask.StatusTypes.Running;
         string pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
         task.Name = GetText("ProjectShareDone");
-        task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Error
-            : OfficeTask.StatusTypes.Done;
+        task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failure
+            : OfficeTask.StatusTypes.Success;
         task.Progress = 100;
         if (string.IsNullOrEmpty(pathToProject))
             EnvMessageBox.Show(GetText("UnexpectedExceptionDuringPrepare"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Error);
@@ -103,7 +104,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // for them.
             if (SelectedNode != null &&
                 (SelectedNode.NodeObject is not Partition partition ||
-                 (partition.TestType != BACalculation.SuppTask.BackgroundResult && partition.TestType != BACalculation.SuppTask.SPC)))
+                 (partition.TestType != BACalculation.SuppTask.RoomBckMeasurement && partition.TestType != BACalculation.SuppTask.SPC)))
             {
                 switch (SelectedNode.Type)
                 {
@@ -137,7 +138,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         {
             if (SelectedNode != null &&
                 (SelectedNode.NodeObject is not Partition partition ||
-                 (partition.TestType != BACalculation.SuppTask.BackgroundResult && partition.TestType != BACalculation.SuppTask.SPC)))
+                 (partition.TestType != BACalculation.SuppTask.RoomBckMeasurement && partition.TestType != BACalculation.SuppTask.SPC)))
             {
                 switch (SelectedNode.Type)
                 {
@@ -173,7 +174,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // evaluate these Show* properties matters.
             if (SelectedNode != null &&
                 (SelectedNode.NodeObject is not Partition partition ||
-                 (partition.TestType != BACalculation.SuppTask.BackgroundResult && partition.TestType != BACalculation.SuppTask.SPC)))
+                 (partition.TestType != BACalculation.SuppTask.RoomBckMeasurement && partition.TestType != BACalculation.SuppTask.SPC)))
             {
                 switch (SelectedNode.Type)
                 {
@@ -209,7 +210,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         {
             // For background-result partitions the subtask is pinned to 3 on every read.
             if (SelectedNode?.NodeObject is Partition partition &&
-                partition.TestType == BACalculation.SuppTask.BackgroundResult)
+                partition.TestType == BACalculation.SuppTask.RoomBckMeasurement)
             {
                 if (SelectedSubtaskIndex != 3) SelectedSubtaskIndex = 3;
                 return true;
@@ -451,7 +452,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         IEnumerable<MeasurementMetadata> metaMeasurements =
             partition.TestType == BACalculation.SuppTask.SPC ?
                 ProjectService.CurrentProject.MeasurementsMetadata.Where(m => m.SourceRoomID == partition.SourceRoom?.RoomID && m.TestType == partition.TestType) :
-            partition.TestType == BACalculation.SuppTask.FieldImpactSoundInsulation || partition.TestType == BACalculation.SuppTask.BackgroundResult ?
+            partition.TestType == BACalculation.SuppTask.Impact || partition.TestType == BACalculation.SuppTask.RoomBckMeasurement ?
                 ProjectService.CurrentProject.MeasurementsMetadata.Where(m => m.ReceiverRoomID == partition.ReceiverRoom?.RoomID && m.TestType == partition.TestType) :
                 ProjectService.CurrentProject.MeasurementsMetadata.Where(m => m.ReceiverRoomID == partition.ReceiverRoom?.RoomID && m.TestType == partition.TestType && m.SourceRoomID == (partition.SourceRoom?.RoomID ?? -1));
 

@@ -158,8 +158,8 @@ internal partial class MainWindowViewModel : MvxViewModel
 
             // Each serial number that finished importing is remembered, so
             // CheckMultiInstrumentProject does not offer that meter again.
-            if (!string.IsNullOrEmpty(_selectInstrumentWindow?.ImportViewmodel?.WebXiService?.DORRIBEXDeviceInformation?.SerialNumber))
-                alreadyConnectedList.Add(_selectInstrumentWindow.ImportViewmodel.WebXiService.DORRIBEXDeviceInformation.SerialNumber);
+            if (!string.IsNullOrEmpty(_selectInstrumentWindow?.ImportViewmodel?.WebXiService?.Master?.DORRIBEXDeviceInformation?.SerialNumber))
+                alreadyConnectedList.Add(_selectInstrumentWindow.ImportViewmodel.WebXiService.Master.DORRIBEXDeviceInformation.SerialNumber);
 
             // The window's visibility is passed in, so the next-instrument check runs with the
             // window's state as it is now.
@@ -168,7 +168,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // In a multi-instrument run the current meter is disconnected before the next one is
             // chosen. The call is not awaited, so the disconnect may still be in progress when the
             // next connection starts.
-            if (IsMultiProject && _selectInstrumentWindow?.ImportViewmodel?.WebXiService is WebXiService ws)
+            if (IsMultiProject && _selectInstrumentWindow?.ImportViewmodel?.WebXiService is WebXiServiceClient ws)
                 ws.DisconnectAsync();
 
             // Move on only when another instrument remains and the user is not dismissing the
@@ -433,7 +433,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 Name = GetText("UploadProjectToDorribex"),
             };
             AddTask(task, false, false);
-            task.Status = OfficeTask.StatusTypes.Started;
+            task.Status = OfficeTask.StatusTypes.Running;
             // The upload runs on a background task and is not awaited, so the command is
             // re-enabled at once and progress shows only through the task.
             Task.Run(async () =>
@@ -451,7 +451,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 // An exception inside the upload leaves the task in Started, because the
                 // completion steps below are skipped.
                 task.Name = GetText("ProjectUploadDone");
-                task.Status = OfficeTask.StatusTypes.Completed;
+                task.Status = OfficeTask.StatusTypes.Success;
                 task.Progress = 100;
             });
         }

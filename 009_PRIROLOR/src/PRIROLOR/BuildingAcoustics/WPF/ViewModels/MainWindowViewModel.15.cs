@@ -105,12 +105,12 @@ internal partial class MainWindowViewModel : MvxViewModel
                 // exception.
                 if (_projectService.CurrentProject.ProjectVersionIsUnknown)
                 {
-                    error = string.Format(_textProvider.GetText("UnknownProject"), _textProvider.GetText(Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
+                    error = string.Format(GetText("UnknownProject"), GetText(Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
                 }
                 else if (_projectService.CurrentProject.UnexpectedException != null)
                 {
                     OpenException = _projectService.CurrentProject.UnexpectedException;
-                    error = string.Format(_textProvider.GetText("UnexpectedExceptionDuringLoad"), _projectService.CurrentProject.UnexpectedException.Message);
+                    error = string.Format(GetText("UnexpectedExceptionDuringLoad"), _projectService.CurrentProject.UnexpectedException.Message);
                 }
                 else
                 {
@@ -151,7 +151,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             catch (Exception ex)
             {
                 OpenException = ex;
-                error = string.Format(_textProvider.GetText("LoadFailed"), folder);
+                error = string.Format(GetText("LoadFailed"), folder);
             }
 
             // All collection and view updates are marshalled to the UI thread because this code
@@ -165,7 +165,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 if (!string.IsNullOrEmpty(error))
                 {
                     ClearProject();
-                    EnvMessageBox.Show(MainWindow.TheMainWindow, error, _textProvider.GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+                    EnvMessageBox.Show(MainWindow.TheMainWindow, error, GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                     _projectService.IsBusy = false;
                     RaisePropertyChanged("OpenError");
                 }
@@ -210,7 +210,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     {
                         // upgrading to new measurement compression
                         ((SaveAndLoadSLM)_saveAndLoad).Save(_projectService.CurrentProject,
-                            _textProvider.GetText("BuildingAcousticsPartnerFilter"), "*.ba", true, _projectService, true, MainWindow.TheMainWindow);
+                            GetText("BuildingAcousticsPartnerFilter"), "*.ba", true, _projectService, true, MainWindow.TheMainWindow);
                     }
 
                     ShowEmptyDataView = false;
@@ -288,11 +288,11 @@ internal partial class MainWindowViewModel : MvxViewModel
             {
                 ProjectName = ProjectService.CurrentProject.Name;
             }
-            if (!string.IsNullOrEmpty(_selectInstrumentWindow.ImportViewmodel?.WebXiService?.DORRIBEXDeviceInformation?.SerialNumber))
+            if (!string.IsNullOrEmpty(_selectInstrumentWindow.ImportViewmodel?.WebXiService?.Master?.DORRIBEXDeviceInformation?.SerialNumber))
             {
                 // Records each imported instrument so CheckMultiInstrumentProject can pick one not
                 // yet imported.
-                alreadyConnectedList.Add(_selectInstrumentWindow.ImportViewmodel.WebXiService.DORRIBEXDeviceInformation.SerialNumber);
+                alreadyConnectedList.Add(_selectInstrumentWindow.ImportViewmodel.WebXiService.Master.DORRIBEXDeviceInformation.SerialNumber);
             }
 
             // Check if it should be a multiproject, if not stop
@@ -302,7 +302,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // to improve the usability and remove user involvement this is done automatically for the user when they attempt to go to 
             // next instrument in the multi instrument project, not when they are done with all instruments
             if (IsMultiProject &&
-                _selectInstrumentWindow?.ImportViewmodel?.WebXiService is WebXiService instrument)
+                _selectInstrumentWindow?.ImportViewmodel?.WebXiService is WebXiServiceClient instrument)
             {
                 // Not awaited; the disconnect proceeds while the window moves on.
                 instrument.DisconnectAsync();
@@ -342,12 +342,12 @@ internal partial class MainWindowViewModel : MvxViewModel
         {
             // Impact-sound tests, under either standard, never show display frequencies or
             // calculation settings.
-            AllowDisplayFrequencies = partition.TestType != SuppTask.ImpactSound &&
+            AllowDisplayFrequencies = partition.TestType != SuppTask.Impact &&
                 partition.FrequencyRange != null &&
                 partition.FrequencyRange.AllowDisplayFrequencies &&
-                partition.TestType != SuppTask.ImpactSoundIso717;
-            ShowCalculationSettings = partition.TestType != SuppTask.ImpactSound &&
-                partition.TestType != SuppTask.ImpactSoundIso717;
+                partition.TestType != SuppTask.Impact;
+            ShowCalculationSettings = partition.TestType != SuppTask.Impact &&
+                partition.TestType != SuppTask.Impact;
             CurrentRoomId = string.Empty;
 
             _projectService.CurrentProject.SetRoomsAndTestType(partition.SourceRoom, partition.ReceiverRoom,

@@ -22,13 +22,13 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
             // L1 reuse also needs MeasureL1L2 set to Yes. ReUse and AutoReuse are treated the same
             // here.
-            bool mustShowB1Measurements = (_projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.ReUse
-                || _projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.AutoReuse)
-                && _projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Yes;
-            bool mustShowB2Measurements = _projectService.CurrentProject.AppSetup.ReUseB2 == ReUseMode.ReUse
-                || _projectService.CurrentProject.AppSetup.ReUseB2 == ReUseMode.AutoReuse;
-            bool mustShowT2Measurements = _projectService.CurrentProject.AppSetup.ReUseT2 == ReUseMode.ReUse
-                || _projectService.CurrentProject.AppSetup.ReUseT2 == ReUseMode.AutoReuse;
+            bool mustShowB1Measurements = (_projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.On
+                || _projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.Automatic)
+                && _projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Simultaneously;
+            bool mustShowB2Measurements = _projectService.CurrentProject.AppSetup.ReUseB2 == ReUseMode.On
+                || _projectService.CurrentProject.AppSetup.ReUseB2 == ReUseMode.Automatic;
+            bool mustShowT2Measurements = _projectService.CurrentProject.AppSetup.ReUseT2 == ReUseMode.On
+                || _projectService.CurrentProject.AppSetup.ReUseT2 == ReUseMode.Automatic;
 
             List<MeasurementListEntry> resultList = [];
             // With ?. on both sides, a measurement with no source room matches a partition with no

@@ -210,7 +210,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
     private void _programSettings_ReportFormatChanged(object? sender, EventArgs e)
     {
-      if (_programSettings.ReportFormat == ReportViewModel.Format.Word)
+      if (_programSettings.ReportFormat == ReportViewModel.Format.PDF)
       {
         // The Word process name is recorded against this application's process id and saved at
         // once, so a later run can find Word instances this run started. An empty name means
@@ -465,7 +465,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
               || partition.TestType != currentProject.CurrentTestType)
               && !(overviewPositionModel.Linked
                    && overviewPositionModel.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)
-                   || partition.TestType == SuppTask.TAPPING_MACHINE
+                   || partition.TestType == SuppTask.Impact
                    && overviewPositionModel.Measurement.Function == SuppFunc.Channel0
               )
             )
@@ -482,7 +482,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                        && overviewPositionModel.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)
                    )
               )
-              && !(partition.TestType == SuppTask.TAPPING_MACHINE
+              && !(partition.TestType == SuppTask.Impact
                    && overviewPositionModel.Measurement.Function == SuppFunc.Channel0)
               )
             {
@@ -507,7 +507,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 || currentProject.CurrentTestType == SuppTask.DIRECT_FIELD
                 && (partition.ReceiverRoom != currentProject.CurrentReceiverRoom
                 || partition.TestType != currentProject.CurrentTestType)
-                && !(partition.TestType == SuppTask.TAPPING_MACHINE
+                && !(partition.TestType == SuppTask.Impact
                      && measurementMetadata.Function == SuppFunc.Channel0
                 )
               )
@@ -519,7 +519,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 && (partition.SourceRoom != currentProject.CurrentSourceRoom
                 || partition.ReceiverRoom != currentProject.CurrentReceiverRoom
                 || partition.TestType != currentProject.CurrentTestType)
-                && !(partition.TestType == SuppTask.TAPPING_MACHINE
+                && !(partition.TestType == SuppTask.Impact
                      && measurementMetadata.Function == SuppFunc.Channel0)
                 )
               {

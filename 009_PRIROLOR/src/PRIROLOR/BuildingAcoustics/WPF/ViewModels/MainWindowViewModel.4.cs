@@ -303,8 +303,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
         private void TheMainWindow_StateChanged(object sender, EventArgs e)
         {
-            // States other than maximized and minimized, such as normal, are published as Unknown.
-            var windowStateChanged = WindowStateChangedTypes.Unknown;
+            // States other than maximized and minimized, such as normal, are published as Restored.
+            var windowStateChanged = WindowStateChangedTypes.Restored;
             if (MainWindow.TheMainWindow.WindowState == WindowState.Maximized)
             {
                 windowStateChanged = WindowStateChangedTypes.Maximized;
@@ -358,7 +358,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     _helpService.ShowHelp(commandMessage.Parameter is true ? HelpIdEnums.EditPartitionView : HelpIdEnums.BuildingAcousticsApplicationView);
                     break;
                 case "New":
-                    ClickCreateNewCommand.Execute();
+                    ClickCreateNewCommand.Execute(null);
                     break;
                 case "Open":
                     if (commandMessage.Parameter is string projectToOpen)
@@ -369,20 +369,20 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         if (HandleUnsavedChanges())
                         {
                             DeleteTempProjectData();
-                            OpenProject(projectToOpen, saveOldProject: false, commandMessage.Parameter2 is "DemoData");
+                            OpenProject(projectToOpen, recover: false, commandMessage.Parameter2 is "DemoData");
                         }
                     }
                     else
                     {
-                        ClickOpenCommand.Execute();
+                        ClickOpenCommand.Execute(null);
                     }
 
                     break;
                 case "Save":
-                    ClickSaveCommand.Execute();
+                    ClickSaveCommand.Execute(null);
                     break;
                 case "SaveAs":
-                    ClickSaveAsCommand.Execute();
+                    ClickSaveAsCommand.Execute(null);
                     break;
                 case "Close":
                     MainWindow.TheMainWindow.Close();
@@ -656,7 +656,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                     // The old project is saved and the recovered one is opened as a dependent
                     // project, unlike the "Open" menu command, which discards the old project.
-                    OpenProject(viewModel.ProjectToRecover, saveOldProject: true, independent: false);
+                    OpenProject(viewModel.ProjectToRecover, recover: true);
                 }
 
                 _handleCrashedProjectsView = null;

@@ -108,7 +108,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             SetProperty(ref _projectName, value);
             // The window title follows the project name, e.g. "Untitled - " followed by the
             // localized application name.
-            Title = $"{ProjectName} - {GetText("AppNameBuildingAcousticsPartner", "", "SoundExplorer")}";
+            Title = $"{ProjectName} - {_textProvider.GetText("AppNameBuildingAcousticsPartner", "", "SoundExplorer")}";
         }
     }
 
@@ -341,7 +341,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             SetupViewModel.Partitions.Clear();
             // The setup table lists only real test partitions; background and source-room entries
             // exist only in the tree.
-            SetupViewModel.Partitions.AddRange(currentProject.Partitions.Where(p => p.TestType != SuppTask.BckMeas && p.TestType != SuppTask.SPCMeas).ToList());
+            SetupViewModel.Partitions.AddRange(currentProject.Partitions.Where(p => p.TestType != SuppTask.RoomBckMeasurement && p.TestType != SuppTask.SPC).ToList());
             SetupViewModel.RefreshTable();
         }
         foreach (var node in TreeViewItemSource)
@@ -422,7 +422,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         // is attached only once.
         if (!TreeViewItemSource.Any(x => x.Type == NodeType.RoomBckMeasurements))
         {
-            _roomBackgroundNode = new TreeViewNode(RoomBckPartitions, GetText("RoomBckMeasurement"), NodeType.RoomBckMeasurements);
+            _roomBackgroundNode = new TreeViewNode(RoomBckPartitions, GetText("RoomBckMeasurement"), NodeType.RoomBckMeasurements, null);
             TreeViewItemSource.Add(_roomBackgroundNode);
             _roomBackgroundNode.RightClickEvent += PartitionsNodeRightClickEvent;
         }
@@ -430,7 +430,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         foreach (var room in calcRooms)
         {
             // Each flagged room has at most one background partition, matched by receiver room ID.
-            var roomMeas = _projectService.CurrentProject.Partitions.FirstOrDefault(x => x.TestType == SuppTask.BckMeas && x.ReceiverRoom?.RoomID == room.RoomID);
+            var roomMeas = _projectService.CurrentProject.Partitions.FirstOrDefault(x => x.TestType == SuppTask.RoomBckMeasurement && x.ReceiverRoom?.RoomID == room.RoomID);
             if (roomMeas == null) //no meas for this room
             {
                 // A missing background partition is created on the fly and added to the project.
@@ -448,7 +448,7 @@ internal partial class MainWindowViewModel : MvxViewModel
     {
         if (!TreeViewItemSource.Any(x => x.Type == NodeType.SPCMeasurements))
         {
-            _sPCPartitionNode = new TreeViewNode(SPCPartitions, GetText("SPC"), NodeType.SPCMeasurements);
+            _sPCPartitionNode = new TreeViewNode(SPCPartitions, GetText("SPC"), NodeType.SPCMeasurements, null);
             TreeViewItemSource.Add(_sPCPartitionNode);
             _sPCPartitionNode.RightClickEvent += PartitionsNodeRightClickEvent;
         }
@@ -456,7 +456,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         foreach (var room in calcRooms)
         {
             // Source-room partitions are matched by source room ID rather than receiver room ID.
-            var roomMeas = _projectService.CurrentProject.Partitions.FirstOrDefault(x => x.TestType == SuppTask.SPCMeas && x.SourceRoom?.RoomID == room.RoomID);
+            var roomMeas = _projectService.CurrentProject.Partitions.FirstOrDefault(x => x.TestType == SuppTask.SPC && x.SourceRoom?.RoomID == room.RoomID);
             if (roomMeas == null) //no meas for this room
             {
                 roomMeas = new SPCPartition(room);

@@ -45,7 +45,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 }
                 _projectService.CreateNew();
             }
-        });
+        }, true);
 
         public ICommand ClickSaveAsCommand => _clickSaveAsCommand ??= new CommandHandler(() =>
         {
@@ -58,9 +58,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                                                   "*.ba",
                                                   _projectService,
                                                   MainWindow.TheMainWindow);
-        });
+        }, true);
 
-        public ICommand ClickImportCommand => _clickImportCommand ??= new CommandHandler(Import);
+        public ICommand ClickImportCommand => _clickImportCommand ??= new CommandHandler(ClickImport, true);
         private void MultiProjectReact(System.Reactive.EventPattern<MvxValueEventArgs<BaImportViewModel.MultiProjectsInfo>> eventPattern)
         {
             _selectInstrumentWindow.ViewModel.ProjectMultiselectInProgress = eventPattern.EventArgs.Value.MultiProjects;
@@ -72,7 +72,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
             // Passing null exports without a preselected target.
             Export(null);
-        });
+        }, true);
 
         /// <summary>
         /// Returns the serial number of the first instrument listed in the project's measurement

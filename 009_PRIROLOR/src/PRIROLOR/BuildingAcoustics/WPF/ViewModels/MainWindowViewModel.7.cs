@@ -251,8 +251,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     if (roomBckAvgResult != null)
                     {
                         var conf =
-                            new ParameterConfiguration(roomBckAvgResult.ParameterName, AcousticalWeightingType.A,
-                                FunctionType.T) {AveragingMode = AveragingMode.Linear};
+                            new ParameterConfiguration(string.Empty, roomBckAvgResult.ParameterName, AcousticalWeightingType.A,
+                                FunctionType.T, AveragingMode.Linear) {AveragingMode = AveragingMode.Linear};
 
                         model.Averages.Clear();
 
@@ -278,7 +278,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                         model.ResultSpectrum = laeqbckAvgResult;
                         model.SingleValues.Add(
-                            new ParameterConfiguration(avgType.ToString(), AcousticalWeightingType.A, FunctionType.T) {AveragingMode = AveragingMode.Linear},
+                            new ParameterConfiguration(string.Empty, avgType.ToString(), AcousticalWeightingType.A, FunctionType.T, AveragingMode.Linear) {AveragingMode = AveragingMode.Linear},
                             laeqbckAvgValue);
                     }
                     else
@@ -287,7 +287,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                         model.ResultSpectrum = result;
                         model.SingleValues.Add(
-                            new ParameterConfiguration(avgType.ToString(), AcousticalWeightingType.A, FunctionType.T) {AveragingMode = AveragingMode.Linear},
+                            new ParameterConfiguration(string.Empty, avgType.ToString(), AcousticalWeightingType.A, FunctionType.T, AveragingMode.Linear) {AveragingMode = AveragingMode.Linear},
                             value);
                         if (avgType == RoomBackgroundResultParameter._15NC ||
                             avgType == RoomBackgroundResultParameter._25NC)
@@ -298,7 +298,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                             if (decisiveBand is float db)
                             {
                                 model.SingleValues.Add(
-                                    new ParameterConfiguration(GetText("DecisiveBand"), AcousticalWeightingType.A, FunctionType.T) { AveragingMode = AveragingMode.Linear },
+                                    new ParameterConfiguration(string.Empty, GetText("DecisiveBand"), AcousticalWeightingType.A, FunctionType.T, AveragingMode.Linear) { AveragingMode = AveragingMode.Linear },
                                     db);
                             }
                         }
@@ -308,7 +308,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                             if (decisiveBand is string db)
                             {
                                 model.SingleStringValues.Add(
-                                    new ParameterConfiguration(GetText("DecisiveBand"), AcousticalWeightingType.A, FunctionType.T) { AveragingMode = AveragingMode.Linear },
+                                    new ParameterConfiguration(string.Empty, GetText("DecisiveBand"), AcousticalWeightingType.A, FunctionType.T, AveragingMode.Linear) { AveragingMode = AveragingMode.Linear },
                                     db);
                             }
                         }

@@ -205,7 +205,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
             get
             {
-                return _clickTransferCommand ?? (_clickTransferCommand = new CommandHandler(() => DataSharing_Click(), ItPolicies.IsDataSharingAllowed));
+                return _clickTransferCommand ?? (_clickTransferCommand = new CommandHandler(() => ClickTransferProject(), ItPolicies.IsDataSharingAllowed));
             }
         }
 
@@ -213,7 +213,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
             get
             {
-                return _clickUploadProjectCommand ?? (_clickUploadProjectCommand = new CommandHandler(() => UploadProject_Click(), true));
+                return _clickUploadProjectCommand ?? (_clickUploadProjectCommand = new CommandHandler(() => ClickUploadProject(), true));
             }
         }
 
@@ -438,13 +438,13 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                                 // empty.
                                 switch (partitionItem.PassFail)
                                 {
-                                    case PassFailEnums.Pass:
+                                    case PassFailEnums.Ok:
                                         checkImage = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "badgeChecked.png");                                        
                                         break;
                                     case PassFailEnums.Fail:
                                         checkImage = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "badgeError.png");
                                         break;
-                                    case PassFailEnums.Incomplete:
+                                    case PassFailEnums.Uncertain:
                                         checkImage = Path.Combine(Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location), "Resources", "help.png");                                        
                                         break;
                                 }

@@ -14,12 +14,7 @@ using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
-using DORRIBEX.Shared.Core.Models.WordExport.ASTM;
-using DORRIBEX.Shared.Core.Models.WordExport.DIN_10_A;
-using DORRIBEX.Shared.Core.Models.WordExport.DIN_10_C;
-using DORRIBEX.Shared.Core.Models.WordExport.DIN_10_H;
-using DORRIBEX.Shared.Core.Models.WordExport.ISO_10;
-using DORRIBEX.Shared.Core.Models.WordExport.SPC;
+using WordExport = DORRIBEX.Shared.Core.Models.WordExport;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.WPF.Converters;
 using DORRIBEX.Shared.WPF.Enums;
@@ -77,7 +72,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     // then comes from the dialog's DefaultExt.
                     string fileName = _projectService?.CurrentProject?.CurrentTestType == SuppTask.SPC
                         ? $"{_projectService.CurrentProject.Name} ({partition.SourceRoom.Name}).docx"
-                        : _projectService.CurrentProject.CurrentTestType is SuppTask.FacadeLongitudinalTransmission or SuppTask.Background
+                        : _projectService.CurrentProject.CurrentTestType is SuppTask.Facade or SuppTask.RoomBckMeasurement
                             ? $"{_projectService.CurrentProject.Name} ({partition.ReceiverRoom.Name})"
                             : $"{_projectService.CurrentProject.Name} ({partition.SourceRoom.Name} - {partition.ReceiverRoom.Name})";
                     CheckForInvalidFileName(ref fileName);
@@ -121,7 +116,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         _projectService.CurrentProject.CurrentTestType = partition.TestType;
                         _projectService.CurrentProject.CurrentSourceRoom = partition.SourceRoom;
                         _projectService.CurrentProject.CurrentReceiverRoom = partition.ReceiverRoom;
-                        if (partition.TestType == SuppTask.Background)
+                        if (partition.TestType == SuppTask.RoomBckMeasurement)
                         {
                             GenerateBckBackgroundReport(ref exportFiles, partition);
                         }
@@ -203,7 +198,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         // Background reports always go through the merge step, even when they
                         // produce a single file. Other types only merge when more than one section
                         // was generated.
-                        if (exportFiles.Count > 1 || partition.TestType == SuppTask.Background)
+                        if (exportFiles.Count > 1 || partition.TestType == SuppTask.RoomBckMeasurement)
                         {
                             WordExport.MergeDocuments(outputPath, exportFiles);
                         }
@@ -282,11 +277,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         /// </summary>
         private string TemplateName(Partition partition)
         {
-            return partition.TestType == SuppTask.Background
+            return partition.TestType == SuppTask.RoomBckMeasurement
                 ? "TemplateRoomBackgroundNoise - Svg.docx"
                 : partition.TestType == SuppTask.SPC
                 ? "TemplateASTMSPC.docx"
-                : _projectService?.CurrentProject?.AppSetup?.Standard == SuppStd.ISO_EN_10140
+                : _projectService?.CurrentProject?.AppSetup?.Standard == SuppStd.ISO10140
                 ? "TemplateISO10140 - Svg.docx"
                 : _projectService?.CurrentProject?.AppSetup?.Standard is SuppStd.DIN or SuppStd.DIN_UNI && _projectService?.CurrentProject?.CurrentTestType == SuppTask.FacadeSourceInfrontOfPartition
                 ? "TemplateDIN formblatt A - Svg.docx"
@@ -318,7 +313,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             ) +
 
             (
-                _projectService?.CurrentProject?.CurrentTestType == SuppTask.FacadeLongitudinalTransmission
+                _projectService?.CurrentProject?.CurrentTestType == SuppTask.Facade
                 ? "PartitionGeometriesFacade.docx"
                 : "PartitionGeometries.docx"
             );
@@ -480,7 +475,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 {
                     // Only the newest task, at index 0, can be cancelled, and only while it is
                     // executing.
-                    if (_tasks.Count > 0 && _tasks[0].Status == OfficeTask.StatusTypes.Executing)
+                    if (_tasks.Count > 0 && _tasks[0].Status == OfficeTask.StatusTypes.Running)
                     {
                         _tasks[0].OfficeTask.Cancel();
                     }

@@ -28,6 +28,8 @@ using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
 using DORRIBEX.Shared.WPF.Views;
 using PreviewDocumentHelper = DORRIBEX.Shared.WPF.Helpers.PreviewDocumentHelper;
+using MeasurementListViewModel = DORRIBEX.Shared.WPF.ViewModels.MeasurementListViewModel;
+using RoomSettingsViewModel = DORRIBEX.Shared.WPF.ViewModels.RoomSettingsViewModel;
 using MvvmCross.Plugin.Messenger;
 using Microsoft.Win32;
 using DORRIBEX.Shared.WPF.Messages;

@@ -26,6 +26,7 @@ using ColorDialog = System.Windows.Forms.ColorDialog;
 using Cursors = System.Windows.Input.Cursors;
 using DataGrid = System.Windows.Controls.DataGrid;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
+using ColorHelper = DORRIBEX.Shared.Core.Helpers.ColorHelper;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 {

@@ -95,7 +95,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             PostProcessingParameterNames = new List<string>();
             // Needs a current project with a settings file; the known parameters are read from
             // that file's folder.
-            TotalBroadBandSequences = PELTAVELStorageService.GetKnownParameters(System.IO.Path.GetDirectoryName(_projectService.CurrentProject.SettingsFile));
+            TotalBroadBandSequences = PELTAVELStorageService.GetKnownParameters(System.IO.Path.GetDirectoryName(_projectService.CurrentProject.SettingsFile), false);
             if (SelectedParameterType == 0)
             {
                 // The moving type leaves out sequences of function type 59.
