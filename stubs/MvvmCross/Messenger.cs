@@ -53,7 +53,6 @@ namespace MvvmCross.Plugin.Messenger
         void Publish<TMessage>(TMessage message) where TMessage : MvxMessage;
         void Publish(MvxMessage message);
         void Publish(MvxMessage message, Type messageType);
-        void Publish(MvxMessage message, bool flag);
     }
 
     /// <summary>
@@ -140,17 +139,6 @@ namespace MvvmCross.Plugin.Messenger
         public void Publish<TMessage>(TMessage message) where TMessage : MvxMessage => Publish(message, typeof(TMessage));
 
         public void Publish(MvxMessage message) => Publish(message, message.GetType());
-
-        /// <summary>
-        /// The form 008 and 011 call, always with false; what true would mean is not shown by any
-        /// caller, so false publishes as Publish(message) and true is refused.
-        /// </summary>
-        public void Publish(MvxMessage message, bool flag)
-        {
-            if (flag)
-                throw new NotSupportedException("Publish(message, true) has no caller to define it");
-            Publish(message);
-        }
 
         public void Publish(MvxMessage message, Type messageType)
         {

@@ -236,20 +236,12 @@ namespace MvvmCross.ViewModels
             RaiseReset();
         }
 
-        public virtual void RemoveRange(IEnumerable<T> items)
+        public virtual void RemoveItems(IEnumerable<T> items)
         {
             ArgumentNullException.ThrowIfNull(items);
             using (SuppressEvents())
                 foreach (var item in items.ToList())
                     Remove(item);
-            RaiseReset();
-        }
-
-        public virtual void RemoveRange(int start, int count)
-        {
-            using (SuppressEvents())
-                for (var i = 0; i < count; i++)
-                    RemoveAt(start);
             RaiseReset();
         }
 

@@ -10,7 +10,7 @@ namespace DORRIBEX.Shared.Core.Messages
         /// Flags tell subscribers whether the change came from switching to two instruments or from
         /// a moved microphone position.
         /// </summary>
-        public ReferenceShouldChangeParameterMessage(object sender, SuppFunc function, bool hasChangedToTwoInstrument, bool micPositionHasChanged) : base(sender)
+        public ReferenceShouldChangeParameterMessage(object sender, SuppFunc function, bool hasChangedToTwoInstrument = false, bool micPositionHasChanged = false) : base(sender)
         {
             Function = function;
             HasChangedToTwoInstrument = hasChangedToTwoInstrument;

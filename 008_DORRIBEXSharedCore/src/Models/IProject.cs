@@ -165,7 +165,7 @@ namespace DORRIBEX.Shared.Core.Models
         bool MeasurementPlanChanged { get; set; }
         MeasurementMetadata MeasurementBeingRedone { get; set; }
         MeasurementMetadata MeasurementBeingRedone2 { get; set; }
-        Measurement MeasurementTobeMoved { get; set; }
+        MeasurementMetadata MeasurementTobeMoved { get; set; }
         bool CalculationCompleted { get; }
         bool MeasurementDetached { get; }
         bool MeasurementMoved { get; }
@@ -211,8 +211,8 @@ namespace DORRIBEX.Shared.Core.Models
             BACalculation.SuppTask testType, bool excluded, int sourceNumber, int position, List<int> reUsedInPartitionIDs, string originalProject,
             Excitation excitation, float triggerLevel, float triggerLevelInterrupted, Enums.MeasurementMode measurementMode, int decayNumber, int serialBand,
             string powerAmpID, string serialNo);
-        void DetachMeasurementFromProject(Measurement measurement, bool removeSerialBands);
-        void PasteMeasurementToNewPosition(Measurement measurement);
+        void DetachMeasurementFromProject(MeasurementMetadata measurement, bool removeSerialBands);
+        void PasteMeasurementToNewPosition(MeasurementMetadata measurement);
         MeasurementPlanStep NextStep { get; }
         int NextPosition { get; }
         BACalculation.SuppFunc NextFunction { get; }

@@ -76,7 +76,7 @@ namespace DORRIBEX.Shared.Core.Models
         private MeasurementMetadata _measurementBeingRedone;
         public MeasurementMetadata MeasurementBeingRedone { get => _measurementBeingRedone; set => SetProperty(ref _measurementBeingRedone, value); }
         public MeasurementMetadata MeasurementBeingRedone2 { get; set; }
-        public Measurement MeasurementTobeMoved { get; set; }
+        public MeasurementMetadata MeasurementTobeMoved { get; set; }
 
         // Raised as property changes only: listeners compare PropertyName with these names.
         public bool CalculationCompleted { get; private set; }
@@ -288,7 +288,7 @@ namespace DORRIBEX.Shared.Core.Models
         /// Removes a measurement from the project, keeping its files, and announces it through
         /// MeasurementDetached. With removeSerialBands, the other serial bands of the same step go too.
         /// </summary>
-        public void DetachMeasurementFromProject(Measurement measurement, bool removeSerialBands)
+        public void DetachMeasurementFromProject(MeasurementMetadata measurement, bool removeSerialBands)
         {
             if (measurement == null) return;
             var meta = MetadataOf(measurement);
@@ -302,7 +302,7 @@ namespace DORRIBEX.Shared.Core.Models
                 foreach (var m in toRemove)
                     MeasurementsMetadata.Remove(m);
             }
-            Measurements.Remove(measurement);
+            Measurements.Remove(Measurements.FirstOrDefault(x => x.StartDateTimeOffset.DateTime == measurement.CreationTime && x.SerialNumber == measurement.SerialNo));
             SaveMetaData();
             RaisePropertyChanged(nameof(MeasurementDetached));
         }
@@ -312,7 +312,7 @@ namespace DORRIBEX.Shared.Core.Models
         /// (its function, rooms, test type, source, position, decay and band) and announces
         /// MeasurementMoved.
         /// </summary>
-        public void PasteMeasurementToNewPosition(Measurement measurement)
+        public void PasteMeasurementToNewPosition(MeasurementMetadata measurement)
         {
             var moved = MetadataOf(MeasurementTobeMoved);
             var target = MetadataOf(measurement);
@@ -332,8 +332,8 @@ namespace DORRIBEX.Shared.Core.Models
             RaisePropertyChanged(nameof(MeasurementMoved));
         }
 
-        private MeasurementMetadata MetadataOf(Measurement measurement) => measurement == null ? null :
-            MeasurementsMetadata.FirstOrDefault(m => m.CreationTime == measurement.StartDateTimeOffset.DateTime && m.SerialNo == measurement.SerialNumber);
+        private MeasurementMetadata MetadataOf(MeasurementMetadata measurement) => measurement == null ? null :
+            MeasurementsMetadata.FirstOrDefault(m => m.CreationTime == measurement.CreationTime && m.SerialNo == measurement.SerialNo);
 
         /// <summary>
         /// The plan key of a function: L1 and L2 are planned together under L1andL2 when the plan

@@ -479,12 +479,12 @@ public class BaseProfileViewModel : BaseViewModel
             PostProcessingParameters = ProjectService?.CurrentProject?.ReadPostProcessingParametersSettings() //loads postprocessingparameters from settings
                                        ?? new List<PostProcessingParameter>(), // loads additional settings
             GetWeatherData = appDetails.BkApplication == BkApplication.Enviro,
-            LoggedData = ShowFastData ? LoggedData.All : LoggedData.None //All or none
+            LoggedData = ShowFastData ? LoggedData.Fast : LoggedData.None //All or none
         };
 
         // The loaded range is wider than the visible range, so a small pan can reuse the data that
         // is already loaded.
-        var (start, end) = PlotModel.GetExpandedMinMax(dataRequest.RangeStart, dataRequest.RangeEnd);
+        var (start, end) = PlotModel.GetExpandedMinMax(dataRequest.RangeStart, dataRequest.RangeEnd, 10);
 
         dataRequest.LoadedRangeStart = start;
         dataRequest.LoadedRangeEnd = end;
@@ -884,7 +884,7 @@ public class BaseProfileViewModel : BaseViewModel
         if (plotModel == null)
             return;
 
-        plotModel.AddSeries(seriesID, timeSpan, config, fftOffset: -1, overlayIndex: -1, hidden, cpbIndex, "", slmSerial, name);
+        plotModel.AddSeries(seriesID, timeSpan, config, frequencyIndex: -1, numberOfBands: -1, hidden, cpbIndex, "", slmSerial, name);
     }
 
     protected static readonly bool IsWindows = Mvx.IoCProvider.Resolve<IDeviceInfo>().DeviceType == DeviceType.Desktop;
@@ -968,7 +968,7 @@ public class BaseProfileViewModel : BaseViewModel
             }
         }
 
-        PlotModel.RemoveEvolutions();
+        PlotModel.RemoveEvolutions(false);
 
         if (affectedMarkers != null && affectedMarkers.Any(m => m.MarkerType == BKMarkerType.TotalMinusExclude))
             PlotModel.RemoveEvolutions(true); // Remove evolutions of the TME marker.
@@ -984,7 +984,7 @@ public class BaseProfileViewModel : BaseViewModel
             // The setter dereferences CurrentProject without a null check, unlike the getter.
             ProjectService.CurrentProject.ShowMarkerEvolutions = value;
             UpdateMarkerEvolutions(_evolutionMarker);
-            PlotModel.SetEvolutionsVisibility(value);
+            PlotModel.SetEvolutionsVisibility(value, false);
         }
     }
 

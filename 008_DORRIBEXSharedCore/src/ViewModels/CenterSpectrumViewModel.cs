@@ -117,12 +117,12 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
                 if (PlotModel.LabelsCount != spectrum.AxisDescriptor.NoOfBands)
                     FillLabels(axis, 0);
 
-                var vals = spectrum.Values.Select(x => spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(x) : x).ToArray();
+                var vals = spectrum.Values.Select(x => (double)(spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(x) : x)).ToArray();
                 // Vibration spectra never show broadband columns; sound spectra carry theirs with
                 // the weighting as label.
-                var bbvals = spectrum.IsVibration ? new List<(double, string)>().ToArray() : spectrum.BBParameters.Select(bb => (spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(bb.Value) : bb.Value, bb.Weighting.ToString())).ToArray();
+                var bbvals = spectrum.IsVibration ? new List<(double, string)>().ToArray() : spectrum.BBParameters.Select(bb => ((double)(spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(bb.Value) : bb.Value), bb.Weighting.ToString())).ToArray();
 
-                PlotModel.AddSpectrumValues(serie, OxyPlotExtensions.ToOxyplotType(SpectrumType.Column), vals, bbvals, prefabBands: true, _marker?.MarkerBrush ?? Color.Empty, 3, UseEngineeringUnit && spectrum.IsVibration);
+                PlotModel.AddSpectrumValues(serie, OxyPlotExtensions.ToOxyplotType(SpectrumType.Column), vals, bbvals, updatePlot: true, _marker?.MarkerBrush ?? Color.Empty, 3, UseEngineeringUnit && spectrum.IsVibration);
             }
         }
     }
@@ -233,13 +233,13 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
                     this.FillLabels(bf.Select(s => s.AxisDescriptor).ToArray(), 0);
             }
 
-            double[] vals = spectrum?.Values?.Select(x => spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(x) : x)?.ToArray();
-            var bbvals = (spectrum?.IsVibration ?? false) ? new List<(double, string)>().ToArray() : spectrum?.BBParameters?.Select(bb => (spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(bb.Value) : bb.Value, bb.Weighting.ToString())).ToArray();
+            double[] vals = spectrum?.Values?.Select(x => (double)(spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(x) : x))?.ToArray();
+            var bbvals = (spectrum?.IsVibration ?? false) ? new List<(double, string)>().ToArray() : spectrum?.BBParameters?.Select(bb => ((double)(spectrum.IsVibration && UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(bb.Value) : bb.Value), bb.Weighting.ToString())).ToArray();
 
             if (vals == null)
-                PlotModel.AddSpectrumValues(newSeriesId, OxyPlotExtensions.ToOxyplotType(SpectrumType.Column), new double[0], new (double, string)[0], prefabBands: true, _marker?.MarkerBrush ?? Color.Empty, 3, UseEngineeringUnit && spectrum?.IsVibration == true);
+                PlotModel.AddSpectrumValues(newSeriesId, OxyPlotExtensions.ToOxyplotType(SpectrumType.Column), new double[0], new (double, string)[0], updatePlot: true, _marker?.MarkerBrush ?? Color.Empty, 3, UseEngineeringUnit && spectrum?.IsVibration == true);
             else
-                PlotModel.AddSpectrumValues(newSeriesId, OxyPlotExtensions.ToOxyplotType(SpectrumType.Column), vals, bbvals, prefabBands: true, _marker?.MarkerBrush ?? Color.Empty, 3, UseEngineeringUnit && spectrum?.IsVibration == true);
+                PlotModel.AddSpectrumValues(newSeriesId, OxyPlotExtensions.ToOxyplotType(SpectrumType.Column), vals, bbvals, updatePlot: true, _marker?.MarkerBrush ?? Color.Empty, 3, UseEngineeringUnit && spectrum?.IsVibration == true);
 
             // The level axis is only rescaled when a value lies outside the visible left axis
             // range, so a chart the user has zoomed stays as it is for values that fit.

@@ -380,7 +380,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
             PlotModel.InvalidatePlot(true);
             PlotModel.IsTouchInProgress = !SelectedLiveMarker.IsActive;
             if (_audioPlayerService.State != AudioPlayerState.Playing)
-                PlotModel.HideCursor();
+                PlotModel.HideCursor(true);
             PlotModel.SetTimeTextVisibility(false);
         }
         else
@@ -2070,7 +2070,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
             }
             if (PlotService.SelectedLiveMarker != null && !_playAfterTouchEnded)
             {
-                PlotModel.HideCursor();
+                PlotModel.HideCursor(true);
                 PlotModel.InvalidatePlot(true);
             }
             _audioPlayerService.PlayItem = null;
@@ -2323,7 +2323,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
                 PlotModel.RemoveImpulseMarkings();
             else
             {
-                var impulses = analysis.FindImpulses(param, OldRequest);
+                var impulses = analysis.FindImpulses(param, OldRequest, false, DecimationMethod.First);
                 var time = DateTime.MinValue;
                 PlotModel.AddImpulseMarkings(impulses, param, OldRequest, ref time, 0, GetText("Prominence"), UseEngineeringUnit);
                 PlotModel.AutoScaleYAxis();

@@ -1,3 +1,4 @@
+using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Models;
@@ -90,7 +91,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// </summary>
         private bool ReuseOn => FromAnotherPartition && ((Function == SuppFunc.B2 && Project.AppSetup.ReUseB2 == ReUseMode.On) ||
                                                          (Function == SuppFunc.T2 && Project.AppSetup.ReUseT2 == ReUseMode.On) ||
-                                                         (Function == SuppFunc.L1 && Project.AppSetup.ReUseL1 == ReUseMode.On && Project.CurrentTestType == TestTypeEnum.Airborne && Project.AppSetup.MeasureL1L2 == MeasureL1L2.Separately));
+                                                         (Function == SuppFunc.L1 && Project.AppSetup.ReUseL1 == ReUseMode.On && Project.CurrentTestType == SuppTask.Airborne && Project.AppSetup.MeasureL1L2 == MeasureL1L2.Separately));
         public CPBSpectrum Spectrum
         {
             get => _spectrum;
@@ -256,7 +257,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // Marks this measurement as the one to move. Raising ShouldShowInsert lets the view
             // refresh its paste options.
             Project.MeasurementTobeMoved = Measurement;
-            RaisePropertyChanged(nameof(ShouldShowInsert));
+            RaisePropertyChanged(nameof(PartitionOverviewViewModel.ShouldShowInsert));
         }
 
         public void PasteMeasurement()

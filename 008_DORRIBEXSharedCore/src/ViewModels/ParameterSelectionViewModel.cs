@@ -255,7 +255,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     chosenParameter?.Name,
                     Marker.FirstOrDefault(x => x.Header == GetText("Marker")),
                     Marker.FirstOrDefault(x => x.Header == GetText("Instrument"))?.Name
-                    ), false);
+                    ));
 
             _selectionDone = true;
 
@@ -356,7 +356,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // Closing without a choice still publishes a message with a null parameter, carrying
             // the current marker and instrument.
             if (!_selectionDone)
-                _messenger.Publish(new ParameterSelectionMessage(this, null, Marker.FirstOrDefault(x => x.Header == GetText("Marker")), Marker.FirstOrDefault(x => x.Header == GetText("Instrument"))?.Name), false);
+                _messenger.Publish(new ParameterSelectionMessage(this, null, Marker.FirstOrDefault(x => x.Header == GetText("Marker")), Marker.FirstOrDefault(x => x.Header == GetText("Instrument"))?.Name));
             
             base.ViewDisappearing();
         }
