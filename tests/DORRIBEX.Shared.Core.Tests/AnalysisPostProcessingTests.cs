@@ -7,6 +7,9 @@ namespace DORRIBEX.Shared.Core.Tests;
 // An Lden parameter as the project stores it (day 07:00, evening 19:00, night 23:00, penalties 5 and 10 dB) computed over a logged day.
 public class AnalysisPostProcessingTests
 {
+    [SetUp] public void SetUp() => Core.Wire();
+    [TearDown] public void TearDown() => Core.Unwire();
+
     [Test]
     public void SteadySixtyDecibelsForADayGivesLdenWithThePenalties()
     {

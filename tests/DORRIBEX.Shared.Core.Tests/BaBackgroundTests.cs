@@ -8,7 +8,7 @@ namespace DORRIBEX.Shared.Core.Tests;
 // Room background noise: the positions' spectra are combined as the room setting says, before the NR/NC rating.
 public class BaBackgroundTests
 {
-    private static CPBSpectrum Octaves(params float[] v) => new() { AxisDescriptor = new AxisDescriptor { FirstValue = 18, Delta = 3, NoOfBands = v.Length }, Values = v };
+    private static CPBSpectrum Octaves(params float[] v) => new() { AxisDescriptor = new AxisDescriptor(AxisType.CPB10, 18, 3, v.Length), Values = v };
 
     [TestCase(RoomBackgroundResult.CalculationEnergeticAverage, 67.40f, 47.40f)]
     [TestCase(RoomBackgroundResult.CalculationArithmeticAverage, 65f, 45f)]

@@ -38,6 +38,7 @@ public static class Core
         ioc.RegisterSingleton<IMvxMessenger>(new MvxMessengerHub());
         ioc.RegisterSingleton<IMvxJsonConverter>(new MvxJsonConverter());
         ioc.RegisterSingleton<ILogger>(NullLogger.Instance);
+        ioc.RegisterSingleton<IMvxMainThreadAsyncDispatcher>(new Inline());
         ioc.RegisterSingleton<IAppDetails>(new AppDetails("Test", app, BkEnvironment.Office, ["BZ-7300"], ["BZ7300"], new System.Version("4.7"), new System.Version("4.7")));
         ioc.RegisterSingleton<IDeviceInfo>(new Desktop());
         ioc.RegisterSingleton<ISettings>(new MemorySettings());
@@ -46,12 +47,11 @@ public static class Core
         ioc.RegisterSingleton(text);
         ioc.RegisterSingleton<ISaveAndLoad>(Files = new Files(Root));
         ioc.RegisterSingleton<IMeasurementStorageService>(new PELTAVELStorageService());
-        ioc.LazyConstructAndRegisterSingleton<IPingService, PingService>();
-        ioc.LazyConstructAndRegisterSingleton<IBluetoothHandlerService, BluetoothHandlerService>();
+        new App<MvvmCross.ViewModels.MvxViewModel>().Initialize();
+        ioc.RegisterSingleton<IProjectService>(() => new ProjectService(Files, text, ioc.Resolve<ISettings>()));
         ioc.LazyConstructAndRegisterSingleton<IMultiWebXiService, MultiWebXiService>();
         ioc.RegisterSingleton<IWebXiService>(() => ioc.Resolve<IMultiWebXiService>().Master);
         ioc.RegisterSingleton<IMeasurementService>(() => new WebXiMeasurementService(ioc.Resolve<IMultiWebXiService>()));
-        ioc.LazyConstructAndRegisterSingleton<INASService, NASService>();
         return ioc;
     }
 
@@ -83,6 +83,13 @@ public static class Core
         var measurement = new Measurement(project, folder);
         project.Measurements.Add(measurement);
         return measurement;
+    }
+
+    /// <summary>The test thread stands for the UI thread.</summary>
+    private sealed class Inline : MvxMainThreadAsyncDispatcher
+    {
+        public override bool IsOnMainThread => true;
+        public override bool RequestMainThreadAction(Action action, bool maskExceptions = true) { action(); return true; }
     }
 
     private sealed class Desktop : IDeviceInfo

@@ -54,6 +54,7 @@ public static class Instrument
         ioc.RegisterSingleton(Answering.Create<IMvxNavigationService>());
         ioc.RegisterSingleton(Answering.Create<IOpenMeasurementDialogService>());
         ioc.RegisterSingleton(Answering.Create<IDiscoveryService>());
+        ioc.RegisterSingleton<IAnnotationService>(new AnnotationService(ioc.Resolve<MvvmCross.Base.IMvxJsonConverter>()));
         return ioc;
     }
 

@@ -19,9 +19,8 @@ public class InstrumentConnectTests
     [TearDown]
     public async Task TearDown()
     {
-        await Master.DisconnectAsync();
-        _instrument?.Dispose();
-        Core.Unwire();
+        try { await Master.DisconnectAsync(); }
+        finally { _instrument?.Dispose(); Core.Unwire(); }
     }
 
     [Test]

@@ -43,9 +43,8 @@ public class InstrumentImportTests
     [TearDown]
     public async Task TearDown()
     {
-        await Get<IMultiWebXiService>().Master.DisconnectAsync();
-        _instrument.Dispose();
-        Core.Unwire();
+        try { await Get<IMultiWebXiService>().Master.DisconnectAsync(); }
+        finally { _instrument?.Dispose(); Core.Unwire(); }
     }
 
     private static async Task Until(Func<bool> done)

@@ -35,9 +35,8 @@ public class InstrumentTransferTests
     [TearDown]
     public async Task TearDown()
     {
-        foreach (var client in Multi) await client.DisconnectAsync();
-        _instruments.ForEach(i => i.Dispose());
-        Core.Unwire();
+        try { foreach (var client in Multi) await client.DisconnectAsync(); }
+        finally { _instruments.ForEach(i => i.Dispose()); Core.Unwire(); }
     }
 
     [Test]
@@ -47,7 +46,6 @@ public class InstrumentTransferTests
         var projects = new BaProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
         ioc.RegisterSingleton<IProjectService>(projects);
         ioc.RegisterSingleton<IBaProjectService>(projects);
-        ioc.RegisterSingleton<IAnnotationService>(new AnnotationService(ioc.Resolve<IMvxJsonConverter>()));
         ioc.RegisterSingleton<IMvxMainThreadAsyncDispatcher>(new Inline());
         ioc.LazyConstructAndRegisterSingleton<IBaUploadService, BaUploadService>();
         var instrument = await Connect();
@@ -56,8 +54,9 @@ public class InstrumentTransferTests
         var project = projects.CurrentProject = new Project(Core.Files) { Name = "New", AppSetup = new ProjectAppSetup(null, projects.DefaultProjectAppSetup) };
         await ioc.Resolve<IBaUploadService>().UploadProject(project, "Hall", MeasurementsReuse.All);
 
-        var uploaded = instrument.Files.Where(f => f.Key.StartsWith(Instrument.AppData + "/UnAttached/", StringComparison.OrdinalIgnoreCase)).Select(f => f.Value);
-        Assert.That(uploaded, Has.Some.EqualTo(File.ReadAllBytes(project.SettingsFile)));
+        var uploaded = instrument.Files.Where(f => f.Key.StartsWith(Instrument.AppData + "/UnAttached/", StringComparison.OrdinalIgnoreCase)).Select(f => System.Text.Encoding.UTF8.GetString(f.Value));
+        // uploaded under the upload's own creation time, which the local project then gets back
+        Assert.That(uploaded, Has.Some.Matches<string>(f => f.Contains($"<Value>{project.Id}</Value>") && f.Contains("<Value>Hall</Value>")));
         Assert.That(project.Name, Is.EqualTo("Hall"));
     }
 

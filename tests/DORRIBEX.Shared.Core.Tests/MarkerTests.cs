@@ -18,7 +18,9 @@ public class MarkerTests
     public void SetUp()
     {
         var ioc = Core.Wire();
-        ioc.RegisterSingleton<IProjectService>(new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>()));
+        var projects = new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        ioc.RegisterSingleton<IProjectService>(projects);
+        ioc.RegisterSingleton<IEnvProjectService>(projects);
         ioc.LazyConstructAndRegisterSingleton<IVisibleParametersService, VisibleParametersService>();
         ioc.LazyConstructAndRegisterSingleton<IOpenMeasurementDialogService, OpenMeasurementDialogService>();
         ioc.LazyConstructAndRegisterSingleton<IEnvImportService, EnvImportService>();

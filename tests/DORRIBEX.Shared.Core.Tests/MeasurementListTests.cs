@@ -19,6 +19,8 @@ public class MeasurementListTests
     {
         var ioc = Core.Wire();
         _service = new BaProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        ioc.RegisterSingleton<Services.IProjectService>(_service);
+        ioc.RegisterSingleton<IBaProjectService>(_service);
         _project = (Project)_service.CurrentProject;
     }
 

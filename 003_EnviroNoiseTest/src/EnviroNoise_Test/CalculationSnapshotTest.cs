@@ -23,7 +23,7 @@ namespace EnviroNoise_Test
             {
                 Name = "Tonality",
                 Number = 1,
-                CalculationType = CalculationType.Tonality,
+                CalculationType = CalculationType.TonalityFFT,
                 Marker = new MarkerDefinition
                 {
                     Name = "Marker A",
@@ -130,7 +130,7 @@ namespace EnviroNoise_Test
             {
                 Name = "Tonality",
                 Number = 1,
-                CalculationType = CalculationType.Tonality,
+                CalculationType = CalculationType.TonalityFFT,
                 MarkerSetup = new List<MarkerDefinition>
                 {
                     new MarkerDefinition
@@ -202,7 +202,7 @@ namespace EnviroNoise_Test
                 MarkerSetup = projectMarkers.Select(MarkerDefinition.FromMarker).ToList()
             };
 
-            calc1.MarkerSetup.Add(new MarkerDefinition { Name = "Only in calc 1", MarkerType = BKMarkerType.Cal });
+            calc1.MarkerSetup.Add(new MarkerDefinition { Name = "Only in calc 1", MarkerType = BKMarkerType.Misc });
             calc1.MarkerSetup[0].Name = "Renamed in calc 1";
 
             Assert.That(calc1.MarkerSetup.Count, Is.EqualTo(3));

@@ -17,12 +17,13 @@ namespace DORRIBEX.Shared.Core.Helpers
             byte[] certificate;
             using (var certStream = currentAssembly.GetManifestResourceStream(resourceName))
             {
-                certificate = new byte[certStream.Length];
-                int _ = certStream.Read(certificate, 0, (int)certStream.Length);
+                certificate = new byte[certStream?.Length ?? 0];
+                int _ = certStream?.Read(certificate, 0, certificate.Length) ?? 0;
             }
-            var localCertificate = X509CertificateLoader.LoadCertificate(certificate);
+            // The bundled roots are not in the first commit; without one only certificates that the system trusts pass.
+            var localCertificate = certificate.Length > 0 ? X509CertificateLoader.LoadCertificate(certificate) : null;
             var localChain =new X509Chain();
-            localChain.ChainPolicy.ExtraStore.Add(localCertificate);
+            if (localCertificate != null) localChain.ChainPolicy.ExtraStore.Add(localCertificate);
             // Needed because the bundled root is not in the system trust store; the thumbprint
             // check in the callback stands in for that trust.
             localChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
@@ -43,7 +44,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             lock (localChain)
             {
                 isCertificateAndChainValid = localChain.Build(new X509Certificate2(cert)) &&
-                                             localChain.ChainElements[^1].Certificate.Thumbprint == localCertificate.Thumbprint;
+                                             localChain.ChainElements[^1].Certificate.Thumbprint == localCertificate?.Thumbprint;
                 // Reset clears the built elements so the next call starts from an empty chain.
                 localChain.Reset();
             }

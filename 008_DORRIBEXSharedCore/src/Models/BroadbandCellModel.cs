@@ -131,7 +131,7 @@ public class BroadbandCellModel : MvxNotifyPropertyChanged
     /// Gets the formatted text of the parameter value
     /// </summary>
     [XmlIgnore]
-    public string DisplayValue
+    public virtual string DisplayValue
     {
         get
         {

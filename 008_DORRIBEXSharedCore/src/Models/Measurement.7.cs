@@ -300,7 +300,7 @@ namespace DORRIBEX.Shared.Core.Models
                 return;
             var files = Directory.GetFiles(MeasurementFilesPath);
             // The first total .peltavel file is used, excluding the .base.total.peltavel variant.
-            var peltavelFilePath = files.FirstOrDefault(m => m.Contains("total.peltavel") && !m.Contains(".base.total.peltavel"));
+            var peltavelFilePath = files.FirstOrDefault(m => m.EndsWith("total.peltavel") && !m.Contains(".base.total.peltavel"));
             if (string.IsNullOrEmpty(peltavelFilePath))
                 return;
             var dxcontent = PELTAVELStorageService.ReadMeasurementMetaData(peltavelFilePath, this);

@@ -204,7 +204,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 for (int i = 0; i < labels.Length / 3; i++)
                 {
                     var currentFrequencyIndex = spectrum.AxisDescriptor.FirstValue + i;
-                    var isDisplayFrequencyIndex = FrequencyIndexConverter.IsDisplayFrequencyIndex(fraction, currentFrequencyIndex);
+                    var isDisplayFrequencyIndex = converter.IsDisplayFrequencyIndex(fraction, currentFrequencyIndex);
                     // Always show first and last labels.
                     if (isDisplayFrequencyIndex || i == 0 || i == labels.Length - 1)
                     {
@@ -226,7 +226,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 for (int i = 0; i < labels.Length; i++)
                 {
                     var currentFrequencyIndex = spectrum.AxisDescriptor.FirstValue + i;
-                    var isDisplayFrequencyIndex = FrequencyIndexConverter.IsDisplayFrequencyIndex(fraction, currentFrequencyIndex);
+                    var isDisplayFrequencyIndex = converter.IsDisplayFrequencyIndex(fraction, currentFrequencyIndex);
                     // Always show first and last labels.
                     if (isDisplayFrequencyIndex || i == 0 || i == labels.Length - 1)
                     {

@@ -1,3 +1,4 @@
+using MvvmCross;
 using Acr.UserDialogs;
 using MvvmCross.Commands;
 using MvvmCross.Localization;

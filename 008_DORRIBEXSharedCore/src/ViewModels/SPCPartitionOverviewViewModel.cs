@@ -163,7 +163,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             IEnumerable<(CPBSpectrum, MeasurementMetadata)> measurements = PELTAVELStorageService.LoadMeasurementsAverages(
                                                                               project.CalculationsFile,
-                                                                              project.GetFunctionMeasurementsMetadata(statisticsOnly: false, FunctionPart),
+                                                                              project.GetFunctionMeasurementsMetadata(includeExcluded: false, FunctionPart),
                                                                               project, FunctionPart,
                                                                               false,
                                                                               false,
@@ -323,7 +323,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // Posiitons with Measurements
             IEnumerable<(CPBSpectrum, MeasurementMetadata)> measurements = PELTAVELStorageService.LoadMeasurementsAverages(
                                                                                 project.CalculationsFile,
-                                                                                project.GetFunctionMeasurementsMetadata(statisticsOnly: false, FunctionPart),
+                                                                                project.GetFunctionMeasurementsMetadata(includeExcluded: false, FunctionPart),
                                                                                 project, FunctionPart,
                                                                                 false,
                                                                                 false,
@@ -452,7 +452,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 {
                     var index = firstSpectrum.AxisDescriptor.FirstValue + i;
 
-                    bool isDisplayFrequency = FrequencyIndexConverter.IsDisplayFrequencyIndex(delta, index);
+                    bool isDisplayFrequency = indexConverter.IsDisplayFrequencyIndex(delta, index);
 
                     // Example: with 5 bands, the labels can fall on 0, 2 and 4. Index 3 is skipped
                     // because it is the one before the last, and index 1 is skipped because it
@@ -477,7 +477,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 {
                     var index = firstSpectrum.AxisDescriptor.FirstValue + i;
 
-                    bool isDisplayFrequency = FrequencyIndexConverter.IsDisplayFrequencyIndex(delta, index);
+                    bool isDisplayFrequency = indexConverter.IsDisplayFrequencyIndex(delta, index);
 
                     if ((isDisplayFrequency || i == 0 || i == labels.Length / 3 - 1) &&
                         i > lastAdded + 1 && i != labels.Length / 3 - 2)

@@ -39,7 +39,7 @@ namespace DORRIBEX.Shared.WPF.Models
 			get => this._soundFreqWeight;
 			set => SetProperty(ref _soundFreqWeight, value, nameof(SoundFreqWeight));
 		}
-		private FreqWeight _soundFreqWeight = FreqWeight.z;
+		private FreqWeight _soundFreqWeight = FreqWeight.Z;
 		
 		/// <summary>
 		/// если TRUE то вибрация

@@ -154,7 +154,7 @@ namespace DORRIBEX.Shared.WPF.Services
                 if (IsShutdownException(ex))
                     return;
 
-                TrackEvent(new AnalyticsModel(EventType.UnhandledException, "UnhandledException", new { StackTrace = ex.StackTrace, Message = ex.Message, ExceptionInner = ex.InnerException, e.IsTerminating }));
+                TrackEvent(new AnalyticsModel(EventType.Exception, "UnhandledException", new { StackTrace = ex.StackTrace, Message = ex.Message, ExceptionInner = ex.InnerException, e.IsTerminating }));
                 TrackException(ex, handled: false);
             }
 

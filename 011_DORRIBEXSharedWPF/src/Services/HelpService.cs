@@ -21,7 +21,7 @@ public class HelpService : IHelpService
 
     public void ShowHelp(HelpIdEnums topic)
     {
-        AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Ui, "ShowingHelp"));
+        AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.UiEvent, "ShowingHelp"));
 
         // The numeric value of the topic becomes the context-sensitive help id after the hash.
         ShowHelp($"#cshid={(int)topic}");

@@ -502,7 +502,7 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
 
             i++;
             // Progress is the share of processed files, e.g. 2 of 8 reports 25.
-            progressReporter.Report(Convert.ToInt32(i / filesToFilter.Count * 100), ProgressDialogType.SaveSession);
+            progressReporter.Report(Convert.ToInt32(i / filesToFilter.Count * 100), ProgressDialogType.Save);
         }
         return returnValue;
     }

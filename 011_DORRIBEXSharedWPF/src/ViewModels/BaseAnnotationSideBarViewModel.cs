@@ -177,7 +177,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // Marked once after all files, so a single save covers the whole batch.
                 ProjectService.CurrentProject.IsDirty = true;
             }).ContinueWith((task) => progressService.Close());
-            progressService.ShowProgressDialog(ProgressDialogType.MainProject_DeleteAnnotations, string.Empty);
+            progressService.ShowProgressDialog(ProgressDialogType.Delete, string.Empty);
         }
 
         protected void DeleteAnnotation(string filePath)

@@ -123,7 +123,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 // Detection runs even when a status was set above, so the plot shows results while
                 // the status explains their limits.
-                _oldOnsets = onsetDetector.FindImpulses(param, dataRequest, _programSettings.ImpulseDecimation);
+                _oldOnsets = onsetDetector.FindImpulses(param, dataRequest, _programSettings.ImpulseDecimation, DecimationMethod.First);
 
                 _oldImpulseRequest = dataRequest;
             }

@@ -92,8 +92,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             FastDataPermitted = ProjectService.SelectedMeasurements.Any(m => m.AnyFastCPBData || m.AnyFastData);
 
             // Skipped while an FFT-based tone search or a fast-based impulse search is active.
-            if ((PlotService.ProfileSearchType != SearchTypes.ToneSearch || !PlotService.IsToneSearchFFTBased) &&
-                (PlotService.ProfileSearchType != SearchTypes.ImpulseSearch || !PlotService.IsImpulseSearchFastBased))
+            if ((PlotService.ProfileSearchType != SearchTypes.Tonality || !PlotService.IsToneSearchFFTBased) &&
+                (PlotService.ProfileSearchType != SearchTypes.Impulsivity || !PlotService.IsImpulseSearchFastBased))
                 UpdateProfileSearch();
 
             if (FastDataPermitted != fastDataPermittedOld)

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Input;
@@ -345,7 +346,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Starting any profile search ends marker editing, clears the selected marker, hides
             // the range borders and stops playback. This keeps a search from running against an
             // edited or playing state. Setting the search type back to None changes nothing.
-            if (PlotService.ProfileSearchType != ProfileSearchType.None)
+            if (PlotService.ProfileSearchType != SearchTypes.None)
             {
                 // The pending marker edit is committed before the selection is cleared, so the
                 // edit is not lost.

@@ -519,7 +519,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
                 else
                 {
-                    var impulses = impHelper.FindImpulses(pc, PlotService.LastDataRequest, _programSettings.ImpulseDecimation);
+                    var impulses = impHelper.FindImpulses(pc, PlotService.LastDataRequest, _programSettings.ImpulseDecimation, DecimationMethod.First);
                     // SelectedImpulseStartTime is passed by ref, so the marking call both reads
                     // the current position for stepping and writes back the newly selected impulse
                     // start. That makes it a public field rather than a property.

@@ -533,11 +533,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 RectangleAnnotation rr = new RectangleAnnotation
                 {
-                    MinimumX = Axis.ToDouble(currFile.StartTime.OxyPlotPrecission()),
+                    MinimumX = Axis.ToDouble(OxyPlotExtensions.OxyPlotPrecission(currFile.StartTime)),
                     Fill =  BKColors.SecondaryNightCombi.ToOxyColor(),
                     Layer = AnnotationLayer.BelowSeries,
                     Tag = currFile,
-                    MaximumX = Axis.ToDouble(currToTime.OxyPlotPrecission())
+                    MaximumX = Axis.ToDouble(OxyPlotExtensions.OxyPlotPrecission(currToTime))
                 };
                 lock (AudioPlotModel.SyncRoot)
                 {

@@ -68,8 +68,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             
             Formats = new MvxObservableCollection<FormatEntry>
             {
-                new FormatEntry { Format = Format.PDF, Name = textProvider.GetText("","",nameof(Properties.Resources.ReportPreviewFormatPDF))},
-                new FormatEntry { Format = Format.HTML, Name = textProvider.GetText("","",nameof(Properties.Resources.ReportPreviewFormatHTML))}
+                new FormatEntry { Format = Format.PDF, Name = textProvider.GetText("","","ReportPreviewFormatPDF")},
+                new FormatEntry { Format = Format.HTML, Name = textProvider.GetText("","","ReportPreviewFormatHTML")}
             };
 
             // First throws if the stored format has no entry in Formats, so any new Format value

@@ -1,5 +1,6 @@
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
 using MvvmCross;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
@@ -361,7 +362,7 @@ namespace DORRIBEX.Shared.WPF.Views
                 "Images" => AnnotationType.Image,
                 "Videos" => AnnotationType.Video,
                 "VoiceAnnotations" => AnnotationType.Voice,
-                "Notes" => AnnotationType.TextNote,
+                "Notes" => AnnotationType.Text,
                 _ => null
             };
         }
