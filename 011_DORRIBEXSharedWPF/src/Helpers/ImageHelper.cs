@@ -119,8 +119,8 @@ namespace DORRIBEX.Shared.WPF.Helpers
             {
                 var folder = Path.Combine(Path.GetDirectoryName(project.SettingsFile), Project.GetSlmPath(project.CreationTime));
                 Directory.CreateDirectory(folder);
-                var imageFile = Path.Combine(folder, ProjectSetupViewModel.ProjectImageFileName);
-                var thumbFile = Path.Combine(folder, ProjectSetupViewModel.ProjectThumbImageFileName);
+                var imageFile = Path.Combine(folder, DORRIBEX.Shared.Core.EnviroNoise.ViewModels.ProjectSetupViewModel.ProjectImageFileName);
+                var thumbFile = Path.Combine(folder, DORRIBEX.Shared.Core.EnviroNoise.ViewModels.ProjectSetupViewModel.ProjectThumbImageFileName);
 
                 var original = new BitmapImage();
                 original.BeginInit();

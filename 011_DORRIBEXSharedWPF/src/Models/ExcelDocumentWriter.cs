@@ -108,7 +108,7 @@ public class ExcelDocumentWriter
         rowCount = -1;
         columnCount = -1;
 
-        var theSheet = _sheetsElement?.ChildElements?.FirstOrDefault(s => (s as Sheet)?.Name == sheetName);
+        var theSheet = _sheetsElement?.ChildElements.FirstOrDefault(s => (s as Sheet)?.Name == sheetName);
 
         if (theSheet == null)
             return;
@@ -161,7 +161,7 @@ public class ExcelDocumentWriter
 
     internal void ClearSheet(string sheetName)
     {
-        var theSheet = _sheetsElement?.ChildElements?.FirstOrDefault(s => (s as Sheet)?.Name == sheetName);
+        var theSheet = _sheetsElement?.ChildElements.FirstOrDefault(s => (s as Sheet)?.Name == sheetName);
 
         if (theSheet == null)
             return;
@@ -316,7 +316,7 @@ public class ExcelDocumentWriter
     /// </summary>
     internal void WriteRangeDOM(object data, string sheetName)
     {
-        var theSheet = _sheetsElement?.ChildElements?.FirstOrDefault(s => (s as Sheet)?.Name == sheetName);
+        var theSheet = _sheetsElement?.ChildElements.FirstOrDefault(s => (s as Sheet)?.Name == sheetName);
 
         if (theSheet == null)
             return;

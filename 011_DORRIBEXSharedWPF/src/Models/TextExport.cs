@@ -289,7 +289,7 @@ namespace DORRIBEX.Shared.WPF.Models
 				{
 					for (var k = 0; k < colCount; k++)
 					{
-						textSheet.Stream.Write((string)Sheets[(int)sheetType].Data[i, k]);
+						textSheet.Stream.Write((string)((Sheet)Sheets[(int)sheetType]).Data[i, k]);
 						textSheet.Stream.Write("\t");
 					}
 
@@ -299,7 +299,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
 			// Counts the full buffer height as written, regardless of how many rows were actually
 			// filled.
-			textSheet.RowsWritten += Sheets[(int)sheetType].Data.GetLength(0);
+			textSheet.RowsWritten += ((Sheet)Sheets[(int)sheetType]).Data.GetLength(0);
 			textSheet.RowsNotWritten = 0;
 		}
 

@@ -1,5 +1,6 @@
 using PRIROLOR.Platform.Data.Peltavel;
 using DevExpress.Mvvm.Native;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;

@@ -303,8 +303,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             AnalyticsHelper.AnalyticsService?.TrackEvent(
                 new AnalyticsModel(
                     type: EventType.Action,
-                    name: "ProfileParametersChanged",
-                    data: new
+                    text: "ProfileParametersChanged",
+                    metaData: new
                     {
                         metaData = AnalyticsHelper.MeasurementMetaData(ProjectService.SelectedMeasurements),
                         parameters = RightClickItems.Where(p => p.IsCheckable).Select(p => new { p.Header, p.IsChecked })
