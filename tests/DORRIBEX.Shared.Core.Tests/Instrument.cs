@@ -49,7 +49,9 @@ public static class Instrument
         var ioc = Core.Wire(app);
         var details = ioc.Resolve<IAppDetails>();
         (details.UseHttpInsteadOfHttps, details.WebSocketsSupported) = (true, false);
-        ioc.RegisterSingleton<IProjectService>(new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>()));
+        var projects = new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        ioc.RegisterSingleton<IProjectService>(projects);
+        ioc.RegisterSingleton<IEnvProjectService>(projects);
         ioc.RegisterSingleton(Answering.Create<IBKUserDialogs>());
         ioc.RegisterSingleton(Answering.Create<IMvxNavigationService>());
         ioc.RegisterSingleton(Answering.Create<IOpenMeasurementDialogService>());

@@ -25,6 +25,7 @@ public class MarkerTests
         ioc.LazyConstructAndRegisterSingleton<IOpenMeasurementDialogService, OpenMeasurementDialogService>();
         ioc.LazyConstructAndRegisterSingleton<IEnvImportService, EnvImportService>();
         ioc.LazyConstructAndRegisterSingleton<IMarkerService, MarkerService>();
+        ioc.LazyConstructAndRegisterSingleton<IPlotService, PlotService>();
     }
 
     [TearDown] public void TearDown() => Core.Unwire();
@@ -37,6 +38,7 @@ public class MarkerTests
         var service = (MarkerService)Mvx.IoCProvider.Resolve<IMarkerService>();
         service.AddMarkerType("Train");
         var start = Core.Start;
+        measurement.EndDateTimeOffset = start.AddSeconds(10); // the test total file has no stop time
         // Two markers of one type that overlap become one.
         service.AddMarkerToMeasurement(measurement, new Marker { Name = "Train", StartDateTimeOffset = start.AddSeconds(1), EndDateTimeOffset = start.AddSeconds(3) });
         service.AddMarkerToMeasurement(measurement, new Marker { Name = "Train", StartDateTimeOffset = start.AddSeconds(2), EndDateTimeOffset = start.AddSeconds(5) });

@@ -91,4 +91,21 @@ public class PeltavelStorageTests
         Assert.That(indices, Is.EqualTo(new[] { 0L, 2L, 5L })); // a version 1 file starts with a default record
         Assert.That(s.ReadDeviation(3)?.Index, Is.EqualTo(5L));
     }
+    [Test]
+    public void MarkerRecordsAreSavedInAnArchiveAndReadBack()
+    {
+        string path = Path.Combine(m_dir, "t.pltv");
+        using (var storage = new Storage(path, StreamMode.RandomWrite))
+        {
+            var table = storage.AddClockSource().AddTable();
+            table.AddSequence<BKTimeSpan>(FunctionType.LinearIndex, "Time", IndexMappingType.Linear, true);
+            var marker = table.AddSequence<MarkerValueRecordBoolean>(FunctionType.GenericAnnotationIndexed, "M", IndexMappingType.Explicit);
+            storage.Save(true);
+            marker.Index = 3;
+            marker.WriteValue(new MarkerValueRecordBoolean(true, "train"));
+        }
+        using var read = Storage.Open(path);
+        var m = (Sequence<MarkerValueRecordBoolean>)read.Sequences.Single(s => s.Name == "M");
+        Assert.That((((MarkerValueRecordBoolean)m.ReadValue(3)).AnnotationText, read.Tables.Single().Length), Is.EqualTo(("train", 4L)));
+    }
 }

@@ -211,7 +211,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         foreach (var markerList in markerListsByName)
         {
             var firstMarker = markerList.First();
-            Sequence<MarkerValueRecordBoolean> sequence = table.AddSequence<MarkerValueRecordBoolean>(FunctionType.GenericAnnotationIndexed, markerList.First().Name, IndexMappingType.Explicit, false);
+            Sequence<MarkerValueRecordBoolean> sequence = table.AddSequence<MarkerValueRecordBoolean>(FunctionType.GenericAnnotationIndexed, markerList.First().Name, IndexMappingType.Constant, false);
             var metaMarkerType = new MetadataItem<short>("MarkerType", (short)firstMarker.MarkerType);
             sequence.Domaindata.Set(metaMarkerType);
             var color = GeneralHelper.ToRgbString(firstMarker.MarkerBrush);

@@ -567,9 +567,9 @@ namespace PRIROLOR.Platform.Data.Peltavel
 		private void SaveHeader()
 		{
 			long pos = 0;
-			// ElementSize divides by BlockFactor, so this guard avoids dividing by zero before a
-			// layout exists.
-			long length = ElementSize > 0 ? SavedLength : 0;
+			// ElementSize divides by BlockFactor, so BlockFactor is tested to avoid dividing by zero
+			// before a layout exists.
+			long length = BlockFactor > 0 ? SavedLength : 0;
 			// HeaderSize is reset to 0 so the writes below land at the physical start of the part
 			// and not after an earlier header.
 			HeaderSize = 0;

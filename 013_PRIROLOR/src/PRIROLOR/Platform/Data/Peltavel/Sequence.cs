@@ -212,7 +212,9 @@ namespace PRIROLOR.Platform.Data.Peltavel
             : base(table, functionType, name, dataType, id)
         {
             var contentType = dataType.ToContentDatatype();
-            
+            // A marker record has no fixed struct size: 10 bytes of value, part number and text length, then the annotation text.
+            if (contentType == ContentDatatype.MarkerValueRecordBoolean)
+                DataSize = MarkerValueRecordBoolean.MaxAnnotationTextLength + 10;
         }
 
         public static Sequence Create(FunctionType functionType, string name, Type dataType, int id = -1)
