@@ -89,6 +89,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             Mvx.IoCProvider.RegisterSingleton<IPlotService>(() => new PlotService(Mvx.IoCProvider.Resolve<IMeasurementStorageService>()));
             Mvx.IoCProvider.RegisterSingleton<IDiscoveryService>(() => new DiscoveryService());
             Mvx.IoCProvider.RegisterSingleton<IBKUserDialogs>(() => new BKUserDialogs());
+            Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPermissionService>(() => new PermissionService());
         }
 
         /// <summary>

@@ -38,7 +38,7 @@ namespace WebXiInstrumentStandIn
         /// <summary>The loopback address listened on (127.0.0.1 unless Start is given another, e.g. for a second instrument on the same port).</summary>
         public string Host { get; private set; } = "127.0.0.1";
         public Uri Uri => new Uri($"http://{Host}:{Port}/");
-        /// <summary>When set, every request needs basic authentication with this password (401 otherwise).</summary>
+        /// <summary>When set, every request but a stream's WebSocket needs basic authentication with this password (401 otherwise).</summary>
         public string Password { get; set; }
         /// <summary>Metadata object of a node by path (keys as in WebXiMetadata: DataType, Flags, Actions, Domain ...).</summary>
         public Dictionary<string, JObject> Metadata { get; } = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
@@ -105,14 +105,16 @@ namespace WebXiInstrumentStandIn
             var query = request.QueryString;
             try
             {
-                if (Password != null && !Authorized(request))
-                {
-                    await AnswerAsync(context, HttpStatusCode.Unauthorized, "Unauthorized");
-                    return;
-                }
+                // A stream's WebSocket is opened without credentials (the client sends none, as on its raw socket):
+                // the stream was created by an authorized POST.
                 if (request.IsWebSocketRequest)
                 {
                     await ServeStreamAsync(context, path);
+                    return;
+                }
+                if (Password != null && !Authorized(request))
+                {
+                    await AnswerAsync(context, HttpStatusCode.Unauthorized, "Unauthorized");
                     return;
                 }
                 var flags = (query.AllKeys.Concat(query.GetValues(null) ?? new string[0])).ToList();

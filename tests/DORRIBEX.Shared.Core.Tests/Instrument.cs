@@ -27,7 +27,7 @@ public static class Instrument
     {
         var instrument = new WebXiInstrument();
         foreach (var (node, value) in new (string, object)[] { ("Time", "2024-05-01 10:00:00"), ("Id", "BZ7300-" + serial),
-                     ("SerialNumber", serial), ("Type", "2255"), ("FirmwareType", "BZ7300"), ("Version/Firmware", firmware), ("Licenses/Keys", new[] { licence }) })
+                     ("SerialNumber", serial), ("Type", "2255"), ("FirmwareType", "BZ7300"), ("Version/Firmware", firmware), ("Licenses/Keys", new[] { licence }), ("Issues/Reports", new Newtonsoft.Json.Linq.JObject()) })
             instrument.Set("/WebXi/Device/" + node, value);
         instrument.Set(Slm + "/State", "Activated");
         instrument.Set(Slm + "/Setup/SetupMode", 0);

@@ -49,17 +49,18 @@ public class InstrumentConnectTests
     }
 
     [Test]
-    public async Task Connects_OnlyWithTheAppsLicence()
+    public async Task Connects_WithPassword_OnlyWithTheAppsLicence()
     {
         _instrument = Instrument.Start(licence: "BZ-7301 Logging");
+        _instrument.Password = "pw";
         var refusedLicence = 0;
         Master.NoValidLicense += (_, _) => refusedLicence++;
 
-        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.NotConnected));
+        Assert.That(await Instrument.ConnectAsync("pw"), Is.EqualTo(ConnectionStatus.NotConnected));
         Assert.That((refusedLicence, Master.Connected), Is.EqualTo((1, false)));
 
         _instrument.Set("/WebXi/Device/Licenses/Keys", new[] { "BZ-7301 Logging", "BZ-7300 Enviro" });
-        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+        Assert.That(await Instrument.ConnectAsync("pw"), Is.EqualTo(ConnectionStatus.Connected));
         Assert.That((Master.DORRIBEXDeviceInformation.SerialNumber, Master.DORRIBEXDeviceInformation.Address.Host), Is.EqualTo(("100001", "127.0.0.1")));
     }
 

@@ -29,12 +29,17 @@ public class InstrumentImportTests
         var ioc = Instrument.Wire();
         ioc.RegisterSingleton<IDeviceInfo>(new Device(device));
         ioc.RegisterSingleton(Answering.Create<IUploadService>());
+        ioc.RegisterSingleton(Answering.Create<IBluetoothHandlerService>()); // the platform's: finds no instrument
         ioc.LazyConstructAndRegisterSingleton<IImportService, ImportService>();
+        ioc.LazyConstructAndRegisterSingleton<IPlotService, PlotService>(); // the loaded measurement computes its markers
         _instrument = Instrument.Start();
         for (var day = 2; day <= 26; day++) // 25 older days: one more than the first page holds
             _instrument.Set($"{Instrument.Data}/2024_04_{day:00}/2024_04_{day:00}_09_00_00$00_01_00$01/m.total.peltavel", "File: 1");
-        _instrument.Files[Total] = File.ReadAllBytes(Core.WriteTotalFile(Path.Combine(Core.Root, "slm")));
-        _instrument.Set(Total, "File: " + _instrument.Files[Total].Length);
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Core.WriteTotalFile(Path.Combine(Core.Root, "slm"))))) // total file and its data part
+        {
+            _instrument.Files[Meas + "/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+            _instrument.Set(Meas + "/" + Path.GetFileName(file), "File: " + new FileInfo(file).Length);
+        }
         Instrument.AddFile(_instrument, Project + "/project.dat", "<ArrayOfSettingsParameter><SettingsParameter><Name>Name</Name><Value>Site A</Value></SettingsParameter>" +
             "<SettingsParameter><Name>CreationTime</Name><Value>2024-05-01T09:00:00</Value></SettingsParameter></ArrayOfSettingsParameter>");
         Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
@@ -56,7 +61,7 @@ public class InstrumentImportTests
     private static ImportMeasurementsViewModel NewList() => new(Get<IMvxTextProvider>(), Get<IMultiWebXiService>(), Get<IImportService>(),
         Answering.Create<IUiAccessibilityService>(), Get<IProjectService>(), Get<IMvxNavigationService>(), Get<IOpenMeasurementDialogService>());
 
-    [Test, Ignore("htestC: the import leaves no MarkArchived action on the stand-in; not yet diagnosed")]
+    [Test]
     public async Task Measurements_AreListedLoadedMoreAndImported_WithProgress()
     {
         await Connect();
@@ -81,6 +86,7 @@ public class InstrumentImportTests
 
         var imported = Current.Measurements.Single();
         Assert.That(File.ReadAllBytes(Path.Combine(imported.MeasurementFilesPath, "m.total.peltavel")), Is.EqualTo(_instrument.Files[Total]));
+        Assert.That(imported.UnexpectedException, Is.Null);
         Assert.That((progress.Count > 0, progress.Last()), Is.EqualTo((true, 50)));
         Assert.That(_instrument.ActionLog, Has.Some.StartsWith(Meas + ":MarkArchived"));
     }
@@ -108,7 +114,7 @@ public class InstrumentImportTests
         Assert.That(_instrument.ActionLog, Is.EqualTo(new[] { Meas + ":Delete()", Project + ":Delete()" }));
     }
 
-    [Test, Ignore("htestC: hangs once the stand-in is gone (no timeout on the core's path); not yet diagnosed")]
+    [Test]
     public async Task InstrumentGoneMidImport_ConnectionIsLost_LoadingAndCopyingStop()
     {
         await Connect(DeviceType.Mobile); // the heartbeat that watches the link runs off the desktop

@@ -59,13 +59,12 @@ public class InstrumentTransferTests
         Assert.That(project.Name, Is.EqualTo("Hall"));
     }
 
-    [Test, Ignore("htestC: the created report is not listed by GetChildrenNamesAsync; not yet diagnosed")]
+    [Test]
     public async Task DiagnosticLogs_AreGeneratedDownloadedAndRemoved()
     {
         Instrument.Wire();
         var instrument = await Connect();
         const string reports = "/WebXi/Device/Issues/Reports";
-        instrument.Set(reports, new Newtonsoft.Json.Linq.JObject());
         instrument.OnAction = (path, action, _) =>
         {
             if (action == "create") Instrument.AddFile(instrument, reports + "/report-1.zip", "zip bytes");

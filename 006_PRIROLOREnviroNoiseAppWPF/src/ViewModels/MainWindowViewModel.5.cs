@@ -357,68 +357,55 @@ internal partial class MainWindowViewModel : MvxViewModel
         var error = string.Empty;
         Task.Run(() =>
         {
-            _saveAndLoad.LoadProject(folder, out var noise, out var olderVersion, out var wellFormatted, recover);
+            var noise = LoadProject(folder, recover, fromCommandLine, demoData, ref error);
             TryUpdatePlots();
-            // The envelope limits are reset so they are rebuilt for the newly loaded project.
-            MeasurementViewModel.EnvelopeCurveLimits = null;
 
             InvokeOnMainThreadAsync(() =>
             {
                 _projectService.IsBusy = false;
-                // A null result means the load failed. The table is still refreshed so it matches
-                // the current project.
+                // A null result means the load failed. A fresh untitled project takes the failed
+                // one's place, and the table is refreshed so it matches it.
                 if (noise == null)
                 {
+                    // An extraction that was cancelled or refused the password ends quietly.
+                    if (error == null)
+                        return;
+                    ClearProject();
                     PopulateMeasurementsToTable();
 
                     // The message depends on where the request came from: a missing project when
                     // opened from the UI, and a missing project or folder when opened from the
                     // command line.
-                    if (!fromCommandLine)
-                        error = _textProvider.GetText("", "", "NoProject");
-                    else
-                        error = _textProvider.GetText("", "", "ProjectOrFolderNotFound");
+                    if (error.Length == 0)
+                        error = _textProvider.GetText("", "", !fromCommandLine ? "NoProject" : "ProjectOrFolderNotFound");
 
-                    // Without recovery a failed load ends here. With recovery a new, empty project
-                    // is created in the same folder and marked as recovered, and the measurements
-                    // found there are added to it.
-                    if (!recover)
-                        return;
-
-                    LoggerSLM.AddLine(_textProvider.GetText("", "", "CreatingProject"), LogLevel.Information);
-                    _saveAndLoad.OnNewProject(folder, true);
-                    _projectService.CurrentProject.MeasuringObject = string.Empty;
-                    _projectService.CurrentProject.Measurements.Clear();
-                    _projectService.CurrentProject.Recovered = true;
-                    _saveAndLoad.AddMeasurementsToProject();
-
-                    error = _textProvider.GetText("", "", "RecoveryFailed");
-                    LoggerSLM.AddLine(_textProvider.GetText("", "", "RecoveryFailed"), LogLevel.Information);
+                    // A failed recovery says so.
+                    if (recover)
+                    {
+                        error = _textProvider.GetText("", "", "RecoveryFailed");
+                        Mvx.IoCProvider.Resolve<ILogger>().LogInformation(_textProvider.GetText("", "", "RecoveryFailed"));
+                    }
+                    EnvMessageBox.Show(MainWindow.TheMainWindow, error, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
                 }
                 else
                 {
-                    LoggerSLM.AddLine(_textProvider.GetText("", "", "Noise"), LogLevel.Information);
+                    Mvx.IoCProvider.Resolve<ILogger>().LogInformation(_textProvider.GetText("", "", "Noise"));
                     if (recover)
                     {
-                        LoggerSLM.AddLine(_textProvider.GetText("", "", "ProjectRecovered"), LogLevel.Information);
+                        Mvx.IoCProvider.Resolve<ILogger>().LogInformation(_textProvider.GetText("", "", "ProjectRecovered"));
                         System.Windows.MessageBox.Show(_textProvider.GetText("", "", "ProjectRecovered"), _textProvider.GetText("", "", "Information"), MessageBoxButton.OK, MessageBoxImage.Warning);
                     }
-                    // If the loaded project cannot be made current, metadata editing and
-                    // measurement selection are skipped.
+                    // If the loaded project cannot be made current, measurement selection is
+                    // skipped.
                     if (!SetCurrentProject(noise, out var measurementIndex))
                         return;
-
-                    if (demoData && _programSettings.EditMetadataAfterStartup)
-                    {
-                        EditMetadata(false, demoDataInit: true);
-                    }
 
                     // An index of -1 means no measurement is to be selected, so the selection and
                     // the spectra are left untouched.
                     if (measurementIndex > -1)
                     {
-                        SelectedCurrentMeasurement(false);
-                        _plotService.UpdateSpectra();
+                        SelectedMeasurements = new List<DataRowView> { FindRowView(Measurements[measurementIndex]) };
+                        SelectionChanged();
                     }
                 }
 
@@ -430,6 +417,90 @@ internal partial class MainWindowViewModel : MvxViewModel
                 Mvx.IoCProvider.Resolve<ILogger>().LogError("MainWindowViewModel: OpenProject failed with message ex: {0}", task.Exception?.ToString());
             }
         });
+    }
+
+    /// <summary>
+    /// Loads the project file (an archive, extracted first) or, when recovering, the project folder
+    /// left by a crashed session, and makes it the current project. Null when it failed: error is
+    /// then the message to show ("" for the standard one), or null after a cancelled extraction.
+    /// </summary>
+    private IProject LoadProject(string folder, bool recover, bool fromCommandLine, bool demoData, ref string error)
+    {
+        try
+        {
+            if (recover)
+            {
+                // Recovery opens project.dat where it lies, without extracting an archive.
+                _projectService.CurrentProject = new Project(_saveAndLoad, folder);
+            }
+            else
+            {
+                if (!File.Exists(folder))
+                    return null;
+                // Shared and demo projects do not change the remembered project folder.
+                if (!(BrowserHelper.IsSharedProject(folder) || demoData))
+                    _programSettings.ProjectFolder = Path.GetDirectoryName(folder);
+                _projectService.CurrentProject = new Project(_saveAndLoad);
+                DORRIBEX.Shared.WPF.Models.ProjectArchiver.ProjectFolder = folder;
+                var projectArchiver = new DORRIBEX.Shared.WPF.Models.ProjectArchiver();
+                if (!projectArchiver.ExtractWithPassword(_textProvider, Path.GetDirectoryName(_projectService.CurrentProject.SettingsFile), Path.GetFileName(folder)))
+                {
+                    error = null;
+                    return null;
+                }
+                _projectService.CurrentProject.Load();
+                if (!demoData)
+                    _projectService.AddToRecentList(folder);
+                // The marker is written for the newly opened project folder.
+                SetProcessID();
+            }
+            var project = _projectService.CurrentProject;
+            project.Active = true;
+            if (project.ProjectVersionIsUnknown)
+                error = string.Format(_textProvider.GetText("", "", "UnknownProject"), _textProvider.GetText("", "", Mvx.IoCProvider.Resolve<IAppDetails>().AppNameTag));
+            else if (project.UnexpectedException != null)
+                error = string.Format(_textProvider.GetText("", "", "UnexpectedExceptionDuringLoad"), project.UnexpectedException);
+            else
+            {
+                // Recovered, shared and demo projects keep no archive path and start dirty, so the
+                // user is asked to save them under a name of their own.
+                if (recover || BrowserHelper.IsSharedProject(folder) || demoData)
+                    DORRIBEX.Shared.WPF.Models.ProjectArchiver.ProjectFolder = string.Empty;
+                else
+                    project.Name = Path.GetFileNameWithoutExtension(folder);
+                _unattachedAnnotationService?.Load(Path.GetDirectoryName(project.SettingsFile));
+                project.IsDirty = recover || BrowserHelper.IsSharedProject(folder) || demoData;
+                return project;
+            }
+        }
+        catch (Exception ex)
+        {
+            error = string.Format(_textProvider.GetText("", "", "LoadFailed"), folder);
+            Mvx.IoCProvider.Resolve<ILogger>().LogError("MainWindowViewModel: loading {0} failed: {1}", folder, ex.ToString());
+        }
+        return null;
+    }
+
+    /// <summary>
+    /// Shows the loaded project: its name, its measurements in the table, its calculations and
+    /// assessments. measurementIndex is the newest measurement in the table, -1 when there is none.
+    /// </summary>
+    private bool SetCurrentProject(IProject project, out int measurementIndex)
+    {
+        measurementIndex = -1;
+        if (project != _projectService.CurrentProject)
+            return false;
+        ProjectName = project.Name;
+        ClearMeasurements();
+        SelectedMeasurements = new List<DataRowView>();
+        PopulateMeasurementsToTable();
+        IsEmpty = Measurements.Count == 0;
+        RaisePropertyChanged("Calculations");
+        RaisePropertyChanged("VisibleCalculations");
+        RaisePropertyChanged("Assessments");
+        if (Measurements.Count > 0)
+            measurementIndex = Measurements.IndexOf(Measurements.OrderBy(m => m.StartTime).Last());
+        return true;
     }
 
     private void TryUpdatePlots()

@@ -214,7 +214,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 if (initialPostProcessingTypeIsDIfference)
                     parameter.PostProcessingParameterType = PostProcessingTypes.Difference;
                 else
-                    parameter.PostProcessingParameterType = PostProcessingTypes.BroadBandParameter;
+                    parameter.PostProcessingParameterType = PostProcessingTypes.Moving;
 
                 parameter.Time = TimeSpan.FromMinutes(20);
                 parameter.ParameterName = "LAeq";
@@ -244,7 +244,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 parameter.DifferenceParameterName = configuration?.LocalName;
                 parameter.DifferenceParameterInternalName = configuration?.Name;
 
-                if (parameter.PostProcessingParameterType == PostProcessingTypes.TimeSerie)
+                if (parameter.PostProcessingParameterType == PostProcessingTypes.ReportPeriod)
                     parameter.SynchronizeWithMidnight = ppdv.ViewModel.SynchronizeWithMidnight;
 
                 if (parameter.PostProcessingParameterType == PostProcessingTypes.Percentile)

@@ -6,6 +6,8 @@ namespace DORRIBEX.Shared.Core.Enums
 	public enum CopyPasteDestinationType
 	{
         Measurement,
-		Unattached
+		Unattached,
+		// Names the WPF settings and views use.
+		Project
 	}
 }

@@ -7,6 +7,8 @@ namespace DORRIBEX.Shared.Core.Enums
     {
         None,
         First,
-        Second
+        Second,
+        // Names the WPF settings and views use.
+        NewRegression
     }
 }

@@ -8,6 +8,12 @@ namespace DORRIBEX.Shared.Core.Enums
         RMS,
 		PWR,
 		ESD,
-		PSD
+		PSD,
+		// Names the WPF settings and views use.
+		Linear,
+		Spectrum,
+		Density,
+		NotCorrectedSpectrum,
+		Logarithmic
 	}
 }

@@ -6,6 +6,8 @@ namespace DORRIBEX.Shared.Core.Enums
 	public enum ImportEnum
 	{
 		Project,
-		Measurements
+		Measurements,
+		// Names the WPF settings and views use.
+		All
 	}
 }

@@ -6,6 +6,9 @@ namespace DORRIBEX.Shared.Core.Enums
     public enum IndoorMethod
     {
         DiscretePoints,
-        Scanning
+        Scanning,
+        // Names the WPF settings and views use.
+        ENISO3741,
+        ENISO3744
     }
 }

@@ -6,6 +6,10 @@ namespace DORRIBEX.Shared.Core.Enums
     public enum MeasurementTime
     {
         Preset = 0,
-        Free = 1
+        Free = 1,
+        // Names the WPF settings and views use.
+        Manual = 2,
+        L1L2PresetTime = 3,
+        Shortest = 4
     }
 }

@@ -7,6 +7,8 @@ namespace DORRIBEX.Shared.Core.Enums
     {
         Video,
         Photo,
-        Empty
+        Empty,
+        // Names the WPF settings and views use.
+        Image
     }
 }

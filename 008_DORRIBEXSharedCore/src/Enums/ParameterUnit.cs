@@ -23,5 +23,12 @@ public enum ParameterUnit
     DegreesCelcius = C,
     DegreesFahrenheit = F,
     MilesPerHour = Mph,
-    inch = In
+    inch = In,
+    // Names the WPF settings and views use.
+    KiloMeterPerHour = 15,
+    LiterPerAreaPerHour,
+    MilliMeterPerHour,
+    UNDEFINED,
+    Unknown,
+    Calculated
 }

@@ -8,6 +8,9 @@ namespace DORRIBEX.Shared.Core.Enums
         Unknown,
         Ok,
         Fail,
-        Uncertain
+        Uncertain,
+        // Names the WPF settings and views use.
+        NotApplicable,
+        Unspecified
     }
 }

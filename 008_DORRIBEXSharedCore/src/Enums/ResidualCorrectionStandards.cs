@@ -8,6 +8,8 @@ namespace DORRIBEX.Shared.Core.Enums
 		UserDefined,
 		ISO1996_2,
         ISO140_4,
-        BS4142
+        BS4142,
+        // Names the WPF settings and views use.
+        BkCorrectChart
 	}
 }

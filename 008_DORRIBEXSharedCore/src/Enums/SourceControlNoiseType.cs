@@ -7,6 +7,9 @@ namespace DORRIBEX.Shared.Core.Enums
     {
         Pink,
         White,
-        InBandFilteredPinkNoise
+        InBandFilteredPinkNoise,
+        // Names the WPF settings and views use.
+        BandLimitedNoise,
+        IxvolioNoise
     }
 }

@@ -7,6 +7,9 @@ namespace DORRIBEX.Shared.Core.Enums
     {
         Bridge,
         DualChannel,
-        OnTimeUnits
+        OnTimeUnits,
+        // Names the WPF settings and views use.
+        Channel,
+        Room
     }
 }

@@ -10,5 +10,11 @@ public enum SpectrumType
     Peak,
     Linear,
     Area,
-    Dashed
+    Dashed,
+    // Names the WPF settings and views use.
+    BackgroundFan,
+    Calculated,
+    Calculation,
+    OverviewAverage,
+    Spectrum
 }

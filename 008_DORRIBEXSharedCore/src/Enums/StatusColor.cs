@@ -8,5 +8,15 @@ namespace DORRIBEX.Shared.Core.Enums
         Ok,
         Yellow,
         Red,
+        // Names the WPF settings and views use.
+        Error,
+        Gray,
+        Green,
+        Important,
+        LevelNormal,
+        Normal,
+        Orange,
+        Pass,
+        Warning
     }
 }

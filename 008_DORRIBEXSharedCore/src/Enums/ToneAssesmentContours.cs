@@ -7,6 +7,8 @@ namespace DORRIBEX.Shared.Core.Enums
 	{
 		FreeField1987,
         DiffuseField1987,
-        FreeField2003
+        FreeField2003,
+        // Names the WPF settings and views use.
+        BandpassFiltered
 	}
 }

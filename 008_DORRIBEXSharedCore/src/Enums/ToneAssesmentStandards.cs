@@ -12,6 +12,14 @@ namespace DORRIBEX.Shared.Core.Enums
         ISOFFT,
         DINB2FFT,
         ISO1996FFT,
-        DenmarkFFT
+        DenmarkFFT,
+        // Names the WPF settings and views use.
+        France,
+        ECMADraft,
+        K54_1,
+        Info11204_25,
+        DIN45681,
+        NODIN,
+        ISO1996_2_2007
 	}
 }

@@ -5,6 +5,8 @@ namespace DORRIBEX.Shared.Core.Enums
     /// </summary>
     public enum TriggerType
     {
-        Level, LevelAboveB2
+        Level, LevelAboveB2,
+        // Names the WPF settings and views use.
+        Airborne
     }
 }

@@ -22,6 +22,9 @@ namespace DORRIBEX.Shared.Core.Helpers
         Event,
         Click,
         UiEvent,
-        UserBehaviour
+        UserBehaviour,
+        // Names the WPF settings and views use.
+        ChangingAnalyticsStatus,
+        Track
     }
 }

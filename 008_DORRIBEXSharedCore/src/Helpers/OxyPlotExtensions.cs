@@ -555,6 +555,14 @@ namespace DORRIBEX.Shared.Core.Helpers
                     return typeof(BKColumnSeries);
                 case SpectrumType.Peak:
                     return typeof(BKScatterSeries);
+                // Curves of the building-acoustics result plots (ResultSpectrumPlotModel and its
+                // kin draw these types).
+                case SpectrumType.Linear:
+                    return typeof(LineSeries);
+                case SpectrumType.Area:
+                    return typeof(AreaSeries);
+                case SpectrumType.Dashed:
+                    return typeof(Models.BKOxyPlot.DashedLineSeries);
                 case SpectrumType.Unknown:
                     return null;
             }

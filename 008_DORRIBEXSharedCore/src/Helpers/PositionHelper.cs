@@ -53,7 +53,7 @@ namespace DORRIBEX.Shared.Core.Helpers
         /// <summary>
         /// False when there is no current project or app setup.
         /// </summary>
-        public static bool IsPlanned(SuppFunc suppFunc)
+        public static bool IsPlanned(this SuppFunc suppFunc)
         {
 	        var setup = ProjectService?.CurrentProject?.AppSetup;
 	        if (setup == null)

@@ -140,7 +140,7 @@ namespace DORRIBEX.Shared.Core.Helpers
         /// <summary>
         /// cutt values to spctbottom to spectop
         /// </summary>
-        public static CPBSpectrum AdjustSpectrum(CPBSpectrum spectrum, ProjectAppSetup appSetup)
+        public static CPBSpectrum AdjustSpectrum(this CPBSpectrum spectrum, ProjectAppSetup appSetup)
         {
 	        // Returns null for null input, or when the band falls outside the spectrum (the
 	        // exception is caught).

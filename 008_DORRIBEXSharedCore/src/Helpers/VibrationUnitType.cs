@@ -8,6 +8,9 @@ namespace DORRIBEX.Shared.Core.Helpers
     public enum VibrationUnitType
     {
         Metric,
-        Imperial
+        Imperial,
+        // Names the WPF settings and views use.
+        Rms,
+        DeviceSettings
     }
 }

@@ -22,6 +22,31 @@ namespace DORRIBEX.Shared.Core.Models
         ProjectImage,
         ProjectGroupList,
         Calculations,
-        ProjectGroup = ProjectGroupList
+        ProjectGroup = ProjectGroupList,
+        // Names the WPF settings and views use.
+        None = 16,
+        Note,
+        Picture,
+        Audio,
+        Photo,
+        Panoramic,
+        Min,
+        Max,
+        Leq,
+        Angle,
+        Surfer,
+        MeasurementProfile,
+        GlobalProfile,
+        Card,
+        CardsMobile,
+        Recording,
+        LiveSound,
+        SmartPhoneVideo,
+        Gallery,
+        GalleryVideo,
+        FOCOverlay,
+        ImageLink,
+        Chart,
+        Map
     }
 }

@@ -9,5 +9,11 @@ public enum AxisType
     Logarithmic,
     CPB2 = 3,
     CPB10, 
-    Last = CPB10
+    Last = CPB10,
+    // Names the WPF settings and views use.
+    Frequency = 5,
+    Octave,
+    SpectrumFrequencyCpb,
+    SpectrumFrequencyFft,
+    Third
 }

@@ -18,9 +18,9 @@ namespace DORRIBEX.Shared.Core.Models
             ResultParameter = resultParameter;
         }
 
-        public (CPBSpectrum, float, object, ValueOutsideLUTForParameter) ResultSpectrum { get; set; }
+        public (CPBSpectrum Spectrum, float Value, object DecisiveBand, ValueOutsideLUTForParameter OutsideLUT) ResultSpectrum { get; set; }
         public CPBSpectrum AverageSpectrum { get; set; }
-        public (CPBSpectrum, float) LAeqSpectrum { get; set; }
+        public (CPBSpectrum Spectrum, float LAeq) LAeqSpectrum { get; set; }
         public RoomBackgroundResultParameter ResultParameter { get; set; }
 
     }

@@ -177,7 +177,7 @@ public class BroadbandCellModel : MvxNotifyPropertyChanged
     /// Gets or sets frequency of live data
     /// </summary>
     [XmlIgnore]
-    public string Frequency
+    public virtual string Frequency
     {
         get => _frequency;
 

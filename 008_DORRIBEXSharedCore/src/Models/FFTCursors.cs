@@ -11,5 +11,21 @@ public enum FFTCursors
     HarmonicCursor,
     SidebandCursor,
     AutoPeakCursor,
-    ReferenceCursor
+    ReferenceCursor,
+    // Names the WPF settings and views use.
+    Cross,
+    CursRange,
+    CursRangeDelta,
+    Single,
+    Center,
+    Bounded,
+    Marker,
+    Peak,
+    Off,
+    X,
+    XX,
+    Automatic,
+    Automatic2,
+    Tone,
+    Band
 }

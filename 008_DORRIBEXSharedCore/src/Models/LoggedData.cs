@@ -18,6 +18,19 @@ namespace DORRIBEX.Shared.Core.Models
         FastOnly,
         LoggedOnly,
         DirectStatistics,
-        DirectFastCpbStatistics
+        DirectFastCpbStatistics,
+        // Names the WPF settings and views use.
+        Sound,
+        Summary,
+        FastSound,
+        FastSpectrum,
+        StatisticsSound,
+        StatisticsSpectrum,
+        SpectrumFastAW,
+        CPBFastSpectrum,
+        NoDetails,
+        Log,
+        Impulse,
+        AuralizationFile
     }
 }

@@ -10,6 +10,9 @@ namespace DORRIBEX.Shared.Core.Models
         None = 0,
         Bluetooth = 1,
         WiFi = 2,
-        Both = 3
+        Both = 3,
+        // Names the WPF settings and views use.
+        Announcement = 4,
+        Http = 5
     }
 }

@@ -18,6 +18,9 @@ namespace DORRIBEX.Shared.Core.Models
         Debug,
         LimitViolationThresholds,
         PlanCalibration,
-        SelfTest
+        SelfTest,
+        // Names the WPF settings and views use.
+        Unknown,
+        MultichannelRecording
 	}
 }

@@ -11,6 +11,10 @@ namespace DORRIBEX.Shared.Core.Models
         Min,
         Max,
         Mean,
-        Mode
+        Mode,
+        // Names the WPF settings and views use.
+        Log,
+        Linear,
+        None
     }
 }

@@ -16,6 +16,16 @@ namespace DORRIBEX.Shared.Core.Services
         Halo,
         SmartSolo,
         DORRIBEX,
+        // Names the WPF settings and views use.
+        NoisePartner,
+        BKEnviroApp,
+        BOA,
+        Cams,
+        EasyNet,
+        EasyReport,
+        SLM,
+        SV,
+        Verifier
     }
 
     public enum BkEnvironment

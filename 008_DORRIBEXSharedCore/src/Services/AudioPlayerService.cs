@@ -11,7 +11,9 @@ namespace DORRIBEX.Shared.Core.Services
         Stopped,
         Playing,
         Paused,
-        PreparePlay
+        PreparePlay,
+        // Names the WPF settings and views use.
+        Unknown
     }
 
     /// <summary>

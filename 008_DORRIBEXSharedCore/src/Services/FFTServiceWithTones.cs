@@ -244,7 +244,11 @@ namespace DORRIBEX.Shared.Core.Services
                             // The engine works on levels scaled by 100, so the seek criterion is
                             // scaled the same way. The default of 1 becomes 100.
                             smBPA.ToneSeekCriterion = (100 * ToneSeekCriterion);
-                            smBPA.FrequencySpan = (Span);
+                            // The engine places line i at LowestFrequency + i * FrequencySpan /
+                            // NumberOfFFTLines, so the span is the one the lines cover: the Span
+                            // setting only when a line falls exactly on it (not when it lies above
+                            // the Nyquist frequency, as 25600 Hz does at 48 kHz).
+                            smBPA.FrequencySpan = (spectrum.Frequencies[^1] - spectrum.Frequencies[0]);
                             smBPA.IsWindowHanning = true;
                             smBPA.LowestFrequency = (spectrum.Frequencies[0]);
                             smBPA.NumberOfFFTLines = (numOfColumns - 1);

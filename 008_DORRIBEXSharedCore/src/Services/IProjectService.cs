@@ -57,6 +57,7 @@ namespace DORRIBEX.Shared.Core.Services
         void UpdateAppSetup(string propertyName, object value);
         void EnforceRequiredSettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard, Partition partition = null, bool includeAppSetup = false);
         void EnforceRequiredAppSetupFrequencySettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard, ProjectAppSetup setup);
+        void EnforceISOImpactSettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard);
 
         void RemoveProjectList();
 

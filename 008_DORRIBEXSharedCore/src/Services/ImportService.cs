@@ -214,8 +214,8 @@ public class ImportService : IImportService
         this.UpdateMarkersForDownloadedMeasurement(downloadedMeasurement, annotations!);
 
         // Only desktop loads from an instrument mark the measurement as archived there; nasFile is
-        // null when the path was not an absolute URI.
-        if (deviceType == DeviceType.Desktop && this.WebXiService.Master.Connected && (nasFile == null || !nasFile.IsFile))
+        // null when the path was not an absolute URI (a /webxi path is one on Unix, as above).
+        if (deviceType == DeviceType.Desktop && this.WebXiService.Master.Connected && (nasFile == null || !nasFile.IsFile || nasFile.AbsolutePath.StartsWith("/webxi", StringComparison.OrdinalIgnoreCase)))
         {
             await this.WebXiService.Master.MarkMeasurementArchivedAsync(measurementMetadata.TopNodePath).ConfigureAwait(false);
         }

@@ -6,6 +6,8 @@ namespace DORRIBEX.Shared.Core.Services
     public enum ImpulseSearchTypes
     {
         Simple,
-        Fast
+        Fast,
+        // Names the WPF settings and views use.
+        FFT
     }
 }

@@ -18,6 +18,22 @@ namespace DORRIBEX.Shared.Core.Services
         SelectingMeasurements = 9,
         Delete = 10,
         InstallDemodata = 11,
-        None = 12
+        None = 12,
+        // Names the WPF settings and views use.
+        Files = 13,
+        MarkerRefinement = 14,
+        ScaleInformation = 15,
+        Custom = 16,
+        ParameterReport = 17,
+        CreatingTotalMeasurement = 18,
+        Tonalities = 19,
+        FastImpulsivity = 20,
+        MarkerCancel = 21,
+        Sharing = 22,
+        UnknownProgress = 23,
+        Process = 24,
+        SearchForSLM = 25,
+        Cut = 26,
+        ProgressWithCancel = 27
     }
 }

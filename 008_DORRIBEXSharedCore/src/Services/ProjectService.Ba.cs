@@ -70,6 +70,22 @@ namespace DORRIBEX.Shared.Core.Services
                 setup.SetSetup(nameof(ProjectAppSetup.TopFrequencyDisplay), topStart);
         }
 
+        /// <summary>
+        /// Keeps the project's impact formula among those the standard offers for impact tests
+        /// (BACalculation.GetReductionFormulars); otherwise the standard's default formula is set.
+        /// Standards that list no impact formulas leave it unchanged.
+        /// </summary>
+        public void EnforceISOImpactSettings(BACalculation.SuppStd standard)
+        {
+            var setup = CurrentProject?.AppSetup;
+            if (setup == null)
+                return;
+            new BACalculation().GetReductionFormulars(standard, BACalculation.SuppTask.Impact, out object[] formulars, out short defaultFormular);
+            if (formulars == null || formulars.Length == 0 || formulars.Contains(setup.ImpactFormula))
+                return;
+            UpdateAppSetup(nameof(ProjectAppSetup.ImpactFormula), formulars[defaultFormular < formulars.Length ? defaultFormular : 0]);
+        }
+
         private int RequiredBandwidthDelta(BACalculation.SuppStd standard, BACalculation.SuppTask testType, int bandwidthDelta)
         {
             var bw = bandwidthDelta == 1 ? BandwidthCpb.Octaves : BandwidthCpb.ThirdOctaves;

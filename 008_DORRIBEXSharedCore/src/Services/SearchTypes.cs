@@ -12,6 +12,23 @@ namespace DORRIBEX.Shared.Core.Services
         Difference,
         LowFrequency,
         Impulsivity,
-        TimeBlocks
+        TimeBlocks,
+        // Names the WPF settings and views use.
+        SimpleImpulse,
+        Background,
+        CWT,
+        DifferenceTrigger,
+        FFTTonality,
+        FindImpulses,
+        FindTones,
+        ImpulsivitySearch,
+        OctaveSignal,
+        Over,
+        SoundLevel,
+        SpectralDose,
+        ToneDetection,
+        ToneSearch,
+        Trigger,
+        Undefined
     }
 }

@@ -6,6 +6,11 @@ namespace DORRIBEX.Shared.Core.Services
         /// Rising or falling direction of the level change that starts a trigger.
         /// </summary>
         Rising,
-        Falling
+        Falling,
+        // Names the WPF settings and views use.
+        Absolute,
+        NegativeLCeqLAeq,
+        PositiveLCeqLAeq,
+        Relative
     }
 }

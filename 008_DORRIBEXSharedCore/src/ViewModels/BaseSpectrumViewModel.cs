@@ -418,6 +418,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
         protected void OnCursorAction(EventArgs e) => PlotModelCursorAction?.Invoke(this, e);
 
         /// <summary>
+        /// The localised name of a result formula or rating parameter (text key = its name).
+        /// </summary>
+        protected string GetLocalResultName(object resultParameter) => GetText(resultParameter.ToString());
+
+        /// <summary>
         /// When set, "no level" band values (-327.68) are drawn as 0 in the live spectrum.
         /// </summary>
         protected bool _serialSelectionMode;

@@ -211,12 +211,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 UpdateLegends();
                 this.UpdateSpectrum(this.GetSpectrum(this.Parameters.Last()));
             }
-            else if (e.PropertyName == nameof(IBKPlotService.CalculationCompleted))
+            else if (e.PropertyName == nameof(IProject.CalculationCompleted))
             {
-                // Calculated results are uploaded for every measurement type except time history
-                // sequences.
-                if (_projService?.CurrentProject?.CurrentMeasurement != null
-                    && _projService?.CurrentProject?.CurrentMeasurement?.MeasurementType != MeasurementType.TimeHistorySequence)
+                // Calculated results are uploaded when there is a current measurement.
+                if (_projService?.CurrentProject?.CurrentMeasurement != null)
                     _uploadService.UploadCalculations(_projService?.CurrentProject);
 
                 if (Parameters is null || !Parameters.Any())

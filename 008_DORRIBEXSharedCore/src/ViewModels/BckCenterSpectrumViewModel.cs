@@ -29,6 +29,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
             set { PlotModel = value; }
         }
         public CPBSpectrum LastSpectrum { get; set; } = null;
+        /// <summary>
+        /// The computed average (trimmed to the background band range) of the selected parameter,
+        /// null when none is selected
+        /// </summary>
+        public CPBSpectrum ReferenceSpectrum { get; set; }
         public BckCenterSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider, IMvxMessenger messenger) : base(measurementService, projectService, plotService, textProvider, messenger)
         {
             SpectrumPlotmodel = new BckBKSpectrumPlotModel();
@@ -81,7 +86,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             // Adjust point values to snap points cases: No level / "-" / Maximum
                             PlotModel.AddSpectrumValues("CPBInst", type,
                                 adjustedValues.Values.Select(x => (double)(_serialSelectionMode && x == -327.68f ? 0 : x)).ToArray(),
-                                adjustedValues.BBParameters.Select(bb => (bb.Value, bb.Weighting.ToString()))
+                                adjustedValues.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString()))
                                     .ToArray(), true, Color.Empty, adjustedValues.Status);
                         }
                     }
@@ -99,7 +104,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     {
                         FillLabels(new[] { adjustedValues });
                         var values = adjustedValues.Values.Select(x => (double)x).ToArray();
-                        var bbValues = adjustedValues.BBParameters.Select(bb => (bb.Value, bb.Weighting.ToString())).ToArray();
+                        var bbValues = adjustedValues.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString())).ToArray();
                         PlotModel.AddSpectrumValues(parameterName, type, values, bbValues, true, Color.Empty, null);
                         // The untrimmed spectrum is stored because ViewAppeared replays it through
                         // AdjustSpectrum, which trims it again.

@@ -215,7 +215,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 if (spectrum?.Values == null ||
                     spectrum.Values.All(x => float.IsNaN(x)))
                 {
-                    SpectrumPlotModel.RemoveAllSeries();
+                    SpectrumPlotModel.RemoveAllSeries(leaveScatterSeries: true);
                     ResultParameter.Spectrum = spectrum;
                     ResultParameter.Header = "";
                     ResultParameter.Classification = "";
@@ -231,7 +231,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     return;
                 }
 
-                (CPBSpectrum result, float bbValue, object classification, ValueOutsideLUTForParameter status) data = (null, Single.NaN, (object)null, ValueOutsideLUTForParameter.WithinLut);
+                (CPBSpectrum result, float bbValue, object classification, ValueOutsideLUTForParameter status) data = (null, Single.NaN, (object)null, ValueOutsideLUTForParameter.None);
                 // The LAeq rating is computed from the A-weighted position spectra; every other
                 // parameter uses the Z-weighted (LZeq) spectrum.
                 data =
@@ -284,7 +284,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     // LAeq has no classification. Otherwise a string classification is shown as
                     // is, a float is formatted as a band frequency with " Hz", and any other value
                     // shows nothing.
-                    ResultParameter.Classification = parameter == RoomBackgroundResultParameter.LAeq ? String.Empty : data.classification is string ? (string)data.classification : data.classification is float ? GeneralHelper.FormatValue((float)data.classification) + " Hz" : "";
+                    ResultParameter.Classification = parameter == RoomBackgroundResultParameter.LAeq ? String.Empty : data.classification is string ? (string)data.classification : data.classification is float ? GeneralHelper.FormatValue((float)data.classification, 0) + " Hz" : "";
 
                     PartitionOverviewViewModelHelper.SetFrequency(OverviewCollection, bandValue);
 
@@ -405,7 +405,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 // Assigning through the property moves the event handlers from the old collection
                 // to the new one.
                 OverviewCollection = PartitionOverviewViewModelHelper.CreateOverviewCollection(
-                    averages, SuppFunc.RoomBackground, measurementMetadatas: measSpectraLZeq, ctTarget: null,
+                    averages, SuppFunc.RoomBackground, measurements: measSpectraLZeq, linkedMeasurements: null,
                     textProvider: TextProvider, project: project, false, false);
                 PartitionOverviewViewModelHelper.SetFrequency(OverviewCollection,
                     SpectrumPlotModel.GetBandValue(SelectedIndex, true, project.CurrentPartition));
@@ -539,7 +539,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             string bandValue = plotModel.GetBandValue(selectedIndex, true, project.CurrentPartition);
             PartitionOverviewViewModelHelper.SetFrequency(OverviewCollection, bandValue);
             ResultParameter.Frequency = String.Empty;
-            StatusBarFrequencyMessage.PublishStatuBarFrequency(this, bandValue, visible: true);
+            StatusBarFrequencyMessage.PublishStatuBarFrequency(this, bandValue, hideElapsed: true);
 
         }
 

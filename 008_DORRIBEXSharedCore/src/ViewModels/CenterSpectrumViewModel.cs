@@ -127,6 +127,25 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
         }
     }
 
+    /// <summary>
+    /// Building-acoustics form (background and SPC plots, one instrument): replaces the series
+    /// oldSerie by an empty series newSerie, whose values the caller adds; "None" names no series.
+    /// kind -1 is the instantaneous "CPBInst" overlay (peak markers), 2 a line (the "Noise" rating
+    /// curve), any other value columns.
+    /// </summary>
+    public void ChangeSeries(string newSerie, string oldSerie = "None", int kind = 1)
+    {
+        lock (this)
+        {
+            var type = (kind == -1 ? SpectrumType.Peak : kind == 2 ? SpectrumType.Linear : SpectrumType.Column).ToOxyplotType();
+            if (!string.IsNullOrEmpty(oldSerie) && oldSerie != "None" && oldSerie != newSerie)
+                PlotModel.RemoveSeries(oldSerie, false);
+            if (!string.IsNullOrEmpty(newSerie) && newSerie != "None" && !PlotModel.SeriesExists(newSerie, type))
+                PlotModel.AddSeries(newSerie, type);
+            PlotModel.InvalidatePlot(false);
+        }
+    }
+
     public void ChangeSeries(string newInstrument, string newSerie, string oldInstrument, string oldSerie, string masterInstrument)
     {
         lock (this)

@@ -1,4 +1,5 @@
 using Plugin.BLE.Abstractions.Contracts;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using System.Collections.Concurrent;
 
@@ -37,6 +38,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
             {
                 if(IsCriterion)
                     return Criterion;
+                // Background results: "None" is a plain rating number, "Hz" the decisive band.
+                if (ParameterName != "None" && (Unit == "None" || Unit == "Hz"))
+                    return GeneralHelper.FormatValue(Value, NumberOfDecimals) + (Unit == "Hz" ? " Hz" : "");
                 return base.DisplayValue;
             }
         }

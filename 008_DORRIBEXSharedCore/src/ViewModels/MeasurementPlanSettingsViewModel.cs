@@ -94,7 +94,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // The list is rebuilt after every edit, so Disabled flags and values always reflect
             // the saved setup. The lambdas look up their entries in TextValues by localized name,
             // so names must stay unique.
-            MvxObservableCollection<TextValue> list = []; list.AddRange(
+            MvxObservableCollection<TextValue> list = []; list.AddRange([
                 new TextValue
                 {
                     Name          = this["MeasurementPlanPlannedMeasurement"],
@@ -414,7 +414,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     SetValue    = (object? value) => { },
                     GetValue    = async (value) => await _navigationService?.Navigate<MeasurementPlanMeasurementReuseSettingsViewModel>()!,
                 }
-                );
+                ]);
 
             // The collection is replaced rather than changed in place, so change notification is
             // raised by hand.

@@ -200,7 +200,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
 			// A new function can have fewer bands, so the cursor is clamped to the last valid
 			// band.
-			if (e.PropertyName == nameof(Project.CurrentFunction) && SpectrumPlotModel.SelectedIndex > PlotService.MaxBandIndex) UpdateCursor(Math.Min(PlotService.MaxBandIndex, SpectrumPlotModel.SelectedIndex));
+			if (e.PropertyName == nameof(Project.CurrentFunction) && SpectrumPlotModel.SelectedIndex > (SpectrumPlotModel.LabelsCount - 1)) UpdateCursor(Math.Min((SpectrumPlotModel.LabelsCount - 1), SpectrumPlotModel.SelectedIndex));
         }
 
         private void RefreshFunction(IProject project, bool loadAndCalculate)
@@ -373,8 +373,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 			// moved by touch.
 			if (ProjectService.CurrentProject.CurrentSerialBand != 0) return;
 
-			// The tapped band index is clamped so it never goes past PlotService.MaxBandIndex.
-			UpdateCursor(Math.Min(PlotService.MaxBandIndex, mod.GetBandAxisIndex(args.Position.X)));
+			// The tapped band index is clamped so it never goes past the last band label.
+			UpdateCursor(Math.Min((SpectrumPlotModel.LabelsCount - 1), mod.GetBandAxisIndex(args.Position.X)));
 		}
 
 		private void Average_StatusClickedEvent(object sender, long status)

@@ -210,7 +210,7 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
         ShowRelations = false;
         // With a single decay or impulsive excitation no relation picker is offered, and Relations
         // stays empty with ShowRelations false.
-        if (ProjectService.CurrentProject == null || ProjectService.CurrentProject.AppSetup.NoOfDecays == DecaysCount.OneDecay || ProjectService.CurrentProject.AppSetup.Excitation == Excitation.Impulsive)
+        if (ProjectService.CurrentProject == null || ProjectService.CurrentProject.AppSetup.NoOfDecays == 1 || ProjectService.CurrentProject.AppSetup.Excitation == Excitation.Impulsive)
             return;
         
 
@@ -324,9 +324,9 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
         var resultSpectrum = currentProject.Results.Values.FirstOrDefault(v => v.ParameterName == ResultParameter.ParameterName);
         ResultParameter.Spectrum = resultSpectrum;
 
-        // Only one T2 variant (decay or impulse) belongs to the current calculation mode; the name
+        // Only one T2 variant (T20 or T30 range) belongs to the current calculation mode; the name
         // of the other one is built here so that it can be filtered out.
-        var t2notToUse = GeneralHelper.GetFunctionName(BACalculation.SuppFunc.T2, currentProject.AppSetup.CalculateUsing == CalculateUsing.Decay ? CalculateUsing.Impulse : CalculateUsing.Decay);
+        var t2notToUse = GeneralHelper.GetFunctionName(BACalculation.SuppFunc.T2, currentProject.AppSetup.CalculateUsing == CalculateUsing.T20 ? CalculateUsing.T30 : CalculateUsing.T20);
         var averages = RatingOverviewViewmodelHelper.GetAverages(currentProject).Where(a => a.Key.Name != t2notToUse);
         
         // With a specific source selected, source-dependent levels are narrowed to that source,
@@ -525,7 +525,7 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
             return;
         _isPopulating = true;
 
-        var t2notToUse = GeneralHelper.GetFunctionName(BACalculation.SuppFunc.T2, project.AppSetup.CalculateUsing == CalculateUsing.Decay ? CalculateUsing.Impulse : CalculateUsing.Decay);
+        var t2notToUse = GeneralHelper.GetFunctionName(BACalculation.SuppFunc.T2, project.AppSetup.CalculateUsing == CalculateUsing.T20 ? CalculateUsing.T30 : CalculateUsing.T20);
         var averages = RatingOverviewViewmodelHelper.GetAverages(project, forceLoad).Where(a => a.Key.Name != t2notToUse);
         
         if (ResultCalculation.SourceNumberToShow != 0)

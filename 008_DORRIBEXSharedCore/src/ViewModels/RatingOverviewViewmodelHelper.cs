@@ -5,6 +5,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using MvvmCross.Localization;
@@ -64,7 +65,7 @@ public static class RatingOverviewViewmodelHelper
             plotModel.SetBandLabels(descriptor.GetVisibleFrequencyFunction(), average.Spectrum.Values.Count());
             // Any parameter name containing "T" in any case gets the T2 zoom; every other name
             // gets the default dB axis.
-            plotModel.Zoom(average, average.Spectrum.ParameterName.ToUpperInvariant().Contains("T") ? SuppFunc.T2 : default);
+            Zoom(plotModel, average, average.Spectrum.ParameterName.ToUpperInvariant().Contains("T") ? SuppFunc.T2 : default);
         }
 
 
@@ -109,7 +110,7 @@ public static class RatingOverviewViewmodelHelper
         if (!plotmodel.SeriesExists(parameter, spectrumType.ToOxyplotType()))
             plotmodel.AddSeries(parameter, spectrumType.ToOxyplotType());
         var values = spectrum?.Values?.Select(x => (double)x).ToArray() ?? new double[] { };
-        plotmodel.AddSpectrumValues(parameter, spectrumType.ToOxyplotType(), values, new List<(double x, string label)>(), true, default, spectrum?.Status);
+        plotmodel.AddSpectrumValues(parameter, spectrumType.ToOxyplotType(), values, Array.Empty<(double, string)>(), true, default, spectrum?.Status);
 
     }
 
@@ -119,7 +120,7 @@ public static class RatingOverviewViewmodelHelper
             plotmodel.AddSeries(parameter, spectrumType.ToOxyplotType());
 
         var values = spectrum?.Values?.Select(x => (double)x).ToArray() ?? new double[] { };
-        plotmodel.AddSpectrumValues(parameter, spectrumType.ToOxyplotType(), values, new List<(double x, string label)>(), true, default, spectrum?.Status);
+        plotmodel.AddSpectrumValues(parameter, spectrumType.ToOxyplotType(), values, Array.Empty<(double, string)>(), true, default, spectrum?.Status);
 
     }
 
@@ -154,7 +155,7 @@ public static class RatingOverviewViewmodelHelper
         }
 
         plotModel.AddSpectrumValues(identifier, type, spectrum.Values.Select(v => (double)v).ToArray(),
-                                    new List<(double x, string label)>(), false, default, spectrum.Status);
+                                    Array.Empty<(double, string)>(), false, default, spectrum.Status);
     }
 
     /// <summary>

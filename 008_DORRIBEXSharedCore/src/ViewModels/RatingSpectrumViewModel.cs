@@ -190,7 +190,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // The status bar shows the frequency of the first cell that has one.
             if (IsVisible && Parameters.Any(p => !string.IsNullOrEmpty(p.Frequency)))
-                StatusBarFrequencyMessage.PublishStatuBarFrequency(this, Parameters.FirstOrDefault(p => !string.IsNullOrEmpty(p.Frequency)).Frequency, toolbarIcon: true);
+                StatusBarFrequencyMessage.PublishStatuBarFrequency(this, Parameters.FirstOrDefault(p => !string.IsNullOrEmpty(p.Frequency)).Frequency, hideElapsed: true);
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     });
 
             // The cursor is shown only when a result curve for the chosen formula exists.
-            PlotModel.RemoveAllSeries(true, updateAxes: false);
+            PlotModel.RemoveAllSeries(true);
             SpectrumPlotModel.SetCursorVisibility(false);
             if (ProjectService.CurrentProject.Results.Any(r => r.Key.Name == Parameters[1].ParameterName))
             {
@@ -416,7 +416,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     ResultCalculation.Formula = (BACalculation.Airb_Formula)Enum.Parse(typeof(BACalculation.Airb_Formula), _parameterSelectionService.Configurations[0].Name);
             }
             //In case the configuration of what kind of calcuation should be performed has changed
-            StatusBarFrequencyMessage.PublishStatuBarFrequency(this, Parameters.Any() ? Parameters[0].Frequency : "", toolbarIcon: true);
+            StatusBarFrequencyMessage.PublishStatuBarFrequency(this, Parameters.Any() ? Parameters[0].Frequency : "", hideElapsed: true);
             SpectrumPlotModel.IsReference = true;
             IsBusy = false;
             // Cells are built before ResultCalculations runs. The CalculationCompleted handler is
@@ -496,7 +496,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                     if (!PlotModel.SeriesExists(spectrumName, parameterInfo.SpectrumType.ToOxyplotType()))
                         PlotModel.AddSeries(spectrumName, parameterInfo.SpectrumType.ToOxyplotType());
-                    FillLabels(spectrum);
+                    FillLabels(new[] { spectrum.AxisDescriptor });
                     UpdatePlotSpectrumValues(spectrum, parameterInfo);
                 }
             }
@@ -576,7 +576,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         // again.
                         if (ProjectService.CurrentProject.AppSetup.ImpactFormula != ResultCalculation.ImpactFormula)
                         {
-                            ProjectService.UpdateAppSetup(nameof(IProjectSetup.ImpactFormula), ResultCalculation.ImpactFormula);
+                            ProjectService.UpdateAppSetup(nameof(ProjectAppSetup.ImpactFormula), ResultCalculation.ImpactFormula);
                             (ProjectService as IBaProjectService)?.UploadProjectToSlm(ProjectService.CurrentProject);
                         }
                         // Changing the formula can change which single values are allowed. Each
@@ -594,7 +594,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     {
                         if (ProjectService.CurrentProject.AppSetup.FacadeFormula != ResultCalculation.FacadeFormula)
                         {
-                            ProjectService.UpdateAppSetup(nameof(IProjectSetup.FacadeFormula), ResultCalculation.FacadeFormula);
+                            ProjectService.UpdateAppSetup(nameof(ProjectAppSetup.FacadeFormula), ResultCalculation.FacadeFormula);
                             (ProjectService as IBaProjectService)?.UploadProjectToSlm(ProjectService.CurrentProject);
                         }
                         _parameterIndex = 3;
@@ -608,7 +608,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     {
                         if (ProjectService.CurrentProject.AppSetup.Formula != ResultCalculation.Formula)
                         {
-                            ProjectService.UpdateAppSetup(nameof(IProjectSetup.Formula), ResultCalculation.Formula);
+                            ProjectService.UpdateAppSetup(nameof(ProjectAppSetup.Formula), ResultCalculation.Formula);
                             (ProjectService as IBaProjectService)?.UploadProjectToSlm(ProjectService.CurrentProject);
                         }
                         _parameterIndex = 3;
@@ -669,8 +669,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (spectrum != null)
             {
                 var values = spectrum.Values.Select(x => (double)x).ToArray();
-                var bb = spectrum.BBParameters.Select(x => (x.Value, x.Weighting.ToString())).ToArray();
-                PlotModel.AddSpectrumValues(spectrumInfo.ParameterName, spectrumInfo.SpectrumType.ToOxyplotType(), values, bb, true, TextColor: System.Drawing.Color.Empty, status: spectrum.Status);
+                var bb = spectrum.BBParameters.Select(x => ((double)x.Value, x.Weighting.ToString())).ToArray();
+                PlotModel.AddSpectrumValues(spectrumInfo.ParameterName, spectrumInfo.SpectrumType.ToOxyplotType(), values, bb, true, markerColor: System.Drawing.Color.Empty, status: spectrum.Status);
                 PlotModel.InvalidatePlot(true);
             }
             return spectrum;
@@ -725,7 +725,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                    : suppTask == BACalculation.SuppTask.Facade ? Enum.Parse(typeof(BACalculation.Facade_Formula), Parameters[1].ParameterName)
                                    : Enum.Parse(typeof(BACalculation.Airb_Formula), Parameters[1].ParameterName);
 
-                    baCalculation.GetReductionRatingParameters(ProjectService.CurrentProject.AppSetup, suppTask, formula, ProjectService?.CurrentProject?.CurrentPartition, // Project FrequencyRange for automatically locking
+                    baCalculation.GetReductionRatingParameters(ProjectService.CurrentProject.AppSetup.Standard, suppTask, formula,
                                                             out object[] singleValues, out short[] singleValueLock);
                     // Index 3, 4 or 5 maps to 0, 1 or 2 in singleValueLock. That entry picks a
                     // default single value from singleValues, which is returned as status. It is

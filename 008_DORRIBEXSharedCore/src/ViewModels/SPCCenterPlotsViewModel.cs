@@ -594,7 +594,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     double[] values = adjustedSpectrum.Values.Select(x => (double)x).ToArray();
 
                     SpectrumViewModel.PlotModel.AddSpectrumValues(Parameters.Last().ParameterName, columnType,
-                        values);
+                        values, Array.Empty<(double, string)>());
                 }
 
             SpectrumViewModel.PlotModel.EndUpdates(true);

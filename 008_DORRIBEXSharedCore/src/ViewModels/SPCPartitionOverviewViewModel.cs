@@ -15,6 +15,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.Core.ViewModels
@@ -271,10 +272,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
 
             // For L1andL2 the current L1 or L2 choice is kept. Otherwise the instrument reference
-            // mode picks the side: Device1 gives L1, any other mode gives L2.
+            // mode picks the side: Primary gives L1, any other mode gives L2.
             this.FunctionPart = project.CurrentFunction == SuppFunc.L1andL2 ? 
                 (FunctionPart == SuppFunc.L1 || FunctionPart == SuppFunc.L2) ? FunctionPart : 
-                project.AppSetup.MeasureL1L2L1Instrument == L1L2InstrumentReferenceMode.Device1 ? SuppFunc.L1 : SuppFunc.L2
+                project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.Primary ? SuppFunc.L1 : SuppFunc.L2
                 : project.CurrentFunction;
 
             RefreshFunction(sender as IProject);
@@ -465,7 +466,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                 }
 
-                SpectrumPlotModel.AddBandsLabels(labels, isXaxis: true);
+                SpectrumPlotModel.AddBandsLabels(labels);
             }
             else
             {
@@ -487,7 +488,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                 }
 
-                SpectrumPlotModel.AddBandsLabels(labels, isXaxis: true);
+                SpectrumPlotModel.AddBandsLabels(labels);
             }
 
         }

@@ -104,7 +104,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
 	        // Clears the status-bar frequency and position marks before the band index is checked
 	        // and the averages are recalculated.
-	        StatusBarFrequencyMessage.PublishStatuBarFrequency(this, "", resetFrequency: true, resetPositions: true);
+	        StatusBarFrequencyMessage.PublishStatuBarFrequency(this, "", hideElapsed: true, hidePosition: true);
 	        
 	        var curretProject = ProjectService.CurrentProject;
             // Falls back to the 1 kHz band when the stored band index is negative, lies at or
@@ -193,13 +193,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     if (ResultParameter?.Spectrum != null)
                     {
                         var adjustedSpectrum = SPCPartitionHelper.AdjustSpectrum(ResultParameter.Spectrum, ProjectService.CurrentProject.AppSetup);
-                        RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, adjustedSpectrum, adjustedSpectrum.AxisDescriptor, doInvalidatePlot: false, autoscale: true);
+                        RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, adjustedSpectrum, adjustedSpectrum.AxisDescriptor, lastScaleWasManual: false);
                         RatingOverviewViewmodelHelper.AddSPCSpectrum(SpectrumPlotModel, ResultParameter.ParameterName, adjustedSpectrum, SpectrumType.Column);
                     }
                     else
                     {
                        
-                        RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, null, null, doInvalidatePlot: false,autoscale: true);
+                        RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, null, null, lastScaleWasManual: false);
                         SpectrumPlotModel.InvalidatePlot(true);
                     }
                 }
@@ -312,7 +312,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     CPBSpectrum resultSpectrum = SPCPartitionHelper.AdjustSpectrum(resultSpectrum1, curProject.AppSetup);
                     AxisDescriptor axisDescriptor = GetAxisDescriptor(resultSpectrum, OverviewCollection);
 
-                    RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, resultSpectrum, resultSpectrum.AxisDescriptor, doInvalidatePlot: false,autoscale: true);
+                    RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, resultSpectrum, resultSpectrum.AxisDescriptor, lastScaleWasManual: false);
                     RatingOverviewViewmodelHelper.AddSPCSpectrum(SpectrumPlotModel, ResultParameter.ParameterName, resultSpectrum, SpectrumType.Column);
 
                     // The first band index comes from the 1 kHz axis index minus the axis
@@ -334,7 +334,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     SPCPartitionHelper.SetFrequency(OverviewCollection, newFrequency);
                     ResultParameter.Frequency = newFrequency;
                     
-                    StatusBarFrequencyMessage.PublishStatuBarFrequency(this, newFrequency, resetFrequency: true, resetPositions: true);
+                    StatusBarFrequencyMessage.PublishStatuBarFrequency(this, newFrequency, hideElapsed: true, hidePosition: true);
                     SpectrumPlotModel.InvalidatePlot(true);
                 }
                 else
@@ -367,7 +367,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             SelectedIndex = PlotService.SelectedBandIndex;
             SpectrumPlotModel.RemoveAllStatusCircles();
             SpectrumPlotModel.InvalidatePlot(true);
-            RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, resultSpectrum, resultSpectrum.AxisDescriptor, doInvalidatePlot: false,autoscale: true);
+            RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, resultSpectrum, resultSpectrum.AxisDescriptor, lastScaleWasManual: false);
             RatingOverviewViewmodelHelper.AddSPCSpectrum(SpectrumPlotModel, resultSpectrum.ParameterName, resultSpectrum, SpectrumType.Column);
        
 
@@ -419,7 +419,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             string newFrequency = plot.GetBandValue(bandAxisIndex, true, curProject.CurrentPartition);
             SPCPartitionHelper.SetFrequency(OverviewCollection, newFrequency);
             ResultParameter.Frequency = newFrequency;
-            StatusBarFrequencyMessage.PublishStatuBarFrequency(this, newFrequency, resetPositions: true);
+            StatusBarFrequencyMessage.PublishStatuBarFrequency(this, newFrequency, hidePosition: true);
         }
 
         protected override void MeasService_OnReset()

@@ -316,7 +316,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         ParameterName = "None",
                         Value = float.MinValue,
                         Frequency = "",
-                        SpectrumType = i == 0 ? Enums.SpectrumType.Bar : Enums.SpectrumType.Line,
+                        SpectrumType = i == 0 ? Enums.SpectrumType.Column : Enums.SpectrumType.Peak,
                         Marker = new Marker() { Name = GetText("None"), MarkerBrush = _markerBrushColor }
                     });
                     continue;
@@ -332,7 +332,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     ParameterName = sequence.Name,
                     Value = GeneralHelper.TodB100Float(-32768),
                     Color = BKColors.GetBandColor(sequence.Name),
-                    SpectrumType = i == 0 ? Enums.SpectrumType.Bar : Enums.SpectrumType.Line,
+                    SpectrumType = i == 0 ? Enums.SpectrumType.Column : Enums.SpectrumType.Peak,
                     Marker = new Marker() { Name = GetText("None"), MarkerBrush = _markerBrushColor },
                     AxisDescriptor = sequence.GetAxisDescriptor(),
                     UseEngineeringUnit = UseEngineeringUnit && sequence.Name.Contains("Vibration")
@@ -352,7 +352,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         ParameterName = sequence.Name,
                         Value = GeneralHelper.TodB100Float(-32768),
                         Color = BKColors.GetBandColor(sequence.Name),
-                        SpectrumType = i == 0 ? Enums.SpectrumType.Bar : Enums.SpectrumType.Line,
+                        SpectrumType = i == 0 ? Enums.SpectrumType.Column : Enums.SpectrumType.Peak,
                         Marker = new Marker() { Name = GetText("None"), MarkerBrush = _markerBrushColor },
                         AxisDescriptor = sequence.GetAxisDescriptor(),
                         UseEngineeringUnit = UseEngineeringUnit && sequence.Name.Contains("Vibration")
@@ -1417,9 +1417,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
         protected override void UpdateEngineeringUnit()
         {
             Parameters.ForEach(x => x.UseEngineeringUnit = UseEngineeringUnit && x.IsVibration);
-            PlotModel.YAxisScaling = _settings.GetValue<bool>("UseLogarithmicYaxis", false) ? Enums.AxisScalings.Logarithmic : Enums.AxisScalings.Normal;
+            PlotModel.YAxisScaling = _settings.GetValue<bool>("UseLogarithmicYaxis", false) ? Enums.AxisScalings.Logarithmic : Enums.AxisScalings.Linear;
             PlotModel.UseEngineeringUnit = UseEngineeringUnit;
-            InstantBarViewModel.YAxisScaling = _settings.GetValue<bool>("UseLogarithmicYaxis", false) ? Enums.AxisScalings.Logarithmic : Enums.AxisScalings.Normal;
+            InstantBarViewModel.YAxisScaling = _settings.GetValue<bool>("UseLogarithmicYaxis", false) ? Enums.AxisScalings.Logarithmic : Enums.AxisScalings.Linear;
             InstantBarViewModel.UseEngineeringUnit = UseEngineeringUnit;
             base.UpdateEngineeringUnit();
             UpdateSpectrumAfterChange();

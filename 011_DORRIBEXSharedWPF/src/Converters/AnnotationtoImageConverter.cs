@@ -35,16 +35,16 @@ namespace DORRIBEX.Shared.WPF.Converters
 
             switch (md.Annotation.Type)
             {
-                case AnnotationType.PICTURE:
+                case AnnotationType.Picture:
                     name = "camera.png";
                     break;
-                case AnnotationType.VIDEO:
+                case AnnotationType.Video:
                     name = "video-camera.png";
                     break;
-                case AnnotationType.NOTE:
+                case AnnotationType.Note:
                     name = "note.png";
                     break;
-                case AnnotationType.AUDIO:
+                case AnnotationType.Audio:
                     name = "microphone.png";
                     break;
                 // Every other type, including any added later, gets the link icon.

@@ -49,7 +49,7 @@ namespace DORRIBEX.Shared.WPF.Converters
             var filePath = Path.GetDirectoryName(typeof(ApplicationImageConverter).Assembly.Location);
             // Only EnviroNoise has its own icon; every other value uses the NoisePartner icon. The
             // Resources folder must sit next to this assembly.
-            var imagePath = Path.Combine(filePath, "Resources", bkApplication == BkApplication.EnviroNoise ? "EnviroNoiseDocument.ico" : "NoisePartnerDocument.ico");
+            var imagePath = Path.Combine(filePath, "Resources", bkApplication == BkApplication.Enviro ? "EnviroNoiseDocument.ico" : "NoisePartnerDocument.ico");
 
             // An absolute file path is accepted here as a file URI.
             if (Uri.TryCreate(imagePath, UriKind.Absolute, out Uri uri))

@@ -59,17 +59,17 @@ namespace DORRIBEX.Shared.WPF.Converters
             {
                 case SetupMode.SLM:
                     return "data_type_SLM.png";
-                case SetupMode.Infra:
+                case SetupMode.Infrasound:
                     return "data_type_Infrasound.png";
-                case SetupMode.BA:
+                case SetupMode.BuildingAcoustics:
                     return "data_type_BA.png";
-                case SetupMode.USound:
+                case SetupMode.Ultrasound:
                     return "data_type_Ultrasound.png";
-                case SetupMode.ReverberationTime:
+                case SetupMode.BuildingAcousticsRT:
                     return "data_type_revtime.png";
-                case SetupMode.CIC:
+                case SetupMode.SLMCIC:
                     return "data_type_CIC@2x.png";
-                case SetupMode.Vib:
+                case SetupMode.Vibration:
                     return "data_type_Vib.png";
             }
             return "data_type_unknown.png";

@@ -28,13 +28,13 @@ namespace DORRIBEX.Shared.WPF.Converters
                 {
                     case SetupMode.SLM:
                         return false;
-                    case SetupMode.Infra:
+                    case SetupMode.Infrasound:
                         return false;
-                    case SetupMode.BA:
+                    case SetupMode.BuildingAcoustics:
                         return false;
-                    case SetupMode.USound:
+                    case SetupMode.Ultrasound:
                         return false;
-                    case SetupMode.ReverberationTime:
+                    case SetupMode.BuildingAcousticsRT:
                         return false;
 
                     default:

@@ -74,7 +74,32 @@ public enum HelpIdEnums
     ENP_residual_calc,
     ENP_tonality_calc,
     ENP_impulsivity_calc,
-    ENP_background_calc
+    ENP_background_calc,
+
+    #endregion
+
+    // Building acoustics topics: their own block at 3000, as NP (1000) and ENP (2000) have.
+    #region map
+
+    BAP_createproject_name = 3000,
+    BAP_createproject_setup,
+    BAP_createproject_rooms,
+    BAP_createproject_partitions,
+    BAP_geometrysettings,
+    BAP_calculationsettings,
+    BAP_upload,
+    // Topics the building acoustics main window asks for by page.
+    MainPage,
+    BuildingAcousticsApplicationView,
+    ImportMeasurementButton,
+    MeasurementConfigPage,
+    EditPartitionView,
+    SampleReceiver,
+    BandLevelsTables,
+    TestResultsTables,
+    ResultsCurves,
+    CommentsPage,
+    ReportPage
 
     #endregion
 }

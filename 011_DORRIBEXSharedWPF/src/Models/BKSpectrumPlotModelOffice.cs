@@ -48,7 +48,7 @@ namespace DORRIBEX.Shared.WPF.Models
             // The band value and contour version must be set on the shared instance before any
             // PhonTodB call below.
             CPBToneDM.Instance().BandValue = (short)FirstBand; // For the loudness calculation
-            CPBToneDM.Instance().ToneISO226Version = _programSettings.ToneAssessmentContour;
+            CPBToneDM.Instance().ToneISO226Version = (CPBToneDM.ToneISO226RefVersion)_programSettings.ToneAssessmentContour;
 
             // Eleven contours from 100 down to 0 phon in steps of 10; the base series is added
             // after them.

@@ -484,8 +484,8 @@ namespace DORRIBEX.Shared.WPF.Models
 						marker.MarkerType == BKMarkerType.ImpulsivityIndicator ?
 						$"{marker.MarkerType}Sound" : marker.MarkerType.ToString();
 				InsertDataToSheet(sheet, GetLocalText("Function", "ExportTagsMarkerFunctionColumnName"), GetLocalText(marker.MarkerType.ToString(), markerType));
-				ExportTimeStamp(LoggedData.Markers, sheet, marker.StartTime);
-				ExportEndTimeStamp(LoggedData.Markers, sheet, marker.EndTime);
+				ExportTimeStamp(LoggedData.Marker, sheet, marker.StartTime);
+				ExportEndTimeStamp(LoggedData.Marker, sheet, marker.EndTime);
 				ExportElapsedTime(sheet, marker.ElapsedTime);
 				if (sumMarkers != null && sumMarkers.Contains(marker) && marker.MarkerType == BKMarkerType.TotalOverFilters && measurements != null)
 					ExportLdenTotals(sheet, measurements);
@@ -961,7 +961,7 @@ namespace DORRIBEX.Shared.WPF.Models
 				dataRequest.LoadedRangeEnd = dataRequest.RangeEnd;
 				dataRequest.LoadedRangeStart = dataRequest.RangeStart;
 
-				storageService.LoadRequestedData(ref cancelled, dataRequest,
+				storageService.LoadRequestedData(out cancelled, dataRequest,
 					null, false, -1);
 
 				var lastImpulse = onsets;
@@ -977,7 +977,7 @@ namespace DORRIBEX.Shared.WPF.Models
 						cpb2ndDataRequest.LoadedRangeEnd = dataRequest.LoadedRangeEnd;
 						cpb2ndDataRequest.LoadedRangeStart = dataRequest.LoadedRangeStart;
 
-						storageService.LoadRequestedData(ref cancelled, cpb2ndDataRequest, null, true, -1);
+						storageService.LoadRequestedData(out cancelled, cpb2ndDataRequest, null, true, -1);
 						if (!fileList.Any(f => f.EndsWith("fastloggingcpb.peltavel")))
 							dataRequest = cpb2ndDataRequest;
 						else if (dataRequest?.Data?.FirstOrDefault()?.SpectrumBuffer != null)
@@ -1028,7 +1028,7 @@ namespace DORRIBEX.Shared.WPF.Models
 						cpb2ndDataRequest.LoadedRangeEnd = dataRequest.LoadedRangeEnd;
 						cpb2ndDataRequest.LoadedRangeStart = dataRequest.LoadedRangeStart;
 
-						storageService.LoadRequestedData(ref cancelled, cpb2ndDataRequest, null, true, -1);
+						storageService.LoadRequestedData(out cancelled, cpb2ndDataRequest, null, true, -1);
 						WeaveFastCpbAndFastCpb2endSpectra(dictionarySpectrum, cpb2ndDataRequest);
 					}
 				}
@@ -1191,7 +1191,7 @@ namespace DORRIBEX.Shared.WPF.Models
 			{
 				case LoggedData.Sound:
 				case LoggedData.Summary:
-				case LoggedData.Markers:
+				case LoggedData.Marker:
 					break;
 				default:
 					// Fast and statistical data need sub-second stamps. Four fraction digits are

@@ -239,7 +239,7 @@ namespace DORRIBEX.Shared.WPF.Models
                             case SuppTask.Facade:
                                 Icon = Icons.GetImageSourceFromNodeTypeName(IconsTypes.Facade);
                                 break;
-                            case SuppTask.RoomBkg:
+                            case SuppTask.RoomBckMeasurement:
                                 Icon = Icons.GetImageSourceFromNodeTypeName(IconsTypes.RoomBckMeasurement);
                                 break;
                             case SuppTask.SPC:
@@ -493,7 +493,7 @@ namespace DORRIBEX.Shared.WPF.Models
                     case SuppTask.Facade:
                         Icon = Icons.GetImageSourceFromNodeTypeName(IconsTypes.Facade);
                         break;
-                    case SuppTask.RoomBkg:
+                    case SuppTask.RoomBckMeasurement:
                         Icon = Icons.GetImageSourceFromNodeTypeName(IconsTypes.RoomBckMeasurement);
                         break;
                     case SuppTask.SPC:

@@ -27,6 +27,7 @@ using DORRIBEX.Shared.WPF.Views;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using MeasurementListItem = DORRIBEX.Shared.Core.Models.MeasurementListItem;
 
 namespace DORRIBEX.Shared.WPF.Services
 {
@@ -358,7 +359,7 @@ namespace DORRIBEX.Shared.WPF.Services
             newMeas.LoadMetaData();
             newMeas.Id = oldId; //restored again after loading metadata, because we change the measurement folder manually.
 
-            newMeas.Initialize(null, markers: markers, cpbSpectraIsRange: true, generatedMeasurement: generatedMeasurement);
+            newMeas.Initialize(null, markers: markers, generatedMeasurement: generatedMeasurement);
             
             // Multichannel recordings return here after their folder has been copied but before
             // the measurement is added to the project.
@@ -387,10 +388,10 @@ namespace DORRIBEX.Shared.WPF.Services
             
             // The weighting is chosen by substring; a missing or unrecognised string gives Linear.
             if (string.IsNullOrEmpty(SoundRecordedSignalWeight))
-                newMeas.SoundFreqWeight = FreqWeight.Linear;
+                newMeas.SoundFreqWeight = FreqWeight.Z;
             else
-                newMeas.SoundFreqWeight = SoundRecordedSignalWeight.Contains("A-weighted") ? FreqWeight.AWeighted :
-                    SoundRecordedSignalWeight.Contains("C-weighted") ? FreqWeight.CWeighted : FreqWeight.Linear;
+                newMeas.SoundFreqWeight = SoundRecordedSignalWeight.Contains("A-weighted") ? FreqWeight.A :
+                    SoundRecordedSignalWeight.Contains("C-weighted") ? FreqWeight.C : FreqWeight.Z;
 
             // The source project file is expected two levels above the measurement folder. Its
             // MeasurementNames entry is JSON, matched on number, start time and serial, and on the
@@ -402,7 +403,7 @@ namespace DORRIBEX.Shared.WPF.Services
                 var setting = SaveAndLoad.LoadXML<List<SettingsParameter>>(Path.Combine(sourcePath, "project.dat"));
                 if (setting != null && setting.Count > 0)
                 {
-                    var settingCollection= setting?.FirstOrDefault(s => s.Name == nameof(SettingsParameter.MeasurementNames))?.Value;
+                    var settingCollection= setting?.FirstOrDefault(s => s.Name == "MeasurementNames")?.Value;
               
                     if(!string.IsNullOrEmpty(settingCollection)) {
                         try

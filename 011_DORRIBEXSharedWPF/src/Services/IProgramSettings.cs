@@ -155,6 +155,28 @@ namespace DORRIBEX.Shared.WPF.Services
         int Situation { get; set; }
         int Coverage { get; set; }
         bool ReportSettingsIncludePartitionGeometries { get; set; }
+        // Building acoustics report (logo, signature, institute) and export choices.
+        string LogoFile { get; set; }
+        string SignatureFile { get; set; }
+        string ReportSettingsSignature { get; set; }
+        string ReportSettingsTestInstitute { get; set; }
+        bool UseLogoFile { get; set; }
+        bool UseSignatureFile { get; set; }
+        bool ReportSettingsIncludeMethodEquipment { get; set; }
+        bool ReportSettingsIncludeResultSummary { get; set; }
+        bool ReportSettingsUseBitmaps { get; set; }
+        bool ExportL1 { get; set; }
+        bool ExportL2 { get; set; }
+        bool ExportB2 { get; set; }
+        bool ExportBck { get; set; }
+        bool ExportT2Spectra { get; set; }
+        bool ExportT2Decay { get; set; }
+        bool ExportSPC { get; set; }
+        bool ExportSetup { get; set; }
+        bool ExportResult { get; set; }
+        bool ExportAnnotations { get; set; }
+        bool ExportAsSeparate { get; set; }
+        Dictionary<string, bool> PropertyPanelExpandedStates { get; set; }
         VibrationUnitType VibrationUnit { get; set; }
         /// <summary>
         /// A change raises ReportFormatChanged.

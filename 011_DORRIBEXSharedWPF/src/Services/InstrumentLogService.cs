@@ -47,7 +47,7 @@ public class InstrumentLogService : IInstrumentLogService
     {
         try
         {
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Ui, "CreatingLogs"));
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.UiEvent, "CreatingLogs"));
 
             var files = new List<string>();
             // create a "base" report to compare against later
@@ -228,7 +228,7 @@ public class InstrumentLogService : IInstrumentLogService
     /// </summary>
     private static async Task<bool> UploadZipToAzureAsync(string path, string serialNumber)
     {
-        AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Ui, "UploadLogs"));
+        AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.UiEvent, "UploadLogs"));
 
         //Upload to azure
         try
@@ -284,7 +284,7 @@ public class InstrumentLogService : IInstrumentLogService
     /// </summary>
     public Task CleanLogDirectoryAsync()
     {
-        AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Ui, "CleanLogDirectory"));
+        AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.UiEvent, "CleanLogDirectory"));
 
         return Task.Run(() =>
             {
@@ -342,7 +342,7 @@ public class InstrumentLogService : IInstrumentLogService
     {
         try
         {
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Ui, "ExportTransducerCalibrations"));
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.UiEvent, "ExportTransducerCalibrations"));
 
             if (!_webxi.Master.Connected)
                 return null;

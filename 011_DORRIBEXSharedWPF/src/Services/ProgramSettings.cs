@@ -62,9 +62,9 @@ namespace DORRIBEX.Shared.WPF.Services
             ResxTextProvider = resxTextProvider as ResxTextProvider;
             HiddenMeasurementTableParameters = new MvxObservableCollection<string>(new List<string>
             {
-                nameof(ProjectStatisticsBase.Nickname),
-                nameof(ProjectStatisticsBase.EndTime),
-                nameof(ProjectStatisticsBase.SerialNumber)
+                "Nickname",
+                "EndTime",
+                "SerialNumber"
             });
 
             // Load runs from the constructor, so every setter it calls runs on a partly
@@ -925,6 +925,29 @@ namespace DORRIBEX.Shared.WPF.Services
             set => SetProperty(ref _reportSettingsIncludePartitionGeometries, value);
         }
 
+        // Building acoustics report (logo, signature, institute) and export choices; saved by the caller through Save().
+        public string LogoFile { get; set; }
+        public string SignatureFile { get; set; }
+        public string ReportSettingsSignature { get; set; }
+        public string ReportSettingsTestInstitute { get; set; }
+        public bool UseLogoFile { get; set; }
+        public bool UseSignatureFile { get; set; }
+        public bool ReportSettingsIncludeMethodEquipment { get; set; }
+        public bool ReportSettingsIncludeResultSummary { get; set; }
+        public bool ReportSettingsUseBitmaps { get; set; }
+        public bool ExportL1 { get; set; }
+        public bool ExportL2 { get; set; }
+        public bool ExportB2 { get; set; }
+        public bool ExportBck { get; set; }
+        public bool ExportT2Spectra { get; set; }
+        public bool ExportT2Decay { get; set; }
+        public bool ExportSPC { get; set; }
+        public bool ExportSetup { get; set; }
+        public bool ExportResult { get; set; }
+        public bool ExportAnnotations { get; set; }
+        public bool ExportAsSeparate { get; set; }
+        public Dictionary<string, bool> PropertyPanelExpandedStates { get; set; } = new();
+
         public event EventHandler VibrationUnitChanged;
 
         private VibrationUnitType _vibrationUnit;
@@ -1187,7 +1210,7 @@ namespace DORRIBEX.Shared.WPF.Services
                     var value = settings.FirstOrDefault(s => s.Name == nameof(ToneAssessmentStandard))?.Value;
                     // An empty or missing value falls back to ISO1996, not to the enum's zero
                     // value.
-                    ToneAssessmentStandard = string.IsNullOrEmpty(value) ? ToneAssesmentStandards.ISO1996 : (ToneAssesmentStandards)Enum.Parse(typeof(ToneAssesmentStandards), value);
+                    ToneAssessmentStandard = string.IsNullOrEmpty(value) ? ToneAssesmentStandards.ISO : (ToneAssesmentStandards)Enum.Parse(typeof(ToneAssesmentStandards), value);
 
                     value = settings.FirstOrDefault(s => s.Name == nameof(ToneAssessmentContour))?.Value;
                     // Each tone setter raises ToneAssessmentSetupChanged only when the value
@@ -1273,6 +1296,28 @@ namespace DORRIBEX.Shared.WPF.Services
                 Situation = int.TryParse(settings?.FirstOrDefault(s => s.Name == nameof(Situation))?.Value, out var situation) ? situation : 0;
                 Coverage = int.TryParse(settings?.FirstOrDefault(s => s.Name == nameof(Coverage))?.Value, out var coverage) ? coverage : 0;
                 ReportSettingsIncludePartitionGeometries = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsIncludePartitionGeometries))?.Value ?? bool.FalseString);
+                LogoFile = settings?.FirstOrDefault(s => s.Name == nameof(LogoFile))?.Value;
+                SignatureFile = settings?.FirstOrDefault(s => s.Name == nameof(SignatureFile))?.Value;
+                ReportSettingsSignature = settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsSignature))?.Value;
+                ReportSettingsTestInstitute = settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsTestInstitute))?.Value;
+                UseLogoFile = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(UseLogoFile))?.Value ?? bool.FalseString);
+                UseSignatureFile = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(UseSignatureFile))?.Value ?? bool.FalseString);
+                ReportSettingsIncludeMethodEquipment = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsIncludeMethodEquipment))?.Value ?? bool.FalseString);
+                ReportSettingsIncludeResultSummary = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsIncludeResultSummary))?.Value ?? bool.FalseString);
+                ReportSettingsUseBitmaps = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsUseBitmaps))?.Value ?? bool.FalseString);
+                ExportL1 = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportL1))?.Value ?? bool.FalseString);
+                ExportL2 = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportL2))?.Value ?? bool.FalseString);
+                ExportB2 = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportB2))?.Value ?? bool.FalseString);
+                ExportBck = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportBck))?.Value ?? bool.FalseString);
+                ExportT2Spectra = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportT2Spectra))?.Value ?? bool.FalseString);
+                ExportT2Decay = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportT2Decay))?.Value ?? bool.FalseString);
+                ExportSPC = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportSPC))?.Value ?? bool.FalseString);
+                ExportSetup = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportSetup))?.Value ?? bool.FalseString);
+                ExportResult = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportResult))?.Value ?? bool.FalseString);
+                ExportAnnotations = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportAnnotations))?.Value ?? bool.FalseString);
+                ExportAsSeparate = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ExportAsSeparate))?.Value ?? bool.FalseString);
+                var expandedStates = settings?.FirstOrDefault(s => s.Name == nameof(PropertyPanelExpandedStates))?.Value;
+                if (expandedStates != null) PropertyPanelExpandedStates = JsonConvert.DeserializeObject<Dictionary<string, bool>>(expandedStates);
                 // Falls back to Rms for a missing or unknown name.
                 VibrationUnit = Enum.TryParse(settings?.FirstOrDefault(s => s.Name == nameof(VibrationUnit))?.Value, out VibrationUnitType vibrationUnit) ? vibrationUnit : VibrationUnitType.Rms;
                 ReportSettingsHideCursorValues = Convert.ToBoolean(settings?.FirstOrDefault(s => s.Name == nameof(ReportSettingsHideCursorValues))?.Value ?? bool.TrueString);
@@ -1423,6 +1468,27 @@ namespace DORRIBEX.Shared.WPF.Services
                 new() { Name = nameof(Situation), Value = Situation.ToString(CultureInfo.InvariantCulture) },
                 new() { Name = nameof(Coverage), Value = Coverage.ToString(CultureInfo.InvariantCulture) },
                 new() { Name = nameof(ReportSettingsIncludePartitionGeometries), Value = ReportSettingsIncludePartitionGeometries.ToString() },
+                new() { Name = nameof(LogoFile), Value = LogoFile },
+                new() { Name = nameof(SignatureFile), Value = SignatureFile },
+                new() { Name = nameof(ReportSettingsSignature), Value = ReportSettingsSignature },
+                new() { Name = nameof(ReportSettingsTestInstitute), Value = ReportSettingsTestInstitute },
+                new() { Name = nameof(UseLogoFile), Value = UseLogoFile.ToString() },
+                new() { Name = nameof(UseSignatureFile), Value = UseSignatureFile.ToString() },
+                new() { Name = nameof(ReportSettingsIncludeMethodEquipment), Value = ReportSettingsIncludeMethodEquipment.ToString() },
+                new() { Name = nameof(ReportSettingsIncludeResultSummary), Value = ReportSettingsIncludeResultSummary.ToString() },
+                new() { Name = nameof(ReportSettingsUseBitmaps), Value = ReportSettingsUseBitmaps.ToString() },
+                new() { Name = nameof(ExportL1), Value = ExportL1.ToString() },
+                new() { Name = nameof(ExportL2), Value = ExportL2.ToString() },
+                new() { Name = nameof(ExportB2), Value = ExportB2.ToString() },
+                new() { Name = nameof(ExportBck), Value = ExportBck.ToString() },
+                new() { Name = nameof(ExportT2Spectra), Value = ExportT2Spectra.ToString() },
+                new() { Name = nameof(ExportT2Decay), Value = ExportT2Decay.ToString() },
+                new() { Name = nameof(ExportSPC), Value = ExportSPC.ToString() },
+                new() { Name = nameof(ExportSetup), Value = ExportSetup.ToString() },
+                new() { Name = nameof(ExportResult), Value = ExportResult.ToString() },
+                new() { Name = nameof(ExportAnnotations), Value = ExportAnnotations.ToString() },
+                new() { Name = nameof(ExportAsSeparate), Value = ExportAsSeparate.ToString() },
+                new() { Name = nameof(PropertyPanelExpandedStates), Value = JsonConvert.SerializeObject(PropertyPanelExpandedStates) },
                 new() { Name = nameof(VibrationUnit), Value = VibrationUnit.ToString() },
                 new() { Name = nameof(ReportFormat), Value = ReportFormat.ToString() },
                 new() { Name = nameof(FFTLines), Value = FFTLines.ToString() },

@@ -41,7 +41,7 @@ namespace DORRIBEX.Shared.WPF.Services
         {
             // Only SelectPostProcessing filters reports by type; every other type is stored as
             // UnknownProgress, which lets reports of any type through.
-            Type = type == ProgressDialogType.SelectPostProcessing ? type : ProgressDialogType.UnknownProgress;
+            Type = type == ProgressDialogType.SelectingMeasurements ? type : ProgressDialogType.UnknownProgress;
             IsCancelling = false;
 
             // Released on the UI thread once ShowDialog returns; Wait then holds the caller until
@@ -86,19 +86,19 @@ namespace DORRIBEX.Shared.WPF.Services
                         _progressDialog.TaskText = string.Format(_textProvider.GetText("", "", "MailingProject"), taskText);
                         _progressDialog.AllowCancel = false;
                         break;
-                    case ProgressDialogType.SearchAnalyze:
+                    case ProgressDialogType.Search:
                         _progressDialog.Icon = ImageHelper.InvertImage(BKIcons.Search);
                         _progressDialog.Title = _textProvider.GetText("", "", "Searching");
                         _progressDialog.TaskText = string.Format(_textProvider.GetText("", "", "SearchingDetails"), taskText);
                         _progressDialog.AllowCancel = true;
                         break;
-                    case ProgressDialogType.ToneSearch:
+                    case ProgressDialogType.AnalyzeForTones:
                         _progressDialog.Icon = ImageHelper.InvertImage(BKIcons.Search);
                         _progressDialog.Title = _textProvider.GetText("", "", "Searching");
                         _progressDialog.TaskText = string.Format(_textProvider.GetText("", "", "TonesCalculating"), taskText);
                         _progressDialog.AllowCancel = true;
                         break;
-                    case ProgressDialogType.ImpulseSearch:
+                    case ProgressDialogType.AnalyzeForImpulses:
                         _progressDialog.Icon = ImageHelper.InvertImage(BKIcons.Search);
                         _progressDialog.Title = _textProvider.GetText("", "", "Searching");
                         _progressDialog.TaskText = string.Format(_textProvider.GetText("", "", "ImpulsesCalculating"), taskText);
@@ -118,7 +118,7 @@ namespace DORRIBEX.Shared.WPF.Services
                         _progressDialog.TaskText = string.Format(_textProvider.GetText("", "", "CreatingMeasurementFiles"), taskText);
                         _progressDialog.AllowCancel = true;
                         break;
-                    case ProgressDialogType.SelectPostProcessing:
+                    case ProgressDialogType.SelectingMeasurements:
                         _progressDialog.Icon = ImageHelper.InvertImage(BKIcons.Select);
                         _progressDialog.Title = _textProvider.GetText("", "", "SelectingMeasurements");
                         _progressDialog.TaskText = string.Format(_textProvider.GetText("", "", "SelectingMeasurementsExplanation"), taskText);
@@ -131,7 +131,7 @@ namespace DORRIBEX.Shared.WPF.Services
                         _progressDialog.AllowCancel = false;
                         _progressDialog.IsIndetermined = true;
                         break;
-                    case ProgressDialogType.LoadDemoData:
+                    case ProgressDialogType.InstallDemodata:
                         _progressDialog.Icon = ImageHelper.InvertImage(BKIcons.SwPackage);
                         _progressDialog.Title = _textProvider.GetText("", "", "InstallingDemoData");
                         _progressDialog.TaskText = taskText;

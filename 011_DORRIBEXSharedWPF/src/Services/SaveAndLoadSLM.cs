@@ -317,7 +317,7 @@ namespace DORRIBEX.Shared.WPF.Services
             // The progress dialog is shown after the background task starts. The task's
             // continuation closes it.
             if (showProgress)
-                _ProgressService.ShowProgressDialog(ProgressDialogType.Saving, project.Name + Path.GetExtension(ProjectArchiver.ProjectFolder));
+                _ProgressService.ShowProgressDialog(ProgressDialogType.Save, project.Name + Path.GetExtension(ProjectArchiver.ProjectFolder));
         }
 
         private bool Compress(IProject project, string password = "", string destination = "")

@@ -91,8 +91,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SetProperty(ref _calculation, value);
                 // The residual and background flags are set before SetUniqueName and
                 // PopulateDropdownMenu, because both branch on them.
-                ResidualCalculationSelected = _calculation.CalculationType == CalculationType.Residual;
-                BackgroundCalculationSelected = _calculation.CalculationType == CalculationType.Background && _calculation.IsTimeBlockProfileSearch == false;
+                ResidualCalculationSelected = _calculation.CalculationType == CalculationType.ResidualCorrection;
+                BackgroundCalculationSelected = _calculation.CalculationType == CalculationType.BackgroundSound && _calculation.IsTimeBlockProfileSearch == false;
                 // Setting NameText also writes Calculation.Name, so the unique name lands on the
                 // calculation even without the explicit assignment. This depends on _calculation
                 // already being stored by the SetProperty above.

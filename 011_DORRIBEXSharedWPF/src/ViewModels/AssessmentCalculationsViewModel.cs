@@ -423,7 +423,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             Rows.Add(new AssessmentCalculationRowViewModel(
                 _assessment,
                 calculation: null,
-                rowKey: null,
+                totalDisplayName: null,
                 new AssessmentCalculationRowViewModel.RowValues
                 {
                     Duration = totalDuration,
@@ -450,7 +450,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 Rows.Add(new AssessmentCalculationRowViewModel(
                     _assessment,
                     calculation: calculation,
-                    rowKey: null,
+                    totalDisplayName: null,
                     new AssessmentCalculationRowViewModel.RowValues
                     {
                         LAeq = residualCalculation != null ? residualCalculation.SpecificLevel : calculation.SpecificLevel,

@@ -128,7 +128,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (e.PropertyName == nameof(IProjectService.CurrentProject) || e.PropertyName == nameof(CalculateBackgroundSound))
             {
                 CalculationSelected = _projectService?.CurrentProject?.SelectedCalculation != null &&
-                                      _projectService.CurrentProject.SelectedCalculation.CalculationType == CalculationType.BioAcoustics;
+                                      _projectService.CurrentProject.SelectedCalculation.CalculationType == CalculationType.BackgroundSound;
                 if (_projectService?.CurrentProject != null)
                 {
                     // The field is set directly to take the project's value without writing it
@@ -141,7 +141,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             else if (e.PropertyName == "SelectedCalculation")
             {
                 CalculationSelected = _projectService?.CurrentProject?.SelectedCalculation != null &&
-                                      _projectService.CurrentProject.SelectedCalculation.CalculationType == CalculationType.BioAcoustics;
+                                      _projectService.CurrentProject.SelectedCalculation.CalculationType == CalculationType.BackgroundSound;
                 // A BioAcoustics calculation carries its own sum method; otherwise the global
                 // setting is shown again.
                 if (CalculationSelected)

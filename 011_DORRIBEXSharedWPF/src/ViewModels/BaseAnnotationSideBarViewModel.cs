@@ -7,6 +7,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System;
 using System.IO;
@@ -107,6 +108,20 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private void PlotService_AnnotationMovedCompleted(object sender, AnnotationMovedEventArgs e)
         {
             ReloadAnnotations(this, EventArgs.Empty);
+        }
+
+        private TreeViewNode _selectedNode;
+        /// <summary>
+        /// The building acoustics tree node the panel belongs to; another node reloads the list.
+        /// </summary>
+        public TreeViewNode SelectedNode
+        {
+            get => _selectedNode;
+            set
+            {
+                if (SetProperty(ref _selectedNode, value))
+                    ReloadAnnotations(this, EventArgs.Empty);
+            }
         }
 
         private bool _isExpanded;

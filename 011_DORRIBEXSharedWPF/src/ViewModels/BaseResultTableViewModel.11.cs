@@ -267,7 +267,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // an ISO717ByCenter impact-sound function in an impact-sound target, and the
                 // frequency ranges match or either one is missing.
                 if (originalPartition != null &&
-                    (partitionToMove.TestType != SuppTask.testtype_ImpactSound ||
+                    (partitionToMove.TestType != SuppTask.Impact ||
                      measurement.Function != SuppFunc.ISO717ByCenter) &&
                     (partitionToMove.FrequencyRange == null || originalPartition.FrequencyRange == null || partitionToMove.FrequencyRange.CompareFrequencySetting(originalPartition.FrequencyRange))
                 )

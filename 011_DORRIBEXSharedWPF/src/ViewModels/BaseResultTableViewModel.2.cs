@@ -154,7 +154,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
 			{
 				SelectedParameter = GetLocalResultName(ProjectService.CurrentProject.AppSetup.FacadeFormula);
 			}
-			else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.Airb && SelectedParameter != GetLocalResultName(ProjectService.CurrentProject.AppSetup.Formula))
+			else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.Airborne && SelectedParameter != GetLocalResultName(ProjectService.CurrentProject.AppSetup.Formula))
 			{
 				SelectedParameter = GetLocalResultName(ProjectService.CurrentProject.AppSetup.Formula);
 			}
@@ -197,7 +197,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
 
 	protected virtual void AddNoMeasurementToTable()
 	{
-		AddColumns(null, SuppTask.Airb);
+		AddColumns(null, SuppTask.Airborne);
 		// The placeholder row is sized to the airborne column set, so the positions filled below
 		// must follow that column order; the last cell stays null.
 		object[] values = new object[_columnsData.Count];

@@ -92,11 +92,11 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                             // and impact tables lack, so it is dropped before matching.
                             var position = cell.Function == SuppFunc.BeamsColumns ? cell.Position.Replace("D ", "") : cell.Position;
 
-                            OverviewPositionModel airPos = ((testType == SuppTask.AIRBORNE && viewairModel is not null) ? viewairModel.OverViewPositions?.FirstOrDefault(x => x.PositionName == position && x.Measurement.SourceRoomID == (partition.SourceRoom?.RoomID ?? -1) && x.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)) : null);
+                            OverviewPositionModel airPos = ((testType == SuppTask.Airborne && viewairModel is not null) ? viewairModel.OverViewPositions?.FirstOrDefault(x => x.PositionName == position && x.Measurement.SourceRoomID == (partition.SourceRoom?.RoomID ?? -1) && x.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)) : null);
                             // For airborne tests the impact position must match both rooms;
                             // otherwise only the receiver room is compared, since an impact
                             // measurement is matched without its source room.
-                            OverviewPositionModel impactPos = ((testType == SuppTask.AIRBORNE && viewimpactModel is not null) ? viewimpactModel.OverViewPositions?.FirstOrDefault(x => x.PositionName == position && x.Measurement.SourceRoomID == (partition.SourceRoom?.RoomID ?? -1) && x.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)) : (viewimpactModel is not null ? viewimpactModel.OverViewPositions?.FirstOrDefault(x => x.PositionName == position && x.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)) : null));
+                            OverviewPositionModel impactPos = ((testType == SuppTask.Airborne && viewimpactModel is not null) ? viewimpactModel.OverViewPositions?.FirstOrDefault(x => x.PositionName == position && x.Measurement.SourceRoomID == (partition.SourceRoom?.RoomID ?? -1) && x.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)) : (viewimpactModel is not null ? viewimpactModel.OverViewPositions?.FirstOrDefault(x => x.PositionName == position && x.Measurement.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1)) : null));
 
                             if (airPos != null && impactPos != null)
                             {

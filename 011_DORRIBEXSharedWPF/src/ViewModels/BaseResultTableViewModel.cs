@@ -71,7 +71,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SetProperty(ref _selectedParameter, value);
 
                 if (SelectedParameter != null &&
-                    ProjectService.CurrentProject.CurrentTestType != SuppTask.SpeechPrivacyClass)
+                    ProjectService.CurrentProject.CurrentTestType != SuppTask.SPC)
                 {
                     if (ProjectService.CurrentProject.CurrentTestType == SuppTask.ImpactSoundCalc && CalculateParameterImpact != ResultCalculation.ImpactFormula)
                     {
@@ -385,7 +385,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             Relations.Clear();
             ShowRelations = false;
             // The relation picker stays hidden with a single decay or with impulse excitation.
-            if (ProjectService.CurrentProject == null || ProjectService.CurrentProject.AppSetup.NoOfDecays == 1 || ProjectService.CurrentProject.AppSetup.Excitation == Excitation.Impulse)
+            if (ProjectService.CurrentProject == null || ProjectService.CurrentProject.AppSetup.NoOfDecays == 1 || ProjectService.CurrentProject.AppSetup.Excitation == Excitation.Impulsive)
                 return;
             ShowRelations = true;
             Relations.Add(GetText("Total"));

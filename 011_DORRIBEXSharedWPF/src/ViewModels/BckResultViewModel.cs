@@ -110,7 +110,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Measurements that failed with an exception are ignored. The table is only loaded
             // when at least one room background measurement remains.
             var ms_bck = ProjectService.SelectedMeasurements.Where(m => m.UnexpectedException == null).OrderBy(m => m.StartDateTimeOffset.DateTime).ToList();
-            if (!ms_bck.Any(x => x.TestType == SuppTask.RoomBackground)) { return; }
+            if (!ms_bck.Any(x => x.TestType == SuppTask.RoomBckMeasurement)) { return; }
 
             base.LoadData(loadAverages);
 
@@ -138,7 +138,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         protected override void AddNoMeasurementToTable()
         {
-            AddColumns(null, SuppTask.RoomBackground);
+            AddColumns(null, SuppTask.RoomBckMeasurement);
 
             // The placeholder row fills the columns in the order AddColumns created them;
             // reordering these values breaks that column mapping.
@@ -146,7 +146,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             int c = 0;
 
             values[c++] = false;
-            values[c++] = new TypeText(SuppFunc.RoomBackground.ToString(), GetText(nameof(LanguageResource.NoMeasurementsFound)));
+            values[c++] = new TypeText(SuppFunc.RoomBackground.ToString(), GetText("NoMeasurementsFound"));
             values[c++] = new Models.ValueDouble(double.NaN);
             values[c++] = new QualityImage(Status.Ok, string.Empty);
             values[c++] = new IncludedBool(false, false, SuppFunc.Position, string.Empty, null);
@@ -174,10 +174,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     break;
                 case RoomBackgroundResultParameter.NR:
                 case RoomBackgroundResultParameter.NC:
-                    c.ColumnName = GetText(nameof(LanguageResource.DecisiveBand));
+                    c.ColumnName = GetText("DecisiveBand");
                     break;
                 default:
-                    c.ColumnName = GetText(nameof(LanguageResource.Classification));
+                    c.ColumnName = GetText("Classification");
                     break;
             }
             // The heading is renamed even when the table is empty, so it matches the selected
@@ -194,7 +194,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (project.Measurements.Count == 0
                     || ProjectService.SelectedMeasurements.Count == 0
                     || roomMsrExist == false
-                    || ProjectService.CurrentProject.CurrentTestType != SuppTask.RoomBackground)
+                    || ProjectService.CurrentProject.CurrentTestType != SuppTask.RoomBckMeasurement)
                 {
                     ClearAll();
                     AddNoMeasurementToTable();
@@ -209,7 +209,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
             }
 
-            if (_columnsData.Any(x => x.LocalName.Equals(GetText(nameof(LanguageResource.Position)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(GetText("Position"), StringComparison.Ordinal)))
             {
                 // Rows 0 and 1 are taken to be the average row and the result row. This branch is
                 // only reached when the table has rows and a Position column exists, so at least

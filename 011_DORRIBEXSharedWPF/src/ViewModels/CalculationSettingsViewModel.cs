@@ -196,14 +196,14 @@ public class CalculationSettingsViewModel : SettingsViewModel
     /// text. With no project, IsL1Visible is true.
     /// </summary>
     public string CalculationsL1L2CheckStdDeviationTxt => IsL1Visible
-        ? GetText(nameof(Strings.CalculationsL1L2CheckStdDeviation))
-        : GetText(nameof(Strings.CalculationsL2CheckStdDeviation));
+        ? GetText("CalculationsL1L2CheckStdDeviation")
+        : GetText("CalculationsL2CheckStdDeviation");
 
     /// <summary>
     /// The rule threshold shown in the label is 8 dB for ASTM E2235, E2179 and E3197 and 6 dB for
     /// every other standard.
     /// </summary>
-    public string CalculationsL1Check6dBRuleText => string.Format(GetText(nameof(Strings.CalculationsL1Check6dBRule)),
+    public string CalculationsL1Check6dBRuleText => string.Format(GetText("CalculationsL1Check6dBRule"),
         _projectService.CurrentProject.AppSetup.Standard == SuppStd.ASTM_E2235 ||
         _projectService.CurrentProject.AppSetup.Standard == SuppStd.ASTM_E2179 ||
         _projectService.CurrentProject.AppSetup.Standard == SuppStd.ASTM_E3197
@@ -390,7 +390,7 @@ public class CalculationSettingsViewModel : SettingsViewModel
             // With planned measurements, L1 re-use cannot be switched ON. Automatic and OFF still
             // pass. The deferred raise puts the selector back to the stored mode, as for the
             // standard.
-            if (value.Value == ReUseMode.ON && _projectService.CurrentProject.AppSetup.PlannedMeasurements)
+            if (value.Value == ReUseMode.On && _projectService.CurrentProject.AppSetup.PlannedMeasurements)
             {
                 var msgIncompatible = GetText("SettingLockedPlannedNotPermitted");
                 EnvMessageBox.Show(Application.Current.MainWindow, msgIncompatible, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
@@ -414,7 +414,7 @@ public class CalculationSettingsViewModel : SettingsViewModel
         set
         {
             // Same planned-measurement lock as L1, applied to B2 re-use.
-            if (value.Value == ReUseMode.ON && _projectService.CurrentProject.AppSetup.PlannedMeasurements)
+            if (value.Value == ReUseMode.On && _projectService.CurrentProject.AppSetup.PlannedMeasurements)
             {
                 var msgIncompatible = GetText("SettingLockedPlannedNotPermitted");
                 EnvMessageBox.Show(Application.Current.MainWindow, msgIncompatible, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
@@ -438,7 +438,7 @@ public class CalculationSettingsViewModel : SettingsViewModel
         set
         {
             // Same planned-measurement lock as L1, applied to T2 re-use.
-            if (value.Value == ReUseMode.ON && _projectService.CurrentProject.AppSetup.PlannedMeasurements)
+            if (value.Value == ReUseMode.On && _projectService.CurrentProject.AppSetup.PlannedMeasurements)
             {
                 var msgIncompatible = GetText("SettingLockedPlannedNotPermitted");
                 EnvMessageBox.Show(Application.Current.MainWindow, msgIncompatible, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
@@ -736,8 +736,8 @@ public class CalculationSettingsViewModel : SettingsViewModel
     /// </summary>
     public MvxObservableCollection<KeyValuePair<string, Precision>> RefCurveIncrementList { get; } = new MvxObservableCollection<KeyValuePair<string, Precision>>
     {
-        new KeyValuePair<string, Precision>("1 dB",Precision.ONEdB),
-        new KeyValuePair<string, Precision>($"{.1} dB",Precision.TENTHdB)
+        new KeyValuePair<string, Precision>("1 dB",Precision.onedB),
+        new KeyValuePair<string, Precision>($"{.1} dB",Precision.tenthdB)
     };
     #endregion
     /// <summary>
@@ -776,24 +776,24 @@ public class CalculationSettingsViewModel : SettingsViewModel
         ReuseList = new MvxObservableCollection<KeyValuePair<string, ReUseMode>>
         {
             new KeyValuePair<string, ReUseMode>(GetText("Automatic"),ReUseMode.Automatic),
-            new KeyValuePair<string, ReUseMode>(GetText("On"),ReUseMode.ON),
-            new KeyValuePair<string, ReUseMode>(GetText("Off"),ReUseMode.OFF)
+            new KeyValuePair<string, ReUseMode>(GetText("On"),ReUseMode.On),
+            new KeyValuePair<string, ReUseMode>(GetText("Off"),ReUseMode.Off)
         };
         RaisePropertyChanged("ReuseList");
 
         FloorTypeList = new MvxObservableCollection<KeyValuePair<string, FloorType>>
         {
-            new KeyValuePair<string, FloorType>(GetText("Wood"),FloorType.Wood),
-            new KeyValuePair<string, FloorType>(GetText("Stone"),FloorType.Stone)
+            new KeyValuePair<string, FloorType>(GetText("Wood"),FloorType.wood),
+            new KeyValuePair<string, FloorType>(GetText("Stone"),FloorType.stone)
         };
         RaisePropertyChanged("FloorTypeList");
 
         TrafficTypeList = new MvxObservableCollection<KeyValuePair<string, TrafficType>>
         {
-            new KeyValuePair<string, TrafficType>(GetText("Road"),TrafficType.Road),
-            new KeyValuePair<string, TrafficType>(GetText("Rail"),TrafficType.Rail),
-            new KeyValuePair<string, TrafficType>(GetText("Air"),TrafficType.Air),
-            new KeyValuePair<string, TrafficType>(GetText("Other"),TrafficType.Other)
+            new KeyValuePair<string, TrafficType>(GetText("Road"),TrafficType.road),
+            new KeyValuePair<string, TrafficType>(GetText("Rail"),TrafficType.rail),
+            new KeyValuePair<string, TrafficType>(GetText("Air"),TrafficType.air),
+            new KeyValuePair<string, TrafficType>(GetText("Other"),TrafficType.other)
         };
         RaisePropertyChanged("TrafficTypeList");
 

@@ -123,13 +123,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 // The ISO text is the fallback. Any standard not matched below keeps it.
                 string tonalityStandard = _textProvider.GetText("", "", $"ToneAssessmentSettingsStandardISOFFT");
-                if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DIN)
+                if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DINFFT)
                     tonalityStandard = _textProvider.GetText("", "", $"ToneAssessmentSettingsStandardDINFFT");
-                else if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DINb2)
+                else if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DINB2FFT)
                     tonalityStandard = _textProvider.GetText("", "", $"ToneAssessmentSettingsStandardDINB2FFT");
-                else if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.ISO1996)
+                else if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.ISO1996FFT)
                     tonalityStandard = _textProvider.GetText("", "", $"ToneAssessmentSettingsStandardISO1996FFT");
-                else if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.Denmark)
+                else if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DenmarkFFT)
                     tonalityStandard = _textProvider.GetText("", "", $"ToneAssessmentSettingsStandardDenmark");
             
                 _plotModel.Title = string.Format(_textProvider.GetText("", "", "ColorMapsSubTitle"), tonalityStandard);

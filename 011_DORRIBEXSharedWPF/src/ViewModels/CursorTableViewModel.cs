@@ -104,7 +104,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
         public string P2Value
         {
-            get { return $"{_p2Value:0.####}{((XCursor == FFTCursors.Harmonics) ? string.Empty : " Hz")}"; }
+            get { return $"{_p2Value:0.####}{((XCursor == FFTCursors.HarmonicCursor) ? string.Empty : " Hz")}"; }
             set
             {
                 if (System.Double.TryParse(value.Replace("Hz", string.Empty), out double parsed))
@@ -112,11 +112,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // Harmonics takes a count rather than a frequency, so its floor is 1 and its
                     // ceiling is 20 with no unit. Bounded and Center need two bins, e.g. a 0.5 Hz
                     // bandwidth gives a 1 Hz minimum width.
-                    var mininimalWidth = (XCursor == FFTCursors.Harmonics) ? 1 : FFTService.Bandwidth;
+                    var mininimalWidth = (XCursor == FFTCursors.HarmonicCursor) ? 1 : FFTService.Bandwidth;
                     if (XCursor == FFTCursors.Bounded || XCursor == FFTCursors.Center)
                         mininimalWidth *= 2;
                     double valueF = Math.Max(mininimalWidth, parsed);
-                    _p2Value = Math.Min((XCursor == FFTCursors.Harmonics) ? 20 : FFTService.LastFrequency, valueF);
+                    _p2Value = Math.Min((XCursor == FFTCursors.HarmonicCursor) ? 20 : FFTService.LastFrequency, valueF);
                     OnCursorChanged?.Invoke(this, new FFTCursorEventArgs(FFTCursorChangeEnum.Values, XCursor, double.NaN, _p2Value, double.NaN));
                 }
             }
@@ -145,7 +145,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // three. Each flag depends on the one before it.
             ShowP1 = XCursor != FFTCursors.Peak;
             ShowP2 = ShowP1 && XCursor != FFTCursors.Single && XCursor != FFTCursors.Marker;
-            ShowP3 = ShowP2 && (XCursor == FFTCursors.Sidebands);
+            ShowP3 = ShowP2 && (XCursor == FFTCursors.SidebandCursor);
             switch (XCursor)
             {
                 case FFTCursors.Single:
@@ -159,11 +159,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     P1Header = GetText("Center");
                     P2Header = GetText("FFTDeltacursorWidth");
                     break;
-                case FFTCursors.Harmonics:
+                case FFTCursors.HarmonicCursor:
                     P1Header = GetText("Fundamental");
                     P2Header = GetText("HarmonicCursors");
                     break;
-                case FFTCursors.Sidebands:
+                case FFTCursors.SidebandCursor:
                     P1Header = GetText("Center");
                     P2Header = GetText("FFTDeltacursorWidth");
                     P3Header = GetText("SidebandCursors");
@@ -311,7 +311,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         public void CursorChanged(FFTCursorEventArgs e)
         {
-            if (e.CursorChange == FFTCursorChangeEnum.Cursors)
+            if (e.CursorChange == FFTCursorChangeEnum.CursorType)
             {
                 // Only a change of cursor type rebuilds the visible fields and headers; the values
                 // are left as they are.
@@ -365,14 +365,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     break;
                 case "P2":
                     {
-                        var mininimalWidth = (XCursor == FFTCursors.Harmonics) ? 1 : FFTService.Bandwidth;
+                        var mininimalWidth = (XCursor == FFTCursors.HarmonicCursor) ? 1 : FFTService.Bandwidth;
                         if (XCursor == FFTCursors.Bounded || XCursor == FFTCursors.Center)
                             mininimalWidth *= 2;
                         // The step equals the minimum width, e.g. with Center and a 0.5 Hz
                         // bandwidth it is 1 Hz per wheel notch.
                         var valueF = _p2Value + (up ? mininimalWidth : -mininimalWidth);
                         valueF = Math.Max(mininimalWidth, valueF);
-                        _p2Value = Math.Min((XCursor == FFTCursors.Harmonics) ? 20 : FFTService.LastFrequency, valueF);
+                        _p2Value = Math.Min((XCursor == FFTCursors.HarmonicCursor) ? 20 : FFTService.LastFrequency, valueF);
                         p2Changed = true;
                     }
                     break;
@@ -381,8 +381,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         // Outside Sidebands the limits fall back to the bin range, yet the step
                         // stays 1.
                         var valueF = _p3Value + (up ? 1 : -1);
-                        valueF = Math.Max((XCursor == FFTCursors.Sidebands) ? 1 : FFTService.Bandwidth, valueF);
-                        _p3Value = Math.Min((XCursor == FFTCursors.Sidebands) ? 30 : FFTService.LastFrequency, valueF);
+                        valueF = Math.Max((XCursor == FFTCursors.SidebandCursor) ? 1 : FFTService.Bandwidth, valueF);
+                        _p3Value = Math.Min((XCursor == FFTCursors.SidebandCursor) ? 30 : FFTService.LastFrequency, valueF);
                         p3Changed = true;
                     }
                     break;

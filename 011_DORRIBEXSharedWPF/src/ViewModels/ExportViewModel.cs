@@ -43,6 +43,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private readonly IAppDetails _appDetails;
         private readonly IProgramSettings _programSettings;
         private readonly List<Measurement> _measurements;
+        private readonly IProjectService _projectService;
+        private bool _exportSetup, _exportResult, _exportL1, _exportL2, _exportB2, _exportBck, _exportT2Spectra, _exportT2Decay, _exportSPC, _exportAnnotations, _exportAsSeparate;
         private bool _launchExcel;
         private bool _launchExplorer;
         private readonly string _launchExcelText;
@@ -311,6 +313,45 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             ExcelVersion();
         }
 
+        /// <summary>
+        /// Building acoustics export: the partitions' results (exportModels) beside their measurements, with
+        /// the sections to write taken from the last choice stored in the program settings.
+        /// </summary>
+        public ExportViewModel(IMvxTextProvider textProvider, IProjectService projectService, IProgramSettings programSettings, List<ExcelExportModel> exportModels,
+            List<Measurement> measurements, string projectName, IHelpService helpService, IAppDetails appDetails)
+            : this(textProvider, measurements, projectName, helpService, appDetails, programSettings)
+        {
+            _projectService = projectService;
+            ExportModels = exportModels;
+            _exportSetup = programSettings.ExportSetup;
+            _exportResult = programSettings.ExportResult;
+            _exportL1 = programSettings.ExportL1;
+            _exportL2 = programSettings.ExportL2;
+            _exportB2 = programSettings.ExportB2;
+            _exportBck = programSettings.ExportBck;
+            _exportT2Spectra = programSettings.ExportT2Spectra;
+            _exportT2Decay = programSettings.ExportT2Decay;
+            _exportSPC = programSettings.ExportSPC;
+            _exportAnnotations = programSettings.ExportAnnotations;
+            _exportAsSeparate = programSettings.ExportAsSeparate;
+        }
+
+        /// <summary>The partitions of a building acoustics export; null for a measurement export.</summary>
+        public List<ExcelExportModel> ExportModels { get; }
+
+        public bool ExportSetup { get => _exportSetup; set => SetProperty(ref _exportSetup, value); }
+        public bool ExportResult { get => _exportResult; set => SetProperty(ref _exportResult, value); }
+        public bool ExportL1 { get => _exportL1; set => SetProperty(ref _exportL1, value); }
+        public bool ExportL2 { get => _exportL2; set => SetProperty(ref _exportL2, value); }
+        public bool ExportB2 { get => _exportB2; set => SetProperty(ref _exportB2, value); }
+        public bool ExportBck { get => _exportBck; set => SetProperty(ref _exportBck, value); }
+        public bool ExportT2Spectra { get => _exportT2Spectra; set => SetProperty(ref _exportT2Spectra, value); }
+        public bool ExportT2Decay { get => _exportT2Decay; set => SetProperty(ref _exportT2Decay, value); }
+        public bool ExportSPC { get => _exportSPC; set => SetProperty(ref _exportSPC, value); }
+        public bool ExportAnnotations { get => _exportAnnotations; set => SetProperty(ref _exportAnnotations, value); }
+        /// <summary>Each partition to its own file instead of one workbook.</summary>
+        public bool ExportAsSeparate { get => _exportAsSeparate; set => SetProperty(ref _exportAsSeparate, value); }
+
         public ExportViewModel(IMvxTextProvider textProvider, List<Measurement> measurements, string projectName, IHelpService helpService, IAppDetails appDetails, IProgramSettings programSettings)
             : base(textProvider)
         {
@@ -552,10 +593,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         public ICommand ClickActionCommand => this._clickActionCommand ?? (this._clickActionCommand = new CommandHandler(() =>
                                               {
-                                                  // Unless REA is selected, impulse decimation comes
+                                                  // Unless UseFactor is selected, impulse decimation comes
                                                   // from the program settings and the method is reset
                                                   // to its default value.
-                                                  if (this.DecimationMethod != DecimationMethod.REA)
+                                                  if (this.DecimationMethod != DecimationMethod.UseFactor)
                                                   {
                                                       this.ImpulseDecimation = this._programSettings.ImpulseDecimation;
                                                       this.DecimationMethod = default(DecimationMethod);
@@ -785,7 +826,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                             {
                                                 // The help topic depends on which application hosts
                                                 // the dialog.
-                                                this._helpService.ShowHelp(this._appDetails.BkApplication == BkApplication.Enviro ? HelpIdEnums.Export : HelpIdEnums.ExportBblGly);
+                                                this._helpService.ShowHelp(this._appDetails.BkApplication == BkApplication.Enviro ? HelpIdEnums.ENP_export_dialog : HelpIdEnums.NP_export_dialog);
                                             }, true));
 
         public void UpdateFileExtensions()

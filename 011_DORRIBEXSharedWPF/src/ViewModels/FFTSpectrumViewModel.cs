@@ -533,11 +533,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 case FFTCursors.Cross:
                     if (!double.IsNaN(e.P1)) UpdateMainCursor(e.P1);
                     break;
-                case FFTCursors.Harmonic:
+                case FFTCursors.HarmonicCursor:
                     if (!double.IsNaN(e.P1)) PlotModel.AuxCursor = e.P1;
                     if (!double.IsNaN(e.P2)) PlotModel.NoOfHarmonics = _programSettings.NoHarmonics = (int)e.P2;
                     break;
-                case FFTCursors.Sidebands:
+                case FFTCursors.SidebandCursor:
                     if (!double.IsNaN(e.P1))
                     {
                         // The assignment raises the aux cursor event, which would re-enter and
@@ -563,7 +563,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (!double.IsNaN(e.P1)) MoveRange(e.P1);
                     if (!double.IsNaN(e.P2)) AdjustRange(e.P2);
                     break;
-                case FFTCursors.ReferenceFrequency:
+                case FFTCursors.ReferenceCursor:
                     // The reference frequency is snapped to a bin before it is used as a magnitude
                     // index.
                     _referenceFrequency = FFTSpectrumPlotModel.FindNearestFrequency(e.P1);
@@ -760,9 +760,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
 
         private bool SupportsShiftClickMove =>
-            XCursor == FFTCursors.ReferenceFrequency ||
-            XCursor == FFTCursors.Harmonic ||
-            XCursor == FFTCursors.Sidebands ||
+            XCursor == FFTCursors.ReferenceCursor ||
+            XCursor == FFTCursors.HarmonicCursor ||
+            XCursor == FFTCursors.SidebandCursor ||
             XCursor == FFTCursors.CursRange ||
             XCursor == FFTCursors.CursRangeDelta;
 
@@ -902,10 +902,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 // Widening moves the borders under the pointer, so the highlighted handle is
                 // swapped to the opposite border.
-                if (_cursorBorderProximity == BorderProximity.LeftBorderClose)
-                    _cursorBorderProximity = BorderProximity.RightBorderClose;
-                else if (_cursorBorderProximity == BorderProximity.RightBorderClose)
-                    _cursorBorderProximity = BorderProximity.LeftBorderClose;
+                if (_cursorBorderProximity == BorderProximity.Start)
+                    _cursorBorderProximity = BorderProximity.End;
+                else if (_cursorBorderProximity == BorderProximity.End)
+                    _cursorBorderProximity = BorderProximity.Start;
                 SetCursorBorderHandlesVisiblity();
             }
 
@@ -947,7 +947,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void ArrowShiftClicked(bool up)
         {
-            if (XCursor == FFTCursors.AutoPeak) return;
+            if (XCursor == FFTCursors.AutoPeakCursor) return;
 
             if (XCursor == FFTCursors.CursRange || XCursor == FFTCursors.CursRangeDelta)
             {
@@ -965,9 +965,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private void ArrowCtrlClicked(bool up)
         {
             if (XCursor == FFTCursors.Cross ||
-                XCursor == FFTCursors.Harmonic ||
-                XCursor == FFTCursors.AutoPeak ||
-                XCursor == FFTCursors.ReferenceFrequency) return;
+                XCursor == FFTCursors.HarmonicCursor ||
+                XCursor == FFTCursors.AutoPeakCursor ||
+                XCursor == FFTCursors.ReferenceCursor) return;
 
             if (XCursor == FFTCursors.CursRange || XCursor == FFTCursors.CursRangeDelta)
             {
@@ -1149,15 +1149,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         case BorderProximity.None:
                             _selectedElement = SelectedElement.Range;
                             break;
-                        case BorderProximity.LeftBorderClose:
+                        case BorderProximity.Start:
                             _selectedElement = SelectedElement.Start;
                             break;
-                        case BorderProximity.RightBorderClose:
+                        case BorderProximity.End:
                             _selectedElement = SelectedElement.End;
                             break;
                     }
 
-                    if (XCursor == FFTCursors.AutoPeak) AddCursorAnnotations();
+                    if (XCursor == FFTCursors.AutoPeakCursor) AddCursorAnnotations();
                 }
                 else
                 {
@@ -1503,15 +1503,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 case BorderProximity.None:
                                     _selectedElement = SelectedElement.Range;
                                     break;
-                                case BorderProximity.LeftBorderClose:
+                                case BorderProximity.Start:
                                     _selectedElement = SelectedElement.Start;
                                     break;
-                                case BorderProximity.RightBorderClose:
+                                case BorderProximity.End:
                                     _selectedElement = SelectedElement.End;
                                     break;
                             }
 
-                            if (XCursor == FFTCursors.AutoPeak) AddCursorAnnotations();
+                            if (XCursor == FFTCursors.AutoPeakCursor) AddCursorAnnotations();
                         }
                         else
                         {
@@ -1594,7 +1594,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var proximity = editCursor ? _cursorBorderProximity : _borderProximity;
             switch (proximity)
             {
-                case BorderProximity.RightBorderClose:
+                case BorderProximity.End:
                     if (editCursor && XCursor == FFTCursors.CursRangeDelta)
                     {
                         // In delta mode, dragging one border mirrors the other around the aux
@@ -1608,7 +1608,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     borders = (borders.Item1, x);
                     break;
-                case BorderProximity.LeftBorderClose:
+                case BorderProximity.Start:
                     if (editCursor && XCursor == FFTCursors.CursRangeDelta)
                     {
                         var delta = PlotModel.AuxCursor - x;
@@ -1708,10 +1708,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var mplus = isTouch ? distMpm < 20 : distMpm < 10;
             var pplus = isTouch ? distPpm < 20 : distPpm < 10;
             var proximity = BorderProximity.None;
-            if (mplus) proximity = BorderProximity.LeftBorderClose;
-            if (pplus) proximity = BorderProximity.RightBorderClose;
+            if (mplus) proximity = BorderProximity.Start;
+            if (pplus) proximity = BorderProximity.End;
             // When both borders are within reach, the nearer one wins.
-            if (mplus & pplus) proximity = distMpm < distPpm ? BorderProximity.LeftBorderClose : BorderProximity.RightBorderClose;
+            if (mplus & pplus) proximity = distMpm < distPpm ? BorderProximity.Start : BorderProximity.End;
             if (_borderProximity == proximity) return;
             _borderProximity = proximity;
             SetBorderHandlesVisiblity();
@@ -1728,12 +1728,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (Mouse.OverrideCursor != Cursors.SizeNS && Mouse.OverrideCursor != Cursors.Wait && Mouse.OverrideCursor != null)
                         Mouse.OverrideCursor = _cursorBorderProximity != BorderProximity.None ? Mouse.OverrideCursor : null;
                     break;
-                case BorderProximity.LeftBorderClose:
+                case BorderProximity.Start:
                     PlotModel.SetStartBorderThickness(3);
                     PlotModel.SetEndBorderThickness(1);
                     if (Mouse.OverrideCursor != Cursors.Wait) Mouse.OverrideCursor = Cursors.SizeWE;
                     break;
-                case BorderProximity.RightBorderClose:
+                case BorderProximity.End:
                     PlotModel.SetStartBorderThickness(1);
                     PlotModel.SetEndBorderThickness(3);
                     if (Mouse.OverrideCursor != Cursors.Wait) Mouse.OverrideCursor = Cursors.SizeWE;
@@ -1750,7 +1750,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (Mouse.OverrideCursor != Cursors.SizeNS && Mouse.OverrideCursor != Cursors.Wait && Mouse.OverrideCursor != null)
                     Mouse.OverrideCursor = _borderProximity != BorderProximity.None ? Mouse.OverrideCursor : null;
 
-                if (XCursor != FFTCursors.Harmonic && XCursor != FFTCursors.Sidebands && XCursor != FFTCursors.ReferenceFrequency) return;
+                if (XCursor != FFTCursors.HarmonicCursor && XCursor != FFTCursors.SidebandCursor && XCursor != FFTCursors.ReferenceCursor) return;
                 // These cursor lines have no range, so hovering over them only changes the pointer
                 // and sets no proximity.
                 List<LineAnnotation> mLines = PlotModel.Annotations.OfType<LineAnnotation>().Where(a => !string.IsNullOrEmpty(a.Tag?.ToString()) && a.Tag.ToString().StartsWith("FFTCursor")).ToList();
@@ -1780,9 +1780,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var mplus = isTouch ? distMpm < 20 : distMpm < 10;
             var pplus = isTouch ? distPpm < 20 : distPpm < 10;
             var proximity = BorderProximity.None;
-            if (mplus) proximity = BorderProximity.LeftBorderClose;
-            if (pplus) proximity = BorderProximity.RightBorderClose;
-            if (mplus & pplus) proximity = distMpm < distPpm ? BorderProximity.LeftBorderClose : BorderProximity.RightBorderClose;
+            if (mplus) proximity = BorderProximity.Start;
+            if (pplus) proximity = BorderProximity.End;
+            if (mplus & pplus) proximity = distMpm < distPpm ? BorderProximity.Start : BorderProximity.End;
             if (_cursorBorderProximity == proximity) return;
             _cursorBorderProximity = proximity;
             SetCursorBorderHandlesVisiblity();
@@ -1799,12 +1799,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (Mouse.OverrideCursor != Cursors.SizeNS && Mouse.OverrideCursor != Cursors.Wait && Mouse.OverrideCursor != null)
                         Mouse.OverrideCursor = _borderProximity != BorderProximity.None ? Mouse.OverrideCursor : null;
                     break;
-                case BorderProximity.LeftBorderClose:
+                case BorderProximity.Start:
                     PlotModel.SetCursorStartBorderThickness(3);
                     PlotModel.SetCursorEndBorderThickness(1);
                     if (Mouse.OverrideCursor != Cursors.Wait) Mouse.OverrideCursor = Cursors.SizeWE;
                     break;
-                case BorderProximity.RightBorderClose:
+                case BorderProximity.End:
                     PlotModel.SetCursorStartBorderThickness(1);
                     PlotModel.SetCursorEndBorderThickness(3);
                     if (Mouse.OverrideCursor != Cursors.Wait) Mouse.OverrideCursor = Cursors.SizeWE;
@@ -2020,12 +2020,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (_currentSpectrum.IsVibration && UseEngineeringUnit)
                         _currentSpectrum.Magnitude = _currentSpectrum.Magnitude.Select(v => v.ToEngineeringUnit()).ToArray();
 
-                    if (!ShowYAxisScaling || (ShowYAxisScaling && PlotModel.YAxisScaling == AxisScalings.Lin))
+                    if (!ShowYAxisScaling || (ShowYAxisScaling && PlotModel.YAxisScaling == AxisScalings.Linear))
                     {
                         PlotModel.LogarithmicYAxis.IsAxisVisible = false;
                         PlotModel.DBAxis.IsAxisVisible = true;
                     }
-                    else if (PlotModel.YAxisScaling == AxisScalings.Log && ShowYAxisScaling && !PlotModel.LogarithmicYAxis.IsAxisVisible)
+                    else if (PlotModel.YAxisScaling == AxisScalings.Logarithmic && ShowYAxisScaling && !PlotModel.LogarithmicYAxis.IsAxisVisible)
                     {
                         PlotModel.LogarithmicYAxis.IsAxisVisible = true;
                         PlotModel.DBAxis.IsAxisVisible =false;
@@ -2133,20 +2133,20 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return;
             }
 
-            if (XCursor == FFTCursors.Harmonic)
+            if (XCursor == FFTCursors.HarmonicCursor)
             {
                 PlotModel.AddHarmonics(PlotModel.AuxCursor, true);
             }
-            else if (XCursor == FFTCursors.ReferenceFrequency)
+            else if (XCursor == FFTCursors.ReferenceCursor)
             {
                 PlotModel.AddAuxCursor(_referenceFrequency);
                 PlotModel.InvalidatePlot(false);
             }
-            else if (XCursor == FFTCursors.Sidebands)
+            else if (XCursor == FFTCursors.SidebandCursor)
             {
                 PlotModel.AddSidebands(PlotModel.AuxCursor, true);
             }
-            else if (XCursor == FFTCursors.AutoPeak)
+            else if (XCursor == FFTCursors.AutoPeakCursor)
             {
                 if (_currentSpectrum?.Magnitude == null) return;
                 var maxIndex = FindMaxindex(_currentSpectrum.Magnitude);
@@ -2159,11 +2159,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void UpdateCursorAnnotations()
         {
-            if (XCursor == FFTCursors.Harmonic)
+            if (XCursor == FFTCursors.HarmonicCursor)
                 PlotModel.UpdateHarmonics(PlotModel.AuxCursor);
-            else if (XCursor == FFTCursors.Sidebands)
+            else if (XCursor == FFTCursors.SidebandCursor)
                 PlotModel.UpdateSidebands(PlotModel.AuxCursor);
-            else if (XCursor == FFTCursors.ReferenceFrequency)
+            else if (XCursor == FFTCursors.ReferenceCursor)
             {
                 _referenceFrequency = PlotModel.AuxCursor;
                 PlotModel.InvalidatePlot(false);
@@ -2178,7 +2178,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var stringCursorList = new List<(string, string)>();
             var unit = _currentSpectrum?.Unit ?? "dB";
             // Cross and reference cursors are disabled while a selection range is shown.
-            CursorTableViewModel.Enabled = !PlotModel.RangeShown || (XCursor != FFTCursors.Cross && XCursor != FFTCursors.ReferenceFrequency);
+            CursorTableViewModel.Enabled = !PlotModel.RangeShown || (XCursor != FFTCursors.Cross && XCursor != FFTCursors.ReferenceCursor);
 
             if (XCursor == FFTCursors.Cross)
             {
@@ -2194,7 +2194,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     CursorTableViewModel.CursorChanged(new FFTCursorEventArgs(FFTCursorChangeEnum.FrequencyValueChange, XCursor, _cursorFrequency, double.NaN, double.NaN));
                 }
             }
-            else if (XCursor == FFTCursors.ReferenceFrequency)
+            else if (XCursor == FFTCursors.ReferenceCursor)
             {
                 if (PlotModel.RangeShown)
                 {
@@ -2262,10 +2262,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 switch (XCursor)
                 {
-                    case FFTCursors.Harmonic:
+                    case FFTCursors.HarmonicCursor:
                         CursorTableViewModel.CursorChanged(new FFTCursorEventArgs(FFTCursorChangeEnum.FrequencyValueChange, XCursor, PlotModel.AuxCursor, _programSettings.NoHarmonics, double.NaN));
                         break;
-                    case FFTCursors.Sidebands:
+                    case FFTCursors.SidebandCursor:
                         if (PlotModel.CursorRangeShown)
                         {
                             var start = FFTSpectrumPlotModel.FindNearestFrequency(Math.Min(PlotModel.CursorRangeBorders.Item1, PlotModel.CursorRangeBorders.Item2));
@@ -2278,7 +2278,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             CursorTableViewModel.CursorChanged(new FFTCursorEventArgs(FFTCursorChangeEnum.FrequencyValueChange, XCursor, PlotModel.AuxCursor, PlotModel.SidebandsDelta, _programSettings.NoSidebands));
                         }
                         break;
-                    case FFTCursors.ReferenceFrequency:
+                    case FFTCursors.ReferenceCursor:
                         CursorTableViewModel.CursorChanged(new FFTCursorEventArgs(FFTCursorChangeEnum.FrequencyValueChange, XCursor, _referenceFrequency, double.NaN, double.NaN));
                         break;
                 }
@@ -2286,7 +2286,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 var cursorsWithPower = new List<(double, double)>();
                 // The aux cursor is listed first so that it enters the THD set as the fundamental
                 // before the order-by-frequency sort.
-                if (XCursor != FFTCursors.AutoPeak)
+                if (XCursor != FFTCursors.AutoPeakCursor)
                     cursorsWithPower.Add((PlotModel.AuxCursor, _currentSpectrum?.Magnitude[(int)(PlotModel.AuxCursor / FFTService.Bandwidth)] ?? 0));
                 var auxCursors = PlotModel.Annotations.OfType<LineAnnotation>().Where(a => a.Tag?.ToString().StartsWith("FFTCursor") == true);
                 foreach ((LineAnnotation line, double power) in auxCursors.ToList().Select(a => (a, _currentSpectrum?.Magnitude[(int)(a.X / FFTService.Bandwidth)] ?? 0)))
@@ -2295,13 +2295,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     cursorsWithPower.Add((line.X, power));
                 }
 
-                if (XCursor == FFTCursors.Harmonic)
+                if (XCursor == FFTCursors.HarmonicCursor)
                 {
                     var yValues = cursorsWithPower.Select(x => x.Item2);
                     // Levels are converted back to linear before THD is computed. Lin scaling uses
                     // the 20 µPa amplitude reference. Other scalings use its square as a power
                     // reference, divided by the unit conversion factor.
-                    var yValuesLin = yValues.Select(x => YScaling == FFTYScalings.Lin ? x.FromdB(2e-5) : x.FromdB(2e-5 * 2e-5, true) / UnitHelper.UnitConversionFactor);
+                    var yValuesLin = yValues.Select(x => YScaling == FFTYScalings.Linear ? x.FromdB(2e-5) : x.FromdB(2e-5 * 2e-5, true) / UnitHelper.UnitConversionFactor);
                     var thd = FFTSpectrumCalc.CalculateTHD(yValuesLin.ToArray());
                     stringCursorList.Add((GetText("THD"), thd.ToString($"f{_programSettings.CurrentDecimalPlaces}") + " %"));
                 }
@@ -2310,7 +2310,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 cursorsWithPower = cursorsWithPower.OrderBy(x => x.Item1).ToList();
                 // An asterisk marks the row of the aux cursor, meaning the fundamental or centre.
                 // AutoPeak has no aux cursor, so it gets no mark.
-                cursorsWithPower.ForEach(x => stringCursorList.Add((x.Item1 == PlotModel.AuxCursor && XCursor != FFTCursors.AutoPeak ? x.Item1.ToString($"f{_programSettings.CurrentDecimalPlaces}") + "*" : x.Item1.ToString($"f{_programSettings.CurrentDecimalPlaces}"), x.Item2.ConvertToString($"f{_programSettings.CurrentDecimalPlaces}"))));
+                cursorsWithPower.ForEach(x => stringCursorList.Add((x.Item1 == PlotModel.AuxCursor && XCursor != FFTCursors.AutoPeakCursor ? x.Item1.ToString($"f{_programSettings.CurrentDecimalPlaces}") + "*" : x.Item1.ToString($"f{_programSettings.CurrentDecimalPlaces}"), x.Item2.ConvertToString($"f{_programSettings.CurrentDecimalPlaces}"))));
             }
 
             CursorTableViewModel.GenerateDataTable(GetText(XCursor.ToString()), stringCursorList, XCursor == FFTCursors.CursRange || XCursor == FFTCursors.CursRangeDelta);

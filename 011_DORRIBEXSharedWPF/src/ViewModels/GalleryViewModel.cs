@@ -296,6 +296,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             ReloadAnnotations(sender, null);
         }
 
+        /// <summary>Reloads the gallery after annotations of the given type changed outside it.</summary>
+        public void UpdateAnnotations(AnnotationType type) => AddedAnnotations(this, type);
+
         protected override void RemovedAnnotations(object sender, (AnnotationType type, string file) e)
         {
             base.RemovedAnnotations(sender, e);
@@ -348,7 +351,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 CurrentImage = null;
                 CurrentVideo = null;
-                CurrentMediaType = MediaType.NotSupported;
+                CurrentMediaType = MediaType.Empty;
 
                 CurrentPath = string.Empty;
                 StatusIndicator = null;
@@ -586,7 +589,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             CurrentImage = null;
             CurrentVideo = string.Empty;
-            CurrentMediaType = MediaType.NotSupported;
+            CurrentMediaType = MediaType.Empty;
         }
 
         private static int CalculateIndex(int currentIndex, int elementCount)

@@ -230,10 +230,10 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
         // The project is marked dirty before the work is queued, so it counts as changed even if
         // the import is cancelled part way.
         ProjectService.CurrentProject.IsDirty = true;
-        SetupImportOfMeasurements(measurementArray, ImportEnum.All);
+        SetupImportOfMeasurements(measurementArray, ImportEnum.Measurements);
     }
 
-    private void SetupImportOfMeasurements(IReadOnlyCollection<MeasurementMetadataEx> measurementsToImport, ImportEnum importType)
+    protected void SetupImportOfMeasurements(IReadOnlyCollection<MeasurementMetadataEx> measurementsToImport, ImportEnum importType)
     {
         // The work runs later on the import task queue, not inside this call. StartedImporting
         // below is therefore raised before any measurement is read.
@@ -248,7 +248,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
             // cancelled.
             ImportService.IsCancelled = false;
 
-            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Info, "Importing", new
+            AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Information, "Importing", new
             {
                 importType = importType.ToString(),
                 measurementsToImport.Count,
@@ -663,7 +663,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
     /// </summary>
     public void SetSelectedCell(BKDataGrid dataGrid, DataGridRow dataGridRow)
     {
-        var cellpresenter = dataGridRow.GetVisualChild<DataGridCellsPresenter>();
+        var cellpresenter = dataGridRow.FindVisualChild<DataGridCellsPresenter>();
         if (cellpresenter == null)
             return;
         var dataGridCell = (DataGridCell)cellpresenter.ItemContainerGenerator.ContainerFromIndex(0);
@@ -1217,7 +1217,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                     }
                 }
 
-                AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Info, "Multiple measurements or annotations deleted", $"Amount of measurements deleted: {measurementArray.Count}"));
+                AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Information, "Multiple measurements or annotations deleted", $"Amount of measurements deleted: {measurementArray.Count}"));
 
                 InvokeOnMainThread(() =>
                 {

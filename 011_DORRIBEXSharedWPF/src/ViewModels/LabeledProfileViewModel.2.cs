@@ -206,7 +206,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             // Difference-level searches compare against the difference level; every other search
             // type uses the absolute trigger level.
-            var triggerLevel = (PlotService.ProfileSearchType == SearchTypes.DifferenceLevel) ? PlotService.DifferenceLevel : PlotService.TriggerLevel;
+            var triggerLevel = (PlotService.ProfileSearchType == SearchTypes.Difference) ? PlotService.DifferenceLevel : PlotService.TriggerLevel;
 
             // Allgemeine Bedingung
             if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Rising)

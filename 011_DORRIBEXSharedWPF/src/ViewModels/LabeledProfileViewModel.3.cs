@@ -35,12 +35,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 PlotModel.SetTriggerLevel(-1);
                 PlotModel.AddProfileSearchSelections(null);
             }
-            else if (PlotService.ProfileSearchType == SearchTypes.Trigger
-                || PlotService.ProfileSearchType == SearchTypes.DifferenceTrigger)
+            else if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger
+                || PlotService.ProfileSearchType == SearchTypes.Difference)
             {
                 string parameterName;
                 float level;
-                if (PlotService.ProfileSearchType == SearchTypes.Trigger)
+                if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger)
                 {
                     parameterName = PlotService.TriggerParameter;
                     level = PlotService.TriggerLevel;
@@ -111,7 +111,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     PlotModel.AddProfileSearchSelections(timeSelections);
                 }
             }
-            else if (PlotService.ProfileSearchType == SearchTypes.Tone)
+            else if (PlotService.ProfileSearchType == SearchTypes.Tonality)
             {
                 PlotModel.SetTriggerLevel(-1);
 
@@ -270,7 +270,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 // The positive slope opens a range when the difference reaches the
                                 // level and closes it at the first sample below the level. The
                                 // negative slope does the reverse.
-                                if (PlotService.SelectedStartSlopeType == StartSlopeTypes.PositiveLCeqLAeq)
+                                if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Rising)
                                 {
                                     if ((paramLCeq.Value[i] - paramLAeq.Value[i]) >= PlotService.LowFrequencyLevel && zeroTime == DateTime.MinValue)
                                         zeroTime = timeAxis[i];
@@ -280,7 +280,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                         zeroTime = DateTime.MinValue;
                                     }
                                 }
-                                if (PlotService.SelectedStartSlopeType == StartSlopeTypes.NegativeLCeqLAeq)
+                                if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Falling)
                                 {
                                     if ((paramLCeq.Value[i] - paramLAeq.Value[i]) <= PlotService.LowFrequencyLevel && zeroTime == DateTime.MinValue)
                                         zeroTime = timeAxis[i];
@@ -300,7 +300,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
                 PlotModel.AddProfileSearchSelections(timeSelections);
             }
-            else if (PlotService.ProfileSearchType == SearchTypes.Impulse)
+            else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity)
             {
                 PlotModel.SetTriggerLevel(-1);
                 PlotModel.RemoveAllProfileSearchSelections();
@@ -334,7 +334,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     // This uses the same slope setting and start/end rules as the
                                     // low-frequency search, applied to first minus second against
                                     // SimpleImpulseLevel.
-                                    if (PlotService.SelectedStartSlopeType == StartSlopeTypes.PositiveLCeqLAeq)
+                                    if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Rising)
                                     {
                                         if ((paramFirst.Value[i] - paramSecond.Value[i]) >= PlotService.SimpleImpulseLevel && zeroTime == DateTime.MinValue)
                                             zeroTime = timeAxis[i];
@@ -344,7 +344,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                             zeroTime = DateTime.MinValue;
                                         }
                                     }
-                                    if (PlotService.SelectedStartSlopeType == StartSlopeTypes.NegativeLCeqLAeq)
+                                    if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Falling)
                                     {
                                         if ((paramFirst.Value[i] - paramSecond.Value[i]) <= PlotService.SimpleImpulseLevel && zeroTime == DateTime.MinValue)
                                             zeroTime = timeAxis[i];
@@ -363,7 +363,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     PlotModel.AddProfileSearchSelections(timeSelections);
                 }
             }
-            else if (PlotService.ProfileSearchType == SearchTypes.TimeBlock)
+            else if (PlotService.ProfileSearchType == SearchTypes.TimeBlocks)
             {
                 TimeBlockSelections = [];
                 int dur = PlotService.TimeBlocksDuration;
@@ -428,7 +428,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         startTime = endTime;
                         endTime = startTime.AddSeconds(dur);
                     }
-                    PlotModel.AddProfileSearchSelections([.. TimeBlockSelections.Select(a => (a.firstTime, a.lastTime, a.description))]);
+                    PlotModel.AddProfileSearchSelections([.. TimeBlockSelections.Select(a => (a.start, a.end, a.description))]);
                     AnalysisResult = FormatAnalysisResult();
                 }
             }

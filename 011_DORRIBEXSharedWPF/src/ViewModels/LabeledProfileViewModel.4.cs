@@ -39,7 +39,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // The calculation runs off the UI thread and is not awaited. The progress dialog shown
             // next blocks until it closes, and completion or cancellation is read afterwards from
             // the progress service.
-            Task.Run(() => { CalculationAsyncManager.RunCalculationService(progressService, _programSettings, CalculationType.ToneSearch, PlotService, MarkerService, cancelSemaphore); });
+            Task.Run(() => ProfileFFTToneSearchTask(progressService, cancelSemaphore));
 
             progressService.ShowProgressDialog(ProgressDialogType.Tonalities);
 
@@ -91,7 +91,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             var cancelSemaphore = new SemaphoreSlim(0);
 
-            Task.Run(() => { CalculationAsyncManager.RunCalculationService(progressService, _programSettings, CalculationType.FastImpulsivity, PlotService, MarkerService, cancelSemaphore); });
+            Task.Run(() => ProfileImpulsivityTask(progressService, cancelSemaphore));
 
             progressService.ShowProgressDialog(ProgressDialogType.FastImpulsivity);
 
@@ -147,9 +147,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// This is true when the selected saved calculation is a tone search, or when the live
         /// search is an FFT-based tone search.
         /// </summary>
-        private bool IsFFT => (ProjectService.CurrentProject.SelectedCalculation != null && ProjectService.CurrentProject.SelectedCalculation.CalculationType == CalculationType.ToneSearch)
+        private bool IsFFT => (ProjectService.CurrentProject.SelectedCalculation != null && ProjectService.CurrentProject.SelectedCalculation.CalculationType == CalculationType.ProfileSearchTonalityFFT)
                               //Check Live results:
-                              || (PlotService.ProfileSearchType == SearchTypes.ToneSearch && PlotService.IsToneSearchFFTBased);
+                              || (PlotService.ProfileSearchType == SearchTypes.Tonality && PlotService.IsToneSearchFFTBased);
 
         public string AnalysisResult
         {
@@ -160,11 +160,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // A non-fast impulsivity search always counts as available, even with an empty
                 // result. Other cases need non-blank text, and a tone search whose text equals the
                 // "NoTones" string does not count.
-                AnalysisResultAvailable = (PlotService.ProfileSearchType == SearchTypes.ImpulsivitySearch && !PlotService.IsImpulseSearchFastBased) ||
+                AnalysisResultAvailable = (PlotService.ProfileSearchType == SearchTypes.Impulsivity && !PlotService.IsImpulseSearchFastBased) ||
                                           (!string.IsNullOrWhiteSpace(_analysisResult) &&
-                                          ((PlotService.ProfileSearchType == SearchTypes.ImpulsivitySearch ||
-                                            (PlotService.ProfileSearchType == SearchTypes.ToneSearch && _analysisResult != GetText("NoTones"))) ||
-                                           PlotService.ProfileSearchType == SearchTypes.Background)
+                                          ((PlotService.ProfileSearchType == SearchTypes.Impulsivity ||
+                                            (PlotService.ProfileSearchType == SearchTypes.Tonality && _analysisResult != GetText("NoTones"))) ||
+                                           PlotService.ProfileSearchType == SearchTypes.TimeBlocks)
                                           );
 
                 // The colour map needs result text, an FFT tone context, at least one tone time
@@ -183,9 +183,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             var calc = new Calculation()
             {
-                Name = PlotService.ProfileSearchType == SearchTypes.ImpulsivitySearch
+                Name = PlotService.ProfileSearchType == SearchTypes.Impulsivity
                     ? GetText("ImpulsivitySearch")
-                    : PlotService.ProfileSearchType == SearchTypes.Background
+                    : PlotService.ProfileSearchType == SearchTypes.TimeBlocks
                         ? GetText("Background")
                         : GetText("TonalitySearch"),
                 Number = ProjectService.CurrentProject.Calculations.Count > 0
@@ -195,7 +195,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     ProjectService.SelectedMeasurements.Select(m => Path.GetFileName(m.MeasurementFolder)).ToList(),
                 AnalysisResult = AnalysisResult,
                 FastLogging = ProjectService.CurrentProject.ShowFastData,
-                IsTimeBlockProfileSearch = PlotService.ProfileSearchType == SearchTypes.Background,
+                IsTimeBlockProfileSearch = PlotService.ProfileSearchType == SearchTypes.TimeBlocks,
                 BackgroundSumMethod = _programSettings.CalculateBackgroundSound ? _programSettings.BackgroundSumMethod : SumMethods.None,
                 MarkerSetup = _markerService.GetMarkerSetupSnapshot()
             };
@@ -208,7 +208,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             ProjectService.CurrentProject.CalculationBeingCreated = calc;
             try
             {
-                if (PlotService.ProfileSearchType == SearchTypes.ToneSearch)
+                if (PlotService.ProfileSearchType == SearchTypes.Tonality)
                 {
                     calc.CalculationSetup = JsonConvert.SerializeObject(new CalculationSetup(_programSettings));
                     // The CPB and "2nd" markers are stripped from the tone parameter name to give
@@ -226,14 +226,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         calc.StatusColor = StatusColor.Warning;
                     }
                 }
-                else if (PlotService.ProfileSearchType == SearchTypes.Background)
+                else if (PlotService.ProfileSearchType == SearchTypes.TimeBlocks)
                 {
                     calc.CalculationType = CalculationType.BackgroundSound;
                 }
                 else
                 {
                     calc.Penalty = _profileSearchPenalty;
-                    calc.CalculationType = PlotService.IsImpulseSearchFastBased ? CalculationType.FastImpulsivity : CalculationType.ImpulsivitySearch;
+                    calc.CalculationType = PlotService.IsImpulseSearchFastBased ? CalculationType.ProfileSearchImpulsivityFast : CalculationType.ProfileSearchImpulsivitySimple;
 
                     var mainProfileThis = this as MainProfileViewModel;
                     calc.StatusText = mainProfileThis?.ImpulseSearchStatusRed == true ? mainProfileThis.ImpulseSearchStatusTooltip : null;
@@ -257,12 +257,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // derived type the call throws, because the result is not null-checked.
                     if ((this as MainProfileViewModel).AddMarkersBasedOnProfileSearch(view.ViewModel.Marker))
                     {
-                        if (calc.CalculationType == CalculationType.CPBToneSearch)
+                        if (calc.CalculationType == CalculationType.ProfileSearchTonalityCPB)
                         {
                             // The percentage is total selection time over total measurement time,
                             // times 100. For example, 30 s of tone in 600 s of measurement gives
                             // 5. An empty measurement set gives a zero divisor.
-                            var toneDuration = CPBToneSelections.Sum(s => (s.End - s.Start).TotalSeconds);
+                            var toneDuration = CPBToneSelections.Sum(s => (s.end - s.start).TotalSeconds);
                             var wholeDuration = ProjectService.SelectedMeasurements.Sum(m => (m.EndDateTimeOffset - m.StartDateTimeOffset).TotalSeconds);
                             var tonePercentage = toneDuration * 100 / wholeDuration;
                             calc.AnalysisResult = string.Format(GetText("TonePercentage"), tonePercentage.ToString($"f{_programSettings.CurrentDecimalPlaces}"));
@@ -314,7 +314,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     }
                     // This runs whenever the dialog is confirmed, even if adding markers failed
                     // and nothing was saved.
-                    PlotService.ProfileSearchType = SearchTypes.Undefined;
+                    PlotService.ProfileSearchType = SearchTypes.None;
                 }
             }
             finally

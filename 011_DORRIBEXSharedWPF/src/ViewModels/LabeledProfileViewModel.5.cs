@@ -22,7 +22,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
         // time blocks) leaves it at zero.
         _profileSearchPenalty = 0;
 
-        if (PlotService.ProfileSearchType == SearchTypes.FindTones)
+        if (PlotService.ProfileSearchType == SearchTypes.Tonality)
         {
             if (PlotService.IsToneSearchFFTBased)
             {
@@ -76,7 +76,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                 var dataRequestData = dataRequest?.Data;
                 if (CPBToneSelections != null && CPBToneSelections.Count != 0 && dataRequestData is not null && dataRequestData.Any(d => d.TimeAxisBuffer.Count > 0))
                 {
-                    var currentTonedSeconds = CPBToneSelections.Sum(s => (s.locationEnd - s.locationStart).TotalSeconds);
+                    var currentTonedSeconds = CPBToneSelections.Sum(s => (s.end - s.start).TotalSeconds);
                     var totalSeconds = dataRequestData.Sum(d =>
                     {
                         // Each file's span runs from its first time-axis value to its last, plus
@@ -115,7 +115,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
             else
                 return GetText("NoTones");
         }
-        else if (PlotService.ProfileSearchType == SearchTypes.FindImpulses)
+        else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity)
         {
             // For impulse searches the impulsiveness value itself serves as the penalty.
             _profileSearchPenalty = _impulsiveness;

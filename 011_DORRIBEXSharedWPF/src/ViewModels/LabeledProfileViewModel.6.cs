@@ -295,15 +295,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 AnalysisResult = string.Empty;
             }
-            else if (calculation.CalculationType == CalculationType.FFTTone)
+            else if (calculation.CalculationType == CalculationType.ProfileSearchTonalityFFT)
             {
-                // Only FFTTone results also cache the tones over time and the frequencies. Other
+                // Only FFT tone search results also cache the tones over time and the frequencies. Other
                 // types leave the earlier cached values in place.
                 _tonesOverTime = ProjectService.CurrentProject.SelectedCalculation.TonesOverTime;
                 _frequencies = ProjectService.CurrentProject.SelectedCalculation.Frequencies;
                 AnalysisResult = ProjectService.CurrentProject.SelectedCalculation.AnalysisResult;
             }
-            else if (calculation.CalculationType == CalculationType.FFT || calculation.CalculationType == CalculationType.WelchPSD)
+            else if (calculation.CalculationType == CalculationType.ProfileSearchTonalityCPB || calculation.IsImpulsive)
             {
                 AnalysisResult = ProjectService.CurrentProject.SelectedCalculation.AnalysisResult;
             }

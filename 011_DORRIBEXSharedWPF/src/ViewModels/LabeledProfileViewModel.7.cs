@@ -308,7 +308,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 			// cancelled nor done.
 			if (this is MainProfileViewModel && !message.Cancel && !message.Done)
 			{
-					if (PlotService.ProfileSearchType == SearchTypes.FFT)
+					if (PlotService.ProfileSearchType == SearchTypes.Tonality)
 						DoFFTToneSearch();
 					else
 						DoFastImpulsivitySearch();

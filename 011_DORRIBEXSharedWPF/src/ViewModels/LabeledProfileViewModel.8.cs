@@ -67,7 +67,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         {
                             // The base period is the initial value of the default timebase index
                             // mapping; without it the chunk sizes below cannot be computed.
-                            var seq = storage.FirstTable.Sequences.First(s => s.Name == Channels.DefaultTimebase) as Sequence<BKTimeSpan>;
+                            var seq = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
                             if (!seq.IndexMapping.InitialValue.HasValue)
                             {
                                 throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
@@ -107,7 +107,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 request.RangeEnd = request.RangeStart.AddSeconds(1);
                             request.LoadedRangeEnd = request.RangeEnd;
                             request.LoadedRangeStart = request.RangeStart;
-                            storageService!.LoadRequestedData(ref storageLoadCancelled, request);
+                            storageService!.LoadRequestedData(out storageLoadCancelled, request);
                             var loadedData = request.Data[0];
                             var timeBuffer = loadedData.TimeAxisBuffer;
                             var broadbandBuffer = loadedData.BroadbandBuffer;
@@ -239,7 +239,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     //Get BasePeriod from Storage
                     using (var storage = Storage.Open(peltavelString, StreamMode.RandomRead))
                     {
-                        var seq = storage.FirstTable.Sequences.First(s => s.Name == Channels.DefaultTimebase) as Sequence<BKTimeSpan>;
+                        var seq = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
                         if (!seq.IndexMapping.InitialValue.HasValue)
                         {
                             throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
@@ -253,7 +253,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.RandomRead))
                     {
-                        var seq2 = storage.FirstTable.Sequences.First(s => s.Name == Channels.DefaultTimebase) as Sequence<BKTimeSpan>;
+                        var seq2 = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
                         if (!seq2.IndexMapping.InitialValue.HasValue)
                         {
                             throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
@@ -305,7 +305,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 request.RangeEnd = request.RangeStart.AddSeconds(1);
                             request.LoadedRangeEnd = request.RangeEnd;
                             request.LoadedRangeStart = request.RangeStart;
-                            storageService!.LoadRequestedData(ref storageLoadCancelled, request);
+                            storageService!.LoadRequestedData(out storageLoadCancelled, request);
 
                             currentRangeEnd = request.RangeEnd;
                             // An empty result means no more data, which ends this measurement.

@@ -9,6 +9,7 @@ using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
@@ -130,7 +131,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
     /// </summary>
     private void ProgramSettings_ToneAssessmentSetupChanged(object? sender, EventArgs e)
     {
-        if (PlotService.ProfileSearchType == SearchTypes.FFTTonality)
+        if (PlotService.ProfileSearchType == SearchTypes.Tonality)
             PlotService_ProfileSearchChanged(this, EventArgs.Empty);
     }
    
@@ -358,7 +359,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
 
                 // The DIN FFT standard shows only the audibility; other standards also show the
                 // adjustment taken from the first row, third column of the tone table.
-                if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DIN_FFT)
+                if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DINFFT)
                         description = PlotService.ProfileSearchDescription +
                                        $"{mostProminentTone.ToneFrequency.ToString("f0")} Hz, {GetText("ToneAudibilityNameDIN")}: {mostProminentTone.Audibility.ToString($"f{_programSettings.CurrentDecimalPlaces}")} dB";
                 else
@@ -366,7 +367,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                                        $"{mostProminentTone.ToneFrequency.ToString("f0")} Hz, {GetText("ToneAdjustmentNameDIN")}: {_fftService.ToneDataTable.Rows[0][2]} dB ({GetText("ToneAudibilityNameDIN")}: {mostProminentTone.Audibility.ToString($"f{_programSettings.CurrentDecimalPlaces}")} dB)";
                 var selection = (time, time + periodTime, description, data.Measurement);
                 if (update)
-                    InvokeOnMainThread(() => { CreateSelectionView(data, selection); });
+                    InvokeOnMainThread(() => { PlotModel.AddProfileSearchSelection(selection); });
                 selections.Add(selection);
 
                 // Audibility and uncertainty are always added as a pair so the indexes of both
@@ -398,7 +399,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                     FFTToneData mostProminentTone =
                         parameterTestValue.FirstOrDefault(t => t.IsMostProminentTone);
 
-                    if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DIN_FFT)
+                    if (_programSettings.ToneAssessmentStandardFFT == ToneAssesmentStandards.DINFFT)
                         description = PlotService.ProfileSearchDescription +
                                        $"{mostProminentTone.ToneFrequency.ToString("f0")} Hz, {GetText("ToneAudibilityNameDIN")}: {mostProminentTone.Audibility.ToString($"f{_programSettings.CurrentDecimalPlaces}")} dB";
                     else
@@ -429,7 +430,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                         var selection =
                             (startTime, time, description, data.Measurement);
                         if (update)
-                            InvokeOnMainThread(() => { CreateSelectionView(data, selection); });
+                            InvokeOnMainThread(() => { PlotModel.AddProfileSearchSelection(selection); });
                         selections.Add(selection);
                     }
 
@@ -453,7 +454,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                             if (update)
                                 InvokeOnMainThread(() =>
                                 {
-                                    CreateSelectionView(data, selection);
+                                    PlotModel.AddProfileSearchSelection(selection);
                                 });
                             selections.Add(selection);
                         }

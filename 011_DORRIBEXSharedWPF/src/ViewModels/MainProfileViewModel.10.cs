@@ -75,7 +75,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 
                 // Each trigger level is written only when it moves by more than 0.01, which limits
                 // updates during the drag.
-                if (PlotService.ProfileSearchType == SearchTypes.Level && Math.Abs(PlotService.TriggerLevel - value) > 0.01)
+                if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger && Math.Abs(PlotService.TriggerLevel - value) > 0.01)
                 {
                     // For vibration the level is read again from whichever vibration axis is
                     // visible and converted back from engineering units, so the stored trigger
@@ -97,7 +97,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
                 }
                 else if (PlotService.ProfileSearchType == SearchTypes.LowFrequency && Math.Abs(PlotService.LowFrequencyLevel - value) > 0.01)
                     PlotService.LowFrequencyLevel = (float)value;
-                else if (PlotService.ProfileSearchType == SearchTypes.SimpleImpulse && Math.Abs(PlotService.SimpleImpulseLevel - value) > 0.01)
+                else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity && Math.Abs(PlotService.SimpleImpulseLevel - value) > 0.01)
                     PlotService.SimpleImpulseLevel = (float)value;
             }
             else if (_mouseDown || _isInBorderEditMode)
@@ -105,7 +105,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
                 // Marker calculation is suspended and evolution overlays are removed while the
                 // range is dragged, so they are not recalculated for each intermediate selection.
                 PlotService.MarkerCalculationSuspended = true;
-                PlotModel.RemoveEvolutions();
+                PlotModel.RemoveEvolutions(false);
                 PlotModel.RemoveEvolutions(true);
                 EditSelection(e.Position);
                 // A zero-width selection, such as a plain click, does not start auto-scroll.
@@ -393,14 +393,14 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 
         // Vibration trigger levels are converted to engineering units before the hit test, since
         // that is the scale the value axis uses. The hover threshold is 10 px.
-        if (PlotService.ProfileSearchType == SearchTypes.Level)
+        if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger)
             _isInTriggerLevelProximity = PlotService.ProfileSearchIsVibration ?
                 Math.Abs(yAxis.Transform(PlotService.TriggerLevel.ToEngineeringUnit()) - e.Position.Y) < 10 : Math.Abs(yAxis.Transform(PlotService.TriggerLevel) - e.Position.Y) < 10;
         else if (PlotService.ProfileSearchType == SearchTypes.Difference)
             _isInTriggerLevelProximity = Math.Abs(yAxis.Transform(PlotService.DifferenceLevel) - e.Position.Y) < 10;
         else if (PlotService.ProfileSearchType == SearchTypes.LowFrequency)
             _isInTriggerLevelProximity = Math.Abs(yAxis.Transform(PlotService.LowFrequencyLevel) - e.Position.Y) < 10;
-        else if (PlotService.ProfileSearchType == SearchTypes.SimpleImpulse)
+        else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity)
             _isInTriggerLevelProximity = Math.Abs(yAxis.Transform(PlotService.SimpleImpulseLevel) - e.Position.Y) < 10;
 
         SetTriggerHandleVisiblity();

@@ -134,9 +134,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 progressReporter.Close();
 
                 if (success)
-                    EnvMessageBox.Show(textProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Connections),
+                    EnvMessageBox.Show(textProvider.GetText("Content", "Connections",
                             "24bitWavFiles"),
-                        textProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Connections),
+                        textProvider.GetText("Content", "Connections",
                             "24bitWavFilesTitle"),
                         MessageBoxButton.OK, BKMessageBoxIcons.Information);
             });
@@ -159,7 +159,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 Owner = window,
                 ShowInTaskbar = false,
-                TabValue = TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Settings), nameof(LanguageResources.Broadband))
+                TabValue = TextProvider.GetText("Content", "Settings", "Broadband")
             };
             displaySettings.ShowDialog();
         }
@@ -175,21 +175,21 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             switch (marker.MarkerType)
             {
                 case BKMarkerType.LeqSound:
-                    markerType = "\n" + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), nameof(LanguageResources.Function)) + ": " + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), BKMarkerType.LeqSound + "Sound");
+                    markerType = "\n" + TextProvider.GetText("Content", "Trends", "Function") + ": " + TextProvider.GetText("Content", "Trends", BKMarkerType.LeqSound + "Sound");
                     break;
                 case BKMarkerType.RegisteredSound:
-                    markerType = "\n" + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), nameof(LanguageResources.Function)) + ": " + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), BKMarkerType.RegisteredSound + "Sound");
+                    markerType = "\n" + TextProvider.GetText("Content", "Trends", "Function") + ": " + TextProvider.GetText("Content", "Trends", BKMarkerType.RegisteredSound + "Sound");
                     break;
                 case BKMarkerType.SignalToNoise:
-                    markerType = "\n" + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), nameof(LanguageResources.Function)) + ": " + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), BKMarkerType.SignalToNoise + "Sound");
+                    markerType = "\n" + TextProvider.GetText("Content", "Trends", "Function") + ": " + TextProvider.GetText("Content", "Trends", BKMarkerType.SignalToNoise + "Sound");
                     break;
                 case BKMarkerType.PredefinedInterval:
-                    markerType = "\n" + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), nameof(LanguageResources.Function)) + ": " + TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), BKMarkerType.PredefinedInterval.ToString());
+                    markerType = "\n" + TextProvider.GetText("Content", "Trends", "Function") + ": " + TextProvider.GetText("Content", "Trends", BKMarkerType.PredefinedInterval.ToString());
                     break;
             }
 
 
-            return TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), nameof(LanguageResources.AddMarker)) + ": '" + marker.Name + "'" + markerType;
+            return TextProvider.GetText("Content", "Trends", "AddMarker") + ": '" + marker.Name + "'" + markerType;
         }
 
         public ContextMenu? ContextMenu { get; set; }
@@ -213,9 +213,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             var converter = new FrequencyIndexConverter("", "k", CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 
-            // In enviro mode only CIC-signed measurements take part; the same filter also applies
+            // In enviro mode only measurements with a valid signature take part; the same filter also applies
             // to the lookups of spectral names later on.
-            var measurements = IsEnviro ? ProjectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.CIC) : ProjectService.SelectedMeasurements;
+            var measurements = IsEnviro ? ProjectService.SelectedMeasurements.Where(m => m.Signature == SignatureCheck.Ok) : ProjectService.SelectedMeasurements;
             // The comparer together with the LocalName check keeps one entry per display name
             // across all measurements.
             var bbs = new HashSet<ParameterConfiguration>(new ParameterNameComparer());
@@ -452,7 +452,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     var allItem = new FrequencyMenuItem
                     {
                         Header = "Cursor",
-                        LocalName = TextProvider.GetText(nameof(LanguageResources.Content), nameof(LanguageResources.Trends), nameof(LanguageResources.Cursor)),
+                        LocalName = TextProvider.GetText("Content", "Trends", "Cursor"),
                         Index = menu.MenuItems.Count,
                         Bandwidth = bw,
                         Parameter = menu,

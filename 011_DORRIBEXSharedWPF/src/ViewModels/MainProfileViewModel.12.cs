@@ -152,14 +152,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // The menu is rebuilt from scratch each time, so entries from an earlier project or
             // data request do not carry over.
             RightClickItems.Clear();
-            AddParametersToContextMenu();
+            AddParametersToContextMenu(TimeSpan.Zero);
 
             List<PostProcessingParameter> availablePostProcessingParameterValues =
                 ProjectService.CurrentProject.ReadPostProcessingParametersSettings();
             // Distinct keeps one menu group per moving-max time even when several parameters share
             // it.
             var times = availablePostProcessingParameterValues.Where(p =>
-                p.PostProcessingParameterType == PostProcessingTypes.Movmaxlmax).Select(p => p.Time).Distinct();
+                p.PostProcessingParameterType == PostProcessingTypes.Moving).Select(p => p.Time).Distinct();
 
             // The moving-max groups are added only when such parameters exist and the last data
             // request carries logged data other than NoDetails.

@@ -339,7 +339,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
         var calc = ProjectService.CurrentProject.SelectedCalculation;
         if (calc != null)
         {
-            if (calc.CalculationType == CalculationType.ImpulseTransient)
+            if (calc.IsImpulsive)
             {
                 // DateTime.MinValue marks a calculation without a stored zoom, so the overview
                 // range is left unchanged in that case.

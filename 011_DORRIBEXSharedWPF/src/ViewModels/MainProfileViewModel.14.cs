@@ -314,7 +314,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             MainProfilePlotModel.IsPlaying = true;
             PlotService.IsPlaying = true;
-            LoadNextSampleIfNeeded();
+            LoadNextSampleIfNeeded(false);
             UpdatePlayButtonstate();
         } 
 
@@ -480,7 +480,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             InvokeOnMainThread(() =>
             {
-                EditAnnotationsViewModel(sender, e);
+                base.ProjectService_DeletedMeasurementAnnotation(sender, e);
                 MainProfilePlotModel.SetAbsoluteMinMax(PlotService.DataStartTime, PlotService.DataEndTime);
                 PlotService.SetOverviewRange(MainProfilePlotModel.TimeAxis.ActualMinimum.ToDateTime(),
                 MainProfilePlotModel.TimeAxis.ActualMaximum.ToDateTime());

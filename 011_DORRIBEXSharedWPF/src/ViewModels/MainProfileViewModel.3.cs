@@ -46,14 +46,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         ParameterNames = null,
                         LoadedRangeStart = DateTime.MinValue,
                         LoadedRangeEnd = DateTime.MaxValue,
-                        LoggedData = LoggedData.fast
+                        LoggedData = LoggedData.Fast
                     };
 
                     // The request object is filled in by this call, and its Data is read by every
                     // search type below.
                     PlotService.RequestData(out _, out _, dataRequest, null);
                 }
-                if (PlotService.ProfileSearchType == SearchTypes.SoundLevel)
+                if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger)
                 {
                     string parameterName = PlotService.TriggerParameter;
                     // The search runs only when a trigger parameter is chosen, at least one
@@ -74,7 +74,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     {
                                         (dataRequest.Measurements[i].StartDateTimeOffset.DateTime, dataRequest.Measurements[i].EndDateTimeOffset.DateTime, string.Empty)
                                     };
-                                    RefineSelections(marker, lostMeasuremnts, parameterName: parameterName, measurement: dataRequest.Measurements[i]);
+                                    RefineSelections(marker, lostMeasuremnts, data: null, parameterName: parameterName, measurement: dataRequest.Measurements[i]);
                                 }
                             }
                         }
@@ -101,10 +101,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     paramUpper = data.BroadbandBuffer.FirstOrDefault(b => b.Key.Name == paramUpper.Key.Name + "_upper");
                                     paramLower = data.BroadbandBuffer.FirstOrDefault(b => b.Key.Name == paramLower.Key.Name + "_lower");
                                 }
-                                // With upper and lower buffers present and a relative start slope,
+                                // With upper and lower buffers present and a falling start slope,
                                 // the whole measurement is selected instead of running the trigger
                                 // test.
-                                if (hasUpperAndLower && PlotService.SelectedStartSlopeType == StartSlopeTypes.Relative)
+                                if (hasUpperAndLower && PlotService.SelectedStartSlopeType == StartSlopeTypes.Falling)
                                 {
                                     times.Add((data.Measurement.StartDateTimeOffset.DateTime, data.Measurement.EndDateTimeOffset.DateTime, ""));
                                 }
@@ -149,7 +149,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         }
                     }
                 }
-                else if (PlotService.ProfileSearchType == SearchTypes.WeatherStation)
+                else if (PlotService.ProfileSearchType == SearchTypes.Weather)
                 {
                     // With none of wind speed, wind direction or rainfall selected there is
                     // nothing to test. The dialog is closed and the semaphore released without
@@ -170,7 +170,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 {
                                     (dataRequest.Measurements[i].StartDateTimeOffset.DateTime, dataRequest.Measurements[i].EndDateTimeOffset.DateTime, string.Empty)
                                 };
-                                RefineSelections(marker, lostMeasuremnts, parameterName: "", measurement: dataRequest.Measurements[i]);
+                                RefineSelections(marker, lostMeasuremnts, data: null, parameterName: "", measurement: dataRequest.Measurements[i]);
                             }
                         }
                     }
@@ -254,7 +254,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                         {
                                             (dataRequest.Measurements[i].StartDateTimeOffset.DateTime, dataRequest.Measurements[i].EndDateTimeOffset.DateTime, string.Empty)
                                         };
-                                        RefineSelections(marker, lostMeasuremnts, parameterName: parameterName, measurement: dataRequest.Measurements[i]);
+                                        RefineSelections(marker, lostMeasuremnts, data: null, parameterName: parameterName, measurement: dataRequest.Measurements[i]);
                                     }
                                 }
                             }
@@ -382,7 +382,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     {
                                         (dataRequest.Measurements[i].StartDateTimeOffset.DateTime, dataRequest.Measurements[i].EndDateTimeOffset.DateTime, string.Empty)
                                     };
-                                    RefineSelections(marker, lostMeasuremnts, parameterName: parameterName, measurement: dataRequest.Measurements[i]);
+                                    RefineSelections(marker, lostMeasuremnts, data: null, parameterName: parameterName, measurement: dataRequest.Measurements[i]);
                                 }
                             }
                         }
@@ -459,7 +459,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     {
                                         (dataRequest.Measurements[i].StartDateTimeOffset.DateTime, dataRequest.Measurements[i].EndDateTimeOffset.DateTime, string.Empty)
                                     };
-                                    RefineSelections(marker, lostMeasuremnts, parameterName: "", measurement: dataRequest.Measurements[i]);
+                                    RefineSelections(marker, lostMeasuremnts, data: null, parameterName: "", measurement: dataRequest.Measurements[i]);
                                 }
                             }
                         }
@@ -490,17 +490,17 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 // long.
                                 for (int i = 0; i < paramLCeq.Value.Count; i++)
                                 {
-                                    // Absolute selects records where LCeq - LAeq is at or above
-                                    // the level. Relative selects records where it is below. For
+                                    // Rising selects records where LCeq - LAeq is at or above
+                                    // the level. Falling selects records where it is below. For
                                     // example, LCeq 70 and LAeq 50 give 20, which is selected for
-                                    // a level of 15 under Absolute. Each record selects one
+                                    // a level of 15 under Rising. Each record selects one
                                     // period, from axis[i] to axis[i] + period.
-                                    if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Absolute)
+                                    if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Rising)
                                     {
                                         if (paramLCeq.Value[i] - paramLAeq.Value[i] >= PlotService.LowFrequencyLevel)
                                             times.Add((axis[i], axis[i] + paramLAeq.Key.PeriodTime.TimeSpan, PlotService.ProfileSearchDescription));
                                     }
-                                    else if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Relative)
+                                    else if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Falling)
                                     {
                                         if (paramLCeq.Value[i] - paramLAeq.Value[i] < PlotService.LowFrequencyLevel)
                                             times.Add((axis[i], axis[i] + paramLAeq.Key.PeriodTime.TimeSpan, PlotService.ProfileSearchDescription));
@@ -536,7 +536,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         }
                     }
                 }
-                else if (PlotService.ProfileSearchType == SearchTypes.Impulse)
+                else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity)
                 {
                     if (PlotService.IsImpulseSearchFastBased)
                     {
@@ -590,7 +590,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                             {
                                                 (dataRequest.Measurements[i].StartDateTimeOffset.DateTime, dataRequest.Measurements[i].EndDateTimeOffset.DateTime, string.Empty)
                                             };
-                                            RefineSelections(marker, lostMeasuremnts, parameterName: "", measurement: dataRequest.Measurements[i]);
+                                            RefineSelections(marker, lostMeasuremnts, data: null, parameterName: "", measurement: dataRequest.Measurements[i]);
                                         }
                                     }
                                 }
@@ -618,12 +618,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                             // first minus second at or above the level under
                                             // Absolute, and below it under Relative. Each match
                                             // selects one period of the second parameter.
-                                            if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Absolute)
+                                            if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Rising)
                                             {
                                                 if (paramFirst.Value[i] - paramSecond.Value[i] >= PlotService.SimpleImpulseLevel)
                                                     times.Add((axis[i], axis[i] + paramSecond.Key.PeriodTime.TimeSpan, PlotService.ProfileSearchDescription));
                                             }
-                                            else if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Relative)
+                                            else if (PlotService.SelectedStartSlopeType == StartSlopeTypes.Falling)
                                             {
                                                 if (paramFirst.Value[i] - paramSecond.Value[i] < PlotService.SimpleImpulseLevel)
                                                     times.Add((axis[i], axis[i] + paramSecond.Key.PeriodTime.TimeSpan, PlotService.ProfileSearchDescription));
@@ -659,7 +659,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         }
                     }
                 }
-                else if (PlotService.ProfileSearchType == SearchTypes.TimeBlocking)
+                else if (PlotService.ProfileSearchType == SearchTypes.TimeBlocks)
                 {
                     // Time block selections already carry their measurement as the fourth item.
                     // Each distinct measurement is saved and recalculated once, and cancelling is

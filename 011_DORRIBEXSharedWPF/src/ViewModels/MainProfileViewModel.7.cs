@@ -61,7 +61,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void MarkerService_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(MarkerService.Markers))
+            if (e.PropertyName == nameof(DORRIBEX.Shared.Core.EnviroNoise.Services.MarkerService.Markers))
                 PopulateContextMenu();
         }
         private void PlotServiceIsPlayingUpdated(object sender, EventArgs e)
@@ -97,13 +97,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 CommitMarkerEdit();
 
                 // Sum markers cannot be edited in the plot.
-                MainProfilePlotModel.SelectedMarkerForEdit = !PlotService.SelectedMarker.IsSumMarker() ? PlotService.SelectedMarker : null;
+                MainProfilePlotModel.SelectedMarkerForEdit = !MarkerCalculation.IsSumMarker(PlotService.SelectedMarker) ? PlotService.SelectedMarker : null;
                 UpdateMarkerEvolutions(PlotService.SelectedMarker);
 
 
                 if (PlotService.SelectedMarker != null)
                 {
-                    if (PlotService.SelectedMarker.IsSumMarker())
+                    if (MarkerCalculation.IsSumMarker(PlotService.SelectedMarker))
                     {
                         PlotService.ShowRangeBordersInMainProfile = false;
                         MainProfilePlotModel.UpdateMainCursor((ShowMarkerEvolutions && !PlotService.MarkerCalculationSuspended), Units, UseEngineeringUnit);
@@ -135,14 +135,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 MainProfilePlotModel.UpdateMainCursorDuringRepeat(DateTimeAxis.ToDouble(e.CursorTime));
             else
             {
-                MainProfilePlotModel.UpdateMainCursor((ShowMarkerEvolutions && !PlotService.MarkerCalculationSuspended), Units, UseEngineeringUnit, cursorPositionX: DateTimeAxis.ToDouble(e.CursorTime));
+                MainProfilePlotModel.UpdateMainCursor((ShowMarkerEvolutions && !PlotService.MarkerCalculationSuspended), Units, UseEngineeringUnit, x: DateTimeAxis.ToDouble(e.CursorTime));
                 if (_doUpdateFFT) MainProfileUpdated?.Invoke(this, EventArgs.Empty);
             }
         }
 
         private void YAxisOnAxisChanged(object sender, AxisChangedEventArgs args)
         {
-            MainProfilePlotModel.UpdateMainCursor((ShowMarkerEvolutions && !PlotService.MarkerCalculationSuspended), Units, UseEngineeringUnit, useCurrentMouseX: false);
+            MainProfilePlotModel.UpdateMainCursor((ShowMarkerEvolutions && !PlotService.MarkerCalculationSuspended), Units, UseEngineeringUnit);
             MainProfilePlotModel.RealignRangeLabels();
             MainProfilePlotModel.RealignEvolutionPeaks();
 
@@ -224,7 +224,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 _triggerTimer.Dispose();
             }
 
-            _triggerTimer = new Timer
+            _triggerTimer = new System.Timers.Timer
             {
                 Interval = 1000
             };
@@ -323,7 +323,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (_programSettings.ReportSettingsHideCursorValues)
             {
                 MainProfilePlotModel.RemoveCursorValueAnnotations();
-                MainProfilePlotModel.InvalidatePlot(plotMustUpdate: true);
+                MainProfilePlotModel.InvalidatePlot(true);
             }
 
             var svg = LabeledProfilePlotModel.ExportSvg(PlotModel, width, height);
@@ -333,7 +333,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 MainProfilePlotModel.AddCursorValueAnnotations();
             }
             base.PlotModel.Exporting = false;
-            MainProfilePlotModel.InvalidatePlot(plotMustUpdate: true);
+            MainProfilePlotModel.InvalidatePlot(true);
             return svg;
         }
 
@@ -346,7 +346,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (_programSettings.ReportSettingsHideCursorValues)
             {
                 MainProfilePlotModel.RemoveCursorValueAnnotations();
-                MainProfilePlotModel.InvalidatePlot(plotMustUpdate: true);
+                MainProfilePlotModel.InvalidatePlot(true);
             }
             
             var bitmapSource = LabeledProfilePlotModel.ExportBitmap(PlotModel, width, height);
@@ -356,7 +356,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 MainProfilePlotModel.AddCursorValueAnnotations();
             }
             base.PlotModel.Exporting = false;
-            MainProfilePlotModel.InvalidatePlot(plotMustUpdate: true);
+            MainProfilePlotModel.InvalidatePlot(true);
             return bitmapSource;
         }
 
@@ -367,7 +367,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (PlotService.SelectedMarker != null &&
                 PlotService.SelectedMarker.MarkerType != BKMarkerType.RmsDetection &&
                 PlotService.SelectedMarker.MarkerType != BKMarkerType.ESnap &&
-                !PlotService.SelectedMarker.IsSumMarker())
+                !MarkerCalculation.IsSumMarker(PlotService.SelectedMarker))
                 ProjectService.CurrentProject.IsDirty = true;
             // Repeat mode only turns on while a key is held and no border or range is being
             // dragged, so border edits always go one step at a time.

@@ -435,7 +435,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // L90, L99 and background markers are never committed from here, and a marker
                     // whose both edges are unchanged is skipped; false makes ReturnClicked fall
                     // back to EscapeClicked, which restores the drawn marker.
-                    if (marker.MarkerType == BKMarkerType.L90 || marker.MarkerType == BKMarkerType.L99 || marker.MarkerType == BKMarkerType.BACKGROUND
+                    if (marker.MarkerType == BKMarkerType.L90 || marker.MarkerType == BKMarkerType.L99 || marker.MarkerType == BKMarkerType.Background
                         || marker.StartTime == markerSeriesStart && marker.EndTime == markerSeriesEnd)
                         return false;
 
@@ -537,7 +537,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     switch (_borderProximity)
                     {
-                        case BorderProximity.Range:
+                        case BorderProximity.None:
                             _selectedElement = SelectedElement.Range;
                             break;
                         case BorderProximity.Start:

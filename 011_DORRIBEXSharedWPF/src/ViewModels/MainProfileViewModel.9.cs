@@ -164,7 +164,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                         Axis xAxis = null;
                         Axis yAxis = null;
-                        PlotModel.BKGetAxesFromPoint(e.Position, ref xAxis, ref yAxis);
+                        PlotModel.BKGetAxesFromPoint(e.Position, out xAxis, out yAxis);
                         PlotModel.AutoscaleEnabled = true;
                         PlotModel.AutoScaleAxis(yAxis, UseEngineeringUnit);
 
@@ -440,10 +440,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             case BorderProximity.None:
                                 _selectedElement = SelectedElement.Range;
                                 break;
-                            case BorderProximity.RangeStart:
+                            case BorderProximity.Start:
                                 _selectedElement = SelectedElement.Start;
                                 break;
-                            case BorderProximity.RangeEnd:
+                            case BorderProximity.End:
                                 _selectedElement = SelectedElement.End;
                                 break;
                             default: break;
@@ -507,7 +507,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 var value = yAxis.InverseTransform(e.Position.Y);
                 // Each level changes only when it moves by more than 0.01, so jitter does not keep
                 // rewriting it. For vibration, the Over level is converted from engineering units.
-                if (PlotService.ProfileSearchType == SearchTypes.Over && Math.Abs(PlotService.TriggerLevel - value) > 0.01)
+                if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger && Math.Abs(PlotService.TriggerLevel - value) > 0.01)
                 {
                     if (PlotService.ProfileSearchIsVibration)
                     {
@@ -529,7 +529,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     PlotService.LowFrequencyLevel = (float)value;
                 }
-                else if (PlotService.ProfileSearchType == SearchTypes.SimpleImpulse && Math.Abs(PlotService.SimpleImpulseLevel - value) > 0.01)
+                else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity && Math.Abs(PlotService.SimpleImpulseLevel - value) > 0.01)
                 {
                     PlotService.SimpleImpulseLevel = (float)value;
                 }

@@ -39,9 +39,9 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	    // carries through all chunks and all selections.
 	    var @lock = false;
 
-	    // The CWT search type refines nothing here. No progress is reported and no marker is added
+	    // Without a search type nothing is refined here. No progress is reported and no marker is added
 	    // for it.
-	    if (PlotService.ProfileSearchType != SearchTypes.CWT)
+	    if (PlotService.ProfileSearchType != SearchTypes.None)
         {
             int lastPercentageDone=0;
             var progressService = Mvx.IoCProvider!.Resolve<IProgressService>();
@@ -114,7 +114,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                        dataRequest.LoadedRangeEnd = dataRequest.RangeEnd;
 	                        dataRequest.LoadedRangeStart = dataRequest.RangeStart;
 	                        dataRequest.PostProcessingParameters = PlotService.LastDataRequest.PostProcessingParameters;
-	                        service.LoadRequestedData(ref @lock, dataRequest, null, false, -1);
+	                        service.LoadRequestedData(out @lock, dataRequest, null, false, -1);
 	                        // No data ends the scan of this selection. An event still open is
 	                        // closed with the last stop time seen.
 	                        if (dataRequest.Data == null || dataRequest.Data.Count == 0 || dataRequest.Data[0].TimeAxisBuffer == null || dataRequest.Data[0].TimeAxisBuffer.Count == 0)
@@ -124,8 +124,8 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                            break;
 	                        }
 
-	                        // The spectral dose search reports no progress while scanning.
-	                        if (PlotService.ProfileSearchType == SearchTypes.SpectralDose)
+	                        // The level trigger search reports no progress while scanning.
+	                        if (PlotService.ProfileSearchType == SearchTypes.LevelTrigger)
 	                        {
 	                            foreach (var dataRequestData in dataRequest.Data)
 	                            {
@@ -156,7 +156,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                elapsed += index;
 	                            }
 	                        }
-	                        else if (PlotService.ProfileSearchType == SearchTypes.OctaveSignal)
+	                        else if (PlotService.ProfileSearchType == SearchTypes.Difference)
 	                        {
 	                            foreach (var dataRequestData in dataRequest.Data)
 	                            {
@@ -198,7 +198,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
                                     // parameterName is reused here as a scratch name for each
                                     // weather channel. After this branch it holds the rainfall
                                     // name.
-                                    parameterName = WeatherType.WindSpeedAvg.ToString();
+                                    parameterName = "WindSpeedAvg";
 	                                KeyValuePair<ParameterConfiguration, ObservableCollection<float>>? windSpeed = null;
 
 	                                // A weather channel is used only if its option is enabled, the
@@ -212,7 +212,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                        windSpeed = dataRequestData.BroadbandBuffer.FirstOrDefault(x => x.Key.Name.Contains("WIND_ARIT_U_Evo"));
 	                                }
 
-	                                parameterName = WeatherType.WindDirectionAvg.ToString();
+	                                parameterName = "WindDirectionAvg";
 	                                KeyValuePair<ParameterConfiguration, ObservableCollection<float>>? windDirection = null;
 
 	                                if (PlotService.UseWindDirection && dataRequestData.BroadbandBuffer.Any(x => x.Key.Name.Contains(parameterName)) && !dataRequestData.Measurement.IsSingle)
@@ -222,7 +222,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                        windDirection =  dataRequestData.BroadbandBuffer.FirstOrDefault(x => x.Key.Name.Contains("WIND_ARIT_PHI_Evo"));
 	                                }
 
-	                                parameterName = WeatherType.Rainfall.ToString();
+	                                parameterName = "Rainfall";
 	                                KeyValuePair<ParameterConfiguration, ObservableCollection<float>>? rainfall = null;
 
 	                                if (PlotService.UseRainfall && dataRequestData.BroadbandBuffer.Any(x => x.Key.Name.Contains(parameterName)) && !dataRequestData.Measurement.IsSingle )
@@ -275,7 +275,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 
 	                            }
 	                        }
-                            else if (PlotService.ProfileSearchType == SearchTypes.ToneDetection)
+                            else if (PlotService.ProfileSearchType == SearchTypes.Tonality)
 	                        {
 	                            foreach (var dataRequestData in dataRequest.Data)
 	                            {
@@ -443,7 +443,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                }
 	                            }
 	                        }
-	                        else if (PlotService.ProfileSearchType == SearchTypes.SimpleImpulse)
+	                        else if (PlotService.ProfileSearchType == SearchTypes.Impulsivity)
 	                        {
 	                            foreach (var dataRequestData in dataRequest.Data)
 	                            {
@@ -506,7 +506,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 						});
 					}
 	                // Non-FFT tone searches keep the found events for later use.
-	                if(PlotService.ProfileSearchType == SearchTypes.ToneDetection && !PlotService.IsToneSearchFFTBased)
+	                if(PlotService.ProfileSearchType == SearchTypes.Tonality && !PlotService.IsToneSearchFFTBased)
 	                    CPBToneSelections =  eventStrings;
 	            }
 	            else

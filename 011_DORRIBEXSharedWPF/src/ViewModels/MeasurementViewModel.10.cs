@@ -34,6 +34,8 @@ using System.Windows;
 using System.Windows.Input;
 using WinForms = System.Windows.Forms;
 using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
+using CalculationType = DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType;
+using Key = System.Windows.Input.Key;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
@@ -49,9 +51,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 Number = (_projectService.CurrentProject.Calculations.Count > 0 ? _projectService.CurrentProject.Calculations.Max(c => c.Number) : 0) + 1,
                 MeasurementGuids = [.. _projectService.SelectedMeasurements.Select(m => Path.GetFileName(m.MeasurementFolder))],
                 CalculationSetup = JsonConvert.SerializeObject(new CalculationSetup(_programSettings)),
-                Color = ColorHelper.ToOxyColor(_plotService.SelectedMarker.MarkerBrush).ToString(),
-                CalculationType = CalculationType.Background,
-                BackgroundSumMethod = _programSettings.CalculateBackgroundSound ? _programSettings.BackgroundSumMethod : SumMethods.NotSummed,
+                Color = _plotService.SelectedMarker.MarkerBrush.ToOxyColor().ToString(),
+                CalculationType = CalculationType.BackgroundSound,
+                BackgroundSumMethod = _programSettings.CalculateBackgroundSound ? _programSettings.BackgroundSumMethod : SumMethods.None,
                 MarkerSetup = _markerService.GetMarkerSetupSnapshot()
             };
             // Falls back to a definition holding only the name when the marker cannot be

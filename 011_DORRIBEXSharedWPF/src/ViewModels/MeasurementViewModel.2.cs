@@ -208,7 +208,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void ToneSearchTypeChanged(ChangeToneSearchTypeMessage message)
         {
-            if (message.ToneSearchChangedType == ToneSearchTypes.FFTToneSearch)
+            if (message.ToneSearchChangedType == ToneSearchTypes.FFT)
             {
                 SpectrumType = SpectrumTypes.FFT;
             }
@@ -267,7 +267,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             force = force || _fFTService.UseEngineeringUnit != UseEngineeringUnit || UnitHelper.VibrationUnit != _programSettings.VibrationUnit;
             // sets default vibration unit setting if engineering is off
-            UnitHelper.VibrationUnit = UseEngineeringUnit ? _programSettings.VibrationUnit : VibrationUnitType.Vibration;
+            UnitHelper.VibrationUnit = UseEngineeringUnit ? _programSettings.VibrationUnit : VibrationUnitType.DeviceSettings;
 
             // save the profile plot cursor time because the cursor will disappear when changing profile plot's vibration unit
             var timePlotCursor = _plotService.CursorTime;

@@ -32,20 +32,20 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
         {
             // A measurement already weighted A or C offers only that weighting. An unweighted one
             // offers A, C and Z for sound, or only Z for vibration.
-            case FreqWeight.AFilter:
+            case FreqWeight.A:
                 PostWeightings = new MvxObservableCollection<KeyValuePair<string, FFTPostWeights>>([
-                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": A ", FFTPostWeights.AFilter)]);
+                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": A ", FFTPostWeights.A)]);
                 break;
-            case FreqWeight.CFilter:
+            case FreqWeight.C:
                 PostWeightings = new MvxObservableCollection<KeyValuePair<string, FFTPostWeights>>([
-                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": C ", FFTPostWeights.CFilter)]);
+                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": C ", FFTPostWeights.C)]);
                 break;
             default:
                 PostWeightings = !_fFTService.IsVibration ? new MvxObservableCollection<KeyValuePair<string, FFTPostWeights>>([
-                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": A ", FFTPostWeights.AFilter),
-                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": C ", FFTPostWeights.CFilter),
-                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": Z ", FFTPostWeights.ZFilter)]) : new MvxObservableCollection<KeyValuePair<string, FFTPostWeights>>([
-                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": Z ", FFTPostWeights.ZFilter)]);
+                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": A ", FFTPostWeights.A),
+                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": C ", FFTPostWeights.C),
+                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": Z ", FFTPostWeights.Z)]) : new MvxObservableCollection<KeyValuePair<string, FFTPostWeights>>([
+                    new KeyValuePair<string, FFTPostWeights>(GetText("WeightingShort") + ": Z ", FFTPostWeights.Z)]);
                 break;
         }
 
@@ -115,32 +115,32 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
                 if (!MainTableToggleButton) _mainTableWasSelected = false;
                 switch (_projectService.CurrentProject.SelectedCalculation.CalculationType)
                 {
-                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.Narrowband3D:
+                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityFFT:
                         MainSpectrumToggleButton = true;
                         SpectrumType = SpectrumTypes.FFT;
                         if (!FFTSpectrumViewModel.ToneTableToggled) FFTSpectrumViewModel.ToneTableToggled = true;
                         break;
-                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ThirdOctave3D:
+                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityCPB:
                         MainSpectrumToggleButton = true;
                         SpectrumType = SpectrumTypes.CPB;
                         if (!SpectrumGroupViewModel.ToneTableToggled) SpectrumGroupViewModel.ToneTableToggled = true;
                         break;
-                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.Narrowband2D:
+                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityFFT:
                         MainSpectrumToggleButton = true;
                         SpectrumType = SpectrumTypes.FFT;
                         if (!FFTSpectrumViewModel.ToneTableToggled) FFTSpectrumViewModel.ToneTableToggled = true;
                         break;
-                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ThirdOctave2D:
+                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityCPB:
                         MainSpectrumToggleButton = true;
                         SpectrumType = SpectrumTypes.CPB;
                         if (!SpectrumGroupViewModel.ToneTableToggled) SpectrumGroupViewModel.ToneTableToggled = true;
                         break;
-                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.Overall:
+                    case global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.None:
                         break;
                 }
 
-                // Every selected calculation shows the result table, including Overall, which
-                // leaves the spectrum untouched.
+                // Every selected calculation shows the result table, including the non-tonal
+                // ones, which leave the spectrum untouched.
                 MainTableToggleButton = true;
             }
 
@@ -193,22 +193,22 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
                     break;
                 }
 
-            if (calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.Narrowband2D) UpdateFFT();
+            if (calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityFFT) UpdateFFT();
             if (IsCalculationTone)
             {
                 // Tonal calculations restore the FFT span and lines, or the CPB spectrum
                 // parameter, they were computed with, so the display matches the stored result.
                 var calcSetup = JsonConvert.DeserializeObject<CalculationSetup>(calculation.CalculationSetup);
                 calcSetup.UpdateSettings(_programSettings, calculation);
-                if (calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.Narrowband2D ||
-                    calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.Narrowband3D)
+                if (calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityFFT ||
+                    calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityFFT)
                 {
                     _fFTService.Span = calcSetup.FFTSpan;
                     _fFTService.Lines = calcSetup.FFTLines;
                 }
 
-                if (calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ThirdOctave2D ||
-                    calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ThirdOctave3D)
+                if (calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityCPB ||
+                    calculation.CalculationType == global::DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityCPB)
                 {
                     SpectrumGroupViewModel.SpectrumSelector1.SelectedIndex =
                         SpectrumGroupViewModel.SpectrumSelector1.ParameterSelection.IndexOf(p =>

@@ -219,7 +219,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                             VD_Difference.Tooltip = _textProvider.GetText("", "", "ResidualBelowMinLevelTooltipShort");
                                             VD_Difference.Status = StatusColor.Warning;
                                         }
-                                        else if (spectrumDoseAddFunction.ResidualCorrectionStatusSpectrum[freqIndex] == ResidualCorrectionStatus.PerformedCorrection)
+                                        else if (spectrumDoseAddFunction.ResidualCorrectionStatusSpectrum[freqIndex] == ResidualCorrectionStatus.Correction)
                                         {
                                             VD_Ambient.Tooltip = _textProvider.GetText("", "", "ResidualCorrectionTooltipShort");
                                             VD_Ambient.Status = StatusColor.Ok;
@@ -266,7 +266,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     VD_Difference.Tooltip = _textProvider.GetText("", "", "ResidualBelowMinLevelTooltipShort");
                                     VD_Difference.Status = StatusColor.Warning;
                                 }
-                                else if (doseAddFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.PerformedCorrection)
+                                else if (doseAddFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.Correction)
                                 {
                                     VD_Ambient.Tooltip = _textProvider.GetText("", "", "ResidualCorrectionTooltipShort");
                                     VD_Ambient.Status = StatusColor.Ok;
@@ -363,7 +363,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     // Cursor rows go last. RemoveRowsAfter stops at a row typed "Cursor", so a
                     // collapse never removes them.
-                    AddCursorRows();
+                    AddCursorRows(false);
                 }
             }
             finally

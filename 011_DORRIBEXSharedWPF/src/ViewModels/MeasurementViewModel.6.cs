@@ -105,7 +105,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
             // Element 0 is always octaves (bandwidth 1) and element 1 is always third octaves
             // (bandwidth 3). Both are returned even when their sets are empty.
-            var result = new (string, int, HashSet<string>, List<string>)[] { (_textProvider.GetText("", "", nameof(Language.FullOctavesContextMenu)), 1, parametersOcatves, frequencyOctave), (_textProvider.GetText("", "", nameof(Language.ThirdOctavesContextMenu)), 3, parametersThird, frequencyThird) };
+            var result = new (string, int, HashSet<string>, List<string>)[] { (_textProvider.GetText("", "", "FullOctavesContextMenu"), 1, parametersOcatves, frequencyOctave), (_textProvider.GetText("", "", "ThirdOctavesContextMenu"), 3, parametersThird, frequencyThird) };
             return result;
         }
 
@@ -281,34 +281,34 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 rowData[i++] = false; // MarkedAsInvalid
                 rowData[i++] = false; // MarkedAsCompared
             }
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.Type)), StringComparison.Ordinal)))
-                rowData[i++] = _textProvider.GetText("", "", nameof(Language.Total));
-            if (IsEnviro && _columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.Color)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "Type"), StringComparison.Ordinal)))
+                rowData[i++] = _textProvider.GetText("", "", "Total");
+            if (IsEnviro && _columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "Color"), StringComparison.Ordinal)))
                 rowData[i++] = "#00000000";
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.ID)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "ID"), StringComparison.Ordinal)))
                 rowData[i++] = id;
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.Name)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "Name"), StringComparison.Ordinal)))
                 rowData[i++] = selectedMeasurement == null ? "" : selectedMeasurement.MeasurementName;
 
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.StartTimeHeader)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "StartTimeHeader"), StringComparison.Ordinal)))
                 rowData[i++] = _dateTimeConverter.Convert(selectedMeasurement.StartDateTimeOffset.DateTime, typeof(string), null, null)?.ToString() + (_projectService.CurrentProject.ShowFastData ? "," + selectedMeasurement.StartDateTimeOffset.DateTime.Millisecond.ToString("D3") : "");
 
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.EndTimeHeader)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "EndTimeHeader"), StringComparison.Ordinal)))
                 rowData[i++] = _dateTimeConverter.Convert(selectedMeasurement.EndDateTimeOffset.DateTime, typeof(string), null, null)?.ToString() + (_projectService.CurrentProject.ShowFastData ? "," + selectedMeasurement.EndDateTimeOffset.DateTime.Millisecond.ToString("D3") : "");
 
             var time = TimeSpan.FromSeconds(selectedMeasurement.ElapsedTime);
             // Elapsed time is the last fixed slot, so i is not advanced after it. For example,
             // 93784.5 s shows as "1.02:03:04", or as "1.02:03:04,500" with fast data.
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", nameof(Language.ElapsedHeader)), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "ElapsedHeader"), StringComparison.Ordinal)))
                 rowData[i] = (time.Days != 0 ? time.Days.ToString() + "." : string.Empty) + (_projectService.CurrentProject.ShowFastData ? $"{time:hh\\:mm\\:ss\\,fff}" : $"{time:hh\\:mm\\:ss}");
 
             foreach (var columnData in _columnsData)
             {
-                if (columnData.Name == nameof(Language.CICStatus) || columnData.Name == "CIC125Hz" || columnData.Name == "CIC1000Hz" || columnData.Name == "CIC4000Hz")
+                if (columnData.Name == "CICStatus" || columnData.Name == "CIC125Hz" || columnData.Name == "CIC1000Hz" || columnData.Name == "CIC4000Hz")
                 {
                     // The CIC status column is filled only for a loaded CIC measurement and stays
                     // empty otherwise. A missing or NaN value shows "---".
-                    if (columnData.Name == nameof(Language.CICStatus) && !selectedMeasurement.IsloadedCICMeasurement)
+                    if (columnData.Name == "CICStatus" && !selectedMeasurement.IsloadedCICMeasurement)
                         rowData[columnData.Index] = new ValueDouble("");
                     else
                     {
@@ -346,10 +346,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     }
                 }
             }
-            int index = _columnsData.IndexOf(x => x.LocalName.StartsWith(_textProvider.GetText("", "", nameof(Language.Overload))));
+            int index = _columnsData.IndexOf(x => x.LocalName.StartsWith(_textProvider.GetText("", "", "Overload")));
             // Overload is shown as "Yes" only when DataValidity is 2.
             if (index >= 0)
-                rowData[index] = new ValueDouble(selectedMeasurement.DataValidity == 2 ? _textProvider.GetText("", "", nameof(Language.Yes)) : "---");
+                rowData[index] = new ValueDouble(selectedMeasurement.DataValidity == 2 ? _textProvider.GetText("", "", "Yes") : "---");
 
             AddSpectrumTotalToRow(ref rowData, selectedMeasurement);
 

@@ -189,12 +189,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             {
                                 NumberOfDecimals = _numbersOfDecimals
                             };
-                            if (metricDoseAdd.ResidualCorrectionStatus == ResidualCorrectionStatus.ResidualBelowMin)
+                            if (metricDoseAdd.ResidualCorrectionStatus == ResidualCorrectionStatus.BelowMinLevel)
                             {
                                 valueDouble.Tooltip = _textProvider.GetText("", "" ,"ResidualBelowMinLevelTooltip");
                                 valueDouble.Status = StatusColor.Error;
                             }
-                            else if (metricDoseAdd.ResidualCorrectionStatus == ResidualCorrectionStatus.CorrectionAdded)
+                            else if (metricDoseAdd.ResidualCorrectionStatus == ResidualCorrectionStatus.Correction)
                             {
                                 // The tooltip shows the result with the residual correction added
                                 // back, formatted with the configured number of decimals.

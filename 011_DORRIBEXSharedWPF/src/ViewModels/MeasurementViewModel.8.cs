@@ -111,12 +111,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         // Yellow marks a residual below the minimum level and gray marks an
                         // applied correction; any other status leaves the value without a tooltip
                         // or colour.
-                        if (spectrumDoseFunction.ResidualCorrectionStatusSpectrum[capturedIndex] == ResidualCorrectionStatus.ResidualBelowMinLevel)
+                        if (spectrumDoseFunction.ResidualCorrectionStatusSpectrum[capturedIndex] == ResidualCorrectionStatus.BelowMinLevel)
                         {
                             v.Tooltip = _textProvider.GetText("", "", "ResidualBelowMinLevelTooltip");
                             v.Status = StatusColor.Yellow;
                         }
-                        else if (spectrumDoseFunction.ResidualCorrectionStatusSpectrum[capturedIndex] == ResidualCorrectionStatus.ResidualCorrectionApplied)
+                        else if (spectrumDoseFunction.ResidualCorrectionStatusSpectrum[capturedIndex] == ResidualCorrectionStatus.Correction)
                         {
                             var residualValue = spectrumDoseFunction.ResidualCorrectionSpectrum[capturedIndex];
                             // The tooltip shows the band value with the residual correction added

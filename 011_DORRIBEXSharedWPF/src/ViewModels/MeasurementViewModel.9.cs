@@ -59,6 +59,7 @@ using Path = System.IO.Path;
 using Rectangle = System.Windows.Shapes.Rectangle;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
+using CalculationType = DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType;
 
 #endregion
 
@@ -207,7 +208,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         // For a residual add-on calculation the marker comes from summing markers over the
         // selected measurements, ordered by start time, rather than from the plot selection.
         // Measurements that failed to load are left out.
-        if (_projectService.CurrentProject.SelectedCalculation is { CalculationType: CalculationType.ResidualAddOn })
+        if (_projectService.CurrentProject.SelectedCalculation is { CalculationType: CalculationType.ResidualCorrection })
         {
           var measurements = _projectService.SelectedMeasurements.Where(m => m.UnexpectedException == null)
             .OrderBy(m => m.StartDateTimeOffset.DateTime).ToList();
@@ -226,8 +227,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
           MeasurementGuids = _projectService.SelectedMeasurements.Select(m => Path.GetFileName(m.MeasurementFolder))
             .ToList(),
           CalculationSetup = JsonConvert.SerializeObject(new CalculationSetup(_programSettings)),
-          Color = ColorHelper.ToOxyColor(marker.MarkerBrush).ToString(),
-          CalculationType = CalculationType.ResidualAddOn,
+          Color = marker.MarkerBrush.ToOxyColor().ToString(),
+          CalculationType = CalculationType.ResidualCorrection,
           FastLogging = _projectService.CurrentProject.ShowFastData,
           MarkerSetup = _markerService.GetMarkerSetupSnapshot(),
           Marker = MarkerDefinition.FromMarker(marker) ?? new MarkerDefinition { Name = marker.Name }
@@ -250,14 +251,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
           item.Duration = marker.ElapsedTime;
           // Below the minimum correction shows red, over the limit shows yellow, and anything else
           // shows green.
-          item.StatusColor = residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.Min
+          item.StatusColor = residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.BelowMinLevel
             ? StatusColor.Red
-            : residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.OverLimit
+            : residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.Correction
               ? StatusColor.Yellow
               : StatusColor.Green;
-          item.StatusText = residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.Min
+          item.StatusText = residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.BelowMinLevel
             ? _textProvider.GetText("", "", "ResidualBelowMinLevelTooltipShort")
-            : residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.OverLimit
+            : residualFunction.ResidualCorrectionStatus == ResidualCorrectionStatus.Correction
               ? string.Format(
                 _textProvider.GetText("",
                   "", "ResidualCorrectionTooltipAssessment"),
@@ -313,7 +314,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
       {
         var marker = _plotService.SelectedMarker;
 
-        if (_projectService.CurrentProject.SelectedCalculation is { CalculationType: CalculationType.ResidualAddOn })
+        if (_projectService.CurrentProject.SelectedCalculation is { CalculationType: CalculationType.ResidualCorrection })
         {
           var calculation = _projectService.CurrentProject.SelectedCalculation;
           // A residual add-on calculation without an explicit marker definition cannot be turned
@@ -339,8 +340,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
           MeasurementGuids = _projectService.SelectedMeasurements
             .Select(m => Path.GetFileName(m.MeasurementFolder)).ToList(),
           CalculationSetup = JsonConvert.SerializeObject(new CalculationSetup(_programSettings)),
-          Color = ColorHelper.ToOxyColor(marker.MarkerBrush).ToString(),
-          CalculationType = CalculationType.Background,
+          Color = marker.MarkerBrush.ToOxyColor().ToString(),
+          CalculationType = CalculationType.BackgroundSound,
           FastLogging = _projectService.CurrentProject.ShowFastData,
           MarkerSetup = _markerService.GetMarkerSetupSnapshot(),
           Marker = MarkerDefinition.FromMarker(marker) ?? new MarkerDefinition { Name = marker.Name }
@@ -392,7 +393,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
       });
 
-    public ICommand PreviewKeyDown => _previewKeyDown ?? (_previewKeyDown = new MvxCommand<object>(OnPreviewKeyDown));
+    public ICommand PreviewKeyDown => _previewKeyDown ?? (_previewKeyDown = new MvxCommand<object>(ViewPlayAudio_KeyDownCommandExecute));
     #endregion
 
     #region Public Methods

@@ -33,7 +33,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels;
 
 public partial class MeasurementViewModel : MvxNotifyPropertyChanged
 {
-    private (string parameterName, int weighting, HashSet<string> weightingsNotAllowed, List<string> valueNamesAdjust)[] _selectedMeasurementSpectrumsParameters;
+    private (string parameterName, int noOfFractions, HashSet<string> weightingsNotAllowed, List<string> valueNamesAdjust)[] _selectedMeasurementSpectrumsParameters;
 
     private const string SetupContextItemId = "SETUP";
 
@@ -88,7 +88,7 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
                         // A sum marker stands for all same-named markers across the selected
                         // measurements, so each one adds its own time span; residual and
                         // residual-background markers with that name are left out.
-                        foreach (Marker marker in meas.Markers.Where(m => m.Name == _plotService.SelectedMarker.Name && m.MarkerType != BKMarkerType.ResidualMarker && m.MarkerType != BKMarkerType.ResidualBackgroundMarker).ToList())
+                        foreach (Marker marker in meas.Markers.Where(m => m.Name == _plotService.SelectedMarker.Name && m.MarkerType != BKMarkerType.Residual && m.MarkerType != BKMarkerType.ResidualBackgroundMarker).ToList())
                         {
                             times.Add((marker.StartTime, marker.EndTime, GetText("Tonality"), meas));
                         }
@@ -469,8 +469,8 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
                     // require that the marker's name is still among the current markers.
                     MarkerRowSelected = _plotService.SelectedMarker != null && _markerService.Markers.Any(c => c.Name == _plotService.SelectedMarker.Name) && String.IsNullOrEmpty(selectedRow.ItemArray[5] as string);
                     RowCanBeDeleted = _plotService.SelectedMarker != null && _markerService.Markers.Any(c => c.Name == _plotService.SelectedMarker.Name) && !String.IsNullOrEmpty(selectedRow.ItemArray[5] as string);
-                    AmbientMarkerSumSelected = (_plotService.SelectedMarker != null && MarkerCalculation.IsSumMarker(_plotService.SelectedMarker) && _plotService.SelectedMarker.MarkerType == BKMarkerType.AmbientMarker) || IsCalculationResidual;
-                    BackgroundMarkerSumSelected = _plotService.SelectedMarker != null && MarkerCalculation.IsSumMarker(_plotService.SelectedMarker) && _plotService.SelectedMarker.MarkerType == BKMarkerType.BackgroundMarker && !_projectService.CurrentProject.ShowFastData;
+                    AmbientMarkerSumSelected = (_plotService.SelectedMarker != null && MarkerCalculation.IsSumMarker(_plotService.SelectedMarker) && _plotService.SelectedMarker.MarkerType == BKMarkerType.Ambient) || IsCalculationResidual;
+                    BackgroundMarkerSumSelected = _plotService.SelectedMarker != null && MarkerCalculation.IsSumMarker(_plotService.SelectedMarker) && _plotService.SelectedMarker.MarkerType == BKMarkerType.Background && !_projectService.CurrentProject.ShowFastData;
 
                     Measurement meas = MarkerCalculation.GetMeasurement(_plotService.SelectedMarker);
                     AudioCanBePlayed = meas != null && meas.AnyAudio && !MarkerCalculation.IsSumMarker(_plotService.SelectedMarker);
@@ -494,9 +494,9 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
                 ValueDouble aa = rowView.Row.ItemArray[i] is ValueDouble ? (ValueDouble)rowView.Row.ItemArray[i] : null;
                 if (aa != null)
                 {
-                    // The selected row is drawn as Cursor while the table has focus and as Dark
-                    // without it; every other row is Normal.
-                    aa.SelectionMode = (rowView == SelectedRow) ? Focused == false ? TableColorEnums.Dark : TableColorEnums.Cursor : TableColorEnums.Normal;
+                    // The selected row is drawn as Selected while the table has focus and as
+                    // Unfocused without it; every other row is Unselected.
+                    aa.SelectionMode = (rowView == SelectedRow) ? Focused == false ? TableColorEnums.Unfocused : TableColorEnums.Selected : TableColorEnums.Unselected;
 
                 }
 

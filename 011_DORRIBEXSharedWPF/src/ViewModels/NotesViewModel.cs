@@ -208,7 +208,7 @@ public class NotesViewModel : BaseAnnotationSideBarViewModel
         // Only unattached notes whose file still exists are listed, because each listed file is
         // read with ReadAllText.
         var annotations = _unattachedAnnotationService.UnattachedAnnotationCollection
-                                                      .Where(x => (x.Type == AnnotationType.Note) && Exists(x.File));
+                                                      .Where(x => (x.Type == AnnotationType.Note) && File.Exists(x.File));
         annotations.Select(x => new NoteListEntry
              {
                  CreationDate = x.Time,

@@ -82,7 +82,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (TargetLevel.Value >= MeasuredLevelValue && MeasuredLevelValue > TargetLevel.Value - UncertaintyValue)
                         PassFail = PassFailEnums.NotApplicable;
                     else
-                        PassFail = difference <= 0 ? PassFailEnums.Passed : PassFailEnums.Failed;
+                        PassFail = difference <= 0 ? PassFailEnums.Ok : PassFailEnums.Fail;
                 }
 
                 // insulation
@@ -95,7 +95,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (TargetLevel.Value <= MeasuredLevelValue && MeasuredLevelValue < TargetLevel.Value + UncertaintyValue)
                         PassFail = PassFailEnums.NotApplicable;
                     else
-                        PassFail = difference >= 0 ? PassFailEnums.Passed : PassFailEnums.Failed;    
+                        PassFail = difference >= 0 ? PassFailEnums.Ok : PassFailEnums.Fail;    
                 }
                
                 

@@ -155,7 +155,7 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
 		}
 
 		var (paramConfigurations, _) = SingleParametersViewModel.GetParameterConfigurations(project.AppSetup, partitionResultItem.Partition, TextProvider, project);
-        project.AllSingleValues.Clear();
+        project.SingleValues.Clear();
 
         // Results are only calculated when CalculationStatus is the default value. Otherwise the
         // dictionary stays empty and every column derived from it stays blank.
@@ -201,9 +201,9 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
 
         if(project != null)
         {
-            // With one-third increments of the reference curve, values show 0 decimals; any other
+            // With 1 dB increments of the reference curve, values show 0 decimals; any other
             // increment shows 1 decimal.
-            int precision = _projectService.CurrentProject.AppSetup.RefCurveIncrement == BACalculation.Precision.OneThird ? 0 : 1;
+            int precision = _projectService.CurrentProject.AppSetup.RefCurveIncrement == BACalculation.Precision.onedB ? 0 : 1;
 
             List<PartitionDragObject> partitionsList = GeneralHelper.CreatePartitionsList(selectedPartitions, _projectService.CurrentProject.AppSetup.PartitionOrder, TextProvider);
             foreach(PartitionDragObject item in partitionsList)

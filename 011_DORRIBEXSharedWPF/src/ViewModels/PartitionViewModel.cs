@@ -266,7 +266,7 @@ public class PartitionViewModel : BaseViewModel
     {
         var testType = (SuppTask)TestTypes.IndexOf(SelectedTestType);
         // Facade tests are refused when the project standard is ISO 10140.
-        if (testType == SuppTask.Facade && _projectService.CurrentProject.AppSetup.Standard == SuppStd.ISO_10140)
+        if (testType == SuppTask.Facade && _projectService.CurrentProject.AppSetup.Standard == SuppStd.ISO10140)
         {
             EnvMessageBox.Show(MyView, GetText("NotPossibleISO10140"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
             return;

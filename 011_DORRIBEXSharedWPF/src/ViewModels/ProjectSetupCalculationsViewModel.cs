@@ -99,8 +99,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public MvxObservableCollection<KeyValuePair<string, BACalculation.Precision>> RefCurveIncrementList { get; } =
             new MvxObservableCollection<KeyValuePair<string, BACalculation.Precision>>(new KeyValuePair<string, BACalculation.Precision>[]
             {
-                new KeyValuePair<string, BACalculation.Precision>("1 dB", BACalculation.Precision.dB_1),
-                new KeyValuePair<string, BACalculation.Precision>($"{0.1} dB", BACalculation.Precision.dB_0_1)
+                new KeyValuePair<string, BACalculation.Precision>("1 dB", BACalculation.Precision.onedB),
+                new KeyValuePair<string, BACalculation.Precision>($"{0.1} dB", BACalculation.Precision.tenthdB)
             });
 
         public bool EnsembleAveraging
@@ -212,10 +212,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             // Any floor type other than Wood reads as index 1. On write, any index other than 0
             // becomes Stone.
-            get => _project.AppSetup.FloorType == BACalculation.FloorType.Wood ? 0 : 1;
+            get => _project.AppSetup.FloorType == BACalculation.FloorType.wood ? 0 : 1;
             set
             {
-                _projectService.UpdateAppSetup(nameof(_project.AppSetup.FloorType), value == 0 ? BACalculation.FloorType.Wood : BACalculation.FloorType.Stone);
+                _projectService.UpdateAppSetup(nameof(_project.AppSetup.FloorType), value == 0 ? BACalculation.FloorType.wood : BACalculation.FloorType.stone);
                 this.RaisePropertyChanged(nameof(FloorType));
             }
         }

@@ -909,7 +909,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         public IList<string> ExitationValues =>
             new List<string>
-                { this[nameof(Excitation.Continuous)], this[nameof(Excitation.Interrupted)] };
+                { this[nameof(Excitation.Continuous)], this[nameof(Excitation.InterruptedNoise)] };
 
         /// <summary>
         /// Selected ExitationValue
@@ -922,7 +922,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
             set
             {
-                _projectService.UpdateAppSetup(nameof(_project.AppSetup.Excitation), value == 0? Excitation.Continuous : Excitation.Interrupted);
+                _projectService.UpdateAppSetup(nameof(_project.AppSetup.Excitation), value == 0? Excitation.Continuous : Excitation.InterruptedNoise);
                 RaisePropertyChanged(nameof(SelectedExitationValueIndex));
                 RaisePropertyChanged(nameof(T2TriggerLevelEnabled));
                 RaisePropertyChanged(nameof(T2NumberOfDecaysEnabled));
@@ -941,7 +941,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// Measurement setup T2 number of decay enabled
         /// flag.
         /// </summary>
-        public bool T2NumberOfDecaysEnabled => _project.AppSetup.Excitation == Excitation.Interrupted ? true : false;
+        public bool T2NumberOfDecaysEnabled => _project.AppSetup.Excitation == Excitation.InterruptedNoise ? true : false;
 
         /// <summary>
         /// Number of decays
@@ -989,7 +989,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     
                 // The value is written to a different field depending on excitation, while the
                 // getter always reads TriggerLevelCurrent.
-                if (_project.AppSetup.Excitation == Excitation.Interrupted)
+                if (_project.AppSetup.Excitation == Excitation.InterruptedNoise)
                     _projectService.UpdateAppSetup(nameof(_project.AppSetup.TriggerLevelInterrupted), (float) value);
                 else  
                     _projectService.UpdateAppSetup(nameof(_project.AppSetup.TriggerLevel), (float) value);
@@ -1014,7 +1014,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // Interrupted.
                 if (_project.AppSetup.MeasurementModeT2 == MeasurementMode.Serial)
                 {
-                    _projectService.UpdateAppSetup(nameof(_project.AppSetup.Excitation), Excitation.Interrupted);
+                    _projectService.UpdateAppSetup(nameof(_project.AppSetup.Excitation), Excitation.InterruptedNoise);
                 }
                 // Single mode clears the T2 serial band list.
                 if (_project.AppSetup.MeasurementModeT2 == MeasurementMode.Parallel)

@@ -50,7 +50,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// Null-safe unlike the other getters, so this is false when no project or app setup is
         /// present.
         /// </summary>
-        public bool IsSRMicEnabled => _project?.AppSetup?.SpcIndoorMethod == IndoorMethod.Discrete;
+        public bool IsSRMicEnabled => _project?.AppSetup?.SpcIndoorMethod == IndoorMethod.DiscretePoints;
 
         public IList<string> IndoorMethodEntries => new List<string>
         {
@@ -60,10 +60,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         public int SelectedIndoorMethodIndex
         {
-            get => _project.AppSetup.SpcIndoorMethod == IndoorMethod.Discrete ? 0 : 1;
+            get => _project.AppSetup.SpcIndoorMethod == IndoorMethod.DiscretePoints ? 0 : 1;
             set
             {
-                var selected = value == 0 ? IndoorMethod.Discrete : IndoorMethod.Scanning;
+                var selected = value == 0 ? IndoorMethod.DiscretePoints : IndoorMethod.Scanning;
                 if (selected != _project.AppSetup.SpcIndoorMethod)
                 {
                     _projectService.UpdateAppSetup("SpcIndoorMethod", selected);
@@ -126,7 +126,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // In discrete mode the count must be 5..10; in scanning mode only 1 is allowed,
                 // and any other value shows the locked-setting message instead of the range
                 // message.
-                if (_project.AppSetup.SpcIndoorMethod == IndoorMethod.Discrete && !ValidateNumber(value, 5, 10))
+                if (_project.AppSetup.SpcIndoorMethod == IndoorMethod.DiscretePoints && !ValidateNumber(value, 5, 10))
                 {
                     RaisePropertyChanged(nameof(NoOfSRMicPerSource));
                     return;

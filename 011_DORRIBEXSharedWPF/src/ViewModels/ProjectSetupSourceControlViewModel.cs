@@ -121,7 +121,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             get
             {
-                return _project.AppSetup.Excitation == Core.Models.PostProcessing.Enumerations.Excitation.Interrupted;
+                return _project.AppSetup.Excitation == Core.Models.PostProcessing.Enumerations.Excitation.InterruptedNoise;
             }
         }
 

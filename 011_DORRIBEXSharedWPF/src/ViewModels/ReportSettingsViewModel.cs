@@ -1,4 +1,5 @@
 using MvvmCross;
+using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System.ComponentModel;
 
@@ -15,6 +16,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private readonly IProgramSettings _programSettings;
         private string _localizableString;
         private bool _reportSettingsHideCursorValues;
+        private TreeViewNode _selectedNode;
 
         #endregion
 
@@ -37,6 +39,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 _programSettings.ReportSettingsHideCursorValues = value;
                 OnPropertyManuallyModified(new PropertyChangedEventArgs(nameof(ReportSettingsHideCursorValues)));
             }
+        }
+
+        /// <summary>The building acoustics tree node (partition) whose report is set up.</summary>
+        public TreeViewNode SelectedNode
+        {
+            get => _selectedNode;
+            set => SetProperty(ref _selectedNode, value);
         }
 
         #endregion

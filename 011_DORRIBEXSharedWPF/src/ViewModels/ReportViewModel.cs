@@ -6,6 +6,7 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Services;
 using Microsoft.Web.WebView2.Wpf;
 using System;
+using System.ComponentModel;
 using System.Linq;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
@@ -39,6 +40,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private bool _useWordInterop;
         private FormatEntry _selectedFormat;
         private WebView2 _webView;
+        private bool _hideSelector;
         #endregion
 
         #region properties
@@ -110,9 +112,20 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // format.
                 UseWordInterop = value.Format == Format.PDF;
                 _programsettings.ReportFormat = value.Format;
-                SetProperty(ref _selectedFormat, value);
+                if (SetProperty(ref _selectedFormat, value))
+                    PropertyManuallyModified?.Invoke(this, new PropertyChangedEventArgs(nameof(SelectedFormat)));
             }
         }
+
+        /// <summary>Hides the PDF/HTML format selector of the preview.</summary>
+        public bool HideSelector
+        {
+            get => _hideSelector;
+            set => SetProperty(ref _hideSelector, value);
+        }
+
+        /// <summary>Raised when the user picks another format, so the preview is made again.</summary>
+        public event SettingsViewModel.PropertyManuallyModifiedEventHandler? PropertyManuallyModified;
         public MvxObservableCollection<FormatEntry> Formats
         {
             get;

@@ -106,7 +106,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private void MarkersReloaded(object sender)
         {
             ResidualCalculationSelected = _projectService?.CurrentProject?.SelectedCalculation is Calculation calc
-              && calc.CalculationType == CalculationType.Residual;
+              && calc.CalculationType == CalculationType.ResidualCorrection;
 
             if (ResidualCalculationSelected == true)
             {
@@ -220,7 +220,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
 
                 ResidualCalculationSelected = _projectService?.CurrentProject?.SelectedCalculation is Calculation calc
-              && calc.CalculationType == CalculationType.Residual;
+              && calc.CalculationType == CalculationType.ResidualCorrection;
 
                 if (_projectService.CurrentProject is not null)
                 {
@@ -232,10 +232,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     UpdateResidualCorrection();
                 }
             }
-            else if (e.PropertyName == nameof(IProjectService.SelectedCalculation))
+            else if (e.PropertyName == nameof(IProject.SelectedCalculation))
             {
                 ResidualCalculationSelected = _projectService?.CurrentProject?.SelectedCalculation is Calculation calc
-                    && calc.CalculationType == CalculationType.Residual;
+                    && calc.CalculationType == CalculationType.ResidualCorrection;
 
                 PopulateDropdownLists();
             }
@@ -298,8 +298,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             StandardsList = new MvxObservableCollection<KeyValuePair<string, ResidualCorrectionStandards>>
             {
-                new(_textProvider.GetText("", "", "ResidualCorrectionStandardISO1996"), ResidualCorrectionStandards.ISO1996),
-                new(_textProvider.GetText("", "", "ResidualCorrectionStandardISO140"), ResidualCorrectionStandards.ISO140),
+                new(_textProvider.GetText("", "", "ResidualCorrectionStandardISO1996"), ResidualCorrectionStandards.ISO1996_2),
+                new(_textProvider.GetText("", "", "ResidualCorrectionStandardISO140"), ResidualCorrectionStandards.ISO140_4),
                 new(_textProvider.GetText("", "", "ResidualCorrectionStandardBS4142"), ResidualCorrectionStandards.BS4142),
                 new(_textProvider.GetText("", "", "ResidualCorrectionStandardUserDefined"), ResidualCorrectionStandards.UserDefined),
             };
@@ -398,12 +398,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             _settingDefaults = true;
             switch (SelectedStandard.Value)
             {
-                case ResidualCorrectionStandards.ISO1996:
+                case ResidualCorrectionStandards.ISO1996_2:
                     MinimumLevelDifference = "3";
                     MaximumLevelDifference = "10";
                     MaximumCorrection = "0";
                     break;
-                case ResidualCorrectionStandards.ISO140:
+                case ResidualCorrectionStandards.ISO140_4:
                     MinimumLevelDifference = "6";
                     MaximumLevelDifference = "10";
                     // The float is formatted with the current culture, and the setter parses with

@@ -168,7 +168,7 @@ public class ReverberationViewModel : BaseResultTableViewModel
         else if (SelectedRowIndex == 0)
             return null;
         // Only a non-empty EXCLUDE marker counts; the last one wins when several exist.
-        return ProjectService?.CurrentProject?.CurrentMeasurement?.Markers?.LastOrDefault(m => m.MarkerType == BKMarkerType.EXCLUDE && m.StartTime != m.EndTime);
+        return ProjectService?.CurrentProject?.CurrentMeasurement?.Markers?.LastOrDefault(m => m.MarkerType == BKMarkerType.Exclude && m.StartTime != m.EndTime);
     }
     private DecayFunction? GetDecayFunction(Marker? totalMinusExclude)
     {
@@ -483,7 +483,7 @@ public class ReverberationViewModel : BaseResultTableViewModel
                     measurement.InitializeData();
                 measurement.IsLoadedFromFile = true;
                 DecayViewModel.SetupBroadbandCollection();
-                var totalMinusExclude = measurement.Markers?.LastOrDefault(m => m.MarkerType == BKMarkerType.EXCLUDE);
+                var totalMinusExclude = measurement.Markers?.LastOrDefault(m => m.MarkerType == BKMarkerType.Exclude);
                 // A measurement without an EXCLUDE marker stops the whole update, so later
                 // measurements in the list are not drawn.
                 if (totalMinusExclude == null)

@@ -221,8 +221,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             // The tooltips must be loaded before any IsMaximized assignment, otherwise the bound
             // tooltip would show the empty initial text.
-            _maximizetooltip = _textProvider.GetText(ResultsResources.ResourceManager, "", "MaximizeView");
-            _minimizetooltip = _textProvider.GetText(ResultsResources.ResourceManager, "", "MinimizeView");
+            _maximizetooltip = _textProvider.GetText("", "", "MaximizeView");
+            _minimizetooltip = _textProvider.GetText("", "", "MinimizeView");
 
             LsMaximizeCommand = new MvxCommand(() => MaximizeDisplay("Ls"));
             LrMaximizeCommand = new MvxCommand(() => MaximizeDisplay("Lr"));
@@ -336,8 +336,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             ViewsCollection[SuppFunc.Ls].Title = GetText("Ls");
             ViewsCollection[SuppFunc.Lr].Title = GetText("Lr");
             ViewsCollection[SuppFunc.Lb].Title = GetText("Lb");
-            _maximizetooltip = _textProvider.GetText(ResultsResources.ResourceManager, "", "MaximizeView");
-            _minimizetooltip = _textProvider.GetText(ResultsResources.ResourceManager, "", "MinimizeView");
+            _maximizetooltip = _textProvider.GetText("", "", "MaximizeView");
+            _minimizetooltip = _textProvider.GetText("", "", "MinimizeView");
             RaisePropertyChanged("LocalizableString");
         }
 
@@ -666,8 +666,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             int startIndex = 0;
             // Column names are compared with the localized texts, so this check follows the
             // current language.
-            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText(ResultsResources.ResourceManager, "", "Type"), StringComparison.Ordinal))
-                || _columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText(ResultsResources.ResourceManager, "", "Position"), StringComparison.Ordinal)))
+            if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "Type"), StringComparison.Ordinal))
+                || _columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "Position"), StringComparison.Ordinal)))
             {
                 if (average != null)
                 {

@@ -208,7 +208,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // type held by the plot service.
             SelectedSearchType = SearchTypeList.FirstOrDefault(p => p.Value == SearchTypes.None);
             SetToneSearchTypeList();
-            SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.CPB);
+            SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.ThirdOctaves);
             // The dictionaries are recreated empty before ProjectChanged fills them. This keeps
             // localized keys from a previous language from surviving.
             TriggerParameterNames = new Dictionary<string, (WeatherUnit WeatherUnit, bool UseEngineeringUnit)>();
@@ -244,8 +244,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SearchTypeList = new MvxObservableCollection<KeyValuePair<string, SearchTypes>>
                 {    
                     new(GetText("None"), SearchTypes.None),
-                    new(GetText("LevelTrigger"), SearchTypes.Level),
-                    new(GetText("Impulsivity"), SearchTypes.Impulse),
+                    new(GetText("LevelTrigger"), SearchTypes.LevelTrigger),
+                    new(GetText("Impulsivity"), SearchTypes.Impulsivity),
                 };
 
                 // If the current plot service type is not in the reduced fast-data list, the
@@ -258,11 +258,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SearchTypeList = new MvxObservableCollection<KeyValuePair<string, SearchTypes>>
                 {    
                     new(GetText("None"), SearchTypes.None),
-                    new(GetText("LevelTrigger"), SearchTypes.Level),
-                    new(GetText("Tonality"), SearchTypes.Tone),
+                    new(GetText("LevelTrigger"), SearchTypes.LevelTrigger),
+                    new(GetText("Tonality"), SearchTypes.Tonality),
                     new(GetText("Difference"), SearchTypes.Difference),
                     new(GetText("LowFrequencyProfileSearch"), SearchTypes.LowFrequency),
-                    new(GetText("Impulsivity"), SearchTypes.Impulse),
+                    new(GetText("Impulsivity"), SearchTypes.Impulsivity),
                     new(GetText("TimeBlocks"), SearchTypes.TimeBlocks),
                 };
 
@@ -279,7 +279,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             ToneSearchTypeList = new MvxObservableCollection<KeyValuePair<string, ToneSearchTypes>>
             {
-                new(GetText("BasedOnOctaves"), ToneSearchTypes.CPB)
+                new(GetText("BasedOnOctaves"), ToneSearchTypes.ThirdOctaves)
             };
 
             // FFT tone search is offered only when audio for analysis is present, which
@@ -291,7 +291,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             MoreToneSearchTypes = ToneSearchTypeList.Count() > 1;
             // The current CPB or FFT choice is kept when it is still offered. If FFT is gone,
             // FirstOrDefault gives a default pair, and IsCPB then reads false.
-            SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(t => t.Value == (IsCPB ? ToneSearchTypes.CPB : ToneSearchTypes.FFT));
+            SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(t => t.Value == (IsCPB ? ToneSearchTypes.ThirdOctaves : ToneSearchTypes.FFT));
         }
 
         private void SetImpulseSearchTypeList()
@@ -518,8 +518,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             if (weatherUnit.Name == "WindSpeed")
             {
-                _windSpeedLowValue = isSi ? _windSpeedLowValue.GetWeatherValue("WindSpeed", ParameterUnit.KiloMeterPerHour, ParameterUnit.MeterPerSecond) : _windSpeedLowValue.GetWeatherValue("WindSpeed", ParameterUnit.MeterPerSecond, ParameterUnit.KiloMeterPerHour);
-                _windSpeedHighValue = isSi ? _windSpeedHighValue.GetWeatherValue("WindSpeed", ParameterUnit.KiloMeterPerHour, ParameterUnit.MeterPerSecond) : _windSpeedHighValue.GetWeatherValue("WindSpeed", ParameterUnit.MeterPerSecond, ParameterUnit.KiloMeterPerHour);
+                _windSpeedLowValue = isSi ? _windSpeedLowValue.GetWeatherValue("WindSpeed", ParameterUnit.KiloMeterPerHour, ParameterUnit.MetersPerSecond) : _windSpeedLowValue.GetWeatherValue("WindSpeed", ParameterUnit.MetersPerSecond, ParameterUnit.KiloMeterPerHour);
+                _windSpeedHighValue = isSi ? _windSpeedHighValue.GetWeatherValue("WindSpeed", ParameterUnit.KiloMeterPerHour, ParameterUnit.MetersPerSecond) : _windSpeedHighValue.GetWeatherValue("WindSpeed", ParameterUnit.MetersPerSecond, ParameterUnit.KiloMeterPerHour);
                 // These setters treat the converted text as user input. They convert to SI again,
                 // clamp it, save it and push it to the plot service.
                 WindSpeedHigh = _windSpeedHighValue.ToString();
@@ -559,7 +559,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // impulse search has no start slope, so the slope stays disabled for it.
                 SetProperty(ref _isTriggerEnabled, value);
                 UseMinimumDuration = value && !UseSlicedTonalitySearch;
-                SlopeEnabled = TriggerEnabled && !(SelectedSearchType.Value == SearchTypes.Impulse && SelectedImpulseSearchType.Value == ImpulseSearchTypes.FFT);
+                SlopeEnabled = TriggerEnabled && !(SelectedSearchType.Value == SearchTypes.Impulsivity && SelectedImpulseSearchType.Value == ImpulseSearchTypes.FFT);
             }
         }
 
@@ -634,7 +634,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             // Tonality search never uses engineering units, so the vibration flag and the texts
             // are left as they are for it.
-            if (TriggerParameterNames != null && _plotService != null && SelectedSearchType.Value != SearchTypes.Tone)
+            if (TriggerParameterNames != null && _plotService != null && SelectedSearchType.Value != SearchTypes.Tonality)
             {
                 // When nothing valid is selected, the pair (null, false) is used, so the search is
                 // treated as non-vibration.
@@ -660,7 +660,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             _plotService.ProfileSearchDescription = string.Empty;
             switch (searchType)
             {
-                case SearchTypes.Level:
+                case SearchTypes.LevelTrigger:
                     var triggerParameterName = SelectedTriggerParameterIndex >= 0 && SelectedTriggerParameterIndex < TriggerParameterNames?.Count() ? TriggerParameterNames.ElementAt(SelectedTriggerParameterIndex).Key : String.Empty;
                     // In Level mode the text follows the selected start slope: Rising shows ">"
                     // and Falling shows "<". For example, a trigger level of 80 with Rising gives
@@ -668,7 +668,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     var triggerLevel = UseEngineeringUnit ? _plotService.TriggerLevel.ToEngineeringUnitString("f2") : _plotService.TriggerLevel.ToString("f2"); ;
                     _plotService.ProfileSearchDescription = $"{triggerParameterName}{(_plotService.SelectedStartSlopeType == StartSlopeTypes.Rising ? " > " : " < ")}{triggerLevel} {(UseEngineeringUnit ? UnitHelper.UnitVibration : "dB")}";
                     break;
-                case SearchTypes.Tone:
+                case SearchTypes.Tonality:
                     if (IsCPB && SelectedToneParameterIndex != -1)
                         _plotService.ProfileSearchDescription = $"{GetText("ToneDIN")}: {ToneParameterNames.ElementAt(SelectedToneParameterIndex).Key}, ";
                     break;
@@ -686,7 +686,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 case SearchTypes.LowFrequency:
                     _plotService.ProfileSearchDescription = $"LCeq-LAeq{(_plotService.SelectedStartSlopeType == StartSlopeTypes.Rising ? " > " : " < ")}{_plotService.LowFrequencyLevel:f2} dB";
                     break;
-                case SearchTypes.Impulse:
+                case SearchTypes.Impulsivity:
                     if (SelectedSimpleImpulseParameterIndex != -1)
                         _plotService.ProfileSearchDescription = $"{SimpleImpulseParameterNames.ElementAt(SelectedSimpleImpulseParameterIndex).Key}{(_plotService.SelectedStartSlopeType == StartSlopeTypes.Rising ? " > " : " < ")}{_plotService.SimpleImpulseLevel:f2} dB";
                     break;
@@ -716,7 +716,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     _plotService.ProfileSearchDescription = $"{GetText("TimeBlocks")}. {GetText("Duration")}: ";
                     break;
             }
-            if (searchType == SearchTypes.Tone)
+            if (searchType == SearchTypes.Tonality)
                 AnalyzeButtonTooltip = GetText("AnalyzeButtonTooltip");
             else
                 AnalyzeButtonTooltip = GetText("AnalyzeButtonImpulsesTooltip");
@@ -1003,7 +1003,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var windSpeedUnit = _programSettings?.WeatherUnits?.FirstOrDefault(w => w.Name == "WindSpeed");
             // Wind speed is converted only when a WindSpeed unit exists and it is not "SI". toSI
             // true converts from the display unit to SI, and false converts back.
-            return windSpeedUnit == null ? self : windSpeedUnit.Unit == "SI" ? self : toSI ? self.GetWeatherValue("WindSpeed", ParameterUnit.KiloMeterPerHour, ParameterUnit.MeterPerSecond) : self.GetWeatherValue("WindSpeed", ParameterUnit.MeterPerSecond, ParameterUnit.KiloMeterPerHour);
+            return windSpeedUnit == null ? self : windSpeedUnit.Unit == "SI" ? self : toSI ? self.GetWeatherValue("WindSpeed", ParameterUnit.KiloMeterPerHour, ParameterUnit.MetersPerSecond) : self.GetWeatherValue("WindSpeed", ParameterUnit.MetersPerSecond, ParameterUnit.KiloMeterPerHour);
         }
 
         public string RainfallLow
@@ -1407,17 +1407,17 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (!SetProperty(ref _selectedSearchType, value))
                     return;
                 TriggerEnabled = SelectedSearchType.Value != SearchTypes.None;
-                if (SelectedSearchType.Value == SearchTypes.Level)
+                if (SelectedSearchType.Value == SearchTypes.LevelTrigger)
                     LevelDataSelected = true;
                 else if (SelectedSearchType.Value == SearchTypes.Weather)
                     WeatherDataSelected = true;
-                else if (SelectedSearchType.Value == SearchTypes.Tone)
+                else if (SelectedSearchType.Value == SearchTypes.Tonality)
                     ToneDataSelected = true;
                 else if (SelectedSearchType.Value == SearchTypes.Difference)
                     DifferenceDataSelected = true;
                 else if (SelectedSearchType.Value == SearchTypes.LowFrequency)
                     LowFrequencyDataSelected = true;
-                else if (SelectedSearchType.Value == SearchTypes.Impulse)
+                else if (SelectedSearchType.Value == SearchTypes.Impulsivity)
                     SimpleImpulseDataSelected = true;
                 else if (SelectedSearchType.Value == SearchTypes.TimeBlocks)
                     TimeBlocksSelected = true;
@@ -1456,7 +1456,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // While tonality search is active, the trigger selection is not pushed to the plot
                 // service. This keeps trigger changes from overwriting the profile search
                 // description of the tone search.
-                if (_plotService != null && SelectedSearchType.Value != SearchTypes.Tone)
+                if (_plotService != null && SelectedSearchType.Value != SearchTypes.Tonality)
                 {
                     // The plot service gets null when nothing is selected or the index is beyond
                     // the list. This happens while the dictionaries are swapped during a rebuild,
@@ -1600,7 +1600,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // The tone parameter is pushed only while tonality search is the selected
                     // type. When ToneDataSelected later becomes true, it resets the index so the
                     // setter runs again in that mode.
-                    if (SelectedSearchType.Value == SearchTypes.Tone)
+                    if (SelectedSearchType.Value == SearchTypes.Tonality)
                         _plotService.ToneParameter = ToneParameterNames.Count <= value || value == -1 ? null : ToneParameterNames.ElementAt(value).Value.Name;
                 }
             }
@@ -1662,7 +1662,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             set
             {
                 SetProperty(ref _selectedDifferenceParameterIndex, value);
-                if (_plotService != null && SelectedSearchType.Value != SearchTypes.Tone)
+                if (_plotService != null && SelectedSearchType.Value != SearchTypes.Tonality)
                 {
                     // There is no upper-bound check here, so callers must pass -1 or an index
                     // inside DifferenceParameterNames. SetDefaultParameters and MarkersReloaded
@@ -1776,7 +1776,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             set
             {
                 SetProperty(ref _selectedSimpleImpulseParameterIndex, value);
-                if (_plotService != null && SelectedSearchType.Value != SearchTypes.Tone)
+                if (_plotService != null && SelectedSearchType.Value != SearchTypes.Tonality)
                 {
                     // Callers must pass -1 or an index inside SimpleImpulseParameterNames, because
                     // ElementAt is not bounds-checked here.
@@ -2210,7 +2210,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // CommandExecuter reads it to tell a CPB echo caused by this publish apart
                     // from a CPB command the user started.
                     _sendingToneSearchTypeMessage = true;
-                    _messenger.Publish(new ChangeToneSearchTypeMessage(this, IsCPB ? ToneSearchTypes.CPB : ToneSearchTypes.FFT));
+                    _messenger.Publish(new ChangeToneSearchTypeMessage(this, IsCPB ? ToneSearchTypes.ThirdOctaves : ToneSearchTypes.FFT));
                     _sendingToneSearchTypeMessage = false;
                 }
                 RaisePropertyChanged(() => IsCPB);
@@ -2234,7 +2234,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// <summary>
         ///     Gets if cpb is selected as tone search type.
         /// </summary>
-        public bool IsCPB => SelectedToneSearchType.Value == ToneSearchTypes.CPB;
+        public bool IsCPB => SelectedToneSearchType.Value == ToneSearchTypes.ThirdOctaves;
 
         private void CommandExecuter(CommandMessage commandMessage)
         {
@@ -2253,7 +2253,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     Task.Run(async () => InvokeOnMainThreadAsync(async () =>
                     {
                         await Task.Delay(1).ConfigureAwait(true);//NOTE FIRST HAS TO FINISH
-                        SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.CPB);
+                        SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.ThirdOctaves);
                     }, true));
                     return;
                 }
@@ -2261,7 +2261,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (parameterString == "SpectrumTypeFFT")
                     SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.FFT);
                 else if (parameterString == "SpectrumTypeCPB")
-                    SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.CPB);
+                    SelectedToneSearchType = ToneSearchTypeList.FirstOrDefault(p => p.Value == ToneSearchTypes.ThirdOctaves);
             }
         }
         /// <summary>
@@ -2285,7 +2285,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     _plotService.IsImpulseSearchFastBased = value.Value == ImpulseSearchTypes.FFT;
                 RaisePropertyChanged(() => IsFast);
                 RaisePropertyChanged(() => IsFastButLogged);
-                SlopeEnabled = TriggerEnabled && !(SelectedSearchType.Value == SearchTypes.Impulse && SelectedImpulseSearchType.Value == ImpulseSearchTypes.FFT);
+                SlopeEnabled = TriggerEnabled && !(SelectedSearchType.Value == SearchTypes.Impulsivity && SelectedImpulseSearchType.Value == ImpulseSearchTypes.FFT);
             }
         }
 
@@ -2321,7 +2321,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void UpdateParameters()
         {
-            if (SelectedSearchType.Value == SearchTypes.Level)
+            if (SelectedSearchType.Value == SearchTypes.LevelTrigger)
             {
                 TriggerLevel = UseEngineeringUnit ? _plotService.TriggerLevel.ToEngineeringUnitString("f2") : _plotService.TriggerLevel.ToString("f2");
                 var isCrestfactor = TriggerParameterNames != null && TriggerParameterNames.Count > 0 && SelectedTriggerParameterIndex != -1 && SelectedTriggerParameterIndex < TriggerParameterNames.Count && TriggerParameterNames.ElementAt(SelectedTriggerParameterIndex).Value.WeatherUnit.Name.Contains("Crestfactor");

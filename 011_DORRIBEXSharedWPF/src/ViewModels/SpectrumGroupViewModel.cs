@@ -485,7 +485,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var spectrum1 = GetSpectrum(meas1, Tones ? SpectrumSelector2?.Mode : SpectrumSelector1?.Mode, Tones ? SpectrumSelector2?.Parameter : SpectrumSelector1?.Parameter);
             var spectrum2 = GetSpectrum(meas2, SpectrumSelector2?.Mode, SpectrumSelector2?.Parameter);
 
-            var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(spectrum2?.BBParameters, spectrum1?.BBParameters);
+            var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(new[] { spectrum2?.BBParameters, spectrum1?.BBParameters });
             
             CPBSpectrum baseSpectrum = null;
             var specList = new List<CPBSpectrum> { spectrum1, spectrum2 };
@@ -572,7 +572,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var spectrum1 = GetSpectrum(meas1, spectrumSelector.Mode, spectrumSelector.Parameter);
             var spectrum2 = GetSpectrum(meas2, otherSelector.Mode, otherSelector.Parameter);
 
-            var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(spectrum2?.BBParameters, spectrum1?.BBParameters);
+            var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(new[] { spectrum2?.BBParameters, spectrum1?.BBParameters });
 
             UpdateLegends();
 
@@ -726,7 +726,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     var spectrum1 = GetSpectrum(meas1, spectrumSelector.Mode, spectrumSelector.Parameter);
                     var spectrum2 = GetSpectrum(meas2, otherSelector.Mode, otherSelector.Parameter);
 
-                    var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(spectrum2?.BBParameters, spectrum1?.BBParameters);
+                    var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(new[] { spectrum2?.BBParameters, spectrum1?.BBParameters });
 
                     (spectrumSelector.Frequency, spectrumSelector.DB) = GetFrequencyAndDb(new[] { spectrum1, spectrum2 },
                         SpectrumGraphViewModel.SelectedIndex, SpectrumGraphViewModel.Category, weightings.Select(x => x.Item1));
@@ -756,7 +756,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 var spectrum1 = GetSpectrum(meas1, spectrumSelector.Mode, spectrumSelector.Parameter);
                 var spectrum2 = GetSpectrum(meas2, otherSelector.Mode, otherSelector.Parameter);
 
-                var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(spectrum2?.BBParameters, spectrum1?.BBParameters);
+                var weightings = CPBSpectrumHelpers.GetUniqueOrderedAcousticalWeightings(new[] { spectrum2?.BBParameters, spectrum1?.BBParameters });
 
                 UpdateLegends();
                 (spectrumSelector.Frequency, spectrumSelector.DB) = GetFrequencyAndDb(new[] { spectrum1, spectrum2 },

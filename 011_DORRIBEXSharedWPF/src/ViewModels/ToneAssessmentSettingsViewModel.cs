@@ -166,7 +166,7 @@ public class ToneAssessmentSettingsViewModel: SettingsViewModel
         /// <summary>
         /// Indicates whether ToneSeek Criterion is to be used
         /// </summary>
-        public bool UseToneSeekCriterion => SelectedStandard.Value == ToneAssesmentStandards.ISO1996FFT || SelectedStandard.Value == ToneAssesmentStandards.Denmark;
+        public bool UseToneSeekCriterion => SelectedStandard.Value == ToneAssesmentStandards.ISO1996FFT || SelectedStandard.Value == ToneAssesmentStandards.DenmarkFFT;
 
         /// <summary>
         /// Indicates if the all the settings are NOT the default values
@@ -185,7 +185,7 @@ public class ToneAssessmentSettingsViewModel: SettingsViewModel
                         // 160–400 Hz at 8, and 500 Hz–10 kHz at 5.
                         return LevelDifferenceLow != "15" || !(SelectedBandrangeLowLower.Value == 25 && SelectedBandrangeLowHigher.Value == 125 && LevelDifferenceMid == "8" && SelectedBandrangeMidLower.Value == 160 && SelectedBandrangeMidHigher.Value == 400 && LevelDifferenceHigh == "5" && SelectedBandrangeHighLower.Value == 500 && SelectedBandrangeHighHigher.Value == 10000);
                     case ToneAssesmentStandards.ISO1996FFT:
-                    case ToneAssesmentStandards.Denmark:
+                    case ToneAssesmentStandards.DenmarkFFT:
                         // This is an exact double comparison. Only a stored 1.0 counts as default;
                         // for example, 1.04 still shows "1" but is reported as changed.
                         return _toneSeekCriterionValue != 1;
@@ -231,7 +231,7 @@ public class ToneAssessmentSettingsViewModel: SettingsViewModel
                         SelectedBandrangeHighHigher = SelectedBandrangeHighHigherList.FirstOrDefault(p => p.Value == 10000);
                         break;
                     case ToneAssesmentStandards.ISO1996FFT:
-                    case ToneAssesmentStandards.Denmark:
+                    case ToneAssesmentStandards.DenmarkFFT:
                         ToneSeekCriterion = "1";
                         break;
                 }
@@ -707,7 +707,7 @@ public class ToneAssessmentSettingsViewModel: SettingsViewModel
                     new KeyValuePair<string, ToneAssesmentStandards>(_textProvider.GetText("", "", "ToneAssessmentSettingsStandardDINB2FFT"), ToneAssesmentStandards.DINB2FFT),
                     new KeyValuePair<string, ToneAssesmentStandards>(_textProvider.GetText("", "", "ToneAssessmentSettingsStandardISOFFT"), ToneAssesmentStandards.ISOFFT),
                     new KeyValuePair<string, ToneAssesmentStandards>(_textProvider.GetText("", "", "ToneAssessmentSettingsStandardISO1996FFT"), ToneAssesmentStandards.ISO1996FFT),
-                    new KeyValuePair<string, ToneAssesmentStandards>(_textProvider.GetText("", "", "ToneAssessmentSettingsStandardDenmark"), ToneAssesmentStandards.Denmark),
+                    new KeyValuePair<string, ToneAssesmentStandards>(_textProvider.GetText("", "", "ToneAssessmentSettingsStandardDenmark"), ToneAssesmentStandards.DenmarkFFT),
                 });
             }
             else

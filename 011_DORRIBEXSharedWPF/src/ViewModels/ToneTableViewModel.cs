@@ -350,11 +350,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         {
                             switch (_programSettings.ToneAssessmentStandard)
                             {
-                                case ToneAssesmentStandards.Dm:
+                                case ToneAssesmentStandards.DM:
                                 {
                                     var spec = new CPBToneDM()
                                     {
-                                        ToneISO226Version = _programSettings.ToneAssessmentContour,
+                                        ToneISO226Version = (CPBToneDM.ToneISO226RefVersion)_programSettings.ToneAssessmentContour,
                                         BandValue = (short)spectrum.AxisDescriptor.FirstValue
                                     };
                                     // toneResult is filled per band; a positive entry marks that
@@ -362,7 +362,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     toneCount = spec.DoToneAssessment(ref toneResult, doubleValues);
                                     break;
                                 }
-                                case ToneAssesmentStandards.ISO1996:
+                                case ToneAssesmentStandards.ISO:
                                 {
                                     var spec = new CPBToneISO()
                                     {
@@ -478,7 +478,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                             // A status row is appended when the parameter name lacks what the
                             // standard needs; tones found are still listed above it.
-                            if (_programSettings.ToneAssessmentStandard == ToneAssesmentStandards.Dm &&
+                            if (_programSettings.ToneAssessmentStandard == ToneAssesmentStandards.DM &&
                                 (spectrum.ParameterName == null || !spectrum.ParameterName.Contains("LZFmin")))
                             {
                                 var values = new object[_dataTable.Columns.Count];
@@ -492,7 +492,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 values[0] = CPBToneStatus = _textProvider.GetText("", "", "StandardRequiresLZeq");
                                 _dataTable.Rows.Add(values);
                             }
-                            else if (_programSettings.ToneAssessmentStandard == ToneAssesmentStandards.ISO1996 &&
+                            else if (_programSettings.ToneAssessmentStandard == ToneAssesmentStandards.ISO &&
                                     (spectrum.ParameterName == null || !spectrum.ParameterName.Contains("eq")))
                             {
                                 var values = new object[_dataTable.Columns.Count];

@@ -90,7 +90,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var storedStaticDevices = _settings.GetValue<string>(StaticDorribexDevicesKey, null);
             if (!string.IsNullOrWhiteSpace(storedStaticDevices))
             {
-                _staticInstruments.AddRange(DorribexInstrumentInformationHelpers.ToDorribexDeviceInfo(storedStaticDevices).Where(c => c.InstrumentDeviceType == InstrumentDeviceType.DORRIBEX && !c.Address.IsFile));
+                _staticInstruments.AddRange(DorribexInstrumentInformationHelpers.ToDorribexDeviceInfo(storedStaticDevices).Where(c => c.InstrumentDeviceType == InstrumentDeviceType.Dorribex && !c.Address.IsFile));
                 foreach (var instrument in _staticInstruments.Where(c => c.Address != null))
                 {
                     instrument.Address = new UriBuilder(instrument.Address.ToString()) { Scheme = Uri.UriSchemeHttps }.Uri;
@@ -203,7 +203,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // removed, new static ones go to the front, and detected ones go to the end.
                 // Detected ones are always marked online; static ones keep the online state set by
                 // the probe.
-                var staticInstruments = _staticInstruments.Where(x => x.InstrumentDeviceType == InstrumentDeviceType.DORRIBEX && !x.Address.IsFile);
+                var staticInstruments = _staticInstruments.Where(x => x.InstrumentDeviceType == InstrumentDeviceType.Dorribex && !x.Address.IsFile);
                 foreach (var staticInstrument in staticInstruments)
                 {
                     // Static instruments always show host:port as their nickname, overwriting any
@@ -473,7 +473,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // we only can be sure, that the entry still exits, if we are on the same network as the one who'ss hotspot the instrument is
                 if (onThisHotspot)
                 {
-                    var isDeviceConnected = await _pingService.SendPingAsync(device.Address).ConfigureAwait(false) == PingStatus.Success;
+                    var isDeviceConnected = await _pingService.SendPingAsync(device.Address).ConfigureAwait(false) == PingStatus.Successfull;
                     if (isDeviceConnected)
                     {
                         device.DetectionMethod |= MethodOfDetection.Http;
@@ -578,7 +578,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (_staticInstruments == null || _staticInstruments.Count == 0) return;
             var doRefresh = false;
 
-            IEnumerable<Task> updateTasks = _staticInstruments.Where(x => x.InstrumentDeviceType == InstrumentDeviceType.DORRIBEX && !x.Address.IsFile)
+            IEnumerable<Task> updateTasks = _staticInstruments.Where(x => x.InstrumentDeviceType == InstrumentDeviceType.Dorribex && !x.Address.IsFile)
                 .Select(async instrument =>
             {
                 try

@@ -70,7 +70,7 @@ namespace DORRIBEX.Shared.WPF.Views
         {
             // A project switch wipes every pin so markers from the old project never mix with the
             // new one's data.
-            if (e.PropertyName == nameof(MapsViewModel.CurrentProject))
+            if (e.PropertyName == "CurrentProject")
                 ClearMapData();
         }
         private void ProgramSettings_ThemeModeChanged(object? sender, EventArgs e)
@@ -392,7 +392,7 @@ namespace DORRIBEX.Shared.WPF.Views
             {
                 "Images" => Shared.Core.Models.AnnotationType.Image,
                 "Videos" => Shared.Core.Models.AnnotationType.Video,
-                "VoiceAnnotations" => Shared.Core.Models.AnnotationType.VoiceAnnotation,
+                "VoiceAnnotations" => Shared.Core.Models.AnnotationType.Voice,
                 "Notes" => Shared.Core.Models.AnnotationType.Note,
                 _ => null
             };

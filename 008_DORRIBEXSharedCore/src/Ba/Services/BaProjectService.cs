@@ -370,5 +370,36 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
            
         }
+
+        /// <summary>
+        /// A measurement order is valid when it holds each step of the default order once (the
+        /// LF order for LF projects), in any sequence; otherwise the default order is returned.
+        /// </summary>
+        public string ValidMeasurementOrder(string measurementOrder, bool isLF)
+        {
+            var defaultSetup = new ProjectAppSetup();
+            string defaultOrder = isLF ? defaultSetup.MeasurementOrderLF : defaultSetup.MeasurementOrder;
+            static IEnumerable<string> Steps(string order) => (order ?? "").Split(',', StringSplitOptions.TrimEntries).OrderBy(x => x, StringComparer.Ordinal);
+            return Steps(measurementOrder).SequenceEqual(Steps(defaultOrder)) ? measurementOrder : defaultOrder;
+        }
+
+        /// <summary>
+        /// Planned measurements do not allow reuse switched On (the plan decides which measurements
+        /// are reused): B2, T2 and L1 reuse set to On become Automatic.
+        /// </summary>
+        public void UpdateReuse(bool plannedMeasurements, ProjectAppSetup setup)
+        {
+            if (!plannedMeasurements || setup == null)
+                return;
+            foreach (var (name, mode) in new[] { (nameof(ProjectAppSetup.ReUseB2), setup.ReUseB2), (nameof(ProjectAppSetup.ReUseT2), setup.ReUseT2), (nameof(ProjectAppSetup.ReUseL1), setup.ReUseL1) })
+            {
+                if (mode != ReUseMode.On)
+                    continue;
+                if (setup == CurrentProject?.AppSetup)
+                    UpdateAppSetup(name, ReUseMode.Automatic);
+                else
+                    setup.SetSetup(name, ReUseMode.Automatic);
+            }
+        }
     }
 }

@@ -57,5 +57,12 @@ namespace DORRIBEX.Shared.Core.Ba.Services
         /// </summary>
         Task<MvxObservableCollection> GetProjectMeasurementsAsync(IProject proj);
         MvxObservableCollection MeasurementsToLoad { get; set; }
+
+        /// <summary>
+        /// The given order when it is valid for the project kind (LF or not), else the default order.
+        /// </summary>
+        string ValidMeasurementOrder(string measurementOrder, bool isLF);
+
+        void UpdateReuse(bool plannedMeasurements, ProjectAppSetup setup);
     }
 }

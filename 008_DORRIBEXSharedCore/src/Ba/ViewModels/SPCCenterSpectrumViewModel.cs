@@ -10,6 +10,7 @@ namespace DORRIBEX.Shared.Core.BA.ViewModels
     using DORRIBEX.Shared.Core.Messages;
     using DORRIBEX.Shared.Core.Models;
     using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+    using DORRIBEX.Shared.Core.Models.OxyPlot;
     using DORRIBEX.Shared.Core.Services;
     using DORRIBEX.Shared.Core.Services.Measuring;
     using DORRIBEX.Shared.Core.ViewModels;

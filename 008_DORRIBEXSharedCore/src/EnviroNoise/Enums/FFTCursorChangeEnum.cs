@@ -3,4 +3,4 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Enums;
 /// <summary>
 /// Says whether a cursor change replaced the cursor type or only its values.
 /// </summary>
-public enum FFTCursorChangeEnum { CursorType, Values }
+public enum FFTCursorChangeEnum { CursorType, Values, /* names the WPF views use */ CursorCollectionChanged, FrequencyValueChange }

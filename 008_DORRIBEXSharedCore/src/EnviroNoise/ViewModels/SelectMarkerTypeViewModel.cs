@@ -39,7 +39,8 @@ public class SelectMarkerTypeViewModel : BaseViewModel<SelectMarkerTypeViewModel
     public SelectMarkerTypeViewModel(IMvxTextProvider textProvider, IMvxMessenger messenger) : base(textProvider)
     {
         _messenger = messenger;
-        MarkerTypes = new ObservableCollection<BKMarkerType>(Enum.GetValues(typeof(BKMarkerType)).Cast<BKMarkerType>());
+        // Only the types up to Misc are choices here; the later members are the WPF views' names.
+        MarkerTypes = new ObservableCollection<BKMarkerType>(Enum.GetValues(typeof(BKMarkerType)).Cast<BKMarkerType>().Where(t => t <= BKMarkerType.Misc));
         // Total, TotalMinusExclude and Selection are enum values but are kept out of the user's
         // choices.
         MarkerTypes.Remove(BKMarkerType.Total);

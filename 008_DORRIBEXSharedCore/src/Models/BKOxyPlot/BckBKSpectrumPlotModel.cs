@@ -40,7 +40,7 @@ public class BckBKSpectrumPlotModel : BKSpectrumPlotModel
 
             // Each entry starts with two empty value lists; the first list is the one drawn as the
             // smoothed line.
-            SeriesValues.Add((identifier, seriesType), ([], []));
+            SeriesValues.Add((identifier, seriesType), ([], [], new(3), new(0)));
         }
     }
 

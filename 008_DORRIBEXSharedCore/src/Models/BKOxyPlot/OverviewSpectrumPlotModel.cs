@@ -148,7 +148,7 @@ public class OverviewSpectrumPlotModel : BKSpectrumPlotModel
             if (seriesType != typeof(LineSeries) && seriesType != typeof(AreaSeries) && seriesType != typeof(DashedLineSeries))
                 throw new ArgumentException("This type of series will never be drawn");
             
-            SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double, string)>()));
+            SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double, string)>(), new ValueHolder(3), new ValueHolder(0)));
         }
     }
 

@@ -30,12 +30,12 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     {
                         if (_isLightMode)
                             Series.Add(OverviewSpectrumPlotModelHelper.ToAreaSeries(
-                                areaValues.Select(s => s.Value.columnSeries),
+                                areaValues.Select(s => s.Value.bandValues),
                                 GraphColors.First().Value.AreaLight
                             ));
                         else
                             Series.Add(OverviewSpectrumPlotModelHelper.ToAreaSeries(
-                               areaValues.Select(s => s.Value.columnSeries),
+                               areaValues.Select(s => s.Value.bandValues),
                                GraphColors.First().Value.AreaDark
                            ));
                     }
@@ -43,25 +43,25 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     var dottedSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(DashedLineSeries));
                     // FirstOrDefault on a dictionary yields a default pair when nothing matches,
                     // so a null EnergyValues means no series of that type was registered.
-                    if (dottedSeries.Value.columnSeries != null)
-                        Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(dottedSeries.Value.columnSeries,
+                    if (dottedSeries.Value.bandValues != null)
+                        Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(dottedSeries.Value.bandValues,
                             BKColors.PrimaryGreen.ToOxyColor(),
                             IsReference));
 
                     var lineSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(LineSeries));
-                    if (lineSeries.Value.columnSeries != null)
-                        Series.Add(OverviewSpectrumPlotModelHelper.ToLineSeries(lineSeries.Value.columnSeries,
+                    if (lineSeries.Value.bandValues != null)
+                        Series.Add(OverviewSpectrumPlotModelHelper.ToLineSeries(lineSeries.Value.bandValues,
                             Color.FromArgb(0, 55, 90).ToOxyColor()));
                     
                     var columnSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries));
-                    if (columnSeries.Value.columnSeries != null)
-                        Series.Add(OverviewSpectrumPlotModelHelper.ToColumnSeries(columnSeries.Value.columnSeries,
+                    if (columnSeries.Value.bandValues != null)
+                        Series.Add(OverviewSpectrumPlotModelHelper.ToColumnSeries(columnSeries.Value.bandValues,
                             Color.FromArgb(0, 55, 90).ToOxyColor()));
 
                     // The cursor is centred once, preferring the line series; for example 31 line
                     // values give index 15. An index already chosen is kept.
-                    if (SelectedIndex == -1 && (lineSeries.Value.columnSeries != null || dottedSeries.Value.columnSeries != null))
-                        SelectedIndex = lineSeries.Value.columnSeries != null ? lineSeries.Value.columnSeries.Count /2 : dottedSeries.Value.columnSeries.Count / 2;
+                    if (SelectedIndex == -1 && (lineSeries.Value.bandValues != null || dottedSeries.Value.bandValues != null))
+                        SelectedIndex = lineSeries.Value.bandValues != null ? lineSeries.Value.bandValues.Count /2 : dottedSeries.Value.bandValues.Count / 2;
                 }
                 // All three cursor parts share one X so they move as one; this runs even with no
                 // series, leaving them at the current index.
@@ -79,7 +79,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
         {
             lock (SyncRoot)
             {   
-                SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double, string)>()));
+                SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double, string)>(), new ValueHolder(3), new ValueHolder(0)));
             }
         }
 

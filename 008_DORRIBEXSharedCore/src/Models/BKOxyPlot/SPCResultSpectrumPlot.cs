@@ -26,7 +26,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                 // Only the first column series is drawn, with no extra labels; other series types
                 // are ignored.
                 var columnSeries = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries));
-                TryAddColumnSeries(columnSeries.Value.columnSeries, columnSeries.Value.scatterSeries, new List<string>(), false);
+                TryAddColumnSeries(columnSeries.Value.bandValues, columnSeries.Value.bbValues, new List<string>(), false);
             }
         }
     }

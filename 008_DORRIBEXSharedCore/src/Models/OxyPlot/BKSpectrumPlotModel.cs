@@ -4,23 +4,37 @@ using System.Drawing;
 using System.Linq;
 using System.Threading.Tasks;
 using OxyPlot;
+using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using OxyPlot.Series;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
+using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 
 namespace DORRIBEX.Shared.Core.Models.OxyPlot
 {
     public class BKSpectrumPlotModel : BKPlotModel
     {
-        private readonly Dictionary<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)>
-            _seriesValues;
+        protected const string StatusCircleTag = "StatusCircleTag";
+
+        /// <summary>
+        ///     Currently added series, one element per ID and type
+        /// </summary>
+        protected readonly Dictionary<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)>
+            SeriesValues;
 
 
-        public CategoryAxis BandsAxis;
+        public BkCategoryAxis BandsAxis;
         public CategoryAxis BbAxis;
 
         private readonly LinearColorAxis _colorAxis;
+        private readonly LinearColorAxis _instColorAxis;
+        private readonly Color _instSpectrumColor = BKColors.PrimaryGrey;
+        private readonly List<ImageAnnotation> _bbPinsBackgroundAnnotations = new List<ImageAnnotation>();
+        private OxyImage _bbPinsbackground;
         private bool _needsColorModificaton;
         private bool _useEngineeringUnit;
 
@@ -63,10 +77,16 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
         public bool IsForReport = false;
         protected int MaxBroadbandPins = 3;
+        protected bool ShowShiftedreferenceCurveInReport;
+        protected bool ShowReferenceCurveInReport;
+        protected bool BlackAndWhiteGraphColorsInReport;
+        protected bool ExtendFrequencyRange;
+        protected int NoOfFractions;
+        protected SpectrumFormats _currentFormat = SpectrumFormats.Default;
 
         public BKSpectrumPlotModel() : base()
         {
-            _seriesValues = new Dictionary<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)>();
+            SeriesValues = new Dictionary<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)>();
             PlotAreaBorderColor = BKColors.PlotAxisLines.ToOxyColor();
             PlotAreaBorderThickness = new OxyThickness(1, 0, 0, 1);
 
@@ -142,7 +162,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 IsAxisVisible = false
             };
 
-            BandsAxis = new BKOxyPlot.BkCategoryAxis
+            BandsAxis = new BkCategoryAxis
             {
                 Position = AxisPosition.Bottom,
 
@@ -193,12 +213,26 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 IsZoomEnabled = true,
             };
 
+            _instColorAxis = new LinearColorAxis
+            {
+                Palette = new OxyPalette(
+                    ColorHelper.ToOxyColor(_instSpectrumColor),
+                    ColorHelper.ToOxyColor(_instSpectrumColor),
+                    ColorHelper.ToOxyColor(_selectionColor),
+                    ColorHelper.ToOxyColor(_alternateSelectionColor)),
+                Minimum = 0,
+                Maximum = 3,
+                Key = "instColorAxis",
+                IsZoomEnabled = true,
+            };
+
             Axes.Add(DBAxis);
             Axes.Add(VibrationAxis);
             Axes.Add(LogarithmicYAxis);
             Axes.Add(BandsAxis);
             Axes.Add(BbAxis);
             Axes.Add(_colorAxis);
+            Axes.Add(_instColorAxis);
 
             Updating += BKSpectrumPlotModel_Updated;
         }
@@ -229,6 +263,12 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             _spectrumColor = spectrum;
             _selectionColor = selection;
             _alternateSelectionColor = altSelection;
+        }
+
+        public virtual void ChangeFrequencyBorderColor(Color color)
+        {
+            _columnBorderColor = color;
+            InvalidatePlot();
         }
 
         private void BKSpectrumPlotModel_Updated(object sender, EventArgs e)
@@ -268,7 +308,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
         }
 
-        private void RecalculateSeriesDisplay()
+        protected virtual void RecalculateSeriesDisplay()
         {
             lock (SyncRoot)
             {
@@ -276,14 +316,14 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 // blank.
                 Series.Clear();
 
-                if (_seriesValues.Count == 0)
+                if (SeriesValues.Count == 0)
                     return;
 
                 var hasSameDataLength = false;
                 var threeOctaveBb = false;
 
-                var columnSerie = _seriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries) || s.Key.type == typeof(ColumnSeries));
-                var scatterSerie = _seriesValues.FirstOrDefault(s => s.Key.type == typeof(BKScatterSeries) || s.Key.type == typeof(ScatterSeries));
+                var columnSerie = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries) || s.Key.type == typeof(ColumnSeries));
+                var scatterSerie = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKScatterSeries) || s.Key.type == typeof(ScatterSeries));
 
                 // Takes the engineering unit flag from the scatter entry only when there is no
                 // column entry but there is a scatter entry. FirstOrDefault gives a default pair
@@ -337,24 +377,28 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
         }
 
-        private void TryAddScatterSeries(KeyValuePair<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)> scatterSerie, bool isColumnThirdOctave, bool isCombinedOctave, KeyValuePair<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)> columnSerie, List<string> weightings)
+        protected void TryAddScatterSeries(KeyValuePair<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)> scatterSerie, bool isColumnThirdOctave, bool isCombinedOctave, KeyValuePair<(string id, Type type), (List<double> bandValues, List<(double value, string weighting)> bbValues, ValueHolder delta, ValueHolder useEU)> columnSerie, List<string> weightings)
         {
             lock (SyncRoot)
             {
                 if (scatterSerie.Value.bandValues == null) return;
 
+                // Series whose identifier contains "CPBInst" use the grey palette instead of the
+                // spectrum one.
+                var colorAxis = scatterSerie.Key.id.Contains("CPBInst") ? _instColorAxis : _colorAxis;
+
                 // Index 4 holds the scatter marker colour. It is dropped before being re-added so
                 // repeated redraws do not stack extra palette entries.
-                if (_colorAxis.Palette.Colors.Count > 4)
-                    _colorAxis.Palette.Colors.RemoveAt(4);
+                if (colorAxis.Palette.Colors.Count > 4)
+                    colorAxis.Palette.Colors.RemoveAt(4);
 
                 if (_markerColors.TryGetValue(typeof(BKScatterSeries), out var color))
-                    _colorAxis.Palette.Colors.Add(color.ToOxyColor());
+                    colorAxis.Palette.Colors.Add(color.ToOxyColor());
 
 
                 bool columnEU = columnSerie.Value.useEU?.Delta == 1;
                 bool scatterEU = scatterSerie.Value.useEU?.Delta == 1;
-                var scatter1 = AddBBSerie(scatterSerie.Value.bandValues, columnSerie.Value.bandValues, scatterEU, columnEU);
+                var scatter1 = AddBBSerie(scatterSerie.Value.bandValues, columnSerie.Value.bandValues, scatterEU, columnEU, colorAxis.Key);
 
                 Series.Add(scatter1);
                 scatter1.SetAxes();
@@ -381,7 +425,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                         YAxisKey = GetYAxisKey(scatterEU),
                         MarkerType = MarkerType.Custom,
                         MarkerOutline = CreateRectangleMarker(true),
-                        ColorAxisKey = "colorAxis",
+                        ColorAxisKey = colorAxis.Key,
                         MarkerSize = 1.0
                     };
 
@@ -410,7 +454,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
         }
 
-        private int GetBandCount(List<double> scatterBands, List<double> columnBands)
+        protected int GetBandCount(List<double> scatterBands, List<double> columnBands)
         {
             var scatterCount = scatterBands?.Count ?? 0;
             var columnCount = columnBands?.Count ?? 0;
@@ -422,8 +466,8 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
         public int GetMaxBandCount()
         {
-            var columnSerie = _seriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries) || s.Key.type == typeof(ColumnSeries));
-            var scatterSerie = _seriesValues.FirstOrDefault(s => s.Key.type == typeof(BKScatterSeries) || s.Key.type == typeof(ScatterSeries));
+            var columnSerie = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKColumnSeries) || s.Key.type == typeof(ColumnSeries));
+            var scatterSerie = SeriesValues.FirstOrDefault(s => s.Key.type == typeof(BKScatterSeries) || s.Key.type == typeof(ScatterSeries));
 
             return GetBandCount(scatterSerie.Value.bandValues, columnSerie.Value.bandValues);
         }
@@ -451,7 +495,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             return Math.Max(0.75, axisEnd);
         }
 
-        private void TryAddColumnSeries(IReadOnlyList<double> bandValues, IReadOnlyList<(double value, string weighting)> bbValues, List<string> indexOfWeighting, bool inflateBands = false, bool useEngineeringUnit = false)
+        protected void TryAddColumnSeries(IReadOnlyList<double> bandValues, IReadOnlyList<(double value, string weighting)> bbValues, List<string> indexOfWeighting, bool inflateBands = false, bool useEngineeringUnit = false)
         {
             lock (SyncRoot)
             {
@@ -483,6 +527,11 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                         オキシカラー = color.ToOxyColor();
                     else if (color == _selectionColor)
                         オキシカラー = _alternateSelectionColor.ToOxyColor();
+
+                    // A weighting not yet in the list is added as met, so callers may pass an empty
+                    // list.
+                    if (indexOfWeighting.All(w => w != weighting))
+                        indexOfWeighting.Add(weighting);
 
                     var index = indexOfWeighting.FindIndex(w => w == weighting);
                     // Outside reports, the column whose weighting index equals SelectedIndex is
@@ -535,7 +584,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
         }
 
-        private BKScatterSeries AddBBSerie(IReadOnlyList<double> bbBandValues, IReadOnlyList<double> bandsValues, bool engineering1, bool engineering2)
+        private BKScatterSeries AddBBSerie(IReadOnlyList<double> bbBandValues, IReadOnlyList<double> bandsValues, bool engineering1, bool engineering2, string colorAxisKey)
         {
             var serie = new BKScatterSeries
             {
@@ -543,7 +592,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 YAxisKey = GetYAxisKey(engineering1),
                 MarkerType = MarkerType.Custom,
                 MarkerOutline = CreateRectangleMarker(false),
-                ColorAxisKey = "colorAxis"
+                ColorAxisKey = colorAxisKey
             };
 
             var dAxis = OxyPlotExtensions.TryGetAxis(this, GetYAxisKey(engineering1), out var axis1) ? axis1 : DBAxis;
@@ -707,11 +756,30 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         {
             lock (SyncRoot)
             {
-                var toRemove = _seriesValues.Where(s => s.Key.id == identifier).ToList();
+                var toRemove = SeriesValues.Where(s => s.Key.id == identifier).ToList();
 
-                toRemove.ForEach(s => _seriesValues.Remove(s.Key));
+                toRemove.ForEach(s => SeriesValues.Remove(s.Key));
+                RemoveStatusCirclesFromSeries(identifier);
                 if (updatePlot)
                     InvalidatePlot(true);
+            }
+        }
+
+        /// <summary>
+        ///     Removes all the series added in regular use (for comparison)
+        /// </summary>
+        /// <param name="updatePlot">Bool indicating if the plot should be updated.</param>
+        public void RemoveAdditionalSeries(bool updatePlot = true)
+        {
+            lock (SyncRoot)
+            {
+                // Every series whose identifier contains "Additional" counts as a comparison
+                // series.
+                var keys = SeriesValues.Where(s => s.Key.id.Contains("Additional")).ToList();
+                keys.ForEach(s => SeriesValues.Remove(s.Key));
+                keys.ForEach(s => RemoveStatusCirclesFromSeries(s.Key.id));
+                if (updatePlot)
+                    InvalidatePlot();
             }
         }
 
@@ -719,19 +787,39 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         {
             lock (SyncRoot)
             {
-                if (_seriesValues.Any(s => s.Key.id == id && s.Key.type == type))
+                if (SeriesValues.Any(s => s.Key.id == id && s.Key.type == type))
                 {
-                    _seriesValues.Remove((id, type));
+                    SeriesValues.Remove((id, type));
+                    RemoveStatusCirclesFromSeries(id);
                     InvalidatePlot(true);
                 }
             }
         }
 
-        public void RemoveAllSeries(bool updatePlot = true)
+        /// <summary>
+        ///     Removes all data and all pins, this is to reset the plotmodel. With
+        ///     leaveScatterSeries the scatter series are kept, so pins stay while the band data is
+        ///     reset.
+        /// </summary>
+        public void RemoveAllSeries(bool updatePlot = true, bool leaveScatterSeries = false)
         {
             lock (SyncRoot)
             {
-                _seriesValues.Clear();
+                if (leaveScatterSeries)
+                {
+                    var cs = SeriesValues.ToList().Where(s => s.Key.type != typeof(BKScatterSeries)).ToList();
+                    cs.ForEach(s =>
+                    {
+                        SeriesValues.Remove(s.Key);
+                        RemoveStatusCirclesFromSeries(s.Key.id);
+                    });
+                }
+                else
+                {
+                    SeriesValues.ToList().ForEach(p => RemoveStatusCirclesFromSeries(p.Key.id));
+                    SeriesValues.Clear();
+                }
+
                 BbAxis.Labels.Clear();
                 if (updatePlot)
                     InvalidatePlot(true);
@@ -744,7 +832,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             {
                 // A duplicate id and type pair is ignored. Only the four listed types are
                 // accepted, because RecalculateSeriesDisplay looks for nothing else.
-                if (_seriesValues.Any(s => s.Key.id == identifier && seriesType == s.Key.type))
+                if (SeriesValues.Any(s => s.Key.id == identifier && seriesType == s.Key.type))
                     return;
 
                 if (seriesType != typeof(ScatterSeries)
@@ -755,7 +843,29 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
                 // The delta starts at 3 and the engineering unit flag is stored as 1 or 0 inside
                 // mutable holders, so values can change without replacing the dictionary entry.
-                _seriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double value, string weighting)>(), new ValueHolder(3), new ValueHolder(useEngineeringUnit ? 1 : 0)));
+                SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double value, string weighting)>(), new ValueHolder(3), new ValueHolder(useEngineeringUnit ? 1 : 0)));
+            }
+        }
+
+        /// <summary>
+        ///     Adds a new series, can later recive values. The series gets delta 3 and no
+        ///     engineering unit.
+        /// </summary>
+        /// <param name="identifier">Identifier of the new series</param>
+        public virtual void AddSeries(string identifier, Type seriesType)
+        {
+            lock (SyncRoot)
+            {
+                // One identifier may be used once for each type, so a column and a scatter series
+                // may share it.
+                if (SeriesValues.Any(s => s.Key.id == identifier && seriesType == s.Key.type))
+                    throw new ArgumentException("Series already exists with this name");
+
+                // Only these two types are read by the display rebuild.
+                if (seriesType != typeof(BKScatterSeries) && seriesType != typeof(BKColumnSeries))
+                    throw new ArgumentException("This type of series will never be drawn");
+
+                SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double value, string weighting)>(), new ValueHolder(3), new ValueHolder(0)));
             }
         }
 
@@ -763,20 +873,20 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         {
             lock (SyncRoot)
             {
-                foreach ((string id, Type type) in _seriesValues.Keys.ToList())
+                foreach ((string id, Type type) in SeriesValues.Keys.ToList())
                 {
                     if (id != serieToKeep)
-                        _seriesValues.Remove((id, type));
+                        SeriesValues.Remove((id, type));
                 }
             }
         }
 
         public bool SeriesExists(string identifier, Type type)
         {
-            return _seriesValues.Any(s => s.Key.id == identifier && s.Key.type == type);
+            return SeriesValues.Any(s => s.Key.id == identifier && s.Key.type == type);
         }
 
-        public bool Empty => _seriesValues.Count == 0;
+        public bool Empty => SeriesValues.Count == 0;
         public int LabelsCount => BandsAxis?.Labels?.Count ?? 0;
 
         public void AddSpectrumValues(string identifier, Type type, double[] bandValues, (double value, string weighting)[] bbValues, int delta, bool useEngineeringUnit)
@@ -785,6 +895,30 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         }
 
         public void AddSpectrumValues(string identifier, Type type, double[] bandValues, (double value, string weighting)[] bbValues, bool updatePlot, Color markerColor, int delta, bool useEngineeringUnit)
+        {
+            AddSpectrumValues(identifier, type, bandValues, bbValues, updatePlot, markerColor, null, delta, useEngineeringUnit);
+        }
+
+        /// <summary>
+        ///     Adds values to a previously added serie.
+        /// </summary>
+        /// <param name="identifier">Identifier of serie to receive value.</param>
+        /// <param name="bandValues">List of doubleing band spectrum values to add.</param>
+        public void AddSpectrumValues(string identifier, Type type, double[] bandValues, (double, string)[] bbValues)
+        {
+            AddSpectrumValues(identifier, type, bandValues, bbValues, true, Color.Empty);
+        }
+
+        /// <summary>
+        ///     This form keeps the delta and engineering unit flag the series has and does not
+        ///     autoscale; a status per band draws a status circle under each band that is not OK.
+        /// </summary>
+        public void AddSpectrumValues(string identifier, Type type, double[] bandValues, (double, string)[] bbValues, bool updatePlot, Color markerColor, long[] status = null)
+        {
+            AddSpectrumValues(identifier, type, bandValues, bbValues, updatePlot, markerColor, status, null, null);
+        }
+
+        private void AddSpectrumValues(string identifier, Type type, double[] bandValues, (double value, string weighting)[] bbValues, bool updatePlot, Color markerColor, long[] status, int? delta, bool? useEngineeringUnit)
         {
             lock (SyncRoot)
             {
@@ -803,19 +937,45 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 if (!markerColor.IsEmpty)
                     _markerColors.Add(type, markerColor);
 
-                var series = _seriesValues.FirstOrDefault(s => s.Key.id == identifier && s.Key.type == type);
-                series.Value.delta.Delta = delta;
-                series.Value.useEU.Delta = useEngineeringUnit ? 1 : 0;
+                var series = SeriesValues.FirstOrDefault(s => s.Key.id == identifier && s.Key.type == type);
+                if (delta.HasValue)
+                    series.Value.delta.Delta = delta.Value;
+                if (useEngineeringUnit.HasValue)
+                    series.Value.useEU.Delta = useEngineeringUnit.Value ? 1 : 0;
                 var insideValues = series.Value.bandValues;
                 // The plot is autoscaled only on the first fill of an empty series, so later
-                // updates keep the user's zoom.
-                bool needsAutoScale = insideValues.Count == 0 && bandValues.Length != 0;
+                // updates keep the user's zoom; the form without delta never autoscales.
+                bool needsAutoScale = insideValues.Count == 0 && bandValues.Length != 0 && delta.HasValue;
                 insideValues.Clear();
                 insideValues.AddRange(bandValues);
 
-                var bbValue = _seriesValues.FirstOrDefault(s => s.Key.id == identifier && s.Key.type == type).Value.bbValues;
+                var bbValue = SeriesValues.FirstOrDefault(s => s.Key.id == identifier && s.Key.type == type).Value.bbValues;
                 bbValue.Clear();
                 bbValue.AddRange(bbValues);
+
+                RemoveStatusCirclesFromSeries(identifier);
+                // Status circles are drawn only when there is exactly one status for each band.
+                if (status != null && status.Count() == bandValues.Count())
+                {
+                    for (int i = 0; i < bandValues.Length; i++)
+                    {
+                        var s = CalculationSupport.EvaluateRTStatus(status[i]);
+                        if (s != Status.Default)
+                        {
+                            Annotations.Add(new CircularAnnotation
+                            {
+                                Tag = StatusCircleTag + identifier,
+                                X = i,
+                                XAxisKey = "BandsAxis",
+                                Y = DBAxis.ActualMinimum,
+                                Fill = s == Status.Yellow ? OxyColor.FromRgb(228, 214, 20) : OxyColor.FromRgb(228, 19, 19),
+                                Radius = 4,
+                                Offset = new ScreenPoint(0, 8),
+                                ToolTip = StatusMessageHelper.GetStatusMessage(status[i])
+                            });
+                        }
+                    }
+                }
 
                 if (updatePlot)
                 {
@@ -828,11 +988,80 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
         public void ClearAllSpectrumValues()
         {
-            foreach (var s in _seriesValues)
+            foreach (var s in SeriesValues)
             {
                 // Reuses the stored delta and unit flag, and each call redraws the plot.
                 AddSpectrumValues(s.Key.id, s.Key.type, new double[] { }, new (double value, string weighting)[] { }, s.Value.delta.Delta, s.Value.useEU.Delta == 1);
             }
+        }
+
+        /// <summary>
+        ///     Just adds a value to a series
+        /// </summary>
+        /// <param name="identifier">the id</param>
+        /// <param name="value">The value to add</param>
+        public void AddSpectrumValue(string identifier, double value)
+        {
+            lock (SyncRoot)
+            {
+                if (SeriesValues.All(s => s.Key.id != identifier))
+                    throw new ArgumentException("No series with ID:" + identifier + " not found");
+
+                var series = SeriesValues.FirstOrDefault(s => s.Key.id == identifier).Value.bandValues;
+                AddSpectrumValueInternal(series, value);
+
+                InvalidatePlot();
+            }
+        }
+
+        private void AddSpectrumValueInternal(List<double> seriesValues, double value)
+        {
+            seriesValues.Add(value);
+        }
+
+        public void RemoveStatusCirclesFromSeries(string identifier)
+        {
+            var circles = Annotations.Where(p => p.Tag?.ToString() == StatusCircleTag + identifier).ToList();
+            foreach (var circle in circles)
+            {
+                Annotations.Remove(circle);
+            }
+        }
+
+        public void RemoveAllStatusCircles()
+        {
+            var circles = Annotations.Where(p => p.Tag?.ToString() != null && p.Tag.ToString().StartsWith(StatusCircleTag, StringComparison.InvariantCultureIgnoreCase)).ToList();
+            foreach (var circle in circles)
+            {
+                Annotations.Remove(circle);
+            }
+        }
+
+        private List<CircularAnnotation> _hiddenSmileys = new List<CircularAnnotation>();
+        public void HideStatusCircles(bool hide)
+        {
+            if (hide)
+            {
+                // A fresh list is started, so a second hide in a row drops the circles hidden
+                // earlier.
+                _hiddenSmileys = new List<CircularAnnotation>();
+
+                var circles = Annotations.OfType<CircularAnnotation>().Where(p => p.Tag?.ToString() != null && p.Tag.ToString().StartsWith(StatusCircleTag, StringComparison.InvariantCultureIgnoreCase)).ToList();
+
+                foreach (var circle in circles)
+                {
+                    Annotations.Remove(circle);
+                    _hiddenSmileys.Add(circle);
+                }
+            }
+            else
+            {
+                // The list is not emptied after showing, so another show without a hide adds the
+                // same circles again.
+                foreach (var hiddenSmiley in _hiddenSmileys)
+                    Annotations.Add(hiddenSmiley);
+            }
+
         }
 
         public void AddBandsLabels(string[] labels, bool clearPrevious = true)
@@ -847,7 +1076,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         }
 
         /// <summary>
-        /// The series are rebuilt from _seriesValues before every redraw. Series added straight to
+        /// The series are rebuilt from SeriesValues before every redraw. Series added straight to
         /// Series are cleared.
         /// </summary>
         public override void EndUpdates(bool updateData = true)
@@ -901,7 +1130,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
         }
 
-        private class ValueHolder
+        protected class ValueHolder
         {
             public int Delta { get; set; }
 
@@ -968,6 +1197,401 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             return useEngineeringUnit
                 ? (YAxisScaling == AxisScalings.Logarithmic ? LogarithmicYAxis.Key : VibrationAxis.Key)
                 : DBAxis.Key;
+        }
+
+        /// <summary>
+        /// Invalidation comes first so the drawn series are rebuilt before scaling reads them.
+        /// </summary>
+        public virtual void FormatSpectrum(SpectrumFormats format, IProject project)
+        {
+            InvalidatePlot();
+            _currentFormat = format;
+            switch (format)
+            {
+                case SpectrumFormats.ISO:
+                case SpectrumFormats.ASTM:
+                case SpectrumFormats.DIN:
+                    HideDBMinMax();
+                    DBAxis.TicklineColor = OxyColors.Black;
+                    DBAxis.MajorGridlineColor = OxyColors.Black;
+                    DBAxis.AxislineColor = OxyColors.Black;
+                    DBAxis.TextColor = OxyColors.Black;
+                    DBAxis.MinorTicklineColor = OxyColors.Transparent;
+                    ChangeFrequencyBorderColor(BKColors.BKColorGrey240);
+                    DBAxis.Unit = null;
+
+                    if (project.AppSetup.ReportSettingsYAxis == ReportSettingsYAxis.Fixed)
+                    {
+                        if (format == SpectrumFormats.ASTM)
+                            DBAxis.SetScale(0, 60);
+                        else
+                        {
+                            if (project.CurrentTestType == SuppTask.Impact)
+                                DBAxis.SetScale(20, 80);
+                            else
+                                DBAxis.SetScale(10, 70);
+                        }
+                    }
+                    else
+                    {
+                        // Fitted scaling works on line series only, so it needs those series
+                        // already added.
+                        ScaleYAxisTo60dBRange();
+                    }
+
+                    PlotMargins = new OxyThickness(25, double.NaN, double.NaN, double.NaN);
+
+                    PlotAreaBorderColor = OxyColors.Black;
+                    PlotAreaBorderThickness = new OxyThickness(1, 0, 1, 1);
+
+                    BandsAxis.TicklineColor = OxyColors.Black;
+                    BandsAxis.MajorGridlineColor = OxyColors.Black;
+                    BandsAxis.AxislineColor = OxyColors.Black;
+                    BandsAxis.TextColor = OxyColors.Black;
+
+                    HideStatusCircles(true);
+                    BandsAxis.LabelFormatter = null;
+
+                    if (format != SpectrumFormats.DIN)
+                    {
+                        // Labels go on every third band, from 63 Hz to 4000 Hz, which matches
+                        // third-octave bands for this layout.
+                        var labels = new[]
+                        {
+                            null, "63", null, null,
+                            "125", null, null,
+                            "250", null, null,
+                            "500", null, null,
+                            "1000", null, null,
+                            "2000", null, null,
+                            "4000", null,
+                        };
+                        AddBandsLabels(labels);
+                    }
+
+                    BandsAxis.MajorGridlineStyle = LineStyle.Solid;
+
+                    if (format == SpectrumFormats.ISO)
+                    {
+                        var ref1 = new LineAnnotation()
+                        {
+                            Tag = "ReferenceLine1",
+                            YAxisKey = "dBAxis",
+                            XAxisKey = "BandsAxis",
+                            Color = OxyColors.Black,
+                            StrokeThickness = 1,
+                            Type = LineAnnotationType.Vertical,
+                            LineStyle = LineStyle.Dash,
+                            Layer = AnnotationLayer.AboveSeries,
+                            X = project?.CurrentPartition?.FrequencyRange.BandwidthDelta == 1 ? 4.1 : 3.0,
+                        };
+                        Annotations.Add(ref1);
+                        ref1.EnsureAxes();
+                        var ref2 = new LineAnnotation()
+                        {
+                            Tag = "ReferenceLine2",
+                            YAxisKey = "dBAxis",
+                            XAxisKey = "BandsAxis",
+                            Color = OxyColors.Black,
+                            StrokeThickness = 1,
+                            Type = LineAnnotationType.Vertical,
+                            LineStyle = LineStyle.Dash,
+                            Layer = AnnotationLayer.AboveSeries,
+                            X = project?.CurrentPartition?.FrequencyRange.BandwidthDelta == 1 ? 15.92 : 18,
+                        };
+                        Annotations.Add(ref2);
+                        ref2.EnsureAxes();
+                    }
+
+                    // In octave mode the band axis range is fixed to -0.5..21.
+                    if (project?.CurrentPartition?.FrequencyRange.BandwidthDelta == 1)
+                        BandsAxis.SetScale(-0.5, 21);
+
+                    ShowShiftedreferenceCurveInReport = project.AppSetup.ReportSettingsShiftedReference;
+                    ShowReferenceCurveInReport = project.AppSetup.ReportSettingsReference;
+                    BlackAndWhiteGraphColorsInReport = project.AppSetup.ReportSettingsGraphColor == ReportSettingsGraphColor.Blackandwhite;
+                    NoOfFractions = project?.CurrentPartition?.FrequencyRange.BandwidthDelta == 1 ? 1 : 3;
+                    // The partition's own setting wins, with the app setting used only when the
+                    // partition gives none.
+                    ExtendFrequencyRange = project?.CurrentPartition?.FrequencyRange?.ExtendFrequencyRange ?? project.AppSetup.ExtendFrequencyRange;
+
+
+                    InvalidatePlot();
+                    break;
+                case SpectrumFormats.BackgroundNoise:
+                    DBAxis.MajorGridlineColor = OxyColors.Black;
+                    DBAxis.AxislineColor = OxyColors.Black;
+                    DBAxis.TicklineColor = OxyColors.Black;
+                    DBAxis.TextColor = OxyColors.Black;
+                    DBAxis.MinorTicklineColor = OxyColors.Transparent;
+                    ChangeFrequencyBorderColor(BKColors.BKColorGrey240);
+                    DBAxis.Unit = null;
+
+                    if (project.AppSetup.ReportSettingsYAxis == ReportSettingsYAxis.Fixed)
+                    {
+                        DBAxis.SetScale(10, 70);
+                    }
+                    else
+                    {
+                        ScaleYAxisToWholedBRange();
+                    }
+
+                    PlotMargins = new OxyThickness(25, double.NaN, double.NaN, double.NaN);
+
+                    PlotAreaBorderColor = OxyColors.Black;
+                    PlotAreaBorderThickness = new OxyThickness(1, 0, 1, 1);
+
+                    BandsAxis.TicklineColor = OxyColors.Black;
+                    BandsAxis.MajorGridlineColor = OxyColors.Black;
+                    BandsAxis.AxislineColor = OxyColors.Black;
+                    BandsAxis.TextColor = OxyColors.Black;
+
+                    BandsAxis.MajorGridlineStyle = LineStyle.Solid;
+                    BlackAndWhiteGraphColorsInReport = project.AppSetup.ReportSettingsGraphColor == ReportSettingsGraphColor.Blackandwhite;
+
+                    InvalidatePlot();
+                    break;
+                case SpectrumFormats.Default:
+                    DBAxis.TicklineColor = ColorHelper.ToOxyColor(BKColors.PlotGridLines);
+                    DBAxis.MajorGridlineColor = ColorHelper.ToOxyColor(BKColors.PlotGridLines);
+                    DBAxis.AxislineColor = ColorHelper.ToOxyColor(BKColors.PlotGridLines);
+                    DBAxis.TextColor = ColorHelper.ToOxyColor(BKColors.BrandMediumGreen);
+                    DBAxis.MinorTicklineColor = OxyColors.Automatic;
+
+                    PlotMargins = new OxyThickness(50, double.NaN, double.NaN, double.NaN); // Need more space for labels that are not rotated.
+
+                    PlotAreaBorderColor = ColorHelper.ToOxyColor(BKColors.PlotAxisLines);
+                    PlotAreaBorderThickness = new OxyThickness(1, 0, 0, 1);
+
+                    BandsAxis.TicklineColor = ColorHelper.ToOxyColor(BKColors.PlotGridLines);
+                    BandsAxis.MajorGridlineColor = ColorHelper.ToOxyColor(BKColors.PlotGridLines);
+                    BandsAxis.AxislineColor = ColorHelper.ToOxyColor(BKColors.PlotGridLines);
+                    BandsAxis.TextColor = ColorHelper.ToOxyColor(BKColors.BrandMediumGreen);
+
+                    HideStatusCircles(false);
+                    if (BandsAxis.BkLabelFormatter != null)
+                        BandsAxis.LabelFormatter = (d) => BandsAxis.BkLabelFormatter(d, false, true);
+                    BandsAxis.Labels.Clear();
+                    BandsAxis.MajorGridlineStyle = LineStyle.None;
+                    // Reference lines added by the report layouts are removed by their tag prefix.
+                    var lines = Annotations
+                        .Where(a => a.Tag?.ToString().StartsWith("ReferenceLine") == true).ToList();
+                    foreach (var line in lines)
+                        Annotations.Remove(line);
+
+                    BandsAxis.Reset();
+                    InvalidatePlot();
+                    DBAxis.AutoScaleSpectrum();
+                    break;
+            }
+        }
+
+        private void ScaleYAxisTo60dBRange()
+        {
+            var min = double.MaxValue;
+            var max = double.MinValue;
+
+            // Only those with at least one non-NaN, finite value
+            foreach (var series in this.Series.OfType<LineSeries>().Where(s => s.Points.Any(p => !double.IsNaN(p.Y))))
+            {
+                min = Math.Min(min, series.Points.Where(p => !double.IsNaN(p.Y)).Min(p => p.Y));
+                max = Math.Max(max, series.Points.Where(p => !double.IsNaN(p.Y)).Max(p => p.Y));
+            }
+
+            if (min != double.MaxValue && max != double.MinValue)
+            {
+                // Rounds the lowest point down to a multiple of 10 and the highest up to the next
+                // multiple of 10 above it, then the loops below force the span to exactly 60 dB.
+                // Example: data 23..71 gives 20..80, then shrinking raises the minimum to 30, so
+                // the axis runs 30..80 and then 30..90 is never reached because the span is
+                // already 50; the expand loop lowers the minimum first, so 30..80 becomes 20..80.
+                min = (int)min / 10 * 10 - (min < 0 ? 10 : 0);
+                max = ((int)max + 10) / 10 * 10;
+
+                // Expand to a 60dB range
+                while (max - min < 60)
+                {
+                    min -= 10;
+                    if (max - min < 60)
+                        max += 10;
+                }
+
+                // Shrink to a 60dB range
+                while (max - min > 60)
+                {
+                    min += 10;
+                    if (max - min > 60)
+                        max -= 10;
+                }
+
+                DBAxis.SetScale(min, max);
+                return;
+            }
+
+            // Used when no line series holds a non-NaN point.
+            DBAxis.SetScale(10, 70);
+        }
+
+        private void ScaleYAxisToWholedBRange()
+        {
+            double min = double.MaxValue, max = double.MinValue;
+            double columnMin = double.MaxValue, columnMax = double.MinValue;
+            double finalMin = double.MaxValue, finalMax = double.MinValue;
+
+            // Only those with at least one non-NaN, finite value
+            foreach (var series in
+                     Series.OfType<LineSeries>().Where(s => s.Points.Any(p => !double.IsNaN(p.Y))))
+            {
+                min = Math.Min(min, series.Points.Where(p => !double.IsNaN(p.Y)).Min(p => p.Y));
+                max = Math.Max(max, series.Points.Where(p => !double.IsNaN(p.Y)).Max(p => p.Y));
+            }
+
+            // Only those with at least one non-NaN, finite value
+            foreach (var series in Series.OfType<BKColumnSeries>().Where(s => s.Items.Any()))
+            {
+                // A column series whose items are all NaN makes Min throw here, because the filter
+                // only checks that items exist.
+                columnMin = Math.Min(columnMin, series.Items.Where(p => !double.IsNaN(p.Value)).Min(p => p.Value));
+                columnMax = Math.Max(columnMax, series.Items.Where(p => !double.IsNaN(p.Value)).Max(p => p.Value));
+            }
+
+            if (min != double.MaxValue && columnMin != double.MaxValue)
+                finalMin = Math.Min(min, columnMin);
+
+            if (max != double.MinValue && columnMax != double.MinValue)
+                finalMax = Math.Max(max, columnMax);
+
+            // found both -> no special cases
+            if (min == double.MaxValue && columnMin != double.MaxValue)
+                finalMin = columnMin;
+
+            if (max == double.MinValue && columnMax != double.MinValue)
+                finalMax = columnMax;
+
+            if (finalMin != double.MaxValue && finalMax != double.MinValue)
+            {
+                // Same rounding as the 60 dB scaling, but the span is left at whatever the data
+                // needs. Example: lines at 12..48 and columns at 5..66 give 0..70.
+                finalMin = (int)finalMin / 10 * 10 - (finalMin < 0 ? 10 : 0);
+                finalMax = ((int)finalMax + 10) / 10 * 10;
+
+                DBAxis.SetScale(finalMin, finalMax);
+                return;
+            }
+
+            // Used when neither line nor column series give a limit.
+            DBAxis.SetScale(10, 70);
+        }
+
+
+        public override void AutoScaleDBAxis()
+        {
+            if (!AutoscaleEnabled)
+                return;
+            lock (SyncRoot)
+            {
+                DBAxis.AutoScaleSpectrum();
+                DBAxis.IsZoomEnabled = NativeInteraction;
+                DBAxis.IsPanEnabled = NativeInteraction;
+
+            }
+            base.AutoScaleDBAxis();
+        }
+
+        private void AddBBPinsBackground(int amount)
+        {
+            for (int i = 0; i < amount; i++)
+            {
+                var bbPinsBackgroundAnnotation = new ImageAnnotation()
+                {
+                    ImageSource = _bbPinsbackground,
+                    X = new PlotLength(1 - 0.04 * i - 0.02, PlotLengthUnit.RelativeToPlotArea),
+                    Width = new PlotLength(0.037, PlotLengthUnit.RelativeToPlotArea),
+                    Y = new PlotLength(0.5, PlotLengthUnit.RelativeToPlotArea),
+                    Height = new PlotLength(1, PlotLengthUnit.RelativeToPlotArea),
+                    XAxisKey = "bbAxis",
+                    YAxisKey = "dBAxis",
+                    Layer = AnnotationLayer.BelowAxes,
+                };
+                _bbPinsBackgroundAnnotations.Add(bbPinsBackgroundAnnotation);
+                Annotations.Add(bbPinsBackgroundAnnotation);
+            }
+        }
+
+        private void CreateBBPinsBackground(double height)
+        {
+            var oxyPixels = new OxyColor[1, (int)height]; // width x height
+
+            bool mod2 = true;
+            // Rows are painted in pairs that alternate between green and white, two pixels each;
+            // an odd last row takes the colour opposite to the row above.
+            var even = (int)Math.Floor(height / 2) * 2;
+            for (int y = 0; y < even; y += 2)
+            {
+                if (mod2)
+                {
+                    oxyPixels[0, y] = BKColors.BrandGreen.ToOxyColor();
+                    oxyPixels[0, y + 1] = BKColors.BrandGreen.ToOxyColor();
+                }
+                else
+                {
+                    oxyPixels[0, y] = BKColors.White.ToOxyColor();
+                    oxyPixels[0, y + 1] = BKColors.White.ToOxyColor();
+                }
+                mod2 = !mod2;
+            }
+            if ((int)height % 2 == 1)
+                oxyPixels[0, (int)height - 1] = oxyPixels[0, (int)height - 2] == BKColors.BrandGreen.ToOxyColor() ? BKColors.White.ToOxyColor() : BKColors.BrandGreen.ToOxyColor();
+
+            _bbPinsbackground = OxyImage.Create(oxyPixels, ImageFormat.Bmp);
+        }
+
+        private void RemoveBBPinsBackgroundAnnotations()
+        {
+            foreach (var bbPinsBackgroundAnnotation in _bbPinsBackgroundAnnotations)
+                Annotations.Remove(bbPinsBackgroundAnnotation);
+            _bbPinsBackgroundAnnotations.Clear();
+        }
+
+        public void AutoScaleSpectrum()
+        {
+            var minValue = double.MaxValue;
+            var maxValue = double.MinValue;
+
+            foreach (var (_, serie) in SeriesValues.Where(x => x.Value.bandValues.Count > 0))
+            {
+                var values = serie.bandValues.Where(x => !double.IsNaN(x));
+                if (values.Count() == 0)
+                    continue;
+
+                minValue = Math.Min(minValue, values.Min());
+                maxValue = Math.Max(maxValue, values.Max());
+            }
+
+            // Nothing is changed when there is no data or all values are equal.
+            if (minValue >= maxValue)
+                return;
+
+            // The range always includes 0, and the top is the tens of the maximum plus 30.
+            // Example: a maximum of 74.5 gives 7 tens, so the axis ends at 100.
+            minValue = Math.Min(0, minValue);
+            var scaledMaxValue = Math.DivRem((int)maxValue, 10, out int _);
+            maxValue = (scaledMaxValue + 3) * 10;
+
+            SetDBRange(minValue, maxValue);
+            DBAxis.MajorStep = OxyPlotExtensions.GetGridlineSpacing(maxValue - minValue);
+        }
+
+        /// <summary>
+        /// Default is the on-screen layout; the others are report layouts drawn in black and white.
+        /// </summary>
+        public enum SpectrumFormats
+        {
+            Default,
+            ISO,
+            ASTM,
+            DIN,
+            BackgroundNoise,
         }
     }
 }

@@ -146,6 +146,63 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             ValueMax = double.MinValue;
         }
 
+        /// <summary>
+        /// Scales over every spectrum drawn on this axis with the minimum at 0, for spectra that
+        /// are not levels, such as reverberation times; the top gets 10 % headroom.
+        /// </summary>
+        public void AutoScaleSpectras()
+        {
+            var values = GetSpectraValues();
+            if (values.Count == 0 || values.Max() <= Math.Min(0, values.Min()))
+                return;
+
+            var min = Math.Min(0, values.Min());
+            var max = values.Max();
+            ZoomTo(min, max + (max - min) / 10);
+        }
+
+        /// <summary>
+        /// Scales over every result spectrum drawn on this axis to whole 10 dB steps, the rule of
+        /// the spectrum report layouts: data at 23..71 dB gives 20..80.
+        /// </summary>
+        public void AutoScaleResultSpectras()
+        {
+            var values = GetSpectraValues();
+            if (values.Count == 0)
+                return;
+
+            var min = values.Min();
+            var max = values.Max();
+            ZoomTo((int)min / 10 * 10 - (min < 0 ? 10 : 0), ((int)max + 10) / 10 * 10);
+        }
+
+        /// <summary>
+        /// Values of the lines, areas, columns and markers on this axis, without NaN and the
+        /// "no value" level.
+        /// </summary>
+        private List<double> GetSpectraValues()
+        {
+            return PlotModel?.Series.OfType<global::OxyPlot.Series.XYAxisSeries>().Where(s => s.YAxis == this || s.YAxisKey == Key)
+                .SelectMany(s => s switch
+                {
+                    global::OxyPlot.Series.AreaSeries a => a.Points.Concat(a.Points2).Select(p => p.Y),
+                    global::OxyPlot.Series.LineSeries l => l.Points.Select(p => p.Y),
+                    global::OxyPlot.Series.ColumnSeries c => c.Items.Select(i => i.Value),
+                    global::OxyPlot.Series.ScatterSeries m => m.Points.Select(p => p.Y),
+                    _ => Enumerable.Empty<double>()
+                })
+                .Where(v => !double.IsNaN(v) && !double.IsInfinity(v) && v != GeneralHelper.TodB100Float(-32768)).ToList() ?? new List<double>();
+        }
+
+        private void ZoomTo(double min, double max)
+        {
+            // Zoom is ignored while zooming is off, so it is allowed for this call only.
+            var zoomEnabled = IsZoomEnabled;
+            IsZoomEnabled = true;
+            Zoom(min, max);
+            IsZoomEnabled = zoomEnabled;
+        }
+
         public override void Render(IRenderContext rc, int pass)
         {
             // Labels are added lazily on first render and their axes resolved, because the axis

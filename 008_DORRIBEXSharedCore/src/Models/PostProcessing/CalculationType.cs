@@ -14,5 +14,21 @@ public enum CalculationType
     ProfileSearchImpulsivitySimple,
     ProfileSearchImpulsivityFast,
     ResidualCorrection,
-    BackgroundSound
+    BackgroundSound,
+    // Names the WPF settings and views use.
+    CPBToneSearch,
+    FFT,
+    FFTTone,
+    FastImpulsivity,
+    ImpulsivitySearch,
+    Narrowband2D,
+    Narrowband3D,
+    Overall,
+    ThirdOctave2D,
+    ThirdOctave3D,
+    ToneSearch,
+    ToneSearchFFT,
+    ToneSearchFFTWAV,
+    ToneSearchWAV,
+    WelchPSD
 }

@@ -1941,7 +1941,9 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             Ok,
             ReceivingRoomVolumeUndefined,
             PartitionAreaUndefined,
-            VolumeAndAreaUndefined
+            VolumeAndAreaUndefined,
+            // Names the WPF settings and views use.
+            Init
         }
         #endregion
     }

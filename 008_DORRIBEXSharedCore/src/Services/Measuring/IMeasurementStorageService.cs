@@ -16,7 +16,9 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         LicenseMissing,
         WrongVersion,
         UnexpectedException,
-        Ok
+        Ok,
+        // Names the WPF settings and views use.
+        CIC
     }
 
     public interface IMeasurementStorageService

@@ -8,6 +8,10 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         Connected = 0,
         NotConnected = 1,
         Unauthorized = 2,
-        UnknownDevice = 3
+        UnknownDevice = 3,
+        // Names the WPF settings and views use.
+        Offline = 4,
+        Online = 5,
+        PasswordProtected = 6
     }
 }

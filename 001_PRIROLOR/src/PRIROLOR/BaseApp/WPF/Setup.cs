@@ -87,6 +87,7 @@ namespace PRIROLOR.BaseApp.WPF
             ioc.RegisterSingleton<IPlotService>(() => new PlotService(ioc.Resolve<DORRIBEX.Shared.Core.Services.Measuring.IMeasurementStorageService>()));
             ioc.RegisterSingleton<IDiscoveryService>(() => new DiscoveryService());
             ioc.RegisterSingleton<IBKUserDialogs>(() => new BKUserDialogs());
+            ioc.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPermissionService>(() => new PermissionService());
         }
 
         /// <summary>

@@ -6,6 +6,9 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
     public enum CalculateUsing
     {
         T20,
-        T30
+        T30,
+        // Names the WPF settings and views use.
+        DecayAverageData,
+        Spectrum
     }
 }

@@ -6,6 +6,9 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
     public enum Excitation
     {
         Impulsive,
-        InterruptedNoise
+        InterruptedNoise,
+        // Names the WPF settings and views use.
+        Continuous,
+        Single
     }
 }

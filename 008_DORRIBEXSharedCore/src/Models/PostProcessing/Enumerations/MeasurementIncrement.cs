@@ -6,6 +6,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
     public enum MeasurementIncrement
     {
         MicPositionFirst,
-        SourcePositionFirst
+        SourcePositionFirst,
+        // Names the WPF settings and views use.
+        Standard,
+        Premium,
+        Full,
+        Half
     }
 }

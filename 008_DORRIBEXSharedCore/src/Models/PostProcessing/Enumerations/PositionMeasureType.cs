@@ -6,6 +6,9 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
     public enum PositionMeasureType
     {
         OneInstrument,
-        TwoInstruments
+        TwoInstruments,
+        // Names the WPF settings and views use.
+        PostMortem,
+        RealTime
     }
 }

@@ -7,6 +7,10 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations
     {
         Automatic,
         On,
-        Off
+        Off,
+        // Names the WPF settings and views use.
+        All,
+        L1,
+        Transfer
     }
 }

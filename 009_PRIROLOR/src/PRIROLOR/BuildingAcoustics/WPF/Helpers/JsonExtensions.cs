@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 
-namespace PRIROLOR.BuildingAcoustics.WPF;
+namespace PRIROLOR.BuildingAcoustics.WPF.Helpers;
 
 /// <summary>
 /// JSON text of a model for the clipboard payload of copied partitions (partition, rooms, measurement metadata).

@@ -86,7 +86,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
             {
                 // With network storage, a project leaves the list only after its delete succeeds.
                 // The meter branch above removes it without checking a result.
-                if (await NasService.DeleteProjectAsync(project.CreationTime).ConfigureAwait(false))
+                if (await NasService.DeleteProject(project.CreationTime).ConfigureAwait(false))
                     Projects.Remove(project);
             }
         }
@@ -271,7 +271,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                     }
 
                     var measurements = await _projectService.GetProjectMeasurementsAsync(project).ConfigureAwait(true);
-                    SetupImportOfMeasurements(measurements);
+                    SetupImportOfMeasurements(measurements, ImportEnum.Project);
 
                 }
             }

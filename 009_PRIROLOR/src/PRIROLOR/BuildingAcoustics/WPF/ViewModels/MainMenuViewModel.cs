@@ -200,7 +200,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
             // Shown after StartNew so the worker is already running; the dialog is expected to
             // block until progressService.Close() is called from the worker's finally block.
-            progressService.ShowProgressDialog(type: ProgressDialogType.Custom, itemName: fileName);
+            progressService.ShowProgressDialog(type: ProgressDialogType.Custom, taskText: fileName);
 
             // A null error means the loop reached end of stream and the file at destinationPath is
             // complete, so only then is it published to be opened.

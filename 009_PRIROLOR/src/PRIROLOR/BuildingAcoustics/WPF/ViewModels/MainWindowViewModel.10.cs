@@ -9,6 +9,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using PRIROLOR.Platform.Presentation.WPFStyles;
+using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;

@@ -9,6 +9,7 @@ using OxyPlot;
 using OxyPlot.Annotations;
 using OxyPlot.Axes;
 using Serilog;
+using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 using PRIROLOR.BuildingAcoustics.WPF.Views;
 using DORRIBEX.Shared.Core.Ba.Services;
 using static DORRIBEX.Shared.Core.Constants;
@@ -262,7 +263,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
                         // The measurement folder on disk is deleted before the measurement is
                         // removed from the project list.
-                        _saveAndLoad.DeleteDirectory(meas.MeasurementFolder);
+                        SaveAndLoad.DeleteDirectory(meas.MeasurementFolder);
                         _projectService.CurrentProject.Measurements.Remove(meas);
                     }
                     else
@@ -280,7 +281,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
                             PELTAVELStorageService.RemoveMeasurementFromCalculationFile(_projectService.CurrentProject, measurement);
 
-                            _saveAndLoad.DeleteDirectory(meas.MeasurementFolder);
+                            SaveAndLoad.DeleteDirectory(meas.MeasurementFolder);
                             _projectService.CurrentProject.Measurements.Remove(meas);
                         }
                     }

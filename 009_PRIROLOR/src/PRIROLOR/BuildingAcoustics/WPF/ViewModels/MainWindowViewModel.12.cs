@@ -130,7 +130,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 				// exist.
 				if (measurement != null && measurement.MeasurementFolder != null)
 				{
-					_saveAndLoad.DeleteDirectory(measurement.MeasurementFolder);
+					SaveAndLoadSLM.DeleteDirectory(measurement.MeasurementFolder);
 					_projectService.CurrentProject.Measurements.Remove(measurement);
 				}
 			}
@@ -218,7 +218,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 					// With BandwidthDelta 1 under the ISO 16283-1 full-octave standard, required
 					// settings are enforced for non-impact partitions.
 					if (_projectService.CurrentProject.AppSetup.BandwidthDelta == 1 &&
-					    _projectService.CurrentProject.AppSetup.Standard == SuppStd.Iso16283_1FullOctave &&
+					    _projectService.CurrentProject.AppSetup.Standard == SuppStd.ISO16283 &&
 					    defaultTask != SuppTask.Impact)
 						_projectService.EnforceRequiredSettings(_projectService.CurrentProject.AppSetup.Standard, partitionViewModel.Partition, false);
 

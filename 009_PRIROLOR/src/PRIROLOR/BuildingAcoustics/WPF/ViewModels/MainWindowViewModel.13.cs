@@ -28,17 +28,17 @@ internal partial class MainWindowViewModel : MvxViewModel
     /// </summary>
     private void SaveAndLoad_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName == nameof(_saveAndLoad.CanSave))
+        if (e.PropertyName == nameof(SaveAndLoadSLM.CanSave))
         {
             SaveAndLoadSLM saveAndLoad = (SaveAndLoadSLM)sender;
             (ClickSaveCommand as CommandHandler)?.SetCanExecute(saveAndLoad.CanSave);
         }
-        else if (e.PropertyName == nameof(_saveAndLoad.CanSaveAs))
+        else if (e.PropertyName == nameof(SaveAndLoadSLM.CanSaveAs))
         {
             SaveAndLoadSLM saveAndLoad = (SaveAndLoadSLM)sender;
             (ClickSaveAsCommand as CommandHandler)?.SetCanExecute(saveAndLoad.CanSaveAs);
         }
-        else if (e.PropertyName == nameof(_saveAndLoad.Saving))
+        else if (e.PropertyName == nameof(SaveAndLoadSLM.Saving))
         {
             if (((SaveAndLoadSLM)_saveAndLoad).Saving)
             {

@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading.Tasks;
 using System.Windows;
+using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
 using PRIROLOR.BuildingAcoustics.WPF.Views;
 using PRIROLOR.Platform.Presentation.WPFStyles;

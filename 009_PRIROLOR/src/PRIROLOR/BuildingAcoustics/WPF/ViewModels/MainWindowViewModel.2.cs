@@ -44,7 +44,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 // pair must also belong to a compatible partition. A missing room compares as -1,
                 // so these filters never match on null.
                 IEnumerable<DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata> B2Metadata = _projectService.CurrentProject.MeasurementsMetadata.
-                    Where(x => x.Function == SuppFunc.Strip &&
+                    Where(x => x.Function == SuppFunc.B2 &&
                     x.SourceRoomID != (partition.SourceRoom?.RoomID ?? -1) &&
                     x.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1) &&
                     x.TestType == partition.TestType
@@ -60,10 +60,10 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             }
             // ImpA partitions never get reused source (L1) measurements. L1 reuse keeps the source
             // room and changes the receiver room.
-            if (partition.TestType != SuppTask.ImpA && mustShowB1Measurements)
+            if (partition.TestType != SuppTask.Impact && mustShowB1Measurements)
             {
                 IEnumerable<DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata> L1Metadata = _projectService.CurrentProject.MeasurementsMetadata
-                    .Where(x => x.Function == SuppFunc.Source &&
+                    .Where(x => x.Function == SuppFunc.L1 &&
                         x.SourceRoomID == (partition.SourceRoom?.RoomID ?? -1) &&
                         x.ReceiverRoomID != (partition.ReceiverRoom?.RoomID ?? -1) &&
                         x.TestType == partition.TestType
@@ -80,7 +80,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 // Receiver (T2) reuse works like B2: same receiver room, other source room,
                 // compatible partition required.
                 IEnumerable<DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata> L2Metadata = _projectService.CurrentProject.MeasurementsMetadata
-                    .Where(x => x.Function == SuppFunc.Receiver &&
+                    .Where(x => x.Function == SuppFunc.T2 &&
                             x.SourceRoomID != (partition.SourceRoom?.RoomID ?? -1) &&
                             x.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1) &&
                             x.TestType == partition.TestType
@@ -118,7 +118,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     SPCSpectrumViewModel.IsVisible = false;
                     SPCSpectrumResultViewModel.IsVisible = false;
                 }
-                else if (SelectedNode?.NodeObject is Partition partition && partition.TestType == SuppTask.Disturbing)
+                else if (SelectedNode?.NodeObject is Partition partition && partition.TestType == SuppTask.RoomBckMeasurement)
                 {
                     ReverberationViewModel.IsVisible = false;
                     LevelsViewModel.IsVisible = false;

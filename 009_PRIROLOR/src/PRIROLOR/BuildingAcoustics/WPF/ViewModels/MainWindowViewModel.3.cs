@@ -1,5 +1,6 @@
 #nullable enable
 using PRIROLOR.Platform.Presentation.WPFStyles;
+using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 using MvvmCross.Base;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
@@ -415,14 +416,14 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
           var sourcePath = filePaths.FirstOrDefault();
           // A photograph file becomes the project image and thumbnail; the drop is then passed on
           // to the selected view either way.
-          if (File.Exists(sourcePath) && GeneralHelper.GetAnnotationTypeFromExtensionCore(Path.GetExtension(sourcePath)) == AnnotationType.Photograph)
+          if (File.Exists(sourcePath) && GeneralHelper.GetAnnotationTypeFromExtensionCore(Path.GetExtension(sourcePath)) == AnnotationType.Image)
           {
             ImageHelper.PrepareProjectImages(sourcePath, _projectService.CurrentProject);
 
             ProjectService.CurrentProject.OriginalProjectImage = ProjectSetupViewModel.ProjectImageFileName;
             ProjectService.CurrentProject.ThumbnailProjectImage = ProjectSetupViewModel.ProjectThumbImageFileName;
 
-            _galleryViewModel.UpdateAnnotations(AnnotationType.Photograph);
+            _galleryViewModel.UpdateAnnotations(AnnotationType.Image);
 
           }
         }

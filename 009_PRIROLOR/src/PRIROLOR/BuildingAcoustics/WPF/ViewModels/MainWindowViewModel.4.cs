@@ -41,7 +41,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
             // Airborne
             var partitions = AirbornePartitions
-                .Where(x => x.TestType != SuppTask.TaskRw).ToList();
+                .Where(x => x.TestType != SuppTask.Airborne).ToList();
             // The misplaced items are collected into a list before removal, so the collection is
             // not changed while it is being enumerated.
             if (partitions.Any())
@@ -53,7 +53,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
             // Impact
             partitions = ImpactPartitions
-                .Where(x => x.TestType != SuppTask.TaskDeltaLw).ToList();
+                .Where(x => x.TestType != SuppTask.Impact).ToList();
             if (partitions.Any())
             {
                 ImpactPartitions.RemoveItems(partitions);
@@ -63,7 +63,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
             // Facade
             partitions = FacadePartitions
-                .Where(x => x.TestType != SuppTask.TaskRatio).ToList();
+                .Where(x => x.TestType != SuppTask.Facade).ToList();
             if (partitions.Any())
             {
                 FacadePartitions.RemoveItems(partitions);
@@ -84,13 +84,13 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             {
                 switch (partition.TestType)
                 {
-                    case SuppTask.TaskRw:
+                    case SuppTask.Airborne:
                         AirbornePartitions.Add(partition);
                         break;
-                    case SuppTask.TaskDeltaLw:
+                    case SuppTask.Impact:
                         ImpactPartitions.Add(partition);
                         break;
-                    case SuppTask.TaskRatio:
+                    case SuppTask.Facade:
                         FacadePartitions.Add(partition);
                         break;
                 }
@@ -293,11 +293,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
             return node.Type switch
             {
-                NodeType.RootPartitionNodeImpact => SuppTask.TaskDeltaLw,
-                NodeType.RootPartitionNodeFacade => SuppTask.TaskRatio,
+                NodeType.RootPartitionNodeImpact => SuppTask.Impact,
+                NodeType.RootPartitionNodeFacade => SuppTask.Facade,
                 NodeType.RootPartitionNodeImpactSlab => SuppTask.TaskImpactSlab,
                 NodeType.RootPartitionNodeFlanking => SuppTask.TaskFlankingSlab,
-                _ => SuppTask.TaskRw,
+                _ => SuppTask.Airborne,
             };
         }
 

@@ -100,6 +100,11 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public bool ButtonsEnabled => !IsBusy;
 
+    /// <summary>
+    /// Re-raises the toolbar buttons' enabled state (ButtonsEnabled) after a partition selection.
+    /// </summary>
+    private void TriggerToolbarItemEnabling() => RaisePropertyChanged(nameof(ButtonsEnabled));
+
     public string ProjectName
     {
         get => _projectName;
@@ -178,65 +183,6 @@ internal partial class MainWindowViewModel : MvxViewModel
     }
 
     public Exception OpenException { get; set; }
-
-    internal void OpenProject(string folder, bool recover = false, bool demoData = false)
-    {
-
-        BusyIndicationText = _textProvider.GetText("", "", "Loading");
-        _projectService.IsBusy = true;
-        var error = string.Empty;
-        // Staging and deserializing run off the UI thread; the continuation then decides between a
-        // clean reset and showing the project, and it clears IsBusy on both paths.
-        Task.Run(() =>
-        {
-            var cleanCopy = _fileService.StageProjectFiles(folder, recover, demoData);
-			error = cleanCopy.Error;
-            if (string.IsNullOrWhiteSpace(cleanCopy.Project))
-            {
-                return;
-            }
-
-            _projectService.CurrentProject = _saveAndLoad.LoadProject<Project>(cleanCopy.Project);		// deserialize it
-			if (_projectService.CurrentProject != null)
-            {
-                // The change handlers are attached only to a project that actually loaded, so
-                // AppSetup and UserSetup edits reach this view model.
-                _projectService.CurrentProject.AppSetup.PropertyChanged += AppSetup_PropertyChanged;
-                _projectService.CurrentProject.UserSetup.PropertyChanged += UserSetup_PropertyChanged;
-                // FilePath is set to the zip from staging, not to the staged project file, so
-                // later saves go back to the archive the user opened.
-                _projectService.CurrentProject.FilePath = cleanCopy.Zip;
-            }
-        }).ContinueWith(task =>
-        {
-            // A null project covers both a staging result with no project path and a load that
-            // returned nothing. The staging error text is kept in OpenException rather than
-            // thrown, and the window falls back to an empty project.
-            if (_projectService.CurrentProject == null)
-            {
-                OpenException = new Exception(error);           // keep exceptions silent
-                _projectService.IsBusy = false;
-                // ClearProject touches UI-bound collections, so it is marshalled to the
-                // dispatcher. TaskRunner.TryRun wraps the call so that a missing application or
-                // dispatcher during shutdown is logged instead of escaping the continuation.
-                TaskRunner.TryRun(() => Application.Current?.Dispatcher?.Invoke(() => ClearProject()), _logger);
-            }
-            else
-            {
-                SetThemeFromProject();
-                Task.Run(UpdateMics);
-                IsEmpty = false;
-                // In demo mode the current selection is kept; otherwise it is reset before
-                // recalculating.
-                if (!_demoDataManager.IsMode)
-                    SelectedNode = null;
-                Recalculate(true);
-                _projectService.IsBusy = false;
-                // Plot scaling is restored last, after Recalculate and after IsBusy is cleared.
-                TryUpdatePlots();
-            }
-        });
-	}
 
 	private void TryUpdatePlots()
 	{

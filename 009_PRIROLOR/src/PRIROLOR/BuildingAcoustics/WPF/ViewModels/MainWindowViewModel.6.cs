@@ -29,23 +29,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
     internal partial class MainWindowViewModel : MvxViewModel
     {
         #region Commands
-        public ICommand ClickCreateNewCommand => _clickCreateNewCommand ??= new CommandHandler(async () =>
-        {
-            if (IsBusy) return;
-
-            // With no open project a new one is created at once; otherwise the current project
-            // must agree to close first.
-            if (_projectService.CurrentProject == default || await _projectService.CurrentProject.CanClose(MyProjectsMessageType.New))
-            {
-                // Collapses the item selection dialog, if one is open, before the new project
-                // replaces the current one.
-                if (SelectItemsDialog.Handle != default)
-                {
-                    SelectItemsDialog.Handle.IsExpanded = false;
-                }
-                _projectService.CreateNew();
-            }
-        }, true);
+        public ICommand ClickCreateNewCommand => _clickCreateNewCommand ??= new CommandHandler(ClickCreateNew, true);
 
         public ICommand ClickSaveAsCommand => _clickSaveAsCommand ??= new CommandHandler(() =>
         {

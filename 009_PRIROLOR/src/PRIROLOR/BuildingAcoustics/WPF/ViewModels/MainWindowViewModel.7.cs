@@ -79,38 +79,38 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 currentProj.CurrentSourceRoom = model.Partition.SourceRoom;
                 currentProj.CurrentReceiverRoom = model.Partition.ReceiverRoom;
 
-                // The test type decides which functions get an averaged spectrum: NSAT uses Rw24,
-                // FlA and R; IIC uses Last10S; every other type uses the time signal, decay and
-                // reverberation functions.
-                var resultList = currentProj.CurrentTestType == SuppTask.NSAT
+                // The test type decides which functions get an averaged spectrum: SPC uses Ls,
+                // Lr and Lb; room background uses RoomBackground; every other type uses L1, L2, B2 and
+                // T2 (the reverberation time).
+                var resultList = currentProj.CurrentTestType == SuppTask.SPC
                     ? new List<SuppFunc>
                     {
-                        SuppFunc.Rw24,
-                        SuppFunc.FlA,
-                        SuppFunc.R,
+                        SuppFunc.Ls,
+                        SuppFunc.Lr,
+                        SuppFunc.Lb,
                     }
-                    : currentProj.CurrentTestType == SuppTask.IIC
+                    : currentProj.CurrentTestType == SuppTask.RoomBckMeasurement
                         ? new List<SuppFunc>
                         {
-                            SuppFunc.Last10S
+                            SuppFunc.RoomBackground
                         }
                         : new List<SuppFunc>
                         {
-                            SuppFunc.TimeSignal,
-                            SuppFunc.Last3S,
-                            SuppFunc.Last2S,
-                            SuppFunc.Reverberation
+                            SuppFunc.L1,
+                            SuppFunc.L2,
+                            SuppFunc.B2,
+                            SuppFunc.T2
                         };
 
                 // LF functions are added only when the project uses them for the source or
                 // receiver room.
                 if (ResultCalculation.UseLFProjectSourceRoom(currentProj))
-                    resultList.Add(SuppFunc.LFSource);
+                    resultList.Add(SuppFunc.LF_l1);
 
                 if (ResultCalculation.UseLFProjectReceiverRoom(currentProj))
                 {
-                    resultList.Add(SuppFunc.LFReceiver);
-                    resultList.Add(SuppFunc.LFMeasurement);
+                    resultList.Add(SuppFunc.LF_l2);
+                    resultList.Add(SuppFunc.LF_b2);
                 }
 
                 foreach (var result in resultList)
@@ -121,7 +121,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     if (averageSpectra != null)
                     {
                         var averageList = PELTAVELStorageService.LoadMeasurementsAverages(currentProj.CalculationsFile, currentProj.GetFunctionMeasurementsMetadata(false, result),
-                            currentProj, result, result == SuppFunc.LFReceiver, true, false);
+                            currentProj, result, result == SuppFunc.LF_l2, true, false);
                         var averageListResults = PELTAVELStorageService.LoadMeasurementsAverages(currentProj.CalculationsFile, currentProj.GetLinkedFunctionMeasurementsMetadata(result),
                             currentProj, result, false, true, true);
 
@@ -135,9 +135,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                 model.ProjectName = currentProj.Name;
 
-                // NSAT partitions take their values from the SPC averages and results. All other
+                // SPC partitions take their values from the SPC averages and results. All other
                 // types compute reverberation-based single numbers.
-                if (currentProj.CurrentTestType == SuppTask.NSAT)
+                if (currentProj.CurrentTestType == SuppTask.SPC)
                 {
                     // Assure all averages are updated for SPC
                     SPCCalculations.CalculateAverages(_projectService);
@@ -150,10 +150,10 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 }
                 else
                 {
-                    // The current function must be Reverberation before the averages and result
+                    // The current function must be T2 (reverberation) before the averages and result
                     // calculation below, which read the project's current function state.
-                    currentProj.CurrentFunction = SuppFunc.Reverberation;
-                    var averages = PartitionOverviewViewModelHelper.GetAverages(currentProj, SuppFunc.Reverberation);
+                    currentProj.CurrentFunction = SuppFunc.T2;
+                    var averages = PartitionOverviewViewModelHelper.GetAverages(currentProj, SuppFunc.T2);
                     foreach (var average in averages)
                         model.Averages.Add(average);
 
@@ -181,10 +181,10 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 // source, receiver and measurement functions are kept only when the project uses
                 // LF.
                 var measurementsMetadata = currentProj.GetCurrentPartitionMeasurementsMetadata().Where(x =>
-                    !(x.Function != SuppFunc.Reverberation && x.Function != SuppFunc.TimeSignal &&
-                    x.Function != SuppFunc.Last3S && x.Function != SuppFunc.Last2S &&
-                    x.Function != SuppFunc.Last10S && x.Function != SuppFunc.FlA &&
-                    x.Function != SuppFunc.Rw24 && x.Function != SuppFunc.R) || ResultCalculation.UseLFProject(currentProj) && (!(x.Function != SuppFunc.LFSource && x.Function != SuppFunc.LFReceiver) || x.Function == SuppFunc.LFMeasurement));
+                    !(x.Function != SuppFunc.T2 && x.Function != SuppFunc.L1 &&
+                    x.Function != SuppFunc.L2 && x.Function != SuppFunc.B2 &&
+                    x.Function != SuppFunc.RoomBackground && x.Function != SuppFunc.Lr &&
+                    x.Function != SuppFunc.Ls && x.Function != SuppFunc.Lb) || ResultCalculation.UseLFProject(currentProj) && (!(x.Function != SuppFunc.LF_l1 && x.Function != SuppFunc.LF_l2) || x.Function == SuppFunc.LF_b2));
 
                 var laeqPart = new List<(CPBSpectrum, MeasurementMetadata)>();
                 var bckLaeqPart = new Dictionary<MeasurementMetadata, (CPBSpectrum, float)>();
@@ -199,7 +199,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     if (measurement == null)
                         continue;
 
-                    if (measurement.Function == SuppFunc.Reverberation)
+                    if (measurement.Function == SuppFunc.T2)
                     {
                         // Reverberation data is loaded on demand before the decay calculation
                         // needs it.
@@ -222,9 +222,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                     model.MeasurementGuids.Add(measurement.Id);
 
-                    if (currentProj.CurrentTestType == SuppTask.IIC)
+                    if (currentProj.CurrentTestType == SuppTask.RoomBckMeasurement)
                     {
-                        // For IIC, the first CPBLZeq spectrum and the room background LAeq are
+                        // For room background, the first CPBLZeq spectrum and the room background LAeq are
                         // collected per measurement for the room-noise results below.
                         var lAeq = measurement.SpectrumBufferTotal.FirstOrDefault(x =>
                             x.Value.ParameterName.Contains("CPBLZeq"));
@@ -240,7 +240,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     }
                 }
 
-                if (currentProj.CurrentTestType == SuppTask.IIC)
+                if (currentProj.CurrentTestType == SuppTask.RoomBckMeasurement)
                 {
                     // Excluded measurements do not count toward the room background average. A
                     // non-null average replaces the reverberation averages and clears the single

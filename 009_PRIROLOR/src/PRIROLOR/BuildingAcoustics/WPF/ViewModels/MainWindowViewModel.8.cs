@@ -192,11 +192,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             // Partitions follow the order of IDs in the setting, and an ID listed twice adds the
             // same partition twice. IDs that match no partition contribute nothing. For example,
             // with the setting "7,3" and partitions 3, 5 and 7, the result is 7, 3 and then 5.
-            var orderedPartitions = orderedPartitionIds.SelectMany(PartitionId => partitions.Where(p => p.Partition.ID.ToString() == PartitionId)).ToList();
+            var orderedPartitions = orderedPartitionIds.SelectMany(PartitionId => partitions.Where(p => p.Partition.PartitionID.ToString() == PartitionId)).ToList();
 
             // Partitions whose ID is absent from the setting keep their original relative order
             // and follow the ordered ones.
-            var remainingPartitions = partitions.Where(x => !orderedPartitionIds.Contains(x.Partition.ID.ToString())).ToList();
+            var remainingPartitions = partitions.Where(x => !orderedPartitionIds.Contains(x.Partition.PartitionID.ToString())).ToList();
 
             return orderedPartitions.Concat(remainingPartitions).ToList();
         }
@@ -332,11 +332,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         _projectService.CurrentProject.CurrentSourceRoom = partition.SourceRoom;
                         _projectService.CurrentProject.CurrentReceiverRoom = partition.ReceiverRoom;
 
-                        if (partition.TestType == SuppTask.BckRevTime)
+                        if (partition.TestType == SuppTask.RoomBckMeasurement)
                         {
                             GenerateBckBackgroundReport(ref tempFiles, partition);
                         }
-                        else if (partition.TestType == SuppTask.SPCRevTime)
+                        else if (partition.TestType == SuppTask.SPC)
                         {
                             GenerateSPCReport(ref tempFiles, partition, string.Empty);
                         }
@@ -391,7 +391,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                                     DORRIBEX.Shared.Core.Models.WordExport.CreateReport(_projectService.CurrentProject, partition, tempFile, _textProvider,
                                         plotsFiles.Item1, plotsFiles.Item2,
                                         _programSettings.UseImperialUnits,
-                                        _projectService.CurrentProject.CurrentTestType == DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppTask.SPCRevTime ? 0 : _programSettings.CurrentDecimalPlaces,
+                                        _projectService.CurrentProject.CurrentTestType == DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppTask.SPC ? 0 : _programSettings.CurrentDecimalPlaces,
                                         _programSettings.ReportSettingsSignature,
                                         _programSettings.ReportSettingsTestInstitute,
                                         _programSettings.UseSignatureFile ? _programSettings.SignatureFile : null, widthSignature, heightSignature,

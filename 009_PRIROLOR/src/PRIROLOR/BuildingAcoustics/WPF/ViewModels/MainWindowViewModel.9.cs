@@ -1,3 +1,4 @@
+using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 using PRIROLOR.BuildingAcoustics.WPF.Services;
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using DevExpress.Mvvm.Native;
@@ -170,25 +171,25 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                                 WordExport.CreateReport(
                                     project: _projectService.CurrentProject,
                                     partition: partition,
-                                    templateFile: tempFile,
+                                    filePath: tempFile,
                                     textProvider: _textProvider,
-                                    imgPath: imgPath.PNG,
-                                    svgPath: imgPath.SVG,
+                                    filePng: imgPath.PNG,
+                                    fileSvg: imgPath.SVG,
                                     useImperialUnits: _programSettings.UseImperialUnits,
-                                    decimalPlaces: _projectService.CurrentProject.CurrentTestType == SuppTask.SPC ? 0 : _programSettings.CurrentDecimalPlaces,
-                                    signature: _programSettings.ReportSettingsSignature,
-                                    laboratoryName: _programSettings.ReportSettingsTestInstitute,
+                                    nrDecimals: _projectService.CurrentProject.CurrentTestType == SuppTask.SPC ? 0 : _programSettings.CurrentDecimalPlaces,
+                                    defaultSignature: _programSettings.ReportSettingsSignature,
+                                    defaultTestInstitute: _programSettings.ReportSettingsTestInstitute,
                                     signatureFile: _programSettings.UseSignatureFile ? _programSettings.SignatureFile : null,
                                     signatureWidth: sigWidth,
                                     signatureHeight: sigHeight,
                                     logoFile: _programSettings.UseLogoFile ? _programSettings.LogoFile : null,
                                     logoWidth: logoWidth,
                                     logoHeight: logoHeight,
-                                    imgIndex: imgCount++,
-                                    count: templates.Count,
-                                    isInstrumentation: isInstrumentation,
-                                    useBitmaps: _programSettings.ReportSettingsUseBitmaps,
-                                    isAstm: templates.Contains("TemplateASTM")
+                                    currentPageNr: imgCount++,
+                                    totalPageNr: templates.Count,
+                                    isGeoOrTest: isInstrumentation,
+                                    useBitmap: _programSettings.ReportSettingsUseBitmaps,
+                                    isASTMTemplate: template.Contains("TemplateASTM")
                                     );
 
                                 exportFiles.Add(tempFile);

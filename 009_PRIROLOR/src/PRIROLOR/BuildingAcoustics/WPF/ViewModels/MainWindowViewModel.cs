@@ -38,6 +38,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using PRIROLOR.BuildingAcoustics.WPF.Helpers;
 
 namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels;
 
@@ -341,7 +342,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     {
                         PartitionResultViewModel.SelectedNode = SelectedNode;
                     });
-                    if (Measurements.Count > 0) _progressService.ShowProgressDialog(ProgressDialogType.LoadingData);
+                    if (Measurements.Count > 0) _progressService.ShowProgressDialog(ProgressDialogType.Load);
                     HideSetup = true;
                     // Continuous measurements, finished or in progress, keep the partition result
                     // view instead of switching to the task result view.
@@ -349,14 +350,14 @@ internal partial class MainWindowViewModel : MvxViewModel
                     _projectService.CurrentProject.CurrentTestType = partition.TestType;
                     _projectService.IsBusy = false;
                     // Continuous measurement partitions skip measurement selection here.
-                    if (partition.TestType != SuppTask.ContinuousMeasurement) SetSelectedMeasurements(partition);
+                    if (partition.TestType != SuppTask.ContinuousMeasurement) SetSelectedMeasurements([partition]);
                 }
                 else
                 {
                     AllowDisplayFrequencies = false;
                     ShowCalculationSettings = true;
                     ShowResultView = false; // show not result view if no task result view
-                    if (Measurements.Count > 0 && SelectedTabTask == GetText("SetupTask")) _progressService.ShowProgressDialog(ProgressDialogType.LoadingData);
+                    if (Measurements.Count > 0 && SelectedTabTask == GetText("SetupTask")) _progressService.ShowProgressDialog(ProgressDialogType.Load);
                     // The room background node shares the room handling, except that its result
                     // view is reset, the setup stays visible and room settings are disabled. It
                     // also does not update CurrentRoomId or the setup parameter.

@@ -21,16 +21,16 @@ namespace DORRIBEX.Shared.Core.Models
             var filteredPartitionResultItems =
                 partitionResultItems.Where(c => c.TestType == SuppTask.Airborne).ToList();
             var filteredPartitionImpactResultItems =
-                partitionResultItems.Where(c => c.TestType == SuppTask.ImpactSound).ToList();
+                partitionResultItems.Where(c => c.TestType == SuppTask.Impact).ToList();
             var filteredPartitionNbaResultItems =
-                partitionResultItems.Where(c => c.TestType == SuppTask.NBA).ToList();
+                partitionResultItems.Where(c => c.TestType == SuppTask.Facade).ToList();
 
-            // Groups are written in the order impact, NBA, airborne, not the order they are
+            // Groups are written in the order impact, facade, airborne, not the order they are
             // filtered in. A group with no items gets neither a title nor a table.
             if (filteredPartitionImpactResultItems.Count != 0)
             {
-                // The localized title is looked up by the enum name, for example "ImpactSound".
-                var paragraphDescTable = CreateTitle(textProvider.GetText("","", SuppTask.ImpactSound.ToString()));
+                // The localized title is looked up by the enum name, for example "Impact".
+                var paragraphDescTable = CreateTitle(textProvider.GetText("","", SuppTask.Impact.ToString()));
                 openXmlElements.Add(paragraphDescTable);
                 var tableImpact = new StringBuilder();
                 CreateSummaryTableString(textProvider, "\t", filteredPartitionImpactResultItems, tableImpact);
@@ -43,7 +43,7 @@ namespace DORRIBEX.Shared.Core.Models
 
             if (filteredPartitionNbaResultItems.Count != 0)
             {
-                var paragraphDescTable = CreateTitle(textProvider.GetText("","", SuppTask.NBA.ToString()));
+                var paragraphDescTable = CreateTitle(textProvider.GetText("","", SuppTask.Facade.ToString()));
                 openXmlElements.Add(paragraphDescTable);
                 var tableNba = new StringBuilder();
                 CreateSummaryTableString(textProvider, "\t", filteredPartitionNbaResultItems, tableNba);

@@ -8,6 +8,7 @@ using OxyPlot.Series;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using System;
 using System.Collections;
 using System.Data;
@@ -40,7 +41,7 @@ namespace DORRIBEX.Shared.Core.Models
             texts.Add("Date", partition.ReportSettingsDateOfSignature ?? project.AppSetup.ReportSettingsDateOfSignature ?? DateTime.Now.Date.ToShortDateString());
 
             // Find Test Date (Earliest measurement for this partition)
-            Measurement measurement = project.CurrentTestType != BACalculation.SuppTask.Facade && project.CurrentTestType != BACalculation.SuppTask.BCK
+            Measurement measurement = project.CurrentTestType != BACalculation.SuppTask.Facade && project.CurrentTestType != BACalculation.SuppTask.RoomBckMeasurement
                 ? project.Measurements.Where(m => m.SourceRoom == partition.SourceRoom && m.ReceiverRoom == partition.ReceiverRoom && m.TestType == partition.TestType).OrderBy(m => m.StartDateTimeOffset).FirstOrDefault()
                 : project.Measurements.Where(m => m.ReceiverRoom == partition.ReceiverRoom && m.TestType == partition.TestType).OrderBy(m => m.StartDateTimeOffset).FirstOrDefault();
 
@@ -58,7 +59,7 @@ namespace DORRIBEX.Shared.Core.Models
             // --- Description Logic ---
             var description = string.IsNullOrEmpty(partition.ReportSettingsDescription) ? null : partition.ReportSettingsDescription;
 
-            if (partition.TestType == BACalculation.SuppTask.BCK)
+            if (partition.TestType == BACalculation.SuppTask.RoomBckMeasurement)
             {
                 texts.Add("Description", description ?? textProvider.GetText("", "", "ReportSettingsBckRoomMeasurementType") + " " + partition.ReceiverRoom?.ToString());
             }
@@ -107,7 +108,7 @@ namespace DORRIBEX.Shared.Core.Models
             // The standard list must contain an entry for this standard and test type; otherwise
             // FirstOrDefault returns the default and .Name fails. BCK and SPC reports carry no
             // compliance statement.
-            if (partition.TestType != BACalculation.SuppTask.BCK && partition.TestType != BACalculation.SuppTask.SPC)
+            if (partition.TestType != BACalculation.SuppTask.RoomBckMeasurement && partition.TestType != BACalculation.SuppTask.SPC)
                 texts.Add("ComplyStandard", string.Format(textProvider.GetText("", "", "ReportTextComplyStandard"), GetStandardList(textProvider).FirstOrDefault(x => x.Standard == project.AppSetup.Standard && x.TestType == partition.TestType).Name));
 
             var exceptionText = partition.ReportSettingsFollowingException;
@@ -121,8 +122,8 @@ namespace DORRIBEX.Shared.Core.Models
 
             // --- Detailed Test Procedure (Positions) ---
             texts.Add("LevelMeasurementMethod",
-                (partition.TestType == BACalculation.SuppTask.SPC && project?.AppSetup?.SpcIndoorMethod == IndoorMethod.Fixed) ||
-                (partition.TestType != BACalculation.SuppTask.SPC && project?.AppSetup?.IndoorMethod == IndoorMethod.Fixed)
+                (partition.TestType == BACalculation.SuppTask.SPC && project?.AppSetup?.SpcIndoorMethod == IndoorMethod.DiscretePoints) ||
+                (partition.TestType != BACalculation.SuppTask.SPC && project?.AppSetup?.IndoorMethod == IndoorMethod.DiscretePoints)
                 ? textProvider.GetText("", "", "FixedMicrophone")
                 : textProvider.GetText("", "", "MovingMicrophone"));
 
@@ -132,7 +133,7 @@ namespace DORRIBEX.Shared.Core.Models
             if (partition.TestType == BACalculation.SuppTask.SPC)
             {
                 texts.Add("NumberL1Positions", string.Format(textProvider.GetText("", "", "ReportTextNumberLsPositions"),
-                    project?.AppSetup?.IndoorMethod == IndoorMethod.Fixed ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
+                    project?.AppSetup?.IndoorMethod == IndoorMethod.DiscretePoints ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
                 // Position counts are stored as raw objects, not strings, so the template side
                 // formats them.
                 texts.Add("L1Positions", project.AppSetup.SPCNoOfSRMic);
@@ -144,14 +145,14 @@ namespace DORRIBEX.Shared.Core.Models
             else if (!(partition.TestType == BACalculation.SuppTask.Impact))
             {
                 texts.Add("NumberL1Positions", string.Format(textProvider.GetText("", "", "ReportTextNumberL1Positions"),
-                    project?.AppSetup?.IndoorMethod == IndoorMethod.Fixed ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
+                    project?.AppSetup?.IndoorMethod == IndoorMethod.DiscretePoints ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
                 texts.Add("L1Positions", partition.TestType == BACalculation.SuppTask.Airborne ? project.AppSetup.L1L2L1NoOfMicAirborne : project.AppSetup.L1L2L1NoOfMicFacade);
             }
 
             if (!(partition.TestType == BACalculation.SuppTask.SPC))
             {
                 texts.Add("NumberL2Positions", string.Format(textProvider.GetText("", "", "ReportTextNumberL2Positions"),
-                    project?.AppSetup?.IndoorMethod == IndoorMethod.Fixed ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
+                    project?.AppSetup?.IndoorMethod == IndoorMethod.DiscretePoints ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
                 texts.Add("L2Positions", GetL2NoOfMicPosForPartition(project.AppSetup, partition.TestType));
                 texts.Add("NumberOfSourcePositions", GetNoOfSourcesForPartition(project.AppSetup, partition.TestType));
             }
@@ -171,7 +172,7 @@ namespace DORRIBEX.Shared.Core.Models
 
             // Facade and BCK tests have no source room. Every other type needs a non-null
             // SourceRoom here.
-            if (partition.TestType != BACalculation.SuppTask.Facade && partition.TestType != BACalculation.SuppTask.BCK)
+            if (partition.TestType != BACalculation.SuppTask.Facade && partition.TestType != BACalculation.SuppTask.RoomBckMeasurement)
             {
                 texts.Add("SourceRoomTitle", textProvider.GetText("", "", "SourceRoom"));
                 texts.Add("SourceRoomName", partition.SourceRoom.Name);
@@ -182,7 +183,7 @@ namespace DORRIBEX.Shared.Core.Models
                 texts.Add("SourceRoomInformation", partition.SourceRoom.AdditionalInformation ?? string.Empty);
             }
 
-            if (partition.TestType == BACalculation.SuppTask.BCK && BckSpectrums != null)
+            if (partition.TestType == BACalculation.SuppTask.RoomBckMeasurement && BckSpectrums != null)
             {
                 // With LAeqLUT the result comes from the LAeq spectrum and no band row is shown.
                 // Every other parameter reads ResultSpectrum.
@@ -217,7 +218,7 @@ namespace DORRIBEX.Shared.Core.Models
                 texts.Add("ReceivingRoomInformation", partition.ReceiverRoom.AdditionalInformation ?? string.Empty);
 
                 texts.Add("SeparatingPartitionTitle", textProvider.GetText("", "", "SeparatingPartitionTitle"));
-                texts.Add("SeparatingPartitionCommonArea", $"{MetricImperialUnitConversion(partition.Area, GeometricUnitType.Length, useImperialUnits).ToString(useImperialUnits ? "0.00" : "")} {textProvider.GetText("", "", useImperialUnits ? "SquareFeet" : "SquareMeter")}");
+                texts.Add("SeparatingPartitionCommonArea", $"{MetricImperialUnitConversion(partition.Area, GeometricUnitType.Area, useImperialUnits).ToString(useImperialUnits ? "0.00" : "")} {textProvider.GetText("", "", useImperialUnits ? "SquareFeet" : "SquareMeter")}");
                 texts.Add("SeparatingPartitionInformation", partition.ReportSettingsCommonSurfaceAreaInformation ?? string.Empty);
             }
 

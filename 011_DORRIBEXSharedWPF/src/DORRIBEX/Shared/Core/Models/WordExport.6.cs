@@ -18,9 +18,9 @@ namespace DORRIBEX.Shared.Core.Models
         private static void AddMeasurementTable(IProject project, Partition partition, System.Collections.Hashtable texts, MvvmCross.Localization.IMvxTextProvider textProvider, BckSpectrumsWrapper bckSpectrums, int nrDecimals)
         {
             if (partition == null) return;
-            if (partition.TestType == SuppTask.NoiseImpact)
+            if (partition.TestType == SuppTask.SPC)
                 AddSPCResultTable(project, partition, texts, textProvider, nrDecimals);
-            else if (project.AppSetup.Standard == SuppStd.Acoustics && partition.TestType != SuppTask.Background)
+            else if (project.AppSetup.Standard == SuppStd.Acoustics && partition.TestType != SuppTask.RoomBckMeasurement)
             {
                 var sb = new StringBuilder();
                 // The first result that is not the shifted reference curve is taken as the result
@@ -155,7 +155,7 @@ namespace DORRIBEX.Shared.Core.Models
                 // run once per texts collection.
                 texts.Add("measurementTable", table);
             }
-            else if (partition.TestType == SuppTask.Background)
+            else if (partition.TestType == SuppTask.RoomBckMeasurement)
             {
                 if (bckSpectrums == null) return;
                 var sb = new StringBuilder();

@@ -11,6 +11,7 @@ using System.Linq;
 using System.Resources;
 using DocumentFormat.OpenXml.Office2013.Drawing;
 using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DocumentFormat.OpenXml.Bibliography;
 using DocumentFormat.OpenXml.Vml.Spreadsheet;
 
@@ -40,7 +41,7 @@ namespace DORRIBEX.Shared.Core.Models
             // Single-number values get one decimal only when the reference curve moves in 0.05
             // steps, otherwise none. For example, 52.34 prints as "52.3" with 0.05 steps and as
             // "52" with any other increment.
-            string precisionString = project.AppSetup.RefCurveIncrement == Core.Models.PostProcessing.BACalculation.Precision._0_0_5 ? "f1" : "f0";
+            string precisionString = project.AppSetup.RefCurveIncrement == Core.Models.PostProcessing.BACalculation.Precision.tenthdB ? "f1" : "f0";
 
             // Order matters. MeasurementType reads the finished singleresultDesc and
             // ReportStandard entries, GraphType and RatingStandardType read RatingStandard,
@@ -96,33 +97,33 @@ namespace DORRIBEX.Shared.Core.Models
                 {
                     //first single value as fallback if the standard differs
                     case "singleresult":
-                        // The first entry of AllSingleValues is taken as the headline rating
+                        // The first entry of SingleValues is taken as the headline rating
                         // throughout this method, so the enumeration order of that collection
                         // decides which value is reported.
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
                             // EndsWith("C") also matches any other key whose name happens to end
                             // in C. The first match in enumeration order wins, and NaN marks an
                             // absent term.
-                            float C = project.AllSingleValues.Any(a => a.Key.Name.EndsWith("C")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("C")).First().Value : float.NaN;
-                            float Ci = project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ci")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ci")).First().Value : float.NaN;
-                            float Ctr = project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ctr")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ctr")).First().Value : float.NaN;
+                            float C = project.SingleValues.Any(a => a.Key.Name.EndsWith("C")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("C")).First().Value : float.NaN;
+                            float Ci = project.SingleValues.Any(a => a.Key.Name.EndsWith("Ci")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ci")).First().Value : float.NaN;
+                            float Ctr = project.SingleValues.Any(a => a.Key.Name.EndsWith("Ctr")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ctr")).First().Value : float.NaN;
                             // C and Ctr are only printed together when both exist. Ci is used as
                             // the sole term only when that pair is incomplete.
-                            if (project.AllSingleValues.Any(a => a.Key.Name.EndsWith("C")) && project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ctr")))
+                            if (project.SingleValues.Any(a => a.Key.Name.EndsWith("C")) && project.SingleValues.Any(a => a.Key.Name.EndsWith("Ctr")))
                             {
                                 // Spectrum terms are shown relative to the rating. For example, a
                                 // rating of 52, a C-named value of 51 and a Ctr-named value of 47
                                 // give "(-1; -5) dB" after the name.
-                                value = project.AllSingleValues.First().Key.LocalName + "(C;Ctr) = " + project.AllSingleValues.First().Value.ToString(precisionString) + " (" + (C - project.AllSingleValues.First().Value).ToString(precisionString) + "; " + (Ctr - project.AllSingleValues.First().Value).ToString(precisionString) + ")" + " dB";
+                                value = project.SingleValues.First().Key.LocalName + "(C;Ctr) = " + project.SingleValues.First().Value.ToString(precisionString) + " (" + (C - project.SingleValues.First().Value).ToString(precisionString) + "; " + (Ctr - project.SingleValues.First().Value).ToString(precisionString) + ")" + " dB";
                             }
-                            else if (project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ci")))
+                            else if (project.SingleValues.Any(a => a.Key.Name.EndsWith("Ci")))
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + "(Ci) = " + project.AllSingleValues.First().Value.ToString(precisionString) + " (" + (Ci - project.AllSingleValues.First().Value).ToString(precisionString) + ") dB";
+                                value = project.SingleValues.First().Key.LocalName + "(Ci) = " + project.SingleValues.First().Value.ToString(precisionString) + " (" + (Ci - project.SingleValues.First().Value).ToString(precisionString) + ") dB";
                             }
                             else
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + " = " + project.AllSingleValues.First().Value.ToString(precisionString) + " dB";
+                                value = project.SingleValues.First().Key.LocalName + " = " + project.SingleValues.First().Value.ToString(precisionString) + " dB";
                             }
                         }
                         break;
@@ -130,24 +131,24 @@ namespace DORRIBEX.Shared.Core.Models
                     case "singleresultAbsolute":
                         // This is the same key lookup as singleresult, but the spectrum-adapted
                         // sums are printed as they are instead of as differences from the rating.
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
-                            float C = project.AllSingleValues.Any(a => a.Key.Name.EndsWith("C")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("C")).First().Value : float.NaN;
-                            float Ci = project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ci")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ci")).First().Value : float.NaN;
-                            float Ctr = project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ctr")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ctr")).First().Value : float.NaN;
-                            if (project.AllSingleValues.Any(a => a.Key.Name.EndsWith("C")) && project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ctr")))
+                            float C = project.SingleValues.Any(a => a.Key.Name.EndsWith("C")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("C")).First().Value : float.NaN;
+                            float Ci = project.SingleValues.Any(a => a.Key.Name.EndsWith("Ci")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ci")).First().Value : float.NaN;
+                            float Ctr = project.SingleValues.Any(a => a.Key.Name.EndsWith("Ctr")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ctr")).First().Value : float.NaN;
+                            if (project.SingleValues.Any(a => a.Key.Name.EndsWith("C")) && project.SingleValues.Any(a => a.Key.Name.EndsWith("Ctr")))
                             {
                                 // For example, a rating named Rw with value 52 and terms 51 and 47
                                 // gives "Rw(RwC;RwCtr) = 52 (51; 47) dB".
-                                value = project.AllSingleValues.First().Key.LocalName + "(" + project.AllSingleValues.First().Key.LocalName + "C;" + project.AllSingleValues.First().Key.LocalName + "Ctr) = " + project.AllSingleValues.First().Value.ToString(precisionString) + " (" + C.ToString(precisionString) + "; " + Ctr.ToString(precisionString) + ")" + " dB";
+                                value = project.SingleValues.First().Key.LocalName + "(" + project.SingleValues.First().Key.LocalName + "C;" + project.SingleValues.First().Key.LocalName + "Ctr) = " + project.SingleValues.First().Value.ToString(precisionString) + " (" + C.ToString(precisionString) + "; " + Ctr.ToString(precisionString) + ")" + " dB";
                             }
-                            else if (project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ci")))
+                            else if (project.SingleValues.Any(a => a.Key.Name.EndsWith("Ci")))
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + "(" + project.AllSingleValues.First().Key.LocalName + "Ci) = " + project.AllSingleValues.First().Value.ToString(precisionString) + " (" + Ci.ToString(precisionString) + ")" + " dB";
+                                value = project.SingleValues.First().Key.LocalName + "(" + project.SingleValues.First().Key.LocalName + "Ci) = " + project.SingleValues.First().Value.ToString(precisionString) + " (" + Ci.ToString(precisionString) + ")" + " dB";
                             }
                             else
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + " = " + project.AllSingleValues.First().Value.ToString(precisionString) + " dB";
+                                value = project.SingleValues.First().Key.LocalName + " = " + project.SingleValues.First().Value.ToString(precisionString) + " dB";
                             }
                         }
                         break;
@@ -177,7 +178,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 displayName = isOctave ? "C63-2000" : name;
                                 // When an impact term Ci50_2500 exists, it takes the C1 slot in
                                 // place of the airborne C50-3150.
-                                if (project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ci50_2500")))
+                                if (project.SingleValues.Any(a => a.Key.Name.EndsWith("Ci50_2500")))
                                 {
                                     name = "Ci50-2500";
                                     displayName = isOctave ? "Ci63-2000" : name;
@@ -189,7 +190,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 displayName = isOctave ? "C63-4000" : name;
                                 // Ci20-2500 keeps its third-octave label even in octave mode,
                                 // because no octave display name is set for it.
-                                if (project.AllSingleValues.Any(a => a.Key.Name.EndsWith("Ci20_2500")))
+                                if (project.SingleValues.Any(a => a.Key.Name.EndsWith("Ci20_2500")))
                                 {
                                     name = "Ci20-2500";
                                     displayName = name;
@@ -221,19 +222,19 @@ namespace DORRIBEX.Shared.Core.Models
                         // up as any key containing "C50_3150". Because this is a Contains match,
                         // "Ctr50_3150" is not hit by "C50_3150", but any longer name that embeds
                         // the fragment would be.
-                        float singleValue = project.AllSingleValues.Any(a => a.Key.Name.Contains(name.Replace("-", "_"))) ? project.AllSingleValues.First(a => a.Key.Name.Contains(name.Replace("-", "_"))).Value : float.NaN;
-                        if (project.AllSingleValues.Any(a => a.Key.Name.Contains(name.Replace("-", "_"))))
+                        float singleValue = project.SingleValues.Any(a => a.Key.Name.Contains(name.Replace("-", "_"))) ? project.SingleValues.First(a => a.Key.Name.Contains(name.Replace("-", "_"))).Value : float.NaN;
+                        if (project.SingleValues.Any(a => a.Key.Name.Contains(name.Replace("-", "_"))))
                         {
                             // Absolute fields print the sum itself as "rating+term". The others
                             // print the term as the difference from the first single value. For
                             // example, a sum of 50 against a rating of 52 shows "-2 dB".
                             if (domainParams[i].Contains("Absolute"))
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + "+" + displayName + " = " + (!float.IsNaN(singleValue) ? singleValue.ToString(precisionString) : "N/A") + " dB";
+                                value = project.SingleValues.First().Key.LocalName + "+" + displayName + " = " + (!float.IsNaN(singleValue) ? singleValue.ToString(precisionString) : "N/A") + " dB";
                             }
                             else
                             {
-                                value = displayName + " = " + (!float.IsNaN(singleValue) ? (singleValue - project.AllSingleValues.First().Value).ToString(precisionString) : "N/A") + " dB";
+                                value = displayName + " = " + (!float.IsNaN(singleValue) ? (singleValue - project.SingleValues.First().Value).ToString(precisionString) : "N/A") + " dB";
                             }
                         }
                         else value = " ";
@@ -251,7 +252,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 value = textProvider.GetText("", "", PostProcessing.ResultCalculation.Formula.ToString());
                                 // Under ISO 10140 the Rw_Rn airborne formula is named Dne instead
                                 // of its formula name.
-                                if (project.AppSetup.Standard == Core.Models.PostProcessing.BACalculation.SuppStd.ISO_10140 && PostProcessing.ResultCalculation.Formula == Core.Models.PostProcessing.BACalculation.Airb_Formula.Rw_Rn) value = textProvider.GetText("", "", "Dne");
+                                if (project.AppSetup.Standard == Core.Models.PostProcessing.BACalculation.SuppStd.ISO10140 && PostProcessing.ResultCalculation.Formula == Core.Models.PostProcessing.BACalculation.Airb_Formula.Rw_Rn) value = textProvider.GetText("", "", "Dne");
                                 break;
                         }
                         break;
@@ -262,7 +263,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 value = textProvider.GetText("", "", "ReportingResultSpectrum" + PostProcessing.ResultCalculation.Formula.ToString());
                                 // This keeps the description in step with the Dne name chosen for
                                 // singleresultName.
-                                if (project.AppSetup.Standard == Core.Models.PostProcessing.BACalculation.SuppStd.ISO_10140 && PostProcessing.ResultCalculation.Formula == Core.Models.PostProcessing.BACalculation.Airb_Formula.Rw_Rn) value = textProvider.GetText("", "", "ReportingResultSpectrumDne");
+                                if (project.AppSetup.Standard == Core.Models.PostProcessing.BACalculation.SuppStd.ISO10140 && PostProcessing.ResultCalculation.Formula == Core.Models.PostProcessing.BACalculation.Airb_Formula.Rw_Rn) value = textProvider.GetText("", "", "ReportingResultSpectrumDne");
                                 break;
                             case Core.Models.PostProcessing.BACalculation.SuppTask.Facade:
                                 // Pairs of formulas that share a spectrum description map to one
@@ -307,7 +308,7 @@ namespace DORRIBEX.Shared.Core.Models
                                         break;
                                 }
                                 break;
-                            case Core.Models.PostProcessing.BACalculation.SuppTask.NoiseLevel:
+                            case Core.Models.PostProcessing.BACalculation.SuppTask.RoomBckMeasurement:
                                 value = textProvider.GetText("", "", "NoiseLevel");
                                 break;
                         }
@@ -318,9 +319,9 @@ namespace DORRIBEX.Shared.Core.Models
                     case "BackgroundCorrection":
                         // RoomAcousticsNT always gets a background note. The other types get one
                         // only when correction is enabled, and never for NoiseLevel.
-                        if ((project.AppSetup.CorrectForBackgroundNoise && partition.TestType != Core.Models.PostProcessing.BACalculation.SuppTask.NoiseLevel) || partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.RoomAcousticsNT)
+                        if ((project.AppSetup.CorrectForBackgroundNoise && partition.TestType != Core.Models.PostProcessing.BACalculation.SuppTask.RoomBckMeasurement) || partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.SPC)
                         {
-                            if (partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.RoomAcousticsNT)
+                            if (partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.SPC)
                             {
                                 // LR is read but does not feed into the text below.
                                 var LR = project.SPCAverages.FirstOrDefault(a => a.Key.Name == "Lr").Value;
@@ -332,7 +333,7 @@ namespace DORRIBEX.Shared.Core.Models
                                     value = "B: " + textProvider.GetText("", "", "Measurement") + " ≥ " + textProvider.GetText("", "", "ReportingBackgroundCorrectionValueShown");
                                 }
                             }
-                            else if (project.AllSingleValues.Count >= 1)
+                            else if (project.SingleValues.Count >= 1)
                             {
                                 // Only the first result's per-band status flags are checked.
                                 long[] statusList = project.Results.First().Value.Status;
@@ -340,8 +341,8 @@ namespace DORRIBEX.Shared.Core.Models
                                 for (int j = 0; j < statusList.Length; j++)
                                 {
                                     // Status is a bit field. A band is flagged when the
-                                    // ImplausibleResult bit is set, whatever the other bits are.
-                                    if ((statusList[j] & (uint)BackCorrInfo.ImplausibleResult) > 0)
+                                    // BACKGRUNACC bit (background too close) is set, whatever the other bits are.
+                                    if ((statusList[j] & CalculationSupport.BACKGRUNACC) > 0)
                                     {
                                         string resultName = project.Results.First().Key.LocalName;
                                         // Background noise raises a measured receiving level. An
@@ -366,7 +367,7 @@ namespace DORRIBEX.Shared.Core.Models
                         // the test type. Combinations that are not listed leave the value empty.
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN_EN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN2019:
                                 switch (project.CurrentTestType)
                                 {
                                     case Core.Models.PostProcessing.BACalculation.SuppTask.Airborne:
@@ -380,7 +381,7 @@ namespace DORRIBEX.Shared.Core.Models
                                         break;
                                 }
                                 break;
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO16283:
                                 switch (project.CurrentTestType)
                                 {
                                     case Core.Models.PostProcessing.BACalculation.SuppTask.Airborne:
@@ -394,7 +395,7 @@ namespace DORRIBEX.Shared.Core.Models
                                         break;
                                 }
                                 break;
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.CEN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.CTEISO16283:
                                 switch (project.CurrentTestType)
                                 {
                                     case Core.Models.PostProcessing.BACalculation.SuppTask.Airborne:
@@ -408,7 +409,7 @@ namespace DORRIBEX.Shared.Core.Models
                                         break;
                                 }
                                 break;
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO_10140:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO10140:
                                 switch (project.CurrentTestType)
                                 {
                                     case Core.Models.PostProcessing.BACalculation.SuppTask.Airborne:
@@ -422,12 +423,12 @@ namespace DORRIBEX.Shared.Core.Models
                             // For ISO 140 and EN 20140 the part number is chosen from the name of
                             // the headline single value, not from CurrentTestType. An unlisted
                             // name leaves the field empty.
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO_140:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO:
                                 {
                                     // This break only leaves the standard switch, and the entry is
                                     // still added as empty.
-                                    if (project.AllSingleValues.Count < 1) break;
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    if (project.SingleValues.Count < 1) break;
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Rw":
                                             value = "ISO 140-3";
@@ -459,10 +460,10 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.EN_20140:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.SS:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    if (project.SingleValues.Count < 1) break;
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Rw":
                                             value = "EN 20140-3";
@@ -494,18 +495,18 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.BS_EN:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.BS:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
+                                    if (project.SingleValues.Count < 1) break;
                                     // BS EN reports the building-regulations reference instead of
                                     // a measurement standard, and only when a single value exists.
                                     value = "Part E of Building Regulations 2000";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                 value = "ÖNORM";
                                 break;
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
                                 value = "DIN 52210";
                                 break;
                             default:
@@ -517,15 +518,15 @@ namespace DORRIBEX.Shared.Core.Models
                     case "RatingStandard":
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO_140:
                             case Core.Models.PostProcessing.BACalculation.SuppStd.ISO:
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO_10140:
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.CEN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO16283:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.ISO10140:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.CTEISO16283:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
+                                    if (project.SingleValues.Count < 1) break;
                                     // Impact ratings (Lnw, L_nTw, L_nw) use part 2 of the rating
                                     // standard. Every other name uses part 1.
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Lnw":
                                         case "L_nTw":
@@ -538,10 +539,10 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN_EN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN2019:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    if (project.SingleValues.Count < 1) break;
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Lnw":
                                         case "L_nTw":
@@ -554,10 +555,10 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.EN_20140:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.SS:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    if (project.SingleValues.Count < 1) break;
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Lnw":
                                         case "L_nTw":
@@ -570,10 +571,10 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.BS_EN:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.BS:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    if (project.SingleValues.Count < 1) break;
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         // Under BS EN only DnTw counts as airborne. Every other
                                         // name falls to part 2.
@@ -586,10 +587,10 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                 value = "ÖNORM";
                                 break;
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
                                 value = "DIN 4109";
                                 break;
                             default:
@@ -600,22 +601,22 @@ namespace DORRIBEX.Shared.Core.Models
                     case "MeasurementType":
                         // NoiseLevel and RoomAcousticsNT are checked first, so they get fixed
                         // texts whatever the standard is and whether or not single values exist.
-                        if (partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.NoiseLevel)
+                        if (partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.RoomBckMeasurement)
                         {
                             value = textProvider.GetText("", "", "ReportSettingsBckRoomMeasurementType");
                             break;
                         }
-                        if (partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.RoomAcousticsNT)
+                        if (partition.TestType == Core.Models.PostProcessing.BACalculation.SuppTask.SPC)
                         {
                             value = textProvider.GetText("", "", "ReportSettingsSPCMeasurementType");
                             break;
                         }
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
                             switch (standard)
                             {
-                                case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
-                                case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                                case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
+                                case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                     // The last placeholder is 3 for DIN and ÖNORM, or 5 for facade
                                     // tests.
                                     int facadeMinus = 3;
@@ -631,7 +632,7 @@ namespace DORRIBEX.Shared.Core.Models
                                     value = string.Format(textProvider.GetText("", "", "ReportingDINMeasurementType"), table[GetLocalDomainDataName("singleresultDesc")], table[GetLocalDomainDataName("ReportStandard")], facadeMinus.ToString());
                                     break;
                                 default:
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "R_45w":
                                         case "R_trsw":
@@ -663,7 +664,7 @@ namespace DORRIBEX.Shared.Core.Models
                                             // Dnw counts as a lab measurement only when its
                                             // localized name equals the localized "Dnew".
                                             // Otherwise it is treated as field.
-                                            if (project.AllSingleValues.First().Key.LocalName == textProvider.GetText("", "", "Dnew"))
+                                            if (project.SingleValues.First().Key.LocalName == textProvider.GetText("", "", "Dnew"))
                                                 value = textProvider.GetText("", "", "ReportingMeasurementTypeAirborneLab");
                                             else
                                                 value = textProvider.GetText("", "", "ReportingMeasurementTypeAirborneField");
@@ -684,16 +685,16 @@ namespace DORRIBEX.Shared.Core.Models
                     case "PartAreaValue":
                         // The name and value fields share one branch. domainParams[i] chooses the
                         // label or the formatted area.
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
                             switch (standard)
                             {
-                                case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
-                                case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                                case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
+                                case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                     // Under DIN and ÖNORM, facade ratings get the facade label and
                                     // the others get the plain label. Names not listed leave both
                                     // fields empty.
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Dls2mw":
                                         case "Dtr2mw":
@@ -720,7 +721,7 @@ namespace DORRIBEX.Shared.Core.Models
                                     }
                                     break;
                                 default:
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         // Outside DIN and ÖNORM, level-difference and impact
                                         // ratings show no area and get a single-space placeholder.
@@ -761,8 +762,8 @@ namespace DORRIBEX.Shared.Core.Models
                         // label. Other standards show it only for Dw, Dnw, DnTw, Rw and R_w.
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                 if (project.CurrentTestType == Core.Models.PostProcessing.BACalculation.SuppTask.Airborne)
                                 {
                                     if (domainParams[i] == "SourceRoomVolName") value = textProvider.GetText("", "", "ReportingSourceRoomVolNameDINAirborne") + ":";
@@ -777,9 +778,9 @@ namespace DORRIBEX.Shared.Core.Models
                             default:
                                 // With no single values, the source-volume fields stay empty under
                                 // the other standards.
-                                if (project.AllSingleValues.Count >= 1)
+                                if (project.SingleValues.Count >= 1)
                                 {
-                                    switch (project.AllSingleValues.First().Key.Name)
+                                    switch (project.SingleValues.First().Key.Name)
                                     {
                                         case "Dw":
                                         case "Dnw":
@@ -810,8 +811,8 @@ namespace DORRIBEX.Shared.Core.Models
                     case "ReceivingRoomVolName":
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                 // Under DIN and ÖNORM the receiving-room volume is only reported
                                 // for airborne tests. For all others both fields get a single
                                 // space.
@@ -832,8 +833,8 @@ namespace DORRIBEX.Shared.Core.Models
                     case "ReceivingRoomVolValue":
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN_52210:
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.ONORM:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.DIN:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.OeNORM:
                                 if (project.CurrentTestType == Core.Models.PostProcessing.BACalculation.SuppTask.Airborne)
                                 {
                                     value = partition.ReceiverRoom != null && !double.IsNaN(partition.ReceiverRoom.Volume) ? (!useImperialUnits ? partition.ReceiverRoom.Volume.ToString("0.00") + " m³" : MetricImperialUnitConversion(partition.ReceiverRoom.Volume, GeometricUnitType.Volume, useImperialUnits).ToString("0.00") + " ft³") : "";
@@ -852,26 +853,26 @@ namespace DORRIBEX.Shared.Core.Models
                         }
                         break;
                     case "Result":
-                        if (project.AllSingleValues.Count >= 1) value = project.AllSingleValues.First().Key.LocalName + " = " + project.AllSingleValues.First().Value.ToString(precisionString) + " dB";
+                        if (project.SingleValues.Count >= 1) value = project.SingleValues.First().Key.LocalName + " = " + project.SingleValues.First().Value.ToString(precisionString) + " dB";
                         break;
                     case "ResultC":
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
                             // The C value is printed with the default ToString, which uses the
                             // current culture and is not rounded to precisionString.
-                            float singleResultC = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("C")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("C")).First().Value : float.NaN;
-                            if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("C")))
+                            float singleResultC = project.SingleValues.Keys.Any(a => a.Name.EndsWith("C")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("C")).First().Value : float.NaN;
+                            if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("C")))
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + "C = " + singleResultC.ToString() + " dB";
+                                value = project.SingleValues.First().Key.LocalName + "C = " + singleResultC.ToString() + " dB";
                             }
                             else
                             {
                                 // Ci stands in when no C-named value exists, and it is still
                                 // labelled with "C".
-                                singleResultC = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Ci")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ci")).First().Value : float.NaN;
-                                if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Ci")))
+                                singleResultC = project.SingleValues.Keys.Any(a => a.Name.EndsWith("Ci")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ci")).First().Value : float.NaN;
+                                if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("Ci")))
                                 {
-                                    value = project.AllSingleValues.First().Key.LocalName + "C = " + singleResultC.ToString() + " dB";
+                                    value = project.SingleValues.First().Key.LocalName + "C = " + singleResultC.ToString() + " dB";
                                 }
                                 else
                                 {
@@ -881,12 +882,12 @@ namespace DORRIBEX.Shared.Core.Models
                         }
                         break;
                     case "ResultCtr":
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
-                            float singleResultCtr = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Ctr")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ctr")).First().Value : float.NaN;
-                            if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Ctr")))
+                            float singleResultCtr = project.SingleValues.Keys.Any(a => a.Name.EndsWith("Ctr")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ctr")).First().Value : float.NaN;
+                            if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("Ctr")))
                             {
-                                value = project.AllSingleValues.First().Key.LocalName + "Ctr = " + singleResultCtr.ToString() + " dB";
+                                value = project.SingleValues.First().Key.LocalName + "Ctr = " + singleResultCtr.ToString() + " dB";
                             }
                             else
                             {
@@ -900,40 +901,40 @@ namespace DORRIBEX.Shared.Core.Models
                     case "SumUnfavDeviations":
                         // This is a Contains match, so the first key whose name includes SumUnfDev
                         // is used.
-                        if (!project.AllSingleValues.Any(a => a.Key.Name.Contains("SumUnfDev"))) break;
-                        value = project.AllSingleValues.First(a => a.Key.Name.Contains("SumUnfDev")).Value.ToString(precisionString) + " dB";
+                        if (!project.SingleValues.Any(a => a.Key.Name.Contains("SumUnfDev"))) break;
+                        value = project.SingleValues.First(a => a.Key.Name.Contains("SumUnfDev")).Value.ToString(precisionString) + " dB";
                         break;
                     case "calc1":
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.EN_20140:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.SS:
                                 {
-                                    if (project.AllSingleValues.Count < 1) break;
+                                    if (project.SingleValues.Count < 1) break;
                                     // Under EN 20140 a key ending in "8" only gates the output.
-                                    // The text then shows the second entry of AllSingleValues, so
+                                    // The text then shows the second entry of SingleValues, so
                                     // at least two entries must exist whenever such a key is
                                     // present.
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("8")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("8")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("8")))
-                                        value = project.AllSingleValues.Keys.ToArray()[1].Name + " = " + project.AllSingleValues.Values.ToArray()[1].ToString(precisionString) + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("8")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("8")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("8")))
+                                        value = project.SingleValues.Keys.ToArray()[1].Name + " = " + project.SingleValues.Values.ToArray()[1].ToString(precisionString) + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.SIA_181:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.Sia:
                                 {
                                     // The SIA 181 value is the first key containing "-Cv". Its raw
                                     // Name is printed, not LocalName.
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.Contains("-Cv")) ? project.AllSingleValues.Where(a => a.Key.Name.Contains("-Cv")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.Contains("-Cv")))
-                                        value = project.AllSingleValues.Keys.Where(a => a.Name.Contains("-Cv")).First().Name + " = " + terzValue.ToString(precisionString) + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.Contains("-Cv")) ? project.SingleValues.Where(a => a.Key.Name.Contains("-Cv")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.Contains("-Cv")))
+                                        value = project.SingleValues.Keys.Where(a => a.Name.Contains("-Cv")).First().Name + " = " + terzValue.ToString(precisionString) + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NF_EN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NF:
                                 {
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.Contains("route")) ? project.AllSingleValues.Where(a => a.Key.Name.Contains("route")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.Contains("route")))
-                                        value = project.AllSingleValues.Keys.Where(a => a.Name.Contains("route")).First().Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.Contains("route")) ? project.SingleValues.Where(a => a.Key.Name.Contains("route")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.Contains("route")))
+                                        value = project.SingleValues.Keys.Where(a => a.Name.Contains("route")).First().Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
@@ -941,28 +942,28 @@ namespace DORRIBEX.Shared.Core.Models
                                 {
                                     // Under NBN, names ending in A or AT, or containing A45,
                                     // qualify, and the first match in enumeration order is shown.
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.EndsWith("AT") || a.Name.Contains("A45")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("A") || a.Key.Name.EndsWith("AT") || a.Key.Name.Contains("A45")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.EndsWith("AT") || a.Name.Contains("A45")))
-                                        value = project.AllSingleValues.Keys.First(a => a.Name.EndsWith("A") || a.Name.EndsWith("AT") || a.Name.Contains("A45")).Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.EndsWith("AT") || a.Name.Contains("A45")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("A") || a.Key.Name.EndsWith("AT") || a.Key.Name.Contains("A45")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.EndsWith("AT") || a.Name.Contains("A45")))
+                                        value = project.SingleValues.Keys.First(a => a.Name.EndsWith("A") || a.Name.EndsWith("AT") || a.Name.Contains("A45")).Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.CEN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.CTEISO16283:
                             case Core.Models.PostProcessing.BACalculation.SuppStd.SS_ISO:
                                 {
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("A")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("A")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("A")))
-                                        value = project.AllSingleValues.Keys.First(a => a.Name.EndsWith("A")).Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("A")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("A")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("A")))
+                                        value = project.SingleValues.Keys.First(a => a.Name.EndsWith("A")).Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN_5077:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN:
                                 {
                                     // Exact name matches are used here, so only keys named Ilu or
                                     // GA qualify.
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.Equals("Ilu") || a.Name.Equals("GA")) ? project.AllSingleValues.Where(a => a.Key.Name.Equals("Ilu") || a.Key.Name.Equals("GA")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.Equals("Ilu") || a.Name.Equals("GA")))
-                                        value = project.AllSingleValues.Keys.First(a => a.Name.Equals("Ilu") || a.Name.Equals("GA")).Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.Equals("Ilu") || a.Name.Equals("GA")) ? project.SingleValues.Where(a => a.Key.Name.Equals("Ilu") || a.Key.Name.Equals("GA")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.Equals("Ilu") || a.Name.Equals("GA")))
+                                        value = project.SingleValues.Keys.First(a => a.Name.Equals("Ilu") || a.Name.Equals("GA")).Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
@@ -970,17 +971,17 @@ namespace DORRIBEX.Shared.Core.Models
                                 {
                                     // The DIN and NEN EN ISO branches print LocalName, while the
                                     // other calc branches print the raw Name.
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.Equals("DnTAk") || a.Name.Equals("GAk2006")) ? project.AllSingleValues.Where(a => a.Key.Name.Equals("DnTAk") || a.Key.Name.Equals("GAk2006")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.Equals("DnTAk") || a.Name.Equals("GAk2006")))
-                                        value = project.AllSingleValues.First(a => a.Key.Name.Equals("DnTAk") || a.Key.Name.Equals("GAk2006")).Key.LocalName + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.Equals("DnTAk") || a.Name.Equals("GAk2006")) ? project.SingleValues.Where(a => a.Key.Name.Equals("DnTAk") || a.Key.Name.Equals("GAk2006")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.Equals("DnTAk") || a.Name.Equals("GAk2006")))
+                                        value = project.SingleValues.First(a => a.Key.Name.Equals("DnTAk") || a.Key.Name.Equals("GAk2006")).Key.LocalName + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN_EN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN2019:
                                 {
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.Equals("GAk2006")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("A") || a.Key.Name.Equals("GAk2006")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.Equals("GAk2006")))
-                                        value = project.AllSingleValues.First(a => a.Key.Name.EndsWith("A") || a.Key.Name.Equals("GAk2006")).Key.LocalName + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.Equals("GAk2006")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("A") || a.Key.Name.Equals("GAk2006")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("A") || a.Name.Equals("GAk2006")))
+                                        value = project.SingleValues.First(a => a.Key.Name.EndsWith("A") || a.Key.Name.Equals("GAk2006")).Key.LocalName + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
@@ -993,40 +994,40 @@ namespace DORRIBEX.Shared.Core.Models
                     case "calc2":
                         switch (standard)
                         {
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NF_EN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NF:
                                 {
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("rose")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("rose")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("rose")))
-                                        value = project.AllSingleValues.Keys.Where(a => a.Name.EndsWith("rose")).First().Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("rose")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("rose")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("rose")))
+                                        value = project.SingleValues.Keys.Where(a => a.Name.EndsWith("rose")).First().Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.CEN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.CTEISO16283:
                             case Core.Models.PostProcessing.BACalculation.SuppStd.SS_ISO:
                                 {
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Atr")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Atr")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Atr")))
-                                        value = project.AllSingleValues.Keys.First(a => a.Name.EndsWith("Atr")).Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("Atr")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Atr")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("Atr")))
+                                        value = project.SingleValues.Keys.First(a => a.Name.EndsWith("Atr")).Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN_5077:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN:
                                 {
                                     // These keys are matched by their exact text, including the
                                     // semicolon and the trailing space in "GA; ".
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Ilu; k") || a.Name.Equals("GA; ")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("Ilu; k") || a.Key.Name.Equals("GA; ")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("Ilu; k") || a.Name.Equals("GA; ")))
-                                        value = project.AllSingleValues.Keys.First(a => a.Name.EndsWith("Ilu; k") || a.Name.Equals("GA; ")).Name + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("Ilu; k") || a.Name.Equals("GA; ")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("Ilu; k") || a.Key.Name.Equals("GA; ")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("Ilu; k") || a.Name.Equals("GA; ")))
+                                        value = project.SingleValues.Keys.First(a => a.Name.EndsWith("Ilu; k") || a.Name.Equals("GA; ")).Name + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
-                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN_EN_ISO:
+                            case Core.Models.PostProcessing.BACalculation.SuppStd.NEN2019:
                                 {
                                     // Any key ending in "k" qualifies, and the first in
                                     // enumeration order is shown.
-                                    float terzValue = project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("k")) ? project.AllSingleValues.Where(a => a.Key.Name.EndsWith("k")).First().Value : float.NaN;
-                                    if (project.AllSingleValues.Keys.Any(a => a.Name.EndsWith("k")))
-                                        value = project.AllSingleValues.Keys.First(a => a.Name.EndsWith("k")).LocalName + " = " + terzValue.ToString() + " dB";
+                                    float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("k")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("k")).First().Value : float.NaN;
+                                    if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("k")))
+                                        value = project.SingleValues.Keys.First(a => a.Name.EndsWith("k")).LocalName + " = " + terzValue.ToString() + " dB";
                                     else value = " ";
                                     break;
                                 }
@@ -1049,13 +1050,13 @@ namespace DORRIBEX.Shared.Core.Models
                         }
                         break;
                     case "SingleValueType":
-                        if (project.AllSingleValues.Count >= 1)
+                        if (project.SingleValues.Count >= 1)
                         {
                             // The lab or field wording is chosen by comparing the localized name
                             // of the headline value with the localized Rw, Lnw and Dnew. A
                             // resource that changes one side but not the other moves a lab result
                             // to field.
-                            if (project.AllSingleValues.First().Key.LocalName == textProvider.GetText("", "", "Rw") || project.AllSingleValues.First().Key.LocalName == textProvider.GetText("", "", "Lnw") || project.AllSingleValues.First().Key.LocalName == textProvider.GetText("", "", "Dnew"))
+                            if (project.SingleValues.First().Key.LocalName == textProvider.GetText("", "", "Rw") || project.SingleValues.First().Key.LocalName == textProvider.GetText("", "", "Lnw") || project.SingleValues.First().Key.LocalName == textProvider.GetText("", "", "Dnew"))
                                 value = string.Format(textProvider.GetText("", "", "ReportingSingleValueTypeLab"), table[GetLocalDomainDataName("Octave")]);
                             else value = string.Format(textProvider.GetText("", "", "ReportingSingleValueTypeField"), table[GetLocalDomainDataName("Octave")]);
                         }
@@ -1111,7 +1112,7 @@ namespace DORRIBEX.Shared.Core.Models
                     case "ASTM Classification value":
                         // The ASTM classification is always printed as a whole number, whatever
                         // precisionString is.
-                        if (project.AllSingleValues.Count >= 1) value = project.AllSingleValues.First().Key.LocalName + " " + project.AllSingleValues.First().Value.ToString("f0");
+                        if (project.SingleValues.Count >= 1) value = project.SingleValues.First().Key.LocalName + " " + project.SingleValues.First().Value.ToString("f0");
                         break;
                     case "ASTM Deficiencies name":
                         value = textProvider.GetText("", "", "ReportingASTMSumOfDeficiencies") + ":";
@@ -1119,8 +1120,8 @@ namespace DORRIBEX.Shared.Core.Models
                     case "ASTM Deficiencies value":
                         // This is an exact name match, unlike SumUnfavDeviations, which accepts
                         // any key containing SumUnfDev.
-                        if (project.AllSingleValues.All(v => v.Key.Name != "SumUnfDev")) break;
-                        value = project.AllSingleValues.First(v => v.Key.Name == "SumUnfDev").Value.ToString("f0") ?? "";
+                        if (project.SingleValues.All(v => v.Key.Name != "SumUnfDev")) break;
+                        value = project.SingleValues.First(v => v.Key.Name == "SumUnfDev").Value.ToString("f0") ?? "";
                         break;
                     case "ASTM Frequency":
                         value = textProvider.GetText("", "", "ReportingASTMFrequency");

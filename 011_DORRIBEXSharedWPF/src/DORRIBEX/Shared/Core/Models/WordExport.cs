@@ -144,7 +144,7 @@ namespace DORRIBEX.Shared.Core.Models
                                                 // The id is everything after the "[PRIROLOR ID Text:
                                                 // " marker up to the end of the comment text; if the
                                                 // marker is absent, IndexOf returns -1 and the
-                                                // substring starts at offset 17, giving a truncated
+                                                // substring starts at offset 18, giving a truncated
                                                 // comment text rather than an exception.
                                                 var id_from_comment = comment.InnerText.Substring(comment.InnerText.IndexOf("[PRIROLOR ID Text: ") + "[PRIROLOR ID Text: ".Length);
                                                 if (id_from_comment.Contains("(Value)]"))
@@ -169,9 +169,9 @@ namespace DORRIBEX.Shared.Core.Models
                                                         // standards when the project has one of the named
                                                         // single values; for the SP standards, parameter 2
                                                         // is appended unless it is missing, blank or "NaN".
-                                                        if (project.AppSetup.Standard == SuppStd.STD_1996_2014_NORDTEST_TA && project.AllSingleValues.Any(x => x.Key.Name.Equals("DnTA")))
+                                                        if (project.AppSetup.Standard == SuppStd.STD_1996_2014_NORDTEST_TA && project.SingleValues.Any(x => x.Key.Name.Equals("DnTA")))
                                                             textChild.Text = domains.Contains(id_from_comment) ? domains[id_from_comment].ToString() : " ";
-                                                        else if ((project.AppSetup.Standard == SuppStd.STD_SP_2025 || project.AppSetup.Standard == SuppStd.STD_SP_2018) && project.AllSingleValues.Any(x => 
+                                                        else if ((project.AppSetup.Standard == SuppStd.STD_SP_2025 || project.AppSetup.Standard == SuppStd.STD_SP_2018) && project.SingleValues.Any(x => 
                                                             x.Key.Name.Equals("DnTA") || x.Key.Name.Equals("DnTAk") ||  x.Key.Name.Equals("L_nTA") || x.Key.Name.Equals("GAk2006")))
                                                         {
                                                             textChild.Text = (domains.Contains(id_from_comment)? domains[id_from_comment].ToString() : " ") + 
@@ -231,13 +231,13 @@ namespace DORRIBEX.Shared.Core.Models
                                                     else
                                                         textChild.Text = domains.Contains(id_from_comment) ? textProvider.GetText("", "", $"ReportText{CheckForRoomTexts(id_from_comment)}") + ":" : "";
                                                 }
-                                                else if (id_from_comment.Contains("[PRIROLOR ID Table: "))
+                                                else if (comment.InnerText.Contains("[PRIROLOR ID Table: "))
                                                 {
-                                                    // Table placeholders re-read the comment text after
-                                                    // the "[PRIROLOR ID Table: " marker, because the
-                                                    // Text-marker substring above no longer starts at
-                                                    // the id. For example, "Result(1,500)]" leaves "500"
-                                                    // as the frequency to match.
+                                                    // Table placeholders are found in and re-read from the
+                                                    // comment text after the "[PRIROLOR ID Table: " marker,
+                                                    // because the Text-marker substring above does not
+                                                    // start at the id. For example, "Result(1,500)]" leaves
+                                                    // "500" as the frequency to match.
                                                     id_from_comment = comment.InnerText.Substring(comment.InnerText.IndexOf("[PRIROLOR ID Table: ") + "[PRIROLOR ID Table: ".Length);
 
                                                     if (id_from_comment.Contains("Result(1,"))

@@ -81,9 +81,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
         public ICommand ClickHelpCommand => _clickHelpCommand ?? (_clickHelpCommand = new MvxCommand(() =>
         {
             // Open specific help topic for project transfer
-            _helpService.ShowHelp(_appDetails.BkApplication == BkApplication.Cams
-                ? HelpIdEnums.ID_WND_PWD_CAMS
-                : HelpIdEnums.ID_WND_PWD_NSA);
+            _helpService.ShowHelp(_appDetails.BkApplication == BkApplication.Enviro
+                ? HelpIdEnums.ENP_share_dialog
+                : HelpIdEnums.NP_share_dialog);
         }));
 
         #endregion
