@@ -35,4 +35,20 @@ public class AnalysisPostProcessingTests
         Assert.That(lden.Result(), Is.EqualTo(67.40f).Within(0.01f)); // 10 lg((10^6 + 10^7) / 2)
         Assert.That(lden.EveningDoseCount, Is.Zero);
     }
+
+    [Test]
+    public void PercentileParameterOfAMarkedProfileIsTheLevelExceededForItsShare()
+    {
+        // "LN$LN$Percentile$9500$" as the project stores LAF95.0, over the marker's statistics (0.2 dB classes from -12.2 dB)
+        var setup = new PostProcessingParameter("LN$LN$Percentile$9500$");
+        var statistics = new StatisticsFunction(new ParameterConfiguration { Name = "StatisticCounters" }, "StatisticCounters", [1000, 9000], 1);
+        var l95 = new CustomPercentileFunction(setup.CreateParameterConfiguration(new ParameterConfiguration { Name = "LN1" }), setup.PersistedName, (short)(setup.Percentile * 100), statistics);
+        for (int level = 40; level < 60; level++) // 20 s at 40, 41 ... 59 dB
+        {
+            var counters = new int[653];
+            counters[(level * 100 + 1220) / 20] = 1;
+            statistics.Add(counters, 1, Core.Start.UtcDateTime.AddSeconds(level));
+        }
+        Assert.That(l95.Result(), Is.EqualTo(41f)); // 19 of the 20 s at 41 dB or above
+    }
 }

@@ -397,6 +397,10 @@ namespace DORRIBEX.Shared.Core.Helpers
             return self.ToString($"F{numberOfDecimals}");
         }
 
+        /// <summary>The text an edit box starts from: as FormatValue, but empty for a missing value.</summary>
+        public static string FormatEditValue(float value, int numberOfDecimals) =>
+            float.IsNaN(value) || value == -327.68f ? string.Empty : value.ToString($"F{numberOfDecimals}");
+
         public static float GetSumMarkerValue(this Marker self, ParameterConfiguration parameter, DateTimeOffset latestTime, bool recalculate, Measurement meas, MeasurementState measState)
         {
             List<Marker> marker;

@@ -41,21 +41,21 @@ namespace DORRIBEX.Shared.Core.Models
             {
             // Total reads only the function that was passed in and ignores the markers.
             case SumMethods.Total:
-                return backgroundSoundFunction.CustomPercentile(9000) / 100;
+                return backgroundSoundFunction.CustomPercentile(9000) / 100f;
             // Min, Max and Mean throw on an empty marker list, because these LINQ aggregates need
             // at least one element.
             case SumMethods.Min:
                 return
                     statisticsFunctions
-                        .Min(r => r.CustomPercentile(9000) / 100);
+                        .Min(r => r.CustomPercentile(9000) / 100f);
             case SumMethods.Max:
                 return
                     statisticsFunctions
-                        .Max(r => r.CustomPercentile(9000) / 100);
+                        .Max(r => r.CustomPercentile(9000) / 100f);
             case SumMethods.Mean:
                 return
                     (float)statisticsFunctions
-                                .Average(r => r.CustomPercentile(9000) / 100);
+                                .Average(r => r.CustomPercentile(9000) / 100f);
             // Values are rounded to whole numbers before grouping, so 45.4 and 44.6 both count as
             // 45. When two groups are equally large, MaxBy keeps the first one.
             case SumMethods.Mode:

@@ -688,10 +688,11 @@ namespace DORRIBEX.Shared.Core.Services
             {
                 var doc = new XmlDocument();
                 doc.Load(fileName);
+                // The time sequence's LinearDelta is the sample period in BKTimeSpan ticks.
                 var node = doc.DocumentElement.SelectSingleNode(@"ClockSource/Table/Sequence/IndexMapping/LinearDelta");
-                if (node != null && int.TryParse(node.InnerText, NumberStyles.Integer, CultureInfo.InvariantCulture,
-                    out int samplerateFromPeltavelFile))
-                    samplerate = samplerateFromPeltavelFile;
+                if (node != null && long.TryParse(node.InnerText, NumberStyles.Integer, CultureInfo.InvariantCulture,
+                    out long samplePeriodTicks) && samplePeriodTicks > 0)
+                    samplerate = (int)(PRIROLOR.Platform.Data.BKTimeSpan.TicksPerSecond / samplePeriodTicks);
             }
 
             return samplerate;

@@ -59,6 +59,10 @@ namespace DORRIBEX.Shared.Core.Services
         void EnforceRequiredAppSetupFrequencySettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard, ProjectAppSetup setup);
         void EnforceISOImpactSettings(DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation.SuppStd standard);
 
+        bool IsRoomModified { get; set; }
+
+        void SignalCurrentProjectUpdated(bool recalculate = false);
+
         void RemoveProjectList();
 
         /// <summary>

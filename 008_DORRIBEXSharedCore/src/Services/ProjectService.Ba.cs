@@ -26,6 +26,26 @@ namespace DORRIBEX.Shared.Core.Services
 
         public void UpdateAppSetup(string propertyName, object value) => CurrentProject?.UpdateAppSetup(propertyName, value);
 
+        private bool _isRoomModified;
+        /// <summary>Set when a room of the current project was edited; the tree listens to it.</summary>
+        public bool IsRoomModified
+        {
+            get => _isRoomModified;
+            set => SetProperty(ref _isRoomModified, value);
+        }
+
+        /// <summary>
+        /// Tells the views that the current project's setup changed (as a CurrentProject change);
+        /// with recalculate the selected measurements are signalled too, so the results are made
+        /// again.
+        /// </summary>
+        public void SignalCurrentProjectUpdated(bool recalculate = false)
+        {
+            RaisePropertyChanged(nameof(CurrentProject));
+            if (recalculate)
+                RaiseSelectedMeasurementsChanged();
+        }
+
         /// <summary>
         /// Brings the frequency settings of a partition (every partition when none is given) in
         /// line with the standard: the bandwidth the standard requires (BACalculation.

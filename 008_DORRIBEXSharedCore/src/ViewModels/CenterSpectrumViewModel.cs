@@ -130,14 +130,15 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
     /// <summary>
     /// Building-acoustics form (background and SPC plots, one instrument): replaces the series
     /// oldSerie by an empty series newSerie, whose values the caller adds; "None" names no series.
-    /// kind -1 is the instantaneous "CPBInst" overlay (peak markers), 2 a line (the "Noise" rating
-    /// curve), any other value columns.
+    /// The kind follows the name, as the spectrum views draw them: "CPBInst" is the instantaneous
+    /// overlay (peak markers), "Noise" the rating curve (line), any other series columns. slot is
+    /// the caller's cell (-1 for the overlay) and does not change the series.
     /// </summary>
-    public void ChangeSeries(string newSerie, string oldSerie = "None", int kind = 1)
+    public void ChangeSeries(string newSerie, string oldSerie = "None", int slot = 1)
     {
         lock (this)
         {
-            var type = (kind == -1 ? SpectrumType.Peak : kind == 2 ? SpectrumType.Linear : SpectrumType.Column).ToOxyplotType();
+            var type = (newSerie == "CPBInst" ? SpectrumType.Peak : newSerie == "Noise" ? SpectrumType.Linear : SpectrumType.Column).ToOxyplotType();
             if (!string.IsNullOrEmpty(oldSerie) && oldSerie != "None" && oldSerie != newSerie)
                 PlotModel.RemoveSeries(oldSerie, false);
             if (!string.IsNullOrEmpty(newSerie) && newSerie != "None" && !PlotModel.SeriesExists(newSerie, type))

@@ -359,7 +359,7 @@ namespace DORRIBEX.Shared.WPF.Services
             newMeas.LoadMetaData();
             newMeas.Id = oldId; //restored again after loading metadata, because we change the measurement folder manually.
 
-            newMeas.Initialize(null, markers: markers, generatedMeasurement: generatedMeasurement);
+            newMeas.Initialize(markers: markers, generatedMeasurement: generatedMeasurement);
             
             // Multichannel recordings return here after their folder has been copied but before
             // the measurement is added to the project.

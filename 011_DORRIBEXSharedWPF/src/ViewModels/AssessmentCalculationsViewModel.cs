@@ -429,14 +429,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     Duration = totalDuration,
                 },
                 markDirty: MarkProjectDirty,
-                measurementTotalDuration: GetMeasurementTotalDuration,
-                measurementTotalLAeq: GetMeasurementTotalLAeq,
-                measurementMaxTonality: GetMeasurementMaxTonality,
-                measurementMaxImpulsivity: GetMeasurementMaxImpulsivity,
-                measurementMaxLA90: GetMeasurementMaxLA90,
-                measurementMaxLA90StatusText: GetMeasurementMaxLA90StatusText,
-                measurementMaxLA90Status: GetMeasurementMaxLA90Status,
-                measurementTotalManual: GetMeasurementTotalManual));
+                getMeasurementTotalDuration: GetMeasurementTotalDuration,
+                getMeasurementTotalLAeq: GetMeasurementTotalLAeq,
+                getMeasurementMaxTonality: GetMeasurementMaxTonality,
+                getMeasurementMaxImpulsivity: GetMeasurementMaxImpulsivity,
+                getMeasurementMaxLA90: GetMeasurementMaxLA90,
+                getMeasurementLA90StatusText: GetMeasurementMaxLA90StatusText,
+                getMeasurementLA90Status: GetMeasurementMaxLA90Status,
+                getMeasurementTotalManual: GetMeasurementTotalManual));
 
             foreach (var calculation in calculations)
             {
@@ -473,7 +473,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         LA90StatusText = backgroundCalculation?.StatusText,
                     },
                     markDirty: MarkProjectDirty,
-                    measurementTotalDuration: GetMeasurementTotalDuration));
+                    getMeasurementTotalDuration: GetMeasurementTotalDuration));
             }
 
             // Owners are attached only after every row exists, so a row that reaches back to this

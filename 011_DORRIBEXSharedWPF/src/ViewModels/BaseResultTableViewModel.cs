@@ -148,7 +148,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
 
         /// <summary>
-        /// Searches the first 10 values; an unknown name falls back to Weighted_Normalized_FnT.
+        /// Searches the first 10 values; an unknown name falls back to L_nT.
         /// </summary>
         private Impact_Formula GetImpactTypeFromName(string localName)
         {
@@ -156,11 +156,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (GetLocalResultName((Impact_Formula)i) == localName)
                     return (Impact_Formula)i;
 
-            return Impact_Formula.Weighted_Normalized_FnT;
+            return Impact_Formula.L_nT;
         }
 
         /// <summary>
-        /// Searches the first 14 values; an unknown name falls back to Weighted_Normalized_FnT.
+        /// Searches the first 14 values; an unknown name falls back to Dls2mnT.
         /// </summary>
         private Facade_Formula GetFacadeTypeFromName(string localName)
         {
@@ -168,7 +168,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (GetLocalResultName((Facade_Formula)i) == localName)
                     return (Facade_Formula)i;
 
-            return Facade_Formula.Weighted_Normalized_FnT;
+            return Facade_Formula.Dls2mnT;
         }
 
         protected Airb_Formula CalculateParameterAirborne => GetAirborneTypeFromName(SelectedParameter);

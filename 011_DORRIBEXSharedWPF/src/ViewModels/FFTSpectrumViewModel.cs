@@ -1267,7 +1267,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (_touchPanInProgress) return;
 
             if (!_touchOnDeltaCursorArea)
-                _touchOnDeltaCursorArea = PlotModel.IsDeltaCursorAreaHit(e, tolerance: 15);
+                _touchOnDeltaCursorArea = PlotModel.IsDeltaCursorAreaHit(e, touchTolerance: 15);
 
             _mouseInYAxis = PlotModel.IsYAxisHit(e.Position);
             _mouseInXAxis = PlotModel.IsTimeAxisHit(e.Position);
@@ -1956,8 +1956,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             IsDBMinLabelVisible = false;
 
             // Text that cannot be parsed falls back to the current axis limit.
-            var min = DBMin.ConvertToDouble(PlotModel.GetDBMin(axis));
-            var max = DBMax.ConvertToDouble(PlotModel.GetDBMax(axis));
+            var min = Conversion.ConvertToDouble(DBMin, PlotModel.GetDBMin(axis));
+            var max = Conversion.ConvertToDouble(DBMax, PlotModel.GetDBMax(axis));
             PlotModel.SetYRange(axis, min, max);
 
             if (!_isAboveDBAxis) PlotModel.HideDBMinMax();

@@ -250,7 +250,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (_extendFrequencyRange != _projectService.CurrentProject.AppSetup.ExtendFrequencyRange)
                     _projectService.UpdateAppSetup("ExtendFrequencyRange", _extendFrequencyRange);
 
-                OnPropertyManuallyModified(new PropertyChangedEventArgs(nameof(TreeViewNode.FrequencySettings)));
+                OnPropertyManuallyModified(new PropertyChangedEventArgs("FrequencySettings"));
             }
         }
 

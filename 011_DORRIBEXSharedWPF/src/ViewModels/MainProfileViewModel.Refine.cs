@@ -283,8 +283,8 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                var indexMap = dataRequestData.IndexMap;
 	                                var index = 0;
 
-	                                // The tonality spectrum is matched by its historical name.
-	                                var param = dataRequestData.SpectrumBuffer.FirstOrDefault(x=>x.Key.HistoricalName.Contains(PlotService.TonalityParameter.Name));
+	                                // The tonality spectrum is matched by the tone search parameter name.
+	                                var param = dataRequestData.SpectrumBuffer.FirstOrDefault(x=>x.Key.Name.Contains(PlotService.ToneParameter));
 
 	                                if (!PlotService.SlicedSearchSelected)
 	                                {
@@ -312,9 +312,9 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                }
 	                                else if (PlotService.SlicedSearchSelected)
 	                                {
-	                                    SpectrumDoseAddFunction functionAdd = new SpectrumDoseAddFunction(dataRequestData.SpectrumBuffer.Keys.First(x => x.HistoricalName.Contains(PlotService.TonalityParameter.Name)), parameterName);
+	                                    SpectrumDoseAddFunction functionAdd = new SpectrumDoseAddFunction(dataRequestData.SpectrumBuffer.Keys.First(x => x.Name.Contains(PlotService.ToneParameter)), parameterName);
 	                                    functionAdd.Reset();
-	                                    var timeList = timeAxisBuffer[dataRequestData.TimeAxisBuffer.Keys.First(x => x.HistoricalName.Contains(PlotService.TonalityParameter.Name))];
+	                                    var timeList = timeAxisBuffer[dataRequestData.TimeAxisBuffer.Keys.First(x => x.Name.Contains(PlotService.ToneParameter))];
 	                                    var elapsedTime = 0;
 	                                    var areseconds = (int)param.Key.PeriodTime.TotalSeconds;
 	                                    // helpNumber is the number of samples per slice, rounded
@@ -502,7 +502,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 						}
 						Task.Run(delegate
 						{
-							RefineMarker.AddMarker("MarkerResults.Marker" + ((counter2==0)?"":("_"+counter2))+ ".refined.peltavel", eventStrings, ProjectService.ProjectDirectory);
+							RefineMarker.AddMarker("MarkerResults.Marker" + ((counter2==0)?"":("_"+counter2))+ ".refined.peltavel", eventStrings, Path.GetDirectoryName(ProjectService.CurrentProject.SettingsFile));
 						});
 					}
 	                // Non-FFT tone searches keep the found events for later use.
@@ -531,7 +531,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
                             RefineMarker.AddMarker("MarkerResults.Marker" + ((counter==0)?"":("_"+counter))+ ".refined.peltavel", new List<(DateTime, DateTime, string)>
                             {
                                 sel
-                            }, ProjectService.ProjectDirectory);
+                            }, Path.GetDirectoryName(ProjectService.CurrentProject.SettingsFile));
                         });
                     }
 	            }

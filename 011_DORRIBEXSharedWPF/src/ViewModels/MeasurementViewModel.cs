@@ -33,7 +33,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels;
 
 public partial class MeasurementViewModel : MvxNotifyPropertyChanged
 {
-    private (string parameterName, int noOfFractions, HashSet<string> weightingsNotAllowed, List<string> valueNamesAdjust)[] _selectedMeasurementSpectrumsParameters;
+    private (string parameterName, int noOfFractions, HashSet<string> weightingsNotAllowed, List<string> frequencies)[] _selectedMeasurementSpectrumsParameters;
 
     private const string SetupContextItemId = "SETUP";
 

@@ -4,7 +4,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
     /// Describes one parameter column: its localized and internal names, its column index, and
     /// which kind of data it holds.
     /// </summary>
-    internal class ParameterColumnData
+    public class ParameterColumnData
     {
         public string LocalName;
 

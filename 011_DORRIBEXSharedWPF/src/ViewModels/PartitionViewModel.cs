@@ -11,6 +11,7 @@ using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -217,7 +218,7 @@ public class PartitionViewModel : BaseViewModel
         var saveSourceRoom = SelectedSourceRoom;
         var saveReceiverRoom = SelectedReceiverRoom;
         var roomViewModel = Mvx.IoCProvider.IoCConstruct<RoomViewModel>();
-        var view = new RoomView(roomViewModel) { Owner = MyView, ShowInTaskbar = false };
+        var view = new RoomView(roomViewModel) { Owner = (Window)MyView, ShowInTaskbar = false };
         var result = view.ShowDialog();
 
         // The selection is restored after a short delay instead of inside the setter, so the combo
@@ -268,13 +269,13 @@ public class PartitionViewModel : BaseViewModel
         // Facade tests are refused when the project standard is ISO 10140.
         if (testType == SuppTask.Facade && _projectService.CurrentProject.AppSetup.Standard == SuppStd.ISO10140)
         {
-            EnvMessageBox.Show(MyView, GetText("NotPossibleISO10140"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+            EnvMessageBox.Show((Window)MyView, GetText("NotPossibleISO10140"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
             return;
         }
         // Non-facade tests need two different rooms; rooms are compared by name.
         if (testType != SuppTask.Facade && SelectedSourceRoom == SelectedReceiverRoom)
         {
-            EnvMessageBox.Show(MyView, GetText("DublicateRoomError"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
+            EnvMessageBox.Show((Window)MyView, GetText("DublicateRoomError"), GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
             return;
         }
 
@@ -287,7 +288,7 @@ public class PartitionViewModel : BaseViewModel
             (testType != SuppTask.Facade && _projectService.CurrentProject.Partitions.Any(p => p != Partition && p.SourceRoom == sourceRoom &&
                                                                                                p.ReceiverRoom == receiverRoom && p.TestType == testType)))
         {
-            EnvMessageBox.Show(MyView, GetText(testType == SuppTask.Facade ? "DublicatePartitionErrorFacade" : "DublicatePartitionError"),
+            EnvMessageBox.Show((Window)MyView, GetText(testType == SuppTask.Facade ? "DublicatePartitionErrorFacade" : "DublicatePartitionError"),
                                GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
             return;
         }
@@ -298,7 +299,7 @@ public class PartitionViewModel : BaseViewModel
         // unit-specific error message is shown.
         if (!string.IsNullOrEmpty(PartitionAreaText) && !(float.TryParse(PartitionAreaText, out area) && Partition.ValidateArea(area, _programSettings.UseImperialUnits)))
         {
-            EnvMessageBox.Show(MyView, Partition.ErrorMessage(_programSettings.UseImperialUnits),
+            EnvMessageBox.Show((Window)MyView, Partition.ErrorMessage(_programSettings.UseImperialUnits),
                                GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
             return;
         }

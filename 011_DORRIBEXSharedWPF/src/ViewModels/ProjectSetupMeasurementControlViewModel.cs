@@ -370,7 +370,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         public IList<string> MeasureL1L2Values =>
             new List<string>
-                { this[nameof(MeasureL1L2.Individually)], this[nameof(MeasureL1L2.Simultaneously)] };
+                { this["Individually"], this[nameof(MeasureL1L2.Simultaneously)] };
 
         /// <summary>
         /// Selected MeasurementL1L2 Value
@@ -378,17 +378,17 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public int SelectedMeasureL1L2ValuesIndex
         {
             get =>
-                _project.AppSetup.MeasureL1L2 == MeasureL1L2.Individually ? 0 : 1;
+                _project.AppSetup.MeasureL1L2 == MeasureL1L2.Separately ? 0 : 1;
             set
             {
                 if (value == this.SelectedMeasureL1L2ValuesIndex)
                     return;
 
                 _projectService.UpdateAppSetup(nameof(_project.AppSetup.MeasureL1L2),
-                    value == 0 ? MeasureL1L2.Individually : MeasureL1L2.Simultaneously);
+                    value == 0 ? MeasureL1L2.Separately : MeasureL1L2.Simultaneously);
                 // Individual measurement copies the L1 microphone counts to L2 and forces both
                 // position types back to PostMortem.
-                if (_project.AppSetup.MeasureL1L2 == MeasureL1L2.Individually)
+                if (_project.AppSetup.MeasureL1L2 == MeasureL1L2.Separately)
                 {
                     // CurrentProject is read here because the checks must see the value just
                     // written by UpdateAppSetup.
@@ -411,7 +411,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         public IList<string> MeasureL1L2L1InstrumentListValues =>
             new List<string>
-                { this[nameof(MeasureL1L2L1Instrument.CurrentDevice)], this[nameof(MeasureL1L2L1Instrument.Other)] };
+                { this["CurrentDevice"], this["Other"] };
 
         /// <summary>
         /// Selected MeasureL1L2L1Instrument Value
@@ -419,14 +419,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public int SelectedL1L2MeasureL1L2L1InstrumentIndex
         {
             get =>
-                _project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.CurrentDevice ? 0 : 1;
+                _project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.Primary ? 0 : 1;
             set
             {
                 if (value == this.SelectedL1L2MeasureL1L2L1InstrumentIndex)
                     return;
 
                 _projectService.UpdateAppSetup(nameof(_project.AppSetup.MeasureL1L2L1Instrument),
-                    value == 0 ? MeasureL1L2L1Instrument.CurrentDevice : MeasureL1L2L1Instrument.Other);
+                    value == 0 ? MeasureL1L2L1Instrument.Primary : MeasureL1L2L1Instrument.Secondary);
                 RaiseAllPropertiesChanged();
             }
         }
@@ -435,7 +435,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// <summary>
         /// Boolean about is MeasureL1L2 enabled.
         /// </summary>
-        public bool MeasureL1L2Enabled => _project.AppSetup.MeasureL1L2 == MeasureL1L2.Individually ? true : false;
+        public bool MeasureL1L2Enabled => _project.AppSetup.MeasureL1L2 == MeasureL1L2.Separately ? true : false;
 
         /// <summary>
         /// Boolean about is PositionMeasureTypeL1L2 enabled.

@@ -516,10 +516,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     RaisePropertyChanged(nameof(L1NoOfMicAirborne));
                     return;
                 }
-                // When MeasureL1L2 is One, the L1 and L2 microphone counts are kept equal.
+                // When L1 and L2 are measured separately (one instrument), the L1 and L2 microphone counts are kept equal.
                 // Whichever count was just set is copied to the other one.
                 _projectService.UpdateAppSetup("L1L2L1NoOfMicAirborne", value);
-                if(_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.One)
+                if(_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Separately)
                 {
                     if(_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne != _projectService.CurrentProject.AppSetup.L1L2L2NoOfMicAirborne)
                     {
@@ -544,7 +544,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     return;
                 }
                 _projectService.UpdateAppSetup("L1L2L2NoOfMicAirborne", value);
-                if (_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.One)
+                if (_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Separately)
                 {
                     if (_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicAirborne != _projectService.CurrentProject.AppSetup.L1L2L2NoOfMicAirborne)
                     {
@@ -620,7 +620,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     return;
                 }
                 _projectService.UpdateAppSetup("L1L2L1NoOfMicFacade", value);
-                if (_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.One)
+                if (_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Separately)
                 {
                     if (_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade != _projectService.CurrentProject.AppSetup.L1L2L2NoOfMicFacade)
                     {
@@ -645,7 +645,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     return;
                 }
                 _projectService.UpdateAppSetup("L1L2L2NoOfMicFacade", value);
-                if (_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.One)
+                if (_projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Separately)
                 {
                     if (_projectService.CurrentProject.AppSetup.L1L2L1NoOfMicFacade != _projectService.CurrentProject.AppSetup.L1L2L2NoOfMicFacade)
                     {

@@ -294,7 +294,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         protected void DBLabelPressed(object sender, OxyMouseDownEventArgs e)
         {
-            var dBTextAnnotation = (DBTextAnnotation)sender;
+            var dBTextAnnotation = (DORRIBEX.Shared.Core.Models.OxyPlot.DBTextAnnotation)sender;
             // The Tag tells the two labels apart; a tag other than "dBMax" or "dBMin" changes no
             // visibility but still refreshes both values.
             if ((string)dBTextAnnotation.Tag == "dBMax")

@@ -256,8 +256,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var spec = BKThemeBrushes.SpectrumColor.ToDrawingColor();
             var marker = BKColors.Orange.ToDrawingColor();
             var markerCombi = BKColors.OrangeCombi.ToDrawingColor();
-            var gridLinesOxy = BKThemeBrushes.OxyPlotGridLines.ToOxyColor();
-            var textOxy = BKThemeBrushes.OxyPlotText.ToOxyColor();
+            var gridLinesOxy = DORRIBEX.Shared.WPF.Helpers.ColorHelper.ToOxyColor(BKThemeBrushes.OxyPlotGridLines);
+            var textOxy = DORRIBEX.Shared.WPF.Helpers.ColorHelper.ToOxyColor(BKThemeBrushes.OxyPlotText);
 
             PlotModel.PlotAreaBorderColor = gridLinesOxy;
             PlotModel.SetTheme(bg, spec, marker, markerCombi);
@@ -280,7 +280,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         logA.TextColor = textOxy;
                         logA.TitleColor = textOxy;
                         break;
-                    case BKCategoryAxis catA:
+                    case DORRIBEX.Shared.Core.Models.BKOxyPlot.BkCategoryAxis catA:
                         catA.MajorGridlineColor = gridLinesOxy;
                         catA.AxislineColor = gridLinesOxy;
                         catA.TicklineColor = gridLinesOxy;
@@ -667,7 +667,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // Vibration spectra get no broadband display values, so only acoustic spectra
                     // show broadband bars.
                     var displayValues = spectrum.IsVibration ? new List<(double, string)>().ToArray()
-                        : spectrum.BBParameters.Select(bb => (bb.Value, bb.Weighting.ToString())).ToArray();
+                        : spectrum.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString())).ToArray();
 
                     // The other spectrum's descriptor decides the padding. Index (i + 1) % 2 pairs
                     // 0 with 1 and 1 with 0.
@@ -687,7 +687,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 // FillLabels basiert auf dem FirstValue ionklusive Verscrollen
 
-                FillLabels(Spectrums.Select(s => s?.AxisDescriptor).ToArray(), iMinPBSpectrum: 0);
+                FillLabels(Spectrums.Select(s => s?.AxisDescriptor).ToArray(), lowerF: 0);
 
                 // Old tone markings are removed before they are redrawn for the currently selected
                 // tone.
@@ -733,8 +733,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // bands) than the other standards.
                     var useL5Std = _programSettings.ToneAssessmentStandard == ToneAssesmentStandards.Info11204_25;
                     var selectedTone = PlotModel.Tones.First(t => t.Key == PlotService.SelectedTone);
-                    var marginMaximum = selectedTone.Value.yMaxMarker != double.MinValue;
-                    var marginMinimum = selectedTone.Value.yMinMarker != double.MinValue;
+                    var marginMaximum = selectedTone.Value.Item1 != double.MinValue;
+                    var marginMinimum = selectedTone.Value.Item2 != double.MinValue;
 
                     // A tone key past the end of the first spectrum draws nothing, so the value
                     // lookups below stay inside the array.
@@ -743,13 +743,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         var engineering = UseEngineeringUnit && Spectrums[0].IsVibration;
                         if (marginMaximum)
                         {
-                            var maxText = engineering ? selectedTone.Value.yMaxMarker.ConvertToString("0.#", true, true, true) + " " + UnitHelper.UnitVibration : $"{selectedTone.Value.yMaxMarker:f1} dB";
+                            var maxText = engineering ? selectedTone.Value.Item1.ConvertToString("0.#", true, true, true) + " " + UnitHelper.UnitVibration : $"{selectedTone.Value.Item1:f1} dB";
 
                             // Maximum marking text
                             PlotModel.Annotations.Add(new TextAnnotation()
                             {
                                 TextPosition = new DataPoint(Math.Max(selectedTone.Key - (useL5Std ? 3 : 2), 2),
-                                    ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.yMaxMarker / 2),
+                                    ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.Item1 / 2),
                                 XAxisKey = "BandsAxis",
                                 Tag = "toneMarkings",
                                 YAxisKey = GetYAxisKey(engineering),
@@ -763,12 +763,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         }
                         if (marginMinimum)
                         {
-                            var minText = engineering ? selectedTone.Value.yMinMarker.ConvertToString("0.#", true, true, true) + " " + UnitHelper.UnitVibration : $"{selectedTone.Value.yMinMarker:f1} dB";
+                            var minText = engineering ? selectedTone.Value.Item2.ConvertToString("0.#", true, true, true) + " " + UnitHelper.UnitVibration : $"{selectedTone.Value.Item2:f1} dB";
                             PlotModel.Annotations.Add(new TextAnnotation()
                             {
                                 TextPosition = new DataPoint(Math.Min(
                                     selectedTone.Key + (useL5Std ? 3 : 2), Spectrums[0].Values.Count() - 3),
-                                    ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.yMinMarker / 2),
+                                    ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.Item2 / 2),
                                 XAxisKey = "BandsAxis",
                                 Tag = "toneMarkings",
                                 YAxisKey = GetYAxisKey(engineering),
@@ -798,7 +798,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             });
                             PlotModel.Annotations.Add(new LineAnnotation
                             {
-                                Y = ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.yMaxMarker,
+                                Y = ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.Item1,
                                 XAxisKey = "BandsAxis",
                                 MinimumX = selectedTone.Key - (useL5Std ? 2.5 : 1.5),
                                 MaximumX = selectedTone.Key + (useL5Std ? -.5 : 0.5),
@@ -829,7 +829,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             });
                             PlotModel.Annotations.Add(new LineAnnotation
                             {
-                                Y = ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.yMinMarker,
+                                Y = ToEngineeringIfNeeded(Spectrums[0].Values[selectedTone.Key], engineering) - selectedTone.Value.Item2,
                                 XAxisKey = "BandsAxis",
                                 MinimumX = selectedTone.Key - (useL5Std ? -.5 : .5),
                                 MaximumX = selectedTone.Key + (useL5Std ? 2.5 : 1.5),
@@ -970,8 +970,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             IsDBMinLabelVisible = false;
 
             // Text that does not convert keeps the axis's current limit for that side.
-            var dbMin = DBMin.ConvertToDouble(PlotModel.GetDBMin(y));
-            var dbMax = DBMax.ConvertToDouble(PlotModel.GetDBMax(y));
+            var dbMin = Conversion.ConvertToDouble(DBMin, PlotModel.GetDBMin(y));
+            var dbMax = Conversion.ConvertToDouble(DBMax, PlotModel.GetDBMax(y));
             PlotModel.SetYRange(y, dbMin, dbMax);
             if (!_isAboveDBAxis)
                 PlotModel.HideDBMinMax();

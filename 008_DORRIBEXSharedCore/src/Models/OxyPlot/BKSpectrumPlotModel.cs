@@ -1592,6 +1592,17 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             ASTM,
             DIN,
             BackgroundNoise,
+            // Layouts the report and export code of the WPF part selects and draws itself (its
+            // spectrum plot models read _currentFormat); the layouts above leave them untouched.
+            percentage,
+            standard,
+            bands,
+            Rasti,
+            Image,
+            BW,
+            PNG_NO_LEGEND,
+            PNG717_NO_LEGEND,
+            PNG_Facade_NO_Legend,
         }
     }
 }

@@ -113,12 +113,9 @@ public static class SPCCalculations
 
             // Feed per-source means back into RoomAverageLeq
             averageCalculations.Clear();
-            // In scanning mode no initialisation has happened yet, so the accumulator is sized
-            // here before the raw spectra are fed in.
-            if (firstEverRun)
-            {
-                averageCalculations.InitAverageLeq(numSources, noOfBands);
-            }
+            // Clear keeps the sums of the first stage, so the accumulator is sized afresh (in
+            // scanning mode for the first time) before the means or the raw spectra are fed in.
+            averageCalculations.InitAverageLeq(numSources, noOfBands);
 
             // In scanning mode, we process raw spectra directly
             if (isScanning)

@@ -562,7 +562,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
                 // same measurements again.
                 InstrumentToConnectTo = string.Empty;
                 _projectService.MeasurementsToLoad.Clear();
-                Import(measuments);
+                SetupImportOfMeasurements(measuments, ImportEnum.Measurements);
             }
         }
         catch

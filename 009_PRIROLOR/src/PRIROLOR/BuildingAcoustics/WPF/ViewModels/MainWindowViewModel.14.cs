@@ -78,7 +78,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // at that meter.
             IsPreventingActive = true;
             _selectInstrumentWindow.ImportViewmodel.InstrumentToConnectTo = nextInstrunemt;
-            _selectInstrumentWindow.ViewModel.InstrumentToConnectTo = nextInstrunemt;
+            _selectInstrumentWindow.ViewModel.InstrumentsToConnectTo = [nextInstrunemt];
         }
 
         // Both connection-view interactions are weak subscriptions, so the window's view model
@@ -179,7 +179,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 task.Initialize();
 
                 _selectInstrumentWindow.ImportViewmodel.InstrumentToConnectTo = nextInstrunemt;
-                _selectInstrumentWindow.ViewModel.InstrumentToConnectTo = nextInstrunemt;
+                _selectInstrumentWindow.ViewModel.InstrumentsToConnectTo = [nextInstrunemt];
             }
             else
             {

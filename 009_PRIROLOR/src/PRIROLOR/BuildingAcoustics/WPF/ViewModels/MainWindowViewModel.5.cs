@@ -315,7 +315,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             if (SelectedNode == null)
                 return;
             var visual = Tree as Visual;
-            var treeViewItems = visual.FindVisualChildren<TreeViewItem>(true);
+            var treeViewItems = visual.FindChildren<TreeViewItem>();
             SelectTreeNode(treeViewItems, partitionNode);
 
         }
@@ -344,16 +344,16 @@ internal partial class MainWindowViewModel : MvxViewModel
                 {
                     item.SetValue(TreeViewItem.IsSelectedProperty, true);
                     item.BringIntoView();
-                    var parentItem = item.GetNearestParent<TreeViewItem>();
+                    var parentItem = item.TryFindParent<TreeViewItem>();
                     // Expanding the nearest parent keeps the selected item visible;
-                    // GetNearestParent may return the item itself, which is skipped.
+                    // TryFindParent starts at the parent; the item itself is skipped all the same.
                     if (parentItem != null && parentItem != item)
                         parentItem.IsExpanded = true;
                     return true;
                 }
                 if (node.Subnodes?.Count > 0)
                 {
-                    IEnumerable<TreeViewItem> childItems = item.FindVisualChildren<TreeViewItem>(true);
+                    IEnumerable<TreeViewItem> childItems = item.FindChildren<TreeViewItem>();
                     if (SelectTreeNode(childItems, selectedNode))
                         return true;
                 }

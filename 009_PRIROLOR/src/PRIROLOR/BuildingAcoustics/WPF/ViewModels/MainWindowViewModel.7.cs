@@ -383,7 +383,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 viewModel.ExportFileFullName = outputPath;
                 // The type is picked from the extension: ".txt" gives a table export, anything
                 // else gives Excel.
-                viewModel.ExportType = Path.GetExtension(outputPath) == ".txt" ? ExportType.Table : ExportType.Excel;
+                viewModel.ExportType = Path.GetExtension(outputPath) == ".txt" ? ExportType.Text : ExportType.Excel;
                 viewModel.ClickActionCommand.Execute(null);
                 // The post action is turned off only after ClickActionCommand has already
                 // executed.
