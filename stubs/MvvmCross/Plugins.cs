@@ -74,6 +74,12 @@ namespace MvvmCross.Base
         T DeserializeObject<T>(string inputText);
         string SerializeObject(object toSerialise);
     }
+
+    public static class MvxObjectExtensions
+    {
+        /// <summary>Disposes the object when it is disposable.</summary>
+        public static void DisposeIfDisposable(this object thing) => (thing as IDisposable)?.Dispose();
+    }
 }
 
 namespace MvvmCross.Plugin.Json

@@ -35,8 +35,8 @@ public class AnalysisFftRecordingTests
         Assert.That(fft.Spectrum.Magnitude[peak], Is.EqualTo(94).Within(0.05)); // 1 Pa rms, A-weighting 0 dB at 1 kHz
     }
 
-    // 2 s at 48 kHz as the 2255 stores it: the storage 2024_05_01_10_00_00.flac.peltavel (sample period,
-    // microphone sensitivity 50 mV/Pa) and its 24-bit FLAC part, full scale 15.6263 V peak.
+    // 2 s at 48 kHz in the layout the core reads: the storage 2024_05_01_10_00_00.flac.peltavel (sample period,
+    // microphone sensitivity 50 mV/Pa) and its FLAC part in 24-bit counts, full scale 15.6263 V peak.
     private static void WriteRecording(string folder)
     {
         const int rate = 48000;

@@ -763,7 +763,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         {
             // With a poor instrument connection nothing is loaded, unless network storage is
             // available.
-            if (WebXiService.Master.Connected && WebXiService.Master.ConnectionQuality != ConnectionQuality.Bad ||
+            if (WebXiService.Master.Connected && WebXiService.Master.ConnectionQuality != ConnectionQuality.ConnectionTemporarilyLost ||
                 NasService.NasPath != null)
             {
                 IsBusy = true;

@@ -16,6 +16,7 @@ using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
+using ParameterColumnData = DORRIBEX.Shared.WPF.ViewModels.ParameterColumnData;
 using System;
 using System.Collections;
 using System.Collections.Generic;

@@ -30,6 +30,7 @@ using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
+using ParameterColumnData = DORRIBEX.Shared.WPF.ViewModels.ParameterColumnData;
 using DORRIBEX.Shared.WPF.Views;
 using Velopack;
 using static DORRIBEX.Shared.Core.Models.IProject;

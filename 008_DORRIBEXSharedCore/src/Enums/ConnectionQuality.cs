@@ -11,6 +11,8 @@ namespace DORRIBEX.Shared.Core.Enums
         Stable = 2,
         HighLatency = 4,
         ConnectionTemporarilyLostFirstTime = 8,
-		ConnectionTemporarilyLost = 16
+		ConnectionTemporarilyLost = 16,
+		// Names the WPF settings and views use.
+		UsbAttached = 32
 	}
 }

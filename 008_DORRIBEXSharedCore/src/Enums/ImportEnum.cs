@@ -8,6 +8,7 @@ namespace DORRIBEX.Shared.Core.Enums
 		Project,
 		Measurements,
 		// Names the WPF settings and views use.
-		All
+		// Names the WPF settings and views use.
+		CurrentProject
 	}
 }

@@ -12,5 +12,7 @@ namespace DORRIBEX.Shared.Core.Messages
         UserChangedNetworkSetup,
         UserChangedHotspotPassword,
         InstrumentsConnected,
+        // Names the WPF settings and views use.
+        RefreshNeeded
     }
 }

@@ -109,7 +109,8 @@ namespace DORRIBEX.Shared.Core.Models
         {
             Pending, //video/audio/photo with location annotation pending to be made
             UnAttached, //annotation that has been made
-            Attached //annotation that is attached to a measurement
+            Attached, //annotation that is attached to a measurement
+            OutOfDate //names the WPF apps use
         }
 
         /// <summary>

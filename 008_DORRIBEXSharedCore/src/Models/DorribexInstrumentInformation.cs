@@ -58,6 +58,11 @@ namespace DORRIBEX.Shared.Core.Models
             set => SetProperty(ref _serialNumber, value);
         }
 
+        /// <summary>
+        /// Kind of instrument (Dorribex by default); stored with the static instruments.
+        /// </summary>
+        public Enums.InstrumentDeviceType InstrumentDeviceType { get; set; }
+
         public string HostName { get; set; }
         public string Id { get; set; }
         public DateTime Time { get; set; }

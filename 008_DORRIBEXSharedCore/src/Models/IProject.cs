@@ -187,6 +187,8 @@ namespace DORRIBEX.Shared.Core.Models
         Dictionary<ParameterConfiguration, List<CPBSpectrum>> SPCAverages { get; }
         Dictionary<ParameterConfiguration, List<SPCResultValue>> SPCResults { get; }
         Dictionary<string, RoomAverageRT> T2EnsembleAverages { get; }
+        RoomAverageRT T2EnsembleAverage { get; set; }
+        void SetCurrentMeasurementNoClear(Measurement measurement = null);
         Dictionary<MeasurementMetadata, (float[], long[])> LF_l2Corrected { get; }
         List<CPBSpectrum> L1Spectra { get; set; }
         List<CPBSpectrum> L2Spectra { get; set; }
@@ -201,6 +203,7 @@ namespace DORRIBEX.Shared.Core.Models
         void SetRoomsAndTestType(Room sourceRoom, Room receiverRoom, BACalculation.SuppTask testType, bool updateFunction = false);
         IEnumerable<Partition> PartitionsWithSameSourceRoom(Partition partition);
         List<Partition> GetNonCompatiblePartitions(Partition partition);
+        List<Partition> GetCompatiblePartitions(Partition partition);
         (string, List<string>) CreateFrequencyList(string serialBands);
         AxisDescriptor GetDisplayAxisDescriptor(FrequencyRangeSetting frequencyRange);
         CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum);

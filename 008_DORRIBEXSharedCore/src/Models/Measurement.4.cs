@@ -514,6 +514,12 @@ namespace DORRIBEX.Shared.Core.Models
         public bool IsFastDownsampled => !string.IsNullOrEmpty(MeasurementFilesPath) && Directory.Exists(MeasurementFilesPath) &&
                Directory.GetFiles(MeasurementFilesPath).Count(f => f.Contains("fastx")) > 0;
 
+        /// <summary>
+        /// A measurement has PELTAVEL data when its MeasurementFiles folder holds a *.peltavel file.
+        /// </summary>
+        public bool HasPeltavel => !string.IsNullOrEmpty(MeasurementFilesPath) && Directory.Exists(MeasurementFilesPath) &&
+               Directory.EnumerateFiles(MeasurementFilesPath, "*.peltavel").Any();
+
         public virtual void Stop()
         {
             lock (this)

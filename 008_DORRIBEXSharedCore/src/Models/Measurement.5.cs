@@ -469,6 +469,27 @@ namespace DORRIBEX.Shared.Core.Models
             return calibration == null ? 0.05f : Convert.ToSingle(calibration.ToString().Replace(".", separator).Replace(",", separator));
         }
         /// <summary>
+        /// Instrument and transducer of the measurement chain (module attributes and signal
+        /// elements as the chain stores them), as text; null when the chain does not hold them.
+        /// </summary>
+        public string InstrumentType => ModuleAttribute("Type");
+        public string InstrumentDescription => ModuleAttribute("Description");
+        public string InstrumentVersion => ModuleAttribute("Version");
+        public string InstrumentSoftwareType => ModuleAttribute("SoftwareType");
+        public string InstrumentSoftwareDescription => ModuleAttribute("SoftwareDescription");
+        public string InstrumentSoftwareVersion => ModuleAttribute("SoftwareVersion");
+        public string TransducerType => SignalElement("TransducerType");
+        public string TransducerSerialNumber => SignalElement("TransducerSerialNumber");
+        public string SoundField => SignalElement("SoundField");
+        public string CalibrationDate => SignalElement("CalibrationDateTime");
+        public string CalibrationSensitivity => SignalElement("CalibrationSensitivity");
+        public string HighpassFilter => SignalElement("HighpassFilter");
+        public string Windscreen => SignalElement("Windscreen");
+
+        private string ModuleAttribute(string attribute) => GetMeasurementChainParameter(Measurementchain, "Configuration/Frame/Module", attribute)?.ToString();
+        private string SignalElement(string element) => GetMeasurementChainParameter(Measurementchain, $"Configuration/Signal/{element}")?.ToString();
+
+        /// <summary>
         /// Check if the current time is after the last time updated in the buffer
         /// </summary>
         /// <param name="timeOffset"></param>

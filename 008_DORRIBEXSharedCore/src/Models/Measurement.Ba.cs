@@ -54,5 +54,31 @@ namespace DORRIBEX.Shared.Core.Models
         /// Set once a function was assigned, so the metadata editor does not guess it again.
         /// </summary>
         public bool FunctionWasDefined { get; set; }
+
+        /// <summary>
+        /// Reverberation measurement: the sample at which the generator switched off (the total
+        /// file's "GeneratorOnSamplesEnd"), where the decay starts; -1 when not known, so the decay
+        /// is found from the trigger level.
+        /// </summary>
+        public long GeneratorOnSamples { get; set; } = -1;
+
+        /// <summary>
+        /// Reverberation measurement: the sample at which the generator switched on.
+        /// </summary>
+        public long GeneratorOnSamplesStart { get; set; }
+
+        /// <summary>
+        /// Reverberation measurement: the decay length in samples given by the instrument; 0 when
+        /// not known, so the decay length is detected.
+        /// </summary>
+        public long DecayLength { get; set; }
+
+        /// <summary>
+        /// Excitation, trigger level (of that excitation) and measurement mode, copied from the
+        /// measurement's metadata for export.
+        /// </summary>
+        public PostProcessing.Enumerations.Excitation Excitation { get; set; }
+        public float TriggerLevel { get; set; }
+        public Enums.MeasurementMode MeasurementMode { get; set; }
     }
 }

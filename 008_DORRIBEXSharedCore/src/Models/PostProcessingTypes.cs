@@ -12,6 +12,9 @@ namespace DORRIBEX.Shared.Core.Models
 		Lden,
 		Ldn,
 		None,
-		Profile
+		Profile,
+		// Names the WPF settings and views use.
+		Instanteneous,
+		LdenCNossosParameter
 	}
 }

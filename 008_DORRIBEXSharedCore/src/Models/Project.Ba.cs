@@ -126,6 +126,11 @@ namespace DORRIBEX.Shared.Core.Models
         public Dictionary<ParameterConfiguration, List<CPBSpectrum>> SPCAverages { get; } = new();
         public Dictionary<ParameterConfiguration, List<SPCResultValue>> SPCResults { get; } = new();
         public Dictionary<string, RoomAverageRT> T2EnsembleAverages { get; } = new();
+        /// <summary>
+        /// The ensemble average of the selected result row (one of T2EnsembleAverages); null when
+        /// the decay plot shows single measurements.
+        /// </summary>
+        public RoomAverageRT T2EnsembleAverage { get; set; }
         public Dictionary<MeasurementMetadata, (float[], long[])> LF_l2Corrected { get; } = new();
         public List<CPBSpectrum> L1Spectra { get; set; }
         public List<CPBSpectrum> L2Spectra { get; set; }
@@ -213,6 +218,28 @@ namespace DORRIBEX.Shared.Core.Models
             if (partition?.FrequencyRange == null) return new List<Partition>();
             return Partitions.Where(p => p != partition && p.FrequencyRange != null && !p.FrequencyRange.CompareFrequencySetting(partition.FrequencyRange)).ToList();
         }
+
+        /// <summary>
+        /// The given partition (the current one when null) and the partitions with the same
+        /// frequency setting: their measurements can be combined with it.
+        /// </summary>
+        public List<Partition> GetCompatiblePartitions(Partition partition)
+        {
+            partition ??= CurrentPartition;
+            if (partition?.FrequencyRange == null) return Partitions.Where(p => p == partition).ToList();
+            return Partitions.Where(p => p == partition || p.FrequencyRange != null && p.FrequencyRange.CompareFrequencySetting(partition.FrequencyRange)).ToList();
+        }
+
+        /// <summary>
+        /// Serial number of the project's master instrument (set on import from the connected
+        /// instrument or the network storage).
+        /// </summary>
+        public string MasterSerialNumber { get; set; }
+
+        /// <summary>
+        /// Projects of the old scheme stored measurements without the instrument's serial number.
+        /// </summary>
+        public bool UsesOldSerialNumberScheme => MeasurementsMetadata.Any(m => string.IsNullOrEmpty(m.SerialNo));
 
         /// <summary>
         /// Splits a stored serial band list ("31.5 63 1.25k") into its bands and returns them with

@@ -650,6 +650,13 @@ namespace DORRIBEX.Shared.Core.Models
                 _messenger.Publish(new MeasurementBuffersChangedMessage(_currentMeasurement));
         }
 
+        /// <summary>
+        /// Sets the current measurement (notifying CurrentMeasurement) without unloading the
+        /// previous one, whose data the result tables keep using.
+        /// </summary>
+        public void SetCurrentMeasurementNoClear(Measurement measurement = null) =>
+            SetProperty(ref _currentMeasurement, measurement, nameof(CurrentMeasurement));
+
         public virtual void SaveMetaData()
         {
             // While loading, this returns before GetMetaData runs, so partly applied state is

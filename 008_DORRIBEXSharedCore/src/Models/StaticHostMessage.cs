@@ -13,6 +13,11 @@ public class StaticHostMessage : MvxMessage
     /// </summary>
     public Uri IpHostName { get; set; }
 
+    /// <summary>
+    /// Kind of instrument at the host; Dorribex (the default) unless the sender says otherwise.
+    /// </summary>
+    public Enums.InstrumentDeviceType InstrumentDeviceType { get; set; }
+
     public StaticHostMessage(object sender)
         : base(sender)
     {

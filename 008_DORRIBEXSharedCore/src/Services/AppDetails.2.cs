@@ -20,7 +20,6 @@ namespace DORRIBEX.Shared.Core.Services
         NoisePartner,
         BKEnviroApp,
         BOA,
-        Cams,
         EasyNet,
         EasyReport,
         SLM,

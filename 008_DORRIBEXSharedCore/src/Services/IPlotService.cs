@@ -112,6 +112,17 @@ namespace DORRIBEX.Shared.Core.Services
 
         bool CursorKeyIsDown { get; set; }
         bool CursorRepeatIsOn { get; set; }
+        /// <summary>
+        /// Keys pressed on a result plot (up/down) are passed to the result tables, which move their
+        /// row selection; IsExecutingKeyPressedEvent is set by a table while it handles one.
+        /// </summary>
+        event EventHandler<KeyPressedEventArgs> KeyPressed;
+        void RaiseKeyPressed(OxyPlot.OxyKey key);
+        bool IsExecutingKeyPressedEvent { get; set; }
+        /// <summary>
+        /// Decay plots show the raw decay instead of the regression.
+        /// </summary>
+        bool RawMode { get; set; }
         bool IsPlaying { get; set; }
         bool ShowRangeBordersInMainProfile { get; set; }
         bool IsMainProfileInteractionActive { get; }

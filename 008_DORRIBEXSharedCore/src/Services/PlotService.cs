@@ -60,6 +60,10 @@ namespace DORRIBEX.Shared.Core.Services
 
         public DateTime DataStartTime { get; set; }
         public bool CursorKeyIsDown { get; set; }
+        public event EventHandler<KeyPressedEventArgs> KeyPressed;
+        public void RaiseKeyPressed(OxyPlot.OxyKey key) => KeyPressed?.Invoke(this, new KeyPressedEventArgs(key));
+        public bool IsExecutingKeyPressedEvent { get; set; }
+        public bool RawMode { get; set; }
         public bool IsMainProfileInteractionActive => _mainProfileInteractionActive;
 
         public void BeginMainProfileInteraction()

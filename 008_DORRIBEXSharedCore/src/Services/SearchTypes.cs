@@ -12,23 +12,6 @@ namespace DORRIBEX.Shared.Core.Services
         Difference,
         LowFrequency,
         Impulsivity,
-        TimeBlocks,
-        // Names the WPF settings and views use.
-        SimpleImpulse,
-        Background,
-        CWT,
-        DifferenceTrigger,
-        FFTTonality,
-        FindImpulses,
-        FindTones,
-        ImpulsivitySearch,
-        OctaveSignal,
-        Over,
-        SoundLevel,
-        SpectralDose,
-        ToneDetection,
-        ToneSearch,
-        Trigger,
-        Undefined
+        TimeBlocks
     }
 }

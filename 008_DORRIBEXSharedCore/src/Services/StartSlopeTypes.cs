@@ -6,11 +6,6 @@ namespace DORRIBEX.Shared.Core.Services
         /// Rising or falling direction of the level change that starts a trigger.
         /// </summary>
         Rising,
-        Falling,
-        // Names the WPF settings and views use.
-        Absolute,
-        NegativeLCeqLAeq,
-        PositiveLCeqLAeq,
-        Relative
+        Falling
     }
 }

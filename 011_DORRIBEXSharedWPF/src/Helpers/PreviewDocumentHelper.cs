@@ -9,11 +9,13 @@ namespace DORRIBEX.Shared.WPF.Helpers
 {
     /// <summary>
     /// Builds the preview of a generated Word report: as PDF through Word itself, or as a plain
-    /// HTML page read from the document.
+    /// HTML page read from the document. An instance, disposed when its window closes, ends the
+    /// Word automation server StartWord started.
     /// </summary>
-    public static class PreviewDocumentHelper
+    public class PreviewDocumentHelper : IDisposable
     {
         private const int WdExportFormatPdf = 17;
+        private static int _wordProcessId = -1;
 
         /// <summary>
         /// Starts Word as an automation server, so later conversions find it running. Returns the
@@ -24,12 +26,30 @@ namespace DORRIBEX.Shared.WPF.Helpers
             try
             {
                 using var process = Process.Start(new ProcessStartInfo("winword.exe", "/automation") { UseShellExecute = true });
+                _wordProcessId = process?.Id ?? -1;
                 return process?.Id.ToString() ?? string.Empty;
             }
             catch (Exception)
             {
                 return string.Empty;
             }
+        }
+
+        /// <summary>
+        /// Ends the Word process StartWord started, if it is still running.
+        /// </summary>
+        public void Dispose()
+        {
+            try
+            {
+                if (_wordProcessId > 0)
+                    Process.GetProcessById(_wordProcessId).Kill();
+            }
+            catch (Exception)
+            {
+                // Word has already ended.
+            }
+            _wordProcessId = -1;
         }
 
         /// <summary>

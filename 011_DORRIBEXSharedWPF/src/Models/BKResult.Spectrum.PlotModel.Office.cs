@@ -88,7 +88,7 @@ namespace DORRIBEX.Shared.WPF.Models
     {
       // Unknown or empty ids fall back to the first registered color. Report formats can force
       // every curve to black.
-      if (_currentFormat == SpectrumFormats.currentSpectrum || !BlackAndWhiteGraphColorsInReport)
+      if (_currentFormat == SpectrumFormats.Default || !BlackAndWhiteGraphColorsInReport)
         return string.IsNullOrEmpty(id) || !GraphColors.ContainsKey(id) ? GraphColors.First().Value : GraphColors[id];
       else return new GraphColor(OxyColors.Black, OxyColors.Black, OxyColors.Black, OxyColors.Black);
     }
@@ -107,16 +107,16 @@ namespace DORRIBEX.Shared.WPF.Models
           return;
         // Series are looked up by name and series type. A missing entry yields a default pair
         // whose value list is null, and the checks below use that null to skip the curve.
-        KeyValuePair<(string, Type), (List<double>, List<(double, string)>)> seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(DORRIBEX.Shared.Core.Models.BKOxyPlot.DashedLineSeries) && s.Key.Item1 == "Selected"));
-        if (seriesValue.Value.Item1 != null && ((ToggleShiftedRefCurve && _currentFormat == SpectrumFormats.currentSpectrum) || ShowShiftedreferenceCurveInReport && _currentFormat != SpectrumFormats.currentSpectrum))
+        var seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(DORRIBEX.Shared.Core.Models.BKOxyPlot.DashedLineSeries) && s.Key.Item1 == "Selected"));
+        if (seriesValue.Value.Item1 != null && ((ToggleShiftedRefCurve && _currentFormat == SpectrumFormats.Default) || ShowShiftedreferenceCurveInReport && _currentFormat != SpectrumFormats.Default))
           Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(seriesValue.Value.Item1, GetColor(seriesValue.Key.Item1).Dotted));
         seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(DORRIBEX.Shared.Core.Models.BKOxyPlot.DashedLineSeries) && s.Key.Item1 == "RefCurve"));
-        if (seriesValue.Value.Item1 != null && ((ToggleRefCurve && _currentFormat == SpectrumFormats.currentSpectrum) || ShowReferenceCurveInReport && _currentFormat != SpectrumFormats.currentSpectrum))
+        if (seriesValue.Value.Item1 != null && ((ToggleRefCurve && _currentFormat == SpectrumFormats.Default) || ShowReferenceCurveInReport && _currentFormat != SpectrumFormats.Default))
           Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(seriesValue.Value.Item1, GetColor(seriesValue.Key.Item1).Dotted));
         seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(DORRIBEX.Shared.Core.Models.BKOxyPlot.DashedLineSeries) && s.Key.Item1 == "Deviations"));
         if (seriesValue.Value.Item1 != null)
         {
-          if (ToggleDeviations && _currentFormat == SpectrumFormats.currentSpectrum)
+          if (ToggleDeviations && _currentFormat == SpectrumFormats.Default)
             Series.Add(OverviewSpectrumPlotModelHelper.ToDottedSeries(seriesValue.Value.Item1, GetColor(seriesValue.Key.Item1).Dotted));
           else if (_currentFormat == SpectrumFormats.percentage)
           {
@@ -125,7 +125,7 @@ namespace DORRIBEX.Shared.WPF.Models
             TryAddColumnSeries(seriesValue.Value.Item1.Select(a => (a > 0 || double.IsNaN(a)) ? 0 : Math.Abs(a)).ToList(), null, null, false);
             // This is the column series that TryAddColumnSeries just appended. Last() throws if
             // nothing was added.
-            DORRIBEX.Shared.Core.Models.BKOxyPlot.BKColumnSeries seriesAmerow = Series.OfType<DORRIBEX.Shared.Core.Models.BKOxyPlot.BKColumnSeries>().Last();
+            DORRIBEX.Shared.Core.Models.OxyPlot.BKColumnSeries seriesAmerow = Series.OfType<DORRIBEX.Shared.Core.Models.OxyPlot.BKColumnSeries>().Last();
             foreach (var a in seriesAmerow.Items)
               a.Color = BlackAndWhiteGraphColorsInReport ? OxyColors.Black : GetColor(seriesValue.Key.Item1).AreaLight;
           }
@@ -155,7 +155,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 missingOffset += partition.FrequencyRange.BandwidthDelta == 1 ? 2 : 0;
               }
             }
-            else if (ser is DORRIBEX.Shared.Core.Models.BKOxyPlot.BKColumnSeries bkColumnSer)
+            else if (ser is DORRIBEX.Shared.Core.Models.OxyPlot.BKColumnSeries bkColumnSer)
             {
               // Columns cannot be offset by X, so empty zero-valued items are inserted in front
               // instead. A zero or negative offset inserts nothing.
@@ -165,7 +165,7 @@ namespace DORRIBEX.Shared.WPF.Models
           }
         }
         var seriesValues = SeriesValues.Where(s => (s.Key.Item2 == typeof(LineSeries)));
-        foreach (KeyValuePair<(string, Type), (List<double>, List<(double, string)>)> ser in seriesValues)
+        foreach (var ser in seriesValues)
         {
           Series.Add(OverviewSpectrumPlotModelHelper.ToLineSeries(ser.Value.Item1, GetColor(ser.Key.Item1).line));
           if (_currentFormat == SpectrumFormats.percentage)
@@ -188,7 +188,7 @@ namespace DORRIBEX.Shared.WPF.Models
         var annsDev = Annotations.OfType<ArrowAnnotation>().ToList();
         foreach (var ann in annsDev)
           Annotations.Remove(ann);
-        if (SeriesValues.Any(s => (s.Key.Item2 == typeof(DORRIBEX.Shared.Core.Models.BKOxyPlot.DashedLineSeries) && s.Key.Item1 == "Deviations")) && ToggleDeviations && ToggleShiftedRefCurve && _currentFormat == SpectrumFormats.currentSpectrum)
+        if (SeriesValues.Any(s => (s.Key.Item2 == typeof(DORRIBEX.Shared.Core.Models.BKOxyPlot.DashedLineSeries) && s.Key.Item1 == "Deviations")) && ToggleDeviations && ToggleShiftedRefCurve && _currentFormat == SpectrumFormats.Default)
         {
           // The casts and indices depend on the order in which series were added above. With the
           // shifted curve, deviations and one line series, the last entry is the line series.
@@ -223,7 +223,7 @@ namespace DORRIBEX.Shared.WPF.Models
               });
           }
         }
-        if (_currentFormat != SpectrumFormats.currentSpectrum && Series.Count > 0)
+        if (_currentFormat != SpectrumFormats.Default && Series.Count > 0)
         {
           if (_currentFormat == SpectrumFormats.bands)
           {
@@ -305,7 +305,7 @@ namespace DORRIBEX.Shared.WPF.Models
         index = 0;
       else
       {
-        KeyValuePair<(string, Type), (List<double>, List<(double, string)>)> seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(LineSeries)));
+        var seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(LineSeries)));
         if (seriesValue.Value.Item1 == null)
           return;
         if (index >= seriesValue.Value.Item1.Count)
@@ -476,7 +476,7 @@ namespace DORRIBEX.Shared.WPF.Models
     }
     protected bool HandleMousePosition(ScreenPoint position)
     {
-      KeyValuePair<(string, Type), (List<double>, List<(double, string)>)> seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(LineSeries)));
+      var seriesValue = SeriesValues.FirstOrDefault(s => (s.Key.Item2 == typeof(LineSeries)));
       // Positions outside the plot's horizontal range, or over the dB axis, leave the cursor
       // unchanged and report the event as unhandled.
       if (seriesValue.Value.Item1 == null || seriesValue.Value.Item1.Count == 0 || position.X < PlotArea.Left || position.X > PlotArea.Right || IsDBAxisHit(position))

@@ -13,7 +13,7 @@ namespace DORRIBEX.Shared.WPF.Models
         public int Index { get; set; }
         public bool PlotCursorAction { get; set; }
 
-        public CursorActionEventArgs(SuppFunc function, int index, bool plotCursorAction)
+        public CursorActionEventArgs(SuppFunc function, int index, bool plotCursorAction = true)
         {
             Function = function;
             Index = index;

@@ -108,6 +108,9 @@ namespace DORRIBEX.Shared.WPF.Models
 
         public NodeType Type { get; set; }
 
+        /// <summary>The result view shown for this node; the building acoustics app resets it for the room background node.</summary>
+        public object ResultView { get; set; }
+
         public TreeViewNode ParentNode { get; }
 
         public bool Editable { get; }

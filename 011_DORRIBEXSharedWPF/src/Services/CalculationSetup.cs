@@ -62,16 +62,16 @@ namespace DORRIBEX.Shared.WPF.Services
         {
             // The FFT tone searches use their own assessment standard, ToneAssessmentStandardFFT,
             // kept apart from ToneAssessmentStandard.
-            if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearchFFT ||
-                calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearchFFTWAV)
+            if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityFFT ||
+                calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityFFT)
             {
                 settings.FFTLines = FFTLines;
                 settings.FFTSpan = FFTSpan;
                 settings.ToneSeekCriterion = ToneSeekCriterion;
                 settings.ToneAssessmentStandardFFT = ToneAssessmentStandardFFT;
             }
-            else if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearch ||
-                     calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearchWAV)
+            else if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.TonalityCPB ||
+                     calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityCPB)
             {
                 settings.ToneAssessmentStandard = ToneAssessmentStandard;
                 settings.ToneAssessmentContour = ToneAssessmentContour;
@@ -90,7 +90,7 @@ namespace DORRIBEX.Shared.WPF.Services
 
                 // The search band range is written only for the WAV variant; a plain ToneSearch
                 // leaves it unchanged in the settings.
-                if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearchWAV)
+                if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityCPB)
                 {
                     settings.ToneSearchSelectedBandrangeLow = ToneSearchSelectedBandrangeLow;
                     settings.ToneSearchSelectedBandrangeHigh = ToneSearchSelectedBandrangeHigh;
@@ -106,8 +106,8 @@ namespace DORRIBEX.Shared.WPF.Services
 
             // Minimum duration is shared by both WAV tone searches, FFT or not, so it is written
             // after the type-specific branches rather than inside one of them.
-            if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearchFFTWAV ||
-                    calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ToneSearchWAV)
+            if (calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityFFT ||
+                    calculation.CalculationType == DORRIBEX.Shared.Core.Models.PostProcessing.CalculationType.ProfileSearchTonalityCPB)
                 settings.MinimumDuration = MinimumDuration;
         }
 

@@ -1049,6 +1049,18 @@ namespace DORRIBEX.Shared.WPF.Services
             return dataObject;
         }
 
+        /// <summary>
+        /// Dropped files are accepted (Copy, true) only when every file's extension maps to an
+        /// annotation type; otherwise the drop is refused (None, false).
+        /// </summary>
+        public static bool CheckForFileDrops(DragEventArgs e)
+        {
+            var files = e.Data.GetData(DataFormats.FileDrop) as string[];
+            var accepted = files != null && files.All(f => Path.GetExtension(f).GetAnnotationTypeFromExtensionCore() != AnnotationType.Undefined);
+            e.Effects = accepted ? DragDropEffects.Copy : DragDropEffects.None;
+            return accepted;
+        }
+
         public void UnsubscribeAllWatchers()
         {
             UnsubscribeWatchers(_fileWatchers.ToList());

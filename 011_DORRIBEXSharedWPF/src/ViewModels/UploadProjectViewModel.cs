@@ -184,7 +184,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // Clearing the selection also clears the stored last address, so no instrument
                     // is auto-reconnected afterwards.
                     _settings.AddOrUpdateValue(LastConnectedDorribexIpKey, "");
-                    var wait = _webXiService.StoreConnectedInstrumentAsync(null).Wait(token.Token);
+                    _webXiService.StoreConnectedInstrumentAsync(null).Wait(token.Token);
                     await _webXiService.DisconnectAsync().ConfigureAwait(false);
                     _selectedInstrument = null;
                     RaisePropertyChanged(() => SelectedInstrument);
@@ -297,7 +297,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Error and password prompts here are shown only on handheld devices; elsewhere the
             // caller handles PasswordProtected.
             if ((returnValue != ConnectionStatus.Online) && (_deviceInfo.DeviceType == DeviceType.Handheld) && !string.IsNullOrEmpty(client.UserMessage) && !client.IsRebooting)
-                ShowStatusMessagebox?.Invoke(this, new StatusBoxEventArgs(this["Error"], client.UserMessage));
+                ShowStatusMessagebox?.Invoke(this, new StatusBoxEventArgs(this["Error"], client.UserMessage, false));
 
             if ((returnValue == ConnectionStatus.PasswordProtected) && (_deviceInfo.DeviceType == DeviceType.Handheld))
             {
@@ -473,7 +473,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // we only can be sure, that the entry still exits, if we are on the same network as the one who'ss hotspot the instrument is
                 if (onThisHotspot)
                 {
-                    var isDeviceConnected = await _pingService.SendPingAsync(device.Address).ConfigureAwait(false) == PingStatus.Successfull;
+                    var isDeviceConnected = await _pingService.SendPingAsync(device.Address, 2000).ConfigureAwait(false) == PingStatus.Successfull;
                     if (isDeviceConnected)
                     {
                         device.DetectionMethod |= MethodOfDetection.Http;

@@ -17,6 +17,17 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
     /// </summary>
     public class PostProcessingViewModel : BaseViewModel
     {
+        /// <summary>
+        /// The uncertainty situations of the setting ProgramSettings.Situation stores by index
+        /// (the menu lists situations A, B and C in this order).
+        /// </summary>
+        public enum Situations
+        {
+            Laboratory,
+            Element,
+            Field
+        }
+
         private static MvxObservableCollection<PostProcessingParameter> _postProcessingParameters = new MvxObservableCollection<PostProcessingParameter>();
 
         public MvxObservableCollection<PostProcessingParameter> PostProcessingParameters

@@ -34,8 +34,8 @@ public class SelectPostProcessingTypeViewModel : BaseViewModel<SelectPostProcess
     public SelectPostProcessingTypeViewModel(IMvxTextProvider textProvider, IMvxMessenger messenger) : base(textProvider)
     {
         _messenger = messenger;
-        // Every enum value is offered, with none filtered out.
-        PostProcessingTypes = new ObservableCollection<PostProcessingTypes>(Enum.GetValues(typeof(PostProcessingTypes)).Cast<PostProcessingTypes>());
+        // Every enum value up to Profile is offered; the later members are the WPF apps' names.
+        PostProcessingTypes = new ObservableCollection<PostProcessingTypes>(Enum.GetValues(typeof(PostProcessingTypes)).Cast<PostProcessingTypes>().Where(t => t <= DORRIBEX.Shared.Core.Models.PostProcessingTypes.Profile));
         Name = TextProvider.GetText("General", "EnviroNoise", "PostProcessingParameterType");
         Description = TextProvider.GetText("General", "EnviroNoise", "PostProcessingParameterTypeDescription");
     }

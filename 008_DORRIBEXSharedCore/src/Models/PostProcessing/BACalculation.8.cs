@@ -214,7 +214,24 @@ public partial class BACalculation {
 		TestPlanPD,
 		Transmission,
 		TransmissionLoss,
-		Undefined
+		Undefined,
+		// Names the building acoustics app uses.
+		ContinuousMeasurement,
+		ContinuousMeasurementInProgress,
+		DIRECT_FIELD,
+		FacadeLongitudinalTransmission,
+		FacadeSourceInfrontOfPartition,
+		FlankingTransmission,
+		ImpactMobile,
+		MTA_Default,
+		MTA_ReverberationTime,
+		MaximumLevelSourceSpectrum,
+		Reverberation,
+		SmoothingFilter,
+		SrbA,
+		SrbB,
+		TaskFlankingSlab,
+		TaskImpactSlab
 	};
 
 	public enum SuppStd {
@@ -293,7 +310,9 @@ public partial class BACalculation {
 		NEN5077,
 		NS8175,
 		OneToOneThirdOctave_FS2000_2011,
-		RASTI
+		RASTI,
+		// Names the building acoustics app uses.
+		DIN_UNI
 	};
 
 	public enum SuppFunc {
@@ -436,7 +455,21 @@ public partial class BACalculation {
 		VelocityDifferenceLevel,
 		WeightedSoundReductionIndex,
 		WeightedSoundReductionIndexAll,
-		tauT
+		tauT,
+		// Names the building acoustics app uses.
+		AddReceiver,
+		AddReceiverRT,
+		AddSource,
+		AddSourceRT,
+		Calibration,
+		Channel0,
+		EndSource,
+		EndSourceRT,
+		Included,
+		mtaAmbientNoise,
+		mtaBackgroundNoise,
+		mtaImpulseResponse,
+		mtaSourceNoise
 	};
 
 	public enum TrafficType {
@@ -482,7 +515,9 @@ public partial class BACalculation {
 		TL,
 		NoOfAirb_Formulas,
 		/// <summary>Named by the Word report only (reported as Dne under ISO 10140); after the count.</summary>
-		Rw_Rn
+		Rw_Rn,
+		// Names the WPF settings and views use.
+		Dne
 	}
 
 	public enum Airb_SingleVal {

@@ -14,21 +14,5 @@ public enum CalculationType
     ProfileSearchImpulsivitySimple,
     ProfileSearchImpulsivityFast,
     ResidualCorrection,
-    BackgroundSound,
-    // Names the WPF settings and views use.
-    CPBToneSearch,
-    FFT,
-    FFTTone,
-    FastImpulsivity,
-    ImpulsivitySearch,
-    Narrowband2D,
-    Narrowband3D,
-    Overall,
-    ThirdOctave2D,
-    ThirdOctave3D,
-    ToneSearch,
-    ToneSearchFFT,
-    ToneSearchFFTWAV,
-    ToneSearchWAV,
-    WelchPSD
+    BackgroundSound
 }

@@ -1478,6 +1478,40 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             return affectedMarkers.ToList();
         }
 
+        /// <summary>
+        /// The calculation's marker definition in use (the override before the stored one, as
+        /// Calculation.MarkerName reads it), when it carries explicit start and end times. A
+        /// definition holding only a name keeps DateTime.MinValue ("not set") and gives false.
+        /// </summary>
+        public static bool TryGetExplicitMarkerDefinition(Calculation calculation, out MarkerDefinition markerDefinition)
+        {
+            markerDefinition = calculation?.MarkerOverride ?? calculation?.Marker;
+            return markerDefinition != null && markerDefinition.StartTime != DateTime.MinValue && markerDefinition.EndTime != DateTime.MinValue;
+        }
+
+        /// <summary>
+        /// Finds the marker named markerName on the measurements, in their order, whose span is
+        /// start..end taken in each measurement's time offset (as AddMarker places the copies).
+        /// A copy snapped to another measurement's sample points is found by overlap when no span
+        /// matches exactly. Null when the name is on no measurement in that span.
+        /// </summary>
+        public static Marker FindByNameFastEachValueWithTimezoneOffset(List<Measurement> measurements, string markerName, DateTime start, DateTime end)
+        {
+            Marker overlapping = null;
+            foreach (var measurement in measurements)
+            {
+                var startOffset = new DateTimeOffset(start.Ticks, measurement.TimeOffset);
+                var endOffset = new DateTimeOffset(end.Ticks, measurement.TimeOffset);
+                foreach (var marker in measurement.Markers.Where(m => m.Name == markerName))
+                {
+                    if (marker.StartDateTimeOffset == startOffset && marker.EndDateTimeOffset == endOffset) return marker;
+                    if (overlapping == null && Overlaps(start, end, marker.StartTime, marker.EndTime)) overlapping = marker;
+                }
+            }
+
+            return overlapping;
+        }
+
         #endregion
     }
 }

@@ -33,6 +33,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
         Middle      = 1,
         Last        = 2,
         UseFactor   = 3,
+        // Names the WPF settings and views use.
+        Peak        = 4
     }
 
     /// <summary>

@@ -6,7 +6,8 @@ using DORRIBEX.Shared.Core.Models;
 namespace DORRIBEX.Shared.Core.Services.Measuring
 {
     /// <summary>
-    /// Ok is last; every other value names why a signature check failed.
+    /// Ok is the last result of the check; every value before it names why a signature check failed.
+    /// Ln is the result 006's post-processing editing asks for; no check in this tree returns it.
     /// </summary>
     public enum SignatureCheck
     {
@@ -17,8 +18,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         WrongVersion,
         UnexpectedException,
         Ok,
-        // Names the WPF settings and views use.
-        CIC
+        Ln
     }
 
     public interface IMeasurementStorageService

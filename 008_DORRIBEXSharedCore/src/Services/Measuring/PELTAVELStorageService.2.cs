@@ -243,6 +243,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                         measurement.MeasurementNumber = Convert.ToInt32(counterNumber);
 
                     ReadGPSData(table.Sequences.OfType<Sequence<double>>(), measurement);
+                    ReadGeneratorSamples(table.Sequences, measurement);
 
                     measurement.Device = measurement.GetMeasurementChainParameter(measurement.Measurementchain, "Configuration/Frame/Module", "Type")?.ToString();
                     measurement.SerialNumber = measurement.GetMeasurementChainParameter(measurement.Measurementchain, "Configuration/Frame/Module", "SerialNumber")?.ToString();

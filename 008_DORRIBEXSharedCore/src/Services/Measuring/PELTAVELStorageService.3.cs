@@ -277,6 +277,30 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         measurement.LongitudePrecision = (double)sequence.Data[0, 0];
     }
 
+    /// <summary>
+    /// A reverberation measurement's total file holds the generator's on samples (start and end,
+    /// the end being the switch-off sample the decay starts at) and the decay length as one-value
+    /// sequences; they are kept on the measurement for the reverberation calculation.
+    /// </summary>
+    private static void ReadGeneratorSamples(IEnumerable<Sequence> sequences, Measurement measurement)
+    {
+      foreach (Sequence sequence in sequences)
+      {
+        if (sequence.Name != "GeneratorOnSamplesStart" && sequence.Name != "GeneratorOnSamplesEnd" && sequence.Name != "DecayLength")
+          continue;
+        object value = sequence.Data?.AsVector?.Cast<object>().FirstOrDefault();
+        if (value is not IConvertible)
+          continue;
+        long samples = Convert.ToInt64(value);
+        if (sequence.Name == "GeneratorOnSamplesStart")
+          measurement.GeneratorOnSamplesStart = samples;
+        else if (sequence.Name == "GeneratorOnSamplesEnd")
+          measurement.GeneratorOnSamples = samples;
+        else
+          measurement.DecayLength = samples;
+      }
+    }
+
     public static void ReadGPSDataFromMeasToGeneratedMeas(Measurement measurement, Measurement baseMeasurement)
     {
       string[] files = Directory.GetFiles(baseMeasurement.MeasurementFilesPath);

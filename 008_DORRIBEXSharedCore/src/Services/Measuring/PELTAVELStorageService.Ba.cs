@@ -256,6 +256,29 @@ public partial class PELTAVELStorageService
         }
     }
 
+    /// <summary>
+    /// The decay edits of a measurement, kept in the domain data of its stored sequence (the one
+    /// of the parameter when there are several): "EditedSpectrum" (JSON float[], reverberation time
+    /// per band, NaN = band not edited, as DecayFunction.EditedSpectrum) and
+    /// "EditedRegressionPoints" (JSON, two (time in ms, level) points per band, as
+    /// DecayFunction.EditedRegressionPoints). (null, null) when the file holds no edits for it.
+    /// </summary>
+    public static (float[] spectrum, (double, double)[] regressionPoints) LoadEditedDecay(string calculationsFile, DateTime creationTime, string serialNo, SuppFunc function, string parameterName)
+    {
+        string prefix = $"{creationTime:o}{function}";
+        var edited = ReadSequences(calculationsFile)
+            .Where(s => s.Name.StartsWith(prefix) && IsOfSerial(s, serialNo) && s.Domaindata.Contains("EditedSpectrum"))
+            .OrderBy(s => !string.IsNullOrEmpty(parameterName) && s.Name.Contains(parameterName) ? 0 : 1)
+            .FirstOrDefault();
+        if (edited == null)
+            return (null, null);
+        var spectrum = JsonConvert.DeserializeObject<float[]>(edited.Domaindata["EditedSpectrum"].ValueString ?? "");
+        var points = edited.Domaindata.Contains("EditedRegressionPoints")
+            ? JsonConvert.DeserializeObject<(double, double)[]>(edited.Domaindata["EditedRegressionPoints"].ValueString ?? "")
+            : null;
+        return (spectrum, points);
+    }
+
     private static IEnumerable<Sequence> CachedSequencesOfAll(IProject project)
     {
         List<string> files;

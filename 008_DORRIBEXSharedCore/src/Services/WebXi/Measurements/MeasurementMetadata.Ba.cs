@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 
@@ -25,6 +26,11 @@ public partial class MeasurementMetadata
     public Excitation Excitation { get; set; }
     public float TriggerLevel { get; set; }
     public float TriggerLevelInterrupted { get; set; }
+    /// <summary>
+    /// The trigger level of the measurement's excitation, as ProjectAppSetup.TriggerLevelCurrent:
+    /// impulsive uses TriggerLevel, every other excitation TriggerLevelInterrupted.
+    /// </summary>
+    public float TriggerLevelCurrent => (Excitation == Excitation.Impulsive) ? TriggerLevel : TriggerLevelInterrupted;
     public MeasurementMode MeasurementMode { get; set; }
     /// <summary>
     /// Excluded measurements are kept but left out of the averages.
@@ -43,4 +49,13 @@ public partial class MeasurementMetadata
     /// </summary>
     public bool Placeholder { get; set; }
     public float LAeq { get; set; }
+
+    /// <summary>
+    /// The measurement was taken in the partition: same test type and rooms (a facade has no
+    /// source room), as the project selects its current partition's measurements. Reuse in other
+    /// partitions (ReUsedInPartitionIDs) does not count.
+    /// </summary>
+    public bool IsUsed(Partition partition) =>
+        partition != null && TestType == partition.TestType && ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1) &&
+        (partition.TestType == BACalculation.SuppTask.Facade || SourceRoomID == (partition.SourceRoom?.RoomID ?? -1));
 }

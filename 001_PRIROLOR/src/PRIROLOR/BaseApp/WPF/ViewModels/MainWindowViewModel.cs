@@ -44,6 +44,7 @@ using DORRIBEX.Shared.WPF.Messages;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using DORRIBEX.Shared.WPF.ViewModels;
+using ParameterColumnData = DORRIBEX.Shared.WPF.ViewModels.ParameterColumnData;
 using DORRIBEX.Shared.WPF.Views;
 using Velopack;
 using static MvvmCross.Mvx;

@@ -204,7 +204,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         // Reverberation data is loaded on demand before the decay calculation
                         // needs it.
                         if (!measurement.Initialized)
-                            measurement.InitializeData(false, null);
+                            measurement.Initialize(downSample: false);
 
                         CalculateReverberation(measurement, measMetadata);
                     }
