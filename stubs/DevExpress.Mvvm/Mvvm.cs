@@ -52,5 +52,8 @@ namespace DevExpress.Mvvm.Native
 
         public static ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> source)
             => new ObservableCollection<T>(source);
+
+        public static ReadOnlyObservableCollection<T> ToReadOnlyObservableCollection<T>(this IEnumerable<T> source)
+            => new ReadOnlyObservableCollection<T>(new ObservableCollection<T>(source));
     }
 }
