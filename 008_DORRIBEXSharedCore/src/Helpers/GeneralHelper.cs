@@ -388,7 +388,7 @@ namespace DORRIBEX.Shared.Core.Helpers
         public static bool IsOtherType(this Annotation self) => !(self.Type != AnnotationType.Project && self.Type != AnnotationType.ProjectList && self.Type != AnnotationType.Checklist && self.Type != AnnotationType.TemplateList) ||
             self.Type == AnnotationType.ProjectGroupList;
 
-        public static string FormatValue(this float self, int numberOfDecimals)
+        public static string FormatValue(this float self, int numberOfDecimals = 0)
         {
             // -327.68 is short.MinValue divided by 100, the missing-value marker in hundredths of
             // a dB.

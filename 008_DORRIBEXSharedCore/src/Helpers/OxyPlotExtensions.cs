@@ -552,12 +552,19 @@ namespace DORRIBEX.Shared.Core.Helpers
             switch (self)
             {
                 case SpectrumType.Column:
+                case SpectrumType.Spectrum:
                     return typeof(BKColumnSeries);
                 case SpectrumType.Peak:
                     return typeof(BKScatterSeries);
                 // Curves of the building-acoustics result plots (ResultSpectrumPlotModel and its
                 // kin draw these types).
                 case SpectrumType.Linear:
+                // The band values' line of the background plots, and the curves the overviews
+                // collect one per function or fan.
+                case SpectrumType.Calculation:
+                case SpectrumType.Calculated:
+                case SpectrumType.OverviewAverage:
+                case SpectrumType.BackgroundFan:
                     return typeof(LineSeries);
                 case SpectrumType.Area:
                     return typeof(AreaSeries);

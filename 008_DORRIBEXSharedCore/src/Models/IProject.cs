@@ -207,8 +207,10 @@ namespace DORRIBEX.Shared.Core.Models
         (string, List<string>) CreateFrequencyList(string serialBands);
         AxisDescriptor GetDisplayAxisDescriptor(FrequencyRangeSetting frequencyRange);
         CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum);
-        List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded, BACalculation.SuppFunc function);
-        List<MeasurementMetadata> GetLinkedFunctionMeasurementsMetadata(BACalculation.SuppFunc function);
+        CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum, FrequencyRangeSetting range);
+        List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded = true, BACalculation.SuppFunc? function = null);
+        List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded, BACalculation.SuppFunc function, Room sourceRoom, Room receiverRoom, BACalculation.SuppTask testType);
+        List<MeasurementMetadata> GetLinkedFunctionMeasurementsMetadata(BACalculation.SuppFunc? function = null);
         List<MeasurementMetadata> GetCurrentPartitionMeasurementsMetadata();
         void UpdateMeasurementsMetadata(int measNumber, DateTime creationTime, BACalculation.SuppFunc function, int sourceRoomID, int receiverRoomID,
             BACalculation.SuppTask testType, bool excluded, int sourceNumber, int position, List<int> reUsedInPartitionIDs, string originalProject,

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 
 namespace DORRIBEX.Shared.Core.Models
@@ -80,5 +81,30 @@ namespace DORRIBEX.Shared.Core.Models
         public PostProcessing.Enumerations.Excitation Excitation { get; set; }
         public float TriggerLevel { get; set; }
         public Enums.MeasurementMode MeasurementMode { get; set; }
+
+        /// <summary>
+        /// The measurement fits its partition: its loaded spectra have the partition's bandwidth
+        /// (octave or third-octave). Without a partition or loaded spectra there is nothing against it.
+        /// </summary>
+        public bool IsSetupValid => Partition?.FrequencyRange is not { } range ||
+            SpectrumBufferTotal.Keys.Concat(SpectrumBuffer.Keys).Where(k => k.AxisConfiguration != null).ToList() is not { Count: > 0 } keys ||
+            keys.Any(k => k.AxisConfiguration.NoOfFractions == (range.BandwidthDelta == 1 ? 1 : 3));
+
+        /// <summary>
+        /// Adds the measurement to the project (its list and, when missing, its metadata with what
+        /// the measurement was taken for), in the current partition when it has none.
+        /// </summary>
+        public void AddToProject(IProject project)
+        {
+            if (project == null)
+                return;
+            if (!project.Measurements.Contains(this))
+                project.Measurements.Add(this);
+            Partition ??= project.CurrentPartition;
+            if (!project.MeasurementsMetadata.Any(m => m.CreationTime == StartDateTimeOffset.DateTime && m.SerialNo == SerialNumber))
+                project.UpdateMeasurementsMetadata(MeasurementNumber, StartDateTimeOffset.DateTime, Function, SourceRoom?.RoomID ?? -1, ReceiverRoom?.RoomID ?? -1,
+                    TestType, Excluded, SourceNumber, Position, ReUsedInPartitionIDs, OriginalProject, Excitation, TriggerLevel, TriggerLevel, MeasurementMode,
+                    DecayNumber, SerialBand, PowerAmpID, SerialNumber);
+        }
     }
 }

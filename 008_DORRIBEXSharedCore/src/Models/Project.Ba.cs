@@ -256,35 +256,53 @@ namespace DORRIBEX.Shared.Core.Models
             new AxisDescriptor(AxisType.CPB10, frequencyRange.FirstValue + frequencyRange.OffsetDisplay, frequencyRange.BandwidthDelta == 1 ? 1 : 3, frequencyRange.LengthDisplay);
 
         /// <summary>
-        /// The part of a spectrum inside the display frequencies of the current partition.
+        /// The part of a spectrum inside the display frequencies of the current partition (or of
+        /// the given frequency range).
         /// </summary>
-        public CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum)
+        public CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum) => GetDisplaySpectrum(spectrum, CurrentPartition?.FrequencyRange);
+
+        public CPBSpectrum GetDisplaySpectrum(CPBSpectrum spectrum, FrequencyRangeSetting range)
         {
-            var range = CurrentPartition?.FrequencyRange;
             if (spectrum?.Values == null || range == null) return spectrum;
+            T[] Display<T>(T[] bands) => bands?.Skip(range.OffsetDisplay).Take(range.LengthDisplay).ToArray();
+            // The room averages read where a spectrum was measured and its band status after this.
             return new CPBSpectrum(spectrum)
             {
                 AxisDescriptor = GetDisplayAxisDescriptor(range),
-                Values = spectrum.Values.Skip(range.OffsetDisplay).Take(range.LengthDisplay).ToArray()
+                Values = Display(spectrum.Values),
+                Status = Display(spectrum.Status),
+                OriginalValues = Display(spectrum.OriginalValues),
+                SourceNumber = spectrum.SourceNumber, PositionNumber = spectrum.PositionNumber, DecayNumber = spectrum.DecayNumber, SerialBand = spectrum.SerialBand,
+                Regression = spectrum.Regression, DecayOutput = spectrum.DecayOutput, LFBands = spectrum.LFBands
             };
         }
 
-        private bool InCurrentPartition(MeasurementMetadata m) =>
-            m.TestType == CurrentTestType && m.ReceiverRoomID == (CurrentReceiverRoom?.RoomID ?? -1) &&
-            (CurrentTestType == SuppTask.Facade || m.SourceRoomID == (CurrentSourceRoom?.RoomID ?? -1));
+        private bool InCurrentPartition(MeasurementMetadata m) => InPartition(m, CurrentSourceRoom, CurrentReceiverRoom, CurrentTestType);
+
+        private static bool InPartition(MeasurementMetadata m, Room sourceRoom, Room receiverRoom, SuppTask testType) =>
+            m.TestType == testType && m.ReceiverRoomID == (receiverRoom?.RoomID ?? -1) &&
+            (testType == SuppTask.Facade || m.SourceRoomID == (sourceRoom?.RoomID ?? -1));
 
         public List<MeasurementMetadata> GetCurrentPartitionMeasurementsMetadata() =>
             MeasurementsMetadata.Where(InCurrentPartition).ToList();
 
-        public List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded, SuppFunc function) =>
-            MeasurementsMetadata.Where(m => m.Function == function && InCurrentPartition(m) && (includeExcluded || !m.Excluded)).ToList();
+        /// <summary>
+        /// Measurements of the function (all functions when none is given) in the current
+        /// partition, or in the partition of the given rooms and test type.
+        /// </summary>
+        public List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded = true, SuppFunc? function = null) =>
+            MeasurementsMetadata.Where(m => (function == null || m.Function == function) && InCurrentPartition(m) && (includeExcluded || !m.Excluded)).ToList();
+
+        public List<MeasurementMetadata> GetFunctionMeasurementsMetadata(bool includeExcluded, SuppFunc function, Room sourceRoom, Room receiverRoom, SuppTask testType) =>
+            MeasurementsMetadata.Where(m => m.Function == function && InPartition(m, sourceRoom, receiverRoom, testType) && (includeExcluded || !m.Excluded)).ToList();
 
         /// <summary>
         /// Measurements of the function that this partition can use: its own, and those of other
-        /// partitions of the same rooms (any test type) that are reused in it.
+        /// partitions of the same rooms (any test type) that are reused in it; all functions when
+        /// none is given.
         /// </summary>
-        public List<MeasurementMetadata> GetLinkedFunctionMeasurementsMetadata(SuppFunc function) =>
-            MeasurementsMetadata.Where(m => m.Function == function && (InCurrentPartition(m) ||
+        public List<MeasurementMetadata> GetLinkedFunctionMeasurementsMetadata(SuppFunc? function = null) =>
+            MeasurementsMetadata.Where(m => (function == null || m.Function == function) && (InCurrentPartition(m) ||
                 (CurrentPartition != null && m.ReUsedInPartitionIDs != null && m.ReUsedInPartitionIDs.Contains(CurrentPartition.PartitionID)))).ToList();
 
         public void UpdateMeasurementsMetadata(int measNumber, DateTime creationTime, SuppFunc function, int sourceRoomID, int receiverRoomID,
@@ -514,7 +532,12 @@ namespace DORRIBEX.Shared.Core.Models
             RaisePropertyChanged(nameof(CalculationCompleted));
         }
 
-        public void OnSPCCalculationCompleted() => OnCalculationCompleted();
+        public void OnSPCCalculationCompleted()
+        {
+            OnCalculationCompleted();
+            // The SPC views listen for this name (relayed by ProjectService).
+            RaisePropertyChanged("SPCCalculationCompleted");
+        }
 
         /// <summary>
         /// Parses the creation time from a project name or path part of the form

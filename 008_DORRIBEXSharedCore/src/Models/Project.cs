@@ -462,6 +462,8 @@ namespace DORRIBEX.Shared.Core.Models
                     // Setting Loaded stops a later Load from adding the same measurement folders a
                     // second time.
                     Loaded = true;
+                    // All measurements of the opened project are in (the BA views and the scripting open wait for it).
+                    RaisePropertyChanged("EverythingLoaded");
 
                     UnexpectedException = null;
                 }

@@ -483,7 +483,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
         PlotService.CursorTime = PlotModel.GetTimeAxisMidPoint().ToDateTime();
     }
 
-    private void PlotModel_TouchCompleted(object sender, OxyTouchEventArgs e)
+    protected virtual void PlotModel_TouchCompleted(object sender, OxyTouchEventArgs e)
     {
         if (PlotModel.IsTouchInProgress)
         {

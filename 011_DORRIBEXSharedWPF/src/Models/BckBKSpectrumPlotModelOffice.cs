@@ -5,7 +5,7 @@ using OxyPlot;
 using OxyPlot.Series;
 using OxyPlot.Axes;
 using DORRIBEX.Shared.Core.Helpers;
-using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Services;
 
 namespace DORRIBEX.Shared.WPF.Models
@@ -26,10 +26,10 @@ namespace DORRIBEX.Shared.WPF.Models
             {
                 // A series is identified by the pair of name and type, so one name may be used
                 // once per series type. A repeated pair throws instead of overwriting.
-                if (SeriesValues.Any(s => s.Key.identifier == identifier && seriesType == s.Key.seriesType))
+                if (SeriesValues.Any(s => s.Key.id == identifier && seriesType == s.Key.type))
                     throw new ArgumentException("Series already exists with this name");
 
-                SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double value, string valueHeader)>()));
+                SeriesValues.Add((identifier, seriesType), (new List<double>(), new List<(double value, string weighting)>(), new ValueHolder(3), new ValueHolder(0)));
             }
         }
 
@@ -40,7 +40,7 @@ namespace DORRIBEX.Shared.WPF.Models
             // Only the first line-type entry feeds the overlay. With none, the default pair gives
             // null values and no line is drawn.
             var lineSeriesValues = SeriesValues
-                .FirstOrDefault(s => s.Key.seriesType == typeof(LineSeries)).Value.values;
+                .FirstOrDefault(s => s.Key.type == typeof(LineSeries)).Value.bandValues;
 
             AddLineSerie(lineSeriesValues);
 
@@ -69,7 +69,7 @@ namespace DORRIBEX.Shared.WPF.Models
             {
                 // The line is thinner on plot areas narrower than 165 units. It uses the bands
                 // axis so that point i sits on band i.
-                var lineSerie = new LineSeries { XAxisKey = "BandsAxis", StrokeThickness = PlotArea.Width < 165 ? 1 : 2, Color = ColorHelper.ToOxyColor(BKColors.SecondaryRed), Smooth = true };
+                var lineSerie = new LineSeries { XAxisKey = "BandsAxis", StrokeThickness = PlotArea.Width < 165 ? 1 : 2, Color = ColorHelper.ToOxyColor(BKColors.SecondaryRed), InterpolationAlgorithm = InterpolationAlgorithms.CanonicalSpline };
 
                 for (int i = 0; i < bandValues.Count; i++)
                 {

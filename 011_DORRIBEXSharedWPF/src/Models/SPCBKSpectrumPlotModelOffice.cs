@@ -1,6 +1,6 @@
 using System;
 
-using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 

@@ -28,6 +28,8 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using MeasurementListItem = DORRIBEX.Shared.Core.Models.MeasurementListItem;
+using MeasurementMetadata = DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata;
+using ProgressImportEventArgs = DORRIBEX.Shared.Core.ViewModels.ProgressImportEventArgs;
 
 namespace DORRIBEX.Shared.WPF.Services
 {
@@ -1110,6 +1112,173 @@ namespace DORRIBEX.Shared.WPF.Services
             if (annotationFilePath.StartsWith("*")) annotationFilePath = annotationFilePath.Remove(0, 1);
             
             PasteTryCutAnnotToMeasurement(annotationFilePath, null, CopyPasteDestinationType.Project);
+        }
+
+        public void PasteAnnotationsToMeasurement(string annotationFilePaths, MeasurementMetadata measurement, string format)
+        {
+            if (!string.IsNullOrEmpty(annotationFilePaths))
+                PasteAnnotationsToMeasurement(GetAnnotationsPathFromClipboard(annotationFilePaths), measurement, format);
+        }
+
+        public void PasteAnnotationsToMeasurement(MeasurementMetadata annotations, MeasurementMetadata measurement, string format)
+        {
+            if (annotations?.FilePaths != null)
+                PasteAnnotationsToMeasurement(annotations.FilePaths, measurement, format);
+        }
+
+        /// <summary>
+        /// The measurement is the project's one of the metadata's start time and serial number. A
+        /// cut source is deleted only when its copy reached the measurement, as the clipboard
+        /// paste does; the clipboard is then cleared so the cut cannot be pasted twice.
+        /// </summary>
+        private void PasteAnnotationsToMeasurement(IEnumerable<string> annotationPaths, MeasurementMetadata target, string format)
+        {
+            var measurement = _projectService.CurrentProject?.Measurements.FirstOrDefault(m =>
+                m.StartDateTimeOffset.DateTime == target?.CreationTime && m.SerialNumber == target.SerialNo);
+            if (measurement == null) return;
+            var cut = format == CopyPasteHelper.BaseAnnotationCutFormat;
+            foreach (var path in annotationPaths)
+            {
+                var count = measurement.AnnotationsMetadata.Count;
+                PasteAnnotationToMeasurement(path, measurement);
+                if (cut && measurement.AnnotationsMetadata.Count > count)
+                    DeleteAnnotation(path);
+            }
+            if (cut) Clipboard.Clear();
+        }
+
+        public void PasteDone()
+        {
+            CanPasteAnnotation = ClipboardContainsAnnotation();
+            CanPasteMeasurement = Clipboard.ContainsData(CopyPasteHelper.BaseMeasurementCopyFormat);
+            CanPaste = CanPasteAnnotation || CanPasteMeasurement;
+        }
+        #endregion
+
+        #region Measurements of another project
+
+        private bool _importCancelled;
+        public event EventHandler? StartedImporting;
+        public event EventHandler<ProgressImportEventArgs>? ProgressImporting;
+        public event EventHandler? FinishedImporting;
+        public event EventHandler? CanceledImporting;
+
+        /// <summary>The measurement that stands first is still imported; the rest of the list is skipped.</summary>
+        public void CancelImporting()
+        {
+            _importCancelled = true;
+            CanceledImporting?.Invoke(this, EventArgs.Empty);
+        }
+
+        public async Task<bool> CopyPositionToPartition(MeasurementMetadata measurement)
+        {
+            var project = _projectService.CurrentProject;
+            var path = measurement?.FilePaths?.FirstOrDefault();
+            if (project?.CurrentPartition == null || string.IsNullOrEmpty(path)) return false;
+            var copied = await Task.Run(() => CopyMeasurement(project, path, measurement, project.CurrentPartition)).ConfigureAwait(false);
+            if (copied == null) return false;
+            project.SetCurrentMeasurementNoClear(copied);
+            return true;
+        }
+
+        /// <summary>
+        /// The partition and its rooms are taken over by room names and test type (added when the
+        /// project has none); each measurement is copied into it and added to the project. A
+        /// cancel leaves the measurements imported so far and raises no FinishedImporting.
+        /// </summary>
+        public async Task CopyMeasurementsFiles(string measurements)
+        {
+            var fields = measurements?.Split(new[] { CopyPasteHelper.Delimiter }, StringSplitOptions.None);
+            var project = _projectService.CurrentProject;
+            if (project == null || fields == null || fields.Length < 6) return;
+            _importCancelled = false;
+            StartedImporting?.Invoke(this, EventArgs.Empty);
+            var partition = TargetPartition(project, JsonConvert.DeserializeObject<Partition>(fields[0]),
+                JsonConvert.DeserializeObject<Room>(fields[1]), JsonConvert.DeserializeObject<Room>(fields[2]));
+            var count = (fields.Length - 4) / 2;
+            for (var i = 0; i < count && !_importCancelled; i++)
+            {
+                ProgressImporting?.Invoke(this, new ProgressImportEventArgs { CurrentMeasurement = i, MeasurementCount = count });
+                var metadata = JsonConvert.DeserializeObject<MeasurementMetadata>(fields[5 + 2 * i]);
+                var path = fields[4 + 2 * i];
+                var measurement = await Task.Run(() => CopyMeasurement(project, path, metadata, partition)).ConfigureAwait(true);
+                measurement?.AddToProject(project);
+            }
+            project.IsDirty = true;
+            project.SaveMetaData();
+            if (!_importCancelled)
+                FinishedImporting?.Invoke(this, EventArgs.Empty);
+        }
+
+        private static Partition TargetPartition(IProject project, Partition partition, Room sourceRoom, Room receiverRoom)
+        {
+            var source = ProjectRoom(project, sourceRoom);
+            var receiver = ProjectRoom(project, receiverRoom);
+            var target = project.Partitions.FirstOrDefault(p => p.TestType == partition.TestType
+                && p.SourceRoom?.RoomID == source?.RoomID && p.ReceiverRoom?.RoomID == receiver?.RoomID);
+            if (target != null) return target;
+            target = partition.TestType == BACalculation.SuppTask.RoomBckMeasurement ? new BckPartition(receiver)
+                : partition.TestType == BACalculation.SuppTask.SPC ? new SPCPartition(source) : partition.Clone();
+            target.SourceRoom = source;
+            target.ReceiverRoom = receiver;
+            target.TestType = partition.TestType;
+            target.FrequencyRange ??= partition.FrequencyRange;
+            target.PartitionID = -1;
+            project.Partitions.Add(target);
+            project.UpdatePartitionIDs();
+            project.CreatePartitionCalculationsFile(target);
+            return target;
+        }
+
+        /// <summary>The project's room of that name; a copy with the next free id when it has none.</summary>
+        private static Room ProjectRoom(IProject project, Room room)
+        {
+            if (room == null) return null;
+            var projectRoom = project.Rooms.FirstOrDefault(r => r.Name == room.Name);
+            if (projectRoom != null) return projectRoom;
+            projectRoom = new Room(room) { RoomID = project.Rooms.Select(r => r.RoomID).DefaultIfEmpty(-1).Max() + 1 };
+            project.Rooms.Add(projectRoom);
+            return projectRoom;
+        }
+
+        /// <summary>
+        /// Copies the measurement folder that holds the path (the folder under the other project's
+        /// "Meas") into this project and gives the measurement the partition, keeping its function
+        /// and source and taking the next free position when its own is taken. Null when the
+        /// folder is missing or the project already holds the measurement.
+        /// </summary>
+        private Measurement? CopyMeasurement(IProject project, string path, MeasurementMetadata metadata, Partition partition)
+        {
+            var sourceFolder = string.IsNullOrEmpty(path) ? null : Directory.Exists(path) ? path : Path.GetDirectoryName(path);
+            while (!string.IsNullOrEmpty(sourceFolder) && !string.Equals(Path.GetFileName(Path.GetDirectoryName(sourceFolder)), "Meas", StringComparison.OrdinalIgnoreCase))
+                sourceFolder = Path.GetDirectoryName(sourceFolder);
+            if (metadata == null || string.IsNullOrEmpty(sourceFolder) || !Directory.Exists(sourceFolder)
+                || project.MeasurementsMetadata.Any(m => m.CreationTime == metadata.CreationTime && m.SerialNo == metadata.SerialNo))
+                return null;
+
+            var id = Guid.NewGuid();
+            var folder = _saveAndLoad.GetUniqueMeasurementFolder(project, id);
+            SaveAndLoad.CopyDirectory(folder, sourceFolder, true);
+            var measurement = new Measurement(project, folder) { Id = id };
+
+            var taken = project.GetFunctionMeasurementsMetadata(true, metadata.Function, partition.SourceRoom, partition.ReceiverRoom, partition.TestType)
+                .Where(m => m.SourceNumber == metadata.SourceNumber).Select(m => m.Position).ToList();
+            measurement.Function = metadata.Function;
+            measurement.SourceNumber = metadata.SourceNumber;
+            measurement.Position = taken.Contains(metadata.Position) ? Enumerable.Range(1, taken.Max() + 1).Except(taken).First() : metadata.Position;
+            measurement.DecayNumber = metadata.DecayNumber;
+            measurement.SerialBand = metadata.SerialBand;
+            measurement.PowerAmpID = metadata.PowerAmpID;
+            measurement.Excluded = metadata.Excluded;
+            measurement.OriginalProject = metadata.OriginalProject;
+            measurement.Excitation = metadata.Excitation;
+            measurement.TriggerLevel = metadata.TriggerLevel;
+            measurement.MeasurementMode = metadata.MeasurementMode;
+            measurement.Partition = partition;
+            measurement.SourceRoom = partition.SourceRoom;
+            measurement.ReceiverRoom = partition.ReceiverRoom;
+            measurement.TestType = partition.TestType;
+            return measurement;
         }
         #endregion
     }

@@ -41,6 +41,34 @@ namespace DORRIBEX.Shared.WPF.Services
         void PasteAnnotationsToMeasurement(string annotationFilePath, DateTime creationTime);
 
         void PasteAnnotationsToUnAttached(string annotationFilePath);
+
+        /// <summary>
+        /// Pastes the annotation files ('*'-separated paths, or the files of a copied annotation
+        /// text) into the project's measurement of that metadata; with the cut format the sources
+        /// are removed after the copy.
+        /// </summary>
+        void PasteAnnotationsToMeasurement(string annotationFilePaths, DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata measurement, string format);
+        void PasteAnnotationsToMeasurement(DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata annotations, DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata measurement, string format);
+
+        /// <summary>A paste has been carried out: the paste flags are read again from the clipboard.</summary>
+        void PasteDone();
+
+        /// <summary>
+        /// Copies a measurement of another project into the current partition and makes it the
+        /// current measurement (not yet added to the project); false when nothing was copied.
+        /// </summary>
+        System.Threading.Tasks.Task<bool> CopyPositionToPartition(DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata measurement);
+
+        /// <summary>
+        /// Imports a measurement list copied from another project (partition, source room,
+        /// receiving room, setup, then files path and metadata of each measurement).
+        /// </summary>
+        System.Threading.Tasks.Task CopyMeasurementsFiles(string measurements);
+        void CancelImporting();
+        event EventHandler StartedImporting;
+        event EventHandler<DORRIBEX.Shared.Core.ViewModels.ProgressImportEventArgs> ProgressImporting;
+        event EventHandler FinishedImporting;
+        event EventHandler CanceledImporting;
         event EventHandler PastedMeasurementToProject;
         event EventHandler<AnnotationType> AnnotationPasted;
 

@@ -54,11 +54,11 @@ public class BaseMeasurementTableViewModel : MvxNotifyPropertyChanged
       // Both cases may change which partitions reuse a measurement, so the reuse IDs are refreshed
       // before the rows that display them are rebuilt.
       case nameof(ProjectService.DefaultProjectAppSetup):
-      case nameof(ProjectService.MeasurementsCollectionChanged):
+      case "MeasurementsCollectionChanged":
         UpdateReUsedInPartitionIDs();
         UpdateView();
         break;
-      case nameof(ProjectService.EverythingLoaded):
+      case "EverythingLoaded":
         LazyLoadMeasurementProperties();
         break;
     }

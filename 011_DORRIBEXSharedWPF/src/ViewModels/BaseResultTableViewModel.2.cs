@@ -185,7 +185,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
 				UpdateDecayPlot(string.Empty, partition);
 			}
 			RefreshData();
-			UpdateSelectedCell(selectedIndex);
+			UpdateSelectedCell(selectedIndex, SelectedView);
 		}
 		finally
 		{
@@ -205,8 +205,8 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
 		values[index++] = false;
 		// The type key given with the "no measurements" text is ImpactSoundLevel.
 		values[index++] = new TypeText(SuppFunc.ImpactSoundLevel.ToString(), GetText("NoMeasurementsFound"));
-		values[index++] = new QualityImage();
-		values[index++] = new IncludedBool();
+		values[index++] = new QualityImage(default, string.Empty);
+		values[index++] = new IncludedBool(false, false, default, string.Empty);
 		values[index++] = new LinkIcon();
 		values[index++] = new TypeText(string.Empty, string.Empty);
 		values[index] = null;

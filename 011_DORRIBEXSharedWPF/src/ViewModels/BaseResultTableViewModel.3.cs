@@ -16,6 +16,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
@@ -47,13 +48,13 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             {
                 var doorMinMax = ViewsCollection[SuppFunc.DoorRT].SpectrumViewModel.AutoOrManuelScaleMaxMin;
 
-                if (double.IsNaN(doorMinMax.YMin) && double.IsNaN(doorMinMax.YMax))
+                if (double.IsNaN(doorMinMax.Max) && double.IsNaN(doorMinMax.Min))
                 {
                     PartitionOverviewViewModelHelper.Zoom((OverviewSpectrumPlotModel)ViewsCollection[SuppFunc.DoorRT].SpectrumViewModel.SpectrumPlotModel, null, SuppFunc.DoorRT);
                 }
                 else
                 {
-                    ((BKPlotModel)ViewsCollection[SuppFunc.DoorRT].SpectrumViewModel.SpectrumPlotModel).SetDBRange(doorMinMax.YMax, doorMinMax.YMin);
+                    ((BKPlotModel)ViewsCollection[SuppFunc.DoorRT].SpectrumViewModel.SpectrumPlotModel).SetDBRange(doorMinMax.Min, doorMinMax.Max);
                 }
             }
 
@@ -180,13 +181,13 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                         var maxMin = levelOverviewModel.SpectrumViewModel.AutoOrManuelScaleMaxMin;
                         // A manual scale is used only when both limits are set; if either is NaN
                         // the plot is drawn unscaled and then zoomed to fit.
-                        if (!double.IsNaN(maxMin.YMin) && !double.IsNaN(maxMin.YMax))
+                        if (!double.IsNaN(maxMin.Max) && !double.IsNaN(maxMin.Min))
                             PartitionOverviewViewModelHelper.SetSpectrumPlotTo(
                                 (OverviewSpectrumPlotModel)levelOverviewModel.SpectrumViewModel.SpectrumPlotModel,
                                 levelOverviewModel.Average,
                                 levelOverviewModel.Selected,
                                 parent.ToString(),
-                                false, maxMin.YMin, maxMin.YMax);
+                                false, maxMin.Max, maxMin.Min);
 
                         else
                         {
@@ -210,13 +211,13 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                     firstAverage.Spectrum.Status = Check6dBRule(firstAverage.Spectrum, function);
 
                     var maxMin = spectrumViewModel.AutoOrManuelScaleMaxMin;
-                    if (!double.IsNaN(maxMin.YMin) && !double.IsNaN(maxMin.YMax))
+                    if (!double.IsNaN(maxMin.Max) && !double.IsNaN(maxMin.Min))
                         PartitionOverviewViewModelHelper.SetSpectrumPlotTo(
                             (OverviewSpectrumPlotModel)spectrumViewModel.SpectrumPlotModel,
                             firstAverage,
                             keyValuePair.Value.Selected,
                             function.ToString(),
-                            false, maxMin.YMin, maxMin.YMax);
+                            false, maxMin.Max, maxMin.Min);
                     else
                     {
                         PartitionOverviewViewModelHelper.SetSpectrumPlotTo(
@@ -244,7 +245,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                         PartitionOverviewViewModelHelper.AddSpectrum(
                             (OverviewSpectrumPlotModel)ViewsCollection[SuppFunc.DoorRT].SpectrumViewModel
                                 .SpectrumPlotModel, firstAverage.Spectrum, $"{function}Average",
-                            SpectrumType.Calculated, doBandLabels: false);
+                            SpectrumType.Calculated);
 
                         var axisDescriptor = firstAverage.Spectrum.AxisDescriptor;
                         ViewsCollection[SuppFunc.DoorRT].SpectrumViewModel.SpectrumPlotModel.SetBandLabels(

@@ -22,6 +22,7 @@ using Svg;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Helpers;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -127,7 +128,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                 // The cursor and legend are restored only if both exports succeed. The theme on
                 // the axes is reapplied in every case.
                 image.SetCursorVisibility(true);
-                image.FormatSpectrum(OverviewSpectrumPlotModel.SpectrumFormats.NONE, project); //set Legend back on
+                image.FormatSpectrum(OverviewSpectrumPlotModel.SpectrumFormats.Default, project); //set Legend back on
             }
             finally
             {

@@ -85,7 +85,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// <summary>
         /// This is triggert when pasting with CTRL+V
         /// </summary>
-        public ICommand? PastePositionCommand => _pastePositionCommand ??= new MvxAsyncCommand<object?>(PastePositionAsync, CanPastePosition);
+        public ICommand? PastePositionCommand => _pastePositionCommand ??= new MvxAsyncCommand<object?>(Paste, IsSelectionCopyable);
 
         /// <summary>
         /// If the pasting of the annotation or measurement is not possible, an error message should be returned.
@@ -203,7 +203,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 //if drop on node
                 else
                 {
-                    TreeViewNode? node = e.NodeFromDragEventArgs();
+                    TreeViewNode? node = CopyPasteHelper.NodeFromDragEventArgs(e);
                     if (node != null) position = node.NodeObject;
                 }
             }
@@ -280,14 +280,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 //if drop on nodenode
                 else
                 {
-                    TreeViewNode? node = e.NodeFromDragEventArgs();
+                    TreeViewNode? node = CopyPasteHelper.NodeFromDragEventArgs(e);
                     if (node != null) position = node.NodeObject;
                 }
             }
             //if drop on node
             else
             {
-                TreeViewNode? node = e.NodeFromDragEventArgs();
+                TreeViewNode? node = CopyPasteHelper.NodeFromDragEventArgs(e);
                 if (node != null) position = node.NodeObject;
             }
 
@@ -356,10 +356,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             //If not exist ignore the try
             MeasurementMetadata? meas = ProjectService.CurrentProject.MeasurementsMetadata.FirstOrDefault(p =>
                 p.OriginalProject == sourcePosition.OriginalProject
-                && p.FunctionString == sourcePosition.FunctionString
+                && p.Function == sourcePosition.Function
                 && p.SourceNumber == sourcePosition.SourceNumber
                 && p.Position == sourcePosition.Position
-                && p.StartDateTime == sourcePosition.StartDateTime
+                && p.CreationTime == sourcePosition.CreationTime
             );
             // A move onto the partition the measurement already belongs to (same rooms and test
             // type) is a no-op and returns null before any metadata is changed.
@@ -463,7 +463,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             sourcePosition.RaisePropertyChanged("Excluded");
             // Saving is started on a background task and not awaited, so the move returns before
             // the project is written.
-            Task.Run(() => ProjectService.CurrentProject.SaveAsync());
+            Task.Run(() => ProjectService.CurrentProject.Save());
             return selectedMeas;
         }
 

@@ -304,7 +304,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         copyStatus[i] = statuscopy[i];
                     }
                 }
-                RoomAverageCalculation.CheckFor6dBRule(MEAS_ANALYSIS_EXT.Instance.ProjectModel?.CurrentProject, copySpectrum, copyStatus);
+                RoomAverageCalculation.CheckFor6dBRule(ProjectService.CurrentProject, copySpectrum, copyStatus);
                 return copyStatus;
             }
             else

@@ -9,6 +9,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
@@ -295,7 +296,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             // limit-exceeded marker.
                             var warned = unexcludedLAeq.Any(x => x.Value.ExclusionWarning);
                             data.Status = warned ? Status.Warning : Status.Ok;
-                            data.Tooltip = warned ? GetText(nameof(Core.LanguageResources.LAeqExclusionsWarning)) : string.Empty;
+                            data.Tooltip = warned ? GetText("LAeqExclusionsWarning") : string.Empty;
                         }
                     }
                     else
@@ -313,7 +314,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             // A warning is shown whenever the calculation reports the value fell
                             // outside the lookup table range for the chosen parameter.
                             data.Status = paramCalc.outsideLUTForParameterEnum == ValueOutsideLUTForParameter.None ? Status.Ok : Status.Warning;
-                            data.Tooltip = paramCalc.outsideLUTForParameterEnum == ValueOutsideLUTForParameter.None ? string.Empty : GetText(nameof(Core.LanguageResources.BckValOutsideRange));
+                            data.Tooltip = paramCalc.outsideLUTForParameterEnum == ValueOutsideLUTForParameter.None ? string.Empty : GetText("BckValOutsideRange");
                         }
                         var classificationToUpdate = averageRow.ItemArray[SummaryColumn] as TypeText;
                         if (classificationToUpdate != null)
@@ -396,7 +397,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         if (data != null)
                         {
                             data.Status = exclusionWarning ? Status.Warning : Status.Ok;
-                            data.Tooltip = exclusionWarning ? GetText(nameof(Core.LanguageResources.LAeqExclusionsWarning)) : string.Empty;
+                            data.Tooltip = exclusionWarning ? GetText("LAeqExclusionsWarning") : string.Empty;
 
                         }
                     }
@@ -417,7 +418,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         if (data != null)
                         {
                             data.Status = rowCalc.outsideLUTForParameterEnum == ValueOutsideLUTForParameter.None ? Status.Ok : Status.Warning;
-                            data.Tooltip = rowCalc.outsideLUTForParameterEnum == ValueOutsideLUTForParameter.None ? string.Empty : GetText(nameof(Core.LanguageResources.BckValOutsideRange));
+                            data.Tooltip = rowCalc.outsideLUTForParameterEnum == ValueOutsideLUTForParameter.None ? string.Empty : GetText("BckValOutsideRange");
                         }
                         var classificationToUpdate = kvp.Key.ItemArray[SummaryColumn] as TypeText;
                         if (classificationToUpdate != null)

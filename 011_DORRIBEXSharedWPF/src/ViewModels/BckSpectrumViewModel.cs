@@ -1,6 +1,7 @@
 using PRIROLOR.Platform.Presentation.WPFStyles;
 using MvvmCross;
 using MvvmCross.Localization;
+using MvvmCross.Plugin.Messenger;
 using OxyPlot;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
 using DORRIBEX.Shared.Core.Services;
@@ -26,8 +27,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private readonly ISaveAndLoad _saveAndLoad;
         private ContextMenu _contextMenu;
 
-        public BckSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider, ISaveAndLoad saveAndLoad, IProgramSettings programSettigns)
-            : base(measurementService, projectService, plotService, textProvider, saveAndLoad, programSettigns)
+        public BckSpectrumViewModel(IMeasurementService measurementService, IProjectService projectService, IPlotService plotService, IMvxTextProvider textProvider, ISaveAndLoad saveAndLoad, IProgramSettings programSettigns, IMvxMessenger messenger)
+            : base(measurementService, projectService, plotService, textProvider, saveAndLoad, programSettigns, messenger)
         {
 
             // The plot model must be replaced before any handler is attached, since every

@@ -22,8 +22,15 @@ using MvvmCross.Base;
 using System.Timers;
 using Timer = System.Timers.Timer;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using UIElement = System.Windows.UIElement;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
+using Cheesebaron.MvxPlugins.Settings;
+using MvvmCross.Localization;
+using MvvmCross.Navigation;
+using DORRIBEX.Shared.Core.EnviroNoise.Services;
+using DORRIBEX.Shared.Core.Services.Measuring;
+using DORRIBEX.Shared.Core.Services.WebXi;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
@@ -46,6 +53,108 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private bool _selected;
         public delegate void TouchCompletedDelegate(object sender, EventArgs args);
         public event TouchCompletedDelegate UpdateEvent;
+
+        private Marker _decay;
+
+        public DecayViewModel(IMeasurementService measurementService, IPlotService plotService,
+            IMvxTextProvider textProvider, IMvxMessenger messenger, IProjectService projectService,
+            IMultiWebXiService webXi, IParameterSelectionService parametersService, IMarkerService markerService,
+            IAppDetails appDetails, IMvxNavigationService navigationService, IAudioPlayerService audioPlayerService,
+            IVisibleParametersService visibleParametersService, ISettings settings) : base(measurementService, plotService, textProvider,
+            messenger, projectService, webXi, parametersService, markerService, appDetails, navigationService,
+            audioPlayerService, visibleParametersService, settings)
+        {
+            _appDetails = appDetails;
+            ManualScaleConfirmedCommand = new MvxCommand(ManualScaleConfirmed);
+            CancelManualScaleCommand = new MvxCommand(CancelManualScale);
+
+            PlotModel.MouseDown += PlotModelMouseDown;
+            PlotModel.MouseLeave += PlotModel_MouseLeave;
+            PlotModel.TouchStarted += PlotModel_TouchStarted;
+            PlotModel.TouchDelta += PlotModel_TouchDelta_Decay;
+            PlotModel.DBAxisEntered += DBAxisEntered;
+            PlotModel.DBAxisLeave += DBAxisLeave;
+            PlotModel.AutoScaledDBAxis += AutoScaledDBAxis;
+            PlotModel.DBAxis.DBLabelPressed += DBLabelPressed;
+            PlotModel.DBAxis.AxisChanged += AxisChanged;
+        }
+
+        /// <summary>
+        /// The marker whose decay is drawn (the base class's evolution marker).
+        /// </summary>
+        public Marker EvolutionMarker
+        {
+            get => _evolutionMarker;
+            private set => _evolutionMarker = value;
+        }
+
+        /// <summary>
+        /// True while the ensemble average of the room is shown instead of one measurement.
+        /// </summary>
+        public bool ShowAverage { get; set; }
+
+        /// <summary>
+        /// False hides the regression line (no data, or several decays drawn at once).
+        /// </summary>
+        public bool ShowRegression { get; set; }
+
+        /// <summary>
+        /// The regression line being dragged; None while no decay line is edited.
+        /// </summary>
+        public DecayEditLineEnum DecaylLineSelected { get; set; }
+
+        /// <summary>
+        /// Draws the regression line of the marker's decay, or removes it while ShowRegression is off.
+        /// </summary>
+        public void ShowRegressionLine(Marker decay, DecayEditLineEnum selectedDecayLine)
+        {
+            PlotModel.ShowRegressionLine(ShowRegression ? decay : null, selectedDecayLine);
+        }
+
+        /// <summary>
+        /// Forgets the decay drawn last, before the next selection is looked up.
+        /// </summary>
+        public void ClearDecayParameters()
+        {
+            _marker = null;
+            _decay = null;
+            EvolutionMarker = null;
+        }
+
+        /// <summary>
+        /// Fits the time axis to the marker's decay, from where its regression line starts (0 dB)
+        /// to where it reaches -60 dB, and rescales the level axis. Without a valid decay the whole
+        /// profile is shown.
+        /// </summary>
+        public void AutoScaleDecayPlot(Marker marker)
+        {
+            var decayFunction = marker?.RangeFunctions?.OfType<DecayFunction>().FirstOrDefault();
+            if (decayFunction == null || !decayFunction.ValidData)
+                PlotModel.AutoScaleTimeAxis();
+            else
+            {
+                var evolution = decayFunction.EditedEvolution.Any() ? decayFunction.EditedEvolution : decayFunction.Evolution;
+                PlotModel.SetZoom(marker.StartTime - decayFunction.OffsetTime, evolution.Last().Time);
+            }
+            PlotModel.AutoScaleDBAxis();
+        }
+
+        /// <summary>
+        /// Stores the decay edits in the calculation files: those of the ensemble average in the
+        /// current partition's file while the average is shown, else those of the measurement of
+        /// the drawn marker (with its stored average). allBands tells a reset of the whole
+        /// spectrum from one of the current band; either way the decay holds the edits to keep.
+        /// </summary>
+        public void UpdateDecayEditedData(DecayFunction decay, bool allBands)
+        {
+            var project = ProjectService?.CurrentProject;
+            if (project == null || decay == null)
+                return;
+            if (ShowAverage && project.T2EnsembleAverage != null && project.CurrentPartition != null)
+                PELTAVELStorageService.SaveEditedSpectrumDecayAverage(project, project.CurrentPartition.PartitionID, decay);
+            else
+                PELTAVELStorageService.UpdateCalculatedAverages(project, _marker?.GetMeasurement() ?? project.CurrentMeasurement);
+        }
         public bool IsDBMaxLabelVisible
         {
             get => _isDBMaxLabelVisible;

@@ -14,6 +14,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
     {
         #region Methods
 
+        /// <summary>The measurements the profile shows: the project's selected ones.</summary>
+        public IList<Measurement> SelectedMeasurements => ProjectService.SelectedMeasurements;
+
+        /// <summary>Makes the given measurements the project's selection, which the profile shows.</summary>
+        public void ChangeSelectedMeasurements(List<Measurement> measurements) => ProjectService.SelectedMeasurements.ReplaceWith(measurements);
+
+        /// <summary>Sets data to the profile over the whole time of the selected measurements.</summary>
+        public void SetDataInProfile() => SetDataInProfile(DateTime.MinValue, DateTime.MaxValue);
+
         /// <summary>
         /// Sets data to the profile over the specified time interval.
         /// </summary>

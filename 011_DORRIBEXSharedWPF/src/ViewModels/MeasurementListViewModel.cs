@@ -19,6 +19,7 @@ using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using MeasurementListItem = DORRIBEX.Shared.WPF.Models.MeasurementListItem;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.WPF.Helpers;
@@ -74,10 +75,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // keep in step.
             SpectrumGraphViewModel.PlotModel.SetDBRange(0, 120);
             SpectrumGraphViewModel.SpectrumPlotModel.UseNativeMousehandling = true;
-            SpectrumGraphViewModel.DbAxisChanged += SpectrumGraphViewModelDbAxisChanged;
+            SpectrumGraphViewModel.SpectrumPlotModel.DbAxisChanged += SpectrumGraphViewModelDbAxisChanged;
             SpectrumGraphViewModel.SpectrumPlotModel.SetCursorVisibility(false);
             MainProfileViewModel.PlotModel.SetDBRange(0, 120);
-            MainProfileViewModel.DbAxisChanged += MainProfileViewModelDbAxisChanged;
+            MainProfileViewModel.PlotModel.DBAxis.AxisChanged += MainProfileViewModelDbAxisChanged;
             _messenger?.Subscribe<MarkersReloadedMessage>(MarkersReloaded);
             _messenger?.Subscribe<FrequencyMessage>(FrequencyMessageHandler);
             // The menu is built before the grid generates its columns, because column headers and
@@ -95,7 +96,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             SpectrumGraphViewModel.SpectrumPlotModel.PlotAreaBorderColor = PRIROLOR.Platform.Presentation.WPFStyles.BKThemeBrushes.OxyPlotGridLines.ToOxyColor();
             SpectrumGraphViewModel.SpectrumPlotModel.ChangeFrequencyBorderColor(PRIROLOR.Platform.Presentation.WPFStyles.BKThemeBrushes.PanelBackground.ToDrawingColor());
-            MainProfileViewModel.MainProfilePlotModel.UpdateMainCursor(false, DateTimeAxis.ToDouble(PlotService.CursorTime));
+            MainProfileViewModel.MainProfilePlotModel.UpdateMainCursor(false, null, false, DateTimeAxis.ToDouble(PlotService.CursorTime));
 
             SetGridLinesColor(SpectrumGraphViewModel.SpectrumPlotModel.DBAxis);
             SetGridLinesColor(SpectrumGraphViewModel.SpectrumPlotModel.BandsAxis);
@@ -440,7 +441,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // A measurement is identified by its local start time together with its serial number.
             var measurement = _projectService.CurrentProject.Measurements.FirstOrDefault(x => x.StartDateTimeOffset.DateTime == selectedRow.StartDateTime && x.SerialNumber == selectedRow.SerialNumber);
             if (!measurement.Initialized)
-                measurement.InitializeData();
+                measurement.Initialize();
 
             selectedRow.EndDateTime = measurement.EndDateTimeOffset.DateTime;
             selectedRow.ElapsedTime = TimeSpan.FromSeconds(measurement.ElapsedTime);
@@ -471,7 +472,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             MainProfileViewModel.SetDataInProfile();
             // The cursor is redrawn after the profile data is replaced, because the data
             // replacement does not keep it.
-            MainProfileViewModel.MainProfilePlotModel.UpdateMainCursor(false, DateTimeAxis.ToDouble(PlotService.CursorTime));
+            MainProfileViewModel.MainProfilePlotModel.UpdateMainCursor(false, null, false, DateTimeAxis.ToDouble(PlotService.CursorTime));
             SpectrumGraphViewModel.SelectedIndex = PlotService.SelectedFrequencyItem?.Index ?? PlotService.SelectedBandIndex;
             SpectrumGraphViewModel.SpectrumPlotModel.InvalidatePlot(true);
         }
@@ -682,7 +683,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (measurement?.SpectrumBuffer == null)
                 return;
             if (!measurement.Initialized)
-                measurement.InitializeData();
+                measurement.Initialize();
             // Slot 0 holds the range-marker spectrum under the fixed overall id. Slot 1 holds the
             // logged spectrum at the cursor time under the measurement id. UpdateSpectrums draws
             // both.
@@ -692,7 +693,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var spectrumLogged = GetSpectrum(measurement, MeasurementMode.Logged, new DORRIBEX.Shared.WPF.Models.ParameterSelectionValue(measurement.SpectrumBuffer.Keys.First().LocalName, measurement.SpectrumBuffer.Keys.First().AxisConfiguration.NoOfFractions));
             SpectrumGraphViewModel.SeriesIDs[1] = measurement.Id.ToString();
             SpectrumGraphViewModel.Spectrums[1] = spectrumLogged;
-            SpectrumGraphViewModel.UpdateSpectrums(Color.Empty, 2);
+            SpectrumGraphViewModel.UpdateSpectrums(Color.Empty);
 
             // The band labels follow the logged spectrum, so they match the number of bands it
             // has.
@@ -756,7 +757,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return;
             PlotService.SelectedFrequencyItem.Index = PlotService.SelectedBandIndex;
             MainProfileViewModel.SetDataInProfile();
-            MainProfileViewModel.MainProfilePlotModel.UpdateMainCursor(false, DateTimeAxis.ToDouble(PlotService.CursorTime));
+            MainProfileViewModel.MainProfilePlotModel.UpdateMainCursor(false, null, false, DateTimeAxis.ToDouble(PlotService.CursorTime));
             MainProfileViewModel.MainProfilePlotModel.UpdateTimeAnnotation();
             UpdateTotalLevels();
         }
@@ -772,7 +773,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return null;
 
             if (meas != null && !meas.Initialized)
-                meas.InitializeData();
+                meas.Initialize();
 
             CPBSpectrum spectrum = null;
 
@@ -783,7 +784,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // The cursor time is shifted by the measurement's offset. The first slice whose
                 // start time plus period reaches the cursor's time of day is used. When no slice
                 // qualifies, the last slice is used.
-                var cursorTime = PlotService.CursorTime.Add(meas.Offset);
+                var cursorTime = PlotService.CursorTime.Add(meas.TimeOffset);
                 spectrum = spectra.Value?.FirstOrDefault(ts => (ts.MeasurementTime.TimeOfDay + spectra.Key.PeriodTime.TimeSpan) >= cursorTime.TimeOfDay)
                              ?? spectra.Value?.Last();
             }
@@ -851,7 +852,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         if (measurementItem.TestType == BACalculation.SuppTask.BPopulated && (_projectService.CurrentProject.AppSetup.ReUseL1 == Core.Models.PostProcessing.Enumerations.ReUseMode.All ||
                                                                                               _projectService.CurrentProject.AppSetup.ReUseL1 == Core.Models.PostProcessing.Enumerations.ReUseMode.L1) &&
                             (_projectService.CurrentProject.AppSetup.MeasureL1L2 ==
-                             Core.Models.PostProcessing.Enumerations.MeasureL1L2.Yes))
+                             Core.Models.PostProcessing.Enumerations.MeasureL1L2.Simultaneously))
                         {
                             partitionIds = _projectService.CurrentProject.Partitions.Where(
                                     x => x.PartitionID == currentPartitionId ||

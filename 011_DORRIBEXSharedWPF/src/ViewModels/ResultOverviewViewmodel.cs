@@ -236,6 +236,32 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
 
         /// <summary>
+        /// Shows the partition result: the rating parameter of the current test type as a line, the
+        /// shifted ("Selected") and plain reference curves and the deviations as dashed lines. A
+        /// forced update (new frequency range) rescales the dB axis even after a manual scale.
+        /// </summary>
+        public void SetData(Core.Models.PostProcessing.BACalculation.Airb_Formula airborne, Core.Models.PostProcessing.BACalculation.Impact_Formula impact,
+            Core.Models.PostProcessing.BACalculation.Facade_Formula facade, bool forceUpdate)
+        {
+            var project = ProjectService.CurrentProject;
+            if (project?.Results == null)
+            {
+                ClearData();
+                return;
+            }
+            var testType = project.CurrentTestType;
+            string parameter = testType == Core.Models.PostProcessing.BACalculation.SuppTask.Impact ? impact.ToString()
+                : testType == Core.Models.PostProcessing.BACalculation.SuppTask.Facade ? facade.ToString() : airborne.ToString();
+            var result = project.Results.Values.FirstOrDefault(v => v.ParameterName == parameter);
+            SpectrumPlotModel.SetSpectrum(result, GetAxisDescriptor(result, null), !forceUpdate && SpectrumPlotModel.LastScaleWasManual);
+            if (result == null)
+                return;
+            foreach (var (identifier, curve) in new[] { ("Selected", "ShiftedRefCurve"), ("RefCurve", "RefCurve"), ("Deviations", "Deviations") })
+                SpectrumPlotModel.AddSpectrum(project.Results.Values.FirstOrDefault(v => v.ParameterName == curve), identifier, Core.Enums.SpectrumType.Dashed);
+            SpectrumPlotModel.InvalidatePlot(true);
+        }
+
+        /// <summary>
         /// Returns the first axis descriptor found: the result spectrum first, then an average's
         /// own spectrum, then a position spectrum inside the first average that has one. Returns
         /// null when none is found.

@@ -123,10 +123,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var rating = new BACalculation();
             object[] formulars = null;
             short formularCount = 0;
-            // The formula list is filled by reference from the standard, test type, outdoor method
+            // The formula list is filled as out parameters from the standard, test type, outdoor method
             // and traffic flag.
             rating.GetReductionFormulars(project.AppSetup.Standard, _currentSupptask, project.AppSetup.OutDoorMethod, project.AppSetup.TrafficMeasured,
-                               ref formulars, ref formularCount);
+                               out formulars, out formularCount);
 
             formulars.ForEach(x => Parameters.Add(GetLocalResultName(x)));
 
@@ -385,7 +385,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (measurement != null)
                 {
                     if (!measurement.Initialized)
-                        measurement.InitializeData(false);
+                        measurement.Initialize(downSample: false);
 
                     // The measurement becomes current without clearing other state, and is flagged
                     // as loaded from file.
@@ -444,7 +444,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             // Updates run only while the view is visible, except that a FrequencySettings change
             // is always handled.
-            if (IsVisible || e.PropertyName == nameof(AppSetup.FrequencySettings))
+            if (IsVisible || e.PropertyName == "FrequencySettings")
             {
                 _currentSupptask = ProjectService.CurrentProject.CurrentTestType;
 
@@ -453,7 +453,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 // The update is forced only for a frequency-settings change with a selection, and
                 // the flag is reset right after so later refreshes are not forced.
-                ForceUpdate = e.PropertyName == nameof(AppSetup.FrequencySettings) && ProjectService.SelectedMeasurements.Count > 0;
+                ForceUpdate = e.PropertyName == "FrequencySettings" && ProjectService.SelectedMeasurements.Count > 0;
 
                 UpdateAll(false);
 

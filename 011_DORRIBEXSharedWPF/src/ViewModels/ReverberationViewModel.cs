@@ -11,6 +11,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
@@ -27,6 +28,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using ColorHelper = DORRIBEX.Shared.WPF.Helpers.ColorHelper;
+using BkDateTimeAxis = DORRIBEX.Shared.Core.Models.OxyPlot.BkDateTimeAxis;
 
 namespace DORRIBEX.Shared.WPF.ViewModels;
 
@@ -480,7 +482,7 @@ public class ReverberationViewModel : BaseResultTableViewModel
             if (measurement != null)
             {
                 if (!measurement.Initialized)
-                    measurement.InitializeData();
+                    measurement.Initialize();
                 measurement.IsLoadedFromFile = true;
                 DecayViewModel.SetupBroadbandCollection();
                 var totalMinusExclude = measurement.Markers?.LastOrDefault(m => m.MarkerType == BKMarkerType.Exclude);
@@ -566,7 +568,7 @@ public class ReverberationViewModel : BaseResultTableViewModel
         base.CurrentProjectPropertyChanged(sender, e);
         // Only a pending lazy request triggers a redraw, and it is marshalled to the UI thread
         // because EverythingLoaded can be raised off it.
-        if (e.PropertyName == nameof(BKProject.EverythingLoaded) && LazyLoad)
+        if (e.PropertyName == "EverythingLoaded" && LazyLoad)
         {
             InvokeOnMainThread(() =>
             {

@@ -22,6 +22,7 @@ using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -352,7 +353,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void ProjectService_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            if (e.PropertyName == nameof(IProjectService.SPCCalculationCompleted) && IsVisible)
+            if (e.PropertyName == "SPCCalculationCompleted" && IsVisible)
                 RefreshData();
         }
 

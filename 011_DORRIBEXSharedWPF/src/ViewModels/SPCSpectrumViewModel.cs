@@ -1,6 +1,7 @@
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
@@ -366,9 +367,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
             }
 
-            if (AutoOrManuelScaleMaxMin.Max != double.NaN || AutoOrManuelScaleMaxMin.Min != double.NaN)
+            if (AutoOrManuelScaleMaxMin.Item1 != double.NaN || AutoOrManuelScaleMaxMin.Item2 != double.NaN)
             {
-                PartitionOverviewViewModelHelper.SetSpectrumPlotTo(viewModel.SpectrumViewModel.SpectrumPlotModel, viewModel.Average, viewModel.SpectrumViewModel.SpectrumPlotModel.Selected, e.Function.ToString(), IsMaximized, AutoOrManuelScaleMaxMin.Max, AutoOrManuelScaleMaxMin.Min, e.Function == SuppFunc.Ls);
+                PartitionOverviewViewModelHelper.SetSpectrumPlotTo(viewModel.SpectrumViewModel.SpectrumPlotModel, viewModel.Average, viewModel.SpectrumViewModel.SpectrumPlotModel.Selected, e.Function.ToString(), IsMaximized, AutoOrManuelScaleMaxMin.Item1, AutoOrManuelScaleMaxMin.Item2, e.Function == SuppFunc.Ls);
             }
             else
             {

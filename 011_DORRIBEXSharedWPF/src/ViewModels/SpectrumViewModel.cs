@@ -175,7 +175,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         public BKSpectrumPlotModel SpectrumPlotModelLF { get; set; }
 
         /// <summary>dB range (max, min) the overview last scaled to, automatically or by hand.</summary>
-        public (double, double) AutoOrManuelScaleMaxMin { get; set; }
+        public (double Max, double Min) AutoOrManuelScaleMaxMin { get; set; } = (double.NaN, double.NaN);
 
         public SpectrumViewModel(
             IMeasurementService measurementService,
@@ -928,14 +928,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         }
 
-        private void DBAxisLeave(object sender, OxyMouseEventArgs e)
+        protected void DBAxisLeave(object sender, OxyMouseEventArgs e)
         {
             _isAboveDBAxis = false;
             if (!IsDBMaxFocused && !IsDBMinFocused)
                 PlotModel.HideDBMinMax();
         }
 
-        private void DBAxisEntered(object sender, OxyMouseEventArgs e)
+        protected void DBAxisEntered(object sender, OxyMouseEventArgs e)
         {
             // Works for both dB and logarithmic axes. Any open min/max input is closed before the
             // handles are shown for the entered axis.
@@ -996,7 +996,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
            _messenger.Publish(new CommandMessage(this, null, "PlayAudio", null));
 
 
-        private void AutoScaledDBAxis(object sender, EventArgs e)
+        protected void AutoScaledDBAxis(object sender, EventArgs e)
         {
             // The handles follow auto scaling only while the pointer is over an axis.
             if (!_isAboveDBAxis)
@@ -1399,7 +1399,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 PlotModel.SetYRange(PlotModel.DBAxis, e.DBMin, e.DBMax);
         }
 
-        private void DBLabelPressed(object sender, OxyMouseDownEventArgs e)
+        protected void DBLabelPressed(object sender, OxyMouseDownEventArgs e)
         {
             var annotation = (DBTextAnnotation)sender;
             // Only one of the two inputs is visible at a time.
@@ -1431,7 +1431,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         }
 
-        private void PlotModel_MouseLeave(object sender, OxyMouseEventArgs e)
+        protected void PlotModel_MouseLeave(object sender, OxyMouseEventArgs e)
         {
             // The handles stay visible while an input has focus, so typing is not interrupted by
             // the mouse leaving.

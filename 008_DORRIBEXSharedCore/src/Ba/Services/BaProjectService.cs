@@ -401,5 +401,21 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                     setup.SetSetup(name, ReUseMode.Automatic);
             }
         }
+
+        /// <summary>
+        /// Every room flagged for background-noise measurements gets its background partition (with
+        /// its calculation file) when it has none yet, as the project tree shows them.
+        /// </summary>
+        public void EnsureBackgroundNoiseRooms()
+        {
+            var project = CurrentProject;
+            foreach (var room in project?.Rooms.Where(r => r.RoomBckMeasuremet && !project.Partitions.Any(p => p.TestType == SuppTask.RoomBckMeasurement && p.ReceiverRoom?.RoomID == r.RoomID)).ToList() ?? new List<Room>())
+            {
+                var partition = new BckPartition(room);
+                project.Partitions.Add(partition);
+                project.UpdatePartitionIDs();
+                project.CreatePartitionCalculationsFile(partition);
+            }
+        }
     }
 }

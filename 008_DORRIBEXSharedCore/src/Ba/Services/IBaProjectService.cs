@@ -64,5 +64,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
         string ValidMeasurementOrder(string measurementOrder, bool isLF);
 
         void UpdateReuse(bool plannedMeasurements, ProjectAppSetup setup);
+        void EnsureBackgroundNoiseRooms();
     }
 }

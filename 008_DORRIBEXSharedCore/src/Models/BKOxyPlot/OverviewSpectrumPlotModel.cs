@@ -113,14 +113,16 @@ public class OverviewSpectrumPlotModel : BKSpectrumPlotModel
                 Series.Add(dottedLineSeries.Value.Item1.ToDottedSeries(GraphColors.First().Value.Dotted));
 
             var defaultSeries = SeriesValues.FirstOrDefault(s => s.Key.Item2 == typeof(LineSeries));
-            // Assumes a LineSeries entry exists; without one the default pair's null list reaches
-            // Count and throws.
-            Series.Add(defaultSeries.Value.Item1.ToLineSeries(GraphColors.First().Value.line));
+            // Without a line entry (a view drawn without its average) only the areas and the
+            // dashed curve show; the cursor then centres on the dashed curve.
+            if (defaultSeries.Value.Item1 != null)
+                Series.Add(defaultSeries.Value.Item1.ToLineSeries(GraphColors.First().Value.line));
             
             
             // Set cursor if not set
-            if (SelectedIndex == -1) 
-                SelectedIndex = defaultSeries.Value.Item1.Count / 2;
+            var cursorValues = defaultSeries.Value.Item1 ?? dottedLineSeries.Value.Item1;
+            if (SelectedIndex == -1 && cursorValues != null) 
+                SelectedIndex = cursorValues.Count / 2;
             
             MainCursor.X =  SelectedIndex;
             MainCursorBottom.X =  SelectedIndex;

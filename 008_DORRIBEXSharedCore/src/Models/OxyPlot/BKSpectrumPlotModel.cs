@@ -308,7 +308,13 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
         }
 
-        protected virtual void RecalculateSeriesDisplay()
+        protected virtual void RecalculateSeriesDisplay() => RecalculateSpectrumSeriesDisplay();
+
+        /// <summary>
+        ///     The column and pin drawing itself, for subclasses that draw other series kinds
+        ///     otherwise (the office plot draws measured spectra this way).
+        /// </summary>
+        protected void RecalculateSpectrumSeriesDisplay()
         {
             lock (SyncRoot)
             {

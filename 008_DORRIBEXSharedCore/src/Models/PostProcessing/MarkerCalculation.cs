@@ -1490,6 +1490,21 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
         }
 
         /// <summary>
+        /// The position total of a measurement pasted or moved into the current partition: its
+        /// markers are calculated when they have no results yet, then its result is stored as its
+        /// average in the partition's calculation file and the averages are recalculated
+        /// (PELTAVELStorageService.UpdateCalculatedAverages).
+        /// </summary>
+        public static void CalculatePositionTotal(Measurement measurement, IProject project)
+        {
+            if (measurement == null || project == null)
+                return;
+            if (measurement.Markers?.Any(m => m.RangeFunctions?.Count > 0) != true)
+                LoadAndCalculateMarkers(measurement, project: project, ignoreCalculationScope: true);
+            PELTAVELStorageService.UpdateCalculatedAverages(project, measurement);
+        }
+
+        /// <summary>
         /// Finds the marker named markerName on the measurements, in their order, whose span is
         /// start..end taken in each measurement's time offset (as AddMarker places the copies).
         /// A copy snapped to another measurement's sample points is found by overlap when no span

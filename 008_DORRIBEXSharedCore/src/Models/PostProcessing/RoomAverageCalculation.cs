@@ -10,7 +10,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
     {
         /// <summary>
         /// Puts the band values the user edited for this average (keyed by its parameter name, in
-        /// dB; NaN = band not edited) over the values just calculated, and marks those bands MANUAL.
+        /// dB; NaN = band not edited) over the values just calculated, keeping these in
+        /// OriginalValues, and marks those bands MANUAL.
         /// </summary>
         public static void ApplyEditedAverage(this Dictionary<string, float[]> editedAverageValues, IProject project, string parameterName)
         {
@@ -19,6 +20,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             var average = project.Averages.FirstOrDefault(a => a.Value.ParameterName == parameterName).Value;
             if (average?.Values == null)
                 return;
+            average.OriginalValues ??= (float[])average.Values.Clone();
             for (int i = 0; i < edited.Length && i < average.Values.Length; i++)
             {
                 if (float.IsNaN(edited[i]))

@@ -18,7 +18,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
         /// </summary>
         /// <param name="resultParameter">NC, NCB, NR or RC</param>
         /// <param name="spectrum">CPB spectrum with AxisDescriptor</param>
-        public static (CPBSpectrum spectrum, float value, object broadband, ValueOutsideLUTForParameter valueOutsideLUTForParameter) CalculateRoomNoise(
+        public static (CPBSpectrum spectra, float decisiveBandValue, object decisiveBand, ValueOutsideLUTForParameter outsideLUTForParameterEnum) CalculateRoomNoise(
             BACalculation.RoomBackgroundResultParameter resultParameter, CPBSpectrum spectrum)
         {
             CPBSpectrum retCpbBoundary = null;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PRIROLOR.Platform.Data.Peltavel;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
@@ -107,7 +108,7 @@ public partial class PELTAVELStorageService
     private static CPBSpectrum ToSpectrum(Sequence sequence, MeasurementMetadata meta)
     {
         string parameterName = sequence.Name.Substring($"{meta.CreationTime:o}".Length);
-        return new CPBSpectrum
+        var spectrum = new CPBSpectrum
         {
             AxisDescriptor = new DataAxisConfiguration(sequence).AxisDescriptor,
             LocalName = parameterName,
@@ -123,6 +124,11 @@ public partial class PELTAVELStorageService
             Regression = JsonConvert.DeserializeObject<short[]>(sequence.Domaindata?.FirstOrDefault(p => p.Name == "Regression")?.Value as string ?? ""),
             DecayOutput = JsonConvert.DeserializeObject<short[]>(sequence.Domaindata?.FirstOrDefault(p => p.Name == "DecayOutput")?.Value as string ?? "")
         };
+        // Bands edited in the result table: their calculated values (see PELTAVELStorageService.BaEdit).
+        var originals = JsonConvert.DeserializeObject<float[]>(sequence.Domaindata?.FirstOrDefault(p => p.Name == "OriginalValues")?.Value as string ?? "");
+        if (originals != null)
+            spectrum.OriginalValues = spectrum.Values.Select((v, i) => i < originals.Length && !float.IsNaN(originals[i]) ? originals[i] : v).ToArray();
+        return spectrum;
     }
 
     /// <summary>
@@ -165,8 +171,8 @@ public partial class PELTAVELStorageService
     /// <summary>
     /// Removes the stored sequences of a measurement from the current partition's calculation file
     /// or, with allPartitions (the measurement leaves the project), from every partition's file.
-    /// 013 cannot drop a sequence, so a file is written anew with copies of the other sequences
-    /// (one row of band levels each); its data parts ({file}.Part*) are written beside it.
+    /// 013 cannot drop a sequence, so a file is written anew with the other sequences (see
+    /// RewriteCalculationFile).
     /// </summary>
     public static void RemoveMeasurementFromCalculationFile(IProject project, MeasurementMetadata measurementMetadata, bool allPartitions = false)
     {
@@ -174,56 +180,15 @@ public partial class PELTAVELStorageService
             return;
         var files = allPartitions ? project.PartitionCalculationsFiles.Append(project.CalculationsFile).Distinct().ToList() : new List<string> { project.CalculationsFile };
         string prefix = $"{measurementMetadata.CreationTime:o}{measurementMetadata.Function}";
-        bool IsOfMeasurement(Sequence s) => s.Name.StartsWith(prefix) && IsOfSerial(s, measurementMetadata.SerialNo);
-        foreach (string file in files.Where(f => !string.IsNullOrEmpty(f) && File.Exists(f) && new FileInfo(f).Length > 0))
-        {
-            lock (_calculationSequences)
-            {
-                string tempDir = Directory.CreateTempSubdirectory().FullName;
-                using (var source = Storage.Open(file, StreamMode.RandomRead, true))
-                {
-                    if (!source.Sequences.Any(IsOfMeasurement))
-                    {
-                        Directory.Delete(tempDir);
-                        continue;
-                    }
-                    var kept = source.Sequences.Where(s => !IsOfMeasurement(s)).ToList();
-                    using var target = Storage.Create(Path.Combine(tempDir, Path.GetFileName(file)), StreamMode.SequentialWrite);
-                    Table table = target.AddClockSource().AddTable();
-                    var copies = new List<Sequence>();
-                    foreach (Sequence sequence in kept)
-                    {
-                        Sequence copy = table.AddSequence(sequence.FunctionType, sequence.Name, sequence.DataType);
-                        copy.DataAxis = sequence.DataAxis;
-                        copy.Averaging = sequence.Averaging;
-                        copy.AcousticalWeighting = sequence.AcousticalWeighting;
-                        foreach (var item in sequence.Domaindata.ToList())
-                            copy.Domaindata.Set(new MetadataItem<string>(item.Name, item.ValueString));
-                        copies.Add(copy);
-                    }
-                    target.Save(false);
-                    if (kept.Count > 0)
-                    {
-                        table.CreateDataBuffers(1, true);
-                        for (int k = 0; k < kept.Count; k++)
-                            for (int i = 0; i < kept[k].VectorLength; i++)
-                                copies[k].Data[0, i] = kept[k].Data[0, i];
-                        table.Write(0, 1, 0);
-                    }
-                }
-                Storage.Delete(file);
-                foreach (string part in Directory.GetFiles(tempDir))
-                    File.Move(part, Path.Combine(Path.GetDirectoryName(file)!, Path.GetFileName(part)), true);
-                Directory.Delete(tempDir);
-                _calculationSequences.Remove(file);
-            }
-        }
+        foreach (string file in files)
+            RewriteCalculationFile(file, list => list.RemoveAll(s => s.Name.StartsWith(prefix) && s.Domaindata.GetValueOrDefault("SerialNumber") == measurementMetadata.SerialNo) > 0);
     }
 
     /// <summary>
     /// Calculates the averages of the current partition from the stored measurement averages into
     /// project.Averages (and the T2 ensembles): every function measured in the partition or reused
-    /// in it, background functions first (the receiving-room averages correct for B2).
+    /// in it, background functions first (the receiving-room averages correct for B2). Values
+    /// edited in the result tables replace the calculated ones (see PELTAVELStorageService.BaEdit).
     /// </summary>
     public static void LoadCalculatedAverages(IProject project)
     {
@@ -233,6 +198,7 @@ public partial class PELTAVELStorageService
         project.T2EnsembleAverages.Clear();
         var functions = project.MeasurementsMetadata.Select(m => m.Function).Distinct()
             .OrderBy(f => f == SuppFunc.B2 || f == SuppFunc.LF_b2 ? 0 : 1).ThenBy(f => f).ToList();
+        var edited = LoadEditedAverages(project.CalculationsFile, project.CurrentPartition.FrequencyRange);
         foreach (SuppFunc function in functions)
         {
             var all = LoadMeasurementsAverages(project.CalculationsFile, project.GetLinkedFunctionMeasurementsMetadata(function), project, function, false, false, true).ToList();
@@ -242,17 +208,18 @@ public partial class PELTAVELStorageService
                              ?? CachedSequencesOfAll(project).FirstOrDefault(s => s.Name.EndsWith(all[0].measurement.ParameterName));
             var config = new ParameterConfiguration
             {
-                Name = function.ToString(),
-                LocalName = function.ToString(),
+                // Reverberation time is averaged under the decay range calculated with (T20/T30), as the results look it up.
+                Name = function.GetFunctionName(project.AppSetup.CalculateUsing),
+                LocalName = function.GetFunctionName(project.AppSetup.CalculateUsing),
                 AveragingMode = first?.Averaging.AveragingMode ?? default,
                 Weighting = first?.AcousticalWeighting.AcousticalWeighting ?? default,
                 AxisConfiguration = new DataAxisConfiguration(all[0].measurement.AxisDescriptor)
             };
             var included = all.Where(a => !a.MeasurementMetadata.Excluded).Select(a => a.measurement).ToList();
             if (function == SuppFunc.T2 || function == SuppFunc.LF_t2)
-                RoomAverageCalculation.CalculateRoomAverageRT(project, config, included, null, all.Select(a => a.measurement).ToList());
+                RoomAverageCalculation.CalculateRoomAverageRT(project, config, included, edited, all.Select(a => a.measurement).ToList());
             else
-                RoomAverageCalculation.CalculateRoomAverage(project, function, config, included, null);
+                RoomAverageCalculation.CalculateRoomAverage(project, function, config, included, edited);
         }
     }
 

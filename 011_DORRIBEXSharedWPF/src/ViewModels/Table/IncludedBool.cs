@@ -27,7 +27,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
         public Partition Partition { get; set; }
 
-        public IncludedBool(bool included, bool visible, SuppFunc function, string position, Partition partition)
+        public IncludedBool(bool included, bool visible, SuppFunc function, string position, Partition partition = null)
         {
             Included = included;
             Visible = visible;

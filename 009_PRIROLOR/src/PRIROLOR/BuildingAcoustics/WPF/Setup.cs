@@ -146,6 +146,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         var projService = new DORRIBEX.Shared.Core.Ba.Services.BaProjectService(_saveAndLoad, _resxTextProvider, Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.Settings.ISettings>(), Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>());
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Ba.Services.IBaProjectService>(() => projService);
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProjectService>(() => projService);
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IGraphColorSettings>(() => new DORRIBEX.Shared.WPF.Services.GraphColorSettings(_resxTextProvider, projService, "Building Acoustics Partner"));
         Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.WPF.Services.ICopyPasteService, DORRIBEX.Shared.WPF.Services.CopyPasteService>();
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IHelpService>(() => new DORRIBEX.Shared.WPF.Services.HelpService(_programSettings));
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProgressService>(() => new DORRIBEX.Shared.WPF.Services.ProgressService(_resxTextProvider));

@@ -383,6 +383,15 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
         public IProgramSettings ProgramSettings { get; }
 
+        public MainMenuViewModel(IMvxTextProvider textProvider)
+        {
+            _textProvider = textProvider;
+            ProgramSettings = Mvx.IoCProvider.Resolve<IProgramSettings>();
+            ProgramSettings.LanguageChanged += ProgramSettings_LanguageChanged;
+            ThemeModes = new MvxObservableCollection<AppThemeEntry>();
+            BuildDemoDataItems();
+        }
+
         public bool EnableAnalytics
         {
             get
