@@ -42,7 +42,9 @@ namespace DORRIBEX.Shared.Core
             ioc.LazyConstructAndRegisterSingleton<Ba.Services.IMarkerService, Ba.Services.MarkerService>();
             ioc.LazyConstructAndRegisterSingleton<Ba.Services.ISetupTemplateService, Ba.Services.SetupTemplateService>();
             ioc.LazyConstructAndRegisterSingleton<IEnvImportService, EnvImportService>();
-            ioc.LazyConstructAndRegisterSingleton<IEnvUploadService, EnvUploadService>();
+            // Only an EnviroNoise project service can back the EnviroNoise upload service; elsewhere it resolves to
+            // none, which the EnviroNoise marker service takes as an app without uploads.
+            ioc.RegisterSingleton<IEnvUploadService>(() => IsEnv(ioc) ? ioc.IoCConstruct<EnvUploadService>() : null);
             ioc.LazyConstructAndRegisterSingleton<IEnvMultiProjectService, EnvMultiProjectService>();
             ioc.LazyConstructAndRegisterSingleton<EnviroNoise.Services.IMarkerService, EnviroNoise.Services.MarkerService>();
             ioc.LazyConstructAndRegisterSingleton<EnviroNoise.Services.ISetupTemplateService, EnviroNoise.Services.SetupTemplateService>();

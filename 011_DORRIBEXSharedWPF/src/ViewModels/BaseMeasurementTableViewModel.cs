@@ -263,7 +263,7 @@ public class BaseMeasurementTableViewModel : MvxNotifyPropertyChanged
     // (-1 == -1).
     return partition.TestType switch
     {
-      SuppTask.FacadeRw or SuppTask.FacadeDneA => ProjectService.CurrentProject.Measurements
+      SuppTask.Facade => ProjectService.CurrentProject.Measurements
         .Where(m => m.UnexpectedException == null && m.ReceiverRoom?.RoomID == partition.ReceiverRoom?.RoomID &&
                     m.TestType == partition.TestType),
       SuppTask.ImpactNw => ProjectService.CurrentProject.Measurements

@@ -343,14 +343,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private Measurement? MovePositionToPartition(MeasurementMetadata sourcePosition, Partition targetPartition)
         {
-            // Only the NA test type may have no source room; every target needs a receiver room.
+            // Only the facade test type may have no source room; every target needs a receiver room.
             if (sourcePosition == null
-                || (targetPartition?.TestType != SuppTask.AcousticTestNa && targetPartition?.SourceRoom == null)
+                || (targetPartition?.TestType != SuppTask.Facade && targetPartition?.SourceRoom == null)
                 || targetPartition?.ReceiverRoom == null
             )
                 return null;
             // FF positions cannot be moved into an impact test partition.
-            if (sourcePosition.Function == SuppFunc.FlankingTransmissionLoss && targetPartition?.TestType == SuppTask.ImpactTest)
+            if (sourcePosition.Function == SuppFunc.FlankingTransmissionLoss && targetPartition?.TestType == SuppTask.Impact)
                 return null;
             //search the measurement to the selected location (name, day, seriennumber WebXi file)
             //If not exist ignore the try
@@ -387,7 +387,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // position.
             meas.ReUsedInPartitionIDs.Clear();
             //target is the current partition of the own project
-            if (!((ProjectService.CurrentProject.CurrentTestType == SuppTask.AcousticTestNa
+            if (!((ProjectService.CurrentProject.CurrentTestType == SuppTask.Facade
                 ? meas.ReceiverRoomID != ProjectService.CurrentProject.CurrentReceiverRoom.RoomID || meas.OriginalProject != ProjectService.CurrentProject.Name
                 : meas.SourceRoomID != ProjectService.CurrentProject.CurrentSourceRoom.RoomID || meas.ReceiverRoomID != ProjectService.CurrentProject.CurrentReceiverRoom.RoomID || meas.OriginalProject != ProjectService.CurrentProject.Name)
                 || meas.TestType != ProjectService.CurrentProject.CurrentTestType))
@@ -400,7 +400,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     switch (sourcePosition.Function)
                     {
                         case SuppFunc.FlankingTransmissionLoss:
-                            reUsed = ProjectService.CurrentProject.CurrentTestType == SuppTask.AcousticTest && meas.SourceRoomID == targetPartition.SourceRoom.RoomID;
+                            reUsed = ProjectService.CurrentProject.CurrentTestType == SuppTask.Airborne && meas.SourceRoomID == targetPartition.SourceRoom.RoomID;
                             break;
                         case SuppFunc.VelocityDifferenceLevel:
                             reUsed = meas.ReceiverRoomID == targetPartition.ReceiverRoom.RoomID;

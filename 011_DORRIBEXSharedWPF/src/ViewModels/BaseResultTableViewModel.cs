@@ -73,22 +73,22 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (SelectedParameter != null &&
                     ProjectService.CurrentProject.CurrentTestType != SuppTask.SPC)
                 {
-                    if (ProjectService.CurrentProject.CurrentTestType == SuppTask.ImpactSoundCalc && CalculateParameterImpact != ResultCalculation.ImpactFormula)
+                    if (ProjectService.CurrentProject.CurrentTestType == SuppTask.Impact && CalculateParameterImpact != ResultCalculation.ImpactFormula)
                     {
                         ResultCalculation.ImpactFormula = CalculateParameterImpact;
                         ProjectService.UpdateAppSetup("ImpactFormula", CalculateParameterImpact);
                     }
-                    else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.SoundInsulationFacade && CalculateParameterFacade != ResultCalculation.FacadeFormula)
+                    else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.Facade && CalculateParameterFacade != ResultCalculation.FacadeFormula)
                     {
                         ResultCalculation.FacadeFormula = CalculateParameterFacade;
                         ProjectService.UpdateAppSetup("FacadeFormula", CalculateParameterFacade);
                     }
-                    else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.SoundInsulation && CalculateParameterAirborne != ResultCalculation.Formula)
+                    else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.Airborne && CalculateParameterAirborne != ResultCalculation.Formula)
                     {
                         ResultCalculation.Formula = CalculateParameterAirborne;
                         ProjectService.UpdateAppSetup("Formula", CalculateParameterAirborne);
                     }
-                    else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.ReverberationTime && Enum.TryParse(SelectedParameter, out RoomBackgroundResultParameter parameter))
+                    else if (ProjectService.CurrentProject.CurrentTestType == SuppTask.RoomBckMeasurement && Enum.TryParse(SelectedParameter, out RoomBackgroundResultParameter parameter))
                     {
                         ProjectService.UpdateAppSetup("RoomsBckResultParameter", parameter);
                     }
@@ -198,7 +198,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         protected bool getParentFunction = true;
 
-        protected SuppTask SuppTask = SuppTask.SoundInsulation;
+        protected SuppTask SuppTask = SuppTask.Airborne;
         protected readonly Dictionary<SuppFunc, LevelOverviewModel> ViewsCollection = new Dictionary<SuppFunc, LevelOverviewModel>();
         protected readonly Dictionary<SPCSingleValue, LevelOverviewModel> SPCSingleValueViewsCollection = new Dictionary<SPCSingleValue, LevelOverviewModel>();
         protected readonly Dictionary<DataRow, object> RowObjects = new Dictionary<DataRow, object>();
@@ -302,11 +302,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
             // The number of sources comes from the L1/L2 planned measurement setup for impact,
             // airborne or facade tests; otherwise there is one source.
-            var noOfSources = ProjectService.CurrentProject.CurrentTestType == SuppTask.ImpactSoundCalc
+            var noOfSources = ProjectService.CurrentProject.CurrentTestType == SuppTask.Impact
                 ? ProjectService.CurrentProject.AppSetup.L1L2PlannedMeasurement
                     ? ProjectService.CurrentProject.AppSetup.L2NoOfSourcesImpact
                     : 1
-                : ProjectService.CurrentProject.CurrentTestType == SuppTask.SoundInsulation
+                : ProjectService.CurrentProject.CurrentTestType == SuppTask.Airborne
                     ? ProjectService.CurrentProject.AppSetup.L1L2PlannedMeasurement
                         ? ProjectService.CurrentProject.AppSetup.L1L2NoOfSourcesAirborne
                         : 1

@@ -283,8 +283,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (parameterRow.ItemArray[1] is TypeText typeText) typeText.Text = SelectedParameter;
 
                     //update result
-                    string parameterName = _currentSupptask == SuppTask.NormalizedImpactSoundPressureLevel ? CalculateParameterImpact.ToString() :
-                        _currentSupptask == SuppTask.FacadeAttenuation ? CalculateParameterFacade.ToString() : CalculateParameterAirborne.ToString();
+                    string parameterName = _currentSupptask == SuppTask.Impact ? CalculateParameterImpact.ToString() :
+                        _currentSupptask == SuppTask.Facade ? CalculateParameterFacade.ToString() : CalculateParameterAirborne.ToString();
 
                     UpdateSpectrumInTable(parameterRow, project.Results.Values.FirstOrDefault(v => v.ParameterName == parameterName));
 

@@ -148,6 +148,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProjectService>(() => projService);
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IGraphColorSettings>(() => new DORRIBEX.Shared.WPF.Services.GraphColorSettings(_resxTextProvider, projService, "Building Acoustics Partner"));
         Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.WPF.Services.ICopyPasteService, DORRIBEX.Shared.WPF.Services.CopyPasteService>();
+        Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.Core.Services.IAudioPlayerService, DORRIBEX.Shared.WPF.Services.AudioPlayerService>();
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IHelpService>(() => new DORRIBEX.Shared.WPF.Services.HelpService(_programSettings));
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProgressService>(() => new DORRIBEX.Shared.WPF.Services.ProgressService(_resxTextProvider));
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPermissionService>(() => new DORRIBEX.Shared.WPF.Services.PermissionService());
