@@ -80,6 +80,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
         protected override void InitializePrimary()
         {
             Mvx.IoCProvider.RegisterSingleton<Microsoft.Extensions.Logging.ILogger>(() => Mvx.IoCProvider.Resolve<ILoggerProvider>().CreateLogger("EnviroNoisePartner"));
+            // The tree names no licence, known firmware or supported versions for this app: none, none, and 009's 1.3.
+            Mvx.IoCProvider.RegisterSingleton<IAppDetails>(() => new AppDetails("EnviroNoisePartner", BkApplication.Enviro, BkEnvironment.Office, [], [], new Version("1.3"), new Version("1.3")));
             Mvx.IoCProvider.RegisterSingleton<IDeviceInfo>(() => new DeviceInfo());
             Mvx.IoCProvider.RegisterSingleton<IPlatformHelperService>(() => new PlatformHelperService());
             Mvx.IoCProvider.RegisterSingleton<IHttpClientHandlerFactory>(() => new HttpClientHandlerFactory());
@@ -110,6 +112,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             Mvx.IoCProvider.LazyConstructAndRegisterSingleton<ICopyPasteService, CopyPasteService>();
             Mvx.IoCProvider.RegisterSingleton<IGraphColorSettings>(() => new GraphColorSettings(textProvider, projectService, "Enviro Noise Partner"));
             Mvx.IoCProvider.RegisterSingleton<IHelpService>(() => new HelpService(programSettings));
+            Mvx.IoCProvider.RegisterSingleton<IOpenSourceRepository>(() => new OpenSourceRepository(new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("OpenSourceLicences.json")).ReadToEnd()));
             Mvx.IoCProvider.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
         }
     }

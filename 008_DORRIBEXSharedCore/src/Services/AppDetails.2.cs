@@ -17,13 +17,9 @@ namespace DORRIBEX.Shared.Core.Services
         SmartSolo,
         DORRIBEX,
         // Names the WPF settings and views use.
-        NoisePartner,
-        BKEnviroApp,
-        BOA,
         EasyNet,
         EasyReport,
         SLM,
-        SV,
         Verifier
     }
 

@@ -615,9 +615,9 @@ namespace DORRIBEX.Shared.WPF.Services
 
         public void GeneratePostProcessingFile()
         {
-            // NoisePartner has no post-processing colours, so no file is created for it and
+            // The Noise application has no post-processing colours, so no file is created for it and
             // PostProcessingGraphColors stays as it was, normally null.
-            if (_appDetails.BkApplication == BkApplication.NoisePartner)
+            if (_appDetails.BkApplication == BkApplication.Noise)
                 return;
 
             var postProcessingGraphStyle = LoadXML(PostProcessingGraphColorsFile);

@@ -195,7 +195,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             _messenger?.Subscribe<SelectedMeasurementRangeMessage>(MeasurementRangeSelected, MvxReference.Strong);
 
             _programSettings = programSettings;
-            IsEnviro = appDetails != null && appDetails.BkApplication == BkApplication.BKEnviroApp;
+            IsEnviro = appDetails != null && appDetails.BkApplication == BkApplication.Enviro;
 
             AddHiddenAnnotationTypes();
 

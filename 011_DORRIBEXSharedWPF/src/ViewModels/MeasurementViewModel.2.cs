@@ -498,7 +498,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Two slots, one per spectrum view.
             _selectedMeasurementSpectrumsParameters = new (string, int, HashSet<string>, List<string>)[2];
 
-            IsEnviro = Mvx.IoCProvider.Resolve<IAppDetails>().BkApplication == BkApplication.BOA;
+            IsEnviro = Mvx.IoCProvider.Resolve<IAppDetails>().BkApplication == BkApplication.Enviro;
 
             MarkerToolBarVisible = (IsEnviro) ? Visibility.Visible : Visibility.Collapsed;     // For SoundMeter, cannot alwasys hide, because tick icons are visible
 

@@ -198,7 +198,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             // Resolves app details from the container, so the container must already be configured
             // when this constructor runs.
-            IsEnviro = Mvx.IoCProvider.Resolve<IAppDetails>().BkApplication == BkApplication.SV;
+            IsEnviro = Mvx.IoCProvider.Resolve<IAppDetails>().BkApplication == BkApplication.Enviro;
             ToneTableViewModel.IsFFT = false;
 
             _engineeringConverter.UseEngineeringUnit = true;

@@ -78,6 +78,8 @@ namespace PRIROLOR.BaseApp.WPF
         {
             var ioc = MvvmCross.Mvx.IoCProvider;
             ioc.RegisterSingleton<ILogger>(() => ioc.Resolve<ILoggerProvider>().CreateLogger("NoisePartner"));
+            // The tree names no licence, known firmware or supported versions for this app: none, none, and 009's 1.3.
+            ioc.RegisterSingleton<IAppDetails>(() => new AppDetails("NoisePartner", BkApplication.Noise, BkEnvironment.Office, [], [], new Version("1.3"), new Version("1.3")));
             ioc.RegisterSingleton<IDeviceInfo>(() => new DeviceInfo());
             ioc.RegisterSingleton<IPlatformHelperService>(() => new PlatformHelperService());
             ioc.RegisterSingleton<DORRIBEX.Shared.Core.Factories.IHttpClientHandlerFactory>(() => new DORRIBEX.Shared.WPF.Factories.HttpClientHandlerFactory());
@@ -108,6 +110,7 @@ namespace PRIROLOR.BaseApp.WPF
             ioc.LazyConstructAndRegisterSingleton<ICopyPasteService, CopyPasteService>();
             ioc.RegisterSingleton<IGraphColorSettings>(() => new GraphColorSettings(textProvider, projectService, "Noise Partner"));
             ioc.RegisterSingleton<IHelpService>(() => new HelpService(programSettings));
+            ioc.RegisterSingleton<IOpenSourceRepository>(() => new OpenSourceRepository(new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("OpenSourceLicences.json")).ReadToEnd()));
             ioc.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
         }
     }
