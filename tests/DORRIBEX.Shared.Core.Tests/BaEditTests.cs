@@ -2,6 +2,8 @@ using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using MvvmCross;
@@ -80,5 +82,25 @@ public class BaEditTests
         Assert.That(B2(project), Is.EqualTo(47.4f));
         // nothing edited in the table any more (a decay edit is reset by the caller instead)
         Assert.That(PELTAVELStorageService.RevertMeasurementData(project, first, Cell(project, 50)), Is.False);
+    }
+
+    // Job 69: the edited ensemble-average decay of a partition (band 1 kHz and its regression line) is stored in its calculation file.
+    [Test]
+    public void EditedEnsembleDecayAverageComesBackFromThePartition()
+    {
+        var (project, _) = Project();
+        Assert.That(PELTAVELStorageService.LoadEditedSpectrumDecayAverage(project, 1), Is.EqualTo(((CPBSpectrum)null, ((double, double)[])null)));
+        var axis = new AxisDescriptor(AxisType.CPB10, 11, 3, 33);
+        var spectra = Enumerable.Range(0, 401).Select(k => new CPBSpectrum { AxisDescriptor = axis, Values = Enumerable.Repeat(Math.Clamp(80 - 0.2f * (k - 20), 20f, 80f), 33).ToArray() }).ToList();
+        var decay = new DecayFunction(new ParameterConfiguration { Name = "T20", AxisConfiguration = new DataAxisConfiguration(axis) }, "T20",
+            ReverberationCalculation.CalculateReverberation(axis, spectra, Excitation.InterruptedNoise, 50, 5, 20, 0, 400, SuppStd.ISO, project.CurrentPartition), DateTime.Today, false, 0);
+        var (values, points) = (Enumerable.Repeat(float.NaN, 33).ToArray(), Enumerable.Repeat((double.NaN, double.NaN), 66).ToArray());
+        (values[19], points[38], points[39]) = (1.2f, (100, 70), (900, 40));
+        decay.SetEditedData(values, points);
+
+        PELTAVELStorageService.SaveEditedSpectrumDecayAverage(project, 1, decay);
+
+        var (spectrum, loaded) = PELTAVELStorageService.LoadEditedSpectrumDecayAverage(project, 1);
+        Assert.That((spectrum.Values, loaded), Is.EqualTo((values, points)));
     }
 }

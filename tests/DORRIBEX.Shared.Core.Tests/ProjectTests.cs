@@ -31,10 +31,16 @@ public class ProjectTests
         project.CalculateBackgroundSound = true;
         project.UpdateMeasurementsMetadata(3, new DateTime(2024, 5, 1, 10, 0, 0));
         project.AddPostProcessingParametersSettings([new PostProcessingParameter("LAeq$LAeq$Moving$10$")]);
+        Core.AddMeasurement(project);
         project.Save();
 
-        var opened = new Project(Core.Files, project.SettingsFile);
+        // as 009's OpenProject loads it; the scripting open waits for EverythingLoaded with the measurements in
+        var opened = new Project(Core.Files) { SettingsFile = project.SettingsFile, Active = true };
+        int measurementsAtEverythingLoaded = -1;
+        opened.PropertyChanged += (_, e) => { if (e.PropertyName == "EverythingLoaded") measurementsAtEverythingLoaded = opened.Measurements.Count; };
+        opened.Load();
 
+        Assert.That(measurementsAtEverythingLoaded, Is.EqualTo(1));
         Assert.That((opened.Name, opened.Id, opened.ShowCompressedArea, opened.CalculateBackgroundSound), Is.EqualTo(("Hall", project.Id, false, true)));
         Assert.That(opened.MeasurementsMetadata.Select(m => (m.MeasurementNumber, m.CreationTime)), Is.EqualTo(new[] { (3, new DateTime(2024, 5, 1, 10, 0, 0)) }));
         Assert.That(opened.PostProcessingParametersSettings.Select(s => s.Value), Is.EqualTo(project.PostProcessingParametersSettings.Select(s => s.Value)).And.Not.Empty);
@@ -72,5 +78,17 @@ public class ProjectTests
         // As ProgramSettings.CurrentLanguage switches it. The first commit has only the neutral texts, which stand in for every language.
         Mvx.IoCProvider.Resolve<ResxTextProvider>().CurrentLanguage = CultureInfo.GetCultureInfo("de-DE");
         Assert.That(NewService().CurrentProject.Name, Is.EqualTo("Untitled"));
+    }
+
+    // 009's wiring (BaProjectService behind IProjectService): 011's decay and profile views take the EnviroNoise marker service,
+    // which finds no EnviroNoise upload service in this app.
+    [Test]
+    public void BaAppResolvesTheEnviroNoiseMarkerServiceWithoutAnEnviroNoiseUpload()
+    {
+        var service = NewService();
+        Mvx.IoCProvider.RegisterSingleton<IProjectService>(service);
+        Mvx.IoCProvider.RegisterSingleton((IBaProjectService)service);
+        Assert.That(Mvx.IoCProvider.Resolve<EnviroNoise.Services.IMarkerService>(), Is.Not.Null);
+        Assert.That(Mvx.IoCProvider.Resolve<EnviroNoise.Services.IEnvUploadService>(), Is.Null);
     }
 }
