@@ -190,16 +190,18 @@ namespace PRIROLOR.Platform.Communication.WebXi
 
         private void ProcessContent(byte[] content)
         {
-            // Dispose may run on another thread while a message is read: work on what stood when it began.
+            // Dispose may run on another thread while a message is read, and it empties the handler
+            // table before it drops it: work on what stood when it began, and on a handler still in it.
             var header = m_header;
             var dataHandlers = m_dataHandlers;
-            if (m_disposed || header == null || dataHandlers == null)
+            IDataHandler handler = null;
+            if (m_disposed || header == null || dataHandlers == null || !dataHandlers.TryGetValue(header.MessageType, out handler))
                 return;
 
             try
             {
                 var reader = new BufferReader(content);
-                dataHandlers[header.MessageType].Process(header.Time, reader, header.ContentLength);
+                handler.Process(header.Time, reader, header.ContentLength);
             }
             catch (DataFormatException e)
             {
