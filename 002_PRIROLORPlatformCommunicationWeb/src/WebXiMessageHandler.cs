@@ -139,11 +139,13 @@ namespace PRIROLOR.Platform.Communication.WebXi
         {
             do
             {
-                if (m_header == null)
+                // Dispose may null the header on another thread (see ProcessContent).
+                var header = m_header;
+                if (header == null)
                     continue;
 
                 // Read a message
-                if (!m_header.Read())
+                if (!header.Read())
                 {
                     m_receiving = false;
                     break;
@@ -164,15 +166,19 @@ namespace PRIROLOR.Platform.Communication.WebXi
         private bool ReadContent()
         {
             byte[] readContent = null;
+            var header = m_header;
+            var socketConnection = m_socketConnection;
+            if (header == null || socketConnection == null)
+                return false;
 
             try
             {
-                readContent = m_socketConnection.Read(m_header.ContentLength);
+                readContent = socketConnection.Read(header.ContentLength);
             }
             catch (OverflowException e)
             {
-                var message = $"Failed to read a {m_header.MessageType} package. Reason: {e.Message}";
-                var messageEvent = new MessageEventArgs(m_header.Time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Local, message);
+                var message = $"Failed to read a {header.MessageType} package. Reason: {e.Message}";
+                var messageEvent = new MessageEventArgs(header.Time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Local, message);
                 ((WebXiEvents)m_client.Events).SendMessageEvent(this, messageEvent); 
 
                 return false;

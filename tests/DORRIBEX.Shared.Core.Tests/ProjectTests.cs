@@ -2,7 +2,10 @@ using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
 using System.Globalization;
@@ -44,6 +47,23 @@ public class ProjectTests
         Assert.That((opened.Name, opened.Id, opened.ShowCompressedArea, opened.CalculateBackgroundSound), Is.EqualTo(("Hall", project.Id, false, true)));
         Assert.That(opened.MeasurementsMetadata.Select(m => (m.MeasurementNumber, m.CreationTime)), Is.EqualTo(new[] { (3, new DateTime(2024, 5, 1, 10, 0, 0)) }));
         Assert.That(opened.PostProcessingParametersSettings.Select(s => s.Value), Is.EqualTo(project.PostProcessingParametersSettings.Select(s => s.Value)).And.Not.Empty);
+    }
+
+    // Jobs 66-67: rooms made on the desktop (named by the next free id, added to the project) take their own RoomID,
+    // so the partition and the measurements of a pair of rooms are found by its rooms.
+    [Test]
+    public void DesktopRooms_TakeTheirOwnIds_SoTheirPartitionAndMeasurementsAreFoundByRoom()
+    {
+        var project = NewService().CurrentProject;
+        Room NewRoom() { var room = new Room { Name = GeneralHelper.GetNextRoomId(project.Rooms.Select(r => r.Name)) }; project.Rooms.Add(room); return room; }
+        var (a, b) = (NewRoom(), NewRoom());
+        foreach (var (id, source, receiver) in new[] { (0, a, b), (1, b, a) })
+            project.Partitions.Add(new Partition { PartitionID = id, SourceRoom = source, ReceiverRoom = receiver, TestType = SuppTask.Airborne });
+        project.MeasurementsMetadata.Add(new MeasurementMetadata { Function = SuppFunc.L2, TestType = SuppTask.Airborne, SourceRoomID = a.RoomID, ReceiverRoomID = b.RoomID });
+
+        project.SetRoomsAndTestType(b, a, SuppTask.Airborne);
+
+        Assert.That((project.CurrentPartition.PartitionID, project.GetCurrentPartitionMeasurementsMetadata().Count), Is.EqualTo((1, 0)));
     }
 
     [Test]

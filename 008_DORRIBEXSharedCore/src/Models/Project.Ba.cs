@@ -44,7 +44,21 @@ namespace DORRIBEX.Shared.Core.Models
             SaveMetaData();
         }
 
-        public MvxObservableCollection<Room> Rooms { get; } = new();
+        public MvxObservableCollection<Room> Rooms { get; } = new RoomCollection();
+
+        /// <summary>
+        /// A room added without an ID (-1, as every room made on the desktop) takes the next free
+        /// one, the highest in use + 1, as a pasted room does; rooms with an ID keep it.
+        /// </summary>
+        private sealed class RoomCollection : MvxObservableCollection<Room>
+        {
+            protected override void InsertItem(int index, Room item)
+            {
+                if (item != null && item.RoomID < 0)
+                    item.RoomID = this.Select(r => r.RoomID).DefaultIfEmpty(-1).Max() + 1;
+                base.InsertItem(index, item);
+            }
+        }
         public MvxObservableCollection<Partition> Partitions { get; } = new();
 
         private Partition _currentPartition;

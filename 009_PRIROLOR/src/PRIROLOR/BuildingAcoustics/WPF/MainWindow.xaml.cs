@@ -13,6 +13,7 @@ using MvvmCross.Localization;
 
 using DORRIBEX.LanguageResources;
 using DORRIBEX.Shared.WPF.Helpers;
+using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 
 using static PRIROLOR.BuildingAcoustics.WPF.ViewModels.MainWindowViewModel;
@@ -159,6 +160,24 @@ namespace PRIROLOR.BuildingAcoustics.WPF
 				_mousedownPosition = e.GetPosition(ProjectTreeView);
 
 		}
+
+		private void ProjectTreeView_SelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
+		{
+			// A node the view model selected itself (PopulateTree -> SelectTreeNode) is not set again.
+			if (e.NewValue is TreeViewNode node && node != _viewModel.SelectedNode)
+				_viewModel.SelectedNode = node;
+		}
+
+		private void TreeItemPreviewMouseRightButtonDown(object sender, MouseButtonEventArgs e)
+		{
+			// Tunnels from the outer items inwards, so the node under the mouse is handled last and its menu stays.
+			if (sender is FrameworkElement { DataContext: TreeViewNode node })
+				node.OnRightClickEvent(node);
+		}
+
+		private void TaskArea_DragOver(object sender, DragEventArgs e) => _viewModel.TaskAreaDragOverCommand.Execute(e);
+
+		private void TaskArea_Drop(object sender, DragEventArgs e) => _viewModel.DropCommand.Execute(e);
 
         private void SideBarScrollViewer_PreviewTouchDown(object sender, System.Windows.Input.TouchEventArgs e)
         {

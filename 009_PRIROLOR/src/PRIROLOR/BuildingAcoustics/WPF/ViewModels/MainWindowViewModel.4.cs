@@ -177,7 +177,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
             switch (selectedNode.Type)
             {
-                case NodeType.RootRoomNode:
+                case NodeType.Rooms:
                     ContextMenuItems = new MvxObservableCollection<MenuItemModel>
                     {
                         new MenuItemModel(GetText("NewRoom"), NewRoomCommand)
@@ -192,7 +192,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         };
                     break;
 
-                case NodeType.RootPartitionNodeAirborne:
+                case NodeType.Airborne:
                     ContextMenuItems =
                         new MvxObservableCollection<MenuItemModel>
                         {
@@ -203,7 +203,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                 // The generic partition root offers airborne creation, the same as the airborne
                 // root.
-                case NodeType.RootPartitionNode:
+                case NodeType.Partitions:
                     ContextMenuItems =
                         new MvxObservableCollection<MenuItemModel>
                         {
@@ -212,7 +212,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         };
                     break;
 
-                case NodeType.RootPartitionNodeImpact:
+                case NodeType.Impact:
                     ContextMenuItems =
                         new MvxObservableCollection<MenuItemModel>
                         {
@@ -221,7 +221,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         };
                     break;
 
-                case NodeType.RootPartitionNodeFacade:
+                case NodeType.Facade:
                     ContextMenuItems =
                         new MvxObservableCollection<MenuItemModel>
                         {
@@ -293,8 +293,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
             return node.Type switch
             {
-                NodeType.RootPartitionNodeImpact => SuppTask.Impact,
-                NodeType.RootPartitionNodeFacade => SuppTask.Facade,
+                NodeType.Impact => SuppTask.Impact,
+                NodeType.Facade => SuppTask.Facade,
                 NodeType.RootPartitionNodeImpactSlab => SuppTask.TaskImpactSlab,
                 NodeType.RootPartitionNodeFlanking => SuppTask.TaskFlankingSlab,
                 _ => SuppTask.Airborne,
