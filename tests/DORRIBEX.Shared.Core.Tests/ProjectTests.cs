@@ -66,6 +66,29 @@ public class ProjectTests
         Assert.That((project.CurrentPartition.PartitionID, project.GetCurrentPartitionMeasurementsMetadata().Count), Is.EqualTo((1, 0)));
     }
 
+    // A .ba project reopened as 009 opens it: its tree (rooms, partitions, setup) and the assignment of its measurements come back.
+    [Test]
+    public void BaProject_SavedAndOpenedAgain_KeepsRoomsPartitionSetupAndMeasurementAssignment()
+    {
+        var project = (Project)NewService().CurrentProject;
+        var (a, b) = (new Room { RoomID = 3, Name = "A" }, new Room { RoomID = 5, Name = "B" });
+        project.Rooms.AddRange([a, b]);
+        project.Partitions.Add(new Partition { PartitionID = 2, SourceRoom = a, ReceiverRoom = b, TestType = SuppTask.Airborne });
+        project.AppSetup = new ProjectAppSetup { TriggerLevel = 93 };
+        project.UpdateMeasurementsMetadata(1, new DateTime(2024, 5, 1, 10, 0, 0));
+        var meas = project.MeasurementsMetadata.Single();
+        (meas.Function, meas.TestType, meas.SourceRoomID, meas.ReceiverRoomID, meas.Position) = (SuppFunc.L2, SuppTask.Airborne, 3, 5, 2);
+        project.Save();
+
+        var opened = new Project(Core.Files) { SettingsFile = project.SettingsFile, Active = true };
+        opened.Load();
+
+        var partition = opened.Partitions.Single();
+        Assert.That(opened.Rooms.Select(r => (r.RoomID, r.Name)), Is.EqualTo(new[] { (3, "A"), (5, "B") }));
+        Assert.That((partition.PartitionID, partition.SourceRoom, partition.ReceiverRoom), Is.EqualTo((2, opened.Rooms[0], opened.Rooms[1])));
+        Assert.That((opened.AppSetup.TriggerLevel, opened.MeasurementsMetadata.Single().IsUsed(partition), opened.MeasurementsMetadata.Single().Position), Is.EqualTo((93f, true, 2)));
+    }
+
     [Test]
     public void ProjectFileOfANewerVersion_IsRefused()
     {

@@ -7,6 +7,8 @@ using System.Reflection;
 using MvvmCross;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
+using Newtonsoft.Json;
+using DORRIBEX.Shared.Core.Services.WebXi.Projects;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
@@ -60,6 +62,60 @@ namespace DORRIBEX.Shared.Core.Models
             }
         }
         public MvxObservableCollection<Partition> Partitions { get; } = new();
+
+        /// <summary>
+        /// The rooms, the partitions (with the IDs of their rooms, which are not serialised with
+        /// them) and the setup, as settings of the project file.
+        /// </summary>
+        private void AddBaMetaData(List<SettingsParameter> settings)
+        {
+            settings.Add(new SettingsParameter { Name = "Rooms", Value = JsonConvert.SerializeObject(Rooms.ToList()) });
+            settings.Add(new SettingsParameter { Name = "Partitions", Value = JsonConvert.SerializeObject(Partitions.Select(p =>
+                new PartitionSettingsObject(p, p.SourceRoom?.RoomID ?? -1, p.ReceiverRoom?.RoomID ?? -1, p.LowFrequencyProject)).ToList()) });
+            if (AppSetup != null) settings.Add(AppSetup.ToSettingsParameter());
+        }
+
+        /// <summary>
+        /// Reads back what AddBaMetaData wrote: rooms keep their IDs, partitions are linked to these
+        /// rooms by ID. MeasurementPlan reads the project's own setup, so the project holds the
+        /// stored setup before the full one (with its plan) is built.
+        /// </summary>
+        private void LoadBaMetaData(List<SettingsParameter> settings)
+        {
+            string Value(string name) => settings.FirstOrDefault(s => s.Name == name)?.Value;
+            if (Value("Rooms") is { } rooms)
+            {
+                Rooms.Clear();
+                Rooms.AddRange(JsonConvert.DeserializeObject<List<Room>>(rooms));
+            }
+            if (Value("Partitions") is { } partitions)
+            {
+                Partitions.Clear();
+                foreach (var p in JsonConvert.DeserializeObject<List<PartitionSettingsObject>>(partitions))
+                {
+                    p.Partition.SourceRoom = Rooms.FirstOrDefault(r => r.RoomID == p.SourceRoomID);
+                    p.Partition.ReceiverRoom = Rooms.FirstOrDefault(r => r.RoomID == p.ReceiverRoomId);
+                    Partitions.Add(p.Partition);
+                }
+            }
+            if (Value("ProjectAppSetup") is { } setup)
+            {
+                AppSetup = ProjectAppSetup.GetLightWeightAppSetup(setup, this, true);
+                AppSetup = ProjectAppSetup.CreateProjectAppSetup(setup, this, true);
+            }
+        }
+
+        /// <summary>
+        /// The building-acoustics fields of a measurement's metadata, from the entry stored in
+        /// IOSMeasurementNames.
+        /// </summary>
+        private static void CopyBaFields(MeasurementMetadata stored, MeasurementMetadata m)
+        {
+            (m.SerialNo, m.Function, m.TestType, m.SourceRoomID, m.ReceiverRoomID, m.SourceNumber, m.Position, m.DecayNumber, m.SerialBand, m.PowerAmpID) =
+                (stored.SerialNo, stored.Function, stored.TestType, stored.SourceRoomID, stored.ReceiverRoomID, stored.SourceNumber, stored.Position, stored.DecayNumber, stored.SerialBand, stored.PowerAmpID);
+            (m.Excitation, m.TriggerLevel, m.TriggerLevelInterrupted, m.MeasurementMode, m.Excluded, m.OriginalProject, m.ReUsedInPartitionIDs, m.Placeholder, m.LAeq) =
+                (stored.Excitation, stored.TriggerLevel, stored.TriggerLevelInterrupted, stored.MeasurementMode, stored.Excluded, stored.OriginalProject, stored.ReUsedInPartitionIDs, stored.Placeholder, stored.LAeq);
+        }
 
         private Partition _currentPartition;
         public Partition CurrentPartition { get => _currentPartition; set => SetProperty(ref _currentPartition, value); }

@@ -335,12 +335,16 @@ namespace DORRIBEX.Shared.Core.Models
                         if (DateTime.TryParseExact(kv[1], "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out var creationTime))
                             measMetadata.CreationTime = creationTime;
                         measMetadata.TopNodePath = Measurement.GetSlmPath(measMetadata.CreationTime, measMetadata.MeasurementNumber, kv.Count() == 3 ? kv[2] : "");
-                        // Names are taken only from the layout that GetMetaData writes, a
+                        // Names and BA fields are taken only from the layout that GetMetaData writes, a
                         // dictionary with a single empty-string key. A matching entry for this
                         // number and time must exist there, because First() throws otherwise and
                         // the whole load falls into the catch.
                         if (iosMeasurementDictionary != null && iosMeasurementDictionary.Count() != 0 && iosMeasurementDictionary.First().Key == "")
-                            measMetadata.MeasurementName = iosMeasurementDictionary.First().Value.Where(x => x.CreationTime == measMetadata.CreationTime && x.MeasurementNumber == measMetadata.MeasurementNumber).First().MeasurementName;
+                        {
+                            var stored = iosMeasurementDictionary.First().Value.Where(x => x.CreationTime == measMetadata.CreationTime && x.MeasurementNumber == measMetadata.MeasurementNumber).First();
+                            measMetadata.MeasurementName = stored.MeasurementName;
+                            CopyBaFields(stored, measMetadata);
+                        }
                         MeasurementsMetadata.Add(measMetadata);
                     }
                 }
@@ -405,6 +409,7 @@ namespace DORRIBEX.Shared.Core.Models
                 ShowCompressedArea = bool.TryParse(tempProject.FirstOrDefault(s => s.Name == "ShowCompressedArea")?.Value, out var showCompressedArea) ? showCompressedArea : true;
                 ResidualSettingsCorrectForResidual = bool.TryParse(tempProject.FirstOrDefault(s => s.Name == "ResidualSettingsCorrectForResidual")?.Value, out var residualSetting) ? residualSetting : false;
                 CalculateBackgroundSound = bool.TryParse(tempProject.FirstOrDefault(s => s.Name == "CalculateBackgroundSound")?.Value, out var calculateBackgroundSound) ? calculateBackgroundSound : false;
+                LoadBaMetaData(tempProject);
 
                 // Measurements, calculations and assessments are loaded only once and only for an
                 // active project. With Active at its default of false, as when Load is called from
@@ -902,6 +907,7 @@ namespace DORRIBEX.Shared.Core.Models
             settings.Add(new SettingsParameter() { Name = "IOSMeasurementNames", Value = JsonConvert.SerializeObject(imppName) });
             settings.Add(new SettingsParameter() { Name = "Calculations", Value = JsonConvert.SerializeObject(Calculations.ToList()) });
             settings.Add(new SettingsParameter() { Name = "Assessments", Value = JsonConvert.SerializeObject(Assessments.ToList()) });
+            AddBaMetaData(settings);
 
             // Marker and post-processing parameters are written with their own keys, so Load can
             // find them by name.

@@ -274,10 +274,9 @@ internal partial class MainWindowViewModel : MvxViewModel
             newProject.AppSetup.SetSetup(nameof(ProjectAppSetup.SamplingInterval), ProjectAppSetup.Default2255SamplingInterval);
             newProject.AppSetup.SetSetup(nameof(ProjectAppSetup.PlannedMeasurements), newProject.AppSetup.PlannedMeasurements);
             // Only the first partition gets a default frequency range, and only when it has none
-            // or its bandwidth delta is 0. FirstOrDefault is dereferenced directly, so a project
-            // with no partitions throws here.
-            if (newProject.Partitions.FirstOrDefault().FrequencyRange == null || newProject.Partitions.FirstOrDefault().FrequencyRange.BandwidthDelta == 0)
-                newProject.Partitions.FirstOrDefault().FrequencyRange = new FrequencyRangeSetting(
+            // or its bandwidth delta is 0. The fresh project of ClearProject has no partition yet.
+            if (newProject.Partitions.FirstOrDefault() is { } firstPartition && (firstPartition.FrequencyRange == null || firstPartition.FrequencyRange.BandwidthDelta == 0))
+                firstPartition.FrequencyRange = new FrequencyRangeSetting(
                     newProject.AppSetup.BottomFrequency,
                     newProject.AppSetup.BandwidthDelta,
                     newProject.AppSetup.TopFrequency,

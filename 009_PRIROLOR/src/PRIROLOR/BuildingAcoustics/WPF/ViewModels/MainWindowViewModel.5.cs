@@ -275,7 +275,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // Airborne, impact and facade partitions are each sorted by the project's
             // PartitionOrder. Background and source-room partitions are added per room by name
             // instead.
-            var partitionOrder = currentProject.AppSetup.PartitionOrder; //default - alphabetic
+            var partitionOrder = currentProject.AppSetup?.PartitionOrder; //default - alphabetic (the fresh project of ClearProject has no setup yet)
             Rooms.AddRange(currentProject.Rooms);
             AirbornePartitions.AddRange(GeneralHelper.OrderPartitions(currentProject.Partitions.Where(x => x.TestType == SuppTask.Airborne).ToList(), partitionOrder));
             ImpactPartitions.AddRange(GeneralHelper.OrderPartitions(currentProject.Partitions.Where(x => x.TestType == SuppTask.Impact).ToList(), partitionOrder));
