@@ -214,6 +214,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
         public Grid CalculationsGrid3 => _calculationsGrid3;
         public Grid CalculationsGrid4 => _calculationsGrid4;
 
+        private void MeasurementTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            _viewModel!.SelectionChangedCommand.Execute(null);
+        }
+
         private void MeasurementTable_GotFocus(object sender, RoutedEventArgs e)
         {
             // Deferred so the clears run after the focus change has finished, rather than being

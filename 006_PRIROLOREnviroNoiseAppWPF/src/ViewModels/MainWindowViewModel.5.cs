@@ -407,6 +407,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                         SelectedMeasurements = new List<DataRowView> { FindRowView(Measurements[measurementIndex]) };
                         SelectionChanged();
                     }
+                    RaisePropertyChanged("OpenCompleted");
                 }
 
             });

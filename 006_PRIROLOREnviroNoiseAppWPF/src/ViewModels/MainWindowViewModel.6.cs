@@ -365,15 +365,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             ((SaveAndLoadSLM)_saveAndLoad).SaveAs(_projectService.CurrentProject, _textProvider.GetText("", "", "EnviroNoiseOfficeFilter"), "*.enp", _projectService, MainWindow.TheMainWindow, path);
         }
 
-        public ICommand ClickImportCommand => _clickImportCommand ?? (_clickImportCommand = new CommandHandler(() =>
-        {
-
-            var importViewModel = Mvx.IoCProvider.IoCConstruct<EnvImportViewModel>();
-            // At most 100 projects are listed for import.
-            importViewModel.NumberOfProjectsToLoad = 100;
-            var task = new MeasurementImportTask(importViewModel);
-            AddTask(task, true);
-        }, true));
+        public ICommand ClickImportCommand => _clickImportCommand ?? (_clickImportCommand = new CommandHandler(ClickImport, true));
 
         private void MultiProjectReact(EventPattern<MvxValueEventArgs<EnvImportViewModel.MultiProjectsInfo>> eventPattern)
         {

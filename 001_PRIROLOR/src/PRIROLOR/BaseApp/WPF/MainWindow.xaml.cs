@@ -88,6 +88,11 @@ namespace PRIROLOR.BaseApp.WPF
             _viewModel.PasteAnnotationToMeasurementCommand.Execute(conv.ConvertValues(sender, e));
         }
 
+        private void MeasurementTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            _viewModel.SelectionChangedCommand.Execute(null);
+        }
+
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Closes the splash screen that Application_Startup showed.

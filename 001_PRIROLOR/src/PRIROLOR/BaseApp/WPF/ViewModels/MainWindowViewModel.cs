@@ -485,7 +485,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                 return;
             }
             MainWindow.TheMainWindow.IsMainMenuOpen = false;
-            switch (commandMessage.Command.Name)
+            switch (commandMessage.Command?.Name)
             {
                 case "Help":
                     // Parameter must be a bool. True opens the root help page.
