@@ -26,7 +26,9 @@ namespace DORRIBEX.Shared.Core.Models
     /// </summary>
     public partial class Project
     {
-        private ProjectAppSetup _appSetup;
+        // A project starts with the default setup: the apps read it from the moment a fresh project
+        // is made (the untitled project at start, ClearProject) until a stored or edited one replaces it.
+        private ProjectAppSetup _appSetup = new ProjectAppSetup();
         public ProjectAppSetup AppSetup { get => _appSetup; set => SetProperty(ref _appSetup, value); }
 
         /// <summary>

@@ -307,8 +307,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 int subtask = -1;
                                 if (localization.GetText("", "", "SubtaskHeaderReverberation").ToLower() == textToFind)
                                 {
-                                    // The indexes 0 to 3 correspond to the order of the header
-                                    // keys checked here. GetTableData and ToggleTableExpanders
+                                    // The indexes are the main window's sub-task indexes (0 to 2
+                                    // here, the list is 6). GetTableData and ToggleTableExpanders
                                     // rely on the same indexes.
                                     subtask = 0;
                                 }
@@ -322,7 +322,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 }
                                 else if (localization.GetText("", "", "SubtaskHeaderList").ToLower() == textToFind)
                                 {
-                                    subtask = 3;
+                                    subtask = 6;
                                 }
                                 else
                                 {

@@ -406,10 +406,9 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public ReportViewModel ReportViewModel
     {
-        // Each child view model is created on first access through the IoC container. Event
-        // handlers are attached only when a value is assigned through the setter, so an instance
-        // created by the getter alone is not wired to ReportAffectingPropertyChanged.
-        get => _reportViewModel ??= Mvx.IoCProvider!.IoCConstruct<ReportViewModel>();
+        // Each child view model is created on first access through the IoC container and
+        // assigned through the setter, which attaches its ReportAffectingPropertyChanged handler.
+        get => _reportViewModel ?? (ReportViewModel = Mvx.IoCProvider!.IoCConstruct<ReportViewModel>());
         set
         {
             SetProperty(ref _reportViewModel, value);
@@ -427,7 +426,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public LevelsViewModel LevelsViewModel
     {
-        get => _levelsViewModel ??= Mvx.IoCProvider!.IoCConstruct<LevelsViewModel>();
+        get => _levelsViewModel ?? (LevelsViewModel = Mvx.IoCProvider!.IoCConstruct<LevelsViewModel>());
         set
         {
             SetProperty(ref _levelsViewModel, value);
@@ -437,7 +436,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public ReverberationViewModel ReverberationViewModel
     {
-        get => _reverberationViewModel ??= Mvx.IoCProvider!.IoCConstruct<ReverberationViewModel>();
+        get => _reverberationViewModel ?? (ReverberationViewModel = Mvx.IoCProvider!.IoCConstruct<ReverberationViewModel>());
         set
         {
             SetProperty(ref _reverberationViewModel, value);
@@ -453,7 +452,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public ResultViewModel ResultViewModel
     {
-        get => _resultViewModel ??= Mvx.IoCProvider!.IoCConstruct<ResultViewModel>();
+        get => _resultViewModel ?? (ResultViewModel = Mvx.IoCProvider!.IoCConstruct<ResultViewModel>());
         set
         {
             SetProperty(ref _resultViewModel, value);
@@ -463,7 +462,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public BckResultViewModel BckResultViewModel
     {
-        get => _bckResultViewModel ??= Mvx.IoCProvider!.IoCConstruct<BckResultViewModel>();
+        get => _bckResultViewModel ?? (BckResultViewModel = Mvx.IoCProvider!.IoCConstruct<BckResultViewModel>());
         set
         {
             SetProperty(ref _bckResultViewModel, value);
@@ -515,7 +514,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public CalculationSettingsViewModel CalculationSettingsViewModel
     {
-        get => _calculationSettingsViewModel ??= Mvx.IoCProvider!.IoCConstruct<CalculationSettingsViewModel>();
+        get => _calculationSettingsViewModel ?? (CalculationSettingsViewModel = Mvx.IoCProvider!.IoCConstruct<CalculationSettingsViewModel>());
         set
         {
             SetProperty(ref _calculationSettingsViewModel, value);
@@ -525,7 +524,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public FrequencySettingsViewModel FrequencySettingsViewModel
     {
-        get => _frequencySettingsViewModel ??= Mvx.IoCProvider!.IoCConstruct<FrequencySettingsViewModel>();
+        get => _frequencySettingsViewModel ?? (FrequencySettingsViewModel = Mvx.IoCProvider!.IoCConstruct<FrequencySettingsViewModel>());
         set
         {
             SetProperty(ref _frequencySettingsViewModel, value);
@@ -535,7 +534,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public ReportSettingsViewModel ReportSettingsViewModel
     {
-        get => _reportSettingsViewModel ??= Mvx.IoCProvider!.IoCConstruct<ReportSettingsViewModel>();
+        get => _reportSettingsViewModel ?? (ReportSettingsViewModel = Mvx.IoCProvider!.IoCConstruct<ReportSettingsViewModel>());
         set
         {
             SetProperty(ref _reportSettingsViewModel, value);
@@ -545,7 +544,7 @@ internal partial class MainWindowViewModel : MvxViewModel
 
     public GeometrySettingsViewModel GeometrySettingsViewModel
     {
-        get => _geometrySettingsViewModel ??= Mvx.IoCProvider!.IoCConstruct<GeometrySettingsViewModel>();
+        get => _geometrySettingsViewModel ?? (GeometrySettingsViewModel = Mvx.IoCProvider!.IoCConstruct<GeometrySettingsViewModel>());
         set
         {
             SetProperty(ref _geometrySettingsViewModel, value);

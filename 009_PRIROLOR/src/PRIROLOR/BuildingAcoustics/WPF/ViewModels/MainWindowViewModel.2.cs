@@ -131,7 +131,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     SPCSpectrumViewModel.IsVisible = false;
                     SPCSpectrumResultViewModel.IsVisible = false;
                 }
-                else if (SelectedNode?.Type == NodeType.SPCSpectrum)
+                else if (SelectedNode?.NodeObject is Partition { TestType: SuppTask.SPC })
                 {
                     ReverberationViewModel.IsVisible = false;
                     LevelsViewModel.IsVisible = false;

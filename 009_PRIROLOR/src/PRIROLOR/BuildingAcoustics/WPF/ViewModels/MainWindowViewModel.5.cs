@@ -275,7 +275,7 @@ internal partial class MainWindowViewModel : MvxViewModel
             // Airborne, impact and facade partitions are each sorted by the project's
             // PartitionOrder. Background and source-room partitions are added per room by name
             // instead.
-            var partitionOrder = currentProject.AppSetup?.PartitionOrder; //default - alphabetic (the fresh project of ClearProject has no setup yet)
+            var partitionOrder = currentProject.AppSetup.PartitionOrder; //default - alphabetic
             Rooms.AddRange(currentProject.Rooms);
             AirbornePartitions.AddRange(GeneralHelper.OrderPartitions(currentProject.Partitions.Where(x => x.TestType == SuppTask.Airborne).ToList(), partitionOrder));
             ImpactPartitions.AddRange(GeneralHelper.OrderPartitions(currentProject.Partitions.Where(x => x.TestType == SuppTask.Impact).ToList(), partitionOrder));
@@ -366,9 +366,9 @@ internal partial class MainWindowViewModel : MvxViewModel
     {
         // The group node is created once and reused on later rebuilds, so the right-click handler
         // is attached only once.
-        if (!TreeViewItemSource.Any(x => x.Type == NodeType.RoomBckMeasurements))
+        if (!TreeViewItemSource.Any(x => x.Type == NodeType.RoomBackground))
         {
-            _roomBackgroundNode = new TreeViewNode(RoomBckPartitions, GetText("RoomBckMeasurement"), NodeType.RoomBckMeasurements, null);
+            _roomBackgroundNode = new TreeViewNode(RoomBckPartitions, GetText("RoomBckMeasurement"), NodeType.RoomBackground, null);
             TreeViewItemSource.Add(_roomBackgroundNode);
             _roomBackgroundNode.RightClickEvent += PartitionsNodeRightClickEvent;
         }
@@ -392,9 +392,9 @@ internal partial class MainWindowViewModel : MvxViewModel
     }
     private void AddSPC(IProject project)
     {
-        if (!TreeViewItemSource.Any(x => x.Type == NodeType.SPCMeasurements))
+        if (!TreeViewItemSource.Any(x => x.Type == NodeType.SPC))
         {
-            _sPCPartitionNode = new TreeViewNode(SPCPartitions, GetText("SPC"), NodeType.SPCMeasurements, null);
+            _sPCPartitionNode = new TreeViewNode(SPCPartitions, GetText("SPC"), NodeType.SPC, null);
             TreeViewItemSource.Add(_sPCPartitionNode);
             _sPCPartitionNode.RightClickEvent += PartitionsNodeRightClickEvent;
         }

@@ -125,9 +125,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         }));
                     break;
 
-                case NodeType.Wall:
-                case NodeType.Floor:
-                case NodeType.Window:
+                case NodeType.Airborne:
+                case NodeType.Impact:
+                case NodeType.Facade:
                     // A type node gathers only the partitions under the type nodes that match the
                     // selected type.
                     partitions.AddRange(_partitionsNode.Subnodes.Where(x => x.Type == SelectedNode.Type).Aggregate(new List<ExcelExportModel>(),
@@ -142,17 +142,17 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                             return nodeList;
                         }));
                     break;
-                case NodeType.Category:
-                    // A category node stands for a single partition, and it is added only if its
+                case NodeType.Partition:
+                    // A partition node stands for a single partition, and it is added only if its
                     // object is a partition.
                     if (SelectedNode.NodeObject is Partition partNode)
                         partitions.Add(new ExcelExportModel(partNode));
                     break;
-                case NodeType.RoomBackgroundNoiseNode: // Room Background Noise
+                case NodeType.RoomBackground: // Room Background Noise
 
                     // Background noise and SPC partitions sit one level lower, directly under
-                    // their root node as category nodes.
-                    partitions.AddRange(_roomBackgroundNode.Subnodes.Where(x => x.Type == NodeType.Category).Aggregate(new List<ExcelExportModel>(),
+                    // their root node as partition nodes.
+                    partitions.AddRange(_roomBackgroundNode.Subnodes.Where(x => x.Type == NodeType.Partition).Aggregate(new List<ExcelExportModel>(),
                         (nodeList, s) =>
                         {
                             if (s.NodeObject is Partition node)
@@ -161,9 +161,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                         }));
                     break;
 
-                case NodeType.SPCPartitionsNode: //SPC
+                case NodeType.SPC: //SPC
 
-                        partitions.AddRange(_sPCPartitionNode.Subnodes.Where(x => x.Type == NodeType.Category).Aggregate(new List<ExcelExportModel>(),
+                        partitions.AddRange(_sPCPartitionNode.Subnodes.Where(x => x.Type == NodeType.Partition).Aggregate(new List<ExcelExportModel>(),
                         (nodeList, s) =>
                         {
                             if (s.NodeObject is Partition node)
@@ -288,7 +288,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     var basedir = string.IsNullOrEmpty(_programSettings.ExportReportFolder) ? _programSettings.ProjectFolder : _programSettings.ExportReportFolder;
                     // A single type names the file after that type, and several types use the
                     // general partitions label.
-                    var filename = types.Count == 1 ? $"{_projectService.CurrentProject.Name} - {GetText(types.First() == NodeType.RoomBackgroundNoiseNode ? "RoomBckMeasurement" : types.First().ToString())}" : $"{_projectService.CurrentProject.Name} - {GetText(NodeType.Partitions.ToString())}";
+                    var filename = types.Count == 1 ? $"{_projectService.CurrentProject.Name} - {GetText(types.First() == NodeType.RoomBackground ? "RoomBckMeasurement" : types.First().ToString())}" : $"{_projectService.CurrentProject.Name} - {GetText(NodeType.Partitions.ToString())}";
                     var dlg = new SaveFileDialog { OverwritePrompt = true, InitialDirectory = Directory.Exists(basedir) ? basedir : null, DefaultExt = "*.docx", FileName = filename, Filter = GetText("WordDocumentFilter") };
 
                     if (dlg.ShowDialog() == DialogResult.OK)
@@ -307,7 +307,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     {
                         // SPC and background noise types map to their own root nodes, while other
                         // types are looked up under the partitions node.
-                        var typeNode = type == NodeType.SPCPartitionsNode ? _sPCPartitionNode : type == NodeType.RoomBackgroundNoiseNode ? _roomBackgroundNode : _partitionsNode.Subnodes.FirstOrDefault(x => x.Type == type);
+                        var typeNode = type == NodeType.SPC ? _sPCPartitionNode : type == NodeType.RoomBackground ? _roomBackgroundNode : _partitionsNode.Subnodes.FirstOrDefault(x => x.Type == type);
                         if (typeNode == null)
                             return;
 
@@ -416,7 +416,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     // and it is decided by the selected tree node rather than by the requested
                     // types. It is appended after every partition's pages, so it always ends up
                     // last in the merged report.
-                    if (_programSettings.ReportSettingsIncludeResultSummary && SelectedNode.Type != NodeType.RoomBackgroundNoiseNode && SelectedNode.Type != NodeType.SPCPartitionsNode)
+                    if (_programSettings.ReportSettingsIncludeResultSummary && SelectedNode.Type != NodeType.RoomBackground && SelectedNode.Type != NodeType.SPC)
                     {
                         // export result summary page
                         var partitions = new List<Partition>();

@@ -236,7 +236,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 // dialog was cancelled.
                 _programSettings.ExportReportFolder = Path.GetDirectoryName(outputPath);
             }
-            else if (SelectedNode?.Type == NodeType.NodeProject)
+            else if (SelectedNode?.Type == NodeType.Partitions)
             {
                 (ClickReportCommand as CommandHandler)?.SetCanExecute(false);
 
@@ -248,11 +248,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 (ClickReportCommand as CommandHandler)?.SetCanExecute(true);
             }
             else if (
-                SelectedNode?.Type == NodeType.NodePartitions ||
-                SelectedNode?.Type == NodeType.NodePartition ||
-                SelectedNode?.Type == NodeType.NodeBackground ||
-                SelectedNode?.Type == NodeType.NodeRoomBackground ||
-                SelectedNode?.Type == NodeType.NodeSPCPartition
+                SelectedNode?.Type == NodeType.Airborne ||
+                SelectedNode?.Type == NodeType.Impact ||
+                SelectedNode?.Type == NodeType.Facade ||
+                SelectedNode?.Type == NodeType.RoomBackground ||
+                SelectedNode?.Type == NodeType.SPC
                 )
             {
                 (ClickReportCommand as CommandHandler)?.SetCanExecute(false);
@@ -346,8 +346,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             foreach (NodeType type in types)
             {
                 TreeViewNode nodeGroup = _partitionsNode.Subnodes.FirstOrDefault(x => x.Type == type);
-                if (type == NodeType.NodeRoomBackground) nodeGroup = _roomBackgroundNode;
-                if (type == NodeType.NodeSPCPartition) nodeGroup = _sPCPartitionNode;
+                if (type == NodeType.RoomBackground) nodeGroup = _roomBackgroundNode;
+                if (type == NodeType.SPC) nodeGroup = _sPCPartitionNode;
                 numberOfPartitions += nodeGroup?.Subnodes.Count ?? 0;
             }
             return numberOfPartitions;

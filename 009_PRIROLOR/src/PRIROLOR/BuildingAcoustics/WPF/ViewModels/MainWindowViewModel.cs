@@ -347,7 +347,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     // Continuous measurements, finished or in progress, keep the partition result
                     // view instead of switching to the task result view.
                     if (partition.TestType != SuppTask.ContinuousMeasurement && partition.TestType != SuppTask.ContinuousMeasurementInProgress) ShowResultView = true; // show result view if task result view
-                    _projectService.CurrentProject.CurrentTestType = partition.TestType;
+                    _projectService.CurrentProject.SetRoomsAndTestType(partition.SourceRoom, partition.ReceiverRoom, partition.TestType);
                     _projectService.IsBusy = false;
                     // Continuous measurement partitions skip measurement selection here.
                     if (partition.TestType != SuppTask.ContinuousMeasurement) SetSelectedMeasurements([partition]);
