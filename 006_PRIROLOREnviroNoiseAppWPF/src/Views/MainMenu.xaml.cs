@@ -75,5 +75,13 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Views
             // With no demo item selected, a null URL is passed on to the command.
             m.DownloadAssessmentsDemoCommand.Execute(m.SelectedDemoDataItem?.Url);
         }
+
+        private void WeatherUnit_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            // The combo box has already written the chosen unit into the WeatherUnit; the command
+            // stores it. The first selection made when the list is filled is not a change.
+            if (e.RemovedItems.Count > 0)
+                ((MainMenuViewModel)DataContext).ChangedWeatherUnitCommand.Execute(((FrameworkElement)sender).DataContext);
+        }
     }
 }
