@@ -33,5 +33,11 @@ namespace DORRIBEX.Shared.WPF.Views
         {
             ViewModel.NewPassword = _passwordBox.Password;
         }
+
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Window.DialogResult cannot be bound; it is what the callers' ShowDialog() == true reads.
+            DialogResult = true;
+        }
     }
 }
