@@ -260,6 +260,31 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         }
         public MvxObservableCollection<short> DecimalPlaces { get; set; }
         public IProgramSettings ProgramSettings { get; }
+
+        public MainMenuViewModel(IMvxTextProvider textProvider)
+        {
+            _textProvider = textProvider;
+            Languages = new MvxObservableCollection<LanguageEntry>();
+            ProgramSettings = Mvx.IoCProvider.Resolve<IProgramSettings>();
+            ProgramSettings.LanguageChanged += ProgramSettings_LanguageChanged;
+            // The demo items and theme list come first: the theme setter refreshes the demo images,
+            // and a language change from GetSupportedUILanguages rebuilds both.
+            BuildDemoDataItems();
+            ThemeModes = new MvxObservableCollection<AppThemeEntry>();
+            SetAppThemeModes();
+            GetSupportedUILanguages();
+            AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+            AppProductVersion = GetInformationalVersion(Assembly.GetExecutingAssembly());
+            WeatherUnits = new MvxObservableCollection<WeatherUnit>(ProgramSettings.WeatherUnits);
+            DecimalPlaces = new MvxObservableCollection<short> { 0, 1, 2 };
+            SelectedDecimalPlaces = ProgramSettings.CurrentDecimalPlaces;
+            Prefer10ms = ProgramSettings.Prefer10ms;
+            ImpulseDecimation = ProgramSettings.ImpulseDecimation;
+            ConnectionOptionsHttp = ProgramSettings.ConnectionOptionsHttp;
+            UseEngineeringUnit = ProgramSettings.UseEngineeringUnit;
+            UnitPossibilities = new MvxObservableCollection<VibrationUnitItem>(UnitHelper.VibrationUnitItems);
+            VibrationUnit = UnitPossibilities.FirstOrDefault(x => x.Unit == ProgramSettings.VibrationUnit) ?? UnitPossibilities.First();
+        }
         public bool EnableAnalytics
         {
             // With no analytics service, reads as off and writes are ignored.

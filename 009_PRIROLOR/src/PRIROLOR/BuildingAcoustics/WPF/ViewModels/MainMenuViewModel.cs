@@ -386,10 +386,28 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         public MainMenuViewModel(IMvxTextProvider textProvider)
         {
             _textProvider = textProvider;
+            Languages = new MvxObservableCollection<LanguageEntry>();
             ProgramSettings = Mvx.IoCProvider.Resolve<IProgramSettings>();
             ProgramSettings.LanguageChanged += ProgramSettings_LanguageChanged;
             ThemeModes = new MvxObservableCollection<AppThemeEntry>();
+            // The demo items come before the theme (its setter refreshes their images), and both
+            // lists and the uncertainty before GetSupportedUILanguages, whose language change
+            // rebuilds them.
             BuildDemoDataItems();
+            SetAppThemeModes();
+            // SetUncertainty falls back to index 1 on its first fill, so the saved situation is
+            // read before and selected again after it.
+            int situation = ProgramSettings.Situation;
+            SetUncertainty();
+            SelectedSituation = Situations[situation];
+            GetSupportedUILanguages();
+            AppVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString(3);
+            AppProductVersion = GetInformationalVersion(Assembly.GetExecutingAssembly());
+            DecimalPlaces = new MvxObservableCollection<short> { 0, 1, 2 };
+            SelectedDecimalPlaces = ProgramSettings.CurrentDecimalPlaces;
+            ShowStandardDeviation = ProgramSettings.ShowStandardDeviation;
+            UseImperialUnits = ProgramSettings.UseImperialUnits;
+            ConnectionOptionsHttp = ProgramSettings.ConnectionOptionsHttp;
         }
 
         public bool EnableAnalytics
