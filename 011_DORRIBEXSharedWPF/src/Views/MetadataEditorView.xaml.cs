@@ -16,6 +16,7 @@ namespace DORRIBEX.Shared.WPF.Views
             DataContext = viewModel;
             _viewModel = viewModel;
             _viewModel.MetadataWindow = this;
+            _viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MetadataEditorViewModelWpf.DialogResult) && _viewModel.DialogResult != null) DialogResult = _viewModel.DialogResult; };
             InitializeComponent();
 
             // The window icon is replaced by an inverted copy of the one set in XAML, so this must

@@ -27,6 +27,7 @@ namespace DORRIBEX.Shared.WPF.Views
             Icon = Helpers.ImageHelper.InvertImage(Icon);
             Owner = owner;
             ViewModel.MyView = this;
+            ViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PartitionOrderViewModel.DialogResult) && ViewModel.DialogResult != null) DialogResult = ViewModel.DialogResult; };
             ViewModel.SetPartitionList(partitionList);
             Listbox1.Focus();
         }

@@ -14,6 +14,7 @@ namespace DORRIBEX.Shared.WPF.Views
             DataContext = partitionViewModel;
             InitializeComponent();
             partitionViewModel.MyView = this;
+            partitionViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ViewModels.PartitionViewModel.DialogResult) && partitionViewModel.DialogResult != null) DialogResult = partitionViewModel.DialogResult; };
 
             Icon = Helpers.ImageHelper.InvertImage(Icon);
         }

@@ -21,5 +21,6 @@ public partial class RoomOptionSelectorView : BKDialog
 
         // Icon is read after InitializeComponent, since the XAML is what sets it.
         Icon = ImageHelper.InvertImage(Icon);
+        roomOptionSelectorViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(RoomOptionSelectorViewModel.DialogResult) && roomOptionSelectorViewModel.DialogResult != null) DialogResult = roomOptionSelectorViewModel.DialogResult; };
     }
 }

@@ -20,6 +20,7 @@ public partial class RoomView : BKDialog
 
         Icon = ImageHelper.InvertImage(Icon);
         roomViewModel.MyView = this;
+        roomViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(RoomViewModel.DialogResult) && roomViewModel.DialogResult != null) DialogResult = roomViewModel.DialogResult; };
     }
 
     // Only for design mode

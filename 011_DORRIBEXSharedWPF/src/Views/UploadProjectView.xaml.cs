@@ -44,6 +44,7 @@ namespace DORRIBEX.Shared.WPF.Views
             ViewModel.ShowStatusMessagebox += ViewModelShowStatusMessagebox;
             ViewModel.NeedPassword -= ViewModel_NeedPassword;
             ViewModel.NeedPassword += ViewModel_NeedPassword;
+            ViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(UploadProjectViewModel.DialogResult) && ViewModel.DialogResult != null) DialogResult = ViewModel.DialogResult; };
         }
 
         #region EventHandler

@@ -18,6 +18,7 @@ namespace DORRIBEX.Shared.WPF.Views.Wizard
             // The data context is in place when the XAML bindings are created.
             DataContext = _projectSetupWizardViewModel = projectSetupWizardViewModel;
             projectSetupWizardViewModel.MyView = this;
+            projectSetupWizardViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ProjectSetupWizardViewModel.DialogResult) && projectSetupWizardViewModel.DialogResult != null) DialogResult = projectSetupWizardViewModel.DialogResult; };
             InitializeComponent();
             Icon = Helpers.ImageHelper.InvertImage(Icon);
         }
