@@ -37,6 +37,7 @@ namespace DORRIBEX.Shared.WPF.Views
         private void OverlayMouseMove(object sender, MouseEventArgs e) => _profileAudioViewModel.OverlayMouseMove(sender, e);
         private void OverlayLeftMouseDown(object sender, MouseButtonEventArgs e) => _profileAudioViewModel.OverlayMouseDown(sender, e);
         private void OverlayLeftButtonUp(object sender, MouseButtonEventArgs e) => _profileAudioViewModel.OverlayMouseUp(sender, e);
+        private void MeasurementList_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e) => (DataContext as MeasurementListViewModel)?.AutoGeneratingColumnCommand.Execute(e);
 
     }
 }

@@ -27,6 +27,8 @@ namespace DORRIBEX.Shared.WPF.Views
             _viewModel.DataTable = _grid;
         }
 
+        private void Grid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e) => (DataContext as PartitionResultViewModel)?.AutoGeneratingColumnCommand.Execute(e);
+
 
         private void PART_Text_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
