@@ -24,6 +24,8 @@ namespace DORRIBEX.Shared.WPF.Views
             InitializeComponent();
             Owner = owner;
             Icon = ImageHelper.InvertImage(BKIcons.Edit);
+            // The view model's DialogResult (set by ClickActionCommand) closes the dialog with that result.
+            ViewModel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(ViewModel.DialogResult)) DialogResult = ViewModel.DialogResult; };
 
             // Focus on name
             NameTextBox.Focus();

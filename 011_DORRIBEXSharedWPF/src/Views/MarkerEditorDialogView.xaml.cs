@@ -25,6 +25,8 @@ public partial class MarkerEditorDialogView : BKDialog
 
         Owner = owner;
         Icon = ImageHelper.InvertImage(BKIcons.Edit);
+        // The view model's DialogResult (set by ClickActionCommand) closes the dialog with that result.
+        ViewModel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(ViewModel.DialogResult)) DialogResult = ViewModel.DialogResult; };
 
         // Unsubscribing first keeps a single handler attached even if this code runs again on the
         // same view model.

@@ -218,6 +218,9 @@ public partial class MeasurementView : BKPanel
         MeasurementViewModel.SetTablecursor();
     }
 
+    // Column headers and visibility come from the view model's column descriptions.
+    private void MainDataGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e) => MeasurementViewModel.AutoGeneratingColumnCommand.Execute(e);
+
     private void MainDataGrid_GotFocus(object sender, RoutedEventArgs e)
     {
         MeasurementViewModel.Focused = true;
