@@ -2,6 +2,7 @@ using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using MvvmCross;
 using MvvmCross.Localization;
@@ -17,7 +18,7 @@ public class MeasurementListTests
     [SetUp]
     public void SetUp()
     {
-        var ioc = Core.Wire();
+        var ioc = Core.Wire(BkApplication.BuildingAcoustic);
         _service = new BaProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
         ioc.RegisterSingleton<Services.IProjectService>(_service);
         ioc.RegisterSingleton<IBaProjectService>(_service);
@@ -34,9 +35,11 @@ public class MeasurementListTests
     }
 
     [Test]
-    public void MeasurementList_SelectRenameAndDeleteWithItsFiles()
+    public void MeasurementList_OpenSelectRenameAndDeleteWithItsFiles()
     {
-        var measurement = Core.AddMeasurement(_project);
+        var measurement = Measurements.Open(_project, 62.29f, 50, 59, 68);
+        Assert.That((measurement.UnexpectedException, measurement.BroadbandBufferTotal.Single().Value, measurement.BroadbandBuffer.Single().Value),
+            Is.EqualTo(((Exception)null, 62.29f, new[] { 50f, 59f, 68f })));
         var selectionChanges = 0;
         _service.SelectedMeasurementsChanged += (_, _) => selectionChanges++;
         _service.SelectedMeasurements.Add(measurement);

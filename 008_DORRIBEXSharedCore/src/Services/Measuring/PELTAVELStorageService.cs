@@ -113,7 +113,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
                 if (string.IsNullOrEmpty(totalFile))
                     return;
 
-                using var storage = Storage.Open(totalFile, StreamMode.RandomRead, false);
+                using var storage = Storage.Open(totalFile, StreamMode.RandomRead, true);
                 ReadPeltavelFile(storage, measurement, false);
 
             }
@@ -158,7 +158,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
                 return (null, null, null, null, null, DateTime.MinValue, TimeSpan.Zero,
                     (0, SignatureCheck.Ok, null));
 
-            using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, false))
+            using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, true))
             {
                 (columns, totalColumnValues, totalSpectrums, spectrumLimitValuesMinus,
                         spectrumLimitValuesPlus, firstDataTime, blockSize, var fileInfo) =
@@ -221,7 +221,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         if (string.IsNullOrEmpty(totalFile))
             return null;
 
-        using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, false))
+        using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, true))
         {
             // Only the first table's sequences are returned. With no tables the result is null,
             // not an empty list.
@@ -279,7 +279,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         // are returned.
         if (File.Exists(actualFile))
         {
-            using (var storage = Storage.Open(actualFile, StreamMode.RandomRead, false))
+            using (var storage = Storage.Open(actualFile, StreamMode.RandomRead, true))
             {
                 (columns, totalColumnValues, totalSpectrums, spectrumLimitValuesMinus,
                         spectrumLimitValuesPlus, firstDataTime, blockSize, var fileinfo) =
