@@ -55,8 +55,8 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
                     MainGrid.ColumnDefinitions.RemoveAt(4);
                     MainGrid.ColumnDefinitions.RemoveAt(3);
 
-                    SplitterToneTable.SetValue(Grid.RowProperty, 100);
-                    ToneTable.SetValue(Grid.RowProperty, 100);
+                    SplitterToneTable.SetValue(Grid.ColumnProperty, 100);
+                    ToneTable.SetValue(Grid.ColumnProperty, 100);
 
                     toneTableView.Visibility = Visibility.Collapsed;
                     SplitterToneTable.Visibility = Visibility.Collapsed;
@@ -118,8 +118,8 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
                     SplitterToneTable.Visibility = Visibility.Visible;
                     MainGrid.ColumnDefinitions.Insert(offset, _columnDefinitions[3]);
                     MainGrid.ColumnDefinitions.Insert(offset + 1, _columnDefinitions[4]);
-                    SplitterToneTable.SetValue(Grid.RowProperty, offset);
-                    ToneTable.SetValue(Grid.RowProperty, offset + 1);
+                    SplitterToneTable.SetValue(Grid.ColumnProperty, offset);
+                    ToneTable.SetValue(Grid.ColumnProperty, offset + 1);
                 }
                 else
                 {
@@ -129,8 +129,8 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
                     // offset + 1 is removed before offset so the second index stays valid.
                     MainGrid.ColumnDefinitions.RemoveAt(offset + 1);
                     MainGrid.ColumnDefinitions.RemoveAt(offset);
-                    SplitterToneTable.SetValue(Grid.RowProperty, 100);
-                    ToneTable.SetValue(Grid.RowProperty, 100);
+                    SplitterToneTable.SetValue(Grid.ColumnProperty, 100);
+                    ToneTable.SetValue(Grid.ColumnProperty, 100);
                 }
             }
         }

@@ -18,9 +18,8 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
     {
         public SpectrumView()
         {
-            // The view model is set before InitializeComponent so bindings in the markup resolve
-            // against it at once.
-            DataContext = Mvx.IoCProvider.IoCConstruct<SpectrumViewModel>();
+            // The DataContext is the SpectrumViewModel its parent binds in
+            // (SpectrumGroupViewModel.SpectrumGraphViewModel).
             InitializeComponent();
         }
     }

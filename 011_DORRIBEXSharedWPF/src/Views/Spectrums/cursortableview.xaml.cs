@@ -20,6 +20,10 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
         /// </summary>
         private void DirMouseWheel(object sender, MouseWheelEventArgs e)
                 => ((CursorTableViewModel)DataContext).DirMouseWheel(sender, e);
+
+        // Column headers come from the view model (text keys, or blank when it asks for none).
+        private void CursorTableGrid_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e)
+                => ((CursorTableViewModel)DataContext).AutoGeneratingColumnCommand.Execute(e);
         
     }
 }
