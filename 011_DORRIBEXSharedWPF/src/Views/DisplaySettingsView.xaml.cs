@@ -43,6 +43,15 @@ namespace DORRIBEX.Shared.WPF.Views
             }
         }
 
+        /// <summary>
+        /// A click on a colour table goes to the view model with the table's tab key (its Tag); a
+        /// left click on a colour swatch opens the colour dialog there.
+        /// </summary>
+        private void ColorGrid_MouseUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            _viewModel.MouseUpCommand.Execute(new object[] { e, (string)((BKDataGrid)sender).Tag });
+        }
+
         private void PART_Text_SelectionWidthChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_lineStyleGrid.CurrentColumn != null && e.AddedItems.Count == 1)
