@@ -41,6 +41,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
         }
 
+        /// <summary>The stored report settings (logo, signature, test institute, included pages) that the report reads.</summary>
+        public IProgramSettings ProgramSettings => _programSettings;
+
         /// <summary>The building acoustics tree node (partition) whose report is set up.</summary>
         public TreeViewNode SelectedNode
         {

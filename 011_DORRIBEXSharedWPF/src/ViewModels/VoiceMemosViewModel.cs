@@ -1,3 +1,4 @@
+using MvvmCross;
 using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Plugin.Messenger;
@@ -9,6 +10,7 @@ using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using System.Windows.Input;
@@ -28,6 +30,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private VoiceMemoListEntry _selectedMemo;
         protected readonly IMvxTextProvider _textProvider;
         private ICommand _clickHelpCommand;
+        private IAudioPlayerService _audioPlayer;
 
         public ObservableCollection<VoiceMemoListEntry> VoiceMemos
         {
@@ -240,6 +243,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // The old entries are released only after the new list is built, so the previous
             // selection path is already saved.
             ReleaseResources();
+            foreach (var memo in newMemos)
+                memo.PropertyChanged += Memo_PropertyChanged;
             VoiceMemos = newMemos;
 
             // restore value that was selected previously
@@ -252,6 +257,46 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SelectedMemo = memoToSelect;
             }
             RaisePropertyChanged(() => AnyVoiceMemos);
+        }
+
+        /// <summary>
+        /// A memo's play button plays its file through the app's audio player service, from the
+        /// memo's position; releasing the button, or playing another memo, stops it.
+        /// </summary>
+        private void Memo_PropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName != nameof(VoiceMemoListEntry.IsPlaying) || sender is not VoiceMemoListEntry memo)
+                return;
+            if (_audioPlayer == null)
+            {
+                if (!Mvx.IoCProvider.TryResolve(out _audioPlayer))
+                    return;
+                _audioPlayer.StateChanged += AudioPlayer_StateChanged;
+            }
+
+            if (memo.IsPlaying)
+            {
+                // Stopped first, so the memo playing until now is told so before the new one owns
+                // the player.
+                _audioPlayer.Stop();
+                _audioPlayer.IsMeasurementPlayback = false;
+                if (_audioPlayer.SetDataSource(memo.FilePath, memo))
+                {
+                    _audioPlayer.CurrentPosition = (int)(memo.PositionInSeconds * 1000);
+                    _audioPlayer.Play();
+                }
+                else
+                    memo.IsPlaying = false;
+            }
+            else if (_audioPlayer.PlayingContext == memo)
+                _audioPlayer.Stop();
+        }
+
+        /// <summary>The end of the file (or a stop from elsewhere) releases the memo's play button.</summary>
+        private void AudioPlayer_StateChanged(object sender, AudioPlayerServiceStateEventArgs e)
+        {
+            if (e.State == AudioPlayerState.Stopped && _audioPlayer.PlayingContext is VoiceMemoListEntry memo)
+                memo.IsPlaying = false;
         }
 
         protected override void DeleteAnnotation(object sender)

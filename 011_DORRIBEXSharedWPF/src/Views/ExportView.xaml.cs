@@ -13,6 +13,8 @@ namespace DORRIBEX.Shared.WPF.Views
 			this.DataContext = viewModel;
 			InitializeComponent();
 			Icon = ImageHelper.InvertImage(BKIcons.Export);
+			// ClickActionCommand sets DialogResult when the export starts, which closes the dialog.
+			viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ExportViewModel.DialogResult) && viewModel.DialogResult != null) DialogResult = viewModel.DialogResult; };
         }
     }
 }

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PRIROLOR.Platform.Presentation.WPFStyles;
+using DORRIBEX.Shared.WPF.ViewModels;
 
 namespace DORRIBEX.Shared.WPF.Views
 {
@@ -15,6 +16,9 @@ namespace DORRIBEX.Shared.WPF.Views
 
         private void NoteListView_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            // The view model marks and reports the notes now selected in the list.
+            (DataContext as NotesViewModel)?.SelectionChangedCommand.Execute(NoteListView.SelectedItems);
+
             // RemovedItems-only changes, such as clearing the selection, need no scrolling.
             if (e.AddedItems.Count > 0)
             {

@@ -8,7 +8,7 @@ namespace DORRIBEX.Shared.WPF.Views
     public partial class SidebarVoiceMemosView : UserControl
     {
         /// <summary>
-        /// Only loads the XAML, whose content is an empty grid, with no wiring in code.
+        /// Only loads the XAML, with no wiring in code.
         /// </summary>
         public SidebarVoiceMemosView()
         {
