@@ -24,6 +24,8 @@ namespace DORRIBEX.Shared.WPF.Views
 			Closing += EULA_Closing;
 
 			Icon = ImageHelper.InvertImage(BKIcons.EULA);
+			// The view model's DialogResult (set by AcceptEulaCommand) closes the dialog with that result.
+			vm.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vm.DialogResult)) DialogResult = vm.DialogResult; };
 		}
 
 		private void EULA_Closing(object sender, CancelEventArgs e)
