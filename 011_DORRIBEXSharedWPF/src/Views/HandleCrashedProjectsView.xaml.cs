@@ -23,6 +23,8 @@ namespace DORRIBEX.Shared.WPF.Views
 
             InitializeComponent();
             Icon = ImageHelper.InvertImage(BKIcons.AdminShield);
+            // The view model's DialogResult (set by Open, double-click, or Delete of the last entry) closes the dialog with that result.
+            viewModel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(viewModel.DialogResult)) DialogResult = viewModel.DialogResult; };
         }
     }
 }
