@@ -16,6 +16,9 @@ namespace DORRIBEX.Shared.WPF.Views
 			DataContext = new ExitSaveViewModel();
 			InitializeComponent();
 			Icon = ImageHelper.InvertImage(BKIcons.Save);
+			// The view model's DialogResult (set by Save or Don't save) closes the dialog with that result.
+			var vm = (ExitSaveViewModel)DataContext;
+			vm.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(vm.DialogResult)) DialogResult = vm.DialogResult; };
 		}
 	}
 }
