@@ -26,6 +26,8 @@ namespace DORRIBEX.Shared.WPF.Views
             _passwordBox.PasswordChanged += PasswordBox_PasswordChanged;
 
             Icon = ImageHelper.InvertImage(BKIcons.Lock);
+            // The view model's DialogResult (set by ClickActionCommand) closes the dialog with that result.
+            ViewModel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(ViewModel.DialogResult)) DialogResult = ViewModel.DialogResult; };
         }
 
         private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
