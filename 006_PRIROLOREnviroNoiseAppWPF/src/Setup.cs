@@ -52,6 +52,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             base.LoadPlugins(pluginManager);
         }
 
+        protected override IMvxPluginConfiguration GetPluginConfiguration(Type plugin)
+        {
+            // The settings store keeps its values in Documents\Building Acoustics Partner\EnviroNoisePartner.xml.
+            return plugin == typeof(Cheesebaron.MvxPlugins.Settings.Plugin) ? new Cheesebaron.MvxPlugins.Settings.WpfCheeseSettingsConfiguration { SettingsFileName = "EnviroNoisePartner" } : null;
+        }
+
         protected override ILoggerProvider CreateLogProvider()
         {
             // Logging is routed to Serilog for MvvmCross and Microsoft.Extensions.Logging
@@ -104,6 +110,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             Mvx.IoCProvider.RegisterSingleton(textProvider);
             var programSettings = new EnviroNoiseProgramSettings(textProvider);
             Mvx.IoCProvider.RegisterSingleton<IProgramSettings>(programSettings);
+            Mvx.IoCProvider.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
             var saveAndLoad = new SaveAndLoadSLM(programSettings, "Enviro Noise Partner");
             Mvx.IoCProvider.RegisterSingleton<ISaveAndLoad>(saveAndLoad);
             var projectService = new DORRIBEX.Shared.Core.EnviroNoise.Services.EnvProjectService(saveAndLoad, textProvider, Mvx.IoCProvider.Resolve<ISettings>(), Mvx.IoCProvider.Resolve<IDeviceInfo>());
@@ -113,7 +120,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             Mvx.IoCProvider.RegisterSingleton<IGraphColorSettings>(() => new GraphColorSettings(textProvider, projectService, "Enviro Noise Partner"));
             Mvx.IoCProvider.RegisterSingleton<IHelpService>(() => new HelpService(programSettings));
             Mvx.IoCProvider.RegisterSingleton<IOpenSourceRepository>(() => new OpenSourceRepository(new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("OpenSourceLicences.json")).ReadToEnd()));
-            Mvx.IoCProvider.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
+            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IDialogMessageService, DialogMessageService>();
+            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IInstrumentLogService, InstrumentLogService>();
+            var analyticsService = new AnalyticsService(string.Empty, Mvx.IoCProvider.Resolve<ISettings>(), Mvx.IoCProvider.Resolve<IAppDetails>());
+            Mvx.IoCProvider.RegisterSingleton<IAnalyticsService>(analyticsService);
+            DORRIBEX.Shared.Core.Helpers.AnalyticsHelper.AnalyticsService = analyticsService;
         }
     }
 }

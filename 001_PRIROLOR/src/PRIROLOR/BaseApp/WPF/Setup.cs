@@ -45,6 +45,12 @@ namespace PRIROLOR.BaseApp.WPF
             base.LoadPlugins(pluginManager);
         }
 
+        protected override IMvxPluginConfiguration GetPluginConfiguration(Type plugin)
+        {
+            // The settings store keeps its values in Documents\Building Acoustics Partner\NoisePartner.xml.
+            return plugin == typeof(Cheesebaron.MvxPlugins.Settings.Plugin) ? new Cheesebaron.MvxPlugins.Settings.WpfCheeseSettingsConfiguration { SettingsFileName = "NoisePartner" } : null;
+        }
+
         protected override ILoggerProvider CreateLogProvider()
         {
             return new Serilog.Extensions.Logging.SerilogLoggerProvider();
@@ -103,6 +109,7 @@ namespace PRIROLOR.BaseApp.WPF
             ioc.RegisterSingleton(textProvider);
             var programSettings = new ProgramSettings(textProvider, "Noise Partner");
             ioc.RegisterSingleton<IProgramSettings>(programSettings);
+            ioc.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
             var saveAndLoad = new SaveAndLoadSLM(programSettings, "Noise Partner");
             ioc.RegisterSingleton<ISaveAndLoad>(saveAndLoad);
             var projectService = new ProjectService(saveAndLoad, textProvider, ioc.Resolve<ISettings>());
@@ -111,7 +118,11 @@ namespace PRIROLOR.BaseApp.WPF
             ioc.RegisterSingleton<IGraphColorSettings>(() => new GraphColorSettings(textProvider, projectService, "Noise Partner"));
             ioc.RegisterSingleton<IHelpService>(() => new HelpService(programSettings));
             ioc.RegisterSingleton<IOpenSourceRepository>(() => new OpenSourceRepository(new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("OpenSourceLicences.json")).ReadToEnd()));
-            ioc.RegisterSingleton<IProgressService>(() => new ProgressService(textProvider));
+            ioc.LazyConstructAndRegisterSingleton<IDialogMessageService, DialogMessageService>();
+            ioc.LazyConstructAndRegisterSingleton<IInstrumentLogService, InstrumentLogService>();
+            var analyticsService = new AnalyticsService(string.Empty, ioc.Resolve<ISettings>(), ioc.Resolve<IAppDetails>());
+            ioc.RegisterSingleton<IAnalyticsService>(analyticsService);
+            DORRIBEX.Shared.Core.Helpers.AnalyticsHelper.AnalyticsService = analyticsService;
         }
     }
 }

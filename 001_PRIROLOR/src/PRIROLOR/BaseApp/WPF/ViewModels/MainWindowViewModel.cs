@@ -709,13 +709,14 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             await Task.Delay(1);
             var activeProcesses = Process.GetProcesses();
             // Every sibling of this instance's app-data folder is scanned, so projects left behind
-            // by other instances are found too. Each sibling is expected to contain a "Projects"
-            // subfolder.
+            // by other instances are found too. A sibling without a "Projects" subfolder is
+            // skipped.
             var appFolders = Directory.GetDirectories(Directory.GetParent(_saveAndLoad.AppDataBaseFolder).FullName);
             var crashedProjects = new List<string>();
 
             foreach (var appFolder in appFolders)
             {
+                if (!Directory.Exists(Path.Combine(appFolder, "Projects"))) continue;
                 var projects = Directory.GetDirectories(Path.Combine(appFolder, "Projects"));
                 foreach (var project in projects)
                 {
