@@ -43,6 +43,12 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         base.LoadPlugins(pluginManager);
     }
 
+    protected override IMvxPluginConfiguration GetPluginConfiguration(Type plugin)
+    {
+        // The settings store keeps its values in Documents\Building Acoustics Partner\UserPrefs.xml.
+        return plugin == typeof(Cheesebaron.MvxPlugins.Settings.Plugin) ? new Cheesebaron.MvxPlugins.Settings.WpfCheeseSettingsConfiguration { SettingsFileName = "UserPrefs" } : null;
+    }
+
     protected override Microsoft.Extensions.Logging.ILoggerProvider CreateLogProvider()
     {
         return new Serilog.Extensions.Logging.SerilogLoggerProvider();
@@ -125,6 +131,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         Mvx.IoCProvider.RegisterSingleton<MvvmCross.Localization.IMvxTextProvider>(() => _resxTextProvider);
         var analyticsService = new DORRIBEX.Shared.WPF.Services.AnalyticsService(string.Empty, Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.Settings.ISettings>(), Mvx.IoCProvider.Resolve<DORRIBEX.Shared.Core.Services.IAppDetails>());
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IAnalyticsService>(() => analyticsService);
+        DORRIBEX.Shared.Core.Helpers.AnalyticsHelper.AnalyticsService = analyticsService;
 
         // The same text provider is registered under its concrete type too, for callers that need
         // ResxTextProvider directly.
@@ -134,6 +141,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
 
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IProgramSettings>(() => _programSettings);
 
+        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProgressService>(() => new DORRIBEX.Shared.WPF.Services.ProgressService(_resxTextProvider));
         var _saveAndLoad = new DORRIBEX.Shared.WPF.Services.SaveAndLoadSLM(_programSettings, "Building Acoustics Partner");
 
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.ISaveAndLoad>(() => _saveAndLoad);
@@ -150,8 +158,9 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
         Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.WPF.Services.ICopyPasteService, DORRIBEX.Shared.WPF.Services.CopyPasteService>();
         Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.Core.Services.IAudioPlayerService, DORRIBEX.Shared.WPF.Services.AudioPlayerService>();
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.WPF.Services.IHelpService>(() => new DORRIBEX.Shared.WPF.Services.HelpService(_programSettings));
-        Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IProgressService>(() => new DORRIBEX.Shared.WPF.Services.ProgressService(_resxTextProvider));
         Mvx.IoCProvider.RegisterSingleton<DORRIBEX.Shared.Core.Services.IPermissionService>(() => new DORRIBEX.Shared.WPF.Services.PermissionService());
+        Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.Core.Services.IDialogMessageService, DORRIBEX.Shared.Core.Services.DialogMessageService>();
+        Mvx.IoCProvider.LazyConstructAndRegisterSingleton<DORRIBEX.Shared.Core.Services.IInstrumentLogService, DORRIBEX.Shared.WPF.Services.InstrumentLogService>();
     }
 
 }

@@ -589,6 +589,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             foreach (var appFolder in appFolders)
             {
                 // Step through currently living apps
+                if (!Directory.Exists(Path.Combine(appFolder, "Projects"))) continue;
                 var projects = Directory.GetDirectories(Path.Combine(appFolder, "Projects"));
                 foreach (var project in projects)
                 {
