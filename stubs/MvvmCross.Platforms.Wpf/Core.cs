@@ -91,7 +91,7 @@ namespace MvvmCross.Platforms.Wpf.Core
             if (IsOnMainThread)
                 Run();
             else
-                _dispatcher.BeginInvoke((Action)Run);
+                _dispatcher.Invoke(Run);
             return true;
         }
     }

@@ -230,10 +230,8 @@ namespace MvvmCross.ViewModels
         public virtual void AddRange(IEnumerable<T> items)
         {
             ArgumentNullException.ThrowIfNull(items);
-            using (SuppressEvents())
-                foreach (var item in items.ToList())
-                    Add(item);
-            RaiseReset();
+            foreach (var item in items.ToList())
+                Add(item);
         }
 
         public virtual void RemoveItems(IEnumerable<T> items)
