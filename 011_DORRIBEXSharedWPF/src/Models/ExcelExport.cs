@@ -1432,7 +1432,7 @@ namespace DORRIBEX.Shared.WPF.Models
 		private void ExportParameterSpectrumExcel(SheetsEnum sheet, CPBSpectrum spectrum, string lNName = null)
 		{
 			var axisDescriptor = spectrum.AxisDescriptor;
-			if (axisDescriptor.AxisType == AxisType.SpectrumFrequencyCpb || axisDescriptor.AxisType == AxisType.SpectrumFrequencyFft)
+			if (axisDescriptor.AxisType == AxisType.CPB10 || axisDescriptor.AxisType == AxisType.CPB2 || axisDescriptor.AxisType == AxisType.SpectrumFrequencyFft)
 			{
 				// Spectra with a delta of 1 get the "_O" suffix in their column names.
 				var oct = axisDescriptor.Delta == 1 ? "_O" : "";
