@@ -1,3 +1,5 @@
+using MvvmCross;
+using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Models;
@@ -5,8 +7,10 @@ using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
+using DORRIBEX.Shared.WPF.Views;
 using System.Linq;
 using System.Windows;
+using System.Windows.Input;
 
 namespace DORRIBEX.Shared.WPF.ViewModels.Wizard
 {
@@ -41,8 +45,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels.Wizard
         private SetupRoomsViewModel _setupRoomsViewModel;
         public SetupRoomsViewModel SetupRoomsViewModel { get => _setupRoomsViewModel; }
 
+        private readonly IMvxMessenger _messenger;
+        private ICommand? _newRoomCommand;
+        public ICommand NewRoomCommand => _newRoomCommand ??= new MvxCommand(NewRoom);
+
         public ProjectSetupRoomsViewModel(IMvxTextProvider textProvider, IProjectService projectService, IMvxMessenger messenger, IProgramSettings programSettings) : base(textProvider)
         {
+            _messenger = messenger;
             _setupRoomsViewModel = new SetupRoomsViewModel(projectService, messenger, textProvider, programSettings);
 
             SetupRoomsViewModel.SetMinTableWidth(122);
@@ -60,6 +69,23 @@ namespace DORRIBEX.Shared.WPF.ViewModels.Wizard
             SetupRoomsViewModel.RefreshTable();
 
             Description = string.Empty;
+        }
+
+        /// <summary>
+        /// As the main window's NewRoom: the room dialog adds the room to the project, and the
+        /// RoomChanged message makes the wizard rebuild its rooms and partitions tables.
+        /// </summary>
+        private void NewRoom()
+        {
+            RoomViewModel vm = Mvx.IoCProvider.IoCConstruct<RoomViewModel>();
+            RoomView view = new(vm)
+            {
+                Owner = ParentWindow,
+                ShowInTaskbar = false,
+            };
+
+            if (view.ShowDialog() is true)
+                _messenger.Publish(new ParameterChangedMessage(this, ParameterChanged.RoomChanged, vm.Room));
         }
 
         private void SetUnits(IProgramSettings programSettings)
