@@ -1,5 +1,6 @@
 using MvvmCross;
 using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -69,6 +70,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             CancelManualScaleCommand = new MvxCommand(CancelManualScale);
 
             PlotModel.MouseDown += PlotModelMouseDown;
+            PlotModel.MouseMove += PlotModelMouseMove;
+            PlotModel.MouseUp += PlotModelMouseUp;
             PlotModel.MouseLeave += PlotModel_MouseLeave;
             PlotModel.TouchStarted += PlotModel_TouchStarted;
             PlotModel.TouchDelta += PlotModel_TouchDelta_Decay;
@@ -394,8 +397,49 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 PlotModel.HideDBMinMax();
         }
 
+        private DecayFunction DrawnDecayFunction => _decay?.RangeFunctions?.OfType<DecayFunction>().FirstOrDefault();
+
+        /// <summary>
+        /// A left press on one of the two vertical lines of the drawn regression line selects it
+        /// for dragging; the press is then kept from the plot's own handling.
+        /// </summary>
         private void PlotModelMouseDown(object sender, OxyMouseDownEventArgs e)
         {
+            if (!ShowRegression || e.ChangedButton != OxyMouseButton.Left || DrawnDecayFunction == null)
+                return;
+            var line = PlotModel.GetDecayPointVerticalLine(e.Position);
+            if (line == null)
+                return;
+            DecaylLineSelected = (string)line.Tag == "RegressionLine2" ? DecayEditLineEnum.Second : DecayEditLineEnum.First;
+            ShowRegressionLine(_decay, DecaylLineSelected);
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Dragging moves the selected end of the regression line to the pointer's time.
+        /// </summary>
+        private void PlotModelMouseMove(object sender, OxyMouseEventArgs e)
+        {
+            var decayFunction = DrawnDecayFunction;
+            if (DecaylLineSelected == DecayEditLineEnum.None || decayFunction == null)
+                return;
+            decayFunction.EditRegression(DecaylLineSelected, PlotModel.InverseTransform(e.Position).X.ToDateTime());
+            ShowRegressionLine(_decay, DecaylLineSelected);
+            e.Handled = true;
+        }
+
+        /// <summary>
+        /// Releasing ends the edit: the edits are stored and the results recalculated.
+        /// </summary>
+        private void PlotModelMouseUp(object sender, OxyMouseEventArgs e)
+        {
+            if (DecaylLineSelected == DecayEditLineEnum.None)
+                return;
+            DecaylLineSelected = DecayEditLineEnum.None;
+            ShowRegressionLine(_decay, DecayEditLineEnum.NewRegression);
+            UpdateDecayEditedData(DrawnDecayFunction, false);
+            UpdateEvent?.Invoke(this, null);
+            e.Handled = true;
         }
 
         private void AutoScaledDBAxis(object sender, EventArgs e)
