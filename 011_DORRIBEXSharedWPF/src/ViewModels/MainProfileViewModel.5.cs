@@ -441,6 +441,6 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// The cast throws if PlotModel is any other plot model type.
         /// </summary>
         public MainProfilePlotModel MainProfilePlotModel => (MainProfilePlotModel)PlotModel;
-        public BkController PlotController { get; }
+        public BkController PlotController { get; } = new BkController();
     }
 }
