@@ -51,4 +51,27 @@ public class ResxTextProviderTests
         Assert.That(ProviderFor("pt-PT", "pt-BR").CurrentLanguage.Name, Is.EqualTo("pt-BR"));
         Assert.That(ProviderFor("pt-BR").CurrentLanguage.Name, Is.EqualTo("pt-PT"));
     }
+
+    [TestCase("CoreOfficeFilter", "*.np")]
+    [TestCase("EnviroNoiseOfficeFilter", "*.enp")]
+    [TestCase("BuildingAcousticsPartnerFilter", "*.ba")]
+    public void ProjectFilter_IsAFileDialogFilterOfTheAppsProjectFiles(string key, string pattern)
+    {
+        // FileDialog.Filter takes "name|pattern" pairs and throws ArgumentException on an odd number of parts.
+        var parts = ProviderFor("en-US").GetText("", "", key).Split('|');
+        Assert.That(parts.Length % 2, Is.Zero);
+        Assert.That(parts.Where((part, i) => i % 2 == 1), Is.EqualTo(new[] { pattern }));
+    }
+
+    [Test]
+    public void BuildingAcousticsPipe_TextsItMatchesResolve()
+    {
+        var provider = ProviderFor("en-US");
+        // 010's fixtures send SwitchSubTask*Reverberation and SwitchSubTask*Result; the pipe compares them with these texts.
+        Assert.That(provider.GetText("", "", "SubtaskHeaderReverberation"), Is.EqualTo("Reverberation"));
+        Assert.That(provider.GetText("", "", "SubtaskHeaderResult"), Is.EqualTo("Result"));
+        string[] keys = ["SubtaskHeaderLevels", "SubtaskHeaderList", "MeasurementsTask", "SetupTask", "ReportTab", "GeometrySettings",
+            "CalculationSettings", "RoomSettings", "ReportSettings", "Rooms", "Partitions", "Airborne", "Impact", "Facade"];
+        Assert.That(keys.Select(key => provider.GetText("", "", key)), Has.None.StartsWith("!"));
+    }
 }
