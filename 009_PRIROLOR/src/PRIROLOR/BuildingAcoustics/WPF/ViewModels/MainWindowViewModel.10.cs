@@ -140,9 +140,9 @@ internal partial class MainWindowViewModel : MvxViewModel
         }, true);
 
     /// <summary>
-    /// Removes each measurement from the visible list, the selection and the project, then deletes
-    /// its folder with all its contents. The project is marked dirty only for items that were
-    /// actually removed.
+    /// Removes each measurement from the visible list, then through the project service from the
+    /// selection, the project, its metadata and calculation file, and deletes its folder. The
+    /// project is marked dirty only for items that were actually removed.
     /// </summary>
     private void DeleteMeasurements(List<Measurement> measurementsToDelete)
     {
@@ -163,9 +163,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                 // left on disk.
                 if (item == null || !Measurements.Remove(item))
                     continue;
-                _projectService.SelectedMeasurements.Remove(selectedMeasurement);
-                _projectService.CurrentProject.Measurements.Remove(selectedMeasurement);
-                Directory.Delete(selectedMeasurement.MeasurementFolder, true);
+                _projectService.RemoveMeasurementFromProjectAndDeleteFiles(new DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata { CreationTime = selectedMeasurement.StartDateTimeOffset.DateTime, SerialNo = selectedMeasurement.SerialNumber }, _projectService.CurrentProject);
                 _projectService.CurrentProject.IsDirty = true;
             }
         }
