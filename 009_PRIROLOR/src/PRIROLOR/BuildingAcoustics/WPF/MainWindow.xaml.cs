@@ -175,6 +175,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF
 				node.OnRightClickEvent(node);
 		}
 
+		// SelectionChanged reads the selection through the dispatcher, after the grid has handed it to SelectedMeasurements.
+		private void MeasurementTable_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => _viewModel.SelectionChangedCommand.Execute(null);
+
 		private void TaskArea_DragOver(object sender, DragEventArgs e) => _viewModel.TaskAreaDragOverCommand.Execute(e);
 
 		private void TaskArea_Drop(object sender, DragEventArgs e) => _viewModel.DropCommand.Execute(e);

@@ -199,6 +199,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 // export with no loaded project never reaches the view model.
                                 if (MainWindow.TheMainWindow.MainWindowViewModel.ProjectService.CurrentProject != null)
                                 {
+                                    // Set before the export runs, so a TaskFailed that it raises at
+                                    // once (no partition selected) is not missed.
+                                    _waitingFor = @"TaskOK";
                                     MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                                     {
                                         // Exceptions thrown synchronously by Export are captured
@@ -218,7 +221,6 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                     {
                                         // Export finishes asynchronously. The reply depends on
                                         // whether TaskOK or TaskFailed is raised next.
-                                        _waitingFor = @"TaskOK";
                                         _waitForDone.Wait();
                                         if (_waitingFor == "TaskOK")
                                             ss.WriteString("OK");
@@ -466,6 +468,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 // surrounding whitespace.
                                 if (bool.TryParse(arguments[1], out bool toggleTableExpander))
                                 {
+                                    var expandable = true;
                                     MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                                     {
                                         switch (MainWindow.TheMainWindow.MainWindowViewModel.SelectedSubtaskIndex)
@@ -480,7 +483,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                                 MainWindow.TheMainWindow.MainWindowViewModel.ResultViewModel.TestToggleSubRowsOnTable(toggleTableExpander, arguments[2]);
                                                 break;
                                             default:
-                                                ss.WriteString($"Failed: View does not contain a table that allows expanding.");
+                                                expandable = false;
                                                 break;
                                         }
                                         // The Release runs in every branch, including the default
@@ -489,7 +492,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                     });
                                     _waitForDone.Wait();
 
-                                    ss.WriteString("OK");
+                                    ss.WriteString(expandable ? "OK" : "Failed: View does not contain a table that allows expanding.");
                                 }
                                 else
                                 {

@@ -310,6 +310,12 @@ internal partial class MainWindowViewModel : MvxViewModel
                 if (!ShowEmptyDataView)
                     SelectedTabTask = GetText("MeasurementsTask");
                 break;
+            // The rooms and partitions folders and the rooms the tree creates open on their setup
+            // tables.
+            case NodeType.Rooms or NodeType.Room or NodeType.Partitions or NodeType.Airborne or NodeType.Impact or NodeType.Facade:
+                TabTasks.Add(GetText("SetupTask"));
+                SelectedTabTask = GetText("SetupTask");
+                break;
             case NodeType.Setup:
                 TabTasks.Add(GetText("SetupTask"));
                 TabTasks.Add(GetText("MeasurementsTask"));

@@ -294,7 +294,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         {
             node.ExpandAll();
 
-            if (node.Type == NodeType.Results && selectPartition)
+            if (node.Type == NodeType.Partitions && selectPartition)
             {
                 partitionNode = node.FindFirstPartition();
             }

@@ -67,6 +67,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                     MessageBoxButton.OK,
                     BKMessageBoxIcons.Warning);
                 (ClickExportCommand as CommandHandler)?.SetCanExecute(true);
+                RaisePropertyChanged("TaskFailed");
                 return;
             }
 

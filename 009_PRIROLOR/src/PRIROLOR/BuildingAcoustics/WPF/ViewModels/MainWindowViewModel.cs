@@ -341,6 +341,9 @@ internal partial class MainWindowViewModel : MvxViewModel
                     Task.Run(async () =>
                     {
                         PartitionResultViewModel.SelectedNode = SelectedNode;
+                        // The Loading dialog below holds this setter until it is closed: it closes
+                        // once the partition result view has the node.
+                        if (Measurements.Count > 0) _progressService.Close();
                     });
                     if (Measurements.Count > 0) _progressService.ShowProgressDialog(ProgressDialogType.Load);
                     HideSetup = true;
@@ -357,7 +360,12 @@ internal partial class MainWindowViewModel : MvxViewModel
                     AllowDisplayFrequencies = false;
                     ShowCalculationSettings = true;
                     ShowResultView = false; // show not result view if no task result view
-                    if (Measurements.Count > 0 && SelectedTabTask == GetText("SetupTask")) _progressService.ShowProgressDialog(ProgressDialogType.Load);
+                    if (Measurements.Count > 0 && SelectedTabTask == GetText("SetupTask"))
+                    {
+                        // Nothing loads beside it here, so the Loading dialog closes as soon as it shows.
+                        _progressService.Close();
+                        _progressService.ShowProgressDialog(ProgressDialogType.Load);
+                    }
                     // The room background node shares the room handling, except that its result
                     // view is reset, the setup stays visible and room settings are disabled. It
                     // also does not update CurrentRoomId or the setup parameter.
