@@ -304,6 +304,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 clipboardKind = CopyPasteHelper.BaseAnnotationCutFormat;
                 toClipboard = (string)e.Data.GetData(clipboardKind);
             }
+            // A measurement dragged from the measurement list is pasted like a cut position, so
+            // it moves to the partition it is dropped on.
+            else if (e.Data.GetDataPresent(CopyPasteHelper.BaseMeasurementCopyFormat))
+            {
+                clipboardKind = CopyPasteHelper.BaseMeasurementCopyFormat;
+                toClipboard = (string)e.Data.GetData(clipboardKind);
+            }
             else if (e.Data.GetDataPresent(DataFormats.FileDrop))
             {
                 if (e.Data.GetData(DataFormats.FileDrop) is not string[] pathsToFiles) return;

@@ -433,6 +433,32 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private void SpectrumGraphViewModelDbAxisChanged(object sender, EventArgs e) => this.MainProfileViewModel.PlotModel.SetDBRange(SpectrumGraphViewModel.PlotModel.GetDBMin(), SpectrumGraphViewModel.PlotModel.GetDBMax());
         private void MainProfileViewModelDbAxisChanged(object sender, EventArgs e) => SpectrumGraphViewModel.PlotModel.SetDBRange(this.MainProfileViewModel.PlotModel.GetDBMin(), this.MainProfileViewModel.PlotModel.GetDBMax());
 
+        /// <summary>
+        /// Drags the selected measurement onto a partition of the project tree. The drag carries its
+        /// metadata as a measurement copy with the measurement's folder (as the result table's Cut
+        /// does), and the tree is told while the drag runs, so the partitions that can take it
+        /// accept the drop.
+        /// </summary>
+        public void DragSelectedMeasurement(DependencyObject dragSource)
+        {
+            if (SelectedItem == null)
+                return;
+            var measurement = _projectService.CurrentProject.Measurements.FirstOrDefault(x => x.StartDateTimeOffset.DateTime == SelectedItem.StartDateTime && x.SerialNumber == SelectedItem.SerialNumber);
+            var metadata = _projectService.CurrentProject.MeasurementsMetadata.FirstOrDefault(m => m.CreationTime == SelectedItem.StartDateTime && m.SerialNo == SelectedItem.SerialNumber);
+            if (measurement == null || metadata == null)
+                return;
+            metadata.FilePaths = new List<string> { measurement.MeasurementFolder };
+            _messenger?.Publish(new Messages.DragAndDropMessage(metadata, true));
+            try
+            {
+                DragDrop.DoDragDrop(dragSource, new DataObject(CopyPasteHelper.BaseMeasurementCopyFormat, CopyPasteHelper.MeasurementToString(metadata)), DragDropEffects.Move);
+            }
+            finally
+            {
+                _messenger?.Publish(new Messages.DragAndDropMessage(metadata, false));
+            }
+        }
+
         protected override void SelectedRowChanged(MeasurementListItem selectedRow)
         {
             if (selectedRow == null || MeasurementCollection.Count == 0)

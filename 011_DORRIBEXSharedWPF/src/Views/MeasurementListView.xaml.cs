@@ -37,6 +37,14 @@ namespace DORRIBEX.Shared.WPF.Views
         private void OverlayMouseMove(object sender, MouseEventArgs e) => _profileAudioViewModel.OverlayMouseMove(sender, e);
         private void OverlayLeftMouseDown(object sender, MouseButtonEventArgs e) => _profileAudioViewModel.OverlayMouseDown(sender, e);
         private void OverlayLeftButtonUp(object sender, MouseButtonEventArgs e) => _profileAudioViewModel.OverlayMouseUp(sender, e);
+        /// <summary>
+        /// A row moved with the left button pressed is dragged, carrying its measurement.
+        /// </summary>
+        private void MeasurementList_MouseMove(object sender, MouseEventArgs e)
+        {
+            if (e.LeftButton == MouseButtonState.Pressed && e.OriginalSource is DependencyObject source && ItemsControl.ContainerFromElement(MeasurementList, source) is DataGridRow)
+                _viewModel?.DragSelectedMeasurement(MeasurementList);
+        }
         private void MeasurementList_AutoGeneratingColumn(object sender, DataGridAutoGeneratingColumnEventArgs e) => (DataContext as MeasurementListViewModel)?.AutoGeneratingColumnCommand.Execute(e);
 
     }
