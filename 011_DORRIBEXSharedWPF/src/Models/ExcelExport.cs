@@ -25,6 +25,7 @@ using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.WPF.Enums;
@@ -68,6 +69,18 @@ namespace DORRIBEX.Shared.WPF.Models
 		protected int _measurementCount;
 		protected string _measurementName;
 
+		/// <summary>
+		/// Building acoustics: the partitions whose results are written beside their measurements;
+		/// null for a measurement export. The flags below are the sections chosen in the dialog.
+		/// </summary>
+		public List<ExcelExportModel> Partitions { get; set; }
+		/// <summary>The functions whose partition averages are written (L1, L2, B2, T2, background, SPC levels).</summary>
+		public HashSet<SuppFunc> PartitionFunctions { get; } = new HashSet<SuppFunc>();
+		public bool ExportPartitionResults { get; set; }
+		public bool ExportPartitionSPC { get; set; }
+		public bool ExportPartitionDecays { get; set; }
+		public bool ExportMeasurementSetup { get; set; } = true;
+
 		[DllImport("user32.dll")]
 		static extern bool SetForegroundWindow(IntPtr hWnd);
 
@@ -87,6 +100,8 @@ namespace DORRIBEX.Shared.WPF.Models
 			Markers,
 			Statisticalbb,
 			Statisticalspectrum,
+			Partitionresults,
+			Partitionspectra,
 			Noofsheetsenum
 		}
 
@@ -283,6 +298,9 @@ namespace DORRIBEX.Shared.WPF.Models
 
 			UpdateTaskTitle(SheetsEnum.Noofsheetsenum, true);
 			InitSheets();
+			// Without its sheet every insert into the setup sheet does nothing.
+			if (!ExportMeasurementSetup)
+				Sheets[(int)SheetsEnum.Setup] = null;
 			InitialRun = true;
 
 			foreach (var measurement in measurements)
@@ -294,6 +312,7 @@ namespace DORRIBEX.Shared.WPF.Models
 			// the same rows in each pass.
 			var sumMarkers = AnyMarkers ? MarkerCalculation.CalculateMarkerSums(measurements) : new List<Marker>();
 			ExportMarkers(sumMarkers, measurements);
+			ExportPartitions(measurements);
 
 			// The whole export runs twice. In the first pass (InitialRun true) nothing is written:
 			// InsertDataToSheet only collects column headers and RowRead only counts rows, so that
@@ -320,6 +339,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
 			ExportAnnotations();
 			ExportMarkers(sumMarkers, measurements);
+			ExportPartitions(measurements);
 
 			// Hyperlinks are inserted only through Interop. The document writer export keeps the
 			// URL columns as plain text.
@@ -374,6 +394,76 @@ namespace DORRIBEX.Shared.WPF.Models
 			ExportMarkers();
 
 			RowRead(SheetsEnum.Setup);
+		}
+
+		/// <summary>
+		/// Building acoustics: one row per partition of its single-number results (and SPC values)
+		/// on the results sheet, and one row per spectrum on the spectra sheet: result and
+		/// reference curve, the chosen functions' averages, SPC averages and the decays of the
+		/// partition's T2 measurements.
+		/// </summary>
+		private void ExportPartitions(List<Measurement> measurements)
+		{
+			if (Partitions == null)
+				return;
+			foreach (var model in Partitions)
+			{
+				if (ExportPartitionResults)
+				{
+					ExportPartitionName(SheetsEnum.Partitionresults, model);
+					foreach (var value in model.SingleValues)
+						InsertDataToSheet(SheetsEnum.Partitionresults, value.Key.LocalName ?? value.Key.Name, value.Value);
+					foreach (var value in model.SingleStringValues)
+						InsertDataToSheet(SheetsEnum.Partitionresults, value.Key.LocalName ?? value.Key.Name, value.Value);
+					if (ExportPartitionSPC)
+						foreach (var value in model.SPCSingleValues.SelectMany(v => v.Value))
+							InsertDataToSheet(SheetsEnum.Partitionresults, (value.LocalName ?? value.ParameterName) + " " + value.SourceNumber, value.Value);
+					RowRead(SheetsEnum.Partitionresults);
+					ExportPartitionSpectrum(model, "Result", model.ResultSpectrum);
+					ExportPartitionSpectrum(model, "RefCurve", model.ReferenceSpectrum);
+				}
+				foreach (var data in model.Data.Where(d => PartitionFunctions.Contains(d.Key)))
+					ExportPartitionSpectrum(model, data.Key.ToString(), data.Value.Spectrum);
+				// The averages hold the background average of a background partition and the T2
+				// averages of any other.
+				if (PartitionFunctions.Contains(model.Partition.TestType == SuppTask.RoomBckMeasurement ? SuppFunc.RoomBackground : SuppFunc.T2))
+					foreach (var average in model.Averages)
+						ExportPartitionSpectrum(model, average.Key.LocalName ?? average.Key.Name, average.Value);
+				if (ExportPartitionSPC)
+					foreach (var average in model.SPCAverages)
+						foreach (var spectrum in average.Value)
+							ExportPartitionSpectrum(model, average.Key.LocalName ?? average.Key.Name, spectrum);
+				if (ExportPartitionDecays)
+					foreach (var measurement in measurements.Where(m => m.Function == SuppFunc.T2 && model.MeasurementGuids.Contains(m.Id)))
+						foreach (var decay in measurement.Markers.SelectMany(m => m.RangeFunctions ?? new List<RangeFunction>()).OfType<DecayFunction>())
+							ExportPartitionSpectrum(model, measurement.MeasurementName + " " + decay.Name, decay.ResultCPBSpectrum());
+			}
+		}
+
+		private void ExportPartitionName(SheetsEnum sheet, ExcelExportModel model)
+		{
+			InsertDataToSheet(sheet, GetLocalText("Project", "ProjectName"), model.ProjectName);
+			InsertDataToSheet(sheet, "Partition", model.Partition.PartitionID);
+			InsertDataToSheet(sheet, "Source room", model.Partition.SourceRoom?.Name);
+			InsertDataToSheet(sheet, "Receiving room", model.Partition.ReceiverRoom?.Name);
+			InsertDataToSheet(sheet, "Test type", model.Partition.TestType.ToString());
+		}
+
+		/// <summary>
+		/// The columns are the band frequencies, so spectra of one band set share them; a band
+		/// without a value (float.MinValue) is written as an empty cell.
+		/// </summary>
+		private void ExportPartitionSpectrum(ExcelExportModel model, string name, CPBSpectrum spectrum)
+		{
+			if (spectrum?.AxisDescriptor == null || spectrum.Values == null)
+				return;
+			ExportPartitionName(SheetsEnum.Partitionspectra, model);
+			InsertDataToSheet(SheetsEnum.Partitionspectra, "Parameter", name);
+			var axisDescriptor = spectrum.AxisDescriptor;
+			for (var i = 0; i < spectrum.Values.Length; i++)
+				InsertDataToSheet(SheetsEnum.Partitionspectra, AxisDescriptor.FrequencyFromDescriptors(i, axisDescriptor.FirstValue, axisDescriptor.Delta),
+					spectrum.Values[i] == float.MinValue ? float.NaN : spectrum.Values[i]);
+			RowRead(SheetsEnum.Partitionspectra);
 		}
 
 		/// <summary>
@@ -1647,6 +1737,11 @@ namespace DORRIBEX.Shared.WPF.Models
 			((Sheet)Sheets[9]).SheetName = GetLocalText("StatisticalBB", "ExportTagsStatisticalBBSheetName");
 			Sheets.Add(10, new Sheet());
 			((Sheet)Sheets[10]).SheetName = GetLocalText("StatisticalCPB", "ExportTagsStatisticalCPBSheetName");
+
+			Sheets.Add(11, new Sheet());
+			((Sheet)Sheets[11]).SheetName = "Partition results";
+			Sheets.Add(12, new Sheet());
+			((Sheet)Sheets[12]).SheetName = "Partition spectra";
 		}
 
 		/// <summary>
@@ -1659,7 +1754,7 @@ namespace DORRIBEX.Shared.WPF.Models
 		protected virtual void InitSheets()
 		{
 			InitializeSheetAndName();
-			for (int i = 0; i < 11; i++)
+			for (int i = 0; i < (int)SheetsEnum.Noofsheetsenum; i++)
 			{
 				if (!(Sheets[i] is Sheet currentSheet))
 					continue;

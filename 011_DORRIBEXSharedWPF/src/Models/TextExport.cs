@@ -59,7 +59,7 @@ namespace DORRIBEX.Shared.WPF.Models
 		}
 
 		/// <summary>
-		/// Builds the eleven sheets keyed 0 to 10; the keys are cast from SheetsEnum elsewhere, so
+		/// Builds the thirteen sheets keyed 0 to 12; the keys are cast from SheetsEnum elsewhere, so
 		/// they must stay in step with that enum. Each file name inserts "_" plus the untranslated
 		/// sheet tag before the last dot, e.g. "out.txt" becomes "out_&lt;tag&gt;.txt"; a path
 		/// without a dot makes LastIndexOf return -1 and Insert throw.
@@ -110,6 +110,13 @@ namespace DORRIBEX.Shared.WPF.Models
 			Sheets.Add(10, new TextSheet());
 			((Sheet)Sheets[10]).SheetName = this.GetLocalText("StatisticalCPB", "ExportTagsStatisticalCPBSheetName");
 			((TextSheet)Sheets[10]).TextFileName = DestinationFilePath.Insert(DestinationFilePath.LastIndexOf('.'), "_" + this.TextProvider.GetText("", "", "ExportTagsStatisticalCPBSheetName"));
+
+			Sheets.Add(11, new TextSheet());
+			((Sheet)Sheets[11]).SheetName = "Partition results";
+			((TextSheet)Sheets[11]).TextFileName = DestinationFilePath.Insert(DestinationFilePath.LastIndexOf('.'), "_PartitionResults");
+			Sheets.Add(12, new TextSheet());
+			((Sheet)Sheets[12]).SheetName = "Partition spectra";
+			((TextSheet)Sheets[12]).TextFileName = DestinationFilePath.Insert(DestinationFilePath.LastIndexOf('.'), "_PartitionSpectra");
 		}
 
 		#region Inherited Methods

@@ -637,7 +637,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                                       this.OfficeTask = new ExcelExport(this.TextProvider, this.ExportFileFullName, this.UseMasterFile, this.UseInvariantExportLanguage
                                                           , Path.Combine(this.MasterFolder, this.MasterFileName)
                                                           , this.ExportFastLoggingData, this.ExportImpulseAnalysis, this.ExportStatisticalLoggingData
-                                                          , this.ExportAnnotationsAndSignalRecordings, this.IsEnviro, this._programSettings.WeatherUnits, this.ExportConvertToWav, this.ExportMergeAudioFiles, 
+                                                          , this.ExportModels != null ? this.ExportAnnotations : this.ExportAnnotationsAndSignalRecordings, this.IsEnviro, this._programSettings.WeatherUnits, this.ExportConvertToWav, this.ExportMergeAudioFiles, 
                                                           this.GetExcelFormat(), this.IsExcelAvailable, this.ImpulseDecimation, this.DecimationMethod, this.DecimationFactor,
                                                           this._programSettings.UseEngineeringUnit);
                                                       this.OfficeTask.Name = this.TextProvider.GetText(string.Empty, string.Empty, "ExcelExportTaskTitle");
@@ -649,9 +649,32 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                                       this.ChangeDublicatedFileName(ref this._exportTextFileName);
                                                       this.OfficeTask = new TextExport(this.TextProvider, this.ExportFileFullName, this.UseInvariantExportLanguage
                                                           , this.ExportFastLoggingData, this.ExportImpulseAnalysis, this.ExportStatisticalLoggingData,
-                                                          this.ExportAnnotationsAndSignalRecordings, this.IsEnviro, this._programSettings.WeatherUnits, this.ExportConvertToWav, this.ExportMergeAudioFiles
+                                                          this.ExportModels != null ? this.ExportAnnotations : this.ExportAnnotationsAndSignalRecordings, this.IsEnviro, this._programSettings.WeatherUnits, this.ExportConvertToWav, this.ExportMergeAudioFiles
                                                           , this.ImpulseDecimation, this.DecimationMethod, this.DecimationFactor, this._programSettings.UseEngineeringUnit);
                                                       this.OfficeTask.Name = this.TextProvider.GetText(string.Empty,string.Empty, "TextExportTaskTitle");
+                                                  }
+
+                                                  // Building acoustics: the partitions' results are written
+                                                  // beside their measurements, in the sections chosen.
+                                                  if (this.ExportModels != null && this.OfficeTask is ExcelExport partitionExport)
+                                                  {
+                                                      partitionExport.Partitions = this.ExportModels;
+                                                      partitionExport.ExportMeasurementSetup = this.ExportSetup;
+                                                      partitionExport.ExportPartitionResults = this.ExportResult;
+                                                      partitionExport.ExportPartitionSPC = this.ExportSPC;
+                                                      partitionExport.ExportPartitionDecays = this.ExportT2Decay;
+                                                      if (this.ExportL1)
+                                                          partitionExport.PartitionFunctions.UnionWith(new[] { BACalculation.SuppFunc.L1, BACalculation.SuppFunc.LF_l1 });
+                                                      if (this.ExportL2)
+                                                          partitionExport.PartitionFunctions.UnionWith(new[] { BACalculation.SuppFunc.L2, BACalculation.SuppFunc.LF_l2 });
+                                                      if (this.ExportB2)
+                                                          partitionExport.PartitionFunctions.UnionWith(new[] { BACalculation.SuppFunc.B2, BACalculation.SuppFunc.LF_b2 });
+                                                      if (this.ExportT2Spectra)
+                                                          partitionExport.PartitionFunctions.Add(BACalculation.SuppFunc.T2);
+                                                      if (this.ExportBck)
+                                                          partitionExport.PartitionFunctions.Add(BACalculation.SuppFunc.RoomBackground);
+                                                      if (this.ExportSPC)
+                                                          partitionExport.PartitionFunctions.UnionWith(new[] { BACalculation.SuppFunc.Ls, BACalculation.SuppFunc.Lr, BACalculation.SuppFunc.Lb });
                                                   }
 
                                                   // The dialog result is set before the export starts,
