@@ -269,8 +269,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return;
             if (_audioPlayer == null)
             {
-                if (!Mvx.IoCProvider.TryResolve(out _audioPlayer))
-                    return;
+                // The app's player when it registers one (building acoustics), else a player of
+                // this panel's own.
+                _audioPlayer = Mvx.IoCProvider.TryResolve(out IAudioPlayerService player) ? player : new AudioPlayerService(ProjectService);
                 _audioPlayer.StateChanged += AudioPlayer_StateChanged;
             }
 
