@@ -132,10 +132,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             get { return themeMode; }
             set
             {
-                // The dark flag is recomputed only while a theme colour is in use. With
-                // NoThemeUsed the mode is still stored and pushed, but IsInDarkMode keeps its
-                // previous value.
-                if (themeColor != BKThemeColor.NoThemeUsed)
+                // The dark flag is recomputed whatever theme colour is in use, NoThemeUsed included.
                 {
                     if (value == BKThemeMode.Auto)
                     {
@@ -189,8 +186,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         public static BKThemeColor ThemeColor
         {
             get { return themeColor; }
-            // Setting the colour does not recompute dark mode. Set ThemeColor before ThemeMode, or
-            // the mode change skips the dark-flag calculation.
+            // Setting the colour does not recompute dark mode.
             set { themeColor = value; }
         }
 

@@ -150,6 +150,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             MarkerTypes.Add(new MarkerTypeEntry() { MarkerType = (short)BKMarkerType.User, MarkerTypeName = _textProvider.GetText("", "", BKMarkerType.User.ToString() + "Sound") });
             MarkerTypes.Add(new MarkerTypeEntry() { MarkerType = (short)BKMarkerType.VoiceMemo, MarkerTypeName = _textProvider.GetText("", "", BKMarkerType.VoiceMemo.ToString ()) });
             MarkerTypes.Add(new MarkerTypeEntry() { MarkerType = (short)BKMarkerType.SpectrumIndicator, MarkerTypeName = _textProvider.GetText("", "", BKMarkerType.SpectrumIndicator.ToString()) });
+            MarkerTypes.Add(new MarkerTypeEntry() { MarkerType = (short)BKMarkerType.Exclude, MarkerTypeName = _textProvider.GetText("", "", BKMarkerType.Exclude.ToString()) });
+            MarkerTypes.Add(new MarkerTypeEntry() { MarkerType = (short)BKMarkerType.Background, MarkerTypeName = _textProvider.GetText("", "", BKMarkerType.Background.ToString()) });
+            MarkerTypes.Add(new MarkerTypeEntry() { MarkerType = (short)BKMarkerType.Residual, MarkerTypeName = _textProvider.GetText("", "", BKMarkerType.Residual.ToString()) });
             // Undocumented feature - we don't want the auto sorting to be lost for example when language changed or marker renamed
             if (!string.IsNullOrEmpty(sortDataColumns)) Markers.Sort = sortDataColumns;
             if (Markers.Count > 0)
@@ -379,6 +382,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         {
             public short MarkerType { get; set; }
             public string MarkerTypeName { get; set; }
+            // The type's name as the table's Function column holds it.
+            public string MarkerTypeId => ((BKMarkerType)MarkerType).ToString();
         }
 
         private ICommand clickHelpCommand;

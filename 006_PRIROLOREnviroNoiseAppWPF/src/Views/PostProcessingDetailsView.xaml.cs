@@ -22,6 +22,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Views
 
             InitializeComponent();
             Owner = owner;
+            // The view model's DialogResult (set by ClickActionCommand) closes the dialog with that result.
+            ViewModel.PropertyChanged += (s, e) => { if (e.PropertyName == nameof(ViewModel.DialogResult)) DialogResult = ViewModel.DialogResult; };
 
             ViewModel.Parameter = parameter;
 

@@ -417,7 +417,8 @@ namespace DORRIBEX.Shared.WPF.Services
             }
         }
 
-        private MvxObservableCollection<WeatherUnit> _weatherUnits = new();
+        // The weather quantities whose unit WeatherUnit.GetParameterUnit switches between SI and the other system.
+        private MvxObservableCollection<WeatherUnit> _weatherUnits = new() { new("Rainfall", "SI", ["SI", "Imperial"]), new("Temperature", "SI", ["SI", "Imperial"]), new("WindSpeed", "SI", ["SI", "Imperial"]), new("Pressure", "SI", ["SI", "Imperial"]) };
         public MvxObservableCollection<WeatherUnit> WeatherUnits
         {
             get => _weatherUnits;

@@ -122,7 +122,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 var previouslySelected = SelectedAmbientMarker?.Id;
 
                 AmbientList.Clear();
-                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.VME))
+                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.Background))
                 {
                     var markerCell = new MarkerCell()
                     {
@@ -148,7 +148,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 previouslySelected = SelectedResidualMarker?.Id;
 
                 ResidualList.Clear();
-                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.RMEAllocated))
+                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.Residual))
                 {
                     var markerCell = new MarkerCell()
                     {
@@ -310,7 +310,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 int index = 0;
                 AmbientList.Clear();
-                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.VME))
+                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.Background))
                 {
                     var markerCell = new MarkerCell()
                     {
@@ -330,7 +330,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 index = 0;
                 ResidualList.Clear();
-                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.RMEAllocated))
+                foreach (var marker in _markerService.Markers.Where(m => m.MarkerType == BKMarkerType.Residual))
                 {
                     var markerCell = new MarkerCell()
                     {
