@@ -177,7 +177,21 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             _viewModel!.PasteAnnotationToMeasurementCommand.Execute(converter.ConvertValues(sender, e));
         }
 
+        /// <summary>
+        /// Measurements dropped on the task area (or on a row, whose drop handles only annotations
+        /// and files) are pasted into the project by the copy-paste service.
+        /// </summary>
+        private void TaskArea_DragOver(object sender, DragEventArgs e) => _viewModel!.TaskAreaDragOverCommand.Execute(e);
+
+        private void TaskArea_Drop(object sender, DragEventArgs e) => _viewModel!.CPService.DropCommand.Execute(e);
+
         #endregion
+
+        private void CalculationTable_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        {
+            // Rebuilds InsertIntoCalculationList, which the menu lists, for the selected calculation.
+            _viewModel!.CalculationContextMenuOpeningCommand.Execute(e);
+        }
 
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {

@@ -128,6 +128,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                                 _waitingFor = "OpenCompleted&&EverythingLoaded";
                                 _waitForDone.Wait();
                                 
+                                if (_waitingFor == "OpenFailed") { ss.WriteString("Error: project could not be opened"); continue; }
                                 Measurement measurement = MainWindow.TheMainWindow.MainWindowViewModel.ProjectService.CurrentProject?.Measurements?.FirstOrDefault((m) => m.UnexpectedException != null);
                                 if (measurement != null) ss.WriteString("Unexpected exception during measurement load: " + measurement.UnexpectedException.Message);
                                 else ss.WriteString("OK");
@@ -413,6 +414,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                                 {
+                                    // The left side holds the calculation and assessment lists.
+                                    MainWindow.TheMainWindow.LeftSidePanel.Visibility = toggleRightSide ? Visibility.Visible : Visibility.Collapsed;
                                     _waitForDone.Release();
                                 });
                                 _waitForDone.Wait();
@@ -441,15 +444,19 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                                 string textToFind = arguments[2].ToLower();
                                 bool gotMatch = true;
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
-                                {                                    
-                                    gotMatch = false;
+                                {
+                                    if (localization.GetText("", "", "Calculations").ToLower() == textToFind)
+                                        MainWindow.TheMainWindow.CalculationsExpander.IsExpanded = toggleRightSideSubMenu;
+                                    else if (localization.GetText("", "", "Assessments").ToLower() == textToFind)
+                                        MainWindow.TheMainWindow.AssessmentsExpander.IsExpanded = toggleRightSideSubMenu;
+                                    else gotMatch = false;
 
                                     _waitForDone.Release();
                                 });
                                 _waitForDone.Wait();
                                 if (gotMatch)
                                     ss.WriteString("OK");
-                                else ss.WriteString("Failed to open right side submenus: " + textToFind);
+                                else ss.WriteString("Failed to open left side submenus: " + textToFind);
                             }
                             else
                             {
@@ -483,11 +490,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                                     }
                                     else if (localization.GetText("", "", "Spectrum").ToLower() == textToFind)
                                     {
-                                        ss.WriteString("Spectrum Have not been made ready");
+                                        // Spectrum and map have no properties to toggle: the one reply is "Failed".
+                                        gotMatch = false;
                                     }
                                     else if (localization.GetText("", "", "Map").ToLower() == textToFind)
                                     {
-                                        ss.WriteString("Map Have not been made ready");
+                                        gotMatch = false;
                                     }
                                     else if (localization.GetText("", "", "MarkerSettings").ToLower() == textToFind)
                                     {
@@ -548,6 +556,30 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                                 ss.WriteString("OK");
                             else ss.WriteString("Failed to open right side submenus: " + textToFind);
 
+                            continue;
+                        }
+
+                        if (temp.StartsWith(SelectNodeID))
+                        {
+                            string[] arguments = temp.Split("*");
+                            if (arguments.Count() > 1)
+                            {
+                                bool found = true;
+                                MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
+                                {
+                                    // A node is a calculation, an assessment or a measurement (a table row), found by its name.
+                                    var viewModel = MainWindow.TheMainWindow.MainWindowViewModel;
+                                    var calculation = viewModel.VisibleCalculations.FirstOrDefault(c => c.Name == arguments[1]);
+                                    var assessment = viewModel.Assessments.FirstOrDefault(a => a.Name == arguments[1]);
+                                    var row = viewModel.MeasurementData.Cast<System.Data.DataRowView>().FirstOrDefault(r => r.Row.ItemArray.Contains(arguments[1]));
+                                    if (calculation != null) viewModel.SelectedVisibleCalculation = calculation;
+                                    else if (assessment != null) viewModel.SelectedAssessment = assessment;
+                                    else if (row != null) MainWindow.TheMainWindow.MeasurementTable.SelectedItem = row;
+                                    else found = false;
+                                });
+                                ss.WriteString(found ? "OK" : "Error: No node found with the given name: " + arguments[1]);
+                            }
+                            else ss.WriteString("Error: No node specified");
                             continue;
                         }
 
@@ -725,6 +757,14 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                     {
                         _waitForDone.Release();
                         _waitingFor = string.Empty;
+                    }
+                    break;
+
+                case "OpenFailed":
+                    if (_waitingFor.StartsWith("OpenCompleted"))
+                    {
+                        _waitingFor = e.PropertyName;
+                        _waitForDone.Release();
                     }
                     break;
 

@@ -367,6 +367,8 @@ internal partial class MainWindowViewModel : MvxViewModel
                 // one's place, and the table is refreshed so it matches it.
                 if (noise == null)
                 {
+                    // The pipe's OpenProject waits for the open to end, failed ones included.
+                    RaisePropertyChanged("OpenFailed");
                     // An extraction that was cancelled or refused the password ends quietly.
                     if (error == null)
                         return;

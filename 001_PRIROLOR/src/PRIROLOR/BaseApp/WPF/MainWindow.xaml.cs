@@ -88,6 +88,14 @@ namespace PRIROLOR.BaseApp.WPF
             _viewModel.PasteAnnotationToMeasurementCommand.Execute(conv.ConvertValues(sender, e));
         }
 
+        /// <summary>
+        /// Measurements dropped on the task area (or on a row, whose drop handles only annotations
+        /// and files) are pasted into the project by the copy-paste service.
+        /// </summary>
+        private void TaskArea_DragOver(object sender, DragEventArgs e) => _viewModel.TaskAreaDragOverCommand.Execute(e);
+
+        private void TaskArea_Drop(object sender, DragEventArgs e) => _viewModel.CPService.DropCommand.Execute(e);
+
         private void MeasurementTable_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             _viewModel.SelectionChangedCommand.Execute(null);
