@@ -193,6 +193,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             _viewModel!.CalculationContextMenuOpeningCommand.Execute(e);
         }
 
+        private void SubTaskTabs_ContextMenuOpening(object sender, ContextMenuEventArgs e)
+        {
+            // Rebuilds InsertIntoCalculationList for the selected calculation part.
+            _viewModel!.CalculationPartContextMenuOpeningCommand.Execute(e);
+        }
+
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             BKSplashScreen.Close();
