@@ -23,8 +23,8 @@ namespace DORRIBEX.Shared.Core.Tests;
 
 /// <summary>
 /// The IoC wiring of the apps' Setup (InitializePrimary, InitializeLastChance) with the core's own
-/// classes; the app data folder is a fresh temp folder. The platform parts (settings store, device
-/// info, file base folder) are the smallest that the core's contracts need.
+/// classes and the apps' device info; the app data folder is a fresh temp folder. The platform parts
+/// (settings store, file base folder) are the smallest that the core's contracts need.
 /// </summary>
 public static class Core
 {
@@ -40,7 +40,7 @@ public static class Core
         ioc.RegisterSingleton<ILogger>(NullLogger.Instance);
         ioc.RegisterSingleton<IMvxMainThreadAsyncDispatcher>(new Inline());
         ioc.RegisterSingleton<IAppDetails>(new AppDetails("Test", app, BkEnvironment.Office, ["BZ-7300"], ["BZ7300"], new System.Version("4.7"), new System.Version("4.7")));
-        ioc.RegisterSingleton<IDeviceInfo>(new Desktop());
+        ioc.RegisterSingleton<IDeviceInfo>(new DORRIBEX.Shared.WPF.Services.DeviceInfo()); // as each app's Setup registers it
         ioc.RegisterSingleton<ISettings>(new MemorySettings());
         var text = new ResxTextProvider();
         ioc.RegisterSingleton<IMvxTextProvider>(text);
@@ -90,13 +90,6 @@ public static class Core
     {
         public override bool IsOnMainThread => true;
         public override bool RequestMainThreadAction(Action action, bool maskExceptions = true) { action(); return true; }
-    }
-
-    private sealed class Desktop : IDeviceInfo
-    {
-        public string DeviceId => "test";
-        public string Name => "test";
-        public DeviceType DeviceType => DeviceType.Desktop;
     }
 
     /// <summary>Stores values as JSON, as the apps' settings store does (without its file).</summary>

@@ -11,6 +11,8 @@ using MvvmCross.IoC;
 using MvvmCross.Localization;
 using MvvmCross.Navigation;
 using NUnit.Framework;
+using PRIROLOR.Platform.Data;
+using PRIROLOR.Platform.Data.Peltavel;
 using WebXiInstrumentStandIn;
 
 namespace DORRIBEX.Shared.Core.Tests;
@@ -24,13 +26,12 @@ public class InstrumentImportTests
     private static T Get<T>() where T : class => Mvx.IoCProvider.Resolve<T>();
     private static IProject Current => Get<IProjectService>().CurrentProject;
 
-    private async Task Connect(DeviceType device = DeviceType.Desktop)
+    /// <summary>The environmental-noise app's wiring (its import and upload services), on the apps' device unless another is given.</summary>
+    private async Task Connect(DeviceType? device = null, bool connect = true)
     {
         var ioc = Instrument.Wire();
-        ioc.RegisterSingleton<IDeviceInfo>(new Device(device));
-        ioc.RegisterSingleton(Answering.Create<IUploadService>());
+        if (device != null) ioc.RegisterSingleton<IDeviceInfo>(new Device(device.Value));
         ioc.RegisterSingleton(Answering.Create<IBluetoothHandlerService>()); // the platform's: finds no instrument
-        ioc.LazyConstructAndRegisterSingleton<IImportService, ImportService>();
         ioc.LazyConstructAndRegisterSingleton<IPlotService, PlotService>(); // the loaded measurement computes its markers
         _instrument = Instrument.Start();
         for (var day = 2; day <= 26; day++) // 25 older days: one more than the first page holds
@@ -42,7 +43,7 @@ public class InstrumentImportTests
         }
         Instrument.AddFile(_instrument, Project + "/project.dat", "<ArrayOfSettingsParameter><SettingsParameter><Name>Name</Name><Value>Site A</Value></SettingsParameter>" +
             "<SettingsParameter><Name>CreationTime</Name><Value>2024-05-01T09:00:00</Value></SettingsParameter></ArrayOfSettingsParameter>");
-        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+        if (connect) Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
     }
 
     [TearDown]
@@ -89,6 +90,54 @@ public class InstrumentImportTests
         Assert.That(imported.UnexpectedException, Is.Null);
         Assert.That((progress.Count > 0, progress.Last()), Is.EqualTo((true, 50)));
         Assert.That(_instrument.ActionLog, Has.Some.StartsWith(Meas + ":MarkArchived"));
+    }
+
+    [Test]
+    public async Task ListOpenedBeforeConnecting_LoadsWhenTheInstrumentConnects()
+    {
+        await Connect(connect: false);
+        var list = NewList();
+        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+        await Until(() => list.MeasurementCollection?.Count == 25);
+    }
+
+    [Test]
+    public async Task TwoMeasurements_AreImportedAsTwo()
+    {
+        await Connect();
+        const string meas4 = Day + "/2024_05_01_11_00_00$00_10_30$04";
+        var total = Core.WriteTotalFile(Path.Combine(Core.Root, "slm4"), edit: s => s.FirstTable.StartTime = new StartTime(Core.Start.AddHours(1), new BKTimeSpan()));
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(total)))
+        {
+            _instrument.Files[meas4 + "/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+            _instrument.Set(meas4 + "/" + Path.GetFileName(file), "File: " + new FileInfo(file).Length);
+        }
+
+        foreach (var node in new[] { Meas, meas4 })
+            await Get<IImportService>().ReadMeasurementDataAsync(node, false);
+
+        Assert.That(Current.Measurements.Select(m => (m.MeasurementNumber, m.StartDateTimeOffset.Hour)), Is.EqualTo(new[] { (3, 10), (4, 11) }));
+    }
+
+    [Test]
+    public async Task UnattachedAnnotation_IsImportedUnderANewId()
+    {
+        await Connect();
+        const string folder = Instrument.AppData + "/UnAttached/2024_05_01_10_05_00";
+        var id = Guid.NewGuid();
+        var metadata = new MemoryStream();
+        new System.Xml.Serialization.XmlSerializer(typeof(List<AnnotationMetadata>)).Serialize(metadata,
+            new List<AnnotationMetadata> { new() { Type = AnnotationType.Text, File = id + ".txt", CreationDate = new DateTime(2024, 5, 1, 10, 5, 0) } });
+        Instrument.AddFile(_instrument, $"{folder}/{id}.txt", "note");
+        Instrument.AddFile(_instrument, $"{folder}/{id}Metadata.dat", System.Text.Encoding.UTF8.GetString(metadata.ToArray()));
+
+        // as the import window's batch does for an annotation row (ImportMeasurementViewModelWpf.ImportMeasurementCommandAsync)
+        var annotation = (await Get<IMultiWebXiService>().Master.GetAllUnAttachedAnnotationsFromSlm()).Single().AnnotationInstance;
+        await Get<IImportService>().ReadUnattachedAnnotationsAsync(annotation, new CancellationTokenSource(), true);
+        var imported = Get<IUnattachedAnnotationService>().AnnotationNewId(annotation);
+
+        Assert.That((imported.Id != id, File.ReadAllText(imported.Value)), Is.EqualTo((true, "note")));
+        Assert.That(File.Exists(imported.AnnotationMetaDataFilePath), Is.True);
     }
 
     [Test]

@@ -423,7 +423,7 @@ namespace DORRIBEX.Shared.Core.Services
 
         private async void WebXiServiceOnConnected(object sender, EventArgs eventArgs)
         {
-            if (_deviceInfo.DeviceType == DeviceType.Tablet) await HandleConnectAsync(_unAttachedAnnotsDorribexDisconnected).ConfigureAwait(false);
+            if (_deviceInfo.DeviceType == DeviceType.Desktop) await HandleConnectAsync(_unAttachedAnnotsDorribexDisconnected).ConfigureAwait(false);
         }
 
         /// <summary>

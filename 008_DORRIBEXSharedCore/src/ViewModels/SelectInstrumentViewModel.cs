@@ -460,7 +460,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // Bluetooth is only used on non-desktop devices. On desktops _bluetoothHandlerService
             // stays null, which disables all Bluetooth paths.
-            if (_deviceInfo.DeviceType != DeviceType.Computer)
+            if (_deviceInfo.DeviceType != DeviceType.Desktop)
             {
                 _bluetoothHandlerService = bluetoothHandlerService;                
 
@@ -581,7 +581,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             if (ProjectService?.CurrentProject == null || !ProjectService.CurrentProject.IsMultiInstrumentProject)
             {
-                if (!_isTerminating && _deviceInfo.DeviceType != DeviceType.Computer)
+                if (!_isTerminating && _deviceInfo.DeviceType != DeviceType.Desktop)
                     _settings.AddOrUpdateValue(LastConnectedDorribexIpKey, "");
             }
         }
@@ -603,7 +603,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// </summary>
         private void UpdateDeviceConnectivity()
         {           
-            if (_deviceInfo.DeviceType != DeviceType.Computer)
+            if (_deviceInfo.DeviceType != DeviceType.Desktop)
                 return;
 
             if (ConnectedInstrument != null && WebXiService.Master.Connected)
@@ -1011,7 +1011,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         private bool CheckIfWindowsAndLogService()
         {
-            return _deviceInfo.DeviceType == DeviceType.Computer &&
+            return _deviceInfo.DeviceType == DeviceType.Desktop &&
                    InstrumentLogService != null;
         }
 
@@ -1333,7 +1333,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 else
                 {
                     _detectedInstruments.Add(instrument);
-                    if (_deviceInfo.DeviceType == DeviceType.Computer &&
+                    if (_deviceInfo.DeviceType == DeviceType.Desktop &&
                         InstrumentsToConnectTo.Contains(instrument.SerialNumber))
                         AutoSelectInstrument(instrument);
                 }
@@ -1409,11 +1409,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 // On mobile, an Unauthorized result forgets the stored address, so auto-connect
                 // does not loop into the password prompt. On desktop it is kept.
                 if (connectionStatus == ConnectionStatus.Unauthorized &&
-                        _deviceInfo.DeviceType != DeviceType.Computer)
+                        _deviceInfo.DeviceType != DeviceType.Desktop)
                     await SaveLastInstrumentAsync(null).ConfigureAwait(continueOnCapturedContext);
                 else if(connectionStatus != ConnectionStatus.Connected)
                 {
-                    if(_deviceInfo.DeviceType == DeviceType.Computer && !string.IsNullOrEmpty(WebXiService.Master.UserMessage) && !client.IsRebooting)
+                    if(_deviceInfo.DeviceType == DeviceType.Desktop && !string.IsNullOrEmpty(WebXiService.Master.UserMessage) && !client.IsRebooting)
                         ShowStatusMessagebox?.Invoke(this,new StatusBoxEventArgs(this["Error"],WebXiService.Master.UserMessage, false));
                 }
                 if (connectionStatus == ConnectionStatus.Connected)
@@ -1536,7 +1536,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         protected virtual async Task ConnectionFinished()
         {
             
-            if (_deviceInfo.DeviceType == DeviceType.Computer && InstrumentsToConnectTo.Any())
+            if (_deviceInfo.DeviceType == DeviceType.Desktop && InstrumentsToConnectTo.Any())
             {
                 var serialNumber = WebXiService.Master.Connected
                     ? WebXiService.Master.DORRIBEXDeviceInformation.SerialNumber
@@ -1600,7 +1600,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             DoCancelConnect();
             var task = Task.Run(async () =>
             {
-                if (_deviceInfo.DeviceType != DeviceType.Computer)
+                if (_deviceInfo.DeviceType != DeviceType.Desktop)
                     StopDiscoveryTask();
 
                 var failedInstruments = new List<DorribexInstrumentInformation>();
@@ -1636,12 +1636,26 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     }
                     else
                     {
-                        // Each Unauthorized result opens the password view, and the loop then
-                        // blocks until OnPasswordChanged releases _passwordSemaphore. Any other
-                        // status, or a cancelled token, ends the loop.
+                        // Each Unauthorized result asks for a password (on the desktop through
+                        // NeedPassword, as for a single instrument); elsewhere it opens the password
+                        // view and blocks until OnPasswordChanged releases _passwordSemaphore. Any
+                        // other status, or a cancelled token, ends the loop.
                         while (!token.IsCancellationRequested &&
                                await ConnectWithPasswordAsync(WebXiService.Master, _appDetails.BkEnvironment == BkEnvironment.Office, masterInstrument.Address, token.Token, masterInstrument.Id, $"{masterInstrument.Type}-{masterInstrument.SerialNumber}").ConfigureAwait(false) == ConnectionStatus.Unauthorized)
                         {
+                            if (_deviceInfo.DeviceType == DeviceType.Desktop)
+                            {
+                                InvokeOnMainThread(() => NeedPassword?.Invoke(this, EventArgs.Empty));
+
+                                if (NewPasswordSet)
+                                    await WebXiService.Master.StoreInstrumentPasswordAsync(masterInstrument.Address, NewPassword).ConfigureAwait(false);
+                                else
+                                {
+                                    token.Cancel();
+                                    break;
+                                }
+                                continue;
+                            }
                             GeneralHelper.ModalViewBeingShown = true;
                             await NavigationService
                                 .Navigate<PasswordViewModel, PasswordViewModelPrepareData>(new PasswordViewModelPrepareData
@@ -1695,7 +1709,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                    await ConnectWithPasswordAsync(client, false, instrument.Address, token.Token, instrument.Id, $"{instrument.Type}-{instrument.SerialNumber}").ConfigureAwait(false) == ConnectionStatus.Unauthorized)
                             {
                                 //navigate to password view.
-                                if (_deviceInfo.DeviceType == DeviceType.Computer)
+                                if (_deviceInfo.DeviceType == DeviceType.Desktop)
                                 {
                                     // NeedPassword is raised on the main thread without waiting
                                     // for it, so NewPasswordSet is read straight away. If no
@@ -1845,7 +1859,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                (connected = await ConnectWithPasswordAsync(WebXiService.Master, _appDetails.BkEnvironment == BkEnvironment.Office, instrument.Address, token.Token, instrument.Id, $"{instrument.Type}-{instrument.SerialNumber}").ConfigureAwait(false)) == ConnectionStatus.Unauthorized)
                         {
                             //navigate to password view.
-                            if (_deviceInfo.DeviceType == DeviceType.Computer)
+                            if (_deviceInfo.DeviceType == DeviceType.Desktop)
                             {
                                 InvokeOnMainThread(() => NeedPassword?.Invoke(this, EventArgs.Empty));
 
@@ -1907,7 +1921,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 _isConnecting = false;
 
                 //if the app wasn't able to connect, resume with discovery and auto-connect
-                if (!WebXiService.Master.Connected && _deviceInfo.DeviceType != DeviceType.Computer)
+                if (!WebXiService.Master.Connected && _deviceInfo.DeviceType != DeviceType.Desktop)
                     StartDiscoveryScan();
             });
 
@@ -1941,7 +1955,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         protected virtual void NavigateToViewAfterConnected()
         {
-            if(_deviceInfo.DeviceType != DeviceType.Computer)
+            if(_deviceInfo.DeviceType != DeviceType.Desktop)
                 NavigationService.Close(this);
         }
 

@@ -29,8 +29,8 @@ namespace DORRIBEX.Shared.WPF.Services
         public bool IsTablet { get; }
 
         /// <summary>
-        /// Always reports a phone, whatever the machine is.
+        /// The apps run on the desktop.
         /// </summary>
-        public DeviceType DeviceType => DeviceType.Phone;
+        public DeviceType DeviceType => DeviceType.Desktop;
     }
 }

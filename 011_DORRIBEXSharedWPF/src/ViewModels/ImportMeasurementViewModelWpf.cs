@@ -388,6 +388,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
 
     public virtual async Task RefreshTableCommandAsync()
     {
+        await ReloadMeasurementCollectionAsync(true).ConfigureAwait(false);
     }
 
     /// <summary>

@@ -35,13 +35,13 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
         }
 
         /// <summary>
-        /// On tablets, or when useCurrent is false, this defers to the base loader and never
+        /// On desktop, or when useCurrent is false, this defers to the base loader and never
         /// touches the current project's measurement. Otherwise the existing current measurement is
         /// reinitialised in place, so objects holding a reference to it see the new data.
         /// </summary>
         protected override Measurement LoadMeasurement(IWebxiServiceClient client, MeasurementMetadata measurementMetadata, bool forceLoad = false, bool useCurrent = true)
         {
-            if (DeviceInfo.DeviceType == DeviceType.Tablet || !useCurrent)
+            if (DeviceInfo.DeviceType == DeviceType.Desktop || !useCurrent)
                 return base.LoadMeasurement(client, measurementMetadata, forceLoad, true);
 
             // Returns null when there is no current project, so callers must handle null even for
@@ -363,10 +363,10 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                 var markerFileIndex = markerFilePath?.IndexOf("Attached");
                 meas.MarkerFileName = markerFilePath?[markerFileIndex.Value..] ?? string.Empty;
 
-                // For sharing or on tablets the merged markers are saved locally. Otherwise the
+                // For sharing or on the desktop the merged markers are saved locally. Otherwise the
                 // annotations are removed from the instrument and subscribers are asked to push
                 // the markers back to it.
-                if (saveForSharing || DeviceInfo.DeviceType == DeviceType.Tablet)
+                if (saveForSharing || DeviceInfo.DeviceType == DeviceType.Desktop)
                 {
                     var newMarkerList = PELTAVELStorageService.LoadMarkerSetup(meas.MarkerFileName);
                     PELTAVELStorageService.SaveMarkers(meas, newMarkerList);

@@ -430,10 +430,10 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                         {
                             await SaveAnnotationLocallyAsync(annot, cancellationTokenSource.Token, annotFolder, _saveAndLoad, stream).ConfigureAwait(false);
                         }
-                        // On Android the metadata file is fetched separately. Its name is the base
-                        // file name plus AnnotationMetadataFileName in the same meter folder, with
-                        // '/' separators.
-                        if (DeviceInfo.DeviceType == DeviceType.Android)  // download metadata file separately
+                        // On Android and the desktop the metadata file is fetched separately. Its
+                        // name is the base file name plus AnnotationMetadataFileName in the same
+                        // meter folder, with '/' separators.
+                        if (DeviceInfo.DeviceType is DeviceType.Android or DeviceType.Desktop)  // download metadata file separately
                         {   
                             if (!string.IsNullOrEmpty(annot.FileonDORRIBEX))
                             {

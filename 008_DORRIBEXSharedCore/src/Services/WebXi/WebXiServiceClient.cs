@@ -535,6 +535,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
 					StartHeartbeat();
 				}
+				OnConnected?.Invoke(this, EventArgs.Empty);
             }
 
 			return connectionStatus;
