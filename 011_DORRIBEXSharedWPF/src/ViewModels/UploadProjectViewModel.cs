@@ -294,12 +294,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
 
             ConnectionStatus returnValue = await client.ConnectAsync(ipAddress, uniqueId, password, true).ConfigureAwait(continueOnCapturedContext);
-            // Error and password prompts here are shown only on handheld devices; elsewhere the
+            // Error and password prompts here are shown only on the desktop; elsewhere the
             // caller handles PasswordProtected.
-            if ((returnValue != ConnectionStatus.Online) && (_deviceInfo.DeviceType == DeviceType.Handheld) && !string.IsNullOrEmpty(client.UserMessage) && !client.IsRebooting)
+            if ((returnValue != ConnectionStatus.Online) && (_deviceInfo.DeviceType == DeviceType.Desktop) && !string.IsNullOrEmpty(client.UserMessage) && !client.IsRebooting)
                 ShowStatusMessagebox?.Invoke(this, new StatusBoxEventArgs(this["Error"], client.UserMessage, false));
 
-            if ((returnValue == ConnectionStatus.PasswordProtected) && (_deviceInfo.DeviceType == DeviceType.Handheld))
+            if ((returnValue == ConnectionStatus.PasswordProtected) && (_deviceInfo.DeviceType == DeviceType.Desktop))
             {
                 bool cancel = false;
                 // Repeats while the handler supplies a password that is still rejected; a password
@@ -392,7 +392,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 var insrumentInList = _detectedInstruments.FirstOrDefault(p => p.Id.Equals(instrument.Id, StringComparison.Ordinal));
                 if (insrumentInList != null)
                 {
-                    if (instrument.DetectionMethod == MethodOfDetection.Http)
+                    if (instrument.DetectionMethod == MethodOfDetection.Announcement)
                     {
                         insrumentInList.LastSeenHttp = instrument.LastSeenHttp;
                         insrumentInList.NickName = instrument.NickName;
@@ -411,9 +411,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
                 else
                 {
-                    // A new device is added to the list only when found over HTTP; other
+                    // A new device is added to the list only when found by network discovery; other
                     // detections only update existing entries.
-                    if (instrument.DetectionMethod == MethodOfDetection.Http)
+                    if (instrument.DetectionMethod == MethodOfDetection.Announcement)
                     {
                         _detectedInstruments.Add(instrument);
                     }
@@ -451,7 +451,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             var devicesToRemoveBluetooth = _detectedInstruments.Where(p => (DateTime.Now - p.LastSeenBluetooth).TotalSeconds > LastTimeToSeeDevice).ToList();
             foreach (var device in devicesToRemoveBluetooth)
             {
-                device.DetectionMethod &= MethodOfDetection.Http;
+                device.DetectionMethod &= MethodOfDetection.Announcement;
             }
 
             // Only devices with no channel left are candidates for removal, and each gets one ping
@@ -476,7 +476,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     var isDeviceConnected = await _pingService.SendPingAsync(device.Address, 2000).ConfigureAwait(false) == PingStatus.Successfull;
                     if (isDeviceConnected)
                     {
-                        device.DetectionMethod |= MethodOfDetection.Http;
+                        device.DetectionMethod |= MethodOfDetection.Announcement;
                         device.LastSeenHttp = DateTime.Now;
                         continue;
                     }
@@ -501,8 +501,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void UpdateDeviceConnectivity()
         {
-            // Connection indicators are only maintained on handheld devices.
-            if (_deviceInfo.DeviceType != DeviceType.Handheld)
+            // Connection indicators are only maintained on the desktop.
+            if (_deviceInfo.DeviceType != DeviceType.Desktop)
                 return;
             // Update ConnectedIndicator for ConnectedInstrument
             if (ConnectedInstrument != null && _webXiService.Connected)
@@ -608,7 +608,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     // apply instrument ID
                     instrument.IsOnline = instrumentIdString != null;
-                    instrument.DetectionMethod = instrument.IsOnline ? MethodOfDetection.Http : MethodOfDetection.None;
+                    instrument.DetectionMethod = instrument.IsOnline ? MethodOfDetection.Announcement : MethodOfDetection.None;
                     instrument.Id = instrumentIdString ?? "";
                     instrument.Type = instrumentIdString?.Substring(2).Split('-')[0] ?? "";
                     instrument.SerialNumber = instrumentIdString?.Split('-')[1] ?? "";

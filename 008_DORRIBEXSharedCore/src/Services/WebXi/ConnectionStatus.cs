@@ -9,9 +9,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         NotConnected = 1,
         Unauthorized = 2,
         UnknownDevice = 3,
-        // Names the WPF settings and views use.
-        Offline = 4,
-        Online = 5,
-        PasswordProtected = 6
+        // Names the WPF settings and views use for the same results.
+        Offline = NotConnected,
+        Online = Connected,
+        PasswordProtected = Unauthorized
     }
 }
