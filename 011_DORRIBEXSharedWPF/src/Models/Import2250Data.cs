@@ -1578,53 +1578,53 @@ namespace DORRIBEX.Shared.WPF.Models
                 {
                     case "LAeq":
                     case "LinearVibration":
-                        sequence = table.AddSequence<short>(FunctionType.LeqSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.LeqSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.Linear };
                         break;
 
                     case "LAFmax":
                     case "FmaxVibration":
-                        sequence = table.AddSequence<short>(FunctionType.MaximumSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.MaximumSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.SlowRootMeanSquared };
                         break;
 
                     case "LASmax":
                     case "SmaxVibration":
-                        sequence = table.AddSequence<short>(FunctionType.MaximumSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.MaximumSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.RootMeanSquared };
                         break;
 
                     case "LAImax":
-                        sequence = table.AddSequence<short>(FunctionType.MaximumSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.MaximumSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.ImpulseRootMeanSquared };
                         break;
 
                     case "LAFmin":
                     case "FminVibration":
-                        sequence = table.AddSequence<short>(FunctionType.MinimumSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.MinimumSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.SlowRootMeanSquared };
                         break;
 
                     case "LASmin":
                     case "SminVibration":
-                        sequence = table.AddSequence<short>(FunctionType.MinimumSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.MinimumSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.RootMeanSquared };
                         break;
 
                     case "LAImin":
-                        sequence = table.AddSequence<short>(FunctionType.MinimumSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.MinimumSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.ImpulseRootMeanSquared };
                         break;
 
                     case "LAS":
                     case "SVibration":
-                        sequence = table.AddSequence<short>(FunctionType.ExponentialSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.ExponentialSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.RootMeanSquared };
                         break;
 
                     case "LAF":
                     case "FVibration":
-                        sequence = table.AddSequence<short>(FunctionType.ExponentialSpectrum, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<short>(FunctionType.ExponentialSpectrum, parameter.Key, IndexMappingType.Explicit);
                         sequence.Averaging = new AveragingDescriptorGroup { AveragingMode = AveragingMode.SlowRootMeanSquared };
                         break;
 
@@ -1688,89 +1688,89 @@ namespace DORRIBEX.Shared.WPF.Models
             {
                 case "LAeq":
                 case "LinearVibration":
-                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Linear;
                     break;
 
                 case "LAIeq":
-                    sequence = table.AddSequence<short>(FunctionType.BroadbandExposure, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.BroadbandExposure, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Linear;
                     break;
 
                 case "LAFTeq":
-                    sequence = table.AddSequence<short>(FunctionType.BroadbandDose, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.BroadbandDose, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Linear;
                     break;
 
                 case "LAFmax":
                 case "FmaxVibration":
-                    sequence = table.AddSequence<short>(FunctionType.MaximumBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.MaximumBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.SlowRootMeanSquared;
                     break;
 
                 case "LASmax":
                 case "SmaxVibration":
-                    sequence = table.AddSequence<short>(FunctionType.MaximumBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.MaximumBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.RootMeanSquared;
                     break;
 
                 case "LAImax":
-                    sequence = table.AddSequence<short>(FunctionType.MaximumBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.MaximumBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.ImpulseRootMeanSquared;
                     break;
 
                 case "LAFmin":
                 case "FminVibration":
-                    sequence = table.AddSequence<short>(FunctionType.MinimumBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.MinimumBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.SlowRootMeanSquared;
                     break;
 
                 case "LASmin":
                 case "SminVibration":
-                    sequence = table.AddSequence<short>(FunctionType.MinimumBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.MinimumBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.RootMeanSquared;
                     break;
 
                 case "LAImin":
-                    sequence = table.AddSequence<short>(FunctionType.MinimumBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.MinimumBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.ImpulseRootMeanSquared;
                     break;
 
                 case "LApeak":
                 case "PeakVibration":
-                    sequence = table.AddSequence<short>(FunctionType.PeakBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.PeakBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Peak;
                     break;
 
                 case "LAE":
-                    sequence = table.AddSequence<short>(FunctionType.SoundExposureLevel, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.SoundExposureLevel, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Linear;
                     break;
 
                 case "LAF":
                 case "FVibration":
-                    sequence = table.AddSequence<short>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.SlowRootMeanSquared;
                     break;
 
                 case "LAS":
                 case "SVibration":
-                    sequence = table.AddSequence<short>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.RootMeanSquared;
                     break;
 
                 case "LAeqTaiSIL":
-                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Linear;
                     break;
 
                 case "LavS4":
-                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.avS4;
                     break;
 
                 case "LavS5":
-                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.BroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.avS5;
                     break;
                 case "LAeqMov":
@@ -1783,16 +1783,16 @@ namespace DORRIBEX.Shared.WPF.Models
                 case "OctaveStatisticsCounters":
                     return null;
                 case "StdDev":
-                    sequence = table.AddSequence<short>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<short>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Explicit);
                     sequence.Averaging.AveragingMode = AveragingMode.Linear;
                     break;
                 case "CrestfactorVibration":
-                    sequence = table.AddSequence<int>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Linear);
+                    sequence = table.AddSequence<int>(FunctionType.ExponentialBroadBand, parameter.Key, IndexMappingType.Explicit);
                     break;
                 default:
                     if (GeneralHelper.IsWeatherParameter(parameter.Key))
                     {
-                        sequence = table.AddSequence<double>(FunctionType.Generic, parameter.Key, IndexMappingType.Linear);
+                        sequence = table.AddSequence<double>(FunctionType.Generic, parameter.Key, IndexMappingType.Explicit);
                     }
                     else
                         throw new NotImplementedException("parameter " + parameter.Key + " not implemented yet");
@@ -1870,7 +1870,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
             var sequence = table.Sequences.FirstOrDefault(x => x.Name == "StatisticCounters");
             if ((table.Sequences.FirstOrDefault(x => x.Name == "StatisticCounters")) == null) // In case of file versions < 2022042000, the statistics counters were not saved. In that situation I will add it ...
-                sequence = table.AddSequence<int>(FunctionType.Reserved0, "StatisticCounters", IndexMappingType.Linear);
+                sequence = table.AddSequence<int>(FunctionType.Reserved0, "StatisticCounters", IndexMappingType.Explicit);
 
             statistics = new Statistics(fractiles, sensitivity);
 
@@ -1891,7 +1891,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 {
                     var lnName = $"LN{i + 1}";
                     sequenceAux = table.AddSequence<short>(FunctionType.Reserved3, lnName,
-                        IndexMappingType.Linear);
+                        IndexMappingType.Explicit);
                     sequenceAux.General.Description = descriptions[i];
                     sequenceAux.AcousticalWeighting.AcousticalWeighting =
                         sequenceAux.General.Description[1] == 'A' ? AcousticalWeightingType.A : AcousticalWeightingType.B;
@@ -1903,7 +1903,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
                 if (!generatedMeasurement)
                 {
-                    var stdSequence = table.AddSequence<short>(FunctionType.None, "StdDev", IndexMappingType.Linear);
+                    var stdSequence = table.AddSequence<short>(FunctionType.None, "StdDev", IndexMappingType.Explicit);
                     stdSequence.General.Description = _textProvider.GetText("", "", "StdDev");
                     stdSequence.AcousticalWeighting = sequenceAux.AcousticalWeighting;
                     stdSequence.Averaging = sequenceAux.Averaging;
@@ -1942,7 +1942,7 @@ namespace DORRIBEX.Shared.WPF.Models
             // There are 153 ints per band, so the band count is the length divided by 153.
             var noOfBands = data.Length / 153;
             var sequence = table.AddSequence<int>(FunctionType.Reserved4, "OctaveStatisticsCounters",
-                IndexMappingType.Linear);
+                IndexMappingType.Explicit);
 
             statistics = new StatisticsCPB(fractiles, sensitivity, noOfBands);
 
@@ -1958,7 +1958,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 for (int i = 0; i < numberOfFractiles; i++)
                 {
                     var ldTspectralName = $"CPBLN{i + 1}";
-                    var ln1Sequence = table.AddSequence<short>(FunctionType.PeakSpectrum, ldTspectralName, IndexMappingType.Linear);
+                    var ln1Sequence = table.AddSequence<short>(FunctionType.PeakSpectrum, ldTspectralName, IndexMappingType.Explicit);
                     ln1Sequence.General.Description = descriptions[i];
                     ln1Sequence.AcousticalWeighting.AcousticalWeighting = ln1Sequence.General.Description[1] == 'A' ? AcousticalWeightingType.A : AcousticalWeightingType.B;
                     ln1Sequence.Averaging.AveragingMode = ln1Sequence.General.Description[2] == 'F' ? AveragingMode.SlowRootMeanSquared : ln1Sequence.General.Description[2] == 'S' ? AveragingMode.RootMeanSquared : AveragingMode.Linear;
