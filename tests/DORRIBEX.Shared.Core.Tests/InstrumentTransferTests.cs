@@ -46,17 +46,43 @@ public class InstrumentTransferTests
         var projects = new BaProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
         ioc.RegisterSingleton<IProjectService>(projects);
         ioc.RegisterSingleton<IBaProjectService>(projects);
-        ioc.LazyConstructAndRegisterSingleton<IBaUploadService, BaUploadService>();
+        var upload = ioc.Resolve<IBaUploadService>(); // the app's, there before the instrument connects
         var instrument = await Connect();
 
         // as the building-acoustics app creates a project (SelectProjectViewModel.CreateProjectAsync)
         var project = projects.CurrentProject = new Project(Core.Files) { Name = "New", AppSetup = new ProjectAppSetup(null, projects.DefaultProjectAppSetup) };
-        await ioc.Resolve<IBaUploadService>().UploadProject(project, "Hall", MeasurementsReuse.All);
+        await upload.UploadProject(project, "Hall", MeasurementsReuse.All);
 
         var uploaded = instrument.Files.Where(f => f.Key.StartsWith(Instrument.AppData + "/UnAttached/", StringComparison.OrdinalIgnoreCase)).Select(f => System.Text.Encoding.UTF8.GetString(f.Value));
         // uploaded under the upload's own creation time, which the local project then gets back
         Assert.That(uploaded, Has.Some.Matches<string>(f => f.Contains($"<Value>{project.Id}</Value>") && f.Contains("<Value>Hall</Value>")));
         Assert.That(project.Name, Is.EqualTo("Hall"));
+        // the project index follows through the upload queue
+        for (var i = 0; i < 100 && !instrument.Files.Keys.Any(f => f.EndsWith("/ProjectIndexMapping.xml")); i++) await Task.Delay(50);
+        Assert.That(instrument.Files.Where(f => f.Key.EndsWith("/ProjectIndexMapping.xml")).Select(f => System.Text.Encoding.UTF8.GetString(f.Value)),
+            Has.Some.Contains("<Name>Hall</Name>"));
+    }
+
+    [Test]
+    public async Task BuildingAcousticsImport_AddsTheInstrumentsMeasurement()
+    {
+        var ioc = Instrument.Wire(BkApplication.BuildingAcoustic);
+        var projects = new BaProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        ioc.RegisterSingleton<IProjectService>(projects);
+        ioc.RegisterSingleton<IBaProjectService>(projects);
+        ioc.LazyConstructAndRegisterSingleton<IPlotService, PlotService>(); // the loaded measurement computes its markers
+        var instrument = await Connect();
+        const string meas = Instrument.Data + "/2024_05_01/2024_05_01_10_00_00$00_10_30$03";
+        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(Core.WriteTotalFile(Path.Combine(Core.Root, "slm")))))
+        {
+            instrument.Files[meas + "/" + Path.GetFileName(file)] = File.ReadAllBytes(file);
+            instrument.Set(meas + "/" + Path.GetFileName(file), "File: " + new FileInfo(file).Length);
+        }
+        projects.CurrentProject = new Project(Core.Files) { Name = "New", AppSetup = new ProjectAppSetup(null, projects.DefaultProjectAppSetup) };
+
+        await ioc.Resolve<IImportService>().ReadMeasurementDataAsync(meas, false);
+
+        Assert.That(projects.CurrentProject.Measurements.Select(m => m.MeasurementNumber), Is.EqualTo(new[] { 3 }));
     }
 
     [Test]
