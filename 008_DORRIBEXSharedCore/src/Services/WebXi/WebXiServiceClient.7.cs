@@ -341,7 +341,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
         /// <summary>
         /// Builds "Y_MM_DD" + separator + "Y_MM_DD_hh_mm_ss", where the separator comes from
         /// Path.Combine. For example, month 3, day 7 at 9:05:02 gives day part "_03_07" and time
-        /// part "09_05_02". On Android, HandlePathForDeviceType later turns back slashes into '/'.
+        /// part "09_05_02". On Android and the desktop, HandlePathForDeviceType later turns back slashes into '/'.
         /// </summary>
         static string GetFolderFromStartTime(int startYear,
                                             int startMonth,
@@ -558,8 +558,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
             }
 
             string outputFilepath = filePath;
-            // Only Android gets forward slashes; other platforms keep the path as built.
-            if (DeviceInfo.DeviceType == DeviceType.Android)
+            // Android and the desktop (whose paths are built with '\\') get forward slashes;
+            // other platforms keep the path as built.
+            if (DeviceInfo.DeviceType is DeviceType.Android or DeviceType.Desktop)
             {
                 outputFilepath = ReplacePathSeparator(filePath);
             }
