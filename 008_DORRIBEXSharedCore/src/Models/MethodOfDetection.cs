@@ -11,8 +11,8 @@ namespace DORRIBEX.Shared.Core.Models
         Bluetooth = 1,
         WiFi = 2,
         Both = 3,
-        // Names the WPF settings and views use.
-        Announcement = 4,
+        // Names the WPF settings and views use; an instrument announced on the network is found over WiFi.
+        Announcement = WiFi,
         Http = 5
     }
 }

@@ -52,7 +52,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// This is true only for tablet devices, whatever the name says. The value is read once,
         /// per type.
         /// </summary>
-        protected static readonly bool IsWindows = Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>().DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Tablet;
+        protected static readonly bool IsWindows = Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>().DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Desktop;
         private readonly IFFTService _fftService;
         private readonly ISaveAndLoad _saveAndLoad;
         private readonly IProjectService _projectService;
