@@ -52,4 +52,29 @@ public class MarkerTests
         service.DeleteMarker("Train");
         Assert.That(measurement.Markers.Where(m => m.Name == "Train"), Is.Empty);
     }
+
+    [Test]
+    public void MarkerSums_OfAMeasurementOpenedFromItsFiles_AndTheAmbientCorrectedForTheResidual()
+    {
+        // 5 s at 50 dB, then 5 s at 60 dB; residual correction with the limits the settings view sets (3..10 dB, at most 3 dB)
+        (ResidualCorrection.CorrectionActive, ResidualCorrection.MinLevelDifference, ResidualCorrection.MaxLevelDifference, ResidualCorrection.MaxCorrection) = (true, 3, 10, 3);
+        var projects = Mvx.IoCProvider.Resolve<IProjectService>();
+        var measurement = Measurements.Open((Project)projects.CurrentProject, 57.40f, 50, 50, 50, 50, 50, 60, 60, 60, 60, 60);
+        projects.SelectedMeasurements.Add(measurement);
+        var service = (MarkerService)Mvx.IoCProvider.Resolve<IMarkerService>();
+        service.AddMarkerType("Residual");
+        service.AddMarkerType("Ambient");
+        service.ChangeMarker("Residual", default, BKMarkerType.Residual);
+        service.ChangeMarker("Ambient", default, BKMarkerType.Background);
+        var start = Core.Start.DateTime;
+        MarkerCalculation.AddMarker(service.Markers.Single(m => m.Name == "Residual"), start, start.AddSeconds(5));
+        MarkerCalculation.AddMarker(service.Markers.Single(m => m.Name == "Ambient"), start.AddSeconds(5), start.AddSeconds(10));
+
+        var sums = MarkerCalculation.CalculateMarkerSums([measurement]).ToDictionary(m => m.MarkerType, m => (DoseAddFunction)m.RangeFunctions.Single(f => f.Name == "LAeq"));
+        Assert.That(sums[BKMarkerType.Total].Result(), Is.EqualTo(57.40f).Within(0.01f)); // 10 lg((10^5 + 10^6) / 2)
+        Assert.That(sums[BKMarkerType.Residual].Result(), Is.EqualTo(50f));
+        Assert.That(sums[BKMarkerType.Background].ResidualCorrectionStatus, Is.EqualTo(ResidualCorrectionStatus.Correction));
+        Assert.That(sums[BKMarkerType.Background].ResidualCorrection, Is.EqualTo(0.458f).Within(0.001f)); // -10 lg(1 - 10^-1)
+        Assert.That(sums[BKMarkerType.Background].Result(), Is.EqualTo(59.54f).Within(0.01f)); // the 60 dB ambient less the correction
+    }
 }

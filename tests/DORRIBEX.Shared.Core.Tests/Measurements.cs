@@ -44,7 +44,7 @@ public static class Measurements
             table.AddSequence<BKTimeSpan>(FunctionType.Instantaneous, "LoggingPeriodTime", IndexMappingType.Constant, false).IndexMapping.InitialValue = BKTimeSpan.FromSeconds(1);
         }
         var quality = table.AddSequence<DataQuality>(FunctionType.Custom, "DataQuality", IndexMappingType.Constant, false);
-        var laeq = table.AddSequence<short>(FunctionType.Leq, "LAeq");
+        var laeq = table.AddSequence<short>(FunctionType.FirFilteredSquaretimeresponse, "LAeq");
         laeq.AcousticalWeighting = new AcousticalWeightingDescriptorGroup(laeq) { AcousticalWeighting = AcousticalWeightingType.A };
         storage.Save(false);
         table.CreateDataBuffers(levels.Length, true);

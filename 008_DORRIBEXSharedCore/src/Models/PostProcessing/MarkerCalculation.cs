@@ -926,14 +926,17 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     switch (function.Description.FunctionType)
                     {
                         case FunctionType.CPBDoseAdd:
+                        case FunctionType.SpectrumDoseAdd:
                             var doseAddCPBFunction = function as SpectrumDoseAddFunction;
                             doseAddCPBFunction?.Add(mark.ResultCPBSpectrum(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.CPBMax:
+                        case FunctionType.SpectrumMaxhold:
                             var maxCPBFunction = function as SpectrumMaxFunction;
                             maxCPBFunction?.Add(mark.ResultCPBSpectrum(), mark.PeakTime);
                             break;
                         case FunctionType.CPBMin:
+                        case FunctionType.SpectrumMinhold:
                             var minCPBFunction = function as SpectrumMinFunction;
                             minCPBFunction?.Add(mark.ResultCPBSpectrum(), mark.PeakTime);
                             break;
@@ -945,15 +948,20 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     {
                         case FunctionType.DoseAdd:
                         case FunctionType.DoseAddV:
+                        case FunctionType.FirFilteredSquaretimeresponse:
+                        case FunctionType.SignalDosemeter:
                             var doseAddFunction = function as DoseAddFunction;
                             doseAddFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Max:
                         case FunctionType.MaxV:
+                        case FunctionType.FirFilteredHoldtimeresponse:
+                        case FunctionType.HoldtimeresponseSignal:
                             var maxFunction = function as MaxFunction;
                             maxFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Min:
+                        case FunctionType.FirintegratedSignaltimeresponse:
                             var minFunction = function as MinFunction;
                             minFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
@@ -962,10 +970,12 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                             taktMaxFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.SoundExposure:
+                        case FunctionType.TimeSignalSoundExposure:
                             var soundExposureFunction = function as SoundExposureFunction;
                             soundExposureFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
                         case FunctionType.Lavs4Dose:
+                        case FunctionType.TimeSignalFourthPowerLavs:
                             var lavsFunction = function as Lavs4DoseAddFunction;
                             lavsFunction?.Add(mark.Result(), marker.ElapsedTime.TotalSeconds, mark.PeakTime);
                             break;
