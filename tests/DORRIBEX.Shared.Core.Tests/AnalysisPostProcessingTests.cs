@@ -1,5 +1,10 @@
+using Cheesebaron.MvxPlugins.DeviceInfo;
+using Cheesebaron.MvxPlugins.Settings;
+using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using MvvmCross;
+using MvvmCross.Localization;
 using NUnit.Framework;
 
 namespace DORRIBEX.Shared.Core.Tests;
@@ -50,5 +55,23 @@ public class AnalysisPostProcessingTests
             statistics.Add(counters, 1, Core.Start.UtcDateTime.AddSeconds(level));
         }
         Assert.That(l95.Result(), Is.EqualTo(41f)); // 19 of the 20 s at 41 dB or above
+    }
+
+    [Test]
+    public void ParametersAddedOneByOneInTheEditor_AreAllReadBackWhenTheProjectIsOpenedAgain()
+    {
+        var ioc = Mvx.IoCProvider;
+        var project = (Project)new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>()).CurrentProject;
+        var added = new[] { new PostProcessingParameter("LAeq$LAeq$Lden$25200$68400$82800$50$100$"), new PostProcessingParameter("LN$LN$Percentile$9500$") };
+        foreach (var parameter in added)
+        {
+            // as 006's PostProcessingSettingsViewModel adds a parameter: read the stored list, add, store the list
+            var parameters = project.ReadPostProcessingParametersSettings();
+            parameters.Add(parameter);
+            project.AddPostProcessingParametersSettings(parameters);
+        }
+        var opened = new Project(Core.Files, project.SettingsFile) { Active = true };
+        opened.Load();
+        Assert.That(opened.ReadPostProcessingParametersSettings().Select(p => p.PersistedName), Is.EqualTo(added.Select(p => p.PersistedName)));
     }
 }

@@ -1,6 +1,7 @@
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Ba.Services;
+using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
@@ -47,6 +48,22 @@ public class ProjectTests
         Assert.That((opened.Name, opened.Id, opened.ShowCompressedArea, opened.CalculateBackgroundSound), Is.EqualTo(("Hall", project.Id, false, true)));
         Assert.That(opened.MeasurementsMetadata.Select(m => (m.MeasurementNumber, m.CreationTime)), Is.EqualTo(new[] { (3, new DateTime(2024, 5, 1, 10, 0, 0)) }));
         Assert.That(opened.PostProcessingParametersSettings.Select(s => s.Value), Is.EqualTo(project.PostProcessingParametersSettings.Select(s => s.Value)).And.Not.Empty);
+    }
+
+    // At start (001's ProjectService, 006's EnvProjectService as their Setups make them): the recent list of the last run
+    // comes back, and the start project is the untitled one, which has no unsaved changes.
+    [Test]
+    public void AtStart_TheRecentListComesBack_AndTheUntitledProjectHasNoUnsavedChanges()
+    {
+        var (text, settings) = (Mvx.IoCProvider.Resolve<IMvxTextProvider>(), Mvx.IoCProvider.Resolve<ISettings>());
+        EnvProjectService StartEnviroNoise() => new(Core.Files, text, settings, Mvx.IoCProvider.Resolve<IDeviceInfo>());
+        StartEnviroNoise().AddToRecentList("Factory.enp");
+
+        var restarted = StartEnviroNoise();
+        var untitled = text.GetText(string.Empty, string.Empty, "Untitled");
+        Assert.That(restarted.RecentProjects, Is.EqualTo(new[] { "Factory.enp" }));
+        Assert.That((restarted.CurrentProject.Name, restarted.CurrentProject.IsDirty), Is.EqualTo((untitled, false)));
+        Assert.That(new ProjectService(Core.Files, text, settings).CurrentProject.IsDirty, Is.False);
     }
 
     // Jobs 66-67: rooms made on the desktop (named by the next free id, added to the project) take their own RoomID,

@@ -761,9 +761,9 @@ namespace DORRIBEX.Shared.Core.Models
         {
             List<PostProcessingParameter> calcSetup = new List<PostProcessingParameter>();
 
-            // Outside the Noise application, and when nothing is stored, the result is always an
-            // empty list.
-            if (PostProcessingParametersSettings == null || Mvx.IoCProvider.Resolve<IAppDetails>().BkApplication != BkApplication.Noise)
+            // Outside the environmental noise application, whose post-processing editor stores
+            // these settings, and when nothing is stored, the result is always an empty list.
+            if (PostProcessingParametersSettings == null || Mvx.IoCProvider.Resolve<IAppDetails>().BkApplication != BkApplication.Enviro)
                 return calcSetup;
 
             for (int i = 0; i < int.MaxValue; i++)

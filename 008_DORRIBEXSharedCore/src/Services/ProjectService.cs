@@ -191,10 +191,10 @@ namespace DORRIBEX.Shared.Core.Services
             };
 
             // Property notifications are suppressed while the untitled project is saved. It is
-            // then marked dirty, so it still counts as unsaved.
+            // then marked clean, so the empty start project does not count as unsaved.
             CurrentProject.DoRaiseProperties = false;
             CurrentProject.Save();
-            CurrentProject.IsDirty = true;
+            CurrentProject.IsDirty = false;
             CurrentProject.DoRaiseProperties = true;
         }
 

@@ -31,7 +31,7 @@ public class EnvProjectService : ProjectService, IEnvProjectService, IProjectSer
         ProjectListPath = Path.Combine(saveAndLoad.AppDataBaseFolder, "ProjectIndexMapping.xml");
         _deviceInfoService = deviceInfoService;
     }
-    public EnvProjectService(ISaveAndLoad saveAndLoad, IMvxTextProvider textProvider, ISettings settings, IDeviceInfo deviceInfoService) : base(saveAndLoad, settings)
+    public EnvProjectService(ISaveAndLoad saveAndLoad, IMvxTextProvider textProvider, ISettings settings, IDeviceInfo deviceInfoService) : base(saveAndLoad, textProvider, settings)
     {
         ProjectListPath = Path.Combine(saveAndLoad.AppDataBaseFolder, "ProjectIndexMapping.xml");
         _deviceInfoService = deviceInfoService;
