@@ -201,9 +201,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
         private void ConfigureParameter(bool addNew, bool initialPostProcessingTypeIsDIfference)
         {
-            // Editing also needs a non-single measurement with an Ln signature, so enabled buttons
-            // can still do nothing.
-            if (!AddParameterEnabled || !_projectService.CurrentProject.Measurements.Any(m => !m.IsSingle && m.Signature == SignatureCheck.Ln))
+            // Editing also needs a non-single measurement whose signature checked Ok, so enabled
+            // buttons can still do nothing.
+            if (!AddParameterEnabled || !_projectService.CurrentProject.Measurements.Any(m => !m.IsSingle && m.Signature == SignatureCheck.Ok))
                 return;
 
             var parameters = _projectService.CurrentProject.ReadPostProcessingParametersSettings();

@@ -17,8 +17,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
         LicenseMissing,
         WrongVersion,
         UnexpectedException,
-        Ok,
-        Ln
+        Ok
     }
 
     public interface IMeasurementStorageService
