@@ -1,3 +1,4 @@
+using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Models.PostProcessing.Enumerations;
@@ -28,5 +29,10 @@ public class BaReverberationTests
         Assert.That(function.T30Spectrum.Values, Is.All.EqualTo(1.5f).Within(0.005f));
         Assert.That(function.ResultCPBSpectrum().Status[19], Is.EqualTo(CalculationSupport.DATAPRESENT), "1 kHz band");
         Assert.That(function.ValidData);
+
+        // The decay plot's edit: the line's end point dragged so that it falls from -5 to -25 dB in 266 ms.
+        // The edited reverberation time is 60 dB over that slope: 60 / (20 dB / 266 ms) = 0.798 s.
+        function.EditRegression(DecayEditLineEnum.Second, function.Evolution[0].Time.AddMilliseconds(266));
+        Assert.That(function.ResultCPBSpectrum().Values[function.IndexDisplay], Is.EqualTo(0.798f).Within(0.001f));
     }
 }

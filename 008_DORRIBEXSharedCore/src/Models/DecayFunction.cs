@@ -237,15 +237,16 @@ namespace DORRIBEX.Shared.Core.Models
             }
             var yIntercept = y2 - grad * x2;
             var yDecay = -60;
-            // Time where the line reaches -60 dB. Example: points (100 ms, -5) and (300 ms, -25)
-            // give slope -0.1 dB/ms, intercept 5, so xDecay = 650 ms and the band value 0.65 s.
+            // Time where the line reaches -60 dB, where the drawn line ends. The band value is the
+            // time the line takes to fall 60 dB. Example: points (100 ms, -5) and (300 ms, -25)
+            // give slope -0.1 dB/ms, so xDecay = 650 ms and the band value 60 / 0.1 ms = 0.6 s.
             var xDecay = (yDecay - yIntercept) / grad;
             EditedEvolution.Add(new EvolutionPoint
             {
                 Time = _startTime.AddMilliseconds(xDecay),
                 Value = yDecay
             });
-            EditedSpectrum.Values[IndexDisplay] = Convert.ToSingle(xDecay / 1000);
+            EditedSpectrum.Values[IndexDisplay] = Convert.ToSingle(yDecay / grad / 1000);
             StartLevel = Decay.GeneratorLevel[IndexDisplay].FromdB100();
             OffsetTime = CalculateOffsetTime();
             return true;
