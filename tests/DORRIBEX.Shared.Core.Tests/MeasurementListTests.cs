@@ -4,6 +4,7 @@ using DORRIBEX.Shared.Core.Ba.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
+using DORRIBEX.Shared.Core.ViewModels;
 using MvvmCross;
 using MvvmCross.Localization;
 using NUnit.Framework;
@@ -62,5 +63,16 @@ public class MeasurementListTests
         Directory.Delete(measurement.MeasurementFolder, true);
 
         Assert.That(Reopen().Measurements, Is.Empty);
+    }
+
+    // Job 46: the metadata editor of an imported measurement that has no logged spectra (as 011's MetadataEditorViewModelWpf prepares it)
+    [Test]
+    public void MeasurementWithoutSpectra_OpensInTheMetadataEditor()
+    {
+        _project.AppSetup = new ProjectAppSetup(_project, new ProjectAppSetup()); // a default setup with its measurement plan
+        var measurement = Measurements.Open(_project, 62.29f, 50, 59, 68);
+        var editor = new MetadataEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), _service, null);
+        editor.Prepare([measurement]);
+        Assert.That((editor.Measurement, editor.BandWidth, editor.Level), Is.EqualTo((measurement, 0, float.MinValue)));
     }
 }

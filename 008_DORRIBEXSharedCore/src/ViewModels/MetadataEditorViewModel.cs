@@ -123,7 +123,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (Measurement.SpectrumBuffer != null)
             {
                 var pc = Measurement.SpectrumBuffer.FirstOrDefault().Key;
-                if (pc.AxisConfiguration != null)
+                if (pc?.AxisConfiguration != null)
                     BandWidth = pc.AxisConfiguration.NoOfFractions;
                 else
                     BandWidth = 0;
