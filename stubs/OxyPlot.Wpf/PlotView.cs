@@ -60,9 +60,10 @@ namespace OxyPlot.Wpf
             set => SetValue(ControllerProperty, value);
         }
 
-        public PlotModel ActualModel => Model;
+        // Kept outside the dependency property, so that a model can ask for a redraw from any thread.
+        public PlotModel ActualModel { get; private set; }
 
-        Model IView.ActualModel => Model;
+        Model IView.ActualModel => ActualModel;
 
         public IController ActualController => Controller ?? (_defaultController ??= new PlotController());
 
@@ -88,6 +89,7 @@ namespace OxyPlot.Wpf
         private void OnModelChanged(PlotModel oldModel)
         {
             ((IPlotModel)oldModel)?.AttachPlotView(null);
+            ActualModel = Model;
             ((IPlotModel)Model)?.AttachPlotView(this);
             InvalidatePlot();
         }
@@ -95,7 +97,7 @@ namespace OxyPlot.Wpf
         /// <summary>Updates the model's data at once (if asked) and redraws on the UI thread.</summary>
         public void InvalidatePlot(bool updateData = true)
         {
-            var model = Model;
+            var model = ActualModel;
             if (model != null)
                 lock (model.SyncRoot)
                     ((IPlotModel)model).Update(updateData);

@@ -484,7 +484,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// This is evaluated once per process when the type is first used. IDeviceInfo must already
         /// be registered in the container by then.
         /// </summary>
-        protected static readonly bool IsWindows = Mvx.IoCProvider.Resolve<IDeviceInfo>().DeviceType == DeviceType.Windows;
+        protected static readonly bool IsWindows = Mvx.IoCProvider.Resolve<IDeviceInfo>().DeviceType == DeviceType.Desktop;
         protected override void UpdateEngineeringUnit()
         {
             // Check if there are vibration measurements

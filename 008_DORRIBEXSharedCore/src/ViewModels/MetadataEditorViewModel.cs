@@ -309,7 +309,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// <summary>
         /// This is resolved once when the type is initialised, not for each instance.
         /// </summary>
-        private static bool IsWindows = Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>().DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Device;
+        private static bool IsWindows = Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>().DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Desktop;
         private void InitializeList()
         {
             if (Measurement == null) return;

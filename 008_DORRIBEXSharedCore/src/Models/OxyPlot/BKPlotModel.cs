@@ -16,7 +16,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         /// before any plot model is touched.
         /// </summary>
         protected static readonly bool IsWindows = Mvx.IoCProvider.Resolve<Cheesebaron.MvxPlugins.DeviceInfo.IDeviceInfo>()
-            .DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Windows;
+            .DeviceType == Cheesebaron.MvxPlugins.DeviceInfo.DeviceType.Desktop;
 
         private bool _updateInProgress;
         private bool _updateRequested;
