@@ -122,6 +122,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             Mvx.IoCProvider.RegisterSingleton<IOpenSourceRepository>(() => new OpenSourceRepository(new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("OpenSourceLicences.json")).ReadToEnd()));
             Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IDialogMessageService, DialogMessageService>();
             Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IInstrumentLogService, InstrumentLogService>();
+            Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IAudioPlayerService, AudioPlayerService>();
             var analyticsService = new AnalyticsService(string.Empty, Mvx.IoCProvider.Resolve<ISettings>(), Mvx.IoCProvider.Resolve<IAppDetails>());
             Mvx.IoCProvider.RegisterSingleton<IAnalyticsService>(analyticsService);
             DORRIBEX.Shared.Core.Helpers.AnalyticsHelper.AnalyticsService = analyticsService;

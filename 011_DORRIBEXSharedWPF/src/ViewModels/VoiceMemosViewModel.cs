@@ -269,9 +269,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return;
             if (_audioPlayer == null)
             {
-                // The app's player when it registers one (building acoustics), else a player of
-                // this panel's own.
-                _audioPlayer = Mvx.IoCProvider.TryResolve(out IAudioPlayerService player) ? player : new AudioPlayerService(ProjectService);
+                _audioPlayer = Mvx.IoCProvider.Resolve<IAudioPlayerService>();
                 _audioPlayer.StateChanged += AudioPlayer_StateChanged;
             }
 

@@ -120,6 +120,7 @@ namespace PRIROLOR.BaseApp.WPF
             ioc.RegisterSingleton<IOpenSourceRepository>(() => new OpenSourceRepository(new System.IO.StreamReader(GetType().Assembly.GetManifestResourceStream("OpenSourceLicences.json")).ReadToEnd()));
             ioc.LazyConstructAndRegisterSingleton<IDialogMessageService, DialogMessageService>();
             ioc.LazyConstructAndRegisterSingleton<IInstrumentLogService, InstrumentLogService>();
+            ioc.LazyConstructAndRegisterSingleton<IAudioPlayerService, AudioPlayerService>();
             var analyticsService = new AnalyticsService(string.Empty, ioc.Resolve<ISettings>(), ioc.Resolve<IAppDetails>());
             ioc.RegisterSingleton<IAnalyticsService>(analyticsService);
             DORRIBEX.Shared.Core.Helpers.AnalyticsHelper.AnalyticsService = analyticsService;
