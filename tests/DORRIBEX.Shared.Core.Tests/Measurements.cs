@@ -53,4 +53,24 @@ public static class Measurements
             laeq.Data[i, 0] = (short)Math.Round(levels[i] * 100);
         table.Write(0, levels.Length, 0);
     }
+
+    /// <summary>
+    /// As <see cref="Open(Project, float, float[])"/>, recorded by an instrument that lists the given options among its
+    /// licences in the total file (the Lden and Ldn values of a logging need the option BZ-7405).
+    /// </summary>
+    public static Measurement Open(Project project, string[] options, float total, params float[] logged)
+    {
+        var unlicensed = Open(project, total, logged);
+        var folder = unlicensed.MeasurementFolder;
+        using (var storage = Storage.Open(Path.Combine(folder, "MeasurementFiles", "m.total.peltavel"), StreamMode.RandomModify, true))
+        {
+            foreach (var option in options)
+                storage.AddLicense(option, "1", "2099-12-31");
+            storage.SaveWithData(false);
+        }
+        project.Measurements.Remove(unlicensed);
+        var measurement = new Measurement(project, folder);
+        project.Measurements.Add(measurement);
+        return measurement;
+    }
 }

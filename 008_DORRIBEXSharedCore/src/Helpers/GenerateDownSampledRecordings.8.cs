@@ -88,7 +88,7 @@ public partial class GenerateDownSampledRecordings
                     : srcStorage.FirstTable.Sequences;
         for (; ; )
         {
-            var currentFullDose = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(x => x.Description.Name == Definitions.ParameterIdentifiers.FullDose);
+            var currentFullDose = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(x => x.Description.DataType == typeof(DataQuality));
             // The full-dose deviation list is emptied on each pass. Only what the next Read
             // supplies is then matched against the row indexes of the new block.
             currentFullDose.Deviations.Clear();
@@ -182,6 +182,11 @@ public partial class GenerateDownSampledRecordings
 
                     // Did we find a matching table with the same id
                     if (dstSequence == null)
+                        continue;
+
+                    // Time and quality sequences hold no levels (ScaleValue reads only short and
+                    // double data); their deviations are written below when a row is closed.
+                    if (srcSequence is Sequence<BKTimeSpan> || srcSequence is Sequence<DataQuality>)
                         continue;
 
                     // Some sequences just "were" and you shouldn't expect them to exist.  Missing out on these sequence definitions is okay
@@ -362,7 +367,7 @@ public partial class GenerateDownSampledRecordings
                             func.Add(ScaleValue(srcSequence, currentValuePtr), lastElapsedAsTimeSpan.TotalSeconds, srcTimestamp);
                         }
                         
-                        foreach (var postProcessingParameter in postProcessingParameters != null ? postProcessingParameters.Where(pp => pp.PersistedName == srcSequence.Name) : Enumerable.Empty<PostProcessingParameter>())
+                        foreach (var postProcessingParameter in postProcessingParameters != null ? postProcessingParameters.Where(pp => pp.ParameterInternalName == srcSequence.Name) : Enumerable.Empty<PostProcessingParameter>())
                         {
                             var func = functions.FirstOrDefault(rf => rf.Name == postProcessingParameter.PersistedName);
                             
@@ -371,7 +376,7 @@ public partial class GenerateDownSampledRecordings
                                 // A missing Lden function is created once from the source
                                 // sequence's description and appended to the list. Later rows and
                                 // the final result pass then find it by name.
-                                var sourceSeq = sequences.FirstOrDefault(s => s.Name.Equals(postProcessingParameter.ParameterName));
+                                var sourceSeq = sequences.FirstOrDefault(s => s.Name.Equals(postProcessingParameter.ParameterInternalName));
                                 if (sourceSeq != null)
                                 {
                                     ParameterConfiguration pConf = PELTAVELStorageService.CreateDescription(srcStorage, sourceSeq);
@@ -439,7 +444,7 @@ public partial class GenerateDownSampledRecordings
                     if (subSampleSum != subSampleSumLast)
                     {
                         // The gap spans over multiple samples
-                        var tt =  targetTable.Sequences.First(x => x.Description.FunctionType == FunctionType.Gap_UInt16);
+                        var tt =  targetTable.Sequences.First(x => x.Description.Name.Contains("LoggingPeriodTime") || x.Description.Name.Equals("ElapsedTime"));
                         tt.Deviations.Add(new Deviation<BKTimeSpan>(targetIndexStats,BKTimeSpan.FromSeconds(subSampleSum.TotalSeconds)));
                         subSampleSumLast = subSampleSum;
                     }
@@ -447,7 +452,7 @@ public partial class GenerateDownSampledRecordings
                     // Update the data validity when the index appropriate
                     if(lastValidity == null || currentValidity != (DataValidity)lastValidity)
                     {
-                        Sequence<DataQuality> currentValiditySequence = (Sequence<DataQuality>)targetTable.Sequences.FirstOrDefault(s => s.Description.FunctionType == FunctionType.DataQuality_UInt8);
+                        Sequence<DataQuality> currentValiditySequence = (Sequence<DataQuality>)targetTable.Sequences.FirstOrDefault(s => s.Description.DataType == typeof(DataQuality));
                         currentValiditySequence.Deviations.Add(new Deviation<DataQuality>(targetIndexStats, new DataQuality(currentValidity)));
                         lastValidity = currentValidity;
                         currentValidity = currentDataValidity;//Overwrite validity for next chunk: trailing value is no longer valid to be used for next chunk of data
@@ -474,7 +479,7 @@ public partial class GenerateDownSampledRecordings
                         if (intervalsToSkip > 1 || subSampleSum != standardPeriod)
                         {
                             var gapMs = ((srcTimestampNext - ((TableDescription)targetTable).StartTime.DateTime.DateTime));
-                            var ts = targetTable.Sequences.First(x => x.Description.FunctionType == FunctionType.Gap_UInt16);
+                            var ts = targetTable.Sequences.First(x => x.Description.Name.EndsWith("StartTime"));
                             ts.Deviations.Add(new Deviation<BKTimeSpan>(targetIndexStats + 1, BKTimeSpan.FromSeconds(gapMs.TotalSeconds)));
                         }
 
