@@ -4,6 +4,7 @@ using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
+using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.Measuring;
 using MvvmCross;
 using MvvmCross.Localization;
@@ -43,5 +44,40 @@ public class AnalysisDownSampleTests
         Assert.That((short)storage.Domaindata.First(d => d.Name == "PostProcessingParameter0Value").Value, Is.EqualTo(5740)); // 10 lg((10^5 + 10^6) / 2)
         Assert.That((short)storage.Domaindata.First(d => d.Name == "PostProcessingParameter0DayValue").Value, Is.EqualTo(5740));
         Assert.That((int)storage.Domaindata.First(d => d.Name == "PostProcessingParameter0DayDoseCount").Value, Is.EqualTo(10));
+    }
+
+    [Test]
+    public void MeasurementFromAMarkedInterval_GetsTheLoggingOfThatInterval()
+    {
+        var project = OpenProject();
+        var measurement = Measurements.Open(project, 57.40f, 50, 50, 50, 50, 50, 60, 60, 60, 60, 60);
+        Mvx.IoCProvider.RegisterSingleton<IProgressService>(new Progress()); // the app's progress dialog
+        var newFolder = Path.Combine(Core.Root, "new", "MeasurementFiles");
+        Directory.CreateDirectory(newFolder);
+
+        // as MainProfileViewModel.CreateMeasurementClicked does for a marker from 10:00:03 to 10:00:07
+        var start = Core.Start.DateTime;
+        new GenerateDownSampledRecordings().GenerateDownSampledDataFromInterval(measurement, start.AddSeconds(3), start.AddSeconds(7), newFolder);
+
+        var logging = Directory.GetFiles(newFolder).Single(f => f.EndsWith(".loggingx1.peltavel"));
+        Assert.That(Path.GetFileName(logging), Is.EqualTo("2024_05_01_10_00_03.loggingx1.peltavel"));
+        using var storage = Storage.Open(logging, StreamMode.RandomRead, true);
+        var laeq = storage.FirstTable.Sequences.Single(s => s.Name == "LAeq");
+        Assert.That(Enumerable.Range(0, (int)storage.FirstTable.Length).Select(i => (short)laeq.Data[i, 0]), Is.EqualTo(new short[] { 5000, 5000, 6000, 6000 }));
+    }
+
+    /// <summary>Stands for the app's progress dialog (IProgressService of 011): never cancelled.</summary>
+    private sealed class Progress : IProgressService
+    {
+        public int NoOfTasks { get; set; }
+        public int NoOfCompletedTasks { get; set; }
+        public object MainWindow { get; set; }
+        public bool IsCancelling => false;
+        public ProgressDialogType Type { get; private set; }
+        public void ShowProgressDialog(ProgressDialogType type, string taskText = "") => Type = type;
+        public void Close() { }
+        public void Report(int progress, ProgressDialogType type = ProgressDialogType.None) { }
+        public void SetIsIndetermined(bool isindetermined, ProgressDialogType type = ProgressDialogType.None) { }
+        public void SetDetailText(string detailsText) { }
     }
 }

@@ -81,11 +81,9 @@ public partial class GenerateDownSampledRecordings
         // gating, the LAFTeq feed and the settings and post-processing feeds.
         bool logging = targetTable.Storage.Path.EndsWith("loggingx1.peltavel");
 
-        // A generated x1 target takes only the export-temporary sequences and those matching a
-        // settings sequence. Every other case uses all source sequences.
-        var sequences = generatedMeasurement && targetTable.Storage.Path.EndsWith("x1.peltavel")
-                    ? srcStorage.FirstTable.Sequences.Where(x => x.Metadata.GetValueByKey<bool>(Definitions.MetaDataKeys.ExportTemporySequence) || settingsSequences.Any(s => Equals(s.Id, x.Id)))
-                    : srcStorage.FirstTable.Sequences;
+        // Every case uses all source sequences, a generated x1 target too: no writer of logging
+        // files flags sequences as export-temporary or app-settings sequences.
+        var sequences = srcStorage.FirstTable.Sequences;
         for (; ; )
         {
             var currentFullDose = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(x => x.Description.DataType == typeof(DataQuality));
@@ -177,10 +175,10 @@ public partial class GenerateDownSampledRecordings
                 // Loop through each of the sequences we need to scale and cascade to my destination table
                 foreach (var srcSequence in sequences)
                 {
-                    // Find the destination sequence with an identical id
-                    var dstSequence = targetTable.Sequences.FirstOrDefault(s => s.Description.Id == srcSequence.Description.Id);
+                    // Find the destination sequence with an identical name
+                    var dstSequence = targetTable.Sequences.FirstOrDefault(s => s.Description.Name == srcSequence.Description.Name);
 
-                    // Did we find a matching table with the same id
+                    // Did we find a matching sequence with the same name
                     if (dstSequence == null)
                         continue;
 

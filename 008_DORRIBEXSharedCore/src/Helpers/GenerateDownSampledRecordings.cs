@@ -346,17 +346,17 @@ namespace DORRIBEX.Shared.Core.Helpers
 
                 // All new names start with the interval start time. For example, 14:05:30 on 3 May
                 // 2024 gives "2024_05_03_14_05_30.loggingx1.peltavel".
-                newLoggingFilePath = newMeasFolder + "\\" + startTime.ToString("yyyy_MM_dd_HH_mm_ss") +
+                newLoggingFilePath = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss") +
                                      ".loggingx1.peltavel";
-                newFastLoggingFilePath = newMeasFolder + "\\" + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
+                newFastLoggingFilePath = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
                                          "fastloggingbb.peltavel";
-                newFastLoggingCPFilePath = newMeasFolder + "\\" + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
+                newFastLoggingCPFilePath = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
                                            "fastloggingcpb.peltavel";
-                newFastLoggingCPFilePath2nd = newMeasFolder + "\\" + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
+                newFastLoggingCPFilePath2nd = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
                                               "fastloggingcpb2nd.peltavel";
-                newSLoggingFilePath = newMeasFolder + "\\" + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
+                newSLoggingFilePath = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
                                       (baseMeasurement.Device.StartsWith("2245") ? "fastloggingbb.peltavel" : "statloggingbb.peltavel");
-                newSLoggingCPFilePath = newMeasFolder + "\\" + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
+                newSLoggingCPFilePath = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
                                       "statloggingcpb.peltavel";
                 // The progress service is optional here. The cancellation check below reads it
                 // without a null check.
