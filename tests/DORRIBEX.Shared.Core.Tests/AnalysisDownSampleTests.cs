@@ -35,7 +35,7 @@ public class AnalysisDownSampleTests
         var measurement = Measurements.Open(project, ["BZ-7405-1"], 57.40f, 50, 50, 50, 50, 50, 60, 60, 60, 60, 60);
 
         // as ProjectService.UpdateCompressionsInCurrentProject compresses each measurement, then reads the totals back
-        new GenerateDownSampledRecordings().GenerateDownSampledData(measurement, false);
+        new GenerateDownSampledRecordings().GenerateDownSampledData(measurement, generateFast: true); // the desktop apps (Office) pass true
 
         var logging = PELTAVELStorageService.GetLoggingFile(measurement);
         Assert.That(logging, Does.EndWith("loggingx1.peltavel"));
