@@ -4,7 +4,7 @@ using MvvmCross.IoC;
 using NUnit.Framework;
 using Archiver = DORRIBEX.Shared.WPF.Models.ProjectArchiver;
 
-namespace ProjectArchiver.Tests;
+namespace DORRIBEX.Shared.WPF.Tests;
 
 /// <summary>
 /// The open/save job's archive step: SaveAndLoadSLM saves a project folder with
