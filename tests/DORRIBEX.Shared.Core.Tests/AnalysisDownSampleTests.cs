@@ -65,19 +65,4 @@ public class AnalysisDownSampleTests
         var laeq = storage.FirstTable.Sequences.Single(s => s.Name == "LAeq");
         Assert.That(Enumerable.Range(0, (int)storage.FirstTable.Length).Select(i => (short)laeq.Data[i, 0]), Is.EqualTo(new short[] { 5000, 5000, 6000, 6000 }));
     }
-
-    /// <summary>Stands for the app's progress dialog (IProgressService of 011): never cancelled.</summary>
-    private sealed class Progress : IProgressService
-    {
-        public int NoOfTasks { get; set; }
-        public int NoOfCompletedTasks { get; set; }
-        public object MainWindow { get; set; }
-        public bool IsCancelling => false;
-        public ProgressDialogType Type { get; private set; }
-        public void ShowProgressDialog(ProgressDialogType type, string taskText = "") => Type = type;
-        public void Close() { }
-        public void Report(int progress, ProgressDialogType type = ProgressDialogType.None) { }
-        public void SetIsIndetermined(bool isindetermined, ProgressDialogType type = ProgressDialogType.None) { }
-        public void SetDetailText(string detailsText) { }
-    }
 }

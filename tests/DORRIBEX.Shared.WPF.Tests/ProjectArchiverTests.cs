@@ -1,4 +1,5 @@
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.Core.Tests;
 using MvvmCross;
 using MvvmCross.IoC;
 using NUnit.Framework;
@@ -68,19 +69,5 @@ public class ProjectArchiverTests
         Assert.That(new Archiver().Extract(opened, "se cret\"1"), Is.EqualTo(Archiver.ArchiveResult.Ok));
         Assert.That(Opened("Project.xml"), Is.EqualTo("<Project Name=\"Hall\" />"));
         Assert.That(Opened(Path.Combine("Measurements", "M1", "M1_logging.pfl")), Is.EqualTo("logged values"));
-    }
-
-    private sealed class Progress : IProgressService
-    {
-        public int NoOfTasks { get; set; }
-        public int NoOfCompletedTasks { get; set; }
-        public object MainWindow { get; set; }
-        public bool IsCancelling => false;
-        public ProgressDialogType Type { get; private set; }
-        public void ShowProgressDialog(ProgressDialogType type, string taskText = "") => Type = type;
-        public void Close() { }
-        public void Report(int progress, ProgressDialogType type = ProgressDialogType.None) { }
-        public void SetIsIndetermined(bool isindetermined, ProgressDialogType type = ProgressDialogType.None) { }
-        public void SetDetailText(string detailsText) { }
     }
 }

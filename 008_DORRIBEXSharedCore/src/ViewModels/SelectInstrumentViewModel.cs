@@ -1711,9 +1711,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 //navigate to password view.
                                 if (_deviceInfo.DeviceType == DeviceType.Desktop)
                                 {
-                                    // NeedPassword is raised on the main thread without waiting
-                                    // for it, so NewPasswordSet is read straight away. If no
-                                    // password has been set yet, the whole selection is cancelled.
+                                    // NeedPassword runs on the main thread to its end (the dialog
+                                    // answered) before NewPasswordSet is read. If no password was
+                                    // set, the whole selection is cancelled.
                                     InvokeOnMainThread(() => NeedPassword?.Invoke(this, EventArgs.Empty));
 
                                     if (NewPasswordSet)
