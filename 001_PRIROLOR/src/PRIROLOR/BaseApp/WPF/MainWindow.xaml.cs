@@ -101,6 +101,10 @@ namespace PRIROLOR.BaseApp.WPF
             _viewModel.SelectionChangedCommand.Execute(null);
         }
 
+        private void MeasurementTable_Sorting(object sender, DataGridSortingEventArgs e) => _viewModel.SortingCommand.Execute(e);
+
+        private void MeasurementTable_Sorted(object sender, RoutedEventArgs e) => _viewModel.SortedCommand.Execute(null);
+
         private void MainWindow_Loaded(object sender, RoutedEventArgs e)
         {
             // Closes the splash screen that Application_Startup showed.
