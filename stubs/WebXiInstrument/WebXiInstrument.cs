@@ -38,7 +38,8 @@ namespace WebXiInstrumentStandIn
         /// <summary>The loopback address listened on (127.0.0.1 unless Start is given another, e.g. for a second instrument on the same port).</summary>
         public string Host { get; private set; } = "127.0.0.1";
         public Uri Uri => new Uri($"http://{Host}:{Port}/");
-        /// <summary>When set, every request but a stream's WebSocket needs basic authentication with this password (401 otherwise).</summary>
+        /// <summary>When set, every request but a stream's WebSocket and GET /WebXi/Device/Id (read without one to find the instrument)
+        /// needs basic authentication with this password (401 otherwise).</summary>
         public string Password { get; set; }
         /// <summary>Metadata object of a node by path (keys as in WebXiMetadata: DataType, Flags, Actions, Domain ...).</summary>
         public Dictionary<string, JObject> Metadata { get; } = new Dictionary<string, JObject>(StringComparer.OrdinalIgnoreCase);
@@ -112,7 +113,7 @@ namespace WebXiInstrumentStandIn
                     await ServeStreamAsync(context, path);
                     return;
                 }
-                if (Password != null && !Authorized(request))
+                if (Password != null && !Authorized(request) && !(request.HttpMethod == "GET" && string.Equals(path, "/WebXi/Device/Id", StringComparison.OrdinalIgnoreCase)))
                 {
                     await AnswerAsync(context, HttpStatusCode.Unauthorized, "Unauthorized");
                     return;

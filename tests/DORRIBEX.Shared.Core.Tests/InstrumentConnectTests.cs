@@ -1,7 +1,9 @@
+using System.Reflection;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services.WebXi;
 using DORRIBEX.Shared.Core.ViewModels;
 using Cheesebaron.MvxPlugins.Settings;
+using Microsoft.Maui.Storage;
 using MvvmCross;
 using NUnit.Framework;
 using WebXiInstrumentStandIn;
@@ -71,13 +73,39 @@ public class InstrumentConnectTests
         Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.NotConnected));
     }
 
+    /// <summary>The desktop's prompt (NeedPassword, answered as the password dialog answers it): a wrong password asks
+    /// again, cancel stops, the right one is stored under the instrument's id and connects.</summary>
     [Test]
-    public async Task WrongPassword_IsUnauthorized()
+    public void DesktopPasswordPrompt_AsksAgainUntilTheRightPasswordConnects_OrIsCancelled()
     {
+        typeof(SecureStorage).GetMethod("SetDefault", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, [new KeyStore()]);
         _instrument = Instrument.Start();
         _instrument.Password = "pw";
-        Assert.That(await Instrument.ConnectAsync("wrong"), Is.EqualTo(ConnectionStatus.Unauthorized));
+        var asked = 0;
+        void Select(params string[] answers) // null: the dialog is cancelled
+        {
+            var instruments = Mvx.IoCProvider.IoCConstruct<SelectInstrumentViewModel>();
+            var queue = new Queue<string>(answers);
+            instruments.NeedPassword += (_, _) => { asked++; instruments.NewPassword = queue.Count > 0 ? queue.Dequeue() : null; instruments.NewPasswordSet = instruments.NewPassword != null; };
+            instruments.SelectedInstrumentChangedCommand.Execute([new DorribexInstrumentInformation { Address = new Uri("http://127.0.0.1/"), Id = "BZ7300-100001", Type = "2255", SerialNumber = "100001" }]);
+        }
+
+        Select("wrong", null);
+        Assert.That(() => asked, Is.EqualTo(2).After(10000, 50));
         Assert.That(Master.Connected, Is.False);
+        Select("pw");
+        Assert.That(() => Master.Connected, Is.True.After(10000, 50));
+        Assert.That(asked, Is.EqualTo(3));
+    }
+
+    /// <summary>The platform's secure storage that SecurePasswordProtector keeps its key in (none on Linux).</summary>
+    private sealed class KeyStore : ISecureStorage
+    {
+        private readonly Dictionary<string, string> _values = new();
+        public Task<string> GetAsync(string key) => Task.FromResult(_values.GetValueOrDefault(key));
+        public Task SetAsync(string key, string value) { _values[key] = value; return Task.CompletedTask; }
+        public bool Remove(string key) => _values.Remove(key);
+        public void RemoveAll() => _values.Clear();
     }
 
     [TestCase("4.8", ExpectedResult = ConnectionStatus.UnknownDevice)]
