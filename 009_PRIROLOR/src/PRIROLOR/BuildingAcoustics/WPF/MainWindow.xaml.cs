@@ -178,6 +178,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF
 		// SelectionChanged reads the selection through the dispatcher, after the grid has handed it to SelectedMeasurements.
 		private void MeasurementTable_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e) => _viewModel.SelectionChangedCommand.Execute(null);
 
+		// Selection changes while the grid re-sorts (Sorting up to the grid's Sorted) are not taken as the user's.
+		private void MeasurementTable_Sorting(object sender, System.Windows.Controls.DataGridSortingEventArgs e) => _viewModel.SortingCommand.Execute(null);
+
+		private void MeasurementTable_Sorted(object sender, RoutedEventArgs e) => _viewModel.SortedCommand.Execute(null);
+
 		private void TaskArea_DragOver(object sender, DragEventArgs e) => _viewModel.TaskAreaDragOverCommand.Execute(e);
 
 		private void TaskArea_Drop(object sender, DragEventArgs e) => _viewModel.DropCommand.Execute(e);
