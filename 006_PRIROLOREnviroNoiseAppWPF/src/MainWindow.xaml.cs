@@ -239,6 +239,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
             _viewModel!.SelectionChangedCommand.Execute(null);
         }
 
+        // The view model keeps the selection while the grid re-sorts; Sorted follows each Sorting.
+        private void MeasurementTable_Sorting(object sender, DataGridSortingEventArgs e) => _viewModel!.SortingCommand.Execute(e);
+
+        private void MeasurementTable_Sorted(object sender, RoutedEventArgs e) => _viewModel!.SortedCommand.Execute(null);
+
         private void MeasurementTable_GotFocus(object sender, RoutedEventArgs e)
         {
             // Deferred so the clears run after the focus change has finished, rather than being

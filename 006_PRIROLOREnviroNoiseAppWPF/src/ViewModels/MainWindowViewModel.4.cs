@@ -543,9 +543,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             List<string> crashedProjects = new();
             foreach (var appFolder in appFolders)
             {
-                // Each sibling folder is expected to contain a "Projects" subfolder. If one lacks
-                // it, Directory.GetDirectories throws, and the exception ends up in the catch of
-                // the Loaded handler, which also skips the update check.
+                // A sibling folder without a "Projects" subfolder is skipped.
+                if (!Directory.Exists(Path.Combine(appFolder, "Projects"))) continue;
                 var projects = Directory.GetDirectories(Path.Combine(appFolder, "Projects"));
                 foreach (var project in projects)
                 {
