@@ -45,7 +45,7 @@ namespace DORRIBEX.Shared.Core
 
     /// <summary>
     /// Persisted names of the parameters the percentile post-processing is built on:
-    /// LAeqF among the broadband totals, LAeqf among the spectrum totals.
+    /// LAeq among the broadband totals, CPBLAeq among the spectrum totals.
     /// </summary>
     public static class AppSettings
     {
@@ -53,8 +53,8 @@ namespace DORRIBEX.Shared.Core
         {
             public static class Percentileparameters
             {
-                public const string LAeqF = "LAeqF";
-                public const string LAeqf = "LAeqf";
+                public const string LAeqF = "LAeq";
+                public const string LAeqf = "CPBLAeq";
             }
         }
     }

@@ -44,6 +44,13 @@ public class AnalysisDownSampleTests
         Assert.That((short)storage.Domaindata.First(d => d.Name == "PostProcessingParameter0Value").Value, Is.EqualTo(5740)); // 10 lg((10^5 + 10^6) / 2)
         Assert.That((short)storage.Domaindata.First(d => d.Name == "PostProcessingParameter0DayValue").Value, Is.EqualTo(5740));
         Assert.That((int)storage.Domaindata.First(d => d.Name == "PostProcessingParameter0DayDoseCount").Value, Is.EqualTo(10));
+
+        // opening the measurement again hangs Lden and its periods on its LAeq total
+        Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IPlotService, PlotService>(); // the opened measurement computes its markers
+        var totals = new Measurement(project, measurement.MeasurementFolder).BroadbandBufferTotal.Where(t => t.Key.PostProcessingParameterSetup != null);
+        var periods = new[] { "", "_Day", "_Evening", "_Night" }.Select(p => lden.PersistedName + p);
+        Assert.That(totals.Select(t => t.Key.Name), Is.EqualTo(periods));
+        Assert.That(totals.Take(2).Select(t => t.Value), Is.EqualTo(new[] { 57.40f, 57.40f }));
     }
 
     [Test]
