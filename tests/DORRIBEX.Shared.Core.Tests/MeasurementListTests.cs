@@ -1,6 +1,9 @@
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Ba.Services;
+using DORRIBEX.Shared.Core.Converters;
+using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
@@ -74,5 +77,15 @@ public class MeasurementListTests
         var editor = new MetadataEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), _service, null);
         editor.Prepare([measurement]);
         Assert.That((editor.Measurement, editor.BandWidth, editor.Level), Is.EqualTo((measurement, 0, float.MinValue)));
+    }
+
+    // A measurement's weather total in the instrument's imperial units, as BroadbandTableViewModel converts and labels it
+    [TestCase("Pressure", 1013f, 14.69f, "psi")] // hPa
+    [TestCase("Rainfall", 25.4f, 1f, "in")] // mm
+    public void WeatherTotal_ShowsInImperialUnits(string name, float value, float shown, string unit)
+    {
+        var imperial = name.GetUnitFrom([new WeatherUnit(name, "Imperial", [])], ParameterUnit.None);
+        Assert.That(value.GetWeatherValue(name, new UnitModel(name.GetUnit()), imperial), Is.EqualTo(shown).Within(0.01f));
+        Assert.That(imperial.ToUnitString(), Is.EqualTo(unit));
     }
 }

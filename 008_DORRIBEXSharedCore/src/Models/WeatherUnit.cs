@@ -19,8 +19,9 @@ namespace DORRIBEX.Shared.Core.Models
             Enum.TryParse<ParameterUnit>(unit, out var parsed);
             Unit = parsed;
 
-            // Any non-zero parsed unit is used as is, with TenPower left at 0.
-            if (parsed != 0)
+            // Any non-zero parsed unit is used as is, with TenPower left at 0, except "mm", which
+            // the mappings below give as m with -3.
+            if (parsed != 0 && !unit.Equals("mm"))
                 return;
 
             // Known text units map to a base unit with a power of ten, e.g. "hPa" gives Pa with 2,
