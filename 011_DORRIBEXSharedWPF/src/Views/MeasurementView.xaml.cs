@@ -203,6 +203,19 @@ public partial class MeasurementView : BKPanel
         }
     }
 
+    // The time label's input takes the keyboard when it opens, so the typed time replaces the shown one.
+    private void LabelInput_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+    {
+        if ((bool)e.NewValue)
+        {
+            LabelInput.Focus();
+            LabelInput.SelectAll();
+        }
+    }
+
+    private void LabelInput_LostKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e) =>
+        ((MainProfileViewModel)MainProfile.DataContext).TextLostFocusCommand.Execute(null);
+
     private void TextBox_MouseRightButtonUp(object sender, MouseButtonEventArgs e)
     {
         (sender as TextBox).SelectAll();
