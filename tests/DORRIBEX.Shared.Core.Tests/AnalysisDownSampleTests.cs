@@ -58,10 +58,9 @@ public class AnalysisDownSampleTests
     public void MeasurementFromAMarkedInterval_GetsTheLoggingOfThatInterval()
     {
         var project = OpenProject();
-        // 60 s at 50 dB, then 60 s at 60 dB, from 10:00, the logging holding the instrument's FullDose quality sequence
+        // 60 s at 50 dB, then 60 s at 60 dB, from 10:00
         var levels = Enumerable.Repeat(50f, 60).Concat(Enumerable.Repeat(60f, 60)).ToArray();
         var measurement = Measurements.Open(project, 57.40f, levels);
-        WriteLoggingWithFullDose(Path.Combine(measurement.MeasurementFolder, "MeasurementFiles", "m.logging.peltavel"), levels);
         Mvx.IoCProvider.RegisterSingleton<IProgressService>(new Progress()); // the app's progress dialog
         var newFolder = Path.Combine(Core.Root, "new", "MeasurementFiles");
         Directory.CreateDirectory(newFolder);
@@ -77,28 +76,5 @@ public class AnalysisDownSampleTests
         var laeq = storage.FirstTable.Sequences.Single(s => s.Name == "LAeq");
         Assert.That(Enumerable.Range(0, (int)storage.FirstTable.Length).Select(i => (short)laeq.Data[i, 0]),
             Is.EqualTo(Enumerable.Repeat((short)5000, 10).Concat(Enumerable.Repeat((short)6000, 10))));
-    }
-
-    // The logging as the instrument writes it: start and period times, DataQuality, FullDose and LAeq.
-    private static void WriteLoggingWithFullDose(string path, float[] levels)
-    {
-        foreach (var file in Directory.GetFiles(Path.GetDirectoryName(path), Path.GetFileName(path) + "*"))
-            File.Delete(file);
-        using var storage = Storage.Create(path, StreamMode.SequentialWrite);
-        var table = storage.AddClockSource().AddTable();
-        table.StartTime = new StartTime(Core.Start, new BKTimeSpan());
-        table.AddSequence<BKTimeSpan>(FunctionType.Instantaneous, "StartTime", IndexMappingType.Linear, true).IndexMapping.LinearDelta = BKTimeSpan.FromSeconds(1);
-        table.AddSequence<BKTimeSpan>(FunctionType.Instantaneous, "LoggingPeriodTime", IndexMappingType.Constant, false).IndexMapping.InitialValue = BKTimeSpan.FromSeconds(1);
-        var quality = table.AddSequence<DataQuality>(FunctionType.Custom, "DataQuality", IndexMappingType.Constant, false);
-        var fullDose = table.AddSequence<DataQuality>(FunctionType.Custom, "FullDose", IndexMappingType.Constant, false);
-        var laeq = table.AddSequence<short>(FunctionType.FirFilteredSquaretimeresponse, "LAeq");
-        laeq.AcousticalWeighting = new AcousticalWeightingDescriptorGroup(laeq) { AcousticalWeighting = AcousticalWeightingType.A };
-        storage.Save(false);
-        table.CreateDataBuffers(levels.Length, true);
-        quality.Deviations.Add(new Deviation<DataQuality>(0, new DataQuality(DataValidity.Unknown)));
-        fullDose.Deviations.Add(new Deviation<DataQuality>(0, new DataQuality(DataValidity.Valid)));
-        for (int i = 0; i < levels.Length; i++)
-            laeq.Data[i, 0] = (short)Math.Round(levels[i] * 100);
-        table.Write(0, levels.Length, 0);
     }
 }

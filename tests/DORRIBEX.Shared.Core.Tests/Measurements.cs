@@ -7,7 +7,7 @@ namespace DORRIBEX.Shared.Core.Tests;
 
 /// <summary>
 /// A 2255 measurement as the core lays out its files in Meas/&lt;id&gt;/MeasurementFiles: a total file (stop and
-/// elapsed time, LAeq of the whole run) and a logging file (LoggingPeriodTime of 1 s, one LAeq a second).
+/// elapsed time, LAeq of the whole run) and a logging file (LoggingPeriodTime of 1 s, the FullDose quality, one LAeq a second).
 /// Levels are stored in hundredths of a dB, as the core writes them (GetdB100).
 /// </summary>
 public static class Measurements
@@ -44,11 +44,13 @@ public static class Measurements
             table.AddSequence<BKTimeSpan>(FunctionType.Instantaneous, "LoggingPeriodTime", IndexMappingType.Constant, false).IndexMapping.InitialValue = BKTimeSpan.FromSeconds(1);
         }
         var quality = table.AddSequence<DataQuality>(FunctionType.Custom, "DataQuality", IndexMappingType.Constant, false);
+        var fullDose = totalSeconds > 0 ? null : table.AddSequence<DataQuality>(FunctionType.Custom, "FullDose", IndexMappingType.Constant, false);
         var laeq = table.AddSequence<short>(FunctionType.FirFilteredSquaretimeresponse, "LAeq");
         laeq.AcousticalWeighting = new AcousticalWeightingDescriptorGroup(laeq) { AcousticalWeighting = AcousticalWeightingType.A };
         storage.Save(false);
         table.CreateDataBuffers(levels.Length, true);
         quality.Deviations.Add(new Deviation<DataQuality>(0, new DataQuality(DataValidity.Unknown)));
+        fullDose?.Deviations.Add(new Deviation<DataQuality>(0, new DataQuality(DataValidity.Valid)));
         for (int i = 0; i < levels.Length; i++)
             laeq.Data[i, 0] = (short)Math.Round(levels[i] * 100);
         table.Write(0, levels.Length, 0);
