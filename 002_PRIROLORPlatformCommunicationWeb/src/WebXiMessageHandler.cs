@@ -197,11 +197,12 @@ namespace PRIROLOR.Platform.Communication.WebXi
         private void ProcessContent(byte[] content)
         {
             // Dispose may run on another thread while a message is read, and it empties the handler
-            // table before it drops it: work on what stood when it began, and on a handler still in it.
+            // table before it drops it: work on what stood when it began, and on a handler still in it
+            // (a lookup that meets the emptying can find the entry with its value already cleared).
             var header = m_header;
             var dataHandlers = m_dataHandlers;
             IDataHandler handler = null;
-            if (m_disposed || header == null || dataHandlers == null || !dataHandlers.TryGetValue(header.MessageType, out handler))
+            if (m_disposed || header == null || dataHandlers == null || !dataHandlers.TryGetValue(header.MessageType, out handler) || handler == null)
                 return;
 
             try

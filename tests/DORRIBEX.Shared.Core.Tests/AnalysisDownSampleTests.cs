@@ -71,10 +71,25 @@ public class AnalysisDownSampleTests
 
         var logging = Directory.GetFiles(newFolder).Single(f => f.EndsWith(".loggingx1.peltavel"));
         Assert.That(Path.GetFileName(logging), Is.EqualTo("2024_05_01_10_00_50.loggingx1.peltavel"));
-        using var storage = Storage.Open(logging, StreamMode.RandomRead, true);
-        Assert.That(storage.FirstTable.StartTime.DateTime.DateTime, Is.EqualTo(start.AddSeconds(50)));
-        var laeq = storage.FirstTable.Sequences.Single(s => s.Name == "LAeq");
-        Assert.That(Enumerable.Range(0, (int)storage.FirstTable.Length).Select(i => (short)laeq.Data[i, 0]),
-            Is.EqualTo(Enumerable.Repeat((short)5000, 10).Concat(Enumerable.Repeat((short)6000, 10))));
+        using (var storage = Storage.Open(logging, StreamMode.RandomRead, true))
+        {
+            Assert.That(storage.FirstTable.StartTime.DateTime.DateTime, Is.EqualTo(start.AddSeconds(50)));
+            var laeq = storage.FirstTable.Sequences.Single(s => s.Name == "LAeq");
+            Assert.That(Enumerable.Range(0, (int)storage.FirstTable.Length).Select(i => (short)laeq.Data[i, 0]),
+                Is.EqualTo(Enumerable.Repeat((short)5000, 10).Concat(Enumerable.Repeat((short)6000, 10))));
+        }
+
+        // the app copies the base total file (main file only) as <start>.base.total.peltavel, then Import2250Data
+        // writes the new measurement's own total file beside it, and the paste opens the new measurement
+        File.Copy(Path.Combine(measurement.MeasurementFilesPath, "m.total.peltavel"), Path.Combine(newFolder, "2024_05_01_10_00_50.base.total.peltavel"));
+        Measurements.Write(Path.Combine(newFolder, "2024_05_01_10_00_50.total.peltavel"), Core.Start.AddSeconds(50), 20, 57.40f);
+        Mvx.IoCProvider.LazyConstructAndRegisterSingleton<IPlotService, PlotService>(); // the opened measurement computes its markers
+        var created = new Measurement(project, Path.GetDirectoryName(newFolder), false);
+        // as CopyPasteService.PasteMeasurementToProject opens it, less the re-compression: its loggingx1 lookup takes the
+        // first listed file that holds ".loggingx1", which in this machine's unordered listing can be a .PartN file
+        created.Initialize(downSample: false, generatedMeasurement: true);
+        Assert.That(created.Signature, Is.EqualTo(SignatureCheck.Ok));
+        Assert.That(created.StartDateTimeOffset, Is.EqualTo(Core.Start.AddSeconds(50)));
+        Assert.That(created.BroadbandBufferTotal.Single(t => t.Key.Name == "LAeq").Value, Is.EqualTo(57.40f));
     }
 }

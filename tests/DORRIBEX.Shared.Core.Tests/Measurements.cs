@@ -16,14 +16,14 @@ public static class Measurements
     {
         var folder = Core.Files.GetUniqueMeasurementFolder(project, Guid.NewGuid());
         var files = Path.Combine(folder, "MeasurementFiles");
-        Write(Path.Combine(files, "m.total.peltavel"), logged.Length, total);
-        Write(Path.Combine(files, "m.logging.peltavel"), 0, logged);
+        Write(Path.Combine(files, "m.total.peltavel"), Core.Start, logged.Length, total);
+        Write(Path.Combine(files, "m.logging.peltavel"), Core.Start, 0, logged);
         var measurement = new Measurement(project, folder);
         project.Measurements.Add(measurement);
         return measurement;
     }
 
-    private static void Write(string path, int totalSeconds, params float[] levels)
+    internal static void Write(string path, DateTimeOffset start, int totalSeconds, params float[] levels)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(path));
         using var storage = Storage.Create(path, StreamMode.SequentialWrite);
@@ -31,7 +31,7 @@ public static class Measurements
             new XAttribute("SerialNumber", "100001"), new XAttribute("SoftwareType", "BZ7300"), new XAttribute("SoftwareVersion", "4.7"))));
         storage.AddLicense("BZ-7300-1", "1", "2099-12-31");
         var table = storage.AddClockSource().AddTable();
-        table.StartTime = new StartTime(Core.Start, new BKTimeSpan());
+        table.StartTime = new StartTime(start, new BKTimeSpan());
         if (totalSeconds > 0)
         {
             var seconds = BKTimeSpan.FromSeconds(totalSeconds);

@@ -153,7 +153,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
         if (measurement.Measurementchain == null || loadData)
         {
             var files = Directory.GetFiles(measurement.MeasurementFilesPath);
-            var totalFile = files.FirstOrDefault(f => f.EndsWith(".total.peltavel"));
+            var totalFile = files.FirstOrDefault(f => f.EndsWith(".total.peltavel") && !f.EndsWith(".base.total.peltavel"));
             if (string.IsNullOrEmpty(totalFile))
                 return (null, null, null, null, null, DateTime.MinValue, TimeSpan.Zero,
                     (0, SignatureCheck.Ok, null));
