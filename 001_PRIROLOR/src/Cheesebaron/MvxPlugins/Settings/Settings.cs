@@ -78,6 +78,8 @@ namespace Cheesebaron.MvxPlugins.Settings
 			 * Getting IoC instance in constructor, according to:
 			 * https://github.com/MvvmCross/MvvmCross/issues/88
 			 */
+            _jsonConverter = Mvx.IoCProvider.Resolve<IMvxJsonConverter>();
+            _settingsSet = new Dictionary<string, object>();
             if (string.IsNullOrEmpty(settingsFileName)) return;
 
 			var userName = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
@@ -174,11 +176,14 @@ namespace Cheesebaron.MvxPlugins.Settings
 		public bool ClearAllValues(bool roaming = false)
 		{
 			_settingsSet.Clear();
+			SaveSettings();
 			return true;
 		}
 
 		private void SaveSettings()
 		{
+			if (string.IsNullOrEmpty(_xmlSettingsFileName)) return;
+
 			// FileMode.Create truncates the file, so the whole dictionary is written out each
 			// time.
 			using (var fileStream = File.Open(_xmlSettingsFileName, FileMode.Create, FileAccess.Write))

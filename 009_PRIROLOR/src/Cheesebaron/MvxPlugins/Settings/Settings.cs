@@ -19,8 +19,8 @@ namespace Cheesebaron.MvxPlugins.Settings
 
         public Settings( string settingsFileName = null)
         {
-            // With no file name the dictionary stays null, so every member that reads _settingsSet
-            // would throw.
+            // With no file name the settings are kept in memory only and not saved.
+            _settingsSet = new Dictionary<string, object>();
             if (string.IsNullOrEmpty(settingsFileName))
                 return;
 
@@ -33,8 +33,6 @@ namespace Cheesebaron.MvxPlugins.Settings
 
             // For example, "UserPrefs" becomes Documents\Building Acoustics Partner\UserPrefs.xml.
             _xmlSettingsFileName = Path.Combine(dataFolder, settingsFileName + ".xml");
-
-            _settingsSet = new Dictionary<string, object>();
 
             if (File.Exists(_xmlSettingsFileName))
             {
@@ -119,14 +117,15 @@ namespace Cheesebaron.MvxPlugins.Settings
 
         public bool ClearAllValues(bool roaming = false)
         {
-            // Only the in-memory set is cleared; the file on disk keeps its old entries until the
-            // next save.
             _settingsSet.Clear();
+            SaveSettings();
             return true;
         }
 
         private void SaveSettings()
         {
+            if (string.IsNullOrEmpty(_xmlSettingsFileName)) return;
+
             // FileMode.Create truncates the file, so the whole set is rewritten every time.
             using (var fileStream = File.Open(_xmlSettingsFileName, FileMode.Create, FileAccess.Write))
             {
