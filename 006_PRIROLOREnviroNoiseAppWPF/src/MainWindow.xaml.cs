@@ -321,7 +321,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
                         sv.PanningMode = PanningMode.None;
                         return;
                     }
-                    element = VisualTreeHelper.GetParent(element);
+                    element = element is Visual || element is System.Windows.Media.Media3D.Visual3D
+                        ? VisualTreeHelper.GetParent(element)
+                        : LogicalTreeHelper.GetParent(element);
                 }
 
                 // Re-enable panning if not on ScrollBar

@@ -146,7 +146,9 @@ namespace PRIROLOR.BaseApp.WPF
                         viewer.PanningMode = PanningMode.None;
                         return;
                     }
-                    originalSource = VisualTreeHelper.GetParent(originalSource);
+                    originalSource = originalSource is Visual || originalSource is System.Windows.Media.Media3D.Visual3D
+                        ? VisualTreeHelper.GetParent(originalSource)
+                        : LogicalTreeHelper.GetParent(originalSource);
                 }
 
                 viewer.PanningMode = PanningMode.VerticalFirst;

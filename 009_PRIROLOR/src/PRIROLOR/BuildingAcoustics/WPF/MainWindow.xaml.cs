@@ -205,7 +205,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF
 
                         return;
                     }
-                    element = VisualTreeHelper.GetParent(element);
+                    element = element is Visual || element is System.Windows.Media.Media3D.Visual3D
+                        ? VisualTreeHelper.GetParent(element)
+                        : LogicalTreeHelper.GetParent(element);
                 }
                 // Enable panning otherwise
                 scrollViewer.PanningMode = System.Windows.Controls.PanningMode.HorizontalFirst;
