@@ -387,9 +387,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         public string GetInformationalVersion(Assembly assembly)
         {
             // Keeps the text up to '+' and the six characters after it. For "1.2.3+abcdef123" that
-            // gives "1.2.3+abcdef". Throws when there is no '+' and six characters do not follow,
-            // or when the text is shorter than that.
-            return FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion.Substring(0, FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion.IndexOf('+') + 7);
+            // gives "1.2.3+abcdef". Without a '+', the whole text is kept; with fewer than six
+            // characters after it, all of them are kept.
+            string productVersion = FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion;
+            int plusIndex = productVersion.IndexOf('+');
+            return plusIndex < 0 ? productVersion : productVersion.Substring(0, Math.Min(productVersion.Length, plusIndex + 7));
         }
 
         /// <summary>

@@ -106,6 +106,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 default: imageUriString = "NoisePartnerSettingsIcon"; break;
             }
 
+            string productVersion = FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion;
+            int plusIndex = productVersion.IndexOf('+');
+
             // Section numbers set the order of the groups on screen; each group holds a single row
             // at index 0.
             Actions = new List<GenericActionViewModel>
@@ -116,7 +119,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     Row = 0,
                     Text = this[_appDetails?.AppNameTag ?? "None"],
                     Command = GoToAboutCommand,
-                    DetailedText = string.Format(this["AppDetails"], FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion.Substring(0, FileVersionInfo.GetVersionInfo(Assembly.GetEntryAssembly().Location).ProductVersion.IndexOf('+') + 7)),
+                    DetailedText = string.Format(this["AppDetails"], plusIndex < 0 ? productVersion : productVersion.Substring(0, Math.Min(productVersion.Length, plusIndex + 7))),
                     IsLongDetailed = true,
                     Image = imageUriString
                 },

@@ -367,9 +367,11 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
         public string GetInformationalVersion(Assembly assembly)
         {
             // Keeps the product version up to the '+' and 6 characters after it. Example:
-            // "1.2.3+abcdef0123" becomes "1.2.3+abcdef". Without a '+', IndexOf gives -1 and the
-            // length is 6; a string shorter than the computed length throws.
-            return FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion.Substring(0, FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion.IndexOf('+') + 7);
+            // "1.2.3+abcdef0123" becomes "1.2.3+abcdef". Without a '+', the whole version is kept;
+            // with fewer than 6 characters after it, all of them are kept.
+            string productVersion = FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion;
+            int plusIndex = productVersion.IndexOf('+');
+            return plusIndex < 0 ? productVersion : productVersion.Substring(0, Math.Min(productVersion.Length, plusIndex + 7));
         }
 
         // Load any satellite assemblies (DLLs) with a name that

@@ -533,9 +533,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         public string GetInformationalVersion(Assembly assembly)
         {
             // Keeps the product version up to '+' plus six characters after it. Example:
-            // "1.2.3+abcdef1234" gives "1.2.3+abcdef". Without a '+', IndexOf returns -1 and the
-            // length is 6, so the first six characters are returned.
-            return FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion.Substring(0, FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion.IndexOf('+') + 7);
+            // "1.2.3+abcdef1234" gives "1.2.3+abcdef". Without a '+', the whole version is kept;
+            // with fewer than six characters after it, all of them are kept.
+            string productVersion = FileVersionInfo.GetVersionInfo(assembly.Location).ProductVersion;
+            int plusIndex = productVersion.IndexOf('+');
+            return plusIndex < 0 ? productVersion : productVersion.Substring(0, Math.Min(productVersion.Length, plusIndex + 7));
         }
 
         /// <summary>
