@@ -60,7 +60,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     var currentProcess = Process.GetCurrentProcess();
                     if (_programSettings.WinWordProcessRunning == null)
                         _programSettings.WinWordProcessRunning = new();
-                    _programSettings.WinWordProcessRunning.Add(currentProcess.Id.ToString(), proc);
+                    _programSettings.WinWordProcessRunning[currentProcess.Id.ToString()] = proc;
                     _programSettings.Save();
                 }
 

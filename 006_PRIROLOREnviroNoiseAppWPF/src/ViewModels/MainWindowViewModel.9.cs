@@ -539,7 +539,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             AddTask(task, false, false);
             task.Status = OfficeTask.StatusTypes.Running;
 
-            var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
+            var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(true);
 
             task.Name = GetText("ProjectShareDone");
             task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failure : OfficeTask.StatusTypes.Success;

@@ -313,9 +313,9 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                     if (_programSettings.WinWordProcessRunning == null)
                         _programSettings.WinWordProcessRunning = new Dictionary<string, string>();
 
-                    // Dictionary.Add throws if this app's process id is already a key, and the
-                    // exception would surface in the Task started in the constructor.
-                    _programSettings.WinWordProcessRunning.Add(currProc.Id.ToString(), winWordProcessID);
+                    // An existing entry for this app's process id is replaced with the new Word
+                    // process id.
+                    _programSettings.WinWordProcessRunning[currProc.Id.ToString()] = winWordProcessID;
                     _programSettings.Save();
                 }
 
@@ -2998,8 +2998,8 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
             AddTask(task);
 
             task.Status = OfficeTask.StatusTypes.NoIcon;
-            // With ConfigureAwait(false), the code after this line can run off the UI thread.
-            var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
+            // With ConfigureAwait(true), the code after this line returns to the UI thread.
+            var pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(true);
             
             task.Name = GetText("ProjectShareDone");
             // An empty path means packing failed. The task is then shown as failed, and no mail is

@@ -80,7 +80,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         OfficeTask task = new OfficeTask { Progress = 0, Name = GetText("PreparingProjectForSharing") };
         AddTask(task, false, false);
         task.Status = OfficeTask.StatusTypes.Running;
-        string pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(false);
+        string pathToProject = await _saveAndLoad.PrepareProjectForTransferAsync(_projectService.CurrentProject, password, fileName, task).ConfigureAwait(true);
         task.Name = GetText("ProjectShareDone");
         task.Status = string.IsNullOrEmpty(pathToProject) ? OfficeTask.StatusTypes.Failure
             : OfficeTask.StatusTypes.Success;

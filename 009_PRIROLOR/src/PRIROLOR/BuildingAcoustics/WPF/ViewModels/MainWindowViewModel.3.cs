@@ -221,7 +221,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
           var process = Process.GetCurrentProcess();
           _programSettings.WinWordProcessRunning ??= [];
-          _programSettings.WinWordProcessRunning.Add(process.Id.ToString(), processName);
+          _programSettings.WinWordProcessRunning[process.Id.ToString()] = processName;
           _programSettings.Save();
         }
       }
