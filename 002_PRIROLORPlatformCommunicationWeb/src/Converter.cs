@@ -161,11 +161,10 @@ namespace PRIROLOR.Platform.Communication.WebXi
         {
             StringBuilder strg = new StringBuilder();
             strg.AppendFormat(CultureInfo.InvariantCulture, string.Empty, true);
-            // Only double quotes are escaped; every other character is written as it is.
+            // Quotes, backslashes and control characters are escaped as JSON requires.
             if (value is string || value is Enum)
             {
-                string val = value.ToString().Replace("\"", "\\\"");
-                strg.Append("\"" + val + "\"");
+                strg.Append(JsonConvert.ToString(value.ToString()));
             }
             else if (value is bool)
             {

@@ -79,6 +79,16 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
         }
 
         [Test]
+        public async Task ExecuteAction_ArgumentWithBackslashArrivesWhole()
+        {
+            await m_client.ConnectAsync();
+
+            await m_client.ExecuteActionAsync("/WebXi/Applications/SLM", "Move", @"C:\data");
+
+            Assert.That(m_instrument.ActionLog, Does.Contain(@"/WebXi/Applications/SLM:Move(C:\data)"));
+        }
+
+        [Test]
         public async Task Files_DownloadAndUpload()
         {
             m_instrument.Files["/WebXi/Files/Log.txt"] = Encoding.UTF8.GetBytes("hello");
