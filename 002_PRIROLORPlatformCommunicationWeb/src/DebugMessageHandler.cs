@@ -16,8 +16,7 @@ namespace PRIROLOR.Platform.Communication.WebXi {
             if(!reader.ReadString(byteCount, out var deBugMessage))
                 throw new DataFormatException($"Could not read the debug message. byteCount read was {byteCount}");
             if(m_client != null) {
-                // m_time is never set in this handler, so it still holds its default of zero.
-                var args = new MessageEventArgs(m_time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Remote, deBugMessage);
+                var args = new MessageEventArgs(time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Remote, deBugMessage);
                 ((WebXiEvents)m_client.Events).SendMessageEvent(this, args);
             }
         }

@@ -123,6 +123,18 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
         }
 
         [Test]
+        public async Task DebugMessage_CarriesTheMessageTime()
+        {
+            await m_client.ConnectAsync();
+            var message = new TaskCompletionSource<MessageEventArgs>();
+            m_client.Events.MessageEvent += (s, e) => message.TrySetResult(e);
+
+            m_instrument.Send(WebXiMessageType.Debug, BitConverter.GetBytes(2).Concat(Encoding.UTF8.GetBytes("hi")).ToArray(), 1234);
+
+            Assert.That((Wait(message).Message, Wait(message).Time), Is.EqualTo(("hi", 1234UL)));
+        }
+
+        [Test]
         public async Task StateMessage_UpdatesTheStateNodeAndRaisesTheEvent()
         {
             await m_client.ConnectAsync();
