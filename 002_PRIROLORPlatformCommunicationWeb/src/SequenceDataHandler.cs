@@ -81,10 +81,13 @@ namespace PRIROLOR.Platform.Communication.WebXi {
             // A length above int.MaxValue becomes negative after this cast.
             var numberOfBytes = (int)numberOfBytesUnsigned;
             var sequence = m_client.SequenceTables.GetSequence(sequenceId);
-            // A sequence the client does not know is skipped without reading its bytes, so the
-            // blocks after it in this message are read from the wrong place.
-            if(sequence == null)
+            // A sequence the client does not know is skipped after reading past its bytes, so the
+            // blocks after it in this message are read from the right place.
+            if(sequence == null) {
+                if(!reader.ReadVector(numberOfBytes, out IVector<byte> _))
+                    throw new DataFormatException($"Could not skip data for unknown sequence {sequenceId}.");
                 return;
+            }
             int dataSize = sequence.DataSize;
             // A zero DataSize is treated as an unsupported type and stops the whole message.
             if(dataSize == 0)

@@ -123,6 +123,25 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
         }
 
         [Test]
+        public async Task Stream_BlockOfUnknownSequenceIsSkipped()
+        {
+            await m_client.ConnectAsync();
+            var data = new TaskCompletionSource<SequenceDataEventArgs>();
+            var stream = await m_client.CreateStreamAsync("data", new[] { WebXiMessageType.SequenceData }, new[] { 7 });
+            stream.DataEvent += (s, e) => data.TrySetResult(e);
+            stream.Open();
+
+            var content = new MemoryStream();
+            var writer = new BinaryWriter(content);
+            writer.Write((ushort)2); writer.Write((ushort)0);
+            writer.Write((ushort)99); writer.Write(3u); writer.Write(new byte[] { 1, 2, 3 });
+            writer.Write((ushort)7); writer.Write(4u); writer.Write(2.5f);
+            m_instrument.Send(WebXiMessageType.SequenceData, content.ToArray());
+
+            Assert.That(((SequenceDataEventArgs<float>)Wait(data)).Data[0], Is.EqualTo(2.5f));
+        }
+
+        [Test]
         public async Task DebugMessage_CarriesTheMessageTime()
         {
             await m_client.ConnectAsync();
