@@ -140,7 +140,7 @@ namespace PRIROLOR.Platform.Communication.WebXi {
                 if(m_isShutdown || (socketError == SocketError.Shutdown))
                     return null;
                 if(bytesReceived == 0)
-                    return buffer;
+                    return null;
                 received += bytesReceived;
                 remaining -= bytesReceived;
             } while(remaining > 0);
