@@ -77,11 +77,11 @@ namespace PRIROLOR.Platform.Communication.WebXi
             m_bkChain.ChainPolicy.VerificationFlags = X509VerificationFlags.AllowUnknownCertificateAuthority;
             m_bkChain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
 
-            // Use TLS 1.1 on Windows versions before 10
+            // Enable TLS 1.1 and 1.2 on Windows versions before 10
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
                 bool isWindows7 = ((Environment.OSVersion.Version) < (new Version(10, 0)));
-                if (isWindows7){ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls11;}
+                if (isWindows7){ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;}
             }
         }
 
@@ -229,7 +229,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
                 foreach (var stream in streams.Children)
                 {
                     string streamName = stream["Name"].Value.ToString().ToLowerInvariant();
-                    if (streamName.Contains(m_streamPrefix.ToLowerInvariant()))
+                    if (streamName.StartsWith(m_streamPrefix.ToLowerInvariant(), StringComparison.Ordinal))
                         await DeleteNodeAsync($"{Paths.Streams}/{stream.Name}", false, cancellationToken).ConfigureAwait(false);
                 }
             }
