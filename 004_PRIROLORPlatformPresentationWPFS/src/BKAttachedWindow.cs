@@ -213,18 +213,19 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         private static void OnPlacementTargetPropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var newTarget = (UIElement)e.NewValue;
+            var oldTarget = (UIElement)e.OldValue;
             var self = (BKAttachedWindow)d;
             if (newTarget == null)
             {
                 if (self.subscribedToOwnerMove)
                 {
-                    // The handlers are removed from PlacementTarget while it still returns the old
-                    // target. The callback runs after the value changes, so PlacementTarget here
-                    // already holds the new value.
+                    // The handlers are removed from the old target taken from e.OldValue. The
+                    // callback runs after the value changes, so PlacementTarget here already
+                    // holds the new value.
                     self.Owner.Closing -= self.Owner_Closing;
                     self.Owner.LocationChanged -= self.Owner_LocationChanged;
-                    self.PlacementTarget.LayoutUpdated -= self.Owner_LocationChanged;
-                    self.PlacementTarget.IsVisibleChanged -= self.PlacementTarget_Disappearing;
+                    oldTarget.LayoutUpdated -= self.Owner_LocationChanged;
+                    oldTarget.IsVisibleChanged -= self.PlacementTarget_Disappearing;
                     self.Owner = null;
                     self.subscribedToOwnerMove = false;
                 }
@@ -242,24 +243,30 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     {
                         self.Owner.Closing -= self.Owner_Closing;
                         self.Owner.LocationChanged -= self.Owner_LocationChanged;
-                        self.PlacementTarget.LayoutUpdated -= self.Owner_LocationChanged;
-                        self.PlacementTarget.IsVisibleChanged -= self.PlacementTarget_Disappearing;
+                        oldTarget.LayoutUpdated -= self.Owner_LocationChanged;
+                        oldTarget.IsVisibleChanged -= self.PlacementTarget_Disappearing;
                     }
                     self.Owner = (Window)ancestor;
                     self.Owner.Closing += self.Owner_Closing;
                     self.Owner.LocationChanged += self.Owner_LocationChanged;
                     self.PlacementTarget.LayoutUpdated += self.Owner_LocationChanged;
                     self.PlacementTarget.IsVisibleChanged += self.PlacementTarget_Disappearing;
+                    self.subscribedToOwnerMove = true;
                 }
                 else if (ancestor != null && self.Owner != null)
                 {
-                    if (!self.subscribedToOwnerMove)
+                    if (self.subscribedToOwnerMove)
                     {
-                        self.Owner.Closing += self.Owner_Closing;
-                        self.Owner.LocationChanged += self.Owner_LocationChanged;
-                        self.PlacementTarget.LayoutUpdated += self.Owner_LocationChanged;
-                        self.PlacementTarget.IsVisibleChanged += self.PlacementTarget_Disappearing;
+                        self.Owner.Closing -= self.Owner_Closing;
+                        self.Owner.LocationChanged -= self.Owner_LocationChanged;
+                        oldTarget.LayoutUpdated -= self.Owner_LocationChanged;
+                        oldTarget.IsVisibleChanged -= self.PlacementTarget_Disappearing;
                     }
+                    self.Owner.Closing += self.Owner_Closing;
+                    self.Owner.LocationChanged += self.Owner_LocationChanged;
+                    self.PlacementTarget.LayoutUpdated += self.Owner_LocationChanged;
+                    self.PlacementTarget.IsVisibleChanged += self.PlacementTarget_Disappearing;
+                    self.subscribedToOwnerMove = true;
                 }
                 else if (ancestor != null)
                 {
@@ -268,6 +275,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     self.Owner.LocationChanged += self.Owner_LocationChanged;
                     self.PlacementTarget.LayoutUpdated += self.Owner_LocationChanged;
                     self.PlacementTarget.IsVisibleChanged += self.PlacementTarget_Disappearing;
+                    self.subscribedToOwnerMove = true;
                 }
 
                 if (ancestor != null)
@@ -700,13 +708,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             {
                 Point p = PlacementTarget.PointToScreen(new Point(0, 0));
                 System.Drawing.Point dp = new System.Drawing.Point((int)p.X, (int)p.Y);
-                // Screen bounds come from Windows Forms in device pixels, while Left and Top are
-                // in WPF units. The off-screen checks below compare the two directly.
+                // Screen bounds come from Windows Forms in device pixels and are divided by r,
+                // like the target's position, so the off-screen checks below use WPF units.
                 System.Drawing.Rectangle bounds = System.Windows.Forms.Screen.FromPoint(dp).Bounds;
-                double W = bounds.Width;
-                double H = bounds.Height;
-                double thisOffsetLeft = bounds.Left;
-                double thisOffsetTop = bounds.Top;
+                double W = bounds.Width / r;
+                double H = bounds.Height / r;
+                double thisOffsetLeft = bounds.Left / r;
+                double thisOffsetTop = bounds.Top / r;
 
                 // Target origin in WPF units. For example, a device point of (600, 300) at ratio
                 // 1.5 becomes (400, 200).
