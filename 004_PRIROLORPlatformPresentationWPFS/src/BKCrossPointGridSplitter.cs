@@ -59,8 +59,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         protected override void OnPreviewMouseDown(MouseButtonEventArgs e)
         {
             base.OnPreviewMouseDown(e);
-            // Capture is taken for any mouse button, so movement keeps arriving after the pointer
-            // leaves the control.
+            // Capture is taken for the left mouse button only, so movement keeps arriving after the
+            // pointer leaves the control.
+            if (e.ChangedButton != MouseButton.Left)
+                return;
             initialMousePosition = Mouse.GetPosition(this);
             previousMousePosition = initialMousePosition;
             CaptureMouse();
@@ -97,8 +99,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // DragCompleted is raised on every left-button release, even when no drag was started.
             isDragging = false;
             RaiseEvent(new RoutedEventArgs(DragCompletedEvent, this));
-            // Capture is released only on a left-button release. A press with another button keeps
-            // capture until a left release occurs.
+            // Capture is released on a left-button release. A press with another button does not
+            // take capture.
             ReleaseMouseCapture();
         }
         public bool FadeOut
