@@ -20,10 +20,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         public static readonly System.Windows.DependencyProperty ChangeRowBackgroundOnSelectedProperty = System.Windows.DependencyProperty.Register("ChangeRowBackgroundOnSelected", typeof(bool), typeof(BKDataGrid), new System.Windows.PropertyMetadata(true));
         /// <summary>
         /// The default brushes are looked up once when the class is initialized; if
-        /// Application.Current is null at that point, this line throws.
+        /// Application.Current is null at that point, the defaults are null.
         /// </summary>
-        public static readonly System.Windows.DependencyProperty ColumnHeaderBackgroundProperty = System.Windows.DependencyProperty.RegisterAttached("ColumnHeaderBackground", typeof(System.Windows.Media.Brush), typeof(BKDataGrid), new System.Windows.FrameworkPropertyMetadata(System.Windows.Application.Current.TryFindResource("TableBackgroundHeader") as System.Windows.Media.Brush, System.Windows.FrameworkPropertyMetadataOptions.Inherits));
-        public static readonly System.Windows.DependencyProperty ColumnHeaderBorderBrushProperty = System.Windows.DependencyProperty.RegisterAttached("ColumnHeaderBorderBrush", typeof(System.Windows.Media.Brush), typeof(BKDataGrid), new System.Windows.FrameworkPropertyMetadata(System.Windows.Application.Current.TryFindResource("PanelBorder") as System.Windows.Media.Brush, System.Windows.FrameworkPropertyMetadataOptions.Inherits));
+        public static readonly System.Windows.DependencyProperty ColumnHeaderBackgroundProperty = System.Windows.DependencyProperty.RegisterAttached("ColumnHeaderBackground", typeof(System.Windows.Media.Brush), typeof(BKDataGrid), new System.Windows.FrameworkPropertyMetadata(System.Windows.Application.Current != null ? System.Windows.Application.Current.TryFindResource("TableBackgroundHeader") as System.Windows.Media.Brush : null, System.Windows.FrameworkPropertyMetadataOptions.Inherits));
+        public static readonly System.Windows.DependencyProperty ColumnHeaderBorderBrushProperty = System.Windows.DependencyProperty.RegisterAttached("ColumnHeaderBorderBrush", typeof(System.Windows.Media.Brush), typeof(BKDataGrid), new System.Windows.FrameworkPropertyMetadata(System.Windows.Application.Current != null ? System.Windows.Application.Current.TryFindResource("PanelBorder") as System.Windows.Media.Brush : null, System.Windows.FrameworkPropertyMetadataOptions.Inherits));
         /// <summary>
         /// -1 means no current column; binds two-way by default so view models see navigation
         /// changes.
@@ -599,7 +599,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         if ((item == row.Item || item == this.firstSelectedItem) && !halfSelect)
                         {
                             this.SelectedItems.Add(item);
-                            halfSelect = true;
+                            halfSelect = row.Item != this.firstSelectedItem;
                         }
                         else if ((item == row.Item || item == this.firstSelectedItem) && halfSelect)
                         {
@@ -693,8 +693,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // set, so the property callback does not copy the list back into SelectedItems.
             if (this.SelectionUnit != DataGridSelectionUnit.Cell && !this.selectionChangedOutside)
             {
-                this.selectionChangedInGUI = true;
-                this.SelectedItemsList = this.SelectedItems;
+                if (this.SelectedItemsList != this.SelectedItems)
+                {
+                    this.selectionChangedInGUI = true;
+                    this.SelectedItemsList = this.SelectedItems;
+                }
             }
 
             // selectionChangedOutside is set only while SelectedItemsListChanged fills
@@ -1049,8 +1052,9 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         {
             // An outside list is copied into the grid only in row selection modes, and only when
             // the change did not come from the grid itself; in either case the GUI flag is reset
-            // afterwards.
-            if (this.SelectionUnit != DataGridSelectionUnit.Cell && this.SelectedItemsList != null && !this.selectionChangedInGUI)
+            // afterwards. The grid's own SelectedItems (pushed back by OnSelectionChanged) is not
+            // copied onto itself, which would clear it.
+            if (this.SelectionUnit != DataGridSelectionUnit.Cell && this.SelectedItemsList != null && !this.selectionChangedInGUI && this.SelectedItemsList != this.SelectedItems)
             {
                 this.selectionChangedOutside = true;
 

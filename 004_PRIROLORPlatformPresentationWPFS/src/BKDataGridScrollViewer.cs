@@ -31,7 +31,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// </summary>
         public static readonly DependencyProperty ColumnHeaderBackgroundProperty =
                 BKDataGrid.ColumnHeaderBackgroundProperty.AddOwner(typeof(BKDataGridScrollViewer),
-                new FrameworkPropertyMetadata((Brush)Application.Current.TryFindResource("TableBackgroundHeader"), FrameworkPropertyMetadataOptions.Inherits));
+                new FrameworkPropertyMetadata(Application.Current != null ? (Brush)Application.Current.TryFindResource("TableBackgroundHeader") : null, FrameworkPropertyMetadataOptions.Inherits));
         public Brush ColumnHeaderBackground
         {
             get { return (Brush)GetValue(ColumnHeaderBackgroundProperty); }
