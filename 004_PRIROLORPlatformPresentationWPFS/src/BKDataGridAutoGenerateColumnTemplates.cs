@@ -73,17 +73,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     else
                     {
                         // Set column binding      
-                        if (e.Column is DataGridComboBoxColumn combboColumn)
-                        {
-                            // Generated combo-box columns keep their binding in the selection
-                            // bindings, not in Binding.
-                            if (combboColumn.SelectedItemBinding != null)
-                                templateColumn.Binding = combboColumn.SelectedItemBinding;
-                            else if (combboColumn.SelectedValueBinding != null)
-                                templateColumn.Binding = combboColumn.SelectedValueBinding;
-                        }
-                        else
-                            templateColumn.Binding = ((DataGridBoundColumn)e.Column).Binding;
+                        SetGeneratedBinding(templateColumn, e.Column);
                     }
 
                     // Replace autogenerate column with new templatecolumn
@@ -115,7 +105,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         }
 
                         // Set column binding
-                        templateColumn.Binding = ((DataGridBoundColumn)e.Column).Binding;
+                        SetGeneratedBinding(templateColumn, e.Column);
 
                         // Replace autogenerate column with new templatecolumn
                         e.Column = templateColumn;
@@ -166,6 +156,21 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         public static BKDataGridAutoGenerateColumnCollection GetColumns(DependencyObject d)
         {
             return GetColumnsInternal(d);
+        }
+
+        private static void SetGeneratedBinding(BKDataGridTemplateColumn templateColumn, DataGridColumn autoCol)
+        {
+            if (autoCol is DataGridComboBoxColumn combboColumn)
+            {
+                // Generated combo-box columns keep their binding in the selection
+                // bindings, not in Binding.
+                if (combboColumn.SelectedItemBinding != null)
+                    templateColumn.Binding = combboColumn.SelectedItemBinding;
+                else if (combboColumn.SelectedValueBinding != null)
+                    templateColumn.Binding = combboColumn.SelectedValueBinding;
+            }
+            else
+                templateColumn.Binding = ((DataGridBoundColumn)autoCol).Binding;
         }
 
         /// <summary>
