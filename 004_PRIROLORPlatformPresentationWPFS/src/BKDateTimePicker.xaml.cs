@@ -92,11 +92,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
 		/// </summary>
 		private void Part_SpinButton_PreviewMouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
 			if (part_Hours.IsKeyboardFocusWithin)
-				this.SelectedHour = int.Parse(part_Hours.Text);
+				this.SelectedHour = part_Hours.Text.Trim() == "" ? 0 : int.Parse(part_Hours.Text);
 			else if (part_Minutes.IsKeyboardFocusWithin)
-				this.SelectedMinute = int.Parse(part_Minutes.Text);
+				this.SelectedMinute = part_Minutes.Text.Trim() == "" ? 0 : int.Parse(part_Minutes.Text);
 			else if (part_Seconds.IsKeyboardFocusWithin)
-				this.SelectedSecond = int.Parse(part_Seconds.Text);
+				this.SelectedSecond = part_Seconds.Text.Trim() == "" ? 0 : int.Parse(part_Seconds.Text);
 			else if (part_Decimals.IsKeyboardFocusWithin) {
 				// The decimals text is read as leading fraction digits and padded on the right to
 				// 15 places. For example, "5" means 0.5 s, which is 500000000000000 fs.
@@ -426,7 +426,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
 								// The candidate value is built the way the box would look after
 								// the keystroke. It is checked against the maximum before the text
 								// actually changes.
-								String strNewInput = tb.Text.Substring(0, tb.SelectionStart) + e.Text + tb.Text.Substring(tb.SelectionStart);
+								String strNewInput = tb.Text.Substring(0, tb.SelectionStart) + e.Text + tb.Text.Substring(tb.SelectionStart + tb.SelectionLength);
 								TickInputDigits = long.Parse(strNewInput); // Insert character at caret location
 							}
 
@@ -607,7 +607,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
 			BKDateTimePicker Instance = d as BKDateTimePicker;
 			long NewFemtoseconds = (long)e.NewValue;
 			// Femtoseconds divided by 10^12 gives milliseconds, so 123000000000000 becomes 123.
-			int NewMilliseconds = Convert.ToInt32(NewFemtoseconds / Math.Pow(10, 12));
+			int NewMilliseconds = (int)(NewFemtoseconds / Convert.ToInt64(Math.Pow(10, 12)));
 
 			if (Instance != null) {
 				// Don't overwrite any underlying data if we're in the middle of updating below
@@ -677,7 +677,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
 					// over from SelectedFemtosecond.
 					DateTime newDateTime = new DateTime(Instance.SelectedDateTime.Year, Instance.SelectedDateTime.Month, Instance.SelectedDateTime.Day, Instance.SelectedDateTime.Hour, Instance.SelectedDateTime.Minute, Instance.SelectedDateTime.Second, NewMillisecond);
 
-					Instance.TotalSeconds = Convert.ToDecimal(Math.Truncate(newDateTime.Ticks / Math.Pow(10, 7))) + Convert.ToDecimal(Convert.ToDouble(Instance.SelectedFemtosecond) / Math.Pow(10, 15));
+					Instance.TotalSeconds = Convert.ToDecimal(Math.Truncate(newDateTime.Ticks / Math.Pow(10, 7))) + Convert.ToDecimal(Convert.ToDouble(NewMillisecond * Convert.ToInt64(Math.Pow(10, 12)) + Instance.SelectedFemtosecond % Convert.ToInt64(Math.Pow(10, 12))) / Math.Pow(10, 15));
 				}
 			}
 		}
