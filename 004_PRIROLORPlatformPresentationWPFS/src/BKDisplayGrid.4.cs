@@ -627,7 +627,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     // inserted in front, so the original definition keeps splitWidth and moves two
                     // places right.
                     BKColumnDefinition firstHalf = ((BKColumnDefinition)ColumnDefinitions[insertionPoint]);
-                    BKColumnDefinition secondHalf = new BKColumnDefinition { InitialUnit = GridUnitType.Star, PersistedWidth = firstHalf.PersistedWidth - splitWidth - 1, PersistedPercentage = PersistedWidth / firstHalf.PersistedWidth * firstHalf.PersistedPercentage };
+                    BKColumnDefinition secondHalf = new BKColumnDefinition { InitialUnit = GridUnitType.Star, PersistedWidth = firstHalf.PersistedWidth - splitWidth - 1, PersistedPercentage = (firstHalf.PersistedWidth - splitWidth - 1) / firstHalf.PersistedWidth * firstHalf.PersistedPercentage };
                     BKColumnDefinition gridSplitterr = new BKColumnDefinition { IsSplitter = true };
 
                     firstHalf.PersistedPercentage -= secondHalf.PersistedPercentage;
