@@ -648,9 +648,12 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     SetStarHeight(changingRowBelow, Math.Round(initialHeightBelow));
                     changingRowBelow = rowStar;
                     initialHeightBelow = 0; //default star is 0
-                    // On an upward drag the row above gives up one unit for the new splitter, with
-                    // no guard at 1, which differs from the column case.
-                    initialHeightAbove -= 1;
+                    // On an upward drag the row above gives up one unit for the new splitter; it is
+                    // skipped below 1 so the star height never goes negative.
+                    if (initialHeightAbove >= 1)
+                    {
+                        initialHeightAbove -= 1;
+                    }
                     SetStarHeight(changingRowAbove, Math.Round(initialHeightAbove));
                     idxRowBelow = newRow + 1; //the new splitter changes the indices
                     SetInitialRow(draggedSplitter, newRow);
