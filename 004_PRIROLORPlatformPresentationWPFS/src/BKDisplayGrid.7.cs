@@ -69,8 +69,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             bool fixedLeft = false;
             bool fixedRight = false;
 
-            // Defaults assume the adjacent columns change; they are only rewritten when the search
-            // below skips over non-flexible columns.
+            // Defaults assume the adjacent columns change; they are rewritten when the columns
+            // found below are not the adjacent ones.
             idxColumnLeft = colIndex - 1;
             idxColumnRight = colIndex + 1;
 
@@ -137,6 +137,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         changingColumnRight = GetFirstFlexibleColumnRight(colIndex);
                     }
 
+                    if (changingColumnLeft != null)
+                        idxColumnLeft = ColumnDefinitions.IndexOf(changingColumnLeft);
+                    if (changingColumnRight != null)
+                        idxColumnRight = ColumnDefinitions.IndexOf(changingColumnRight);
                 }
                 else
                 {
@@ -329,6 +333,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         changingRowBelow = GetFirstFlexibleRowBelow(rowIndex);
                     }
 
+                    if (changingRowAbove != null)
+                        idxRowAbove = RowDefinitions.IndexOf(changingRowAbove);
+                    if (changingRowBelow != null)
+                        idxRowBelow = RowDefinitions.IndexOf(changingRowBelow);
                 }
                 else
                 {
