@@ -325,13 +325,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         // for example left -10 and right 110 become 0 and 100.
                         if (actualWidthLeft < 0.0)
                         {
-                            actualWidthRight -= actualWidthLeft;
+                            actualWidthRight += actualWidthLeft;
                             actualWidthLeft = 0.0;
                         }
 
                         if (actualWidthRight < 0.0)
                         {
-                            actualWidthLeft -= actualWidthRight;
+                            actualWidthLeft += actualWidthRight;
                             actualWidthRight = 0.0;
                         }
                     }
@@ -344,13 +344,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         // so the sum stays the same.
                         if (actualHeightAbove < 0.0)
                         {
-                            actualHeightBelow -= actualHeightAbove;
+                            actualHeightBelow += actualHeightAbove;
                             actualHeightAbove = 0.0;
                         }
 
                         if (actualHeightBelow < 0.0)
                         {
-                            actualHeightAbove -= actualHeightBelow;
+                            actualHeightAbove += actualHeightBelow;
                             actualHeightBelow = 0.0;
                         }
                     }
@@ -657,7 +657,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
                 if (changingColumnLeft != null && changingColumnRight != null)
                 {
-                    RemoveHandler(Thumb.DragDeltaEvent, new RoutedEventHandler(OnSplitterDragDelta));
+                    RemoveHandler(BKCrossPointGridSplitter.DragDeltaEvent, new RoutedEventHandler(OnCrossPointSplitterDragDelta));
                     changingColumnLeft.IsSplitterResized = false;
                     changingColumnRight.IsSplitterResized = false;
                     changingColumnLeft = null;
@@ -665,7 +665,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 }
                 if (changingRowAbove != null && changingRowBelow != null)
                 {
-                    RemoveHandler(Thumb.DragDeltaEvent, new RoutedEventHandler(OnSplitterDragDelta));
+                    RemoveHandler(BKCrossPointGridSplitter.DragDeltaEvent, new RoutedEventHandler(OnCrossPointSplitterDragDelta));
                     changingRowAbove.IsSplitterResized = false;
                     changingRowBelow.IsSplitterResized = false;
                     changingRowAbove = null;
