@@ -1515,9 +1515,9 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
                 foreach (BKRowDefinition row in RowDefinitions) {
                     if (row != null && !row.IsSplitter && row.Show && row.IsExpanded && row.Height.GridUnitType == GridUnitType.Pixel && row.ActualHeight != row.MinHeight) SetPixelHeight(row, row.MinHeight);
                 }
-            } else if (availHeight > 0 && shouldSetBackToDesiredHeight) {
+            } else if (Math.Floor(availHeight) >= nonRedundantTotalHeights && shouldSetBackToDesiredHeight) {
                 foreach (BKRowDefinition row in RowDefinitions) if (row != null && !row.IsSplitter && row.Show && row.IsExpanded && row.Height.GridUnitType == GridUnitType.Pixel) SetPixelHeight(row, row.PersistedHeight);
-            } else if (availHeight < 0) {
+            } else if (Math.Ceiling(availHeight) < nonRedundantTotalHeights) {
                 double remainingToSqueeze = availHeight;
                 bool canContinue = true;
                 while (canContinue) {
@@ -2289,7 +2289,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
                             int colPos = Grid.GetColumn(child);
                             int rowPos = Grid.GetRow(child);
                             ToggleCrossPointSplitter(child, colPos, rowPos);
-                        } else {
+                        } else if (child is BKGridSplitter) {
                             if (((BKGridSplitter)child).Orientation == Orientation.Vertical) {
                                 int colPos = Grid.GetColumn(child);
                                 if (colPos < ColumnDefinitions.Count) ToggleColumnSplitter(child, colPos, ChildHasVisibleRows(child));
@@ -3791,7 +3791,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
                     // index.
                     for (int r = gap.InitialRow; r < gap.InitialRow + gap.InitialRowSpan; r += 2) {
                         for (int c = gap.InitialColumn; c < gap.InitialColumn + gap.InitialColumnSpan; c += 2) {
-                            GapMatrix[r / 2, c / 2] = HasMaximizedChild ? (r < minRow && r > maxRow) || (c < minCol && c > maxCol) : true;
+                            GapMatrix[r / 2, c / 2] = HasMaximizedChild ? (r < minRow || r > maxRow) || (c < minCol || c > maxCol) : true;
                             if (GapMatrix[r / 2, c / 2]) canFillThings = true;
                         }
                     }
@@ -3865,7 +3865,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
             // covers the widened row range.
             if (options.CanFillHorizontally && options.CanFillVertically) {
                 bool HCanFillRange = true;
-                for (int c = minCol - 2; c >= 0; c -= 2) {
+                for (int c = minCol - 2; c >= options.MinColumn; c -= 2) {
                     if (!AreAllCellsInColumnToFill(c / 2, options.MinRow, options.MaxRow)) {
                         HCanFillRange = false;
                         break;
@@ -3881,11 +3881,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
                 }
                 if (HCanFillRange) {
                     options.CanFillRange = true;
-                    for (int c = minCol - 2; c >= 0; c -= 2) {
-                        for (int r = options.MinRow / 2; r < options.MaxRow / 2; r++) if (SetCellHelper(r, c / 2, ii)) options.FillCounter++;
+                    for (int c = minCol - 2; c >= options.MinColumn; c -= 2) {
+                        for (int r = options.MinRow / 2; r <= options.MaxRow / 2; r++) if (SetCellHelper(r, c / 2, ii)) options.FillCounter++;
                     }
                     for (int c = maxCol + 2; c <= options.MaxColumn; c += 2) {
-                        for (int r = options.MinRow / 2; r < options.MaxRow / 2; r++) if (SetCellHelper(r, c / 2, ii)) options.FillCounter++;
+                        for (int r = options.MinRow / 2; r <= options.MaxRow / 2; r++) if (SetCellHelper(r, c / 2, ii)) options.FillCounter++;
                     }
                 }
             }
@@ -3987,7 +3987,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
                 initialCol = TemporaryPlacement[candidate, 1];
                 rowSpan = TemporaryPlacement[candidate, 2];
                 colSpan = TemporaryPlacement[candidate, 3];
-                if (cell.Row >= initialRow && cell.Row < initialRow + rowSpan && cell.Column >= initialCol && initialCol < initialCol + colSpan) needsChanges = false;
+                if (cell.Row * 2 >= initialRow && cell.Row * 2 < initialRow + rowSpan && cell.Column * 2 >= initialCol && cell.Column * 2 < initialCol + colSpan) needsChanges = false;
             }
             if (needsChanges) {
                 // Matrix indices are doubled back to grid indices.
