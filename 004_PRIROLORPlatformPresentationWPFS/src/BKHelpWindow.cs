@@ -66,8 +66,12 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         {
             // Unhooking the handler and dropping the reference lets the closed window be
             // collected.
-            helpWindow.Closed -= HelpWindow_Closed;
-            helpWindow = null;
+            var closedWindow = (HelpWindow)sender;
+            closedWindow.Closed -= HelpWindow_Closed;
+            if (ReferenceEquals(helpWindow, closedWindow))
+            {
+                helpWindow = null;
+            }
         }
 
         public static void ShowVideo()
