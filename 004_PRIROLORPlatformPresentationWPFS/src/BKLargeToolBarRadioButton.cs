@@ -101,14 +101,14 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// the default is null. Setting the property on the control overrides it.
         /// </summary>
         public static readonly DependencyProperty ToggledBackgroundProperty = DependencyProperty.Register("ToggledBackground", typeof(Brush), typeof(BKLargeToolBarRadioButton),
-                                                                                             new PropertyMetadata((Brush)Application.Current.TryFindResource("ToggledButtonBackground")));
+                                                                                             new PropertyMetadata(Application.Current != null ? (Brush)Application.Current.TryFindResource("ToggledButtonBackground") : null));
 
         /// <summary>
         /// Read once in the same way as ToggledBackground, so it is null when the resource is
         /// missing at that time.
         /// </summary>
         public static readonly DependencyProperty ToggledBorderProperty = DependencyProperty.Register("ToggledBorder", typeof(Brush), typeof(BKLargeToolBarRadioButton),
-                                                                                           new PropertyMetadata((Brush)Application.Current.TryFindResource("ToggledButtonBorder")));
+                                                                                           new PropertyMetadata(Application.Current != null ? (Brush)Application.Current.TryFindResource("ToggledButtonBorder") : null));
 
         public static readonly DependencyProperty InputGestureTextProperty = DependencyProperty.Register("InputGestureText", typeof(string), typeof(BKLargeToolBarRadioButton),
                                                                                                new PropertyMetadata(""));

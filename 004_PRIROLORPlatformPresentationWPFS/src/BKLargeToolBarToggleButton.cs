@@ -30,11 +30,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         /// <summary>
         /// The default brush is looked up once, when the type is initialised, from the current
-        /// application's resources; if Application.Current is null at that moment this line throws,
-        /// and if the resource is absent or not a Brush the default is null.
+        /// application's resources; if Application.Current is null at that moment the default is
+        /// null, and if the resource is absent or not a Brush the default is null.
         /// </summary>
         public static readonly DependencyProperty ToggledBorderProperty = 
-            DependencyProperty.Register("ToggledBorder", typeof(Brush), typeof(BKLargeToolBarToggleButton), new PropertyMetadata(Application.Current.TryFindResource("ToggledButtonBorder") as Brush));
+            DependencyProperty.Register("ToggledBorder", typeof(Brush), typeof(BKLargeToolBarToggleButton), new PropertyMetadata(Application.Current != null ? Application.Current.TryFindResource("ToggledButtonBorder") as Brush : null));
  
         static BKLargeToolBarToggleButton()
     {
