@@ -253,7 +253,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         private void OnSearchTriggered(object sender, RoutedEventArgs e)
         {
-            BKSearchTextBox searchbox = sender as BKSearchTextBox;
+            BKSearchTextBox searchbox = e.OriginalSource as BKSearchTextBox;
             if (searchbox != null) this.SearchString = searchbox.Text;
             // A new Search event is raised for every search that reaches the window, including
             // ones already handled lower down.
