@@ -506,6 +506,12 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 RemoveEventHandlers();
                 AddEventHandlers();
                 AssignSourceToMediaElement();
+                if (IsPlaying)
+                {
+                    timer.Elapsed -= Timer_Tick;
+                    timer.Elapsed += Timer_Tick;
+                    timer.Start();
+                }
             }
             else
             {
@@ -515,6 +521,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         private void OnUnloaded(object sender, RoutedEventArgs e)
         {
+            timer.Stop();
+            timer.Elapsed -= Timer_Tick;
             ReleaseSourceFromMediaElement();
             RemoveEventHandlers();
         }
@@ -736,7 +744,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
             // On reaching the end, Loop restarts from 0 through a stop-rewind-play sequence.
             // Without Loop, playback stops.
-            if (part_MediaElement != null && part_MediaElement.NaturalDuration.HasTimeSpan && part_MediaElement.Position.TotalSeconds == part_MediaElement.NaturalDuration.TimeSpan.TotalSeconds)
+            if (part_MediaElement != null && part_MediaElement.NaturalDuration.HasTimeSpan && part_MediaElement.Position.TotalSeconds >= part_MediaElement.NaturalDuration.TimeSpan.TotalSeconds)
             {
                 if (Loop)
                 {
@@ -835,6 +843,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 timer.AutoReset = true;
                 timer.Enabled = true;
                 // Pause() detaches this handler when it stops the timer.
+                timer.Elapsed -= Timer_Tick;
                 timer.Elapsed += Timer_Tick;
                 timer.Start();
             }
@@ -845,13 +854,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// </summary>
         private void Pause()
         {
+            timer.Stop();
+            timer.Elapsed -= Timer_Tick;
+            paused = true;
             if (IsLoaded && part_MediaElement != null && Source != default)
             {
-                timer.Stop();
-                timer.Elapsed -= Timer_Tick;
                 part_MediaElement.Pause();
                 IsPlaying = false;
-                paused = true;
             }
         }
 
