@@ -179,7 +179,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         /// <summary>
         /// Chooses one of four paths: the given or main window as owner, an unowned new window, a
-        /// deferred call on the application dispatcher, or a temporary Application when none
+        /// blocking call on the application dispatcher, or a temporary Application when none
         /// exists.
         /// </summary>
         public static MessageBoxResult Show(Window owner, string messageBoxText, string title,
@@ -237,7 +237,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 {
                     // An owner that is hidden, not loaded or on another thread cannot own a modal
                     // dialog, so a standalone window is used instead.
-                    if (!                owner.IsVisible || !owner.IsLoaded || !owner.Dispatcher.CheckAccess())
+                    if (!owner.Dispatcher.CheckAccess() || !owner.IsVisible || !owner.IsLoaded)
                     {
                         useNewWindow = true;
                     }
@@ -307,9 +307,9 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     // dialog.
                     if (image != null)
                         image.Freeze();
-                    // BeginInvoke does not wait, so mbResult is read before the queued dialog runs
-                    // and this path returns None; the dialog's own answer is not passed back.
-                    Application.Current.Dispatcher.BeginInvoke((Action)(() =>
+                    // Invoke waits until the dialog on the dispatcher thread closes, so its answer
+                    // is passed back.
+                    Application.Current.Dispatcher.Invoke((Action)(() =>
                     {
                         result = Show(owner, messageBoxText, title, button, image, defaultButton,
                             showExtraCheckBox, extraCheckBoxContent);
