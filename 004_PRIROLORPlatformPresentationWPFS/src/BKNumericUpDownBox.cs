@@ -48,8 +48,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // empty box counts as zero.
             if (part_TextBox.Text == "-" || part_TextBox.Text == "")
                 this.Value = 0;
-            else
-                this.Value = long.Parse(part_TextBox.Text);
+            else if (long.TryParse(part_TextBox.Text, out long typedValue))
+                this.Value = typedValue;
         }
 
         private void Part_TextBox_MouseWheel(object sender, MouseWheelEventArgs e)
@@ -60,8 +60,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             long newValue;
             if (part_TextBox.Text == "-" || part_TextBox.Text == "")
                 newValue = incrementalValue;
+            else if (long.TryParse(part_TextBox.Text, out long typedValue))
+                newValue = typedValue + incrementalValue;
             else
-                newValue = long.Parse(part_TextBox.Text) + incrementalValue;
+                return;
             // The wheel result is clamped to Minimum..Maximum before it is assigned.
             if (newValue > this.Maximum)
                 this.Value = this.Maximum;
@@ -76,8 +78,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             long currentValue = 0;
             if (part_TextBox.Text == "-" || part_TextBox.Text == "")
                 currentValue = 0;
-            else
-                currentValue = long.Parse(part_TextBox.Text);
+            else if (!long.TryParse(part_TextBox.Text, out currentValue))
+                return;
             long smallChangeValue = Convert.ToInt64(this.SmallChange);
             // The step is applied to the typed text, while the guard compares the current Value
             // against the range.
