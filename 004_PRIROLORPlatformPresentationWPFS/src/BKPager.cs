@@ -140,7 +140,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             /// </summary>
             protected override List<AutomationPeer> GetChildrenCore()
             {
-                List<AutomationPeer> automationPeers = base.GetChildrenCore();
+                List<AutomationPeer> automationPeers = base.GetChildrenCore() ?? new List<AutomationPeer>();
                 BKPager BKPager = Owner as BKPager;
                 if (BKPager != null)
                 {

@@ -47,7 +47,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             /// </summary>
             protected override List<AutomationPeer> GetChildrenCore()
             {
-                List<AutomationPeer> automationPeers = base.GetChildrenCore();
+                List<AutomationPeer> automationPeers = base.GetChildrenCore() ?? new List<AutomationPeer>();
                 // The owner can only be a BKTabControl here, so the cast check is defensive.
                 BKTabControl tablControl = this.Owner as BKTabControl;
                 if (tablControl != null)
