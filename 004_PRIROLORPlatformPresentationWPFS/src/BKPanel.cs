@@ -285,7 +285,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 }
 
                 // Runs on both gain and loss of focus. It walks up to the window and clears the
-                // flag on the first ancestor panel that still holds it, stopping there.
+                // flag on the first ancestor panel that still holds it, or sets it on the first
+                // ancestor panel that holds the focus directly, stopping there.
                 DependencyObject parent = VisualTreeHelper.GetParent(this);
                 while (parent != null && !(parent is Window))
                 {
@@ -295,6 +296,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                         if (p.IsKeyboardFocusWithinThisPanel)
                         {
                             p.IsKeyboardFocusWithinThisPanel = false;
+                            break;
+                        }
+                        if (p.IsKeyboardFocusWithin && PanelChildWithKeyboardFocusWithin(p) == null)
+                        {
+                            p.IsKeyboardFocusWithinThisPanel = true;
                             break;
                         }
                     }
