@@ -121,6 +121,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // Group expanders are collected on Loaded rather than in OnApplyTemplate, because they
             // live in the content and may not be in the tree until load.
             Loaded += OnLoaded;
+            Unloaded += OnUnloaded;
         }
 
         /// <summary>
@@ -491,11 +492,12 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             {
                 // The descendant search takes place at load time, so it only finds expanders
                 // already realised in the tree at that point.
+                DetachExpanders();
                 expanders = this.FindChildren<BKPropertyGroupExpander>().ToList();
 
                 // The descriptor AddValueChanged subscriptions are strong references from the
-                // property descriptor and are never removed. Loaded can fire more than once, and
-                // each firing adds another set of handlers.
+                // property descriptor. They are removed again on Unloaded and before each new
+                // set is added here.
                 var dependencyDescriptor = DependencyPropertyDescriptor.FromProperty(Expander.IsExpandedProperty, typeof(BKPropertyGroupExpander));
 
                 foreach (var expander in expanders)
@@ -518,6 +520,22 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 // auto-collapse.
                 Trace.WriteLine(ex.Message);
             }
+        }
+
+        private void OnUnloaded(object sender, RoutedEventArgs e)
+        {
+            DetachExpanders();
+        }
+
+        private void DetachExpanders()
+        {
+            if (expanders == null)
+                return;
+
+            var dependencyDescriptor = DependencyPropertyDescriptor.FromProperty(Expander.IsExpandedProperty, typeof(BKPropertyGroupExpander));
+
+            foreach (var expander in expanders)
+                dependencyDescriptor.RemoveValueChanged(expander, OnChildIsExpandedChanged);
         }
 
         /// <summary>
