@@ -220,7 +220,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // wrap a second time.
             while (textBox == null && x<this.Items.Count && x >=0)
             {
-              textBox = nextItem.FindVisualChild<TextBox>();
+              textBox = nextItem?.FindVisualChild<TextBox>();
               nextItem = this.ItemContainerGenerator.ContainerFromIndex(x) as BKPropertyItem;
               x += m;
             }
