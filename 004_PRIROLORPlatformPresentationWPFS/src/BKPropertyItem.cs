@@ -115,7 +115,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 DependencyObject parent = (DependencyObject)sender;
                 // Walks up the visual tree to the nearest group expander. The panel search below
                 // continues from the point where this walk stopped. If no expander is an ancestor,
-                // parent is null by then, so the panel bindings are not created either.
+                // the panel search starts again from this item.
                 while (parent != null && !(parent is BKPropertyGroupExpander))
                 {
                     parent = VisualTreeHelper.GetParent(parent);
@@ -135,6 +135,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 }
 
                 // get the property panel
+                if (parent == null) parent = (DependencyObject)sender;
                 while (parent != null && !(parent is BKPropertiesPanel))
                 {
                     parent = VisualTreeHelper.GetParent(parent);
