@@ -192,7 +192,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     if ((double)e.NewValue + slider.MinimumSelectionRange < slider.Maximum)
                         slider.SelectionEnd = (double)e.NewValue + slider.MinimumSelectionRange;
                     else
+                    {
+                        slider.SelectionEnd = slider.Maximum;
                         slider.SelectionStart = slider.Maximum - slider.MinimumSelectionRange;
+                    }
                 }
 
                 // Recomputed on every call, including the re-entrant ones.
@@ -216,12 +219,15 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 else if ((double)e.NewValue < slider.SelectionStart + slider.MinimumSelectionRange)
                 {
                     // For example, with a gap of 20, SelectionStart 50 and a new end of 60, the
-                    // start moves to 40; if 60 minus 20 is not above Minimum, the end is raised to
-                    // Minimum plus 20 instead.
+                    // start moves to 40; if 60 minus 20 is not above Minimum, the selection becomes
+                    // Minimum to Minimum plus 20 instead.
                     if ((double)e.NewValue - slider.MinimumSelectionRange > slider.Minimum)
                         slider.SelectionStart = (double)e.NewValue - slider.MinimumSelectionRange;
                     else
+                    {
+                        slider.SelectionStart = slider.Minimum;
                         slider.SelectionEnd = slider.Minimum + slider.MinimumSelectionRange;
+                    }
                 }
 
                 slider.selectionRange = slider.SelectionEnd - slider.SelectionStart;
