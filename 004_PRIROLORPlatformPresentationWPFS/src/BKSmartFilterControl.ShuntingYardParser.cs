@@ -195,19 +195,16 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         }
 
         /// <summary>
-        /// Collects, for each text, the entries not containing it, then removes duplicates; with
-        /// several texts an entry is kept if it misses any one of them.
+        /// Collects the entries containing none of the texts, then removes duplicates; with
+        /// several texts an entry is kept only if it misses all of them.
         /// </summary>
         private List<string> GetNotInFromSourceList(List<string> list)
         {
             var result = new List<string>();
-            foreach (var item in list)
+            foreach (var person in m_SourceList)
             {
-                foreach (var person in m_SourceList)
-                {
-                    if (person.IndexOf(item, 0, StringComparison.InvariantCultureIgnoreCase) < 0)
-                        result.Add(person);
-                }
+                if (list.All(item => person.IndexOf(item, 0, StringComparison.InvariantCultureIgnoreCase) < 0))
+                    result.Add(person);
             }
             result = result.Distinct().ToList();
             return result;
