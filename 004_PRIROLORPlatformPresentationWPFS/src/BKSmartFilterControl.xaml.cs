@@ -69,8 +69,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         /// <summary>
         /// The default List&lt;string&gt; in the metadata is one instance shared by every control,
-        /// so selections added through OnFilteredItems_SelectionChanged reach all controls that
-        /// keep the default.
+        /// so each control sets its own list in its constructor.
         /// </summary>
         public static readonly DependencyProperty SelectedItemsProperty =
             DependencyProperty.Register("SelectedItems", typeof(List<string>), typeof(BKSmartFilterControl),
@@ -135,6 +134,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         static BKSmartFilterControl()
         {
             DefaultStyleKeyProperty.OverrideMetadata(typeof(BKSmartFilterControl), new FrameworkPropertyMetadata(typeof(BKSmartFilterControl)));
+        }
+
+        public BKSmartFilterControl()
+        {
+            SelectedItems = new List<string>();
         }
 
         BKListBox m_FilteredItems = null;
