@@ -151,20 +151,21 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
     /// </summary>
     internal static BKLogoBrand LogoBrand {
       // The change is marshalled through the dialog's Dispatcher, so the brand can be set from a
-      // thread other than the UI thread. The dlg field is read again inside the queued action, so
-      // a Close that runs in between would make that read null.
+      // thread other than the UI thread. The queued action works on the dialog captured here, so
+      // a Close that runs in between does not leave it reading a null field.
       set {
-        if (dlg != null) {
-          dlg.Dispatcher.BeginInvoke(new Action(() => {
+        SplashScreenDialog d = dlg;
+        if (d != null) {
+          d.Dispatcher.BeginInvoke(new Action(() => {
             switch (value) {
               case BKLogoBrand.SytaLin: {
-                dlg.ShowCopyrightText = false;
-                dlg.ShowCopyrightTextSytaLin = true;
+                d.ShowCopyrightText = false;
+                d.ShowCopyrightTextSytaLin = true;
                 break;
                 }
               default: {
-                dlg.ShowCopyrightText = true;
-                dlg.ShowCopyrightTextSytaLin = false;
+                d.ShowCopyrightText = true;
+                d.ShowCopyrightTextSytaLin = false;
                 break;
                 }
             }
