@@ -51,7 +51,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 // The style follows the kind of tab found: a BKTabItem gives Default, and a task
                 // list box item gives Task.
                 this.TabStyle = BKTabStyle.Default;
-                this.CreateBinding(tab, "IsSelectedProperty", BindingMode.OneWay, BKTabIcon.TabIsSelectedProperty);
+                this.CreateBinding(tab, "IsSelected", BindingMode.OneWay, BKTabIcon.TabIsSelectedProperty);
 
                 DependencyObject tabcontrol = tab;
 
@@ -63,12 +63,12 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 // If no owning control is found above the tab, TabStripPlacement keeps its default
                 // of Top.
                 if (tabcontrol != null)
-                    this.CreateBinding(tabcontrol, "TabStripPlacementProperty", BindingMode.OneWay, BKTabIcon.TabStripPlacementProperty);
+                    this.CreateBinding(tabcontrol, "TabStripPlacement", BindingMode.OneWay, BKTabIcon.TabStripPlacementProperty);
             }
             else if (tab is BKTaskTabListBoxItem)
             {
                 this.TabStyle = BKTabStyle.Task;
-                this.CreateBinding(tab, "IsSelectedProperty", BindingMode.OneWay, BKTabIcon.TabIsSelectedProperty);
+                this.CreateBinding(tab, "IsSelected", BindingMode.OneWay, BKTabIcon.TabIsSelectedProperty);
 
                 DependencyObject tabcontrol = tab;
 
@@ -78,7 +78,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 }
 
                 if (tabcontrol != null)
-                    this.CreateBinding(tabcontrol, "TabStripPlacementProperty", BindingMode.OneWay, BKTabIcon.TabStripPlacementProperty);
+                    this.CreateBinding(tabcontrol, "TabStripPlacement", BindingMode.OneWay, BKTabIcon.TabStripPlacementProperty);
             }
         }
 
