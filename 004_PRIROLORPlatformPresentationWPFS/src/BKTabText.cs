@@ -50,7 +50,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             if (tab is BKTabItem)
             {
                 this.TabStyle = BKTabStyle.Default;
-                this.CreateBinding(tab, "IsSelectedProperty", BindingMode.OneWay, BKTabText.TabIsSelectedProperty);
+                this.CreateBinding(tab, "IsSelected", BindingMode.OneWay, BKTabText.TabIsSelectedProperty);
 
                 DependencyObject tabcontrol = tab;
 
@@ -62,13 +62,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 // If no owning control exists above the tab, TabStripPlacement stays Top.
                 if (tabcontrol != null)
                 {
-                    this.CreateBinding(tabcontrol, "TabStripPlacementProperty", BindingMode.OneWay, BKTabText.TabStripPlacementProperty);
+                    this.CreateBinding(tabcontrol, "TabStripPlacement", BindingMode.OneWay, BKTabText.TabStripPlacementProperty);
                 }
             }
             else if (tab is BKTaskTabListBoxItem)
             {
                 this.TabStyle = BKTabStyle.Task;
-                this.CreateBinding(tab, "IsSelectedProperty", BindingMode.OneWay, BKTabText.TabIsSelectedProperty);
+                this.CreateBinding(tab, "IsSelected", BindingMode.OneWay, BKTabText.TabIsSelectedProperty);
 
                 DependencyObject tabcontrol = tab;
 
@@ -79,7 +79,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
                 if (tabcontrol != null)
                 {
-                    this.CreateBinding(tabcontrol, "TabStripPlacementProperty", BindingMode.OneWay, BKTabText.TabStripPlacementProperty);
+                    this.CreateBinding(tabcontrol, "TabStripPlacement", BindingMode.OneWay, BKTabText.TabStripPlacementProperty);
                 }
             }
         }
