@@ -136,8 +136,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 RoutedCommand command = Command as RoutedCommand;
 
                 if (command != null)
-                    command.Execute(this.CommandParameter, this);
-                else
+                {
+                    if (command.CanExecute(this.CommandParameter, this))
+                        command.Execute(this.CommandParameter, this);
+                }
+                else if (Command.CanExecute(CommandParameter))
                     Command.Execute(CommandParameter);
             }
 
