@@ -1,7 +1,9 @@
 namespace PRIROLOR.Platform.Presentation.WPFStyles {
+  using System;
   using System.Windows;
   using System.Windows.Controls;
   using System.Windows.Media;
+  using System.Windows.Threading;
 
   /// <summary>
   /// Tree item with icon, emphasis and check state that limits bring-into-view scrolling to the
@@ -80,8 +82,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
           svw = (ScrollViewer)theParentItem;
       }
 
-      // With mode None the whole block is skipped and e is not marked handled.
-      if ((theParentItem is BKTreeView thePrantTreeView) && (thePrantTreeView.AutoScrollIntoView != BKAutoScrollMode.None)) {
+      // With mode None e is marked handled so no scrolling happens.
+      if (theParentItem is BKTreeView thePrantTreeView) {
         autoScrollIntoView = thePrantTreeView.AutoScrollIntoView;
 
         if (autoScrollIntoView == BKAutoScrollMode.None)
@@ -91,6 +93,14 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles {
           if (!subscribedToScrolling) {
             svw.ScrollChanged += Svw_ScrollChanged;
             subscribedToScrolling = true;
+            ScrollViewer theHookedViewer = svw;
+            Dispatcher.BeginInvoke(DispatcherPriority.ContextIdle, new Action(() => {
+              if (subscribedToScrolling && (svw == theHookedViewer)) {
+                svw.ScrollChanged -= Svw_ScrollChanged;
+                svw = null;
+                subscribedToScrolling = false;
+              }
+            }));
           }
 
           // Offsets are captured before the scroll happens so the locked axis can be put back
