@@ -22,6 +22,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.Converters {
                 throw new NotSupportedException(string.Format("TargetType must be (nullable) boolean (and not '{0}')!", targetType));
             }
 
+            if(value == null) return false;
             Type valueType = value.GetType();
             // Only enum values are handled; any other non-null type throws here.
             if(!valueType.IsEnum) throw new InvalidOperationException("This converter must only be used with enumeration values!");
@@ -112,7 +113,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.Converters {
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) {
             if(value is string inputstring) {
-                string formatstring = (string)parameter;
+                string formatstring = (string)parameter ?? "000############";
                 int prefixlength = formatstring.IndexOf("#");
                 string prefix = formatstring.Substring(0, prefixlength);
                 int formatlength = formatstring.Length;
