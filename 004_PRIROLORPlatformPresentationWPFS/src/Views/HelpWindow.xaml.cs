@@ -132,7 +132,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.Views
 				{
 					for (int i = navigationStack.Count - 1; i > currentDocument; i--)
 					{
-						navigationStack.Remove(navigationStack[i]);
+						navigationStack.RemoveAt(i);
 					}
 				}
 
