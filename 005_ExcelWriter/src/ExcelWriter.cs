@@ -86,7 +86,16 @@ namespace ExcelWriter
                     int LCID = Appl.LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI);
                     exportCI = new CultureInfo(LCID);
                     Thread.CurrentThread.CurrentCulture = exportCI;
+                    try
+                    {
                     wb = Appl.Workbooks.Add((System.Reflection.Missing.Value));
+                    }
+                    catch
+                    {
+                        Thread.CurrentThread.CurrentCulture = oldCI;
+                        Appl.Quit();
+                        throw;
+                    }
                 }
                 // The single default sheet is renamed "Dummy" so that AddSheet can find it and
                 // delete it once a real sheet exists.
@@ -128,6 +137,8 @@ namespace ExcelWriter
                     int LCID = Appl.LanguageSettings.get_LanguageID(Microsoft.Office.Core.MsoAppLanguageID.msoLanguageIDUI);
                     exportCI = new CultureInfo(LCID);
                     Thread.CurrentThread.CurrentCulture = exportCI;
+                    try
+                    {
                     wb = Appl.Workbooks.Open(fileName,
                         (System.Reflection.Missing.Value),
                         (System.Reflection.Missing.Value),
@@ -143,6 +154,13 @@ namespace ExcelWriter
                         (System.Reflection.Missing.Value),
                         (System.Reflection.Missing.Value),
                         (System.Reflection.Missing.Value));
+                    }
+                    catch
+                    {
+                        Thread.CurrentThread.CurrentCulture = oldCI;
+                        Appl.Quit();
+                        throw;
+                    }
                 }
             }
             m_version = Appl.Version;
@@ -159,6 +177,7 @@ namespace ExcelWriter
         /// </summary>
         public void SaveAs(string fileName)
         {
+            if (languageBug) Thread.CurrentThread.CurrentCulture = exportCI;
             Appl.Visible = true;
             wb.SaveAs(fileName, 
                 Type.Missing,
@@ -173,6 +192,7 @@ namespace ExcelWriter
                 Type.Missing,
                 Type.Missing);
             Appl.Visible = false;
+            if (languageBug) Thread.CurrentThread.CurrentCulture = oldCI;
         }
 
         /// <summary>
