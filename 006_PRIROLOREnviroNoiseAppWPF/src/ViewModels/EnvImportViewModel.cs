@@ -685,7 +685,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
             // Watches the Enviro project folder under appdata on the storage path.
             if (NasService.NasPath != null)
-                AddWatch(Path.Combine(NasService.NasPath.AbsolutePath, "appdata\\Enviro"));
+                AddWatch(Path.Combine(NasService.NasPath.LocalPath, "appdata\\Enviro"));
         }
 
 

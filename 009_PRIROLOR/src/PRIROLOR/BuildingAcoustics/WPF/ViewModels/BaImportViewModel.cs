@@ -458,7 +458,7 @@ public class BaImportViewModel : ImportMeasurementViewModelWpf
     {
         base.UpdateWatchers();
         if (NasService.NasPath != null)
-            AddWatch(Path.Combine(NasService.NasPath.AbsolutePath, "appdata\\Ba"));
+            AddWatch(Path.Combine(NasService.NasPath.LocalPath, "appdata\\Ba"));
     }
 
     protected override void NasDirectoryChanged(object sender, FileSystemEventArgs e)
