@@ -480,9 +480,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         private void ShowSBOM()
         {
             var p = new Process();
-            // The relative path is resolved against the process's current working directory, not
-            // the application folder.
-            p.StartInfo = new ProcessStartInfo("sbom.json")
+            // The file is resolved against the application folder, not the process's current
+            // working directory.
+            p.StartInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "sbom.json"))
             {
                 UseShellExecute = true
             };

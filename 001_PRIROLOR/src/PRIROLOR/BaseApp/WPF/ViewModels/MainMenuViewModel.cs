@@ -440,9 +440,9 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
         private void ShowSBOM()
         {
             Process sbom = new Process();
-            // Opened through the shell relative to the current working directory, not the
-            // application folder.
-            sbom.StartInfo = new ProcessStartInfo("sbom.json") { UseShellExecute = true };
+            // Opened through the shell from the application folder, not the current working
+            // directory.
+            sbom.StartInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "sbom.json")) { UseShellExecute = true };
             sbom.Start();
         }
 

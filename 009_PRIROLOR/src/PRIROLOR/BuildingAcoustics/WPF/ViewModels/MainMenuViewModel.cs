@@ -602,9 +602,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         private void ShowSBOM()
         {
             Process proc = new Process();
-            // Relative file name, resolved against the process working directory and opened with
-            // the shell's default handler for .json.
-            proc.StartInfo = new ProcessStartInfo("sbom.json")
+            // The file in the application folder, opened with the shell's default handler for .json.
+            proc.StartInfo = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "sbom.json"))
             {
                 UseShellExecute = true
             };
