@@ -466,6 +466,12 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     var meas = new MeasurementData() { NodePath = measurementURL };
 
                     await webXiService.ReadMeasurementsDataAsync(meas);
+                    if (!meas.Entries.Any())
+                    {
+                        await webXiService.DisconnectAsync();
+                        RaisePropertyChanged("TaskFailed");
+                        return;
+                    }
 
                     importViewModel.SelectedMeasurements = new List<MeasurementMetadata>();
                     foreach (var measurement in meas.Entries)
@@ -482,8 +488,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                             TopNodePath = measurement.TopNodePath
                         });
                     }
-                    // The first entry becomes the selected measurement, so a node with no entries
-                    // throws here.
+                    // The first entry becomes the selected measurement; a node with no entries
+                    // has already returned above.
                     importViewModel.SelectedMeasurement = meas.Entries[0];
                 }
             }
@@ -514,6 +520,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                 {
                     var meas = new MeasurementData() { NodePath = uri + "/" + measurementURL };
                     nasService.ReadMeasurementsData(meas);
+                    if (!meas.Entries.Any())
+                    {
+                        RaisePropertyChanged("TaskFailed");
+                        return;
+                    }
 
                     importViewModel.SelectedMeasurements = new List<MeasurementMetadata>();
                     foreach (var measurement in meas.Entries)
