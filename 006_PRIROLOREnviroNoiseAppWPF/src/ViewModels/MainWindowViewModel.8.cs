@@ -478,10 +478,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 				if (_mapsViewModel == null)
 				{
 					_mapsViewModel = Mvx.IoCProvider!.IoCConstruct<MapsViewModel>();
-					// Creating the maps view model also creates a fresh annotation view model
-					// wired to it, replacing any earlier one.
-					_collectedAnnotationViewModel = Mvx.IoCProvider!.IoCConstruct<CollectedAnnotationViewModel>();
-					_collectedAnnotationViewModel.MapsViewModel = _mapsViewModel;
+					// Creating the maps view model also wires it to the annotation view model,
+					// creating that one if needed.
+					CollectedAnnotationViewModel.MapsViewModel = _mapsViewModel;
 					return _mapsViewModel;
 				}
 				else
