@@ -392,6 +392,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           // pointed to are gone.
           this._projectService.CurrentProject.Assessments.RemoveItems((IEnumerable<Assessment>) affectedAssessments);
           this.RaisePropertyChanged("Assessments");
+          this.RaisePropertyChanged("Calculations");
+          this.RaisePropertyChanged("VisibleCalculations");
         }), (Func<object, bool>) null));
       }
     }
@@ -470,14 +472,16 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
               return;
             this._projectService.CurrentProject.Assessments.RemoveItems((IEnumerable<Assessment>) affectedAssessments);
             this.RaisePropertyChanged("Assessments");
-            DORRIBEX.Shared.Core.Services.Measuring.CalculationMarkerStore.DeleteCalculationFolder(_projectService.CurrentProject, selectedCalculation);
             // The part is detached from the visible calculation first. Any other calculation that
             // still lists it is checked next.
             this.SelectedVisibleCalculation.CalculationParts.Remove(selectedCalculation.ID);
             // Only remove the underlying Calculation when no other calculation still references it;
             // otherwise another calculation's calculation part would be left dangling/broken.
             if (!this.IsReferencedByAnyOtherCalculation(selectedCalculation.ID, this.SelectedVisibleCalculation))
+            {
               this._projectService.CurrentProject.Calculations.Remove(selectedCalculation);
+              DORRIBEX.Shared.Core.Services.Measuring.CalculationMarkerStore.DeleteCalculationFolder(_projectService.CurrentProject, selectedCalculation);
+            }
             this.InitializeTabTask(MainViewModes.Calculations, false, false);
             // Re-assigning the same visible calculation re-runs the selection, which moves from
             // the deleted part back to the parent.
