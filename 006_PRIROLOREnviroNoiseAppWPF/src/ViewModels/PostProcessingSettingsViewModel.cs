@@ -48,6 +48,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         private ICommand _previewKeyDown;
         private ICommand _clickHelpCommand;
         private readonly IHelpService _helpService;
+        private MvxSubscriptionToken _addDifferenceParameterToken;
 
         public string LocalizableString
         {
@@ -73,7 +74,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             _textProvider = textProvider;
             _messenger = messenger;
             _helpService = helpService;
-            _messenger?.Subscribe<AddDifferenceParameterMessage>(AddDifferenceParameterClicked, MvxReference.Strong);
+            _addDifferenceParameterToken = _messenger?.Subscribe<AddDifferenceParameterMessage>(AddDifferenceParameterClicked, MvxReference.Strong);
             _projectService.PropertyChanged += ProjectService_PropertyChanged;
 
             var programSettings = Mvx.IoCProvider.Resolve<IProgramSettings>();
