@@ -453,7 +453,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                             // when no metadata of the current function and test
                                             // type matches its source, position, decay and serial
                                             // band.
-                                            for (int source = 1; source <= numbersOfSources; source++)
+                                            for (int source = 1; source <= numbersOfSources && newStep == null; source++)
                                             {
                                                 var steps = project.AppSetup.MeasurementPlan.Steps[project.CurrentFunction].Where(s => s.SourceNumber == source);
                                                 foreach (var step in steps)
@@ -685,7 +685,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                         else  //It's a completely new position
                                         {
                                             MeasurementPlanStep newStep = null;
-                                            for (int source = 1; source <= numbersOfSources; source++)
+                                            for (int source = 1; source <= numbersOfSources && newStep == null; source++)
                                             {
                                                 var steps = project.AppSetup.MeasurementPlan.Steps[project.CurrentFunction].Where(s => s.SourceNumber == source);
                                                 foreach (var step in steps)
