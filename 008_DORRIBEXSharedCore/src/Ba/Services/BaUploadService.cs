@@ -54,11 +54,13 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
 		/// <summary>
 		/// async void event handler: exceptions thrown here are not seen by the raiser. The
-		/// semaphore is released only on the normal path.
+		/// semaphore is released on every path.
 		/// </summary>
 		private async void DeleteProject(object sender, DateTime e)
 		{
 			_projectUploadSemaphore.Wait();
+			try
+			{
 			// The folder name is built from the creation time in the same format the instrument
 			// uses for project folders.
 			var projectFolder = Path.Combine("UnAttached", e.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined));
@@ -82,7 +84,11 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 					}
 				}
 			}
-			_projectUploadSemaphore.Release();
+			}
+			finally
+			{
+				_projectUploadSemaphore.Release();
+			}
 		}
 
 		private async Task UploadProjectListWithChangeAsync(ProjectChange change, IProject project)
@@ -122,6 +128,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			// wait is synchronous, so the calling thread blocks until the previous upload releases
 			// it.
 			_projectUploadSemaphore.Wait();
+			try
+			{
 
 			// With B2T2Only, every measurement whose function is outside B2, LF_b2, T2 and LF_t2
 			// is removed from the calculation files. Room background measurements are always kept.
@@ -218,9 +226,12 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			project.CreationTime = saveCreationTime;
 			project.SaveMetaData(MeasurementsReuse.All);
 
-			// This release is reached only if nothing above throws. An exception would leave the
-			// semaphore held and block every later upload and delete.
-			_projectUploadSemaphore.Release();
+			}
+			finally
+			{
+				// The semaphore is released on every path so later uploads and deletes can run.
+				_projectUploadSemaphore.Release();
+			}
 		}
 
 		/// <summary>
@@ -231,6 +242,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 		{
 			var project = e.Project;
 			_projectUploadSemaphore.Wait();
+			try
+			{
 			project.SaveMetaData(MeasurementsReuse.All);
 			var projectUploadInfo = PrepareProjectForUpload(project);
 
@@ -246,6 +259,12 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			}
 			await UploadProjectListWithChangeAsync(e.ProjectChange, project).ConfigureAwait(false);
 			_projectUploadSemaphore.Release();
+			}
+			catch
+			{
+				_projectUploadSemaphore.Release();
+				throw;
+			}
 		}
 
 		/// <summary>
@@ -540,9 +559,11 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 		public async Task UploadMarkersAsync(Measurement meas, List<Marker> markerSetup, bool firstUpload)
 		{
 			if (meas == null || !WebXi.Master.Connected) return;
-			// The marker semaphore is released on both return paths; an exception in between would
-			// leave it held.
+			// The marker semaphore is released on both return paths and when an exception is
+			// thrown in between.
 			_markerSemaphore.Wait();
+			try
+			{
 
 			var markerPath = Path.Combine(PELTAVELStorageService.NormalizePath(meas.MeasurementFolder), PELTAVELStorageService.MarkerFileName);
 			PELTAVELStorageService.SaveMarkers(meas, markerSetup);
@@ -561,6 +582,12 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 
 			EnqueMarkerForReupload(meas, markerPath, meas.MarkerFileName);
 			_markerSemaphore.Release();
+			}
+			catch
+			{
+				_markerSemaphore.Release();
+				throw;
+			}
 		}
 
 		private void EnqueMarkerForReupload(Measurement meas, string path, string datinationFile)
