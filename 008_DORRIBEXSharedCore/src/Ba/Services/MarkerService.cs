@@ -628,7 +628,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             {
                 StopAllActiveMarkers();
             }
-            ShowToolbar = false;
+            ShowToolbar = ShowMarkerToolbar();
         }
 
         private async void UpdateMarkerSetup(Measurement meas)
@@ -881,11 +881,19 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             int i = 0;
             foreach (var marker in Markers)
             {
-                // Keys are only overwritten, never removed, so entries from a longer earlier list
-                // stay in settings and LoadMarkerSetup will read them back.
+                // Keys are overwritten here; entries left from a longer earlier list are removed
+                // after the loop so LoadMarkerSetup does not read them back.
                 _settings.AddOrUpdateValue(MarkerSetupNameKey + i, marker.Name);
                 _settings.AddOrUpdateValue(MarkerSetupTypeKey + i, marker.MarkerType.ToString());
                 _settings.AddOrUpdateValue(MarkerSetupColorKey + i, marker.MarkerBrush.ToRgbString());
+                i++;
+            }
+
+            while (_settings.Contains(MarkerSetupNameKey + i))
+            {
+                _settings.DeleteValue(MarkerSetupNameKey + i);
+                _settings.DeleteValue(MarkerSetupTypeKey + i);
+                _settings.DeleteValue(MarkerSetupColorKey + i);
                 i++;
             }
 

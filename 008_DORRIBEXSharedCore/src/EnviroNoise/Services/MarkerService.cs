@@ -1754,11 +1754,20 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             foreach (var marker in Markers)
             {
                 // Writes with the same indexed keys that LoadMarkerSetup reads. Keys past the new
-                // count are not removed.
+                // count are removed after the loop.
                 _settings.AddOrUpdateValue($"{MarkerSetupNameKey}{i}", marker.Name, false);
                 _settings.AddOrUpdateValue($"{MarkerSetupTypeKey}{i}", marker.MarkerType.ToString(), false);
                 _settings.AddOrUpdateValue($"{MarkerSetupColorKey}{i}", marker.MarkerBrush.ToRgbString(), false);
                 _settings.AddOrUpdateValue($"{MarkerSetupPreTriggerKey}{i}", marker.PreTrigger, false);
+                i++;
+            }
+
+            while (_settings.Contains($"{MarkerSetupNameKey}{i}", false))
+            {
+                _settings.DeleteValue($"{MarkerSetupNameKey}{i}", false);
+                _settings.DeleteValue($"{MarkerSetupTypeKey}{i}", false);
+                _settings.DeleteValue($"{MarkerSetupColorKey}{i}", false);
+                _settings.DeleteValue($"{MarkerSetupPreTriggerKey}{i}", false);
                 i++;
             }
 
