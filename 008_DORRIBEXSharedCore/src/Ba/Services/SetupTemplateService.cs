@@ -103,32 +103,43 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             if ((_projectService.CurrentProject != null))
                 _projectService.CurrentProject.SetupLocation = Path.Combine(_webXiService.GetAppDataPath(), "UnAttached", templateToAdd.CreationTime.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined)).Replace('\\', '/');
 
-            // AdditionalInformation is reused as the payload for each upload in turn, so after
-            // this method it holds the project settings text or the checklist JSON.
-            templateToAdd.AdditionalInformation = newSetup;
-            await _webXiService.UploadSetupAsync(templateToAdd, SetupFileName, _cancellationSource.Token).ConfigureAwait(false);
-            var markers = _markerService.Markers;
-            templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(markers);
-            await _webXiService.UploadSetupAsync(templateToAdd, "Markers.json", _cancellationSource.Token).ConfigureAwait(false);
-
-            var checkListItems = BaCheckListViewModel.ChecklistsStatic.ToList();
-            List<ChecklistItem> templateCheckList = new List<ChecklistItem>();
-            // Each checklist item is copied unchecked, so a template never carries a tick state.
-            foreach (var item in checkListItems)
-                templateCheckList.Add(new ChecklistItem(null, false) { Checked = false, Text = item.Text, Version = item.Version, ID = item.ID });
-            templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(templateCheckList);
-            await _webXiService.UploadSetupAsync(templateToAdd, "CheckList.json", _cancellationSource.Token).ConfigureAwait(false);
-
-            if ((_projectService.CurrentProject != null))
+            // AdditionalInformation is reused as the payload for each upload in turn and is set
+            // back to the creation time string afterwards.
+            try
             {
-                var file = new StreamReader(_projectService.CurrentProject.SettingsFile);
-                templateToAdd.AdditionalInformation = file.ReadToEnd();
-                await _webXiService.UploadSetupAsync(templateToAdd, "projectTemplate.dat", _cancellationSource.Token).ConfigureAwait(false);
-                // Dispose runs only after the upload succeeds; an exception or cancellation leaves
-                // the reader open.
-                file.Dispose();
+                templateToAdd.AdditionalInformation = newSetup;
+                await _webXiService.UploadSetupAsync(templateToAdd, SetupFileName, _cancellationSource.Token).ConfigureAwait(false);
+                var markers = _markerService.Markers;
+                templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(markers);
+                await _webXiService.UploadSetupAsync(templateToAdd, "Markers.json", _cancellationSource.Token).ConfigureAwait(false);
+
+                var checkListItems = BaCheckListViewModel.ChecklistsStatic.ToList();
+                List<ChecklistItem> templateCheckList = new List<ChecklistItem>();
+                // Each checklist item is copied unchecked, so a template never carries a tick state.
+                foreach (var item in checkListItems)
+                    templateCheckList.Add(new ChecklistItem(null, false) { Checked = false, Text = item.Text, Version = item.Version, ID = item.ID });
+                templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(templateCheckList);
+                await _webXiService.UploadSetupAsync(templateToAdd, "CheckList.json", _cancellationSource.Token).ConfigureAwait(false);
+
+                if ((_projectService.CurrentProject != null))
+                {
+                    var file = new StreamReader(_projectService.CurrentProject.SettingsFile);
+                    templateToAdd.AdditionalInformation = file.ReadToEnd();
+                    await _webXiService.UploadSetupAsync(templateToAdd, "projectTemplate.dat", _cancellationSource.Token).ConfigureAwait(false);
+                    // Dispose runs only after the upload succeeds; an exception or cancellation leaves
+                    // the reader open.
+                    file.Dispose();
+                }
             }
-            dialog.Hide();
+            catch (Exception e)
+            {
+                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToSaveSetupTemplate", e), null, null, true);
+            }
+            finally
+            {
+                templateToAdd.AdditionalInformation = templateToAdd.CreationTime.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined);
+                dialog.Hide();
+            }
         }
 
         public async void DeleteTemplate(ImportMetadata templateItem)
@@ -137,7 +148,14 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             SetupTemplates.Remove(templateItem);
             UploadTemplates();
             await RaisePropertyChanged("SetupTemplates").ConfigureAwait(false);
-            await _webXiService.DeleteSetupAsync(templateItem, _cancellationSource.Token).ConfigureAwait(false);
+            try
+            {
+                await _webXiService.DeleteSetupAsync(templateItem, _cancellationSource.Token).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToDeleteSetupTemplate", e), null, null, true);
+            }
         }
 
         private string GetText(string text)

@@ -167,7 +167,14 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             SetupTemplates.Remove(templateItem);
             UploadTemplates();
             await RaisePropertyChanged(nameof(SetupTemplates)).ConfigureAwait(false);
-            await _webXiService.Master.DeleteSetupAsync(templateItem, _cancellationSource.Token).ConfigureAwait(false);
+            try
+            {
+                await _webXiService.Master.DeleteSetupAsync(templateItem, _cancellationSource.Token).ConfigureAwait(false);
+            }
+            catch (Exception e)
+            {
+                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToDeleteSetupTemplate", e));
+            }
 
             // If the deleted template is the one the project points at, the project's link to it
             // is cleared and re-uploaded.
