@@ -320,6 +320,11 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         // disposes it early.
                         timer = new Timer(state =>
                         {
+                            if (_sourceState != SourceStates.EscapeTime)
+                            {
+                                timer?.Dispose();
+                                return;
+                            }
                             counter--;
                             if (_progress != null)
                                 _progress.Title = _textProvider.GetText(string.Empty, string.Empty, "EscapeTime") + " " + counter.ToString();
@@ -368,7 +373,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         Task.Run(async () =>
                         {
                             // Blocks this background task until OK is pressed. When the project is
-                            // locked, no alert is shown and nothing releases it here.
+                            // locked or there is no dialog service, no alert is shown and it is
+                            // released at once.
                             var waitOk = new SemaphoreSlim(0);
                             AlertConfig alertConfig = new()
                             {
@@ -380,13 +386,15 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                                     waitOk.Release();
                                 },
                             };
-                            if(!_projectService.CurrentProject.IsLocked)
+                            if(!_projectService.CurrentProject.IsLocked && _userDialogs != null)
                             {
                                 // The short delay leaves time for the previous dialog to close
                                 // before a new alert opens.
                                 await Task.Delay(500);
                                 _disp = _userDialogs?.Alert(alertConfig);
                             }
+                            else
+                                waitOk.Release();
 
                             _projectService.CurrentProject.IsShowingLevelAboveB2Warning = true;
                             
@@ -542,16 +550,21 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                         });
                     timer = new Timer(async state =>
                     {
+                        if (_sourceState != SourceStates.BuildUp)
+                        {
+                            timer?.Dispose();
+                            return;
+                        }
                         counter--;
                         if (_progress != null)
                             _progress.Title = _textProvider.GetText(string.Empty, string.Empty, "BuildUp") + " " + counter.ToString();
-                        if (counter == 0)
+                        if (counter <= 0)
                         {
                             // Captures the loudest band of the latest master instantaneous
                             // spectrum as the on-level that WaitingForSourceOff later compares
-                            // against. This needs at least one spectrum to have arrived before the
-                            // countdown ends.
-                            _onLevel = _lastSpectrum.Values.Max();
+                            // against. If no spectrum has arrived yet, the previous on-level is
+                            // kept.
+                            _onLevel = _lastSpectrum?.Values?.DefaultIfEmpty(_onLevel).Max() ?? _onLevel;
                             timer?.Dispose();
                             await _webXi.WebXiPopUpMessage(string.Empty, string.Empty, SLMButtonTypes.None, SLMButtonTypes.None);
                             // The measurement starts here for non-T2 functions only. T2 started it
@@ -836,6 +849,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
         private async Task<bool> UseIxvolioAsync(bool warnUser)
         {
             bool useIxvolio = false;
+            if (_projectService.CurrentProject == null)
+                return false;
 
             switch (Function)
             {
@@ -880,7 +895,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             // follows the acknowledgement.
             if (_ixvolio.Address == null)
             {
-                if ( warnUser && !_projectService.CurrentProject.IsLocked)
+                if ( warnUser && !_projectService.CurrentProject.IsLocked && _userDialogs != null)
                 {
                     //Race condition for fast measurements.
                     var waitOk = new SemaphoreSlim(0);
