@@ -141,11 +141,13 @@ public class BaCheckListViewModel : BaseViewModel<BaCheckListViewModelPrepareDat
         if (LoadWasSuccessfull && _projectService.CurrentProject.Id == _loadedProject)
             return;
 
+        var projectId = _projectService.CurrentProject.Id;
         _ = Task.Run(async () =>
         {
-            LoadWasSuccessfull = await LoadChecklistAsync().ConfigureAwait(false);
+            var loaded = await LoadChecklistAsync().ConfigureAwait(false);
+            LoadWasSuccessfull = loaded && _projectService.CurrentProject?.Id == projectId;
             if (LoadWasSuccessfull)
-                _loadedProject = _projectService.CurrentProject.Id;
+                _loadedProject = projectId;
 
             AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "ShowingChecklist",
                 new

@@ -215,11 +215,13 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
 
             // Fire-and-forget so the constructor and ViewAppeared don't block; the collection is
             // only changed on the main thread inside LoadChecklistAsync.
+            var projectId = _projectService.CurrentProject.Id;
             _ = Task.Run(async () =>
             {
-                LoadWasSuccessfull = await LoadChecklistAsync().ConfigureAwait(false);
+                var loaded = await LoadChecklistAsync().ConfigureAwait(false);
+                LoadWasSuccessfull = loaded && _projectService.CurrentProject?.Id == projectId;
                 if (LoadWasSuccessfull)
-                    _loadedProject = _projectService.CurrentProject.Id;
+                    _loadedProject = projectId;
                 
                 AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "ShowingChecklist", new {
                                                                                 Opened = CanEdit, Count = ChecklistItems?.Count}));
