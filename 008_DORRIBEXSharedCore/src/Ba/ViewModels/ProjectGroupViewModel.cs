@@ -149,7 +149,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 // while the groups are fetched.
                 Groups = new MvxObservableCollection<string>();
                 
-                var projectGroups = await _baImportService.GetProjectGroupsAsync(false).ConfigureAwait(false);
+                var projectGroups = await _baImportService.GetProjectGroupsAsync(false);
                 
                 // "None" is added first so it always heads the list, ahead of the alphabetically
                 // sorted group names.
@@ -236,6 +236,13 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
             // treats as having no group.
             CurrentGroup = parameter.CurrentlySelectedGroup ?? GetText("None");
             RetrieveGroups();
+        }
+
+        public override void ViewDestroy(bool viewFinishing = true)
+        {
+            if (viewFinishing)
+                _token?.Dispose();
+            base.ViewDestroy(viewFinishing);
         }
     }
 }

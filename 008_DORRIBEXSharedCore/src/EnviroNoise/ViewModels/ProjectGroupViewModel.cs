@@ -219,4 +219,11 @@ public class ProjectGroupViewModel : BaseViewModel<ProjectGroupPrepareData>
     {
         await _navigationService.Close(this);
     }
+
+    public override void ViewDestroy(bool viewFinishing = true)
+    {
+        if (viewFinishing)
+            _token?.Dispose();
+        base.ViewDestroy(viewFinishing);
+    }
 }
