@@ -591,6 +591,9 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                     var projectGroup = await ImportService.GetAProjectsGroupAsync(_projectService.CurrentProject, true).ConfigureAwait(false);
                     _currentProjectGroup = !string.IsNullOrWhiteSpace(projectGroup) ? projectGroup : this["None"];
                 }
+                InvokeOnMainThread(() =>
+                {
+                ProjectNameAndGroup.Clear();
                 ProjectNameAndGroup.Add(new()
                 {
                     Text = TextProvider?.GetText("", "", "Name"),
@@ -606,6 +609,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                     {
                         CurrentlySelectedGroup = _currentProjectGroup
                     }))
+                });
                 });
             });
 

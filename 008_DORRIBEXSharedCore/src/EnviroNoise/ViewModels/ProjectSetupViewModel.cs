@@ -89,8 +89,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             Name = GetText("Project");
             _currentProjectGroup = textProvider?.GetText("", "", "None");
 
-            // The group lookup and both name/group rows are built off the UI thread, so the Name
-            // and Group rows appear after the settings rows; ViewAppeared later reads
+            // The group lookup runs off the UI thread and both name/group rows are then added on
+            // the main thread, so the Name and Group rows appear after the settings rows; ViewAppeared later reads
             // ProjectNameAndGroup.Last() on the assumption that the Group row was added second.
             Task.Run(async () =>
             {
@@ -103,6 +103,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
                     _currentProjectGroup = !string.IsNullOrWhiteSpace(projectGroup) ? projectGroup : this["None"];
                 }
 
+                InvokeOnMainThread(() =>
+                {
                 ProjectNameAndGroup.Add(new ProjectNameAndGroupTableModel()
                 {
                     Text = TextProvider?.GetText("", "", "Name"),
@@ -115,6 +117,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
                     Text = TextProvider?.GetText("", "", "Group"),
                     DetailText = _currentProjectGroup,
                     NavigationCommand = new MvxCommand(() => _navigationService.Navigate<ProjectGroupViewModel, ProjectGroupPrepareData>(new ProjectGroupPrepareData() { CurrentlySelectedGroup = _currentProjectGroup, IsInCreateMode = IsInCreateMode }))
+                });
                 });
             });
 
