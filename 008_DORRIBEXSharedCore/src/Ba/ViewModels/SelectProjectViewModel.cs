@@ -517,18 +517,33 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 OnCancel = () => _cancellationSource.Cancel()
             };
             IProgressDialog progress = _userDialogs?.Progress(config);
-            await CreateProjectAsync(_cancellationSource.Token).ConfigureAwait(false);
-            _projectService.UploadProjectToSlm(_projectService.CurrentProject!);
-            _plotService.SelectedBandIndex = 0;
-            // The recent entry holds only the creation time and name. Thumbnails are found later
-            // from the project file on the meter.
-            _projectService.AddToRecentlyOpenedList(new ImportMetadata {
-                CreationTime = _projectService.CurrentProject!.CreationTime,
-                Name = _projectService.CurrentProject!.Name
-            });
-            _messenger.Publish(new ReferenceShouldChangeParameterMessage(this, _projectService.CurrentProject.CurrentFunction, false, true));
-            await _navigationService.Navigate<ProjectSetupViewModel>().ConfigureAwait(false);
-            progress?.Hide();
+            try
+            {
+                await CreateProjectAsync(_cancellationSource.Token).ConfigureAwait(false);
+                if (_cancellationSource.IsCancellationRequested)
+                {
+                    _projectService.CurrentProject = null;
+                    return;
+                }
+                _projectService.UploadProjectToSlm(_projectService.CurrentProject!);
+                _plotService.SelectedBandIndex = 0;
+                // The recent entry holds only the creation time and name. Thumbnails are found later
+                // from the project file on the meter.
+                _projectService.AddToRecentlyOpenedList(new ImportMetadata {
+                    CreationTime = _projectService.CurrentProject!.CreationTime,
+                    Name = _projectService.CurrentProject!.Name
+                });
+                _messenger.Publish(new ReferenceShouldChangeParameterMessage(this, _projectService.CurrentProject.CurrentFunction, false, true));
+                await _navigationService.Navigate<ProjectSetupViewModel>().ConfigureAwait(false);
+            }
+            catch
+            {
+                _projectService.CurrentProject = null;
+            }
+            finally
+            {
+                progress?.Hide();
+            }
         }
 
 
@@ -656,14 +671,24 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
             var config = new ProgressDialogConfig { Title = GetText("LoadingProject"), CancelText = GetText(CancelText), OnCancel = _cancellationSource.Cancel };
             IProgressDialog progress = _userDialogs?.Progress(config);
             string localProjectPath = _saveAndLoad.GetUniqueProjectFileName();
-            var hasFile = await StreamProjectFileFromSlmAsync(localProjectPath, project, cancellationToken).ConfigureAwait(false);
-            if (!hasFile)
+            Project newProject;
+            try
+            {
+                var hasFile = await StreamProjectFileFromSlmAsync(localProjectPath, project, cancellationToken).ConfigureAwait(false);
+                if (!hasFile)
+                {
+                    progress?.Hide();
+                    _projectService.IsLoadingProject = false;
+                    return false;
+                }
+                newProject = new Project(_saveAndLoad, localProjectPath);
+            }
+            catch
             {
                 progress?.Hide();
                 _projectService.IsLoadingProject = false;
                 return false;
             }
-            var newProject = new Project(_saveAndLoad, localProjectPath);
             if (newProject.ProjectVersionIsUnknown)
             {
                 progress?.Hide();
@@ -767,6 +792,7 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
             {
                 if (cancellationToken.IsCancellationRequested)
                 {
+                    progress?.Hide();
                     _projectService.IsLoadingProject = false;
                     return false;
                 }

@@ -399,16 +399,31 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             _cancellationSource = new CancellationTokenSource();
             var config = new ProgressDialogConfig() { Title = GetText("CreatingProject"), CancelText = GetText(CancelText), OnCancel = () => { _cancellationSource.Cancel(); } };
             var progress = _userDialogs?.Progress(config);
-            await CreateProjectAsync(_cancellationSource.Token).ConfigureAwait(false);
-            // CurrentProject is set by CreateProjectAsync, so this line must stay after that call.
-            _projectService.AddToRecentlyOpenedList(new ImportMetadata() { CreationTime = _projectService.CurrentProject.CreationTime, Name = _projectService.CurrentProject.Name });
+            try
+            {
+                await CreateProjectAsync(_cancellationSource.Token).ConfigureAwait(false);
+                if (_cancellationSource.IsCancellationRequested)
+                {
+                    _projectService.CurrentProject = null;
+                    return;
+                }
+                // CurrentProject is set by CreateProjectAsync, so this line must stay after that call.
+                _projectService.AddToRecentlyOpenedList(new ImportMetadata() { CreationTime = _projectService.CurrentProject.CreationTime, Name = _projectService.CurrentProject.Name });
 
-            // This static flag tells ProjectSetupViewModel which mode to use, so it must be set
-            // before Navigate.
-            ProjectSetupViewModel.IsInCreateMode = true;
-            await _navigationService.Navigate<ProjectSetupViewModel>().ConfigureAwait(false);
-            progress?.Hide();
-            progress?.Dispose();
+                // This static flag tells ProjectSetupViewModel which mode to use, so it must be set
+                // before Navigate.
+                ProjectSetupViewModel.IsInCreateMode = true;
+                await _navigationService.Navigate<ProjectSetupViewModel>().ConfigureAwait(false);
+            }
+            catch
+            {
+                _projectService.CurrentProject = null;
+            }
+            finally
+            {
+                progress?.Hide();
+                progress?.Dispose();
+            }
         }
 
         private async Task CreateProjectAsync(CancellationToken cancellationToken) //Create project
@@ -465,9 +480,18 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             var config = new ProgressDialogConfig() { Title = GetText("LoadingProject"), CancelText = GetText("Cancel"), OnCancel = _cancellationSource.Cancel };
             IProgressDialog progress = _userDialogs?.Progress(config);
             var localProjectPath = _saveAndLoad.GetUniqueProjectFileName();
-            if (!await StreamProjectFileFromSlmAsync(localProjectPath, project, cancellationToken).ConfigureAwait(false)) { progress?.Hide(); return false; }
+            Project newProject;
+            try
+            {
+                if (!await StreamProjectFileFromSlmAsync(localProjectPath, project, cancellationToken).ConfigureAwait(false)) { progress?.Hide(); return false; }
 
-            var newProject = new Project(_saveAndLoad, localProjectPath);
+                newProject = new Project(_saveAndLoad, localProjectPath);
+            }
+            catch
+            {
+                progress?.Hide();
+                return false;
+            }
             if (newProject.ProjectVersionIsUnknown)
             {
                 progress?.Hide();
