@@ -1,6 +1,7 @@
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Ba.Services;
+using DORRIBEX.Shared.Core.Comparers;
 using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
@@ -11,6 +12,7 @@ using DORRIBEX.Shared.Core.ViewModels;
 using MvvmCross;
 using MvvmCross.Localization;
 using NUnit.Framework;
+using PRIROLOR.Platform.Data.Peltavel;
 
 namespace DORRIBEX.Shared.Core.Tests;
 
@@ -77,6 +79,18 @@ public class MeasurementListTests
         var editor = new MetadataEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), _service, null);
         editor.Prepare([measurement]);
         Assert.That((editor.Measurement, editor.BandWidth, editor.Level), Is.EqualTo((measurement, 0, float.MinValue)));
+    }
+
+    // Parameter lists are sorted for display with this comparer: two THD entries or two "AllParameters" entries must compare opposite ways
+    [TestCase(FunctionType.RealTimeTHD, "THD LAIeq")]
+    [TestCase(FunctionType.RealTimeTHD, "THD SPL")]
+    [TestCase(FunctionType.RealTimeNoctaveFrequencyLevel, "AllParameters")]
+    public void SpectrumSorting_TwoEntriesOfOneKindCompareOppositeWays(FunctionType type, string name)
+    {
+        var comparer = new SpectrumSortingComparer();
+        var a = (type, AcousticalWeightingType.A, name, "");
+        var b = (type, AcousticalWeightingType.C, name, "");
+        Assert.That((comparer.Compare(a, b), comparer.Compare(b, a), comparer.Compare(a, a)), Is.EqualTo((-1, 1, 0)));
     }
 
     // A measurement's weather total in the instrument's imperial units, as BroadbandTableViewModel converts and labels it

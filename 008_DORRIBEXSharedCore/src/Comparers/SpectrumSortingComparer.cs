@@ -21,29 +21,33 @@ namespace DORRIBEX.Shared.Core.Comparers
 
             // THD entries whose name contains a capital "I" go before N-octave and octave levels
             // and after everything else.
-            if (x.Item1 == FunctionType.RealTimeTHD && x.Item3.Contains("I"))
+            var xIsThdI = x.Item1 == FunctionType.RealTimeTHD && x.Item3.Contains("I");
+            var yIsThdI = y.Item1 == FunctionType.RealTimeTHD && y.Item3.Contains("I");
+            if (xIsThdI && !yIsThdI)
                 return y.Item1 == FunctionType.RealTimeNoctaveFrequencyLevel || y.Item1 == FunctionType.RealTimeOctaveFrequencyLevel
                     ? -1
                     : 1;
 
-            if (y.Item1 == FunctionType.RealTimeTHD && y.Item3.Contains("I"))
+            if (yIsThdI && !xIsThdI)
                 return x.Item1 == FunctionType.RealTimeNoctaveFrequencyLevel || x.Item1 == FunctionType.RealTimeOctaveFrequencyLevel
                     ? 1
                     : -1;
 
             // THD entries named with "SPL" go before octave levels only.
-            if (x.Item1 == FunctionType.RealTimeTHD && x.Item3.Contains("SPL"))
+            var xIsThdSpl = x.Item1 == FunctionType.RealTimeTHD && x.Item3.Contains("SPL");
+            var yIsThdSpl = y.Item1 == FunctionType.RealTimeTHD && y.Item3.Contains("SPL");
+            if (xIsThdSpl && !yIsThdSpl)
                 return y.Item1 == FunctionType.RealTimeOctaveFrequencyLevel
                     ? -1
                     : 1;
-            if (y.Item1 == FunctionType.RealTimeTHD && y.Item3.Contains("SPL"))
+            if (yIsThdSpl && !xIsThdSpl)
                 return x.Item1 == FunctionType.RealTimeOctaveFrequencyLevel
                     ? 1
                     : -1;
 
             // "AllParameters" sorts first.
-            if (x.Item3 == "AllParameters") return -1;
-            if (y.Item3 == "AllParameters") return 1;
+            if (x.Item3 == "AllParameters" && y.Item3 != "AllParameters") return -1;
+            if (y.Item3 == "AllParameters" && x.Item3 != "AllParameters") return 1;
 
             // A name counts as timed when the 8 characters just before its last one parse as a
             // TimeSpan. Timed names sort after untimed ones. The length check keeps Substring in
