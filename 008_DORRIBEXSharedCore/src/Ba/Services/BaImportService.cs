@@ -251,14 +251,14 @@ public class BaImportService : ImportService, IBaImportService
             {
                 // The stored marker file name is the device path from "Attached" onward.
                 int? indexOfAttached = markerAnnots[0].FileonDORRIBEX?.IndexOf("Attached");
-                meas.MarkerFileName = markerAnnots[0].FileonDORRIBEX?.Substring(indexOfAttached!.Value);
+                meas.MarkerFileName = markerAnnots[0].FileonDORRIBEX?.Substring(Math.Max(indexOfAttached!.Value, 0));
             }
             else
             {
                 string? path = markerAnnots.First().FileonDORRIBEX;
                 int? indexOfAttached = path?.IndexOf("Attached");
 
-                meas.MarkerFileName = path?.Substring(indexOfAttached!.Value) ?? string.Empty;
+                meas.MarkerFileName = path?.Substring(Math.Max(indexOfAttached!.Value, 0)) ?? string.Empty;
 
                 // With several marker annotations, desktop or sharing saves the setup locally.
                 // Otherwise the copies on the meter are deleted and listeners are asked to write

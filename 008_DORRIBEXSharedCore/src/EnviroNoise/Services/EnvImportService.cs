@@ -351,9 +351,9 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             if (annotationList.Count == 1)
             {  
                 var markerFileIndex = annotationList[0].FileonDORRIBEX?.IndexOf("Attached");
-                // When the path has no "Attached", IndexOf gives -1 and Substring(-1) throws; only
-                // a null path is covered by the ?? 0.
-                meas.MarkerFileName = annotationList[0].FileonDORRIBEX?.Substring(markerFileIndex ?? 0);
+                // When the path has no "Attached", IndexOf gives -1 and the whole path is kept; a
+                // null path is covered by the ?? 0.
+                meas.MarkerFileName = annotationList[0].FileonDORRIBEX?.Substring(Math.Max(markerFileIndex ?? 0, 0));
             }
             else
             {
@@ -361,7 +361,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                 // single case, .Value throws when the path is null.
                 string markerFilePath = annotationList.First().FileonDORRIBEX;
                 var markerFileIndex = markerFilePath?.IndexOf("Attached");
-                meas.MarkerFileName = markerFilePath?[markerFileIndex.Value..] ?? string.Empty;
+                meas.MarkerFileName = markerFilePath?[Math.Max(markerFileIndex.Value, 0)..] ?? string.Empty;
 
                 // For sharing or on the desktop the merged markers are saved locally. Otherwise the
                 // annotations are removed from the instrument and subscribers are asked to push
