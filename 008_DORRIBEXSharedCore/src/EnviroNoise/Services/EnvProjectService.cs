@@ -89,9 +89,9 @@ public class EnvProjectService : ProjectService, IEnvProjectService, IProjectSer
             measurement.MeasurementName = string.IsNullOrWhiteSpace(newName) ? "" : newName;
             CurrentProject.MeasurementsMetadata.Add(measurement);
             InvokeUploadProject(this, new ProjectUploadEventArgs(CurrentProject, ProjectChange.MeasurementsMetadata));
-            // This is invoked without a null check, so renaming a listed measurement with no
-            // subscriber throws, after the upload has already been signalled.
-            RenameMeasurement.Invoke(this, new RenameMeasurementEventArgs(measurement, newName));
+            // This is invoked only when there is a subscriber, after the upload has already been
+            // signalled.
+            RenameMeasurement?.Invoke(this, new RenameMeasurementEventArgs(measurement, newName));
         }
 
     }
