@@ -85,6 +85,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				}
 			}
 			}
+			catch { }
 			finally
 			{
 				_projectUploadSemaphore.Release();

@@ -77,6 +77,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             // Uses the same lock as UploadProject so a deletion and an upload never edit the index
             // at the same time.
             _projectUploadSemaphore.Wait();
+            try
+            {
             string projectFolder = Path.Combine("UnAttached", e.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined));
             bool deletedProject = await WebXi.Master.DeleteAppDataFileAsync(projectFolder).ConfigureAwait(false);
             if (deletedProject)
@@ -98,7 +100,12 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                     UploadProjectGroupListWithChange(ProjectGroupChange.RemoveProject, new Project() { CreationTime = e }, parameter.GroupName, null);
                 }
             }
-            _projectUploadSemaphore.Release();
+            }
+            catch { }
+            finally
+            {
+                _projectUploadSemaphore.Release();
+            }
         }
 
         /// <summary>
@@ -123,6 +130,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             if (e.Project == null) { return; }
             IProject project = e.Project;
             _projectUploadSemaphore.Wait();
+            try
+            {
             // Writes the current metadata to SettingsFile first, so the staged copy has the latest
             // state.
             project.SaveMetaData();
@@ -130,21 +139,23 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             // Staging failed, so the settings file is left in place and nothing is queued.
             if (annotationInfo == null)
             {
-                _projectUploadSemaphore.Release();
                 return;
             }
             File.Delete(project.SettingsFile);
             QueuItem(annotationInfo);
             if (e.ProjectChange == ProjectChange.MeasurementsMetadata)
             {
-                _projectUploadSemaphore.Release();
                 return;
             }
             else
             {
                 UploadProjectListWithChange(e.ProjectChange, project);
             }
-            _projectUploadSemaphore.Release();
+            }
+            finally
+            {
+                _projectUploadSemaphore.Release();
+            }
         }
 
         /// <summary>
@@ -382,6 +393,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
         public async Task UploadMultiProject(ProjectMetadata multimeasurementProject, Dictionary<string, List<ImportMetadata>> projectLists, IProject project)
         {
             _projectUploadSemaphore.Wait();
+            try
+            {
             CancellationToken cancellationToken = new();
             if (multimeasurementProject != null && _projectService.CurrentProject != null)
             {
@@ -389,7 +402,6 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                 var multiProjectUploadInfo = PrepareMultiProjectForUpload(project, WebXi.Master);
                 if (multiProjectUploadInfo == null)
                 {
-                    _projectUploadSemaphore.Release();
                     return;
                 }
 
@@ -534,7 +546,11 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                         AnnotationService.RemoveAnnotation(projectListAnnotationInfo.ParentId, projectListAnnotationInfo.AnnotationId, projectListAnnotationInfo.FilePathOnDisk);
                     }
                 })).ConfigureAwait(false);
-            _projectUploadSemaphore.Release();
+            }
+            finally
+            {
+                _projectUploadSemaphore.Release();
+            }
         }
 
 
@@ -725,6 +741,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
         {
             if (meas == null || !WebXi.Master.Connected) return;
             _markerSemaphore.Wait();
+            try
+            {
             string markerPath = Path.Combine(PELTAVELStorageService.NormalizePath(meas.MeasurementFolder), PELTAVELStorageService.MarkerFileName);
 
             PELTAVELStorageService.SaveMarkers(meas, markerSetup);
@@ -737,11 +755,14 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                 {
                     meas.MarkerFileName = Path.Combine(markerInfo?.DestinationFolder, fileName);
                 }
-                _ = _markerSemaphore.Release();
             }
             else
             {
                 EnqueMarkerForReupload(meas, markerPath, meas.MarkerFileName);
+            }
+            }
+            finally
+            {
                 _ = _markerSemaphore.Release();
             }
         }
