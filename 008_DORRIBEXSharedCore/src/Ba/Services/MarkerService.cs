@@ -106,7 +106,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
             _importService.UpdateMarkserOnSlm += UpdateMarkersOnSlmAfterImport;
 			
             // In the App environment the setup comes from the phone settings. Otherwise it follows
-            // the project, and the colour palette used for new markers is filled.
+            // the project. The colour palette used for new markers is filled in both.
             _appDetails = appDetails;
             if (_appDetails.BkEnvironment == BkEnvironment.App)
             {
@@ -117,7 +117,8 @@ namespace DORRIBEX.Shared.Core.Ba.Services
                 // The current project is loaded straight away, since no CurrentProject change
                 // event will arrive for a project that is already open.
                 ProjectService_PropertyChanged(this, new PropertyChangedEventArgs("CurrentProject"));
-
+            }
+            {
                 DefaultMarkerColors.Add(Color.FromArgb(218, 165, 32));
                 DefaultMarkerColors.Add(Color.FromArgb(35, 155, 219));
                 DefaultMarkerColors.Add(Color.FromArgb(146, 185, 56));
@@ -319,7 +320,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
         {
             // The first palette colour that no marker uses is chosen by ARGB value. When all are
             // taken, FirstOrDefault returns an empty Color and the last palette colour is reused.
-            // In the App environment the palette is never filled, so Last would throw.
             var unusedColor = DefaultMarkerColors.FirstOrDefault(c => Markers.All(m => m.MarkerBrush.ToArgb() != c.ToArgb()));
             return unusedColor.IsEmpty ? DefaultMarkerColors.Last() : unusedColor;
         }

@@ -322,6 +322,8 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             else
             {
                 ProjectService_PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("CurrentProject"));
+            }
+            {
                 DefaultMarkerColors.Add(Color.FromArgb(218, 165, 32));
                 DefaultMarkerColors.Add(Color.FromArgb(35, 155, 219));
                 DefaultMarkerColors.Add(Color.FromArgb(146, 185, 56));
@@ -806,8 +808,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
         public Color GetNewMarkerBrush(IEnumerable<Color> usedCalculationColors = null)
         {
             // Picks the first default colour that no marker uses and that is not in
-            // usedCalculationColors. If every colour is taken, the last one is used. Outside the
-            // app, DefaultMarkerColors stays empty, so this returns an empty colour.
+            // usedCalculationColors. If every colour is taken, the last one is used.
             var brush = DefaultMarkerColors.FirstOrDefault(c => Markers.All(m => m.MarkerBrush.ToArgb() != c.ToArgb()) && (usedCalculationColors == null || !usedCalculationColors.Contains(c)));
             return brush.IsEmpty ? DefaultMarkerColors.Last() : brush;
         }
@@ -1635,8 +1636,14 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
                 // The semaphore runs uploads one at a time. A marker file name that is still empty
                 // marks the first upload for this measurement.
                 _markerUploadSemaphore.Wait();
-                await SubmitMarkersToSlmAsync(meas, string.IsNullOrEmpty(meas.MarkerFileName)).ConfigureAwait(false);
-                _markerUploadSemaphore.Release();
+                try
+                {
+                    await SubmitMarkersToSlmAsync(meas, string.IsNullOrEmpty(meas.MarkerFileName)).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _markerUploadSemaphore.Release();
+                }
 
             }).Start();
         }
