@@ -123,39 +123,50 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
             if (_projectService.CurrentProject != null)
                 _projectService.CurrentProject.SetupLocation = Path.Combine(_webXiService.Master.GetAppDataPath(), "UnAttached", templateToAdd.CreationTime.ToString(WebXiServiceClient.DorribexDateTimeStringFormatCombined)).Replace('\\', '/');
 
-            // Store the setup on DORRIBEX
-            templateToAdd.AdditionalInformation = newSetup;
-            // AdditionalInformation is reused as the payload for each upload, so after this method
-            // it holds the last file's content, not the timestamp name.
-            await _webXiService.Master.UploadSetupAsync(templateToAdd, SetupFileName, _cancellationSource.Token).ConfigureAwait(false);
-
-            // Get the markers and store them on DORRIBEX
-            var markers = _markerService.Markers;
-            templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(markers);
-            await _webXiService.Master.UploadSetupAsync(templateToAdd, "Markers.json", _cancellationSource.Token).ConfigureAwait(false);
-
-            // Get the checklist and store it on DORRIBEX
-            var checkListItems = EnvCheckListViewModel.ChecklistsStatic.ToList();
-            // Set checked to false for all items
-            var templateCheckList = new List<ChecklistItem>();
-            // Copies are stored unchecked, so a template never carries the ticked state of the
-            // current journal.
-            foreach (var item in checkListItems)
-                templateCheckList.Add(new ChecklistItem(null, false) { Checked = false, Text = item.Text, Version = item.Version, ID = item.ID });
-
-            templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(templateCheckList);
-            await _webXiService.Master.UploadSetupAsync(templateToAdd, "CheckList.json", _cancellationSource.Token).ConfigureAwait(false);
-
-            // The project might have post processing setup, add this
-            if (_projectService.CurrentProject != null)
+            var folderName = templateToAdd.AdditionalInformation;
+            try
             {
-                var textReader = new StreamReader(_projectService.CurrentProject.SettingsFile);
-                templateToAdd.AdditionalInformation = textReader.ReadToEnd();
-                await _webXiService.Master.UploadSetupAsync(templateToAdd, "projectTemplate.dat", _cancellationSource.Token).ConfigureAwait(false);
-                textReader.Dispose();
-            }
+                // Store the setup on DORRIBEX
+                templateToAdd.AdditionalInformation = newSetup;
+                // AdditionalInformation is reused as the payload for each upload, and the
+                // timestamp name is put back afterwards.
+                await _webXiService.Master.UploadSetupAsync(templateToAdd, SetupFileName, _cancellationSource.Token).ConfigureAwait(false);
 
-            dialog.Hide();
+                // Get the markers and store them on DORRIBEX
+                var markers = _markerService.Markers;
+                templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(markers);
+                await _webXiService.Master.UploadSetupAsync(templateToAdd, "Markers.json", _cancellationSource.Token).ConfigureAwait(false);
+
+                // Get the checklist and store it on DORRIBEX
+                var checkListItems = EnvCheckListViewModel.ChecklistsStatic.ToList();
+                // Set checked to false for all items
+                var templateCheckList = new List<ChecklistItem>();
+                // Copies are stored unchecked, so a template never carries the ticked state of the
+                // current journal.
+                foreach (var item in checkListItems)
+                    templateCheckList.Add(new ChecklistItem(null, false) { Checked = false, Text = item.Text, Version = item.Version, ID = item.ID });
+
+                templateToAdd.AdditionalInformation = JsonConvert.SerializeObject(templateCheckList);
+                await _webXiService.Master.UploadSetupAsync(templateToAdd, "CheckList.json", _cancellationSource.Token).ConfigureAwait(false);
+
+                // The project might have post processing setup, add this
+                if (_projectService.CurrentProject != null)
+                {
+                    var textReader = new StreamReader(_projectService.CurrentProject.SettingsFile);
+                    templateToAdd.AdditionalInformation = textReader.ReadToEnd();
+                    await _webXiService.Master.UploadSetupAsync(templateToAdd, "projectTemplate.dat", _cancellationSource.Token).ConfigureAwait(false);
+                    textReader.Dispose();
+                }
+            }
+            catch (Exception e)
+            {
+                AnalyticsHelper.AnalyticsService?.TrackException(new Exception("FailedToSaveSetupTemplate", e));
+            }
+            finally
+            {
+                templateToAdd.AdditionalInformation = folderName;
+                dialog.Hide();
+            }
         }
 
         /// <summary>
