@@ -58,6 +58,11 @@ public class BaCheckListViewModel : BaseViewModel<BaCheckListViewModelPrepareDat
         set
         {
             SetProperty(ref _loadWasSuccessfull, value);
+            InvokeOnMainThread(() =>
+            {
+                _addNewItemCommand?.RaiseCanExecuteChanged();
+                _deleteChecklistItemCommand?.RaiseCanExecuteChanged();
+            });
         }
     }
 

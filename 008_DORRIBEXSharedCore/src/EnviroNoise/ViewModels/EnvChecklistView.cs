@@ -73,6 +73,11 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             set
             {
                 SetProperty(ref _loadWasSuccessfull, value);
+                InvokeOnMainThread(() =>
+                {
+                    _addNewItemCommand?.RaiseCanExecuteChanged();
+                    _deleteChecklistItemCommand?.RaiseCanExecuteChanged();
+                });
             }
         }
 
