@@ -263,12 +263,14 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
             if (parameterMessage?.Value == null) return;
             _setupBeingChanged.Parameter.ParameterInternalName = parameterMessage.Value;
             // Row text comes from the broadband sequence description; if no sequence matches,
-            // Value becomes null.
+            // the entries offered for the current type are searched below.
             _setupBeingChanged.Value = GetSequences().FirstOrDefault(s => s.Name == parameterMessage.Value)?.General?.Description;
             // Only Moving offers weather sequences, so only there is a null description looked up
             // among them.
             if (_setupBeingChanged.Value == null && Parameter.PostProcessingParameterType == PostProcessingTypes.Moving)
                 _setupBeingChanged.Value = GetWeatherSequences().FirstOrDefault(s => s.Name == parameterMessage.Value).LocalName;
+            if (_setupBeingChanged.Value == null && Parameter.PostProcessingParameterType == PostProcessingTypes.ReportPeriod)
+                _setupBeingChanged.Value = GetParameterConfigurationParameters(PostProcessingTypes.ReportPeriod).FirstOrDefault(s => s.Name == parameterMessage.Value)?.LocalName;
         }
 
         public void OnDifferenceParameterChanged(ParameterSelectionMessage parameterMessage)
@@ -319,7 +321,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
                     foreach (var difParam in _projectService.CurrentProject.ReadPostProcessingParametersSettings().Where(p => p.PostProcessingParameterType == PostProcessingTypes.Difference))
                     {
                         var originalParameter = parameters.FirstOrDefault(k => k.Name == difParam.ParameterInternalName);
-                        parameters.Add(new ParameterConfiguration { Name = difParam.ID, LocalName = difParam.Name, Weighting = originalParameter.Weighting });
+                        parameters.Add(new ParameterConfiguration { Name = difParam.ID, LocalName = difParam.Name, Weighting = originalParameter?.Weighting ?? default });
                     }
                 }
                 return parameters;
