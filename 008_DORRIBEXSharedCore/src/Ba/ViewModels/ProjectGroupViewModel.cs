@@ -153,14 +153,15 @@ namespace DORRIBEX.Shared.Core.Ba.ViewModels
                 
                 // "None" is added first so it always heads the list, ahead of the alphabetically
                 // sorted group names.
-                Groups.Add(GetText("None"));
-                Groups.AddRange(projectGroups
+                var groups = new MvxObservableCollection<string>();
+                groups.Add(GetText("None"));
+                groups.AddRange(projectGroups
                     .Select(g => g.Group)
                     .OrderBy(name => name)
                     .ToList());
+                Groups = groups;
                 
-                // Raised again because items were added after the collection was assigned, and the
-                // table is then told to reload through the interaction.
+                // Raised again, and the table is then told to reload through the interaction.
                 await RaisePropertyChanged(nameof(Groups));
                 
                 _reloadTableInteraction.Raise();

@@ -134,12 +134,14 @@ public class ProjectGroupViewModel : BaseViewModel<ProjectGroupPrepareData>
             // The collection is swapped for a new one instead of cleared, so bindings must follow
             // the Groups property change, not the old collection.
             Groups = new MvxObservableCollection<string>();
-            // ConfigureAwait(false) means the lines after this await may run off the main thread
-            // even though this block was started on it.
-            List<GroupImportMetaData> projectGroups = await _envImportService.GetProjectGroupsAsync(false).ConfigureAwait(false);
+            // ConfigureAwait(true) keeps the lines after this await on the main thread this block
+            // was started on.
+            List<GroupImportMetaData> projectGroups = await _envImportService.GetProjectGroupsAsync(false).ConfigureAwait(true);
             // "None" always comes first, followed by the server groups sorted by name.
-            Groups.Add(GetText("None"));
-            Groups.AddRange(projectGroups.Select(g => g.Group).OrderBy(name => name).ToList());
+            var groups = new MvxObservableCollection<string>();
+            groups.Add(GetText("None"));
+            groups.AddRange(projectGroups.Select(g => g.Group).OrderBy(name => name).ToList());
+            Groups = groups;
             await RaisePropertyChanged(nameof(Groups));
             // The interaction tells the view to reload its table after the list has been rebuilt.
             _reloadTableInteraction.Raise();
