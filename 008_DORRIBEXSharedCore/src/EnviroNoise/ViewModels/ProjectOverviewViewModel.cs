@@ -307,7 +307,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.ViewModels
         {
             // A fresh token source is used per selection; ViewDisappeared disposes it.
             _loadingMeasurementCancellationSource = new CancellationTokenSource();
-            _openMeasurementDialogService?.ShowDialog();
+            _openMeasurementDialogService?.ShowDialog(new List<CancellationTokenSource>() { _loadingMeasurementCancellationSource });
             _openMeasurementDialogService?.SetTitle(GetText("TransferringMeasurement"));
 
             // Entries without a TopNodePath are not opened. The dialog is simply closed.
