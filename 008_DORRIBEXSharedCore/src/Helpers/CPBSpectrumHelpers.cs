@@ -70,12 +70,13 @@ namespace DORRIBEX.Shared.Core.Helpers
                 if (self.AxisDescriptor.FirstValue == descriptor.FirstValue 
                     && self.AxisDescriptor.NoOfBands == descriptor.NoOfBands) return self;
             
-                var (firstBand, _) = _bandProperties[instrument];
+                var (firstBand, lastBand) = _bandProperties[instrument];
                 var values = new float[descriptor.NoOfBands];
 
                 // For one-third-octave band settings applied to octave data, the start is
                 // converted to octave index, as in AdjustAxisDescriptor.
-                var startOffset = descriptor.Delta == 1 ? (firstBand + 1) / 3 : firstBand;
+                var startOffset = descriptor.Delta == 1 && (_mixedOctaves[instrument] || lastBand > self.AxisDescriptor.NoOfBands)
+                    ? (firstBand + 1) / 3 : firstBand;
                 for (var i = 0; i < descriptor.NoOfBands; i++)
                     values[i] = self.Values[i + startOffset];
 
