@@ -408,6 +408,8 @@ namespace DORRIBEX.Shared.Core.Helpers
                 return float.NaN;
             var markers = meas.Markers?.Where(m => m.Name == self.Name).ToList();
             var excludeMarkers = meas.Markers?.Where(m => m.MarkerType == BKMarkerType.Exclude).ToList();
+            if (markers == null || excludeMarkers == null)
+                return float.NaN;
             // Markers are recalculated under a lock on the measurement, so concurrent callers do
             // not recalculate the same measurement at once.
             lock (meas)
