@@ -186,7 +186,7 @@ public partial class GenerateDownSampledRecordings
                         // multiple of it, is skipped, since a report row must cover a whole number
                         // of source rows. With a 1 s interval, 60 s gives a ratio of 60 and 0.5 s
                         // is skipped.
-                        if (period.TotalSeconds <= initialValue.Value.TotalSeconds || period.TotalSeconds % initialValue.Value.TotalSeconds != 0.0)
+                        if (initialValue.HasValue && (period.TotalSeconds <= initialValue.Value.TotalSeconds || period.TotalSeconds % initialValue.Value.TotalSeconds != 0.0))
                         {
                             continue;
                         }
