@@ -58,10 +58,15 @@ public partial class GenerateDownSampledRecordings
                 // bound means no limit.
                 if (index < startIndex && startIndex != -1)
                 {
+                    // Quality deviations at skipped positions still set the current validity so
+                    // the state at the start index is the latest one before it.
+                    while (dataQualityDeviation != null && dataQualityDeviation.Index <= index)
+                    {
+                        curValidity = dataQualityDeviation.Value.Validity;
+                        validity = curValidity;
+                        dataQualityDeviation = srcDataQuality.Deviations.Count > ++updIndex ? srcDataQuality.Deviations[updIndex] : null;
+                    }
                     index++;
-                    // Keeps the pending quality deviation aligned with the skipped position so it
-                    // is not applied late.
-                    if (dataQualityDeviation != null) dataQualityDeviation.Index = index;
                     continue;
                 }
                 else if (index > endIndex && endIndex != -1) break;
