@@ -82,7 +82,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                             // A source axis of 153 * k values gives a length of k here; integer
                             // division drops any remainder.
                             seq.DataAxis.Length = srcSequence.DataAxis.Length / 153;
-                            seq.DataAxis.CpbBaseSystem = _downSampleRatio;
+                            seq.DataAxis.CpbBaseSystem = srcSequence.DataAxis.CpbBaseSystem ?? 10;
                             seq.DataAxis.CpbFirstBand = srcSequence.DataAxis.CpbFirstBand;
                             seq.DataAxis.CpbNumberFractions = srcSequence.DataAxis.CpbNumberFractions;
                         }
@@ -295,7 +295,8 @@ namespace DORRIBEX.Shared.Core.Helpers
                             SetDescriptors(seq, cpbLnSeq);
                         }
                         description += (string.IsNullOrEmpty(description) ? string.Empty : "|") + seq?.General.Description;
-                        dataAxis = seq?.DataAxis;
+                        if (seq != null)
+                            dataAxis = seq.DataAxis;
                     }
                 }
 
