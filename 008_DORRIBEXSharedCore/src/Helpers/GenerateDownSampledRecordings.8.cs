@@ -106,7 +106,7 @@ public partial class GenerateDownSampledRecordings
             // When a generated measurement starts past index 0, the index-map pointer is moved to
             // the last elapsed-time deviation at or before startIndex. The next one becomes the
             // pending change.
-            if (generatedMeasurement && startIndex != 0)
+            if (generatedMeasurement && startIndex != 0 && srcIndex <= startIndex)
             {
                 for (int j = 0; j < indexMap.ElapsedTimeDeviations.Count; j++)
                 {
@@ -114,9 +114,9 @@ public partial class GenerateDownSampledRecordings
                     {
                         break;
                     }
-                    indexMapNextDeviationIndex = j;
-                    if (j != indexMap.ElapsedTimeDeviations.Count-1)
-                        nextIndexMapDeviation = indexMap.ElapsedTimeDeviations[indexMapNextDeviationIndex+1];
+                    indexMapNextDeviationIndex = j + 1;
+                    lastElapsedAsTimeSpan = indexMap.ElapsedTimeDeviations[j].Value.TimeSpan;
+                    nextIndexMapDeviation = j != indexMap.ElapsedTimeDeviations.Count-1 ? indexMap.ElapsedTimeDeviations[indexMapNextDeviationIndex] : null;
                 }
             }
             
@@ -124,13 +124,16 @@ public partial class GenerateDownSampledRecordings
             for (int currentValuePtr = 0; currentValuePtr < numberOfValuesRead;currentValuePtr++)
             {
                 // Rows before startIndex are skipped but still counted, so srcIndex keeps matching
-                // the storage row and its timestamp. The pending full-dose deviation is carried
-                // along so it is not lost behind the skipped rows.
+                // the storage row and its timestamp. Full-dose deviations among the skipped rows
+                // are still taken, so the validity in force at startIndex is kept.
                 if (srcIndex < startIndex && startIndex != -1)
                 {
+                    if (nextFullDoseDeviation != null && srcIndex == nextFullDoseDeviation.Index)
+                    {
+                        currentValidity = currentDataValidity = nextFullDoseDeviation.Value.Validity;
+                        nextFullDoseDeviation = currentFullDose.Deviations.Count > ++srcFullDoseDevIndexPtr ? currentFullDose.Deviations[srcFullDoseDevIndexPtr] : null;
+                    }
                     srcIndex++;
-                    if (nextFullDoseDeviation != null)
-                        nextFullDoseDeviation.Index = srcIndex;
                     continue;
                 }
                 // This leaves only the current block. The outer loop goes on reading until Read
@@ -264,7 +267,7 @@ public partial class GenerateDownSampledRecordings
                                     {
                                         float[] spectrums = new float[sf.NoOfFractiles];
                                         for (int i = 0; i < sf.NoOfFractiles; i++)
-                                            spectrums[i] = (float)ScaleValue(srcStorage.FirstTable.Sequences.First(s => s.Description.Name.StartsWith("cpb_leq_x8k_percentile_x" + (i + 1))), currentValuePtr);
+                                            spectrums[i] = (float)ScaleValue(srcStorage.FirstTable.Sequences.First(s => s.Description.Name.StartsWith("cpb_leq_percentile_x" + (i + 1))), currentValuePtr);
                                         sf.AddPercentiles(spectrums, sf.StdDev() / 100f);
                                     }
                                 }
