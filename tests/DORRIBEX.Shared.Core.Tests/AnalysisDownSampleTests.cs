@@ -55,6 +55,27 @@ public class AnalysisDownSampleTests
     }
 
     [Test]
+    public void LoggingX1ThatIsTheOnlyLogging_IsRebuiltWhenTheSettingsChange()
+    {
+        var project = OpenProject();
+        project.AddPostProcessingParametersSettings([new PostProcessingParameter("LAeq$LAeq$Lden$25200$68400$82800$50$100$")]);
+        var measurement = Measurements.Open(project, ["BZ-7405-1"], 57.40f, 50, 50, 50, 50, 50, 60, 60, 60, 60, 60);
+        new GenerateDownSampledRecordings().GenerateDownSampledData(measurement, generateFast: true);
+        File.Delete(Path.Combine(measurement.MeasurementFilesPath, "m.logging.peltavel")); // the loggingx1 is left as the only logging
+
+        // a second Lden added to the project's settings makes the loggingx1 stale
+        var lden = new PostProcessingParameter("LAeq$LAeq$Lden$21600$64800$79200$50$100$");
+        project.AddPostProcessingParametersSettings([lden]);
+        new GenerateDownSampledRecordings().GenerateDownSampledData(measurement, generateFast: true);
+
+        var logging = PELTAVELStorageService.GetLoggingFile(measurement);
+        Assert.That(logging, Does.EndWith("loggingx1.peltavel"));
+        using var storage = Storage.Open(logging, StreamMode.RandomRead, false);
+        Assert.That(storage.Domaindata.Select(d => d.Value), Does.Contain(lden.PersistedName));
+        Assert.That(storage.FirstTable.Length, Is.EqualTo(10));
+    }
+
+    [Test]
     public void MeasurementFromAMarkedInterval_GetsTheLoggingOfThatInterval()
     {
         var project = OpenProject();

@@ -102,7 +102,7 @@ public partial class GenerateDownSampledRecordings
 					}
 					// A cancel request is checked after each item and leaves immediately, without
 					// finishing the window.
-					if (progressService.IsCancelling)
+					if (progressService?.IsCancelling == true)
 						return;
 				}
 				// Progress is reported only when the caller passes both task numbers. int.MinValue
@@ -113,7 +113,7 @@ public partial class GenerateDownSampledRecordings
 					// taskNumber 2, this task covers 25..50, and tempIdx scales within that
 					// 25-point slice.
 					var tempIdx = Convert.ToDouble(idx) / Convert.ToDouble(totalSequenceLength / progress);
-					progressService.Report((int)(tempIdx * 100 / taskNum + ((taskNumber - 1) * (100 / taskNum))), ProgressDialogType.None);
+					progressService?.Report((int)(tempIdx * 100 / taskNum + ((taskNumber - 1) * (100 / taskNum))), ProgressDialogType.None);
 				}
 				var seq = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(s => s.DataType == typeof(DataQuality));
 				for (int i = 0; i < seq.Deviations.Count; i++)
@@ -233,7 +233,7 @@ public partial class GenerateDownSampledRecordings
 							count = request.Data[indexsroueu].SpectrumBuffer.First().Value.Count;
 							MYTable.Write(0, count, prevIndex);
 						}
-						if (progressService.IsCancelling)
+						if (progressService?.IsCancelling == true)
 							return;
 					}
 
@@ -242,7 +242,7 @@ public partial class GenerateDownSampledRecordings
 						// Unlike the broadband path, this progress value is relative to the whole
 						// source table length.
 						var tempIdx = Convert.ToDouble(idx) / Convert.ToDouble(totalSequenceLength);
-						progressService.Report((int)(tempIdx * 100 / taskNum + ((taskNumber - 1) * (100 / taskNum))), ProgressDialogType.None);
+						progressService?.Report((int)(tempIdx * 100 / taskNum + ((taskNumber - 1) * (100 / taskNum))), ProgressDialogType.None);
 					}
 					var seq = (Sequence<DataQuality>)_storage[mL].Sequences.FirstOrDefault(s => s.DataType == typeof(DataQuality));
 					for (int i = 0; i < seq.Deviations.Count; i++)

@@ -214,7 +214,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 
                     // Stale reduced files are deleted unless they are the only fine-grained
                     // source.
-                    if (!is2256WithBaseCpRecs)
+                    if (!is2256WithBaseCpRecs && !loggingFilePath.EndsWith(".loggingx1.peltavel"))
                     {
                         foreach (var file in measurementFiles.Where(f => f.Contains(".loggingx1")))
                             File.Delete(file);
@@ -358,10 +358,12 @@ namespace DORRIBEX.Shared.Core.Helpers
                                       (baseMeasurement.Device.StartsWith("2245") ? "fastloggingbb.peltavel" : "statloggingbb.peltavel");
                 newSLoggingCPFilePath = newMeasFolder + Path.DirectorySeparatorChar + startTime.ToString("yyyy_MM_dd_HH_mm_ss.") +
                                       "statloggingcpb.peltavel";
-                // The progress service is optional here. The cancellation check below reads it
-                // without a null check.
+                // The progress service is optional here. The cancellation check below treats a
+                // missing service as not cancelling.
                 Mvx.IoCProvider.TryResolve<IProgressService>(out var _progressService);
                 var currentCP = 1;
+                try
+                {
                 if (baseFastLoggingFile != null)
                 {
                     fastLoggingStorage = baseFastLoggingFile != null
@@ -415,7 +417,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                     currentCP++;
                 }
 
-                if (_progressService.IsCancelling)
+                if (_progressService?.IsCancelling == true)
                     return;
                 var cp = 1;
                 var cpp = 0;
@@ -473,9 +475,13 @@ namespace DORRIBEX.Shared.Core.Helpers
                     newLoggingFilePath = newLoggingFilePath.Replace(".peltavel", "0.peltavel");
                 }
 
-                fastLoggingStorage?.Dispose();
-                statLoggingStorage?.Dispose();
-                statLoggingStorageCP?.Dispose();
+                }
+                finally
+                {
+                    fastLoggingStorage?.Dispose();
+                    statLoggingStorage?.Dispose();
+                    statLoggingStorageCP?.Dispose();
+                }
                 baseMeasurement.Project.Compressing = false;
             }
         }
