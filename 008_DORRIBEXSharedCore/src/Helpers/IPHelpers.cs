@@ -28,16 +28,17 @@ namespace DORRIBEX.Shared.Core.Helpers
             // Excluding "::" keeps an IPv6 fragment from being read as a port.
             var portRaw = parts.LastOrDefault(s => !string.IsNullOrEmpty(s) && s.StartsWith(":") && !s.StartsWith("::"))
                                ?.Replace(":", "");
-            // A single part means the pattern did not match, so length decides: five or fewer
-            // characters is taken as a bare port, longer as a bare address.
+            // A single part means the pattern did not match: five or fewer digits with at most
+            // one leading colon is taken as a bare port, longer as a bare address.
             if (parts.Length == 1)
             {
                 var first = parts.First()
                                  .TrimStart(':')
                                  .TrimStart('-');
-                if (first.Length <= 5)
+                if (first.Length <= 5 && first.All(char.IsDigit) && !parts.First().StartsWith("::"))
                 {
                     addressRaw = null;
+                    portRaw = first;
                 }
                 else if (first.Length > 5)
                 {
