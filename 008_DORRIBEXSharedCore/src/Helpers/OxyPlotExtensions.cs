@@ -123,9 +123,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 
             if (self.GetAbsoluteMaximum() - self.GetAbsoluteMinimum() < self.MinimumRange)
             {
-                var tempMin = self.GetAbsoluteMaximum();
-                self.SetAbsoluteMaximum(self.GetAbsoluteMinimum());
-                self.SetAbsoluteMinimum(tempMin);
+                self.SetAbsoluteMaximum(self.GetAbsoluteMinimum() + self.MinimumRange);
             }
 
             self.Reset();
@@ -207,7 +205,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 
 
             var toneValues = self.PlotModel.Annotations.OfType<TextAnnotation>()
-                .Where(x => x.Tag.ToString() == "Tone" &&
+                .Where(x => x.Tag?.ToString() == "Tone" &&
                             x.TextPosition.X >= visibleMin &&
                             x.TextPosition.X <= visibleMax);
 
@@ -622,9 +620,9 @@ namespace DORRIBEX.Shared.Core.Helpers
             {
 
                 var keyValuePair = lineGraphStyles.FirstOrDefault(c => c.Key == weightingType.ToString());
-                // A missing weighting key yields a default pair with a null Value, so this line
-                // depends on every weighting type having an entry.
-                lineStyle = keyValuePair.Value.DefaultValue.ToEnum<LineStyle>();
+                // A missing weighting key yields a default pair with a null Value, which leaves
+                // the style at None.
+                lineStyle = keyValuePair.Value?.DefaultValue.ToEnum<LineStyle>() ?? LineStyle.None;
                 // Only "1" and "2" are taken as thicknesses. Any other value falls back to 1.
                 var lineThickness = keyValuePair.Value?.Value == "1" ? 1 :
                     keyValuePair.Value?.Value == "2" ? double.Parse(keyValuePair.Value.Value) :
