@@ -91,11 +91,13 @@ namespace DORRIBEX.Shared.Core.Helpers
             // When the plan holds a combined step, L1 and L2 look up their steps under L1andL2.
             // Without this, the Steps index below would miss the key.
             if ((suppFunc is SuppFunc.L1 or SuppFunc.L2) &&
-                        project.AppSetup.MeasurementPlan.Steps.ContainsKey(SuppFunc.L1andL2))
+                        project.AppSetup.MeasurementPlan?.Steps?.ContainsKey(SuppFunc.L1andL2) == true)
                 suppFunc = SuppFunc.L1andL2;
 
             if (IsPlanned(suppFunc) && (project.CurrentMeasurement == null || !project.CurrentMeasurement.IsLoadedFromFile))
             {
+                if (project.AppSetup.MeasurementPlan?.Steps == null || !project.AppSetup.MeasurementPlan.Steps.ContainsKey(suppFunc))
+                    return false;
                 // Measurements that belong to non-compatible partitions are filtered out, so they
                 // never count towards the plan.
                 var updatedNonCompatible = project.GetNonCompatiblePartitions(null);
@@ -160,7 +162,7 @@ namespace DORRIBEX.Shared.Core.Helpers
         {
 	        var suppFunc = project.CurrentFunction; 
             if ((suppFunc is SuppFunc.L1 or SuppFunc.L2) &&
-                        project.AppSetup.MeasurementPlan.Steps.ContainsKey(SuppFunc.L1andL2))
+                        project.AppSetup.MeasurementPlan?.Steps?.ContainsKey(SuppFunc.L1andL2) == true)
                 suppFunc = SuppFunc.L1andL2;
 
             // While a planned step is still unmatched, every label is marked, whatever position it
