@@ -94,10 +94,10 @@ namespace DORRIBEX.Shared.Core.Helpers
                 // share sheet.
                 if (deviceInfo.DeviceType == DeviceType.Web)
                 {
-                    string mailInfo = "mailto:?subject=" + subject + "&body=" + mailBody;
-                    // Subject and body are joined into a single string before escaping, so an '&'
-                    // or '?' in either can split the query.
-                    string escapedMailInfo = Uri.EscapeUriString(mailInfo);
+                    string mailInfo = "mailto:?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(mailBody);
+                    // Subject and body are escaped separately, so an '&' or '?' in either stays
+                    // part of its own value.
+                    string escapedMailInfo = mailInfo;
                     webBrowserTask.ShowWebPage(escapedMailInfo);
                 }
                 else
@@ -131,9 +131,9 @@ namespace DORRIBEX.Shared.Core.Helpers
         private static async Task<Uri> GenerateShortUrlAsync(string pathToProject)
         {
             StringBuilder apiUrl = new StringBuilder();
-            // pathToProject goes into the query without escaping, so its own '&' or '#' characters
-            // change the request.
-            apiUrl.AppendFormat("https://sharedata.example/api/Set?href={0}&code={1}", pathToProject,
+            // pathToProject is escaped before it goes into the query, so its own '&' or '#'
+            // characters stay part of the href value.
+            apiUrl.AppendFormat("https://sharedata.example/api/Set?href={0}&code={1}", Uri.EscapeDataString(pathToProject),
                 "SHORT_URL_API_CODE");
             string res = await GetResponseTextAsync(new Uri(apiUrl.ToString())).ConfigureAwait(false);
 
