@@ -23,7 +23,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             var nodeNameDate = dateString;
             var nodeNameTime = startTimeUtc.ToString("HH_mm_ss", culture);
             var nodeNameDuration = elapsed.TimeSpan.ToString()
-                                              .Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_");
+                                              .Replace(":", "_");
             // The counter is padded to two digits, e.g. 7 becomes "07".
             var nodeNameCounter = status.MeasurementCount.Value.ToString("00", culture);
 

@@ -508,14 +508,14 @@ namespace DORRIBEX.Shared.Core.Models
             {
                 case SetupMode.NoMode:
                     // Example: start 2024_01_02_03_04_05, elapsed 90 s, number 7 gives
-                    // "2024_01_02_03_04_05$00_01_30$7", assuming ":" is the culture's time
-                    // separator. Other modes append "$" and the mode as a number.
+                    // "2024_01_02_03_04_05$00_01_30$7". Other modes append "$" and the mode
+                    // as a number.
                     return $"{StartDateTimeOffset.DateTime:yyyy_MM_dd_HH_mm_ss}$" +
-                               $"{new BKTimeSpan { TotalSeconds = ElapsedTime }.TimeSpan.ToString().Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_")}${MeasurementNumber}";
+                               $"{new BKTimeSpan { TotalSeconds = ElapsedTime }.TimeSpan.ToString().Replace(":", "_")}${MeasurementNumber}";
 
                 default:
                     return $"{StartDateTimeOffset.DateTime:yyyy_MM_dd_HH_mm_ss}$" +
-                           $"{new BKTimeSpan { TotalSeconds = ElapsedTime }.TimeSpan.ToString().Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_")}${MeasurementNumber}${(short)SetupMode}";
+                           $"{new BKTimeSpan { TotalSeconds = ElapsedTime }.TimeSpan.ToString().Replace(":", "_")}${MeasurementNumber}${(short)SetupMode}";
             }
             
         }
@@ -537,20 +537,20 @@ namespace DORRIBEX.Shared.Core.Models
 
                     if (!string.IsNullOrWhiteSpace(setupModePath))
                         return $"{startTime:yyyy_MM_dd_HH_mm_ss}$" +
-                            $"{new BKTimeSpan { TotalSeconds = 0 }.TimeSpan.ToString().Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_")}${measurementNumber}${setupModePath}";
+                            $"{new BKTimeSpan { TotalSeconds = 0 }.TimeSpan.ToString().Replace(":", "_")}${measurementNumber}${setupModePath}";
 
                     if (setupMode != SetupMode.NoMode)
                         return $"{startTime:yyyy_MM_dd_HH_mm_ss}$" +
-                            $"{new BKTimeSpan { TotalSeconds = 0 }.TimeSpan.ToString().Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_")}${measurementNumber}${(short)setupMode}";
+                            $"{new BKTimeSpan { TotalSeconds = 0 }.TimeSpan.ToString().Replace(":", "_")}${measurementNumber}${(short)setupMode}";
                 }
             }
 
             if (!string.IsNullOrWhiteSpace(setupModePath))
                 return $"{startTime:yyyy_MM_dd_HH_mm_ss}$" +
-                        $"{new BKTimeSpan {TotalSeconds = 0}.TimeSpan.ToString().Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_")}${measurementNumber}${setupModePath}";
+                        $"{new BKTimeSpan {TotalSeconds = 0}.TimeSpan.ToString().Replace(":", "_")}${measurementNumber}${setupModePath}";
 
             return $"{startTime:yyyy_MM_dd_HH_mm_ss}$" +
-                   $"{new BKTimeSpan {TotalSeconds = 0}.TimeSpan.ToString().Replace(CultureInfo.CurrentCulture.DateTimeFormat.TimeSeparator, "_")}${measurementNumber}";
+                   $"{new BKTimeSpan {TotalSeconds = 0}.TimeSpan.ToString().Replace(":", "_")}${measurementNumber}";
         }
 
         public void RemoveMarker(Marker marker, bool notify = true)
