@@ -60,5 +60,24 @@ namespace DORRIBEX.Shared.Core.Models
                    this.LoggingInterval == other.LoggingInterval &&
                    this.MeasGuid == other.MeasGuid;
         }
+
+        public override bool Equals(object obj)
+        {
+            return Equals(obj as FFTAudioFile);
+        }
+
+        public override int GetHashCode()
+        {
+            unchecked
+            {
+                int hash = 17;
+                hash = hash * 31 + (FileName?.GetHashCode() ?? 0);
+                hash = hash * 31 + StartTime.GetHashCode();
+                hash = hash * 31 + Duration.GetHashCode();
+                hash = hash * 31 + LoggingInterval.GetHashCode();
+                hash = hash * 31 + MeasGuid.GetHashCode();
+                return hash;
+            }
+        }
     }
 }
