@@ -64,9 +64,10 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
         public virtual async Task InvalidatePlot(bool updateData = true)
         {
             // While a redraw or a BeginUpdates batch is active, only mark the request; its
-            // updateData value is not recorded.
+            // updateData value is recorded for the replayed pass.
             if (_updateInProgress)
             {
+                _updateDataRequested |= updateData;
                 _updateRequested = true;
                 return;
             }
