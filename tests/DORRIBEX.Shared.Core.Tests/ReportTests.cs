@@ -1,11 +1,14 @@
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.BKOxyPlot;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using MvvmCross;
 using MvvmCross.Localization;
 using NUnit.Framework;
+using OxyPlot.Annotations;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.Core.Tests;
@@ -86,5 +89,22 @@ public class ReportTests
         Assert.That(body.InnerText, Does.Contain("Kitchen").And.Contain("Hall"));
         Assert.That(body.Descendants<SectionProperties>().Count(), Is.EqualTo(sections));
         Assert.That(body.LastChild, Is.InstanceOf<SectionProperties>());
+    }
+
+    [Test]
+    public void SpectrumStatusCirclesComeBackAfterTwoReportLayouts()
+    {
+        var plot = new BKSpectrumPlotModel();
+        plot.AddSeries("R'", typeof(BKColumnSeries));
+        var status = new long[16];
+        status[7] = CalculationSupport.BACKGRUNACC;
+        plot.AddSpectrumValues("R'", typeof(BKColumnSeries), Enumerable.Range(0, 16).Select(i => 40.0 + i).ToArray(), [], false, System.Drawing.Color.Empty, status);
+        var circles = plot.Annotations.OfType<CircularAnnotation>().Count();
+        plot.FormatSpectrum(BKSpectrumPlotModel.SpectrumFormats.ISO, _project);
+        plot.FormatSpectrum(BKSpectrumPlotModel.SpectrumFormats.ISO, _project);
+        plot.FormatSpectrum(BKSpectrumPlotModel.SpectrumFormats.Default, _project);
+        plot.FormatSpectrum(BKSpectrumPlotModel.SpectrumFormats.Default, _project);
+        Assert.That(circles, Is.GreaterThan(0));
+        Assert.That(plot.Annotations.OfType<CircularAnnotation>().Count(), Is.EqualTo(circles));
     }
 }

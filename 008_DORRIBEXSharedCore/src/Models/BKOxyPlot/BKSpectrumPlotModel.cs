@@ -477,18 +477,17 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
             }
 
             // Only those with at least one non-NaN, finite value
-            foreach (var series in Series.OfType<BKColumnSeries>().Where(s => s.Items.Any()))
+            foreach (var series in Series.OfType<BKColumnSeries>().Where(s => s.Items.Any(p => !double.IsNaN(p.Value))))
             {
-                // A column series whose items are all NaN makes Min throw here, because the filter
-                // only checks that items exist.
+                // Column series whose items are all NaN are skipped by the filter above.
                 columnMin = Math.Min(columnMin, series.Items.Where(p => !double.IsNaN(p.Value)).Min(p => p.Value));
                 columnMax = Math.Max(columnMax, series.Items.Where(p => !double.IsNaN(p.Value)).Max(p => p.Value));
             }
 
-            if (min != double.MaxValue && columnMin != double.MaxValue)
+            if (min != double.MaxValue)
                 finalMin = Math.Min(min, columnMin);
 
-            if (max != double.MinValue && columnMax != double.MinValue)
+            if (max != double.MinValue)
                 finalMax = Math.Max(max, columnMax);
 
             // found both -> no special cases
@@ -558,10 +557,10 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     TryAddScatterSeries(scatterSerie, isColumnThirdOctave, needCheckFOrScatterSeries, currentColumnSeries, indexOfWeightings);
 
                 MaxBandCount = GetBandCount(currentScatterSeries.Value.columnSeries, currentColumnSeries.Value.columnSeries);
-                // Both axes are set to 1 after the series are added, so the band and pin axes
-                // overlap over the whole width.
-                BbAxis.StartPosition = 1;
-                BandsAxis.EndPosition = 1;
+                // The band axis end and the pin axis start follow the band count and the number
+                // of pins.
+                BbAxis.StartPosition = CalculateBbsAxisStart(MaxBandCount, indexOfWeightings.Count);
+                BandsAxis.EndPosition = indexOfWeightings.Count > 0 ? CalculateBandAxisEnd(MaxBandCount) : 1;
                 BbAxis.Labels.Clear();
                 // Pin labels are in the order the weightings were first met, first in the column
                 // series and then in each scatter series.
@@ -1121,9 +1120,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
         {
             if (hide)
             {
-                // A fresh list is started, so a second hide in a row drops the circles hidden
-                // earlier.
-                _hiddenSmileys = new List<CircularAnnotation>();
+                // Circles hidden earlier stay in the list, so a second hide in a row keeps them.
 
                 var circles = Annotations.OfType<CircularAnnotation>().Where(p => p.Tag?.ToString() != null && p.Tag.ToString().StartsWith(StatusCircleTag, StringComparison.InvariantCultureIgnoreCase)).ToList();
 
@@ -1135,10 +1132,10 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
             }
             else
             {
-                // The list is not emptied after showing, so another show without a hide adds the
-                // same circles again.
+                // The list is emptied after showing, so another show without a hide adds nothing.
                 foreach (var hiddenSmiley in _hiddenSmileys)
                     Annotations.Add(hiddenSmiley);
+                _hiddenSmileys.Clear();
             }
 
         }

@@ -1048,9 +1048,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         {
             if (hide)
             {
-                // A fresh list is started, so a second hide in a row drops the circles hidden
-                // earlier.
-                _hiddenSmileys = new List<CircularAnnotation>();
+                // Circles hidden earlier stay in the list, so a second hide in a row keeps them.
 
                 var circles = Annotations.OfType<CircularAnnotation>().Where(p => p.Tag?.ToString() != null && p.Tag.ToString().StartsWith(StatusCircleTag, StringComparison.InvariantCultureIgnoreCase)).ToList();
 
@@ -1062,10 +1060,10 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
             else
             {
-                // The list is not emptied after showing, so another show without a hide adds the
-                // same circles again.
+                // The list is emptied after showing, so another show without a hide adds nothing.
                 foreach (var hiddenSmiley in _hiddenSmileys)
                     Annotations.Add(hiddenSmiley);
+                _hiddenSmileys.Clear();
             }
 
         }
@@ -1453,18 +1451,17 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             }
 
             // Only those with at least one non-NaN, finite value
-            foreach (var series in Series.OfType<BKColumnSeries>().Where(s => s.Items.Any()))
+            foreach (var series in Series.OfType<BKColumnSeries>().Where(s => s.Items.Any(p => !double.IsNaN(p.Value))))
             {
-                // A column series whose items are all NaN makes Min throw here, because the filter
-                // only checks that items exist.
+                // Column series whose items are all NaN are skipped by the filter above.
                 columnMin = Math.Min(columnMin, series.Items.Where(p => !double.IsNaN(p.Value)).Min(p => p.Value));
                 columnMax = Math.Max(columnMax, series.Items.Where(p => !double.IsNaN(p.Value)).Max(p => p.Value));
             }
 
-            if (min != double.MaxValue && columnMin != double.MaxValue)
+            if (min != double.MaxValue)
                 finalMin = Math.Min(min, columnMin);
 
-            if (max != double.MinValue && columnMax != double.MinValue)
+            if (max != double.MinValue)
                 finalMax = Math.Max(max, columnMax);
 
             // found both -> no special cases
