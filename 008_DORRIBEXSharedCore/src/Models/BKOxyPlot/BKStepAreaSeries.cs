@@ -182,9 +182,18 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                     var horizLinePoints = new List<ScreenPoint>();
                     var vertLinePoints = new List<ScreenPoint>();
 
+                    // An outline that opens with a vertical jump draws that jump first, then
+                    // pairs from the next point on.
+                    int offset = linePoints.Count > 1 && linePoints[0].X.Equals(linePoints[1].X) ? 1 : 0;
+                    if (offset == 1)
+                    {
+                        vertLinePoints.Add(linePoints[0]);
+                        vertLinePoints.Add(linePoints[1]);
+                    }
+
                     // Points come in pairs: i to i+1 is a horizontal step, i+1 to i+2 is the
                     // vertical jump into the next step.
-                    for (int i = 0; i + 2 < linePoints.Count; i += 2)
+                    for (int i = offset; i + 2 < linePoints.Count; i += 2)
                     {
                         horizLinePoints.Add(linePoints[i]);
                         horizLinePoints.Add(linePoints[i + 1]);
@@ -269,9 +278,9 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                 presentedDataPoints = dataPoints;
             else
             {
-                // The upper bound is exclusive, so the last visible point itself is not copied
+                // The upper bound is inclusive, so the last visible point itself is copied
                 // here.
-                for (int i = indexFirst; i < indexLast; i++)
+                for (int i = indexFirst; i <= indexLast; i++)
                     presentedDataPoints.Add(dataPoints[i]);
             }
             // because step near None in view and loaded data. where is no preview loaded data.
