@@ -241,6 +241,6 @@ public class BkDateTimeAxis : DateTimeAxis
             temp -= 60;
 
         temp = Math.Round(temp, 1, MidpointRounding.AwayFromZero);
-        return temp + "s";
+        return temp.ToString(CultureInfo.InvariantCulture) + "s";
     }
 }
