@@ -53,12 +53,12 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
             if (System.Math.Abs(RoundingRadius) < 0.01)
             {
                 // Only rotations that are whole multiples of 90 degrees can use the axis-aligned
-                // rectangle built from corners 0 and 2.
+                // rectangle built from corner 0 and the corner opposite it.
                 if (!(TextRotation % 90).Equals(0.0))
                     rc.DrawPolygon(ActualBounds, Background, Stroke, StrokeThickness);
                 else
                 {
-                    var r = new OxyRect(ActualBounds[0], ActualBounds[2]);
+                    var r = new OxyRect(ActualBounds[0], ActualBounds[(int)horizontalALignment == -1 ? 2 : 5]);
                     rc.DrawRectangle(r, Background, Stroke, StrokeThickness);
                 }
             }
