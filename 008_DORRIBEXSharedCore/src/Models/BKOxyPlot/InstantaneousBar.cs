@@ -132,7 +132,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
             }
 
             // For an odd width, the last column takes the opposite colour of the one before it.
-            if ((int)width % 2 == 1)
+            if ((int)width % 2 == 1 && (int)width > 1)
                 grid[(int)width - 1, 0] = grid[(int)width - 2, 0] == ColorHelper.ToOxyColor(BKColors.BrandGreen) ? ColorHelper.ToOxyColor(BKColors.White) : ColorHelper.ToOxyColor(BKColors.BrandGreen);
 
             var image = OxyImage.Create(grid, ImageFormat.Bmp);

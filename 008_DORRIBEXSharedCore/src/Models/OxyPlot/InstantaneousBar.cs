@@ -381,8 +381,8 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
 
             // An odd width leaves one column unfilled. Its colour is chosen from the column before
-            // it. A width of 1 would index -1.
-            if ((int)width % 2 == 1)
+            // it; a width of 1 has no column before it.
+            if ((int)width % 2 == 1 && (int)width > 1)
                 data[(int)width - 1, 0] = data[(int)width - 2, 0] == BKColors.BrandGreen.ToOxyColor() ? BKColors.White.ToOxyColor() : BKColors.BrandGreen.ToOxyColor();
 
             var patternImage = OxyImage.Create(data, ImageFormat.Bmp);
