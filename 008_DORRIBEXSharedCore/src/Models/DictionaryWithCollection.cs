@@ -133,13 +133,17 @@ namespace DORRIBEX.Shared.Core.Models
 
 
         /// <summary>
-        /// The setter replaces the stored collection without rewrapping it, so changes to the new
-        /// collection are not forwarded while the old one still is.
+        /// The setter unwraps the stored collection and wraps the new one, so only changes to the
+        /// new collection are forwarded.
         /// </summary>
         public ObservableCollection<T> this[TKey key]
         {
             get { return _dictionary[key]; }
-            set { _dictionary[key] = value; }
+            set
+            {
+                Remove(key);
+                Add(key, value);
+            }
         }
 
 
