@@ -19,9 +19,10 @@ namespace DORRIBEX.Shared.Core.Models
         {
             try
             {
-                // Null or empty input becomes "", which Json.NET deserialises to null and not to
-                // an empty list. Malformed JSON is caught below and yields an empty list.
-                return JsonConvert.DeserializeObject<List<DorribexInstrumentInformation>>(string.IsNullOrEmpty(json) ? "" : json);
+                // Null or empty input becomes "", which Json.NET deserialises to null; a null
+                // result is replaced by an empty list. Malformed JSON is caught below and yields an empty list.
+                return JsonConvert.DeserializeObject<List<DorribexInstrumentInformation>>(string.IsNullOrEmpty(json) ? "" : json)
+                       ?? new List<DorribexInstrumentInformation>();
             }
             catch (Exception)
             {
