@@ -18,7 +18,7 @@ namespace DORRIBEX.Shared.Core.Models
 
         /// <summary>
         /// Makes a deep copy of both arrays. Both arrays are sized from Frequencies, so Magnitude
-        /// must not be longer than Frequencies. Unit is not copied and keeps its default.
+        /// must not be longer than Frequencies. Unit is copied as well.
         /// </summary>
         public FFTSpectrum(FFTSpectrum oldspectrum)
         {
@@ -27,6 +27,7 @@ namespace DORRIBEX.Shared.Core.Models
             oldspectrum.Frequencies.CopyTo(Frequencies, 0);
             oldspectrum.Magnitude.CopyTo(Magnitude, 0);
             IsVibration = oldspectrum.IsVibration;
+            Unit = oldspectrum.Unit;
         }
 
         public FFTSpectrum()
