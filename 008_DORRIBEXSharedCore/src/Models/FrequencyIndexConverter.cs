@@ -209,6 +209,11 @@ namespace DORRIBEX.Shared.Core.Models
             if (!frequency.Contains(' '))
             {
                 int idx = frequency.Contains(_kHz.Replace(" ", "")) ? frequency.IndexOf(_kHz.Replace(" ", "")) : frequency.IndexOf(_hz.Replace(" ", ""));
+                if (idx < 0)
+                {
+                    return int.MinValue;
+                }
+
                 freq = frequency.Insert(idx, " ");
             }
 
@@ -230,7 +235,7 @@ namespace DORRIBEX.Shared.Core.Models
                 if (findOctaveFromThirdOctave)
                 {
                     for (int i = firstValue;
-                         i < _octaveFrequencyFromIndex.Count - firstValue; i++)
+                         i <= _octaveFrequencyFromIndex.Keys.Max(); i++)
                     {
                         if (GetDoubleFromFrquency(
                                 _octaveFrequencyFromIndex.FirstOrDefault(x => x.Key == i).Value) >
