@@ -484,7 +484,7 @@ namespace DORRIBEX.Shared.Core.Models
                     {
                         var param = data.SpectrumBuffer.Keys.ToArray()[i];
                         if (postProcessingParametersSettings.Where(p => p.PostProcessingParameterType != PostProcessingTypes.None)
-                            .All(p => param.Name != p.PersistedName))
+                            .All(p => param.Name != "CPB" + p.PersistedName))
                         {
                             data.SpectrumBuffer.Remove(param);
                         }
