@@ -255,7 +255,7 @@ namespace DORRIBEX.Shared.Core.Models
                         string localname = "L" + operand1.Weighting.ToString() + (operand1.LocalName.Contains("F") ? "F" : (operand1.LocalName.Contains("S") ? "S" : "eq")), aWeighting = localname + (parameter.Percentile < 10 ? " " : "") + parameter.Percentile.ToString("f1");
                         result.LocalName = aWeighting;
                         cpbSpectrum.LocalName = aWeighting;
-                        SpectrumBuffer.Add(result, new ObservableCollection<CPBSpectrum>() { cpbSpectrum });
+                        SpectrumBuffer.Add(result, new ObservableCollection<CPBSpectrum>());
                     }
 
                     List<DateTime> buffer = GetSpecificBufferFromPeriodTime(result.Instrument, result.Name, TimeAxisBuffer).Item2;
@@ -278,8 +278,17 @@ namespace DORRIBEX.Shared.Core.Models
                             cpbSpectrum.Instrument = result.Instrument;
                         }
 
-                        // When no counter is available, the spectrum from this call is appended,
+                        // When no counter is available, a sentinel spectrum is appended,
                         // so the spectrum buffer still grows by one per call.
+                        if (cpbSpectrum == null)
+                        {
+                            cpbSpectrum = new CPBSpectrum(SpectrumBuffer[operand1].Last());
+                            cpbSpectrum.ParameterName = "CPB" + parameter.PersistedName;
+                            cpbSpectrum.Values = new float[cpbSpectrum.Values.Count()];
+                            for (int xx = 0; xx < cpbSpectrum.Values.Count(); xx++)
+                                cpbSpectrum.Values[xx] = GeneralHelper.TodB100Float(-32768);
+                            cpbSpectrum.LocalName = result.LocalName;
+                        }
                         SpectrumBuffer[result].Add(cpbSpectrum);
                     }
                 }
