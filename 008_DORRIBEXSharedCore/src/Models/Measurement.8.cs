@@ -127,6 +127,7 @@ namespace DORRIBEX.Shared.Core.Models
                 // We flush the current measurement data before downloading the measurement start
                 if (!await _webXi.Master.FlushMeasurementDataAsync(_downloadCancellationTokenSource.Token).ConfigureAwait(true))
                 {
+                    _downloadCancellationTokenSource = null;
                     return;
                 }
 
@@ -134,6 +135,7 @@ namespace DORRIBEX.Shared.Core.Models
                 MeasurementMetadata measurementMetadata = await _webXi.Master.ReadSingleMeasurementDataAsync("/WebXi/Applications/SLM/CurrentMeasurement", _downloadCancellationTokenSource.Token).ConfigureAwait(true);
                 if (measurementMetadata == null)
                 {
+                    _downloadCancellationTokenSource = null;
                     return;
                 }
 
@@ -141,6 +143,7 @@ namespace DORRIBEX.Shared.Core.Models
                 _downloadedMeasurementStart = new Measurement(Project, measurementMetadata, _downloadCancellationTokenSource.Token, false, true);
                 if (_downloadedMeasurementStart.UnexpectedException != null)
                 {
+                    _downloadCancellationTokenSource = null;
                     return;
                 }
 
@@ -177,8 +180,10 @@ namespace DORRIBEX.Shared.Core.Models
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _log.LogError("WebXiService: DownloadMeasurementStartAsync failed with message ex: {0}", ex.ToString());
+                _downloadCancellationTokenSource = null;
             }
         }
 
@@ -241,17 +246,17 @@ namespace DORRIBEX.Shared.Core.Models
                         if (loadedParamType != null)
                         {
                             // remove duplicated data from the end of the downloaded data file
-                            DateTime duplicate = TimeAxisBuffer[paramConfig].FirstOrDefault(x => timeAxisBuffer[loadedParamType].Contains(x));
+                            DateTime duplicate = TimeAxisBuffer[paramConfig].LastOrDefault(x => timeAxisBuffer[loadedParamType].Contains(x));
                             // default(DateTime) stands for "no overlap found", so a real timestamp
                             // equal to DateTime.MinValue would be treated as no overlap.
                             if (duplicate != default(DateTime))
                             {
-                                // The index of the first live timestamp that also occurs in the
-                                // downloaded axis equals the count of live points that came before
-                                // the overlap. Those points are dropped, and everything from the
-                                // overlap on is kept. Live [t5,t6,t7] against downloaded [..,t6]
-                                // gives index 1, so [t6,t7] is appended.
-                                numberOfDuplicatedPoints = TimeAxisBuffer[paramConfig].IndexOf(duplicate);
+                                // The index just past the last live timestamp that also occurs in
+                                // the downloaded axis equals the count of live points already
+                                // covered by it. Those points are dropped, and everything after the
+                                // overlap is kept. Live [t5,t6,t7] against downloaded [..,t6]
+                                // gives 2, so [t7] is appended.
+                                numberOfDuplicatedPoints = TimeAxisBuffer[paramConfig].IndexOf(duplicate) + 1;
                             }
 
                             // Take the live tail before clearing, because Clear empties the same
@@ -490,9 +495,8 @@ namespace DORRIBEX.Shared.Core.Models
                 BroadbandBuffer.DictionaryCollectionChanged += BroadbandBuffer_DictionaryCollectionChanged;
                 SpectrumBuffer.DictionaryCollectionChanged -= SpectrumBuffer_DictionaryCollectionChanged;
                 SpectrumBuffer.DictionaryCollectionChanged += SpectrumBuffer_DictionaryCollectionChanged;
-                // Setting this to null lets DownloadMeasurementStart begin a new download. It
-                // stays non-null, and blocks new starts, if the async part returns before reaching
-                // this merge.
+                // Setting this to null lets DownloadMeasurementStart begin a new download. The
+                // async part also sets it to null when it returns or fails before this merge.
                 _downloadCancellationTokenSource = null;
                 FinishedLoadingMeasurementStart?.Invoke(this, EventArgs.Empty);
             }
