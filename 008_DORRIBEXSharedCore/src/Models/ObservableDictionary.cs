@@ -59,11 +59,13 @@ namespace DORRIBEX.Shared.Core.Models
 
 
         /// <summary>
-        /// Removes by key without comparing the value, and raises no event.
+        /// Removes the pair only when the stored value matches, and raises Remove.
         /// </summary>
         public bool Remove(KeyValuePair<TKey, T> item)
         {
-            return _dictionary.Remove(item.Key);
+            if (!Contains(item))
+                return false;
+            return Remove(item.Key);
         }
 
 
@@ -115,8 +117,13 @@ namespace DORRIBEX.Shared.Core.Models
             }
             set
             {
-                // Reads the old value first, so setting a missing key throws instead of adding it.
-                var oldKeyValuePair = _dictionary[key];
+                // Reads the old value first; a missing key is added and raises Add.
+                T oldKeyValuePair;
+                if (!_dictionary.TryGetValue(key, out oldKeyValuePair))
+                {
+                    Add(key, value);
+                    return;
+                }
                 _dictionary[key] = value;
                 // Setting an equal value stays silent, which avoids redundant redraws in
                 // listeners.
