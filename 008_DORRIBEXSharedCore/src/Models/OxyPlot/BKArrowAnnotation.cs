@@ -20,10 +20,18 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 originalEndpointSet = true;
             }
 
+            var currentEndpoint = EndPoint;
             var p2 = Transform(EndPoint);
             var pOrigin = Transform(originalEndpoint);
             EndPoint = InverseTransform(new ScreenPoint(pOrigin.X + ArrowDirection.X / 2, p2.Y + ArrowDirection.Y / 2));
-            base.Render(rc);
+            try
+            {
+                base.Render(rc);
+            }
+            finally
+            {
+                EndPoint = currentEndpoint;
+            }
         }
     }
 }
