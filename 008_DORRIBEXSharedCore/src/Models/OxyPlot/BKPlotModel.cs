@@ -91,10 +91,11 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
         public virtual async Task InvalidatePlot(bool updateData = true)
         {
-            // While an update is in progress, a call only marks a pending redraw and does not
-            // record its updateData flag.
+            // While an update is in progress, a call only marks a pending redraw and records
+            // its updateData flag.
             if (_updateInProgress)
             {
+                _updateDataRequested |= updateData;
                 _updateRequested = true;
                 return;
             }
