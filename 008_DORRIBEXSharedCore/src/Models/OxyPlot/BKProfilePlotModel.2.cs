@@ -124,6 +124,8 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                     Annotations.Insert(0, annotation);
                 }
             }
+
+            InvalidatePlot(true);
         }
 
         public void RemoveAllProfileSearchSelections()
