@@ -3,11 +3,13 @@ using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.OxyPlot;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using MvvmCross;
 using MvvmCross.Localization;
 using NUnit.Framework;
+using PRIROLOR.Platform.Data;
 
 namespace DORRIBEX.Shared.Core.Tests;
 
@@ -76,5 +78,15 @@ public class MarkerTests
         Assert.That(sums[BKMarkerType.Background].ResidualCorrectionStatus, Is.EqualTo(ResidualCorrectionStatus.Correction));
         Assert.That(sums[BKMarkerType.Background].ResidualCorrection, Is.EqualTo(0.458f).Within(0.001f)); // -10 lg(1 - 10^-1)
         Assert.That(sums[BKMarkerType.Background].Result(), Is.EqualTo(59.54f).Within(0.01f)); // the 60 dB ambient less the correction
+    }
+
+    [Test]
+    public void RemovedProfileSeriesTakesItsBandAlong()
+    {
+        var plot = new BKProfilePlotModel();
+        plot.AddSeries("LAeq!X!_1", BKTimeSpan.FromSeconds(1), new ParameterConfiguration { Name = "LAeq" });
+        plot.RemoveSeries("LAeq!X!_1");
+        Assert.That(plot.Series, Is.Empty);
+        Assert.DoesNotThrow(() => plot.ShowCompressedArea = true);
     }
 }

@@ -1180,9 +1180,11 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
         {
             lock (SyncRoot)
             {
-                // Loops until no match is left, so duplicates sharing the suffix are removed too.
+                // Loops until no match is left, so duplicates sharing the suffix are removed too;
+                // matched as SeriesExists does.
                 while (SeriesExists(identifier))
-                    Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier)));
+                    Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier) &&
+                                                             (identifier.Contains("CPB") || !((string)x.Tag).Contains("CPB"))));
                 RecalculateExtremes();
             }
             if (updatePlot)

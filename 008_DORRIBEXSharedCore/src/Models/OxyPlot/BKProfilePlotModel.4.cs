@@ -493,10 +493,14 @@ public partial class BKProfilePlotModel : BKPlotModel
     {
         lock (SyncRoot)
         {
-            // Removes every series whose tag ends with the identifier, including its band, since
-            // SeriesExists matches by suffix too.
+            // Removes every series whose tag ends with the identifier, matched as SeriesExists
+            // does, and then its band.
             while (SeriesExists(identifier))
-                Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier)));
+                Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier) &&
+                                                         (identifier.Contains("CPB") || !((string)x.Tag).Contains("CPB"))));
+            while (SeriesExists(identifier + CompressedAreaString))
+                Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier + CompressedAreaString) &&
+                                                         ((identifier + CompressedAreaString).Contains("CPB") || !((string)x.Tag).Contains("CPB"))));
 
             if (updatePlot) InvalidatePlot(true);
             RecalculateExtremes();
