@@ -160,7 +160,7 @@ public partial class BKProfilePlotModel : BKPlotModel
 
             // The lookup uses EndsWith, unlike the Contains matching in ValuesOutsideRange. The
             // first series matched is the one returned.
-            return Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier));
+            return Series.FirstOrDefault(x => (string)x.Tag != null && ((string)x.Tag).EndsWith(identifier));
         }
     }
 
