@@ -391,6 +391,8 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                     return null;
 
                 BKStepAreaSeries s = DataSeries.FirstOrDefault(x => (string)x.Tag != null && ((string)x.Tag).Contains(identifier));
+                if (s == null)
+                    return null;
 
                 if (s.YAxis is LogarithmicAxis axi)
                     return axi;
