@@ -161,9 +161,16 @@ public class BKStepAreaSeries : LineSeries
                 // Split the line points to allow separate colouring of the vertical lines
                 var horizontalLinePoints = new List<ScreenPoint>();
                 var verticalLinePoints = new List<ScreenPoint>();
-                // Step points alternate horizontal and vertical edges: pair (ii, ii+1) is a tread
+                // Step points alternate horizontal and vertical edges; when the list opens with a
+                // riser (same X), that riser is taken first so pair (ii, ii+1) is a tread
                 // and (ii+1, ii+2) a riser.
-                for (int ii = 0; ii + 2 < linePoints.Count; ii += 2)
+                var start = linePoints.Count > 1 && linePoints[0].X.Equals(linePoints[1].X) ? 1 : 0;
+                if (start == 1)
+                {
+                    verticalLinePoints.Add(linePoints[0]);
+                    verticalLinePoints.Add(linePoints[1]);
+                }
+                for (int ii = start; ii + 2 < linePoints.Count; ii += 2)
                 {
                     horizontalLinePoints.Add(linePoints[ii]);
                     horizontalLinePoints.Add(linePoints[ii + 1]);
@@ -172,7 +179,7 @@ public class BKStepAreaSeries : LineSeries
                 }
 
                 // The loop stops before the last pair, so the closing tread is added here.
-                if (linePoints.Count > 1)
+                if (linePoints.Count > 1 && (linePoints.Count - start) % 2 == 0)
                 {
                     horizontalLinePoints.Add(linePoints[linePoints.Count - 2]);
                     horizontalLinePoints.Add(linePoints[linePoints.Count - 1]);
