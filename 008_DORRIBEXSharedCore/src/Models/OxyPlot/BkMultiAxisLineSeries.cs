@@ -76,13 +76,13 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
         }
 
         /// <summary>
-        /// Min and Max throw on an empty sequence, so at least one Y axis must be visible. YAxes is
-        /// never null, which means the fallback to YAxis is not reached.
+        /// Min and Max over nullable values give null on an empty sequence, so when no Y axis is
+        /// visible the clip falls back to YAxis.
         /// </summary>
         private OxyRect GetMultiAxisClippingRectangle()
         {
-            double minY = YAxes?.Where(a => a.IsAxisVisible).Min(axis => axis.ScreenMin.Y) ?? YAxis.ScreenMin.Y;
-            double maxY = YAxes?.Where(a => a.IsAxisVisible).Max(axis => axis.ScreenMax.Y) ?? YAxis.ScreenMax.Y;
+            double minY = YAxes?.Where(a => a.IsAxisVisible).Min(axis => (double?)axis.ScreenMin.Y) ?? YAxis.ScreenMin.Y;
+            double maxY = YAxes?.Where(a => a.IsAxisVisible).Max(axis => (double?)axis.ScreenMax.Y) ?? YAxis.ScreenMax.Y;
             return OxyRect.Create(XAxis.ScreenMin.X, minY, XAxis.ScreenMax.X, maxY);
         }
 
