@@ -35,14 +35,14 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             if (Math.Abs(RoundingRadius) < 0.01)
             {
                 // An exact multiple of 90 degrees keeps the box axis aligned, so it can be drawn
-                // as a rectangle from corner 0 to corner 2.
+                // as a rectangle from corner 0 to the lower right corner.
                 if (!(TextRotation % 90).Equals(0))
                     rc.DrawPolygon(ActualBounds, Background, Stroke, StrokeThickness);
                 else
                 {
                     // Corner 2 is the lower right point only for Left alignment; for Center and
                     // Right that slot holds a point on the polygon's edge.
-                    var screenRectangle = new OxyRect(ActualBounds[0], ActualBounds[2]);
+                    var screenRectangle = new OxyRect(ActualBounds[0], ActualBounds[textHorizontalAlignment == HorizontalAlignment.Left ? 2 : 5]);
                     rc.DrawRectangle(screenRectangle, Background, Stroke, StrokeThickness);
                 }
             }
