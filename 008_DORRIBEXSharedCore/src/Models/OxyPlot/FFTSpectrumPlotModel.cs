@@ -1152,10 +1152,9 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 }
 
                 // Adds harmonic lines the existing ones did not cover. Tags continue from
-                // tagCounter, which starts at 2 for the 2nd harmonic. The loop condition compares
-                // the tag to NoOfHarmonics rather than counting remaining lines the way
-                // AddHarmonics does.
-                while (tagCounter < NoOfHarmonics && cvk <= BandsAxis.Maximum)
+                // tagCounter, which starts at 2 for the 2nd harmonic. The loop condition counts
+                // the remaining lines the way AddHarmonics does.
+                while (noOfHarmonics > 0 && cvk <= BandsAxis.Maximum)
                 {
                     LineAnnotation lineAnnotation = new LineAnnotation
                     {
@@ -1182,6 +1181,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                     lineAnnotation.TouchCompleted += CursorTouchCompleted;
                     cvk += cursorValue;
                     tagCounter++;
+                    noOfHarmonics--;
                 }
 
                 InvalidatePlot(false);
@@ -1426,10 +1426,10 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                     double start = rangeStart < firstIndex ? firstIndex : rangeStart;
                     double end = rangeEnd > spectrum.Frequencies.Last() ? spectrum.Frequencies.Last() : rangeEnd;
 
-                    // Loops to Magnitude.Length inclusive, but only indices below
+                    // Loops to Magnitude.Length exclusive, and only indices below
                     // Frequencies.Length are plotted, so points stop at whichever array is
                     // shorter.
-                    for (var i = firstIndex; i <= spectrum.Magnitude.Length; i++)
+                    for (var i = firstIndex; i < spectrum.Magnitude.Length; i++)
                     {
                         if (i < spectrum.Frequencies.Length)
                             lineSerie.Points.Add(new DataPoint(spectrum.Frequencies[i], spectrum.Magnitude[i]));
@@ -1753,6 +1753,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                 }
 
                 HandleTouchDeltaEvent?.Invoke(sender, e);
+                if (!_draggingSpecialCursor && !IsCursorAnnotationHit(e)) return;
             }
 
             // If you have your finger on a harmonic cursor we must use the OxyPlot.Annotations handling
