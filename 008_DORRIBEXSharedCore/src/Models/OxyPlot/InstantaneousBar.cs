@@ -267,6 +267,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             var transformedValue = UseEngineeringUnit ? GeneralHelper.ToEngineeringUnit(value) : value;
             value1.Value = transformedValue;
 
+            lock (SyncRoot)
             if (UseEngineeringUnit)
             {
                 if (double.IsNaN(value) || transformedValue == 0d)
@@ -286,8 +287,13 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
                     {
                         await Task.Delay(100).ConfigureAwait(false);
 
+                        lock (SyncRoot)
                         try
                         {
+                            // After a reset there is no range yet, so the forced rescale waits
+                            // for the next reading.
+                            if (_valueMin > _valueMax)
+                                return;
                             if (_vibrationAxis.IsAxisVisible)
                             {
                                 // Adds a 10% margin on each side. Example: min 2, max 12 gives a
