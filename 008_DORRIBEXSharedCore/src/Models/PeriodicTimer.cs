@@ -51,7 +51,7 @@ namespace DORRIBEX.Shared.Core.Models
             try
             {
                 await Task.Delay(_dueTime).ConfigureAwait(false);
-                while (_task != null && !_task.IsCanceled)
+                while (!_cancellationSource.IsCancellationRequested)
                 {
                     var startTime = DateTime.Now;
 
@@ -74,6 +74,10 @@ namespace DORRIBEX.Shared.Core.Models
                 }
             }
             catch (OperationCanceledException) { }
+            catch (Exception ex)
+            {
+                Mvx.IoCProvider.Resolve<ILogger>().LogError("PeriodicTimer: PeriodicTimer failed with message ex: {0}", ex.ToString());
+            }
             finally
             {
                 IsRunning = false;
