@@ -313,16 +313,18 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         if (Standard == SuppStd.NEN || Standard == SuppStd.NEN2006 || Standard == SuppStd.BREW ||
                             Standard == SuppStd.ISO16283 || Standard == SuppStd.ISO16283LF)
                         {
+                            if (t2 > 0)
                             if (Standard == SuppStd.NEN || Standard == SuppStd.NEN2006 || Standard == SuppStd.ISO16283 || Standard == SuppStd.ISO16283LF)
                             {
                                 R_Result[i] = (short)(-Log10(ResValue / t2));
                             }
                             else R_Result[i] = (short)(ResValue / t2);
 
-                            // Averaging standards replace the band status with the flags gathered
-                            // while accumulating. These include the DATAPRESENT set above, and
-                            // they include no flags from positions that did not qualify.
-                            R_Status[i] = StatusAndAccu;
+                            // Averaging standards replace the status of a band without a MANUAL
+                            // result with the flags gathered while accumulating. These include the
+                            // DATAPRESENT set above, and they include no flags from positions that
+                            // did not qualify.
+                            if ((R_Status[i] & CalculationSupport.MANUAL) == 0) R_Status[i] = StatusAndAccu;
 
                             t2 = 0;
                             ResValue = 0;
@@ -422,10 +424,9 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 // from band 3 and results from band 1 give offset 2.
                 short offset = (short)(Weight_Start_Index - Res_Start_Index);
 
-                // This guard checks only the lower bound and the item count. The later test
-                // against Res_Stop_Index also requires the weighting range to lie inside the
-                // result range.
-                if (offset < 0 || nItem > pRes_Curve.Length)
+                // This guard checks the lower bound, the item count and that the weighting range
+                // ends inside the result range. The later test repeats the range requirement.
+                if (offset < 0 || nItem > pRes_Curve.Length || Res_Stop_Index < Weight_Stop_Index)
                 { pSingleValue = -32768; return; }
 
                 // The overall status and every band in the range must carry DATAPRESENT. The AND
@@ -459,7 +460,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 short nItem = (short)(Weight_Stop_Index - Weight_Start_Index + 1);
                 short offset = (short)(Weight_Start_Index - Res_Start_Index);
 
-                if (offset < 0 || nItem > pRes_Curve.Length)
+                if (offset < 0 || nItem > pRes_Curve.Length || Res_Stop_Index < Weight_Stop_Index)
                 { pSingleValue = -32768; return; }
 
                 long checkResult = CalculationSupport.Get(Res_PosStatus, CalculationSupport.DATAPRESENT);
