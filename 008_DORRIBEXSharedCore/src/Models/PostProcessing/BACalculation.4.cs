@@ -51,7 +51,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 bolTest = CalculationSupport.Get(Res_PosStatus, CalculationSupport.DATAPRESENT);
 		        // Every band in the weighting range, plus the result as a whole, must carry
 		        // DATAPRESENT. A single missing band leaves the outputs at Int16.MinValue.
-		        for ( i=0; i<nBands; i++)
+		        for ( i=0; (Res_Start_BandIndex<= Weight_Start_BandIndex) && (Res_Stop_BandIndex>= Weight_Stop_BandIndex) && i<nBands; i++)
                     bolTest &= CalculationSupport.Get(pRes_Status[i+Res_Weight_offset], CalculationSupport.DATAPRESENT);
 		        if ((bolTest != 0) && 
                     (Res_Start_BandIndex<= Weight_Start_BandIndex) && 
@@ -137,7 +137,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 nBands = (short)(Weight_Stop_Index - Weight_Start_Index + 1);
                 Res_Weight_offset = (short)(Weight_Start_Index - Res_Start_Index);
                 bolTest = CalculationSupport.Get(Res_PosStatus, CalculationSupport.DATAPRESENT);
-                for (i=0; i<nBands; ++i)
+                for (i=0; (Res_Start_Index<= Weight_Start_Index) && (Res_Stop_Index>= Weight_Stop_Index) && i<nBands; ++i)
                     bolTest &= CalculationSupport.Get(pRes_Status[i+Res_Weight_offset], CalculationSupport.DATAPRESENT);
                 if ((bolTest != 0) && 
                     (Res_Start_Index<= Weight_Start_Index) && 
@@ -276,7 +276,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     short nBands_125Hz=(short)(18);
 
                     bolTest = CalculationSupport.Get(Res_PosStatus, CalculationSupport.DATAPRESENT);
-                    for ( j=0; j<nBands_125Hz; ++j)
+                    for ( j=0; (Res_Start_BandIndex<= 20) && (Res_Stop_BandIndex>= 37) && j<nBands_125Hz; ++j)
                         bolTest &= CalculationSupport.Get(pRes_Status[j+Res_Weight_Offset_125Hz], CalculationSupport.DATAPRESENT);
                     if ((bolTest != 0) && 
                         (Res_Start_BandIndex<= 20) && 
