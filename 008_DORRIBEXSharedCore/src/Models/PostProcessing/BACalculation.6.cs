@@ -319,13 +319,14 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
                         if (Standard == SuppStd.NEN2006 || Standard == SuppStd.ISO16283)
                         {
+                            if (I_1 > 0 && (L_Status[j] & CalculationSupport.MANUAL) == 0)
                             {
-                                // I_1 can be 0 when no position gave data. The division then has
-                                // no finite result, so the energy mean here assumes at least one
-                                // position was added. The sums are reset for the next band.
+                                // The energy mean is taken only when at least one position was
+                                // added and the band is not marked MANUAL. The sums are reset for
+                                // the next band.
                                 L_Result[j] = (short)Log10(EnergyAvSum / I_1);
-                                // This replaces every flag of the band, MANUAL included, with the
-                                // flags gathered from the positions that were added.
+                                // This replaces the flags of the band with the flags gathered
+                                // from the positions that were added.
                                 L_Status[j] = BAstatus_OR;
 
                                 I_1 = 0;
@@ -424,7 +425,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         FreqOffset = 7 - StartFreqIndex;
 
                         var is_heavy_floor_cover = CalculationSupport.Get(L_PosStatus, CalculationSupport.DATAPRESENT);
-                        for (i = 0; i < 5; ++i)
+                        if (StartFreqIndex > 7 || StartFreqIndex + NBandsAves <= 11) is_heavy_floor_cover = 0;
+                        for (i = 0; i < 5 && is_heavy_floor_cover != 0; ++i)
                             is_heavy_floor_cover &= CalculationSupport.Get(L_Status[i + FreqOffset], CalculationSupport.DATAPRESENT);
 
                         if (is_heavy_floor_cover != 0)
@@ -470,6 +472,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 short i;
                 short N = Convert.ToInt16(Weight_Stop_Index - Weight_Start_Index + 1);
                 short a = Convert.ToInt16(Weight_Start_Index - Res_Start_Index);  // Weight_500Hz_BandIndex - offset to Start Index of Detection curve.	--> Detection curve array index = Weightind_index - a + i;
+
+                if (Weight_Start_Index < Res_Start_Index || Weight_Stop_Index > Res_Stop_Index) return;
 
                 long flags = CalculationSupport.Get(Res_PosStatus, CalculationSupport.DATAPRESENT);
                 // Every band in the weighting range must carry DATAPRESENT. One band without it
