@@ -370,7 +370,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         pRef_Curve_Start_BandIndex = 21;
                         pRef_Curve_Stop_BandIndex = 36;
 
-                        Calc_OITC(pResult_Curve, pRef_Curve_Start_BandIndex, pRef_Curve_Stop_BandIndex, ASTM_FacadeWeightCurveThirdOct, out pSingleValue);
+                        Calc_OITC(pResult_Curve, Result_Curve_Start_BandIndex, pRef_Curve_Start_BandIndex, pRef_Curve_Stop_BandIndex, ASTM_FacadeWeightCurveThirdOct, out pSingleValue);
                         break;
 
                     default:
@@ -452,7 +452,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
                 // Below 700, the given Svg is replaced by an area derived from the total volume
                 // and T0, and Svg itself only acts as the nonzero gate for entries.
-                if (Svg < 700u) S_eff = 0.16 * Sum_Nenner / (2.5 * T0);
+                if (Svg < 700u) S_eff = 0.16 * Sum_Nenner / (2.5 * (T0 / 100.0));
                 else S_eff = Svg;
 
                 for (i = 0; i < Length_of_Arrays; i++)
@@ -507,10 +507,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             }
 
             /// <summary>
-            /// Levels and weights are in hundredths of a dB. Bands holding -32768 are skipped, and
-            /// if no band contributes, the result stays -32768.
+            /// Levels and weights are in hundredths of a dB. pRes_Curve starts at band
+            /// Res_Start_BandIndex. Bands holding -32768 or outside the curve are skipped, and if no
+            /// band contributes, the result stays -32768.
             /// </summary>
-            void Calc_OITC(short[] pRes_Curve, short Weight_Start_BandIndex, short Weight_Stop_BandIndex, short[] pWeightCurve, out short pSingleValue)
+            void Calc_OITC(short[] pRes_Curve, short Res_Start_BandIndex, short Weight_Start_BandIndex, short Weight_Stop_BandIndex, short[] pWeightCurve, out short pSingleValue)
             {
                 pSingleValue = -32768;
                 double SummeA = 0;
@@ -518,8 +519,9 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 int num_of_bands = Weight_Stop_BandIndex - Weight_Start_BandIndex + 1;
                 for (short i = 0; i < num_of_bands; i++)
                 {
-                    if (pRes_Curve[i] == -32768) continue;
-                    SummeA = SummeA + System.Math.Pow(10.0, (pWeightCurve[i] - pRes_Curve[i]) / 1000.0);
+                    int k = Weight_Start_BandIndex - Res_Start_BandIndex + i;
+                    if (k < 0 || k >= pRes_Curve.Length || pRes_Curve[k] == -32768) continue;
+                    SummeA = SummeA + System.Math.Pow(10.0, (pWeightCurve[i] - pRes_Curve[k]) / 1000.0);
                 }
 
                 if (SummeA > 0)
