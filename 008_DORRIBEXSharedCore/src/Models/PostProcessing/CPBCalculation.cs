@@ -547,7 +547,7 @@ public class CPBCalculation {
         else if (frac < -.49999999 && frac > -0.50000001)
             intvalue = ((int)value) - 1;
         else
-            intvalue = (int)Math.Round(value, 1);
+            intvalue = (int)Math.Round(value);
 
         return intvalue;
     }
