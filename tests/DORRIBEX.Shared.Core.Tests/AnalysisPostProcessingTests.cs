@@ -58,6 +58,20 @@ public class AnalysisPostProcessingTests
     }
 
     [Test]
+    public void OverRangeCountsShareTheRebuiltTotal()
+    {
+        // counters added without their total (0): 10 s over range and 10 s at 40 dB, so L90 lies in the 40 dB class
+        var setup = new PostProcessingParameter("LN$LN$Percentile$9000$");
+        var statistics = new StatisticsFunction(new ParameterConfiguration { Name = "StatisticCounters" }, "StatisticCounters", [1000, 9000], 1);
+        var l90 = new CustomPercentileFunction(setup.CreateParameterConfiguration(new ParameterConfiguration { Name = "LN1" }), setup.PersistedName, (short)(setup.Percentile * 100), statistics);
+        var counters = new int[653];
+        counters[(40 * 100 + 1220) / 20] = 10;
+        counters[652] = 10;
+        statistics.Add(counters, 20, Core.Start.UtcDateTime);
+        Assert.That(l90.Result(), Is.EqualTo(40.04f).Within(0.005f)); // 2 of the class's 10 counts above the 90 % point
+    }
+
+    [Test]
     public void ParametersAddedOneByOneInTheEditor_AreAllReadBackWhenTheProjectIsOpenedAgain()
     {
         var ioc = Mvx.IoCProvider;

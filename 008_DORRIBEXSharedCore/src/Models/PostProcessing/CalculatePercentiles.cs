@@ -73,7 +73,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             if (totalCounter == 0)
             {
                 // A zero total means the total counter is not maintained, so it is rebuilt from
-                // the level classes alone.
+                // the level classes and the over-range counter.
+                totalCounter = overRangeCounter;
                 for (int i = noLevelCounters - 1; i >= 0; i--)
                 {
                     totalCounter += levelCounters[offset + i];
