@@ -152,7 +152,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 return double.NaN;
 
             // Divisor applied to the summed bins in every scaling.
-            double avgFactor = 1.5;
+            double avgFactor = noiseBandwidth;
 
             bool isSoundPressure = scaling is FFTYScalings.PWR or FFTYScalings.PSD or FFTYScalings.ESD;
             // Density scalings are multiplied back to power per bin with noiseBandwidth·Bandwidth.
