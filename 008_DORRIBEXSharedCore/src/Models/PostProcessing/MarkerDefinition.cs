@@ -75,7 +75,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             if (StartTime != DateTime.MinValue)
             {
                 // The stored time is taken as UTC, so the offset is always zero whatever its Kind.
-                marker.StartDateTimeOffset = new DateTimeOffset(StartTime, TimeSpan.Zero);
+                marker.StartDateTimeOffset = new DateTimeOffset(DateTime.SpecifyKind(StartTime, DateTimeKind.Unspecified), TimeSpan.Zero);
                 // The high-resolution time is set to the same value so both start fields agree.
                 marker.StartDateTimeOffsetHighRes = marker.StartDateTimeOffset;
             }
@@ -84,7 +84,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             {
                 // Same rule as the start time: a MinValue end time is skipped, otherwise both end
                 // fields get the UTC value.
-                marker.EndDateTimeOffset = new DateTimeOffset(EndTime, TimeSpan.Zero);
+                marker.EndDateTimeOffset = new DateTimeOffset(DateTime.SpecifyKind(EndTime, DateTimeKind.Unspecified), TimeSpan.Zero);
                 marker.EndDateTimeOffsetHighRes = marker.EndDateTimeOffset;
             }
 
