@@ -58,6 +58,13 @@ public class AnalysisPostProcessingTests
     }
 
     [Test]
+    public void StoredPercentileKeyIsWrittenBackUnchanged()
+    {
+        // LAF95.1 as the project stores it; a save after loading must not turn it into 9509
+        Assert.That(new PostProcessingParameter("LN$LN$Percentile$9510$").PersistedName, Is.EqualTo("LN$LN$Percentile$9510$"));
+    }
+
+    [Test]
     public void OverRangeCountsShareTheRebuiltTotal()
     {
         // counters added without their total (0): 10 s over range and 10 s at 40 dB, so L90 lies in the 40 dB class

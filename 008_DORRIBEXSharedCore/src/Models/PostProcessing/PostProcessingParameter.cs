@@ -103,7 +103,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 ParameterName = parts[1];
                 PostProcessingParameterType = PostProcessingTypes.Percentile;
                 // The key holds the percentile times 100, for example "9500" becomes 95.0.
-                Percentile = (int)(int.Parse(parts[3])) / 100f;
+                Percentile = (int)(int.Parse(parts[3])) / 100.0;
             }
 
             // Lden
@@ -300,8 +300,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 _parameterName = "LN";
                 Name = ParameterName + (Percentile < 10 ? " " : "") + Percentile.ToString("f1");
                 Name2 = "";
-                // The percentile is written times 100 and truncated, so 95.5 becomes "9550".
-                PersistedName = $"LN${ParameterName}${PostProcessingParameterType}${(int)(Percentile * 100)}$";
+                // The percentile is written times 100 and rounded, so 95.5 becomes "9550".
+                PersistedName = $"LN${ParameterName}${PostProcessingParameterType}${(int)System.Math.Round(Percentile * 100, 0, MidpointRounding.AwayFromZero)}$";
             }
             else if (PostProcessingParameterType == PostProcessingTypes.Lden)
             {
