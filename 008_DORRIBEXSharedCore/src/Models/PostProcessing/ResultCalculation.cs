@@ -1561,7 +1561,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 if (SourceNumberToShow != 0 || project.CurrentTestType == BACalculation.SuppTask.Impact)
                 {
                     LXLF_PosStatus1 = 0;
-                    for (int i = 0; i < LXLF_PosStatus.Length; i++)
+                    for (int i = 0; i < project.CurrentPartition.FrequencyRange.NoOfLFBands; i++)
                     {
                         Lx_Status[0][i] |= LXLF_PosStatus[0][i];
                         LXLF_PosStatus1 |= LXLF_PosStatus[0][i];
