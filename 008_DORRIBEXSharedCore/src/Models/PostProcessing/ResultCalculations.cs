@@ -154,7 +154,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 
                 // minBc is passed by ref and may be changed. If the standard's required bandwidth
                 // differs from the partition's starting bandwidth, the check fails.
-                BACalculation.GetMinimumFrequencyRange(standard, project.CurrentTestType, project.CurrentFunction, ref minBc, ref range, ref minDelta, ref minBf, ref maxBf);
+                BACalculation.GetMinimumFrequencyRange(standard, partition.TestType, project.CurrentFunction, ref minBc, ref range, ref minDelta, ref minBf, ref maxBf);
                 if (actBc != minBc)
                 {
                     ok = false;
@@ -163,7 +163,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 // Limit checks apply only when display frequencies are not allowed. The displayed
                 // bottom band must not lie above the required lowest band, and the displayed top
                 // band must not lie below the required highest band.
-                if (!partitionFrequencyRange!.AllowDisplayFrequencies)
+                if (!(partitionFrequencyRange?.AllowDisplayFrequencies ?? project.AppSetup.AllowDisplayFrequencies))
                 {
                     if (GetFrequencyFromString(FrequencyRangeSettingsViewModel.BottomFrequencyString(bandwidthDelta, bottomFrequency, project.AppSetup.Standard)) > GetFrequencyFromString(minBf))
                         ok = false;
@@ -206,8 +206,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
                                 break;
                             default:
-                                ok = project?.Partitions
-                                         ?.Any(c => c.FrequencyRange?.ExtendFrequencyRange ?? false) ??
+                                ok = (project?.Partitions
+                                         ?.Any(c => c.FrequencyRange?.ExtendFrequencyRange ?? false) ?? false) ||
                                      project.AppSetup.ExtendFrequencyRange;
                                 break;
                         }
