@@ -491,6 +491,10 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                                     // The first completed decay stays in decayOutputTemp as the
                                     // accumulator. Later decays are recorded into the input buffer
                                     // and merged by EnsammbleAveraging.
+                                    if (preRecordingFull && preRecordingRead != 0)
+                                    {
+                                        ReshufflePreRecording();
+                                    }
                                     multibuffer = ensembleAveragingInputBuffer;
                                     ensembleAveragingCount = 1;
                                 }
@@ -662,9 +666,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             // the ring becomes chronological. The oldest part moves to the front, and the
             // shuffleBuffer holds the wrapped-around head.
             short[] shuffleBuffer = new short[preRecordingRead];
-            int i = 0, j, k, m;
+            int lineMin = updateSingleFrequencyBand ? SingleFrequencyBandToCopy : 0;
+            int lineMax = updateSingleFrequencyBand ? SingleFrequencyBandToCopy + 1 : noSpectralLines;
+            int i = maxDecayLength * lineMin, j, k, m;
             int noInDecay = noPreRecordings - preRecordingRead;
-            for (int line = 0; line < noSpectralLines; line++)
+            for (int line = lineMin; line < lineMax; line++)
             {
                 j = decayHeaderLength + i;
                 for (int n = 0; n < preRecordingRead; n++) shuffleBuffer[n] = multibuffer[n + j];
