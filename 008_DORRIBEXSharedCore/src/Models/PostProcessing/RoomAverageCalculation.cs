@@ -550,8 +550,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             int index = 0;
             double[] standardDeviationLimit = new double[18];
             // Each bracket picks a row of both tables and turns the volume into an offset from the
-            // bracket's lower bound, which the slope row scales. Volumes of 250 or more match no
-            // bracket and keep index 0 with the volume unchanged.
+            // bracket's lower bound, which the slope row scales. Volumes of 250 or more use the
+            // last row of the tabulated values, which has no slope.
             if (volume < 15.0)
             {
                 index = 0;
@@ -577,13 +577,18 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 index = 4;
                 volume -= 100.0;
             }
+            else
+            {
+                index = 5;
+                volume = 0.0;
+            }
 
             for (int i = 0; i < standardDeviationLimit.Length; i++)
             {
                 // The limit is three times the tabulated value (in hundredths) plus the slope
                 // times the volume above the bracket's lower bound. For example, at 40 m³ index 2
                 // is used with volume 10, so band 0 gets 3 * 350 + 10 * -1.3 = 1037.
-                standardDeviationLimit[i] = 3 * theoreticalStandardDeviations[index][i] + volume * slopeStandardDeviations[index][i];
+                standardDeviationLimit[i] = 3 * theoreticalStandardDeviations[index][i] + (index < slopeStandardDeviations.Length ? volume * slopeStandardDeviations[index][i] : 0.0);
             }
 
             int firstBand = axisDescriptor.FirstValue;
