@@ -343,7 +343,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             // averaged header is moved back by the gap.
             int deltaDetection = 0;
             if (delayB > delayA)
-                deltaDetection = decayB[7] - delayA;
+                deltaDetection = delayB - delayA;
             // Merges the new curve into decayB, updating its length, ensemble count and delay by
             // reference.
             reverberation.EnsembleAveragingPositions(noSpectralLines, headerLength, decayLengthA, noEnsembleAveragesA, levelA,
