@@ -241,7 +241,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             {
                 Marker marker = measurement.Markers.FirstOrDefault(m => m.MarkerType == BKMarkerType.TotalMinusExclude);
                 spectrum = marker.RangeFunctions.FirstOrDefault(x => x is LAeqDoseAddFunction)?.ResultCPBSpectrum();
-                value = CalculateLAeq(spectrum.Values);
+                value = CalculateLAeq(spectrum?.Values);
             }
             else
             {
