@@ -73,10 +73,10 @@ namespace DORRIBEX.Shared.Core.Models
         {
             switch (description.FunctionType)
             {
-                case FunctionType.MaxPeak:
                 case FunctionType.MaxPeakDoseAdd:
                     return new DoseAddFunction(description, name);
                 case FunctionType.Max:
+                case FunctionType.MaxPeak:
                 case FunctionType.MaxPeak2:
                     return new MaxFunction(description, name);
                 case FunctionType.Min:
@@ -1085,13 +1085,13 @@ namespace DORRIBEX.Shared.Core.Models
        }
 
        /// <summary>
-       /// Matches by prefix LN1, LN2, ... in index order, so LN1 also matches names such as LN10
-       /// before reaching index 9.
+       /// Matches by prefix LN1, LN2, ... from the highest index down, so names such as LN10
+       /// reach index 9 before LN1 is tried.
        /// </summary>
        public float ResultPercentile(string percentileName)
        {
            var result = this.ResultLNVector();
-           for (int i = 0; i < result.Count(); i++)
+           for (int i = result.Count() - 1; i >= 0; i--)
             {
                 string percentileI = $"LN{i + 1}";
                 if (percentileName.StartsWith(percentileI))
