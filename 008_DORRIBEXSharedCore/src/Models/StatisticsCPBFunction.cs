@@ -100,7 +100,7 @@ namespace DORRIBEX.Shared.Core.Models
                 LowerPercentileSpectrum[i] = new CPBSpectrum
                 {
                     AxisDescriptor = new AxisDescriptor(Description.AxisConfiguration.AxisDescriptor.AxisType, Description.AxisConfiguration.FirstValue, Description.AxisConfiguration.NoOfFractions, Description.AxisConfiguration.Length, false),
-                    Values = LowerSpectrum,
+                    Values = (float[])LowerSpectrum.Clone(),
                     LocalName = Description.LocalName,
                     ParameterName = Description.Name,
                     BBParameters = new List<BroadbandValue>()
@@ -109,7 +109,7 @@ namespace DORRIBEX.Shared.Core.Models
                 {
                     AxisDescriptor =
                         new AxisDescriptor(Description.AxisConfiguration.AxisDescriptor.AxisType, Description.AxisConfiguration.FirstValue, Description.AxisConfiguration.NoOfFractions, Description.AxisConfiguration.Length, false),
-                    Values = UpperSpectrum,
+                    Values = (float[])UpperSpectrum.Clone(),
                     LocalName = Description.LocalName,
                     ParameterName = Description.Name,
                     BBParameters = new List<BroadbandValue>()
