@@ -106,7 +106,7 @@ namespace DORRIBEX.Shared.Core.Services
                 return new List<Annotation>();
 
 
-            var paths = GetFilesIn(path).Where(p => !AllExtensions.Any(p.EndsWith));
+            var paths = GetFilesIn(path).Where(p => !AllExtensions.Any(p.EndsWith) && !p.EndsWith(GetExtensionFromType(AnnotationType.Markers)));
             // All files are read at once; one failed read faults the whole WhenAll.
             var tasks = paths.Select(async p => await LoadFileAndDeserialize(p));
 
@@ -133,7 +133,7 @@ namespace DORRIBEX.Shared.Core.Services
             var tasks = from p in paths
 
                         let fileName = Path.GetFileNameWithoutExtension(p)
-                        where annotationNames.Contains(fileName) && AllExtensions.Any(p.EndsWith) == false
+                        where annotationNames.Contains(fileName) && AllExtensions.Any(p.EndsWith) == false && !p.EndsWith(GetExtensionFromType(AnnotationType.Markers))
                         select LoadFileAndDeserialize(p);
             var annotations = await Task.WhenAll(tasks).ConfigureAwait(false);
             return annotations;
@@ -192,10 +192,9 @@ namespace DORRIBEX.Shared.Core.Services
                 foreach (var p in paths)
                 {
                     var annotationGuidString = Path.GetFileNameWithoutExtension(p);
-                    // Guid.Parse throws on any file in the folder whose name is not a Guid, such
-                    // as a voice file with a numeric name.
-                    var annotationGuid = Guid.Parse(annotationGuidString);
-                    if (annotationGuid != annotationId)
+                    // Files in the folder whose name is not a Guid, such as a voice file with a
+                    // numeric name, are skipped.
+                    if (!Guid.TryParse(annotationGuidString, out var annotationGuid) || annotationGuid != annotationId)
                         continue;
 
                     var annotation = await LoadFileAndDeserialize(p).ConfigureAwait(false);
@@ -339,8 +338,8 @@ namespace DORRIBEX.Shared.Core.Services
         }
 
         /// <summary>
-        /// A new array is built on every access; Markers is not included, so ".peltavel" files count as
-        /// metadata in the loaders.
+        /// A new array is built on every access; Markers is not included, so the metadata loaders skip
+        /// ".peltavel" files separately.
         /// </summary>
         public static string[] AllExtensions => new[]
         {
