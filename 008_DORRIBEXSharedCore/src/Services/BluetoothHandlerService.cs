@@ -132,11 +132,11 @@ public class BluetoothHandlerService : IBluetoothHandlerService
     }
 
     /// <summary>
-    /// This task is created but never started, so awaiting it without an override never completes.
+    /// Returns a completed task with an empty list when not overridden.
     /// </summary>
     public virtual Task<string[]> GetSsidListAsync()
     {
-        return new Task<string[]>(() => []);
+        return Task.FromResult(Array.Empty<string>());
     }
 
     public virtual void CurrentGetNetworks()
@@ -144,11 +144,11 @@ public class BluetoothHandlerService : IBluetoothHandlerService
     }
 
     /// <summary>
-    /// Not started, like GetSsidListAsync; an override must supply a running task.
+    /// Returns a completed task with false when not overridden.
     /// </summary>
     public virtual Task<bool> IsDeviceFoundAsync(string deviceID, CancellationToken token)
     {
-        return new Task<bool>(() => false);
+        return Task.FromResult(false);
     }
 
     public virtual Task ReconnectInstrumentAsync(string deviceID, int delay, CancellationToken token)
@@ -157,11 +157,11 @@ public class BluetoothHandlerService : IBluetoothHandlerService
     }
 
     /// <summary>
-    /// Not started, so awaiting it without an override never completes.
+    /// Returns a completed task with an empty string when not overridden.
     /// </summary>
     public virtual Task<string> GetWiFiPasswordAsync(string ssid)
     {
-        return new Task<string>(() => string.Empty);
+        return Task.FromResult(string.Empty);
     }
 
     public virtual void RemoveUserDialog()
@@ -170,7 +170,7 @@ public class BluetoothHandlerService : IBluetoothHandlerService
 
     public virtual Task<bool> SetHotspotPasswordAsync(string newPassword)
     {
-        return new Task<bool>(() => false);
+        return Task.FromResult(false);
     }
 
     /// <summary>

@@ -881,14 +881,13 @@ namespace DORRIBEX.Shared.Core.Services
 
         public virtual Task<string> PrepareProjectForTransferAsync(IProject project, string password, string destinationFileName, object task)
         {
-            // The returned Task is never started, so awaiting it in this base class never
-            // completes; derived classes are expected to override it.
-            return new Task<string>(() => string.Empty);
+            // This base class packs nothing: the empty path tells the caller that no file was made.
+            return Task.FromResult(string.Empty);
         }
 
         public virtual Task<string> PrepareProjectForTransferAsync(string projectPath, string password, string destinationFileName)
         {
-            return new Task<string>(() => string.Empty);
+            return Task.FromResult(string.Empty);
         }
 
         public virtual bool HasInternetConnection { get; }
