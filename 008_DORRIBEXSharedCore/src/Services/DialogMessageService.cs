@@ -111,8 +111,10 @@ public class DialogMessageService : IDialogMessageService
                     OnAction = () =>
                     {
                         // The callback runs first, then the dialog handle and callback are cleared
-                        // so the answer is reported once.
+                        // so the answer is reported once, unless the callback opened another dialog.
+                        var shown = TriggerDisposable;
                         _action?.Invoke(true);
+                        if (TriggerDisposable != shown) return;
                         TriggerDisposable?.Dispose();
                         TriggerDisposable = null;
                         _action = null;
@@ -130,7 +132,9 @@ public class DialogMessageService : IDialogMessageService
                     Title = Title,
                     OnAction = result =>
                     {
+                        var shown = TriggerDisposable;
                         _action?.Invoke(result);
+                        if (TriggerDisposable != shown) return;
                         TriggerDisposable?.Dispose();
                         TriggerDisposable = null;
                         _action = null;
