@@ -369,10 +369,10 @@ namespace DORRIBEX.Shared.Core.Services
                     if (FFTAverage == FFTAverages.ExponentialFast || FFTAverage == FFTAverages.ExponentialSlow)
                     {
                         // Exponential mode splits the buffer into blocks and blends each into the
-                        // running average; a remainder shorter than a block throws when sliced,
-                        // and the catch below swallows it.
+                        // running average; a remainder shorter than a block is kept for the next
+                        // packet.
                         var offset = 0;
-                        while (offset < resultbuffer.Length)
+                        while (offset + noSamples <= resultbuffer.Length)
                         {
                             var averageData = resultbuffer.AsSpan(offset, noSamples);
                             var averageSpectrum = DoFFT(averageData.ToArray());
@@ -381,9 +381,11 @@ namespace DORRIBEX.Shared.Core.Services
                                 Bandwidth = Spectrum.Frequencies[1] - Spectrum.Frequencies[0];
 
                             offset += averageData.Length;
-                            if (offset >= resultbuffer.Length)
+                            if (offset + noSamples > resultbuffer.Length)
                                 OnSpectrumReady();
                         }
+
+                        _rawData.AddRange(resultbuffer.AsSpan(offset).ToArray());
                     }
                     else
                     {
@@ -891,7 +893,7 @@ namespace DORRIBEX.Shared.Core.Services
             }
 
             // Power-of-two lengths use the radix-2 transform; other lengths go through Bluestein.
-            fftResult = IsPowerOfTwo(data.Length) ? FFT.Forward(data) : Bluestein.Inverse(data);
+            fftResult = IsPowerOfTwo(data.Length) ? FFT.Forward(data) : Bluestein.Forward(data);
 
             var magnitudes = FFT.Magnitude(fftResult);
             var freqs = FFT.FrequencyScale(magnitudes.Length, sampleRate);
@@ -1262,14 +1264,15 @@ namespace DORRIBEX.Shared.Core.Services
 
                 // The marker is walked in steps of the first file's logging interval, and only
                 // seconds lying inside a file of this measurement count, so gaps add nothing. A
-                // final partial step counts the seconds until the file ends.
+                // final partial step counts the seconds until the marker or the file ends,
+                // whichever comes first.
                 do
                 {
                     var tempFile = AudioFiles.FirstOrDefault(x => x.MeasGuid == measurementID && x.StartTime <= time && x.EndTime > time);
                     if (tempFile != null)
                         totalseconds += marker.EndTime >= time.AddSeconds(tempFile.LoggingInterval)
                         ? tempFile.LoggingInterval
-                        : (int)(tempFile.EndTime - time).TotalSeconds;
+                        : (int)((tempFile.EndTime < marker.EndTime ? tempFile.EndTime : marker.EndTime) - time).TotalSeconds;
                     time = time.AddSeconds(audioFile.LoggingInterval);
                 } while ((time < endTime) && !_cancelFFTCancelationToken.IsCancellationRequested);
             }
