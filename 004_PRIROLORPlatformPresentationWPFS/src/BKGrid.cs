@@ -169,16 +169,22 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     AdjustColumnWidth(deltaX, true);
                     // Only pixel tracks store a persisted size. A star track's size is derived and
                     // is not remembered.
-                    if (changingColumnLeft != null && changingColumnRight != null && changingColumnLeft.Width.GridUnitType == GridUnitType.Pixel) changingColumnLeft.PersistedWidth = actualWidthLeft;
-                    if (changingColumnLeft != null && changingColumnRight != null && changingColumnRight.Width.GridUnitType == GridUnitType.Pixel) changingColumnRight.PersistedWidth = actualWidthRight;
+                    if (changingColumnLeft != null && changingColumnRight != null)
+                    {
+                        if (changingColumnLeft.Width.GridUnitType == GridUnitType.Pixel) changingColumnLeft.PersistedWidth = actualWidthLeft;
+                        if (changingColumnRight.Width.GridUnitType == GridUnitType.Pixel) changingColumnRight.PersistedWidth = actualWidthRight;
+                    }
                 }
                 else if (gridSplitter.Orientation == Orientation.Horizontal)
                 {
                     var mousePosition = Mouse.GetPosition(this);
                     var deltaY = mousePosition.Y - initialSplitterY;
                     AdjustRowHeight(deltaY, true);
-                    if (changingRowAbove != null && changingRowBelow != null && changingRowAbove.Height.GridUnitType == GridUnitType.Pixel) changingRowAbove.PersistedHeight = actualHeightAbove;
-                    if (changingRowAbove != null && changingRowBelow != null && changingRowBelow.Height.GridUnitType == GridUnitType.Pixel) changingRowBelow.PersistedHeight = actualHeightBelow;
+                    if (changingRowAbove != null && changingRowBelow != null)
+                    {
+                        if (changingRowAbove.Height.GridUnitType == GridUnitType.Pixel) changingRowAbove.PersistedHeight = actualHeightAbove;
+                        if (changingRowBelow.Height.GridUnitType == GridUnitType.Pixel) changingRowBelow.PersistedHeight = actualHeightBelow;
+                    }
                 }
             }
             if (changingColumnLeft != null && changingColumnRight != null)

@@ -94,11 +94,10 @@ namespace DORRIBEX.Shared.Core.Helpers
                 // share sheet.
                 if (deviceInfo.DeviceType == DeviceType.Web)
                 {
-                    string mailInfo = "mailto:?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(mailBody);
                     // Subject and body are escaped separately, so an '&' or '?' in either stays
                     // part of its own value.
-                    string escapedMailInfo = mailInfo;
-                    webBrowserTask.ShowWebPage(escapedMailInfo);
+                    string mailInfo = "mailto:?subject=" + Uri.EscapeDataString(subject) + "&body=" + Uri.EscapeDataString(mailBody);
+                    webBrowserTask.ShowWebPage(mailInfo);
                 }
                 else
                 {

@@ -237,15 +237,6 @@ namespace DORRIBEX.Shared.Core.Models
                     CPBSpectrum cpbSpectrum = null;
                     if (result == null)
                     {
-                        // The last CPBLN1 spectrum is copied only as a template for band layout.
-                        // Its values are replaced by the sentinel so no LN1 levels show under the
-                        // new name.
-                        cpbSpectrum = new CPBSpectrum(SpectrumBuffer[operand1].Last());
-                        cpbSpectrum.ParameterName = "CPB" + parameter.PersistedName;
-                        cpbSpectrum.Values = new float[cpbSpectrum.Values.Count()];
-                        for (int xx = 0; xx < cpbSpectrum.Values.Count(); xx++)
-                            cpbSpectrum.Values[xx] = GeneralHelper.TodB100Float(-32768);
-
                         result = parameter.CreateParameterConfiguration(operand1);
                         // A new axis configuration with the same first value, fractions and length
                         // is built, so the result does not share the operand's axis object.
@@ -254,7 +245,6 @@ namespace DORRIBEX.Shared.Core.Models
                         // falls back to "eq" when neither F nor S appears.
                         string localname = "L" + operand1.Weighting.ToString() + (operand1.LocalName.Contains("F") ? "F" : (operand1.LocalName.Contains("S") ? "S" : "eq")), aWeighting = localname + (parameter.Percentile < 10 ? " " : "") + parameter.Percentile.ToString("f1");
                         result.LocalName = aWeighting;
-                        cpbSpectrum.LocalName = aWeighting;
                         SpectrumBuffer.Add(result, new ObservableCollection<CPBSpectrum>());
                     }
 
@@ -279,7 +269,9 @@ namespace DORRIBEX.Shared.Core.Models
                         }
 
                         // When no counter is available, a sentinel spectrum is appended,
-                        // so the spectrum buffer still grows by one per call.
+                        // so the spectrum buffer still grows by one per call. The last CPBLN1
+                        // spectrum is copied only as a template for band layout; its values are
+                        // replaced by the sentinel so no LN1 levels show under the new name.
                         if (cpbSpectrum == null)
                         {
                             cpbSpectrum = new CPBSpectrum(SpectrumBuffer[operand1].Last());

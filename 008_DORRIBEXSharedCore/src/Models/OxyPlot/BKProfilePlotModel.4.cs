@@ -495,12 +495,10 @@ public partial class BKProfilePlotModel : BKPlotModel
         {
             // Removes every series whose tag ends with the identifier, matched as SeriesExists
             // does, and then its band.
-            while (SeriesExists(identifier))
-                Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier) &&
-                                                         (identifier.Contains("CPB") || !((string)x.Tag).Contains("CPB"))));
-            while (SeriesExists(identifier + CompressedAreaString))
-                Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(identifier + CompressedAreaString) &&
-                                                         ((identifier + CompressedAreaString).Contains("CPB") || !((string)x.Tag).Contains("CPB"))));
+            foreach (var id in new[] { identifier, identifier + CompressedAreaString })
+                while (SeriesExists(id))
+                    Series.Remove(Series.FirstOrDefault(x => ((string)x.Tag).EndsWith(id) &&
+                                                             (id.Contains("CPB") || !((string)x.Tag).Contains("CPB"))));
 
             if (updatePlot) InvalidatePlot(true);
             RecalculateExtremes();

@@ -90,11 +90,8 @@ namespace Cheesebaron.MvxPlugins.Settings
 				Directory.CreateDirectory(rootStorageFolder);
 			}
 
-			_jsonConverter = Mvx.IoCProvider.Resolve<IMvxJsonConverter>();
-
 			// A file name of "User" gives Documents\Noise Partner\User.xml.
 			_xmlSettingsFileName = Path.Combine(rootStorageFolder, string.Concat(settingsFileName, ".xml"));
-			_settingsSet = new Dictionary<string, object>();
 
 			if (File.Exists(_xmlSettingsFileName))
 			{
