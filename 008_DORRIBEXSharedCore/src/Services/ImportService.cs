@@ -137,11 +137,12 @@ public class ImportService : IImportService
     public async Task TokenWasCancelledAsync()
     {
         this.IsCancelled = true;
+        Measurement? measurement = this.ProjectService.CurrentProject?.CurrentMeasurement;
         await this.CancelMeasurementLoadOnDorribexAsync();
-        // The current measurement's semaphore is released after the instruments are reset, so
-        // anyone waiting on the load is freed only once the cancel has been applied;
-        // CurrentMeasurement must not be null here.
-        this.ProjectService.CurrentProject!.CurrentMeasurement!.Semaphore.Release();
+        // The semaphore of the measurement that was current when the cancel started is released
+        // after the instruments are reset, so anyone waiting on the load is freed only once the
+        // cancel has been applied.
+        measurement?.Semaphore.Release();
     }
 
     public async Task<MeasurementMetadata?> ReadMeasurementDataAsync(MeasurementMetadata measurementMetadata)
@@ -199,7 +200,9 @@ public class ImportService : IImportService
 
         if (this.CancellationTokenSource.IsCancellationRequested)
         {
-            return measurementMetadata;
+            this.ProjectService.CurrentProject.CurrentMeasurement = null;
+            this.WebXiService.Master.TransferStatus(false, true);
+            return null;
         }
 
         // Marker annotations are excluded from the measurement's list and are instead removed from
@@ -395,13 +398,18 @@ public class ImportService : IImportService
                         continue;
                     }
 
-                    await this.CopyMeasurementDataAsync(client, measurementsFolder, measNodePath, cancellationTokenSource)
+                    bool copied = await this.CopyMeasurementDataAsync(client, measurementsFolder, measNodePath, cancellationTokenSource)
                         .ConfigureAwait(false);
                     if (cancellationTokenSource.IsCancellationRequested)
                     {
                         // Cancellation returns true so the caller treats it as a finished, not
                         // failed, send.
                         return true;
+                    }
+
+                    if (!copied)
+                    {
+                        return false;
                     }
                 }
             }
@@ -548,8 +556,11 @@ public class ImportService : IImportService
             SaveAndLoad.CopyDirectory(currentMeasurementFolder, downloadedMeasurement.MeasurementFolder, true);
             return true;
         }
-        catch
+        catch (Exception ex)
         {
+            Mvx.IoCProvider.Resolve<ILogger>()
+                .LogError("ImportService: CopyMeasurementData failed with message ex: {0}",
+                    ex.ToString());
             return false;
         }
     }
@@ -619,7 +630,7 @@ public class ImportService : IImportService
     {
         // The measurement is built with the shared token, so a load cancel also stops this
         // construction; forceLoad and the final flag pass through unchanged.
-        Measurement measurement = new Measurement(client, this.ProjectService!.CurrentProject!, measurementMetadata, this.CancellationTokenSource.Token, forceLoad, true);
+        Measurement measurement = new Measurement(client, this.ProjectService!.CurrentProject!, measurementMetadata, this.CancellationTokenSource.Token, forceLoad, useCurrent);
 
         if (measurementMetadata != null)
         {
