@@ -400,7 +400,7 @@ namespace DORRIBEX.Shared.Core.Services
           {
             _ixvolioConnectedTimer.Change(Timeout.Infinite, Timeout.Infinite); //Stop IxvolioConnectedTimer
             var cancelWaitForDorribexToken = new CancellationTokenSource();
-            _replySemaphore?.Dispose();
+            _replySemaphore?.Release();
             _replySemaphore = new SemaphoreSlim(0);
             IDisposable? popupDialog = null;
 
@@ -766,7 +766,8 @@ namespace DORRIBEX.Shared.Core.Services
       var function = _projectService.CurrentProject.CurrentFunction;
 
       DefineTestTypeIxvolioSetting(appSetup, out var testTypeNoiseType, out var testTypeOutputMode, out var testTypeGain, out var testTypePowerCompensation);
-      var noiseType = function == SuppFunc.T2 ? appSetup.SourceControlT2NoiseType : testTypeNoiseType;
+      var isT2 = function == SuppFunc.T2 || function == SuppFunc.LF_t2;
+      var noiseType = isT2 ? appSetup.SourceControlT2NoiseType : testTypeNoiseType;
 
       string signalName = null;
       // A nonzero serial band plays the band signal from user slot 2. For T2, band indexes 17, 18
@@ -797,13 +798,13 @@ namespace DORRIBEX.Shared.Core.Services
 
       // T2 always uses bridge mode and its own gain and compensation settings. The other functions
       // take them from the current test type.
-      var outputMode = function == SuppFunc.T2 ?
+      var outputMode = isT2 ?
            SourceControlOutputMode.Bridge :
            testTypeOutputMode;
-      var gain = function == SuppFunc.T2 ?
+      var gain = isT2 ?
            appSetup.SourceControlT2OutputGain :
            testTypeGain;
-      var powerCompensation = function == SuppFunc.T2 ?
+      var powerCompensation = isT2 ?
            appSetup.SourceControlPowerCompensationT2 :
            testTypePowerCompensation;
       // The user-slot signal must be set before the output command. If it fails, the output is not
