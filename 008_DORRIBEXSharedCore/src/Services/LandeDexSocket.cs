@@ -85,16 +85,18 @@ namespace DORRIBEX.Shared.Core.Services
         }
 
         /// <summary>
-        /// Creates the socket and records the address only on the first call; later calls reuse
-        /// both and the address argument is ignored until CloseAsync sets the socket to null.
+        /// Creates the socket and records the address on the first call, and again when the previous
+        /// socket has ended closed or aborted; otherwise later calls reuse both and the address
+        /// argument is ignored until CloseAsync sets the socket to null.
         /// Returns false on any exception.
         /// </summary>
         public bool DoConnect(Uri address)
         {
             try
             {
-                if (_webSocket == null)
+                if (_webSocket == null || _webSocket.State == WebSocketState.Closed || _webSocket.State == WebSocketState.Aborted)
                 {
+                    _webSocket?.Dispose();
                     _address = address;
 
                     _webSocket = new ClientWebSocket();
@@ -183,6 +185,8 @@ namespace DORRIBEX.Shared.Core.Services
                     if (_webSocket.State == WebSocketState.Open)
                     {
                         WebSocketOnOpen(this, new EventArgs());
+                        if (_reconnectEnabled && _reconnectTimer == null)
+                            ActivateReconnect();
                         startReceiving();
                     }
                 }
@@ -335,7 +339,8 @@ namespace DORRIBEX.Shared.Core.Services
         {
             try
             {
-                if (_webSocket?.State == WebSocketState.Open || _webSocket?.State == WebSocketState.Aborted)
+                if (_webSocket?.State == WebSocketState.Open || _webSocket?.State == WebSocketState.Aborted
+                    || _webSocket?.State == WebSocketState.Closed || _webSocket?.State == WebSocketState.CloseReceived)
                     CloseAsync();
 
                 bool isVisible = await IsVisible().ConfigureAwait(false);
