@@ -180,6 +180,8 @@ namespace DORRIBEX.Shared.Core.Services
             if (MeasureState == MeasurementState.ResultMeasured)
             {
                 _waitingForLongpressMessage = true;
+                try
+                {
                 var confirmConfig = new Acr.UserDialogs.ConfirmConfig
                 {
                     CancelText = _textProvider.GetText("", "", "Cancel"),
@@ -194,7 +196,15 @@ namespace DORRIBEX.Shared.Core.Services
 
                 if (clearMeasurement)
                     await DeleteCurrentMeasurement().ConfigureAwait(false);
-                _waitingForLongpressMessage = false;
+                }
+                catch (Exception ex)
+                {
+                    System.Diagnostics.Debug.WriteLine(ex);
+                }
+                finally
+                {
+                    _waitingForLongpressMessage = false;
+                }
             }
         }
 
