@@ -190,7 +190,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             {
                 measurement.Measurementchain = storage.MeasurementChain;
                 string measurementchainType = measurement.Measurementchain != null ?
-                    measurement.GetMeasurementChainParameter(measurement.Measurementchain, "Configuration/Frame/Module", "Type")?.ToString() : string.Empty;
+                    measurement.GetMeasurementChainParameter(measurement.Measurementchain, "Configuration/Frame/Module", "Type")?.ToString() ?? string.Empty : string.Empty;
 
                 // This check could be better, because the 2272 would also have to be excluded. 
                 // V1.07.020 will contain a new value in the module type -> model name of the device
