@@ -169,9 +169,12 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 {
                     // Deviations before the current start-time segment belong to an earlier run.
                     // They do not add to the offset, because the start-time deviation already
-                    // places the segment.
+                    // places the segment; only the period they set carries over.
                     if (deviation.Index < currentIndex)
+                    {
+                        basePeriodTime = deviation.Value;
                         continue;
+                    }
 
                     if (deviation.Index < index)
                     {
@@ -232,9 +235,9 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             // interval stays constant.
             var correctionFactor = (long)((time - currentStartTime).TotalSeconds / map.BasePeriodTime.TotalSeconds);
 
-            // The clamp is applied only when the factor is strictly greater than Length. A factor
-            // equal to Length is left unchanged.
-            if (correctionFactor > map.Length)
+            // The clamp is applied when the factor reaches Length, so the result stays on a valid
+            // row.
+            if (correctionFactor >= map.Length)
                 correctionFactor = map.Length - 1;
 
             // Times before the segment start clamp to its first index instead of going negative.
