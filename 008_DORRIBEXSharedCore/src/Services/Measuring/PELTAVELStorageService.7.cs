@@ -262,8 +262,8 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
 
                     // A range that starts at or after the current end closes the pending record
                     // and opens a new one; an overlapping range only moves the end, merging the
-                    // two and keeping the first description. The pending end is replaced, not
-                    // maxed, so a later overlapping range that ends earlier shortens it.
+                    // two and keeping the first description. The pending end is kept at the later
+                    // of the two ends, so an overlapping range that ends earlier does not shorten it.
                     if (s2Index >= endIndex)
                     {
                         WriteMarkerRecord(markerSequence, startIndex, endIndex, description);
@@ -273,7 +273,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
                     }
                     else
                     {
-                        endIndex = e2Index;
+                        endIndex = Math.Max(endIndex, e2Index);
                     }
                 }
             }
