@@ -138,6 +138,14 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                                 }
                             }
                         }
+
+                        // markers still open when the sequence ends last until the measurement end
+                        foreach (Marker openMarker in markerStarted)
+                        {
+                            openMarker.EndDateTimeOffsetHighRes = openMarker.EndDateTimeOffset = measurement.EndDateTimeOffset;
+                            AdjustMarkerToMeasurementPoints(measurement, openMarker, true);
+                            MergeFastMarkersIfneeded(measurement, openMarker);
+                        }
                     }
                 }
             }
