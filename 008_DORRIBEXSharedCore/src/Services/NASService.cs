@@ -286,7 +286,7 @@ namespace DORRIBEX.Shared.Core.Services
                     {
                         break;
                     }
-                    var annotations = GetAnnotationFromDevice(metadataFile, Path.GetFullPath(metadataFile));
+                    var annotations = GetAnnotationFromDevice(metadataFile, Path.GetDirectoryName(Path.GetFullPath(metadataFile)));
                     if (annotations is not null)
                         allAnnotations.Add(annotations);
                 }
