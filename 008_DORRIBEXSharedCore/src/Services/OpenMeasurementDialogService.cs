@@ -40,6 +40,7 @@ namespace DORRIBEX.Shared.Core.Services
                 _cancellationTokens.Clear();
             }
             _dialog?.Hide();
+            _dialog = null;
         }
 
         public void ShowDialog(List<CancellationTokenSource> cancellationTokenSources = null, List<Action> OnCancelActions = null, string title = "")
@@ -70,19 +71,22 @@ namespace DORRIBEX.Shared.Core.Services
                 if (_cancellationTokens.Contains(token))
                     _cancellationTokens.Remove(token);
             }
-            UpdateConfig();
+            if (_dialog != null)
+                UpdateConfig();
         }
 
         public void RemoveTokens()
         {
             _cancellationTokens.Clear();
-            UpdateConfig();
+            if (_dialog != null)
+                UpdateConfig();
         }
 
         public void AddToken(CancellationTokenSource token)
         {
             _cancellationTokens.Add(token);
-            UpdateConfig();
+            if (_dialog != null)
+                UpdateConfig();
         }
 
         public void UpdateShow()
@@ -97,7 +101,8 @@ namespace DORRIBEX.Shared.Core.Services
         public void SetTitle(string newTitle)
         {
             _title = newTitle;
-            UpdateConfig();
+            if (_dialog != null)
+                UpdateConfig();
         }
 
         /// <summary>
@@ -125,8 +130,8 @@ namespace DORRIBEX.Shared.Core.Services
                     OnCancel = () =>
                     {
                         // Runs after _dialog has been assigned below, so it refers to the dialog
-                        // created from this config.
-                        _dialog.Hide();
+                        // created from this config, or to none once HideDialog has run.
+                        _dialog?.Hide();
                     },
                     AutoShow = false
                 };
@@ -153,7 +158,7 @@ namespace DORRIBEX.Shared.Core.Services
                             {
                                 token.Cancel();
                                 _importService.TokenWasCancelledAsync();
-                                _dialog.Hide();
+                                _dialog?.Hide();
                             }
 
                             _cancellationActions.Clear();
