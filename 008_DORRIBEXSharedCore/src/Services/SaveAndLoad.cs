@@ -175,6 +175,7 @@ namespace DORRIBEX.Shared.Core.Services
                 Longitude = annotMetadata[0].Longitude,
                 Uncertainty = annotMetadata[0].Uncertainty,
                 DurationString = annotMetadata[0].DurationString,
+                ProfileTime = annotMetadata[0].ProfileTime,
                 DestinationOnDorribex = dayDateTimeFolder
             };
 
@@ -613,8 +614,9 @@ namespace DORRIBEX.Shared.Core.Services
         {
             //if annotation is not exist in file, then delete the Metadata.dat file
             //Else remove the annotation from the list and keep the file as is
-                var localAnnotMetadata = LoadXML<List<SettingsParameter>>(Path.Combine(annotationFolder, metaDataFilePath));
-                localAnnotMetadata.RemoveAll(m => Path.GetFileNameWithoutExtension(m.Name) == annotName.Replace("-", ""));
+                var localAnnotMetadata = LoadXML<List<AnnotationMetadata>>(Path.Combine(annotationFolder, metaDataFilePath));
+                if (localAnnotMetadata == null) return;
+                localAnnotMetadata.RemoveAll(m => Path.GetFileNameWithoutExtension(m.File) == annotName.Replace("-", ""));
 
                 if (localAnnotMetadata.Count > 0)
                     this.SaveXML(null, Path.Combine(annotationFolder, AnnotationMetadataFile), localAnnotMetadata);
