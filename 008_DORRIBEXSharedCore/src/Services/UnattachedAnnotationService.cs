@@ -42,14 +42,14 @@ public class UnattachedAnnotationService : MvxNotifyPropertyChanged, IUnattached
 
             var name = Path.GetFileNameWithoutExtension(data[0]?.File);
 
-            if (name != null)
+            if (name != null && Guid.TryParse(name.TrimEnd('.'), out var id))
                 UnattachedAnnotationCollection.Add(
                     new Annotation
                     {
                         Name = name,
                         Value = Path.Combine(Path.GetDirectoryName(file) ?? string.Empty, data[0].File),
                         ParentId = Guid.NewGuid(),
-                        Id = new Guid(name),
+                        Id = id,
                         Location = new GeoCoordinate
                         {
                             Latitude = data[0].Latitude, Longitude = data[0].Longitude, Uncertainty = data[0].Uncertainty
