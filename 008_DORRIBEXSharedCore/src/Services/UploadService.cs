@@ -130,10 +130,10 @@ namespace DORRIBEX.Shared.Core.Services
             WebXi.Master.OnDisconnected += WebXiServiceOnDisconnected;
             WebXi.Master.OnStateChanged += WebXiService_OnStateChanged;
             
-            UpdateMeasServiceSubscriptions();
             CancellationTokenSource = new CancellationTokenSource();
             MQueue = new BlockingCollection<AnnotationInfo>();
             UnAttachedAnnotsDorribexConnected = new List<Annotation>();
+            UpdateMeasServiceSubscriptions();
             WebXi.Master.ConnectionQualityChanged += _webXiService_ConnectionQualityChanged;
 
             // When the meter is already connected, connect handling runs in the background. Its
@@ -1153,7 +1153,10 @@ namespace DORRIBEX.Shared.Core.Services
                 Mvx.IoCProvider.Resolve<ILogger>().LogError("UploadService: Upload of Annotations failed with ex: {0}",
                         ex.ToString());
             }
-            UpdateUploadStatus(annotationInfo.AnnotationId, annotationInfo.ParentId, annotationInfo.FilePathOnDisk, dayDateTimeFolder, hasUploadFailed, annotationInfo.FromOtherMeasurements);
+            await _mainThreadAsyncDispatcher.ExecuteOnMainThreadAsync(() =>
+            {
+                UpdateUploadStatus(annotationInfo.AnnotationId, annotationInfo.ParentId, annotationInfo.FilePathOnDisk, dayDateTimeFolder, hasUploadFailed, annotationInfo.FromOtherMeasurements);
+            }, true).ConfigureAwait(false);
             SetSyncStatus();
         }
 
@@ -1233,7 +1236,8 @@ namespace DORRIBEX.Shared.Core.Services
                     if (!annotation.FromOtherMeasurements && parentId == _projectService.CurrentProject?.CurrentMeasurement?.Id)
                     {
                         annotation.LinkState = Annotation.AnnotationState.Attached;
-                        _projectService.CurrentProject?.CurrentMeasurement?.AnnotationsMetadata.Add(annotation);
+                        var metadata = _projectService.CurrentProject?.CurrentMeasurement?.AnnotationsMetadata;
+                        if (metadata != null && !metadata.Contains(annotation)) metadata.Add(annotation);
                     }
                 }
 
