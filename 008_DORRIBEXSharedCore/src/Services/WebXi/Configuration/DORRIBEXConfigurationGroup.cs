@@ -78,9 +78,14 @@ public class DORRIBEXConfigurationGroup : BaseViewModel<DORRIBEXConfigurationGro
         Groups = [];
         _uiAccessibilityService = uiAccessibilityService;
         _uiAccessibilityService.OnAccessibilityChanged += _uiAccessibilityService_OnAccessibilityChanged;
-        // This handler is never removed, so the instance stays subscribed to the master service
-        // for as long as that service lives.
+        // This handler is removed when the view is destroyed for good.
         WebxiService.Master.ConnectionQualityChanged += _service_ConnectionQualityChanged;
+    }
+
+    public override void ViewDestroy(bool viewFinishing = true)
+    {
+        if (viewFinishing) WebxiService.Master.ConnectionQualityChanged -= _service_ConnectionQualityChanged;
+        base.ViewDestroy(viewFinishing);
     }
 
     private void _uiAccessibilityService_OnAccessibilityChanged(object sender, bool e)
@@ -282,6 +287,8 @@ public class DORRIBEXConfigurationGroup : BaseViewModel<DORRIBEXConfigurationGro
 
     public override void ViewAppeared()
     {
+        _uiAccessibilityService.OnAccessibilityChanged -= _uiAccessibilityService_OnAccessibilityChanged;
+        _uiAccessibilityService.OnAccessibilityChanged += _uiAccessibilityService_OnAccessibilityChanged;
         if (_group == null) return;
         _group.PropertyChanged += Group_PropertyChanged;
         // Runs the handler once at once so the name is synced before any change event arrives.
@@ -334,8 +341,8 @@ public class DORRIBEXConfigurationGroup : BaseViewModel<DORRIBEXConfigurationGro
     public override void ViewDisappeared()
     {
         if (_group != null) _group.PropertyChanged -= Group_PropertyChanged;
-        // This undoes the constructor's subscription, so IsEnabled stops updating once the view
-        // has disappeared, even if it appears again.
+        // This undoes the accessibility subscription while the view is hidden; ViewAppeared adds
+        // it back.
         _uiAccessibilityService.OnAccessibilityChanged -= _uiAccessibilityService_OnAccessibilityChanged;
         WebxiService.Master.ConnectionQualityChanged -= ConnectionQualityChanged;
         base.ViewDisappeared();
