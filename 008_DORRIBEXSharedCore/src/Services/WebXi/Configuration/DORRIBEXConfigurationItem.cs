@@ -297,7 +297,10 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
                 RaisePropertyChanged(nameof(ValueDomainValues));
             }
             if (e.CurrentConnectionQuality == ConnectionQuality.Stable && e.PreviousConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost)
+            {
+                Enabled = true;
                 Initialize();
+            }
         }
         public override void Prepare(DORRIBEXConfigurationItemPrepareData parameter)
         {
@@ -517,12 +520,11 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
                         }
                         else if (ValueType == typeof(float) || ValueType == typeof(double))
                         {
-                            // The bounds are unboxed as double, so a float-typed item whose bounds
-                            // are boxed floats throws here and ends in the catch, which closes the
-                            // view without sending anything.
-                            if ((double)Convert.ChangeType(convertedValue, typeof(double)) < (double)IntervalLow)
+                            // The bounds are converted to double before comparing, so boxed float
+                            // and boxed double bounds are both accepted.
+                            if ((double)Convert.ChangeType(convertedValue, typeof(double)) < (double)Convert.ChangeType(IntervalLow, typeof(double)))
                                 convertedValue = IntervalLow;
-                            else if ((double)Convert.ChangeType(convertedValue, typeof(double)) > (double)IntervalHigh)
+                            else if ((double)Convert.ChangeType(convertedValue, typeof(double)) > (double)Convert.ChangeType(IntervalHigh, typeof(double)))
                                 convertedValue = IntervalHigh;
                         }
 
@@ -575,6 +577,8 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
 
         public override void ViewAppeared()
         {
+            _uiAccessibilityService.OnAccessibilityChanged -= _uiAccessibilityService_OnAccessibilityChanged;
+            _uiAccessibilityService.OnAccessibilityChanged += _uiAccessibilityService_OnAccessibilityChanged;
             if (_item == null)
                 return;
             _item.PropertyChanged += Item_PropertyChanged;
