@@ -28,9 +28,11 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
 
         public override string GetValueDomainName(long value)
         {
-            // A value missing from a filled domain throws rather than falling back; the text
-            // fallback applies only when there is no domain at all.
-            return ValueDomain?[value] ?? value.ToString();
+            // A value missing from a filled domain, or no domain at all, falls back to the
+            // numeric text.
+            if (ValueDomain != null && ValueDomain.TryGetValue(value, out var name) && name != null)
+                return name;
+            return value.ToString();
         }
     }
 }
