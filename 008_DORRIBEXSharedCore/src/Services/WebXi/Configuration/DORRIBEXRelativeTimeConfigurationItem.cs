@@ -83,11 +83,11 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
                     }
                     case long valueAsLong:
                     {
-                        // A long is read as days or seconds depending on ValueUnit, but the base
-                        // value is always written in seconds.
+                        // A long is read as days or seconds depending on ValueUnit, and the base
+                        // value is written in the same unit.
                         if (SetProperty(ref _value, ValueUnit == ValueUnit.Days ? TimeSpan.FromDays(valueAsLong) : TimeSpan.FromSeconds(valueAsLong)))
                             // we have to set base value here because we never really change RelativeTime and it's never updated automatically
-                            base.Value = _value.TotalSeconds;
+                            base.Value = ValueUnit == ValueUnit.Days ? _value.TotalDays : _value.TotalSeconds;
                         break;
                     }
                 }
