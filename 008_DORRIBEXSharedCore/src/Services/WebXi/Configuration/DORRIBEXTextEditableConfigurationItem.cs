@@ -29,9 +29,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
             {
                 base.Value = value;
 
-                // The text box is refilled from the stored value each time it is set, which throws
-                // when the value is null.
-                UserInput = Value.ToString();
+                // The text box is refilled from the stored value each time it is set; a null value
+                // clears it.
+                UserInput = Value?.ToString();
             }
         }
 
