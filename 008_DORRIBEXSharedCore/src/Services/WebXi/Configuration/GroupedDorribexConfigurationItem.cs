@@ -33,6 +33,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
         private MvxAsyncCommand _exitConfigurationCommand;
         private DORRIBEXConfigurationGroup _group;
         private MvxCommand<DORRIBEXConfigurationItem> _itemSelectedCommand;
+        private static readonly Dictionary<DORRIBEXConfigurationItem, string> _periodNameTemplates = new Dictionary<DORRIBEXConfigurationItem, string>();
 
         public List<DORRIBEXConfigurationItem> GroupingItems { get; set; }
         public DORRIBEXConfigurationItem SelectedConfigurationItem { get; set; }
@@ -238,25 +239,27 @@ namespace DORRIBEX.Shared.Core.Services.WebXi.Configuration
 
             var eqMov = Items.FirstOrDefault(x => x.Name.EndsWith("eqMov"));
             // A ",xx," placeholder in the name is replaced by the averaging period in minutes,
-            // e.g. a period of 300 gives "…,5,…". After replacement the placeholder is gone, so
-            // later calls leave the name unchanged.
-            if(eqMov != null && eqMov.LocalName != null && eqMov.LocalName.Contains(",xx,"))
+            // e.g. a period of 300 gives "…,5,…". The original name is kept so later calls
+            // refresh the period.
+            if(eqMov != null && eqMov.LocalName != null && (eqMov.LocalName.Contains(",xx,") || _periodNameTemplates.ContainsKey(eqMov)))
             {
+                if (!_periodNameTemplates.ContainsKey(eqMov)) _periodNameTemplates[eqMov] = eqMov.LocalName;
                 var eqTPeriod = _webxiService.Master.DORRIBEXConfiguration.FindItemFromName("LXeqdTPeriodTime");
                 if (eqTPeriod != null )
                 {
-                    var periodString = eqMov.LocalName.Split(',');
+                    var periodString = _periodNameTemplates[eqMov].Split(',');
                     if (periodString.Length > 2)
                         eqMov.LocalName = $"{periodString[0]},{Convert.ToInt64(eqTPeriod.Value)/60},{periodString[2]}";
                 }
             }
             var eqMov2nd = Items.FirstOrDefault(x => x.Name.EndsWith("eqMov2nd"));
-            if (eqMov2nd != null && eqMov2nd.LocalName != null && eqMov2nd.LocalName.Contains(",xx,"))
+            if (eqMov2nd != null && eqMov2nd.LocalName != null && (eqMov2nd.LocalName.Contains(",xx,") || _periodNameTemplates.ContainsKey(eqMov2nd)))
             {
+                if (!_periodNameTemplates.ContainsKey(eqMov2nd)) _periodNameTemplates[eqMov2nd] = eqMov2nd.LocalName;
                 var eqTPeriod = _webxiService.Master.DORRIBEXConfiguration.FindItemFromName("LXeqdTPeriodTime2nd");
                 if (eqTPeriod != null)
                 {
-                    var periodString = eqMov2nd.LocalName.Split(',');
+                    var periodString = _periodNameTemplates[eqMov2nd].Split(',');
                     if (periodString.Length > 2)
                         eqMov2nd.LocalName =$"{periodString[0]},{Convert.ToInt64(eqTPeriod.Value)/60},{periodString[2]}";
                 }
