@@ -521,7 +521,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     // Reactions to a change run only for Added events and, for most items, only
                     // when the value differs from the stored one, which is set further down.
                     if (item.Name.Equals("SetupMode") &&
-                        changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                        !Equals(changedNode.Value, item.Value) && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         HandleSetupModeChange(changedNode.Value);
                     }
