@@ -37,7 +37,8 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 			} catch (Exception) {
 				return;
 			}
-			var dialogInfo = dialoginformation.Value.ToString().Split('\n', 2);
+			if (dialoginformation == null) return;
+			var dialogInfo = (dialoginformation.Value?.ToString() ?? string.Empty).Split('\n', 2);
 			var title = dialogInfo.FirstOrDefault();
 			var message = dialogInfo.LastOrDefault();
 			// A repeat notification for a dialog already shown is skipped once: the remembered
@@ -75,8 +76,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 						}
 						// update title and message
 						dialoginformation = await _webXiClient
-								.GetNodeAsync("/WebXi/Applications/SLM/UI/DialogInformation", WebXiRefreshMode.Full)
-								.ConfigureAwait(false);
+								.GetNodeAsync("/WebXi/Applications/SLM/UI/DialogInformation", WebXiRefreshMode.Full);
 						if (dialoginformation?.Value != null) {
 							dialogInfo = dialoginformation.Value.ToString().Split('\n', 2);
 							title = dialogInfo.FirstOrDefault();
@@ -169,7 +169,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi {
 				} catch (Exception ex) {
 					_log.LogWarning("====> ResolveDialogUpdate failed " + ex.Message + " - " + ex.StackTrace);
 					// Any failed read stops polling for good; the dialog keeps its last text.
-					_dialogUpdateTimer.Dispose();
+					_dialogUpdateTimer?.Dispose();
 					_dialogUpdateTimer = null;
 				}
 				isProcessingUpdate = false;
