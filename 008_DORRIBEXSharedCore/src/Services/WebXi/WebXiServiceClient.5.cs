@@ -141,14 +141,15 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
         _heartBeatTimer = new Timer(async state =>
         {
             // prevent re-entrancy: if previous run still in progress, skip this tick
-            if (isProcessingHeartbeat || !Connected) return;
+            if (isProcessingHeartbeat) return;
             if(_doCancelHeartBeat)
             {
                 // The cancellation is acknowledged only from a tick. ShutDownHeartBeat waits for
-                // this Release, so it depends on the timer still firing while Connected is true.
+                // this Release, so it depends on the timer still firing, connected or not.
                 _heartBeatCancelationSemaphore?.Release();
                 return;
             }
+            if (!Connected) return;
 
             isProcessingHeartbeat = true;
             try
@@ -174,8 +175,8 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
         // semaphore that the next lines wait on.
         _heartBeatTimer?.Change(1000, 1000);
         _heartBeatToken?.Cancel();
-        // This blocks the calling thread until a tick sees _doCancelHeartBeat. If the timer
-        // callback returns early because Connected is false, this wait does not end.
+        // This blocks the calling thread until a tick sees _doCancelHeartBeat. The tick checks
+        // the cancellation before Connected, so this wait also ends when disconnected.
         _heartBeatCancelationSemaphore?.Wait();
         _heartBeatCancelationSemaphore?.Dispose();
         _heartBeatCancelationSemaphore = null;
