@@ -76,9 +76,14 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
 
             var progress = this.ShowProgress(false);
 
-            await request.Semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
-
-            progress?.Hide();
+            try
+            {
+                await request.Semaphore.WaitAsync(cancellationToken).ConfigureAwait(false);
+            }
+            finally
+            {
+                progress?.Hide();
+            }
 
             if (request.Exception != null && !node.Path.Contains("SetupMode"))
             {
@@ -554,18 +559,18 @@ public partial class WebXiServiceClient : MvxNotifyPropertyChanged, IWebxiServic
                 return new Tuple<bool, List<SettingsParameter>>(false, projects);
             }
 
-            var datesAndNodes = new Dictionary<DateTime, IWebXiNode>();
+            var datesAndNodes = new List<KeyValuePair<DateTime, IWebXiNode>>();
             foreach (var node in topUnAttachedNode.Children
                 .SelectMany(p => p.Children)
                 .Where(p => p.Name.Equals("project.dat")))
             {
                 if (DateTime.TryParseExact(node.Parent.Name, DorribexDateTimeStringFormatCombined, CultureInfo.CurrentCulture, DateTimeStyles.None, out var date))
                 {
-                    datesAndNodes.Add(date, node);
+                    datesAndNodes.Add(new KeyValuePair<DateTime, IWebXiNode>(date, node));
                 }
                 else
                 {
-                    datesAndNodes.Add(default, node);
+                    datesAndNodes.Add(new KeyValuePair<DateTime, IWebXiNode>(default, node));
                 }
             }
 
