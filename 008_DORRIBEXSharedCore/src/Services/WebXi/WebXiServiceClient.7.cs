@@ -133,13 +133,13 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                             var status = await ReadStatusAsync().ConfigureAwait(false);
 
                             // The method above returns false on every path, so this early return
-                            // is not taken and the code below always runs with whatever it
-                            // produced.
+                            // is taken only when it produced no node path, that is when the
+                            // start time is zero.
                             if (GetStartTimeForRunningOrResultMeasured(status,
                                 out DateTime startTimeDate,
                                 out TimeSpan elapsedTime,
                                 out DateTime stopTime,
-                                out string? nodePath))
+                                out string? nodePath) || nodePath == null)
                                 return;
 
                             MeasurementInformation measurementInfo = new(startTimeDate, elapsedTime, stopTime, nodePath!);
@@ -313,7 +313,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     // end of 11:30:00. Names that don't parse are skipped.
                     if (!DateTime.TryParseExact(startTime[0], DorribexDateTimeStringFormatCombined, CultureInfo.CurrentCulture, DateTimeStyles.None, out var measureStartDate))
                         continue;
-                    if (!TimeSpan.TryParse(startTime[1].Replace("_", ":"), out var measureStartTime))
+                    if (startTime.Length < 2 || !TimeSpan.TryParse(startTime[1].Replace("_", ":"), out var measureStartTime))
                         continue;
                     var resultDateTime = measureStartDate.Add(measureStartTime);
                     var measurementFolder = measureStartDate.ToString(DorribexDateTimeStringFormatDay);                  
@@ -496,8 +496,8 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
             annot.Value = localPath;
         }
         /// <summary>
-        /// Cancellation and WebException are swallowed here. If the token was cancelled, the
-        /// partial file is deleted afterwards.
+        /// On cancellation or a WebException the partial file is deleted and the exception is
+        /// rethrown. If the token was cancelled, the partial file is deleted afterwards.
         /// </summary>
         async Task SaveAnnotationFileLocallyAsync(string? fileName,
                                                     CancellationToken cancellationToken,
@@ -520,9 +520,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     await stream.CopyToAsync(locationStream, _writeCacheSize, cancellationToken).ConfigureAwait(true);
                 locationStream.Writing -= DownloadStream_Writing;
             }
-            catch (TaskCanceledException) { }
-            catch (WebException) { }
-            catch (OperationCanceledException) { }
+            catch (TaskCanceledException) { if (saveAndLoad.FileExists(localPath)) saveAndLoad.DeleteFile(localPath); throw; }
+            catch (WebException) { if (saveAndLoad.FileExists(localPath)) saveAndLoad.DeleteFile(localPath); throw; }
+            catch (OperationCanceledException) { if (saveAndLoad.FileExists(localPath)) saveAndLoad.DeleteFile(localPath); throw; }
             finally
             {
                 // The writing flag and timer are reset even when the copy fails or is cancelled.
