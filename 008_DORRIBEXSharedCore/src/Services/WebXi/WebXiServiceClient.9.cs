@@ -50,9 +50,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 }
                 else
                 {
-                    // Every unparsable day name maps to the same default key, so a second such
-                    // node makes Add throw an ArgumentException, which is not caught here.
-                    datesAndNodes.Add(new DateTime(), node);
+                    // Every unparsable day name maps to the same default key, so only the last
+                    // such node is kept.
+                    datesAndNodes[new DateTime()] = node;
                 }
             }
 
