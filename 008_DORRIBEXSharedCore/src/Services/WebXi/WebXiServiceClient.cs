@@ -255,10 +255,9 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 				switch (_connectionQuality)
 				{
 					case ConnectionQuality.Stable:
-						// Returning to Stable from ConnectionTemporarilyLost keeps the existing
-						// source, which that state already cancelled. A fresh source is made only
-						// when arriving from any other quality.
-						if (oldValue != ConnectionQuality.ConnectionTemporarilyLost)
+						// A fresh source is made when arriving from any other quality, or when the
+						// existing source has already been cancelled.
+						if (oldValue != ConnectionQuality.ConnectionTemporarilyLost || _nodeCancellationSource == null || _nodeCancellationSource.IsCancellationRequested)
 						{
 							_nodeCancellationSource = new CancellationTokenSource();
 						}
@@ -558,7 +557,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 				try
 				{
 					// Blocks until the connect finishes. A failure is only logged, and the status
-					// checks below read Result only when the task completed.
+					// checks below read Result only when the task completed successfully.
 					connectTask.Wait();
 				}
 				catch (Exception ex)
@@ -566,7 +565,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     _log.LogError("webXiService: ResolveHeartbeatAsync failed with message ex: {0}", ex.ToString());
 				}
 
-                if (connectTask.IsCompleted && connectTask.Result == ConnectionStatus.Connected)
+                if (connectTask.Status == TaskStatus.RanToCompletion && connectTask.Result == ConnectionStatus.Connected)
                 {
 					// HighLatency rather than Stable: the link has just come back, and later
 					// heartbeats are left to raise it.
@@ -597,7 +596,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 					}
 				}
 
-				if (connectTask.IsCompleted && connectTask.Result == ConnectionStatus.NotConnected)
+				if (connectTask.Status == TaskStatus.RanToCompletion && connectTask.Result == ConnectionStatus.NotConnected)
 				{
 					// If we have been rebooted
 					if (IsRebooting && _webXiClient != null)
