@@ -83,16 +83,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 {
                     // Status is set before the background work starts, which the guard above
                     // relies on to block repeat taps.
+                    var previousStatus = Model.Status;
                     Model.Status = AnnotationStatus.IsAttaching;
 
                     Task.Run(async () =>
                     {
-                        var uploadService = Mvx.IoCProvider.Resolve<IUploadService>();
-                        var projectService = Mvx.IoCProvider.Resolve<IProjectService>();
-                        // Reads the current measurement when the task runs, not when tapped; a
-                        // null project or measurement faults only this task.
-                        Model.ParentId = projectService.CurrentProject.CurrentMeasurement.Id;
-                        await uploadService.MoveUnAttachedToCurrentMeasurement(Model).ConfigureAwait(false);
+                        try
+                        {
+                            var uploadService = Mvx.IoCProvider.Resolve<IUploadService>();
+                            var projectService = Mvx.IoCProvider.Resolve<IProjectService>();
+                            // Reads the current measurement when the task runs, not when tapped; a
+                            // null project or measurement restores the previous status.
+                            Model.ParentId = projectService.CurrentProject.CurrentMeasurement.Id;
+                            await uploadService.MoveUnAttachedToCurrentMeasurement(Model).ConfigureAwait(false);
+                        }
+                        catch (Exception)
+                        {
+                            Model.Status = previousStatus;
+                        }
                     });
 
                     break;
