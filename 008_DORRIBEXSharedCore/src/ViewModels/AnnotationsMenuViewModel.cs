@@ -265,7 +265,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // The play button for a measurement's recorded audio is shown only for imported
             // measurements that have audio. It is hidden while the device holds a freshly measured
             // result.
-            if (source == MeasurementSourceTypes.Imported && _webXi.Master.State != MeasurementState.ResultMeasured)
+            if (source == MeasurementSourceTypes.Imported && _webXi?.Master.State != MeasurementState.ResultMeasured)
                 HideRecordedMeasurementPlayButton = measurement.AudioRecordsFilePath.Count == 0;
             else
                 HideRecordedMeasurementPlayButton = true;
