@@ -362,20 +362,34 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         private async Task DeleteAnnotationCommand(Annotation annotation)
         {
-            // Returns only when all three hold; a null annotation with a live connection falls
-            // through and the null check below makes it a no-op.
-            if (annotation == null && !WebXiService.Master.Connected && CurrentConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost) return;
+            // Returns when there is no annotation, the master is disconnected, or the connection
+            // is temporarily lost.
+            if (annotation == null || !WebXiService.Master.Connected || CurrentConnectionQuality == ConnectionQuality.ConnectionTemporarilyLost) return;
 
             if (annotation != null)
             {
                 AnalyticsHelper.AnalyticsService?.TrackEvent(new AnalyticsModel(EventType.Action, "DeletingAnnotation",
                     new { type = annotation.Type.ToString(), duration = annotation.Duration }));
 
+                var previousStatus = annotation.Status;
                 annotation.Status = AnnotationStatus.IsDeleting;
                 // The list entry is removed only after the meter call completes; if that call
-                // throws, the item stays with status IsDeleting, and SelectedAnnotation then
-                // ignores taps on it.
-                await WebXiService.Master.DeleteAnnotationOnSLM(annotation).ConfigureAwait(false);
+                // fails (it returns false when the meter throws), the item keeps its place in the
+                // list with its previous status.
+                bool deleted;
+                try
+                {
+                    deleted = await WebXiService.Master.DeleteAnnotationOnSLM(annotation).ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    deleted = false;
+                }
+                if (!deleted)
+                {
+                    annotation.Status = previousStatus;
+                    return;
+                }
                 try
                 {
                     // Matching is by Name, while RemovePendingOrUnattached matches by Name or Id;
