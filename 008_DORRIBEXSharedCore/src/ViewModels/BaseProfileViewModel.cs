@@ -318,7 +318,7 @@ public class BaseProfileViewModel : BaseViewModel
             return true;
 
         // if the parameter names changed, we need to clear the profile
-        if (OldRequest.ParameterNames is not null && (OldRequest.ParameterNames.Any(p => !dataRequest.ParameterNames.Contains(p)) || dataRequest.ParameterNames.Any(p => !OldRequest.ParameterNames.Contains(p))))
+        if (OldRequest.ParameterNames is not null && (dataRequest.ParameterNames is null || OldRequest.ParameterNames.Any(p => !dataRequest.ParameterNames.Contains(p)) || dataRequest.ParameterNames.Any(p => !OldRequest.ParameterNames.Contains(p))))
         {
             return true;
         }
@@ -810,18 +810,20 @@ public class BaseProfileViewModel : BaseViewModel
             var maxSpec = dataSet.SpectrumBuffer[dataSet.SpectrumBuffer.Keys.First(k => k.Name == valuePair.Key.Name + "_upper")][i];
             
 
-            // The conversion writes back into the spectrum buffer in place, so drawing the same
-            // data again converts it again.
+            // The conversion works on local copies, so the spectrum buffer keeps its original
+            // values.
+            var minSpecValue = minSpec.Values[frequencyIndex];
+            var maxSpecValue = maxSpec.Values[frequencyIndex];
             if (UseEngineeringUnit && dataSet.Measurement.IsVibration)
             {
-                if (!double.IsNaN(minSpec.Values[frequencyIndex]))
-                    minSpec.Values[frequencyIndex] = minSpec.Values[frequencyIndex].ToEngineeringUnit();
-                if (!double.IsNaN(maxSpec.Values[frequencyIndex]))
-                    maxSpec.Values[frequencyIndex] = maxSpec.Values[frequencyIndex].ToEngineeringUnit();
+                if (!double.IsNaN(minSpecValue))
+                    minSpecValue = minSpecValue.ToEngineeringUnit();
+                if (!double.IsNaN(maxSpecValue))
+                    maxSpecValue = maxSpecValue.ToEngineeringUnit();
             }
 
             AddDataPoint(plotModel, seriesID, timeBuffer[i], val, valuePair.Key,
-                minSpec.Values[frequencyIndex], maxSpec.Values[frequencyIndex]);
+                minSpecValue, maxSpecValue);
         }
         else
             AddDataPoint(plotModel, seriesID, timeBuffer[i], val, valuePair.Key, float.NaN, float.NaN);
