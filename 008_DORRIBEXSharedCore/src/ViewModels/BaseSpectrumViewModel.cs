@@ -136,7 +136,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     // Mixed octave and third-octave input with an octave-wide lowest axis is drawn
                     // on the third-octave grid: three slots per band, and the start index is taken
                     // from the descriptor whose Delta is 3.
-                    firstValue = axisDescriptors.First(s => s.Delta == 3).IndexFromFrequency(lowestAxisDescriptor.FrequencyFrom(lowestAxisDescriptor.FirstValue), false);
+                    firstValue = axisDescriptors.First(s => s != null && s.Delta == 3).IndexFromFrequency(lowestAxisDescriptor.FrequencyFrom(lowestAxisDescriptor.FirstValue), false);
                     int rest;
                     // The remainder of lowerF divided by 3 decides the start. Only when it is 1 is
                     // the first label taken as is; otherwise firstValue moves back one slot so
@@ -186,6 +186,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // The service is resolved again here, so subscriptions follow whichever instance the
             // container now returns. The state handler is not attached in this path; resets arrive
             // through the observable instead.
+            if (MeasurementService != null)
+                MeasurementService.OnMeasurementValue -= MeasurementService_OnMeasurementValue;
             MeasurementService = Mvx.IoCProvider.Resolve<IMeasurementService>();
             MeasurementService.OnMeasurementValue -= MeasurementService_OnMeasurementValue;
             MeasurementService.OnMeasurementValue += MeasurementService_OnMeasurementValue;
@@ -517,8 +519,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 euAxisChanged = true;
             }
 
-            // LogarithmicYAxis is dereferenced here without a null check, unlike the lines above.
-            if (showLogAxis != PlotModel.LogarithmicYAxis.IsAxisVisible)
+            // LogarithmicYAxis is only touched here when it exists, like the lines above.
+            if (PlotModel.LogarithmicYAxis != null && showLogAxis != PlotModel.LogarithmicYAxis.IsAxisVisible)
             {
                 PlotModel.LogarithmicYAxis.IsAxisVisible = showLogAxis;
                 PlotModel.LogarithmicYAxis.MajorGridlineStyle = hasVibrationMeas ? LineStyle.Dot : LineStyle.Solid;
@@ -528,26 +530,26 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // When dB and an engineering-unit axis are both visible, they are stacked in two
             // tiers. The left margin widens from 50 to 95 to make room for the second tier.
-            if (PlotModel.DBAxis.IsAxisVisible && (PlotModel.VibrationAxis.IsAxisVisible || PlotModel.LogarithmicYAxis.IsAxisVisible))
+            if (PlotModel.DBAxis.IsAxisVisible && (PlotModel.VibrationAxis.IsAxisVisible || PlotModel.LogarithmicYAxis?.IsAxisVisible == true))
             {
                 PlotModel.DBAxis.PositionTier = 0;
                 PlotModel.VibrationAxis.PositionTier = 1;
-                PlotModel.LogarithmicYAxis.PositionTier = 1;
+                if (PlotModel.LogarithmicYAxis != null) PlotModel.LogarithmicYAxis.PositionTier = 1;
                 PlotModel.DBAxis.IsDualAxis = true;
                 PlotModel.VibrationAxis.IsDualAxis = true;
-                PlotModel.LogarithmicYAxis.IsDualAxis = true;
+                if (PlotModel.LogarithmicYAxis != null) PlotModel.LogarithmicYAxis.IsDualAxis = true;
                 PlotModel.VibrationAxis.MajorGridlineStyle = LineStyle.Dot;
-                PlotModel.LogarithmicYAxis.MajorGridlineStyle = LineStyle.Dot;
+                if (PlotModel.LogarithmicYAxis != null) PlotModel.LogarithmicYAxis.MajorGridlineStyle = LineStyle.Dot;
                 PlotModel.PlotMargins = new OxyThickness(95, PlotModel.PlotMargins.Top, double.NaN, PlotModel.PlotMargins.Bottom);
             }
             else
             {
                 PlotModel.DBAxis.PositionTier = 0;
                 PlotModel.VibrationAxis.PositionTier = 0;
-                PlotModel.LogarithmicYAxis.PositionTier = 0;
+                if (PlotModel.LogarithmicYAxis != null) PlotModel.LogarithmicYAxis.PositionTier = 0;
                 PlotModel.DBAxis.IsDualAxis = false;
                 PlotModel.VibrationAxis.IsDualAxis = false;
-                PlotModel.LogarithmicYAxis.IsDualAxis = false;
+                if (PlotModel.LogarithmicYAxis != null) PlotModel.LogarithmicYAxis.IsDualAxis = false;
                 PlotModel.PlotMargins = new OxyThickness(50, PlotModel.PlotMargins.Top, double.NaN, PlotModel.PlotMargins.Bottom);
             }
 
