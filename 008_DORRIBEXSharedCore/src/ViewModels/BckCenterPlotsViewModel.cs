@@ -172,7 +172,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             _parametersInitialized = false;
             InitializeParameters();
 
-            var spectrum = _spectrumViewModel.LastSpectrum ?? GetSpectrum(Parameters.Last());
+            var spectrum = _spectrumViewModel?.LastSpectrum ?? GetSpectrum(Parameters.LastOrDefault()!);
             // Only a spectrum with a band delta of 1 that comes from the LZeq or room background
             // result is redrawn. Other spectra keep the plot unchanged.
             if (spectrum?.AxisDescriptor?.Delta == 1 && (spectrum?.LocalName == "LZeq@Pos" || spectrum?.LocalName == "RoomBackground@Pos"))
@@ -253,13 +253,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 if (SpectrumViewModel.PlotModel.SeriesExists(Parameters.Last().ParameterName, type))
                 {
                     var adjSpectrum = BckCenterSpectrumViewModel.AdjustSpectrum(spectrum, _projService.CurrentProject.AppSetup);
-                    if (adjSpectrum?.AxisDescriptor == null)
-                        return;
+                    if (adjSpectrum?.AxisDescriptor != null)
+                    {
+                        var spectrums = new[] { adjSpectrum };
 
-                    var spectrums = new[] { adjSpectrum };
-
-                    var values = adjSpectrum.Values.Select(x => (double)x).ToArray();
-                    SpectrumViewModel.PlotModel.AddSpectrumValues(Parameters.Last().ParameterName, type, values, Array.Empty<(double, string)>(), true, Color.Empty, null);
+                        var values = adjSpectrum.Values.Select(x => (double)x).ToArray();
+                        SpectrumViewModel.PlotModel.AddSpectrumValues(Parameters.Last().ParameterName, type, values, Array.Empty<(double, string)>(), true, Color.Empty, null);
+                    }
                 }
                 SpectrumViewModel.PlotModel.EndUpdates();
                 UpdateLegends();
@@ -624,7 +624,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                     var spectrum = this.GetSpectrum(Parameters.Last());
                     var adjSpectrum = BckCenterSpectrumViewModel.AdjustSpectrum(spectrum, _projService.CurrentProject.AppSetup);
-                    if (SpectrumViewModel.SelectedIndex != -1)
+                    if (SpectrumViewModel.SelectedIndex != -1 && (adjSpectrum == null || SpectrumViewModel.SelectedIndex < adjSpectrum.Values.Length))
                         Parameters.Last().Value = adjSpectrum?.Values[SpectrumViewModel.SelectedIndex] ?? float.NaN;
                 }
             }
@@ -862,11 +862,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // Re-applies the stored rating method so the result cell title and value match
             // AppSetup.
-            OnParameterChanged(new ParameterSelectionMessage(this, Parameters[0].ParameterName));
+            if (Parameters.Count > 0)
+                OnParameterChanged(new ParameterSelectionMessage(this, Parameters[0].ParameterName));
 
             base.ViewAppeared();
 
-            var spec = _spectrumViewModel.LastSpectrum ?? this.GetSpectrum(Parameters.Last());
+            var spec = _spectrumViewModel?.LastSpectrum ?? this.GetSpectrum(Parameters.LastOrDefault()!);
             if (spec?.AxisDescriptor?.Delta == 1 && (spec?.LocalName == "LZeq@Pos" || spec?.LocalName == "RoomBackground@Pos"))
                 UpdateSpectrum(spec);
         }
@@ -954,7 +955,17 @@ namespace DORRIBEX.Shared.Core.ViewModels
             {
                 _webXi.OnStateChanged -= webXi_OnStateChanged;
                 _webXi.ConnectionQualityChanged -= WebXi_ConnectionQualityChanged;
+                _webXi.OnDisconnected -= WebXi_OnDisconnected;
+                _webXi.OnSequencesChanged -= _webXi_OnSequencesChanged;
             }
+            if (_projService != null)
+            {
+                _projService.SelectedMeasurementsChanged -= ProjectService_SelectedMeasurementsChanged;
+                _projService.SelectedMeasurementsChanged -= ProjectService_SelectedMeasurementsChanged;
+                _projService.PropertyChanged -= ProjectService_PropertyChanged!;
+            }
+            if (_plotService != null)
+                _plotService.AutoScaleRequested -= PlotServiceAutoScaleRequested!;
             _parameterChangedSubscription?.Dispose();
             _measurementBuffersChangedSubscription?.Dispose();
             _appMessagesSubscription?.Dispose();
