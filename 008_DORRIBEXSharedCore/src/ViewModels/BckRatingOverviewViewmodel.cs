@@ -162,9 +162,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // The shared band index is reset to 1 kHz when it is negative, when it lies beyond the
             // bands left after trimming the bottom frequencies, or when this view has no selection
             // yet. The index counts from the trimmed bottom band.
-            if (((ProjectService.CurrentProject.CurrentPartition != null && PlotService.SelectedBandIndex < 0) ||
+            if (ProjectService.CurrentProject.CurrentPartition != null && (PlotService.SelectedBandIndex < 0 ||
                 PlotService.SelectedBandIndex >= ProjectService.CurrentProject.CurrentPartition.FrequencyRange.Length -
-                ProjectService.CurrentProject.AppSetup.RoomBckBottomFrequency) || SelectedIndex < 0)
+                ProjectService.CurrentProject.AppSetup.RoomBckBottomFrequency || SelectedIndex < 0))
             {
                 SelectedIndex = ProjectService.CurrentProject.CurrentPartition.FrequencyRange.IndexOf1000Hz -
                                 ProjectService.CurrentProject.AppSetup.RoomBckBottomFrequency;
@@ -453,6 +453,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// </summary>
         private void SubScribeEvents(MvxObservableCollection<OverviewAverageModel> collection)
         {
+            if (collection == null)
+                return;
             foreach (OverviewAverageModel averageModel in collection)
             {
                 averageModel.AverageNeedsCalculationEvent -= RecalculateResult;
