@@ -73,8 +73,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
             set
             {
                 _floatValue = value;
-                // Only Value is raised, because the formatted string is what the view binds.
+                // Value and UnitDisplay are raised, because both formatted strings depend on the reading.
                 RaisePropertyChanged(nameof(Value));
+                RaisePropertyChanged(nameof(UnitDisplay));
             }
         }
 
@@ -157,9 +158,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         void _webXiService_ConnectionQualityChanged(object sender, QualityChangedEventArgs e)
         {
-            // Raising Unit also makes bound views read the unit label again, picking up or
+            // Raising UnitDisplay makes bound views read the unit label again, picking up or
             // dropping the "?".
             RaisePropertyChanged(nameof(Unit));
+            RaisePropertyChanged(nameof(UnitDisplay));
         }
 
         private void OnMeasurementState(object sender, MeasurementStateEventArgs e)
