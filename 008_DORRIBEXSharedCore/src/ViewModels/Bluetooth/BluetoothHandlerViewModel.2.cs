@@ -70,6 +70,7 @@ namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
         private BluetoothHandlerMessage _lastNetworkSelectedMessage;
         private string _selectedSsid;
         private string _wiFiPassword;
+        private Task<string> _wiFiPasswordTask;
         private bool _doConnect = true;
         private string _masterSsid;
         private string _masterPassword;
@@ -93,6 +94,7 @@ namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
                     // its SSID and password are captured now, before pairing replaces the service
                     // state.
                     NetworkToConnectTo = Master;
+                    NewHotspotPassword = null;
                     _masterSsid = _bluetoothHandlerService.CurrentNetworkParameters.Ssid;
                     _masterPassword = _bluetoothHandlerService.CurrentNetworkParameters.Password;
                 }
@@ -152,14 +154,20 @@ namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
                     case BluetoothHandlerMessage.CommandType.SelectedSsid:
                         // An empty stored password, including an empty SSID, sends the user to the
                         // password dialog instead.
-                        if (!string.IsNullOrEmpty(_wiFiPassword))
+                        var ssid = _selectedSsid;
+                        var passwordTask = _wiFiPasswordTask ?? Task.FromResult(_wiFiPassword);
+                        Task.Run(async () =>
                         {
-                            _bluetoothHandlerService.ConnectToNetwork(_selectedSsid, _wiFiPassword);
-                        }
-                        else
-                        {
-                            Task.Run(() => EnterPasswordDialog(_selectedSsid));
-                        }
+                            var password = await passwordTask.ConfigureAwait(false);
+                            if (!string.IsNullOrEmpty(password))
+                            {
+                                _bluetoothHandlerService.ConnectToNetwork(ssid, password);
+                            }
+                            else
+                            {
+                                EnterPasswordDialog(ssid);
+                            }
+                        });
 
                         break;
                 }
@@ -271,9 +279,10 @@ namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
 
                 case BluetoothHandlerMessage.CommandType.SelectedSsid:
                     _selectedSsid = _lastNetworkSelectedMessage.Parameter;
-                    // The password is looked up ahead of ViewAppeared, which uses it to decide
+                    // The password lookup starts here; ViewAppeared waits for it before deciding
                     // between connecting and asking the user.
-                    _wiFiPassword = !string.IsNullOrEmpty(_selectedSsid) ? await _bluetoothHandlerService.GetWiFiPasswordAsync(_selectedSsid).ConfigureAwait(false) : string.Empty;
+                    _wiFiPasswordTask = !string.IsNullOrEmpty(_selectedSsid) ? _bluetoothHandlerService.GetWiFiPasswordAsync(_selectedSsid) : Task.FromResult(string.Empty);
+                    _wiFiPassword = await _wiFiPasswordTask.ConfigureAwait(false);
                     break;
             }
         }
