@@ -58,6 +58,8 @@ namespace DORRIBEX.Shared.Core.ViewModels.Bluetooth
                 _bluetoothHandlerService.Disconnected -= BluetoothHandlerServiceDisconnected;
                 _bluetoothHandlerService.Disconnected += BluetoothHandlerServiceDisconnected;
             }
+            if (_refreshTimer == null)
+                _refreshTimer = new Timer(async s => await RefreshDetectedSsidsAsync().ConfigureAwait(false), null, Timeout.Infinite, Timeout.Infinite);
             // The first refresh starts the polling cycle; ViewDisappeared stops it.
             Task.Run(RefreshDetectedSsidsAsync);
             
