@@ -151,8 +151,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         private void OnReset()
         {
-            // Shares this object's lock with SetupBroadbandCollection, so a reset cannot change
-            // values while the table is being rebuilt.
+            // Takes the measurement's lock and then this object's lock, in the same order as
+            // SetupBroadbandCollection, so a reset cannot change values while the table is being
+            // rebuilt.
+            lock (_projectService?.CurrentProject?.CurrentMeasurement ?? (object)this)
             lock (this)
             {
                 // A CIC-loaded table holds only CIC parameters, so a reset clears the flag and
@@ -381,10 +383,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 // Takes the first parameter whose name no row uses yet, so each
                                 // name fills at most one slot during this build.
                                 var parameter = allParameters.FirstOrDefault(p => BroadbandCollection.All(b => p.Name != b.ParameterName));
-                                // Only the first five slots get a parameter. From the sixth slot
-                                // on, and whenever no unused name is left, the slot gets a "None"
-                                // placeholder, so with Rows = 8 at most five rows show values.
-                                if (parameter == null || i >= 5)
+                                // Whenever no unused name is left, the slot gets a "None"
+                                // placeholder.
+                                if (parameter == null)
                                 {
                                     BroadbandCollection.Add(new BroadbandValue()
                                     {
@@ -845,12 +846,20 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         /// <summary>
         /// Is async void, so exceptions after the await are not seen by the caller, and the
-        /// semaphore is awaited without being released here.
+        /// semaphore is released once the remap has run.
         /// </summary>
         private async void WebXi_SequencesChangedAsync()
         {
-            if (_measService?.MeasurementLoadingSemaphore != null) await _measService.MeasurementLoadingSemaphore.WaitAsync();
-            if (!_importService.IsCancelled) WebXi_SequencesChanged(null, null);
+            var semaphore = _measService?.MeasurementLoadingSemaphore;
+            if (semaphore != null) await semaphore.WaitAsync();
+            try
+            {
+                if (!_importService.IsCancelled) WebXi_SequencesChanged(null, null);
+            }
+            finally
+            {
+                semaphore?.Release();
+            }
         }
 
         private void WebXi_SequencesChanged(object sender, EventArgs e)
@@ -866,7 +875,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     // Keeps the row's parameter if a sequence still has it. Otherwise it takes a
                     // name not yet shown, and if there is none, the row becomes "None".
                     var validParameter = GetSequences().FirstOrDefault(s => s.Name == parameter.ParameterName) ?? GetSequences().FirstOrDefault(s => BroadbandCollection.All(bs => bs.ParameterName != s.Name));
-                    OnParameterChanged(new ParameterSelectionMessage(this, validParameter?.Name, parameter.Marker, parameter.Instrument));
+                    OnParameterChanged(new ParameterSelectionMessage(this, validParameter?.Name ?? "None", parameter.Marker, parameter.Instrument));
                 }
             }
         }
