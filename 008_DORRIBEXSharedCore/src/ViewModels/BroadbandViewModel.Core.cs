@@ -380,6 +380,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                {
                   // Only the parameter field is updated here; the name, instrument and weather
                   // flags on BigParameterViewModel keep their previous values.
+                  if (param.Key == null) return;
                   _broadbandParameter = param.Key;
                   var value = GeneralHelper.GetSumMarkerValue(BigParameterViewModel.TotalMarker, _broadbandParameter, DateTimeOffset.MaxValue, true, _projectService.CurrentProject.CurrentMeasurement, _measService.MeasurementState);
                   BigParameterViewModel.FloatValue = WeatherUnitConverter.GetWeatherValue(value, BigParameterViewModel.ParameterName, param.Key.Unit, BigParameterViewModel.Unit);
