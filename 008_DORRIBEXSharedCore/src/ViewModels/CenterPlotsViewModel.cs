@@ -106,7 +106,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 _measurementBuffersChangedSubscription = messenger.Subscribe<MeasurementBuffersChangedMessage>(MeasurementBuffersChanged);
 
                 // Need to render legend coming from archive, otherwise it will be available only after any BB or CPB is triggered for the measurement
-                if (_webXi.Master.State == MeasurementState.Running || (_webXi.Master.State == MeasurementState.Paused && projectService.CurrentProject?.CurrentMeasurement != null))
+                if ((_webXi.Master.State == MeasurementState.Running || _webXi.Master.State == MeasurementState.Paused) && projectService.CurrentProject?.CurrentMeasurement != null)
                     MeasurementBuffersChanged(new MeasurementBuffersChangedMessage(projectService.CurrentProject?.CurrentMeasurement));
 
                 _appMessagesSubscription?.Dispose();
@@ -930,7 +930,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 // 1000 Hz with 4 Hz bins gives index 250.
                 int index = (int)(FFTSpectrumViewModel.SelectedFrequency / FFTService.Bandwidth);
                 // Cursor frequency no longer in range. Move it to the middle of the range.
-                if (spectrum.Magnitude.Length < index)
+                if (spectrum.Magnitude.Length <= index)
                 {
                     // The cursor is moved to half of the highest frequency. No readout is written
                     // in this pass; the next legend update reads the new position.
@@ -1598,7 +1598,24 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 _webXi.Master.OnStateChanged -= webXi_OnStateChanged;
                 _webXi.Master.OnSequencesChanged -= WebXi_OnSequencesChanged;
                 _webXi.Master.ConnectionQualityChanged -= WebXi_ConnectionQualityChanged;
+                _webXi.Master.OnDisconnected -= WebXi_OnDisconnected;
+                _webXi.Master.OnConfigurationChanged -= WebXiOnConfigurationChanged;
             }
+            if (_plotService != null)
+            {
+                _plotService.SelectedToneChanged -= PlotServiceSelectedToneChanged;
+                _plotService.SelectedLiveMarkerChanged -= PlotService_SelectedLiveMarkerChanged;
+                _plotService.SelectedLiveMarkerUpdated -= PlotService_SelectedLiveMarkerUpdated;
+            }
+            if (_fFTService != null)
+            {
+                _fFTService.SpectrumReady -= FFTServiceSpectrumReady;
+                _fFTService.SpectrumInvalidated -= FFTServiceSpectrumInvalidated;
+                _fFTService.SettingsChanged -= FFTServiceSettingsChanged;
+            }
+            if (_projService != null)
+                _projService.SelectedMeasurementsChanged -= ProjectService_SelectedMeasurementsChanged;
+            _engineeringUnitchangedSubscription?.Dispose();
             _parameterChangedSubscription?.Dispose();
             _measurementBuffersChangedSubscription?.Dispose();
             _appMessagesSubscription?.Dispose();
@@ -1629,7 +1646,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (_profileViewModel.ShowFastData && _plotService?.LastDataRequest?.LoggedData == LoggedData.Fast)
             {
                 if (_plotService.LastDataRequest.Data != null && _plotService.LastDataRequest.Data.Count() > 0)
-                    result = _plotService.LastDataRequest.Data.FirstOrDefault(d => d.SpectrumBuffer.Count > 0)?.SpectrumBuffer?.Keys.Where(s => !s.Name.EndsWith("_lower") && !s.Name.EndsWith("_upper")).ToList();
+                    result = _plotService.LastDataRequest.Data.FirstOrDefault(d => d.SpectrumBuffer.Count > 0)?.SpectrumBuffer?.Keys.Where(s => !s.Name.EndsWith("_lower") && !s.Name.EndsWith("_upper")).ToList() ?? new List<ParameterConfiguration>();
             }
             else if (measurement?.SpectrumBuffer != null && measurement.SpectrumBuffer.Count > 0)
             {
