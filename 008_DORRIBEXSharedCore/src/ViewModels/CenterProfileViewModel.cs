@@ -42,6 +42,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         private readonly IVisibleParametersService _visibleParametersService;
         private readonly ISettings _settings;
         private IDisposable _spectrumValueChangedSubscription;
+        private MvxSubscriptionToken _engineeringUnitToken;
         private int _selectedIndex;
         public event EventHandler<int> TimeAxisChanged;
 
@@ -215,11 +216,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             _settings = settings;
             //initiated if change current vibration unit. 
-            messenger.Subscribe<EngineeringUnitMessage>((e)=>
+            _engineeringUnitToken = messenger.Subscribe<EngineeringUnitMessage>((e)=>
             {
                 // The setting is read again here because the message carries no value; the plot is
                 // redrawn after the unit conversion is updated.
-                UseEngineeringUnit = _settings.GetValue("UseEngineeringUnits", false);
+                UseEngineeringUnit = _settings.GetValue(nameof(UseEngineeringUnit), false);
                 UpdateEngineeringUnit();
                 UpdatePlot();
             });
