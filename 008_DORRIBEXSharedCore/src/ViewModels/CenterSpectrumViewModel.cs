@@ -25,6 +25,7 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
     private readonly IMvxMessenger _messenger;
     private Marker _marker;
     private bool _doShow;
+    private readonly MvxSubscriptionToken _engineeringUnitToken;
 
     public CenterSpectrumViewModel(IMeasurementService measurementService,
                                    IProjectService projectService,
@@ -35,7 +36,7 @@ public class CenterSpectrumViewModel : BaseSpectrumViewModel
         _seriesAdded = false;
         _messenger = messenger;
 
-        _messenger.Subscribe<EngineeringUnitMessage>(e =>
+        _engineeringUnitToken = _messenger.Subscribe<EngineeringUnitMessage>(e =>
         {
             UpdateEngineeringUnit();
         });
