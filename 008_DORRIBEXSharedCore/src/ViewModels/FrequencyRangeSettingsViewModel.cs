@@ -151,7 +151,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         /// <summary>
         /// Lowest display index the top band may take in third octaves. It is also the offset that
-        /// turns a display index into a TopFrequencies list position. For CTE airborne, 26 means
+        /// turns a display index into a TopFrequencies list position. For CTE impact, 26 means
         /// display 26 is position 0 ("5 kHz").
         /// </summary>
         public static int TopStartFrequencyIndexThirdOctaves(SuppStd standard, SuppTask testType)
@@ -159,10 +159,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
             switch (standard)
             {
                 case SuppStd.ASTM:
-                    return testType == SuppTask.Impact ? 25 : 24;
+                    return testType == SuppTask.Airborne ? 25 : 24;
                 case SuppStd.CTE:
                 case SuppStd.CTEISO16283:
-                    return testType == SuppTask.Airborne || testType == SuppTask.Facade ? 26 : 24;
+                    return testType == SuppTask.Impact || testType == SuppTask.Facade ? 26 : 24;
                 case SuppStd.NF:
                 case SuppStd.NBE:
                     return 26;
@@ -234,7 +234,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
 
             var index = TopStartFrequencyIndexThirdOctaves(project.AppSetup.Standard, p?.TestType ?? SuppTask.Impact);
-            // force adds the list position straight onto the start. ASTM impact (start 25) with
+            // force adds the list position straight onto the start. ASTM airborne (start 25) with
             // position 2 gives display 27.
             if (force)
                 return valueIndex + index;
