@@ -310,10 +310,11 @@ public class ImportMeasurementsViewModel : BaseViewModel, IDisposable
                 // days and NoMeasurementsFound turns true.
                 _measurementCollectionFull = new MvxObservableCollection<MeasurementData>();
             }
-            // The visible list is rebuilt only when it is null or empty. Otherwise the existing
-            // day objects are kept and mutated in place, which preserves their Loaded flags and
-            // checked entries. Days with a MeasurementCount of zero are never shown.
-            if (MeasurementCollection == null || MeasurementCollection.Count() == 0)
+            // The visible list is rebuilt when the full list was replaced or when it is null or
+            // empty. Otherwise the existing day objects are kept and mutated in place, which
+            // preserves their Loaded flags and checked entries. Days with a MeasurementCount of
+            // zero are never shown.
+            if (loadFirstDate || !date.HasValue || MeasurementCollection == null || MeasurementCollection.Count() == 0)
                 MeasurementCollection = new MvxObservableCollection<MeasurementData>(
                     _measurementCollectionFull.Where(m => m.MeasurementCount > 0));
 
@@ -572,7 +573,7 @@ public class ImportMeasurementsViewModel : BaseViewModel, IDisposable
                 // it takes the semaphore so it cannot interleave with a reload.
                 InvokeOnMainThread(async () =>
                 {
-                    await _measurementLoadSemaphore.WaitAsync().ConfigureAwait(false);
+                    await _measurementLoadSemaphore.WaitAsync();
                     try
                     {
                         AddLazyLoadedMeasurements(measurementCollection);
