@@ -328,7 +328,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 meas.Semaphore = _measService.MeasurementLoadingSemaphore;
             }
             
-            await _measService.MeasurementLoadingSemaphore.WaitAsync();
+            var loadingSemaphore = _measService.MeasurementLoadingSemaphore;
+            await loadingSemaphore.WaitAsync();
+            loadingSemaphore.Release();
             KeyValuePair<ParameterConfiguration, float> max;
             // Maximum values arrive in the total buffer under the parameter name plus "Max". The
             // match ignores case, so "LAF" finds "LAFmax". The lock on the measurement guards the
