@@ -32,7 +32,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
 			// One FNV-style multiply and XOR step, so equal addresses give equal hashes, matching
 			// Equals above.
-			hash = (hash * p) ^ (obj.Address.GetHashCode());
+			hash = (hash * p) ^ (obj.Address?.GetHashCode() ?? 0);
 
 			return hash;
 		}
