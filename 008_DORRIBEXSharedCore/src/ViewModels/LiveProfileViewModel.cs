@@ -46,6 +46,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
     private           IDisposable? _parameterChangedSubscription;
     private           IDisposable? _projectChangedSubscription;
     private           IDisposable? _addMarkerActionSheetSubscription;
+    private           IDisposable? _saveRequestedSubscription;
     protected IMultiWebXiService WebXi => _webXi;
 
     private readonly IMvxMessenger                   _messenger;
@@ -119,7 +120,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
         _measurementBuffersChangedSubscription?.Dispose();
         _measurementBuffersChangedSubscription = 
             messenger.Subscribe<MeasurementBuffersChangedMessage>(MeasurementBuffersChanged);
-        messenger?.Subscribe<SaveMessage>(SaveRequested, MvxReference.Strong);
+        _saveRequestedSubscription = messenger?.Subscribe<SaveMessage>(SaveRequested, MvxReference.Strong);
         _appMessagesSubscription?.Dispose();
         _appMessagesSubscription =
             messenger.Subscribe<AppMessages>(OnAppMessage);
@@ -172,8 +173,8 @@ public class LiveProfileViewModel : BaseProfileViewModel
         IsMultiConnected = IsEnviro && _webXi.Count > 1 && MeasurementService.MeasurementState != MeasurementState.ResultLoaded;
         RaisePropertyChanged(nameof(IsMultiConnected));
         
-        if (measurementService.MeasurementState == MeasurementState.Running || 
-            (measurementService.MeasurementState == MeasurementState.Paused && ProjectService?.CurrentProject?.CurrentMeasurement != null))
+        if ((measurementService.MeasurementState == MeasurementState.Running || 
+            measurementService.MeasurementState == MeasurementState.Paused) && ProjectService?.CurrentProject?.CurrentMeasurement != null)
             SetupPlotFromMeasurementBuffers(ProjectService.CurrentProject.CurrentMeasurement);
 
         plotService.SelectedLiveMarkerChanged += PlotService_SelectedLiveMarkerChanged;
@@ -1375,7 +1376,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
                         var isReportChannel = newConfiguration.Name.Length > 10 &&
                                               TimeSpan.TryParse(newConfiguration.Name.Substring(newConfiguration.Name.Length - 9, 8), out timespan);
                         var index = GetCursorTimeIndex(newConfiguration.Instrument, timespan);
-                        newLiveValue = contains && index != -1 ? buffer[newConfiguration].ElementAt(index) : float.NaN;
+                        newLiveValue = contains && index != -1 && index < buffer[newConfiguration].Count ? buffer[newConfiguration].ElementAt(index) : float.NaN;
                     }
                     BroadbandCollection[ParameterIndex].LiveValue = WeatherUnitConverter.GetWeatherValue(newLiveValue, newConfiguration.Name, newConfiguration.Unit, BroadbandCollection[ParameterIndex].Unit);
 
@@ -2050,7 +2051,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
                                  SelectedLiveMarker == null || _playAfterTouchEnded ?
                                      GetCurrentCursor() : SelectedLiveMarker.StartTime :
                                  ProjectService.CurrentProject.CurrentMeasurement.StartDateTimeOffset.DateTime;
-            var audioFile = _audioPlayerService.FindPlayItem(PlotService.CursorTime);
+            var audioFile = _audioPlayerService.FindPlayItem(cursorTime);
             if (audioFile == null) return;
             _audioPlayerService.PlayItem = audioFile;
             // The play counts as marker playback only when it starts before the marker's end.
@@ -2397,7 +2398,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
 
     private void UpdateSeries(string name, string parameterName, string instrument, Measurement currentMeasurement, TimeSpan elapsedTime, bool isWeather, bool autoscale = true)
     {
-        if (currentMeasurement.SpectrumBuffer.Count == 0)
+        if (currentMeasurement.BroadbandBuffer == null || currentMeasurement.BroadbandBuffer.Count == 0)
             return;
         var values = currentMeasurement.GetBroadband(instrument, parameterName).ToList();
         if (!values.Any())
