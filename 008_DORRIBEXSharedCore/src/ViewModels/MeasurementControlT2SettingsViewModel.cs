@@ -299,6 +299,18 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             MeasurementMode newValue = (index == 0) ? MeasurementMode.Parallel : MeasurementMode.Serial;
                             if (newValue != _projectService.CurrentProject.AppSetup.MeasurementModeT2)
                             {
+                                if (newValue == MeasurementMode.Serial && _projectService.CurrentProject.AppSetup.Excitation != Excitation.InterruptedNoise
+                                    && _projectService.CurrentProject.MeasurementsMetadata.Any(c => c.Function == SuppFunc.T2 || c.Function == SuppFunc.LF_t2))
+                                {
+                                    AlertConfig config = new AlertConfig
+                                    {
+                                        Title = this["Error"],
+                                        Message = this["SettingLockedAlreadyT2"],
+                                        OkText = this["OK"]
+                                    };
+                                    _userDialogs?.Alert(config);
+                                    return;
+                                }
                                 _projectService.UpdateAppSetup("MeasurementModeT2", newValue);
                                 // Serial mode needs interrupted noise, so the excitation is
                                 // switched along with it.
@@ -315,6 +327,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                     _projectService.CurrentProject.CurrentSerialBand = 0;
                                 }
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
+                                if (newValue == MeasurementMode.Serial)
+                                    await ApplyMultipleInstrumentBASetupAsync().ConfigureAwait(false);
                             }
                         }
                     },
