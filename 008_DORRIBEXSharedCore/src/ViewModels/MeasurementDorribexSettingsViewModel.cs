@@ -95,6 +95,16 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             InitializeList();
         }
+
+        /// <summary>
+        /// called by the framework when the view is destroyed
+        /// </summary>
+        public override void ViewDestroy(bool viewFinishing = true)
+        {
+            if (viewFinishing)
+                _webXiService.OnConfigurationChanged -= _webXiService_OnConfigurationChanged;
+            base.ViewDestroy(viewFinishing);
+        }
         #endregion
 
         /// <summary>
