@@ -403,9 +403,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                     if (int.TryParse(value?.ToString(), out int number) && number >= 1 && number <= 10 && number != _projectService.CurrentProject.AppSetup.L2L2NoOfMicImpact)
                     {
-                        // This check has no TestType filter, so any L2 measurement with a higher
-                        // position blocks the change.
-                        if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L2 && m.Position > number))
+                        // Only L2 impact measurements with a higher position block the change.
+                        if (_projectService.CurrentProject.MeasurementsMetadata.Any(m => m.Function == BACalculation.SuppFunc.L2 && m.Position > number && m.TestType == BACalculation.SuppTask.Impact))
                         {
                             var config = new AlertConfig { Title = this["Error"], Message = this["SettingLockedAlreadyMeasurementsOfThatPosition"], OkText = this["OK"] };
                             _userDialogs?.Alert(config);
