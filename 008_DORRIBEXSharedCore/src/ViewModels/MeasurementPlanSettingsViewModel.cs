@@ -157,12 +157,25 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             // The meter setup is only reapplied when the current function is T2.
                             if (_projectService.CurrentProject.CurrentFunction == SuppFunc.T2)
                             {
-                                await _webXi.ApplyBASetupAsync(default, true).ConfigureAwait(false);
+                                try
+                                {
+                                    await _webXi.ApplyBASetupAsync(default, true).ConfigureAwait(false);
+                                }
+                                catch (Exception ex)
+                                {
+                                    _userDialogs?.Alert(new AlertConfig
+                                    {
+                                        Title = this["Error"],
+                                        Message = ex.Message,
+                                        OkText = this["OK"],
+                                    });
+                                }
                             }
 
                             // Averages are reloaded last, after the setup, reuse and upload steps
                             // have run with the new mode.
                             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
+                            InitializeList();
                         }
                     }, 
                     GetValue = async (value) => await _navigationService?.Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new()
