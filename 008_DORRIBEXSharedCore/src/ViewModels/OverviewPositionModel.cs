@@ -132,9 +132,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             get
             {
-                // The status array is checked for null, but AxisDescriptor is not. A spectrum with
-                // status and no axis descriptor throws here instead of returning 0.
-                if (Spectrum?.Status == null || string.IsNullOrEmpty(Frequency))
+                // The status array and AxisDescriptor are both checked for null. A spectrum with
+                // status and no axis descriptor returns 0.
+                if (Spectrum?.Status == null || string.IsNullOrEmpty(Frequency) || Spectrum.AxisDescriptor is null)
                     return 0;
 
                 var index = Spectrum.AxisDescriptor.IndexFromFrequency(Frequency);
