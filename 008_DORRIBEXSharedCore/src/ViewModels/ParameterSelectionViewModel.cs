@@ -142,7 +142,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 ChangedWeighting(Weightings.First().Value);
             else
             {
-                ChangedWeighting(GeneralHelper.IsWeatherParameter(selected) ? GetText("Weather") : selected.Weighting.ToString());
+                ChangedWeighting(GeneralHelper.IsWeatherParameter(selected) ? GetText("Weather") : Weightings.Any(w => w.Value == selected.Weighting.ToString()) ? selected.Weighting.ToString() : Weightings.First().Value);
             }
 
             // Runs after ChangedWeighting has refilled _bbParameters, so the previous selection is
@@ -325,11 +325,16 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         /// <summary>
         /// Refreshes the list on return from a sub-page, since the instrument may have changed.
-        /// Throws if no weighting is selected, which is the case when Weightings is empty.
+        /// Skips the refresh if no weighting is selected, which is the case when Weightings is empty.
         /// </summary>
         public override void ViewAppeared()
         {
             WeightingValue selectedWeighting = Weightings.FirstOrDefault(x => x.Selected);
+            if (selectedWeighting == null)
+            {
+                base.ViewAppeared();
+                return;
+            }
             ChangedWeighting(selectedWeighting.Value);
 
             string BBchosenParameter = _bbParameters.FirstOrDefault(para => para.Name == _selectedParameter && para.Instrument == InstrumentIdentification.SerialFromSerialAndNickName(_selectedInstrument))?.Name;
