@@ -112,8 +112,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 				{
 					project.SetRoomsAndTestType(partition.SourceRoom, partition.ReceiverRoom, partition.TestType);
 					// SetRoomsAndTestType can change CurrentFunction, so FunctionPart is read
-					// again. After this it can be L1andL2 itself, with no split into L1 or L2.
-					FunctionPart = project.CurrentFunction;
+					// again, with L1andL2 split into L1 or L2 as above.
+					FunctionPart = project.CurrentFunction == SuppFunc.L1andL2 ? (project.AppSetup.MeasureL1L2L1Instrument == 0 ? SuppFunc.L1 : SuppFunc.L2) : project.CurrentFunction;
 				}
 			}
 
@@ -141,9 +141,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 			StatusBarFrequencyMessage.PublishStatuBarFrequency(this, frequency, true);
 			PartitionOverviewViewModelHelper.SetFrequency(OverviewCollection, frequency);
 
-			// First() throws when the collection is empty. The plot setup above uses
-			// FirstOrDefault and tolerates an empty collection, but this call does not.
-			PartitionOverviewViewModelHelper.Zoom(SpectrumPlotModel, OverviewCollection.First(), FunctionPart);
+			// Zoom needs a first average, so it runs only when the collection is not empty.
+			if (OverviewCollection.Any()) PartitionOverviewViewModelHelper.Zoom(SpectrumPlotModel, OverviewCollection.First(), FunctionPart);
 			SpectrumPlotModel.InvalidatePlot(true);
 
 			// Removing the handler before adding it keeps a repeated ViewAppeared from attaching
@@ -216,7 +215,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
 			var showFrequency = ShowFrequency(SelectedIndex, OverviewCollection);
 			PartitionOverviewViewModelHelper.SetSpectrumPlotTo(SpectrumPlotModel, OverviewCollection.FirstOrDefault(), showFrequency);
-			PartitionOverviewViewModelHelper.Zoom(SpectrumPlotModel, OverviewCollection.First(), FunctionPart);
+			if (OverviewCollection.Any()) PartitionOverviewViewModelHelper.Zoom(SpectrumPlotModel, OverviewCollection.First(), FunctionPart);
 			SpectrumPlotModel.InvalidatePlot(true);
 
 			var frequency = showFrequency ? SpectrumPlotModel.GetBandValue(SelectedIndex, true, project.CurrentPartition) : "1 kHz";
