@@ -365,7 +365,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     var newMeasurements = new List<(CPBSpectrum, MeasurementMetadata)>();
                     foreach (var spectrum in temp)
                     {
-                        var meta = new MeasurementMetadata() { MeasurementNumber = -1, Function = function, SourceRoomID = project.CurrentSourceRoom?.RoomID ?? -1, ReceiverRoomID = project.CurrentReceiverRoom?.RoomID ?? -1, TestType = project.CurrentTestType, Excluded = !measurements.Any(m => m.Item2.SourceNumber == spectrum.SourceNumber && m.Item2.Position == spectrum.PositionNumber && !m.Item2.Excluded) && !linkedMeasurements!.Any(m => m.Item2.SourceNumber == spectrum.SourceNumber && m.Item2.Position == spectrum.PositionNumber && !m.Item2.Excluded), SourceNumber = spectrum.SourceNumber, Position = spectrum.PositionNumber, OriginalProject = project.Name, DecayNumber = -1 };
+                        var meta = new MeasurementMetadata() { MeasurementNumber = -1, Function = function, SourceRoomID = project.CurrentSourceRoom?.RoomID ?? -1, ReceiverRoomID = project.CurrentReceiverRoom?.RoomID ?? -1, TestType = project.CurrentTestType, Excluded = !measurements.Any(m => m.Item2.SourceNumber == spectrum.SourceNumber && m.Item2.Position == spectrum.PositionNumber && !m.Item2.Excluded) && !(linkedMeasurements?.Any(m => m.Item2.SourceNumber == spectrum.SourceNumber && m.Item2.Position == spectrum.PositionNumber && !m.Item2.Excluded) ?? false), SourceNumber = spectrum.SourceNumber, Position = spectrum.PositionNumber, OriginalProject = project.Name, DecayNumber = -1 };
                         newMeasurements = newMeasurements.Append((spectrum, meta)).ToList();
                     }
                     measurements = newMeasurements;
@@ -429,7 +429,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         public static void Zoom(this OverviewSpectrumPlotModel plotmodel, OverviewAverageModel average, SuppFunc function)
         {
-            if (function == SuppFunc.T2 && average != null)
+            if ((function == SuppFunc.T2 || function == SuppFunc.LF_t2) && average != null)
             {
                 var (_, maximum) = average.GetPositionsAccumulatedMinMax();
 
