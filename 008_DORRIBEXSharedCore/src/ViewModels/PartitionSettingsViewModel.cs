@@ -93,6 +93,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 return;
 
             Partition = parameter;
+            _useImperialUnits = _settings.GetValue("UseImperialUnits", false);
+            _oldRooms = _projectService.CurrentProject.Rooms.Select(r => new Room(r)).ToList();
             _oldPartition = new Partition
             {
                 ReceiverRoom = new Room(Partition.ReceiverRoom),
@@ -104,8 +106,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 _oldPartition.SourceRoom = new Room(Partition.SourceRoom);
 
             // Older tests may have no range, or a BandwidthDelta of 0. These get the project's
-            // range. Setting SelectedTestType below then replaces the range through
-            // CreateFrequencyRange in any case.
+            // range. Setting SelectedTestType below keeps the range that results here.
             if (Partition.FrequencyRange == null || Partition.FrequencyRange.BandwidthDelta == 0)
                 Partition.FrequencyRange = new FrequencyRangeSetting(
                     _projectService.CurrentProject.AppSetup.BottomFrequency,
@@ -122,7 +123,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
             IsEditing = true;
             IsFromEdit = true;
             // The setter also rebuilds the field list, so Partition has to be assigned first.
+            var frequencyRange = Partition.FrequencyRange;
             SelectedTestType = Partition.TestType;
+            Partition.FrequencyRange = frequencyRange;
         }
 
         /// <summary>
@@ -302,11 +305,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 Partition.TestType = newTestType;
 
                                 // When leaving facade, or when source equals receiver, a source
-                                // room is needed. It is restored from the snapshot, then taken
+                                // room is needed. It is the project room matching the snapshot, then taken
                                 // from a room with a different name, and created only as a last
                                 // resort.
                                 if (newTestType != SuppTask.Facade && (Partition.SourceRoom == null || Partition.SourceRoom == Partition.ReceiverRoom))
-                                    Partition.SourceRoom = _oldPartition?.SourceRoom ?? project.Rooms.FirstOrDefault(x => x.Name != Partition.ReceiverRoom.Name) ?? GetNextRoom(project);
+                                    Partition.SourceRoom = FindProjectRoom(_oldPartition?.SourceRoom) ?? project.Rooms.FirstOrDefault(x => x.Name != Partition.ReceiverRoom.Name) ?? GetNextRoom(project);
 
                                 // Extended range is kept only for impact tests, and only when the
                                 // project enables it.
@@ -555,12 +558,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                             
                                             // If the deleted test was the current one, the current
                                             // selection moves to the first remaining test of
-                                            // another kind. First throws if none is left.
+                                            // another kind. If none is left, the selection stays.
                                             if (wasCurrentPartition)
                                             {
                                                 // Set current partition to first available partition
-                                                var fallbackPartition = project.Partitions.First(x => x.TestType != SuppTask.RoomBckMeasurement);
-                                                project.SetRoomsAndTestType(fallbackPartition.SourceRoom, fallbackPartition.ReceiverRoom, fallbackPartition.TestType);
+                                                var fallbackPartition = project.Partitions.FirstOrDefault(x => x.TestType != SuppTask.RoomBckMeasurement);
+                                                if (fallbackPartition != null)
+                                                    project.SetRoomsAndTestType(fallbackPartition.SourceRoom, fallbackPartition.ReceiverRoom, fallbackPartition.TestType);
                                             }
                                         }
                                     }
@@ -980,6 +984,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
         }
 
         /// <summary>
+        /// Returns the project room with the same RoomID as the given room, or null.
+        /// </summary>
+        private Room FindProjectRoom(Room room)
+        {
+            return room == null ? null : _projectService.CurrentProject.Rooms.FirstOrDefault(r => r.RoomID == room.RoomID);
+        }
+
+        /// <summary>
         /// A null partition means cancel. The edited test gets back its earlier rooms, type and
         /// area, or those of the first test when the earlier one is not in the project. Room edits
         /// are then rolled back and the project's current selection is reset before the view closes
@@ -989,22 +1001,23 @@ namespace DORRIBEX.Shared.Core.ViewModels
         {
             if (partition == null && _oldPartition != null)
             {
-                // _oldPartition is always a fresh copy built in Prepare, so this reference check
-                // is true only if that copy was itself added to the list. In practice the fallback
-                // branch runs, and FirstOrDefault returns null on a project with no tests, which
-                // makes the next line throw.
-                if (!_projectService.CurrentProject.Partitions.Contains(_oldPartition))
+                // An edited test is already in the project list and gets back its own project
+                // rooms, type and area. A new test takes those of the first test, if there is one.
+                if (!_projectService.CurrentProject.Partitions.Contains(Partition))
                 {
                     var availablePartition = _projectService.CurrentProject.Partitions.FirstOrDefault();
-                    Partition.SourceRoom = availablePartition.SourceRoom;
-                    Partition.ReceiverRoom = availablePartition.ReceiverRoom;
-                    Partition.TestType = availablePartition.TestType;
-                    Partition.Area = availablePartition.Area;
+                    if (availablePartition != null)
+                    {
+                        Partition.SourceRoom = availablePartition.SourceRoom;
+                        Partition.ReceiverRoom = availablePartition.ReceiverRoom;
+                        Partition.TestType = availablePartition.TestType;
+                        Partition.Area = availablePartition.Area;
+                    }
                 }
                 else
                 {
-                    Partition.SourceRoom = _oldPartition.SourceRoom;
-                    Partition.ReceiverRoom = _oldPartition.ReceiverRoom;
+                    Partition.SourceRoom = FindProjectRoom(_oldPartition.SourceRoom);
+                    Partition.ReceiverRoom = FindProjectRoom(_oldPartition.ReceiverRoom);
                     Partition.TestType = _oldPartition.TestType;
                     Partition.Area = _oldPartition.Area;
                 }
@@ -1087,16 +1100,15 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 };
                 _userDialogs.Alert(alertConfig);
 
-                // In edit mode, the type and rooms are reset from fresh copies of the snapshot.
-                // That replaces the room references with new Room objects, which then no longer
-                // match project.Rooms by reference.
+                // In edit mode, the type and rooms are reset to the project rooms that match the
+                // snapshot by RoomID.
                 if (IsEditing && _oldPartition != null)
                 {
                     Partition.TestType = _oldPartition.TestType;
                     if (_oldPartition.SourceRoom != null)
-                        Partition.SourceRoom = new Room(_oldPartition.SourceRoom);
+                        Partition.SourceRoom = FindProjectRoom(_oldPartition.SourceRoom);
                     if (_oldPartition.ReceiverRoom != null)
-                        Partition.ReceiverRoom = new Room(_oldPartition.ReceiverRoom);
+                        Partition.ReceiverRoom = FindProjectRoom(_oldPartition.ReceiverRoom);
                 }
 
                 return;
@@ -1135,9 +1147,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         /// <summary>
         /// Copies back name, volume, description, floor and floor area from the snapshot taken in
-        /// the parameterless Prepare. Reuse and measurement flags are not restored. Rooms are
+        /// Prepare. Reuse and measurement flags are not restored. Rooms are
         /// matched by RoomID, and snapshot rooms missing from the project are skipped. _oldRooms is
-        /// set only in the parameterless Prepare.
+        /// set in both Prepare methods.
         /// </summary>
         private void CancelAllRoomChanges()
         {
@@ -1190,10 +1202,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         removeRoom = true;
             }
 
-            // The room is kept when removeRoom is true and removed otherwise. First throws if the
-            // room was renamed, because the lookup goes by the name captured at creation.
+            // The room is kept when removeRoom is true and removed otherwise. A renamed room is
+            // not found by the name captured at creation and stays in place.
             if (!removeRoom)
-                _projectService.CurrentProject.Rooms.Remove(_projectService.CurrentProject.Rooms.First(x => x.Name == _initialCreatedRoomName));
+            {
+                var createdRoom = _projectService.CurrentProject.Rooms.FirstOrDefault(x => x.Name == _initialCreatedRoomName);
+                if (createdRoom != null)
+                    _projectService.CurrentProject.Rooms.Remove(createdRoom);
+            }
 
             _initialCreatedRoomName = null;
         }
