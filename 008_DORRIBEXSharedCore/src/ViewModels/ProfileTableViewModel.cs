@@ -189,8 +189,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 DoScaleAfterNextPageActive = true;
 
                 // A cell uses engineering units only when the setting is on and the cell is marked
-                // both as vibration and as weather.
-                BroadbandCollection.ForEach(x => x.UseEngineeringUnit = UseEngineeringUnit && x.IsVibration && x.IsWeather);
+                // as vibration and not as weather.
+                BroadbandCollection.ForEach(x => x.UseEngineeringUnit = UseEngineeringUnit && x.IsVibration && !x.IsWeather);
                 UpdateParameterValues();
 
                 if (!Loaded)
