@@ -48,8 +48,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
         }
 
         /// <summary>
-        /// Gives (null, null) for an empty collection. Events with no parameters then match it and
-        /// reach the buffer read below.
+        /// Gives (null, null) for an empty collection. Events with no parameters are skipped before
+        /// it is compared.
         /// </summary>
         private (string Instrument, string ParameterName) BroadbandParameter
         {
@@ -82,7 +82,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // Only changes for the instrument and parameter of the first cell go on to update the
             // readout.
-            if (e.AdditionalParameters?.Instrument != BroadbandParameter.Instrument ||
+            if (e.AdditionalParameters == null ||
+                e.AdditionalParameters.Instrument != BroadbandParameter.Instrument ||
                 e.AdditionalParameters?.Name != BroadbandParameter.ParameterName)
                 return;
 
