@@ -692,7 +692,7 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
         var freq = resultModel.GetBandValue(index, true, ProjectService.CurrentProject.CurrentPartition);
         PartitionOverviewViewModelHelper.SetFrequency(OverviewCollection, freq);
         ResultParameter.Frequency = freq;
-        ResultParameter.Status = ResultParameter?.Spectrum?.Status[SelectedIndex] ?? 0;
+        ResultParameter.Status = ResultParameter?.Spectrum?.Status[index] ?? 0;
         // publish updated frequency for peak hold to use
         StatusBarFrequencyMessage.PublishStatuBarFrequency(this, freq);
     }
@@ -820,7 +820,7 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
     private AxisDescriptor GetAxisDescriptor(CPBSpectrum resultSpectrum, IEnumerable<OverviewAverageModel> averages)
     {
         // The axis is taken from the result first, then from any average with a spectrum, then
-        // from the first position of the first average that has any position spectrum; null means
+        // from the first position with a spectrum in the first average that has one; null means
         // nothing to plot yet.
         if (resultSpectrum != null)
             return resultSpectrum.AxisDescriptor;
@@ -829,7 +829,7 @@ public class RatingOverviewViewmodel : BaseSpectrumViewModel
             return averages.FirstOrDefault(a => a?.Spectrum?.AxisDescriptor != null)?.Spectrum.AxisDescriptor;
 
         if (averages?.Where(a => a.OverViewPositions.Any(p => p?.Spectrum?.AxisDescriptor != null))
-                .FirstOrDefault()?.OverViewPositions.FirstOrDefault()?.Spectrum.AxisDescriptor is { } axisDescriptor)
+                .FirstOrDefault()?.OverViewPositions.FirstOrDefault(p => p?.Spectrum?.AxisDescriptor != null)?.Spectrum.AxisDescriptor is { } axisDescriptor)
             return axisDescriptor;
 
         return null;
