@@ -156,11 +156,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         if (SelectedIndex < dataSpectrum.Values.Length)
                         {
                             var axisDesc = dataSpectrum.AxisDescriptor;
-                            // Band values and status are read at SelectedIndex. Only Values.Length
-                            // is checked, so Status must be at least as long as Values.
+                            // Band values and status are read at SelectedIndex. A missing or
+                            // shorter Status is treated as 0.
                             parameter.Frequency = AxisDescriptor.FrequencyFromDescriptors(SelectedIndex, axisDesc.FirstValue, axisDesc.Delta);
                             parameter.Value = dataSpectrum.Values[SelectedIndex];
-                            parameter.Status = dataSpectrum.Status[SelectedIndex];
+                            parameter.Status = dataSpectrum.Status != null && SelectedIndex < dataSpectrum.Status.Count() ? dataSpectrum.Status[SelectedIndex] : 0;
                         }
                     }
                     else
@@ -419,11 +419,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
             StatusBarFrequencyMessage.PublishStatuBarFrequency(this, Parameters.Any() ? Parameters[0].Frequency : "", hideElapsed: true);
             SpectrumPlotModel.IsReference = true;
             IsBusy = false;
-            // Cells are built before ResultCalculations runs. The CalculationCompleted handler is
-            // subscribed again afterwards, so a completed calculation rebuilds the cells a second
-            // time with fresh values.
+            // Cells are built before ResultCalculations runs, and built a second time afterwards
+            // with fresh values.
             InitializeParameters();
             ResultCalculation.ResultCalculations(ProjectService.CurrentProject, ProjectService.CurrentProject.Averages.Keys.FirstOrDefault()?.AxisConfiguration?.AxisDescriptor);
+            InitializeParameters();
             // Removing before adding keeps exactly one subscription, whether or not the
             // constructor or an earlier appearance already added it.
             ProjectService.PropertyChanged -= ProjectService_PropertyChanged;
@@ -551,15 +551,18 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (parameterMessage != null && parameterMessage.Value != null && ProjectService.CurrentProject.Averages.Any())
             {
                 // _parameterIndex still holds the cell chosen when navigating. The formula is
-                // parsed again from Parameters[1] on every change, even for other cells, so it
-                // stays in step with that cell.
+                // parsed again from Parameters[1] on every change while it holds a formula, even
+                // for other cells, so it stays in step with that cell.
                 Parameters[_parameterIndex].ParameterName = parameterMessage.Value;
-                if (ProjectService.CurrentProject.CurrentTestType == BACalculation.SuppTask.Impact)
-                    ResultCalculation.ImpactFormula = (BACalculation.Impact_Formula)Enum.Parse(typeof(BACalculation.Impact_Formula), Parameters[1].ParameterName);
-                else if (ProjectService.CurrentProject.CurrentTestType == BACalculation.SuppTask.Facade)
-                    ResultCalculation.FacadeFormula = (BACalculation.Facade_Formula)Enum.Parse(typeof(BACalculation.Facade_Formula), Parameters[1].ParameterName);
-                else
-                    ResultCalculation.Formula = (BACalculation.Airb_Formula)Enum.Parse(typeof(BACalculation.Airb_Formula), Parameters[1].ParameterName);
+                if (Parameters[1].ParameterName != "None")
+                {
+                    if (ProjectService.CurrentProject.CurrentTestType == BACalculation.SuppTask.Impact)
+                        ResultCalculation.ImpactFormula = (BACalculation.Impact_Formula)Enum.Parse(typeof(BACalculation.Impact_Formula), Parameters[1].ParameterName);
+                    else if (ProjectService.CurrentProject.CurrentTestType == BACalculation.SuppTask.Facade)
+                        ResultCalculation.FacadeFormula = (BACalculation.Facade_Formula)Enum.Parse(typeof(BACalculation.Facade_Formula), Parameters[1].ParameterName);
+                    else
+                        ResultCalculation.Formula = (BACalculation.Airb_Formula)Enum.Parse(typeof(BACalculation.Airb_Formula), Parameters[1].ParameterName);
+                }
 
                 if (_parameterIndex == 0)
                 {
