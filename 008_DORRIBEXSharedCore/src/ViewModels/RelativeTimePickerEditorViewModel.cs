@@ -145,6 +145,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // The defaults apply only when parameter is null, because MaxValue and StepSize are
             // non-nullable longs.
             MaxValue = parameter?.MaxValue ?? 60;
+            ValueUnit = parameter?.ValueUnit ?? default(ValueUnit);
             StepSize = parameter?.StepSize ?? 1;
         }
 
