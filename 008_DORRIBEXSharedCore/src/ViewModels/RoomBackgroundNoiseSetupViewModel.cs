@@ -104,8 +104,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         private void InitializeList()
         {
-            // appSetup is not used further. The entries below dereference CurrentProject directly,
-            // so a null project throws here.
+            // appSetup falls back to the default setup when no project is open. The entries below
+            // read their initial values from it.
             var appSetup = _projectService.CurrentProject?.AppSetup ?? _projectService.DefaultProjectAppSetup;
 
             TextValues = new MvxObservableCollection<TextValue>()
@@ -119,7 +119,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         this["On"],
                         this["Off"],
                     },
-                    Value = _projectService.CurrentProject.AppSetup.RoomBckplannedMeasurements
+                    Value = appSetup.RoomBckplannedMeasurements
                     ? this["On"]
                     : this["Off"],
                     Description = this["MeasurementPlanPlannedMeasurementDescription"],
@@ -175,8 +175,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 new TextValue()
                 {
                     Name = this["MeasurementControlBckNoOfMicPositions"],
-                    Disabled = !_projectService.CurrentProject.AppSetup.RoomBckplannedMeasurements,
-                    Value = _projectService.CurrentProject.AppSetup.RoomBckb2NoOfMic.ToString(),
+                    Disabled = !appSetup.RoomBckplannedMeasurements,
+                    Value = appSetup.RoomBckb2NoOfMic.ToString(),
                     ValueType = typeof(int),
                     Description = this["MeasurementControlB2NoOfMicPositionsDescription"],
                     SetValue = value =>
@@ -246,7 +246,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 new TextValue()
                 {
                     Name = this["MeasurementControlB2MeasurementTime"],
-                    Value = _projectService.CurrentProject.AppSetup.RoomBckB2MeasurementTime == MeasurementTime.Preset ? this["Preset"] : this["Free"],
+                    Value = appSetup.RoomBckB2MeasurementTime == MeasurementTime.Preset ? this["Preset"] : this["Free"],
                     Values = new List<string>
                     {
                         this["Preset"],
@@ -290,7 +290,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 {
                     Name = this["MeasurementControlB2PresetTime"],
                     Description = this["SourceControlB2PresetTimeDescription"],
-                    Disabled = _projectService.CurrentProject.AppSetup.RoomBckB2MeasurementTime == MeasurementTime.Free,
+                    Disabled = appSetup.RoomBckB2MeasurementTime == MeasurementTime.Free,
                     Value = (_projectService?.CurrentProject?.AppSetup?.RoomBckB2PresetTime ?? TimeSpan.FromSeconds(30)).ToString(),
                     ValueType = typeof(string),
                     SetValue = async value =>
@@ -347,7 +347,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     Name = this["ResultParameter"],
                     ValueType = typeof(string),
                     Values = ResultParameters,
-                    Value = ResultParameters[(int)(_projectService.CurrentProject.AppSetup.RoomsBckResultParameter)],
+                    Value = ResultParameters[(int)(appSetup.RoomsBckResultParameter)],
                     Description = this["RoomsBckCalculationsResultParameterDescription"],
                     Disabled = false,
                     SetValue = value =>
@@ -383,7 +383,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     Name = this["Result"],
                     ValueType = typeof(string),
                     Values = Results,
-                    Value = Results[(int)(_projectService.CurrentProject.AppSetup.RoomsBckResult)],
+                    Value = Results[(int)(appSetup.RoomsBckResult)],
                     Description = this["RoomsBckCalculationsResultDescription"],
                     Disabled = false,
                     SetValue = value =>
