@@ -725,12 +725,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 // Still no Partition? Create a new default partition where the connection is Room 0 to Room 1
                 if (setNewPartition == null)
                 {
-                    // Last resort; needs at least two rooms, which DeleteRoom's room count check
-                    // keeps for Impact.
+                    // Last resort; with a single room left, that room is the receiver and no
+                    // source room is set.
                     var newPartition = new Partition
                     {
-                        SourceRoom = _projectService.CurrentProject.CurrentTestType != SuppTask.Facade && _projectService.CurrentProject.CurrentTestType != SuppTask.RoomBckMeasurement ? _projectService.CurrentProject.Rooms[0] : null,
-                        ReceiverRoom = _projectService.CurrentProject.Rooms[1],
+                        SourceRoom = _projectService.CurrentProject.CurrentTestType != SuppTask.Facade && _projectService.CurrentProject.CurrentTestType != SuppTask.RoomBckMeasurement && _projectService.CurrentProject.Rooms.Count > 1 ? _projectService.CurrentProject.Rooms[0] : null,
+                        ReceiverRoom = _projectService.CurrentProject.Rooms[_projectService.CurrentProject.Rooms.Count > 1 ? 1 : 0],
                         TestType = _projectService.CurrentProject.CurrentTestType,
                     };
 
