@@ -130,7 +130,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 			    if (SingleValue != null)
 				    return (long) SingleValue.Status;
 
-			    if (Spectrum?.Status == null || string.IsNullOrEmpty(Frequency))
+			    if (Spectrum?.Status == null || string.IsNullOrEmpty(Frequency) ||
+				    Spectrum.AxisDescriptor == null)
 				    return 0;
 
 			    int index = Spectrum.AxisDescriptor.IndexFromFrequency(Frequency);
