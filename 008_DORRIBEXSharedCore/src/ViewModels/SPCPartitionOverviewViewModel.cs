@@ -144,10 +144,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                          project.SPCAverages.FirstOrDefault(
                                          c => c.Key.Name == FunctionPart.ToString());
 
-                if (par.Key != null)
+                if (par.Key != null && par.Value?.FirstOrDefault() != null)
                 {
-                    // Only the first spectrum of the matching entry is used. FirstOrDefault on an
-                    // empty list gives null here.
+                    // Only the first spectrum of the matching entry is used. An entry with no
+                    // spectra is skipped by the check above.
                     var adjustedSpectrum = par.Value.FirstOrDefault().AdjustSpectrum(project.AppSetup);
 
                     averages = new List<KeyValuePair<ParameterConfiguration, CPBSpectrum>>()
@@ -306,7 +306,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                          project.SPCAverages.FirstOrDefault(
                                          c => c.Key.Name == FunctionPart.ToString());
 
-                if (par.Key != null)
+                if (par.Key != null && par.Value?.FirstOrDefault() != null)
                 {
                     var adjustedSpectrum = par.Value.FirstOrDefault().AdjustSpectrum(project.AppSetup);
 
