@@ -110,11 +110,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // Falls back to the 1 kHz band when the stored band index is negative, lies at or
             // beyond the partition's band count minus SPCBottomFrequency, or when this view has no
             // index yet.
-            if ((ProjectService.CurrentProject.CurrentPartition != null &&
-                 PlotService.SelectedBandIndex < 0) || PlotService.SelectedBandIndex >=
+            if (ProjectService.CurrentProject.CurrentPartition != null &&
+                (PlotService.SelectedBandIndex < 0 || PlotService.SelectedBandIndex >=
                   ProjectService.CurrentProject.CurrentPartition.FrequencyRange.Length -
                   ProjectService.CurrentProject.AppSetup.SPCBottomFrequency ||
-                (SelectedIndex < 0))
+                (SelectedIndex < 0)))
             {
                 SelectedIndex = ProjectService.CurrentProject.CurrentPartition
                     .FrequencyRange.IndexOf1000Hz;
