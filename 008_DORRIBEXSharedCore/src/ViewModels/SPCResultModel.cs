@@ -58,7 +58,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 // float.MinValue count as no data and show as NaN.
                 if ((Spectrum == null || string.IsNullOrEmpty(this.Frequency)) && SingleValue == null)
                     num = float.NaN;
-                else if (Spectrum != null)
+                else if (Spectrum != null && !string.IsNullOrEmpty(this.Frequency))
                 {
                     var index = Spectrum.AxisDescriptor.IndexFromFrequency(Frequency);
                     // Spectrum arrays start at the axis FirstValue, so the axis index is shifted
