@@ -119,6 +119,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
         private void DoPausePlaybackCommand()
         {
             _playerState = AudioPlayerState.Paused;
+            if (Service.PlayingContext == this)
+                _currentPosition = Service.CurrentPosition;
             Service.Pause();
         }
 
