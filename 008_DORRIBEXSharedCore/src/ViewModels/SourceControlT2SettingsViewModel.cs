@@ -155,7 +155,21 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             // The instrument setup is reapplied only while T2 is the active
                             // function; otherwise the new source type is just saved and uploaded.
                             if (_projectService.CurrentProject.CurrentFunction == SuppFunc.T2)
-                                await ApplyMultipleInstrumentBASetupAsync().ConfigureAwait(false);
+                            {
+                                try
+                                {
+                                    await ApplyMultipleInstrumentBASetupAsync().ConfigureAwait(false);
+                                }
+                                catch (Exception ex)
+                                {
+                                    _userDialogs?.Alert(new AlertConfig
+                                    {
+                                        Title = this["Error"],
+                                        Message = ex.Message,
+                                        OkText = this["OK"],
+                                    });
+                                }
+                            }
                         }
                     },
                     GetValue = async value =>
