@@ -937,15 +937,15 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                 final = s.AdjustSpectrumBands(spectrumInfo.Instrument);
 
-                var values = final.Values.Select(x => spectrum.IsVibration && UseEngineeringUnit ? (double)GeneralHelper.ToEngineeringUnit(x) : (double)x).ToArray();
+                var values = final.Values.Select(x => s.IsVibration && UseEngineeringUnit ? (double)GeneralHelper.ToEngineeringUnit(x) : (double)x).ToArray();
 
                 if (combinedThirdWhole && final.AxisDescriptor.Delta == 1)
                     values = TripledValues(values, octaveOffset);
 
-                var bbParameter = spectrum.IsVibration ? new List<(double, string)>().ToArray() : s.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString())).ToArray();
+                var bbParameter = s.IsVibration ? new List<(double, string)>().ToArray() : s.BBParameters.Select(bb => ((double)bb.Value, bb.Weighting.ToString())).ToArray();
 
                 PlotModel.AddSpectrumValues(serie, spectrumInfo.SpectrumType.ToOxyplotType(), values, bbParameter,
-                    true, marker.MarkerBrush, final.AxisDescriptor.Delta, UseEngineeringUnit && spectrum.IsVibration);
+                    true, marker.MarkerBrush, final.AxisDescriptor.Delta, UseEngineeringUnit && s.IsVibration);
 
                 return s;
             }
@@ -1159,7 +1159,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             var spectrum = GetMarkerSpectrum(spectrumModel.Instrument, spectrumModel.Marker.Name, spectrumModel.ParameterName, DateTimeOffset.MaxValue, recalculateMarkers);
 
-            spectrum = spectrum.AdjustSpectrumBands(spectrumModel.Instrument);
+            spectrum = spectrum?.AdjustSpectrumBands(spectrumModel.Instrument);
 
             if (spectrum == null)
                 return float.NaN;
