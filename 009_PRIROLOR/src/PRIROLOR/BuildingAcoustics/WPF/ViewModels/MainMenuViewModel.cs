@@ -395,8 +395,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             // rebuilds them.
             BuildDemoDataItems();
             SetAppThemeModes();
-            // SetUncertainty falls back to index 1 on its first fill, so the saved situation is
-            // read before and selected again after it.
+            // SetUncertainty keeps the saved situation on its first fill; it is read before and
+            // selected again after it.
             int situation = ProgramSettings.Situation;
             SetUncertainty();
             SelectedSituation = Situations[situation];
@@ -490,8 +490,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             IMvxTextProvider textProvider = Mvx.IoCProvider.Resolve<IMvxTextProvider>();
             Situations ??= new MvxObservableCollection<string>();
             // The index is captured before Clear, since clearing loses the current text; with no
-            // match the default index is 1.
-            int previousSituation = Situations.Contains(SelectedSituation) ? Situations.IndexOf(SelectedSituation) : 1;
+            // match the stored index is kept.
+            int previousSituation = Situations.Contains(SelectedSituation) ? Situations.IndexOf(SelectedSituation) : this.ProgramSettings.Situation;
             Situations?.Clear();
             Situations.Add(textProvider.GetText("", "", "SituationA"));
             Situations.Add(textProvider.GetText("", "", "SituationB"));
