@@ -195,7 +195,8 @@ internal partial class MainWindowViewModel : MvxViewModel
         MainWindow.TheMainWindow.Dispatcher.BeginInvoke(() =>
         {
             // Do nothing if the number of selected measurements equals the number in the ViewModel
-            if (_projectService.SelectedMeasurements.Count != _measurements.Count)
+            if (_projectService.SelectedMeasurements.Count != _measurements.Count ||
+                SelectedMeasurements.Count != _measurements.Count)
             {
                 var newMeasurements = new MvxObservableCollection<Measurement>();
                 foreach (var selectedMeasurementItem in SelectedMeasurements)
