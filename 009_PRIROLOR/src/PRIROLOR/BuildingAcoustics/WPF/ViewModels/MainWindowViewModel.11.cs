@@ -62,7 +62,7 @@ internal partial class MainWindowViewModel : MvxViewModel
         // For the SrbA or SrbB test types a project must keep at least two rooms; otherwise it
         // must keep at least one. The guard runs before the clicked node is read, so deletion is
         // refused even when the node is not a room.
-        bool isSuppTask = _projectService.CurrentProject.Partitions.Any(x => x.TestType == SuppTask.SrbA || _projectService.CurrentProject.CurrentTestType == SuppTask.SrbB);
+        bool isSuppTask = _projectService.CurrentProject.Partitions.Any(x => x.TestType == SuppTask.SrbA || x.TestType == SuppTask.SrbB || _projectService.CurrentProject.CurrentTestType == SuppTask.SrbB);
         if (_projectService.CurrentProject.Rooms.Count <= (isSuppTask ? 2 : 1))
         {
             EnvMessageBox.Show(GetText(isSuppTask ? "DeleteRoomError" : "DeleteOneRoomError"), GetText("DeleteRoomErrorTitle"), MessageBoxButton.OK, BKMessageBoxIcons.Warning);
