@@ -368,7 +368,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 					var measMetadata = CopyPasteHelper.MeasurementFromString(measurements);
 
 					if (measMetadata.Function == SuppFunc.Included &&
-					    node.NodeObject is Partition { TestType: SuppTask.Impact })
+					    node?.NodeObject is Partition { TestType: SuppTask.Impact })
 					{
 						e.Effects = DragDropEffects.None;
 					}
@@ -382,7 +382,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 							e.Effects = DragDropEffects.Copy;
 					}
 					else
-						e.Effects = node.CanDrop ? DragDropEffects.Move : DragDropEffects.None;
+						e.Effects = node != null && node.CanDrop ? DragDropEffects.Move : DragDropEffects.None;
 				}
 				else if (e.Data.GetDataPresent(CopyPasteHelper.BaseAnnotationCopyFormat))
 				{
