@@ -81,6 +81,7 @@ internal partial class MainWindowViewModel : MvxViewModel
                     if (!IsBusy)
                     {
                         // Cancelled by user, clean up:
+                        InvokeOnMainThread(() => (ClickOpenCommand as CommandHandler)?.SetCanExecute(true));
                         return;
                     }
                     _projectService.CurrentProject.Active = true;
