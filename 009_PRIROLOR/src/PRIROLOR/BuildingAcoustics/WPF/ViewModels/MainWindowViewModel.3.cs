@@ -193,7 +193,8 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
       // written next is part of that start-up state.
       _projectService.CurrentProject.IsDirty = false;
       // set the projecct sampling interval to the default value in case the program is opened for the first time
-      _projectService.CurrentProject.AppSetup.SetSetup("SamplingInterval", ProjectAppSetup.Default2255SamplingInterval);
+      if (string.IsNullOrEmpty(App.TheApp.Argument))
+        _projectService.CurrentProject.AppSetup.SetSetup("SamplingInterval", ProjectAppSetup.Default2255SamplingInterval);
 
       EnvMessageBox.TitlebarColor = MainWindow.TheMainWindow.ApplicationBrush;
 
