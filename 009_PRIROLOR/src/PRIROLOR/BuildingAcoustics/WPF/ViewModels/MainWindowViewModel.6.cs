@@ -36,7 +36,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             if (IsBusy) return;
 
             // The current project is saved before the save-as dialog runs.
-            _projectService?.CurrentProject.Save();
+            _projectService?.CurrentProject?.Save();
             ((SaveAndLoadSLM)_saveAndLoad).SaveAs(_projectService.CurrentProject,
                                                   _textProvider.GetText("", "", "BuildingAcousticsPartnerFilter"),
                                                   "*.ba",
