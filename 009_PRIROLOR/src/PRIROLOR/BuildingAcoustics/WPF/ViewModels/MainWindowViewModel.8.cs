@@ -227,9 +227,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             height = 0;
             if (!File.Exists(signatureFile))
                 return;
-            // The extension check is case-sensitive, so a file ending in ".SVG" goes to the bitmap
-            // branch.
-            if (signatureFile.EndsWith(".svg"))
+            // The extension check ignores case, so a file ending in ".SVG" is read as a vector
+            // image.
+            if (signatureFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 var svg = Svg.SvgDocument.Open(signatureFile);
                 var dimensions = svg.GetDimensions();
