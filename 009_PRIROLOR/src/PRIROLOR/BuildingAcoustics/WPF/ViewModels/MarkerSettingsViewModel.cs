@@ -220,7 +220,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 if (_markerService.Markers.Any(m => m.Name.Equals(newName)))
                 {
                     MessageBoxResult msgResult = EnvMessageBox.Show(MainWindow.TheMainWindow, string.Format(_textProvider.GetText("", "", "ConvertMarker"), oldName, newName), _textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, BKMessageBoxIcons.Warning, MessageBoxResult.No);
-                    if (msgResult == MessageBoxResult.No) { return; }
+                    if (msgResult == MessageBoxResult.No) { GenerateTable(); return; }
                 }
 
                 // Remembered before the rename so that the table rebuild triggered by the service
