@@ -103,9 +103,9 @@ namespace BuildingAcoustics_Test
                 var referenceRows = SharedReturnMethods.FindRefProject(projectToImport, refT2Spectra);
                 var tempTableValues = tableValues.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
 
-                // This test uses the same position and row names as CheckPos1RowValues.
-                var referenceRow = SharedValueGetter.GetRowToValidate("Position", "Pos 01", referenceRows);
-                var tableRow = SharedValueGetter.GetRowToValidate("Type", "Pos1", tempTableValues);
+                // This test uses the position 2 row names, in the same format as CheckPos1RowValues.
+                var referenceRow = SharedValueGetter.GetRowToValidate("Position", "Pos 02", referenceRows);
+                var tableRow = SharedValueGetter.GetRowToValidate("Type", "Pos2", tempTableValues);
 
                 SharedValidators.ValidatePosRowValues(referenceRow, tableRow, true);
             }
