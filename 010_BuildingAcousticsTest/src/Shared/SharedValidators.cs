@@ -76,9 +76,9 @@ namespace BuildingAcoustics_Test.Shared
                 }
                 else
                 {
-                    // The loop stops when the table row runs out of columns; i + 4 equal to the
-                    // length still goes on and reads past the last column.
-                    if (i + valiPointer > tableValues.Length)
+                    // The loop stops when the table row runs out of columns, including when i + 4
+                    // equals the length.
+                    if (i + valiPointer >= tableValues.Length)
                     {
                         break;
                     }
