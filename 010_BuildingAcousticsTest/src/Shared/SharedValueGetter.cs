@@ -33,9 +33,9 @@ namespace BuildingAcoustics_Test.Shared
                     }
                 }
 
-                // Before any header is found headerIndex is -1, and GetValue(-1) throws, so a
-                // header line must come before any data line.
-                if (temp.GetValue(headerIndex).ToString().ToLower() == row.ToLower())
+                // Before any header is found headerIndex is -1, so such lines, and lines too short
+                // to hold the header column, are skipped.
+                if (headerIndex != -1 && headerIndex < temp.Length && temp.GetValue(headerIndex).ToString().ToLower() == row.ToLower())
                 {
                     TestBase.Trace("Successfully found matching row");
                     return temp;
