@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using DocumentFormat.OpenXml.Wordprocessing;
@@ -109,10 +110,9 @@ namespace DORRIBEX.Shared.Core.Models
                             freql = freql.Replace("k", "");
                         }
 
-                        // TryParse uses the current culture, so a label with a decimal point may
-                        // fail to parse under a comma-decimal culture and then passes through
-                        // unscaled.
-                        if (double.TryParse(freql, out var freq))
+                        // The label is read with the invariant culture first, so a decimal point
+                        // is not taken as a group separator; the current culture is tried next.
+                        if (double.TryParse(freql, NumberStyles.Float, CultureInfo.InvariantCulture, out var freq) || double.TryParse(freql, out freq))
                         {
                             freq = multiple * freq;
                             sb.Append(freq.ToString("f0") + "\t");
@@ -129,8 +129,11 @@ namespace DORRIBEX.Shared.Core.Models
                         {
                             // A2 is the equivalent absorption area from the Sabine relation A =
                             // 0.16·V/T; for V = 50 m³ and T = 0.8 s this prints 10.0 m². A zero
-                            // reverberation value yields infinity in the cell.
-                            if (deltaL?.ParameterName == "FTL" && partition?.ReceiverRoom != null && !float.IsNaN(partition.ReceiverRoom.Volume))
+                            // reverberation value yields infinity in the cell. A band without data
+                            // shows as "---".
+                            if (cNR.Values[i] == float.MinValue)
+                                sb.Append("---\t");
+                            else if (deltaL?.ParameterName == "FTL" && partition?.ReceiverRoom != null && !float.IsNaN(partition.ReceiverRoom.Volume))
                                 sb.Append((0.16 * partition.ReceiverRoom.Volume / cNR.Values[i]).ToString("f1") + "\t");
                             else
                                 sb.Append(cNR.Values[i].ToString("f2") + "\t");
@@ -233,11 +236,11 @@ namespace DORRIBEX.Shared.Core.Models
             // All five result series must exist; a missing one omits both tables.
             if (lsL == null || lrL == null || ldL == null || lbL == null || spcL == null) return;
             var sb = new StringBuilder();
-            // Only the first Ls entry is used and shown in the header; an empty Ls list gives a
-            // null entry and throws on .Value.
+            // Only the first Ls entry is used and shown in the header; an empty Ls list shows
+            // "---" instead of a value.
             var lsValue = lsL.FirstOrDefault();
             var avgGetText = textProvider.GetText("", "", "Avg");
-            sb.Append($"Ls ({avgGetText}) = {lsValue.Value.ToString($"f{nrDecimals}")} dB" + "\t");
+            sb.Append($"Ls ({avgGetText}) = {(lsValue != null ? lsValue.Value.ToString($"f{nrDecimals}") : "---")} dB" + "\t");
             sb.Append("Lr (" + avgGetText + ")\t");
             sb.Append("Lb (" + avgGetText + ")\t");
             sb.Append("LD (" + avgGetText + ")\t");
