@@ -60,9 +60,9 @@ namespace DORRIBEX.Shared.WPF.Helpers
                 return null;
             }
 
-            // The result is returned here only when the data item is itself a TreeViewItem;
+            // The result is returned here when the top-level generator knows the container;
             // otherwise the nested search runs.
-            if (treeView.ItemContainerGenerator.ItemFromContainer(container) is TreeViewItem containerItemFromTreeView)
+            if (treeView.ItemContainerGenerator.ItemFromContainer(container) is { } containerItemFromTreeView && containerItemFromTreeView != DependencyProperty.UnsetValue)
             {
                 return containerItemFromTreeView;
             }
@@ -81,12 +81,12 @@ namespace DORRIBEX.Shared.WPF.Helpers
                     continue;
                 }
 
-                if (parentContainer.ItemContainerGenerator.ItemFromContainer(container) is TreeViewItem containerItem)
+                if (parentContainer.ItemContainerGenerator.ItemFromContainer(container) is { } containerItem && containerItem != DependencyProperty.UnsetValue)
                 {
                     return containerItem;
                 }
 
-                if (ItemFromContainer(parentContainer.ItemContainerGenerator, parentContainer.Items, container) is TreeViewItem parentContainerItem)
+                if (ItemFromContainer(parentContainer.ItemContainerGenerator, parentContainer.Items, container) is { } parentContainerItem)
                 {
                     return parentContainerItem;
                 }
