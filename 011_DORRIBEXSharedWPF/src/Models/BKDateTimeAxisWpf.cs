@@ -244,6 +244,7 @@ namespace DORRIBEX.Shared.WPF.Models
       // Rebuilt from scratch each time. The entries line up one to one, by index, with
       // VisibleSegments; TransformOn and SegmentScale depend on that.
       _visibleSegmentTransforms.Clear();
+      _latestSegment = (DateTime.MaxValue, DateTime.MinValue);
       var visibleDataSpan = 0d; // Representing the time spans of visible data
       var truncatedPart = 0d; //Representing the time spans of Truncation
 
@@ -465,6 +466,7 @@ namespace DORRIBEX.Shared.WPF.Models
       _dataSegments.Clear();
       _visibleSegmentTransforms.Clear();
       _allSegments.Clear();
+      _segmentsUpdated = true;
     }
 
     public override void GetTickValues(out IList<double> majorLabelValues, out IList<double> majorTickValues, out IList<double> minorTickValues)
