@@ -38,10 +38,12 @@ namespace DORRIBEX.Shared.WPF.Models
             double x = XAxis.InverseTransform(XAxis.Transform(TextPosition.X) + size.Width + 5 + lenth);
             double y = YAxis.InverseTransform(YAxis.Transform(TextPosition.Y) - size.Height);
 
-            // TextPosition is overwritten on every render, so the shift compounds across repeated
-            // renders.
+            // TextPosition is shifted only for this render and restored afterwards, so the shift
+            // does not compound across repeated renders.
+            var originalTextPosition = TextPosition;
             TextPosition = new DataPoint(x, y);
             base.Render(rc);
+            TextPosition = originalTextPosition;
         }
 
     }
