@@ -43,6 +43,7 @@ public class ExcelDocumentWriter
             _document = SpreadsheetDocument.Open(fileName, true);
             _workbookPart = _document.WorkbookPart;
             _sheetsElement = _workbookPart.Workbook.Sheets;
+            _sheetId = (_sheetsElement?.Elements<Sheet>() ?? Enumerable.Empty<Sheet>()).Select(s => s.SheetId?.Value ?? 0u).DefaultIfEmpty(0u).Max() + 1u;
         }
     }
 
@@ -122,6 +123,12 @@ public class ExcelDocumentWriter
             return;
 
         rowCount = sheetData.ChildElements.Count;
+
+        if (rowCount == 0)
+        {
+            columnCount = 0;
+            return;
+        }
 
         columnCount = sheetData.ChildElements[0].ChildElements.Count();
         var c = sheetData.ChildElements[0].ChildElements[0] as Cell;
@@ -373,6 +380,11 @@ public class ExcelDocumentWriter
             cell.DataType = CellValues.String;
             cell.CellValue = new CellValue(sVal);
         }
+        else if (value is bool || value is DateTime)
+        {
+            cell.DataType = CellValues.String;
+            cell.CellValue = new CellValue(Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture));
+        }
         else
         {
             // Numbers and other non-strings are written with the invariant culture. A null data
@@ -412,8 +424,8 @@ public class ExcelDocumentWriter
             oxmlSheet.Worksheet = new(new SheetData());
 
             var theSheet = new Sheet() { Id = _document.WorkbookPart.GetIdOfPart(oxmlSheet), SheetId = _sheetId, Name = sheetName };
-            // Sheet ids are handed out from the counter starting at 1 and rise by one per added
-            // sheet.
+            // Sheet ids are handed out from the counter, which starts above any existing id, and
+            // rise by one per added sheet.
             _sheetId += 1;
 
             _sheetsElement.Append(theSheet);
