@@ -168,7 +168,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 }
                 catch (Exception)
                 {
-
+                    throw;
                 }
 
             }
