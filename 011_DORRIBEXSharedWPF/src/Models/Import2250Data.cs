@@ -206,6 +206,12 @@ namespace DORRIBEX.Shared.WPF.Models
                 // "MeasurementFiles" is removed to reach the parent folder that pasting expects.
                 _mainThreadAsyncDispatcher.ExecuteOnMainThreadAsync(() => Mvx.IoCProvider.Resolve<ICopyPasteService>().PasteMeasurementToProject(path.Replace("MeasurementFiles", ""), markers, annotationPaths, profileAnnotations, null, null, true, baseMeasurement));
                 PELTAVELStorageService.GetKnownSpectrumParameters(Path.GetDirectoryName(projectService.CurrentProject.SettingsFile));
+                _mainThreadAsyncDispatcher.ExecuteOnMainThreadAsync(() =>
+                {
+                    Progress = _canceled ? 0 : 100;
+                    Name = _textProvider.GetText("", "", _canceled ? "ImportCanceled" : "ImportFinished");
+                    Status = _canceled ? StatusTypes.Cancelled : StatusTypes.Success;
+                });
 
             }
             catch (Exception ex)
@@ -234,6 +240,7 @@ namespace DORRIBEX.Shared.WPF.Models
             int currentLoggingDataRecord = -1;
             bool canImportMore = true;
             ImportedData importedData = new ImportedData();
+            var usedNumbers = new HashSet<int>();
             try
             {
                 while (canImportMore)
@@ -246,14 +253,18 @@ namespace DORRIBEX.Shared.WPF.Models
                         MeasurementChain = _measurementChain,
                     };
 
-                    // The numbers are re-queried each pass, but pasting runs asynchronously on the
-                    // main thread, so two records in a row can get the same free number.
-                    var projectMeasNumbers = project.Measurements.Select(m => m.MeasurementNumber);
+                    // The numbers are re-queried each pass on the main thread, and numbers already
+                    // given to earlier records of this import are skipped while their pastes are pending.
+                    _mainThreadAsyncDispatcher.ExecuteOnMainThreadAsync(() =>
+                    {
+                        var projectMeasNumbers = project.Measurements.Select(m => m.MeasurementNumber).ToList();
 
-                    //start with 1
-                    actualMeas.Number = 1;
-                    while (projectMeasNumbers.Contains(actualMeas.Number))
-                        actualMeas.Number += 1;
+                        //start with 1
+                        actualMeas.Number = 1;
+                        while (projectMeasNumbers.Contains(actualMeas.Number) || usedNumbers.Contains(actualMeas.Number))
+                            actualMeas.Number += 1;
+                    }).Wait();
+                    usedNumbers.Add(actualMeas.Number);
 
                     // The totals must be parsed first. They set the logging index, the measurement
                     // chain and the times that the following steps rely on.
@@ -1635,7 +1646,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
                 // The character after the first one gives the weighting, for example "LCeq" gives
                 // C. Vibration names fall to the default.
-                switch (parameter.Key.Replace("CPB", "").Substring(1, 1))
+                switch (parameter.Key.Replace("CPB", "").Replace("Fast", "").Substring(1, 1))
                 {
                     case "A":
                         sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.A;
@@ -1801,7 +1812,7 @@ namespace DORRIBEX.Shared.WPF.Models
 
             // Substring(1, 1) throws for a one-character key. For weather sequences,
             // AcousticalWeighting may be null, and the default case checks for that.
-            switch (parameter.Key.Substring(1, 1))
+            switch (parameter.Key.Replace("Fast", "").Substring(1, 1))
             {
                 case "A":
                     sequence.AcousticalWeighting.AcousticalWeighting = AcousticalWeightingType.A;
