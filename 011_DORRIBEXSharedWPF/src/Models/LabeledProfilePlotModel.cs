@@ -56,7 +56,7 @@ namespace DORRIBEX.Shared.WPF.Models
             Updated += ProfilePlotModel_Updated;
 
             // Veranker Theme-Handler für Theme-Wechsel
-            ProgramSettings.Instance.ThemeModeChanged += Instance_ThemeModeChanged;
+            WeakEventManager<ProgramSettings, EventArgs>.AddHandler(ProgramSettings.Instance, nameof(ProgramSettings.ThemeModeChanged), Instance_ThemeModeChanged);
 
             // Now that the base class is created and set up, re-do the Date/Time Axis with props specific to Measurement type
             Axes.Remove(TimeAxis);
