@@ -926,8 +926,10 @@ public class MainProfilePlotModel : LabeledProfilePlotModel
 
             pointAnnotation.YAxisKey = column.YAxisKey;
 
-            _cursorValueAnnotation.Add(column);
-            _pointAnnotation.Add(pointAnnotation);
+            if (!_cursorValueAnnotation.Contains(column))
+                _cursorValueAnnotation.Add(column);
+            if (!_pointAnnotation.Contains(pointAnnotation))
+                _pointAnnotation.Add(pointAnnotation);
 
             // Always move the pointAnnotation to the top of the series
             Annotations.Remove(pointAnnotation);
