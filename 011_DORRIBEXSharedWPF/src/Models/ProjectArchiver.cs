@@ -513,7 +513,7 @@ public class ProjectArchiver : MvxNotifyPropertyChanged
                 return false;
             }
         }
-        return true;
+        return result != ArchiveResult.OtherError;
     }
 
     public event EventHandler ExtractionFinished;
