@@ -35,8 +35,8 @@ namespace DORRIBEX.Shared.WPF.Models
 
         /// <summary>
         /// Keeps Subnodes in step with the bound model collection: adds wrap new items, removes
-        /// match by NodeObject reference, and a reset clears everything and shows the closed folder
-        /// icon.
+        /// match by NodeObject reference, and a reset rebuilds the nodes from the collection and
+        /// shows the closed folder icon.
         /// </summary>
         private void OnCollectionChanged(object sender,NotifyCollectionChangedEventArgs e) 
         { 
@@ -65,6 +65,10 @@ namespace DORRIBEX.Shared.WPF.Models
                     Icon = BKIcons.Folder;
 
                     Subnodes.Clear(); 
+
+                    if (sender is System.Collections.IEnumerable items)
+                        foreach (var item in items)
+                            Subnodes.Add(new TreeViewNode(item, this));
                 }
         }
 
