@@ -217,7 +217,12 @@ namespace DORRIBEX.Shared.WPF.Models
             if (drawAxisLine)
             {
                 if(DataSegments.Count == 0)
-                    this.RenderContext.DrawLine(axis.Transform(min), axisPosition, axis.Transform(max), axisPosition, this.AxislinePen, true);
+                {
+                    if (isHorizontal)
+                        this.RenderContext.DrawLine(axis.Transform(min), axisPosition, axis.Transform(max), axisPosition, this.AxislinePen, true);
+                    else
+                        this.RenderContext.DrawLine(axisPosition, axis.Transform(min), axisPosition, axis.Transform(max), this.AxislinePen, true);
+                }
                 else
                 {
                     // Each range is drawn on its own, so the axis line stays blank between ranges.
@@ -225,7 +230,10 @@ namespace DORRIBEX.Shared.WPF.Models
                     {
                         var x0 = axis.Transform(segment.start);
                         var x1 = axis.Transform(segment.end);
-                        this.RenderContext.DrawLine(x0, axisPosition, x1, axisPosition, this.AxislinePen, true); // snap to avoid gaps between segments caused by rounding errors
+                        if (isHorizontal)
+                            this.RenderContext.DrawLine(x0, axisPosition, x1, axisPosition, this.AxislinePen, true); // snap to avoid gaps between segments caused by rounding errors
+                        else
+                            this.RenderContext.DrawLine(axisPosition, x0, axisPosition, x1, this.AxislinePen, true); // snap to avoid gaps between segments caused by rounding errors
                     }
                 }
             }
