@@ -142,10 +142,10 @@ public class WordExport
                                                 if (texts.Contains(key) && texts[key] is Table table) // Table
                                                 {
                                                     text.Text = "";
-                                                    // The table is appended to the paragraph holding the
-                                                    // placeholder, and the placeholder text is blanked
-                                                    // so only the table remains.
-                                                    paragraph.Append(table);
+                                                    // A copy of the table is inserted after the paragraph
+                                                    // holding the placeholder, and the placeholder text is
+                                                    // blanked so only the table remains.
+                                                    paragraph.InsertAfterSelf(table.CloneNode(true));
                                                 }
                                                 else
                                                 {
@@ -288,10 +288,10 @@ public class WordExport
                 var childElements = doc.MainDocumentPart.Document.Body.ChildElements.ToList();
                 foreach (OpenXmlElement childElement in childElements)
                 {
-                    // Body children with no text are removed unless they hold a drawing, so
-                    // pictures survive. Tables and paragraphs emptied by the substitution above
-                    // are removed too.
-                    if (childElement.InnerText == "" && !childElement.OuterXml.Contains("w:drawing"))
+                    // Body children with no text are removed unless they hold a drawing or are the
+                    // section properties, so pictures and page layout survive. Tables and
+                    // paragraphs emptied by the substitution above are removed too.
+                    if (childElement.InnerText == "" && !childElement.OuterXml.Contains("w:drawing") && childElement is not SectionProperties)
                         childElement.Remove();
                 }
 
@@ -619,7 +619,7 @@ public class WordExport
                 {
                     for (int j = 0; j < table[i].Count; j++)
                     {
-                        if (!string.IsNullOrEmpty(table[i][j]))
+                        if (!string.IsNullOrEmpty(table[i][j]) && columnsToAnalyze.Count > j)
                         {
                             columnsToAnalyze[j] = true;
                         }
