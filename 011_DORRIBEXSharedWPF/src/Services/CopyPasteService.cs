@@ -44,6 +44,7 @@ namespace DORRIBEX.Shared.WPF.Services
         private readonly IMvxTextProvider _textProvider;
         private readonly List<FileSystemWatcher> _fileWatchers = new();
         private CopyPasteDestinationType _copyPasteDestinationType = CopyPasteDestinationType.Measurement;
+        private bool _pasteSkipped;
         
         #endregion
         public CopyPasteService(IProjectService projectService, IPlotService plotService, ISaveAndLoad saveAndLoad,
@@ -102,6 +103,7 @@ namespace DORRIBEX.Shared.WPF.Services
             {
                 EnvMessageBox.Show(_textProvider.GetText("", "", "DublicateAnnotaionError"),
                 _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Error);
+                _pasteSkipped = true;
                 return;
             }
             var annotPathPart = _saveAndLoad.EnsureAnnotationFolder(meas);
@@ -161,7 +163,10 @@ namespace DORRIBEX.Shared.WPF.Services
                     oldAnnotMetaData = GeneralHelper.DeserializeXmlStream<List<AnnotationMetadata>>(fileStream);
                 }
                 if (oldAnnotMetaData == null || oldAnnotMetaData[0] == null)
+                {
+                    _pasteSkipped = true;
                     return;
+                }
                 oldAnnotDateTimeString = oldAnnotMetaData[0].CreationDate.ToString("yyyy_MM_dd_HH_mm_ss");
             }else{
                 oldAnnotDateTimeString = File.GetCreationTime(oldAnnotPath).ToString("yyyy_MM_dd_HH_mm_ss");
@@ -291,19 +296,20 @@ namespace DORRIBEX.Shared.WPF.Services
         /// <summary>
         /// The flag selects unattached storage when true; otherwise the annotation goes to the
         /// first selected measurement, so that branch needs at least one selection. Returns false
-        /// only for an empty path or a file that does not exist; callers collect those paths for
-        /// the warning.
+        /// for an empty path, a file that does not exist, or a paste that was refused; callers
+        /// collect those paths for the warning.
         /// </summary>
         private bool CopyAnnotation(bool isUnattached, string path)
         {
             if (string.IsNullOrEmpty(path) || !_saveAndLoad.FileExists(path))
                 return false;
+            _pasteSkipped = false;
 
             if (isUnattached)
                 PasteAnnotationToUnattached(path, Path.GetDirectoryName(_projectService.CurrentProject.SettingsFile));
             else
                 PasteAnnotationToMeasurement(path, _projectService.SelectedMeasurements[0]);
-            return true;
+            return !_pasteSkipped;
         }
 
         private string TagForUnload(string annotPath)
