@@ -82,7 +82,7 @@ namespace DORRIBEX.Shared.WPF.Services
             var serialnumber = host.DisplayName.Split('-')[1];
             var ip = host.IPAddress;
 
-            var nickName = webXiService.Value.Properties?.FirstOrDefault(p => p.ContainsKey("name"))?.Values.FirstOrDefault();
+            var nickName = webXiService.Value.Properties?.FirstOrDefault(p => p.ContainsKey("name"))?["name"];
             nickName = nickName?.Replace("&quot;", "\"");
 
             var type = host.DisplayName.Split('-')[0];
