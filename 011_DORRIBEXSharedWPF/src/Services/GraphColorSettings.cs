@@ -339,12 +339,12 @@ namespace DORRIBEX.Shared.WPF.Services
 
             string removeFastKey = setting.Key.Replace("Fast", "").Replace("2nd", "");
 
-            if (IsProfile &&  ProfileGraphColors.ContainsKey(removeFastKey))
+            if (IsProfile && ProfileGraphColors != null && ProfileGraphColors.ContainsKey(removeFastKey))
             {
                 ProfileGraphColors[removeFastKey].GraphSetting.Value = setting.Value.GraphSetting.Value;
                 SaveGraphSettingsParameterXml(ProfileGraphColorsFile, ProfileGraphColors);
             }
-            else if(!IsProfile && SpectrumGraphColors.ContainsKey(removeFastKey))
+            else if(!IsProfile && SpectrumGraphColors != null && SpectrumGraphColors.ContainsKey(removeFastKey))
             {
                 SpectrumGraphColors[removeFastKey].GraphSetting.Value = setting.Value.GraphSetting.Value;
                 SaveGraphSettingsParameterXml(SpectrumGraphColorsFile, SpectrumGraphColors);
@@ -457,8 +457,8 @@ namespace DORRIBEX.Shared.WPF.Services
             }
 
             // When a file exists but fails to load, the collection becomes null here. The filter
-            // then treats everything as new, and the AddRange in CreateSortedCollectionsAndSave
-            // would receive a null target.
+            // then treats everything as new, and CreateSortedCollectionsAndSave starts from an
+            // empty collection.
             if (File.Exists(ProfileGraphColorsFile))
                 profileGraphColorsCollection = LoadGraphSettingsParameterXML(ProfileGraphColorsFile);
 
@@ -483,6 +483,8 @@ namespace DORRIBEX.Shared.WPF.Services
         {
             Dictionary<string, GraphSettingsParameter> newDict = new Dictionary<string, GraphSettingsParameter>(); //Profile
             Dictionary<string, GraphSettingsParameter> newSpectrumDict = new Dictionary<string, GraphSettingsParameter>(); //Spectrum
+            profileGraphColorsCollection = profileGraphColorsCollection ?? new Dictionary<string, GraphSettingsParameter>();
+            spectrumGraphColorsCollection = spectrumGraphColorsCollection ?? new Dictionary<string, GraphSettingsParameter>();
 
             // This is to check  if there is any new graphcolor to be added to the list. If yes, get those graph colors. If no, keep as is.
             if (filteredBroadBandBuffer != null && filteredBroadBandBuffer.Count > 0)
