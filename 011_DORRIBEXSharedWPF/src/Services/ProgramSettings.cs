@@ -1496,6 +1496,7 @@ namespace DORRIBEX.Shared.WPF.Services
                 new() { Name = nameof(FFTSpan), Value = FFTSpan.ToString() },
                 new() { Name = nameof(NoHarmonics), Value = NoHarmonics.ToString() },
                 new() { Name = nameof(NoSidebands), Value = NoSidebands.ToString() },
+                new() { Name = nameof(SidebandsWidth), Value = SidebandsWidth.ToString() },
                 new() { Name = nameof(ReportSettingsHideCursorValues), Value = ReportSettingsHideCursorValues.ToString() },
                 new() { Name = nameof(ShowMainProfileView), Value = ShowMainProfileView.ToString() },
                 new() { Name = nameof(ShowMainSpectrumView), Value = ShowMainSpectrumView.ToString()},
