@@ -224,7 +224,11 @@ namespace DORRIBEX.Shared.WPF.Services
                         // An empty ProjectFolder means the project has never been saved, so a path
                         // has to be chosen first.
                         if (string.IsNullOrEmpty(ProjectArchiver.ProjectFolder))
+                        {
                             SaveAs(project, saveAsFilter, defaultExtension, null, owner);
+                            if (string.IsNullOrEmpty(ProjectArchiver.ProjectFolder))
+                                return false;
+                        }
                         else
                             Save(project, saveAsFilter, defaultExtension, false, null, true, owner);
                     }
@@ -310,6 +314,7 @@ namespace DORRIBEX.Shared.WPF.Services
                 _ProgressService.Close();
                 if (task.IsFaulted)
                 {
+                    project.IsDirty = true;
                     EnvMessageBox.Show(task.Exception.InnerException.Message, _textProvider.GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Error);
                 }
             });
