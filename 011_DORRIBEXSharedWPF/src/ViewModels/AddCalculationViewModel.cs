@@ -185,9 +185,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     i++;
                 }
                 RaisePropertyChanged("AmbientList");
-                // Falls back to the last entry. If no marker matched, Last() throws on the empty
-                // list.
-                SelectedAmbientMarker = AmbientList.FirstOrDefault(m => m.Name == _calculation.MarkerName) ?? AmbientList.Last();
+                // Falls back to the last entry. If no marker matched, nothing is selected.
+                SelectedAmbientMarker = AmbientList.FirstOrDefault(m => m.Name == _calculation.MarkerName) ?? AmbientList.LastOrDefault();
 
                 i = 0;
                 ResidualList.Clear();
@@ -232,9 +231,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     i++;
                 }
                 RaisePropertyChanged("BackgroundList");
-                // As with the ambient list, Last() throws when no background marker has the
+                // As with the ambient list, nothing is selected when no background marker has the
                 // calculation's name.
-                SelectedBackgroundMarker = BackgroundList.FirstOrDefault(m => m.Name == _calculation.MarkerName) ?? BackgroundList.Last();
+                SelectedBackgroundMarker = BackgroundList.FirstOrDefault(m => m.Name == _calculation.MarkerName) ?? BackgroundList.LastOrDefault();
             }
             else
             {
