@@ -743,7 +743,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // The tolerance is half the last shown digit: with 0 decimals, 0.5, and with 2
             // decimals, 0.005. For example, entering 3.4 for a computed 3 counts as equal and
             // removes the override.
-            if (TryParseDouble(newValue, out var parsed) && AreEqual(parsed, computed, decimals))
+            if (!TryParseDouble(newValue, out var parsed))
+            {
+                NotifyColumnChanged(columnKey);
+                return;
+            }
+            if (AreEqual(parsed, computed, decimals))
             {
                 if (ClearOverride(columnKey))
                     NotifyColumnChanged(columnKey);
