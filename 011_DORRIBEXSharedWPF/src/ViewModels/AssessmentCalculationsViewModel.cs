@@ -30,6 +30,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private string _impulsivityColumnHeader;
         private string _manualColumnHeader;
         private Assessment _assessment;
+        private INotifyCollectionChanged _attachedParts;
 
         private IMvxTextProvider TextProvider
         {
@@ -244,6 +245,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             if (assessment.CalculationParts is INotifyCollectionChanged incc)
             {
                 incc.CollectionChanged += OnCalculationPartsChanged;
+                _attachedParts = incc;
             }
         }
 
@@ -254,9 +256,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 return;
             }
             assessment.PropertyChanged -= OnAssessmentPropertyChanged;
-            if (assessment.CalculationParts is INotifyCollectionChanged incc)
+            if (_attachedParts != null)
             {
-                incc.CollectionChanged -= OnCalculationPartsChanged;
+                _attachedParts.CollectionChanged -= OnCalculationPartsChanged;
+                _attachedParts = null;
             }
         }
 
@@ -266,6 +269,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // the existing rows are refreshed in place.
             if (e.PropertyName == nameof(Assessment.CalculationParts))
             {
+                if (_attachedParts != null)
+                {
+                    _attachedParts.CollectionChanged -= OnCalculationPartsChanged;
+                }
+                _attachedParts = _assessment?.CalculationParts as INotifyCollectionChanged;
+                if (_attachedParts != null)
+                {
+                    _attachedParts.CollectionChanged += OnCalculationPartsChanged;
+                }
                 RebuildRows();
             }
             else if (e.PropertyName == nameof(Assessment.ManualOverrides))
