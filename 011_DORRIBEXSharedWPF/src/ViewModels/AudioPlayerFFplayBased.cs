@@ -175,8 +175,8 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
         _process = new Process();
         _process.StartInfo.FileName = PathToFFplay;
 
-        // Seconds and milliseconds are joined by hand, not padded, so 5 s 7 ms becomes "5.7".
-        string duration = $"{(long)PlayTime.TotalSeconds}.{PlayTime.Milliseconds}";
+        // Seconds and milliseconds are joined by hand, padded to three digits, so 5 s 7 ms becomes "5.007".
+        string duration = $"{(long)PlayTime.TotalSeconds}.{PlayTime.Milliseconds:D3}";
 
         // Negative gain uses a compressor curve instead of a volume filter; zero or positive gain
         // is applied as dB through the volume filter.
@@ -334,12 +334,14 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
         {
             if (value == null) return;
             string v = value.Replace("x", "");
-            // A plain number is stored directly, without change notification or player restart.
-            if (float.TryParse(v, out _playbackSpeed)) return;
-            // Parse "x0.5" or "0.5x" format
-            int pos = v.IndexOfAny("0123456789".ToCharArray());
-            double speed = Convert.ToDouble(v.Substring(pos), CultureInfo.InvariantCulture);
-            SetProperty(ref _playbackSpeed, (float)speed);
+            // A plain number is parsed directly with the invariant culture.
+            if (!float.TryParse(v, NumberStyles.Float, CultureInfo.InvariantCulture, out var speed))
+            {
+                // Parse "x0.5" or "0.5x" format
+                int pos = v.IndexOfAny("0123456789".ToCharArray());
+                speed = (float)Convert.ToDouble(v.Substring(pos), CultureInfo.InvariantCulture);
+            }
+            SetProperty(ref _playbackSpeed, speed);
             // Restart player with new speed
             if (IsPlaying)
             {
@@ -414,8 +416,8 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
             // Validate filename starts with valid timestamp
             // Format: yyyy_MM_dd_HH_mm_ss (19 chars)
             string fileName = Path.GetFileNameWithoutExtension(filePath);
-            // Substring throws when a file name is shorter than the 19 timestamp characters.
-            string fileNameSubstring = fileName.Substring(0, "yyyy_MM_dd_HH_mm_ss".Length);
+            // A name shorter than the 19 timestamp characters is taken whole and fails the parse below.
+            string fileNameSubstring = fileName.Substring(0, Math.Min(fileName.Length, "yyyy_MM_dd_HH_mm_ss".Length));
             
             DateTime parsedFileStartDateTime;
             if (!DateTime.TryParseExact(fileNameSubstring, "yyyy_MM_dd_HH_mm_ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out parsedFileStartDateTime))
@@ -487,7 +489,7 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
             newAudioFilePath = ouputFolder + "\\" + markerStartInFile.ToString("yyyy_MM_dd_HH_mm_ss") + "." + fileType;
 
             // Extract audio segment using FFmpeg
-            returnValue = returnValue || CopyAudioFileInterval(file, newAudioFilePath, startTimeOffsetInSeconds, durationInSeconds, audioFile.Properties.AudioChannels);
+            returnValue = CopyAudioFileInterval(file, newAudioFilePath, startTimeOffsetInSeconds, durationInSeconds, audioFile.Properties.AudioChannels) || returnValue;
 
             // Copy analytics file if it exists
             var audioFilePath = baseMeasurementFiles.FirstOrDefault(x => x == file.Replace(".Part2."+fileType, "") && file.Contains(".Part2."));
