@@ -145,7 +145,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // A BioAcoustics calculation carries its own sum method; otherwise the global
                 // setting is shown again.
                 if (CalculationSelected)
-                    SelectedBackgroundSumMethod = BackgroundSumMethodsList.FirstOrDefault(kv => kv.Value == _projectService?.CurrentProject?.SelectedCalculation.BackgroundSumMethod);
+                {
+                    _selectedBackgroundSumMethod = BackgroundSumMethodsList.FirstOrDefault(kv => kv.Value == _projectService?.CurrentProject?.SelectedCalculation.BackgroundSumMethod);
+                    RaisePropertyChanged(nameof(SelectedBackgroundSumMethod));
+                    UpdateBackgroundSoundCalculation();
+                }
                 else 
                     SelectedBackgroundSumMethod = BackgroundSumMethodsList.FirstOrDefault(kv => kv.Value == _programSettings.BackgroundSumMethod);
             }
