@@ -1,5 +1,6 @@
 using MvvmCross;
 using MvvmCross.Commands;
+using MvvmCross.Localization;
 using MvvmCross.Plugin.Messenger;
 using MvvmCross.ViewModels;
 using DORRIBEX.Shared.Core;
@@ -7,12 +8,15 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.WPF.Helpers;
 using DORRIBEX.Shared.WPF.Models;
 using DORRIBEX.Shared.WPF.Services;
 using System;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows;
+using PRIROLOR.Platform.Presentation.WPFStyles;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
@@ -166,6 +170,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // is closed by the continuation whether the work succeeds or fails.
             Task.Run(() =>
             {
+                try
+                {
                 foreach (var filePath in filePaths)
                 {
                     SaveAndLoadService.RemoveAnnotationMetadata(filePath);
@@ -189,9 +195,18 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     RemovedAnnotations(this, (annotType, filePath));
                 }
 
+                }
+                finally
+                {
                 // Marked once after all files, so a single save covers the whole batch.
                 ProjectService.CurrentProject.IsDirty = true;
-            }).ContinueWith((task) => progressService.Close());
+                }
+            }).ContinueWith((task) =>
+            {
+                progressService.Close();
+                if (task.IsFaulted)
+                    EnvMessageBox.Show(task.Exception.InnerException.Message, Mvx.IoCProvider.Resolve<IMvxTextProvider>().GetText("", "", "Error"), MessageBoxButton.OK, BKMessageBoxIcons.Error);
+            });
             progressService.ShowProgressDialog(ProgressDialogType.Delete, string.Empty);
         }
 
