@@ -355,7 +355,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
         decayFunction.Index = PlotService.SelectedBandIndex;
         // Column 1 holds the row type; an LF row resets the whole spectrum before the band-level
         // reset below.
-        if (DataTable.Rows.Count > SelectedRowIndex && DataTable.Rows[SelectedRowIndex][1].ToString().Contains(@"LF")) decayFunction.ResetSpectrum();
+        if (SelectedRowIndex >= 0 && DataTable.Rows.Count > SelectedRowIndex && DataTable.Rows[SelectedRowIndex][1].ToString().Contains(@"LF")) decayFunction.ResetSpectrum();
         // Bands below NoOfLFBands are reset from the low-frequency data when the receiver room
         // uses it and the measurement is not from a 2250.
         if (!ProjectService.CurrentProject.CurrentMeasurement.IsFrom2250 && ResultCalculation.UseLFProjectReceiverRoom(ProjectService.CurrentProject) && decayFunction.Index < currentMeasurement.Partition.FrequencyRange.NoOfLFBands)
