@@ -204,6 +204,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                 else
                 {
                     rowItemArray[rowItemArrayIndex++] = new Models.ValueDouble(double.NaN);
+                    rowItemArray[rowItemArrayIndex++] = new Models.QualityImage(0, string.Empty);
                     rowItemArray[rowItemArrayIndex++] = new Models.IncludedBool(false, false, suppFunc, string.Empty, null);
                 }
 
