@@ -32,7 +32,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             foreach (var itemView in ViewsCollection)
                 itemView.Value.SelectedIndex = FrequencyIndex;
 
-            if (DataGrid.Items.Count > 0 && DataGrid.Columns.Count > 0 && DataGrid.CurrentColumn != null && DataGrid.CurrentColumn.DisplayIndex != -1)
+            if (SelectedRowIndex >= 0 && DataGrid.Items.Count > 0 && DataGrid.Columns.Count > 0 && DataGrid.CurrentColumn != null && DataGrid.CurrentColumn.DisplayIndex != -1)
             {
                 var row = DataGrid.Items[SelectedRowIndex];
                 var col = DataGrid.Columns[DataGrid.CurrentColumn.DisplayIndex];
