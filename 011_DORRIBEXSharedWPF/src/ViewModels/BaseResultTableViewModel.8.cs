@@ -69,7 +69,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
                         var contains = pos.Measurement.ReUsedInPartitionIDs.Contains(partitions.FirstOrDefault().PartitionID);
                         if (exclude && contains)
                             pos.Measurement.ReUsedInPartitionIDs.Remove(partitions.FirstOrDefault().PartitionID);
-                        else if (!contains && pos.FromAnotherPartition)
+                        else if (!exclude && !contains && pos.FromAnotherPartition)
                             pos.Measurement.ReUsedInPartitionIDs.Add(partitions.FirstOrDefault().PartitionID);
 
                         // In Transfer reuse mode the measurement's own Excluded flag follows the
@@ -271,7 +271,8 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
         // delayed scroll below.
         if (e.Function == SuppFunc.RT60)
         {
-            DataGrid.ScrollIntoView(MeasurementData[SelectedRowIndex], DataGrid.Columns[SelectedIndex + FirstValueColumn]);
+            if (SelectedRowIndex >= 0 && SelectedRowIndex < MeasurementData.Count && SelectedIndex + FirstValueColumn >= 0 && DataGrid.Columns.Count > SelectedIndex + FirstValueColumn)
+                DataGrid.ScrollIntoView(MeasurementData[SelectedRowIndex], DataGrid.Columns[SelectedIndex + FirstValueColumn]);
             SetTablecursor(e.Index, SelectedRowIndex);
             return;
         }
