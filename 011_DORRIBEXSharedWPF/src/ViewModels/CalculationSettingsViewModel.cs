@@ -469,6 +469,8 @@ public class CalculationSettingsViewModel : SettingsViewModel
             _projectService.CurrentProject.AppSetup.SetSetup("RubberHammer", value);
             _projectService.CurrentProject.SaveMetaData();
             PELTAVELStorageService.LoadCalculatedAverages(_projectService.CurrentProject);
+            RaisePropertyChanged(nameof(IsFloorTypeEnabled));
+            OnPropertyManuallyModified(new PropertyChangedEventArgs(nameof(RubberHammer)));
         }
     }
 
