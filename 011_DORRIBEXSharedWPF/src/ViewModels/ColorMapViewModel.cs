@@ -241,7 +241,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             // a single-bin tone stays visible as a three-bin band. The bin index
                             // is ToneFrequency divided by the step, truncated, so 1234.5 Hz with a
                             // 10 Hz step lands in bin 123 and also fills bins 122 and 124.
-                            series.Data[counter, (int)(toneData.ToneFrequency / _frequencies[1]) - 1] = toneData.Audibility;
+                            if ((int)(toneData.ToneFrequency / _frequencies[1]) > 0)
+                                series.Data[counter, (int)(toneData.ToneFrequency / _frequencies[1]) - 1] = toneData.Audibility;
                             series.Data[counter, (int)(toneData.ToneFrequency / _frequencies[1])] = toneData.Audibility;
                             series.Data[counter, (int)(toneData.ToneFrequency / _frequencies[1]) + 1] = toneData.Audibility;
                         }
