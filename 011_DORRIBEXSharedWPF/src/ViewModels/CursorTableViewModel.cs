@@ -281,8 +281,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
                 // The row list is kept even while inactive, so setting Active to true later can
                 // rebuild the table from the last data received.
-                _cursors.Clear();
-                cursors?.ForEach(_cursors.Add);
+                if (!ReferenceEquals(cursors, _cursors))
+                {
+                    _cursors.Clear();
+                    cursors?.ForEach(_cursors.Add);
+                }
             }
             finally
             {
@@ -392,6 +395,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Only the stepped value is sent; the others go as NaN so listeners leave them
             // unchanged.
             OnCursorChanged?.Invoke(this, new FFTCursorEventArgs(FFTCursorChangeEnum.Values, XCursor, p1Changed ? _p1Value : double.NaN, p2Changed ? _p2Value : double.NaN, p3Changed ? _p3Value : double.NaN));
+            if (p1Changed) RaisePropertyChanged(nameof(P1Value));
+            if (p2Changed) RaisePropertyChanged(nameof(P2Value));
+            if (p3Changed) RaisePropertyChanged(nameof(P3Value));
         }
         #endregion
     }
