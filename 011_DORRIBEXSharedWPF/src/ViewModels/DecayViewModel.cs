@@ -382,7 +382,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 PlotModel.UpdateDBMinMax();
 
             // A manual range counts as a project change and marks the project dirty.
-            if (ProjectService != null)
+            if (ProjectService?.CurrentProject != null)
                 ProjectService.CurrentProject.IsDirty = true;
         }
 
