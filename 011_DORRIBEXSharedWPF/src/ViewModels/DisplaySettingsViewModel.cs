@@ -428,9 +428,8 @@ public class DisplaySettingsViewModel : BaseViewModel
         if (_lineStyleItems.ContainsKey(item.Name))
         {
             KeyValuePair<string, GraphSettings> dictionaryItem = _lineStyleItems.FirstOrDefault(c => c.Key == item.Name);
-            // This increments SelectedWidthIndex on the item itself and stores the result as the
-            // width. Index 0 saves "1", but the item's index is left one higher afterwards.
-            dictionaryItem.Value.Value = (++item.SelectedWidthIndex).ToString();
+            // The stored width is SelectedWidthIndex plus one, so index 0 saves "1".
+            dictionaryItem.Value.Value = (item.SelectedWidthIndex + 1).ToString();
 
             _graphColorSettings.SaveSimpleSettings(dictionaryItem, false);
 
@@ -551,11 +550,12 @@ public class DisplaySettingsViewModel : BaseViewModel
                     }
                     else if (context == "Spectrum")
                     {
-                        // If no row is selected, the lookup matches nothing and returns the
-                        // default pair.
+                        // If no row is selected, the lookup matches nothing and the click is
+                        // ignored.
                         SpectralNameItem? spectralNameItem = SelectedRow?.Row?.ItemArray[0] as SpectralNameItem;
 
                         KeyValuePair<string, GraphSettingsParameter> currentItem = _spectrumGraphItems.FirstOrDefault(c => c.Value.GraphConfigurationSetting.Name == spectralNameItem?.Name);
+                        if (currentItem.Value == null) return;
 
                         var defaultColor = currentItem.Value.GraphSetting.DefaultValue.ToColor();
                         var userColor = string.IsNullOrWhiteSpace(currentItem.Value.GraphSetting.Value) ? System.Drawing.Color.Transparent : currentItem.Value.GraphSetting.Value.ToColor();
@@ -583,6 +583,7 @@ public class DisplaySettingsViewModel : BaseViewModel
                     {
                         // Every context other than Broadband and Spectrum is treated as
                         // post-processing.
+                        if (SelectedRow == null) return;
                         KeyValuePair<string, GraphSettings> currentItem = _postProcessingGraphItems.FirstOrDefault(c => c.Key == SelectedRow.Row.ItemArray[0].ToString().Replace("Parameter ", "Parameter")); //remove the spaces
 
                         var defaultColor = currentItem.Value.DefaultValue.ToColor();
