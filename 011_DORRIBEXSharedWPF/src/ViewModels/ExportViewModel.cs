@@ -615,6 +615,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                                       // because files may have appeared in the folder
                                                       // since the dialog opened.
                                                       this.ChangeDublicatedFileName(ref this._exportExcelFileName);
+                                                      this.AdjustExportFoldersAndNames();
 
                                                       var masterFilePath = Path.Combine(this.MasterFolder, this.MasterFileName);
                                                       // Returning here keeps the dialog open and creates
@@ -647,6 +648,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                                       this.UpdateFileExtensions();
                                                       this.ReportAnalytics();
                                                       this.ChangeDublicatedFileName(ref this._exportTextFileName);
+                                                      this.AdjustExportFoldersAndNames();
                                                       this.OfficeTask = new TextExport(this.TextProvider, this.ExportFileFullName, this.UseInvariantExportLanguage
                                                           , this.ExportFastLoggingData, this.ExportImpulseAnalysis, this.ExportStatisticalLoggingData,
                                                           this.ExportModels != null ? this.ExportAnnotations : this.ExportAnnotationsAndSignalRecordings, this.IsEnviro, this._programSettings.WeatherUnits, this.ExportConvertToWav, this.ExportMergeAudioFiles
@@ -1035,8 +1037,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     int positionOfParenthesis = fileFullPath.LastIndexOf("(", StringComparison.Ordinal);
                     if (positionOfParenthesis >= 0 && positionOfParenthesis < positionOfPoint)
                     {
-                        candidateBaseName = baseFileName + " (" + sequenceNumber + ")";
                         fileFullPathCorrect = fileFullPath.Substring(0, positionOfParenthesis) + "(" + sequenceNumber + ")" + fileFullPath.Substring(positionOfPoint);
+                        candidateBaseName = Path.GetFileNameWithoutExtension(fileFullPathCorrect);
                     }
                     else
                     {
@@ -1076,12 +1078,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             foreach (var file in listOfFiles)
             {
                 var fileWithoutPath = Path.GetFileName(file);
-                // For a base name without a trailing ")", the result is true as soon as any file's
-                // name lacks the text "base (". For a base name ending in ")", the result is true
+                // For a base name without a trailing ")", the result is true when a file has
+                // exactly that base name, ignoring case. For a base name ending in ")", the result is true
                 // when any file's name contains the base name as a substring.
                 if (false == baseFileName.EndsWith(")"))
                 {
-                    if (false == fileWithoutPath.Contains(baseFileName + " ("))
+                    if (string.Equals(Path.GetFileNameWithoutExtension(fileWithoutPath), baseFileName, StringComparison.OrdinalIgnoreCase))
                     {
                         return true;
                     }
