@@ -296,7 +296,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (isValid)
                     {
                         _partitionArea = value;
-                        _selectedPartition.Area = validatedValue;
+                        if (_selectedPartition != null)
+                            _selectedPartition.Area = validatedValue;
                         // Saved straight away on every accepted edit, not deferred to a later save
                         // step.
                         _projectService.CurrentProject.SaveMetaData(MeasurementsReuse.Reuse);
@@ -358,19 +359,19 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         public bool ShowPartition
         {
-            get => _projectService.CurrentProject.CurrentTestType != SuppTask.SourceAbsorption &&
-                   _projectService.CurrentProject.CurrentTestType != SuppTask.TransmissionLoss;
+            get => _projectService.CurrentProject?.CurrentTestType != SuppTask.SourceAbsorption &&
+                   _projectService.CurrentProject?.CurrentTestType != SuppTask.TransmissionLoss;
         }
 
         public bool ShowSourceRoom
         {
-            get => _projectService.CurrentProject.CurrentTestType != SuppTask.Absorption &&
-                   _projectService.CurrentProject.CurrentTestType != SuppTask.SourceAbsorption;
+            get => _projectService.CurrentProject?.CurrentTestType != SuppTask.Absorption &&
+                   _projectService.CurrentProject?.CurrentTestType != SuppTask.SourceAbsorption;
         }
 
         public bool ShowReceivingRoom
         {
-            get => _projectService.CurrentProject.CurrentTestType != SuppTask.TransmissionLoss;
+            get => _projectService.CurrentProject?.CurrentTestType != SuppTask.TransmissionLoss;
         }
 
         /// <summary>
