@@ -166,7 +166,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (KI != 0 && KI >= PlotService.ImpulseSearchMinimumKI)
                 {
                     var description = $"{GetText("Impulsivity")}: KI = {KI.ToString($"f{1}")} dB";
-                    if (dataRequest.Data.First().Measurement.Project.ShowFastData)
+                    if (dataRequest.Data.First().Measurement.Project.ShowFastData && onsets.Any())
                     {
                         // With fast data shown, the selection covers the first onset of this slice
                         // rather than the whole period, placed relative to RangeStart.
