@@ -192,7 +192,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                                                 DateTime sumDate = default;
                                                 sumDate = sumDate.AddSeconds(cpbToCalculate * period);
-                                                if (timeAxis[0].Ticks - item.Measurement.StartDateTimeOffset.DateTime.Ticks % sumDate.Ticks != 0)
+                                                if ((timeAxis[0].Ticks - item.Measurement.StartDateTimeOffset.DateTime.Ticks) % sumDate.Ticks != 0)
                                                 {
                                                     // delay is the number of periods left until the next
                                                     // slice boundary after timeAxis[0], measured from
