@@ -77,7 +77,7 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                 if (CPBToneSelections != null && CPBToneSelections.Count != 0 && dataRequestData is not null && dataRequestData.Any(d => d.TimeAxisBuffer.Count > 0))
                 {
                     var currentTonedSeconds = CPBToneSelections.Sum(s => (s.end - s.start).TotalSeconds);
-                    var totalSeconds = dataRequestData.Sum(d =>
+                    var totalSeconds = dataRequestData.Where(d => d.TimeAxisBuffer.Count > 0).Sum(d =>
                     {
                         // Each file's span runs from its first time-axis value to its last, plus
                         // the elapsed time at the index-map length to cover the final block; these
@@ -90,7 +90,8 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
                         return totalSeconds;
                     });
                     // The toned seconds come from the CPB selections across all files, so the
-                    // percentage is relative to the summed length of every file in the request.
+                    // percentage is relative to the summed length of every file in the request
+                    // that has time-axis data.
                     var tonedPercentage = currentTonedSeconds * 100 / totalSeconds;
 
                     return string.Format(GetText("TonePercentagePreliminary"), tonedPercentage.ToString("f0"));
