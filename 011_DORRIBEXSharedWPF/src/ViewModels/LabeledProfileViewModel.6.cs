@@ -141,10 +141,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // index.
             for (int index = 0; index < axis.Count; index++)
             {
-                // A disabled or absent parameter contributes 0.
-                double windSpeedLow = PlotService.UseWindSpeed ? windSpeedAvgUpper?.Value[index] ?? 0 : 0;
-                double windDirectionLow = PlotService.UseWindDirection ? windDirectionAvgUpper?.Value[index] ?? 0 : 0;
-                double rainFallLow = PlotService.UseRainfall ? rainfallUpper?.Value[index] ?? 0 : 0;
+                // A disabled or absent parameter, or an index past the end of its buffer, contributes 0.
+                double windSpeedLow = PlotService.UseWindSpeed ? ValueAt(windSpeedAvgUpper, index) ?? 0 : 0;
+                double windDirectionLow = PlotService.UseWindDirection ? ValueAt(windDirectionAvgUpper, index) ?? 0 : 0;
+                double rainFallLow = PlotService.UseRainfall ? ValueAt(rainfallUpper, index) ?? 0 : 0;
 
                 if (!rangeFlag)
                 {
@@ -156,14 +156,22 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // The "_lower" channel is passed first, in the slot named High, and the
                     // "_upper" value comes second. If a parameter has no lower channel, its single
                     // value is used for both, so the range collapses to one point.
-                    var windSpeedHigh = windSpeedAvgLower?.Value[index] ?? windSpeedLow;
-                    var windDirectionHigh = windDirectionAvgLower?.Value[index] ?? windDirectionLow;
-                    var rainFallHigh = rainfallLower?.Value[index] ?? rainFallLow;
+                    var windSpeedHigh = ValueAt(windSpeedAvgLower, index) ?? windSpeedLow;
+                    var windDirectionHigh = ValueAt(windDirectionAvgLower, index) ?? windDirectionLow;
+                    var rainFallHigh = ValueAt(rainfallLower, index) ?? rainFallLow;
 
                     TestTrigger(windSpeedHigh, windSpeedLow, windDirectionHigh, windDirectionLow, rainFallHigh, rainFallLow, axis[index], period,
                         index == count, selections, ref isTriggered, ref lastTrigger);
                 }
             }
+        }
+
+        /// <summary>
+        /// Gets the value at the index, or null when the buffer is absent or shorter than the index.
+        /// </summary>
+        private static float? ValueAt(KeyValuePair<ParameterConfiguration, ObservableCollection<float>>? buffer, int index)
+        {
+            return buffer != null && index < buffer.Value.Value.Count ? buffer.Value.Value[index] : (float?)null;
         }
 
         /// <summary>
