@@ -284,7 +284,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
 			var messenger = Mvx.IoCProvider.Resolve<IMvxMessenger>();
 			messenger.Publish(new SelectedMeasurementMessage(this, clickedMeasurement));
-			PlotService.RemoveRangeAndSetStartAndEnd(DateTime.Now);
+			PlotService.RemoveRangeAndSetStartAndEnd(clickedMeasurement.StartDateTimeOffset.DateTime);
 		}
 
 
