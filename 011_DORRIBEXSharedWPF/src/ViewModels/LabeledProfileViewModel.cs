@@ -263,13 +263,13 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
         int indexTime = (int)(periodTime.TotalSeconds / data.IndexMap.BasePeriodTime.TimeSpan.TotalSeconds);
 
         // Falls back to the first entry if no entry matches; with a measurement without FLAC or
-        // WAV files the list is empty and MeasGuid is read from null.
+        // WAV files the list is empty and the id of the measurement itself is used.
         var httpMeasurement = _fFTMeasurementSelection.FirstOrDefault(x => x.MeasGuid == measurement.Id) ??
                               _fFTMeasurementSelection.FirstOrDefault();
 
         // With a sliced search the marker limits the analysis to the interval from time to time
         // plus periodTime; otherwise no marker is passed.
-        var newFFTItem = new FFTItem(_audioFiles, httpMeasurement.MeasGuid, time,
+        var newFFTItem = new FFTItem(_audioFiles, httpMeasurement?.MeasGuid ?? measurement.Id, time,
             indexTime, PlotService.SlicedSearchSelected ? new Marker()
             {
                 StartDateTimeOffset = time,
@@ -310,6 +310,10 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
         var waitForFFT = new SemaphoreSlim(0);
 
         var newFFTItem = InitFFTService(data, time, periodTime);
+        // Without FLAC or WAV files the FFT service ignores the item and raises no event, so the
+        // wait below would never end; such an interval has nothing to analyse.
+        if (newFFTItem.AudioFiles.Count == 0)
+            return;
 
         _fftService.SpectrumReady += OnSpectrumReady;
         _fftService.SpectrumInvalidated += OnSpectrumInvalidated;
@@ -329,7 +333,9 @@ public partial class LabeledProfileViewModel : BaseProfileViewModel
             waitForFFT.Release();
         }
 
+        _fftService.SettingsChanged -= FftServiceSettingsChanged;
         _fftService.SettingsChanged += FftServiceSettingsChanged;
+        _fftMeasusurementService.SettingsChanged -= FftMeasusurementServiceSettingsChanged;
         _fftMeasusurementService.SettingsChanged += FftMeasusurementServiceSettingsChanged;
 
         _fftService.SetCursorTime(newFFTItem);
