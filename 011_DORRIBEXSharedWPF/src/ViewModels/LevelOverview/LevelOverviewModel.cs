@@ -82,7 +82,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// the spectrum plot on read, while the setter tries the spectrum plot first.
         /// </summary>
         public bool Selected {
-            get => _function==SuppFunc.Decay ? DecayViewModel.Selected : SPCResultOverviewViewModel!=null? SPCResultOverviewViewModel.SpectrumPlotModel.Selected : SpectrumViewModel.SpectrumPlotModel.Selected;
+            get => _function==SuppFunc.Decay ? DecayViewModel.Selected : SPCResultOverviewViewModel!=null? SPCResultOverviewViewModel.SpectrumPlotModel.Selected : SpectrumViewModel?.SpectrumPlotModel.Selected ?? false;
             set
             {
                 if (_function == SuppFunc.Decay)
