@@ -61,12 +61,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // the worker polls for cancellation and closes when done.
             Task.Run(() =>
             {
+              try
+              {
                 string originalFolder = Path.Combine(baseMeasurement.MeasurementFolder, "MeasurementFiles");
                 var filesInOriginalFolder = Directory.GetFiles(originalFolder);
 
                 // Each optional XML file is copied only if one is present. The ".total.peltavel" file
-                // below has no such check, so if it is missing, File.Copy fails on the worker
-                // task.
+                // below has no such check; if it is missing, File.Copy fails and the catch below
+                // closes the dialog and shows the error.
                 if (filesInOriginalFolder.FirstOrDefault(f => f.EndsWith("system.xml")) != null)
                     File.Copy(filesInOriginalFolder.FirstOrDefault(f => f.EndsWith("system.xml")) ??
                               string.Empty,
@@ -139,6 +141,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         textProvider.GetText("Content", "Connections",
                             "24bitWavFilesTitle"),
                         MessageBoxButton.OK, BKMessageBoxIcons.Information);
+              }
+              catch (Exception ex)
+              {
+                progressReporter.Close();
+                EnvMessageBox.Show(ex.Message, string.Empty, MessageBoxButton.OK, BKMessageBoxIcons.Information);
+              }
             });
 
             // This is called after Task.Run is started, so the worker can reach its first
@@ -405,7 +413,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                         var spectralParam = keys?.FirstOrDefault(p => p.Name.Equals(parameter));
                         if (period != TimeSpan.Zero)
-                            spectralParam = meas.ReportData.Data
+                            spectralParam = meas.ReportData?.Data?
                                 .FirstOrDefault(d => d.IndexMap.BasePeriodTime.TimeSpan == period)?.SpectrumBuffer?.Keys?.FirstOrDefault(p => p.Name.Equals(parameter));
 
                         if (spectralParam == null)
