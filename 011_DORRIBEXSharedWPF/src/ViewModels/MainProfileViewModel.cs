@@ -137,7 +137,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // Zoom is hidden from the menu exactly when the selected marker is a sum marker.
                 // This is re-evaluated each time delete is enabled or disabled, so it must be set
                 // after PlotService.SelectedMarker has changed.
-                ZoomHidden = !MarkerCalculation.IsSumMarker(PlotService.SelectedMarker);
+                ZoomHidden = MarkerCalculation.IsSumMarker(PlotService.SelectedMarker);
             }
         }
 
