@@ -174,6 +174,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
 
         private readonly List<IDisposable> _subscriptions = new List<IDisposable>();
+        private readonly MvxSubscriptionToken? _annotationSelectedToken;
+        private readonly MvxSubscriptionToken? _measurementRangeSelectedToken;
         #endregion
 
         public bool IsEnviro
@@ -191,8 +193,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             _projectService.SelectedMeasurementsChanged += ProjectService_SelectedMeasurementsChanged;
             _projectService!.PropertyChanged += _projectService_PropertyChanged;
             _messenger = messenger;
-            _messenger?.Subscribe<AnnotationSelectedMessage>(AnnotationSelected, MvxReference.Strong);
-            _messenger?.Subscribe<SelectedMeasurementRangeMessage>(MeasurementRangeSelected, MvxReference.Strong);
+            _annotationSelectedToken = _messenger?.Subscribe<AnnotationSelectedMessage>(AnnotationSelected, MvxReference.Strong);
+            _measurementRangeSelectedToken = _messenger?.Subscribe<SelectedMeasurementRangeMessage>(MeasurementRangeSelected, MvxReference.Strong);
 
             _programSettings = programSettings;
             IsEnviro = appDetails != null && appDetails.BkApplication == BkApplication.Enviro;
@@ -311,8 +313,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             // The project's list is replaced with the whole hidden set and saved, so the choice
             // persists with the project and is read back by AddHiddenAnnotationTypes.
-            _projectService?.CurrentProject.HiddenMapAnnotations?.Clear();
-            _projectService?.CurrentProject.HiddenMapAnnotations?.AddRange(HiddenAnnotationTypes);
+            _projectService?.CurrentProject?.HiddenMapAnnotations?.Clear();
+            _projectService?.CurrentProject?.HiddenMapAnnotations?.AddRange(HiddenAnnotationTypes);
             _projectService?.CurrentProject?.SaveMetaData();
             UpdateMapData();
         }
