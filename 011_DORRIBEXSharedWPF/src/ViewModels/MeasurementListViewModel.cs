@@ -54,6 +54,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private readonly IMvxTextProvider _textProvider;
         private readonly IMvxMessenger _messenger;
+        private MvxSubscriptionToken _markersReloadedToken;
+        private MvxSubscriptionToken _frequencyToken;
 
         private bool CanPasteMeas { get; set; }
 
@@ -79,8 +81,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             SpectrumGraphViewModel.SpectrumPlotModel.SetCursorVisibility(false);
             MainProfileViewModel.PlotModel.SetDBRange(0, 120);
             MainProfileViewModel.PlotModel.DBAxis.AxisChanged += MainProfileViewModelDbAxisChanged;
-            _messenger?.Subscribe<MarkersReloadedMessage>(MarkersReloaded);
-            _messenger?.Subscribe<FrequencyMessage>(FrequencyMessageHandler);
+            _markersReloadedToken = _messenger?.Subscribe<MarkersReloadedMessage>(MarkersReloaded);
+            _frequencyToken = _messenger?.Subscribe<FrequencyMessage>(FrequencyMessageHandler);
             // The menu is built before the grid generates its columns, because column headers and
             // visibility are read from _columnsData.
             PopulateContextMenu(TotalHeader, CursorHeader);
@@ -642,7 +644,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     MarkerCalculation.CalculateMarker(rangeMarker, measurement, true, true);
                     rangeFunction = rangeMarker.RangeFunctions.FirstOrDefault();
-                    if (!(rangeFunction != null && selectedFrequencyItem.Index >= 0 && selectedFrequencyItem.Index < spectrum.Values.Length))
+                    if (!(rangeFunction != null && selectedFrequencyItem.Index >= 0 && selectedFrequencyItem.Index < (rangeFunction.ResultCPBSpectrum()?.Values.Length ?? 0)))
                         continue;
                 }
 
