@@ -200,6 +200,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // value key is "x" followed by the cleaned value.
                 headerText = attribute;
                 headerValue = element.Attribute(attribute)?.Value;
+                if (headerValue == null)
+                    return new Tuple<string, string>(null, null);
                 tablePath = path + "/" + attribute;
             }
             var tableColumnText = _textProvider.GetText("", "", removeIllegalXML(tablePath));
@@ -224,7 +226,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // The name defaults to the path without "Setup/". The localname and localvalue
             // attributes override the name and the value when present.
             string name = path.Replace("Setup/", "");
-            string value = node.FirstChild.Value;
+            string value = node.FirstChild?.Value;
             if (node.Attributes != null)
             {
                 name = node.Attributes["localname"] != null ? node.Attributes["localname"].Value : name;
@@ -241,7 +243,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 var timeSpan = TimeSpan.FromSeconds(parsedValue);
                 string days = "";
                 if (timeSpan.TotalDays >= 1)
-                    days = $"{timeSpan.TotalDays:00}:";
+                    days = $"{timeSpan.Days:00}:";
                 value = $"{days}{timeSpan.Hours:00}:{timeSpan.Minutes:00}:{timeSpan.Seconds:00}";
 
             }
