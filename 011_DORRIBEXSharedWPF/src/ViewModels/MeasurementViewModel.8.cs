@@ -55,8 +55,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     CPBSpectrum cpbSpectrum = statisticsCPBFunction.ResultLNSpectrum(i);
                     // Returns -1 when the spectrum's first frequency is not in the submenu list;
-                    // capturedIndex then equals the list position plus one and is read without an
-                    // upper bound check.
+                    // no band values are read in that case, and reads stay within the spectrum.
                     int startIndex = GetSpectrumFrequencyStartIndex(spectrums, spectrum: cpbSpectrum);
 
                     foreach (string frequency in spectrums.Item4)
@@ -71,7 +70,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         // the start give a negative index and stay NaN, which shows as "---".
                         int capturedIndex = spectrums.Item4.IndexOf(frequency) - startIndex;
                         float value = float.NaN;
-                        if (capturedIndex >= 0) value = cpbSpectrum.Values[capturedIndex];
+                        if (startIndex >= 0 && capturedIndex >= 0 && capturedIndex < cpbSpectrum.Values.Count()) value = cpbSpectrum.Values[capturedIndex];
                         rowData[i1] = new ValueDouble(float.IsNaN(value) || value == -327.68f
                             ? "---"
                             : ToEngineeringIfNeeded(value, cpbSpectrum));
@@ -89,7 +88,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     if (i == -1) continue; // headername not found in measurement data = skip
                     int capturedIndex = spectrums.Item4.IndexOf(frequency) - startIndex;
                     float value = float.NaN;
-                    if (capturedIndex >= 0) value = cpbSpectrum.Values[capturedIndex];
+                    if (startIndex >= 0 && capturedIndex >= 0 && capturedIndex < cpbSpectrum.Values.Count()) value = cpbSpectrum.Values[capturedIndex];
 
                     // Band values get a status and tooltip only on sum markers of sound type whose
                     // function is a SpectrumDoseAddFunction and not vibration; capturedIndex >= 0
@@ -158,7 +157,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         if (i == -1) continue; // headername not found in measurement data = skip
                         int capturedIndex = submenu.Item4.IndexOf(frequency) - startIndex;
                         float value = float.NaN;
-                        if (capturedIndex >= 0) // for defult value: NAN
+                        if (startIndex >= 0 && capturedIndex >= 0 && capturedIndex < measurement.SpectrumBufferTotal[param].Values.Count()) // for defult value: NAN
                             value = measurement.SpectrumBufferTotal[param].Values[capturedIndex];
                         // Loaded CIC measurements always show "---" for spectrum totals, even when
                         // a value was read.
