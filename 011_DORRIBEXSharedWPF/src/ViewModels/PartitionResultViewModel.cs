@@ -415,7 +415,7 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
                         EnvMessageBox.Show(Partition.ErrorMessage(_programsettings.UseImperialUnits), GetText("Error"), MessageBoxButton.OK, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning);
                     }
                     break;
-                case 11: // Notes
+                case 12: // Notes
                     if(newParameter is string newNoteString)
                     {
                         // Any string, including an empty one, replaces the note and is saved at
