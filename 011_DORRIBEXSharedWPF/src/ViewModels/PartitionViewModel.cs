@@ -139,7 +139,7 @@ public class PartitionViewModel : BaseViewModel
         // Initial source is the last real room, skipping the trailing "NewRoom" entry that
         // UpdateRooms always appends.
         SelectedSourceRoom = Rooms.LastOrDefault(x => x != GetText("NewRoom"));
-        SelectedReceiverRoom = Rooms.FirstOrDefault();
+        SelectedReceiverRoom = Rooms.FirstOrDefault(x => x != GetText("NewRoom"));
         // TestTypes is filled after the room setters run; SelectedTestType must not be set before
         // this, since its setter reads TestTypes.
         TestTypes = [.. ResultCalculations.TestTypeList];
@@ -223,10 +223,10 @@ public class PartitionViewModel : BaseViewModel
 
         // The selection is restored after a short delay instead of inside the setter, so the combo
         // box that is still committing the "NewRoom" pick does not overwrite the value set here.
-        _ = Task.Run(async () =>
+        _ = Application.Current.Dispatcher.InvokeAsync(async () =>
         {
             // ConfigureAwait(true) keeps the continuation on the captured context; this runs
-            // inside Task.Run, so that context is the thread pool, not the UI thread.
+            // on the dispatcher, so that context is the UI thread.
             await Task.Delay(50).ConfigureAwait(true);
 
             UpdateRooms();
