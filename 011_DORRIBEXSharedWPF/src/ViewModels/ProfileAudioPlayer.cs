@@ -321,7 +321,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         .FirstOrDefault(a => ToBKDateTime(a.MinimumX) >= ToBKDateTime(currentClip.MaximumX));
                     if (nextClip != null)
                     {
-                        CurrentAudioStartTime = DateTimeAxis.ToDateTime(nextClip.MinimumX);
+                        CurrentAudioStartTime = ToBKDateTime(nextClip.MinimumX);
                         CurrentPlayTimeOffset = TimeSpan.Zero;
                         AudioFile file = nextClip.Tag as AudioFile;
                         LoadProfileSound(file?.FileName.ToString(), new TimeSpan(), true);
