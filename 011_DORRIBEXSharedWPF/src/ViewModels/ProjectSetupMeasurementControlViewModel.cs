@@ -34,6 +34,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         private readonly IMvxMessenger _messenger;
         /// <summary>
+        /// Command message subscription token
+        /// </summary>
+        private readonly MvxSubscriptionToken _commandToken;
+        /// <summary>
         /// Text
         /// </summary>
         private string _localizableString;
@@ -1084,9 +1088,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // both refer to the same project only while CurrentProject is not replaced.
             _project = _projectService.CurrentProject;
             _messenger = messenger;
-            // A strong reference keeps the subscription alive for the lifetime of the messenger,
-            // so this view model is not collected while subscribed.
-            _messenger.Subscribe<CommandMessage>(CommandExecuter, MvxReference.Strong);
+            // A weak reference with a held token keeps the subscription alive only as long as
+            // this view model is alive.
+            _commandToken = _messenger.Subscribe<CommandMessage>(CommandExecuter, MvxReference.Weak);
             RaiseAllPropertiesChanged();
         }
 
@@ -1095,9 +1099,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         private void CommandExecuter(CommandMessage commandMessage)
         {
-            // Only messages sent by a view model of this type are handled, so commands from other
+            // Only messages sent by this instance are handled, so commands from other
             // senders on the shared messenger are ignored.
-            if (commandMessage.Sender is ProjectSetupMeasurementControlViewModel)
+            if (ReferenceEquals(commandMessage.Sender, this))
             {
                 string sender = commandMessage.Parameter as string;
 
