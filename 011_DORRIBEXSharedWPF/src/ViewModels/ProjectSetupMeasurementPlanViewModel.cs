@@ -27,6 +27,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private readonly IBaProjectService _projectService;
         private readonly IProject _project;
         private readonly IMvxMessenger _messenger;
+        private MvxSubscriptionToken? _commandMessageToken;
         private bool _isLF;
         private Window _parentWindow;
         /// <summary>
@@ -854,9 +855,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             _project.AppSetup.PropertyChanged += AppSetupPropertyChanged;
 
-            UpdateMeasOrders();
+            _commandMessageToken = _messenger.Subscribe<CommandMessage>(CommandExecuter, MvxReference.Strong);
 
-            _messenger.Subscribe<CommandMessage>(CommandExecuter, MvxReference.Strong);
+            UpdateMeasOrders();
 
             ReuseList = new List<string>()
             {
