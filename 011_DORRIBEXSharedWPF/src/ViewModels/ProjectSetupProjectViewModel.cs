@@ -40,13 +40,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             
             StandardList = DORRIBEX.Shared.Core.Models.PostProcessing.ResultCalculations.StandardList;
 
-            // When the extended range is on, partition 0 is forced to ImpactK2, since the extended
-            // range only applies to K2 partitions.
+            // When the extended range is on, partition 0 keeps it only if it is ImpactK2, since the
+            // extended range only applies to K2 partitions.
             if (_project.AppSetup.ExtendFrequencyRange)
             {
-                _project.Partitions[0].TestType = SuppTask.ImpactK2;
                 // This throws if the project has no partitions.
-                _project.Partitions[0].FrequencyRange.ExtendFrequencyRange = _project.Partitions[0].FrequencyRange.BottomFrequencyDisplay <= 6; // As the extended options has more items in the bottom frequency list
+                _project.Partitions[0].FrequencyRange.ExtendFrequencyRange = _project.Partitions[0].TestType == SuppTask.ImpactK2 && _project.Partitions[0].FrequencyRange.BottomFrequencyDisplay <= 6; // As the extended options has more items in the bottom frequency list
             }
 
             RaiseAllPropertiesChanged();
