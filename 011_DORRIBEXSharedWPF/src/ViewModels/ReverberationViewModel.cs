@@ -119,7 +119,7 @@ public class ReverberationViewModel : BaseResultTableViewModel
     private void ResetCurrent()
     {
         // An LF row has no single band to reset, so the whole spectrum is reset first.
-        if (DataTable.Rows.Count > SelectedRowIndex && DataTable.Rows[SelectedRowIndex][1].ToString()!.Contains("LF"))
+        if (SelectedRowIndex != -1 && DataTable.Rows.Count > SelectedRowIndex && DataTable.Rows[SelectedRowIndex][1].ToString()!.Contains("LF"))
             ResetAll();
         var totalMinusExclude = GetTotalMinusExclude();
         var set = GetDecayFunction(totalMinusExclude);
