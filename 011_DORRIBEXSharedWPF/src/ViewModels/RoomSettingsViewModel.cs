@@ -159,7 +159,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 					// If parsing or validation fails, the previous text is kept, so the box shows
 					// the last valid value. Note that Volume = null (from SetIsEnabledToFalse) is
 					// skipped entirely because IsEnabled is false by then.
-					SetProperty(ref _volume, float.IsNaN(volume) ? Volume : value);
+					SetProperty(ref _volume, string.IsNullOrEmpty(value) || !float.IsNaN(volume) ? value : Volume);
 					RaisePropertyChanged(nameof(Volume));
 					IsEnabled = true;
 				}
@@ -269,10 +269,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 	        RaisePropertyChanged(nameof(LocalizableString));
 	        SetUnits();
 	        UpdateRooms();
-			// After a language change the selection falls back to "None" because the old localized
-			// "None" text no longer matches. The setter then writes -1 into the room, which drops
-			// any reuse link it had.
-			SelectedReuseRoom = GetText("None");
+			// After a language change the selection is rebuilt from the room's reuse link, so the
+			// localized "None" text is refreshed without writing anything back into the room.
+			var currentRoom = _projectService.CurrentProject.Rooms.FirstOrDefault(c => c.RoomID == CurrentRoomId);
+			SetProperty(ref _selectedReuseRoom, currentRoom == null || currentRoom.ReuseFrom == -1 ? GetText("None") : _projectService.CurrentProject.Rooms.FirstOrDefault(x => x.RoomID == currentRoom.ReuseFrom)?.Name ?? GetText("None"), nameof(SelectedReuseRoom));
 		}
 
         private void UpdateRooms()
