@@ -619,7 +619,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // parameter is marked as vibration. With no selection or an index out of range,
                 // this reads false.
                 if (SelectedSearchType.Value == SearchTypes.Difference)
-                    return _useEngineeringUnit && DifferenceParameterNames?.Count > 0 && SelectedDifferenceParameterIndex < DifferenceParameterNames.Count && DifferenceParameterNames.ElementAt(SelectedDifferenceParameterIndex).Value.UseEngineeringUnit==true;
+                    return _useEngineeringUnit && DifferenceParameterNames?.Count > 0 && SelectedDifferenceParameterIndex >= 0 && SelectedDifferenceParameterIndex < DifferenceParameterNames.Count && DifferenceParameterNames.ElementAt(SelectedDifferenceParameterIndex).Value.UseEngineeringUnit==true;
                 else 
                     return _useEngineeringUnit && TriggerParameterNames?.Count > 0 && SelectedTriggerParameterIndex >= 0 && SelectedTriggerParameterIndex < TriggerParameterNames.Count && TriggerParameterNames.ElementAt(SelectedTriggerParameterIndex).Value.UseEngineeringUnit==true;
             }
