@@ -42,7 +42,7 @@ namespace DORRIBEX.Shared.Core.EnviroNoise.Services
         protected override Measurement LoadMeasurement(IWebxiServiceClient client, MeasurementMetadata measurementMetadata, bool forceLoad = false, bool useCurrent = true)
         {
             if (DeviceInfo.DeviceType == DeviceType.Desktop || !useCurrent)
-                return base.LoadMeasurement(client, measurementMetadata, forceLoad, true);
+                return base.LoadMeasurement(client, measurementMetadata, forceLoad, useCurrent);
 
             // Returns null when there is no current project, so callers must handle null even for
             // a valid client and metadata.
