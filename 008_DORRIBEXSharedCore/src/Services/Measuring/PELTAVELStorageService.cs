@@ -181,7 +181,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
             measurement.Device = measurement.Measurementchain == null
                 ? string.Empty
                 : measurement.GetMeasurementChainParameter(measurement.Measurementchain,
-                    "Configuration/Frame/Module", "Type")?.ToString();
+                    "Configuration/Frame/Module", "Type")?.ToString() ?? string.Empty;
         }
 
         return (columns, totalColumnValues, totalSpectrums, spectrumLimitValuesMinus,
