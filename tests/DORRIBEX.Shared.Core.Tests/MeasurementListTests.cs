@@ -13,6 +13,7 @@ using MvvmCross;
 using MvvmCross.Localization;
 using NUnit.Framework;
 using PRIROLOR.Platform.Data.Peltavel;
+using System.Xml.Linq;
 
 namespace DORRIBEX.Shared.Core.Tests;
 
@@ -68,6 +69,15 @@ public class MeasurementListTests
         Directory.Delete(measurement.MeasurementFolder, true);
 
         Assert.That(Reopen().Measurements, Is.Empty);
+    }
+
+    // A total file whose module element carries no Type attribute
+    [Test]
+    public void MeasurementWhoseModuleHasNoType_OpensWithoutError()
+    {
+        var measurement = Core.AddMeasurement(_project, s => s.MeasurementChain = new XElement("Configuration", new XElement("Frame", new XElement("Module",
+            new XAttribute("SerialNumber", "100001"), new XAttribute("SoftwareType", "BZ7300"), new XAttribute("SoftwareVersion", "4.7")))));
+        Assert.That(measurement.UnexpectedException, Is.Null);
     }
 
     // Job 46: the metadata editor of an imported measurement that has no logged spectra (as 011's MetadataEditorViewModelWpf prepares it)
