@@ -151,4 +151,19 @@ public class ProjectTests
         Assert.That(Mvx.IoCProvider.Resolve<EnviroNoise.Services.IMarkerService>(), Is.Not.Null);
         Assert.That(Mvx.IoCProvider.Resolve<EnviroNoise.Services.IEnvUploadService>(), Is.Null);
     }
+
+    // The metadata file of a note that is re-uploaded is rewritten with the instrument folder (as UploadService.ConsumeItemAsync does)
+    [Test]
+    public void NoteMetadata_RewrittenForReUpload_KeepsItsProfileTime()
+    {
+        var note = Path.Combine(Directory.CreateDirectory(Path.Combine(Core.Root, "Annots")).FullName, Guid.NewGuid() + ".txt");
+        File.WriteAllText(note, "note");
+        var annotation = new Annotation { Value = note, Type = AnnotationType.Text, ProfileTime = new DateTime(2024, 5, 1, 10, 0, 5) };
+        Core.Files.SaveAnnotationMetadata(annotation);
+
+        Core.Files.AddDestinationPathForReUpload(annotation.AnnotationMetaDataFilePath, "2024_05_01/2024_05_01_10_00_00");
+
+        var metadata = SaveAndLoad.LoadXML<List<AnnotationMetadata>>(annotation.AnnotationMetaDataFilePath).Single();
+        Assert.That((metadata.ProfileTime, metadata.DestinationOnDorribex), Is.EqualTo((new DateTime(2024, 5, 1, 10, 0, 5), "2024_05_01/2024_05_01_10_00_00")));
+    }
 }
