@@ -526,7 +526,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                         HandleSetupModeChange(changedNode.Value);
                     }
 
-                    if (item.Name.Equals("NetworkNickname", StringComparison.InvariantCulture) && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("NetworkNickname", StringComparison.InvariantCulture) && !Equals(changedNode.Value, item.Value) && e.Flags == WebXiNodeEventFlags.Added)
                         UpdateNickName(changedNode.Value.ToString());
 
                     // This check does not compare values; it is skipped only while
@@ -537,20 +537,20 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                         _ = Task.Run(async () => await UpdatePSK().ConfigureAwait(false));
                     }
 
-                    if (item.Name.Equals("RegionalLanguage") && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("RegionalLanguage") && !Equals(changedNode.Value, item.Value) && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         // Sequences are reloaded in the background since their descriptions depend
                         // on language, then listeners are signalled.
                         Task.Run(() => SubscribeToSequenceStreamAsync()).ContinueWith(_ => SignalNewSequences());
                     }
 
-                    if (item.Name.Equals("EngineeringUnits") && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("EngineeringUnits") && !Equals(changedNode.Value, item.Value) && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         _settings.AddOrUpdateValue("UseEngineeringUnit", Convert.ToBoolean(changedNode.Value), false);
                         _messenger.Publish(new EngineeringUnitMessage(this));
                     }
 
-                    if (item.Name.Equals("RegionalVibrationUnit") && changedNode.Value != item.Value && e.Flags == WebXiNodeEventFlags.Added)
+                    if (item.Name.Equals("RegionalVibrationUnit") && !Equals(changedNode.Value, item.Value) && e.Flags == WebXiNodeEventFlags.Added)
                     {
                         _settings.AddOrUpdateValue("VibrationUnit", Convert.ToBoolean(changedNode.Value), false);
                         UnitHelper.UpdateVibrationUnit();
