@@ -101,6 +101,16 @@ public class InstrumentImportTests
         await Until(() => list.MeasurementCollection?.Count == 25);
     }
 
+    // Two entries under Data whose names are not days (a parent link, say) are passed over; the days are still listed
+    [Test]
+    public async Task Days_AreListed_PastTwoEntriesThatAreNotDays()
+    {
+        await Connect();
+        foreach (var name in new[] { "Links", "Temp" }) _instrument.Set($"{Instrument.Data}/{name}/x", "File: 1");
+        var days = await Get<IMultiWebXiService>().Master.ReadMeasurementsDatesAsync(loadMeasurementCount: false);
+        Assert.That((days.Item2.Count, days.Item2.First().Date), Is.EqualTo((25, new DateTime(2024, 5, 1))));
+    }
+
     [Test]
     public async Task TwoMeasurements_AreImportedAsTwo()
     {
