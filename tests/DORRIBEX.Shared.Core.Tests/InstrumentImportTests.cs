@@ -111,6 +111,18 @@ public class InstrumentImportTests
         Assert.That((days.Item2.Count, days.Item2.First().Date), Is.EqualTo((25, new DateTime(2024, 5, 1))));
     }
 
+    // Two project folders whose names are not times are listed with the instrument's other projects, not lost with them
+    [Test]
+    public async Task Projects_AreListed_WithTwoFoldersThatAreNotTimes()
+    {
+        await Connect(connect: false);
+        var project = System.Text.Encoding.UTF8.GetString(_instrument.Files[Project + "/project.dat"]);
+        foreach (var name in new[] { "Copy1", "Copy2" }) Instrument.AddFile(_instrument, $"{Instrument.AppData}/UnAttached/{name}/project.dat", project);
+        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+        var projects = await Get<IMultiWebXiService>().Master.GetListOfProjectsAsync(count: -1);
+        Assert.That(projects.Item2.Count, Is.EqualTo(3));
+    }
+
     [Test]
     public async Task TwoMeasurements_AreImportedAsTwo()
     {
