@@ -600,8 +600,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
       private async void WebXi_SequencesChangedAsync()
       {
          // Waits for the current measurement to finish loading before sequences are resolved; the
-         // semaphore starts at zero in ViewAppeared, so this waits until the loader releases it.
-         if (_measService?.MeasurementLoadingSemaphore != null) await _measService.MeasurementLoadingSemaphore.WaitAsync();
+         // semaphore starts at zero in ViewAppeared, so this waits until the loader releases it,
+         // and hands the count back so later waits pass too.
+         var semaphore = _measService?.MeasurementLoadingSemaphore;
+         if (semaphore != null) { await semaphore.WaitAsync(); semaphore.Release(); }
          if (!_importService.IsCancelled) WebXi_SequencesChanged(null, null);
       }
 
