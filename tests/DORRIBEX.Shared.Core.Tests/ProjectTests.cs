@@ -106,6 +106,21 @@ public class ProjectTests
         Assert.That((opened.AppSetup.TriggerLevel, opened.MeasurementsMetadata.Single().IsUsed(partition), opened.MeasurementsMetadata.Single().Position), Is.EqualTo((93f, true, 2)));
     }
 
+    // ASTM airborne needs third-octave bands up to 4 kHz (display band 25): a partition ending at 3.15 kHz (24) is raised to it.
+    [Test]
+    public void AstmAirbornePartitionEndingAt3150Hz_IsRaisedTo4kHz()
+    {
+        var service = NewService();
+        var project = service.CurrentProject;
+        project.AppSetup = new ProjectAppSetup { Standard = SuppStd.ASTM };
+        var partition = new Partition { PartitionID = 1, TestType = SuppTask.Airborne, FrequencyRange = new FrequencyRangeSetting(0, 3, 32, false, 9, 24, true, false) };
+        project.Partitions.Add(partition);
+
+        service.EnforceRequiredSettings(SuppStd.ASTM, partition);
+
+        Assert.That(partition.FrequencyRange.TopFrequencyDisplay, Is.EqualTo(25));
+    }
+
     [Test]
     public void ProjectFileOfANewerVersion_IsRefused()
     {
