@@ -375,7 +375,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         /// <summary>
         /// Axis lookup order: the given spectrum, then the first average with an axis, then the
-        /// first position of the first average that has any axis spectrum; otherwise null.
+        /// first position with an axis spectrum in the first average that has one; otherwise null.
         /// </summary>
         private AxisDescriptor GetAxisDescriptor(CPBSpectrum resultSpectrum, IEnumerable<SPCOverviewAverageModel> averages)
         {          
@@ -390,7 +390,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 a.OverViewPositions.Any(p => p?.Spectrum?.AxisDescriptor != null));
 
             var firstAvg = averagesWithPositions?.FirstOrDefault();
-            AxisDescriptor descriptor = firstAvg?.OverViewPositions.FirstOrDefault()?.Spectrum.AxisDescriptor;
+            AxisDescriptor descriptor = firstAvg?.OverViewPositions.FirstOrDefault(p => p?.Spectrum?.AxisDescriptor != null)?.Spectrum.AxisDescriptor;
 
             if (descriptor != null)
                 return descriptor;
