@@ -267,7 +267,7 @@ public class ReportGeneration : OfficeTask
         height = 0;
         if (!File.Exists(file))
             return;
-        if (file.EndsWith(".svg"))
+        if (file.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
         {
             var dimensions = Svg.SvgDocument.Open(file).GetDimensions();
             (width, height) = (dimensions.Width, dimensions.Height);
