@@ -63,20 +63,13 @@ namespace Cheesebaron.MvxPlugins.Settings
         {
             if (!_settingsSet.ContainsKey(key)) return defaultValue;
 
-            // Special-case: StringCollection needs a delimited list, not raw JSON
+            // Special-case: StringCollection is read back from its JSON string array
             if (typeof(T) == typeof(StringCollection))
             {
-                // The stored value is the JSON of a string array, such as ["a","b"]; brackets and
-                // quotes are stripped and it is split on commas, so an item that contains a comma
-                // comes back as two items.
+                // The stored value is the JSON of a string array, such as ["a","b"], and is parsed
+                // as such.
                 var rawStr = (string)_settingsSet[key];
-                var parts = rawStr.Replace("[", "")
-                                  .Replace("]", "")
-                                  .Replace("\"", "")
-                                  .Replace("\\\\", "\\")
-                                  .Replace("\\\\", "\\")
-                                  .Replace("\\u0022", "")
-                                  .Split(',');
+                var parts = JsonConvert.DeserializeObject<string[]>(rawStr) ?? new string[0];
 
                 var collection = new StringCollection();
                 collection.AddRange(parts);
