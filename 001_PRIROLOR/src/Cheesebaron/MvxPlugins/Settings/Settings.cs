@@ -124,14 +124,12 @@ namespace Cheesebaron.MvxPlugins.Settings
 		{
 			if (_settingsSet.ContainsKey(key))
 			{
-				// A StringCollection is stored as a JSON array string. The brackets, quotes and
-				// escapes are stripped and the rest is split on commas, so an item that itself
-				// holds a comma comes back as two items.
+				// A StringCollection is stored as a JSON array string and is parsed as such.
 				if (typeof(T) == typeof(StringCollection))
 				{
 					var str = (string)_settingsSet[key];
 					var sc = new StringCollection();
-					sc.AddRange(str.Replace("[", "").Replace("]", "").Replace("\"", "").Replace("\\\\", "\\").Replace("\\\\", "\\").Replace("\\u0022", "").Split(','));
+					sc.AddRange(_jsonConverter.DeserializeObject<string[]>(str) ?? new string[0]);
 					return (T)(object)sc;
 				}
 				// Every other type is read back by deserializing the stored JSON text.
