@@ -1,3 +1,4 @@
+using System.Collections.Specialized;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Tests;
 using MvvmCross;
@@ -69,5 +70,15 @@ public class ProjectArchiverTests
         Assert.That(new Archiver().Extract(opened, "se cret\"1"), Is.EqualTo(Archiver.ArchiveResult.Ok));
         Assert.That(Opened("Project.xml"), Is.EqualTo("<Project Name=\"Hall\" />"));
         Assert.That(Opened(Path.Combine("Measurements", "M1", "M1_logging.pfl")), Is.EqualTo("logged values"));
+    }
+
+    [Test]
+    public void RecentProjectWhosePathHoldsACommaIsReadBackWhole()
+    {
+        // ProjectService stores its recent list as a StringCollection in the settings store.
+        var settings = new Cheesebaron.MvxPlugins.Settings.Settings();
+        var recent = new StringCollection { @"C:\Projects\Hall, east\Hall.ba" };
+        settings.AddOrUpdateValue("RecentProjects", recent);
+        Assert.That(settings.GetValue<StringCollection>("RecentProjects"), Is.EqualTo(recent));
     }
 }
