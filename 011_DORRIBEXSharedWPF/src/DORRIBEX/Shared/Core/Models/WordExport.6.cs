@@ -194,7 +194,7 @@ namespace DORRIBEX.Shared.Core.Models
                             freql = freql.Replace("k", "");
                         }
 
-                        if (double.TryParse(freql, out var freq))
+                        if (double.TryParse(freql, NumberStyles.Float, CultureInfo.InvariantCulture, out var freq) || double.TryParse(freql, out freq))
                         {
                             freq = multiple * freq;
                             // Unlike the other tables this frequency is written without "f0", so
@@ -300,7 +300,7 @@ namespace DORRIBEX.Shared.Core.Models
                     freql = freql.Replace("k", "");
                 }
 
-                if (double.TryParse(freql, out var freq))
+                if (double.TryParse(freql, NumberStyles.Float, CultureInfo.InvariantCulture, out var freq) || double.TryParse(freql, out freq))
                 {
                     freq = multiple * freq;
                     averagesSb.Append(freq.ToString("f0") + "\t");
