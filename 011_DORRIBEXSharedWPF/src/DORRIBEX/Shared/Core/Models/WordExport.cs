@@ -153,15 +153,16 @@ namespace DORRIBEX.Shared.Core.Models
                                                     if (domains.Contains(id_from_comment) && domains[id_from_comment] is List<OpenXmlElement> varList)
                                                     {
                                                         textChild.Text = "";
-                                                        // Element lists and tables are appended at the end
-                                                        // of the paragraph instead of at the placeholder
-                                                        // run, after blanking the placeholder text.
+                                                        // Element lists are appended at the end of the
+                                                        // paragraph instead of at the placeholder run, after
+                                                        // blanking the placeholder text; a copy of a table is
+                                                        // inserted after the paragraph.
                                                         paragraph.Append(varList.AsEnumerable());
                                                     }
                                                     else if (domains.Contains(id_from_comment) && domains[id_from_comment] is Table tblk)
                                                     {
                                                         textChild.Text = "";
-                                                        paragraph.Append(tblk);
+                                                        paragraph.InsertAfterSelf(tblk.CloneNode(true));
                                                     }                                                           
                                                     else if (id_from_comment.Equals("Single result extra parameter 1"))
                                                     {
@@ -261,7 +262,7 @@ namespace DORRIBEX.Shared.Core.Models
                                                                     // "1.25k" becomes 1250 and is compared with the
                                                                     // integer frequency from the placeholder.
                                                                     if (toParse.Contains("k")) { multi = 1000; toParse = toParse.Replace("k", ""); }
-                                                                    if (double.TryParse(toParse, out double bandFreq))
+                                                                    if (double.TryParse(toParse, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double bandFreq) || double.TryParse(toParse, out bandFreq))
                                                                     {
                                                                         bandFreq = multi * bandFreq;
                                                                         // Exact double equality works only for band labels
