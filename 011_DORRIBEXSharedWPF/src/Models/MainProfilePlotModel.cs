@@ -105,7 +105,7 @@ public class MainProfilePlotModel : LabeledProfilePlotModel
     {
         _cursorValueAnnotation = new List<CursorValueAnnotation>();
         _pointAnnotation = new List<PointAnnotation>();
-        ProgramSettings.Instance.ThemeModeChanged += Instance_ThemeModeChanged;
+        System.Windows.WeakEventManager<ProgramSettings, EventArgs>.AddHandler(ProgramSettings.Instance, nameof(ProgramSettings.ThemeModeChanged), Instance_ThemeModeChanged);
 
         SelectionAnnotation.StrokeThickness = 1;
         SelectionAnnotation.Stroke = BKThemeBrushes.OxyPlotGridLines.ToOxyColor();

@@ -21,9 +21,9 @@ namespace DORRIBEX.Shared.WPF.Models
 
         public OverviewPlotModel()
         {
-            // The static settings event holds a reference to this model, keeping it alive for as
-            // long as the settings instance exists.
-            Services.ProgramSettings.Instance.ThemeModeChanged += Instance_ThemeModeChanged;
+            // The handler is held weakly, so the static settings event does not keep this model
+            // alive.
+            System.Windows.WeakEventManager<Services.ProgramSettings, EventArgs>.AddHandler(Services.ProgramSettings.Instance, nameof(Services.ProgramSettings.ThemeModeChanged), Instance_ThemeModeChanged);
             var selectionRangeBrush = ColorHelper.ToOxyColor(ColorHelper.ChangeAlphaTo(PRIROLOR.Platform.Presentation.WPFStyles.BKThemeBrushes.OxyPlotSelectionFill, 30));
             SelectionAnnotation.Fill = selectionRangeBrush;
             SelectionAnnotation.StrokeThickness = 2;
