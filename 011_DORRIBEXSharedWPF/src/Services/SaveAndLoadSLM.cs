@@ -270,7 +270,11 @@ namespace DORRIBEX.Shared.WPF.Services
                     if (!evm.DontSave)
                     {
                         if (string.IsNullOrEmpty(ProjectArchiver.ProjectFolder))
+                        {
                             SaveAs(project, saveAsFilter, defaultExtension, null, owner);
+                            if (string.IsNullOrEmpty(ProjectArchiver.ProjectFolder))
+                                return false;
+                        }
                         else
                             Save(project, saveAsFilter, defaultExtension, false, null, true, owner);
                     }
