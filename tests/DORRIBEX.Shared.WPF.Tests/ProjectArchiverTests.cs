@@ -81,4 +81,13 @@ public class ProjectArchiverTests
         settings.AddOrUpdateValue("RecentProjects", recent);
         Assert.That(settings.GetValue<StringCollection>("RecentProjects"), Is.EqualTo(recent));
     }
+
+    [Test]
+    public void DamagedProjectFileIsNotReportedAsOpened()
+    {
+        File.WriteAllText(Archiver.ProjectFolder, "damaged project file");
+
+        var opened = Path.Combine(_root, "opened");
+        Assert.That(new Archiver().ExtractWithPassword(null, opened, "Hall.np"), Is.False);
+    }
 }
