@@ -382,7 +382,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     // period instead. If none matches, the list is null and this measurement is
                     // skipped.
                     if (bbMenuItem.Period != TimeSpan.Zero)
-                        parameterConfigurationList = meas.ReportData.Data.FirstOrDefault(d =>
+                        parameterConfigurationList = meas.ReportData?.Data?.FirstOrDefault(d =>
                             d.IndexMap.BasePeriodTime.TimeSpan == bbMenuItem.Period)?.BroadbandBuffer?.Keys;
                     // Matches on the localised name and takes the internal name. The first
                     // measurement with a match decides, and if none matches the header itself is
