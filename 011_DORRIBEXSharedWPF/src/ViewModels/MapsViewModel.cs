@@ -458,7 +458,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             _projectService.SelectedMeasurements?.Add(measurement);
 
             _messenger.Publish(new SelectedMeasurementMessage(this, measurement));
-            _plotService.RemoveRangeAndSetStartAndEnd(DateTime.Now, false);
+            _plotService.RemoveRangeAndSetStartAndEnd(measurement.StartDateTimeOffset.DateTime, false);
         }
 
         #region Commands
