@@ -877,12 +877,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
 
         /// <summary>
-        /// Handles only messages sent by an instance of this view model type. It restores the seven
+        /// Handles only messages sent by this instance. It restores the seven
         /// slots from the stored order after the B2 order warning.
         /// </summary>
         private void CommandExecuter(CommandMessage commandMessage)
         {
-            if (commandMessage.Sender is ProjectSetupMeasurementPlanViewModel)
+            if (ReferenceEquals(commandMessage.Sender, this))
             {
                 if (commandMessage.Parameter is string CommandName)
                 {
