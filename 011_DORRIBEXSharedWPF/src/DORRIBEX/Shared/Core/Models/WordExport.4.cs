@@ -34,7 +34,7 @@ public partial class WordExport
         // or SignaturePng tags.
         if (usingHtml)
         {
-            if (!string.IsNullOrWhiteSpace(logoFile) && logoFile.EndsWith(".svg"))
+            if (!string.IsNullOrWhiteSpace(logoFile) && logoFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 var svgDocumentLogo = Svg.SvgDocument.Open(logoFile);
                 var logoBitmap = svgDocumentLogo.Draw();
@@ -44,7 +44,7 @@ public partial class WordExport
                 usingTemporaryLogoPngFile = true;
             }
 
-            if (!string.IsNullOrWhiteSpace(signatureFile) && signatureFile.EndsWith(".svg"))
+            if (!string.IsNullOrWhiteSpace(signatureFile) && signatureFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
             {
                 var svgDocumentSignature = Svg.SvgDocument.Open(signatureFile);
                 var signatureBitmap = svgDocumentSignature.Draw();
@@ -68,7 +68,7 @@ public partial class WordExport
                 drawingForImage.AddRange(drawings?.Where(d => d.Descendants<SVGBlip>().Any(p => p.Embed == image.GetParentParts()?.First().GetIdOfPart(image))));
 
                 // Then LogoPng
-                if (logoFile != null && !logoFile.EndsWith(".svg"))
+                if (logoFile != null && !logoFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
                 {
                     // A drawing matched above can be added again here, so this list may hold
                     // duplicates.
@@ -77,7 +77,7 @@ public partial class WordExport
                 }
 
                 // Last SignaturePng
-                if (signatureFile != null && !signatureFile.EndsWith(".svg"))
+                if (signatureFile != null && !signatureFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
                 {
                     drawingForImage.AddRange(drawings.Where(c => c.Descendants<Picture>()
                         .Any(p => p.BlipFill.Blip.Embed == image.GetParentParts()?.First().GetIdOfPart(image) && p.InnerXml.Contains("[PRIROLOR ID Display: SignaturePng]"))));
@@ -111,7 +111,7 @@ public partial class WordExport
                 // Signature tag, and any other file only replaces a LogoPng or SignaturePng tag.
                 // On a mismatch, or when the file is missing, the image and all its drawings are
                 // deleted.
-                if (File.Exists(file) && ((file.EndsWith(".svg") && !currentDrawing.InnerXml.Contains("Png")) || (!file.EndsWith(".svg") && currentDrawing.InnerXml.Contains("Png"))))
+                if (File.Exists(file) && ((file.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) && !currentDrawing.InnerXml.Contains("Png")) || (!file.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) && currentDrawing.InnerXml.Contains("Png"))))
                 {
                     double cx = currentDrawing.Anchor != null ? currentDrawing.Anchor.Extent.Cx : currentDrawing.Inline.Extent.Cx;
                     double cy = currentDrawing.Anchor != null ? currentDrawing.Anchor.Extent.Cy : currentDrawing.Inline.Extent.Cy;
