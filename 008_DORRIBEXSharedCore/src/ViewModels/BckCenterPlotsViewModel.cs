@@ -946,8 +946,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         #endregion
         /// <summary>
-        /// Removes the WebXi state and connection handlers and disposes the messenger
-        /// subscriptions.
+        /// Removes the WebXi, project and plot service handlers (the constructor adds the selection
+        /// handler twice, so it is removed twice) and disposes the messenger subscriptions.
         /// </summary>
         public void Dispose()
         {
