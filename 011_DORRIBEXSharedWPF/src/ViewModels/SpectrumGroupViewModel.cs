@@ -378,8 +378,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private void SetSpectrumsToEmptyCursor()
         {
             SpectrumSelector2.ShownAsEmpty = true;
-            if (SpectrumSelector2.Mode != null)
+            SpectrumSelector2.PropertyChanged -= SpectrumSelector_PropertyChanged;
+            if (SpectrumSelector2.Mode != null && SpectrumSelector2.ModeSelection.Any(mm => mm.Mode == MeasurementMode.Logged))
+                SpectrumSelector2.Mode = SpectrumSelector2.ModeSelection.First(mm => mm.Mode == MeasurementMode.Logged);
+            else if (SpectrumSelector2.Mode != null && !SpectrumSelector2.ModeSelection.Contains(SpectrumSelector2.Mode))
                 SpectrumSelector2.Mode.Mode = MeasurementMode.Logged;
+            SpectrumSelector2.PropertyChanged -= SpectrumSelector_PropertyChanged;
+            SpectrumSelector2.PropertyChanged += SpectrumSelector_PropertyChanged;
 
             if (SpectrumSelector1.Mode?.Mode == MeasurementMode.Logged)
                 SpectrumSelector1.ShownAsEmpty = true;
@@ -525,10 +530,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                 if (SpectrumSelector2.Parameter != null)
                 {
-                    // A bandwidth of 0 on selector 2 falls back to selector 1's bandwidth, and an
-                    // empty frequency on selector 2 reuses frequency1, so the plot service always
-                    // receives one entry per non-null parameter.
-                    bandwidths.Add(SpectrumSelector2?.Parameter?.Bandwidth == 0
+                    // A bandwidth of 0 on selector 2 falls back to selector 1's bandwidth when
+                    // selector 1 has a parameter, and an empty frequency on selector 2 reuses
+                    // frequency1, so the plot service always receives one entry per non-null
+                    // parameter.
+                    bandwidths.Add(SpectrumSelector2?.Parameter?.Bandwidth == 0 && SpectrumSelector1.Parameter != null
                         ? SpectrumSelector1.Parameter.Bandwidth
                         : SpectrumSelector2.Parameter.Bandwidth);
                     parameters.Add(string.IsNullOrEmpty(frequency2) ? frequency1 : frequency2);
@@ -1085,7 +1091,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                         s.Key.LocalName.Contains(parameter.Name) &&
                                         s.Key.AxisConfiguration.NoOfFractions == parameter.Bandwidth);
 
-                            spectrum = spect.Value.Value.Count > index ? spect.Value.Value.ElementAt((int) index) : null;
+                            spectrum = spect?.Value != null && index >= 0 && spect.Value.Value.Count > index ? spect.Value.Value.ElementAt((int) index) : null;
                         }
                         else
                         {
