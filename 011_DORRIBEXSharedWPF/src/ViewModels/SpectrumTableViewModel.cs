@@ -136,24 +136,24 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 {
                     uniqueSpectrums.Add(new CPBSpectrum(SelectedSpectrums[0]));
                     // Header built from mode, optional instrument prefix and parameter with "CPB",
-                    // commas and dots removed, then the unit: vibration unit in engineering mode,
-                    // otherwise dB.
-                    _dataTable.Columns.Add($"{Spectrum1Mode} {spectrum0Prefix}{SelectedParameters[0].Replace("CPB", "").Replace(",", " ").Replace(".", " ")} {(_useEngineeringUnit && SelectedSpectrums[0].IsVibration ? "[" + UnitHelper.UnitVibration + "]" : "[dB]")}");
+                    // commas and dots removed, then the unit: vibration unit in engineering mode
+                    // when every shown spectrum is vibration, otherwise dB.
+                    _dataTable.Columns.Add($"{Spectrum1Mode} {spectrum0Prefix}{SelectedParameters[0].Replace("CPB", "").Replace(",", " ").Replace(".", " ")} {(_useEngineeringUnit && SelectedSpectrums.Where(x => x != null).All(x => x.IsVibration) ? "[" + UnitHelper.UnitVibration + "]" : "[dB]")}");
                 }
 
                 // The second column is added only when it would differ from the first: another
-                // parameter, mode or instrument, or a different band width. Otherwise two
-                // identical selections show as one column.
-                if (SelectedSpectrums[1] != null && (SelectedParameters[1] != SelectedParameters[0] || Spectrum1Mode != Spectrum2Mode || !string.IsNullOrEmpty(spectrum1Prefix) || (SelectedSpectrums.Count() == 2 && SelectedSpectrums[0].AxisDescriptor.Delta != SelectedSpectrums[1].AxisDescriptor.Delta)))
+                // parameter, mode or instrument, a different band width, or no first spectrum.
+                // Otherwise two identical selections show as one column.
+                if (SelectedSpectrums[1] != null && (SelectedParameters[1] != SelectedParameters[0] || Spectrum1Mode != Spectrum2Mode || !string.IsNullOrEmpty(spectrum1Prefix) || (SelectedSpectrums[0] == null || SelectedSpectrums[0].AxisDescriptor.Delta != SelectedSpectrums[1].AxisDescriptor.Delta)))
                 {
                     uniqueSpectrums.Add(new CPBSpectrum(SelectedSpectrums[1]));
                     var suffix = string.Empty;
                     // Same parameter, mode and instrument but different band width: the suffix
                     // tells the two columns apart, e.g. Delta 1 gives " (1/1)", any other Delta "
                     // (1/3)".
-                    if (SelectedParameters[1] == SelectedParameters[0] && Spectrum1Mode == Spectrum2Mode && string.IsNullOrEmpty(spectrum1Prefix) && SelectedSpectrums.Count() == 2 && SelectedSpectrums[0].AxisDescriptor.Delta != SelectedSpectrums[1].AxisDescriptor.Delta)
+                    if (SelectedParameters[1] == SelectedParameters[0] && Spectrum1Mode == Spectrum2Mode && string.IsNullOrEmpty(spectrum1Prefix) && SelectedSpectrums[0] != null && SelectedSpectrums[0].AxisDescriptor.Delta != SelectedSpectrums[1].AxisDescriptor.Delta)
                         suffix = SelectedSpectrums[1].AxisDescriptor.Delta == 1 ? " (1/1)" : " (1/3)";
-                    _dataTable.Columns.Add($"{Spectrum2Mode} {spectrum1Prefix}{SelectedParameters[1].Replace("CPB", "").Replace(",", " ").Replace(".", " ")}{suffix} {(_useEngineeringUnit && SelectedSpectrums[1].IsVibration ? "[" + UnitHelper.UnitVibration + "]" : "[dB]")}");
+                    _dataTable.Columns.Add($"{Spectrum2Mode} {spectrum1Prefix}{SelectedParameters[1].Replace("CPB", "").Replace(",", " ").Replace(".", " ")}{suffix} {(_useEngineeringUnit && SelectedSpectrums.Where(x => x != null).All(x => x.IsVibration) ? "[" + UnitHelper.UnitVibration + "]" : "[dB]")}");
                 }
 
                 // Both selections may be null; the view is still told about the table, which holds
@@ -176,7 +176,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         var key = frequencyConverter.Get(spectrum.AxisDescriptor.Delta, d);
                         keys.Add(key);
 
-                        if (engunits && _programSettings.UseEngineeringUnit)
+                        if (engunits && _programSettings?.UseEngineeringUnit == true)
                         {
                             // In engineering units only when every shown spectrum is vibration and
                             // the global setting is on; this overwrites the copy made above, never
@@ -192,7 +192,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // present in only one spectrum still gets its own row.
                 var orderedKeys = keys.Distinct().OrderBy(frequencyConverter.FrequencyToInt);
 
-                FillDataTable(orderedKeys.ToArray(), dictionaries, engunits && _programSettings.UseEngineeringUnit);
+                FillDataTable(orderedKeys.ToArray(), dictionaries, engunits && _programSettings?.UseEngineeringUnit == true);
 
                 RaisePropertyChanged(nameof(SelectedMeasurementData));
             }
