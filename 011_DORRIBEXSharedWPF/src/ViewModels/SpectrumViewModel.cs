@@ -1022,8 +1022,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             PlotModel.BeginUpdates();
             try
             {
-                // This early return leaves the try block before the EndUpdates call at the end of
-                // the method.
+                // This early return still reaches the EndUpdates call in the finally block.
                 if (PlotModel.Series.Count == 0)
                     return;
 
@@ -1178,8 +1177,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 //ignore
             }
-
-            PlotModel.EndUpdates(true);
+            finally
+            {
+                PlotModel.EndUpdates(true);
+            }
         }
 
         private void AddValuesToCursorAnnotation(ref CursorValueAnnotation cursorValueAnnotation, int i, double Yvalue)
