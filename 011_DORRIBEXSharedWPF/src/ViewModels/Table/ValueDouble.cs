@@ -57,6 +57,7 @@ namespace DORRIBEX.Shared.WPF.Models
                             RaisePropertyChanged(nameof(UnModifiedValue));
                         }
                         SetProperty(ref _value, value);
+                        RaisePropertyChanged(nameof(StringValue));
                         CellEditedSaveNeeded(this, new CellEditedEventArgs(this));
                     }
                 }
