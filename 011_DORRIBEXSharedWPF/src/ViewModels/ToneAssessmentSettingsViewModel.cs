@@ -497,8 +497,9 @@ public class ToneAssessmentSettingsViewModel: SettingsViewModel
                     _programSettings.ToneSeekCriterion = d;
                     _programSettings.Save();
                 }
-                // The default check is not raised here, so a tone seek change alone does not
-                // refresh AreSettingsNotDefault.
+                // The default check is raised here, so a tone seek change alone refreshes
+                // AreSettingsNotDefault.
+                RaisePropertyChanged(nameof(AreSettingsNotDefault));
                 RaisePropertyChanged(nameof(ToneSeekCriterion));
                 RaisePropertyChanged(nameof(UseToneSeekCriterion));
             }
