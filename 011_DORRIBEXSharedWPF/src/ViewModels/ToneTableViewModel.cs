@@ -572,21 +572,22 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
                 else
                 {
-                    // Finds the row's position in the view, which may differ from row order once
-                    // sorted.
+                    // Finds the row in the view; tones map by table row order, not by the view
+                    // position, which differs from row order once sorted.
                     for (int i = 0; i < _dataTable.DefaultView.Count; i++)
                     {
                         var v = _dataTable.DefaultView[i];
                         var w = (DataRowView)v;
                         if (w == value)
                         {
+                            var r = _dataTable.Rows.IndexOf(w.Row);
                             if (IsFFT)
-                                _plotService.SelectedTone = i;
+                                _plotService.SelectedTone = r;
                             else
                             {
-                                // Third-octave rows map by position to band indices in Tones;
-                                // status rows past the tones give -1.
-                                _plotService.SelectedTone = Tones.Keys.Count() > 0 && i < Tones.Keys.Count() ? Tones.Keys.ToArray()[i] : -1;
+                                // Third-octave rows map to band indices in Tones; status rows
+                                // past the tones give -1.
+                                _plotService.SelectedTone = Tones.Keys.Count() > 0 && r >= 0 && r < Tones.Keys.Count() ? Tones.Keys.ToArray()[r] : -1;
                             }
                             break;
                         }
