@@ -78,6 +78,7 @@ namespace DORRIBEX.Shared.WPF.Views
             {
                 _messenger.Unsubscribe<UpdateMapLanguageMessage>(_tokens[2]);
             }
+            _tokens.Clear();
         }
 
         /// <summary>
@@ -86,6 +87,8 @@ namespace DORRIBEX.Shared.WPF.Views
         /// </summary>
         private void MapsView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
+            if (DataContext == null)
+                return;
             _viewModel = (MapsViewModel)DataContext;
             _viewModel.PropertyChanged -= _viewModel_PropertyChanged;
             _viewModel.PropertyChanged += _viewModel_PropertyChanged;
@@ -128,6 +131,12 @@ namespace DORRIBEX.Shared.WPF.Views
         /// </summary>
         private async void BigMapsView_Loaded(object sender, RoutedEventArgs e)
         {
+            if (_tokens.Count == 0)
+            {
+                _tokens.Add(_messenger.Subscribe<UpdateMapDataMessage>(OnUpdateMapDataMessage));
+                _tokens.Add(_messenger.Subscribe<HighlightMapDataMessage>(OnHighlightMapDataMessage));
+                _tokens.Add(_messenger.Subscribe<UpdateMapLanguageMessage>(OnUpdateMapLanguageMessage));
+            }
             if (_isMapInitialized is false)
             {
                 await InitializeMap();
