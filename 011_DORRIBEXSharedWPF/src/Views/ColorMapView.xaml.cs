@@ -75,8 +75,8 @@ namespace DORRIBEX.Shared.WPF.Views
 
             CancelLongPressTimer();
 
-            // System.Timers.Timer raises Elapsed on a thread-pool thread, so the handler only sets
-            // flags and leaves the UI work to TouchUp.
+            // System.Timers.Timer raises Elapsed on a thread-pool thread, so the handler hands over
+            // to the UI thread, only sets flags there and leaves the UI work to TouchUp.
             _longPressTimer = new Timer(LongPressDelayMs);
             _longPressTimer.Elapsed += LongPressTimerElapsed;
             // One shot: a long press should fire once per touch, not repeat every 500 ms.
@@ -127,14 +127,22 @@ namespace DORRIBEX.Shared.WPF.Views
 
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                // A timer that was replaced or cancelled since it fired no longer belongs to the
+                // current touch.
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
 
-            // The touch may have lifted or turned into a pan between the timer starting and
-            // firing.
-            if (!_touchInProgress || _touchPanInProgress)
-                return;
+                CancelLongPressTimer();
 
-            _longPressActive = true;
+                // The touch may have lifted or turned into a pan between the timer starting and
+                // firing.
+                if (!_touchInProgress || _touchPanInProgress)
+                    return;
+
+                _longPressActive = true;
+            }));
         }
 
         private void ShowContextMenu()
