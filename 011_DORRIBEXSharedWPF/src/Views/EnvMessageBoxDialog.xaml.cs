@@ -20,6 +20,7 @@ namespace DORRIBEX.Shared.WPF.Views
         {
             InitializeComponent();
             LocalizeButtons();
+            OnMessageBoxButtonPropertyChanged(this, new DependencyPropertyChangedEventArgs(MessageBoxButtonProperty, MessageBoxButton.OK, MessageBoxButton.OK));
         }
 
         /// <summary>
@@ -228,8 +229,8 @@ namespace DORRIBEX.Shared.WPF.Views
         #region MessageBoxButton property
 
         /// <summary>
-        /// Defaults to OK. If the caller never sets it, the changed callback never runs and no
-        /// button is shown or focused.
+        /// Defaults to OK. The changed callback does not run for the default value, so the
+        /// constructor applies the OK layout itself.
         /// </summary>
         public static readonly DependencyProperty MessageBoxButtonProperty = DependencyProperty.Register("MessageBoxButton", typeof(MessageBoxButton), typeof(EnvMessageBoxDialog), new PropertyMetadata(MessageBoxButton.OK, OnMessageBoxButtonPropertyChanged));
 
