@@ -74,6 +74,8 @@ namespace DORRIBEX.Shared.WPF.Views
 
             if (parent is T parentWithType)
                 return parentWithType;
+            else if (parent is null)
+                return null;
             else
                 return FindParent<T>(parent);
         }
