@@ -28,8 +28,8 @@ namespace DORRIBEX.Shared.WPF.Views
         private readonly IProgramSettings _programSettings;
         /// <summary>
         /// Resolves the messenger and settings from the container and subscribes to the three map
-        /// messages once, at construction. Unloaded unsubscribes them, and reloading the same
-        /// instance does not subscribe again.
+        /// messages at construction. Unloaded unsubscribes them, and Loaded subscribes them again
+        /// when the same instance is reloaded.
         /// </summary>
         public SidebarMapsView()
         {
@@ -56,8 +56,10 @@ namespace DORRIBEX.Shared.WPF.Views
 
         private void MapsView_DataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // A direct cast, so any DataContext other than a MapsViewModel (including null) throws
-            // here.
+            // A null DataContext (e.g. during teardown) is ignored. A direct cast, so any other
+            // DataContext than a MapsViewModel throws here.
+            if (DataContext is null)
+                return;
             _viewModel = (MapsViewModel)DataContext;
 
             // Removing the handler before adding it keeps a single subscription when the same view
@@ -124,6 +126,12 @@ namespace DORRIBEX.Shared.WPF.Views
 
         private async void SidebarMapsView_Loaded(object sender, RoutedEventArgs? e)
         {
+            if (_tokens.Count == 0)
+            {
+                _tokens.Add(_messenger.Subscribe<UpdateMapDataMessage>(OnUpdateMapDataMessage));
+                _tokens.Add(_messenger.Subscribe<HighlightMapDataMessage>(OnHighlightMapDataMessage));
+                _tokens.Add(_messenger.Subscribe<UpdateMapLanguageMessage>(OnUpdateMapLanguageMessage));
+            }
             if (!_isMapInitialized)
             {
                 // Loaded fires again each time the control is re-parented. Later passes only
@@ -154,7 +162,7 @@ namespace DORRIBEX.Shared.WPF.Views
             {
                 // Tokens are removed by index in subscription order: 0 is map data, 1 is
                 // highlight, 2 is language. Reordering the Subscribe calls breaks this mapping.
-                // The list is not cleared.
+                // The list is cleared afterwards so Loaded can subscribe again.
                 _messenger.Unsubscribe<UpdateMapDataMessage>(_tokens[0]);
             }
             if (_tokens.Count > 1)
@@ -165,6 +173,7 @@ namespace DORRIBEX.Shared.WPF.Views
             {
                 _messenger.Unsubscribe<UpdateMapLanguageMessage>(_tokens[2]);
             }
+            _tokens.Clear();
         }
 
         private async Task InitializeMap()
