@@ -544,8 +544,8 @@ public struct Complex : IComparable, IFormattable, IEquatable<Complex>, ICompara
     /// <returns></returns>
     public static Complex Exp(Complex operand)
     {
-        // Both parts are cast through float, so the result carries only single precision.
-        return new Complex((float)(Math.Exp(operand.m_real) * Math.Cos(operand.m_imaginary)), (float)(Math.Exp(operand.m_real) * Math.Sin(operand.m_imaginary)));
+        // Both parts are computed in double precision.
+        return new Complex(Math.Exp(operand.m_real) * Math.Cos(operand.m_imaginary), Math.Exp(operand.m_real) * Math.Sin(operand.m_imaginary));
     }
 
     /// <summary>
