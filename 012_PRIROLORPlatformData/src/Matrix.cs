@@ -480,7 +480,7 @@ namespace PRIROLOR.Platform.Data
             // dimension plus 1. In a 3x3 row-major matrix this gives indices 0, 4 and 8. The slice
             // is a view over the shared data.
             int stride = (this.Layout == MatrixLayout.RowMajor) ? (this.ColumnCount + 1) : (this.RowCount + 1);
-            return this.AsVector[new Slice(stride)];
+            return this.AsVector[new Slice(0, Math.Min(this.RowCount, this.ColumnCount), stride)];
         }
 
         /// <summary>
