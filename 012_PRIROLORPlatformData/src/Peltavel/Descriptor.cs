@@ -145,7 +145,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
             {
                 // Time spans are written as ticks, converted through the sequence time family when
                 // it has one.
-                if (typeof(T) == typeof(BKTimeSpan) || typeof(T) == typeof(BKTimeSpan?))
+                if ((typeof(T) == typeof(BKTimeSpan) || typeof(T) == typeof(BKTimeSpan?)) && (object)Value != null)
                 {
                     var ts = (BKTimeSpan)(object)Value;
                     var ticks = ts.Ticks;
@@ -177,7 +177,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
             }
             set
             {
-                if (typeof(T) == typeof(BKTimeSpan) || typeof(T) == typeof(BKTimeSpan?))
+                if ((typeof(T) == typeof(BKTimeSpan) || typeof(T) == typeof(BKTimeSpan?)) && value.Value != "null")
                 {
                     // Reverses the getter: ticks go back through the same time family.
                     var ticks = value.Value.ConvertToType<long>();
