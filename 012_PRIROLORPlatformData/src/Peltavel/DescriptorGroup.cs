@@ -172,11 +172,9 @@ namespace PRIROLOR.Platform.Data.Peltavel
         /// </summary>
         internal DescriptorGroup Create(SequenceDescription sequence,XElement element)
         {
-            var group = new T();
+            var group = new T().CreateNew(sequence);
             group.Sequence = sequence;
-            // Sequence is set but Initialize is never called, so Descriptors stays empty unless
-            // T's parameterless constructor fills it. Load would then report every child as
-            // unexpected.
+            // CreateNew sets Sequence and calls Initialize, so Descriptors is filled before Load.
             return group.Load(element) ? group : null;
         }
 
