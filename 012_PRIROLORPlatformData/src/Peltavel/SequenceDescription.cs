@@ -411,10 +411,13 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     break;
 
                 case FunctionType.SQMetricToneToNoiseRatio:
-                case FunctionType.SQMetricToneToNoiseRatioSpectrum:
                 case FunctionType.SQMetricProminenceRatio:
+                    SetSQMetricDescriptors(false, false, tonal: true);
+                    break;
+
+                case FunctionType.SQMetricToneToNoiseRatioSpectrum:
                 case FunctionType.SQMetricProminenceRatioSpectrum:
-                    SetSQMetricDescriptors(false, false, articulationIndex: true);
+                    SetSQMetricDescriptors(true, false, tonal: true);
                     break;
 
                 case FunctionType.SQMetricTonality:
@@ -557,8 +560,8 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     break;
 
                 case FunctionCategory.ReverberationTime:
-                    // Reverberation time uses a BKTimeSpan data axis rather than double.
-                    AddDescriptorGroup("DataAxis", typeof(BKTimeSpan));
+                    // Reverberation time uses a double data axis with a CPB frequency unit in Hz.
+                    AddDescriptorGroup("DataAxis", typeof(double));
                     Interpretation.IsPower = false;
                     Interpretation.Unit = new Unit("s", "Time");
                     DataAxis.Type = DataAxisType.Cpb;
