@@ -508,7 +508,7 @@ namespace PRIROLOR.Platform.Data
             ISegmentMatrix<T> result = new SegmentMatrix<T>(segmentMatrix.RowCount - rowindices.Length, segmentMatrix.ColumnCount - columnIndices.Length);
             int r = 0;
             int c = 0;
-            for (int i = 0; i < RowCount; i++)
+            for (int i = 0; i < segmentMatrix.RowCount; i++)
             {
                 if (rowindices.Contains(i))
                 {
@@ -516,14 +516,14 @@ namespace PRIROLOR.Platform.Data
                 }
 
                 c = 0;
-                for (int j = 0; j < ColumnCount; j++)
+                for (int j = 0; j < segmentMatrix.ColumnCount; j++)
                 {
 
                     if (columnIndices.Contains(j))
                     {
                         continue;
                     }
-                    ArraySegment<T> segment = this[i, j];
+                    ArraySegment<T> segment = segmentMatrix[i, j];
                     T[] newSegment = new T[segment.Count];
                     Array.Copy(segment.Array, segment.Offset, newSegment, 0, segment.Count);
                     result[r, c++] = new ArraySegment<T>(newSegment);
