@@ -512,7 +512,7 @@ namespace PRIROLOR.Platform.Data
             // stride 2 and offset 1, Slice(3, 10, 2) gives stride 4 and offset 7. On an empty
             // slice First returns -1, but the view's Count is 0, so it is never indexed.
             return new SegmentVector<T>(m_data, slice.Length(Count), Stride * slice.Stride,
-                ArrayOffset + slice.First(Count) * Stride);
+                ArrayOffset - m_data.Offset + slice.First(Count) * Stride);
         }
 
         protected override void SetSliceProtected(Slice slice, IVector value)
@@ -546,17 +546,18 @@ namespace PRIROLOR.Platform.Data
             }
 
             // This rebinds this instance to freshly copied segments laid out densely. Stride is
-            // not reset, so it only stays consistent when Stride is already 1. Any views created
+            // reset to 1 to match the dense layout. Any views created
             // earlier keep pointing at the old data.
             m_data = new ArraySegment<ArraySegment<T>>(data);
             ArrayOffset = 0;
+            Stride = 1;
 
             return this;
         }
 
         protected override IVector ShallowCopyProtected()
         {
-            return new SegmentVector<T>(m_data, Count, Stride, ArrayOffset);
+            return new SegmentVector<T>(m_data, Count, Stride, ArrayOffset - m_data.Offset);
         }
 
         protected override IVector DeepCopyProtected(System.Collections.Generic.IList<int> indices)
