@@ -109,8 +109,10 @@ namespace PRIROLOR.Platform.Data
 
             //Get the absolute index
             int index = AbsoluteIndex(elements, m_first, m_firstPosition);
+            int last = AbsoluteIndex(elements, m_last, m_lastPosition);
 
-            if (index < elements && index >= 0)
+            if (index < elements && index >= 0 && !(index > last && m_stride > 0) &&
+                !(index < last && m_stride < 0))
                 return index;
 
             // This steps an out-of-range start back into range along the stride. The result may
@@ -119,7 +121,6 @@ namespace PRIROLOR.Platform.Data
                 index += m_stride;
 
             // Make sure that it doesn't fall outside of the "last" boundary
-            int last = AbsoluteIndex(elements, m_last, m_lastPosition);
             // A start that stepped past last means the slice is empty.
             if (index < 0 || index >= elements || index > last && m_stride > 0 ||
                 index < last && m_stride < 0)
