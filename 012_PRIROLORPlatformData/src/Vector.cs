@@ -121,7 +121,7 @@ namespace PRIROLOR.Platform.Data
         {
             Vector<TOut> r = result as Vector<TOut>;
             if (result == null)
-                r = new Vector<TOut>(Count);
+                result = r = new Vector<TOut>(Count);
             else if (Count > result.Count)
                 throw new ArgumentException(string.Format("Count of result vector ({0}) must be equal to or larger than Count of this vector ({1})", result.Count, Count), "result");
 
@@ -258,9 +258,9 @@ namespace PRIROLOR.Platform.Data
             Vector<T2> _input2 = input2 as Vector<T2>;
             if (_input2 == null || _input2.Stride != 1)
             {
-                tempInput2 = new T2[Count];
-                // CopyTo requires the array to hold all of input2, so tempInput2 with only Count
-                // slots throws when input2 is longer than this vector.
+                tempInput2 = new T2[input2.Count];
+                // Sized to all of input2, not Count, because CopyTo rejects a shorter target
+                // array.
                 input2.CopyTo(tempInput2, 0);
                 src2 = new ArraySegment<T2>(tempInput2);
             }
