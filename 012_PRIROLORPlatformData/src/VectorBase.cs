@@ -173,9 +173,9 @@ namespace PRIROLOR.Platform.Data
         {
             for (int i = 0; i < this.Count; i++)
             {
-                // Calls Equals on the boxed element, so a null element throws
-                // NullReferenceException.
-                if (GetValue(i).Equals(value))
+                // Uses the static object.Equals, so a null element compares without
+                // calling a method on it.
+                if (object.Equals(GetValue(i), value))
                     return i;                
             }
 
