@@ -80,7 +80,7 @@ namespace PRIROLOR.Platform.Data.Peltavel {
         /// </summary>
         internal void GetXml(XElement element) {
             if (DateTime.HasValue)
-                element.Add(new XElement("CalibrationDateTime", DateTime.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff")));
+                element.Add(new XElement("CalibrationDateTime", DateTime.Value.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture)));
             
             if (Gain.HasValue)
                 element.Add(new XElement("CalibrationGain", Gain.Value.ToString(CultureInfo.InvariantCulture)));
