@@ -57,7 +57,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
       MaxSizeInBytes = maxSizeInBytes;
       // The requested entry count is only ever lowered, never raised. With sequences of 8 bytes
       // each and a 10485760-byte limit, a request of 5000000 entries is capped to 1310720.
-      if(sequences != null) entries = Math.Min(entries, MaxEntries(sequences, maxSizeInBytes));
+      if(sequences != null && maxSizeInBytes > 0) entries = Math.Min(entries, MaxEntries(sequences, maxSizeInBytes));
       Entries = entries;
       // Entries must be fixed before sequences are added, because CreateBuffer sizes each matrix
       // from it.
