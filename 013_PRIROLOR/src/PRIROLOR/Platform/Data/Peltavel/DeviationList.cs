@@ -201,10 +201,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
         throw new ArgumentOutOfRangeException("index");
       if(deviation == null)
         throw new ArgumentNullException("deviation");
-      // Appending at the end skips the neighbour check, so a deviation added there may have a
-      // lower Index than the last item.
+      // Appending at the end checks only the previous item, so a deviation added there may not
+      // have a lower Index than the last item.
       if(itemNumber == Count)
+      {
+        if(itemNumber > 0 && deviation.Index < m_list[itemNumber - 1].Index)
+          throw new ArgumentException("Index of deviation does not match neighbour deviations", "item");
         Add(deviation);
+      }
       else
       {
         // The new Index must lie between the previous and the current item, with equality allowed
