@@ -58,8 +58,8 @@ namespace PRIROLOR.Platform.Data.Peltavel {
             }
 
             string unit;
-            // Sensitivity and offset count as present whenever the element has text, even if the
-            // number fails to parse, in which case the value is 1 and the unit null.
+            // Sensitivity and offset count as present only when the element's text parses as a
+            // number.
             if (ElementHelper.ElementWithUnit(xml, "CalibrationSensitivity", out xDouble, out unit)) {
                 valid = true;
                 calibration.Sensitivity = xDouble;

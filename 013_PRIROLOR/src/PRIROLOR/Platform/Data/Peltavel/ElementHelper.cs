@@ -18,10 +18,9 @@ namespace PRIROLOR.Platform.Data.Peltavel {
         /// <param name="parameter">The name of the required element</param>
         /// <param name="number">The number parsed from the value of the element</param>
         /// <param name="unit">The unit that could be retrieved from the Unit attribute of the element</param>
-        /// <returns>True if the element exists and has a non-empty value, false otherwise</returns>
+        /// <returns>True if the element exists and has a numeric value, false otherwise</returns>
         public static bool ElementWithUnit(this XElement xml, string parameter, out double number, out string unit) {
-            // When the text does not parse the method still returns true with number 1 and a null
-            // unit; callers cannot tell that case from a real value of 1.
+            // When the text does not parse the method returns false with a null unit.
             number = 1;
             unit = null;
             var e = xml.Element(parameter);
@@ -30,9 +29,10 @@ namespace PRIROLOR.Platform.Data.Peltavel {
                 if (!string.IsNullOrWhiteSpace(valueString))
                 {
                     if (double.TryParse(valueString, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number))
+                    {
                         unit = e.Attribute("Unit")?.Value;
-
-                    return true;
+                        return true;
+                    }
                 }
             }
             return false;

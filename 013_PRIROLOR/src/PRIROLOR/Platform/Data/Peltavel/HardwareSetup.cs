@@ -69,8 +69,7 @@ namespace PRIROLOR.Platform.Data.Peltavel {
             if (!string.IsNullOrEmpty(hardwareSetup.HighpassFilter)) valid = true;
             double xDouble;
             string unit;
-            // InputRange counts as present whenever it has text, even unparsable text, which then
-            // gives a range of 1.
+            // InputRange counts as present only when its text parses as a number.
             if (ElementHelper.ElementWithUnit(xml, "InputRange", out xDouble, out unit)) {
                 valid = true;
                 hardwareSetup.InputRange = xDouble;
