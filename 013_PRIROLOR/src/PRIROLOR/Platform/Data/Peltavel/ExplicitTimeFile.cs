@@ -256,6 +256,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
 						ReadBlock(null); // read the unfinished block into memory
 						BlockEntries = BlockFactor; // write out the entire read block, assuming it was really complete
 						WriteBlock();
+						Array.Clear(BlockBuffer, 0, BlockBuffer.Length); // the new tail block starts empty
 					}
 					// The byte position comes from ElementSize, which equals block number times
 					// BlockSize only because newBlockStartIndex is a multiple of BlockFactor.
