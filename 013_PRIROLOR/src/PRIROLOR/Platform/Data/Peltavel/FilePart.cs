@@ -364,8 +364,8 @@ namespace PRIROLOR.Platform.Data.Peltavel
         if(count < 65536) bufferSize = (int)count;
         if(toPosition < fromPosition)
         {
-          fromPosition += bufferSize;
-          toPosition += bufferSize;
+          fromPosition += moveBuffer.Length;
+          toPosition += moveBuffer.Length;
         }
         else
         {
