@@ -37,7 +37,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
         public ImplicitFileHeader(long firstIndex, int valueSize, IEnumerable<Sequence> sequences)
         {
             Magic = MagicNumber;
-            var maxId = sequences.Select(s => s.Id).Max();
+            var maxId = sequences.Select(s => s.Id).DefaultIfEmpty().Max();
             // Ids below 65536 fit in 2 bytes, so version 0 with 2-byte ids is chosen; larger ids
             // need version 1 with 4-byte ids.
             Version = maxId < 65536 ? 0 : latestVersion;
