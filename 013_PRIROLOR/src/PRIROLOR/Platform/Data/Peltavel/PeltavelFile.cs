@@ -512,7 +512,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
 
         internal string GetPartString(int partNumber)
         {
-            return m_FileParts.Where(p => p.PartName.ToLower().StartsWith(string.Format(".part{0}", partNumber))).Select(p => p.PartName).FirstOrDefault();
+            return m_FileParts.Where(p => GetPartNumber(p.PartName) == partNumber).Select(p => p.PartName).FirstOrDefault();
         }
 
         internal int GetPartNumber(string partName)
