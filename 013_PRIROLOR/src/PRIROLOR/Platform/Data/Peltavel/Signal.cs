@@ -87,7 +87,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
         }
 
         /// <summary>
-        /// Looks up a channel whose Id equals this signal's Name, not its ChannelId; the first
+        /// Looks up a channel whose Id equals this signal's ChannelId; the first
         /// match across frames, modules and channels wins, and null is returned when nothing
         /// matches.
         /// </summary>
@@ -95,14 +95,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
         {
             get
             {
-                if (string.IsNullOrEmpty(Name))
+                if (string.IsNullOrEmpty(ChannelId))
                     return null;
                 foreach (var frame in MeasurementChain.Frames)
                 {
                     foreach (var module in frame.Modules)
                     {
                         foreach (var channel in module.Channels)
-                            if (channel.Id == Name)
+                            if (channel.Id == ChannelId)
                                 return channel;
                     }
                 }
