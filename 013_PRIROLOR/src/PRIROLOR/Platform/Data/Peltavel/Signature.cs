@@ -245,7 +245,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
 
                 // Calculate the signature
                 byte[] hash;
-                if (file.File == null) hash = item.CalculateFinal(new byte[] { }, 0, 0);
+                if (file.File == null && file.IsAssociatedFile)
+                {
+                    using (var stream = Storage.CreateStream(file.PartName, StreamMode.SequentialRead))
+                    {
+                        hash = item.Calculate(stream, 0, stream.Length);
+                    }
+                }
+                else if (file.File == null) hash = item.CalculateFinal(new byte[] { }, 0, 0);
                 else hash = item.Calculate(file.File.Stream, file.File.StartPosition, file.File.Size);
 
                 // Set the value
