@@ -130,13 +130,13 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 element.Add(new XElement("TransducerFamily", Family.ToString()));
             if (NominalSensitivity != null)
                 element.Add(new XElement("TransducerNominalSensitivity", NominalSensitivity.Value.ToString(CultureInfo.InvariantCulture),
-                    new XAttribute("Unit", NominalSensitivityUnit)));
+                    new XAttribute("Unit", NominalSensitivityUnit ?? string.Empty)));
             if (CalibrationOffset != null)
                 element.Add(new XElement("TransducerCalibrationOffset", CalibrationOffset.Value.ToString(CultureInfo.InvariantCulture),
-                    new XAttribute("Unit", CalibrationOffsetUnit)));
+                    new XAttribute("Unit", CalibrationOffsetUnit ?? string.Empty)));
             if (NominalOffset != null)
                 element.Add(new XElement("TransducerNominalOffset", NominalOffset.Value.ToString(CultureInfo.InvariantCulture),
-                    new XAttribute("Unit", NominalOffsetUnit)));
+                    new XAttribute("Unit", NominalOffsetUnit ?? string.Empty)));
         }
     }
 }
