@@ -808,8 +808,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Any previous timer is disposed first, so only one long-press can be pending at a
             // time.
             CancelLongPressTimer();
-            // AutoReset is false, so the timer fires once. The handler runs on a thread-pool
-            // thread and only sets a flag; no UI element is touched from that thread.
+            // AutoReset is false, so the timer fires once. The handler is raised on a thread-pool
+            // thread, hands over to the UI thread and only sets a flag there.
             _longPressTimer = new System.Timers.Timer(LongPressDelayMs) { AutoReset = false };
             _longPressTimer.Elapsed += LongPressTimerElapsed;
             _longPressTimer.Start();
@@ -827,11 +827,18 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
-            // The long-press is ignored if the finger moved, started a drag, or was already lifted
-            // before the timer fired.
-            if (_touchDragging || _touchMovedBeyondThreshold || !_touchInProgress) return;
-            _longPressActive = true;
+            InvokeOnMainThread(() =>
+            {
+                // A timer that was replaced or cancelled since it fired no longer belongs to the
+                // current touch.
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
+                CancelLongPressTimer();
+                // The long-press is ignored if the finger moved, started a drag, or was already
+                // lifted before the timer fired.
+                if (_touchDragging || _touchMovedBeyondThreshold || !_touchInProgress) return;
+                _longPressActive = true;
+            });
         }
 
         private void ShowContextMenuForTouch(ScreenPoint position)
