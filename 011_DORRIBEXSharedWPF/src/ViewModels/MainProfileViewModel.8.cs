@@ -718,18 +718,22 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
-
-            // The timer runs on a thread-pool thread, so the touch may already have ended or
-            // turned into a pan.
-            if (_touchPanInProgress || !_touchInProgress)
-                return;
-
-            _longPressActive = true;
-
-            // The plot transform is read on the UI thread.
+            // The timer runs on a thread-pool thread; the flags and the plot transform are handled
+            // on the UI thread.
             InvokeOnMainThread(() =>
             {
+                // A timer that was replaced or cancelled since it fired no longer belongs to the
+                // current touch.
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
+                CancelLongPressTimer();
+
+                // The touch may already have ended or turned into a pan.
+                if (_touchPanInProgress || !_touchInProgress)
+                    return;
+
+                _longPressActive = true;
+
                 var dataPoint = PlotModel.InverseTransform(_longPressPosition);
                 _mouseDownDateTime = DateTimeAxis.ToDateTime(dataPoint.X);
             });
