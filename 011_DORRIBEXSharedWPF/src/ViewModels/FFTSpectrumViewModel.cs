@@ -1539,11 +1539,18 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
-            // The timer fires on a pool thread. A long press counts only if the touch is still
-            // down and not panning.
-            if (_touchPanInProgress || !_touchInProgress) return;
-            _longPressActive = true;
+            // The timer fires on a pool thread, so the work is handed to the UI thread.
+            InvokeOnMainThread(() =>
+            {
+                // A timer that was replaced or cancelled since it fired no longer belongs to the
+                // current touch.
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
+                CancelLongPressTimer();
+                // A long press counts only if the touch is still down and not panning.
+                if (_touchPanInProgress || !_touchInProgress) return;
+                _longPressActive = true;
+            });
         }
 
         private void ShowContextMenuForTouch(ScreenPoint position)
