@@ -864,16 +864,23 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         }
 
         /// <summary>
-        /// This runs on a timer thread. It only sets a flag, and the menu is shown on the main
-        /// thread when the touch completes.
+        /// This runs on a timer thread and hands over to the main thread. It only sets a flag, and
+        /// the menu is shown on the main thread when the touch completes.
         /// </summary>
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
-            if (!_touchInProgress)
-                return;
-            _longPressActive = true;
-            // Context menu will be shown on TouchCompleted
+            InvokeOnMainThread(() =>
+            {
+                // A timer that was replaced or cancelled since it fired no longer belongs to the
+                // current touch.
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
+                CancelLongPressTimer();
+                if (!_touchInProgress)
+                    return;
+                _longPressActive = true;
+                // Context menu will be shown on TouchCompleted
+            });
         }
 
         private void ShowContextMenuForTouch(ScreenPoint position)
