@@ -581,8 +581,13 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
             // The timer disposes itself, and the handler ignores a firing that lands after the
-            // finger has already lifted.
-            CancelLongPressTimer();
+            // finger has already lifted or the timer was replaced.
+            lock (_longPressTimerLock)
+            {
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
+                CancelLongPressTimer();
+            }
             if (!_touchInProgress)
                 return;
 
