@@ -468,7 +468,14 @@ namespace DORRIBEX.Shared.WPF.Models
     }
     private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
     {
-      CancelLongPressTimer();
+      lock (_longPressTimerLock)
+      {
+        // A timer that was replaced or cancelled since it fired no longer belongs to the current
+        // touch.
+        if (!ReferenceEquals(sender, _longPressTimer))
+          return;
+        CancelLongPressTimer();
+      }
       // If the touch already ended before the timer fired, no long press is recorded.
       if (!_touchInProgress)
         return;
