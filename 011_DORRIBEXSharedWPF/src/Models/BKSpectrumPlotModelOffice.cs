@@ -305,7 +305,11 @@ namespace DORRIBEX.Shared.WPF.Models
 
         private void LongPressTimerElapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
+            // A timer that was replaced or cancelled since it fired no longer belongs to the
+            // current touch.
+            if (System.Threading.Interlocked.CompareExchange(ref _longPressTimer, null, (System.Timers.Timer)sender) != sender)
+                return;
+            ((System.Timers.Timer)sender).Dispose();
             // A touch that already ended records no long press.
             _longPressActive = _touchInProgress;
         }
