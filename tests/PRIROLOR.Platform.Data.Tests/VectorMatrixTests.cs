@@ -153,4 +153,18 @@ public class VectorMatrixTests
         Assert.Throws<ArgumentNullException>(() => DataSegment.Create(null, 0, 0));
         Assert.Throws<ArgumentOutOfRangeException>(() => dst.GetValue(3));
     }
+
+    [Test]
+    public void DiagonalOfTallMatrixHasMinDimensionElements()
+    {
+        var m = new Matrix<int>(Seq(8), 4, 2);
+        Assert.That(m.Diagonal().ToArray(), Is.EqualTo(new[] { 0, 3 }));
+    }
+
+    [Test]
+    public void ComplexExpKeepsDoubleRange()
+    {
+        var e = Complex.Exp(new Complex(100, 0));
+        Assert.That(e.Real, Is.EqualTo(Math.Exp(100)));
+    }
 }
