@@ -558,9 +558,9 @@ namespace PRIROLOR.Platform.Data
         {
             for (int i = 0; i < Count; i++)
             {
-                // Calls Equals on the stored element, so a null element of a reference type throws
-                // NullReferenceException.
-                if (this[i].Equals(item))
+                // Uses the static object.Equals, so a null element of a reference type compares
+                // without calling a method on it.
+                if (object.Equals(this[i], item))
                     return i;
             }
 
