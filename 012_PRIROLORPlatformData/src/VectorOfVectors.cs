@@ -798,7 +798,7 @@ namespace PRIROLOR.Platform.Data
         {
             // The new object shares DataBlock with this one, along with its stride and offset, so
             // slot assignments through either are visible in both.
-            return new VectorOfVectors<T>(DataBlock, Count, Stride, ArrayOffset);
+            return new VectorOfVectors<T>(new ArraySegment<IVector<T>>(m_dataArray), Count, Stride, ArrayOffset);
         }
 
         protected override IVector DeepCopyProtected(IList<int> indices)
@@ -845,7 +845,7 @@ namespace PRIROLOR.Platform.Data
         {
             // Slices compose. For example, a view with stride 2 and offset 1, sliced with first 3
             // and stride 3, gives stride 6 and offset 1 + 2*3 = 7 in the shared block.
-            return new VectorOfVectors<T>(DataBlock, slice.Length(Count), Stride*slice.Stride, ArrayOffset + Stride * slice.First(Count));
+            return new VectorOfVectors<T>(new ArraySegment<IVector<T>>(m_dataArray), slice.Length(Count), Stride*slice.Stride, ArrayOffset + Stride * slice.First(Count));
         }
 
         protected override void SetSliceProtected(Slice slice, IVector value)
