@@ -167,4 +167,45 @@ public class VectorMatrixTests
         var e = Complex.Exp(new Complex(100, 0));
         Assert.That(e.Real, Is.EqualTo(Math.Exp(100)));
     }
+
+    [Test]
+    public void SegmentVectorOverOffsetSegmentsSlicesAndCopiesTheRightSegments()
+    {
+        var segs = Enumerable.Range(0, 5).Select(i => new ArraySegment<int>(new[] { i })).ToArray();
+        var sv = new SegmentVector<int>(new ArraySegment<ArraySegment<int>>(segs, 2, 3), 3, 1, 0);
+        Assert.That(sv[new Slice(1, 2)][0, 0], Is.EqualTo(3));
+        Assert.That(sv.ShallowCopy()[0, 0], Is.EqualTo(2));
+    }
+
+    [Test]
+    public void SegmentVectorStridedViewDeepensToItsOwnElements()
+    {
+        var sv = new SegmentVector<int>(4, 1);
+        sv.SetSegment(Seq(4), Slice.All, 0);
+        var view = sv[new Slice(0, 2, 2)].DeepenThisCopy();
+        Assert.That((view[0, 0], view[1, 0]), Is.EqualTo((0, 2)));
+    }
+
+    [Test]
+    public void VectorBulkApplyTakesLongerStridedSecondInput()
+    {
+        var sums = Seq(3).Apply<int, int>((a, b, r, n) => { for (int i = 0; i < n; i++) r.Array[r.Offset + i] = a.Array[a.Offset + i] + b.Array[b.Offset + i]; },
+            Seq(8)[new Slice(0, 4, 2)], null);
+        Assert.That(sums.ToArray(), Is.EqualTo(new[] { 0, 3, 6 }));
+    }
+
+    [Test]
+    public void VectorSearchSkipsNullElements()
+    {
+        var v = new Vector<string>(new[] { null, "a" });
+        Assert.That((((IList)v).IndexOf("a"), ((IList<string>)v).IndexOf("a"), ((ICollection<string>)v).Contains("b")), Is.EqualTo((1, 1, false)));
+    }
+
+    [Test]
+    public void VectorOfVectorsOverOffsetSlicesAndCopiesTheRightVectors()
+    {
+        var data = Enumerable.Range(0, 5).Select(i => (IVector<int>)new Vector<int>(new[] { i })).ToArray();
+        var vv = new VectorOfVectors<int>(data, 3, 1);
+        Assert.That((vv[new Slice(1, 2)][0][0], vv.ShallowCopy()[0][0]), Is.EqualTo((2, 1)));
+    }
 }
