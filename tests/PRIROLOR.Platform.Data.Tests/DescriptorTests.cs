@@ -80,4 +80,12 @@ public class DescriptorTests
         var s = new SequenceDescription(type, "x", typeof(short));
         Assert.That((s.Averaging != null, s.AcousticalWeighting != null, s.VectorLength), Is.EqualTo((groups, groups, 1)));
     }
+
+    [TestCase(FunctionType.SQMetricProminenceRatio, false)]
+    [TestCase(FunctionType.SQMetricToneToNoiseRatioSpectrum, true)]
+    public void ToneRatioMetricsCarryTonalGroup(FunctionType type, bool spectrum)
+    {
+        var s = new SequenceDescription(type, "x", typeof(float));
+        Assert.That((s.Tonal != null, s.ArticulationIndex != null, s.DataAxis != null), Is.EqualTo((true, false, spectrum)));
+    }
 }
