@@ -108,4 +108,47 @@ public class PeltavelStorageTests
         var m = (Sequence<MarkerValueRecordBoolean>)read.Sequences.Single(s => s.Name == "M");
         Assert.That((((MarkerValueRecordBoolean)m.ReadValue(3)).AnnotationText, read.Tables.Single().Length), Is.EqualTo(("train", 4L)));
     }
+
+    [Test]
+    public void CalibrationDateIsWrittenWithGregorianYearOnAThaiMachine()
+    {
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            using var storage = Storage.Create(Path.Combine(m_dir, "c.pltv"), StreamMode.RandomWrite);
+            storage.AddMeasurementChain().AddSignal("Mic").Calibration = new Calibration { DateTime = new DateTime(2024, 5, 1, 10, 0, 0) };
+            Assert.That(storage.MeasurementChain.Descendants("CalibrationDateTime").Single().Value, Is.EqualTo("2024-05-01T10:00:00.000"));
+        }
+        finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+    }
+
+    [Test]
+    public void SequenceNotWrittenInNewTailBlockAfterFlushedShortBlockReadsZero()
+    {
+        string path = Path.Combine(m_dir, "e.pltv");
+        using (var storage = Storage.Create(path, StreamMode.RandomWrite))
+        {
+            var table = storage.AddClockSource().AddTable();
+            table.AddSequence<BKTimeSpan>(FunctionType.LinearIndex, "Time", IndexMappingType.Linear, true);
+            var left = table.AddSequence<float>(FunctionType.ScalarValue, "Left");
+            var right = table.AddSequence<short>(FunctionType.ScalarValue, "Right");
+            storage.Save(false);
+            right.WriteDirect(new short[] { 5, -1, -2 }, 0, 3, 0);
+            storage.Flush();
+            left.WriteDirect(new[] { 7f }, 0, 1, 6000); // a later block than the short first one
+        }
+        using var read = Storage.Open(path, StreamMode.RandomRead, true);
+        var r = ((Sequence<short>)read.Sequences.Single(s => s.Name == "Right")).Data.GetColumn(0).ToArray();
+        Assert.That((r.Length, r.Skip(3).All(v => v == 0)), Is.EqualTo((6001, true)));
+    }
+
+    [Test]
+    public void CopyTowardLowerPositionMovesEveryByteOfALongBlock()
+    {
+        var bytes = Enumerable.Range(0, 200000).Select(i => (byte)(i % 251)).ToArray();
+        var part = new FilePart(new MemoryStream(bytes));
+        Assert.That(part.Copy(100000, 0, 100000), Is.True);
+        Assert.That(bytes.Take(100000), Is.EqualTo(bytes.Skip(100000)));
+    }
 }
