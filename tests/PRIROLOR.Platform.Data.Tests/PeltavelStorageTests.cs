@@ -151,4 +151,18 @@ public class PeltavelStorageTests
         Assert.That(part.Copy(100000, 0, 100000), Is.True);
         Assert.That(bytes.Take(100000), Is.EqualTo(bytes.Skip(100000)));
     }
+
+    [Test]
+    public void TransducerValueWithoutUnitIsSavedAndReadBack()
+    {
+        string path = Path.Combine(m_dir, "u.pltv");
+        using (var storage = Storage.Create(path, StreamMode.SequentialWrite))
+        {
+            storage.AddClockSource().AddTable().AddSequence<float>(FunctionType.ScalarValue, "Level");
+            storage.AddMeasurementChain().AddSignal("Mic").Transducer = new Transducer(TransducerFamily.Undefined) { NominalSensitivity = 0.05 };
+            storage.Save(false);
+        }
+        using var read = Storage.Open(path);
+        Assert.That(read.GetMeasurementChain().Signals.Single().Transducer.NominalSensitivity, Is.EqualTo(0.05));
+    }
 }
