@@ -165,4 +165,15 @@ public class PeltavelStorageTests
         using var read = Storage.Open(path);
         Assert.That(read.GetMeasurementChain().Signals.Single().Transducer.NominalSensitivity, Is.EqualTo(0.05));
     }
+
+    [Test]
+    public void SignalFindsTheChannelItIsConnectedTo()
+    {
+        using var storage = new Storage(Path.Combine(m_dir, "c.pltv"), StreamMode.SequentialWrite);
+        var chain = storage.AddMeasurementChain();
+        var channel = chain.AddFrame("F").AddModule("M").AddChannel(ChannelType.Input, "Input 1", "1");
+        var signal = chain.AddSignal("Mic");
+        signal.ConnectToChannel(channel);
+        Assert.That(signal.ConnectedChannel, Is.SameAs(channel));
+    }
 }
