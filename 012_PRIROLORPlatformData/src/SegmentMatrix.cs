@@ -279,7 +279,7 @@ namespace PRIROLOR.Platform.Data
             // Consecutive diagonal cells are one row and one column apart. In a 3x3 row-major
             // matrix the stride is 4, which picks vector indices 0, 4 and 8.
             int dStride = (this.Layout == MatrixLayout.RowMajor ? this.ColumnCount + 1 : this.RowCount + 1);
-            return this.AsVector[new Slice(dStride)];
+            return this.AsVector[new Slice(0, Math.Min(this.RowCount, this.ColumnCount), dStride)];
         }
 
         #region standard arithmetic methods
