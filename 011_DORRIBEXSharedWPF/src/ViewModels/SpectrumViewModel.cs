@@ -470,7 +470,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             CancelLongPressTimer();
 
             // System.Timers.Timer raises Elapsed on a thread-pool thread. The handler therefore
-            // only sets a flag, and the menu is opened from the touch completion.
+            // hands over to the UI thread and only sets a flag, and the menu is opened from the
+            // touch completion.
             _longPressTimer = new Timer(LongPressDelayMs);
             _longPressTimer.Elapsed += LongPressTimerElapsed;
             _longPressTimer.AutoReset = false;
@@ -570,12 +571,18 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
         private void LongPressTimerElapsed(object sender, ElapsedEventArgs e)
         {
-            CancelLongPressTimer();
-            // A finger already lifted before 500 ms does not trigger the long press.
-            if (!_touchInProgress) return;
+            InvokeOnMainThread(() =>
+            {
+                // A timer that was replaced or cancelled since it fired no longer belongs to the
+                // current touch.
+                if (!ReferenceEquals(sender, _longPressTimer))
+                    return;
+                CancelLongPressTimer();
+                // A finger already lifted before 500 ms does not trigger the long press.
+                if (!_touchInProgress) return;
 
-            _longPressActive = true;
-
+                _longPressActive = true;
+            });
         }
 
         private void ShowContextMenuForTouch(ScreenPoint position)
