@@ -65,16 +65,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     if (file == null) return false;
 
                     // Create the hash for this data
-                    byte[] hash;
-                    if (file.File == null && file.IsAssociatedFile)
-                    {
-                        using (var stream = Storage.CreateStream(file.PartName, StreamMode.SequentialRead))
-                        {
-                            hash = item.Calculate(stream, 0, stream.Length);
-                        }
-                    }
-                    else if (file.File == null) hash = item.CalculateFinal(new byte[] { }, 0, 0);
-                    else hash = item.Calculate(file.File.Stream, file.File.StartPosition, file.File.Size);
+                    byte[] hash = CalculatePartHash(item, file);
 
                     // Verify the item
                     if (!item.Verify(hash)) return false;
@@ -244,16 +235,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 if (file == null) throw new PeltavelStructureException("Could not generate signature for part file " + item.FilePart + " because the part file does not exist in this storage");
 
                 // Calculate the signature
-                byte[] hash;
-                if (file.File == null && file.IsAssociatedFile)
-                {
-                    using (var stream = Storage.CreateStream(file.PartName, StreamMode.SequentialRead))
-                    {
-                        hash = item.Calculate(stream, 0, stream.Length);
-                    }
-                }
-                else if (file.File == null) hash = item.CalculateFinal(new byte[] { }, 0, 0);
-                else hash = item.Calculate(file.File.Stream, file.File.StartPosition, file.File.Size);
+                byte[] hash = CalculatePartHash(item, file);
 
                 // Set the value
                 item.Value = hash;
@@ -268,6 +250,23 @@ namespace PRIROLOR.Platform.Data.Peltavel
             xmlText = Storage.MainFile.XmlText;
             byte[] hash2 = CalculateSignature(m_signatureItem, xmlText);
             m_signatureItem.Value = hash2;
+        }
+
+        /// <summary>
+        /// Calculates the hash of a part file's data: an associated file is read from its own
+        /// stream, a part without a file hashes as empty data.
+        /// </summary>
+        private byte[] CalculatePartHash(SignatureItem item, PeltavelFile.FileInfo file)
+        {
+            if (file.File == null && file.IsAssociatedFile)
+            {
+                using (var stream = Storage.CreateStream(file.PartName, StreamMode.SequentialRead))
+                {
+                    return item.Calculate(stream, 0, stream.Length);
+                }
+            }
+            if (file.File == null) return item.CalculateFinal(new byte[] { }, 0, 0);
+            return item.Calculate(file.File.Stream, file.File.StartPosition, file.File.Size);
         }
 
         /// <summary>
