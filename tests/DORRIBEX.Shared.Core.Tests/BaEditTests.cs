@@ -15,7 +15,7 @@ using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 
 namespace DORRIBEX.Shared.Core.Tests;
 
-// Editing a BA result table (job 70): a cell of the room average or of a position row is stored in the
+// Editing a BA result table: a cell of the room average or of a position row is stored in the
 // partition's calculation file and comes back over the calculated value; reverting brings the calculated one back.
 public class BaEditTests
 {
@@ -84,7 +84,7 @@ public class BaEditTests
         Assert.That(PELTAVELStorageService.RevertMeasurementData(project, first, Cell(project, 50)), Is.False);
     }
 
-    // Job 69: the edited ensemble-average decay of a partition (band 1 kHz and its regression line) is stored in its calculation file.
+    // The edited ensemble-average decay of a partition (band 1 kHz and its regression line) is stored in its calculation file.
     [Test]
     public void EditedEnsembleDecayAverageComesBackFromThePartition()
     {

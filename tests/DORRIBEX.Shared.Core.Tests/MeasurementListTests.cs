@@ -80,7 +80,7 @@ public class MeasurementListTests
         Assert.That(measurement.UnexpectedException, Is.Null);
     }
 
-    // Job 46: the metadata editor of an imported measurement that has no logged spectra (as 011's MetadataEditorViewModelWpf prepares it)
+    // The metadata editor of an imported measurement that has no logged spectra (as 011's MetadataEditorViewModelWpf prepares it)
     [Test]
     public void MeasurementWithoutSpectra_OpensInTheMetadataEditor()
     {

@@ -66,7 +66,7 @@ public class ProjectTests
         Assert.That(new ProjectService(Core.Files, text, settings).CurrentProject.IsDirty, Is.False);
     }
 
-    // Jobs 66-67: rooms made on the desktop (named by the next free id, added to the project) take their own RoomID,
+    // Rooms made on the desktop (named by the next free id, added to the project) take their own RoomID,
     // so the partition and the measurements of a pair of rooms are found by its rooms.
     [Test]
     public void DesktopRooms_TakeTheirOwnIds_SoTheirPartitionAndMeasurementsAreFoundByRoom()
@@ -150,7 +150,7 @@ public class ProjectTests
     public void NewProjectIsNamedByTheRegisteredTextProvider_BeforeAndAfterALanguageSwitch()
     {
         Assert.That(NewService().CurrentProject.Name, Is.EqualTo("Untitled"));
-        // As ProgramSettings.CurrentLanguage switches it. The first commit has only the neutral texts, which stand in for every language.
+        // As ProgramSettings.CurrentLanguage switches it. The resources hold only the neutral texts, which stand in for every language.
         Mvx.IoCProvider.Resolve<ResxTextProvider>().CurrentLanguage = CultureInfo.GetCultureInfo("de-DE");
         Assert.That(NewService().CurrentProject.Name, Is.EqualTo("Untitled"));
     }

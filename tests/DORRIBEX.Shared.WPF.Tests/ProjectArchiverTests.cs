@@ -9,7 +9,7 @@ using Archiver = DORRIBEX.Shared.WPF.Models.ProjectArchiver;
 namespace DORRIBEX.Shared.WPF.Tests;
 
 /// <summary>
-/// The open/save job's archive step: SaveAndLoadSLM saves a project folder with
+/// The archive step of opening and saving a project: SaveAndLoadSLM saves a project folder with
 /// ProjectArchiver.Compress into the project file (ProjectArchiver.ProjectFolder), and opening
 /// extracts it with ProjectArchiver.Extract, through the 7z program beside 011's assembly.
 /// </summary>
