@@ -1,6 +1,0 @@
-namespace DORRIBEX.Shared.Core.Helpers
-{
-    public partial class GenerateDownSampledRecordings
-    {
-    }
-}
