@@ -545,52 +545,52 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             else
             {
                 // For a multi-column span, a cut point is sought near half of the span's total
-                // width. Splitters count 1 unit each, and elevenins is the running width from the
-                // left.
+                // width. Splitters count 1 unit each, and widthDistance is the running width
+                // from the left.
                 bool isAmbigious = false;
                 int insertionPoint = 0;
-                double halfTotal = 0;
-                double elevenins = 0;
+                double totalWidth = 0;
+                double widthDistance = 0;
                 double splitWidth = 0;
 
                 for (int e = column; e < column + columnSpan; e++)
                 {
                     BKColumnDefinition inner = ((BKColumnDefinition)ColumnDefinitions[e]);
-                    if (inner.IsSplitter) halfTotal++;
-                    else halfTotal += inner.PersistedWidth;
+                    if (inner.IsSplitter) totalWidth++;
+                    else totalWidth += inner.PersistedWidth;
                 }
 
-                for (int ard = column; ard < column + columnSpan; ard++)
+                for (int x = column; x < column + columnSpan; x++)
                 {
 
-                    BKColumnDefinition innerTwo = ((BKColumnDefinition)ColumnDefinitions[ard]);
+                    BKColumnDefinition innerTwo = ((BKColumnDefinition)ColumnDefinitions[x]);
 
                     if (!innerTwo.IsSplitter)
                     {
-                        elevenins += innerTwo.PersistedWidth;
+                        widthDistance += innerTwo.PersistedWidth;
 
                         // If a column boundary falls within 32 units of the halfway point, that
                         // boundary is used, and no new column is needed. It picks the nearer of
                         // this boundary or the next one two columns on.
-                        if (Math.Abs(halfTotal / 2.0 - elevenins) < 32)
+                        if (Math.Abs(totalWidth / 2.0 - widthDistance) < 32)
                         {
-                            double width = ((BKColumnDefinition)ColumnDefinitions[ard + 2]).PersistedWidth;
+                            double width = ((BKColumnDefinition)ColumnDefinitions[x + 2]).PersistedWidth;
 
-                            if (Math.Abs((halfTotal / 2.0) - elevenins) > Math.Abs((halfTotal / 2.0) - (elevenins + width + 1)))
-                                insertionPoint = ard + 3;
-                            else insertionPoint = ard + 1;
+                            if (Math.Abs((totalWidth / 2.0) - widthDistance) > Math.Abs((totalWidth / 2.0) - (widthDistance + width + 1)))
+                                insertionPoint = x + 3;
+                            else insertionPoint = x + 1;
 
                             isAmbigious = true;
                             break;
                         }
-                        else if (elevenins > (halfTotal / 2.0) + 32)
+                        else if (widthDistance > (totalWidth / 2.0) + 32)
                         {
-                            insertionPoint = ard;
-                            splitWidth = Math.Round(Math.Abs(halfTotal / 2.0 - elevenins));
+                            insertionPoint = x;
+                            splitWidth = Math.Round(Math.Abs(totalWidth / 2.0 - widthDistance));
                             break;
                         }
                     }
-                    else elevenins++;
+                    else widthDistance++;
                 }
 
                 // When the cut falls on an existing boundary, only the neighbours within the
