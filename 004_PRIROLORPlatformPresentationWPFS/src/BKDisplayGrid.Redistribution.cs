@@ -538,16 +538,16 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 				{
 					if ( !( (BKColumnDefinition) ColumnDefinitions[ observeColumn ] ).IsSplitter )
 					{
-						bool cellionHere = false;
-						bool cellionFrom = false;
+						bool cellStartsHere = false;
+						bool cellEndsHere = false;
 						foreach ( UIElement child in NonSplitters )
 						{
 							int x = GetInitialColumn( child );
 							int cSpan = GetInitialColumnSpan( child );
-							if ( x == observeColumn ) cellionHere = true;
-							if ( x + cSpan == observeColumn + 1 ) cellionFrom = true;
+							if ( x == observeColumn ) cellStartsHere = true;
+							if ( x + cSpan == observeColumn + 1 ) cellEndsHere = true;
 						}
-						if ( ( !cellionFrom & cellionHere ) || ( !cellionHere & cellionFrom ) )
+						if ( ( !cellEndsHere & cellStartsHere ) || ( !cellStartsHere & cellEndsHere ) )
 						{
 							foreach ( UIElement child in NonSplitters )
 							{
@@ -565,11 +565,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 								if ( x > observeColumn ) SetInitialColumn( child, x - 2 );
 							}
 							BKColumnDefinition sub = null;
-							if ( cellionFrom )
+							if ( cellEndsHere )
 							{
 								sub = (BKColumnDefinition) ColumnDefinitions[ observeColumn - 2 ];
 							}
-							else if ( cellionHere )
+							else if ( cellStartsHere )
 							{
 								sub = (BKColumnDefinition) ColumnDefinitions[ observeColumn + 2 ];
 							}
@@ -638,16 +638,16 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 				{
 					if ( !( (BKRowDefinition) RowDefinitions[ observeRow ] ).IsSplitter )
 					{
-						bool cellionHere = false;
-						bool cellionFrom = false;
+						bool cellStartsHere = false;
+						bool cellEndsHere = false;
 						foreach ( UIElement child in NonSplitters )
 						{
 							int x = GetInitialRow( child );
 							int rSpan = GetInitialRowSpan( child );
-							if ( x == observeRow ) cellionHere = true;
-							if ( x + rSpan == observeRow + 1 ) cellionFrom = true;
+							if ( x == observeRow ) cellStartsHere = true;
+							if ( x + rSpan == observeRow + 1 ) cellEndsHere = true;
 						}
-						if ( ( !cellionFrom & cellionHere ) || ( !cellionHere & cellionFrom ) )
+						if ( ( !cellEndsHere & cellStartsHere ) || ( !cellStartsHere & cellEndsHere ) )
 						{
 							foreach ( UIElement child in NonSplitters )
 							{
@@ -664,11 +664,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 								if ( x > observeRow ) SetInitialRow( child, x - 2 );
 							}
 							BKRowDefinition sub = null;
-							if ( cellionFrom )
+							if ( cellEndsHere )
 							{
 								sub = (BKRowDefinition) RowDefinitions[ observeRow - 2 ];
 							}
-							else if ( cellionHere )
+							else if ( cellStartsHere )
 							{
 								sub = (BKRowDefinition) RowDefinitions[ observeRow + 2 ];
 							}
