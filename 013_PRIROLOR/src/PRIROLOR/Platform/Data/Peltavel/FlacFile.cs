@@ -91,8 +91,8 @@ namespace PRIROLOR.Platform.Data.Peltavel
             if (Sequences.Count <= 0 || Sequences.Count > 8)
                 throw new PeltavelStructureException(string.Format("Flac file cannot contain {0} sequences, must be in the range 1-8", Sequences.Count));
             Sequence referenceSequence = Sequences.First();
-            Table tableter = referenceSequence.Table;
-            var indexSequence = tableter.PrimarySequence as Sequence<BKTimeSpan>;
+            Table table = referenceSequence.Table;
+            var indexSequence = table.PrimarySequence as Sequence<BKTimeSpan>;
             if (indexSequence == null)
                 throw new PeltavelStructureException("Cannot find sampling frequency for .flac file, because there is no time sequence as primary sequence in the table");
             // The sampling rate is the constant divided by the tick length of one index step of
