@@ -123,7 +123,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                     // written name so the names in the XML differ. Domaindata under Metadata or
                     // Sequence is exempt because its own element name already tells it apart.
                     if ((collection != MetadataCollectionType.Storage && collection != MetadataCollectionType.Sequence || key.Category != MetadataCategory.Domaindata) &&
-                        items.Where(kLmm => kLmm.Key.Name == item.Name).Count() > 1)
+                        items.Where(entry => entry.Key.Name == item.Name).Count() > 1)
                     {
                         // The suffixed copy is written out, and the stored item keeps its plain
                         // name.
