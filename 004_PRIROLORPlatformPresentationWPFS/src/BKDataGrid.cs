@@ -371,11 +371,11 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 // property is not found, its flag stays false.
                 System.Reflection.BindingFlags flags = System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.FlattenHierarchy;
                 System.Reflection.PropertyInfo cellError = this.GetType().BaseType.GetProperty("HasCellValidationError", flags);
-                System.Reflection.PropertyInfo rowrror = this.GetType().BaseType.GetProperty("HasRowValidationError", flags);
+                System.Reflection.PropertyInfo rowError = this.GetType().BaseType.GetProperty("HasRowValidationError", flags);
                 if (cellError != null)
                     hasCellValidationError = (bool)cellError.GetValue(this, null);
-                if (rowrror != null)
-                    hasRowValidationError = (bool)rowrror.GetValue(this, null);
+                if (rowError != null)
+                    hasRowValidationError = (bool)rowError.GetValue(this, null);
 
                 // Editing is re-enabled only when the base refused it because of a row-level error
                 // alone; a cell-level error still blocks BeginEdit, so the user must fix the
