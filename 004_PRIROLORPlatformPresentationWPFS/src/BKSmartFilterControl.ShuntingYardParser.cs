@@ -185,10 +185,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             var result = new List<string>();
             foreach (var item in list)
             {
-                foreach (var person in m_SourceList)
+                foreach (var entry in m_SourceList)
                 {
-                    if (person.IndexOf(item, 0, StringComparison.InvariantCultureIgnoreCase) >= 0)
-                        result.Add(person);
+                    if (entry.IndexOf(item, 0, StringComparison.InvariantCultureIgnoreCase) >= 0)
+                        result.Add(entry);
                 }
             }
             return result;
@@ -201,10 +201,10 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         private List<string> GetNotInFromSourceList(List<string> list)
         {
             var result = new List<string>();
-            foreach (var person in m_SourceList)
+            foreach (var entry in m_SourceList)
             {
-                if (list.All(item => person.IndexOf(item, 0, StringComparison.InvariantCultureIgnoreCase) < 0))
-                    result.Add(person);
+                if (list.All(item => entry.IndexOf(item, 0, StringComparison.InvariantCultureIgnoreCase) < 0))
+                    result.Add(entry);
             }
             result = result.Distinct().ToList();
             return result;
