@@ -69,8 +69,8 @@ namespace PRIROLOR.Platform.Communication.WebXi
                 resultingArray = new byte[resourceStream?.Length ?? 0];
                 var numberOrBits = resourceStream?.Read(resultingArray, 0, resultingArray.Length);
             }
-            // The pinned root (webxi_root.pem) is not in the first commit; without it only
-            // certificates that the system trusts pass.
+            // When the assembly carries no pinned root (webxi_root.pem), only certificates that
+            // the system trusts pass.
             m_webXiRootCert = resultingArray.Length > 0 ? new X509Certificate2(resultingArray) : null;
             m_bkChain = new X509Chain();
             if (m_webXiRootCert != null) m_bkChain.ChainPolicy.ExtraStore.Add(m_webXiRootCert);
