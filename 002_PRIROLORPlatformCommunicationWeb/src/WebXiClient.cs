@@ -67,7 +67,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             using(Stream resourceStream = assembly.GetManifestResourceStream($"PRIROLOR.Platform.Communication.WebXi.webxi_root.pem"))
             {
                 resultingArray = new byte[resourceStream?.Length ?? 0];
-                var numberOrBits = resourceStream?.Read(resultingArray, 0, resultingArray.Length);
+                var bytesRead = resourceStream?.Read(resultingArray, 0, resultingArray.Length);
             }
             // When the assembly carries no pinned root (webxi_root.pem), only certificates that
             // the system trusts pass.
