@@ -80,8 +80,8 @@ namespace PRIROLOR.Platform.Communication.WebXi
             // Enable TLS 1.1 and 1.2 on Windows versions before 10
             if (RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
             {
-                bool isWindows7 = ((Environment.OSVersion.Version) < (new Version(10, 0)));
-                if (isWindows7){ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;}
+                bool isBeforeWindows10 = ((Environment.OSVersion.Version) < (new Version(10, 0)));
+                if (isBeforeWindows10){ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;}
             }
         }
 
