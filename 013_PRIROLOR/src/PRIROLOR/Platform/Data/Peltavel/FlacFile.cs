@@ -95,9 +95,9 @@ namespace PRIROLOR.Platform.Data.Peltavel
             var indexSequence = table.PrimarySequence as Sequence<BKTimeSpan>;
             if (indexSequence == null)
                 throw new PeltavelStructureException("Cannot find sampling frequency for .flac file, because there is no time sequence as primary sequence in the table");
-            // The sampling rate is the constant divided by the tick length of one index step of
-            // the primary time sequence, truncated to an int.
-            int samplingFrequency = (int)(231211008000 / indexSequence.IndexMapping.LinearDelta.Value.Ticks);
+            // The sampling rate is the ticks per second divided by the tick length of one index
+            // step of the primary time sequence, truncated to an int.
+            int samplingFrequency = (int)(BKTimeSpan.TicksPerSecond / indexSequence.IndexMapping.LinearDelta.Value.Ticks);
             int bitsPerSample = DataTypeExtensions.StructSize(referenceSequence.DataType) * 8;
 
             BlockFactor = 4096;
