@@ -346,7 +346,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
     /// <param name="entries">Number of entries in each buffer</param>
     /// <param name="makeDefaultBuffers">Set this buffer set as the default one to use for <see cref="DataFile"/> objects created using the default overloaded methods</param>
     /// <param name="maxSizeInBytes">Total maximum size in bytes of all buffers. Default value is 10485760 bytes (10 MiB)</param>
-    public DataBufferSet CreateDataBuffers(int entries, bool makeDefaultBuffers = true, int maxSizeInBytes = 10485760)
+    public DataBufferSet CreateDataBuffers(int entries, bool makeDefaultBuffers = true, int maxSizeInBytes = DataBufferSet.MaxDefaultSize)
     {
       var buf = new DataBufferSet(entries, m_sequences, maxSizeInBytes);
       if (makeDefaultBuffers)
