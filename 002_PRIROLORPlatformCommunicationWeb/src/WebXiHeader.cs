@@ -118,7 +118,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
 
             MessageType = (WebXiMessageType)header.MessageType;
             Time = header.Time;
-            ContentLength = (int) header.ContentLength;
+            ContentLength = header.ContentLength;
 
             return true;
         }
