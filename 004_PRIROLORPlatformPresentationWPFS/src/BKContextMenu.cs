@@ -14,7 +14,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         public bool UseMinimumItemWidth
         {
             get { return (bool)GetValue(UseMinimumItemWidthProperty); }
-            set { SetValue(UseMinimumItemWidthProperty, (bool)value); }
+            set { SetValue(UseMinimumItemWidthProperty, value); }
         }
 
         /// <summary>

@@ -515,7 +515,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     // Up or Down, Left with the caret at the start and nothing selected, or Right
                     // with the caret at the end leave the text box: the edit is committed before
                     // the base moves the current cell.
-                    if (e.Key == Key.Up || e.Key == Key.Down || e.Key == Key.Left && textBox.SelectionStart == (int)0 && textBox.SelectionLength == 0 || e.Key == Key.Right && textBox.SelectionStart == textBox.Text.Length)
+                    if (e.Key == Key.Up || e.Key == Key.Down || e.Key == Key.Left && textBox.SelectionStart == 0 && textBox.SelectionLength == 0 || e.Key == Key.Right && textBox.SelectionStart == textBox.Text.Length)
                     {
                         if (this.SelectionMode == DataGridSelectionMode.Single || !Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))  //  Single Mode or Extended but not Selecting multiple Rows
                             this.deselectCurrent = true;
@@ -550,7 +550,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 {
                     System.Windows.Controls.ComboBox comboBox = e.OriginalSource as System.Windows.Controls.ComboBox;
                     if (comboBox != null)  // ComboBox Editing
-                        if (e.Key == Key.Up && comboBox.SelectedIndex == (int)0 || e.Key == Key.Down && comboBox.SelectedIndex == comboBox.Items.Count - 1 || e.Key == Key.Left || e.Key == Key.Right)
+                        if (e.Key == Key.Up && comboBox.SelectedIndex == 0 || e.Key == Key.Down && comboBox.SelectedIndex == comboBox.Items.Count - 1 || e.Key == Key.Left || e.Key == Key.Right)
                         {
                             if (this.SelectionMode == DataGridSelectionMode.Single || !Keyboard.IsKeyDown(Key.LeftShift) && !Keyboard.IsKeyDown(Key.RightShift))  //  Single Mode or Extended but not Selecting multiple Rows
                                 this.deselectCurrent = true;

@@ -222,7 +222,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         /// </summary>
         public object ConverterParameter
         {
-            get { return (object)GetValue(ConverterParameterProperty); }
+            get { return GetValue(ConverterParameterProperty); }
             set { SetValue(ConverterParameterProperty, value); }
         }
 

@@ -958,7 +958,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                             else if (colDef.InitialUnit == GridUnitType.Star && columnCount > 1)
                             {
                                 colDef.PersistedWidth = Math.Round(this.actualWidthLeft);
-                                colDef.PersistedPercentage = (((double)this.actualWidthLeft) / totalWidth) * fixedPercentage;
+                                colDef.PersistedPercentage = (this.actualWidthLeft / totalWidth) * fixedPercentage;
                             }
                         }
                         else if (splitterShowsPreview && colDef == changingColumnRight)
@@ -970,7 +970,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                             else if (colDef.InitialUnit == GridUnitType.Star && columnCount > 1)
                             {
                                 colDef.PersistedWidth = Math.Round(this.actualWidthRight);
-                                colDef.PersistedPercentage = (((double)this.actualWidthRight) / totalWidth) * fixedPercentage;
+                                colDef.PersistedPercentage = (this.actualWidthRight / totalWidth) * fixedPercentage;
                             }
                         }
                         else
@@ -1059,7 +1059,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                             else if (rowDef.InitialUnit == GridUnitType.Star && rowCount > 1)
                             {
                                 rowDef.PersistedHeight = Math.Round(this.actualHeightAbove);
-                                rowDef.PersistedPercentage = (((double)this.actualHeightAbove) / totalHeight) * fixedPercentage;
+                                rowDef.PersistedPercentage = (this.actualHeightAbove / totalHeight) * fixedPercentage;
                             }
                         }
                         else if (splitterShowsPreview && rowDef == changingRowBelow)
@@ -1071,7 +1071,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                             else if (rowDef.InitialUnit == GridUnitType.Star && rowCount > 1)
                             {
                                 rowDef.PersistedHeight = Math.Round(this.actualHeightBelow);
-                                rowDef.PersistedPercentage = (((double)this.actualHeightBelow) / totalHeight) * fixedPercentage;
+                                rowDef.PersistedPercentage = (this.actualHeightBelow / totalHeight) * fixedPercentage;
                             }
                         }
                         else

@@ -126,7 +126,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object CustomProjectTitle
         {
-            get { return (object)GetValue(CustomProjectTitleProperty); }
+            get { return GetValue(CustomProjectTitleProperty); }
             set { SetValue(CustomProjectTitleProperty, value); }
         }
 
@@ -138,7 +138,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object MainMenu
         {
-            get { return (object)GetValue(MainMenuProperty); }
+            get { return GetValue(MainMenuProperty); }
             set { SetValue(MainMenuProperty, value); }
         }
 
@@ -212,13 +212,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object LeftQuickAccessToolBar
         {
-            get { return (object)GetValue(LeftQuickAccessToolBarProperty); }
+            get { return GetValue(LeftQuickAccessToolBarProperty); }
             set { SetValue(LeftQuickAccessToolBarProperty, value); }
         }
 
         public object RightQuickAccessToolBar
         {
-            get { return (object)GetValue(RightQuickAccessToolBarProperty); }
+            get { return GetValue(RightQuickAccessToolBarProperty); }
             set { SetValue(RightQuickAccessToolBarProperty, value); }
         }
 

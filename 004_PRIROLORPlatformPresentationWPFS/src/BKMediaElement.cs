@@ -177,7 +177,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         #region DependencyProperty CanPause
         public static readonly DependencyProperty CanPauseProperty = DependencyProperty.Register("CanPause", typeof(bool),
-            typeof(BKMediaElement), new PropertyMetadata((bool)true));
+            typeof(BKMediaElement), new PropertyMetadata(true));
 
         public bool CanPause
         {
@@ -188,7 +188,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         #region DependencyProperty IsMuted
         public static readonly DependencyProperty IsMutedProperty =
-            DependencyProperty.Register("IsMuted", typeof(bool), typeof(BKMediaElement), new PropertyMetadata((bool)false, OnIsMutedPropertyChanged));
+            DependencyProperty.Register("IsMuted", typeof(bool), typeof(BKMediaElement), new PropertyMetadata(false, OnIsMutedPropertyChanged));
 
         /// <summary>
         /// Recomputes the volume icon level whenever mute toggles.
@@ -267,7 +267,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         #region DependencyProperty ScrubbingEnabled
         public static readonly DependencyProperty ScrubbingEnabledProperty = DependencyProperty.Register("ScrubbingEnabled",
             typeof(bool),
-            typeof(BKMediaElement), new PropertyMetadata((bool)true));
+            typeof(BKMediaElement), new PropertyMetadata(true));
 
         public bool ScrubbingEnabled
         {
@@ -372,7 +372,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         #region DependencyProperty Loop
         public static readonly DependencyProperty LoopProperty = DependencyProperty.Register("Loop", typeof(bool),
-            typeof(BKMediaElement), new PropertyMetadata((bool)false));
+            typeof(BKMediaElement), new PropertyMetadata(false));
 
         public bool Loop
         {
@@ -384,7 +384,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         #region DependencyProperty IsPlaying
 
         public static readonly DependencyProperty IsPlayingProperty =
-            DependencyProperty.Register("IsPlaying", typeof(bool), typeof(BKMediaElement), new PropertyMetadata((bool)false, OnIsPlayingPropertyChanged));
+            DependencyProperty.Register("IsPlaying", typeof(bool), typeof(BKMediaElement), new PropertyMetadata(false, OnIsPlayingPropertyChanged));
 
         /// <summary>
         /// Setting IsPlaying is the way to start or stop playback. Play and Pause set it back
@@ -444,7 +444,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         #region DependencyProperty Rotate
         public static readonly DependencyProperty RotateProperty = DependencyProperty.Register("Rotate", typeof(bool),
-            typeof(BKMediaElement), new PropertyMetadata((bool)false));
+            typeof(BKMediaElement), new PropertyMetadata(false));
 
         public bool Rotate
         {
@@ -482,7 +482,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         public static readonly DependencyProperty ShowTransportControlsOnVideoProperty =
             DependencyProperty.Register("ShowTransportControlsOnVideo", 
             typeof(bool), 
-            typeof(BKMediaElement), new PropertyMetadata((bool)false));
+            typeof(BKMediaElement), new PropertyMetadata(false));
 
         public bool ShowTransportControlsOnVideo
         {

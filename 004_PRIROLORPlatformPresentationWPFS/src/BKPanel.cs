@@ -450,7 +450,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object LeftHeader
         {
-            get { return (object)GetValue(LeftHeaderProperty); }
+            get { return GetValue(LeftHeaderProperty); }
             set { SetValue(LeftHeaderProperty, value); }
         }
         public string LeftHeaderStringFormat
@@ -477,7 +477,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object RightHeader
         {
-            get { return (object)GetValue(RightHeaderProperty); }
+            get { return GetValue(RightHeaderProperty); }
             set { SetValue(RightHeaderProperty, value); }
         }
         public string RightHeaderStringFormat

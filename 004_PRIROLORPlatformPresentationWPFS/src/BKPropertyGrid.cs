@@ -196,7 +196,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
         var p = e.OriginalSource as DependencyObject;
 
         // Throws if the original source is not a dependency object.
-        var item = p.TryFindParent<BKPropertyItem>() as BKPropertyItem;
+        var item = p.TryFindParent<BKPropertyItem>();
         if (item != null)
         {
           var x = this.ItemContainerGenerator.IndexFromContainer(item) + m;

@@ -218,7 +218,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object LeadingCustomContent
         {
-            get { return (object)this.GetValue(BKTabControl.LeadingCustomContentProperty); }
+            get { return this.GetValue(BKTabControl.LeadingCustomContentProperty); }
             set { this.SetValue(BKTabControl.LeadingCustomContentProperty, value); }
         }
 
@@ -254,7 +254,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object TrailingCustomContent
         {
-            get { return (object)this.GetValue(BKTabControl.TrailingCustomContentProperty); }
+            get { return this.GetValue(BKTabControl.TrailingCustomContentProperty); }
             set { this.SetValue(BKTabControl.TrailingCustomContentProperty, value); }
         }
         

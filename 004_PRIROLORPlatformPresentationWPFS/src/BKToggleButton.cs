@@ -353,7 +353,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object ToggledContent
         {
-            get { return (object)GetValue(ToggledContentProperty); }
+            get { return GetValue(ToggledContentProperty); }
             set { SetValue(ToggledContentProperty, value); }
         }
         public DataTemplate ToggledContentTemplate

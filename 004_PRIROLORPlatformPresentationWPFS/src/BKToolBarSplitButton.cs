@@ -241,7 +241,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         public object CommandParameter
         {
-            get { return (object)GetValue(CommandParameterProperty); }
+            get { return GetValue(CommandParameterProperty); }
             set { SetValue(CommandParameterProperty, value); }
         }
 
