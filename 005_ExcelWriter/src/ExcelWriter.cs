@@ -74,7 +74,7 @@ namespace ExcelWriter
                 // every later method swaps to exportCI on entry and back to oldCI on exit.
                 try
                 {
-                    wb = (Excel.Workbook)Appl.Workbooks.Add(Type.Missing);               
+                    wb = Appl.Workbooks.Add(Type.Missing);               
                 }
                 catch (COMException e)
                 {
@@ -100,7 +100,7 @@ namespace ExcelWriter
                 // The single default sheet is renamed "Dummy" so that AddSheet can find it and
                 // delete it once a real sheet exists.
                 Excel.Sheets temp;
-                temp = (Excel.Sheets)(wb.Worksheets);
+                temp = wb.Worksheets;
                 Excel.Worksheet dummySheet = ((Excel.Worksheet)temp.get_Item(1));
                 dummySheet.Name = "Dummy";
                 dummySheet = null;
@@ -111,7 +111,7 @@ namespace ExcelWriter
                 // The same culture retry applies when opening an existing file.
                 try
                 {
-                    wb = (Excel.Workbook)Appl.Workbooks.Open(fileName,                     
+                    wb = Appl.Workbooks.Open(fileName,                     
                         Type.Missing,
                         Type.Missing,
                         Type.Missing,
@@ -207,7 +207,7 @@ namespace ExcelWriter
                 Appl.SheetsInNewWorkbook = 1;
                 try
                 {
-                    wb = (Excel.Workbook)Appl.Workbooks.Add(Type.Missing);               
+                    wb = Appl.Workbooks.Add(Type.Missing);               
                 }
                 catch (COMException e)
                 {
@@ -222,7 +222,7 @@ namespace ExcelWriter
                     wb = Appl.Workbooks.Add((System.Reflection.Missing.Value));
                 }
                 Excel.Sheets temp;
-                temp = (Excel.Sheets)(wb.Worksheets);
+                temp = wb.Worksheets;
                 Excel.Worksheet dummySheet = ((Excel.Worksheet)temp.get_Item(1));
                 dummySheet.Name = "Dummy";
                 wb.SaveAs(fileName, 
@@ -242,7 +242,7 @@ namespace ExcelWriter
             {
                 try
                 {
-                    wb = (Excel.Workbook)Appl.Workbooks.Open(fileName,                     
+                    wb = Appl.Workbooks.Open(fileName,                     
                         Type.Missing,
                         Type.Missing,
                         Type.Missing,
@@ -312,7 +312,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
@@ -356,7 +356,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
@@ -388,7 +388,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
@@ -429,7 +429,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
@@ -462,7 +462,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
@@ -556,7 +556,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
@@ -731,7 +731,7 @@ namespace ExcelWriter
             for (short i = 1; i <= sheetcount; i++)
             {
 				Excel.Sheets temp;
-				temp = (Excel.Sheets)(wb.Worksheets);
+				temp = wb.Worksheets;
 				Excel.Worksheet checkSheet = ((Excel.Worksheet)temp.get_Item(i));
 				if (checkSheet.Name == sheetName)
 					targetSheet = ((Excel.Worksheet)wb.Worksheets[(object)i]);
