@@ -950,7 +950,7 @@ namespace PRIROLOR.Platform.Data
         {
             // The new vector is assigned through the AsVector setter, which rebuilds the Vector
             // cache, so the fast paths never keep pointing at the old array.
-            this.AsVector = this.AsVector.DeepCopy() as IVector<T>;
+            this.AsVector = this.AsVector.DeepCopy();
             return this;
         }
 

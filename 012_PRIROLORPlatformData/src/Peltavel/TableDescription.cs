@@ -128,14 +128,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
         protected void ResolveSequenceId(SequenceDescription sequence)
         {
             if (this.TableCollection != null)
-                this.TableCollection.ResolveSequenceId(sequence as SequenceDescription);
+                this.TableCollection.ResolveSequenceId(sequence);
         }
 
         protected void SetSequenceProperties(SequenceDescription sequence, IndexMappingType indexMappingType, bool isPrimarySequence)
         {
             sequence.IndexMapping.Type = indexMappingType;
             if (isPrimarySequence)
-                m_primarySequence = sequence as SequenceDescription;
+                m_primarySequence = sequence;
         }
 
         /// <summary>
