@@ -285,8 +285,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
 
             // The flags reach the internal constructor that takes a table, which a plain Activator
             // call would not find.
-            var sequence = Activator.CreateInstance(combinedType, flags, null, new object[] { table, functionType, sequenceName, sequenceId }, null) as WebXiSequence;
-            return sequence;
+            return Activator.CreateInstance(combinedType, flags, null, new object[] { table, functionType, sequenceName, sequenceId }, null) as WebXiSequence;
         }
 
         public WebXiTable Table => base.Table as WebXiTable;
@@ -515,8 +514,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
 
                     try
                     {
-                        var value = Enum.Parse(type, valueString, true);
-                        return value;
+                        return Enum.Parse(type, valueString, true);
                     }
                     catch (ArgumentException)
                     {
