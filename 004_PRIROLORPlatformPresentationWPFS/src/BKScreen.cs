@@ -36,8 +36,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // Screen.FromHandle uses the window handle. This relies on WindowInteropHelper
             // returning a handle for this window.
             var screen = Forms.Screen.FromHandle(windowInteropHelper.Handle);
-            var bkScreen = new BKScreen(screen);
-            return bkScreen;
+            return new BKScreen(screen);
         }
 
         /// <summary>
@@ -52,8 +51,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             var position = new System.Drawing.Point(x, y);
 
             var screen = Forms.Screen.FromPoint(position);
-            var bkscreen = new BKScreen(screen);
-            return bkscreen;
+            return new BKScreen(screen);
         }
 
         /// <summary>

@@ -28,8 +28,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.Converters
                 Color color = (Color)value;
                 // A new brush is created on every call. It is not frozen, so it belongs to the
                 // thread that runs the conversion.
-                SolidColorBrush solidColorBrush = new SolidColorBrush(color);
-                return solidColorBrush;
+                return new SolidColorBrush(color);
             }
 
             // Difference is important to determine
@@ -50,8 +49,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles.Converters
             {
                 // Only a SolidColorBrush converts back. Gradient and other brushes reach the throw
                 // below.
-                Color color = ((SolidColorBrush)value).Color;
-                return color;
+                return ((SolidColorBrush)value).Color;
             }
             else
             {
