@@ -31,8 +31,7 @@ namespace PRIROLOR.Platform.Data
             t *= TicksPerRevolution;
             // The fraction is truncated toward zero to whole ticks.
             t += (long)(TicksPerRevolution * angle);
-            var retval = new Rotation(t);
-            return retval;
+            return new Rotation(t);
         }
 
         /// <summary>
@@ -147,8 +146,7 @@ namespace PRIROLOR.Platform.Data
                 // product does not overflow int.
                 ticks -= (normalizedRev * TicksPerRevolution);
             }
-            double retval = (ticks) / (double)TicksPerRevolution;
-            return retval;
+            return (ticks) / (double)TicksPerRevolution;
         }
 
         /// <summary>

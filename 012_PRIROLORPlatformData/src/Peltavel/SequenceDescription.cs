@@ -1162,8 +1162,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 foreach (var table in Table.TableCollection.Tables)
                     sequences = sequences.Concat(table.Sequences.Where(s => s.GetSourceSequences(relationType).Contains(this)));
 
-            var r = sequences.ToList();
-            return r;
+            return sequences.ToList();
         }
 
         /// <summary>Gets or sets the super sequence of this one.</summary>

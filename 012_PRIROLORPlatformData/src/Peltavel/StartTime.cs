@@ -54,8 +54,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
                 }
                 catch { }
             }
-            var time = new StartTime(dateTimeOffset, new BKTimeSpan(ticks));
-            return time;
+            return new StartTime(dateTimeOffset, new BKTimeSpan(ticks));
         }
 
     }

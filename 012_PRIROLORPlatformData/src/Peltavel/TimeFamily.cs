@@ -140,8 +140,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
             var ticks = new long[count];
             for (int i = 0; i < count; i++)
                 ticks[i] = this.ConvertToTicks(source[sourceOffset + i]);
-            var rv = ticks.ToByteArray(0, count, destination, destinationOffset);
-            return rv;
+            return ticks.ToByteArray(0, count, destination, destinationOffset);
         }
 
     }
