@@ -86,8 +86,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
             // ValueString.
             if (value == null)
                 value = string.Empty;
-            MetadataItem item = MetadataItem.Create(name, value, dataType, unit);
-            return item;
+            return MetadataItem.Create(name, value, dataType, unit);
         }
 
         /// <summary>

@@ -234,8 +234,7 @@ namespace PRIROLOR.Platform.Data.Peltavel
             // is the generic argument. The arguments must match that constructor's order: table,
             // functionType, name, id. The "as" cast yields null if the created instance is not a
             // Sequence.
-            Sequence sequence = Activator.CreateInstance(specificSequenceType, instanceFlags, null, new object[] { table, functionType, name, id }, null) as Sequence;
-            return sequence;
+            return Activator.CreateInstance(specificSequenceType, instanceFlags, null, new object[] { table, functionType, name, id }, null) as Sequence;
         }
 
         /// <summary>
