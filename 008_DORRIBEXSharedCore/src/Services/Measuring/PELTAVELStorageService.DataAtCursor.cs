@@ -70,10 +70,10 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                     }
 
                     storage.FirstTable.SetIndex(endIndex);
-                    long num = storage.FirstTable.Read(0, 1, -1L);
+                    long recordsRead = storage.FirstTable.Read(0, 1, -1L);
                     // A short read leaves the empty entry in place and moves on to the next
                     // measurement.
-                    if (num != 1) continue;
+                    if (recordsRead != 1) continue;
 
                     foreach (var sequence in storage.FirstTable.Sequences.OfType<Sequence<short>>())
                     {
@@ -87,7 +87,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                                 dataRequest.Data.Last().BroadbandBuffer,
                                 endIndex,
                                 storage,
-                                (int)num
+                                (int)recordsRead
                             );
                             continue;
                         }
@@ -108,7 +108,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                             endIndex,
                             storage,
                             spectrumList,
-                            (int)num,
+                            (int)recordsRead,
                             dataRequest.Data.Last()?.Measurement?.InstrumentName?.SerialNumber
                         );
                     }
@@ -224,39 +224,39 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             {
                 DateTime dateTime = storage.FirstTable.StartTime.DateTime.DateTime;
                 // An unset start, or a start at or before the file start, reads from record 0.
-                long num = request.LoadedRangeStart == DateTime.MinValue || request.LoadedRangeStart <= dateTime ? 0L : GetIndexFromTime(request.LoadedRangeStart, storage.Path, true, storage);
-                long index2 = request.LoadedRangeEnd == DateTime.MaxValue ? storage.FirstTable.Length - 1L : GetIndexFromTime(request.LoadedRangeEnd, storage.Path, false, storage, num);
-                // Caps the range at maxBufferSize records from num, where -1 means no cap. For
-                // example, num 100 with index2 1100 and a cap of 500 gives index2 599, so records
+                long firstIndex = request.LoadedRangeStart == DateTime.MinValue || request.LoadedRangeStart <= dateTime ? 0L : GetIndexFromTime(request.LoadedRangeStart, storage.Path, true, storage);
+                long lastIndex = request.LoadedRangeEnd == DateTime.MaxValue ? storage.FirstTable.Length - 1L : GetIndexFromTime(request.LoadedRangeEnd, storage.Path, false, storage, firstIndex);
+                // Caps the range at maxBufferSize records from firstIndex, where -1 means no cap. For
+                // example, firstIndex 100 with lastIndex 1100 and a cap of 500 gives lastIndex 599, so records
                 // 100 to 599 are read.
-                if (index2 - num >= maxBufferSize && maxBufferSize != -1)
-                    index2 = index2 + maxBufferSize - (index2 - num) - 1;
-                if (num < 0L) num = 0L;
-                if (index2 >= storage.FirstTable.Length) index2 = storage.FirstTable.Length - 1L;
-                storage.FirstTable.SetIndex(num);
-                long num2 = num - 1L;
-                // num2 is the last record already consumed. Each pass reads at most _bufferSize
-                // records and trims anything read past index2.
-                while (num2 < index2)
+                if (lastIndex - firstIndex >= maxBufferSize && maxBufferSize != -1)
+                    lastIndex = lastIndex + maxBufferSize - (lastIndex - firstIndex) - 1;
+                if (firstIndex < 0L) firstIndex = 0L;
+                if (lastIndex >= storage.FirstTable.Length) lastIndex = storage.FirstTable.Length - 1L;
+                storage.FirstTable.SetIndex(firstIndex);
+                long lastReadIndex = firstIndex - 1L;
+                // lastReadIndex is the last record already consumed. Each pass reads at most _bufferSize
+                // records and trims anything read past lastIndex.
+                while (lastReadIndex < lastIndex)
                 {
                     // On cancellation the method returns without setting IndexMap, Offset or
                     // overloads. The storage is still closed by finally.
                     if (request.CancellationTokenSource.IsCancellationRequested)
                         return;
-                    long records = storage.FirstTable.Read(0, Math.Min(_bufferSize, (int)(index2 - num2)));
-                    if (storage.FirstTable.Index > index2 + 1L)
-                        records -= storage.FirstTable.Index - (index2 + 1L);
+                    long records = storage.FirstTable.Read(0, Math.Min(_bufferSize, (int)(lastIndex - lastReadIndex)));
+                    if (storage.FirstTable.Index > lastIndex + 1L)
+                        records -= storage.FirstTable.Index - (lastIndex + 1L);
                     if (records <= 0L)
                         break;
-                    GetValuesFromSequences(request, num2 + 1L, storage, records);
-                    num2 += records;
+                    GetValuesFromSequences(request, lastReadIndex + 1L, storage, records);
+                    lastReadIndex += records;
                 }
 
                 GetOverloads(request, storage);
                 // Offset records the first loaded record, which GetDataAtCursor uses to turn file
                 // indices into buffer positions.
                 request.Data.Last().IndexMap = GetIndexMap(filePath);
-                request.Data.Last().Offset = num;
+                request.Data.Last().Offset = firstIndex;
             }
             finally
             {
