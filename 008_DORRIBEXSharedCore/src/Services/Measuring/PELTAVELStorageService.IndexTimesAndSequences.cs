@@ -56,7 +56,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             var basePeriodTime = new BKTimeSpan(loggingPeriodTime.IndexMapping.InitialValue.Value.Ticks);
             var startTime = storage.FirstTable.StartTime.DateTime.DateTime;
 
-            var result2 = new IndexMap
+            var indexMap = new IndexMap
             {
                 BasePeriodTime = basePeriodTime,
                 StartTime = startTime,
@@ -80,7 +80,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                     if (addedValues.All(d => (BKTimeSpan)d.Value != dev.Value))
                     {
                         addedValues.Add(dev);
-                        result2.StartTimeDeviations.Add(dev);
+                        indexMap.StartTimeDeviations.Add(dev);
                     }
                 }
             }
@@ -94,16 +94,16 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                     var dev = elapsedDeviations.ReadDeviation();
                     if (dev == null)
                         break;
-                    result2.ElapsedTimeDeviations.Add(dev);
+                    indexMap.ElapsedTimeDeviations.Add(dev);
                 }
             }
 
             if (storage.Path.EndsWith("fastloggingbb.peltavel"))
-                AddParameterConfigurations(result2, storage);
+                AddParameterConfigurations(indexMap, storage);
 
-            result2.Length = storage.FirstTable.Length;
-            GetIndexMaps().Add(storage.Path, result2);
-            return result2;
+            indexMap.Length = storage.FirstTable.Length;
+            GetIndexMaps().Add(storage.Path, indexMap);
+            return indexMap;
         }
 
         /// <summary>
