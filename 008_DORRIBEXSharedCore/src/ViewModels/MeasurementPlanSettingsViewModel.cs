@@ -383,11 +383,11 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             }
 
                             // Same index rule as planned mode: index 0 means the assistant is on.
-                            bool val2 = TextValues.First(t => t.Name == this["MeasurementAssistant"]).Values!.IndexOf(val) == 0;
+                            bool newState = TextValues.First(t => t.Name == this["MeasurementAssistant"]).Values!.IndexOf(val) == 0;
 
-                            if(val2 != _projectService.CurrentProject.AppSetup.MeasurementAssistant)
+                            if(newState != _projectService.CurrentProject.AppSetup.MeasurementAssistant)
                             {
-                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasurementAssistant), val2);
+                                _projectService.UpdateAppSetup(nameof(ProjectAppSetup.MeasurementAssistant), newState);
                                 _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         }
