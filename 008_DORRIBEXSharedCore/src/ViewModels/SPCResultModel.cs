@@ -48,29 +48,29 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 if (ParameterName == "None")
                     return string.Empty;
 
-                float num;
+                float level;
                 if (SingleValue != null && SingleValue.AxisDescriptor != null)
-                    num = SingleValue.Value;
+                    level = SingleValue.Value;
                 else
-                    num = float.NaN;
+                    level = float.NaN;
 
                 // A spectrum takes priority over a single value; Values entries equal to
                 // float.MinValue count as no data and show as NaN.
                 if ((Spectrum == null || string.IsNullOrEmpty(this.Frequency)) && SingleValue == null)
-                    num = float.NaN;
+                    level = float.NaN;
                 else if (Spectrum != null && !string.IsNullOrEmpty(this.Frequency))
                 {
                     var index = Spectrum.AxisDescriptor.IndexFromFrequency(Frequency);
                     // Spectrum arrays start at the axis FirstValue, so the axis index is shifted
                     // by it before the array is read.
-                    num = Spectrum.Values[index - Spectrum.AxisDescriptor.FirstValue] == float.MinValue
+                    level = Spectrum.Values[index - Spectrum.AxisDescriptor.FirstValue] == float.MinValue
                         ? float.NaN
                         : Spectrum.Values[index - Spectrum.AxisDescriptor.FirstValue];
                 }
 
                 if (Unit == "None")
-                    return GeneralHelper.FormatValue(num, NumberOfDecimals);
-                return string.Format("{0}{1}", DBConverter.Convert(num, null, NumberOfDecimals, null), AddQuestionMark ? "?" : "");
+                    return GeneralHelper.FormatValue(level, NumberOfDecimals);
+                return string.Format("{0}{1}", DBConverter.Convert(level, null, NumberOfDecimals, null), AddQuestionMark ? "?" : "");
             }
         }
 
