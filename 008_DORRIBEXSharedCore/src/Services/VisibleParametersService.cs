@@ -157,8 +157,8 @@ namespace DORRIBEX.Shared.Core.Services
                 // The first group that has the setting as a long value decides. Groups where it is
                 // missing or of another type are skipped.
                 var item = configGroup.Items.FirstOrDefault(i => i.Name == ControlMeasurementMode);
-                var value1 = item?.Value;
-                if (value1 is not long value)
+                var itemValue = item?.Value;
+                if (itemValue is not long value)
                     continue;
 
                 // Only the value 1 counts as logging enabled. No matching item gives false.
