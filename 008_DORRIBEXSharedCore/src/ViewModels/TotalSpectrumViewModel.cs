@@ -1223,7 +1223,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             else
                 markerSums = MarkerCalculation.CalculateMarkerSums(new List<Measurement>() { ProjectService.CurrentProject.CurrentMeasurement });
 
-            var marker2 = markerSums?.FirstOrDefault(m => m.Name == markerName);
+            var markerSum = markerSums?.FirstOrDefault(m => m.Name == markerName);
 
             var sequenceType = GeneralHelper.GetRegexSpectrumSearchType(parameterName);
 
@@ -1233,12 +1233,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // post-processing parameters also contain CPBLN and are excluded here.
             if (parameterName.Contains("CPBLN") && !parameterName.Contains("$Percentile$"))
             {
-                var f = marker2?.RangeFunctions?.OfType<StatisticsCPBFunction>().FirstOrDefault();
+                var f = markerSum?.RangeFunctions?.OfType<StatisticsCPBFunction>().FirstOrDefault();
 
                 if (f != null)
                 {
-                    int index2 = int.Parse(parameterName.Substring(5, 1)) - 1;
-                    result = f.ResultLNSpectrum(index2);
+                    int lnIndex = int.Parse(parameterName.Substring(5, 1)) - 1;
+                    result = f.ResultLNSpectrum(lnIndex);
 
                     // When the statistics spectrum has no broadband values, one is added from the
                     // broadband statistics function. That function stores values in hundredths of
@@ -1247,7 +1247,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     if (result?.BBParameters.Count == 0)
                     {
 
-                        var vector = marker2.RangeFunctions.OfType<StatisticsFunction>().FirstOrDefault(r => !(r is StatisticsCPBFunction));
+                        var vector = markerSum.RangeFunctions.OfType<StatisticsFunction>().FirstOrDefault(r => !(r is StatisticsCPBFunction));
 
                         
                         if (vector != null)
@@ -1257,7 +1257,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             {
                                 ParameterName = vector.Name,
                                 Weighting = vector.Description.Weighting,
-                                Value = v[index2] / 100
+                                Value = v[lnIndex] / 100
                             });
                         }
 
@@ -1279,14 +1279,14 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
             else
             {
-                var f = marker2?.RangeFunctions?.FirstOrDefault(f => f.Name == parameterName && f.Description.Instrument == instrument);
+                var f = markerSum?.RangeFunctions?.FirstOrDefault(f => f.Name == parameterName && f.Description.Instrument == instrument);
                 result = f?.ResultCPBSpectrum();
             }
 
             // Broadband functions are matched by the regex from the parameter name and must have
             // exactly the pattern's length. This keeps longer names that share a prefix from
             // matching.
-            var functions = marker2?.RangeFunctions?.Where(f => Regex.IsMatch(f.Description.Name, sequenceType) && f.Description.Name.Length == sequenceType.Length).ToList();
+            var functions = markerSum?.RangeFunctions?.Where(f => Regex.IsMatch(f.Description.Name, sequenceType) && f.Description.Name.Length == sequenceType.Length).ToList();
 
             if (functions != null && functions.Count > 0 && result != null)
             {
