@@ -620,10 +620,10 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     {
                         double SumDeviation = 0.0;
                         short SumDeviationPower;
-                        short uuup;
+                        short MinDeviation;
                         short _SumDeviation;
                         short _SumDeviationRefEnd;
-                        short Deviation_Limit = -32768;
+                        short MinDeviationIndex = -32768;
 
                         short[] _Power_Dev = new short[Weight_BandCount];   // = Weight_BandCount_ - 1
 
@@ -633,25 +633,25 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                             SumDeviation = SumDeviation + _Power_Dev[i];
                         }
 
-                        uuup = 32767;
+                        MinDeviation = 32767;
 
                         for (i = 0; i < Weight_BandCount; ++i)
                         {
-                            if (_Power_Dev[i] < uuup)
+                            if (_Power_Dev[i] < MinDeviation)
                             {
-                                uuup = _Power_Dev[i];
-                                Deviation_Limit = i;
+                                MinDeviation = _Power_Dev[i];
+                                MinDeviationIndex = i;
                             }
                         }
 
-                        _SumDeviation = uuup;
+                        _SumDeviation = MinDeviation;
                         _SumDeviationRefEnd = 32767;
 
                         // The index of the minimum is skipped here, so the second-lowest deviation
                         // is found even when the minimum value appears more than once.
                         for (i = 0; i < Weight_BandCount; ++i)
                         {
-                            if (i != Deviation_Limit && _Power_Dev[i] < _SumDeviationRefEnd)
+                            if (i != MinDeviationIndex && _Power_Dev[i] < _SumDeviationRefEnd)
                                 _SumDeviationRefEnd = _Power_Dev[i];
                         }
 
@@ -659,8 +659,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         // Example: the two smallest deviations are -100 and 300. Their mean is
                         // 100, plus 200 gives 300.
                         SumDeviationPower = (short)((_SumDeviation + _SumDeviationRefEnd) / 2 + 200);
-                        uuup += 400;
-                        pSingleValue = Convert.ToInt16(System.Math.Min(System.Math.Min(Temp1, SumDeviationPower), uuup));
+                        MinDeviation += 400;
+                        pSingleValue = Convert.ToInt16(System.Math.Min(System.Math.Min(Temp1, SumDeviationPower), MinDeviation));
                         pSingleValue = RoundNEN1dB(pSingleValue);
                     } // End if
                 } // End if
