@@ -157,8 +157,8 @@ namespace DORRIBEX.Shared.Core.Models
             // The tier's outer edge less one tier gap. With the example above, tier 1 gets 80 - 10
             // = 70.
             var tickPosition = GetAxisPositionTierShift(RenderContext, axis, parallelAxes).axisShift - Plot.AxisTierDistance;  //This changes the length of ticks on each axis
-            var pass1 = Plot.PlotArea.Left;
-            var pass2 = Plot.PlotArea.Right;
+            var left = Plot.PlotArea.Left;
+            var right = Plot.PlotArea.Right;
             var top = Plot.PlotArea.Top;
             var bottom = Plot.PlotArea.Bottom;
 
@@ -169,10 +169,10 @@ namespace DORRIBEX.Shared.Core.Models
             switch (axis.Position)
             {
                 case AxisPosition.Left:
-                    x0 = pass1 - axisShift;
+                    x0 = left - axisShift;
                     break;
                 case AxisPosition.Right:
-                    x0 = pass2 + axisShift;
+                    x0 = right + axisShift;
                     break;
                 case AxisPosition.Top:
                     x0 = top - axisShift;
@@ -194,8 +194,8 @@ namespace DORRIBEX.Shared.Core.Models
                 var axmin = Math.Min(a, b);
                 var axmax = Math.Max(a, b);
 
-                var plotMin = axis.IsHorizontal() ? top : pass1;
-                var plotMax = axis.IsHorizontal() ? bottom : pass2;
+                var plotMin = axis.IsHorizontal() ? top : left;
+                var plotMax = axis.IsHorizontal() ? bottom : right;
                 axmin = Math.Max(axmin, plotMin);
                 axmax = Math.Min(axmax, plotMax);
 
