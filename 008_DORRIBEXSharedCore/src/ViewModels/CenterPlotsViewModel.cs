@@ -354,13 +354,13 @@ namespace DORRIBEX.Shared.Core.ViewModels
                             var index = int.Parse(parameter.ParameterName.Substring(5, 1)) - 1;
                             spectrum = statisticsBandFunction.ResultLNSpectrum(index);
                             // CPBLN is a StatisticsCPBFunction; add the matching statistics broadband value.
-                            var step = _marker.RangeFunctions.OfType<StatisticsFunction>().FirstOrDefault(r => !(r is StatisticsCPBFunction));
-                            if (step != null)
+                            var statisticsFunction = _marker.RangeFunctions.OfType<StatisticsFunction>().FirstOrDefault(r => !(r is StatisticsCPBFunction));
+                            if (statisticsFunction != null)
                             {
-                                var LN = step.ResultLNVector();
+                                var LN = statisticsFunction.ResultLNVector();
                                 // The broadband LN vector is divided by 100 here to give the value
                                 // shown, so 4512 becomes 45.12.
-                                spectrum.BBParameters.Add(new BroadbandValue { ParameterName = step.Name, Weighting = step.Description.Weighting, Value = LN[index]/100f, UseEngineeringUnit = UseEngineeringUnit });
+                                spectrum.BBParameters.Add(new BroadbandValue { ParameterName = statisticsFunction.Name, Weighting = statisticsFunction.Description.Weighting, Value = LN[index]/100f, UseEngineeringUnit = UseEngineeringUnit });
                             }
                         }
                     }
@@ -368,8 +368,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     if (spectrum?.BBParameters.Count == 0)
                     {
                         var sequenceType = GeneralHelper.GetRegexSpectrumSearchType(parameter.ParameterName);
-                        var measurements = _marker.RangeFunctions.Where(s => !s.Name.Contains("CPB") && Regex.IsMatch(s.Name, sequenceType) && s.Name.Length == sequenceType.Length).ToList();
-                        foreach (var mess in measurements) spectrum.BBParameters.Add(new BroadbandValue { ParameterName = mess.Name, Weighting = mess.Description.Weighting, Value = mess.Result(), UseEngineeringUnit = UseEngineeringUnit });
+                        var broadbandFunctions = _marker.RangeFunctions.Where(s => !s.Name.Contains("CPB") && Regex.IsMatch(s.Name, sequenceType) && s.Name.Length == sequenceType.Length).ToList();
+                        foreach (var function in broadbandFunctions) spectrum.BBParameters.Add(new BroadbandValue { ParameterName = function.Name, Weighting = function.Description.Weighting, Value = function.Result(), UseEngineeringUnit = UseEngineeringUnit });
                     }
                 }
                 // Bands are adjusted per instrument on every path, so all callers receive spectra
