@@ -737,8 +737,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     var cic4000=total.FirstOrDefault(c => c.Key.Name.Contains("CIC4000Hz")).Value;
                     // The escaped "\\t" in the localized text becomes a real tab before
                     // formatting. The text is expected to hold placeholders {0} to {3}.
-                    var lkr = TextProvider.GetText($"", $"", $"CICInformationText").Replace("\\\\t", "\t");
-                    string message = string.Format(lkr, cICStatusValueConverter.Convert(cicStatusValue, null, null, null), cic125, cic1000,cic4000);
+                    var informationText = TextProvider.GetText($"", $"", $"CICInformationText").Replace("\\\\t", "\t");
+                    string message = string.Format(informationText, cICStatusValueConverter.Convert(cicStatusValue, null, null, null), cic125, cic1000,cic4000);
 
                     await CICUserResponseDialog(message).ConfigureAwait(false);
                 }
