@@ -887,8 +887,8 @@ namespace DORRIBEX.Shared.Core.Models
                 // gets an empty suffix.
                 if (mm.TopNodePath.Count(c => c == '$') == 3)
                 {
-                    string path2 = mm.TopNodePath.Last().ToString();
-                    measFolders.Add($"{mm.MeasurementNumber},{mm.CreationTime:o},{path2}");
+                    string suffix = mm.TopNodePath.Last().ToString();
+                    measFolders.Add($"{mm.MeasurementNumber},{mm.CreationTime:o},{suffix}");
                 }
                 else
                     measFolders.Add($"{mm.MeasurementNumber},{mm.CreationTime:o},");
