@@ -55,8 +55,8 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
                 this.Radius * 2 + (tol * 2),
                 this.Radius * 2 + (tol * 2));
 
-            var rok = r.Contains(args.Point);
-            if (rok)
+            var isHit = r.Contains(args.Point);
+            if (isHit)
                 return new HitTestResult(this, screenPoint, null, this.X);
 
             return null;
