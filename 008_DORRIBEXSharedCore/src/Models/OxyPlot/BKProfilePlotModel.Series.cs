@@ -135,35 +135,35 @@ public partial class BKProfilePlotModel : BKPlotModel
 
             lock (SyncRoot)
             {
-                foreach (var s2 in DataSeries)
+                foreach (var series in DataSeries)
                 {
-                    var tsa = (s2.Tag as string).Split('_');
+                    var tagParts = (series.Tag as string).Split('_');
                     // A tag of three underscore-separated parts takes the middle part as the
                     // parameter name; any other count takes the last part.
-                    var tsa2 = tsa.Length == 3? tsa[tsa.Length - 2] : tsa[tsa.Length - 1];
+                    var parameterName = tagParts.Length == 3? tagParts[tagParts.Length - 2] : tagParts[tagParts.Length - 1];
                     // A parameter name ending in an eight-character time span followed by one more
                     // character, e.g. "...00:05:00)", marks a post-processed series with no
                     // min/max band.
-                    var isTs = tsa2.Length > 10 &&
-                               TimeSpan.TryParse(tsa2.Substring(tsa2.Length - 9, 8), out _);
+                    var isTs = parameterName.Length > 10 &&
+                               TimeSpan.TryParse(parameterName.Substring(parameterName.Length - 9, 8), out _);
 
                     // Stroke is 0 only when bands are on and the series has a min/max band;
                     // Difference, Moving, time-suffixed, Crestfactor and weather series other than
                     // WindSpeed keep a visible line. Tags containing "Z" get width 2, others 1.
-                    s2.StrokeThickness = value && !((s2.Tag as string)?.Contains("Difference") == true ||
-                                                    (s2.Tag as string)?.Contains("Moving") == true ||
+                    series.StrokeThickness = value && !((series.Tag as string)?.Contains("Difference") == true ||
+                                                    (series.Tag as string)?.Contains("Moving") == true ||
                                                     isTs ||
-                                                    tsa2.Contains("Crestfactor") ||
-                                                    (s2.YAxis is WeatherAxis && !tsa2.Contains("WindSpeed")))
+                                                    parameterName.Contains("Crestfactor") ||
+                                                    (series.YAxis is WeatherAxis && !parameterName.Contains("WindSpeed")))
                         ? 0
-                        : (s2.Tag as string)?.Contains("Z") == true ? 2 : 1;
+                        : (series.Tag as string)?.Contains("Z") == true ? 2 : 1;
                 }
 
-                foreach (var s2 in Series.OfType<AreaSeries>())
+                foreach (var areaSeries in Series.OfType<AreaSeries>())
                 {
                     // A band is visible only when bands are enabled and its own line series is
                     // visible; GetSeries must find that series for every band tag.
-                    s2.IsVisible = value && GetSeries((s2.Tag as string).Replace(CompressedAreaString, "")).IsVisible;
+                    areaSeries.IsVisible = value && GetSeries((areaSeries.Tag as string).Replace(CompressedAreaString, "")).IsVisible;
                 }
             }
 
