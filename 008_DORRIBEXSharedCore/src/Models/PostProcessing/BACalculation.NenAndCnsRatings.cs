@@ -99,11 +99,11 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     // Worked example: deviations of -300, -100 and 500 give a mean of 33, a second
                     // candidate of (-300 + -100)/2 + 200 = 0, and a third of -300 + 400 = 100. The
                     // single value is 0.
-                    Rsn_N        = BACalculation.RoundTodB100(((double)SumDiff) / nBands);
+                    Rsn_N        = BACalculation.RoundTodB100(SumDiff / nBands);
                     next_min_Dev = (short)((min_Dev + next_min_Dev) / 2 + 200);
                     min_Dev     = (short)((double)min_Dev + 400);
 
-                    pSingleValue = (short)Math.Min(Math.Min(Rsn_N, next_min_Dev), min_Dev);
+                    pSingleValue = Math.Min(Math.Min(Rsn_N, next_min_Dev), min_Dev);
                     pSingleValueExact = (double)Math.Min(Math.Min(Rsn_N, next_min_Dev), min_Dev);
                     if (DoRoundResult != 0)
                         pSingleValue = RoundNEN1dB(pSingleValue);
@@ -360,7 +360,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     pRef_Curve[i] = (short)(pWeightCurve[i] + add);
                 pRef_Curve_Start_BandIndex=Weight_Start_BandIndex;
                 pRef_Curve_Stop_BandIndex=Weight_Stop_BandIndex;
-		        pOffset_From_Fixed_Refcurve=(short)(add);
+		        pOffset_From_Fixed_Refcurve=add;
 
             }
 
@@ -698,7 +698,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     TMP=0;
                     do
                     {
-                        sumUnfDev = (short)TMP;
+                        sumUnfDev = TMP;
                         TMP=0;
                         Max_Deviation+=(short)ReferenceCurveIncrement;
                         for (i=0; i<nBands; ++i)
@@ -713,7 +713,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     // that still met the limit. pMaxUnfDev is then the gap at the band that was
                     // worst at the start, measured against that shift.
                     Max_Deviation-=(short)ReferenceCurveIncrement;
-		            pMaxUnfDev = (short)(pRes_Curve[MinIndex+resp_weight_offset] - ((short)pWeightCurve[MinIndex] + Max_Deviation));
+		            pMaxUnfDev = (short)(pRes_Curve[MinIndex+resp_weight_offset] - (pWeightCurve[MinIndex] + Max_Deviation));
                     pMaxUnfDev_BandIndex=(short)(MinIndex+Weight_Start_BandIndex);
 
                     if (Apply8dBRule)
@@ -730,7 +730,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 			            for (i=0; i<nBands; ++i)
 			            {
                             add = (short)(pRes_Curve[i+resp_weight_offset] - (pWeightCurve[i] + Max_Deviation));
-                            sumUnfDev += (short)Math.Min((short)0, add);
+                            sumUnfDev += Math.Min((short)0, add);
 			            }
                     }
 
@@ -742,7 +742,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     // The single value is the shifted reference curve read at 500 Hz, so
                     // Weight_500Hz_BandIndex must lie between Weight_Start_BandIndex and
                     // Weight_Stop_BandIndex.
-                    pSingleValue = (short)pRef_Curve[Weight_500Hz_BandIndex - Weight_Start_BandIndex];
+                    pSingleValue = pRef_Curve[Weight_500Hz_BandIndex - Weight_Start_BandIndex];
                     pOffset_From_Fixed_Refcurve = Max_Deviation;
                 }
             }
