@@ -103,7 +103,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 ParameterName = parts[1];
                 PostProcessingParameterType = PostProcessingTypes.Percentile;
                 // The key holds the percentile times 100, for example "9500" becomes 95.0.
-                Percentile = (int)(int.Parse(parts[3])) / 100.0;
+                Percentile = int.Parse(parts[3]) / 100.0;
             }
 
             // Lden
@@ -117,8 +117,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 LdenDayStart = int.Parse(parts[3]);
                 LdenEveningStart = int.Parse(parts[4]);
                 LdenNightStart = int.Parse(parts[5]);
-                LdenEveningPenalty = (int)(int.Parse(parts[6])) / 10f;
-                LdenNightPenalty = (int)(int.Parse(parts[7])) / 10f;
+                LdenEveningPenalty = int.Parse(parts[6]) / 10f;
+                LdenNightPenalty = int.Parse(parts[7]) / 10f;
                 // UpdateName rewrites ParameterName and ParameterInternalName, so the names parsed
                 // above do not survive for Lden and Ldn.
                 UpdateName();
@@ -133,8 +133,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 LdenDayStart = int.Parse(parts[3]);
                 LdenEveningStart = int.Parse(parts[4]);
                 LdenNightStart = int.Parse(parts[5]);
-                LdenEveningPenalty = (int)(int.Parse(parts[6])) / 10f;
-                LdenNightPenalty = (int)(int.Parse(parts[7])) / 10f;
+                LdenEveningPenalty = int.Parse(parts[6]) / 10f;
+                LdenNightPenalty = int.Parse(parts[7]) / 10f;
                 UpdateName();
             }
         }
