@@ -239,7 +239,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     for (int frequency = 0; frequency < noSpectralLines; frequency++)
                     {
                         averagePerSourceExact[sourceNumber][frequency] =
-                            (double)BACalculation.Log10(spectrumDose01dB[sourceNumber][frequency] / doseCount[sourceNumber]);
+                            BACalculation.Log10(spectrumDose01dB[sourceNumber][frequency] / doseCount[sourceNumber]);
                         averagePerSource[sourceNumber][frequency] = BACalculation.RoundTodB100(averagePerSourceExact[sourceNumber][frequency]);
                         SetAverageStatus(statusAnd[sourceNumber][frequency], statusOr[sourceNumber][frequency], out statusPerSource[sourceNumber][frequency]);
                         standardDeviationPerSource[sourceNumber][frequency]
@@ -292,7 +292,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     for (int frequency = 0; frequency < noSpectralLines; frequency++)
                     {
                         averagePerSourceExact[sourceNumber][frequency] =
-                            (double)BACalculation.Log10(spectrumDose[sourceNumber][frequency] / doseCount[sourceNumber]);
+                            BACalculation.Log10(spectrumDose[sourceNumber][frequency] / doseCount[sourceNumber]);
                         averagePerSource[sourceNumber][frequency] = BACalculation.RoundTodB100(averagePerSourceExact[sourceNumber][frequency]);
                         SetAverageStatus(statusAnd[sourceNumber][frequency], statusOr[sourceNumber][frequency], out statusPerSource[sourceNumber][frequency]);
                         standardDeviationPerSource[sourceNumber][frequency]
