@@ -153,7 +153,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             {
                 for (int j = 0; j < noSpectralLines; j++)
                 {
-                    if (rtSpectrumSumCount[paramNumber][j] != (int)0)
+                    if (rtSpectrumSumCount[paramNumber][j] != 0)
                         averageExact[paramNumber][j]
                                 = (double)rtSpectrumSum[paramNumber][j] / (double)rtSpectrumSumCount[paramNumber][j];
                     else
@@ -280,14 +280,14 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     // If B − A is not positive the intercept is set to −1.
                     yInterception[i] = (C * B - D * A) / (B - A);
                 }
-                else yInterception[i] = (float)(-1f);
+                else yInterception[i] = -1f;
                 firstFrequencyIndextmp++;
                 dataIndex += rowLength;
 
             }
             // The delay of this first curve becomes the reference that later curves are aligned
             // against.
-            reverberation.CalculateDelay((BandwidthCpb)bandwidth, firstFrequencyIndex, samplingInterval, levelB, yInterception,
+            reverberation.CalculateDelay(bandwidth, firstFrequencyIndex, samplingInterval, levelB, yInterception,
                 t20, out delayB);
             hasDataEnsemble = true;
         }
@@ -331,12 +331,12 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     yInterception[i] = (C * B - D * A) / (B - A);
 
                 }
-                else yInterception[i] = (float)(-1f);
+                else yInterception[i] = -1f;
                 firstFrequencyIndextmp++;
                 dataIndex += rowLength;
 
             }
-            reverberation.CalculateDelay((BandwidthCpb)bandwidth, firstFrequencyIndex, samplingInterval, levelA, yInterception,
+            reverberation.CalculateDelay(bandwidth, firstFrequencyIndex, samplingInterval, levelA, yInterception,
                 t20, out delayA);
 
             // When the stored average starts later than the new curve, the detection index in the
@@ -351,7 +351,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             // The updated count and length are written back into the header so the averaged curve
             // stays self-describing.
             decayB[2] = (short)noEnsembleAveragesB;
-            decayB[6] = (short)decayLengthB;
+            decayB[6] = decayLengthB;
             decayB[7] -= (short)deltaDetection;
         }
 
@@ -386,7 +386,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             short firstFrequencyIndextmp = firstFrequencyIndex;
             int dataIndex = headerLength;
             int regressionIndex = 0;
-            int rowLength = (decayB.Length - (int)headerLength) / noSpectralLines;
+            int rowLength = (decayB.Length - headerLength) / noSpectralLines;
 
             roomAverage = new short[noParamNames][];
             roomAverageExact = new double[noParamNames][];
