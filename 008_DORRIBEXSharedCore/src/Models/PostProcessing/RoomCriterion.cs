@@ -97,7 +97,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 				Double tempMean1 = 0.0, tempMean2 = 0.0, tempMean3 = 0.0;
 
 				Int16[] octaveLcceq_0_01 = new Int16[currBandSelection];
-				GetUnWeightedAndOctaveLZeqData((Int16[])leqInputForNoiseCalculation,
+				GetUnWeightedAndOctaveLZeqData(leqInputForNoiseCalculation,
 					extendedLowFreqquency,
 					bandwidth,
 					frequencyWeight,
