@@ -360,7 +360,7 @@ namespace DORRIBEX.Shared.Core.Services
 
                 var noSamples = CalculateNoSamples(FFTService.DefaultSampleRate);
                 if (FFTAverage == FFTAverages.Linear)
-                    noSamples = (int)(streamPacket.LoggingInterval * FFTService.DefaultSampleRate);
+                    noSamples = streamPacket.LoggingInterval * FFTService.DefaultSampleRate;
                 if (_rawData.Count >= noSamples)
                 {
                     var resultbuffer = _rawData.ToArray();
