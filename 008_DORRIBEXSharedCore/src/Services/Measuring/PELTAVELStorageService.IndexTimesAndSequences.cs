@@ -207,7 +207,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
             {
                 if (map.StartTime + deviation.Value.TimeSpan <= time)
                 {
-                    previousStartTimeDeviation = (Deviation<BKTimeSpan>)deviation;
+                    previousStartTimeDeviation = deviation;
                     continue;
                 }
 
@@ -218,7 +218,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
                 {
                     if (roundUp)
                     {
-                        previousStartTimeDeviation = (Deviation<BKTimeSpan>)deviation;
+                        previousStartTimeDeviation = deviation;
                         time = map.StartTime.Add(deviation.Value.TimeSpan);
                     }
                     else
