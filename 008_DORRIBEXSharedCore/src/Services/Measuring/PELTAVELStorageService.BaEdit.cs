@@ -71,7 +71,7 @@ public partial class PELTAVELStorageService
                             copy.AcousticalWeighting = stored.Template.AcousticalWeighting;
                         }
                         else
-                            (copy.DataAxis.CpbFirstBand, copy.DataAxis.CpbNumberFractions, copy.DataAxis.Length) = ((int)stored.Axis.FirstValue, (int)stored.Axis.Delta, stored.Values.Length);
+                            (copy.DataAxis.CpbFirstBand, copy.DataAxis.CpbNumberFractions, copy.DataAxis.Length) = (stored.Axis.FirstValue, stored.Axis.Delta, stored.Values.Length);
                         foreach (var item in stored.Domaindata)
                             copy.Domaindata.Set(new MetadataItem<string>(item.Key, item.Value));
                         copies.Add(copy);
@@ -172,7 +172,7 @@ public partial class PELTAVELStorageService
                 float[] originals = OriginalsOf(stored);
                 long[] status = StatusOf(stored);
                 // The bands are matched by frequency: the result may start at another band than the stored sequence.
-                int shift = (stored.Template?.DataAxis.CpbFirstBand ?? (int)stored.Axis.FirstValue) - (int)result.AxisDescriptor.FirstValue;
+                int shift = (stored.Template?.DataAxis.CpbFirstBand ?? stored.Axis.FirstValue) - result.AxisDescriptor.FirstValue;
                 for (int i = Math.Max(0, -shift); i < stored.Values.Length && i + shift < result.Values.Length; i++)
                 {
                     if (!float.IsNaN(originals[i]))
