@@ -32,7 +32,7 @@ namespace DORRIBEX.Shared.Core.Models
         /// number of bands).
         /// </summary>
         public DataAxisConfiguration(AxisDescriptor axisDescriptor)
-            : this((int)axisDescriptor.FirstValue, (int)axisDescriptor.Delta, (int)axisDescriptor.NoOfBands)
+            : this(axisDescriptor.FirstValue, axisDescriptor.Delta, axisDescriptor.NoOfBands)
         {
             AxisDescriptor = axisDescriptor;
         }
