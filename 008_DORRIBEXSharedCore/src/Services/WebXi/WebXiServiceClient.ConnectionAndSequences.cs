@@ -170,7 +170,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                     // is published only when one is present, missing values being sent as -1.
                     var status = await ReadStatusAsync(token, true).ConfigureAwait(false);
                     if (status?.MeasurementCount != null)
-                        DorribexStatusMessage.PublishDORRIBEXStatus(this, (long)status.MeasurementCount.Value, -1, status.ElapsedTime?.Value ?? -1, status.StartTime?.Value ?? -1, status.LatchedOverload?.Value ?? -1);
+                        DorribexStatusMessage.PublishDORRIBEXStatus(this, status.MeasurementCount.Value, -1, status.ElapsedTime?.Value ?? -1, status.StartTime?.Value ?? -1, status.LatchedOverload?.Value ?? -1);
 
                     await IntializeDeviceTimeAsync(token).ConfigureAwait(false);
 
