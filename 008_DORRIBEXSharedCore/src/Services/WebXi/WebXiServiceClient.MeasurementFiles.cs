@@ -226,7 +226,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
                 // Paths with exactly three '$' end in a digit that names the setup mode. Digit 6
                 // keeps the meter's current mode, any other digit is cast straight to SetupMode,
                 // and a non-digit last character selects SelfTest. Every other path means SLM.
-                setupMode = int.TryParse(measurementPath.Last().ToString(), out int mode) ? mode == 6 ? (SetupMode)DORRIBEXDeviceInformation.SetupMode : (SetupMode)mode : SetupMode.SelfTest;
+                setupMode = int.TryParse(measurementPath.Last().ToString(), out int mode) ? mode == 6 ? DORRIBEXDeviceInformation.SetupMode : (SetupMode)mode : SetupMode.SelfTest;
             }
             else
             {
