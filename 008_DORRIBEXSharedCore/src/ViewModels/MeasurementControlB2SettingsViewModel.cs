@@ -111,7 +111,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                              .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                              {
                                  Strings = value.Values,
-                                 SelectedString = value.Value as string,
+                                 SelectedString = value.Value,
                                  Title = value.Name,
                                  Description = value.Description
                              })
@@ -232,7 +232,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                            .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                            {
                                Strings = value.Values,
-                               SelectedString = value.Value as string,
+                               SelectedString = value.Value,
                                Title = value.Name,
                                Description = value.Description
                            })
@@ -284,7 +284,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                            .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                            {
                                Strings = value.Values,
-                               SelectedString = value.Value as string,
+                               SelectedString = value.Value,
                                Title = value.Name,
                                Description = value.Description
                            })
@@ -348,7 +348,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                           .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                           {
                               Strings = value.Values,
-                              SelectedString = value.Value as string,
+                              SelectedString = value.Value,
                               Title = value.Name,
                               Description = value.Description
                           })
