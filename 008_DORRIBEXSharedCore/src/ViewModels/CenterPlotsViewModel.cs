@@ -939,7 +939,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                 // Cursor frequency still in range
                 else
                 {
-                    parameter.Frequency = (string)$"{spectrum.Frequencies[index]} Hz";
+                    parameter.Frequency = $"{spectrum.Frequencies[index]} Hz";
                     SetValue((float)spectrum.Magnitude[index]);
                     // Selecting the nearest tone row keeps the tone table highlight following the
                     // FFT cursor while tone analysis is on.
