@@ -1506,7 +1506,7 @@ public class LiveProfileViewModel : BaseProfileViewModel
                     var index = int.Parse(parameter.ParameterName.Substring(2, 1)) - 1;
                     // Statistic results are divided by 100 for display. For example, 4520 becomes
                     // 45.2.
-                    parameter.Value = (float) result[index] / 100;
+                    parameter.Value = result[index] / 100;
                 }
             }
             else if (parameter.ParameterName.StartsWith("StdDev"))
