@@ -257,7 +257,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
                     RatingOverviewViewmodelHelper.SetSpectrum(SpectrumPlotModel, tmpResultCropped, axisDescriptor,
                         false, false);
-                    RatingOverviewViewmodelHelper.AddSpectrum((BckResultSpectrumPlotModel)SpectrumPlotModel, tmpArithmeticCropped, "spectrum", SpectrumType.Column,
+                    RatingOverviewViewmodelHelper.AddSpectrum(SpectrumPlotModel, tmpArithmeticCropped, "spectrum", SpectrumType.Column,
                         true);
                     SpectrumPlotModel.RemoveAllStatusCircles();
                     SpectrumPlotModel.InvalidatePlot(true);
