@@ -128,7 +128,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
 			    // Returns 0 when there is no status array or no frequency; otherwise the status
 			    // flags are read at the same shifted index as the value.
 			    if (SingleValue != null)
-				    return (long) SingleValue.Status;
+				    return SingleValue.Status;
 
 			    if (Spectrum?.Status == null || string.IsNullOrEmpty(Frequency) ||
 				    Spectrum.AxisDescriptor == null)
