@@ -322,7 +322,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			// Keep reference to all projects made when disconnected and not uploaded
 			_projectsNotUploaded.Add(annotation);
 			SaveAndLoad.SaveAnnotationMetadata(annotation, null);
-			var envAnnotationInfo = new EnvAnnotationInfo
+			return new EnvAnnotationInfo
 			{
 				FilePathOnDisk = annotation.Value,
 				AnnotationMetaDataFilePath = annotation.AnnotationMetaDataFilePath,
@@ -332,7 +332,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				DestinationPathKnown = true,
 				UploadType = UploadDestination.Known
 			};
-			return envAnnotationInfo;
 		}
 
 		/// <summary>
@@ -409,7 +408,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			_projectsNotUploaded.Add(annotation);
 
 			SaveAndLoad.SaveAnnotationMetadata(annotation, null);
-			var envAnnotationInfo = new EnvAnnotationInfo
+			return new EnvAnnotationInfo
 			{
 				FilePathOnDisk = annotation.Value,
 				AnnotationMetaDataFilePath = annotation.AnnotationMetaDataFilePath,
@@ -419,7 +418,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				DestinationPathKnown = true,
 				UploadType = UploadDestination.Known
 			};
-			return envAnnotationInfo;
 		}
 
 		private void UpdateProjectList(ProjectChange change, IProject project, List<SettingsParameter> projectList)
@@ -735,7 +733,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			// Keep reference to all projects made when disconnected and not uploaded
 			_projectsNotUploaded.Add(annotation);
 			SaveAndLoad.SaveAnnotationMetadata(annotation, null);
-			var envAnnotationInfo = new EnvAnnotationInfo
+			return new EnvAnnotationInfo
 			{
 				FilePathOnDisk = annotation.Value,
 				AnnotationMetaDataFilePath = annotation.AnnotationMetaDataFilePath,
@@ -745,7 +743,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				DestinationPathKnown = true,
 				UploadType = UploadDestination.Known
 			};
-			return envAnnotationInfo;
 		}
 
 		public void UploadCalculations(IProject proj)
@@ -831,7 +828,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			// Keep reference to all projects made when disconnected and not uploaded
 			_projectsNotUploaded.Add(annotation);
 			SaveAndLoad.SaveAnnotationMetadata(annotation, null);
-			var envAnnotationInfo = new EnvAnnotationInfo
+			return new EnvAnnotationInfo
 			{
 				FilePathOnDisk = annotation.Value,
 				AnnotationMetaDataFilePath = annotation.AnnotationMetaDataFilePath,
@@ -841,7 +838,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				DestinationPathKnown = true,
 				UploadType = UploadDestination.Known
 			};
-			return envAnnotationInfo;
 		}
 
 		public void UploadSetupTemplatelist(IProject proj, ICollection<ImportMetadata> templatelistItems)
@@ -911,7 +907,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			// Keep reference to all projects made when disconnected and not uploaded
 			_projectsNotUploaded.Add(annotation);
 			SaveAndLoad.SaveAnnotationMetadata(annotation, null);
-			var envAnnotationInfo = new EnvAnnotationInfo
+			return new EnvAnnotationInfo
 			{
 				FilePathOnDisk = annotation.Value,
 				AnnotationMetaDataFilePath = annotation.AnnotationMetaDataFilePath,
@@ -921,7 +917,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				DestinationPathKnown = true,
 				UploadType = UploadDestination.Known
 			};
-			return envAnnotationInfo;
 		}
 
 		public async Task UploadProjectImageAsync(IProject proj, string image)
@@ -995,7 +990,7 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 			// Keep reference to all projects made when disconnected and not uploaded
 			_projectsNotUploaded.Add(annotation);
 			SaveAndLoad.SaveAnnotationMetadata(annotation, null);
-			var envAnnotationInfo = new EnvAnnotationInfo
+			return new EnvAnnotationInfo
 			{
 				FilePathOnDisk = annotation.Value,
 				AnnotationMetaDataFilePath = annotation.AnnotationMetaDataFilePath,
@@ -1005,7 +1000,6 @@ namespace DORRIBEX.Shared.Core.Ba.Services
 				DestinationPathKnown = true,
 				UploadType = UploadDestination.Known
 			};
-			return envAnnotationInfo;
 		}
 
 		/// <summary>
