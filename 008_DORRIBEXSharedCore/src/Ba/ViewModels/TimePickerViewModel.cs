@@ -89,8 +89,7 @@ public class TimePickerViewModel : BaseViewModel<TimePickerViewModelPrepareData>
     {
         get
         {
-            string suffix = _textProvider.GetText(string.Empty, string.Empty, UnitToDisplay.ToString());
-            return suffix;
+            return _textProvider.GetText(string.Empty, string.Empty, UnitToDisplay.ToString());
         }
     }
 
