@@ -13,8 +13,7 @@ public static class FrequencyConverter
     public static string GetFrequency(int index, int firstValue, int delta)
     {
         var freq = AxisDescriptor.FrequencyFromDescriptors(index, firstValue, delta);
-        var retVal = ConvertToDouble(freq.Replace("Hz", "")).ToString(CultureInfo.InvariantCulture);
-        return retVal;
+        return ConvertToDouble(freq.Replace("Hz", "")).ToString(CultureInfo.InvariantCulture);
     }
 
     /// <summary>
