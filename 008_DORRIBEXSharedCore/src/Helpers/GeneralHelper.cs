@@ -148,8 +148,7 @@ namespace DORRIBEX.Shared.Core.Helpers
         /// </summary>
         public static float TodB100Float(this short self)
         {
-            var db100F = self / dB100Divisor;
-            return db100F;
+            return self / dB100Divisor;
         }
 
         /// <summary>
