@@ -339,8 +339,7 @@ public partial class GenerateDownSampledRecordings
 				  p.PersistedName.Contains(ConfigurationConstants.Lden) ||
 				  p.PersistedName.Contains(ConfigurationConstants.Ldn)) &&
 				 domainDataPostProcessingParameters.All(d => p.PersistedName != d)));
-		var result = !(any1 || any2);
-		return result;
+		return !(any1 || any2);
 	}
 
 	private void SetupStatistics(Measurement measurement)
