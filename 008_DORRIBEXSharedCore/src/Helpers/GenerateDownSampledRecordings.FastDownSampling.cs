@@ -228,8 +228,7 @@ public partial class GenerateDownSampledRecordings
     /// </summary>
     private RangeFunction GetFastFunction(Table targetTable, string sequenceName, List<RangeFunction> functions)
     {
-        var curFunction = functions.FirstOrDefault(f => f.Name == sequenceName.Replace("_upper", "").Replace("_lower", ""));
-        return curFunction;
+        return functions.FirstOrDefault(f => f.Name == sequenceName.Replace("_upper", "").Replace("_lower", ""));
     }
 
     /// <summary>
