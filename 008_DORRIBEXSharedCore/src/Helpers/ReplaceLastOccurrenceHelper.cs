@@ -12,8 +12,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             if (place == -1)
                 return source;
 
-            var result = source.Remove(place, find.Length).Insert(place, replace);
-            return result;
+            return source.Remove(place, find.Length).Insert(place, replace);
         }
     }
 }
