@@ -168,7 +168,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 			        spectrum.AxisDescriptor.Delta,
 			        count);
 
-		        var retVal = new CPBSpectrum
+		        return new CPBSpectrum
 		        {
 			        Values = values,
 			        Status = status,
@@ -177,7 +177,6 @@ namespace DORRIBEX.Shared.Core.Helpers
 			        BBParameters = spectrum.BBParameters,
 					LocalName = spectrum.LocalName
 				};
-		        return retVal;
 	        }
 	        catch (Exception e)
 	        {
