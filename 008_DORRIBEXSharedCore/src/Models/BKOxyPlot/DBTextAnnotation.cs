@@ -151,8 +151,7 @@ namespace DORRIBEX.Shared.Core.Models.BKOxyPlot
 
             if (ScreenPointHelper.IsPointInPolygon(args.Point, ActualBounds))
             {
-                var r = new HitTestResult(this, args.Point);
-                return r;
+                return new HitTestResult(this, args.Point);
             }
 
             return null;
