@@ -59,8 +59,7 @@ namespace DORRIBEX.Shared.Core.Models
 			get
 			{
 				string[] addressParts = { Street, City, State, Country };
-				bool result = addressParts.All(part => !string.IsNullOrEmpty(part));
-				return result;
+				return addressParts.All(part => !string.IsNullOrEmpty(part));
 			}
 		}
 
