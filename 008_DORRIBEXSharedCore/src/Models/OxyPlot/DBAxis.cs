@@ -361,8 +361,7 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
 
         protected override string FormatValueOverride(double x)
         {
-            var myValue = Conversion.ConvertToString(x, $"f{_nDecimals}", true, true, true);
-            return myValue;
+            return Conversion.ConvertToString(x, $"f{_nDecimals}", true, true, true);
         }
     }
 }
