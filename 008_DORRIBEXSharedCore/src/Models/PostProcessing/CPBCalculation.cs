@@ -37,8 +37,7 @@ public class CPBCalculation {
 			startInd3 = thirdOctIndex + 2;
 		else if (remainder == decimal.One)
 			startInd3 = thirdOctIndex + 1;
-		int oct = (int)((startInd3 + 1) / bandFactor);
-		return oct;
+		return (int)((startInd3 + 1) / bandFactor);
 	}
 
 	/// <summary>
@@ -460,9 +459,8 @@ public class CPBCalculation {
         {
             baseNumber = 2;
         }
-        double bandwidth = ExactMidbandFrequency(bandIndex, bandwidthDesignator, isBaseTwo) *
+        return ExactMidbandFrequency(bandIndex, bandwidthDesignator, isBaseTwo) *
             (Math.Pow(baseNumber, 1.0 / (2 * bandwidthDesignator)) - Math.Pow(baseNumber, -1.0 / (2 * bandwidthDesignator)));
-        return bandwidth;
     }
 
     /// <summary>
