@@ -26,13 +26,12 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             get
             {
                 IMvxTextProvider textProviderService = Mvx.IoCProvider.Resolve<IMvxTextProvider>();
-                var list = new List<string>
+                return new List<string>
                 {
                     textProviderService.GetText("", "", SuppTask.Airborne.ToString()),
                     textProviderService.GetText("", "", SuppTask.Impact.ToString()),
                     textProviderService.GetText("", "", SuppTask.Facade.ToString())
                 };
-                return list;
             }
         }
 
@@ -45,7 +44,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             get
             {
                 IMvxTextProvider textProviderService = Mvx.IoCProvider.Resolve<IMvxTextProvider>();
-                var list = new MvxObservableCollection<KeyValuePair<string, SuppStd>>(new List<KeyValuePair<string, SuppStd>>
+                return new MvxObservableCollection<KeyValuePair<string, SuppStd>>(new List<KeyValuePair<string, SuppStd>>
                 {
                     new KeyValuePair<string, SuppStd>(textProviderService.GetText("", "", "ISO16283"), SuppStd.ISO16283),
                     new KeyValuePair<string, SuppStd>(textProviderService.GetText("", "", "ISO10140"), SuppStd.ISO10140),
@@ -66,7 +65,6 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     new KeyValuePair<string, SuppStd>(textProviderService.GetText("", "", "CTE"), SuppStd.CTE),
                     new KeyValuePair<string, SuppStd>(textProviderService.GetText("", "", "CTEISO16283"), SuppStd.CTEISO16283)
                 });
-                return list;
             }
         }
 
