@@ -110,8 +110,7 @@ namespace DORRIBEX.Shared.Core.Services
             // All files are read at once; one failed read faults the whole WhenAll.
             var tasks = paths.Select(async p => await LoadFileAndDeserialize(p));
 
-            var annotations = await Task.WhenAll(tasks).ConfigureAwait(false);
-            return annotations;
+            return await Task.WhenAll(tasks).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -135,8 +134,7 @@ namespace DORRIBEX.Shared.Core.Services
                         let fileName = Path.GetFileNameWithoutExtension(p)
                         where annotationNames.Contains(fileName) && AllExtensions.Any(p.EndsWith) == false && !p.EndsWith(GetExtensionFromType(AnnotationType.Markers))
                         select LoadFileAndDeserialize(p);
-            var annotations = await Task.WhenAll(tasks).ConfigureAwait(false);
-            return annotations;
+            return await Task.WhenAll(tasks).ConfigureAwait(false);
         }
 
         /// <summary>
