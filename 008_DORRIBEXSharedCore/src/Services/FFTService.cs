@@ -981,8 +981,7 @@ namespace DORRIBEX.Shared.Core.Services
             // linear step of one 24-bit count.
             var peakpascal = 15.6263 / Math.Sqrt(2);
             var peak = GeneralHelper.TodB(peakpascal / calibrationSensitivity, 2e-5, false);
-            var LinearCoefficient = Math.Sqrt(2) * GeneralHelper.FromdB(peak, 2e-5, false) / (Math.Pow(2, 23) - 1);
-            return LinearCoefficient;
+            return Math.Sqrt(2) * GeneralHelper.FromdB(peak, 2e-5, false) / (Math.Pow(2, 23) - 1);
         }
 
         private FFTSpectrum ReadAllData(TimeSpan offset)
