@@ -206,8 +206,7 @@ namespace DORRIBEX.Shared.Core.Services
                 using (TextReader reader = new StreamReader(fileStream, Encoding.UTF8))
                 {
                     XmlSerializer xmlSerializer = new XmlSerializer(typeof(T));
-                    T loadedObj = (T)xmlSerializer.Deserialize(reader);
-                    return loadedObj;
+                    return (T)xmlSerializer.Deserialize(reader);
                 }
             }
             return default(T);
@@ -383,17 +382,15 @@ namespace DORRIBEX.Shared.Core.Services
         {
             // The casts assume the Shared* enums share their numeric values with the System.IO
             // enums.
-            var stream = new FileStream(path, (FileMode)fileMode,
+            return new FileStream(path, (FileMode)fileMode,
                     (FileAccess)fileAccess, (FileShare)fileShare);
-            return stream;
         }
 
         public Stream GetStream(string path, SharedFileMode fileMode, SharedFileAccess fileAccess,
             SharedFileShare fileShare, int bufferSize, bool useAsync)
         {
-            var stream = new FileStream(path, (FileMode)fileMode,
+            return new FileStream(path, (FileMode)fileMode,
                     (FileAccess)fileAccess, (FileShare)fileShare, bufferSize, useAsync);
-            return stream;
         }
 
         public char GetDirectorySeparatorChar()
@@ -877,8 +874,7 @@ namespace DORRIBEX.Shared.Core.Services
             // empty list.
             if (!FileExists(graphDataPath)) return null;
 
-            var graphSettings = LoadXML<List<SettingsParameter>>(graphDataPath);
-            return graphSettings;
+            return LoadXML<List<SettingsParameter>>(graphDataPath);
         }
 
         public virtual Task<string> PrepareProjectForTransferAsync(IProject project, string password, string destinationFileName, object task)
