@@ -569,8 +569,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
         static string? ReplacePathSeparator(string? filePath)
         {
-            var outputFilepath = filePath?.Replace("\\", "/");
-            return outputFilepath;
+            return filePath?.Replace("\\", "/");
         }
         /// <summary>
         /// The local annotation is removed even when nothing is deleted on the meter, for example
