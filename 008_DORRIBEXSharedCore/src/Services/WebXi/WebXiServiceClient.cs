@@ -617,8 +617,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 				var builder = new UriBuilder(address.ToString());
 				builder.Scheme = Uri.UriSchemeHttp;
 				builder.Port = -1;
-				var returnUriHttp = builder.Uri;
-				return returnUriHttp;
+				return builder.Uri;
 			}
 
 			try
@@ -632,8 +631,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 					var builder = new UriBuilder(address.ToString());
 					builder.Scheme = Uri.UriSchemeHttp;
 					builder.Port = -1;
-					var returnUriHttp2 = builder.Uri;
-					return returnUriHttp2;
+					return builder.Uri;
 				}
 
 			}
@@ -643,8 +641,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 			{
 				Scheme = Uri.UriSchemeHttps
 			};
-			var returnUri = tempBuilder.Uri;
-			return returnUri;
+			return tempBuilder.Uri;
 		}
 
 		private async Task WaitForRebootAsync(Uri address, CancellationToken token, string password, string clientName)
