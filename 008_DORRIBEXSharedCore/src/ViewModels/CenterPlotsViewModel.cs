@@ -1403,8 +1403,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             }
 
             // Sorting
-            var sortedList = files.OrderBy(x => x.StartTime).ToList();
-            return sortedList;
+            return files.OrderBy(x => x.StartTime).ToList();
         }
 
         private void FFTServiceSpectrumInvalidated(object sender, EventArgs e)
