@@ -107,7 +107,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                      },
                      GetValue = async (TextValue value) =>
                      {
-                         var Result = await _navigationService
+                         return await _navigationService
                              .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                              {
                                  Strings = value.Values,
@@ -116,7 +116,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                  Description = value.Description
                              })
                              .ConfigureAwait(false);
-                         return Result;
                      }
                  },
                  new TextValue
@@ -228,7 +227,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                      },
                      GetValue = async (TextValue value) =>
                      {
-                         var Result = await _navigationService
+                         return await _navigationService
                            .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                            {
                                Strings = value.Values,
@@ -237,7 +236,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                Description = value.Description
                            })
                            .ConfigureAwait(false);
-                         return Result;
                      }
                  },
                  new TextValue
@@ -280,7 +278,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                      },
                      GetValue = async (TextValue value) =>
                      {
-                         var Result = await _navigationService
+                         return await _navigationService
                            .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                            {
                                Strings = value.Values,
@@ -289,7 +287,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                Description = value.Description
                            })
                            .ConfigureAwait(false);
-                         return Result;
                      }
                  },
                 new TextValue
@@ -344,7 +341,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     },
                     GetValue = async (TextValue value) =>
                     {
-                        var Result = await _navigationService
+                        return await _navigationService
                           .Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(new StringSelectorViewModelPrepare
                           {
                               Strings = value.Values,
@@ -353,7 +350,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                               Description = value.Description
                           })
                           .ConfigureAwait(false);
-                        return Result;
                     }
                 },
             });
