@@ -138,8 +138,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     var group = dorriBexConfigurationGroups.FirstOrDefault();
                     // Opens the group editor by group name. Its result becomes the return value of
                     // GetValue.
-                    var vm = await _navigationService.Navigate<DORRIBEXConfigurationGroup,DORRIBEXConfigurationGroupPrepareData>(new DORRIBEXConfigurationGroupPrepareData() { Name = group.GroupName });
-                        return vm;
+                    return await _navigationService.Navigate<DORRIBEXConfigurationGroup,DORRIBEXConfigurationGroupPrepareData>(new DORRIBEXConfigurationGroupPrepareData() { Name = group.GroupName });
                     }
                 },
 
@@ -152,8 +151,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     GetValue = async (TextValue value) =>
                     {
                         var group = dorriBexConfigurationGroups.LastOrDefault();
-                        var vm = await _navigationService.Navigate<DORRIBEXConfigurationGroup,DORRIBEXConfigurationGroupPrepareData>(new DORRIBEXConfigurationGroupPrepareData() { Name = group.GroupName });
-                        return vm;
+                        return await _navigationService.Navigate<DORRIBEXConfigurationGroup,DORRIBEXConfigurationGroupPrepareData>(new DORRIBEXConfigurationGroupPrepareData() { Name = group.GroupName });
                     }
                 },
             };
