@@ -412,7 +412,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     },
                     GetValue = async (TextValue value) =>
                     {
-                        var ret = await _navigationService.Navigate<RoomSelectorViewModel, RoomSelectorViewModelPrepare, Room>(
+                        return await _navigationService.Navigate<RoomSelectorViewModel, RoomSelectorViewModelPrepare, Room>(
                             new RoomSelectorViewModelPrepare
                             {
                                 Rooms = _projectService.CurrentProject.Rooms,
@@ -420,7 +420,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 Title = this["SourceRoom"],
                                 Description = this["SourceRoomDescription"]
                             }).ConfigureAwait(false);
-                        return ret;
                     }
                 },
                 new TextValue
@@ -437,7 +436,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     },
                     GetValue = async (TextValue value) =>
                     {
-                        var ret = await _navigationService.Navigate<RoomSelectorViewModel, RoomSelectorViewModelPrepare, Room>(
+                        return await _navigationService.Navigate<RoomSelectorViewModel, RoomSelectorViewModelPrepare, Room>(
                             new RoomSelectorViewModelPrepare
                             {
                                 Rooms = _projectService.CurrentProject.Rooms,
@@ -445,7 +444,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 Title = this["ReceivingRoom"],
                                 Description = this["ReceivingRoomDescription"]
                             }).ConfigureAwait(false);
-                        return ret;
                     }
                 },
                 new TextValue
@@ -536,7 +534,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     },
                     GetValue = async (TextValue value) =>
                     {
-                        var ret = await _navigationService.Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(
+                        return await _navigationService.Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(
                             new StringSelectorViewModelPrepare
                             {
                                 Strings = value.Values,
@@ -544,7 +542,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 Title = value.Name,
                                 Description = value.Description
                             }).ConfigureAwait(false);
-                        return ret;
                     }
                 },
                 new TextValue
@@ -580,7 +577,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     },
                     GetValue = async (TextValue value) =>
                     {
-                        var ret = await _navigationService.Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(
+                        return await _navigationService.Navigate<StringSelectorViewModel, StringSelectorViewModelPrepare, string>(
                             new StringSelectorViewModelPrepare
                             {
                                 Strings = value.Values,
@@ -588,7 +585,6 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                 Title = value.Name,
                                 Description = value.Description
                             }).ConfigureAwait(false);
-                        return ret;
                     }
                 },
                 new TextValue
@@ -994,8 +990,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     list.Add($"{this["SourceNumberPrefix"]}{step.SourceNumber}");
             }
 
-            var listUnique = list.Distinct().ToList();
-            return listUnique;
+            return list.Distinct().ToList();
         }
         /// <summary>
         /// Gets available position numbers for current mad. function. 
@@ -1023,8 +1018,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     list.Add($"{this["PositionPrefix"]} {step.PositionNumber}");
             }
 
-            var listUnique = list.Distinct().ToList();
-            return listUnique;
+            return list.Distinct().ToList();
         }
 
         /// <summary>
