@@ -120,7 +120,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             reverberationMethod = excitation;
             // The pre-recording ring holds one second of samples, e.g. 200 entries at a 5 ms
             // interval; overloadBuffer must be sized from it before ResetDecay clears it.
-            noPreRecordings = (int)(1000.0 / SamplingInterval);
+            noPreRecordings = (int)(preRecordingTime / SamplingInterval);
             // Stored as 30 * 1000 + 1000 = 31000 ms, the decay window plus one second of
             // pre-recording; Start divides it by SamplingInterval to get maxDecayLength.
             MaxDecayTime = 30;
