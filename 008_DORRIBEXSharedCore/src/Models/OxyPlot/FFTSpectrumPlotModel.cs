@@ -604,10 +604,10 @@ namespace DORRIBEX.Shared.Core.Models.OxyPlot
             CursorSelectionAnnotation.MaximumX = end;
             _cursorStartTextAnnotation.TextPosition = new DataPoint(start, DBAxis.ActualMinimum);
             _cursorStartTextAnnotation.Text = $"{(int)start} Hz";
-            _cursorStartTextAnnotation.Offset = new ScreenVector(0, 18);
+            _cursorStartTextAnnotation.Offset = new ScreenVector(0, CursorTimeAnnotationOffset);
             _cursorEndTextAnnotation.TextPosition = new DataPoint(end, DBAxis.ActualMinimum);
             _cursorEndTextAnnotation.Text = $"{(int)end} Hz";
-            _cursorEndTextAnnotation.Offset = new ScreenVector(0, 18);
+            _cursorEndTextAnnotation.Offset = new ScreenVector(0, CursorTimeAnnotationOffset);
 
             // A selection that spans exactly the visible axis range is treated as no selection,
             // and its rectangle is removed. The labels stay.
