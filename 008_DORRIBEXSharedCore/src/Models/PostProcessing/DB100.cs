@@ -49,17 +49,17 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             // Integer division truncates toward zero, so for negative x the remainder is negative.
             // The fix-up below turns this into floor division. Example: x = −1 gives xe = 0 and xm
             // = −1, which becomes xm = 300 and xe = −1.
-            short xe = (short)(x / 301);
-            short xm = (short)(x - xe * 301);
+            short xe = (short)(x / log10_2);
+            short xm = (short)(x - xe * log10_2);
 
             if (xm < 0)
             {
-                xm += 301;
+                xm += log10_2;
                 xe--;
             }
             aux = DB100.Tm[xm];
             // Adding 1023 turns the power of two into the biased IEEE exponent expected by pack.
-            xe += 1023;
+            xe += bias;
             return pack(aux, xe); //16 bit implementation
         }
 
@@ -100,7 +100,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
 
             // The bias is removed, so 1.0 gives 0. Zero, subnormal and negative inputs are not
             // handled separately, because only the bit fields are read.
-            return (short)(exp - 1023);
+            return (short)(exp - bias);
         }
 
         /// <summary>
