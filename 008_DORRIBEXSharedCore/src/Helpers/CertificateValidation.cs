@@ -20,7 +20,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                 certificate = new byte[certStream?.Length ?? 0];
                 int _ = certStream?.Read(certificate, 0, certificate.Length) ?? 0;
             }
-            // The bundled roots are not in the first commit; without one only certificates that the system trusts pass.
+            // Without an embedded bundled root, only certificates that the system trusts pass.
             var localCertificate = certificate.Length > 0 ? X509CertificateLoader.LoadCertificate(certificate) : null;
             var localChain =new X509Chain();
             if (localCertificate != null) localChain.ChainPolicy.ExtraStore.Add(localCertificate);
