@@ -8,7 +8,7 @@ namespace DORRIBEX.Shared.Core.BA.Enums
         None,
         All,
         B2T2Only,
-        // Names the callers pass (009 upload, 011 geometry/result/room edits), appended so the values above keep theirs.
+        // Passed by the building-acoustics upload and the geometry, result and room edits; appended so the values above keep theirs.
         Auto,
         Reuse,
         PerResult,

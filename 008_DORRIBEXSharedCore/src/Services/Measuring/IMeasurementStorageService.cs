@@ -7,7 +7,7 @@ namespace DORRIBEX.Shared.Core.Services.Measuring
 {
     /// <summary>
     /// Ok is the last result of the check; every value before it names why a signature check failed.
-    /// Ln is the result 006's post-processing editing asks for; no check in this tree returns it.
+    /// Ln is the result the EnviroNoise app's post-processing editing asks for; no check returns it.
     /// </summary>
     public enum SignatureCheck
     {

@@ -171,7 +171,7 @@ public partial class PELTAVELStorageService
     /// <summary>
     /// Removes the stored sequences of a measurement from the current partition's calculation file
     /// or, with allPartitions (the measurement leaves the project), from every partition's file.
-    /// 013 cannot drop a sequence, so a file is written anew with the other sequences (see
+    /// The Peltavel storage cannot drop a sequence, so a file is written anew with the other sequences (see
     /// RewriteCalculationFile).
     /// </summary>
     public static void RemoveMeasurementFromCalculationFile(IProject project, MeasurementMetadata measurementMetadata, bool allPartitions = false)

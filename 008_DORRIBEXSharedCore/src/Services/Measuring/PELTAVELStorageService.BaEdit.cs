@@ -35,7 +35,7 @@ public partial class PELTAVELStorageService
 
     /// <summary>
     /// Reads all sequences of the file, lets <paramref name="change"/> change the list and writes
-    /// the file anew when it returns true (013 cannot change a written sequence). New sequences
+    /// the file anew when it returns true (the Peltavel storage cannot change a written sequence). New sequences
     /// take function, axis and weighting from their template or, without one, are Leq spectra on
     /// their Axis.
     /// </summary>
