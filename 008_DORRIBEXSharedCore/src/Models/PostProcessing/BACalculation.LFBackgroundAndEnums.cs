@@ -258,7 +258,7 @@ public partial class BACalculation {
 		NEN2019,
 		ISO10140,
 		/// <summary>
-		/// Standards the Word report (WordExport) tests for that no calculation of this version
+		/// Standards the Word report (WordExport) tests for that no calculation
 		/// offers (not in ResultCalculations.StandardList); after the others so their values stay.
 		/// </summary>
 		SS_ISO,
