@@ -1247,16 +1247,16 @@ namespace DORRIBEX.Shared.Core.ViewModels
                     if (result?.BBParameters.Count == 0)
                     {
 
-                        var vector = markerSum.RangeFunctions.OfType<StatisticsFunction>().FirstOrDefault(r => !(r is StatisticsCPBFunction));
+                        var statisticsFunction = markerSum.RangeFunctions.OfType<StatisticsFunction>().FirstOrDefault(r => !(r is StatisticsCPBFunction));
 
                         
-                        if (vector != null)
+                        if (statisticsFunction != null)
                         {
-                            var v = vector.ResultLNVector();
+                            var v = statisticsFunction.ResultLNVector();
                             result.BBParameters.Add(new BroadbandValue
                             {
-                                ParameterName = vector.Name,
-                                Weighting = vector.Description.Weighting,
+                                ParameterName = statisticsFunction.Name,
+                                Weighting = statisticsFunction.Description.Weighting,
                                 Value = v[lnIndex] / 100
                             });
                         }
