@@ -28,7 +28,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 {
     public partial class MainProfileViewModel : LabeledProfileViewModel
     {
-        // Fields and properties of this class are declared in MainProfileViewModel.cs, .5.cs and .6.cs.
+        // Fields and properties of this class are declared in MainProfileViewModel.cs,
+        // MainProfileViewModel.PlaybackMarkersAndViewToggles.cs and MainProfileViewModel.ConstructorAndDisplaySettings.cs.
 
         #region public methods
 
