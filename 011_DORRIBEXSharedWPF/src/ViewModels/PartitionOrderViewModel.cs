@@ -79,7 +79,7 @@ public class PartitionOrderViewModel : BaseViewModel
         {
           await Task.Delay(50).ConfigureAwait(true);
           // Get the containing ListBoxItem
-          if (partitionOrderView.Listbox1.ItemContainerGenerator.ContainerFromItem(
+          if (partitionOrderView.PartitionListBox.ItemContainerGenerator.ContainerFromItem(
                   PartitionList[to])
               is ListBoxItem listBoxItem)
           {
@@ -119,8 +119,8 @@ public class PartitionOrderViewModel : BaseViewModel
         SelectedIndex = 0;
         if (MyView is PartitionOrderView partitionOrderView)
         {
-          partitionOrderView.Listbox1.SelectedItem = PartitionList[0];
-          if (partitionOrderView.Listbox1.ItemContainerGenerator.ContainerFromItem(partitionOrderView.Listbox1.SelectedItem) is ListBoxItem listBoxItem)
+          partitionOrderView.PartitionListBox.SelectedItem = PartitionList[0];
+          if (partitionOrderView.PartitionListBox.ItemContainerGenerator.ContainerFromItem(partitionOrderView.PartitionListBox.SelectedItem) is ListBoxItem listBoxItem)
             listBoxItem.Focus();
         }
       });

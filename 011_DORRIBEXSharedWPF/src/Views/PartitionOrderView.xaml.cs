@@ -29,16 +29,16 @@ namespace DORRIBEX.Shared.WPF.Views
             ViewModel.MyView = this;
             ViewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(PartitionOrderViewModel.DialogResult) && ViewModel.DialogResult != null) DialogResult = ViewModel.DialogResult; };
             ViewModel.SetPartitionList(partitionList);
-            Listbox1.Focus();
+            PartitionListBox.Focus();
         }
 
-        private void Listbox1DragOver(object sender, DragEventArgs e)
+        private void PartitionListBoxDragOver(object sender, DragEventArgs e)
         {
             // The adorner exists only while a drag started in ListBoxMouseMove is in progress, so
             // other drags are left unhandled.
             if (_adorner != null)
             {
-                _adorner.UpdatePosition(e.GetPosition(Listbox1));
+                _adorner.UpdatePosition(e.GetPosition(PartitionListBox));
                 e.Handled = true;
             }
         }
@@ -49,7 +49,7 @@ namespace DORRIBEX.Shared.WPF.Views
             // starting point.
             if (e.LeftButton == MouseButtonState.Pressed)
             {
-                Point currentPosition = e.GetPosition(Listbox1);
+                Point currentPosition = e.GetPosition(PartitionListBox);
 
                 ListBoxItem listBoxItem = sender as ListBoxItem;
                 // A drag starts only after the pointer moves more than 5 pixels on either axis
@@ -58,7 +58,7 @@ namespace DORRIBEX.Shared.WPF.Views
                                             Math.Abs(currentPosition.Y - _mousedownPosition.Y) > 5))
                 {
                     AdornerLayer adornerLayer = AdornerLayer.GetAdornerLayer(listBoxItem);
-                    _adorner = new DragAdorner(listBoxItem, listBoxItem, Mouse.GetPosition(Listbox1));
+                    _adorner = new DragAdorner(listBoxItem, listBoxItem, Mouse.GetPosition(PartitionListBox));
                     adornerLayer.Add(_adorner);
                     DragDrop.AddGiveFeedbackHandler(listBoxItem, GiveFeedback);
 
@@ -75,7 +75,7 @@ namespace DORRIBEX.Shared.WPF.Views
                 }
             }
             else
-                _mousedownPosition = e.GetPosition(Listbox1);
+                _mousedownPosition = e.GetPosition(PartitionListBox);
         }
 
         public void GiveFeedback(object sender, GiveFeedbackEventArgs e)
@@ -99,8 +99,8 @@ namespace DORRIBEX.Shared.WPF.Views
             else
                 targetItem = ((ListBoxItem)sender).DataContext as PartitionDragObject;
 
-            int sourceIndex = Listbox1.Items.IndexOf(sourceItem);
-            int targetIndex = Listbox1.Items.IndexOf(targetItem);
+            int sourceIndex = PartitionListBox.Items.IndexOf(sourceItem);
+            int targetIndex = PartitionListBox.Items.IndexOf(targetItem);
 
             if (sourceIndex < 0 || targetIndex < 0)
                 return;
@@ -128,8 +128,8 @@ namespace DORRIBEX.Shared.WPF.Views
             }
             // Items.Refresh is needed so the list shows the new order, and reselecting keeps the
             // moved item highlighted.
-            Listbox1.Items.Refresh();
-            Listbox1.SelectedItem = sourceItem;
+            PartitionListBox.Items.Refresh();
+            PartitionListBox.SelectedItem = sourceItem;
         }
     }
 }
