@@ -34,18 +34,18 @@ namespace DORRIBEX.Shared.Core.Models
 			string? dateText = measurement?.GetMeasurementChainParameter(measurement.Measurementchain, "Configuration/Signal/CalibrationDateTime", string.Empty)?.ToString();
 			DateTimeOffset date;
 			bool missing = false;
-			bool flag;
+			bool isEpochDate;
 			// A calibration date equal to the Unix epoch (1 Jan 1970, UTC) is treated as missing,
 			// and both calibration-date keys are then left out of the table.
 			if (DateTimeOffset.TryParse(dateText, out date))
 			{
-				flag = date == new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
+				isEpochDate = date == new DateTimeOffset(1970, 1, 1, 0, 0, 0, TimeSpan.Zero);
 			}
 			else
 			{
-				flag = false;
+				isEpochDate = false;
 			}
-			if (flag)
+			if (isEpochDate)
 			{
 				missing = true;
 			}
