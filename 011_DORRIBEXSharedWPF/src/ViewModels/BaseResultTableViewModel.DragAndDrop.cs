@@ -137,17 +137,17 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     {
                         // When the clipboard holds no readable metadata, its raw content is passed
                         // on as text, copy format first.
-                        object? obj2 = Clipboard.GetData(CopyPasteHelper.BaseAnnotationCopyFormat);
-                        if (obj2 != null)
+                        object? clipboardData = Clipboard.GetData(CopyPasteHelper.BaseAnnotationCopyFormat);
+                        if (clipboardData != null)
                         {
-                            _copyPasteService.PasteAnnotationsToMeasurement(obj2.ToString(), overviewPositionModel.Measurement, CopyPasteHelper.BaseAnnotationCopyFormat);
+                            _copyPasteService.PasteAnnotationsToMeasurement(clipboardData.ToString(), overviewPositionModel.Measurement, CopyPasteHelper.BaseAnnotationCopyFormat);
                             _dropEventHandeled = true;
                         }
                         else
                         {
-                            obj2 = Clipboard.GetData(CopyPasteHelper.BaseAnnotationCutFormat);
-                            if (obj2 == null) return;
-                            _copyPasteService.PasteAnnotationsToMeasurement(obj2.ToString(), overviewPositionModel.Measurement, CopyPasteHelper.BaseAnnotationCutFormat);
+                            clipboardData = Clipboard.GetData(CopyPasteHelper.BaseAnnotationCutFormat);
+                            if (clipboardData == null) return;
+                            _copyPasteService.PasteAnnotationsToMeasurement(clipboardData.ToString(), overviewPositionModel.Measurement, CopyPasteHelper.BaseAnnotationCutFormat);
                             _dropEventHandeled = true;
                         }
                     }
