@@ -540,7 +540,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                 // The header row for the day. Its entries are inserted at its position, and it is
                 // removed at the end so the day's rows replace it.
                 var measurementMetadataEx = FlatMeasurementCollection.FirstOrDefault(m => m.DayDate.Equals(date.Value.Date));
-                var insertIndex1 = FlatMeasurementCollection.IndexOf(measurementMetadataEx);
+                var insertIndex = FlatMeasurementCollection.IndexOf(measurementMetadataEx);
 
                 // The source fills the header's MeasurementData. With no source the method returns
                 // before changing the list, and the finally block still runs.
@@ -556,15 +556,15 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
 
                 if (measurementMetadataEx.MeasurementData?.Entries.Count > 0)
                 {
-                    foreach (var metadata1 in measurementMetadataEx.MeasurementData.Entries)
+                    foreach (var entry in measurementMetadataEx.MeasurementData.Entries)
                     {
                         if (!_loadedMeasurementDates.Contains(measurementMetadataEx.MeasurementData.Date))
                             _loadedMeasurementDates.Add(measurementMetadataEx.MeasurementData.Date);
                         var count = FlatMeasurementCollection.Count();
-                        // Inserts only while the position is inside the list. insertIndex1
+                        // Inserts only while the position is inside the list. insertIndex
                         // advances after each insert, so entries keep their source order.
-                        if (count > insertIndex1)
-                            FlatMeasurementCollection.Insert(insertIndex1++, new MeasurementMetadataEx
+                        if (count > insertIndex)
+                            FlatMeasurementCollection.Insert(insertIndex++, new MeasurementMetadataEx
                             {
                                 ValidData = true,
                                 DayDate = measurementMetadataEx.DayDate,
@@ -572,20 +572,20 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                                 MeasurementData = measurementMetadataEx.MeasurementData,
                                 IsLoaded = true,
                                 LoadMeasurementList = LoadMeasurementList,
-                                ElapsedTime = metadata1.ElapsedTime,
-                                CreationTime = metadata1.CreationTime,
-                                MeasurementNumber = metadata1.MeasurementNumber,
-                                FilePaths = metadata1.FilePaths,
-                                TopNodePath = metadata1.TopNodePath,
+                                ElapsedTime = entry.ElapsedTime,
+                                CreationTime = entry.CreationTime,
+                                MeasurementNumber = entry.MeasurementNumber,
+                                FilePaths = entry.FilePaths,
+                                TopNodePath = entry.TopNodePath,
                             });
                     }
 
-                    var tempUnAttachedAnnotationList1 = new List<AnnotationsFromSlmInfo>();
+                    var unattachedAnnotationList = new List<AnnotationsFromSlmInfo>();
                     if (WebXiService.Master.Connected)
                     {
                         // For WebXi the whole cached annotation list is used, with Min, Leq and
                         // Max types left out. For NAS the annotations are requested for this day.
-                        tempUnAttachedAnnotationList1 = _unattachedAnnotations.Where(u =>
+                        unattachedAnnotationList = _unattachedAnnotations.Where(u =>
                            u.AnnotationInstance.Type != AnnotationType.Min &&
                            u.AnnotationInstance.Type != AnnotationType.Leq &&
                            u.AnnotationInstance.Type != AnnotationType.Max).ToList();
@@ -593,10 +593,10 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                     else
                     {
                         if (NasService.NasPath != null)
-                            tempUnAttachedAnnotationList1 = await NasService.GetUnattachedAnnotationsAsync(date.Value).ConfigureAwait(false);
+                            unattachedAnnotationList = await NasService.GetUnattachedAnnotationsAsync(date.Value).ConfigureAwait(false);
                     }
 
-                    foreach (var annotation in tempUnAttachedAnnotationList1)
+                    foreach (var annotation in unattachedAnnotationList)
                     {
                         if (annotation.AnnotationInstance.Type != AnnotationType.Min
                             && annotation.AnnotationInstance.Type != AnnotationType.Leq
@@ -605,8 +605,8 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                             // Annotations go right after the day's measurements, at the same
                             // moving position.
                             var count = FlatMeasurementCollection.Count();
-                            if (count > insertIndex1)
-                                FlatMeasurementCollection.Insert(insertIndex1++, new MeasurementMetadataEx
+                            if (count > insertIndex)
+                                FlatMeasurementCollection.Insert(insertIndex++, new MeasurementMetadataEx
                                 {
                                     ValidData = true,
                                     Annotation = annotation.AnnotationInstance,
@@ -630,9 +630,9 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                     // both skip.
                     if (!_loadedMeasurementDates.Contains(measurementMetadataEx.MeasurementData.Date))
                         _loadedMeasurementDates.Add(measurementMetadataEx.MeasurementData.Date);
-                    if (FlatMeasurementCollection.Count > insertIndex1)
+                    if (FlatMeasurementCollection.Count > insertIndex)
                     {
-                        FlatMeasurementCollection.Insert(insertIndex1++, new MeasurementMetadataEx
+                        FlatMeasurementCollection.Insert(insertIndex++, new MeasurementMetadataEx
                         {
                             ValidData = true,
                             DayDate = measurementMetadataEx.DayDate,
@@ -773,7 +773,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                     continue;
                 }
 
-                foreach (var metadata1 in measurementData.Entries)
+                foreach (var entry in measurementData.Entries)
                 {
                     // A day is marked loaded as soon as it has at least one entry row.
                     if (!_loadedMeasurementDates.Contains(measurementData.Date))
@@ -786,11 +786,11 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                         MeasurementData = measurementData,
                         IsLoaded = measurementData.Loaded,
                         LoadMeasurementList = LoadMeasurementList,
-                        ElapsedTime = metadata1.ElapsedTime,
-                        CreationTime = metadata1.CreationTime,
-                        MeasurementNumber = metadata1.MeasurementNumber,
-                        FilePaths = metadata1.FilePaths,
-                        TopNodePath = metadata1.TopNodePath,
+                        ElapsedTime = entry.ElapsedTime,
+                        CreationTime = entry.CreationTime,
+                        MeasurementNumber = entry.MeasurementNumber,
+                        FilePaths = entry.FilePaths,
+                        TopNodePath = entry.TopNodePath,
                         AnnotationCount = tempUnAttachedAnnotationList.Count(a => a.DayDate.Date == measurementData.Date)
                     });
                 }
@@ -1316,7 +1316,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                 continue;
             }
 
-            foreach (var metadata1 in measurementData.Entries)
+            foreach (var entry in measurementData.Entries)
             {
                 if (!_loadedMeasurementDates.Contains(measurementData.Date))
                     _loadedMeasurementDates.Add(measurementData.Date);
@@ -1327,11 +1327,11 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                     Index = i + index,
                     MeasurementData = measurementData,
                     LoadMeasurementList = LoadMeasurementList,
-                    ElapsedTime = metadata1.ElapsedTime,
-                    CreationTime = metadata1.CreationTime,
-                    MeasurementNumber = metadata1.MeasurementNumber,
-                    FilePaths = metadata1.FilePaths,
-                    TopNodePath = metadata1.TopNodePath,
+                    ElapsedTime = entry.ElapsedTime,
+                    CreationTime = entry.CreationTime,
+                    MeasurementNumber = entry.MeasurementNumber,
+                    FilePaths = entry.FilePaths,
+                    TopNodePath = entry.TopNodePath,
                     AnnotationCount = tempUnAttachedAnnotationList.Count(a => a.DayDate.Date == measurementData.Date)
                 });
             }
