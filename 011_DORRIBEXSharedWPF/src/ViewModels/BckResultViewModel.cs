@@ -666,9 +666,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
             // The cut format is checked after the copy format, and a cut item overrides the copy
             // result.
-            MeasurementMetadata metadata2 = CopyPasteHelper.AnnotationFromClipBoard(CopyPasteHelper.BaseAnnotationCutFormat);
-            if (metadata2 != null)
-                CanPasteMeas = CanPasteAnnotation(metadata2, selectedPos);
+            MeasurementMetadata cutMetadata = CopyPasteHelper.AnnotationFromClipBoard(CopyPasteHelper.BaseAnnotationCutFormat);
+            if (cutMetadata != null)
+                CanPasteMeas = CanPasteAnnotation(cutMetadata, selectedPos);
             else
             {
                 object data = Clipboard.GetData(CopyPasteHelper.BaseAnnotationCutFormat);
