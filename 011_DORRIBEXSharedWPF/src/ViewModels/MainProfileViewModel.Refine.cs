@@ -72,7 +72,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	            // This holds a partial slice of the sliced tone search when a data chunk ends in
 	            // the middle of a slice. The next chunk completes it.
 	            SpectrumDoseAddFunction spectrumSum = new SpectrumDoseAddFunction((ParameterConfiguration)null, "");
-	                foreach (var (item1, item2, _) in selections)
+	                foreach (var (selectionStart, selectionEnd, _) in selections)
 		            {
 	                    // This is the base period of the chosen file. It is the unit for count,
 	                    // for chunk size and for the step between chunks.
@@ -81,18 +81,18 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
                         var elapsed = 0L;
 	                    DataRequest dataRequest = new DataRequest();
 	                    // RangeEnd starts one period before the selection start, so the first
-	                    // RangeStart computed in the loop equals item1.
-	                    dataRequest.RangeEnd = item1 - timeSpan.TimeSpan;
+	                    // RangeStart computed in the loop equals selectionStart.
+	                    dataRequest.RangeEnd = selectionStart - timeSpan.TimeSpan;
 	                    dataRequest.MinNoOfPoints=int.MaxValue;
 	                    dataRequest.Measurements = new List<Measurement>() { measurement ?? data.Measurement };
 	                    dataRequest.LoggedData = ProjectService.CurrentProject.ShowFastData? LoggedData.Fast:LoggedData.Log;
-	                    dataRequest.LoadedRangeEnd = item1 - timeSpan.TimeSpan;
+	                    dataRequest.LoadedRangeEnd = selectionStart - timeSpan.TimeSpan;
 	                    dataRequest.GetWeatherData = !ProjectService.CurrentProject.ShowFastData;
 	                    int maxNoOfPointsToLoad = 10000;
 	                    // This is the number of base periods in the selection. For example, one
 	                    // hour at a 1 s period gives 3600. The integer division drops any trailing
 	                    // partial period.
-	                    var count = (item2 - item1).Ticks / timeSpan.TimeSpan.Ticks;
+	                    var count = (selectionEnd - selectionStart).Ticks / timeSpan.TimeSpan.Ticks;
 	                    var trigger = false;
 	                    var start = DateTime.MinValue;
 	                    var stop = DateTime.MinValue;
@@ -140,16 +140,16 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                {
 	                                    // elapsed at the absolute file index, which is the chunk
 	                                    // offset plus the local index.
-	                                    var timeSpan2 = PELTAVELStorageService.GetElapsedAtIndex((long)(index + dataRequestData.Offset), indexMap.FilePath);
+	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex((long)(index + dataRequestData.Offset), indexMap.FilePath);
 	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex((long)(index+ dataRequestData.Offset + 1), indexMap.FilePath);
 	                                    // A sample ends at the time of the next file index. The
 	                                    // last sample of the file has no successor, so its end is
 	                                    // its own time plus its elapsed span.
-	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + timeSpan2.TimeSpan;
+	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + sampleElapsed.TimeSpan;
 	                                    stop = dateTime;
 	                                    // The last flag is set per buffer, on the final sample of
 	                                    // the first time axis.
-	                                    TestTrigger(param.Value[index],time,timeSpan2.TimeSpan,index==timeAxisBuffer[timeAxisBuffer.Keys.First()].Count-1, eventStrings,ref trigger, ref start);
+	                                    TestTrigger(param.Value[index],time,sampleElapsed.TimeSpan,index==timeAxisBuffer[timeAxisBuffer.Keys.First()].Count-1, eventStrings,ref trigger, ref start);
 	                                    index++;
 	                                }
 
@@ -167,11 +167,11 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                var param = dataRequestData.BroadbandBuffer.FirstOrDefault(x => x.Key.Name.Contains(parameterName));
 	                                foreach (DateTime time in timeAxisBuffer[timeAxisBuffer.Keys.First()])
 	                                {
-	                                    var timeSpan2 = PELTAVELStorageService.GetElapsedAtIndex((long)(index+ dataRequestData.Offset), indexMap.FilePath);
+	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex((long)(index+ dataRequestData.Offset), indexMap.FilePath);
 	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex((long)(index + dataRequestData.Offset + 1), indexMap.FilePath);
-	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + timeSpan2.TimeSpan;
+	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + sampleElapsed.TimeSpan;
 	                                    stop = dateTime;
-	                                    TestTrigger(param.Value[index],time,timeSpan2.TimeSpan,index==timeAxisBuffer[timeAxisBuffer.Keys.First()].Count-1, eventStrings,ref trigger, ref start);
+	                                    TestTrigger(param.Value[index],time,sampleElapsed.TimeSpan,index==timeAxisBuffer[timeAxisBuffer.Keys.First()].Count-1, eventStrings,ref trigger, ref start);
 	                                    index++;
 	                                }
 
@@ -256,9 +256,9 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                int index = 0;
 	                                foreach (DateTime time in timeAxisBuffer[timeAxisBuffer.Keys.First()])
 	                                {
-	                                    var timeSpan2 = PELTAVELStorageService.GetElapsedAtIndex(index + dataRequestData.Offset, indexMap.FilePath);
+	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex(index + dataRequestData.Offset, indexMap.FilePath);
 	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex(index + dataRequestData.Offset + 1, indexMap.FilePath);
-	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + timeSpan2.TimeSpan;
+	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + sampleElapsed.TimeSpan;
 	                                    // A disabled or missing channel contributes 0 to the test.
 	                                    float ws = PlotService.UseWindSpeed ? windSpeed?.Value[index] ?? 0 : 0;
 	                                    float wd = PlotService.UseWindDirection ? windDirection?.Value[index] ?? 0 : 0;
@@ -290,14 +290,14 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                {
 	                                    foreach (DateTime time in timeAxisBuffer[timeAxisBuffer.Keys.First()])
 	                                    {
-	                                        var timeSpan2 = PELTAVELStorageService.GetElapsedAtIndex(index + dataRequestData.Offset, indexMap.FilePath);
+	                                        var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex(index + dataRequestData.Offset, indexMap.FilePath);
 	                                        var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex(index + dataRequestData.Offset + 1, indexMap.FilePath);
-	                                        DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + timeSpan2.TimeSpan;
+	                                        DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + sampleElapsed.TimeSpan;
 	                                        stop = dateTime;
 	                                        // The final flag is raised once a sample's period
 	                                        // reaches the end of the last selection, rather than
 	                                        // the current one.
-	                                        TestTonality(param.Value[index], time, timeSpan2.TimeSpan, time + param.Key.PeriodTime.TimeSpan >= selections.Last().Item2, eventStrings,ref trigger, ref start, false, ref InstableState);
+	                                        TestTonality(param.Value[index], time, sampleElapsed.TimeSpan, time + param.Key.PeriodTime.TimeSpan >= selections.Last().Item2, eventStrings,ref trigger, ref start, false, ref InstableState);
 	                                        index++;
 	                                        elapsed++;
 	                                        // The tone search advances elapsed per sample and
@@ -490,10 +490,10 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 						// The marker is updated after every selection, using all events collected
 						// up to this point.
 						MarkerCalculation.AddMarker(marker, eventStrings, measurement ?? data.Measurement, false);
-						// counter2 is a per-selection copy for the background save below. The
+						// fileNumber is a per-selection copy for the background save below. The
 						// files are named Marker, then Marker_1, Marker_2 and so on.
-						int counter2 = counter;
-						counter = counter2 + 1;
+						int fileNumber = counter;
+						counter = fileNumber + 1;
 						// Cancelling stops after the current selection. Its marker has already
 						// been added, but its refined file is not written.
 						if (progressService.IsCancelling)
@@ -502,7 +502,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 						}
 						Task.Run(delegate
 						{
-							RefineMarker.AddMarker("MarkerResults.Marker" + ((counter2==0)?"":("_"+counter2))+ ".refined.peltavel", eventStrings, Path.GetDirectoryName(ProjectService.CurrentProject.SettingsFile));
+							RefineMarker.AddMarker("MarkerResults.Marker" + ((fileNumber==0)?"":("_"+fileNumber))+ ".refined.peltavel", eventStrings, Path.GetDirectoryName(ProjectService.CurrentProject.SettingsFile));
 						});
 					}
 	                // Non-FFT tone searches keep the found events for later use.
