@@ -693,12 +693,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         for (int nr = FirstValueColumn; nr < _columnsData.Count - 2; nr++)
                         {
                             float newValue = average.Spectrum.Values[nr - FirstValueColumn];
-                            var item1 = new Models.ValueDouble(newValue);
-                            item1.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
-                            item1.Group = suppFunc.ToString();
-                            item1.CellEditedSaveNeeded -= ValueDouble_CellEditedSaveNeeded;
-                            item1.CellEditedSaveNeeded += ValueDouble_CellEditedSaveNeeded;
-                            item[nr] = item1;
+                            var valueCell = new Models.ValueDouble(newValue);
+                            valueCell.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
+                            valueCell.Group = suppFunc.ToString();
+                            valueCell.CellEditedSaveNeeded -= ValueDouble_CellEditedSaveNeeded;
+                            valueCell.CellEditedSaveNeeded += ValueDouble_CellEditedSaveNeeded;
+                            item[nr] = valueCell;
                         }
                     }
                     else if (average.OverViewPositions?.Count() != 0)
@@ -706,12 +706,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         for (int nr = FirstValueColumn; nr < _columnsData.Count - 2; nr++)
                         {
                             double newValue = double.NaN;
-                            var item1 = new Models.ValueDouble(newValue);
-                            item1.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
-                            item1.Group = suppFunc.ToString();
-                            item1.CellEditedSaveNeeded -= ValueDouble_CellEditedSaveNeeded;
-                            item1.CellEditedSaveNeeded += ValueDouble_CellEditedSaveNeeded;
-                            item[nr] = item1;
+                            var valueCell = new Models.ValueDouble(newValue);
+                            valueCell.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
+                            valueCell.Group = suppFunc.ToString();
+                            valueCell.CellEditedSaveNeeded -= ValueDouble_CellEditedSaveNeeded;
+                            valueCell.CellEditedSaveNeeded += ValueDouble_CellEditedSaveNeeded;
+                            item[nr] = valueCell;
                         }
                     }
 
