@@ -62,8 +62,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     {
                         // Column names have the form "fractions,header frequency", so a band whose
                         // column is not shown is skipped.
-                        int i1 = _columnsData.IndexOf(x => x.Name.Equals($"{spectrums.Item2},{headerName} {frequency}"));
-                        if (i1 == -1) continue; // headername not found in measurement data = skip
+                        int columnIndex = _columnsData.IndexOf(x => x.Name.Equals($"{spectrums.Item2},{headerName} {frequency}"));
+                        if (columnIndex == -1) continue; // headername not found in measurement data = skip
                         // The band's position in the column list minus the spectrum's start index
                         // gives the position in the captured values. For example, if the spectrum
                         // starts at list entry 3, the band at entry 5 reads Values[2]; bands below
@@ -71,7 +71,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         int capturedIndex = spectrums.Item4.IndexOf(frequency) - startIndex;
                         float value = float.NaN;
                         if (startIndex >= 0 && capturedIndex >= 0 && capturedIndex < cpbSpectrum.Values.Count()) value = cpbSpectrum.Values[capturedIndex];
-                        rowData[i1] = new ValueDouble(float.IsNaN(value) || value == -327.68f
+                        rowData[columnIndex] = new ValueDouble(float.IsNaN(value) || value == -327.68f
                             ? "---"
                             : ToEngineeringIfNeeded(value, cpbSpectrum));
                     }
@@ -231,7 +231,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // Both the start time and the elapsed time are taken from the cursor offset in the
                 // measurement's index file; the end time is their sum.
                 DateTime time = PELTAVELStorageService.GetTimeFromIndex(data.Offset, data.IndexMap.FilePath);
-                BKTimeSpan time2 = PELTAVELStorageService.GetElapsedAtIndex(data.Offset, data.IndexMap.FilePath);
+                BKTimeSpan elapsed = PELTAVELStorageService.GetElapsedAtIndex(data.Offset, data.IndexMap.FilePath);
 
                 // Fill environment measurement
                 if (IsEnviro)
@@ -258,10 +258,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "StartTimeHeader"), StringComparison.Ordinal)))
                     rowData[index++] = _dateTimeConverter.Convert(time, typeof(string), null, null)?.ToString() + ((_projectService.CurrentProject.ShowFastData) ? ("," + time.Millisecond.ToString("D3")) : "");
                 if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "EndTimeHeader"), StringComparison.Ordinal)))
-                    rowData[index++] = _dateTimeConverter.Convert((time + time2.TimeSpan), typeof(string), null, null)?.ToString() + ((_projectService.CurrentProject.ShowFastData) ? ("," + (time + time2.TimeSpan).Millisecond.ToString("D3")) : "");
+                    rowData[index++] = _dateTimeConverter.Convert((time + elapsed.TimeSpan), typeof(string), null, null)?.ToString() + ((_projectService.CurrentProject.ShowFastData) ? ("," + (time + elapsed.TimeSpan).Millisecond.ToString("D3")) : "");
                 // The index is not advanced here, so this must stay the last positional column.
                 if (_columnsData.Any(x => x.LocalName.Equals(_textProvider.GetText("", "", "ElapsedHeader"), StringComparison.Ordinal)))
-                    rowData[index] = (time2.TotalSeconds < 1.0d ? time2.TimeSpan.TotalSeconds.ToString() + " s" : time2.TimeSpan);
+                    rowData[index] = (elapsed.TotalSeconds < 1.0d ? elapsed.TimeSpan.TotalSeconds.ToString() + " s" : elapsed.TimeSpan);
 
                 if (measurement != null)
                 {

@@ -356,9 +356,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             if (marker.MarkerType == BKMarkerType.Sum && measurement != null)
             {
-                var i1 = _columnsData.IndexOf(x => x.LocalName.StartsWith(_textProvider.GetText("","","Overload")));
-                if (i1 >= 0)
-                    rowList[i1] = new ValueDouble(measurement.DataValidity == 2 ? _textProvider.GetText("","","Yes") : "---");
+                var overloadIndex = _columnsData.IndexOf(x => x.LocalName.StartsWith(_textProvider.GetText("","","Overload")));
+                if (overloadIndex >= 0)
+                    rowList[overloadIndex] = new ValueDouble(measurement.DataValidity == 2 ? _textProvider.GetText("","","Yes") : "---");
             }
 
             AddSetupToRow(ref rowList, measurement);
