@@ -1134,11 +1134,11 @@ namespace DORRIBEX.Shared.WPF.Models
 				var nameString = GetLocalText("Measurement", "ExportTagsMeasurementNameColumnName");
 				var time = timeAxis[timeAxis.Keys.First()];
 				var i = 0;
-				foreach (var time1 in time)
+				foreach (var rowStartTime in time)
 				{
 					var elapsed = PELTAVELStorageService.GetElapsedAtIndex(i + data.Offset, map.FilePath);
 					var nextChangeTime = PELTAVELStorageService.GetTimeFromIndex(i + data.Offset + 1, map.FilePath);
-					var endDateTime = i + data.Offset < map.Length - 1 ? nextChangeTime : time1 + elapsed.TimeSpan;
+					var endDateTime = i + data.Offset < map.Length - 1 ? nextChangeTime : rowStartTime + elapsed.TimeSpan;
 
 					if (loggedData == LoggedData.Sound && AnyLogged || loggedData == LoggedData.FastSound && AnyFastLogged || loggedData == LoggedData.StatisticsSound && AnyStatistical)
 					{
@@ -1146,12 +1146,12 @@ namespace DORRIBEX.Shared.WPF.Models
 						// the next overlapping chunk. Decrementing i keeps the data index aligned
 						// with the row count. The onsets from the previous chunk are then shifted
 						// by the start offset between the two chunks.
-						if (!InitialRun && impulseAnalysis && time1 > dataRequest.RangeEnd - TimeSpan.FromSeconds(1) && dataRequest.RangeEnd + deltaTime.TimeSpan < Measurement.EndDateTimeOffset.DateTime)
+						if (!InitialRun && impulseAnalysis && rowStartTime > dataRequest.RangeEnd - TimeSpan.FromSeconds(1) && dataRequest.RangeEnd + deltaTime.TimeSpan < Measurement.EndDateTimeOffset.DateTime)
 						{
 							i--;
 							if (firstStartTime == DateTime.MinValue)
 							{
-								firstStartTime = time1;
+								firstStartTime = rowStartTime;
 								lastStartTime = timeAxis[timeAxis.Keys.First()].First();
 							}
 						}
@@ -1160,7 +1160,7 @@ namespace DORRIBEX.Shared.WPF.Models
 							InsertDataToSheet(bbSheet, nameString, Measurement.Name);
 							InsertDataToSheet(bbSheet, GetLocalText("Name", "Name"), Measurement.MeasurementName);
 							InsertDataToSheet(bbSheet, GetLocalText("Instrument", "Instrument"), Measurement.InstrumentName.SerialAndNickName);
-							ExportTimeStamp(loggedData, bbSheet, time1);
+							ExportTimeStamp(loggedData, bbSheet, rowStartTime);
 							ExportEndTimeStamp(loggedData, bbSheet, endDateTime);
 							ExportElapsedTime(bbSheet, elapsed.TimeSpan);
 							ExportBroadBand(bbSheet, dictionaryBB, i);
@@ -1169,7 +1169,7 @@ namespace DORRIBEX.Shared.WPF.Models
 							{
 								if (firstStartTime != DateTime.MinValue)
 								{
-									foreach (var o in lastImpulse.Where(o => lastStartTime + o.Start >= time1 - TimeSpan.FromSeconds(1)))
+									foreach (var o in lastImpulse.Where(o => lastStartTime + o.Start >= rowStartTime - TimeSpan.FromSeconds(1)))
 										onsets.Add(new Onset
 										{
 											Start = o.Start - (firstStartTime - lastStartTime),
@@ -1181,11 +1181,11 @@ namespace DORRIBEX.Shared.WPF.Models
 								}
 								ExportImpulse(bbSheet,
 									onsets.FirstOrDefault(o =>
-										timeAxis[timeAxis.Keys.First()].First() + o.Start < time1 + elapsed.TimeSpan &&
-										timeAxis[timeAxis.Keys.First()].First() + o.End > time1));
+										timeAxis[timeAxis.Keys.First()].First() + o.Start < rowStartTime + elapsed.TimeSpan &&
+										timeAxis[timeAxis.Keys.First()].First() + o.End > rowStartTime));
 							}
 							
-							ExportOverload(bbSheet, data.Overloads.Contains(time1));
+							ExportOverload(bbSheet, data.Overloads.Contains(rowStartTime));
 
 							if (RowRead(bbSheet))
 								return;
@@ -1198,11 +1198,11 @@ namespace DORRIBEX.Shared.WPF.Models
 						InsertDataToSheet(cpbSheet, nameString, Measurement.Name);
 						InsertDataToSheet(cpbSheet, GetLocalText("Name", "Name"), Measurement.MeasurementName);
 						InsertDataToSheet(cpbSheet, GetLocalText("Instrument", "Instrument"), Measurement.InstrumentName.SerialAndNickName);
-						ExportTimeStamp(loggedData, cpbSheet, time1);
+						ExportTimeStamp(loggedData, cpbSheet, rowStartTime);
 						ExportEndTimeStamp(loggedData, cpbSheet, endDateTime);
 						ExportElapsedTime(cpbSheet, elapsed.TimeSpan);
 						ExportSpectra(cpbSheet, dictionarySpectrum, i);
-						ExportOverload(cpbSheet, data.Overloads.Contains(time1));
+						ExportOverload(cpbSheet, data.Overloads.Contains(rowStartTime));
 						if (RowRead(cpbSheet))
 							return;
 					}
