@@ -1289,15 +1289,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 // WPF Label measurement gives the rendered text width, so padding can equalise the
                 // box widths.
-                var test2 = new System.Windows.Controls.Label() { Content = cursor.Text };
-                test2.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-                SpaceNeeded = Math.Max(SpaceNeeded, test2.DesiredSize.Width);
+                var measuringLabel = new System.Windows.Controls.Label() { Content = cursor.Text };
+                measuringLabel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                SpaceNeeded = Math.Max(SpaceNeeded, measuringLabel.DesiredSize.Width);
             }
             foreach (CursorValueAnnotation cursor in unsortedCursorList)
             {
-                var test2 = new System.Windows.Controls.Label() { Content = cursor.Text };
-                test2.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-                double padd = SpaceNeeded - test2.DesiredSize.Width;
+                var measuringLabel = new System.Windows.Controls.Label() { Content = cursor.Text };
+                measuringLabel.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+                double padd = SpaceNeeded - measuringLabel.DesiredSize.Width;
 
                 // The extra width goes on the left for right-side placement (RPadding) and on the
                 // right for left-side placement (LPadding). This keeps the box edge next to the
