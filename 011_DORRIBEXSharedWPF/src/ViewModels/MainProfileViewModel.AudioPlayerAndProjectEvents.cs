@@ -122,7 +122,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 DBMax = PlotModel.GetDBMax(dbAxis).ConvertToString("0.#");
                 DBMin = PlotModel.GetDBMin(dbAxis).ConvertToString("0.#");
             }
-            else if (sender is DBTextAnnotation txtAnnotation2 && txtAnnotation2.YAxis is LogarithmicAxis logAxis)
+            else if (sender is DBTextAnnotation logAnnotation && logAnnotation.YAxis is LogarithmicAxis logAxis)
             {
                 DBMax = PlotModel.GetDBMax(logAxis).ConvertToString("0.#");
                 DBMin = PlotModel.GetDBMin(logAxis).ConvertToString("0.#");

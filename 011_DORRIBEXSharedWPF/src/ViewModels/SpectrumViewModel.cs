@@ -1431,7 +1431,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 DBMax = ((BKPlotModel)PlotModel).GetDBMax(dbYAxis).ConvertToString("0.#");
                 DBMin = ((BKPlotModel)PlotModel).GetDBMin(dbYAxis).ConvertToString("0.#");
             }
-            else if (sender is DBTextAnnotation dbAnnotation1 && dbAnnotation1.YAxis is LogarithmicAxis logAxis)
+            else if (sender is DBTextAnnotation logAnnotation && logAnnotation.YAxis is LogarithmicAxis logAxis)
             {
                 DBMax = ((BKPlotModel)PlotModel).GetDBMax(logAxis).ConvertToString("0.#");
                 DBMin = ((BKPlotModel)PlotModel).GetDBMin(logAxis).ConvertToString("0.#");
