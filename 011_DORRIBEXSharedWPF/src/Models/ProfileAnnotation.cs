@@ -155,11 +155,11 @@ public class ProfileAnnotation
         var resourceStream = assembly.GetManifestResourceStream(
             "DORRIBEX.Shared.WPF.Resources.Svg." + fileName);
 
-        var file1 = SvgDocument.Open<SvgDocument>(resourceStream);
-        file1.ShapeRendering = SvgShapeRendering.Auto;
-        var bitmap = file1.Draw();
+        var svgDocument = SvgDocument.Open<SvgDocument>(resourceStream);
+        svgDocument.ShapeRendering = SvgShapeRendering.Auto;
+        var bitmap = svgDocument.Draw();
         // This value is always replaced by the PNG bytes below.
-        var svgInBytes = Encoding.UTF8.GetBytes(file1.ToString());
+        var svgInBytes = Encoding.UTF8.GetBytes(svgDocument.ToString());
 
         //WORKAROUND
         using (MemoryStream ms = new MemoryStream())
