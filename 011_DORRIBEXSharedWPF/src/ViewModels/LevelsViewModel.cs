@@ -425,17 +425,17 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         // at least Values.Length columns after FirstValueColumn.
                         data[i + FirstValueColumn] = vald;
                     }
-                    Status status2 = Status.OK;
+                    Status rowStatus = Status.OK;
                     string statusMessage = string.Empty;
                     if (lmvm.Average.Spectrum.Status != null)
                     {
                         // Bitwise OR of every band's status flags, so the row status carries any
                         // flag set in at least one band; an empty status array yields 0.
                         long currentStatus = lmvm.Average.Spectrum.Status.Aggregate((long)0, (long current, long s) => current | s);
-                        status2 = CalculationSupport.EvaluateRTStatus(currentStatus);
+                        rowStatus = CalculationSupport.EvaluateRTStatus(currentStatus);
                         statusMessage = StatusMessageHelper.GetStatusMessage(currentStatus);
                     }
-                    data[StatusColumn] = new QualityImage(status2, statusMessage);
+                    data[StatusColumn] = new QualityImage(rowStatus, statusMessage);
                     data[SummaryColumn] = new TypeText("", statusMessage.Replace("\r\n", " "));
                 }
 
