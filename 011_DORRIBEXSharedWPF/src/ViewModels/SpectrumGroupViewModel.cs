@@ -921,12 +921,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // sorting it can point to a different parameter.
             if (specSelector.ParameterSelection.Any())
             {
-                var params1 = specSelector.ParameterSelection.ToList();
-                params1.Sort();
+                var sortedParameters = specSelector.ParameterSelection.ToList();
+                sortedParameters.Sort();
 
                 specSelector.ParameterSelection.Clear();
 
-                foreach (var p in params1)
+                foreach (var p in sortedParameters)
                     if (specSelector.ParameterSelection.FirstOrDefault(x => x.Name == p.Name && x.Bandwidth == p.Bandwidth) == null)
                         specSelector.ParameterSelection.Add(p);
             }
@@ -1008,8 +1008,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
                     if (spectrum.BBParameters.Any(bb => bb.Weighting == weighting))
                     {
-                        var index1 = spectrum.BBParameters.FindIndex(bb => bb.Weighting == weighting);
-                        var bb = spectrum.BBParameters[index1];
+                        var weightingIndex = spectrum.BBParameters.FindIndex(bb => bb.Weighting == weighting);
+                        var bb = spectrum.BBParameters[weightingIndex];
                         _engineeringConverter.UseEngineeringUnit = _programSettings.UseEngineeringUnit && spectrum.IsVibration;
                         db = (_engineeringConverter.Convert(bb.Value, null,
                             _numbersOfDecimals, null)).ToString();
