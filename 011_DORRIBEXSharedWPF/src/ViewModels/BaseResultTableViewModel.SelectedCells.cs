@@ -190,17 +190,17 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 RowObjects.Keys.Count(x => true) != 0)
             {
                 var item = newRow.ItemArray[1];
-                if (item is TypeText val2)
+                if (item is TypeText typeText)
                 {
-                    if (!(val2.Text.EndsWith(_textProvider.GetText("", "", "LF")) && SelectedIndex > 2) &&
-                      !val2.Group.Contains("LF_l2") &&
-                      !(val2.Text == _textProvider.GetText("", "", "StdDev")) &&
-                      !(val2.Text == "B2 " + _textProvider.GetText("", "", "LF")) &&
-					  !(val2.Text == "L1 " + _textProvider.GetText("", "", "Corner")) &&
-					  !(ShowSources && !ShowingSource && (val2.Text == "L1" || val2.Text == "L2")) &&
-                      !val2.Text.Contains("#") &&
-                      !(val2.Group == "L1andL2" && val2.Text != _textProvider.GetText("", "", "Dtr")) &&
-                      !(ProjectService.CurrentProject is Project prj && prj.IsTraffic && prj.IsTrafficFormula && prj.Dtr != null && (val2.Text == "L1" || val2.Text == "L2")))
+                    if (!(typeText.Text.EndsWith(_textProvider.GetText("", "", "LF")) && SelectedIndex > 2) &&
+                      !typeText.Group.Contains("LF_l2") &&
+                      !(typeText.Text == _textProvider.GetText("", "", "StdDev")) &&
+                      !(typeText.Text == "B2 " + _textProvider.GetText("", "", "LF")) &&
+					  !(typeText.Text == "L1 " + _textProvider.GetText("", "", "Corner")) &&
+					  !(ShowSources && !ShowingSource && (typeText.Text == "L1" || typeText.Text == "L2")) &&
+                      !typeText.Text.Contains("#") &&
+                      !(typeText.Group == "L1andL2" && typeText.Text != _textProvider.GetText("", "", "Dtr")) &&
+                      !(ProjectService.CurrentProject is Project prj && prj.IsTraffic && prj.IsTrafficFormula && prj.Dtr != null && (typeText.Text == "L1" || typeText.Text == "L2")))
                     {
                         if (RowObjects[newRow] != null)
                             ShowEditContextMenus = true;
