@@ -370,10 +370,10 @@ public class ExcelDocumentWriter
 
     private void WriteCellValue(object value, Cell cell)
     {
-        if (value is string sVal2 && (sVal2.StartsWith(@".\") || sVal2.StartsWith(@"http://")))
+        if (value is string hyperlink && (hyperlink.StartsWith(@".\") || hyperlink.StartsWith(@"http://")))
         {
             cell.DataType = CellValues.String;
-            cell.CellFormula = new("HyperLink(\"" + sVal2 + "\")");
+            cell.CellFormula = new("HyperLink(\"" + hyperlink + "\")");
         }
         else if (value is string sVal)
         {
