@@ -26,9 +26,9 @@ namespace DORRIBEX.Shared.WPF.Converters
                     return new SolidColorBrush(Colors.Transparent);
                 }
             }
-            else if (value is Color color1)
+            else if (value is Color colorValue)
             {
-                color = color1;
+                color = colorValue;
             }
 
             return new SolidColorBrush(Color.FromArgb(color.A, color.R, color.G, color.B));
