@@ -155,8 +155,8 @@ public class NotesViewModel : BaseAnnotationSideBarViewModel
         if (e is not IList items)
             return;
 
-        foreach (var items1 in items)
-            if (items1 is NoteListEntry note)
+        foreach (var item in items)
+            if (item is NoteListEntry note)
                 note.IsCut = true;
     }
 
