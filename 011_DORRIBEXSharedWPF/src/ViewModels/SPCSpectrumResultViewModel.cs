@@ -961,9 +961,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 rowItems[_columnsData.Count - 1] = true.ToString(); // Group Parent
                 if (!_expandedGroups.Contains(spcSingleValue.ToString()))
                     _expandedGroups.Add(spcSingleValue.ToString());
-                var newRow2 = DataTable.Rows.Add(rowItems);
+                var groupRow = DataTable.Rows.Add(rowItems);
 
-                RowObjects.Add(newRow2, null);
+                RowObjects.Add(groupRow, null);
             }
         }
 
