@@ -521,8 +521,8 @@ namespace DORRIBEX.Shared.WPF.Services
             Dictionary<GraphParameterConfigurationSettings, GraphSettings> keyValues = profileGraphColorsCollection.ToDictionary(c => c.Value.GraphConfigurationSetting, c => c.Value.GraphSetting);
             SortedDictionary<GraphParameterConfigurationSettings, GraphSettings> profSortedDictionary = new SortedDictionary<GraphParameterConfigurationSettings, GraphSettings>(keyValues, new GraphParameterConfigurationSettingsComparer());
 
-            Dictionary<GraphParameterConfigurationSettings, GraphSettings> keyValues2 = spectrumGraphColorsCollection.ToDictionary(c => c.Value.GraphConfigurationSetting, c => c.Value.GraphSetting);
-            SortedDictionary<GraphParameterConfigurationSettings, GraphSettings> spectrumSortedDictionary = new SortedDictionary<GraphParameterConfigurationSettings, GraphSettings>(keyValues2, new GraphParameterConfigurationSettingsComparer());
+            Dictionary<GraphParameterConfigurationSettings, GraphSettings> spectrumKeyValues = spectrumGraphColorsCollection.ToDictionary(c => c.Value.GraphConfigurationSetting, c => c.Value.GraphSetting);
+            SortedDictionary<GraphParameterConfigurationSettings, GraphSettings> spectrumSortedDictionary = new SortedDictionary<GraphParameterConfigurationSettings, GraphSettings>(spectrumKeyValues, new GraphParameterConfigurationSettingsComparer());
 
             // ToDictionary throws if two configurations normalise to the same name. The DistinctBy
             // in the filters prevents this only among the new entries, not between a new entry and
