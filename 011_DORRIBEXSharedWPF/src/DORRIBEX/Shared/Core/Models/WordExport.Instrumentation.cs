@@ -146,8 +146,8 @@ namespace DORRIBEX.Shared.Core.Models
 				}
 				else
 				{
-					string[] values2 = powerAmpID.Split('-');
-					powerAmpInfo.AddRange(values2);
+					string[] values = powerAmpID.Split('-');
+					powerAmpInfo.AddRange(values);
 				}
 			}
 			return powerAmpInfo;
