@@ -91,11 +91,11 @@ public class WordExport
 
                     // Markers are looked up per comment by Id; when several markers share an Id,
                     // only the first is used.
-                    var parentList = doc.MainDocumentPart.Document.Descendants<CommentRangeStart>();
-                    var rangeStart = parentList.FirstOrDefault(c => c.Id.Value == comment.Id.Value);
+                    var rangeStarts = doc.MainDocumentPart.Document.Descendants<CommentRangeStart>();
+                    var rangeStart = rangeStarts.FirstOrDefault(c => c.Id.Value == comment.Id.Value);
 
-                    var parentList2 = doc.MainDocumentPart.Document.Descendants<CommentRangeEnd>();
-                    var rangeEnd = parentList2.FirstOrDefault(c => c.Id.Value == comment.Id.Value);
+                    var rangeEnds = doc.MainDocumentPart.Document.Descendants<CommentRangeEnd>();
+                    var rangeEnd = rangeEnds.FirstOrDefault(c => c.Id.Value == comment.Id.Value);
 
                     // Check if both range start and end comment are present
                     if (rangeStart != null && rangeEnd != null)
