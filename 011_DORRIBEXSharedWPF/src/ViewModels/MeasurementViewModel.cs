@@ -324,8 +324,8 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
             // if there is none), unless marker calculation is suspended or no marker is selected;
             // then the cursor step start and a count of 1 are used.
             var startSpecTime = !_plotService.MarkerCalculationSuspended && _plotService.SelectedMarker != null ? _plotService.SelectedMarker.StartTime : GetStartOfStep();
-            var num = _plotService.SelectedMarker?.RangeFunctions?.FirstOrDefault()?.Evolution.Count ?? 1;
-            var useNum = _plotService.SelectedMarker != null && !_plotService.MarkerCalculationSuspended ? num : 1;
+            var evolutionCount = _plotService.SelectedMarker?.RangeFunctions?.FirstOrDefault()?.Evolution.Count ?? 1;
+            var useNum = _plotService.SelectedMarker != null && !_plotService.MarkerCalculationSuspended ? evolutionCount : 1;
             if (FFTMeasurement != null)
             {
                 // The IsConfiguring flag is set while the post weightings are replaced, so the FFT
