@@ -117,7 +117,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             MainProfilePlotModel.MouseDown += PlotModelOnMouseDown;
             MainProfilePlotModel.MouseMove += PlotModelOnMouseMove;
             MainProfilePlotModel.MouseUp += PlotModelOnMouseUp;
-            MainProfilePlotModel.MouseLeave += PlotModelOnMouseLeave1;
+            MainProfilePlotModel.MouseLeave += PlotModelOnMouseLeave;
             
             // Touch support via OxyPlot Touch event model flow
             MainProfilePlotModel.TouchStarted += PlotModelOnTouchStarted;

@@ -197,7 +197,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
         });
     }
 
-    private void PlotModelOnMouseLeave1(object sender, OxyMouseEventArgs e)
+    private void PlotModelOnMouseLeave(object sender, OxyMouseEventArgs e)
     {
         FinishedAutoScroll();
     }
