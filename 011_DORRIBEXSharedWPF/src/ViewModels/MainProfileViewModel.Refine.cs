@@ -37,7 +37,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	{
 	    // This flag is passed by reference to every LoadRequestedData call. The same variable
 	    // carries through all chunks and all selections.
-	    var @lock = false;
+	    var loadNeeded = false;
 
 	    // Without a search type nothing is refined here. No progress is reported and no marker is added
 	    // for it.
@@ -114,7 +114,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                        dataRequest.LoadedRangeEnd = dataRequest.RangeEnd;
 	                        dataRequest.LoadedRangeStart = dataRequest.RangeStart;
 	                        dataRequest.PostProcessingParameters = PlotService.LastDataRequest.PostProcessingParameters;
-	                        service.LoadRequestedData(out @lock, dataRequest, null, false, -1);
+	                        service.LoadRequestedData(out loadNeeded, dataRequest, null, false, -1);
 	                        // No data ends the scan of this selection. An event still open is
 	                        // closed with the last stop time seen.
 	                        if (dataRequest.Data == null || dataRequest.Data.Count == 0 || dataRequest.Data[0].TimeAxisBuffer == null || dataRequest.Data[0].TimeAxisBuffer.Count == 0)
