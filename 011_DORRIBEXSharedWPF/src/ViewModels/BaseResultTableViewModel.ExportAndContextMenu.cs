@@ -199,12 +199,12 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             int.TryParse(customSource.Attributes("width").FirstOrDefault().Value, out int sourceWidth);
             // Scale is the rendered width over the embedded SVG's own width. For example, 40 / 20
             // gives 2. A source width of 0 gives infinity, and that case falls back to "1".
-            double floatNumber = (double)imgWidth / (double)sourceWidth;
+            double scaleFactor = (double)imgWidth / (double)sourceWidth;
             
             var numberDecimalSeparator =  System.Threading.Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator;
             // SVG needs a dot as the decimal separator whatever the current culture. For example,
             // "2,5" becomes "2.5".
-            var scale = !double.IsInfinity(floatNumber) ? $"{floatNumber}".ToString().Replace(numberDecimalSeparator, ".") : "1";      //svg scale has [10.00]   format
+            var scale = !double.IsInfinity(scaleFactor) ? $"{scaleFactor}".ToString().Replace(numberDecimalSeparator, ".") : "1";      //svg scale has [10.00]   format
 
             //get SVG G konte
             XElement gContainer = customSource.Descendants(mainSvgXml.GetDefaultNamespace() + "g").FirstOrDefault();
