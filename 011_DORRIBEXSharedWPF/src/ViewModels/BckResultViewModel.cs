@@ -43,7 +43,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// <summary>
         /// The spectrum view model
         /// </summary>
-        public BckSpectrumViewModel SpectrumViewModel { get => (ViewsCollection[SuppFunc.RoomBackground] as LevelOverviewModel).BckSpectrumViewModel; }
+        public BckSpectrumViewModel SpectrumViewModel { get => ViewsCollection[SuppFunc.RoomBackground].BckSpectrumViewModel; }
 
         protected override int SelectedIndex => SpectrumViewModel.SelectedIndex;
 

@@ -140,8 +140,8 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                {
 	                                    // elapsed at the absolute file index, which is the chunk
 	                                    // offset plus the local index.
-	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex((long)(index + dataRequestData.Offset), indexMap.FilePath);
-	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex((long)(index+ dataRequestData.Offset + 1), indexMap.FilePath);
+	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex(index + dataRequestData.Offset, indexMap.FilePath);
+	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex(index+ dataRequestData.Offset + 1, indexMap.FilePath);
 	                                    // A sample ends at the time of the next file index. The
 	                                    // last sample of the file has no successor, so its end is
 	                                    // its own time plus its elapsed span.
@@ -167,8 +167,8 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                var param = dataRequestData.BroadbandBuffer.FirstOrDefault(x => x.Key.Name.Contains(parameterName));
 	                                foreach (DateTime time in timeAxisBuffer[timeAxisBuffer.Keys.First()])
 	                                {
-	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex((long)(index+ dataRequestData.Offset), indexMap.FilePath);
-	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex((long)(index + dataRequestData.Offset + 1), indexMap.FilePath);
+	                                    var sampleElapsed = PELTAVELStorageService.GetElapsedAtIndex(index+ dataRequestData.Offset, indexMap.FilePath);
+	                                    var timeFromIndex = PELTAVELStorageService.GetTimeFromIndex(index + dataRequestData.Offset + 1, indexMap.FilePath);
 	                                    DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + sampleElapsed.TimeSpan;
 	                                    stop = dateTime;
 	                                    TestTrigger(param.Value[index],time,sampleElapsed.TimeSpan,index==timeAxisBuffer[timeAxisBuffer.Keys.First()].Count-1, eventStrings,ref trigger, ref start);
@@ -321,7 +321,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                    // up. For example, a 10 s duration at a 2 s period gives
 	                                    // (10-1)/2+1 = 5 samples. At a 1 s period it equals the
 	                                    // duration.
-	                                    var helpNumber = areseconds != 1 ? (PlotService.SlicedSearchDuration - 1) / (int)areseconds + 1 : PlotService.SlicedSearchDuration;
+	                                    var helpNumber = areseconds != 1 ? (PlotService.SlicedSearchDuration - 1) / areseconds + 1 : PlotService.SlicedSearchDuration;
 	                                    int i;
 	                                    // Two extra passes leave room for a slice carried in from
 	                                    // the previous chunk and for a trailing partial slice.

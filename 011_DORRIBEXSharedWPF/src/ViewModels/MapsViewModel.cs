@@ -162,7 +162,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                 continue;
                             }
 
-                            Color bandColor = (Color)BKColors.GetBandColor(value.Key.Name);
+                            Color bandColor = BKColors.GetBandColor(value.Key.Name);
                             var valueWithUnit = GetTotalValueWithUnit(value, measurement.IsVibration);
                             measurementsAndAnnotations.Add(new MeasurementMapPin(measurement) { TotalValue = valueWithUnit, Color = ColorTranslator.ToHtml(bandColor), IsAHiddenType = false });
                         }

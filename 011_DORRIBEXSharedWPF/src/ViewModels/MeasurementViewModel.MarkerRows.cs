@@ -210,9 +210,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             // overrides the function's own unit.
                             var parameterUnit = _programSettings?.WeatherUnits?.FirstOrDefault(w => function.Name.Contains(w.Name))?.GetParameterUnit() ?? function.Description.Unit.Unit;
                             if (function is DifferenceFunction differenceFunction)
-                                rowList[param.Index] = new ValueDouble((string)(ToEngineeringIfNeeded(ToEngineeringIfNeededValue(differenceFunction.PrimaryFunction.Result(), function) - ToEngineeringIfNeededValue(differenceFunction.SecondaryFunction.Result(), function), function, parameterUnit)));
+                                rowList[param.Index] = new ValueDouble(ToEngineeringIfNeeded(ToEngineeringIfNeededValue(differenceFunction.PrimaryFunction.Result(), function) - ToEngineeringIfNeededValue(differenceFunction.SecondaryFunction.Result(), function), function, parameterUnit));
                             else
-                                rowList[param.Index] = new ValueDouble((string)(ToEngineeringIfNeeded(function.Result(), function, parameterUnit)));
+                                rowList[param.Index] = new ValueDouble(ToEngineeringIfNeeded(function.Result(), function, parameterUnit));
                         }
                     }
                 }

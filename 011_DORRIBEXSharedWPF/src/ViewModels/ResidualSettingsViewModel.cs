@@ -70,7 +70,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             _markerService = markerService;
             // The settings are resolved from the container here rather than injected, so the
             // container must have IProgramSettings registered before this view model is built.
-            _programSettings = (IProgramSettings)Mvx.IoCProvider.Resolve<IProgramSettings>();
+            _programSettings = Mvx.IoCProvider.Resolve<IProgramSettings>();
             _programSettings.LanguageChanged += (sender, args) => LanguageChanged();
 
             // The backing field is set directly so that the setter's save and manual-modification

@@ -244,7 +244,7 @@ public class ReverberationViewModel : BaseResultTableViewModel
         }
         if (DataGrid.Columns.Count > PlotService.SelectedBandIndex + FirstValueColumn)
         {
-            var band = (string)DataGrid.Columns[PlotService.SelectedBandIndex + FirstValueColumn].Header.ToString()!;
+            var band = DataGrid.Columns[PlotService.SelectedBandIndex + FirstValueColumn].Header.ToString()!;
             // Average rows use the row label, position rows the position name.
             if (RowObjects.ContainsKey(row) && RowObjects[row] is OverviewAverageModel)
                 DecayViewModel.PlotModel.Title = $"{GetText("Decay")} - {row.ItemArray[1]} - {band} Hz";
