@@ -53,8 +53,7 @@ namespace DORRIBEX.Shared.WPF.Converters
                     break;
             }
 
-            var image = ImageHelper.ConvertImg(name);
-            return image;
+            return ImageHelper.ConvertImg(name);
         }
 
         /// <summary>

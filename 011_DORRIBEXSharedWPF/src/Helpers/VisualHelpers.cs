@@ -41,8 +41,7 @@ namespace DORRIBEX.Shared.WPF.Helpers
         public static IWin32Window GetIWin32Window(this Visual visual)
         {
             var source = PresentationSource.FromVisual(visual) as HwndSource;
-            IWin32Window win = new OldWindow(source.Handle);
-            return win;
+            return new OldWindow(source.Handle);
         }
     }
 

@@ -817,8 +817,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 elt.SetAttributeValue("font-size", "12");
             }
 
-            string svgDocument = rootOfSvg.ToString();
-            return svgDocument;
+            return rootOfSvg.ToString();
 
         }
 

@@ -296,7 +296,6 @@ public class ReportGeneration : OfficeTask
         var tempfolder = Path.Combine(folder, "cache");
         Directory.CreateDirectory(tempfolder);
         fileName += ".docx";
-        var tempFilenameAndPath = Path.Combine(tempfolder, fileName);
-        return tempFilenameAndPath;
+        return Path.Combine(tempfolder, fileName);
     }
 }

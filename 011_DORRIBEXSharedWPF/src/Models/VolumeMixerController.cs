@@ -27,8 +27,7 @@ namespace DORRIBEX.Shared.WPF.Models
                 {
                     using (var device = enumerator.GetDefaultAudioEndpoint(dataFlow, Role.Multimedia))
                     {
-                        var sessionManager = AudioSessionManager2.FromMMDevice(device);
-                        return sessionManager;
+                        return AudioSessionManager2.FromMMDevice(device);
                     }
                 }
                 catch (Exception)

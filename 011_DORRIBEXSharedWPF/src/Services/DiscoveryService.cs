@@ -93,7 +93,7 @@ namespace DORRIBEX.Shared.WPF.Services
             // If the address does not form a URI, Address is left null.
             var addressUri = Uri.TryCreate("Https://" + ip, UriKind.Absolute, out var uri);
 
-            var inst = new DorribexInstrumentInformation()
+            return new DorribexInstrumentInformation()
             {
                 NickName = nickName,
                 Address = uri,
@@ -103,7 +103,6 @@ namespace DORRIBEX.Shared.WPF.Services
                 LastSeenHttp = DateTime.Now,
                 Type = type
             };
-            return inst;
         }
     }
 }

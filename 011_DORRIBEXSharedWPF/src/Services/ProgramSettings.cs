@@ -685,8 +685,7 @@ namespace DORRIBEX.Shared.WPF.Services
                 using (TextReader textReader = new StreamReader(filePath, Encoding.UTF8))
                 {
                     var serializer = new XmlSerializer(typeof(T));
-                    var obj = (T)serializer.Deserialize(textReader);
-                    return obj;
+                    return (T)serializer.Deserialize(textReader);
                 }
             }
 

@@ -281,8 +281,7 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             text.SetAttributeValue("font-size","12");
         }
 
-        string mainSvgXmlString = mainSvgXml.ToString();
-        return mainSvgXmlString;
+        return mainSvgXml.ToString();
     }
 
     public ICommand CopyTableCommand

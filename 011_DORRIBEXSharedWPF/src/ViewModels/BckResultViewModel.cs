@@ -594,8 +594,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 SpectrumViewModel.SpectrumPlotmodel.RemoveAllStatusCircles();
             }
 
-            BckSpectrumsWrapper wrapper = new BckSpectrumsWrapper(paramCalc, avgSpec, (avgSpecAllUnexcluded, b78avg), resultParameter);
-            return wrapper;
+            return new BckSpectrumsWrapper(paramCalc, avgSpec, (avgSpecAllUnexcluded, b78avg), resultParameter);
         }
 
         /// <summary>

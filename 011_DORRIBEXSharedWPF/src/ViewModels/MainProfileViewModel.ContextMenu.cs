@@ -318,9 +318,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         /// </summary>
         private void AddMarkerForSelection(Marker marker)
         {
-            var (item1, item2) = MainProfilePlotModel.RangeBorders;
-            DateTime border1 = item1;
-            DateTime border2 = item2;
+            var (border1, border2) = MainProfilePlotModel.RangeBorders;
             MarkerCalculation.AddMarker(marker, border1, border2);
             PlotService.ShowRangeBordersInMainProfile = false;
             _mouseDownDateTime = DateTime.MinValue;

@@ -433,8 +433,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             string firstFrequencyForSpectrum = _frequencyIndexConverter.Get(axisDescriptor.Delta, firstValue);
             // Converter output plus "Hz" must match the submenu frequency strings exactly,
             // otherwise the result is -1.
-            int startIndex = submenu.Item4.FindIndex(c => c == (firstFrequencyForSpectrum + "Hz"));
-            return startIndex;
+            return submenu.Item4.FindIndex(c => c == (firstFrequencyForSpectrum + "Hz"));
         }
 
         private bool IsVisible(ParameterColumnData column, bool isCopy = false)

@@ -471,8 +471,7 @@ public partial class MeasurementViewModel : MvxNotifyPropertyChanged
         }
 
         // Files from all selected measurements are merged in start-time order.
-        var sorted = flacFiles.OrderBy(x => x.StartTime).ToList();
-        return sorted;
+        return flacFiles.OrderBy(x => x.StartTime).ToList();
     }
     #endregion  //Methods
 

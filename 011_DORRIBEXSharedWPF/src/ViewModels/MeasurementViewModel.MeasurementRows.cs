@@ -105,8 +105,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             }
             // Element 0 is always octaves (bandwidth 1) and element 1 is always third octaves
             // (bandwidth 3). Both are returned even when their sets are empty.
-            var result = new (string, int, HashSet<string>, List<string>)[] { (_textProvider.GetText("", "", "FullOctavesContextMenu"), 1, parametersOcatves, frequencyOctave), (_textProvider.GetText("", "", "ThirdOctavesContextMenu"), 3, parametersThird, frequencyThird) };
-            return result;
+            return new (string, int, HashSet<string>, List<string>)[] { (_textProvider.GetText("", "", "FullOctavesContextMenu"), 1, parametersOcatves, frequencyOctave), (_textProvider.GetText("", "", "ThirdOctavesContextMenu"), 3, parametersThird, frequencyThird) };
         }
 
         /// <summary>

@@ -258,14 +258,13 @@ public class PartitionResultViewModel : BaseViewModel, IDisposable
 
     private static List<Partition> GetPartitionsFromTestType(TreeViewNode treeViewNode)
     {
-        List<Partition> nodeList = treeViewNode.Subnodes.Aggregate(new List<Partition>(), (nodeList, s) =>
+        return treeViewNode.Subnodes.Aggregate(new List<Partition>(), (nodeList, s) =>
         {
             // Subnodes that are null or do not hold a Partition are skipped.
             if(s?.NodeObject is Partition p)
                 nodeList!.Add(p);
             return nodeList;
         });
-        return nodeList;
     }
 
     private void UpdateTable()

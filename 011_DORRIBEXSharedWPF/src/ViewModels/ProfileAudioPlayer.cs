@@ -482,8 +482,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 double minAnnotTime = candidates.Min(a => a.MinimumX);
                 // When several clips share the earliest start, the first one in annotation order
                 // wins.
-                var result = candidates.FirstOrDefault(a => Math.Abs(a.MinimumX - minAnnotTime) < double.Epsilon);
-                return result;
+                return candidates.FirstOrDefault(a => Math.Abs(a.MinimumX - minAnnotTime) < double.Epsilon);
             }
 
         }

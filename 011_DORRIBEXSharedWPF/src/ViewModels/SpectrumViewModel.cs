@@ -1279,8 +1279,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // which is the lowest label on screen, to the smallest.
             var unsortedCursorList = cursors.OrderBy(a =>
             {
-                var point = a.YAxis.Transform(a.TextPosition.Y);
-                return point;
+                return a.YAxis.Transform(a.TextPosition.Y);
             }).Reverse().ToList();
 
             // get max text width for each side

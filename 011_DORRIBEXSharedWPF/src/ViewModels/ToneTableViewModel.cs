@@ -577,10 +577,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                     for (int i = 0; i < _dataTable.DefaultView.Count; i++)
                     {
                         var v = _dataTable.DefaultView[i];
-                        var w = (DataRowView)v;
-                        if (w == value)
+                        if (v == value)
                         {
-                            var r = _dataTable.Rows.IndexOf(w.Row);
+                            var r = _dataTable.Rows.IndexOf(v.Row);
                             if (IsFFT)
                                 _plotService.SelectedTone = r;
                             else
