@@ -698,7 +698,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // Any earlier timer is cancelled so only one long-press timer is ever active.
             CancelLongPressTimer();
             // A touch held for 500 ms without panning becomes a long press; the timer fires once.
-            _longPressTimer = new System.Timers.Timer(500)
+            _longPressTimer = new System.Timers.Timer(LongPressDelayMs)
             {
                 AutoReset = false
             };

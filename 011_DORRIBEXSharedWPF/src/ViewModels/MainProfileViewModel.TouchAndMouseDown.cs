@@ -148,7 +148,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // A double tap needs the second tap within 400 ms and within DoubleTapMaxDistance.
                 // For example, a tap 300 ms after the previous one and close to it qualifies,
                 // while one 450 ms later starts a new sequence.
-                if (timeSinceLastTap < 400 && distanceFromLastTap < DoubleTapMaxDistance)
+                if (timeSinceLastTap < DoubleTapMaxDelayMs && distanceFromLastTap < DoubleTapMaxDistance)
                 {
                     // Double-tap on YAxis -> Autoscale
                     _lastTouchTapTime = DateTime.MinValue;
