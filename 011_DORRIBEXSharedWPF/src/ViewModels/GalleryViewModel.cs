@@ -450,7 +450,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
         {
             ZoomX = 0;
             ZoomY = 0;
-            ZoomFactor = 1;
+            ZoomFactor = DefaultZoomFactor;
         }
 
         /// <summary>
