@@ -1,9 +1,9 @@
 // Members as another version wrote them, left out of the build (MainWindowViewModel.* hold this version's):
-// - OpenProject (from MainWindowViewModel.5.cs): staging service, LoadProject, theme and microphone calls that are not in
-//   the tree; MainWindowViewModel.15.cs holds the OpenProject this build uses.
-// - ClickCreateNewCommand body (from MainWindowViewModel.6.cs): IProject.CanClose(MyProjectsMessageType), SelectItemsDialog,
-//   IBaProjectService.CreateNew; the command now runs ClickCreateNew (MainWindowViewModel.14.cs), the new-project wizard.
-// - UpdateNode, GetNodeType and InitializeImportProjects (from MainWindowViewModel.15.cs): nothing calls them (.14's ClickImport
+// - OpenProject (from MainWindowViewModel.ProjectTree.cs): staging service, LoadProject, theme and microphone calls that are not in
+//   the tree; MainWindowViewModel.OpenProject.cs holds the OpenProject this build uses.
+// - ClickCreateNewCommand body (from MainWindowViewModel.FileCommands.cs): IProject.CanClose(MyProjectsMessageType), SelectItemsDialog,
+//   IBaProjectService.CreateNew; the command now runs ClickCreateNew (MainWindowViewModel.ImportCreateNewAndTransfer.cs), the new-project wizard.
+// - UpdateNode, GetNodeType and InitializeImportProjects (from MainWindowViewModel.OpenProject.cs): nothing calls them (ImportCreateNewAndTransfer's ClickImport
 //   wires the import); they need DefaultNode, IProject.TreeView, TreeViewNode.ChildNodes and import events that exist nowhere.
 using PRIROLOR.BuildingAcoustics.WPF.Views;
 using PRIROLOR.Platform.Presentation.WPFStyles;
