@@ -623,7 +623,7 @@ internal partial class MainWindowViewModel : MvxViewModel
     /// Raises the SelectedTabTask change on the main thread so that bound views refresh from the UI
     /// thread.
     /// </summary>
-    private async Task ez()
+    private async Task RaiseSelectedTabTaskChangedAsync()
     {
         await InvokeOnMainThreadAsync(() =>
         {
