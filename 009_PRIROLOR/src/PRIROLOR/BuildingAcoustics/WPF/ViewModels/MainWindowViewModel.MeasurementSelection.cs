@@ -22,7 +22,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         {
             // L1 reuse also needs MeasureL1L2 set to Yes. ReUse and AutoReuse are treated the same
             // here.
-            bool mustShowB1Measurements = (_projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.On
+            bool mustShowL1Measurements = (_projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.On
                 || _projectService.CurrentProject.AppSetup.ReUseL1 == ReUseMode.Automatic)
                 && _projectService.CurrentProject.AppSetup.MeasureL1L2 == MeasureL1L2.Simultaneously;
             bool mustShowB2Measurements = _projectService.CurrentProject.AppSetup.ReUseB2 == ReUseMode.On
@@ -60,7 +60,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             }
             // ImpA partitions never get reused source (L1) measurements. L1 reuse keeps the source
             // room and changes the receiver room.
-            if (partition.TestType != SuppTask.Impact && mustShowB1Measurements)
+            if (partition.TestType != SuppTask.Impact && mustShowL1Measurements)
             {
                 IEnumerable<DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata> L1Metadata = _projectService.CurrentProject.MeasurementsMetadata
                     .Where(x => x.Function == SuppFunc.L1 &&
