@@ -79,7 +79,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 
                 // Receiver (T2) reuse works like B2: same receiver room, other source room,
                 // compatible partition required.
-                IEnumerable<DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata> L2Metadata = _projectService.CurrentProject.MeasurementsMetadata
+                IEnumerable<DORRIBEX.Shared.Core.Services.WebXi.Measurements.MeasurementMetadata> T2Metadata = _projectService.CurrentProject.MeasurementsMetadata
                     .Where(x => x.Function == SuppFunc.T2 &&
                             x.SourceRoomID != (partition.SourceRoom?.RoomID ?? -1) &&
                             x.ReceiverRoomID == (partition.ReceiverRoom?.RoomID ?? -1) &&
@@ -87,9 +87,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                             && compatiblePartitions.Any(c => (c.SourceRoom?.RoomID ?? -1) == x.SourceRoomID &&
                                                              (c.ReceiverRoom?.RoomID ?? -1) == x.ReceiverRoomID &&
                                                              c.TestType == x.TestType));
-                List<MeasurementListEntry> L2measurements = [];
-                L2Metadata.ForEach(x => L2measurements.AddRange(Measurements.Where(m => m.StartTime == x.CreationTime && m.SerialNumber == x.SerialNo)));
-                resultList.AddRange(L2measurements);
+                List<MeasurementListEntry> T2measurements = [];
+                T2Metadata.ForEach(x => T2measurements.AddRange(Measurements.Where(m => m.StartTime == x.CreationTime && m.SerialNumber == x.SerialNo)));
+                resultList.AddRange(T2measurements);
             }
             return resultList;
         }
