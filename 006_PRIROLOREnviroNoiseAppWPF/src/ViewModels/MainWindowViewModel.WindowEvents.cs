@@ -303,14 +303,14 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             foreach (var item in Measurements)
             {
                 // Continue this is likely just a Calculation or a temporary layout of a meassurement
-                var item2 = FindRowView(item);
-                if (item2 == null)
+                var rowView = FindRowView(item);
+                if (rowView == null)
                     continue;
 
-                if (selectedMeasurementMessage.Measurement == item.Measurement && !SelectedMeasurements.Contains(item2))
-                    SelectedMeasurements.Add(item2);
-                else if (selectedMeasurementMessage.Measurement != item.Measurement && SelectedMeasurements.Contains(item2))
-                    SelectedMeasurements.Remove(item2);
+                if (selectedMeasurementMessage.Measurement == item.Measurement && !SelectedMeasurements.Contains(rowView))
+                    SelectedMeasurements.Add(rowView);
+                else if (selectedMeasurementMessage.Measurement != item.Measurement && SelectedMeasurements.Contains(rowView))
+                    SelectedMeasurements.Remove(rowView);
             }
         }
 
