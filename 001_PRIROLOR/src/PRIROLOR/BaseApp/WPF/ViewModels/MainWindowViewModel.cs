@@ -2901,17 +2901,17 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
         {
             if (e.PropertyName == "CanSave")
             {
-                var osl = (SaveAndLoadSLM) sender;
+                var saveAndLoad = (SaveAndLoadSLM) sender;
                 // The Save and Save As buttons follow the save service's own CanSave and CanSaveAs
                 // flags.
                 if (ClickSaveCommand is CommandHandler saveCommandHandler)
-                    saveCommandHandler.SetCanExecute(osl.CanSave);
+                    saveCommandHandler.SetCanExecute(saveAndLoad.CanSave);
             }
             else if (e.PropertyName == "CanSaveAs")
             {
-                var osl = (SaveAndLoadSLM) sender;
+                var saveAndLoad = (SaveAndLoadSLM) sender;
                 if (ClickSaveAsCommand is CommandHandler saveAsCommandHandler)
-                    saveAsCommandHandler.SetCanExecute(osl.CanSaveAs);
+                    saveAsCommandHandler.SetCanExecute(saveAndLoad.CanSaveAs);
             }
             else if (e.PropertyName == "Saving")
             {
