@@ -46,7 +46,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             // It still receives its sort direction and header below.
             if (currIndex != 1)
             {
-                var tsmi = new RightClickItemViewModel
+                var rightClickMenu = new RightClickItemViewModel
                 {
                     Header = localName,
                     Id = name,
@@ -56,9 +56,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     IsSetup = false,
                     IsMetadata = false
                 };
-                tsmi.MenuCheckedChanged += (s, _) => { TableContextMenuItemChanged(s); };
-                HiddenTableItems.Add(tsmi);
-                DataGrid.Columns[currIndex].Visibility = tsmi.IsChecked ? Visibility.Visible : Visibility.Collapsed;
+                rightClickMenu.MenuCheckedChanged += (s, _) => { TableContextMenuItemChanged(s); };
+                HiddenTableItems.Add(rightClickMenu);
+                DataGrid.Columns[currIndex].Visibility = rightClickMenu.IsChecked ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // This is a substring test on the stored sort text, and "DESC" anywhere in that text
