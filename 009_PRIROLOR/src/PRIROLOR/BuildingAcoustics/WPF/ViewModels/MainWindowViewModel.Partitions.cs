@@ -289,18 +289,18 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
 			
 			// Remove duplicate partitions
 			var distinctPartitions = new List<Partition>();
-			var partitionsToRemove1 = new List<Partition>();
+			var duplicatePartitions = new List<Partition>();
 			// Duplicates are detected by source room, receiver room and test type. The first
 			// partition found is kept.
 			foreach (var partition in _projectService.CurrentProject.Partitions)
 			{
 				if (distinctPartitions.Any(p => p.SourceRoom == partition.SourceRoom && p.ReceiverRoom == partition.ReceiverRoom && p.TestType == partition.TestType))
-					partitionsToRemove1.Add(partition);
+					duplicatePartitions.Add(partition);
 				else
 					distinctPartitions.Add(partition);
 			}
 			
-			foreach (var partition in partitionsToRemove1)
+			foreach (var partition in duplicatePartitions)
 			{
 				_projectService.CurrentProject.Partitions.Remove(partition);
 				_projectService.CurrentProject.PartitionCalculationsFiles.RemoveWhere(c => c.Contains($"calculations{partition.PartitionID}.peltavel"));
