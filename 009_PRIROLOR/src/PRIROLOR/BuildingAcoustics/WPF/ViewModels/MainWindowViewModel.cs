@@ -294,13 +294,13 @@ internal partial class MainWindowViewModel : MvxViewModel
             }
             // The new report is built from the nodes and result view models as they stand at this
             // moment, so it reflects the selection that triggered the preview.
-            var reportTask2 = new ReportGeneration(_textProvider, _programSettings, ReportViewModel, SelectedNode, ProjectService, _partitionsNode, _roomBackgroundNode, ResultViewModel,
+            var newReportTask = new ReportGeneration(_textProvider, _programSettings, ReportViewModel, SelectedNode, ProjectService, _partitionsNode, _roomBackgroundNode, ResultViewModel,
                       PartitionResultViewModel, BckResultViewModel, _sPCPartitionNode);
-            AddTask(reportTask2, true, true);
+            AddTask(newReportTask, true, true);
             // Under script execution the report runs synchronously on the calling thread;
             // otherwise it is awaited.
-            if (ThreadHelpers.ExecutingScript) reportTask2.Execute(null);
-            else await reportTask2.ExecuteAsync(null);
+            if (ThreadHelpers.ExecutingScript) newReportTask.Execute(null);
+            else await newReportTask.ExecuteAsync(null);
         }
     }
 
