@@ -99,11 +99,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                     while (true)
                     {
                         ThreadHelpers.ExecutingScript = false;
-                        string temp = ss.ReadString();
-                        if (temp == null) break;
+                        string command = ss.ReadString();
+                        if (command == null) break;
 
                         ThreadHelpers.ExecutingScript = true;
-                        if (temp == ShutdownID)
+                        if (command == ShutdownID)
                         {
                             MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                             {
@@ -116,9 +116,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(OpenProjectID))
+                        if (command.StartsWith(OpenProjectID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 1 && File.Exists(arguments[1]))
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -138,7 +138,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(CloseProjectID))
+                        if (command.StartsWith(CloseProjectID))
                         {
                             MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                             {
@@ -149,9 +149,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
                         
-                        if (temp.StartsWith(Import2250XMLID))
+                        if (command.StartsWith(Import2250XMLID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 1)
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -171,9 +171,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             else ss.WriteString("Error: No project specified");
                             continue;
                         }
-                        if (temp.StartsWith(SaveProjectID))
+                        if (command.StartsWith(SaveProjectID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 1 && Path.Exists(Path.GetDirectoryName(arguments[1])))
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -186,9 +186,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
 
                             continue;
                         }
-                        if (temp.StartsWith(ExportID))
+                        if (command.StartsWith(ExportID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 1)
                             {
                                 if (MainWindow.TheMainWindow.MainWindowViewModel.ProjectService.CurrentProject != null)
@@ -209,9 +209,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
                         
-                        if (temp.StartsWith(ReportID))
+                        if (command.StartsWith(ReportID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 1)
                             {
                                 if (MainWindow.TheMainWindow.MainWindowViewModel.ProjectService.CurrentProject != null)
@@ -231,9 +231,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(SwitchTaskID))
+                        if (command.StartsWith(SwitchTaskID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             int switchTaskID = -1;
 
@@ -279,9 +279,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(SetLanguageID))
+                        if (command.StartsWith(SetLanguageID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() > 1)
                             {
@@ -302,9 +302,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ToggleRightSideMenuID))
+                        if (command.StartsWith(ToggleRightSideMenuID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() <= 1)
                             {
@@ -331,9 +331,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(SwitchRightSideSubMenuID))
+                        if (command.StartsWith(SwitchRightSideSubMenuID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() <= 2)
                             {
@@ -401,9 +401,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ToggleLeftSideMenuID))
+                        if (command.StartsWith(ToggleLeftSideMenuID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() <= 1)
                             {
@@ -429,9 +429,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
 
                             continue;
                         }
-                        if (temp.StartsWith(SwitchLeftSideSubMenuID))
+                        if (command.StartsWith(SwitchLeftSideSubMenuID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() <= 2)
                             {
@@ -466,9 +466,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
 
                             continue;
                         }
-                        if (temp.StartsWith(SubMenuPropertiesToggleID))
+                        if (command.StartsWith(SubMenuPropertiesToggleID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() <= 2)
                             {
@@ -523,9 +523,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(SubMenuAddLineID))
+                        if (command.StartsWith(SubMenuAddLineID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() <= 1)
                             {
@@ -559,9 +559,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(SelectNodeID))
+                        if (command.StartsWith(SelectNodeID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 1)
                             {
                                 bool found = true;
@@ -583,9 +583,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(SelectAllID))
+                        if (command.StartsWith(SelectAllID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
 
                             if (arguments.Count() > 1)
                             {
@@ -610,9 +610,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ExportImpulsesID))
+                        if (command.StartsWith(ExportImpulsesID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 3 && int.TryParse(arguments[2], out int minDecimationFactor) && int.TryParse(arguments[3], out int maxDecimationFactor))
                             {
                                 if (MainWindow.TheMainWindow.MainWindowViewModel.ProjectService.CurrentProject != null)
@@ -643,9 +643,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ImportFromNasID))
+                        if (command.StartsWith(ImportFromNasID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 2)
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -664,9 +664,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ImportFromInstrumentID))
+                        if (command.StartsWith(ImportFromInstrumentID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 2)
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -685,9 +685,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ImportMeasurementFromInstrumentID))
+                        if (command.StartsWith(ImportMeasurementFromInstrumentID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 2)
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -706,9 +706,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        if (temp.StartsWith(ImportMeasurementFromNASID))
+                        if (command.StartsWith(ImportMeasurementFromNASID))
                         {
-                            string[] arguments = temp.Split("*");
+                            string[] arguments = command.Split("*");
                             if (arguments.Count() > 2)
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -727,7 +727,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                             continue;
                         }
 
-                        ss.WriteString("Error: Illegal command specified: " + temp);
+                        ss.WriteString("Error: Illegal command specified: " + command);
                     }
                 }
                 catch

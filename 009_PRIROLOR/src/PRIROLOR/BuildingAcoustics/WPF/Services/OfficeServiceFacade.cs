@@ -126,10 +126,10 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                         ClientConnected = true;
                     }
 
-                    string temp;
+                    string command;
                     // ReadString returning null ends the session. Control then leaves the inner
                     // loop while the pipe is still held.
-                    while ((temp = ss.ReadString()) != null)
+                    while ((command = ss.ReadString()) != null)
                     {
                         // Raise event and invoke method
                         // wait for result from method to the raiser of event through event
@@ -137,7 +137,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                         ThreadHelpers.ExecutingScript = true;
                         // The reply is written before Shutdown is requested, so the client
                         // receives "OK" while the pipe is still open.
-                        if (temp == ShutdownID)
+                        if (command == ShutdownID)
                         {
                             MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                             {
@@ -148,11 +148,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                             });
 
                         }
-                        else if (temp.StartsWith(OpenProjectID))
+                        else if (command.StartsWith(OpenProjectID))
                         {
                             // The open is accepted only if a path argument exists and points to an
                             // existing file. Otherwise the error is sent and nothing is opened.
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1 && File.Exists(arguments[1]))
                             {
                                 // This call is not marshalled to the Dispatcher. Completion is
@@ -181,7 +181,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No valid project specified");
                             }
                         }
-                        else if (temp.StartsWith(CloseProjectID))
+                        else if (command.StartsWith(CloseProjectID))
                         {
                             MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                             {
@@ -189,9 +189,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("OK");
                             });
                         }
-                        else if (temp.StartsWith(ExportID))
+                        else if (command.StartsWith(ExportID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 string exceptionMessage = string.Empty;
@@ -239,9 +239,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No output file specified");
                             }
                         }
-                        else if (temp.StartsWith(ReportID))
+                        else if (command.StartsWith(ReportID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 if (MainWindow.TheMainWindow.MainWindowViewModel.ProjectService.CurrentProject != null)
@@ -269,9 +269,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No output file specified");
                             }
                         }
-                        else if (temp.StartsWith(SwitchTaskID))
+                        else if (command.StartsWith(SwitchTaskID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 // Task names must match an entry of TabTasks exactly, including
@@ -296,9 +296,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No task specified");
                             }
                         }
-                        else if (temp.StartsWith(SwitchSubTaskID))
+                        else if (command.StartsWith(SwitchSubTaskID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             var localization = Mvx.IoCProvider.Resolve<IMvxTextProvider>();
                             if (arguments.Count() > 1)
                             {
@@ -345,9 +345,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No sub task specified");
                             }
                         }
-                        else if (temp.StartsWith(SelectNodeID))
+                        else if (command.StartsWith(SelectNodeID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 bool error = false;
@@ -373,9 +373,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No node specified");
                             }
                         }
-                        else if (temp.StartsWith(SetLanguageID))
+                        else if (command.StartsWith(SetLanguageID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 // Only names present in MainMenuViewModel.Languages are accepted.
@@ -400,9 +400,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No language specified");
                             }
                         }
-                        else if (temp.StartsWith(Import2250XMLID))
+                        else if (command.StartsWith(Import2250XMLID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -425,7 +425,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No project specified");
                             }
                         }
-                        else if (temp.StartsWith(GetTableDataID))
+                        else if (command.StartsWith(GetTableDataID))
                         {
                             var tableValues = "";
                             // Only sub tasks 0, 1 and 2 have a table. For any other index the
@@ -457,9 +457,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Failed");
                             }
                         }
-                        else if (temp.StartsWith(ToggleTableExpandersID))
+                        else if (command.StartsWith(ToggleTableExpandersID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             // This command needs three parts: the name, a boolean, and a text. For
                             // example, "ToggleTableExpanders*true*Row".
                             if (arguments.Count() > 2)
@@ -504,9 +504,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No boolean or string provided - arg 1: " + arguments.ElementAtOrDefault(1) + " arg 2: " + arguments.ElementAtOrDefault(2));
                             }
                         }
-                        else if (temp.StartsWith(ToggleRightSideMenuID))
+                        else if (command.StartsWith(ToggleRightSideMenuID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
                                 if (bool.TryParse(arguments[1], out bool toggleRightSide))
@@ -537,9 +537,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                 ss.WriteString("Error: No boolean provided");
                             }
                         }
-                        else if (temp.StartsWith(SwitchRightSideSubMenuID))
+                        else if (command.StartsWith(SwitchRightSideSubMenuID))
                         {
-                            var arguments = temp.Split('*');
+                            var arguments = command.Split('*');
                             // This command needs three parts: the name, a boolean, and the
                             // localized header of the panel.
                             if (arguments.Count() > 2)
@@ -623,7 +623,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                         }
 
                         else
-                            ss.WriteString($"Error: Illegal command specified: {temp}");
+                            ss.WriteString($"Error: Illegal command specified: {command}");
                     }
                     // This clears the scripting flag when the client disconnects normally. The
                     // finally clears it on every other exit path.
