@@ -120,14 +120,14 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
                     var typedMessage = Marshal.PtrToStructure<COPYDATASTRUCT>(myMessage.LParam);
                     // The payload is read as an ANSI string up to the first null byte; cbData is
                     // not consulted.
-                    string msgS = Marshal.PtrToStringAnsi(typedMessage.lpData);
+                    string filePath = Marshal.PtrToStringAnsi(typedMessage.lpData);
 
-                    if (!string.IsNullOrEmpty(msgS))
+                    if (!string.IsNullOrEmpty(filePath))
                     {
                         // Only paths that exist as files at this moment are imported; anything
                         // else is silently ignored.
-                        if (File.Exists(msgS))
-                            _viewModel!.Import2250Data(msgS);
+                        if (File.Exists(filePath))
+                            _viewModel!.Import2250Data(filePath);
                     }
                 }
                 catch (Exception exc)

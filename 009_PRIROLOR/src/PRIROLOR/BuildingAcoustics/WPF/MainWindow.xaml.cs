@@ -103,13 +103,13 @@ namespace PRIROLOR.BuildingAcoustics.WPF
 					COPYDATASTRUCT cds = Marshal.PtrToStructure<COPYDATASTRUCT>(m.LParam);
 					// The sender's data is read as a null-terminated ANSI string; cbData is not
 					// used, so the data must end with a zero byte.
-					string str = Marshal.PtrToStringAnsi(cds.lpData)!;
-					if (!string.IsNullOrEmpty(str))
+					string filePath = Marshal.PtrToStringAnsi(cds.lpData)!;
+					if (!string.IsNullOrEmpty(filePath))
 					{
 
 						// A path that does not exist is ignored silently.
-						if (File.Exists(str))
-							_viewModel.Import2250Data(str);
+						if (File.Exists(filePath))
+							_viewModel.Import2250Data(filePath);
 					}
 				}
 				catch (Exception ex)
