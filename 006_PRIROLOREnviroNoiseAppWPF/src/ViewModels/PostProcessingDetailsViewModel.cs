@@ -379,17 +379,17 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     double min = 0;
                     double max = 100;
 
-                    double num = result;
+                    double clampedValue = result;
                     // Out-of-range entries are clamped, for example "150" becomes 100.0 and "-3"
                     // becomes 0.0.
                     if (result < min)
-                        num = 0.0d;
+                        clampedValue = 0.0d;
                     else if (result > max)
-                        num = 100.0d;
+                        clampedValue = 100.0d;
 
-                    if (num < min || num > max)
-                        num = result;
-                    if (num < min || num > max)
+                    if (clampedValue < min || clampedValue > max)
+                        clampedValue = result;
+                    if (clampedValue < min || clampedValue > max)
                     {
                         RaisePropertyChanged(nameof(Percentile));
                         return;
@@ -397,7 +397,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
                     // The accepted value is also written to the program settings, which is where
                     // the constructor reads its starting percentile.
-                    _percentileValue = _programSettings.Percentile = num;
+                    _percentileValue = _programSettings.Percentile = clampedValue;
 
                     // _percentile only drives change notification, since the getter formats the
                     // stored double. So 12.34 is kept but shown as "12.3".
@@ -457,23 +457,23 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     double min = 0;
                     double max = 20;
 
-                    double num = result;
+                    double clampedValue = result;
                     // Clamped like the percentile but to 0–20, so "25" becomes 20.0. Unlike the
                     // percentile, the penalty is not written back to the program settings.
                     if (result < min)
-                        num = 0.0d;
+                        clampedValue = 0.0d;
                     else if (result > max)
-                        num = 20.0d;
+                        clampedValue = 20.0d;
 
-                    if (num < min || num > max)
-                        num = result;
-                    if (num < min || num > max)
+                    if (clampedValue < min || clampedValue > max)
+                        clampedValue = result;
+                    if (clampedValue < min || clampedValue > max)
                     {
                         RaisePropertyChanged(nameof(LdenEveningPenalty));
                         return;
                     }
 
-                    _ldenEveningPenaltyValue = num;
+                    _ldenEveningPenaltyValue = clampedValue;
 
                     SetProperty(ref _ldenEveningPenalty, _ldenEveningPenaltyValue.ToString(@"f1"));
                 }
@@ -496,22 +496,22 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     double min = 0;
                     double max = 20;
 
-                    double num = result;
+                    double clampedValue = result;
                     // Clamped to 0–20 in the same way as the evening penalty.
                     if (result < min)
-                        num = 0.0d;
+                        clampedValue = 0.0d;
                     else if (result > max)
-                        num = 20.0d;
+                        clampedValue = 20.0d;
 
-                    if (num < min || num > max)
-                        num = result;
-                    if (num < min || num > max)
+                    if (clampedValue < min || clampedValue > max)
+                        clampedValue = result;
+                    if (clampedValue < min || clampedValue > max)
                     {
                         RaisePropertyChanged(nameof(LdenNightPenalty));
                         return;
                     }
 
-                    _ldenNightPenaltyValue = num;
+                    _ldenNightPenaltyValue = clampedValue;
 
                     SetProperty(ref _ldenNightPenalty, _ldenNightPenaltyValue.ToString(@"f1"));
                 }
