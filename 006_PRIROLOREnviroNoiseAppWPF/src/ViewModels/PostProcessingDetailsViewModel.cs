@@ -383,9 +383,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // Out-of-range entries are clamped, for example "150" becomes 100.0 and "-3"
                     // becomes 0.0.
                     if (result < min)
-                        clampedValue = 0.0d;
+                        clampedValue = min;
                     else if (result > max)
-                        clampedValue = 100.0d;
+                        clampedValue = max;
 
                     if (clampedValue < min || clampedValue > max)
                         clampedValue = result;
@@ -461,9 +461,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // Clamped like the percentile but to 0–20, so "25" becomes 20.0. Unlike the
                     // percentile, the penalty is not written back to the program settings.
                     if (result < min)
-                        clampedValue = 0.0d;
+                        clampedValue = min;
                     else if (result > max)
-                        clampedValue = 20.0d;
+                        clampedValue = max;
 
                     if (clampedValue < min || clampedValue > max)
                         clampedValue = result;
@@ -499,9 +499,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     double clampedValue = result;
                     // Clamped to 0–20 in the same way as the evening penalty.
                     if (result < min)
-                        clampedValue = 0.0d;
+                        clampedValue = min;
                     else if (result > max)
-                        clampedValue = 20.0d;
+                        clampedValue = max;
 
                     if (clampedValue < min || clampedValue > max)
                         clampedValue = result;
