@@ -27,8 +27,7 @@ namespace PRIROLOR.BaseApp.WPF
         {
             // Always returns App<MainWindowViewModel>, whatever TApplication is, so the first view
             // model is fixed here.
-            var app = new App<MainWindowViewModel>();
-            return app;
+            return new App<MainWindowViewModel>();
         }
 
         protected override IMvxWpfViewPresenter CreateViewPresenter(System.Windows.Controls.ContentControl root)

@@ -1492,8 +1492,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
 
             fileName += ".docx";
 
-            var filePath = Path.Combine(cacheDirectory, fileName);
-            return filePath;
+            return Path.Combine(cacheDirectory, fileName);
         }
 
         /// <summary> Command to open a project </summary>
