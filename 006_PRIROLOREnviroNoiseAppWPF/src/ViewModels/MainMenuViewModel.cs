@@ -380,8 +380,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
         {
             var langEntry = Languages.FirstOrDefault(x => x.Name == language);
             // Returns -1 when the language is not listed, because IndexOf(null) finds nothing.
-            var langidx = Languages.IndexOf(langEntry);
-            return langidx;
+            return Languages.IndexOf(langEntry);
         }
 
         public string GetInformationalVersion(Assembly assembly)
