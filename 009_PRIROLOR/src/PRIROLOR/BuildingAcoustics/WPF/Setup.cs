@@ -25,8 +25,7 @@ public class Setup<TApplication> : MvxWpfSetup<TApplication> where TApplication 
     /// </summary>
     protected override IMvxApplication CreateApp(IMvxIoCProvider iocProvider)
     {
-        var app = new App<ViewModels.MainWindowViewModel>();
-        return app;
+        return new App<ViewModels.MainWindowViewModel>();
     }
 
     protected override IMvxWpfViewPresenter CreateViewPresenter(ContentControl root)
