@@ -65,8 +65,7 @@ namespace BuildingAcoustics_Test
             get
             {
                 // The app executable is expected next to the test assembly.
-                var baseLocation = Assembly.GetExecutingAssembly().Location.Replace("BuildingAcoustics-Test.dll", "BuildingAcoustics.exe");
-                return baseLocation;
+                return Assembly.GetExecutingAssembly().Location.Replace("BuildingAcoustics-Test.dll", "BuildingAcoustics.exe");
             }
         }
     }

@@ -25,8 +25,7 @@ namespace EnviroNoise_Test
                 }
 
                 // The search includes subfolders.
-                var test = Directory.GetFiles(folder, "*.enp", SearchOption.AllDirectories);
-                return test;
+                return Directory.GetFiles(folder, "*.enp", SearchOption.AllDirectories);
             }
         }
 
@@ -46,8 +45,7 @@ namespace EnviroNoise_Test
             get
             {
                 // The application executable is expected beside the test DLL.
-                var path = Assembly.GetExecutingAssembly().Location.Replace("EnviroNoise-Test.dll", "EnviroNoiseOffice.exe");
-                return path;
+                return Assembly.GetExecutingAssembly().Location.Replace("EnviroNoise-Test.dll", "EnviroNoiseOffice.exe");
             }
         }
 
