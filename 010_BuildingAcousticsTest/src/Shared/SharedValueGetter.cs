@@ -19,13 +19,13 @@ namespace BuildingAcoustics_Test.Shared
             var headerIndex = -1;
             foreach (var rowValue in tableRows)
             {
-                var temp = rowValue.Split('\t');
+                var cells = rowValue.Split('\t');
 
                 if (rowValue.ToLower().Contains(header.ToLower()))
                 {
-                    for (int checkHeader = 0; checkHeader < temp.Length; checkHeader++)
+                    for (int checkHeader = 0; checkHeader < cells.Length; checkHeader++)
                     {
-                        if (temp[checkHeader].ToLower().StartsWith(header.ToLower()))
+                        if (cells[checkHeader].ToLower().StartsWith(header.ToLower()))
                         {
                             headerIndex = checkHeader;
                             break;
@@ -35,10 +35,10 @@ namespace BuildingAcoustics_Test.Shared
 
                 // Before any header is found headerIndex is -1, so such lines, and lines too short
                 // to hold the header column, are skipped.
-                if (headerIndex != -1 && headerIndex < temp.Length && temp.GetValue(headerIndex).ToString().ToLower() == row.ToLower())
+                if (headerIndex != -1 && headerIndex < cells.Length && cells.GetValue(headerIndex).ToString().ToLower() == row.ToLower())
                 {
                     TestBase.Trace("Successfully found matching row");
-                    return temp;
+                    return cells;
                 }
             }
             TestBase.Trace("Did not find a matching row returning null");
@@ -58,14 +58,14 @@ namespace BuildingAcoustics_Test.Shared
             var headerIndex = -1;
             foreach (var rowValue in tableRows)
             {
-                var temp = rowValue.Split('\t');
+                var cells = rowValue.Split('\t');
                 // A line counts as a header line when it contains the header text anywhere, so a
                 // data cell holding that text also moves the column index.
                 if (rowValue.ToLower().Contains(header.ToLower()))
                 {
-                    for (int checkHeader = 0; checkHeader < temp.Length; checkHeader++)
+                    for (int checkHeader = 0; checkHeader < cells.Length; checkHeader++)
                     {
-                        if (temp[checkHeader].ToLower().StartsWith(header.ToLower()))
+                        if (cells[checkHeader].ToLower().StartsWith(header.ToLower()))
                         {
                             headerIndex = checkHeader;
                             break;
@@ -77,14 +77,14 @@ namespace BuildingAcoustics_Test.Shared
                 {
                     if (headerIndex != -1)
                     {
-                        for (int i = 0; i < temp.Length; i++)
+                        for (int i = 0; i < cells.Length; i++)
                         {
                             // The row name must equal a whole cell, though the cell returned is
                             // the one in the header's column of that same line.
-                            if (temp[i].ToLower() == row.ToLower())
+                            if (cells[i].ToLower() == row.ToLower())
                             {
                                 TestBase.Trace("Successfully found matching cell");
-                                return temp[headerIndex];
+                                return cells[headerIndex];
                             }
                         }
                     }
