@@ -18,8 +18,8 @@ namespace BuildingAcoustics_Test.Shared
             {
                 // The folder is taken by cutting at the last backslash, so it matches a key only
                 // when the project lies directly in a TestData subfolder.
-                var temp = projectToImport.Remove(projectToImport.LastIndexOf("\\"));
-                if (file.Key.ToString() == temp)
+                var projectFolder = projectToImport.Remove(projectToImport.LastIndexOf("\\"));
+                if (file.Key.ToString() == projectFolder)
                 {
                     // An index past the number of .txt files in that folder throws
                     // IndexOutOfRangeException.
