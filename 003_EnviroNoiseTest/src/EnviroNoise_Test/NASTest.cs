@@ -49,16 +49,16 @@ namespace EnviroNoise_Test
         {
             // The reference file is found by swapping the folder name in the path for the file
             // name. If the path lacks that text, it stays a directory path and reading it throws.
-            var lines = File.ReadAllLines(referenceData.Replace("BK2255-000501", "NAS project_TotalBB.txt"));
+            var referenceLines = File.ReadAllLines(referenceData.Replace("BK2255-000501", "NAS project_TotalBB.txt"));
             // The export writes a sibling file with a "_TotalBB" suffix, e.g. ExportTest.txt
             // becomes ExportTest_TotalBB.txt.
-            var lines2 = File.ReadAllLines(exportedFile.Replace(".txt", "_TotalBB.txt"));
-            var values = lines[1].Split(new[] { '\t' });
-            var values2 = lines2[1].Split(new[] { '\t' });
+            var exportedLines = File.ReadAllLines(exportedFile.Replace(".txt", "_TotalBB.txt"));
+            var referenceValues = referenceLines[1].Split(new[] { '\t' });
+            var exportedValues = exportedLines[1].Split(new[] { '\t' });
             // If the first columns differ, the reference row is compared with the next exported
             // row instead.
-            if (values2[0] != values[0] && values2.Length > 2)
-                values2 = lines2[2].Split(new[] { '\t' });
+            if (exportedValues[0] != referenceValues[0] && exportedValues.Length > 2)
+                exportedValues = exportedLines[2].Split(new[] { '\t' });
 
             // Only the first 20 tab-separated columns are compared. Both rows need at least that
             // many.
@@ -67,18 +67,18 @@ namespace EnviroNoise_Test
                 // Cells with letters, spaces, colons or dollar signs are treated as text, e.g. a
                 // time like 12:30:00, and skipped along with empty cells.
                 var rx = new Regex("[a-zA-Z :$]+");
-                var match = rx.Match(values[i]);
-                if (match.Success || values[i] == "")
+                var match = rx.Match(referenceValues[i]);
+                if (match.Success || referenceValues[i] == "")
                     continue;
 
                 // Both comma and dot become the current culture's separator, so "45.3" and "45,3"
                 // parse alike under en-US or da-DK.
-                var v1 = float.Parse(values[i].Replace(",", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator));
-                var v2 = float.Parse(values2[i].Replace(",", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator));
+                var referenceValue = float.Parse(referenceValues[i].Replace(",", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator));
+                var exportedValue = float.Parse(exportedValues[i].Replace(",", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator).Replace(".", Thread.CurrentThread.CurrentCulture.NumberFormat.NumberDecimalSeparator));
 
                 // Up to 0.11 apart passes: 45.3 against 45.4 passes, 45.3 against 45.5 fails.
-                if (Math.Abs(v1 - v2) >= 0.11)
-                    Assert.Fail($"Ref value: {v1}, Export value: {v2}, i: {i}");
+                if (Math.Abs(referenceValue - exportedValue) >= 0.11)
+                    Assert.Fail($"Ref value: {referenceValue}, Export value: {exportedValue}, i: {i}");
             }
         }
     }
