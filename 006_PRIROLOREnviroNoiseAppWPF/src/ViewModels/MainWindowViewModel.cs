@@ -251,15 +251,15 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           {
             // Marker overrides live only while a calculation is selected. They are cleared on the
             // outgoing one so they don't apply when it is selected again.
-            _projectService.CurrentProject.SelectedCalculation.MarkerOverride = (MarkerDefinition) null;
-            _projectService.CurrentProject.SelectedCalculation.ResidualMarkerOverride = (MarkerDefinition) null;
+            _projectService.CurrentProject.SelectedCalculation.MarkerOverride = null;
+            _projectService.CurrentProject.SelectedCalculation.ResidualMarkerOverride = null;
             _projectService.CurrentProject.SelectedCalculation.IsResidualMarkerOverriden = false;
           }
           // Cancel an in-progress profile search
           this._plotService.ProfileSearchType = SearchTypes.None;
           // Also leaves any pending profile interaction, so it isn't applied against the new
           // calculation.
-          this.MeasurementViewModel.MainProfileViewModel.EscapeClickedCommand.Execute((object) null);
+          this.MeasurementViewModel.MainProfileViewModel.EscapeClickedCommand.Execute(null);
           // This flag is set for the whole time the measurement selection is rebuilt below, and
           // cleared before the calculation is stored.
           this._settingSelectedCalculation = true;
@@ -347,26 +347,26 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
     {
       get
       {
-        return this._deleteCalculationCommand ?? (this._deleteCalculationCommand = new MvxCommand<object>((Action<object>) (e =>
+        return this._deleteCalculationCommand ?? (this._deleteCalculationCommand = new MvxCommand<object>(e =>
         {
           Calculation selectedVisibleCalculation = this.SelectedVisibleCalculation;
           if (selectedVisibleCalculation == null)
             return;
           var message = this._textProvider.GetText("", "", "DeleteCalculation");
           // The affected set is the visible calculation plus its direct parts, matched by ID.
-          List<Calculation> calculationsAffected = this.Calculations.Where<Calculation>((Func<Calculation, bool>) (c => selectedVisibleCalculation.CalculationParts.Contains(c.ID) || (object) c == (object) selectedVisibleCalculation)).ToList<Calculation>();
+          List<Calculation> calculationsAffected = this.Calculations.Where<Calculation>(c => selectedVisibleCalculation.CalculationParts.Contains(c.ID) || c == selectedVisibleCalculation).ToList<Calculation>();
           // An assessment is affected when any of its part IDs equals an affected calculation's
           // ID. Such an assessment is deleted along with the calculation.
-          List<Assessment> affectedAssessments = this.Assessments.Where<Assessment>((Func<Assessment, bool>) (a => a.CalculationParts.Any<string>((Func<string, bool>) (c => calculationsAffected.Any<Calculation>((Func<Calculation, bool>) (ca => ca.ID == c)))))).ToList<Assessment>();
+          List<Assessment> affectedAssessments = this.Assessments.Where<Assessment>(a => a.CalculationParts.Any<string>(c => calculationsAffected.Any<Calculation>(ca => ca.ID == c))).ToList<Assessment>();
           if (affectedAssessments.Count<Assessment>() > 0)
           {
             var assessmentIds = "";
             foreach (var item in (IEnumerable<Assessment>) affectedAssessments)
               assessmentIds = assessmentIds + (string.IsNullOrEmpty(assessmentIds) ? "" : ", ") + "'" + item.ID + "'";
-            message = message + " \n" + string.Format(this._textProvider.GetText("", "", "DeleteAffectedAssessments"), (object) assessmentIds);
+            message = message + " \n" + string.Format(this._textProvider.GetText("", "", "DeleteAffectedAssessments"), assessmentIds);
           }
           // Defaults to No, so pressing Enter keeps the data.
-          MessageBoxResult messageBoxResult = DORRIBEX.Shared.WPF.Helpers.EnvMessageBox.Show((Window) MainWindow.TheMainWindow, message, this._textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning, MessageBoxResult.No);
+          MessageBoxResult messageBoxResult = DORRIBEX.Shared.WPF.Helpers.EnvMessageBox.Show(MainWindow.TheMainWindow, message, this._textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning, MessageBoxResult.No);
           if (messageBoxResult == MessageBoxResult.No)
             return;
           // The part IDs are copied before the calculation is removed. The loop below still needs
@@ -376,10 +376,10 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           DORRIBEX.Shared.Core.Services.Measuring.CalculationMarkerStore.DeleteCalculationFolder(_projectService.CurrentProject, selectedVisibleCalculation);
           // Clearing the selection runs the full setter, which detaches handlers, clears the
           // measurement selection and resets the tabs.
-          this.SelectedVisibleCalculation = (Calculation) null;
+          this.SelectedVisibleCalculation = null;
           foreach (var partId in partIds)
           {
-            var calculation = this._projectService.CurrentProject.Calculations.FirstOrDefault<Calculation>((Func<Calculation, bool>) (c => c.ID == partId));
+            var calculation = this._projectService.CurrentProject.Calculations.FirstOrDefault<Calculation>(c => c.ID == partId);
             // A part still listed by another calculation is kept with its folder. Only parts that
             // nothing else references are removed.
             if (calculation != null && !this.IsReferencedByAnyOtherCalculation(calculation.ID, selectedVisibleCalculation))
@@ -390,11 +390,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           }
           // Assessments are removed only after the user confirmed, and after the calculations they
           // pointed to are gone.
-          this._projectService.CurrentProject.Assessments.RemoveItems((IEnumerable<Assessment>) affectedAssessments);
+          this._projectService.CurrentProject.Assessments.RemoveItems(affectedAssessments);
           this.RaisePropertyChanged("Assessments");
           this.RaisePropertyChanged("Calculations");
           this.RaisePropertyChanged("VisibleCalculations");
-        }), (Func<object, bool>) null));
+        }, null));
       }
     }
 
@@ -409,20 +409,20 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
     {
       get
       {
-        return this._deleteCalculationPartCommand ?? (this._deleteCalculationPartCommand = new MvxCommand<object>((Action<object>) (e =>
+        return this._deleteCalculationPartCommand ?? (this._deleteCalculationPartCommand = new MvxCommand<object>(e =>
         {
           Calculation selectedCalculation = this.SelectedCalculation;
           if (selectedCalculation == null)
             return;
           var message = this._textProvider.GetText("", "", "DeleteCalculation");
-          List<Calculation> calculationsAffected = this.Calculations.Where<Calculation>((Func<Calculation, bool>) (c => selectedCalculation.CalculationParts.Contains(c.ID) || (object) c == (object) selectedCalculation)).ToList<Calculation>();
-          List<Assessment> affectedAssessments = this.Assessments.Where<Assessment>((Func<Assessment, bool>) (a => a.CalculationParts.Any<string>((Func<string, bool>) (c => calculationsAffected.Any<Calculation>((Func<Calculation, bool>) (ca => ca.ID == c)))))).ToList<Assessment>();
+          List<Calculation> calculationsAffected = this.Calculations.Where<Calculation>(c => selectedCalculation.CalculationParts.Contains(c.ID) || c == selectedCalculation).ToList<Calculation>();
+          List<Assessment> affectedAssessments = this.Assessments.Where<Assessment>(a => a.CalculationParts.Any<string>(c => calculationsAffected.Any<Calculation>(ca => ca.ID == c))).ToList<Assessment>();
           if (affectedAssessments.Count<Assessment>() > 0)
           {
             var assessmentIds = "";
             foreach (var item in (IEnumerable<Assessment>) affectedAssessments)
               assessmentIds = assessmentIds + (string.IsNullOrEmpty(assessmentIds) ? "" : ", ") + "'" + item.ID + "'";
-            message = message + " \n" + string.Format(this._textProvider.GetText("", "", "DeleteAffectedAssessments"), (object) assessmentIds);
+            message = message + " \n" + string.Format(this._textProvider.GetText("", "", "DeleteAffectedAssessments"), assessmentIds);
           }
           // Deleting the visible calculation itself differs from removing one of its parts from
           // it.
@@ -432,14 +432,14 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             {
               // A calculation with no parts is deleted by the full delete command. That command
               // shows its own confirmation, so none is shown here.
-              this.DeleteCalculationCommand.Execute((object) null);
+              this.DeleteCalculationCommand.Execute(null);
             }
             else
             {
-              MessageBoxResult messageBoxResult = DORRIBEX.Shared.WPF.Helpers.EnvMessageBox.Show((Window) MainWindow.TheMainWindow, message, this._textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning, MessageBoxResult.No);
+              MessageBoxResult messageBoxResult = DORRIBEX.Shared.WPF.Helpers.EnvMessageBox.Show(MainWindow.TheMainWindow, message, this._textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning, MessageBoxResult.No);
               if (messageBoxResult == MessageBoxResult.No)
                 return;
-              this._projectService.CurrentProject.Assessments.RemoveItems((IEnumerable<Assessment>) affectedAssessments);
+              this._projectService.CurrentProject.Assessments.RemoveItems(affectedAssessments);
               this.RaisePropertyChanged("Assessments");
               // Parts no longer referenced by any other calculation are promoted: the first one
               // becomes a visible calculation and takes the remaining ones as its parts.
@@ -452,7 +452,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
               {
                 // Example: parts [B, C, D], where C is also used elsewhere. The orphans are [B,
                 // D], so B becomes visible and gets D added to its parts. C is left untouched.
-                var promotedCalculation = this._projectService.CurrentProject.Calculations.First<Calculation>((Func<Calculation, bool>) (c => c.ID == orphanedPartIds.First<string>()));
+                var promotedCalculation = this._projectService.CurrentProject.Calculations.First<Calculation>(c => c.ID == orphanedPartIds.First<string>());
                 promotedCalculation.IsPartOfAnotherCalculation = false;
                 foreach (var id in orphanedPartIds.Skip<string>(1))
                   promotedCalculation.CalculationParts.Add(id);
@@ -467,10 +467,10 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           }
           else
           {
-            MessageBoxResult messageBoxResult = DORRIBEX.Shared.WPF.Helpers.EnvMessageBox.Show((Window) MainWindow.TheMainWindow, message, this._textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning, MessageBoxResult.No);
+            MessageBoxResult messageBoxResult = DORRIBEX.Shared.WPF.Helpers.EnvMessageBox.Show(MainWindow.TheMainWindow, message, this._textProvider.GetText("", "", "Warning"), MessageBoxButton.YesNo, PRIROLOR.Platform.Presentation.WPFStyles.BKMessageBoxIcons.Warning, MessageBoxResult.No);
             if (messageBoxResult == MessageBoxResult.No)
               return;
-            this._projectService.CurrentProject.Assessments.RemoveItems((IEnumerable<Assessment>) affectedAssessments);
+            this._projectService.CurrentProject.Assessments.RemoveItems(affectedAssessments);
             this.RaisePropertyChanged("Assessments");
             // The part is detached from the visible calculation first. Any other calculation that
             // still lists it is checked next.
@@ -491,7 +491,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           // change.
           this.RaisePropertyChanged("Calculations");
           this.RaisePropertyChanged("VisibleCalculations");
-        }), (Func<object, bool>) null));
+        }, null));
       }
     }
 
@@ -499,32 +499,32 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
     {
       get
       {
-        return this._calculationPartContextMenuOpeningCommand ?? (this._calculationPartContextMenuOpeningCommand = new MvxCommand<object>((Action<object>) (e =>
+        return this._calculationPartContextMenuOpeningCommand ?? (this._calculationPartContextMenuOpeningCommand = new MvxCommand<object>(e =>
         {
           Calculation selectedCalculation = this.SelectedCalculation;
           if (selectedCalculation == null)
             return;
           List<MenuItem> insertIntoCalculationList = new List<MenuItem>();
           var createNewItem = new MenuItem();
-          createNewItem.Header = (object) this._textProvider.GetText("", "", "Calculations");
+          createNewItem.Header = this._textProvider.GetText("", "", "Calculations");
           // The string tag marks the create-new entry. Every other entry carries the target
           // Calculation object as its tag.
-          createNewItem.Tag = (object) "CreateNewCalculation";
+          createNewItem.Tag = "CreateNewCalculation";
           createNewItem.IsCheckable = false;
           // The create-new entry is always first and in bold.
           createNewItem.FontWeight = FontWeights.Bold;
           createNewItem.Click += new RoutedEventHandler(CalculationPartContextMenuItem_Click);
           insertIntoCalculationList.Add(createNewItem);
           // Only top-level calculations are offered as targets.
-          foreach (Calculation calculation in this._projectService.CurrentProject.Calculations.Where<Calculation>((Func<Calculation, bool>) (c => !c.IsPartOfAnotherCalculation)))
+          foreach (Calculation calculation in this._projectService.CurrentProject.Calculations.Where<Calculation>(c => !c.IsPartOfAnotherCalculation))
           {
             // Skips the calculation itself and any calculation that already contains it, so a part
             // is never added twice to the same target.
             if (calculation != selectedCalculation && !calculation.CalculationParts.Contains(selectedCalculation.ID))
             {
               var calculationItem = new MenuItem();
-              calculationItem.Header = (object) (calculation.ID + " " + calculation.Name);
-              calculationItem.Tag = (object) calculation;
+              calculationItem.Header = calculation.ID + " " + calculation.Name;
+              calculationItem.Tag = calculation;
               // Incompatible targets stay in the menu but are disabled, not hidden.
               calculationItem.IsEnabled = Calculation.AreCalculationsCompatible(calculation, selectedCalculation, this._projectService.CurrentProject.Calculations);
               calculationItem.IsCheckable = false;
@@ -534,7 +534,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
           }
           this.InsertIntoCalculationList = insertIntoCalculationList;
           this.AnyCalculationList = insertIntoCalculationList.Count > 0;
-        }), (Func<object, bool>) null));
+        }, null));
       }
     }
   }
