@@ -237,20 +237,20 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
 
             PersistLayout(false);
 
-            ((Window)MainWindow.TheMainWindow).Closing += TheMainWindow_Closing;
-            ((Window)MainWindow.TheMainWindow).Closed += TheMainWindow_Closed;
+            MainWindow.TheMainWindow.Closing += TheMainWindow_Closing;
+            MainWindow.TheMainWindow.Closed += TheMainWindow_Closed;
 
 
-            ((FrameworkElement)MainWindow.TheMainWindow).Loaded += TheMainWindowOnLoaded;
-            ((Window)MainWindow.TheMainWindow).ContentRendered += TheMainWindow_ContentRendered;
-            ((Window)MainWindow.TheMainWindow).SourceInitialized += TheMainWindowSourceInitialized;
+            MainWindow.TheMainWindow.Loaded += TheMainWindowOnLoaded;
+            MainWindow.TheMainWindow.ContentRendered += TheMainWindow_ContentRendered;
+            MainWindow.TheMainWindow.SourceInitialized += TheMainWindowSourceInitialized;
             _copyPasteService.PastedMeasurementToProject += PastedMeasurementToProject;
 
             ((SaveAndLoadSLM)_saveAndLoad).PropertyChanged += SaveAndLoad_PropertyChanged;
 
-            ((Window)MainWindow.TheMainWindow).StateChanged += TheMainWindow_StateChanged;
-            ((Window)MainWindow.TheMainWindow).Deactivated += TheMainWindow_Deactivated;
-            ((Window)MainWindow.TheMainWindow).Activated += TheMainWindow_Activated;
+            MainWindow.TheMainWindow.StateChanged += TheMainWindow_StateChanged;
+            MainWindow.TheMainWindow.Deactivated += TheMainWindow_Deactivated;
+            MainWindow.TheMainWindow.Activated += TheMainWindow_Activated;
 
             // Run off the UI thread, so the handler it calls must not touch UI elements directly.
             Task.Run(() => {
