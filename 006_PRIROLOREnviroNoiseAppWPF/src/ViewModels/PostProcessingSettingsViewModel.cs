@@ -255,9 +255,9 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // The Lden boundaries are stored as seconds since midnight, so 19:00:00
                     // becomes 68400. They are also saved as program defaults for the next
                     // parameter.
-                    parameter.LdenDayStart = (int)(_programSettings.LdenDayStart = (int)new TimeSpan(ppdv.ViewModel.SelectedHourLdenDay, ppdv.ViewModel.SelectedMinuteLdenDay, ppdv.ViewModel.SelectedSecondLdenDay).TotalSeconds);
-                    parameter.LdenEveningStart = (int)(_programSettings.LdenEveningStart = (int)new TimeSpan(ppdv.ViewModel.SelectedHourLdenEvening, ppdv.ViewModel.SelectedMinuteLdenEvening, ppdv.ViewModel.SelectedSecondLdenEvening).TotalSeconds);
-                    parameter.LdenNightStart = (int)(_programSettings.LdenNightStart = (int)new TimeSpan(ppdv.ViewModel.SelectedHourLdenNight, ppdv.ViewModel.SelectedMinuteLdenNight, ppdv.ViewModel.SelectedSecondLdenNight).TotalSeconds);
+                    parameter.LdenDayStart = _programSettings.LdenDayStart = (int)new TimeSpan(ppdv.ViewModel.SelectedHourLdenDay, ppdv.ViewModel.SelectedMinuteLdenDay, ppdv.ViewModel.SelectedSecondLdenDay).TotalSeconds;
+                    parameter.LdenEveningStart = _programSettings.LdenEveningStart = (int)new TimeSpan(ppdv.ViewModel.SelectedHourLdenEvening, ppdv.ViewModel.SelectedMinuteLdenEvening, ppdv.ViewModel.SelectedSecondLdenEvening).TotalSeconds;
+                    parameter.LdenNightStart = _programSettings.LdenNightStart = (int)new TimeSpan(ppdv.ViewModel.SelectedHourLdenNight, ppdv.ViewModel.SelectedMinuteLdenNight, ppdv.ViewModel.SelectedSecondLdenNight).TotalSeconds;
                     parameter.LdenEveningPenalty = _programSettings.LdenEveningPenalty = ppdv.ViewModel.LdenEveningPenaltyValue;
                     parameter.LdenNightPenalty = _programSettings.LdenNightPenalty = ppdv.ViewModel.LdenNightPenaltyValue;
 
