@@ -283,7 +283,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                     // The colour dialog opens only when the left button hits the colour rectangle
                     // in the grid.
                     if (mouseButtonEventArgs == null || dataGrid == null || SelectedRow == null || IsPlaying) return;
-                    if (mouseButtonEventArgs.ChangedButton == MouseButton.Left && ((RoutedEventArgs)mouseButtonEventArgs).OriginalSource is System.Windows.Shapes.Rectangle)
+                    if (mouseButtonEventArgs.ChangedButton == MouseButton.Left && mouseButtonEventArgs.OriginalSource is System.Windows.Shapes.Rectangle)
                     {
                         // First throws if no marker has the stored selected name.
                         var selectedMarker = _markerService.Markers.First(m => m.Name.Equals(_selectedMarkerName));
@@ -374,7 +374,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
             if (keyEventArgs != null && keyEventArgs.Key == Key.Delete && !IsEditing)
             {
                 DeleteMarkerCommand.Execute(null);
-                ((RoutedEventArgs)keyEventArgs).Handled = true;
+                keyEventArgs.Handled = true;
             }
         }));
 

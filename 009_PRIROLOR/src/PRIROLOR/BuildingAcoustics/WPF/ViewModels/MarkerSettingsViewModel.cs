@@ -258,7 +258,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 return;
             }
             // If the left mouse button is clicked on a rectangle (ie a color) 
-            if (args.ChangedButton == MouseButton.Left && ((RoutedEventArgs)args).OriginalSource is System.Windows.Shapes.Rectangle)
+            if (args.ChangedButton == MouseButton.Left && args.OriginalSource is System.Windows.Shapes.Rectangle)
             {
                 // First throws if no marker carries the remembered name, so this relies on
                 // _selectedMarkerName matching the selected row.
