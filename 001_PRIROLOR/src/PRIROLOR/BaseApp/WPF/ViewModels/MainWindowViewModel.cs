@@ -1088,7 +1088,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                         {
                                             // A negative index means the view is not in the grid's
                                             // items, and the current cell is left alone.
-                                            int rowIndex = ((CollectionView)DataGrid.Items).IndexOf(view);
+                                            int rowIndex = DataGrid.Items.IndexOf(view);
 
                                             if (rowIndex >= 0 && DataGrid.Columns.Count > 0)
                                             {
@@ -1386,7 +1386,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                         }
                         else
                         {
-                            var img = ((LabeledProfileViewModel)MeasurementViewModel.MainProfileViewModel).ExportPlotModel(574, 405);
+                            var img = MeasurementViewModel.MainProfileViewModel.ExportPlotModel(574, 405);
                             imagePath = SaveTemporaryPngImage(img);
                         }
                         measurement.Item1 = GetText("MeasurementFull");
@@ -1733,7 +1733,7 @@ namespace PRIROLOR.BaseApp.WPF.ViewModels
                                     var rowView = SelectedMeasurements[0];
                                     if (rowView != null)
                                     {
-                                        int rowIndex = ((CollectionView)DataGrid.Items).IndexOf(rowView);
+                                        int rowIndex = DataGrid.Items.IndexOf(rowView);
 
                                         if (rowIndex >= 0 && DataGrid.Columns.Count > 0)
                                         {
