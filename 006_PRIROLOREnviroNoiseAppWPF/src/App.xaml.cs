@@ -36,7 +36,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF
         {
             if (MainWindow == null)
                 return;
-            MvxWpfSetupSingleton.EnsureSingletonAvailable(Dispatcher, (System.Windows.Controls.ContentControl)MainWindow).EnsureInitialized();
+            MvxWpfSetupSingleton.EnsureSingletonAvailable(Dispatcher, MainWindow).EnsureInitialized();
         }
 
         /// <summary>

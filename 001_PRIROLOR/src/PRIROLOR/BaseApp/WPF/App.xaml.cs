@@ -70,7 +70,7 @@ namespace PRIROLOR.BaseApp.WPF
             // Setup runs only once a main window exists, because it is passed to MvvmCross as the
             // root content control.
             if (MainWindow != null)
-                ((MvxSetupSingleton)MvxWpfSetupSingleton.EnsureSingletonAvailable(Dispatcher, (System.Windows.Controls.ContentControl)MainWindow)).EnsureInitialized();
+                MvxWpfSetupSingleton.EnsureSingletonAvailable(Dispatcher, MainWindow).EnsureInitialized();
         }
 
         /// <summary>

@@ -67,7 +67,7 @@ namespace PRIROLOR.BuildingAcoustics.WPF
             if (MainWindow == null)
                 return;
             // Setup needs the main window as its content host, so without a window it is skipped.
-            MvxWpfSetupSingleton.EnsureSingletonAvailable(Dispatcher, (System.Windows.Controls.ContentControl)MainWindow).EnsureInitialized();
+            MvxWpfSetupSingleton.EnsureSingletonAvailable(Dispatcher, MainWindow).EnsureInitialized();
         }
 
         /// <summary>
