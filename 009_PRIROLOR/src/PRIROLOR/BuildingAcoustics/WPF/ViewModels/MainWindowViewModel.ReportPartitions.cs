@@ -221,24 +221,24 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
         /// This reads the pixel size of a signature or logo image. The size stays 0 by 0 when the
         /// file does not exist.
         /// </summary>
-        private void ImageSize(string signatureFile, out double width, out double height)
+        private void ImageSize(string imageFile, out double width, out double height)
         {
             width = 0;
             height = 0;
-            if (!File.Exists(signatureFile))
+            if (!File.Exists(imageFile))
                 return;
             // The extension check ignores case, so a file ending in ".SVG" is read as a vector
             // image.
-            if (signatureFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
+            if (imageFile.EndsWith(".svg", StringComparison.OrdinalIgnoreCase))
             {
-                var svg = Svg.SvgDocument.Open(signatureFile);
+                var svg = Svg.SvgDocument.Open(imageFile);
                 var dimensions = svg.GetDimensions();
                 width = dimensions.Width;
                 height = dimensions.Height;
             }
             else
             {
-                using (var stream = File.Open(signatureFile, FileMode.Open, FileAccess.Read))
+                using (var stream = File.Open(imageFile, FileMode.Open, FileAccess.Read))
                 {
                     // Turning off embedded color management and image validation keeps the load
                     // down to reading the size.
