@@ -413,7 +413,7 @@ namespace DORRIBEX.Shared.Core.Services.WebXi
 
         #region Service Operations
 
-        private void bet(object state)
+        private void PublishEstimatedElapsedTime(object state)
         {
             // The elapsed time is extrapolated from the last reported value plus the wall-clock
             // seconds since it arrived, e.g. 100 plus 7 seconds gives 107. The -1 arguments mark
