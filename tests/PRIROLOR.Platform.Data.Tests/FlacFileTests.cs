@@ -47,7 +47,7 @@ public class FlacFileTests
     public void FlacSequencesAreWrittenAndReadBackLossless()
     {
         using var read = Storage.Open(WriteFlacStorage(), StreamMode.RandomRead, true);
-        var t = (Table)read.FirstClockSource.Tables.First();
+        var t = read.FirstClockSource.Tables.First();
         Assert.That(t.Length, Is.EqualTo(N));
         for (int c = 0; c < 2; c++)
             Assert.That(((Sequence<int>)t.Sequences[c + 1]).Data.GetColumn(0).ToArray(), Is.EqualTo(m_samples[c]));

@@ -47,7 +47,7 @@ public class PeltavelStorageTests
         using var read = Storage.Open(WriteTwoChannelStorage(), StreamMode.RandomRead, true);
         Assert.That(read.TestName, Is.EqualTo("Room 12"));
         Assert.That(read.Domaindata.First(m => m.Name == "Operator").Value, Is.EqualTo("Ann"));
-        var t = read.FirstClockSource.Tables.First() as Table;
+        var t = read.FirstClockSource.Tables.First();
         Assert.That(t.Length, Is.EqualTo(3));
         Assert.That(t.StartTime.DateTime, Is.EqualTo(Start));
         var left = (Sequence<float>)t.Sequences.First(s => s.Name == "Left");
