@@ -11,14 +11,14 @@ public class AnalysisFftToneTests
     public void SineInNoiseIsFoundAtItsFrequencyWithItsAudibility()
     {
         // 1 Hz lines 0..2000 Hz (hundredths of a dB): noise 20 +-0.5 dB per line, a 60 dB sine at 1000 Hz through Hanning.
-        var bpa = new double[2001];
-        for (int i = 0; i < bpa.Length; i++)
+        var spectrum = new double[2001];
+        for (int i = 0; i < spectrum.Length; i++)
         {
             double sine = i == 1000 ? 60 : System.Math.Abs(i - 1000) == 1 ? 60 - 6.02 : -100;
-            bpa[i] = 1000 * System.Math.Log10(System.Math.Pow(10, sine / 10) + System.Math.Pow(10, (20 + (i % 2 == 0 ? 0.5 : -0.5)) / 10));
+            spectrum[i] = 1000 * System.Math.Log10(System.Math.Pow(10, sine / 10) + System.Math.Pow(10, (20 + (i % 2 == 0 ? 0.5 : -0.5)) / 10));
         }
         var engine = new FFTToneISO { ToneSeekCriterion = 100, FrequencySpan = 2000, IsWindowHanning = true, NumberOfFFTLines = 2000 };
-        engine.DoToneAssessment(bpa, false);
+        engine.DoToneAssessment(spectrum, false);
 
         var tone = engine.ToneObject.ToneResultData.Cast<FFTToneData>().Single();
         Assert.That(tone.ToneFrequency, Is.EqualTo(1000));
