@@ -15,9 +15,9 @@ using WebXiInstrumentStandIn;
 namespace DORRIBEX.Shared.Core.Tests;
 
 /// <summary>
-/// A 2255 as the core's WebXi client reads it on connect, served by the stand-in. The core addresses
+/// A 2255 as the core's WebXi client reads it on connect, served by WebXiInstrument. The core addresses
 /// an instrument over http without a port (AppDetails.UseHttpInsteadOfHttps drops it) and opens
-/// socket streams, so the stand-in listens on port 80 of a loopback address.
+/// socket streams, so WebXiInstrument listens on port 80 of a loopback address.
 /// </summary>
 public static class Instrument
 {

@@ -8,7 +8,7 @@ using WebXiInstrumentStandIn;
 namespace PRIROLOR.Platform.Communication.WebXi.Tests
 {
     /// <summary>
-    /// The WebXi client's requests and streams against the instrument stand-in on 127.0.0.1.
+    /// The WebXi client's requests and streams against a WebXiInstrument on 127.0.0.1.
     /// </summary>
     public class WebXiClientTests
     {
