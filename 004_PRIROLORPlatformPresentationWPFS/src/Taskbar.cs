@@ -121,14 +121,13 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             // cbSize is set again before the second query, which reuses the same structure.
             abd.cbSize = (uint)Marshal.SizeOf(typeof(APPBARDATA));
             returnValue = Shell32.SHAppBarMessage(ABM.GetState, ref abd);
-            if (returnValue == IntPtr.Zero)
-                return;
 
+            // GetState has no failure value: zero means neither auto-hide nor always on top.
             var state = returnValue.ToInt32();
             // The state bits are 1 for auto-hide and 2 for always on top.
             this.AlwaysOnTop = (state & 2) == 2;
             this.AutoHide = (state & 1) == 1;
-            // This is set last, so Initialized is true only when both queries succeed.
+            // This is set last, so Initialized is true only when the position query succeeds.
             this.Initialized = true;
         }
     }
