@@ -55,11 +55,15 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             var exportedMeasurements = new Dictionary<Guid, Measurement>();
             var modelList = SelectedGetPartitions();
 
-            // An empty selection returns before any project state changes, but only after the
-            // source number may already have been set to 0 above. In that case it is not restored
-            // here.
+            // An empty selection returns before anything is exported; the source number that may
+            // have been set to 0 above is restored first.
             if (modelList.Count == 0)
             {
+                if (previousSourceNumber != 0 && currentProj.Averages.Keys.Any())
+                {
+                    ResultCalculation.SourceNumberToShow = previousSourceNumber;
+                    ResultCalculation.ResultCalculations(currentProj, currentProj.Averages.Keys.First()?.AxisConfiguration?.AxisDescriptor);
+                }
                 EnvMessageBox.Show(
                     MainWindow.TheMainWindow,
                     GetText("NoPartitionsSelected"),
