@@ -910,13 +910,10 @@ namespace DORRIBEX.Shared.Core.Models
                             case Core.Models.PostProcessing.BACalculation.SuppStd.SS:
                                 {
                                     if (project.SingleValues.Count < 1) break;
-                                    // Under EN 20140 a key ending in "8" only gates the output.
-                                    // The text then shows the second entry of SingleValues, so
-                                    // at least two entries must exist whenever such a key is
-                                    // present.
+                                    // Under EN 20140 the first key ending in "8" is shown.
                                     float terzValue = project.SingleValues.Keys.Any(a => a.Name.EndsWith("8")) ? project.SingleValues.Where(a => a.Key.Name.EndsWith("8")).First().Value : float.NaN;
                                     if (project.SingleValues.Keys.Any(a => a.Name.EndsWith("8")))
-                                        value = project.SingleValues.Keys.ToArray()[1].Name + " = " + project.SingleValues.Values.ToArray()[1].ToString(precisionString) + " dB";
+                                        value = project.SingleValues.Keys.First(a => a.Name.EndsWith("8")).Name + " = " + terzValue.ToString(precisionString) + " dB";
                                     else value = " ";
                                     break;
                                 }
