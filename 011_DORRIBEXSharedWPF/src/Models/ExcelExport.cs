@@ -1941,6 +1941,9 @@ namespace DORRIBEX.Shared.WPF.Models
 
 			if (InitialRun)
 			{
+				// Rows of later measurements are not counted once the limit is reached.
+				if (currentSheet.RowsTotal == _maxNoOfExcelRowsPerSheet)
+					return true;
 				NoOfLinesToExport++;
 				currentSheet.RowsTotal++;
 				// Row counting stops at the limit. The caller stops adding rows when this returns
@@ -1960,6 +1963,8 @@ namespace DORRIBEX.Shared.WPF.Models
 			}
 			else
 			{
+				if (currentSheet.RowsRead == _maxNoOfExcelRowsPerSheet)
+					return true;
 				NoOfLinesExported++;
 				Progress = (int)(100f * NoOfLinesExported / NoOfLinesToExport);
 				currentSheet.RowsRead++;
