@@ -242,20 +242,18 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
         foreach (XElement textAttribute in textXElements)
         {
             string tAttribute = textAttribute.Attribute("transform").Value;
+            // Whatever follows the translate, such as " rotate(-90)", is kept as it is.
+            int translateEnd = tAttribute.IndexOf(')') + 1;
 
-            // Keeps only digits, dots and commas. For example, "translate(12.5,30.25)" becomes
-            // "12.5,30.25", which splits into x "12.5" and y "30.25".
-            resultString = string.Join("", tAttribute.ToCharArray().Where(c => char.IsDigit(c) || c == '.' || c == ','));
+            // Keeps only digits, signs, dots and commas of the translate. For example,
+            // "translate(12.5,-30.25)" becomes "12.5,-30.25", which splits into x "12.5" and y "-30.25".
+            resultString = string.Join("", tAttribute.Substring(0, translateEnd).ToCharArray().Where(c => char.IsDigit(c) || c == '.' || c == ',' || c == '-'));
 
             string[] xAndY = resultString.Split(',');
-            string[] whole = xAndY[1].Split('.');
 
-            // Only the integer part of y is shifted and the fraction is appended back. For
-            // example, y "30.25" with a hanging baseline becomes "40.25".
-            int yIntPart = int.Parse(whole[0]);
-            var yStrPart = whole.ElementAtOrDefault((1)) ?? "";
-            if (yStrPart != string.Empty)
-                yStrPart = "." + yStrPart;
+            // y is shifted as a decimal, so its digits and sign are kept. For example, y "30.25"
+            // with a hanging baseline becomes "40.25", and "-30.25" becomes "-20.25".
+            decimal yValue = decimal.Parse(xAndY[1], System.Globalization.CultureInfo.InvariantCulture);
 
             int alignmentShift = 0;
             // The pixel shifts approximate how each dominant-baseline value is placed. Viewers
@@ -268,9 +266,9 @@ public partial class BaseResultTableViewModel : MvxNotifyPropertyChanged, IDispo
             if (textAttribute.Attribute("dominant-baseline").Value == "baseline")
                 alignmentShift = -3;//3 px shift to top
 
-            string y = $"{(yIntPart + alignmentShift)}{yStrPart}";
+            string y = (yValue + alignmentShift).ToString(System.Globalization.CultureInfo.InvariantCulture);
             var add = textXElements.FirstOrDefault(a => a.Attribute("transform")?.Value.Equals(tAttribute) ?? false);
-            add.SetAttributeValue("transform",$"translate({xAndY[0]},{y})");
+            add.SetAttributeValue("transform",$"translate({xAndY[0]},{y}){tAttribute.Substring(translateEnd)}");
         }
 
         foreach (XElement text in textXElements)
