@@ -74,8 +74,8 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
     protected static bool DisconnectWebxiWhenImportFinishes { get; set; }
 
     /// <summary>
-    /// Set by CancelImporting. Any queued import task checks it first and does nothing if it is
-    /// set.
+    /// Set by CancelImporting and cleared when the next import is set up. Any queued import task
+    /// checks it first and does nothing if it is set.
     /// </summary>
     private bool _isCanceled;
 
@@ -235,12 +235,14 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
 
     protected void SetupImportOfMeasurements(IReadOnlyCollection<MeasurementMetadataEx> measurementsToImport, ImportEnum importType)
     {
+        // A cancel of an earlier import does not skip this one.
+        _isCanceled = false;
         // The work runs later on the import task queue, not inside this call. StartedImporting
         // below is therefore raised before any measurement is read.
         ImportService.TaskQueue.Queue(async () =>
         {
-            // Once CancelImporting has been called, every task dequeued afterwards returns at once
-            // without touching the project or raising events.
+            // Once CancelImporting has been called, every task dequeued afterwards, until the next
+            // import is set up, returns at once without touching the project or raising events.
             if (_isCanceled)
                 return;
 
