@@ -116,12 +116,13 @@ public partial class GenerateDownSampledRecordings
 					progressService?.Report((int)(tempIdx * 100 / taskNum + ((taskNumber - 1) * (100 / taskNum))), ProgressDialogType.None);
 				}
 				var seq = (Sequence<DataQuality>)srcStorage.Sequences.FirstOrDefault(s => s.DataType == typeof(DataQuality));
-				for (int i = 0; i < seq.Deviations.Count; i++)
+				for (int i = 0; m == 0 && i < seq.Deviations.Count; i++)
 				{
 					var dev = seq.Deviations[i];
-					// Quality deviations are re-based to the start of the cut. With dataIndexFrom
-					// 500, a deviation at 620 becomes 120. Only indexes from 0 up to dataIndexTo -
-					// dataIndexFrom, both inclusive, are copied to the destination.
+					// Quality deviations are re-based to the start of the cut, once, in the first
+					// window. With dataIndexFrom 500, a deviation at 620 becomes 120. Only indexes
+					// from 0 up to dataIndexTo - dataIndexFrom, both inclusive, are copied to the
+					// destination.
 					dev.Index -= dataIndexFrom;
 					if (dev.Index < 0 || dev.Index > dataIndexTo - dataIndexFrom)
 						continue;
@@ -245,7 +246,7 @@ public partial class GenerateDownSampledRecordings
 						progressService?.Report((int)(tempIdx * 100 / taskNum + ((taskNumber - 1) * (100 / taskNum))), ProgressDialogType.None);
 					}
 					var seq = (Sequence<DataQuality>)_storage[mL].Sequences.FirstOrDefault(s => s.DataType == typeof(DataQuality));
-					for (int i = 0; i < seq.Deviations.Count; i++)
+					for (int i = 0; m == 0 && i < seq.Deviations.Count; i++)
 					{
 						var dev = seq.Deviations[i];
 						dev.Index -= dataIndexFrom;
