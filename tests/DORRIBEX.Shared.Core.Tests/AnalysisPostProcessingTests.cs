@@ -6,6 +6,7 @@ using DORRIBEX.Shared.Core.Models.PostProcessing;
 using MvvmCross;
 using MvvmCross.Localization;
 using NUnit.Framework;
+using PRIROLOR.Platform.Data;
 
 namespace DORRIBEX.Shared.Core.Tests;
 
@@ -39,6 +40,17 @@ public class AnalysisPostProcessingTests
         lden.Add(60, 3600, new DateTime(2024, 5, 1, 20, 0, 0));
         Assert.That(lden.Result(), Is.EqualTo(67.40f).Within(0.01f)); // 10 lg((10^6 + 10^7) / 2)
         Assert.That(lden.EveningDoseCount, Is.Zero);
+    }
+
+    [Test]
+    public void MovingSoundExposureOfHalfSecondSamplesStaysSteadyOnceTheWindowIsFull()
+    {
+        var setup = new PostProcessingParameter("LAE$LAE$Moving$10$");
+        var sel = new MovingSoundExposureFunction(new ParameterConfiguration { Name = "LAE", PeriodTime = BKTimeSpan.FromSeconds(0.5), PostProcessingParameterSetup = setup }, "LAE", false);
+        for (int i = 0; i < 30; i++)
+            sel.Add(60, 0.5, Core.Start.UtcDateTime.AddSeconds(0.5 * i));
+        // 20 samples of 60 dB in the 10 s window: 10 lg(20 * 10^6) = 73.01 dB
+        Assert.That(sel.Result(), Is.EqualTo(73.01f).Within(0.01f));
     }
 
     [Test]

@@ -298,8 +298,8 @@ namespace DORRIBEX.Shared.Core.Models
                 if (elapsed != Description.PeriodTime.TotalSeconds)
                     return;
 
-                // Subtract applies the same correction, so a removed sample cancels exactly what
-                // it added.
+                // The window stores the corrected value, and Subtract removes it as stored, so a
+                // removed sample cancels exactly what it added.
                 base.Add(dB - 10.0 * System.Math.Log10(elapsed), elapsed, time);
             }
         }
@@ -309,7 +309,7 @@ namespace DORRIBEX.Shared.Core.Models
             if (_calculateAsMax)
                 base.Subtract(dB, elapsed);
             else
-                base.Subtract(dB - 10.0 * System.Math.Log10(elapsed), elapsed);
+                base.Subtract(dB, elapsed);
 
         }
 
