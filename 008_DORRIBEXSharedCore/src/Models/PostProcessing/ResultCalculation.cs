@@ -575,7 +575,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                     }
 
                     // When T30 is chosen but no "T30" average exists, the T30 slot was never
-                    // filled, so the reverberation input is null.
+                    // filled, so the reverberation input is null and, as without T20, no result
+                    // is produced.
                     if (project.AppSetup.CalculateUsing == CalculateUsing.T20)
                     {
                         T2_AVGExact = T2LF_AvgExactB[0];
@@ -586,6 +587,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         T2_AVGExact = T2LF_AvgExactB[1];
                         T2_Status = T2LF_StatusB[1];
                     }
+                    if (T2_Status == null)
+                        return;
 
                     T2_PosStatus = 0;
                     // The overall reverberation status is the OR of every band's flags.
