@@ -6,6 +6,7 @@ using DORRIBEX.Shared.Core.Converters;
 using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
+using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
@@ -89,6 +90,22 @@ public class MeasurementListTests
         var editor = new MetadataEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), _service, null);
         editor.Prepare([measurement]);
         Assert.That((editor.Measurement, editor.BandWidth, editor.Level), Is.EqualTo((measurement, 0, float.MinValue)));
+    }
+
+    // A facade measurement has no source room: its partition is found again on each consistency check
+    [Test]
+    public void FacadeMeasurement_GetsOnePartitionHoweverOftenItIsChecked()
+    {
+        _project.AppSetup = new ProjectAppSetup(_project, new ProjectAppSetup());
+        var room = new Room { RoomID = 1, Name = "Bedroom" };
+        _project.Rooms.Add(room);
+        var measurement = Measurements.Open(_project, 62.29f, 50, 59, 68);
+        var editor = new MetadataEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), _service, null);
+        editor.Prepare([measurement]);
+        (measurement.TestType, measurement.SourceRoom, measurement.ReceiverRoom) = (BACalculation.SuppTask.Facade, null, room);
+        editor.CheckForConsistency();
+        editor.CheckForConsistency();
+        Assert.That(_project.Partitions.Count(p => p.TestType == BACalculation.SuppTask.Facade), Is.EqualTo(1));
     }
 
     // Parameter lists are sorted for display with this comparer: two THD entries or two "AllParameters" entries must compare opposite ways

@@ -1323,7 +1323,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
         /// </summary>
         private int GetSelectPartitionFrequencyBandwidth(System.Nullable<int> sourceRoomId, System.Nullable<int> receiverRoomID, BACalculation.SuppTask testType)
         {
-            Partition partition = _projectService.CurrentProject.Partitions.FirstOrDefault(c => c.SourceRoom?.RoomID == sourceRoomId && c.ReceiverRoom?.RoomID == receiverRoomID &&
+            Partition partition = _projectService.CurrentProject.Partitions.FirstOrDefault(c => (c.SourceRoom?.RoomID ?? -1) == sourceRoomId && (c.ReceiverRoom?.RoomID ?? -1) == receiverRoomID &&
                                                                                    c.TestType == testType);
             // A missing partition for this room pair and test type is created from the current
             // setup and given this measurement's bandwidth. Once a partition exists, its frequency
