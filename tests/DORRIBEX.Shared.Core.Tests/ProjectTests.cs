@@ -106,6 +106,17 @@ public class ProjectTests
         Assert.That((opened.AppSetup.TriggerLevel, opened.MeasurementsMetadata.Single().IsUsed(partition), opened.MeasurementsMetadata.Single().Position), Is.EqualTo((93f, true, 2)));
     }
 
+    // An impact partition planned while the project shows an airborne test, L1 and L2 measured at once
+    [Test]
+    public void ImpactPartitionPlannedFromAnAirborneProject_GetsItsL2Steps()
+    {
+        var project = NewService().CurrentProject;
+        project.AppSetup = new ProjectAppSetup { MeasureL1L2 = Models.PostProcessing.Enumerations.MeasureL1L2.Simultaneously };
+        project.CurrentTestType = SuppTask.Airborne;
+        var plan = new MeasurementPlan(project, project.AppSetup, new Partition { TestType = SuppTask.Impact });
+        Assert.That(plan.Steps.Keys, Does.Contain(SuppFunc.L2).And.Not.Contain(SuppFunc.L1andL2));
+    }
+
     // ASTM airborne needs third-octave bands up to 4 kHz (display band 25): a partition ending at 3.15 kHz (24) is raised to it.
     [Test]
     public void AstmAirbornePartitionEndingAt3150Hz_IsRaisedTo4kHz()

@@ -41,7 +41,7 @@ namespace DORRIBEX.Shared.Core.Models
             int l2NoOfMicPos = GetL2NoOfMicPosForPartition(setup, currentTestType);
             // L1 and L2 are recorded as one combined step only for airborne or facade tests whose
             // MeasureL1L2 setting is left at its default value.
-            bool combined = (project.AppSetup.MeasureL1L2 == default && (project.CurrentTestType == SuppTask.Airborne || project.CurrentTestType == SuppTask.Facade));
+            bool combined = (project.AppSetup.MeasureL1L2 == default && (currentTestType == SuppTask.Airborne || currentTestType == SuppTask.Facade));
 
             // Bands are taken from the given partition first. Without one, they come from the
             // project's current partition, and then from the setup.
