@@ -35,6 +35,18 @@ public class BaRoomAverageTests
     }
 
     [Test]
+    public void AverageOfAllSourcesLeavesEachSourcesStatusAsItWas()
+    {
+        var avg = new RoomAverageLeq();
+        avg.InitAverageLeq(2, 1);
+        avg.AverageLeq(0, new short[] { 6000 }, new[] { S.DATAPRESENT });
+        avg.AverageLeq(1, new short[] { 6000 }, new[] { S.DATAPRESENT | S.SERIALMEAS | S.MANUAL });
+        avg.GetAverageLeqRoundTo01(out _, out _, out _, out _);
+        avg.GetAverageLeqPerSource(out _, out _, out var status, out _);
+        Assert.That(status[0][0], Is.EqualTo(S.DATAPRESENT));
+    }
+
+    [Test]
     public void NothingAddedGivesNoAverage()
     {
         var avg = new RoomAverageLeq();

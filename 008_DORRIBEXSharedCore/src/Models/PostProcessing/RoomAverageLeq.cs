@@ -151,14 +151,16 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 averageForAllSourcesExact[frequency] = BACalculation.Log10(spectrumDose01dBSum / totalDoseCount);
                 averageForAllSources[frequency] = BACalculation.RoundTodB100(averageForAllSourcesExact[frequency]);
                 standardDeviationForAllSources[frequency] = StandardDeviation(spectrumSumSquaredSum, spectrumSumSum, totalDoseCount);
-                // The per-source flags are folded into row 0 in place, so after this call row 0 no
-                // longer holds source 0 alone and per-source results change.
+                // The per-source flags are folded into copies of row 0, so row 0 keeps source 0's
+                // flags for the per-source results.
+                long statusAndAll = statusAnd[0][frequency];
+                long statusOrAll = statusOr[0][frequency];
                 for (int sourceNumber = 1; sourceNumber < noSources; sourceNumber++)
                 {
-                    statusAnd[0][frequency] &= statusAnd[sourceNumber][frequency];
-                    statusOr[0][frequency] |= statusOr[sourceNumber][frequency];
+                    statusAndAll &= statusAnd[sourceNumber][frequency];
+                    statusOrAll |= statusOr[sourceNumber][frequency];
                 }
-                SetAverageStatus(statusAnd[0][frequency], statusOr[0][frequency], out statusForAllSources[frequency]);
+                SetAverageStatus(statusAndAll, statusOrAll, out statusForAllSources[frequency]);
             }
         }
 
@@ -194,12 +196,14 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 averageForAllSourcesExact[frequency] = BACalculation.Log10(spectrumDoseSum / totalDoseCount);
                 averageForAllSources[frequency] = BACalculation.RoundTodB100(averageForAllSourcesExact[frequency]);
                 standardDeviationForAllSources[frequency] = StandardDeviation(spectrumSumSquaredSum, spectrumSumSum, totalDoseCount);
+                long statusAndAll = statusAnd[0][frequency];
+                long statusOrAll = statusOr[0][frequency];
                 for (int sourceNumber = 1; sourceNumber < noSources; sourceNumber++)
                 {
-                    statusAnd[0][frequency] &= statusAnd[sourceNumber][frequency];
-                    statusOr[0][frequency] |= statusOr[sourceNumber][frequency];
+                    statusAndAll &= statusAnd[sourceNumber][frequency];
+                    statusOrAll |= statusOr[sourceNumber][frequency];
                 }
-                SetAverageStatus(statusAnd[0][frequency], statusOr[0][frequency], out statusForAllSources[frequency]);
+                SetAverageStatus(statusAndAll, statusOrAll, out statusForAllSources[frequency]);
             }
         }
 
