@@ -108,6 +108,15 @@ public class MeasurementListTests
         Assert.That(_project.Partitions.Count(p => p.TestType == BACalculation.SuppTask.Facade), Is.EqualTo(1));
     }
 
+    // A position label with its completion mark while every planned L2 step is still to be measured
+    [Test]
+    public void PlannedPositionNotYetMeasured_IsNotMarked()
+    {
+        _project.AppSetup = new ProjectAppSetup(_project, new ProjectAppSetup());
+        _project.CurrentFunction = BACalculation.SuppFunc.L2;
+        Assert.That(PositionHelper.PositionText(_project, BACalculation.SuppFunc.L2, 1, 1, addAsterix: true), Does.Not.EndWith("*"));
+    }
+
     // Parameter lists are sorted for display with this comparer: two THD entries or two "AllParameters" entries must compare opposite ways
     [TestCase(FunctionType.RealTimeTHD, "THD LAIeq")]
     [TestCase(FunctionType.RealTimeTHD, "THD SPL")]

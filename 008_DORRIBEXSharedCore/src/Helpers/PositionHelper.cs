@@ -82,8 +82,8 @@ namespace DORRIBEX.Shared.Core.Helpers
         }
 
 		/// <summary>
-		/// True only when some planned step still has no matching measurement, so the name reads
-		/// inverted to what it returns. A measurement loaded from file always gives false.
+		/// True only when every planned step has a matching measurement. A measurement loaded from
+		/// file always gives false.
 		/// </summary>
 		public static bool EverythingMeasured(IProject project)
         {
@@ -125,7 +125,7 @@ namespace DORRIBEX.Shared.Core.Helpers
 	                // For a combined step, the stored Function is L1 when the L1 instrument is
 	                // B_K_4189 and L2 otherwise. The lookup must follow the same rule or no
 	                // measurement will match.
-	                if (project.AppSetup.MeasurementPlan.Steps[suppFunc].Any(p => !metaData.Any(m =>
+	                if (project.AppSetup.MeasurementPlan.Steps[suppFunc].All(p => metaData.Any(m =>
 		                    m.ReceiverRoomID == (project.CurrentReceiverRoom?.RoomID ?? -1) && (alltestTypes || m.TestType == project.CurrentTestType) && m.Function ==
 		                    (suppFunc == SuppFunc.L1andL2
 		                        ? (project.AppSetup.MeasureL1L2L1Instrument == MeasureL1L2L1Instrument.Primary ? SuppFunc.L1 : SuppFunc.L2)
@@ -135,8 +135,8 @@ namespace DORRIBEX.Shared.Core.Helpers
                 }
                 else
                 {
-                    if (project.AppSetup.MeasurementPlan.Steps[suppFunc].Any(p =>
-		                    !metaData.Any(m =>
+                    if (project.AppSetup.MeasurementPlan.Steps[suppFunc].All(p =>
+		                    metaData.Any(m =>
 			                    m.SourceRoomID == (project.CurrentSourceRoom?.RoomID ?? -1) && 
 			                    (m?.ReceiverRoomID ?? -1) == (project?.CurrentReceiverRoom?.RoomID ?? -1) && (alltestTypes || m.TestType == project.CurrentTestType) &&
 			                    m.Function ==
@@ -165,7 +165,7 @@ namespace DORRIBEX.Shared.Core.Helpers
                         project.AppSetup.MeasurementPlan?.Steps?.ContainsKey(SuppFunc.L1andL2) == true)
                 suppFunc = SuppFunc.L1andL2;
 
-            // While a planned step is still unmatched, every label is marked, whatever position it
+            // Once every planned step is matched, every label is marked, whatever position it
             // shows.
             if (EverythingMeasured(project))
             {
