@@ -1,6 +1,7 @@
 using Cheesebaron.MvxPlugins.DeviceInfo;
 using Cheesebaron.MvxPlugins.Settings;
 using DORRIBEX.Shared.Core.Enums;
+using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.EnviroNoise.Services;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
@@ -88,5 +89,14 @@ public class MarkerTests
         plot.RemoveSeries("LAeq!X!_1");
         Assert.That(plot.Series, Is.Empty);
         Assert.DoesNotThrow(() => plot.ShowCompressedArea = true);
+    }
+
+    // Profile line colours of the fast and slow minimum levels, whose names begin as the maximum's do
+    [TestCase("LAFMIN", 45, 211, 45)]
+    [TestCase("LASMIN", 0, 64, 64)]
+    public void MinimumLevel_GetsItsOwnColour(string name, int r, int g, int b)
+    {
+        var colour = BKColors.GetBandColor(name, -1, 1, true);
+        Assert.That((colour.R, colour.G, colour.B), Is.EqualTo(((byte)r, (byte)g, (byte)b)));
     }
 }

@@ -350,20 +350,21 @@ public static class BKColors
 				g = 162;
 				b = 199;
 				break;
-			case var s when s.StartsWith("LAFMAX") || s.StartsWith("LBFMAX") || s.StartsWith("LCFMAX")
+			// LAFMIN and LASMIN (MIN right after the prefix) are left to their own cases below.
+			case var s when (s.StartsWith("LAFMAX") || s.StartsWith("LBFMAX") || s.StartsWith("LCFMAX")
 						 || s.StartsWith("LGFMAX") || s.StartsWith("LZFMAX") || s.StartsWith("T20ROOM")
 						 || s.StartsWith("SOUNDPOWER") || s.StartsWith("TEMPERATURE")
 						 || s.StartsWith("LAF") || s.StartsWith("LBF") || s.StartsWith("LCF")
 						 || s.StartsWith("LGF") || s.StartsWith("LZF") || s.StartsWith("FMAXVIBRATION")
-						 || s.StartsWith("FVIBRATION"):
+						 || s.StartsWith("FVIBRATION")) && s.IndexOf("MIN") != 3:
 				r = 192;
 				g = 80;
 				b = 77;
 				break;
-			case var s when s.StartsWith("LASMAX") || s.StartsWith("LBSMAX") || s.StartsWith("LCSMAX")
+			case var s when (s.StartsWith("LASMAX") || s.StartsWith("LBSMAX") || s.StartsWith("LCSMAX")
 						 || s.StartsWith("LGSMAX") || s.StartsWith("LZSMAX") || s.StartsWith("LAS")
 						 || s.StartsWith("LBS") || s.StartsWith("LCS") || s.StartsWith("LGS") || s.StartsWith("LZS")
-						 || s.StartsWith("SMAXVIBRATION") || s.StartsWith("SVIBRATION"):
+						 || s.StartsWith("SMAXVIBRATION") || s.StartsWith("SVIBRATION")) && s.IndexOf("MIN") != 3:
 				r = 99;
 				g = 36;
 				b = 35;
