@@ -117,6 +117,17 @@ public class ProjectTests
         Assert.That(plan.Steps.Keys, Does.Contain(SuppFunc.L2).And.Not.Contain(SuppFunc.L1andL2));
     }
 
+    // Switching to octaves resets the frequency range; the default setup for new projects follows it
+    [Test]
+    public void BandwidthSetInTheSetup_TheDefaultSetupTakesItsNewFrequencyRange()
+    {
+        var service = NewService();
+        Mvx.IoCProvider.RegisterSingleton<IProjectService>(service);
+        var setup = service.CurrentProject.AppSetup = new ProjectAppSetup();
+        setup.SetSetup("BandwidthDelta", 1);
+        Assert.That((service.DefaultProjectAppSetup.BottomFrequency, service.DefaultProjectAppSetup.TopFrequency), Is.EqualTo((setup.BottomFrequency, setup.TopFrequency)));
+    }
+
     // ASTM airborne needs third-octave bands up to 4 kHz (display band 25): a partition ending at 3.15 kHz (24) is raised to it.
     [Test]
     public void AstmAirbornePartitionEndingAt3150Hz_IsRaisedTo4kHz()

@@ -1917,10 +1917,7 @@ namespace DORRIBEX.Shared.Core.Models
                 nameOfProperty == "SourceControlT2" || nameOfProperty == "MeasurementAssistant")
                 SetDerivedParameters();
 
-            // Every call replaces the service's default setup with a full copy of this one, so the
-            // default always tracks the latest edit, including the edits made by the steps below.
             var projectService = Mvx.IoCProvider.Resolve<IProjectService>();
-            projectService.DefaultProjectAppSetup = new ProjectAppSetup(projectService.CurrentProject, this);
 
             // These settings change the number or order of positions, or the band set, so the plan
             // is rebuilt from the current project. Other names leave the existing plan in place.
@@ -1948,6 +1945,9 @@ namespace DORRIBEX.Shared.Core.Models
                 TopFrequency = TopFrequencyDisplay;
             }
 
+            // Every call replaces the service's default setup with a full copy of this one, so the
+            // default always tracks the latest edit, including the edits made by the steps above.
+            projectService.DefaultProjectAppSetup = new ProjectAppSetup(projectService.CurrentProject, this);
         }
         public string ToJsonString() => JsonConvert.SerializeObject(this);
 
