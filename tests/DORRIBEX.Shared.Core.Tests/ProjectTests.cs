@@ -128,6 +128,18 @@ public class ProjectTests
         Assert.That((service.DefaultProjectAppSetup.BottomFrequency, service.DefaultProjectAppSetup.TopFrequency), Is.EqualTo((setup.BottomFrequency, setup.TopFrequency)));
     }
 
+    [Test]
+    public void ProjectAssignedAgain_StillForwardsItsChanges()
+    {
+        var service = NewService();
+        var project = (Project)service.CurrentProject;
+        service.CurrentProject = project;
+        var changed = new List<string>();
+        service.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
+        project.Name = "Hall";
+        Assert.That(changed, Does.Contain(nameof(Project.Name)));
+    }
+
     // ASTM airborne needs third-octave bands up to 4 kHz (display band 25): a partition ending at 3.15 kHz (24) is raised to it.
     [Test]
     public void AstmAirbornePartitionEndingAt3150Hz_IsRaisedTo4kHz()

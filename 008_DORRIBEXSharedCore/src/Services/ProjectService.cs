@@ -447,14 +447,13 @@ namespace DORRIBEX.Shared.Core.Services
 
         void SwitchProject(IProject newProject)
         {
-            if (_currentProject != null)
+            if (_currentProject != null && _currentProject != newProject)
             {
                 _currentProject.Annotations.Clear();
                 _currentProject.PropertyChanged -= _currentProject_PropertyChanged;
             }
 
-            // Annotations are cleared and the property handler detached before this check, so they
-            // are affected even when the same project is assigned again.
+            // The same project assigned again keeps its annotations and its property handler.
             if (_currentProject == newProject) return;
 
             // Only a concrete Project is marked inactive. Other IProject implementations keep
