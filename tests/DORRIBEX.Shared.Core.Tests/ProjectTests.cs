@@ -140,6 +140,24 @@ public class ProjectTests
         Assert.That(changed, Does.Contain(nameof(Project.Name)));
     }
 
+    // The environmental noise app's project menu, its measure toolbar idle, while the open project is renamed elsewhere
+    [Test]
+    public void ProjectRenamedElsewhere_TheMenuShowsTheNewName()
+    {
+        var ioc = Mvx.IoCProvider;
+        var service = new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        var menu = new EnviroNoise.ViewModels.ProjectMenuViewModel(ioc.Resolve<IMvxTextProvider>(), service, null, System.Reflection.DispatchProxy.Create<IMeasureToolbarService, Idle>(), null, null, null, null, null);
+        menu.ViewAppeared();
+        service.CurrentProject.Name = "Hall";
+        Assert.That(menu.ProjectName, Is.EqualTo("Hall"));
+    }
+
+    public class Idle : System.Reflection.DispatchProxy
+    {
+        protected override object Invoke(System.Reflection.MethodInfo method, object[] args) =>
+            method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
+    }
+
     // ASTM airborne needs third-octave bands up to 4 kHz (display band 25): a partition ending at 3.15 kHz (24) is raised to it.
     [Test]
     public void AstmAirbornePartitionEndingAt3150Hz_IsRaisedTo4kHz()

@@ -333,10 +333,10 @@ new MvxAsyncCommand(ShareMeasurementAsync, () => CanShare);
 
         private void CurrentProject_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            // Only Name changes are forwarded, which keeps the displayed title in step with
+            // Only Name changes are taken over, which keeps the displayed title in step with
             // renames made elsewhere.
             if (e.PropertyName == nameof(IProject.Name))
-                RaisePropertyChanged(nameof(ProjectName));
+                ProjectName = ((IProject)sender).Name;
         }
     }
 }
