@@ -9,6 +9,7 @@ using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using static DORRIBEX.Shared.Core.Models.PostProcessing.BACalculation;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
+using DORRIBEX.Shared.Core.ViewModels;
 using System.Globalization;
 using DORRIBEX.LanguageResources;
 using MvvmCross;
@@ -138,6 +139,16 @@ public class ProjectTests
         service.PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         project.Name = "Hall";
         Assert.That(changed, Does.Contain(nameof(Project.Name)));
+    }
+
+    [Test]
+    public async Task AutoTransferModePicked_IsShownWhenTheScreenIsOpenedAgain()
+    {
+        var service = NewService();
+        var text = Mvx.IoCProvider.Resolve<IMvxTextProvider>();
+        var screen = new AutoTransferViewModel(text, service, null, null, Mvx.IoCProvider.Resolve<ISettings>());
+        await screen.AutoTransferModeSelectedCommand.ExecuteAsync(screen.Strings[1]);
+        Assert.That(new AutoTransferViewModel(text, service, null, null, null).SelectedAutoTransferMode, Is.EqualTo(screen.Strings[1]));
     }
 
     // The environmental noise app's project menu, its measure toolbar idle, while the open project is renamed elsewhere

@@ -3,6 +3,7 @@ using MvvmCross.Commands;
 using MvvmCross.Localization;
 using MvvmCross.ViewModels;
 using System.Threading.Tasks;
+using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Services;
 using DORRIBEX.Shared.Core.Services.WebXi;
 
@@ -85,6 +86,8 @@ namespace DORRIBEX.Shared.Core.ViewModels
             // Going through the property raises a change notification, so the bound view shows the
             // new selection.
             SelectedAutoTransferMode = newAutoTransferMode;
+            // The label's index in Strings is the mode's integer value, as in the constructor.
+            ProjectService.SetAutoTransferMode((AutoTransferMode)Strings.IndexOf(newAutoTransferMode));
         }
 
         #endregion
