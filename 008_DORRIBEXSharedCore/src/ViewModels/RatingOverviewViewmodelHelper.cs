@@ -384,10 +384,10 @@ public static class RatingOverviewViewmodelHelper
                        accumulator.Item1[i] = IsUnDefined(pos.Spectrum?.Values, i) ? accumulator.Item1[i] :
                                               IsUnDefined(accumulator.Item1, i) ? pos.Spectrum.Values[i] :
                                               Math.Min(accumulator.Item1[i], pos.Spectrum.Values[i]);
-                       // The maximum has no undefined check on the running value: a running
-                       // float.MinValue loses to any real value in Math.Max, while a running NaN
-                       // makes the result NaN.
-                       accumulator.Item2[i] = IsUnDefined(pos.Spectrum?.Values, i) ? accumulator.Item2[i] : Math.Max(accumulator.Item2[i], pos.Spectrum.Values[i]);
+                       // The maximum follows the same rule, so a running NaN is replaced as well.
+                       accumulator.Item2[i] = IsUnDefined(pos.Spectrum?.Values, i) ? accumulator.Item2[i] :
+                                              IsUnDefined(accumulator.Item2, i) ? pos.Spectrum.Values[i] :
+                                              Math.Max(accumulator.Item2[i], pos.Spectrum.Values[i]);
 
                }
                    return accumulator;
