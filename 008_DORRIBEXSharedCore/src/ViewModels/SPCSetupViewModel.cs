@@ -120,13 +120,13 @@ public class SPCSetupViewModel : BaseViewModel
                                     return;
                                 }
 
-                                // The new method is stored and uploaded first.
+                                // The new method is stored first.
                                 // UpdateAppSetupSPCIndoorMethod then overwrites the source count,
                                 // microphone counts and timing with that method's defaults in the
-                                // project.
+                                // project, and the project is uploaded with them.
                                 _projectService.UpdateAppSetup(nameof(ProjectAppSetup.SpcIndoorMethod), lNewMethod);
-                                _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                                 UpdateAppSetupSPCIndoorMethod(lNewMethod, _projectService);
+                                _projectService.UploadProjectToSlm(_projectService.CurrentProject);
                             }
                         }
                     },
