@@ -44,26 +44,12 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
             (ClickExportCommand as CommandHandler)?.SetCanExecute(false);
             var previousSourceNumber = ResultCalculation.SourceNumberToShow;
 
-            // Results are recalculated with source number 0 for the export; the user's choice is
-            // put back after the export view model is built. With no averages there is nothing to
-            // recalculate, so nothing is switched.
-            if (previousSourceNumber != 0 && currentProj.Averages.Keys.Any()) {
-                ResultCalculation.SourceNumberToShow = 0;
-                ResultCalculation.ResultCalculations(currentProj, currentProj.Averages.Keys.First()?.AxisConfiguration?.AxisDescriptor);
-            }
-
             var exportedMeasurements = new Dictionary<Guid, Measurement>();
             var modelList = SelectedGetPartitions();
 
-            // An empty selection returns before anything is exported; the source number that may
-            // have been set to 0 above is restored first.
+            // An empty selection returns before any project state changes.
             if (modelList.Count == 0)
             {
-                if (previousSourceNumber != 0 && currentProj.Averages.Keys.Any())
-                {
-                    ResultCalculation.SourceNumberToShow = previousSourceNumber;
-                    ResultCalculation.ResultCalculations(currentProj, currentProj.Averages.Keys.First()?.AxisConfiguration?.AxisDescriptor);
-                }
                 EnvMessageBox.Show(
                     MainWindow.TheMainWindow,
                     GetText("NoPartitionsSelected"),
@@ -73,6 +59,14 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                 (ClickExportCommand as CommandHandler)?.SetCanExecute(true);
                 RaisePropertyChanged("TaskFailed");
                 return;
+            }
+
+            // Results are recalculated with source number 0 for the export; the user's choice is
+            // put back after the export view model is built. With no averages there is nothing to
+            // recalculate, so nothing is switched.
+            if (previousSourceNumber != 0 && currentProj.Averages.Keys.Any()) {
+                ResultCalculation.SourceNumberToShow = 0;
+                ResultCalculation.ResultCalculations(currentProj, currentProj.Averages.Keys.First()?.AxisConfiguration?.AxisDescriptor);
             }
 
             foreach (var model in modelList)
