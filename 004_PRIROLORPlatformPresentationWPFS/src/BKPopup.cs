@@ -460,6 +460,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 Owner.LocationChanged += Owner_LocationChanged;
                 this.PlacementTarget.LayoutUpdated += Owner_LocationChanged;
                 this.PlacementTarget.IsVisibleChanged += PlacementTarget_Disappearing;
+                this.subscribedToOwnerMove = true;
             }
             else if (tempParent != null && Owner != null)
             {
@@ -469,6 +470,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                     Owner.LocationChanged += Owner_LocationChanged;
                     this.PlacementTarget.LayoutUpdated += Owner_LocationChanged;
                     this.PlacementTarget.IsVisibleChanged += PlacementTarget_Disappearing;
+                    this.subscribedToOwnerMove = true;
                 }
             }
             else if (tempParent != null)
@@ -478,6 +480,7 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
                 Owner.LocationChanged += Owner_LocationChanged;
                 this.PlacementTarget.LayoutUpdated += Owner_LocationChanged;
                 this.PlacementTarget.IsVisibleChanged += PlacementTarget_Disappearing;
+                this.subscribedToOwnerMove = true;
             }
 
         } // FindAndUpdateOwner
