@@ -142,7 +142,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
                 // Dispose may null the header on another thread (see ProcessContent).
                 var header = m_header;
                 if (header == null)
-                    continue;
+                    break;
 
                 // Read a message
                 if (!header.Read())
@@ -212,14 +212,14 @@ namespace PRIROLOR.Platform.Communication.WebXi
             }
             catch (DataFormatException e)
             {
-                var message = $"Failed to process a {m_header.MessageType} package. Reason: {e.Message}";
-                var messageEvent = new MessageEventArgs(m_header.Time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Local, message);
+                var message = $"Failed to process a {header.MessageType} package. Reason: {e.Message}";
+                var messageEvent = new MessageEventArgs(header.Time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Local, message);
                 ((WebXiEvents)m_client.Events).SendMessageEvent(this, messageEvent);
             }
             catch (OverflowException e)
             {
-                var message = $"Failed to process a {m_header.MessageType} package. Reason: {e.Message}";
-                var messageEvent = new MessageEventArgs(m_header.Time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Local, message);
+                var message = $"Failed to process a {header.MessageType} package. Reason: {e.Message}";
+                var messageEvent = new MessageEventArgs(header.Time, m_client.DeviceId, WebXiSeverity.Console, WebXiMessageOrigin.Local, message);
                 ((WebXiEvents)m_client.Events).SendMessageEvent(this, messageEvent);
             }
         }

@@ -142,6 +142,19 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
         }
 
         [Test]
+        public async Task Stream_DisposedFromItsDataEvent_EndsTheReceiveThread()
+        {
+            m_instrument.SequenceData[7] = BitConverter.GetBytes(1.5f);
+            await m_client.ConnectAsync();
+            var receiver = new TaskCompletionSource<Thread>();
+            var stream = await m_client.CreateStreamAsync("data", new[] { WebXiMessageType.SequenceData }, new[] { 7 });
+            stream.DataEvent += (s, e) => { stream.Dispose(); receiver.TrySetResult(Thread.CurrentThread); };
+            stream.Open();
+
+            Assert.That(Wait(receiver).Join(5000), Is.True);
+        }
+
+        [Test]
         public async Task DebugMessage_CarriesTheMessageTime()
         {
             await m_client.ConnectAsync();
