@@ -104,9 +104,11 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                     // Close cancels this token. The resulting exception is handled by the catch,
                     // and the loop then ends because _close is already true.
                     await _pipeServer.WaitForConnectionAsync(_cancellationTokenSource.Token);
-                    // The subscription is made per connection, after MainWindow exists. Completion
-                    // events for Open, Export, Import and menu toggles reach the waiting command
-                    // through it.
+                    // The subscription is made per connection, after MainWindow exists. The one from
+                    // an earlier client is removed first, so each event releases the wait once.
+                    // Completion events for Open, Export, Import and menu toggles reach the waiting
+                    // command through it.
+                    MainWindow.TheMainWindow.MainWindowViewModel.PropertyChanged -= MainWindowViewModel_PropertyChanged;
                     MainWindow.TheMainWindow.MainWindowViewModel.PropertyChanged += MainWindowViewModel_PropertyChanged;
                     StreamString ss = new StreamString(_pipeServer);
                     // The handshake runs in a fixed order: the server announces its version, reads
