@@ -217,145 +217,153 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 // Unlike the tone search, measurements are not sorted by start time here.
                 var sortedBy = ProjectService.SelectedMeasurements.Where(i => i.HasPeltavel);
                 bool storageLoadCancelled = false;
-                foreach (var measurement in sortedBy)
+                try
                 {
-                    progressService.NoOfTasks = sortedBy.Count();
-                    var path = PELTAVELStorageService.NormalizePath(measurement.MeasurementFolder);
-                    var filePath = Path.Combine(path, "MeasurementFiles");
-                    if (!Directory.Exists(filePath)) return;
-                    var files = Directory.GetFiles(filePath);
-                    var peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultExtension));
-                    if (peltavelFiles == null || peltavelFiles.Count() == 0) peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultFastExtension));
-
-                    // With fast data shown, the search period comes from the fast file, even when
-                    // a default file exists.
-                    var peltavelString = ProjectService.CurrentProject.ShowFastData ? files.FirstOrDefault(f => f.EndsWith("." + PeltavelArabica.DefaultFastExtension)) : peltavelFiles.FirstOrDefault();
-                    if (string.IsNullOrEmpty(peltavelString)) continue;
-
-                    BKTimeSpan searchBasePeriod = new BKTimeSpan();
-                    BKTimeSpan basePeriod = new BKTimeSpan();
-                    DateTime endTime = default(DateTime);
-                    long length = 0;
-                    //Get BasePeriod from Storage
-                    using (var storage = Storage.Open(peltavelString, StreamMode.RandomRead))
+                    foreach (var measurement in sortedBy)
                     {
-                        var seq = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
-                        if (!seq.IndexMapping.InitialValue.HasValue)
-                        {
-                            throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
-                        }
-                        searchBasePeriod = new BKTimeSpan(seq.IndexMapping.InitialValue.Value.Ticks);
-                    }
-                    // Chunk positions and length always come from the file with the default
-                    // extension; a measurement without one is skipped.
-                    peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultExtension));
-                    if (peltavelFiles == null || peltavelFiles.Count() == 0) continue;
+                        progressService.NoOfTasks = sortedBy.Count();
+                        var path = PELTAVELStorageService.NormalizePath(measurement.MeasurementFolder);
+                        var filePath = Path.Combine(path, "MeasurementFiles");
+                        if (!Directory.Exists(filePath)) return;
+                        var files = Directory.GetFiles(filePath);
+                        var peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultExtension));
+                        if (peltavelFiles == null || peltavelFiles.Count() == 0) peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultFastExtension));
 
-                    using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.RandomRead))
-                    {
-                        var seq2 = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
-                        if (!seq2.IndexMapping.InitialValue.HasValue)
-                        {
-                            throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
-                        }
-                        basePeriod = new BKTimeSpan(seq2.IndexMapping.InitialValue.Value.Ticks);
-                        endTime = storage.FirstTable.StartTime.DateTime.DateTime;
-                        length = storage.FirstTable.Length;
-                    }
+                        // With fast data shown, the search period comes from the fast file, even when
+                        // a default file exists.
+                        var peltavelString = ProjectService.CurrentProject.ShowFastData ? files.FirstOrDefault(f => f.EndsWith("." + PeltavelArabica.DefaultFastExtension)) : peltavelFiles.FirstOrDefault();
+                        if (string.IsNullOrEmpty(peltavelString)) continue;
 
-                    var storageService = Mvx.IoCProvider.Resolve<IMeasurementStorageService>();
-                    // The caching flag is set for the whole chunk loop and always cleared in the
-                    // finally block.
-                    PELTAVELStorageService.StorageCachingInProgress = true;
-                    try
-                    {
-                        long idx = 0;
-                        DateTime analysisStartTime = DateTime.MinValue;
-                        DateTime analysisEndTime = DateTime.MinValue;
-                        float impulsiveness = 0;
-                        bool replaceImpulse = true;
-                        DateTime currentRangeEnd = endTime.AddTicks(-basePeriod.TimeSpan.Ticks);
-                        while (idx < length)
+                        BKTimeSpan searchBasePeriod = new BKTimeSpan();
+                        BKTimeSpan basePeriod = new BKTimeSpan();
+                        DateTime endTime = default(DateTime);
+                        long length = 0;
+                        //Get BasePeriod from Storage
+                        using (var storage = Storage.Open(peltavelString, StreamMode.RandomRead))
                         {
-                            DataRequest request = new DataRequest()
+                            var seq = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
+                            if (!seq.IndexMapping.InitialValue.HasValue)
                             {
-                                RangeEnd = currentRangeEnd,
-                                MinNoOfPoints = int.MaxValue,
-                                Measurements = new List<Measurement> { measurement },
-                                LoggedData = LoggedData.Impulse,
-                                LoadedRangeEnd = endTime - basePeriod.TimeSpan,
-                                GetWeatherData = false,
-                            };
-
-                            // Chunks follow on one base period after the previous end and span
-                            // 9999 periods, as in the tone search, but in ticks.
-                            request.RangeStart = request.RangeEnd.AddTicks(basePeriod.TimeSpan.Ticks);
-                            request.RangeEnd = request.RangeStart.AddTicks(basePeriod.TimeSpan.Ticks * 9999);
-                            // Without slicing, each chunk after the first starts one second
-                            // earlier, so events across the chunk border are found; idx steps back
-                            // by the samples in that second, e.g. 8 with a 125 ms period, to keep
-                            // progress in step.
-                            if (!PlotService.SlicedImpulsivitySearchSelected && idx > 0)
-                            {
-                                request.RangeStart -= TimeSpan.FromSeconds(1);
-                                analysisEndTime = analysisStartTime;
-                                idx -= TimeSpan.FromSeconds(1).Ticks / basePeriod.TimeSpan.Ticks;
+                                throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
                             }
-                            if (request.RangeEnd - request.RangeStart < TimeSpan.FromSeconds(1))
-                                request.RangeEnd = request.RangeStart.AddSeconds(1);
-                            request.LoadedRangeEnd = request.RangeEnd;
-                            request.LoadedRangeStart = request.RangeStart;
-                            storageService!.LoadRequestedData(out storageLoadCancelled, request);
+                            searchBasePeriod = new BKTimeSpan(seq.IndexMapping.InitialValue.Value.Ticks);
+                        }
+                        // Chunk positions and length always come from the file with the default
+                        // extension; a measurement without one is skipped.
+                        peltavelFiles = files.Where(i => i.EndsWith("." + PeltavelArabica.DefaultExtension));
+                        if (peltavelFiles == null || peltavelFiles.Count() == 0) continue;
 
-                            currentRangeEnd = request.RangeEnd;
-                            // An empty result means no more data, which ends this measurement.
-                            if (request.Data.Count == 0)
+                        using (var storage = Storage.Open(peltavelFiles.FirstOrDefault(), StreamMode.RandomRead))
+                        {
+                            var seq2 = storage.FirstTable.Sequences.First(s => s.Name.Contains("LoggingPeriodTime") || s.Name.Equals("ElapsedTime")) as Sequence<BKTimeSpan>;
+                            if (!seq2.IndexMapping.InitialValue.HasValue)
                             {
-                                break;
+                                throw new ArgumentException("This storage is corrupt - Indexmapping misses InitialValue");
                             }
-                            var loadedData = request.Data[0];
-                            var timeBuffer = loadedData.TimeAxisBuffer;
-                            var broadbandBuffer = loadedData.BroadbandBuffer;
-                            var spectrumBuffer = loadedData.SpectrumBuffer;
-                            var indexMap = loadedData.IndexMap;
-                            var indCnt = 0;
-                            foreach (var time in timeBuffer[timeBuffer.Keys.First()])
+                            basePeriod = new BKTimeSpan(seq2.IndexMapping.InitialValue.Value.Ticks);
+                            endTime = storage.FirstTable.StartTime.DateTime.DateTime;
+                            length = storage.FirstTable.Length;
+                        }
+
+                        var storageService = Mvx.IoCProvider.Resolve<IMeasurementStorageService>();
+                        // The caching flag is set for the whole chunk loop and always cleared in the
+                        // finally block.
+                        PELTAVELStorageService.StorageCachingInProgress = true;
+                        try
+                        {
+                            long idx = 0;
+                            DateTime analysisStartTime = DateTime.MinValue;
+                            DateTime analysisEndTime = DateTime.MinValue;
+                            float impulsiveness = 0;
+                            bool replaceImpulse = true;
+                            DateTime currentRangeEnd = endTime.AddTicks(-basePeriod.TimeSpan.Ticks);
+                            while (idx < length)
                             {
-                                var elapsed = PELTAVELStorageService.GetElapsedAtIndex(indCnt + loadedData.Offset, indexMap.FilePath);
-                                var timeIndPlus1 = PELTAVELStorageService.GetTimeFromIndex(indCnt + loadedData.Offset + 1, indexMap.FilePath);
-                                var currentElapsed = (indCnt + loadedData.Offset < indexMap.Length - 1) ? timeIndPlus1 : time + elapsed.TimeSpan;
-                                var searchIncrement = PlotService.SlicedImpulsivitySearchSelected ? TimeSpan.FromSeconds(PlotService.SlicedImpulsivitySearchDuration) : searchBasePeriod.TimeSpan;
-                                // Samples inside an already analysed window are skipped;
-                                // TestFastImpulsivity moves analysisEndTime forward.
-                                if (time >= analysisEndTime)
-                                    TestFastImpulsivity(
-                                        request,
-                                        time,
-                                        searchIncrement,
-                                        time + searchIncrement + basePeriod.TimeSpan >= measurement.EndDateTimeOffset.DateTime && currentRangeEnd + basePeriod.TimeSpan >= measurement.EndDateTimeOffset.DateTime,
-                                        ImpulseSelections,
-                                        ref analysisStartTime,
-                                        ref analysisEndTime,
-                                        ref impulsiveness,
-                                        ref replaceImpulse
-                                        );
-                                progressService.Report((int)((100 * idx) / length), ProgressDialogType.ScaleInformation);
-                                if (progressService.IsCancelling)
+                                DataRequest request = new DataRequest()
                                 {
-                                    cancelSemaphore.Release();
-                                    return;
+                                    RangeEnd = currentRangeEnd,
+                                    MinNoOfPoints = int.MaxValue,
+                                    Measurements = new List<Measurement> { measurement },
+                                    LoggedData = LoggedData.Impulse,
+                                    LoadedRangeEnd = endTime - basePeriod.TimeSpan,
+                                    GetWeatherData = false,
+                                };
+
+                                // Chunks follow on one base period after the previous end and span
+                                // 9999 periods, as in the tone search, but in ticks.
+                                request.RangeStart = request.RangeEnd.AddTicks(basePeriod.TimeSpan.Ticks);
+                                request.RangeEnd = request.RangeStart.AddTicks(basePeriod.TimeSpan.Ticks * 9999);
+                                // Without slicing, each chunk after the first starts one second
+                                // earlier, so events across the chunk border are found; idx steps back
+                                // by the samples in that second, e.g. 8 with a 125 ms period, to keep
+                                // progress in step.
+                                if (!PlotService.SlicedImpulsivitySearchSelected && idx > 0)
+                                {
+                                    request.RangeStart -= TimeSpan.FromSeconds(1);
+                                    analysisEndTime = analysisStartTime;
+                                    idx -= TimeSpan.FromSeconds(1).Ticks / basePeriod.TimeSpan.Ticks;
                                 }
-                                indCnt++;
-                                idx++;
+                                if (request.RangeEnd - request.RangeStart < TimeSpan.FromSeconds(1))
+                                    request.RangeEnd = request.RangeStart.AddSeconds(1);
+                                request.LoadedRangeEnd = request.RangeEnd;
+                                request.LoadedRangeStart = request.RangeStart;
+                                storageService!.LoadRequestedData(out storageLoadCancelled, request);
+
+                                currentRangeEnd = request.RangeEnd;
+                                // An empty result means no more data, which ends this measurement.
+                                if (request.Data.Count == 0)
+                                {
+                                    break;
+                                }
+                                var loadedData = request.Data[0];
+                                var timeBuffer = loadedData.TimeAxisBuffer;
+                                var broadbandBuffer = loadedData.BroadbandBuffer;
+                                var spectrumBuffer = loadedData.SpectrumBuffer;
+                                var indexMap = loadedData.IndexMap;
+                                var indCnt = 0;
+                                foreach (var time in timeBuffer[timeBuffer.Keys.First()])
+                                {
+                                    var elapsed = PELTAVELStorageService.GetElapsedAtIndex(indCnt + loadedData.Offset, indexMap.FilePath);
+                                    var timeIndPlus1 = PELTAVELStorageService.GetTimeFromIndex(indCnt + loadedData.Offset + 1, indexMap.FilePath);
+                                    var currentElapsed = (indCnt + loadedData.Offset < indexMap.Length - 1) ? timeIndPlus1 : time + elapsed.TimeSpan;
+                                    var searchIncrement = PlotService.SlicedImpulsivitySearchSelected ? TimeSpan.FromSeconds(PlotService.SlicedImpulsivitySearchDuration) : searchBasePeriod.TimeSpan;
+                                    // Samples inside an already analysed window are skipped;
+                                    // TestFastImpulsivity moves analysisEndTime forward.
+                                    if (time >= analysisEndTime)
+                                        TestFastImpulsivity(
+                                            request,
+                                            time,
+                                            searchIncrement,
+                                            time + searchIncrement + basePeriod.TimeSpan >= measurement.EndDateTimeOffset.DateTime && currentRangeEnd + basePeriod.TimeSpan >= measurement.EndDateTimeOffset.DateTime,
+                                            ImpulseSelections,
+                                            ref analysisStartTime,
+                                            ref analysisEndTime,
+                                            ref impulsiveness,
+                                            ref replaceImpulse
+                                            );
+                                    progressService.Report((int)((100 * idx) / length), ProgressDialogType.ScaleInformation);
+                                    if (progressService.IsCancelling)
+                                    {
+                                        cancelSemaphore.Release();
+                                        return;
+                                    }
+                                    indCnt++;
+                                    idx++;
+                                }
                             }
+                            progressService.NoOfCompletedTasks++;
                         }
-                        progressService.NoOfCompletedTasks++;
+                        finally
+                        {
+                            PELTAVELStorageService.StorageCachingInProgress = false;
+                        }
                     }
-                    finally
-                    {
-                        PELTAVELStorageService.StorageCachingInProgress = false;
-                        Task.Run(() => progressService.Close());
-                    }
+                }
+                finally
+                {
+                    // Closing runs once after all measurements, so the dialog stays open until
+                    // the whole search has finished, returned, thrown or been cancelled.
+                    Task.Run(() => progressService.Close());
                 }
             });
         }
