@@ -378,8 +378,12 @@ namespace DORRIBEX.Shared.WPF.ViewModels
 
             if (MainProfilePlotModel.SelectedMarkerForEdit != null)
             {
+                // CommitMarkerEdit clears the edit marker even when it commits nothing, so it is
+                // set again for EscapeClicked to restore the drawn marker.
+                var marker = MainProfilePlotModel.SelectedMarkerForEdit;
                 if (!CommitMarkerEdit())
                 {
+                    MainProfilePlotModel.SelectedMarkerForEdit = marker;
                     EscapeClicked();
                 }
                 else
