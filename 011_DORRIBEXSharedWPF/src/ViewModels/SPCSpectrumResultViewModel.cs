@@ -981,7 +981,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 rowItems[i++] = false;
                 rowItems[i++] = new TypeText(spcSingleValue.ToString(), overviewPosition.PositionName ?? "");
 
-                var values = overviewPosition.Spectrum.Status;
+                // A receiving point without a spectrum gets NaN cells in every band column.
+                var values = overviewPosition.Spectrum?.Status;
 
                 var status = Status.NoComparison;
                 var msg = string.Empty;
@@ -997,9 +998,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 rowItems[i++] = new QualityImage(status, msg);
                 rowItems[i++] = new LinkIcon();
 
-                for (var j = 0; j < overviewPosition.Spectrum.Values.Count(); j++)
+                for (var j = 0; j < (overviewPosition.Spectrum?.Values.Count() ?? _columnsData.Count - 2 - FirstValueColumn); j++)
                 {
-                    var val = overviewPosition.Spectrum.Values[j];
+                    var val = overviewPosition.Spectrum?.Values[j] ?? float.NaN;
                     // Values below -20 are shown as NaN instead of a number.
                     var valueDouble = val < -20 ? new Models.ValueDouble(double.NaN) : new Models.ValueDouble(val);
                     valueDouble.NumberOfDecimals = ProgramSettings.CurrentDecimalPlaces;
@@ -1010,7 +1011,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                         ValueDouble_CellEditedSaveNeeded;
                     valueDouble.CellEditedSaveNeeded +=
                         ValueDouble_CellEditedSaveNeeded;
-                    if (overviewPosition.Spectrum.OriginalValues != null)
+                    if (overviewPosition.Spectrum?.OriginalValues != null)
                     {
                         // UnModifiedValue holds the original value only when the shown value
                         // differs from it. NegativeInfinity marks an unedited cell.
