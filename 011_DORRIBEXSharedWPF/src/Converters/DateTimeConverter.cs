@@ -19,8 +19,8 @@ namespace DORRIBEX.Shared.WPF.Converters
 
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Input that is not a string, or cannot be parsed, becomes the current local time
-            // instead of raising an error.
+            // Input that is not a string becomes the current local time; text that cannot be
+            // parsed leaves the source unchanged.
             if (value is not string str)
             {
                 return DateTime.Now;
@@ -33,6 +33,7 @@ namespace DORRIBEX.Shared.WPF.Converters
             }
             catch
             {
+                return Binding.DoNothing;
             }
 
             return date;
