@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using MvvmCross;
 using MvvmCross.Plugin.Messenger;
 using DORRIBEX.Shared.Core.Messages;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.WPF.Helpers;
+using PRIROLOR.Platform.Presentation.WPFStyles;
 
 namespace DORRIBEX.Shared.WPF.ViewModels
 {
@@ -28,6 +31,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // measurement loop, and the continuation releases it whenever cancelling is set when
             // the task ends.
             SemaphoreSlim cancelSemaphore = new SemaphoreSlim(0);
+            bool searchFailed = false;
 
             Task.Run(() =>
             {
@@ -675,11 +679,15 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             {
                 // This runs after the task ends, whether it returned normally, cancelled early or
                 // threw. If cancelling is set, it releases so the waiting UI thread cannot block
-                // forever. It then always closes the dialog.
+                // forever. It then always closes the dialog, and shows the error if the search
+                // threw.
                 if (progressService.IsCancelling)
                     cancelSemaphore.Release();
 
+                searchFailed = task.IsFaulted;
                 progressService.Close();
+                if (task.IsFaulted)
+                    EnvMessageBox.Show(task.Exception.InnerException.Message, this["Error"], MessageBoxButton.OK, BKMessageBoxIcons.Error);
             });
 
             // This is called after the background task has been started, so the work begins while
@@ -716,9 +724,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             // The project is marked dirty even after a cancel, because markers may already have
             // been saved for the measurements processed before cancelling.
             ProjectService.CurrentProject.IsDirty = true;
-            // Returns false when the user cancelled and true otherwise. The search type and
-            // whether any markers were found do not affect the result.
-            return !progressService.IsCancelling;
+            // Returns false when the user cancelled or the search threw, and true otherwise. The
+            // search type and whether any markers were found do not affect the result.
+            return !progressService.IsCancelling && !searchFailed;
         }
     }
 }
