@@ -1,5 +1,6 @@
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.Services.WebXi.Projects;
 using MvvmCross;
 using MvvmCross.Localization;
@@ -55,6 +56,16 @@ public class NasImportTests
 
         Assert.That(await _nas.DeleteMeasurement(entry), Is.True);
         Assert.That(Directory.Exists(folder), Is.False);
+    }
+
+    // A measurement whose NAS file is gone: the load stops early, and the view waiting for it goes on.
+    [Test]
+    public void NasCopyFailing_StillReleasesTheLoadingSemaphore()
+    {
+        var project = Mvx.IoCProvider.Resolve<IProjectService>().CurrentProject;
+        var measurement = new Measurement(project, Core.Files.GetUniqueMeasurementFolder(project, Guid.NewGuid()), false) { Semaphore = new SemaphoreSlim(0) };
+        measurement.Initialize(null, new MeasurementMetadata { TopNodePath = "/Data/m", FilePaths = [Path.Combine(_nas.NasPath.LocalPath, "gone.peltavel")] });
+        Assert.That(measurement.Semaphore.CurrentCount, Is.EqualTo(1));
     }
 
     [Test]

@@ -277,12 +277,11 @@ public partial class Measurement : MvxNotifyPropertyChanged, IHasAnnotations
                 // good load from a failed one.
                 Initialized = true;
                 ClearProgress();
+                // Release happens once per call, early returns included, and is skipped when the
+                // import was cancelled.
+                if (Semaphore != null && !_importService.IsCancelled) Semaphore.Release(1);
             }
         }
-
-        // Release happens outside the lock, once per call, and is skipped when the import was
-        // cancelled.
-        if (Semaphore != null && !_importService.IsCancelled) Semaphore.Release(1);
     }
 
     #endregion
