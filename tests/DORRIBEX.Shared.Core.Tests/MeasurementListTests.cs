@@ -8,6 +8,7 @@ using DORRIBEX.Shared.Core.Helpers;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.PostProcessing;
 using DORRIBEX.Shared.Core.Services;
+using DORRIBEX.Shared.Core.Services.Measuring;
 using DORRIBEX.Shared.Core.Services.WebXi.Measurements;
 using DORRIBEX.Shared.Core.ViewModels;
 using MvvmCross;
@@ -70,6 +71,20 @@ public class MeasurementListTests
         Directory.Delete(measurement.MeasurementFolder, true);
 
         Assert.That(Reopen().Measurements, Is.Empty);
+    }
+
+    // A measurement folder without a total file, read on a machine east of UTC: nothing is read and nothing fails
+    [Test]
+    public void MeasurementWithoutTotalFile_ReadsNothingEastOfUtc()
+    {
+        var folder = Core.Files.GetUniqueMeasurementFolder(_project, Guid.NewGuid());
+        Directory.CreateDirectory(Path.Combine(folder, "MeasurementFiles"));
+        var measurement = new Measurement(_project, folder, false);
+        var zone = Environment.GetEnvironmentVariable("TZ");
+        Environment.SetEnvironmentVariable("TZ", "Asia/Tokyo");
+        TimeZoneInfo.ClearCachedData();
+        try { Assert.That(new PELTAVELStorageService().OpenTotalPeltavelFile(measurement, true).values, Is.Null); }
+        finally { Environment.SetEnvironmentVariable("TZ", zone); TimeZoneInfo.ClearCachedData(); }
     }
 
     // A total file whose module element carries no Type attribute

@@ -155,7 +155,7 @@ public partial class PELTAVELStorageService : IMeasurementStorageService
             var files = Directory.GetFiles(measurement.MeasurementFilesPath);
             var totalFile = files.FirstOrDefault(f => f.EndsWith(".total.peltavel") && !f.EndsWith(".base.total.peltavel"));
             if (string.IsNullOrEmpty(totalFile))
-                return (null, null, null, null, null, DateTime.MinValue, TimeSpan.Zero,
+                return (null, null, null, null, null, DateTimeOffset.MinValue, TimeSpan.Zero,
                     (0, SignatureCheck.Ok, null));
 
             using (var storage = Storage.Open(totalFile, StreamMode.RandomRead, true))
