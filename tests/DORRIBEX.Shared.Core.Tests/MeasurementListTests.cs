@@ -123,6 +123,21 @@ public class MeasurementListTests
         Assert.That(_project.Partitions.Count(p => p.TestType == BACalculation.SuppTask.Facade), Is.EqualTo(1));
     }
 
+    // A facade measurement without a receiver room changed to an airborne test: it gets a source room
+    [Test]
+    public void MeasurementWithoutRoomsChangedToAirborne_GetsASourceRoom()
+    {
+        _project.AppSetup = new ProjectAppSetup(_project, new ProjectAppSetup());
+        _project.Rooms.Add(new Room { RoomID = 1, Name = "Hall" });
+        var measurement = Measurements.Open(_project, 62.29f, 50, 59, 68);
+        var editor = new MetadataEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), _service, null);
+        editor.Prepare([measurement]);
+        (measurement.TestType, measurement.SourceRoom, measurement.ReceiverRoom) = (BACalculation.SuppTask.Facade, null, null);
+        var testType = editor.TextValues.First(t => t.ValueType == typeof(BACalculation.SuppTask));
+        testType.SetValue(testType.Values[(int)BACalculation.SuppTask.Airborne]);
+        Assert.That((measurement.TestType, measurement.SourceRoom != null), Is.EqualTo((BACalculation.SuppTask.Airborne, true)));
+    }
+
     // A position label with its completion mark while every planned L2 step is still to be measured
     [Test]
     public void PlannedPositionNotYetMeasured_IsNotMarked()

@@ -491,7 +491,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                                         // is used; if there is none, the next room is used or a
                                         // new one is added.
                                         if (Measurement.SourceRoom == null || Measurement.SourceRoom == Measurement.ReceiverRoom)
-                                            Measurement.SourceRoom = _projectService.CurrentProject.Rooms.FirstOrDefault(x => x.Name != Measurement.ReceiverRoom.Name) ??
+                                            Measurement.SourceRoom = _projectService.CurrentProject.Rooms.FirstOrDefault(x => x.Name != Measurement.ReceiverRoom?.Name) ??
                                                                      GetNextRoom(_projectService.CurrentProject);
                                         break;
                                 }
