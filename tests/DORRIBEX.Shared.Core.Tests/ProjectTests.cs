@@ -163,6 +163,17 @@ public class ProjectTests
         Assert.That(menu.ProjectName, Is.EqualTo("Hall"));
     }
 
+    // Share pressed offline in a wiring without the dialog service: nothing is shown and nothing fails
+    [Test]
+    public void ShareWithoutInternetOrDialogService_EndsQuietly()
+    {
+        var ioc = Mvx.IoCProvider;
+        var service = new EnvProjectService(Core.Files, ioc.Resolve<IMvxTextProvider>(), ioc.Resolve<ISettings>(), ioc.Resolve<IDeviceInfo>());
+        service.CurrentProject.MeasurementsMetadata.Add(new MeasurementMetadata());
+        var menu = new EnviroNoise.ViewModels.ProjectMenuViewModel(ioc.Resolve<IMvxTextProvider>(), service, ioc.Resolve<Services.WebXi.IMultiWebXiService>(), null, null, System.Reflection.DispatchProxy.Create<IImportService, Idle>(), null, null, null);
+        Assert.DoesNotThrowAsync(() => ((MvvmCross.Commands.MvxAsyncCommand)menu.ShareCommand).ExecuteAsync());
+    }
+
     public class Idle : System.Reflection.DispatchProxy
     {
         protected override object Invoke(System.Reflection.MethodInfo method, object[] args) =>

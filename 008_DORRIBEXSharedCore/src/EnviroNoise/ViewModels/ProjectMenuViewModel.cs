@@ -184,9 +184,9 @@ new MvxAsyncCommand(ShareMeasurementAsync, () => CanShare);
 
             if (!_importService.HasInternetConnection)
             {
-                await _userDialogs.AlertAsync(GetText("SharingNoInternetConnectionText"),
+                await (_userDialogs?.AlertAsync(GetText("SharingNoInternetConnectionText"),
                    GetText("SharingNoInternetConnectionHeader"),
-                   GetText("OK")).ConfigureAwait(false);
+                   GetText("OK")) ?? Task.CompletedTask).ConfigureAwait(false);
                 return;
             }
 
@@ -297,8 +297,8 @@ new MvxAsyncCommand(ShareMeasurementAsync, () => CanShare);
                     if (!measurementSource.IsCancellationRequested)
                     {
                         _openMeasurementDialogService?.HideDialog();
-                        await _userDialogs.AlertAsync(GetText("SharingErrorText"), GetText("Error"),
-                            GetText("OK")).ConfigureAwait(false);
+                        await (_userDialogs?.AlertAsync(GetText("SharingErrorText"), GetText("Error"),
+                            GetText("OK")) ?? Task.CompletedTask).ConfigureAwait(false);
                     }
                 }
             }
