@@ -36,6 +36,11 @@ public class BaInsulationTests
         Assert.That(Rate(Enumerable.Repeat((short)5000, 16).ToArray(), Present()).single, Is.EqualTo(5000));
     }
 
+    // CNS 8465 airborne classification of third-octave data that stops at 3150 Hz, short of the 4 kHz group it needs
+    [Test]
+    public void CnsAirborneClassificationWithoutTheBandsItNeedsGivesNoRating() =>
+        Assert.That(Rate(Reference52.Select(v => (short)(v * 100)).ToArray(), Present(), Airb_SingleVal.D_Classification).single, Is.EqualTo(short.MinValue));
+
     [Test]
     public void BandWithoutDataGivesNoRating()
     {

@@ -264,8 +264,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                 pSingleValue=System.Int16.MinValue;
                 pMaxUnfDev=System.Int16.MinValue;
 
-                // If the data check fails, Deviation_max stays at -10000. That gives Deviation_TMP
-                // = 13000, which falls in the highest class.
+                // If the data check fails, Deviation_max stays at -10000 and no result is given.
                 Deviation_max = -10000;
                 if (BW==BandwidthCpb.ThirdOctaves)
                 {
@@ -313,6 +312,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
                         }
                     }
                 }
+                if (Deviation_max == -10000)
+                    return;
                 
                 // Example: if the weighting curve exceeds the result by at most 300 somewhere,
                 // then Deviation_TMP is 2700, add is -500 and the single value is 2500.
