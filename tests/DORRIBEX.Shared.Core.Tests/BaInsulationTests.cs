@@ -36,6 +36,16 @@ public class BaInsulationTests
         Assert.That(Rate(Enumerable.Repeat((short)5000, 16).ToArray(), Present()).single, Is.EqualTo(5000));
     }
 
+    // CNS 8465 on the octave bands 125 Hz..4 kHz (6..12), the result on its weighting curve: class 0 dB, deviation 6 dB
+    [Test]
+    public void CnsImpactGrade_IsTheDeviationOfTheClassFound()
+    {
+        short[] curve = { 8800, 7800, 7100, 6500, 6200, 6100, 6100 };
+        new Impact_calc().Calc_Impact_SingleValue(SuppStd.CNS, Impact_SingleVal.Ll_Grade, Precision.onedB, 50, 0.5, BandwidthCpb.Octaves, false, FloorType.stone,
+            curve, Enumerable.Repeat(CalculationSupport.DATAPRESENT, 7).ToArray(), 6, 12, CalculationSupport.DATAPRESENT, new short[7], out _, out _, out var grade, out _, out _, out _);
+        Assert.That(grade, Is.EqualTo(600));
+    }
+
     // CNS 8465 airborne classification of third-octave data that stops at 3150 Hz, short of the 4 kHz group it needs
     [Test]
     public void CnsAirborneClassificationWithoutTheBandsItNeedsGivesNoRating() =>

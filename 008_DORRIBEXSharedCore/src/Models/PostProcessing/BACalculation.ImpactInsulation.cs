@@ -685,7 +685,7 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
             ref short pRef_Curve_Start_BandIndex,        // as Integer, IN OUT  - Where pRef_Curve starts CPB axis
             ref short pRef_Curve_Stop_BandIndex,         // as Integer, IN OUT  - Where pRef_Curve stops CPB axis
             out short pSingleValue,                 // as Integer, OUT
-            short pMaxUnfDev                        // as Integer, OUT
+            ref short pMaxUnfDev                    // as Integer, OUT
         )
             {
                 short Weight_BandCount = Convert.ToInt16(Weight_Stop_BandIndex - Weight_Start_BandIndex + 1);    // Weight_BandCount_

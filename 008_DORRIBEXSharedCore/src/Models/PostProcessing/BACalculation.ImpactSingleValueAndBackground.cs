@@ -246,9 +246,9 @@ public partial class BACalculation
                         ref this.CNSWeightCurveOneOctave,
                         ref pRef_Curve, ref pRef_Curve_Start_BandIndex, ref pRef_Curve_Stop_BandIndex,
                         out pSingleValue,
-                        pMaxUnfDev);
-                    // For the grade values, the result is pMaxUnfDev as it was set above, since it
-                    // is passed in by value and this call cannot change it.
+                        ref pMaxUnfDev);
+                    // For the grade values, the result is the maximum unfavourable deviation of
+                    // the class found.
                     if (SingleVal == BACalculation.Impact_SingleVal.Ll_Grade || SingleVal == BACalculation.Impact_SingleVal.Lh_Grade)
                         pSingleValue = pMaxUnfDev;
                     break;
