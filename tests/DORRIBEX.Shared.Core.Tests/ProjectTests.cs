@@ -241,6 +241,18 @@ public class ProjectTests
         Assert.That(Mvx.IoCProvider.Resolve<EnviroNoise.Services.IEnvUploadService>(), Is.Null);
     }
 
+    // An image annotation removed by itself (no file name given): its image and JSON go, and so does their folder
+    [Test]
+    public async Task AnnotationRemoved_ItsFilesAreDeleted()
+    {
+        var service = new AnnotationService(Mvx.IoCProvider.Resolve<MvvmCross.Base.IMvxJsonConverter>());
+        var annotation = new Annotation { Id = Guid.NewGuid(), ParentId = Guid.NewGuid(), Type = AnnotationType.Image, Duration = TimeSpan.FromSeconds(1) };
+        await service.SaveAnnotation(annotation);
+        await service.SaveImage(new byte[] { 1 }, annotation);
+        service.RemoveAnnotation(annotation);
+        Assert.That(Directory.Exists(service.GetAnnotationFolder(annotation.ParentId)), Is.False);
+    }
+
     // The metadata file of a note that is re-uploaded is rewritten with the instrument folder (as UploadService.ConsumeItemAsync does)
     [Test]
     public void NoteMetadata_RewrittenForReUpload_KeepsItsProfileTime()

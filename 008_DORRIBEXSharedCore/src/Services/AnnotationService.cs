@@ -385,8 +385,8 @@ namespace DORRIBEX.Shared.Core.Services
         }
 
         /// <summary>
-        /// With no fileName, the matching files are not deleted and only metadata removal is tried;
-        /// with a fileName, files of that name are deleted whatever their extension.
+        /// With no fileName, the files named by the annotation Id are deleted; with a fileName,
+        /// files of that name are deleted whatever their extension. Their metadata goes with them.
         /// </summary>
         public void RemoveAnnotation(Guid parentId, Guid annotationId, string fileName = "")
         {
@@ -404,16 +404,15 @@ namespace DORRIBEX.Shared.Core.Services
                 {
                     if (fileName != name)
                         continue;
-
-                    System.IO.File.Delete(FullPath(p));
                 }
+
+                System.IO.File.Delete(FullPath(p));
                 
                 var directoryName = Path.GetDirectoryName(p);
-                // The metadata name uses fileName, so when matching by Id with no fileName this
-                // looks for "Metadata.dat".
-                if (directoryName != null && System.IO.File.Exists(Path.Combine(directoryName, $"{fileName}Metadata.dat")))
+                // The metadata name is the matched file's name, such as "<id>Metadata.dat".
+                if (directoryName != null && System.IO.File.Exists(Path.Combine(directoryName, $"{name}Metadata.dat")))
                 {
-                    System.IO.File.Delete(FullPath(Path.Combine(directoryName, $"{fileName}Metadata.dat")));
+                    System.IO.File.Delete(FullPath(Path.Combine(directoryName, $"{name}Metadata.dat")));
                 }
             }
 
