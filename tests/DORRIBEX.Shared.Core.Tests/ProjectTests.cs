@@ -118,6 +118,16 @@ public class ProjectTests
         Assert.That(plan.Steps.Keys, Does.Contain(SuppFunc.L2).And.Not.Contain(SuppFunc.L1andL2));
     }
 
+    // Serial bands set on the partition, not in the setup: the combined L1 and L2 steps take them
+    [Test]
+    public void SerialAirbornePartition_CombinedL1L2StepsTakeThePartitionsBands()
+    {
+        var project = NewService().CurrentProject;
+        project.AppSetup = new ProjectAppSetup { MeasureL1L2 = Models.PostProcessing.Enumerations.MeasureL1L2.Simultaneously, MeasurementMode = Enums.MeasurementMode.Serial, SerialBands = "" };
+        var plan = new MeasurementPlan(project, project.AppSetup, new Partition { TestType = SuppTask.Airborne, SerialBands = "125 250" });
+        Assert.That(plan.Steps[SuppFunc.L1andL2].Count(s => s.SerialBand != 0), Is.GreaterThan(0));
+    }
+
     // Switching to octaves resets the frequency range; the default setup for new projects follows it
     [Test]
     public void BandwidthSetInTheSetup_TheDefaultSetupTakesItsNewFrequencyRange()

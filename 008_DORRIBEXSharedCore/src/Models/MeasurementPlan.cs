@@ -72,7 +72,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                                 if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                                 {
-                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(setup.SerialBands);
+                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                     foreach (string frequency in noSerialBands.Item2)
                                         Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                                 }
@@ -90,7 +90,7 @@ namespace DORRIBEX.Shared.Core.Models
                                 Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo });
                                 if (setup.MeasurementMode == MeasurementMode.Serial && (currentTestType != SuppTask.Impact))
                                 {
-                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(setup.SerialBands);
+                                    (string, List<string>) noSerialBands = project.CreateFrequencyList(serialBands);
                                     foreach (string frequency in noSerialBands.Item2)
                                         Steps[SuppFunc.L1andL2].Add(new MeasurementPlanStep { SourceNumber = sourceNo, PositionNumber = micPositionNo, SerialBand = setup.GetSerialBand(frequency) });
                                 }
