@@ -998,7 +998,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 rowItems[i++] = new QualityImage(status, msg);
                 rowItems[i++] = new LinkIcon();
 
-                for (var j = 0; j < (overviewPosition.Spectrum?.Values.Count() ?? _columnsData.Count - 2 - FirstValueColumn); j++)
+                for (var j = 0; j < (overviewPosition.Spectrum?.Values.Count() ?? SummaryColumn - FirstValueColumn); j++)
                 {
                     var val = overviewPosition.Spectrum?.Values[j] ?? float.NaN;
                     // Values below -20 are shown as NaN instead of a number.
