@@ -57,6 +57,13 @@ public class PeltavelStorageTests
         Assert.That(((Sequence<BKTimeSpan>)t.PrimarySequence).IndexMapping.LinearDelta, Is.EqualTo(BKTimeSpan.FromSeconds(0.5)));
     }
 
+    [Test]
+    public void TableWithoutClockSourceGivesItsXml()
+    {
+        var table = new Table(Guid.Empty) { StartTime = new StartTime(Start, new BKTimeSpan(5)) };
+        Assert.That(table.Xml.Element("StartTime").Element("Ticks").Value, Is.EqualTo("5"));
+    }
+
     [TestCase("<Storage Version=", "<Storage Versiom=")]
     [TestCase("<Storage Version=\"", "<Storage Version=\"9")]
     [TestCase("<Storage ", "<Storagf ")]

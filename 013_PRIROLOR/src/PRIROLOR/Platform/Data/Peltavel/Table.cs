@@ -60,15 +60,14 @@ namespace PRIROLOR.Platform.Data.Peltavel
     public XElement Xml
     {
       // Reading this property has a side effect. A missing StartTime is set to the current time
-      // and stays on the table. It also needs a ClockSource, which is dereferenced without a null
-      // check.
+      // and stays on the table. Without a ClockSource the start ticks are written unconverted.
       get
       {
         var xml = new XElement("Table");
         // start time
         if (StartTime == null)
           StartTime = new StartTime(DateTimeOffset.Now, new BKTimeSpan());
-        var startTime = StartTime.GetXml(ClockSource.TimeFamily);
+        var startTime = StartTime.GetXml(ClockSource?.TimeFamily);
         xml.Add(startTime);
         // primary sequence
         if (PrimarySequence != null)
