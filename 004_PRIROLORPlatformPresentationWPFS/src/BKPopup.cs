@@ -260,7 +260,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
         /// <summary>
         /// On each open, the actual values restart from the requested Placement and alignments and
-        /// the owner subscriptions are refreshed.
+        /// the owner subscriptions are refreshed. When PlacementTarget changes, the handlers leave
+        /// the old target and go to the new one, at once if the popup is open, else on the next open.
         /// </summary>
         protected override void OnPropertyChanged(DependencyPropertyChangedEventArgs e)
         {
@@ -276,6 +277,16 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
 
                     FindAndUpdateOwner();
                 }
+            }
+            else if (e.Property == PlacementTargetProperty && subscribedToOwnerMove && e.OldValue is UIElement oldTarget)
+            {
+                Owner.Closing -= Owner_Closing;
+                Owner.LocationChanged -= Owner_LocationChanged;
+                oldTarget.LayoutUpdated -= Owner_LocationChanged;
+                oldTarget.IsVisibleChanged -= PlacementTarget_Disappearing;
+                subscribedToOwnerMove = false;
+                if (IsOpen)
+                    FindAndUpdateOwner();
             }
         }
 
