@@ -139,10 +139,10 @@ namespace BuildingAcoustics_Test.Shared
             else if (tableValue == "1")
                 resultBoolValue = true;
 
-            // In the reference, "Included" or "0" counts as true.
+            // In the reference, "Included" or "1" counts as true.
             if (referenceData == "Included")
                 refBoolValue = true;
-            else if (referenceData == "0")
+            else if (referenceData == "1")
                 refBoolValue = true;
 
             if (refBoolValue != resultBoolValue)
