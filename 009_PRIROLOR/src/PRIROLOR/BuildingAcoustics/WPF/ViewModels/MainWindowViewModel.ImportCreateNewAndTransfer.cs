@@ -438,21 +438,30 @@ internal partial class MainWindowViewModel : MvxViewModel
             // re-enabled at once and progress shows only through the task.
             Task.Run(async () =>
             {
-                var importService = Mvx.IoCProvider.Resolve<IBaImportService>();
-                // The instrument's project list is fetched before uploading; with
-                // MeasurementsReuse.Auto, the upload can then decide which measurements to reuse.
-                await importService.GetProjectsAsync(false).ConfigureAwait(false);
-                var uploadService = Mvx.IoCProvider.Resolve<IBaUploadService>();
-                await uploadService.UploadProject(_projectService.CurrentProject, uploadProjectViewModel.NewProjectName, MeasurementsReuse.Auto);
+                try
+                {
+                    var importService = Mvx.IoCProvider.Resolve<IBaImportService>();
+                    // The instrument's project list is fetched before uploading; with
+                    // MeasurementsReuse.Auto, the upload can then decide which measurements to reuse.
+                    await importService.GetProjectsAsync(false).ConfigureAwait(false);
+                    var uploadService = Mvx.IoCProvider.Resolve<IBaUploadService>();
+                    await uploadService.UploadProject(_projectService.CurrentProject, uploadProjectViewModel.NewProjectName, MeasurementsReuse.Auto);
 
-                // Cleanup After upload
-                uploadProjectViewModel.DisconnectWebXiAsync();
+                    // Cleanup After upload
+                    uploadProjectViewModel.DisconnectWebXiAsync();
 
-                // An exception inside the upload leaves the task in Started, because the
-                // completion steps below are skipped.
-                task.Name = GetText("ProjectUploadDone");
-                task.Status = OfficeTask.StatusTypes.Success;
-                task.Progress = 100;
+                    task.Name = GetText("ProjectUploadDone");
+                    task.Status = OfficeTask.StatusTypes.Success;
+                    task.Progress = 100;
+                }
+                catch (Exception ex)
+                {
+                    // A failed fetch or upload ends the task as failed and tells the user why.
+                    uploadProjectViewModel.DisconnectWebXiAsync();
+                    task.Status = OfficeTask.StatusTypes.Failure;
+                    task.Progress = 100;
+                    EnvMessageBox.Show(ex.Message, GetText("Error"), MessageBoxButton.OK, BKMessageBoxIcons.Error);
+                }
             });
         }
         else
