@@ -407,6 +407,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                             var arguments = command.Split('*');
                             if (arguments.Count() > 1)
                             {
+                                // Set before the import starts, so a TaskOK or TaskFailed that its
+                                // background task raises early is not missed.
+                                _waitingFor = @"TaskOK";
                                 MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
                                 {
                                     // Import runs asynchronously. As with Export, the reply waits
@@ -414,7 +417,6 @@ namespace PRIROLOR.BuildingAcoustics.WPF.Services
                                     MainWindow.TheMainWindow.MainWindowViewModel.Import2250Data(arguments[1]);
                                 });
 
-                                _waitingFor = @"TaskOK";
                                 _waitForDone.Wait();
                                 if (_waitingFor == "TaskOK")
                                     ss.WriteString("OK");
