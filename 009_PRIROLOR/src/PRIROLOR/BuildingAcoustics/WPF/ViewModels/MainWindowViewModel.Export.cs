@@ -273,7 +273,9 @@ namespace PRIROLOR.BuildingAcoustics.WPF.ViewModels
                             calcBckRoomParameters.Select(x => x.Value.Item2).ToList(),
                             ProjectService.CurrentProject.AppSetup.RoomsBckResult);
 
-                        laeqbckAvgResult.LocalName = "LAeq";
+                        // With no background result left after exclusions the average is null.
+                        if (laeqbckAvgResult != null)
+                            laeqbckAvgResult.LocalName = "LAeq";
 
                         model.ResultSpectrum = laeqbckAvgResult;
                         model.SingleValues.Add(
