@@ -404,7 +404,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
                 uint syncId = 0;
                 if (synchronize) syncId = GetSyncId();
                 await Http.SetAsync(path, value, syncId, cancellationToken).ConfigureAwait(false);
-                if (synchronize) WaitSyncEvent(syncId);
+                if (synchronize) WaitSyncEvent(syncId, cancellationToken);
             }
         }
 
@@ -413,7 +413,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             uint syncId = 0;
             if (synchronize) syncId = GetSyncId();
             await Http.UploadFileAsync(sourcePath, destinationNodePath, destinationDirectory, destinationFileName, syncId, cancellationToken).ConfigureAwait(false);
-            if (synchronize) WaitSyncEvent(syncId);
+            if (synchronize) WaitSyncEvent(syncId, cancellationToken);
         }
 
         public async Task UploadFileAsync(Uri sourceUri, string destinationNodePath, string destinationDirectory, string destinationFileName, bool synchronize, CancellationToken cancellationToken)
@@ -421,7 +421,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             uint syncId = 0;
             if (synchronize) syncId = GetSyncId();
             await Http.UploadFileAsync(sourceUri, destinationNodePath, destinationDirectory, destinationFileName, syncId, cancellationToken).ConfigureAwait(false);
-            if (synchronize) WaitSyncEvent(syncId);
+            if (synchronize) WaitSyncEvent(syncId, cancellationToken);
         }
 
         public async Task UploadFileAsync(Stream sourceStream, long streamLength, string destinationNodePath, string destinationDirectory, string destinationFileName, bool synchronize, CancellationToken cancellationToken)
@@ -429,7 +429,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             uint syncId = 0;
             if (synchronize) syncId = GetSyncId();
             await Http.UploadFileAsync(sourceStream, streamLength, destinationNodePath, destinationDirectory, destinationFileName, syncId, cancellationToken).ConfigureAwait(false);
-            if (synchronize) WaitSyncEvent(syncId);
+            if (synchronize) WaitSyncEvent(syncId, cancellationToken);
         }
 
         public async Task<string> ExecuteActionAsync(string path, string action, string argument, bool synchronize, CancellationToken cancellationToken)
@@ -533,7 +533,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             var uri = dict["URI"][0].ToString();
 
             var stream = await NewStreamAsync(uri, cancellationToken).ConfigureAwait(false);
-            if (synchronize) WaitSyncEvent(syncId);
+            if (synchronize) WaitSyncEvent(syncId, cancellationToken);
 
             return stream;
         }
@@ -688,11 +688,16 @@ namespace PRIROLOR.Platform.Communication.WebXi
             }
         }
 
-        internal bool WaitSyncEvent(uint syncId)
+        internal bool WaitSyncEvent(uint syncId, CancellationToken cancellationToken)
         {
             while (syncId > m_lastReceivedSyncId)
+            {
+                // Sync messages arrive only on the open support stream.
+                if (m_supportStream == null || !m_supportStream.IsOpen) return false;
+                cancellationToken.ThrowIfCancellationRequested();
                 m_syncEvent.WaitOne(1000);
-            return false;
+            }
+            return true;
         }
 
         internal void HandleSyncEvent(uint syncId)

@@ -111,7 +111,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
         {
             var syncId = synchronize ? WebXiClient.GetSyncId() : 0;
             var result = await WebXiClient.Http.ExecuteActionAsync(Path, action, argument, syncId, cancellationToken).ConfigureAwait(false);
-            if (synchronize) WebXiClient.WaitSyncEvent(syncId);
+            if (synchronize) WebXiClient.WaitSyncEvent(syncId, cancellationToken);
             return result;
         }
 
@@ -119,7 +119,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
         {
             var syncId = synchronize ? WebXiClient.GetSyncId() : 0;
             await WebXiClient.Http.DeleteAsync(Path, syncId, cancellationToken).ConfigureAwait(false);
-            if (synchronize) WebXiClient.WaitSyncEvent(syncId);
+            if (synchronize) WebXiClient.WaitSyncEvent(syncId, cancellationToken);
         }
 
         public async Task SetValueAsync(object value, bool synchronize = false, CancellationToken cancellationToken = default)
@@ -127,7 +127,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
             var syncId = synchronize ? WebXiClient.GetSyncId() : 0;
             await WebXiClient.Http.SetAsync(Path, value, syncId, cancellationToken).ConfigureAwait(false);
             Value = value;
-            if (synchronize) WebXiClient.WaitSyncEvent(syncId);
+            if (synchronize) WebXiClient.WaitSyncEvent(syncId, cancellationToken);
         }
     }
 }

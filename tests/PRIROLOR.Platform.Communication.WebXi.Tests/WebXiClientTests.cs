@@ -67,6 +67,15 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
         }
 
         [Test]
+        public async Task SetValue_SynchronizedWithoutSupportStreamReturns()
+        {
+            await m_client.ConnectAsync(createSupportStream: false);
+
+            Assert.That(m_client.SetValueAsync("/WebXi/Device/Time", 1800000000L, synchronize: true).Wait(5000), Is.True);
+            Assert.That((long)m_instrument.Get("/WebXi/Device/Time"), Is.EqualTo(1800000000L));
+        }
+
+        [Test]
         public async Task ExecuteAction_ReturnsTheInstrumentsAnswer()
         {
             m_instrument.OnAction = (path, action, argument) => action + " done";
