@@ -365,7 +365,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
         private static Type StringToType(string dataTypeString)
         {
             // Matching ignores case. Several spellings map to the same type, for example "int8"
-            // and "sbyte", and any unknown name throws NotSupportedException.
+            // and "sbyte", and any unknown name throws FormatException, so the node reads as null.
             switch (dataTypeString.ToLowerInvariant())
             {
                 case "int8":
@@ -407,7 +407,7 @@ namespace PRIROLOR.Platform.Communication.WebXi
                 case Key.BKTimeSpan:
                     return typeof(BKTimeSpan);
                 default:
-                    throw new NotSupportedException("Datatype '" + dataTypeString + "' is not supported");
+                    throw new FormatException("Datatype '" + dataTypeString + "' is not supported");
             }
         }
 

@@ -56,6 +56,17 @@ namespace PRIROLOR.Platform.Communication.WebXi.Tests
         }
 
         [Test]
+        public async Task Connect_SkipsASequenceOfUnknownDataType()
+        {
+            m_instrument.Set("/WebXi/Sequences/SLM/8", JObject.Parse("{'Name': 'LXeq', 'DataType': 'float128', 'TableId': 1}"));
+
+            await m_client.ConnectAsync();
+
+            Assert.That(m_client.SequenceTables.GetSequence(8), Is.Null);
+            Assert.That(m_client.SequenceTables.GetSequence(7).DataType, Is.EqualTo(typeof(float)));
+        }
+
+        [Test]
         public async Task SetValue_SynchronizedReachesTheInstrument()
         {
             await m_client.ConnectAsync();
