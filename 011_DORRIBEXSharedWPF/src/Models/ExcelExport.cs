@@ -1109,18 +1109,6 @@ namespace DORRIBEX.Shared.WPF.Models
 				else if (loggedData == LoggedData.FastSpectrum)
 				{
 					AnyFastLoggedSpectra = dictionarySpectrum != null && dictionarySpectrum.Any();
-
-					var fileEnumerable2nd = fileList.Where(c => c.EndsWith("fastloggingcpb2nd.peltavel"));
-					if (fileEnumerable2nd.Any())
-					{
-						cpb2ndDataRequest.RangeStart = dataRequest.RangeStart;
-						cpb2ndDataRequest.RangeEnd = dataRequest.RangeEnd;
-						cpb2ndDataRequest.LoadedRangeEnd = dataRequest.LoadedRangeEnd;
-						cpb2ndDataRequest.LoadedRangeStart = dataRequest.LoadedRangeStart;
-
-						storageService.LoadRequestedData(out cancelled, cpb2ndDataRequest, null, true, -1);
-						WeaveFastCpbAndFastCpb2endSpectra(dictionarySpectrum, cpb2ndDataRequest);
-					}
 				}
 				else if (loggedData == LoggedData.StatisticsSound)
 				{
