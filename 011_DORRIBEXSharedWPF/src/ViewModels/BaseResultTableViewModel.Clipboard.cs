@@ -263,10 +263,10 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                                                                                     (x.SourceRoom?.RoomID ?? -1) == measurement.SourceRoomID &&
                                                                                                     (x.ReceiverRoom?.RoomID ?? -1) == measurement.ReceiverRoomID);
 
-                // A move is allowed only when the source partition exists, the measurement is not
+                // A move is allowed only when the source and target partitions exist, the measurement is not
                 // an ISO717ByCenter impact-sound function in an impact-sound target, and the
                 // frequency ranges match or either one is missing.
-                if (originalPartition != null &&
+                if (originalPartition != null && partitionToMove != null &&
                     (partitionToMove.TestType != SuppTask.Impact ||
                      measurement.Function != SuppFunc.ISO717ByCenter) &&
                     (partitionToMove.FrequencyRange == null || originalPartition.FrequencyRange == null || partitionToMove.FrequencyRange.CompareFrequencySetting(originalPartition.FrequencyRange))
