@@ -166,11 +166,11 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                     bool add = false;
                                     int delay = 0;
                                     int delayIndex = 0;
-                                    int period = (int)param.Key.PeriodTime.TotalSeconds;
+                                    double period = param.Key.PeriodTime.TotalSeconds;
                                     // Number of periods per slice, rounded up. For example, a 10 s
                                     // slice with a 3 s period gives (10 - 1) / 3 + 1 = 4 spectra,
                                     // covering 12 s.
-                                    int cpbToCalculate = period != 1 ? (PlotService.SlicedSearchDuration - 1) / period + 1 : PlotService.SlicedSearchDuration;
+                                    int cpbToCalculate = (int)((TimeSpan.FromSeconds(PlotService.SlicedSearchDuration).Ticks - 1) / param.Key.PeriodTime.TimeSpan.Ticks + 1);
                                     // One extra pass covers a partial last slice; the check below
                                     // skips that pass when the axis divides exactly.
                                     for (int k = 0; k < timeAxis.Count / cpbToCalculate + 1; k++)
@@ -214,8 +214,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                         // result.
                                         if (k * cpbToCalculate + delay < timeAxis.Count)
                                         {
-                                            if (!add) TestSlicedSearchTonality(spectrum, timeAxis[k * cpbToCalculate + delay], new(0, 0, cpbToCalculate * period), CPBToneSelections, true, item.Measurement.EndDateTimeOffset.DateTime, rangeFunction.DoseCount);
-                                            else if (k != 0 & add) TestSlicedSearchTonality(spectrum, timeAxis[((k - 1) * cpbToCalculate) + delay], new(0, 0, cpbToCalculate * period), CPBToneSelections, true, item.Measurement.EndDateTimeOffset.DateTime, rangeFunction.DoseCount);
+                                            if (!add) TestSlicedSearchTonality(spectrum, timeAxis[k * cpbToCalculate + delay], param.Key.PeriodTime.TimeSpan * cpbToCalculate, CPBToneSelections, true, item.Measurement.EndDateTimeOffset.DateTime, rangeFunction.DoseCount);
+                                            else if (k != 0 & add) TestSlicedSearchTonality(spectrum, timeAxis[((k - 1) * cpbToCalculate) + delay], param.Key.PeriodTime.TimeSpan * cpbToCalculate, CPBToneSelections, true, item.Measurement.EndDateTimeOffset.DateTime, rangeFunction.DoseCount);
                                         }
                                         rangeFunction.Reset();
                                     }

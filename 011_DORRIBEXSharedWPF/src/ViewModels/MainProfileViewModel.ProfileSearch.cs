@@ -295,14 +295,14 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                             SpectrumDoseAddFunction rangeSearchFunction = new SpectrumDoseAddFunction(data.SpectrumBuffer.Keys.First(x => x.Name.Replace("2nd", "") == param.Key.Name.Replace("2nd", "")), parameterName);
                                             rangeSearchFunction.Reset();
                                             int addIndex = 0;
-                                            int period = (int)param.Key.PeriodTime.TotalSeconds;
+                                            double period = param.Key.PeriodTime.TotalSeconds;
                                             // This is the number of records per slice. With a 1 s
                                             // period it is just the duration in seconds. Otherwise
                                             // it rounds up: for a 60 s duration and a 10 s period,
                                             // (60 - 1) / 10 + 1 = 6 records; for 65 s it is 64 /
                                             // 10 + 1 = 7 records, so a slice always covers at
                                             // least the chosen duration.
-                                            int noOfRecords = period == 1 ? PlotService.SlicedSearchDuration : (PlotService.SlicedSearchDuration - 1) / period + 1;
+                                            int noOfRecords = (int)((TimeSpan.FromSeconds(PlotService.SlicedSearchDuration).Ticks - 1) / param.Key.PeriodTime.TimeSpan.Ticks + 1);
                                             // One extra pass handles a trailing partial slice. For
                                             // example, with 20 axis points and 6 records per slice
                                             // this runs 4 times, and the last slice holds 2
@@ -332,7 +332,7 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                                                 // period, even when the last slice holds fewer
                                                 // records. The measurement end time is passed along
                                                 // with it.
-                                                TestSlicedSearchTonality(result, axis[i * noOfRecords], new TimeSpan(0, 0, noOfRecords * period), times, true, data.Measurement.EndDateTimeOffset.DateTime);
+                                                TestSlicedSearchTonality(result, axis[i * noOfRecords], param.Key.PeriodTime.TimeSpan * noOfRecords, times, true, data.Measurement.EndDateTimeOffset.DateTime);
                                                 // The accumulator is cleared after every slice so
                                                 // each averaged spectrum covers only its own
                                                 // records.

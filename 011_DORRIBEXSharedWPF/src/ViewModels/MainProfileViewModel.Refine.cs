@@ -316,12 +316,12 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                    functionAdd.Reset();
 	                                    var timeList = timeAxisBuffer[dataRequestData.TimeAxisBuffer.Keys.First(x => x.Name.Contains(PlotService.ToneParameter))];
 	                                    var elapsedTime = 0;
-	                                    var areseconds = (int)param.Key.PeriodTime.TotalSeconds;
+	                                    var areseconds = param.Key.PeriodTime.TotalSeconds;
 	                                    // helpNumber is the number of samples per slice, rounded
 	                                    // up. For example, a 10 s duration at a 2 s period gives
 	                                    // (10-1)/2+1 = 5 samples. At a 1 s period it equals the
 	                                    // duration.
-	                                    var helpNumber = areseconds != 1 ? (PlotService.SlicedSearchDuration - 1) / areseconds + 1 : PlotService.SlicedSearchDuration;
+	                                    var helpNumber = (int)((TimeSpan.FromSeconds(PlotService.SlicedSearchDuration).Ticks - 1) / param.Key.PeriodTime.TimeSpan.Ticks + 1);
 	                                    int i;
 	                                    // Two extra passes leave room for a slice carried in from
 	                                    // the previous chunk and for a trailing partial slice.
@@ -382,7 +382,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                            CPBSpectrum cpb = functionAdd.ResultCPBSpectrum();
 	                                            // The slice duration is helpNumber times the period.
 	                                            // For example, 5 samples at 2 s give 10 s.
-	                                            TestSlicedSearchTonality(cpb, functionAdd.Evolution[0].Time, new TimeSpan(0, 0, helpNumber * areseconds), eventStrings, true, (measurement ?? data.Measurement).EndDateTimeOffset.DateTime, 1);
+	                                            TestSlicedSearchTonality(cpb, functionAdd.Evolution[0].Time, param.Key.PeriodTime.TimeSpan * helpNumber, eventStrings, true, (measurement ?? data.Measurement).EndDateTimeOffset.DateTime, 1);
 	                                            functionAdd.Reset();
 	                                        }
 	                                        // Progress advances by a full slice even when the
