@@ -108,6 +108,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                             request.LoadedRangeEnd = request.RangeEnd;
                             request.LoadedRangeStart = request.RangeStart;
                             storageService!.LoadRequestedData(out storageLoadCancelled, request);
+                            // An empty result means no more data, which ends this measurement.
+                            if (request.Data.Count == 0)
+                                break;
                             var loadedData = request.Data[0];
                             var timeBuffer = loadedData.TimeAxisBuffer;
                             var broadbandBuffer = loadedData.BroadbandBuffer;
