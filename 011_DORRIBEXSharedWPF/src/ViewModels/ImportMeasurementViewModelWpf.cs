@@ -827,8 +827,8 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
     }
 
     /// <summary>
-    /// Detaches the handlers and forgets the watchers, so later events from them do not trigger
-    /// reloads.
+    /// Detaches the handlers and disposes and forgets the watchers, so later events from them do
+    /// not trigger reloads and their folder handles are released.
     /// </summary>
     private void ClearWatchers()
     {
@@ -838,6 +838,7 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
             watcher.Deleted -= NasDirectoryChanged;
             watcher.Created -= NasDirectoryChanged;
             watcher.Renamed -= NasDirectoryChanged;
+            watcher.Dispose();
         }
         _nasWatchers.Clear();
     }
