@@ -498,9 +498,9 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                 }
 
                 // Only annotations later than the last dated day in the collection are kept for
-                // the rebuild.
+                // the rebuild; without a dated day none are kept.
                 var unattachedAnnotations = _unattachedAnnotations?.Where(u =>
-                    u.AnnotationInstance.Time > MeasurementCollection.Where(p => p.Date != default).Last().Date).ToList();
+                    u.AnnotationInstance.Time > MeasurementCollection?.Where(p => p.Date != default).LastOrDefault()?.Date).ToList();
                 InitFlatMeasurementCollection(MeasurementCollection, unattachedAnnotations);
 
                 // Runs on the UI thread. Focus and selection are restored only when something was
