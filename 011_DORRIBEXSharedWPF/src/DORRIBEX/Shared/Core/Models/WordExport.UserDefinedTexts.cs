@@ -133,7 +133,7 @@ namespace DORRIBEX.Shared.Core.Models
             if (partition.TestType == BACalculation.SuppTask.SPC)
             {
                 texts.Add("NumberL1Positions", string.Format(textProvider.GetText("", "", "ReportTextNumberLsPositions"),
-                    project?.AppSetup?.IndoorMethod == IndoorMethod.DiscretePoints ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
+                    project?.AppSetup?.SpcIndoorMethod == IndoorMethod.DiscretePoints ? textProvider.GetText("", "", "fixed") : textProvider.GetText("", "", "moving")));
                 // Position counts are stored as raw objects, not strings, so the template side
                 // formats them.
                 texts.Add("L1Positions", project.AppSetup.SPCNoOfSRMic);
