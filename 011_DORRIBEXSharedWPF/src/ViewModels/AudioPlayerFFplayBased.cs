@@ -656,8 +656,9 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
     private AudioFile MergeAudioFilesWithFFmpeg(List<AudioFile> mergeGroup, string destinationPath, string extension)
     {
         var firstFile = mergeGroup.First();
-        // Replace changes every occurrence of the extension in the path, not only the suffix.
-        var newFileName = firstFile.FileName.Replace(extension, "_merged" + extension);
+        // The merged file is made in the destination folder. Replace changes every occurrence of
+        // the extension in the file name, not only the suffix.
+        var newFileName = Path.Combine(destinationPath, Path.GetFileName(firstFile.FileName).Replace(extension, "_merged" + extension));
 
         // Calculate total duration
         var totalDuration = TimeSpan.Zero;
@@ -668,12 +669,12 @@ public class AudioPlayerFFplayBased : ViewModelBase, IDisposable
         if (File.Exists(newFileName))
             return new AudioFile(newFileName, firstFile.StartTime, totalDuration);
 
-        // If only one file in group, just move it instead of merging
+        // If only one file in group, just copy it instead of merging
         if (mergeGroup.Count == 1)
         {
             var audioFile = mergeGroup.First();
-            // A single file is moved, so the source no longer exists under its old name.
-            File.Move(audioFile.FileName, newFileName, true);
+            // A single file is copied, so the source stays as it is.
+            File.Copy(audioFile.FileName, newFileName, true);
 
             return new AudioFile(newFileName, audioFile.StartTime, totalDuration);
         }
