@@ -22,6 +22,18 @@ public class BaRoomAverageTests
         Assert.That(perSource[1][0], Is.EqualTo(short.MinValue));
     }
 
+    // One spectrum a second over most of a day: the same level each time has no spread
+    [Test]
+    public void ManySpectraOfOneLevelHaveNoDeviation()
+    {
+        var avg = new RoomAverageLeq();
+        avg.InitAverageLeq(1, 1);
+        for (int i = 0; i < 50000; i++)
+            avg.AverageLeq(0, new short[] { 6000 }, new[] { S.DATAPRESENT });
+        avg.GetAverageLeq(out _, out _, out _, out var deviation);
+        Assert.That(deviation[0], Is.EqualTo(0));
+    }
+
     [Test]
     public void StatusOfTheAverageMarksMixedSerialAndManualInputs()
     {

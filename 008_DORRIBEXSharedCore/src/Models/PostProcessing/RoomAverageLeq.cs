@@ -322,8 +322,8 @@ namespace DORRIBEX.Shared.Core.Models.PostProcessing
         /// </summary>
         private short StandardDeviation(double sumSquared, double sum, int N)
         {
-            // N * N is int arithmetic; very large counts would overflow it.
-            double standardDeviationSquared = sumSquared / N - sum * sum / (N * N);
+            // N * N is formed in double, so large counts cannot overflow it.
+            double standardDeviationSquared = sumSquared / N - sum * sum / ((double)N * N);
             return BACalculation.RoundTodB100(Math.Sqrt(standardDeviationSquared));
         }
 
