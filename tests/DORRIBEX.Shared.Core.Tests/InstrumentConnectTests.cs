@@ -108,6 +108,18 @@ public class InstrumentConnectTests
         public void RemoveAll() => _values.Clear();
     }
 
+    // The building acoustics app's SPC live plots, open while a 2255 whose setup has no LZeq spectrum connects
+    [Test]
+    public async Task SpcPlotsOpen_InstrumentWithoutAnLZeqSpectrumConnects()
+    {
+        _instrument = Instrument.Start();
+        var ioc = Mvx.IoCProvider;
+        ioc.LazyConstructAndRegisterSingleton<Services.IPlotService, Services.PlotService>();
+        var plots = new SPCCenterPlotsViewModel(ioc.Resolve<MvvmCross.Localization.IMvxTextProvider>(), ioc.Resolve<MvvmCross.Plugin.Messenger.IMvxMessenger>(), ioc.Resolve<Services.IProjectService>(), Master, null, null, null);
+        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+        Assert.That(plots.Parameters, Is.Empty);
+    }
+
     [TestCase("4.8", ExpectedResult = ConnectionStatus.UnknownDevice)]
     [TestCase("5.0", ExpectedResult = ConnectionStatus.UnknownDevice)]
     [TestCase("4.6", ExpectedResult = ConnectionStatus.Connected)]

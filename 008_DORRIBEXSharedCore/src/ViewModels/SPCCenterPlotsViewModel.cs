@@ -287,7 +287,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             if (e.PropertyName == nameof(IProject.CurrentMeasurement))
             {
                 UpdateLegends();
-                UpdateSpectrum(GetSpectrum(Parameters.Last()));
+                UpdateSpectrum(GetSpectrum(Parameters.LastOrDefault()));
             }
             else if (e.PropertyName == nameof(IProject.CalculationCompleted))
             {
@@ -654,6 +654,10 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
             // The tracked cell is the first sequence whose name contains "LZeq".
             WebXiSequence broadbands = GetSequences().FirstOrDefault(s => s.Name.Contains("LZeq"));
+            // Without such a sequence (none loaded yet) no cell is built, and the flag stays false
+            // so a later call retries.
+            if (broadbands == null)
+                return;
             Parameters.Add(new SpectrumCellModel()
             {
                 DisplayName = broadbands.General.Description,
@@ -678,6 +682,9 @@ namespace DORRIBEX.Shared.Core.ViewModels
 
         private void SetParameterName()
         {
+            if (Parameters.Count == 0)
+                return;
+
             // For these functions the display name becomes the local function name plus "@Pos",
             // and the status is cleared.
             if (_webXi.Function == SuppFunc.Ls || _webXi.Function == SuppFunc.Lb || _webXi.Function == SuppFunc.Lr ||
