@@ -139,6 +139,19 @@ public class ProjectTests
         Assert.That((service.DefaultProjectAppSetup.BottomFrequency, service.DefaultProjectAppSetup.TopFrequency), Is.EqualTo((setup.BottomFrequency, setup.TopFrequency)));
     }
 
+    // The SPC setup of a project with an SPC source room level: its noise type stays as it was measured with
+    [Test]
+    public void SpcNoiseType_IsLockedBySpcMeasurements()
+    {
+        var service = NewService();
+        service.CurrentProject.AppSetup = new ProjectAppSetup();
+        service.CurrentProject.MeasurementsMetadata.Add(new MeasurementMetadata { Function = SuppFunc.Ls, TestType = SuppTask.SPC, TopNodePath = "" });
+        var screen = new SPCSetupViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), (IBaProjectService)service, null, null);
+        var row = screen.TextValues.Single(t => t.Name == screen["SourceControlL1L2NoiseType"]);
+        row.SetValue(row.Values[1]);
+        Assert.That(service.CurrentProject.AppSetup.SourceControlSPCNoiseType, Is.EqualTo(Enums.SourceControlNoiseType.InBandFilteredPinkNoise));
+    }
+
     [Test]
     public void ProjectAssignedAgain_StillForwardsItsChanges()
     {

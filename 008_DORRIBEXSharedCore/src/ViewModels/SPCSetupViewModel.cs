@@ -561,9 +561,9 @@ public class SPCSetupViewModel : BaseViewModel
                             if (IxvolioSettingLocked())
                                 return;
 
-                            // The measurement lock here is checked for Airborne-type Lr or Ls
+                            // The measurement lock here is checked for SPC-type Lr or Ls
                             // measurements only, not for measurements of any test type.
-                            if (_projectService?.CurrentProject?.AppSetup == null || value is not string lstring || AlreadyMeasurementLocked(SuppTask.Airborne))
+                            if (_projectService?.CurrentProject?.AppSetup == null || value is not string lstring || AlreadyMeasurementLocked(SuppTask.SPC))
                                 return;
 
                             // The order Pink then White in Values is cast to
