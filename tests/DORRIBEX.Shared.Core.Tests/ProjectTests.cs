@@ -152,6 +152,15 @@ public class ProjectTests
         Assert.That(service.CurrentProject.AppSetup.SourceControlSPCNoiseType, Is.EqualTo(Enums.SourceControlNoiseType.InBandFilteredPinkNoise));
     }
 
+    // A preset time of 1:30 opened in the time picker and closed untouched: the seconds, as after a pick
+    [Test]
+    public void PresetTimeClosedUntouched_GivesItsSeconds()
+    {
+        var picker = new RelativeTimePickerEditorViewModel(Mvx.IoCProvider.Resolve<IMvxTextProvider>(), null);
+        picker.Prepare(new RelativeTimePickerEditorViewModelParameter(3600, 1, Services.WebXi.Configuration.ValueUnit.Time, TimeSpan.FromSeconds(90), typeof(string), "Preset time", ""));
+        Assert.That(picker.UserInput, Is.EqualTo("90"));
+    }
+
     [Test]
     public void ProjectAssignedAgain_StillForwardsItsChanges()
     {

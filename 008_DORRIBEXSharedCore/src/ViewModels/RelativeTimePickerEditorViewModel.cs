@@ -134,12 +134,12 @@ namespace DORRIBEX.Shared.Core.ViewModels
             Description = parameter?.Description ?? "";
 
             _valueType = parameter?.ValueType;
+            // Runs before TimeSpanValue is set, so the whole-seconds text that setter writes is
+            // what closing returns, also when the picker is not touched.
+            UserInput = OriginalValue?.ToString() ?? "";
             // A value that is not a TimeSpan starts the picker at zero. This line reads parameter
             // without a null check, so a null parameter throws here.
             TimeSpanValue = parameter.OriginalValue is TimeSpan ts ? ts : TimeSpan.Zero;
-            // Runs after TimeSpanValue is set, so it overrides the whole-seconds text that setter
-            // wrote.
-            UserInput = OriginalValue?.ToString() ?? "";
 
             Name = parameter?.Name ?? "";
             // The defaults apply only when parameter is null, because MaxValue and StepSize are
