@@ -1,5 +1,7 @@
+using System.Collections;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
+using DORRIBEX.Shared.Core.Enums;
 using DORRIBEX.Shared.Core.Models;
 using DORRIBEX.Shared.Core.Models.BKOxyPlot;
 using DORRIBEX.Shared.Core.Models.OxyPlot;
@@ -73,6 +75,18 @@ public class ReportTests
         var cells = WordprocessingDocument.Open(Report(), false).MainDocumentPart.Document.Descendants<TableRow>()
             .Select(r => r.InnerText).ToList();
         Assert.That(cells, Does.Contain("50047.0 B").And.Contain("63048.0"));
+    }
+
+    [Test]
+    public void SpcSourcePositionsFollowTheSpcIndoorMethod()
+    {
+        _project.AppSetup.IndoorMethod = IndoorMethod.DiscretePoints;
+        _project.AppSetup.SpcIndoorMethod = IndoorMethod.Scanning;
+        _partition.TestType = SuppTask.SPC;
+        var texts = new Hashtable();
+        var textProvider = Mvx.IoCProvider.Resolve<IMvxTextProvider>();
+        WordExport.AddUserDefinedTexts(_project, _partition, texts, textProvider, "", "", false, false, 1, 1, null);
+        Assert.That(texts["NumberL1Positions"], Is.EqualTo(string.Format(textProvider.GetText("", "", "ReportTextNumberLsPositions"), textProvider.GetText("", "", "moving"))));
     }
 
     [TestCase(true, 2)]
