@@ -108,7 +108,7 @@ public class InstrumentConnectTests
         public void RemoveAll() => _values.Clear();
     }
 
-    // The building acoustics app's SPC live plots, open while a 2255 whose setup has no LZeq spectrum connects
+    // The building acoustics app's SPC live plots, open while an instrument whose setup has no LZeq spectrum connects
     [Test]
     public async Task SpcPlotsOpen_InstrumentWithoutAnLZeqSpectrumConnects()
     {
