@@ -321,8 +321,8 @@ namespace PRIROLOR.Platform.Presentation.WPFStyles
             Point popupPoint = this.PointToScreen(new Point(0, 0));
             // Screen.FromPoint needs integer pixels, so the fractional part is dropped.
             System.Drawing.Point tempP = new System.Drawing.Point((int)targetPoint.X, (int)targetPoint.Y); // outscope point to determine current screen for multiscreen setup
-            double TargetW = FrameworkElement.Width;
-            double TargetH = FrameworkElement.Height;
+            double TargetW = FrameworkElement.ActualWidth;
+            double TargetH = FrameworkElement.ActualHeight;
 
             System.Drawing.Rectangle screenRectangle = Forms.Screen.FromPoint(tempP).Bounds;
             double S_W = screenRectangle.Width;
