@@ -619,6 +619,7 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                                 {
                                     if (minDecimationFactor < 1) minDecimationFactor = 1;
                                     if (maxDecimationFactor < minDecimationFactor) maxDecimationFactor = minDecimationFactor;
+                                    bool anyFailed = false;
                                     for (int i = minDecimationFactor; i <= maxDecimationFactor; i++)
                                     {
                                         MainWindow.TheMainWindow.Dispatcher.Invoke(() =>
@@ -631,9 +632,10 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.Services
                                         });
                                         _waitingFor = "TaskOK";
                                         _waitForDone.Wait();
+                                        if (_waitingFor == "TaskFailed") anyFailed = true;
                                     }
 
-                                    if (_waitingFor != "TaskFailed")
+                                    if (!anyFailed)
                                         ss.WriteString("OK");
                                     else ss.WriteString("Export impulses failed");
                                 }
