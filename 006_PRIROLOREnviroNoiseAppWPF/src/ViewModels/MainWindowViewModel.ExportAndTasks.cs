@@ -242,10 +242,11 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                         var status = taskEntry.Status;
                         switch (status)
                         {
-                            // Only cancelled and valid finishes are handled here. A finished entry
-                            // is unsubscribed and removed from the list, and then the next running
+                            // Only final states are handled here. A finished entry is
+                            // unsubscribed and removed from the list, and then the next running
                             // task, if there is one, takes over the status bar.
                             case OfficeTask.StatusTypes.Cancelled:
+                            case OfficeTask.StatusTypes.Failure:
                             case OfficeTask.StatusTypes.Success:
                                 if (taskEntry == _tasks[0])
                                 {
@@ -281,7 +282,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                             CurrentTaskStatusImage = null;
                             break;
                         case OfficeTask.StatusTypes.Cancelled:
-                            // A cancellation made by the user clears the icon. Any other cancelled
+                        case OfficeTask.StatusTypes.Failure:
+                            // A cancellation made by the user clears the icon. Any other cancelled or failed
                             // finish keeps the entry's own icon visible.
                             CurrentTaskStatusImage = taskEntry.OfficeTask.IsCanceled ? null : taskEntry.StatusImage;
                             break;
