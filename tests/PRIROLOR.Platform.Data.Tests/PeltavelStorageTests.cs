@@ -151,6 +151,18 @@ public class PeltavelStorageTests
     }
 
     [Test]
+    public void WriteReachingPastMaximumLengthIsRefused()
+    {
+        using var storage = Storage.Create(Path.Combine(m_dir, "x.pltv"), StreamMode.RandomWrite);
+        var table = storage.AddClockSource().AddTable();
+        table.AddSequence<float>(FunctionType.ScalarValue, "Level");
+        storage.Save(false);
+        table.CreateDataBuffers(5, true);
+        table.MaximumLength = 3;
+        Assert.Throws<PeltavelStructureException>(() => table.Write(0, 5, 1));
+    }
+
+    [Test]
     public void CopyTowardLowerPositionMovesEveryByteOfALongBlock()
     {
         var bytes = Enumerable.Range(0, 200000).Select(i => (byte)(i % 251)).ToArray();

@@ -315,10 +315,10 @@ namespace PRIROLOR.Platform.Data.Peltavel
       {
         if(index < 0)
           index = Index;
-        // A MaximumLength of 0 means no limit. Only the start index is checked against it, not
-        // index + count.
+        // A MaximumLength of 0 means no limit. Otherwise the last written entry, index + count - 1,
+        // must lie below it.
         if(Table.MaximumLength != 0)
-          if(index > Table.MaximumLength) throw new PeltavelStructureException($"Trying to write '{count}' elements starting at index '{index}'. This is beyond Table.MaximumLength '{Table.MaximumLength}'");
+          if(index + count > Table.MaximumLength) throw new PeltavelStructureException($"Trying to write '{count}' elements starting at index '{index}'. This is beyond Table.MaximumLength '{Table.MaximumLength}'");
         var dataFiles = m_sequences.Where(s => s.DataFile != null).Select(s => s.DataFile).Distinct();
         foreach(var df in dataFiles)
           df.Write(this, offset, count, index);
