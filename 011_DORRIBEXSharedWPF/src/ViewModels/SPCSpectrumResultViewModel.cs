@@ -477,9 +477,9 @@ namespace DORRIBEX.Shared.WPF.ViewModels
             AddColumn(GetText("Quality"), ref currIndex, false, typeof(QualityImage));
             AddColumn(GetText("Link"), ref currIndex, false, typeof(LinkIcon));
 
-            // Without a measurement there are no band columns. FirstValueColumn then points at
-            // GroupMarker.
-            if (measurement == null)
+            // Without a measurement or a current partition there are no band columns.
+            // FirstValueColumn then points at GroupMarker.
+            if (measurement == null || ProjectService.CurrentProject.CurrentPartition == null)
             {
                 StatusColumn = currIndex;
                 AddColumn(GetText("Summary"), ref currIndex, false, typeof(TypeText));
