@@ -655,8 +655,8 @@ namespace DORRIBEX.Shared.WPF.ViewModels
                 }
 
                 var SPCGroupRow = DataTable.Rows[0];
-                // Row 0 is the LS row and gets the LS average.
-                UpdateSpectrumInTable(SPCGroupRow, project.SPCAverages.Values.FirstOrDefault(v => v.FirstOrDefault().ParameterName == SPCSingleValue.Ls.ToString()).FirstOrDefault());
+                // Row 0 is the LS row and gets the LS average, or is cleared when there is none.
+                UpdateSpectrumInTable(SPCGroupRow, project.SPCAverages.Values.FirstOrDefault(v => v?.FirstOrDefault()?.ParameterName == SPCSingleValue.Ls.ToString())?.FirstOrDefault());
 
             }
 
