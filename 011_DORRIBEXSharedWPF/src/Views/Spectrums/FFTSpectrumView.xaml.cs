@@ -73,6 +73,8 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
                     cursorTableView.Visibility = Visibility.Collapsed;
                     SplitterCursorTable.Visibility = Visibility.Collapsed;
                 }
+                // The trimmed layout already reflects this change, so it is not applied again.
+                return;
             }
             if (e.PropertyName == "CursorTableToggled")
             {
