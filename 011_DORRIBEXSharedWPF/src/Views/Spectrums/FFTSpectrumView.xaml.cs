@@ -12,7 +12,7 @@ namespace DORRIBEX.Shared.WPF.Views.Spectrums
     /// </summary>
     public partial class FFTSpectrumView : UserControl
     {
-        public static FFTSpectrumViewModel FFTSpectrumViewModel { get; set; }
+        public FFTSpectrumViewModel FFTSpectrumViewModel { get; set; }
         public FFTSpectrumView()
         {
             InitializeComponent();
