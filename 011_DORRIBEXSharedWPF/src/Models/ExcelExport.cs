@@ -284,7 +284,6 @@ namespace DORRIBEX.Shared.WPF.Models
 			AnyStatisticalSpectra = false;
 
 			// Unattached annotations are added only once, before the first pass.
-			// AddUnattachedAnnotations does not check names for uniqueness.
 			if (ExportAnnotationsAndSignalRecordings)
 			{
 				var unattachedAnnotationService = Mvx.IoCProvider.Resolve<IUnattachedAnnotationService>();
@@ -929,7 +928,7 @@ namespace DORRIBEX.Shared.WPF.Models
 			var ext = Path.GetExtension(origFile);
 			var time = annotation.Time;
 			var newName = $"{origName} Unattached{index:00} {time:yyyy-MM-dd HH-mm-ss}{ext}";
-			var newFile = Path.Combine(dirPath, newName);
+			var newFile = MakeUnique(Path.Combine(dirPath, newName));
 			Annotations.Add(new AnnotationExport { SourcePath = origFile, DestinationPath = newFile, Location = annotation.Location, ProfileTime = time});
 		}
 
