@@ -161,6 +161,19 @@ public class ProjectTests
         Assert.That(picker.UserInput, Is.EqualTo("90"));
     }
 
+    private static KeyValuePair<ParameterConfiguration, CPBSpectrum> Average(string name, int position) =>
+        new(new ParameterConfiguration { Name = name }, new CPBSpectrum { ParameterName = name, SourceNumber = 1, PositionNumber = position, Values = [1f] });
+
+    // The rating overview of a project that has no receiving room yet, its reverberation times listed per relation
+    [Test]
+    public void RatingOverviewWithRelations_WithoutAReceivingRoom_ListsThePositions()
+    {
+        var project = NewService().CurrentProject;
+        (project.AppSetup, project.CurrentReceiverRoom) = (new ProjectAppSetup(), null);
+        var overview = new[] { SuppFunc.T2 }.CreateOverviewCollection([Average("T20", 0), Average("S1P1T20", 1)], [], Mvx.IoCProvider.Resolve<IMvxTextProvider>(), project, showRelations: true);
+        Assert.That(overview.Single().OverViewPositions.Single().Position, Is.EqualTo(1));
+    }
+
     [Test]
     public void ProjectAssignedAgain_StillForwardsItsChanges()
     {

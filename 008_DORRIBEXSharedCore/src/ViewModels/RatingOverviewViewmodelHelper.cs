@@ -275,7 +275,7 @@ public static class RatingOverviewViewmodelHelper
                                                                                                     MeasurementNumber = -1,
                                                                                                     Function = f,                                                                                                    
                                                                                                     SourceRoomID = project.CurrentSourceRoom != null ? project.CurrentSourceRoom.RoomID : -1,
-                                                                                                    ReceiverRoomID = project.CurrentReceiverRoom.RoomID,
+                                                                                                    ReceiverRoomID = project.CurrentReceiverRoom?.RoomID ?? -1,
                                                                                                     TestType = project.CurrentTestType,
                                                                                                     Excluded = !measurements.Any(m => m.Measurement.SourceNumber == spectrum.SourceNumber &&
                                                                                                             m.Measurement.Position == spectrum.PositionNumber &&
