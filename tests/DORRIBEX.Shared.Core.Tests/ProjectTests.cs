@@ -174,6 +174,18 @@ public class ProjectTests
         Assert.That(overview.Single().OverViewPositions.Single().Position, Is.EqualTo(1));
     }
 
+    // The rating overview with the reverberation times listed per relation, followed by a level
+    [Test]
+    public void RatingOverviewWithRelations_ALevelAfterTheReverberationTimesKeepsItsAverageAndPositions()
+    {
+        var project = NewService().CurrentProject;
+        project.AppSetup = new ProjectAppSetup();
+        var l2 = Average("L2", 1);
+        var overview = new[] { SuppFunc.T2, SuppFunc.L2 }.CreateOverviewCollection([Average("T20", 0), Average("S1P1T20", 1), l2],
+            [(l2.Value, new MeasurementMetadata { Function = SuppFunc.L2, SourceNumber = 1, Position = 1 })], Mvx.IoCProvider.Resolve<IMvxTextProvider>(), project, showRelations: true);
+        Assert.That((overview[1].Spectrum, overview[1].OverViewPositions.Count), Is.EqualTo((l2.Value, 1)));
+    }
+
     [Test]
     public void ProjectAssignedAgain_StillForwardsItsChanges()
     {

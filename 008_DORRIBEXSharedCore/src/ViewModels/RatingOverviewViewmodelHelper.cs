@@ -224,10 +224,12 @@ public static class RatingOverviewViewmodelHelper
              });
 
 
-        // Each pass may narrow the captured averages and measurements for T2, and those narrowed
-        // sequences carry over to the functions that follow in the list.
+        // The T2 pass narrows the averages and measurements for itself alone, so the functions
+        // that follow it in the list still see them all.
         var list = new MvxObservableCollection<OverviewAverageModel>(functions.Select(f =>
                                                                                 {
+                                                                                    var functionAverages = averages;
+                                                                                    var functionMeasurements = measurements;
                                                                                     //calculate averages of relation
                                                                                     if (f == SuppFunc.T2)
                                                                                     {
@@ -237,7 +239,7 @@ public static class RatingOverviewViewmodelHelper
                                                                                             // entry of relationList stands for no single
                                                                                             // relation; the selected relation must not be that
                                                                                             // entry or be missing, or the index is out of range.
-                                                                                            var allAverages = averages.Where(
+                                                                                            var allAverages = functionAverages.Where(
                                                                                                 a => a.Key.Name.EndsWith(project.AppSetup.CalculateUsing.ToString())
                                                                                                 && a.Key.Name.Length != 3)
                                                                                                 .OrderBy(s => s.Value.SourceNumber)
@@ -246,9 +248,9 @@ public static class RatingOverviewViewmodelHelper
 
                                                                                             // Averages and measurements are kept only for the
                                                                                             // source number and position of the chosen relation.
-                                                                                            averages = averages.Where(a => a.Value.SourceNumber == relation.Value.SourceNumber &&
+                                                                                            functionAverages = functionAverages.Where(a => a.Value.SourceNumber == relation.Value.SourceNumber &&
                                                                                             a.Value.PositionNumber == relation.Value.PositionNumber);
-                                                                                            measurements = measurements.Where(a => a.Spectrum.SourceNumber == relation.Value.SourceNumber &&
+                                                                                            functionMeasurements = functionMeasurements.Where(a => a.Spectrum.SourceNumber == relation.Value.SourceNumber &&
                                                                                             a.Spectrum.PositionNumber == relation.Value.PositionNumber);
                                                                                         }
                                                                                         else if (showRelations)
@@ -257,12 +259,12 @@ public static class RatingOverviewViewmodelHelper
                                                                                             // only the per-position averages remain and the
                                                                                             // plain function average does not count as a
                                                                                             // position.
-                                                                                            var allSpecs = averages.Where(
+                                                                                            var allSpecs = functionAverages.Where(
                                                                                                 a => a.Value.ParameterName.EndsWith(f.GetFunctionName(project.AppSetup.CalculateUsing))
                                                                                                 && a.Value.ParameterName.Length != 3)
                                                                                                 .Select(s => s.Value);
 
-                                                                                            averages = averages.Where(a => a.Value.ParameterName == f.GetFunctionName(project.AppSetup.CalculateUsing));
+                                                                                            functionAverages = functionAverages.Where(a => a.Value.ParameterName == f.GetFunctionName(project.AppSetup.CalculateUsing));
                                                                                             var allMeasurements = new List<(CPBSpectrum Spectrum, MeasurementMetadata Measurement)>();
                                                                                             foreach (var spectrum in allSpecs)
                                                                                             {
@@ -277,7 +279,7 @@ public static class RatingOverviewViewmodelHelper
                                                                                                     SourceRoomID = project.CurrentSourceRoom != null ? project.CurrentSourceRoom.RoomID : -1,
                                                                                                     ReceiverRoomID = project.CurrentReceiverRoom?.RoomID ?? -1,
                                                                                                     TestType = project.CurrentTestType,
-                                                                                                    Excluded = !measurements.Any(m => m.Measurement.SourceNumber == spectrum.SourceNumber &&
+                                                                                                    Excluded = !functionMeasurements.Any(m => m.Measurement.SourceNumber == spectrum.SourceNumber &&
                                                                                                             m.Measurement.Position == spectrum.PositionNumber &&
                                                                                                             m.Measurement.Function == f && !m.Measurement.Excluded),
                                                                                                     SourceNumber = spectrum.SourceNumber,
@@ -289,16 +291,16 @@ public static class RatingOverviewViewmodelHelper
                                                                                                 allMeasurements = allMeasurements.Append((spectrum, metadata)).ToList();
                                                                                             }
 
-                                                                                            measurements = allMeasurements;
+                                                                                            functionMeasurements = allMeasurements;
                                                                                         }
                                                                                     }
 
                                                                                     // An exact name match is preferred; otherwise the
                                                                                     // first name ending in the function name is taken,
                                                                                     // which can be a per-position average.
-                                                                                    var rating = averages.FirstOrDefault(a => a.Key.Name == f.GetFunctionName(project.AppSetup.CalculateUsing));
+                                                                                    var rating = functionAverages.FirstOrDefault(a => a.Key.Name == f.GetFunctionName(project.AppSetup.CalculateUsing));
                                                                                     if (rating.Value == null)// scaling of avg spectrum
-                                                                                        rating = averages.FirstOrDefault(a => a.Key.Name.EndsWith(f.GetFunctionName(project.AppSetup.CalculateUsing)));
+                                                                                        rating = functionAverages.FirstOrDefault(a => a.Key.Name.EndsWith(f.GetFunctionName(project.AppSetup.CalculateUsing)));
 
                                                                                     var model = new RatingAverageModel
                                                                                     {
@@ -313,8 +315,8 @@ public static class RatingOverviewViewmodelHelper
                                                                                     // Positions are sorted by source number and then by
                                                                                     // position, so a position's place in the list does
                                                                                     // not depend on the order in which it was measured.
-                                                                                    if (measurements != null)
-                                                                                        model.OverViewPositions.AddRange(getOverviewPositions(f, measurements.Where(m => m.Measurement.Function == f)
+                                                                                    if (functionMeasurements != null)
+                                                                                        model.OverViewPositions.AddRange(getOverviewPositions(f, functionMeasurements.Where(m => m.Measurement.Function == f)
                                                                                                                                                              .OrderBy(m => m.Measurement.SourceNumber)
                                                                                                                                                              .ThenBy(m => m.Measurement.Position)));
                                                                                     return model;
