@@ -147,6 +147,14 @@ public class MeasurementListTests
         Assert.That(PositionHelper.PositionText(_project, BACalculation.SuppFunc.L2, 1, 1, addAsterix: true), Does.Not.EndWith("*"));
     }
 
+    // The profile's label of a measurement is found again on a click by the serial, start time and name in its key
+    [Test]
+    public void MeasurementLabelKey_OfANameWithUnderscores_GivesTheMeasurementBack()
+    {
+        var start = new DateTime(2024, 5, 1, 10, 0, 0);
+        Assert.That(OxyPlotExtensions.ComposeMeasurementLabelKey("100001", "Hall_2_a", start).DecomposeMeasurementLabelKey(), Is.EqualTo(("100001", "Hall_2_a", start)));
+    }
+
     // Parameter lists are sorted for display with this comparer: two THD entries or two "AllParameters" entries must compare opposite ways
     [TestCase(FunctionType.RealTimeTHD, "THD LAIeq")]
     [TestCase(FunctionType.RealTimeTHD, "THD SPL")]

@@ -667,7 +667,7 @@ namespace DORRIBEX.Shared.Core.Helpers
             if (string.IsNullOrEmpty(key))
                 return (string.Empty, string.Empty, DateTime.MinValue);
 
-            var parts = key.Split('_');
+            var parts = key.Split('_', 3);
 
             // Keys with fewer than three parts return empty strings and DateTime.MinValue, the
             // same as a null or empty key.
@@ -678,8 +678,8 @@ namespace DORRIBEX.Shared.Core.Helpers
             // in ComposeMeasurementLabelKey. A failed parse gives DateTime.MinValue.
             var successfulTimeParseing = DateTime.TryParse(parts[1], out var time);
 
-            // Only the first three underscore-separated parts are used, so a serial, time or name
-            // containing '_' is split wrongly.
+            // The key is split at its first two underscores only, so a name containing '_' is kept
+            // whole; the serial (device type and number) and the time hold none.
             return (parts[0], parts[2], successfulTimeParseing ? time : DateTime.MinValue);
         }
         
