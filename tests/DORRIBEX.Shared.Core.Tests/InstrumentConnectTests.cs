@@ -120,6 +120,25 @@ public class InstrumentConnectTests
         Assert.That(plots.Parameters, Is.Empty);
     }
 
+    // The SPC live plots with a band picked past the SPC bands (16 from band 11), when the selected measurements change
+    [Test]
+    public async Task SpcPlots_BandPastTheSpcBands_SelectedMeasurementsChange()
+    {
+        _instrument = Instrument.Start();
+        _instrument.Set("/WebXi/Sequences/SLM/Total/7", Newtonsoft.Json.Linq.JObject.Parse("{'Name': 'LZeq', 'DataType': 'float32', 'TableId': 1, 'FunctionType': 'OctaveLeq'}"));
+        var ioc = Mvx.IoCProvider;
+        ioc.LazyConstructAndRegisterSingleton<Services.IPlotService, Services.PlotService>();
+        var projects = ioc.Resolve<Services.IProjectService>();
+        var plots = new SPCCenterPlotsViewModel(ioc.Resolve<MvvmCross.Localization.IMvxTextProvider>(), ioc.Resolve<MvvmCross.Plugin.Messenger.IMvxMessenger>(), projects, Master, null, null, null);
+        Assert.That(await Instrument.ConnectAsync(), Is.EqualTo(ConnectionStatus.Connected));
+        var project = (Project)projects.CurrentProject;
+        project.AppSetup = new ProjectAppSetup();
+        project.Averages[new ParameterConfiguration { Name = "LZeq" }] = new CPBSpectrum { ParameterName = "LZeq", Values = new float[33], AxisDescriptor = new AxisDescriptor(AxisType.CPB10, 11, 3, 33) };
+        plots.SpectrumViewModel.SelectedIndex = 20;
+        projects.SelectedMeasurements.Add(Core.AddMeasurement(project));
+        Assert.That(plots.Parameters.Single().Value, Is.NaN);
+    }
+
     [TestCase("4.8", ExpectedResult = ConnectionStatus.UnknownDevice)]
     [TestCase("5.0", ExpectedResult = ConnectionStatus.UnknownDevice)]
     [TestCase("4.6", ExpectedResult = ConnectionStatus.Connected)]

@@ -400,7 +400,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
             {
                  // This branch alternates. If the legend is already initialized, it is only marked
                  // stale. Otherwise it is rebuilt, and the readout is read from the adjusted
-                 // spectrum, giving NaN when no spectrum exists.
+                 // spectrum, giving NaN when no spectrum exists or the band lies past its end.
                  if(SpectrumViewModel.IsLegendInitialized)
                   SpectrumViewModel.IsLegendInitialized = false;
                 else
@@ -411,7 +411,7 @@ namespace DORRIBEX.Shared.Core.ViewModels
                         _projService.CurrentProject.AppSetup);
 
                     if (SpectrumViewModel.SelectedIndex != -1)
-                        Parameters.Last().Value = adjustedSpectrum?.Values[SpectrumViewModel.SelectedIndex] ?? float.NaN;
+                        Parameters.Last().Value = SpectrumViewModel.SelectedIndex < adjustedSpectrum?.Values.Length ? adjustedSpectrum.Values[SpectrumViewModel.SelectedIndex] : float.NaN;
                 }
             }
             // The series is switched from the previous parameter name to the current one, which is
