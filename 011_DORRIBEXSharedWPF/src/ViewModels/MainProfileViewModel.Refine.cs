@@ -57,11 +57,11 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	            if (!Directory.Exists(measFilesPath)) return;
 	            var files = Directory.GetFiles(measFilesPath);
 	            // The x1 logging file is preferred, then the plain logging file. When fast data is
-	            // shown, the fast broadband file replaces either choice, even if none is found.
+	            // shown, the fast broadband file replaces either choice when one is found.
 	            var filepath = files.FirstOrDefault(f => f.EndsWith(".loggingx1.peltavel"));
 	            if (filepath == null) filepath = files.FirstOrDefault(f => f.EndsWith(".logging.peltavel"));
 	            if(ProjectService.CurrentProject.ShowFastData)
-	                filepath = files.FirstOrDefault(f => f.EndsWith("fastloggingbb.peltavel"));
+	                filepath = files.FirstOrDefault(f => f.EndsWith("fastloggingbb.peltavel")) ?? filepath;
 	            // This list lives outside the selection loop, so events accumulate across
 	            // selections. Each AddMarker call below receives every event found so far, not
 	            // only those of the current selection.
