@@ -832,23 +832,27 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
     /// </summary>
     private void ClearWatchers()
     {
-        foreach (var watcher in _nasWatchers)
+        lock (_nasWatchers)
         {
-            watcher.Changed -= NasDirectoryChanged;
-            watcher.Deleted -= NasDirectoryChanged;
-            watcher.Created -= NasDirectoryChanged;
-            watcher.Renamed -= NasDirectoryChanged;
-            watcher.Dispose();
+            foreach (var watcher in _nasWatchers)
+            {
+                watcher.Changed -= NasDirectoryChanged;
+                watcher.Deleted -= NasDirectoryChanged;
+                watcher.Created -= NasDirectoryChanged;
+                watcher.Renamed -= NasDirectoryChanged;
+                watcher.Dispose();
+            }
+            _nasWatchers.Clear();
         }
-        _nasWatchers.Clear();
     }
 
     protected virtual void AddWatch(string path)
     {
         // Skips a path that is already watched (ordinal comparison) or a directory that does not
         // exist, because FileSystemWatcher cannot watch a missing folder.
-        if (_nasWatchers.FirstOrDefault(p => string.CompareOrdinal(p.Path, path) == 0) is not null || !Directory.Exists(path))
-            return;
+        lock (_nasWatchers)
+            if (_nasWatchers.FirstOrDefault(p => string.CompareOrdinal(p.Path, path) == 0) is not null || !Directory.Exists(path))
+                return;
 
         var watcher = new FileSystemWatcher
         {
@@ -859,7 +863,8 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
         watcher.Created += NasDirectoryChanged;
         watcher.Renamed += NasDirectoryChanged;
         watcher.EnableRaisingEvents = true;
-        _nasWatchers.Add(watcher);
+        lock (_nasWatchers)
+            _nasWatchers.Add(watcher);
     }
 
     /// <summary>
@@ -870,14 +875,16 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
     {
         try
         {
-            _nasWatchers.ForEach(p => p.EnableRaisingEvents = false);
+            lock (_nasWatchers)
+                _nasWatchers.ForEach(p => p.EnableRaisingEvents = false);
             // Neither a first load nor a date is passed, so this call only runs the reload's
             // finally part: the empty-list flag is refreshed and the watchers are rebuilt.
             _ = ReloadMeasurementCollectionAsync();
         }
         finally
         {
-            _nasWatchers.ForEach(p => p.EnableRaisingEvents = true);
+            lock (_nasWatchers)
+                _nasWatchers.ForEach(p => p.EnableRaisingEvents = true);
         }
     }
 
