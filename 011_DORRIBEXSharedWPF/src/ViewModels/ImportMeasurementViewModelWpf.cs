@@ -585,9 +585,12 @@ public class ImportMeasurementViewModelWpf : ImportMeasurementsViewModel
                     var unattachedAnnotationList = new List<AnnotationsFromSlmInfo>();
                     if (WebXiService.Master.Connected)
                     {
-                        // For WebXi the whole cached annotation list is used, with Min, Leq and
-                        // Max types left out. For NAS the annotations are requested for this day.
+                        // For WebXi the cached annotations of this day that have no row yet are
+                        // used, with Min, Leq and Max types left out. For NAS the annotations are
+                        // requested for this day.
                         unattachedAnnotationList = _unattachedAnnotations.Where(u =>
+                           u.AnnotationInstance.Time.Date == date.Value.Date &&
+                           !FlatMeasurementCollection.Any(f => f.Annotation == u.AnnotationInstance) &&
                            u.AnnotationInstance.Type != AnnotationType.Min &&
                            u.AnnotationInstance.Type != AnnotationType.Leq &&
                            u.AnnotationInstance.Type != AnnotationType.Max).ToList();
