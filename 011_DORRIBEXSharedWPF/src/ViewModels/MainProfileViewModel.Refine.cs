@@ -295,9 +295,8 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
 	                                        DateTime dateTime = (index + dataRequestData.Offset) < indexMap.Length - 1 ? timeFromIndex : time + sampleElapsed.TimeSpan;
 	                                        stop = dateTime;
 	                                        // The final flag is raised once a sample's period
-	                                        // reaches the end of the last selection, rather than
-	                                        // the current one.
-	                                        TestTonality(param.Value[index], time, sampleElapsed.TimeSpan, time + param.Key.PeriodTime.TimeSpan >= selections.Last().Item2, eventStrings,ref trigger, ref start, false, ref InstableState);
+	                                        // reaches the end of the current selection.
+	                                        TestTonality(param.Value[index], time, sampleElapsed.TimeSpan, time + param.Key.PeriodTime.TimeSpan >= selectionEnd, eventStrings,ref trigger, ref start, false, ref InstableState);
 	                                        index++;
 	                                        elapsed++;
 	                                        // The tone search advances elapsed per sample and
