@@ -267,7 +267,7 @@ public partial class MainProfileViewModel : LabeledProfileViewModel
                                         // The last flag is true when this sample brings the total
                                         // to count, which is the final base period of the
                                         // selection.
-                                        TestTrigger(ws, wd, rf, time, periodTime, elapsed + index == count, eventStrings, ref trigger, ref start);
+                                        TestTrigger(ws, wd, rf, time, periodTime, elapsed + index + 1 == count, eventStrings, ref trigger, ref start);
 	                                    index++;
 	                                }
 
