@@ -253,7 +253,8 @@ namespace PRIROLOR.EnviroNoiseApp.WPF.ViewModels
                                     OverallProgress = 0;
                                     CurrentTaskTitle = string.Empty;
                                     await Task.Delay(1).ConfigureAwait(true);
-                                    BarMode = taskEntry.Status == OfficeTask.StatusTypes.Failure;
+                                    // A finished task, a failed one too, leaves no running bar.
+                                    BarMode = false;
                                 }
                                 // Unsubscribing before removal stops later events from a dropped
                                 // entry from reaching this handler.
